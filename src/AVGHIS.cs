@@ -1,0 +1,135 @@
+using System;
+using System.IO.Ports;
+using System.Windows.Forms;
+using System.Text.RegularExpressions;
+using System.Data;
+using System.Data.SqlClient;
+/// <summary>
+/// Same report format and parsing as Avg, with identical skipping rules.
+/// </summary>
+public class AVGHIS
+{
+    SerialPort port = new SerialPort();
+    DataTable dtRef = null;
+    string msg = "";
+    String Machine = "";
+
+    public void load()
+    {
+        Machine = Util.getApp("Machine");
+        GlobalData.OpenPort();
+        port = GlobalData.comPort;
+        port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
+
+    }
+    private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
+    {
+        // Chunks are acknowledged immediately and joined as hex until the header and the closing
+        // four 0x0A bytes are both present.
+        if (port.IsOpen)
+        {
+            int n = port.BytesToRead;
+            byte[] buf = new byte[n];
+            port.Read(buf, 0, n);
+
+            string s = Util.ByteArrayToHexString(buf).Trim();
+            GlobalData.DisplayData(s);
+
+            GlobalData.DisplayDataReading(Util.HexString2Ascii(s));
+            SendACK();
+
+            msg = msg.Trim() + " " + s.Trim();
+            msg = msg.Trim();
+            if (!msg.StartsWith("2D 2D 2D 20 53"))
+            {
+                msg = "";
+            }
+            if (msg.StartsWith("2D 2D 2D 20 53") && msg.EndsWith("0A 0A 0A 0A"))
+            {
+                Insert(msg);
+            }
+        }
+    }
+
+    public void Insert(string Data)
+    {
+        msg = "";
+        try
+        {
+            Data = Util.HexString2Ascii(Data);
+            string[] msgSplit = Regex.Split(Data, "\r\n");
+
+            string strLabNo = "";
+            string val = "";
+            Mac_Observation objObservation = new Mac_Observation();
+            bool Flg = true;
+            // Starts at line 3; finding the ID line moves t to 8 so parsing continues from line 9.
+            for (int t = 3; t < msgSplit.Length-1; t++)
+            {
+                if (msgSplit[t].StartsWith("Operator ID"))
+                {
+                    strLabNo = msgSplit[t].Replace("Operator ID", "").Trim();
+                    t = 8;
+                }
+                if (msgSplit[t].StartsWith("Level"))
+                {
+                    strLabNo = msgSplit[t];
+                    t = 8;
+                }
+                if (msgSplit[t].Contains("Reference"))
+                {
+                    Flg = false;
+                }
+                if (msgSplit[t].Contains("Calculated"))
+                {
+                    Flg = true;
+                }
+                // Lines of 15 characters or less, or inside a Reference block, are ignored; the
+                // name is the first 10 characters and the value starts at 11.
+                if (!String.IsNullOrEmpty(strLabNo) && msgSplit[t].Length > 15 & Flg)
+                {
+                    string res = "";
+
+
+                    string lin = msgSplit[t].Substring(0, 10).Trim();
+                    res = msgSplit[t].Trim().Substring(11).Trim();
+                    if (!String.IsNullOrEmpty(res))
+                    {
+                        val = res.Split(' ')[0].Replace("^", "").Replace("v", "").Trim();
+                        objObservation.LabNo = strLabNo;
+                        objObservation.Param = Machine + "_" + lin;
+                        objObservation.Machine = Machine;
+                    }
+                    // At line 13 parsing jumps to the "Calculated" line among 21 to 23; fewer than
+                    // 24 lines throws and the report is lost.
+                    if(t == 13 && msgSplit[22].Contains("Calculated"))
+                    {t = 22;}
+                    if (t == 13 && msgSplit[21].Contains("Calculated"))
+                    { t = 21; }
+                        if (t == 13 && msgSplit[23].Contains("Calculated")) 
+                        { t = 23; }
+                            // "--.--" means no value and adds no record.
+                            if (val != "--.--") objObservation.Reading = val; else objObservation.Reading = "";
+                            objObservation.Suffix = "";
+                            if (objObservation.Reading != "") objObservation.AddRecord();
+                }
+            }
+            if (objObservation.dtRecord.Rows.Count > 0)
+            {
+                objObservation.Insert();
+            }
+        }
+        catch (Exception ex)
+        {
+            DataLog _DataLog = new DataLog();
+            _DataLog.GeneralLog(ex.Message);
+        }
+    }
+
+    private void SendACK()
+    {
+        byte[] ACK = Util.HexStringToByteArray("06"); //ACK-Hex value
+        port.Write(ACK, 0, ACK.Length);
+    }
+
+}

@@ -1,0 +1,140 @@
+using System;
+using System.Linq;
+using System.IO.Ports;
+
+namespace DataServer
+{
+    /// <summary>
+    /// Parses lines starting "1", "5" or "6" that end with ",\r" ("2C 0D"). Each line holds one
+    /// sample.
+    /// </summary>
+    public class ClinetakStalus1
+    {
+        SerialPort port = new SerialPort();
+
+        string msg = "";
+
+        string Machine = "";
+        string StartValue = "";
+
+        string LabNo = "";
+        string Param = "";
+        string Reading = "";
+
+        Mac_Observation objObservation = new Mac_Observation();
+        public void load()
+        {
+            Machine = Util.getApp("Machine");
+            GlobalData.OpenPort();
+            port = GlobalData.comPort;
+            port.DataReceived += new SerialDataReceivedEventHandler(this.port_DataReceived);
+        }
+        private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            if (!port.IsOpen)
+                return;
+            Int32 bytes = port.BytesToRead;
+            Byte[] readBuffer = new Byte[bytes];
+
+            port.Read(readBuffer, 0, bytes);
+
+            string msgData = Util.ByteArrayToHexString(readBuffer);
+            msgData = msgData.Trim();
+            GlobalData.DisplayData(msgData);
+            GlobalData.DisplayDataReading(Util.HexString2Ascii(msgData));
+            SendACK();
+            msg = msg.Trim() + " " + msgData.Trim();
+
+            msg = msg.Trim();
+
+            // Any accumulated text that does not begin with "31" is discarded. Because this runs
+            // first, the "35" and "36" branches below can never match.
+            if (!msg.StartsWith("31"))
+            {
+                msg = "";
+            }
+
+            DataLog objDataLog = new DataLog();
+            objDataLog.strPrefix = "insertdata";
+
+            
+            if (msg.StartsWith("31") && msg.EndsWith("2C 0D"))
+            {
+                objDataLog.GeneralLog("start 31 :=> " + msg);
+                Insert(msg);
+                msg = "";
+            }
+
+            else if (msg.StartsWith("35") && msg.EndsWith("2C 0D"))
+            {
+                objDataLog.GeneralLog("StartValue :=> " + msg);
+                Insert(msg);
+                msg = "";
+            }
+            else if (msg.StartsWith("36") && msg.EndsWith("2C 0D"))
+            {
+                objDataLog.GeneralLog("StartValue :=> " + msg);
+                Insert(msg);
+                msg = "";
+            }
+        }
+        /// <summary>
+        /// Comma field 4 is the lab number. Lines whose lab number is empty or contains "NULL"
+        /// store nothing.
+        /// </summary>
+        public void Insert(String Data)
+        {
+            msg = "";
+            try
+            {
+                Data = Data.Trim();
+
+                string StrDATA = Util.HexString2Ascii(Data.ToString());
+                LabNo = StrDATA.Split(',')[4].Trim();
+                
+
+                objObservation.Machine = Machine;
+                objObservation.LabNo = LabNo;
+
+                string[] temp = StrDATA.Split(',');
+
+                if (!LabNo.Contains("NULL") && !(LabNo == ""))
+                {
+                    // Results begin at field 9 and repeat every 3 fields: name, reading, then one
+                    // ignored field. For example, fields 9, 12 and 15 are names.
+                    for (int i = 9; i < temp.Length - 1; i++)
+                        {
+                        Param = temp[i].Trim();
+                        Reading = temp[i + 1].Replace("E.U./dL", "").Trim();
+
+                            objObservation.Param = (Machine  + "_" + Param);
+                            objObservation.Reading = (Reading.Replace("mg/dL", "").Replace("E.U./dL", "").Trim());
+
+                            // Names of 25 characters or more are taken to be non-result text and
+                            // are skipped.
+                            if (Param != "" && Param.Length < 25)
+                            {
+                                objObservation.AddRecord();
+                            }
+                        i = i + 2;
+                    }
+                }
+                if (objObservation.dtRecord.Rows.Count > 0)
+                {
+                    objObservation.Insert();
+                }
+            }
+            catch (Exception ex)
+            {
+                DataLog objlog = new DataLog();
+                objlog.GeneralLog(ex.Message);
+            }
+        }
+
+        void SendACK()
+        {
+            Byte[] Test = Util.HexStringToByteArray("06");
+            port.Write(Test, 0, Test.Length);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace DataServer.Machine
+{
+    class HLC723GX
+    {
+        public HLC723GX()
+        { 
+        
+        }
+    }
+}

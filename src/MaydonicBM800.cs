@@ -1,0 +1,103 @@
+using System;
+using System.IO.Ports;
+public class MaydonicBM800
+{
+    SerialPort port = new SerialPort();
+    
+    string msg = "";
+    string Machine = "";
+    Mac_Observation objMac = new Mac_Observation();
+    
+    public void load()
+    {
+        Machine = Util.getApp("Machine");
+        GlobalData.DtrEnable = true;
+        GlobalData.OpenPort();
+        port = GlobalData.comPort;        
+        port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
+    }
+
+    private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
+    {
+        try
+        {
+            if (!port.IsOpen) return;
+            int length = port.BytesToRead;
+            byte[] msgByte = new byte[length];
+            port.Read(msgByte, 0, length);
+            string msg1 = Util.ByteArrayToHexString(msgByte).Trim();
+            GlobalData.DisplayData(msg1);
+            GlobalData.DisplayDataReading(Util.HexString2Ascii(msg1));           
+            SendACK();
+            msg = msg.Trim() + " " + msg1.Trim();
+            msg = msg.Trim();
+
+            if (!msg.StartsWith("0D 0A"))
+            {
+                msg = "";
+            }
+            if (msg.StartsWith("0D 0A") && msg.Length > 9000)
+            {
+                Insert(msg);
+            }
+        }
+        catch (Exception ex)
+        {
+            DataLog objLog=new DataLog();
+            objLog.strPrefix = "Exceptionport";
+            objLog.GeneralLog( ex.ToString());
+        }
+    }
+    public void Insert(string Data)
+    {
+        msg = "";
+        try
+        {
+            Data = Util.HexString2Ascii(Data.Trim());
+            string[] strLIS = Data.Split('\n');
+            string Assay = "";
+            string AssayNo = "";
+            string Reading = "";
+            Mac_Observation objMac = new Mac_Observation();
+            
+            for (int i = 0; i < strLIS.Length-1; i++)
+            {
+                if (strLIS[i].Contains("<smpinfo>"))
+                {
+                    int j = i;
+                    Assay = strLIS[++j].Split('<')[4].Replace("v>", "").Trim();
+                    i = 82;
+                }
+                if (strLIS[i].Contains("<smpresults>"))
+                {
+                    for (int j = i = i + 1; j < 104; j++)
+                    {
+                        AssayNo = strLIS[j].Split('<')[2].Replace("n>", "").Trim();
+                        Reading = strLIS[j].Split('<')[4].Replace("v>", "").Trim();                        
+                        objMac.LabNo = Assay;
+                        objMac.Machine = Machine;
+                        objMac.Param = Machine + "_" + AssayNo;
+                        objMac.Suffix = "";
+                        objMac.Reading = Reading;
+                        objMac.AddRecord();
+                    }
+                }
+                
+            }
+            if (objMac.dtRecord.Rows.Count > 0)
+                objMac.Insert();
+        }
+        catch (Exception ex)
+        {
+            DataLog objLog=new DataLog();
+            objLog.strPrefix = "_Exceptioninsert";
+            objLog.GeneralLog(ex.ToString());
+        }
+    }
+
+    void SendACK()
+    {
+        byte[] arrMsgSend = Util.HexStringToByteArray("06");
+        port.Write(arrMsgSend, 0, arrMsgSend.Length);
+    }        
+}
