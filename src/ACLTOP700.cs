@@ -1,5 +1,4 @@
-using DataEngine;
-using ElementaryAuto;
+using DataServer;
 using MySql.Data.MySqlClient;
 using System;
 using System.Data;

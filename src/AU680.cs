@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using System.IO.Ports;
 using System.Text.RegularExpressions;

@@ -1,4 +1,4 @@
-using MWLServer;
+using DataServer;
 using System;
 using System.Data;
 using System.Linq;

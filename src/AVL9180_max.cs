@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using ReadTormeraEquity;
 using System.IO.Ports;
 
 using System.Text.RegularExpressions;

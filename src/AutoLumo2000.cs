@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using ReadTormeraEquity;
 using System.IO.Ports;
 using System.Text.RegularExpressions;
 

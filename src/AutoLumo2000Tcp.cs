@@ -6,7 +6,6 @@ using System.Threading;
 
 using System.Net;
 using System.Net.Sockets;
-using ReadTormeraEquity;
 using System.IO.Ports;
 using System.Windows.Forms;
 using System.Diagnostics;

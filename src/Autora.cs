@@ -1,4 +1,3 @@
-using MWLServer;
 using System;
 using System.Linq;
 using System.IO.Ports;

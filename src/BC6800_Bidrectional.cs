@@ -1,5 +1,6 @@
 #define DEBUG
 
+using DataServer;
 using System;
 using System.Linq;
 using System.Text;

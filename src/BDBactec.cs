@@ -91,7 +91,7 @@ public class BDBactec
 
             param = Data.Split('\r');
 
-            BDSync objBact = new BDSync();
+            BectionDicion_observation objBact = new BectionDicion_observation();
 
             string labNo = "";
             string param_seq = "";

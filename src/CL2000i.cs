@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -7,7 +8,6 @@ using System.Diagnostics;
 using MySql.Data.MySqlClient;
 using System.Data;
 using System.IO.Ports;
-using MetroFramework;
 
 /// <summary>
 /// HL7 over TCP using MLLP framing: 0x0B start byte, then 0x1C and CR at the end. ORU^R01 results

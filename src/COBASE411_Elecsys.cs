@@ -1,3 +1,4 @@
+using DataServer;
 using System.IO.Ports;
 using System;
 using System.Data;

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using MySql.Data.MySqlClient;
 using System.Data;
 using System.IO.Ports;
-using MetroFramework;
 using System.Text.RegularExpressions;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Net.Sockets;
 using MySql.Data.MySqlClient;
 using System.IO.Ports;
-using MetroFramework;
 
 /// <summary>
 /// Serial analyzer handler. Every chunk is acknowledged, and a message is processed once the buffer

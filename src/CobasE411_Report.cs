@@ -1,10 +1,10 @@
+using DataServer;
 using System;
 using System.Net.Sockets;
 using System.Text;
 using MySql.Data.MySqlClient;
 using System.Data;
 using System.IO.Ports;
-using MetroFramework;
 
 /// <summary>
 /// Serial handler with two modes. Normally it acknowledges chunks and collects ENQ..EOT sessions.

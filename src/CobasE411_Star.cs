@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using System.Data;
 using System.Diagnostics;
@@ -5,7 +6,6 @@ using System.Windows.Forms;
 using System.IO.Ports;
 using MySql.Data.MySqlClient;
 using System.Text;
-using Microsoft.VisualBasic.PowerPacks;
 using System.Text.RegularExpressions;
 
 

@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using System.Linq;
 using System.Text;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.IO.Ports;
 using MySql.Data.MySqlClient;
 using System.Text;
-using Microsoft.VisualBasic.PowerPacks;
 using System.Text.RegularExpressions;
 
 

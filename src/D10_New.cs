@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using MySql.Data;
 using System.Runtime.InteropServices;
 using System.IO;
-using SeldeNia;
 
 using System;
 using System.Windows;

@@ -19,15 +19,11 @@ using System.Net.Sockets;
 
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.VisualBasic.PowerPacks;
-using MetroFramework.Controls;
-using MetroFramework.Forms;
 
 using IO = System.IO;
 using Microsoft.Win32;
 
 
-using MetroFramework;
 
 
 

@@ -1,5 +1,4 @@
 using System;
-using MetroFramework;
 
 /// <summary>
 /// Writes import records to a .astm file named by strPrefix1 in the Data_PathA15Import folder.

@@ -4,8 +4,6 @@ using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 using System.Windows.Forms;
-using BaseLib;
-using LIS.BLL;
 using System.Text.RegularExpressions;
 
 public class PE6000

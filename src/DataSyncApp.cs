@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using MySql.Data.MySqlClient;
 using System.Data;

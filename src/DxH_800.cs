@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using MySql.Data.MySqlClient;
 using System.Text;
 using System.Resources;
-using MetroFramework.Controls;
 /// <summary>
 /// Handles a two-way ASTM-style link. It collects ENQ…EOT transfers of framed records to store
 /// results, answers Q (query) records by sending orders back, and sends frames one per ACK.

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.IO.Ports;
 using System.Windows.Forms;
-using DataLayer;
 
 
 public class KX21_New

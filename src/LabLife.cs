@@ -3,7 +3,6 @@ using System.Text;
 using System.IO.Ports;
 using System.Data;
 using System.Windows.Forms;
-using DataLayer;
 
 
 /// <summary>

@@ -4,8 +4,37 @@ using System.IO.Ports;
 
 public class Load_Machine
 {
+    object objMachine;
+
+    /// <summary>
+    /// Creates the interface class named by its full name (e.g. DataServer.KX21, Machine.Galranix,
+    /// PE6000) and starts it through load() or Load(); classes without either start in their
+    /// constructor. A name that matches no class is shown and logged, and the program stays up.
+    /// </summary>
     public void load(string _MachineClass)
     {
+        try
+        {
+            Type type = Type.GetType(_MachineClass ?? "");
+            if (type == null)
+            {
+                GlobalData.DisplayDataReading("MachineClass not found: " + _MachineClass);
+                Util.Make_Log("MachineClass not found: " + _MachineClass);
+                return;
+            }
+            objMachine = Activator.CreateInstance(type);
+            System.Reflection.MethodInfo start = type.GetMethod("load", Type.EmptyTypes) ?? type.GetMethod("Load", Type.EmptyTypes);
+            if (start != null)
+            {
+                start.Invoke(objMachine, null);
+            }
+            GlobalData.DisplayDataReading("Started " + type.FullName);
+        }
+        catch (Exception ex)
+        {
+            GlobalData.DisplayDataReading("MachineClass " + _MachineClass + ": " + (ex.InnerException ?? ex).Message);
+            Util.Make_Log((ex.InnerException ?? ex).ToString());
+        }
     }
 }
 

@@ -1,3 +1,4 @@
+using DataServer;
 using MySql.Data.MySqlClient;
 using System;
 using System.Data;

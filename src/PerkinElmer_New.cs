@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Windows.Forms;
 using System.Timers;
-using System.Data.SQLite;
 using System.Runtime.InteropServices;
 using MySql.Data;
 using MySql.Data.MySqlClient;

@@ -1,9 +1,9 @@
+using DataServer;
 using System;
 using System.Linq;
 using System.Text;
 using System.Data;
 using Newtonsoft.Json;
-using MetroFramework.Forms;
 using System.IO.Ports;
 using System.Diagnostics;
 using MySql.Data.MySqlClient;

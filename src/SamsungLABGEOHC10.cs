@@ -1,10 +1,8 @@
 using System;
-using DataLogic;
 using System.IO.Ports;
 using MySql.Data.MySqlClient;
 using System.Data.OleDb;
 using Microsoft.Win32;
-using MicrosoftHL7;
 
 /// <summary>
 /// Reads framed results from a serial line and stores each reading against its sample; the file

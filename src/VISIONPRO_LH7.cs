@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Net.Sockets;
 using System.Net;
-using DataLogic;
 using System.Threading;
 using System.Text;
 

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
 using DataServer;
-using Microsoft.VisualBasic.PowerPacks;
 using System.Drawing.Drawing2D;
 using System.Data.SqlClient;
 using System.Data.OleDb;

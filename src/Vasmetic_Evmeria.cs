@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.IO.Ports;
 using DataServer;
-using Microsoft.VisualBasic.PowerPacks;
 using System.Drawing.Drawing2D;
 using System.Data.SqlClient;
 using System.Data.OleDb;

@@ -6,7 +6,6 @@ using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using DataServer;
-using Microsoft.VisualBasic.PowerPacks;
 using System.Drawing.Drawing2D;
 using System.Data.SqlClient;
 using System.Data.OleDb;

@@ -6,7 +6,6 @@ using MySql.Data;
 using MySql.Data.MySqlClient;
 using System.Windows;
 using System.Data;
-using Util_Local;
 
 
     /// <summary>

@@ -1,8 +1,8 @@
+using DataServer;
 using System;
 using System.Windows.Forms;
 using System.IO.Ports;
 using System.Data;
-using DataLogic;
 using System.Timers;
 using System.Text;
 using MySql.Data.MySqlClient;

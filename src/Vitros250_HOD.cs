@@ -8,7 +8,6 @@ using System.Windows;
 using System.Data;
 using System.Timers;
 using System.ComponentModel;
-using Util_Local;
 
 /// <summary>
 /// Driver for one analyzer: each message is framed from 01 to CR, and each block the host gets is
@@ -66,14 +65,14 @@ public class Vitros250_HOD
             LabNo = "";
             StringBuilder sb = new StringBuilder();
             sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + SqlEscape(Util.getApp("Machine")) + "' LIMIT 1 ");
-            dt = Util_Local.Util_local.getDT(sb.ToString());
+            dt = DataServer.Util_local.getDT(sb.ToString());
 
             sb = new StringBuilder();
             if (dt.Rows.Count > 0)
             {
                 sb.Append("  SELECT * FROM Mac_Pending_Batch WHERE machine_id=(select machineid from mac_machinemaster where machineName='" + SqlEscape(Util.getApp("Machine")) + "')   ");
                 sb.Append("  and labno='" + SqlEscape(dt.Rows[0]["LabNo"].ToString()) + "'  ");
-                dt = Util_Local.Util_local.getDT(sb.ToString());
+                dt = DataServer.Util_local.getDT(sb.ToString());
             }
             if (dt.Rows.Count > 0)
             {
@@ -207,7 +206,7 @@ public class Vitros250_HOD
                              for (int i = 0; i < dt.Rows.Count; i++)
                              {
                                  string qry = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + SqlEscape(LabNo.Trim()) + "' and labObservation_ID='" + SqlEscape(dt.Rows[i]["labObservation_ID"].ToString()) + "' and Machine_ID='" + SqlEscape(Machine) + "'";
-                                Util_Local.Util_local.exeQuery(qry);
+                                DataServer.Util_local.exeQuery(qry);
                              }
                              isTransfer = false;
                             _index = 0;

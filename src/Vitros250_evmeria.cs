@@ -1,4 +1,5 @@
-using DataServer.Class;
+using DataServer;
+using DataServer.Classes;
 using MySql.Data.MySqlClient;
 using System;
 using System.Data;

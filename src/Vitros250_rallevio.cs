@@ -8,7 +8,6 @@ using System.Windows;
 using System.Data;
 using System.Timers;
 using System.ComponentModel;
-using Util_Local;
 
 
     /// <summary>
@@ -65,7 +64,7 @@ using Util_Local;
                     LabNo = "";
                     StringBuilder sb = new StringBuilder();
                     sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + SqlEscape(Util.getApp("Machine")) + "' LIMIT 1 ");
-                    dt = Util_Local.Util_local.getDT(sb.ToString());
+                    dt = DataServer.Util_local.getDT(sb.ToString());
 
                     sb = new StringBuilder();
                     if (dt.Rows.Count > 0)
@@ -74,7 +73,7 @@ using Util_Local;
                         // round(assayno) sorts the assay numbers as numbers, so their characters
                         // are sent in ascending order.
                         sb.Append("  and labno='" + SqlEscape(dt.Rows[0]["LabNo"].ToString()) + "'  order by round(assayno) ");
-                        dt = Util_Local.Util_local.getDT(sb.ToString());
+                        dt = DataServer.Util_local.getDT(sb.ToString());
                     }
                     if (dt.Rows.Count > 0)
                     {
@@ -214,7 +213,7 @@ using Util_Local;
                                         for (int i = 0; i < dt.Rows.Count; i++)
                                         {
                                             string qry = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + SqlEscape(LabNo.Trim()) + "' and labObservation_ID='" + SqlEscape(dt.Rows[i]["labObservation_ID"].ToString()) + "' and Machine_ID='" + SqlEscape(Machine) + "'";
-                                            Util_Local.Util_local.exeQuery(qry);
+                                            DataServer.Util_local.exeQuery(qry);
                                         }
                                         isTransfer = false;
                                         _index = 0;

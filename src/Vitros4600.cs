@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using System.Linq;
 using System.Text;
@@ -263,14 +264,14 @@ public class Vitros4600
             int ch = Convert.ToInt32(frame[i]);
             switch (ch)
             {
-                case (int)ASTMChars.STX:
+                case (int)ControlCodes.STX:
                     sum = 0;
                     break;
-                case (int)ASTMChars.ETX:
+                case (int)ControlCodes.ETX:
                     sum = sum + ch;
                     checkSumOver = true;
                     break;
-                case (int)ASTMChars.ETB:
+                case (int)ControlCodes.ETB:
                     sum = sum + ch;
                     checkSumOver = true;
                     break;

@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using System.Text;
 using System.Data;

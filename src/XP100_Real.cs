@@ -1,4 +1,4 @@
-using DataServer.Model;
+using DataServer.MODEL;
 using System.IO.Ports;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using DataServer;
 using System;
 using System.IO;
 using System.Windows.Forms;

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Net.Sockets;
-using DataEngine;
-using ElementaryAuto;
 using System.Data;
 
 namespace DataServer

@@ -1,6 +1,5 @@
 using System;
 using System.IO.Ports;
-using Lib;
 using System.Data;
 using System.Text.RegularExpressions;
 

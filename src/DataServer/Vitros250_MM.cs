@@ -5,7 +5,6 @@ using MySql.Data.MySqlClient;
 using System.Windows;
 using System.Data;
 using System.Timers;
-using Util_Local;
 
 namespace DataServer
 {

@@ -1,5 +1,3 @@
-using DataEngine;
-using ElementaryAuto;
 using System;
 using System.Data;
 using System.Linq;

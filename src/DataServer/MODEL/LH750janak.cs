@@ -2,7 +2,6 @@ using System;
 
 
 
-using PDO;
 
 using System.IO.Ports;
 

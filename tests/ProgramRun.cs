@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using MySql.Data.MySqlClient;
+
+/// <summary>
+/// Starts the real program as a user does: a copy of its build in a folder of its own, with a
+/// config naming the interface class, and a linked pair of terminals (socat) whose one end is the
+/// program's serial port and whose other end plays the analyser.
+/// </summary>
+public sealed class ProgramRun : IDisposable
+{
+    public static readonly string Repo = FindRepo();
+    public static readonly string Database = Environment.GetEnvironmentVariable("DATASERVER_DB") ?? "dataserver";
+    public static string ConString => "server=127.0.0.1;port=3306;database=" + Database + ";uid=dataserver;pwd=dataserver;SslMode=None;AllowPublicKeyRetrieval=true;CharSet=utf8";
+
+    public readonly string Dir;
+    public readonly string Machine;
+    Process program, socat;
+    FileStream analyser;
+    readonly MemoryStream received = new MemoryStream();
+
+    /// <param name="settings">"Key=Value" pairs that replace the config's values; a path-like
+    /// value may use {dir} for the program's folder.</param>
+    public ProgramRun(string machineClass, string machine, params string[] settings)
+    {
+        Machine = machine;
+        Exec("delete from mac_observation where Machine_ID=@p0", machine);
+        Dir = Path.Combine(Path.GetTempPath(), "ds-" + machineClass.Replace('.', '_') + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        string bin = Path.Combine(Repo, "bin", "Debug", "net48");
+        Directory.CreateDirectory(Dir);
+        foreach (string f in Directory.GetFiles(bin))
+            File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
+
+        var values = new Dictionary<string, string>
+        {
+            ["MachineClass"] = machineClass,
+            ["Machine"] = machine,
+            ["PortName"] = Path.Combine(Dir, "ttyAnalyser"),
+            ["ConnectionString"] = ConString,
+            ["ConnectionString_local"] = ConString,
+        };
+        foreach (string s in settings)
+        {
+            int eq = s.IndexOf('=');
+            values[s.Substring(0, eq)] = s.Substring(eq + 1).Replace("{dir}", Dir);
+        }
+        string config = Path.Combine(Dir, "DataServer.exe.config");
+        XDocument doc = XDocument.Load(config);
+        XElement app = doc.Root.Element("appSettings");
+        foreach (var kv in values)
+        {
+            XElement add = app.Elements("add").FirstOrDefault(e => (string)e.Attribute("key") == kv.Key);
+            if (add == null) app.Add(add = new XElement("add", new XAttribute("key", kv.Key)));
+            add.SetAttributeValue("value", kv.Value);
+        }
+        doc.Save(config);
+
+        socat = Run("socat", "pty,raw,echo=0,link=" + Path.Combine(Dir, "ttyAnalyser") + " pty,raw,echo=0,link=" + Path.Combine(Dir, "ttyTest"));
+        Until(() => File.Exists(Path.Combine(Dir, "ttyAnalyser")) && File.Exists(Path.Combine(Dir, "ttyTest")), 10000);
+        analyser = new FileStream(Path.Combine(Dir, "ttyTest"), FileMode.Open, FileAccess.ReadWrite);
+        var reader = new Thread(() =>
+        {
+            byte[] buf = new byte[4096];
+            try
+            {
+                int n;
+                while ((n = analyser.Read(buf, 0, buf.Length)) > 0)
+                    lock (received) received.Write(buf, 0, n);
+            }
+            catch (Exception) { }
+        });
+        reader.IsBackground = true;
+        reader.Start();
+
+        var psi = new ProcessStartInfo("mono", "DataServer.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+        psi.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Repo, "stubs", "ptyioctl.so");
+        if (string.IsNullOrEmpty(psi.EnvironmentVariables["DISPLAY"])) psi.EnvironmentVariables["DISPLAY"] = ":99";
+        program = Process.Start(psi);
+        program.OutputDataReceived += (s, e) => { };
+        program.ErrorDataReceived += (s, e) => { };
+        program.BeginOutputReadLine();
+        program.BeginErrorReadLine();
+        if (!Until(() => Window.Contains("Started ") || Window.Contains("MachineClass"), 60000))
+            throw new Exception("the program did not start " + machineClass + ": " + Window);
+    }
+
+    /// <summary>The decoded text the window showed (the program's "out" log).</summary>
+    public string Window => ReadLogs("_out.txt");
+    /// <summary>The raw traffic the window showed, in hex (the program's "in" log).</summary>
+    public string Traffic => ReadLogs("_in.txt");
+    public bool Running => !program.HasExited;
+
+    string ReadLogs(string suffix)
+    {
+        string log = Path.Combine(Dir, "DataLog");
+        if (!Directory.Exists(log)) return "";
+        var sb = new StringBuilder();
+        foreach (string f in Directory.GetFiles(log).Where(f => f.EndsWith(suffix)))
+        {
+            try
+            {
+                using (var fs = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (var sr = new StreamReader(fs)) sb.Append(sr.ReadToEnd());
+            }
+            catch (IOException) { }
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>Writes what the analyser sends; text is sent as Latin-1 bytes.</summary>
+    public void Send(string text) => Send(Encoding.GetEncoding(28591).GetBytes(text));
+    public void Send(byte[] bytes)
+    {
+        analyser.Write(bytes, 0, bytes.Length);
+        analyser.Flush();
+    }
+
+    /// <summary>Everything the program has written to the analyser so far, as Latin-1 text.</summary>
+    public string Replies
+    {
+        get { lock (received) return Encoding.GetEncoding(28591).GetString(received.ToArray()); }
+    }
+
+    /// <summary>Waits until the replies contain the text, and returns all replies.</summary>
+    public string WaitReply(string contains, int ms = 10000)
+    {
+        Until(() => Replies.Contains(contains), ms);
+        return Replies;
+    }
+
+    /// <summary>Rows of mac_observation stored for this run's machine, as "LabNo|Param|Reading".</summary>
+    public List<string> Observations(int atLeast, int ms = 15000)
+    {
+        List<string> rows = null;
+        Until(() => (rows = Query("select LabNo, Machine_ParamID, Reading from mac_observation where Machine_ID=@p0 order by ID", Machine)
+            .Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1] + "|" + r[2]).ToList()).Count >= atLeast, ms);
+        Thread.Sleep(300);
+        return Query("select LabNo, Machine_ParamID, Reading from mac_observation where Machine_ID=@p0 order by ID", Machine)
+            .Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1] + "|" + r[2]).ToList();
+    }
+
+    public static DataTable Query(string sql, params object[] args)
+    {
+        using (var con = new MySqlConnection(ConString))
+        using (var cmd = new MySqlCommand(sql, con))
+        {
+            for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+            var dt = new DataTable();
+            new MySqlDataAdapter(cmd).Fill(dt);
+            return dt;
+        }
+    }
+
+    public static void Exec(string sql, params object[] args)
+    {
+        using (var con = new MySqlConnection(ConString))
+        using (var cmd = new MySqlCommand(sql, con))
+        {
+            for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+            con.Open();
+            cmd.ExecuteNonQuery();
+        }
+    }
+
+    /// <summary>A loopback port that nothing listens on now.</summary>
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    public static bool Until(Func<bool> done, int ms)
+    {
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < ms)
+        {
+            try { if (done()) return true; } catch (Exception) { }
+            Thread.Sleep(100);
+        }
+        try { return done(); } catch (Exception) { return false; }
+    }
+
+    static Process Run(string file, string args)
+    {
+        var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        var p = Process.Start(psi);
+        p.BeginErrorReadLine();
+        p.BeginOutputReadLine();
+        return p;
+    }
+
+    static string FindRepo()
+    {
+        string d = AppDomain.CurrentDomain.BaseDirectory;
+        while (d != null && !File.Exists(Path.Combine(d, "DataServer.csproj"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
+        return d;
+    }
+
+    public void Dispose()
+    {
+        foreach (var p in new[] { program, socat })
+            try { if (p != null && !p.HasExited) p.Kill(); p?.WaitForExit(5000); } catch (Exception) { }
+        try { analyser?.Dispose(); } catch (Exception) { }
+        try { Directory.Delete(Dir, true); } catch (Exception) { }
+    }
+}
