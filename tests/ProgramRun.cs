@@ -172,6 +172,21 @@ public sealed class ProgramRun : IDisposable
         }
     }
 
+    /// <summary>
+    /// One job of a serial interface: the program started with the class (Machine is the class
+    /// name with '.' as '_'), the analyser's message written to the pty, the reply it must send
+    /// (null: none checked) and the rows "LabNo|Param|Reading" it must store.
+    /// </summary>
+    public static void SerialJob(string machineClass, string message, string[] rows, string reply = null, params string[] settings)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings))
+        {
+            run.Send(message);
+            if (reply != null) Xunit.Assert.Contains(reply, run.WaitReply(reply));
+            Xunit.Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
     /// <summary>A loopback port that nothing listens on now.</summary>
     public static int FreePort()
     {
