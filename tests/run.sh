@@ -10,7 +10,7 @@ mariadb -e "DROP DATABASE IF EXISTS \`$DB\`; CREATE DATABASE \`$DB\`;
   CREATE USER IF NOT EXISTS 'dataserver'@'127.0.0.1' IDENTIFIED BY 'dataserver';
   CREATE USER IF NOT EXISTS 'dataserver'@'localhost' IDENTIFIED BY 'dataserver';
   GRANT ALL ON *.* TO 'dataserver'@'127.0.0.1'; GRANT ALL ON *.* TO 'dataserver'@'localhost'; FLUSH PRIVILEGES;"
-for f in db/*.sql; do mariadb "$DB" < "$f"; done
+for f in db/schema.sql $(ls db/*.sql | grep -v "^db/schema.sql$"); do mariadb "$DB" < "$f"; done
 if [ -z "$DISPLAY" ]; then
   export DISPLAY=:99
   xdpyinfo >/dev/null 2>&1 || { Xvfb :99 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & sleep 2; }
