@@ -24,7 +24,8 @@ public sealed class ProgramRun : IDisposable
 
     public readonly string Dir;
     public readonly string Machine;
-    Process program, socat;
+    Process program, socat, xvfb;
+    string display;
     FileStream analyser;
     readonly MemoryStream received = new MemoryStream();
 
@@ -81,10 +82,14 @@ public sealed class ProgramRun : IDisposable
         reader.IsBackground = true;
         reader.Start();
 
+        xvfb = new Process { StartInfo = new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x1024x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
+        xvfb.Start();
+        xvfb.BeginErrorReadLine();
+        display = ":" + xvfb.StandardOutput.ReadLine().Trim();
         var psi = new ProcessStartInfo("mono", "DataServer.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Repo, "stubs", "ptyioctl.so");
-        if (string.IsNullOrEmpty(psi.EnvironmentVariables["DISPLAY"])) psi.EnvironmentVariables["DISPLAY"] = ":99";
+        psi.EnvironmentVariables["DISPLAY"] = display;
         program = Process.Start(psi);
         program.OutputDataReceived += (s, e) => { };
         program.ErrorDataReceived += (s, e) => { };
@@ -187,6 +192,37 @@ public sealed class ProgramRun : IDisposable
         }
     }
 
+    /// <summary>
+    /// Waits for a window of this program with the title, types the sample number into its
+    /// Sample No box (null: keeps what it shows) and presses Save, as the user does (xdotool).
+    /// </summary>
+    public void SaveMapBarcode(string sampleId, string title = "Map Barcode", int ms = 20000)
+    {
+        string win = "";
+        if (!Until(() => (win = Xdotool("search --name \"^" + title + "$\"").Trim()) != "", ms))
+            throw new Exception("no window " + title + ": " + Window);
+        win = win.Split('\n')[0];
+        if (sampleId != null)
+        {
+            Xdotool("mousemove --window " + win + " 150 20 click 1");
+            Xdotool("key ctrl+a BackSpace");
+            Xdotool("type " + sampleId);
+        }
+        Xdotool("mousemove --window " + win + " 355 21 click 1");
+    }
+
+    string Xdotool(string args)
+    {
+        var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.EnvironmentVariables["DISPLAY"] = display;
+        using (var p = Process.Start(psi))
+        {
+            string o = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return o;
+        }
+    }
+
     /// <summary>A loopback port that nothing listens on now.</summary>
     public static int FreePort()
     {
@@ -226,7 +262,7 @@ public sealed class ProgramRun : IDisposable
 
     public void Dispose()
     {
-        foreach (var p in new[] { program, socat })
+        foreach (var p in new[] { program, socat, xvfb })
             try { if (p != null && !p.HasExited) p.Kill(); p?.WaitForExit(5000); } catch (Exception) { }
         try { analyser?.Dispose(); } catch (Exception) { }
         try { Directory.Delete(Dir, true); } catch (Exception) { }

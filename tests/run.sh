@@ -1,7 +1,7 @@
 #!/bin/bash
 # Builds the program, the serial stand-in and the tests, loads the schema into a fresh database
 # (DATASERVER_DB, default dataserver) of the MariaDB server on this machine, and runs the tests
-# under Xvfb.
+# (each run of the program gets an Xvfb display of its own).
 set -e
 cd "$(dirname "$0")/.."
 DB="${DATASERVER_DB:-dataserver}"
@@ -11,8 +11,4 @@ mariadb -e "DROP DATABASE IF EXISTS \`$DB\`; CREATE DATABASE \`$DB\`;
   CREATE USER IF NOT EXISTS 'dataserver'@'localhost' IDENTIFIED BY 'dataserver';
   GRANT ALL ON *.* TO 'dataserver'@'127.0.0.1'; GRANT ALL ON *.* TO 'dataserver'@'localhost'; FLUSH PRIVILEGES;"
 for f in db/schema.sql $(ls db/*.sql | grep -v "^db/schema.sql$"); do mariadb "$DB" < "$f"; done
-if [ -z "$DISPLAY" ]; then
-  export DISPLAY=:99
-  xdpyinfo >/dev/null 2>&1 || { Xvfb :99 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & sleep 2; }
-fi
 dotnet test tests "$@"
