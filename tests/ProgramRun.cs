@@ -198,10 +198,8 @@ public sealed class ProgramRun : IDisposable
     /// </summary>
     public void SaveMapBarcode(string sampleId, string title = "Map Barcode", int ms = 20000)
     {
-        string win = "";
-        if (!Until(() => (win = Xdotool("search --name \"^" + title + "$\"").Trim()) != "", ms))
-            throw new Exception("no window " + title + ": " + Window);
-        win = win.Split('\n')[0];
+        string win = WaitWindow(title, ms);
+        if (win == null) throw new Exception("no window " + title + ": " + Window);
         if (sampleId != null)
         {
             Xdotool("mousemove --window " + win + " 150 20 click 1");
@@ -209,6 +207,14 @@ public sealed class ProgramRun : IDisposable
             Xdotool("type " + sampleId);
         }
         Xdotool("mousemove --window " + win + " 355 21 click 1");
+    }
+
+    /// <summary>The id of this program's window with the title, once it shows; null if none.</summary>
+    public string WaitWindow(string title, int ms = 20000)
+    {
+        string win = "";
+        Until(() => (win = Xdotool("search --name \"^" + title + "$\"").Trim()) != "", ms);
+        return win == "" ? null : win.Split('\n')[0];
     }
 
     string Xdotool(string args)
