@@ -1,0 +1,77 @@
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+/// <summary>Serial interfaces, part 5: each stores what its analyser sends.</summary>
+public static class Serial5
+{
+    /// <summary>
+    /// An ASTM session as the analyser plays it: ENQ, one frame a record (STX, frame number,
+    /// record, CR, ETX, checksum, CR LF), EOT, each write after the program's ACK of the last.
+    /// </summary>
+    public static void Astm(ProgramRun run, params string[] records)
+    {
+        int acks = 0;
+        run.Send("\u0005");
+        WaitAck(run, ++acks);
+        for (int i = 0; i < records.Length; i++)
+        {
+            string frame = (i + 1) % 8 + records[i] + "\r\u0003";
+            run.Send("\u0002" + frame + Checksum(frame) + "\r\n");
+            WaitAck(run, ++acks);
+        }
+        run.Send("\u0004");
+    }
+
+    /// <summary>
+    /// Plays the analyser receiving the host's batch: waits for its ENQ, then ACKs each frame
+    /// until the host's EOT; returns all the host sent.
+    /// </summary>
+    public static string TakeOrders(ProgramRun run, int ms = 15000)
+    {
+        run.WaitReply("\u0005", ms);
+        for (int i = 0; i < 20 && !run.Replies.EndsWith("\u0004"); i++)
+        {
+            int seen = run.Replies.Length;
+            run.Send("\u0006");
+            ProgramRun.Until(() => run.Replies.Length > seen, 3000);
+            Thread.Sleep(100);
+        }
+        return run.Replies;
+    }
+
+    static void WaitAck(ProgramRun run, int count)
+    {
+        ProgramRun.Until(() => run.Replies.Count(c => c == '\u0006') >= count, 3000);
+        Thread.Sleep(100);
+    }
+
+    public static string Checksum(string frame) => (frame.Sum(c => (int)c) % 256).ToString("X2");
+}
+
+public class Serial5aTests
+{
+    [Fact]
+    public void Unicell_DXC_Batch1_StoresResults()
+    {
+        using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch1", "DataServer_Unicell_DXC_Batch1", "SyncInterval=60000"))
+        {
+            Serial5.Astm(run, "H|\\^&|||DxC", "P|1", "O|1|LAB501^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N");
+            Assert.Equal(new[] { "LAB501|DataServer_Unicell_DXC_Batch1_GLU|95", "LAB501|DataServer_Unicell_DXC_Batch1_UREA|30" }, run.Observations(2));
+        }
+    }
+
+    [Fact]
+    public void Unicell_DXC_Batch1_SendsBatchOrders()
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='UNICELL1'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,MacNo,Machine_Param) values('UNICELL1','LAB777','GLU'),('UNICELL1','LAB777','UREA')");
+        using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch1", "UNICELL1", "SyncInterval=500"))
+        {
+            string sent = Serial5.TakeOrders(run);
+            Assert.Contains("O|1|LAB777||^^^GLU\\^^^UREA|R|", sent);
+            Assert.EndsWith("\u0004", sent);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select count(*) from mac_batch_list where Machine_ID='UNICELL1' and IsSent=1").Rows[0][0].ToString() == "2", 5000));
+        }
+    }
+}
