@@ -75,3 +75,18 @@ public class Serial5aTests
         }
     }
 }
+
+public class Serial5bTests
+{
+    [Theory]
+    [InlineData("DataServer.VIDAS_Rubi", "\u0005\u0002mt|1|2|3|4|5|6|ciLAB502|rnTSH|9|10|11|12|qn2.5 U/ml|\u001e%mt|1|2|3|4|5|6|ciLAB502|rnFT4|9|10|11|12|qn1.1|\u0003\u0004",
+        new[] { "LAB502|DataServer_VIDAS_Rubi_TSH|2.5", "LAB502|DataServer_VIDAS_Rubi_FT4|1.1" }, "\u0006")]
+    [InlineData("DataServer.Vasmetic_Evmeria_30", "00001LAB503=========  5.6\n", new[] { "LAB503|DataServer_Vasmetic_Evmeria_30_A1c|5.6" }, null)]
+    [InlineData("DataServer.Vesmatic30_New", " ESR = RESULTS\r\n1\r\n2\r\n3\r\n4\r\n5\r\n6\r\n7\r\n8\r\n9\r\n000000LAB504.       12\r\n                    13\r\n                    14\r\n                    15\r\n                    16\r\n",
+        new[] { "LAB504|DataServer_Vesmatic30_New_ESR|12", "LAB504|DataServer_Vesmatic30_New_ESR|13", "LAB504|DataServer_Vesmatic30_New_ESR|14", "LAB504|DataServer_Vesmatic30_New_ESR|15", "LAB504|DataServer_Vesmatic30_New_ESR|16" }, "\u0006")]
+    [InlineData("DataServer.Vesmatic30_Sellanex", ">0031015200LAB505     \u00102512261030  12\r", new[] { "LAB505|DataServer_Vesmatic30_Sellanex_ESR|12" }, "\u000601\r")]
+    public void StoresWhatTheAnalyserSends(string machineClass, string message, string[] rows, string reply)
+    {
+        ProgramRun.SerialJob(machineClass, message, rows, reply);
+    }
+}
