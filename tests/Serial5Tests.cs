@@ -85,8 +85,24 @@ public class Serial5bTests
     [InlineData("DataServer.Vesmatic30_New", " ESR = RESULTS\r\n1\r\n2\r\n3\r\n4\r\n5\r\n6\r\n7\r\n8\r\n9\r\n000000LAB504.       12\r\n                    13\r\n                    14\r\n                    15\r\n                    16\r\n",
         new[] { "LAB504|DataServer_Vesmatic30_New_ESR|12", "LAB504|DataServer_Vesmatic30_New_ESR|13", "LAB504|DataServer_Vesmatic30_New_ESR|14", "LAB504|DataServer_Vesmatic30_New_ESR|15", "LAB504|DataServer_Vesmatic30_New_ESR|16" }, "\u0006")]
     [InlineData("DataServer.Vesmatic30_Sellanex", ">0031015200LAB505     \u00102512261030  12\r", new[] { "LAB505|DataServer_Vesmatic30_Sellanex_ESR|12" }, "\u000601\r")]
+    [InlineData("DataServer.Vitros250_MM", "!000axxxxxxxxxxxxxxxxxxxxxxxxLAB507         GLyyyyyyyyyyyyyyyyyyyy95.5\r\n!000hxxxxxxxxxxxxxxxxxxxxxxxxLAB507         URyyyyyyyyyyyyyyyyyyyy30.2\r\n", new[] { "LAB507|DataServer_Vitros250_MM_GL|95.5", "LAB507|DataServer_Vitros250_MM_UR|30.2" }, "\u0006")]
+    [InlineData("DataServer.act_diff", "\u0002ACT\r\rLAB508\r3\r4\r5\r12.5\r4.1H\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r\u0003", new[] { "LAB508|DataServer_act_diff_1|12.5", "LAB508|DataServer_act_diff_2|4.1" }, "\u0006")]
     public void StoresWhatTheAnalyserSends(string machineClass, string message, string[] rows, string reply)
     {
         ProgramRun.SerialJob(machineClass, message, rows, reply);
+    }
+}
+
+public class Serial5WindowTests
+{
+    [Fact]
+    public void Urisys2400Fenvovio_StoresThroughMapBarcode()
+    {
+        using (var run = new ProgramRun("DataServer.Urisys2400Fenvovio", "URISYS"))
+        {
+            Serial5.Astm(run, "H|\\^&|||U2400", "P|1", "O|1||LAB509^1|", "R|1|^^^GLU|NEG^|", "R|2|^^^PH|6.0|", "L|1|N");
+            run.SaveMapBarcode(null);
+            Assert.Equal(new[] { "LAB509|URISYS_GLU|NEGATIVE", "LAB509|URISYS_PH|6.0" }, run.Observations(2));
+        }
     }
 }
