@@ -178,6 +178,7 @@ namespace DataServer
                                 // is stored as 4.57.
                                 objmac.Reading = Util.GetString(Math.Round(Util.GetFloat(result), 2));
                                 objmac.Suffix = spp;
+                                objmac.AddRecord();
                                 objmac.Insert();
 
                             }

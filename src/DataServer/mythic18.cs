@@ -77,8 +77,6 @@ namespace DataServer
                         
                       
                     }
-                    // Reading is not cleared between lines, so a line not matching the pattern
-                    // adds the previous value again.
                     if (reading != "")
                     {
                         objmac.LabNo = barcode;
@@ -87,6 +85,7 @@ namespace DataServer
                         objmac.Suffix = "";
                         objmac.Reading = reading;
                         objmac.AddRecord();
+                        reading = "";
                     }
                 }
                 if (objmac.dtRecord.Rows.Count > 0)
