@@ -72,6 +72,7 @@ using System.Text.RegularExpressions;
                 Data = Data.Substring(30);
 
                 Mac_Observation objMac = new Mac_Observation();
+                objMac.Machine = Machine;
 
                 string barcode = Data;
                 // The sample id is the 16-character field with "ID" and padding removed, and

@@ -62,6 +62,8 @@ namespace DataServer
         tempData = tempData.Substring(0, 26);
 
       }
+      else if (tempData.Length == 26)
+        Data = "";
       // A record without "=" is discarded, e.g. noise of exactly 26 characters.
       if (tempData.Length == 26 && tempData.Contains("="))
       {

@@ -106,9 +106,7 @@ namespace DataServer
             param =Machine+"_"+ Buffer[i].Split('|')[2].ToString().Split('^')[4].ToString();
             reading = Buffer[i].Split('|')[3].ToString();
             objmac.Machine = Machine;
-            // Param already carries the machine prefix, so the stored name has it twice, e.g.
-            // "M_M_GLU".
-            objmac.Param = Machine+"_"+param;
+            objmac.Param = param;
             objmac.Suffix = "";
             objmac.Reading = reading;
 
