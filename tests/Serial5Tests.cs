@@ -46,6 +46,24 @@ public static class Serial5
         Thread.Sleep(100);
     }
 
+    /// <summary>
+    /// Books tests for a barcode on a machine as select_MachineOrder reads them: the machine, its
+    /// assay codes, and the booked tests without a reading.
+    /// </summary>
+    public static void Order(string machine, string labNo, params string[] assays)
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MachineName=@p0", machine);
+        ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
+        foreach (string assay in assays)
+        {
+            ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + assay, machine, assay);
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", labNo + assay, machine + "_" + assay);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN','P1','40','M')", labNo, labNo + assay);
+        }
+    }
+
     public static string Checksum(string frame) => (frame.Sum(c => (int)c) % 256).ToString("X2");
 }
 
@@ -122,6 +140,25 @@ public class Serial5dTests
             run.Observations(1);
             run.Send("00002LAB516____=5.4%    \r\n");
             Assert.Equal(new[] { "LAB513|A1c|6.2%    ", "LAB516|A1c|5.4%    " }, run.Observations(2));
+        }
+    }
+}
+
+public class Serial5eTests
+{
+    const string FS = "\u001c";
+
+    [Fact]
+    public void Dimensionexl200_StoresResultsAndAnswersQuery()
+    {
+        Serial5.Order("DIMQ", "ORD78-1", "GLU");
+        using (var run = new ProgramRun("Dimensionexl200", "DIMQ"))
+        {
+            run.Send("\u0002" + string.Join(FS, "R", "1", "2", "LAB517", "4", "5", "6", "7", "8", "9", "10", "GLU", "95", "mg/dl", "", "CHOL", "180", "mg/dl", "", "CS") + "\u0003");
+            Assert.Equal(new[] { "LAB517|DIMQ_GLU|95", "LAB517|DIMQ_CHOL|180" }, run.Observations(2));
+            run.Send("\u0002I" + FS + "ORD78-1" + FS + "\u0003");
+            string order = string.Join(FS, "D", "0", "0", "A", "", "ORD78-1", "1", "", "0", "1", "**", "1", "1", "GLU", "");
+            Assert.Contains("\u0002" + order + Serial5.Checksum(order) + "\u0003", run.WaitReply("GLU" + FS));
         }
     }
 }
