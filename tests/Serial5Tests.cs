@@ -163,6 +163,34 @@ public class Serial5eTests
     }
 }
 
+public class Serial5fTests
+{
+    [Theory]
+    [InlineData("DxH_800", new[] { "H|\\!~|||DXH", "P|1", "O|1|LAB518", "R|1|!!!WBC|7.5|10^3/uL", "R|2|!!!HGB|13.2|g/dL", "L|1|N" }, new[] { "LAB518|DxH_800_WBC|7.5", "LAB518|DxH_800_HGB|13.2" })]
+    [InlineData("ECL105", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB519||^^^PT|R", "R|1|^^^PT|12.5|s", "L|1|N" }, new[] { "LAB519|ECL105_1_PT|12.5" })]
+    public void StoresAstmResults(string machineClass, string[] records, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
+        {
+            Serial5.Astm(run, records);
+            Assert.Equal(rows, run.Observations(rows.Length));
+        }
+    }
+
+    [Fact]
+    public void DxH_800_AnswersQuery()
+    {
+        Serial5.Order("DXHQ", "ORD79", "WBC");
+        using (var run = new ProgramRun("DxH_800", "DXHQ"))
+        {
+            Serial5.Astm(run, "H|\\!~|||DXH", "Q|1|!ORD79||||", "L|1|N");
+            string sent = Serial5.TakeOrders(run);
+            Assert.Contains("O|1|ORD79||!!!WBC|R|", sent);
+            Assert.EndsWith("\u0004", sent);
+        }
+    }
+}
+
 public class Serial5WindowTests
 {
     [Fact]
