@@ -168,12 +168,29 @@ public class Serial5fTests
     [Theory]
     [InlineData("DxH_800", new[] { "H|\\!~|||DXH", "P|1", "O|1|LAB518", "R|1|!!!WBC|7.5|10^3/uL", "R|2|!!!HGB|13.2|g/dL", "L|1|N" }, new[] { "LAB518|DxH_800_WBC|7.5", "LAB518|DxH_800_HGB|13.2" })]
     [InlineData("ECL105", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB519||^^^PT|R", "R|1|^^^PT|12.5|s", "L|1|N" }, new[] { "LAB519|ECL105_1_PT|12.5" })]
+    [InlineData("ECL105R", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N" }, new[] { "LAB520|ECL105R_GLUmg/dL|95" })]
+    [InlineData("EM200", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB521^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N" }, new[] { "LAB521|EM200_GLU|95", "LAB521|EM200_UREA|30" })]
+    [InlineData("EM200_BI", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB522||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB522|EM200_BI_GLU|95" })]
     public void StoresAstmResults(string machineClass, string[] records, string[] rows)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
             Serial5.Astm(run, records);
             Assert.Equal(rows, run.Observations(rows.Length));
+        }
+    }
+
+    [Theory]
+    [InlineData("EM200", "Q|1|^ORD80001||^^^ALL", "ORD80001", "O|1|ORD80001||^^^GLU|R|")]
+    [InlineData("EM200_BI", "Q|1|^ORD81||^^^ALL", "ORD81", "O|1|ORD81|ORD81|^^^GLU|")]
+    public void AnswersQuery(string machineClass, string query, string barcode, string order)
+    {
+        string machine = machineClass.Replace('.', '_');
+        Serial5.Order(machine, barcode, "GLU");
+        using (var run = new ProgramRun(machineClass, machine))
+        {
+            Serial5.Astm(run, "H|\\^&|||EM", query, "L|1|N");
+            Assert.Contains(order, Serial5.TakeOrders(run));
         }
     }
 
