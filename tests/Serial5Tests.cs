@@ -171,6 +171,9 @@ public class Serial5fTests
     [InlineData("ECL105R", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N" }, new[] { "LAB520|ECL105R_GLUmg/dL|95" })]
     [InlineData("EM200", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB521^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N" }, new[] { "LAB521|EM200_GLU|95", "LAB521|EM200_UREA|30" })]
     [InlineData("EM200_BI", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB522||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB522|EM200_BI_GLU|95" })]
+    [InlineData("EM200_Obnonex", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB523^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB523|EM200_Obnonex_GLU|95" })]
+    [InlineData("EM360", new[] { "H|\\^&|||EM360", "P|1", "O|1|LAB524||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB524|EM360_GLU|95" })]
+    [InlineData("ES60", new[] { "H|\\^&|||ES60", "P|1", "O|1|LAB525||^^^HB|R", "R|1|^^^HB|12|g/dL", "L|1|N" }, new[] { "LAB525|ES60_HB|12" })]
     public void StoresAstmResults(string machineClass, string[] records, string[] rows)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
@@ -183,6 +186,8 @@ public class Serial5fTests
     [Theory]
     [InlineData("EM200", "Q|1|^ORD80001||^^^ALL", "ORD80001", "O|1|ORD80001||^^^GLU|R|")]
     [InlineData("EM200_BI", "Q|1|^ORD81||^^^ALL", "ORD81", "O|1|ORD81|ORD81|^^^GLU|")]
+    [InlineData("EM200_Obnonex", "Q|1|^ORD82||^^^ALL", "ORD82", "O|1|ORD82||^^^GLU|R|")]
+    [InlineData("EM360", "Q|1|^^ORD83^^1^2||^^^ALL", "ORD83", "O|1|                 ORD83|0^1^2^^S1^SC|^^^GLU")]
     public void AnswersQuery(string machineClass, string query, string barcode, string order)
     {
         string machine = machineClass.Replace('.', '_');
