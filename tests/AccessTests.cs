@@ -1,0 +1,85 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+/// <summary>
+/// The analyser's own database, made with the engine that stands in for Access in the program
+/// (SQLite through Mono.Data.Sqlite): a file of the analyser's tables.
+/// </summary>
+public static class AnalyserDb
+{
+    static readonly DbProviderFactory F = (DbProviderFactory)Assembly.Load("Mono.Data.Sqlite, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756")
+        .GetType("Mono.Data.Sqlite.SqliteFactory").GetField("Instance").GetValue(null);
+
+    public const string MeasureData = "create table MeasureData(RecNo TEXT, Barcode TEXT, Element3 REAL, Element5 REAL, IFCC REAL, DateTime DATETIME, FlagJudg TEXT, IsSync INTEGER)";
+
+    /// <summary>A new database file holding what the statements make.</summary>
+    public static string Create(params string[] sql)
+    {
+        string file = Path.Combine(Path.GetTempPath(), "analyser-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".db");
+        Exec(file, sql);
+        return file;
+    }
+
+    static DbConnection Open(string file)
+    {
+        DbConnection con = F.CreateConnection();
+        con.ConnectionString = "Data Source=" + file + ";Version=3;Default Timeout=30";
+        con.Open();
+        return con;
+    }
+
+    public static void Exec(string file, params string[] sql)
+    {
+        using (DbConnection con = Open(file))
+            foreach (string s in sql)
+                using (DbCommand cmd = con.CreateCommand())
+                {
+                    cmd.CommandText = s;
+                    cmd.ExecuteNonQuery();
+                }
+    }
+
+    /// <summary>The first column of each row, as text.</summary>
+    public static string[] Column(string file, string sql)
+    {
+        using (DbConnection con = Open(file))
+        using (DbCommand cmd = con.CreateCommand())
+        {
+            cmd.CommandText = sql;
+            var dt = new DataTable();
+            using (DbDataReader r = cmd.ExecuteReader()) dt.Load(r);
+            return dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
+        }
+    }
+
+    /// <summary>Waits until the statement's first column reads as expected.</summary>
+    public static string[] WaitColumn(string file, string sql, string[] expected, int ms = 15000)
+    {
+        ProgramRun.Until(() => Column(file, sql).SequenceEqual(expected), ms);
+        return Column(file, sql);
+    }
+}
+
+/// <summary>The G8 family: unsynced MeasureData rows are stored and marked IsSync.</summary>
+public class AccessG8Tests
+{
+    [Theory]
+    [InlineData("G8_Star", "G8STAR", "F|0.8", "HbA1c|5.6")]
+    public void MeasureData_UnsyncedRowStoredAndMarked(string machineClass, string machine, string first, string second)
+    {
+        string db = AnalyserDb.Create(AnalyserDb.MeasureData,
+            "insert into MeasureData values('1','OLD1',0.7,5.1,32,'2026-01-05 09:00:00','',1)",
+            "insert into MeasureData values('2','G8LAB2',0.8,5.6,38,'2026-01-05 10:00:00','',0)");
+        using (var run = new ProgramRun(machineClass, machine, "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            Assert.Equal(new[] { "G8LAB2|" + machine + "_" + first, "G8LAB2|" + machine + "_" + second }, run.Observations(2));
+            Assert.Equal(new[] { "1", "1" }, AnalyserDb.WaitColumn(db, "select IsSync from MeasureData order by RecNo", new[] { "1", "1" }));
+        }
+        File.Delete(db);
+    }
+}
