@@ -64,7 +64,7 @@ public class G8_Dralefen
     public void getData()
     {
         Mac_Observation obj = new Mac_Observation();
-        Mac_Observation_Access dt = new Mac_Observation_Access();
+        Mac_Observation_Access_g8 dt = new Mac_Observation_Access_g8();
         obj.Machine = Machine;
         string strSQL = " select  Barcode,Element5,IFCC FROM MeasureData where IsSync=0  ";
 

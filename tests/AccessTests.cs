@@ -70,6 +70,9 @@ public class AccessG8Tests
 {
     [Theory]
     [InlineData("G8_Star", "G8STAR", "F|0.8", "HbA1c|5.6")]
+    [InlineData("G8database", "G8DB", "F|0.8", "HbA1c|5.6")]
+    [InlineData("G8_Star_evmeria", "G8EVM", "F|0.8", "HbA1c|5.6")]
+    [InlineData("G8_Dralefen", "G8DRA", "HbA1c|5.6", "IFCC|38")]
     public void MeasureData_UnsyncedRowStoredAndMarked(string machineClass, string machine, string first, string second)
     {
         string db = AnalyserDb.Create(AnalyserDb.MeasureData,
