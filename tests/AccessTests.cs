@@ -86,3 +86,26 @@ public class AccessG8Tests
         File.Delete(db);
     }
 }
+
+/// <summary>Other analysers that keep their results in an Access database.</summary>
+public class AccessOtherTests
+{
+    [Fact]
+    public void QuantimateAuto_ArchiveRowsStoredAndMarked()
+    {
+        // Archive is the analyser's query over its SAMPLE_ITEM_TEST_RESULT table.
+        string db = AnalyserDb.Create(
+            "create table SAMPLE_ITEM_TEST_RESULT(SAMPLE_ID TEXT, ITEM TEXT, result REAL, TestDate DATETIME, issync INTEGER)",
+            "create view Archive as select SAMPLE_ID as SampleID, ITEM as Method, result as Result, TestDate, issync as IsSync from SAMPLE_ITEM_TEST_RESULT",
+            "insert into SAMPLE_ITEM_TEST_RESULT values('Q7','CRP',12.5,'2026-01-05 10:00:00',0)",
+            "insert into SAMPLE_ITEM_TEST_RESULT values('Q7','PCT',0.4,'2026-01-05 09:00:00',0)");
+        using (var run = new ProgramRun("Machine.QuantimateAuto", "QUANT", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            Assert.Equal(new[] { "Q7|QUANT_CRP|12.5", "Q7|QUANT_PCT|0.4" }, run.Observations(2));
+            Assert.Equal(new[] { "1", "1" }, AnalyserDb.WaitColumn(db, "select issync from SAMPLE_ITEM_TEST_RESULT", new[] { "1", "1" }));
+            System.Threading.Thread.Sleep(1500);
+            Assert.Equal(2, run.Observations(2).Count);
+        }
+        File.Delete(db);
+    }
+}
