@@ -109,3 +109,50 @@ public class AccessOtherTests
         File.Delete(db);
     }
 }
+
+/// <summary>The G8 classes that keep their place in INDEX.txt, and the one that asks for the barcode.</summary>
+public class AccessG8IndexTests
+{
+    [Fact]
+    public void G8_RecNo_StoresOnlyRecordsWrittenAfterStart()
+    {
+        string db = AnalyserDb.Create(AnalyserDb.MeasureData,
+            "insert into MeasureData values('9','OLD9',0.7,5.1,32,'2026-01-05 09:00:00','',0)");
+        using (var run = new ProgramRun("G8_RecNo", "G8RECNO", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            AnalyserDb.Exec(db, "insert into MeasureData values('10','G8LAB10',0.8,5.6,38,'2026-01-05 10:00:00','',0)");
+            Assert.Equal(new[] { "G8LAB10|G8RECNO_F|0.8", "G8LAB10|G8RECNO_HbA1c|5.6" }, run.Observations(2));
+            Assert.Equal("10", File.ReadAllText(Path.Combine(run.Dir, "INDEX.txt")));
+        }
+        File.Delete(db);
+    }
+
+    [Fact]
+    public void g8_test_StoresNewRowsOnce()
+    {
+        string db = AnalyserDb.Create(AnalyserDb.MeasureData,
+            "insert into MeasureData values('1','QC-1',0.7,5.1,32,'2026-01-05 09:00:00','',0)",
+            "insert into MeasureData values('2','G8LAB2',0.8,5.6,38,'2026-01-05 10:00:00','',0)");
+        using (var run = new ProgramRun("g8_test", "G8TEST", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            Assert.Equal(new[] { "G8LAB2|G8TEST_F|0.8", "G8LAB2|G8TEST_HbA1c|5.6" }, run.Observations(2));
+            System.Threading.Thread.Sleep(2000);
+            Assert.Equal(2, run.Observations(2).Count);
+        }
+        File.Delete(db);
+    }
+
+    [Fact]
+    public void G8_pop_NewestRowMappedInWindowAndMarked()
+    {
+        string db = AnalyserDb.Create(AnalyserDb.MeasureData,
+            "insert into MeasureData values('2','G8LAB2',0.8,5.6,38,'2026-01-05 10:00:00','',0)");
+        using (var run = new ProgramRun("G8_pop", "G8POP", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            Assert.Equal(new[] { "1" }, AnalyserDb.WaitColumn(db, "select IsSync from MeasureData", new[] { "1" }));
+            run.SaveMapBarcode(null, "Map Barcode G8");
+            Assert.Equal(new[] { "G8LAB2|G8POP_HbA1c|5.6" }, run.Observations(1));
+        }
+        File.Delete(db);
+    }
+}
