@@ -95,9 +95,7 @@ public class Pentra60_Graph
                 string dfilePath = Util.getApp("TargetFolder") + "\\" + DateTime.Now.ToString("yyyyMMdd") + "\\\\";
 
 
-                // The loop starts at 1, so the first row returned is never copied or recorded,
-                // though its key can be passed over by later rows.
-                for (int i = 1; i < dt.Rows.Count; i++)
+                for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     string LabNo;
                     // A seven-character sample number gets a leading zero, e.g. "1234567" becomes

@@ -156,3 +156,30 @@ public class AccessG8IndexTests
         File.Delete(db);
     }
 }
+
+/// <summary>Pentra 60 graphs and results kept in the analyser's InterLink tables.</summary>
+public class AccessGraphTests
+{
+    [Fact]
+    public void Pentra60_Graph_CopiesGraphAndStoresResult()
+    {
+        string bmp = Path.Combine(Path.GetTempPath(), "wbc-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".bmp");
+        File.WriteAllText(bmp, "BM graph");
+        string db = AnalyserDb.Create(
+            "create table InterLinkGraphs(InterLinkGraphsPK INTEGER, SampleNo TEXT, AnalyzerGraphParameter TEXT, GraphFileName TEXT)",
+            "create table InterLinkResultDetails(InterLinkResultDetailsPK INTEGER, SampleNo TEXT, AnalyzerTestParameter TEXT, ResultValue TEXT)",
+            "insert into InterLinkGraphs values(5,'1234567','WBC','" + bmp + "')",
+            "insert into InterLinkResultDetails values(8,'1234567','WBC','7.2')");
+        ProgramRun.Exec("delete from mac_graph where Machine_ID='P60G'");
+        using (var run = new ProgramRun("Pentra60_Graph", "P60G", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000", "TargetFolder={dir}/Graphs"))
+        {
+            Assert.Equal(new[] { "01234567|P60G_WBC|7.2" }, run.Observations(1));
+            string copy = Path.Combine(run.Dir, "Graphs", DateTime.Now.ToString("yyyyMMdd"), "01234567_WBC.BMP");
+            Assert.True(ProgramRun.Until(() => File.Exists(copy), 5000), copy);
+            Assert.Equal("BM graph", File.ReadAllText(copy));
+            Assert.Equal("01234567|WBC", ProgramRun.Query("select concat(LabNo,'|',Param) from mac_graph where Machine_ID='P60G'").Rows[0][0]);
+        }
+        File.Delete(db);
+        File.Delete(bmp);
+    }
+}
