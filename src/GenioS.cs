@@ -58,7 +58,7 @@ public class GenioS
             string file = Util.getApp("file");
             dlog.strPrefix = "GETDAT";
 
-            string strSql = "select * from  archivio where Format('Dataesame',\"yyyy/mm/dd hh:MM:ss\")";
+            string strSql = "select * from  archivio";
             var wordArray = new string[] { };
 
  

@@ -91,6 +91,23 @@ public class AccessG8Tests
 public class AccessOtherTests
 {
     [Fact]
+    public void GenioS_ArchivioFractionsStoredOnce()
+    {
+        string db = AnalyserDb.Create(
+            "create table archivio(IDpaz TEXT, Dataesame DATETIME, fraz1 REAL, fraz2 REAL, fraz3 REAL, fraz4 REAL, fraz5 REAL)",
+            "insert into archivio values('','2026-01-05 09:00:00',50,5,10,12,23)",
+            "insert into archivio values('GEN1','2026-01-05 10:00:00',58.2,4.1,9.6,11.3,16.8)");
+        using (var run = new ProgramRun("GenioS", "GENIO", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            var rows = new[] { "GEN1|GENIO_Albumin|58.2", "GEN1|GENIO_Alpha 1|4.1", "GEN1|GENIO_Alpha 2|9.6", "GEN1|GENIO_Beta|11.3", "GEN1|GENIO_Gamma|16.8" };
+            Assert.Equal(rows, run.Observations(5));
+            System.Threading.Thread.Sleep(2000);
+            Assert.Equal(rows, run.Observations(5));
+        }
+        File.Delete(db);
+    }
+
+    [Fact]
     public void QuantimateAuto_ArchiveRowsStoredAndMarked()
     {
         // Archive is the analyser's query over its SAMPLE_ITEM_TEST_RESULT table.
