@@ -26,10 +26,8 @@ public class G8_Accuprobe
         try
         {
 
-            // Runs before Machine is read from config, so the observations built here carry an
-            // empty Machine prefix.
-            Insert();
             Machine = Util.getApp("Machine");
+            Insert();
             dlog.strPrefix = "LOAD";
             dlog.GeneralLog(DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss"));
 

@@ -130,6 +130,26 @@ public class AccessOtherTests
 /// <summary>The G8 classes that keep their place in INDEX.txt, and the one that asks for the barcode.</summary>
 public class AccessG8IndexTests
 {
+    /// <summary>INDEX.txt, which these classes only move on, holds the date to read from.</summary>
+    [Theory]
+    [InlineData("G8_New", "G8NEW")]
+    [InlineData("G8_Accuprobe", "G8ACC")]
+    public void MeasureData_RowsAfterIndexDateStoredOnce(string machineClass, string machine)
+    {
+        string db = AnalyserDb.Create(AnalyserDb.MeasureData,
+            "insert into MeasureData values('1','OLD1',0.7,5.1,32,'2025-01-01 08:00:00','',0)",
+            "insert into MeasureData values('2','G8LAB2',0.8,5.6,38,'2026-01-05 10:00:00','',0)");
+        using (var run = new ProgramRun(machineClass, machine, "Oledb_ConStr=Data Source=" + db, "SyncInterval=2000", "file={dir}"))
+        {
+            File.WriteAllText(Path.Combine(run.Dir, "INDEX.txt"), "01/01/2026 00:00:00");
+            var rows = new[] { "G8LAB2|" + machine + "_HbA1c|5.6", "G8LAB2|" + machine + "_IFCC|38" };
+            Assert.Equal(rows, run.Observations(2));
+            System.Threading.Thread.Sleep(2500);
+            Assert.Equal(rows, run.Observations(2));
+        }
+        File.Delete(db);
+    }
+
     [Fact]
     public void G8_RecNo_StoresOnlyRecordsWrittenAfterStart()
     {
@@ -177,6 +197,22 @@ public class AccessG8IndexTests
 /// <summary>Pentra 60 graphs and results kept in the analyser's InterLink tables.</summary>
 public class AccessGraphTests
 {
+    [Fact]
+    public void G8_Accuprobe_ImportsResultFileAtStartAndMovesIt()
+    {
+        string inbox = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "g8acc-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+        string done = Directory.CreateDirectory(Path.Combine(inbox, "done")).FullName;
+        File.WriteAllText(Path.Combine(inbox, "R1.mdb"), "Sample ID,GX55\r\nTest Result,MTB DETECTED\r\nStart Time,01/05/26 10:00\r\n");
+        string db = AnalyserDb.Create(AnalyserDb.MeasureData);
+        using (var run = new ProgramRun("G8_Accuprobe", "G8ACF", "Oledb_ConStr=Data Source=" + db, "file=" + inbox, "Destination=" + done))
+        {
+            Assert.Equal(new[] { "GX55|G8ACF_TestResult|MTB DETECTED", "GX55|G8ACF_StartTime|01/05/26 10:00" }, run.Observations(2));
+            Assert.True(File.Exists(Path.Combine(done, "R1.mdb")));
+        }
+        Directory.Delete(inbox, true);
+        File.Delete(db);
+    }
+
     [Fact]
     public void Pentra60_Graph_CopiesGraphAndStoresResult()
     {
