@@ -24,7 +24,7 @@ public class G8_Graph
         /// <summary>
         /// Connection string is fixed here and not read from config.
         /// </summary>
-        OdbcConnection con = new OdbcConnection("DNS=mydns");
+        OdbcConnection con = new OdbcConnection("DSN=mydns");
 
         #endregion
 
@@ -103,7 +103,7 @@ public class G8_Graph
                 {
                     cmd.Parameters.AddWithValue("@" + column, row[column].ToString());
                 }
-                cmd.Parameters.AddWithValue("@DateTime", row["DateTime"].ToString());
+                cmd.Parameters.AddWithValue("@DateTime", Util.GetDateTime(row["DateTime"]).ToString("yyyy-MM-dd HH:mm:ss"));
                 try
                 {
                     mySql.Open();
@@ -147,7 +147,7 @@ public class G8_Graph
             {
                 // Paths are joined by plain concatenation, so PathLocation and MoveLocation must
                 // end with a separator.
-                System.IO.StreamReader myFile = new System.IO.StreamReader(PathLocation + myfiles[i]);
+                System.IO.StreamReader myFile = new System.IO.StreamReader(PathLocation + myfiles[i].Name);
                 string myString = myFile.ReadToEnd();
                 myFile.Close();
 
@@ -163,9 +163,9 @@ public class G8_Graph
                         // Copy with overwrite then Delete acts as a move that replaces a file of
                         // the same name; any failure is ignored and the file stays to be tried on
                         // the next tick.
-                        System.IO.File.Copy(PathLocation + myfiles[i], MoveLocation + myfiles[i], true);
+                        System.IO.File.Copy(PathLocation + myfiles[i].Name, MoveLocation + myfiles[i].Name, true);
 
-                        System.IO.File.Delete(PathLocation + myfiles[i]);
+                        System.IO.File.Delete(PathLocation + myfiles[i].Name);
 
                     }
                     catch (Exception)

@@ -8,7 +8,7 @@ using System.Data.OleDb;
 
 /// <summary>
 /// Same import as G8_Accuprobe, but Insert is not called from load, and this class also has
-/// PicData, which copies only new PeakData rows to MySQL.
+/// PicData, which each tick copies only new PeakData rows to MySQL.
 /// </summary>
 public class G8_New
 {
@@ -171,6 +171,7 @@ public class G8_New
                 obj.Insert();
 
             }
+            PicData();
         }
         catch (Exception)
         {

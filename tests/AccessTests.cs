@@ -194,9 +194,52 @@ public class AccessG8IndexTests
     }
 }
 
-/// <summary>Pentra 60 graphs and results kept in the analyser's InterLink tables.</summary>
+/// <summary>The G8's peaks (PeakData) and graph files, and Pentra 60 graphs and results.</summary>
 public class AccessGraphTests
 {
+    const string PeakData = "create table PeakData(RecNo TEXT, Barcode TEXT, PeakNo TEXT, PeakName TEXT, PeakShape TEXT, BaseStart TEXT, BaseEnd TEXT, PeakStart TEXT, PeakTop TEXT, PeakEnd TEXT, PeakArea TEXT, PeakAreaPer TEXT, DateTime DATETIME)";
+
+    static string[] Peaks(string barcode) =>
+        ProgramRun.Query("select concat(RecNo,'|',PeakName,'|',PeakArea,'|',DateTime) from PeakData where Barcode=@p0 order by ID", barcode).Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
+
+    [Fact]
+    public void G8_Graph_CopiesPeaksAtStartAndMovesFiles()
+    {
+        string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "g8graph-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "in"));
+        Directory.CreateDirectory(Path.Combine(dir, "out"));
+        File.WriteAllText(Path.Combine(dir, "in", "G8LAB3.png"), "graph");
+        string db = AnalyserDb.Create(PeakData, "insert into PeakData values('3','G8GRAPH3','1','A1c','0','1','2','3','4','5','120.5','5.6','2026-01-05 10:00:00')");
+        File.WriteAllText(Path.Combine(dir, "odbc.ini"), "[mydns]\nDriver=SQLite3\nDatabase=" + db + "\n");
+        Environment.SetEnvironmentVariable("ODBCINI", Path.Combine(dir, "odbc.ini"));
+        ProgramRun.Exec("delete from PeakData where Barcode='G8GRAPH3'");
+        using (var run = new ProgramRun("G8_Graph", "G8GRAPH", "SyncInterval=1000", "PathLocation=" + dir + "/in/", "MoveLocation=" + dir + "/out/"))
+        {
+            Assert.Equal(new[] { "3|A1c|120.5|2026-01-05 10:00:00" }, Peaks("G8GRAPH3"));
+            Assert.True(ProgramRun.Until(() => File.Exists(Path.Combine(dir, "out", "G8LAB3.png")) && !File.Exists(Path.Combine(dir, "in", "G8LAB3.png")), 10000));
+        }
+        Directory.Delete(dir, true);
+        File.Delete(db);
+    }
+
+    [Fact]
+    public void G8_New_CopiesPeaksNewerThanStored()
+    {
+        ProgramRun.Exec("delete from PeakData where Barcode in ('G8NEW4','G8NEW5')");
+        ProgramRun.Exec("insert into PeakData(RecNo,Barcode,PeakName,DateTime) values('4','G8NEW4','A1c','2026-02-01 08:00:00')");
+        string db = AnalyserDb.Create(AnalyserDb.MeasureData, PeakData,
+            "insert into PeakData values('4','G8NEW4','1','A1c','0','1','2','3','4','5','99','5.0','2026-02-01 08:00:00')",
+            "insert into PeakData values('5','G8NEW5','1','A1c','0','1','2','3','4','5','130.25','6.1','2026-02-01 09:30:00')");
+        using (var run = new ProgramRun("G8_New", "G8NEWP", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            Assert.True(ProgramRun.Until(() => Peaks("G8NEW5").Length > 0, 10000));
+            System.Threading.Thread.Sleep(1500);
+            Assert.Equal(new[] { "5|A1c|130.25|2026-02-01 09:30:00" }, Peaks("G8NEW5"));
+            Assert.Single(Peaks("G8NEW4"));
+        }
+        File.Delete(db);
+    }
+
     [Fact]
     public void G8_Accuprobe_ImportsResultFileAtStartAndMovesIt()
     {
