@@ -28,10 +28,6 @@ public class G8_pop
 
     OleDbConnection _objCon = Util_Oledb.GetOleDbCon();
     DataLog dlog = new DataLog();
-    /// <summary>
-    /// A field kept across ticks, so obj.dtRecord grows with every tick and each window gets all
-    /// earlier records too.
-    /// </summary>
     Mac_Observation obj = new Mac_Observation();
     Mac_Observation_Access_g8 obj2 = new Mac_Observation_Access_g8();
     public string sampleid = "";
@@ -84,6 +80,7 @@ Machine = Util.getApp("Machine");
     DataTable dtbarcode;
     public void getData()
     {
+        obj = new Mac_Observation();
         obj.Machine = Machine;
 
         // TOP 1 handles a single sample per tick; any backlog drains at one row per SyncInterval.

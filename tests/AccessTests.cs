@@ -189,6 +189,10 @@ public class AccessG8IndexTests
             Assert.Equal(new[] { "1" }, AnalyserDb.WaitColumn(db, "select IsSync from MeasureData", new[] { "1" }));
             run.SaveMapBarcode(null, "Map Barcode G8");
             Assert.Equal(new[] { "G8LAB2|G8POP_HbA1c|5.6" }, run.Observations(1));
+            // The next sample's window holds that sample alone.
+            AnalyserDb.Exec(db, "insert into MeasureData values('3','G8LAB3',0.9,6.2,44,'2026-01-05 11:00:00','',0)");
+            run.SaveMapBarcode(null, "Map Barcode G8");
+            Assert.Equal(new[] { "G8LAB2|G8POP_HbA1c|5.6", "G8LAB3|G8POP_HbA1c|6.2" }, run.Observations(3, 4000));
         }
         File.Delete(db);
     }
