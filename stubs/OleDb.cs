@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -182,7 +181,6 @@ namespace System.Data.OleDb
         public string ConnectionString { get; set; }
         public OleDbConnection() { }
         public OleDbConnection(string connectionString) { ConnectionString = connectionString; }
-        public ConnectionState State { get { return Inner == null ? ConnectionState.Closed : ConnectionState.Open; } }
         public void Open()
         {
             if (Inner != null) throw new InvalidOperationException("The connection is already open.");
@@ -218,7 +216,7 @@ namespace System.Data.OleDb
         }
     }
 
-    public class OleDbCommand : IDisposable
+    public class OleDbCommand
     {
         public string CommandText { get; set; }
         public CommandType CommandType { get; set; }
@@ -238,7 +236,6 @@ namespace System.Data.OleDb
 
         public int ExecuteNonQuery() { using (DbCommand cmd = Make()) return cmd.ExecuteNonQuery(); }
         public object ExecuteScalar() { using (DbCommand cmd = Make()) return cmd.ExecuteScalar(); }
-        public void Dispose() { }
     }
 
     public class OleDbDataAdapter
