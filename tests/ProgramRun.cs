@@ -200,13 +200,22 @@ public sealed class ProgramRun : IDisposable
     {
         string win = WaitWindow(title, ms);
         if (win == null) throw new Exception("no window " + title + ": " + Window);
+        Thread.Sleep(1000);
         if (sampleId != null)
         {
+            Xdotool("windowfocus --sync " + win);
             Xdotool("mousemove --window " + win + " 150 20 click 1");
+            Thread.Sleep(300);
             Xdotool("key ctrl+a BackSpace");
-            Xdotool("type " + sampleId);
+            Xdotool("type --delay 30 " + sampleId);
+            Thread.Sleep(300);
         }
-        Xdotool("mousemove --window " + win + " 355 21 click 1");
+        Until(() =>
+        {
+            Xdotool("mousemove --window " + win + " 355 21 click 1");
+            Thread.Sleep(500);
+            return Xdotool("search --name \"^" + title + "$\"").Trim() == "";
+        }, 15000);
     }
 
     /// <summary>The id of this program's window with the title, once it shows; null if none.</summary>
