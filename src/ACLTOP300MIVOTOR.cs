@@ -170,7 +170,7 @@ public class ACLTOP300MIVOTOR
         msg = "";
         try
         {
-            Data = Data.Replace("05", "").Replace("04", "").Replace("02", "");
+            Data = Data.Replace("05", "").Replace("04", "");
             Data = Util.HexString2Ascii(Data.Trim());
             // Each CR LF-terminated line keeps its characters from index 2 and loses its last
             // three. For example, a 12-character line keeps characters 2..8. The kept pieces are
