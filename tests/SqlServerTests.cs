@@ -108,4 +108,93 @@ public class SqlServerTests
             Assert.Contains("O|1|" + "COBQ1".PadLeft(22) + "|0^50001^001^^S1^SC|^^^989^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE ROE^^45^M^|G\rL|1|N\r" + ETX, order);
         }
     }
+
+    /// <summary>An AU frame: sample no at 13..34, sex at 38, age at 39..41, 11-character results from 104.</summary>
+    static string AuResult(string labNo, string sex, string age, params string[] results) =>
+        STX + ("D 0101001    " + labNo.PadRight(22) + "   " + sex + age).PadRight(104) + string.Concat(results.Select(r => r.PadRight(11))) + ETX;
+
+    [Fact]
+    public void AU700_talvalix_StoresAndCopiesResultsToHospital()
+    {
+        using (var run = new ProgramRun("AU700_talvalix", "AU700_talvalix", SqlSettings.Concat(new[] { "equipmentID=7" }).ToArray()))
+        {
+            run.Send(AuResult("AU1", "M", "045", "020  1.2", "001 95.0"));
+            Assert.Equal(new[] { "AU1|AU700_talvalix_020|1.2", "AU1|AU700_talvalix_1111|70", "AU1|AU700_talvalix_001|95.0" }, run.Observations(3));
+            Assert.Equal(ACK.ToString(), run.Replies);
+            Assert.Equal(new[] { "7|AU1|001|95", "7|AU1|020|1.2", "7|AU1|1111|70" },
+                Rows(3, "select EquipmentID, `Sample No`, EquipmnetTestID, `Equipment Result` from v_biochemistryEI where `Sample No`='AU1' order by EquipmnetTestID"));
+            Assert.Equal(new[] { "1", "1", "1" }, Rows(3, "select isSync from mac_observation where Machine_ID='AU700_talvalix' and isSync=1"));
+        }
+    }
+
+    [Fact]
+    public void AU700_talvalix_AnswersQueryFromHospital()
+    {
+        ProgramRun.Exec("insert into eisample_tests(SampleNo,EquipmentID,EquipmentTestCode,PatientName,RegCode,Gender,Age,TestComponentname,SampleType) values('AUQ1',7,'20','RAM KUMAR','REG9','Male','45','Creatinine','Serum')");
+        using (var run = new ProgramRun("AU700_talvalix", "AU700_talvalix", SqlSettings.Concat(new[] { "equipmentID=7" }).ToArray()))
+        {
+            string query = "R 0101001    AUQ1        ";
+            run.Send(STX + query + ETX);
+            string order = "S" + query.Substring(1) + "    EM04500" + "RAM KUMAR".PadRight(20) + "REG9".PadRight(40) + " 20";
+            Assert.Equal(ACK + (STX + order + ETX), run.WaitReply(ETX.ToString()));
+        }
+    }
+
+    [Fact]
+    public void H9Database_ImportsNewChromatogramRows()
+    {
+        ProgramRun.Exec("insert into LIS_CHROMOTOGRAM(LIS_MACHNAME,LIS_LABID,LIS_MACHTESTID,LIS_RESULT) values('H9','OLD1','A1C','5.0')");
+        using (var run = new ProgramRun("H9Database", "H9Database", SqlSettings))
+        {
+            ProgramRun.Until(() => run.Window.Contains("AutoGenerateRecno"), 10000);
+            ProgramRun.Exec("insert into LIS_CHROMOTOGRAM(LIS_MACHNAME,LIS_LABID,LIS_MACHTESTID,LIS_RESULT) values('H9','H9LAB1','A1C','006.2')");
+            Assert.Equal(new[] { "H9LAB1|H9Database_A1C|6.2" }, run.Observations(1));
+        }
+    }
+
+    [Fact]
+    public void MivotorMacSync_CopiesReadingsToHospital()
+    {
+        ProgramRun.Exec("insert into test_master(LabObservation_id) values('701')");
+        ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values('701','MMS_GLU')");
+        ProgramRun.Exec("insert into TestDetail_CallaRo(ReqNo,TestCode,ParamCode) values('MMS1',55,'701')");
+        using (var run = new ProgramRun("MivotorMacSync", "MMS", SqlSettings))
+        {
+            ProgramRun.Exec("insert into mac_observation(LabNo,Machine_ID,Machine_ParamID,Reading,dtEntry) values('MMS1','MMS','MMS_GLU','5.4','2026-12-13 10:20:30')");
+            Assert.Equal(new[] { "MMS|MMS1|701|5.4|12/13/2026 10:20:00|MMS_GLU|55" },
+                Rows(1, "select TmMachineId,VstDestination,TmParamCode,TmResult,TmDate,Machine_ParamID,Testcode from InterfaceData_CallaRo where VstDestination='MMS1'"));
+            Assert.Equal(new[] { "1" }, Rows(1, "select isSync from mac_observation where LabNo='MMS1' and isSync=1"));
+        }
+    }
+
+    [Fact]
+    public void MivotorMacSync2_CopiesHospitalTestsAndReadings()
+    {
+        ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values('702','MS2_GLU')");
+        ProgramRun.Exec("insert into TestDetail_CallaRo(ReqNo,PatName,TestCode,TestName,ParamCode,ParamName) values('MS2A-F','ANU',66,'Sugar','702','Glucose')");
+        using (var run = new ProgramRun("MivotorMacSync2", "MS2", SqlSettings))
+        {
+            ProgramRun.Exec("insert into mac_observation(LabNo,Machine_ID,Machine_ParamID,Reading) values('MS2A-F','MS2','MS2_GLU','7.1')");
+            Assert.Equal(new[] { "MS2|MS2A|702|7.1|MS2_GLU|66" },
+                Rows(1, "select TmMachineId,VstDestination,TmParamCode,TmResult,Machine_ParamID,Testcode from InterfaceData_CallaRo where VstDestination='MS2A'"));
+            Assert.Equal(new[] { "MS2A-F|ANU|66|Sugar|702|Glucose" }, Rows(1, "select LabNo,PName,TestCode,InvestigationName,LabObservation_ID,LabObservationName from mac_data where LabNo='MS2A-F'"));
+            Assert.Equal(new[] { "1|1" }, Rows(1, "select isSync,Macissync from mac_observation where LabNo='MS2A-F' and isSync=1"));
+        }
+    }
+
+    [Fact]
+    public void MivotorMacSync3_CopiesHospitalTestsAndReadings()
+    {
+        ProgramRun.Exec("insert into TestDetail_CallaRo(ReqNo,PatName,TestCode,TestName,ParamCode,ParamName) values('MS3B','VED',88,'Lipid','704','Cholesterol')");
+        using (var run = new ProgramRun("MivotorMacSync3", "MS3", SqlSettings))
+        {
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,Reading,MachineName,Machine_ParamID,TestCode,SyncdtEntry) values('MS3A-R','703','8.2','MS3','MS3_GLU','77',now())");
+            ProgramRun.Exec("insert into mac_observation(LabNo,Machine_ID,Machine_ParamID,Reading) values('MS3B','MS3','MS3_CHOL','180')");
+            Assert.Equal(new[] { "MS3|MS3A|703|8.2|MS3_GLU|77" },
+                Rows(1, "select TmMachineId,VstDestination,TmParamCode,TmResult,Machine_ParamID,Testcode from InterfaceData_CallaRo where VstDestination='MS3A'"));
+            Assert.Equal(new[] { "1" }, Rows(1, "select IsSync from mac_data where LabNo='MS3A-R' and IsSync=1"));
+            Assert.Equal(new[] { "MS3B|VED|88|704" }, Rows(1, "select LabNo,PName,TestCode,LabObservation_ID from mac_data where LabNo='MS3B'"));
+            Assert.Equal(new[] { "1" }, Rows(1, "select Macissync from mac_observation where LabNo='MS3B' and Macissync=1"));
+        }
+    }
 }
