@@ -72,7 +72,7 @@ public class EmailProcess
         Process proc=new Process();
         proc.StartInfo.FileName = Util.getApp("wkHtmlToPdf");
         // Quotes inside the URL are turned into %22 so they cannot end the quoted argument early.
-        proc.StartInfo.Arguments = string.Format(" \"{0}\" \"{1}\"", WebPath.Replace("\"", "%22"), FilePath);
+        proc.StartInfo.Arguments = string.Format(" \"{0}\" \"{1}\"", WebPath.Replace("\"", "%22"), FilePath.Replace('\\', Path.DirectorySeparatorChar));
         proc.StartInfo.UseShellExecute = false;
         proc.StartInfo.CreateNoWindow = true;
         proc.Start();

@@ -83,7 +83,7 @@ public class EmailProcess1
         // The converter gets the report URL and the output file. Quotes in the URL become %22 so
         // they cannot close the quoted argument. WaitForExit ensures the file exists before it is
         // attached.
-        process.StartInfo.Arguments = string.Format(" \"{0}\" \"{1}\"", url.Replace("\"", "%22"), filePath);
+        process.StartInfo.Arguments = string.Format(" \"{0}\" \"{1}\"", url.Replace("\"", "%22"), filePath.Replace('\\', System.IO.Path.DirectorySeparatorChar));
         process.StartInfo.UseShellExecute = false;
         process.StartInfo.CreateNoWindow = true;
         process.Start();

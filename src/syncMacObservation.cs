@@ -58,6 +58,7 @@ public class syncMacObservation
                 cmd.Parameters.Add(new MySql.Data.MySqlClient.MySqlParameter("@_Machine_Param", dr["Machine_ParamID"].ToString()));
                 cmd.Parameters.Add(new MySql.Data.MySqlClient.MySqlParameter("@_Suffix", ""));
                 cmd.Parameters.Add(new MySql.Data.MySqlClient.MySqlParameter("@_Reading", dr["Reading"].ToString()));
+                cmd.Parameters.Add(new MySql.Data.MySqlClient.MySqlParameter("@_Result", dr["Result"].ToString()));
                 // The row is marked synced only after the insert succeeds, so a failed insert is
                 // retried on the next run, but a failed update after a good insert inserts the row
                 // again.
