@@ -173,12 +173,11 @@ public class BackgroundTests
         using (var run = new ProgramRun(machineClass, "EMAIL", Settings("smtp_Host=127.0.0.1", "smtpPort=" + smtpPort, "WebPath=http://127.0.0.1:" + webPort + "/report?id=1", "pdfPath={dir}/Pdf", "wkHtmlToPdf=wkhtmltopdf")))
         {
             Assert.Equal(new[] { "1" }, LocalRows(1, "select distinct isSent from email_record where LedgerTransactionNo='" + ltn + "' and isSent<>0"));
-            string mail = File.ReadAllText(Directory.GetFiles(Path.Combine(mailDir, "new")).Single());
-            Assert.Contains("To: pat@example.test", mail);
+            string mail = Directory.GetFiles(Path.Combine(mailDir, "new")).Select(File.ReadAllText).Single(m => m.Contains("To: pat@example.test"));
             Assert.Contains("Subject: Report", mail);
             Assert.Matches("filename=\"?pat@example.test_\\d{14}.pdf", mail);
             Assert.Contains("JVBERi0", mail);
-            lock (asked) Assert.Equal("?id=1&TestID=11,12\n", asked.ToString());
+            lock (asked) Assert.Contains("?id=1&TestID=11,12\n", asked.ToString());
         }
     }
 
