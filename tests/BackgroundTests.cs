@@ -182,6 +182,19 @@ public class BackgroundTests
     }
 
     [Fact]
+    public void EmailProcess_MarksFailedSendAndKeepsRunning()
+    {
+        LocalExec("insert into email_record(LedgerTransactionNo,Test_ID,EmailAddress) values('EM-DOWN','13','down@example.test')");
+        int webPort = ProgramRun.FreePort();
+        using (var web = ReportPage(webPort, new StringBuilder()))
+        using (var run = new ProgramRun("EmailProcess", "EMAIL", Settings("smtp_Host=127.0.0.1", "smtpPort=" + ProgramRun.FreePort(), "WebPath=http://127.0.0.1:" + webPort + "/report?id=1", "pdfPath={dir}/Pdf", "wkHtmlToPdf=wkhtmltopdf")))
+        {
+            Assert.Equal(new[] { "-1" }, LocalRows(1, "select isSent from email_record where LedgerTransactionNo='EM-DOWN' and isSent<>0"));
+            Assert.True(run.Running);
+        }
+    }
+
+    [Fact]
     public void Auto_SMS_SendsSmsThroughGatewayAndQueuesMail()
     {
         LocalExec("insert into patient_master(Patient_ID,Mobile,Email) values('PAT1','9876543210','sms@example.test')");
