@@ -56,7 +56,7 @@ public class SqlServerTests
         return run.WaitReply(EOT.ToString());
     }
 
-    static void Hospital_Order(string reqNo, string name, int testCode, string paramCode, string machine, string assay)
+    static void HospitalOrder(string reqNo, string name, int testCode, string paramCode, string machine, string assay)
     {
         ProgramRun.Exec("insert into TestDetail_CallaRo(ReqNo,PatName,Age,PatSex,IPOP,TestCode,TestName,ParamCode,ParamName) values(@p0,@p1,'45','M','OP',@p2,'KFT',@p3,'Creatinine')", reqNo, name, testCode, paramCode);
         ProgramRun.Exec("insert ignore into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
@@ -77,7 +77,7 @@ public class SqlServerTests
     [Fact]
     public void ACLTOP300MIVOTOR_AnswersQueryFromHospital()
     {
-        Hospital_Order("ACLQ1", "JOHN DOE", 12, "801", "ACLTOP300MIVOTOR", "020");
+        HospitalOrder("ACLQ1", "JOHN DOE", 12, "801", "ACLTOP300MIVOTOR", "020");
         using (var run = new ProgramRun("ACLTOP300MIVOTOR", "ACLTOP300MIVOTOR", SqlSettings))
         {
             Session(run, "H|@^\\|||ACL-TOP|||||LIS||P|1394-97|", "Q|1|^ACLQ1||ALL||||||||O", "L|1|N");
@@ -100,7 +100,7 @@ public class SqlServerTests
     [Fact]
     public void CobaseC311mivotor_AnswersQueryFromHospital()
     {
-        Hospital_Order("COBQ1", "JANE ROE", 13, "802", "CobaseC311mivotor", "989");
+        HospitalOrder("COBQ1", "JANE ROE", 13, "802", "CobaseC311mivotor", "989");
         using (var run = new ProgramRun("CobaseC311mivotor", "CobaseC311mivotor", SqlSettings))
         {
             Session(run, "H|\\^&|||c311^1|||||host|TSREQ^REAL|P|1", "Q|1|^^COBQ1^0050^50001^001^^S1^SC||ALL||||||||O", "L|1|N");
@@ -146,7 +146,6 @@ public class SqlServerTests
         ProgramRun.Exec("insert into LIS_CHROMOTOGRAM(LIS_MACHNAME,LIS_LABID,LIS_MACHTESTID,LIS_RESULT) values('H9','OLD1','A1C','5.0')");
         using (var run = new ProgramRun("H9Database", "H9Database", SqlSettings))
         {
-            ProgramRun.Until(() => run.Window.Contains("AutoGenerateRecno"), 10000);
             ProgramRun.Exec("insert into LIS_CHROMOTOGRAM(LIS_MACHNAME,LIS_LABID,LIS_MACHTESTID,LIS_RESULT) values('H9','H9LAB1','A1C','006.2')");
             Assert.Equal(new[] { "H9LAB1|H9Database_A1C|6.2" }, run.Observations(1));
         }
