@@ -77,9 +77,7 @@ namespace DataServer
                 {
                     if (arr[i].Contains("O|"))
                     {
-                        // The barcode is always taken from line 2, not the current line, so an
-                        // order record elsewhere gives line 2's third field.
-                        barcode = arr[2].Split('|')[2].Trim();
+                        barcode = arr[i].Split('|')[2].Trim();
                     }
                     else if (arr[i].Contains("R|"))
                     {

@@ -111,9 +111,6 @@ namespace DataServer
         public void Insert(string Data)
         {
             StringBuilder fsb = new StringBuilder("");           
-            // Data is replaced with the empty builder text here, so every later step works on an
-            // empty string.
-            Data = fsb.ToString();
             DataLog D = new DataLog();
             D.strPrefix = "Insert function Data";
             D.GeneralLog(Data);

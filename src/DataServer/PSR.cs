@@ -122,7 +122,6 @@ namespace DataServer
             sb1.Append("20 5F 20 5F 20 5F 20 5F 20 5F 20 5F 20 5F 20 5F 20 ");
             sb1.Append("0A 1B 21 00 20 0A 1B 21 00 20 0A 1B ");
             sb1.Append("21 00 09 09 09 09 09 09 0A ");
-            Data = sb1.ToString();
             try
             {
                 // Control bytes are removed from the hex text before decoding, and the decoded

@@ -169,7 +169,6 @@ namespace DataServer
             sb1.Append("00 20 0A ");
             sb1.Append("1B ");
             sb1.Append("21 00 20 0A ");
-            Data = sb1.ToString();
             try
             {
                 Data = Util.HexString2Ascii(Data);

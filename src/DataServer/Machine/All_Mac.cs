@@ -17,7 +17,7 @@ namespace Dataserver.Machine
             GlobalData.OpenPort();
             port = GlobalData.comPort;
             port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
-            openConnection();
+            new System.Threading.Thread(new System.Threading.ThreadStart(openConnection)) { IsBackground = true }.Start();
 
         }
         /// <summary>
@@ -118,7 +118,7 @@ namespace Dataserver.Machine
                     TcpListener Listener;
                     Listener = new TcpListener(IP, Util.GetInt(Util.getApp("Local_Port")));
                     Listener.Start();
-                    // Blocks until a client connects, so load never returns while the loop runs.
+                    // Blocks until a client connects.
                     Socket soc = Listener.AcceptSocket();
 
                     byte[] b = new byte[5000];

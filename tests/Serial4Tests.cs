@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+/// <summary>Helpers of the serial interfaces, part 4: messages of each analyser kind.</summary>
+static class S4
+{
+    public const string E = "\u001b!\0";
+
+    /// <summary>"LabNo|Param|Reading" rows with the machine's prefix put before each Param.</summary>
+    public static string[] Rows(string machineClass, params string[] rows) =>
+        rows.Select(r => r.Split('|')).Select(f => f[0] + "|" + machineClass.Replace('.', '_') + "_" + f[1] + "|" + f[2]).ToArray();
+
+    /// <summary>One job: message in, reply (null: none checked), then rows; a mapping window is
+    /// saved with sampleId (null: the number it shows) when mapWindow is set.</summary>
+    public static void Job(string machineClass, string message, string[] rows, string reply = null, bool mapWindow = false, string sampleId = null, params string[] settings)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings))
+        {
+            run.Send(message);
+            if (reply != null) Assert.Contains(reply, run.WaitReply(reply));
+            if (mapWindow) run.SaveMapBarcode(sampleId);
+            Assert.Equal(Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    public static string Hex(string text) => string.Concat(Encoding.GetEncoding(28591).GetBytes(text).Select(b => b.ToString("X2")));
+
+    // Haematology printout in CR lines, cut in blocks "0n" text cs ETX (STX before every block but
+    // the first, whose STX comes alone).
+    public static readonly string[] Lh750Wbc = { "WBC 7.5", "LY% 30.1", "MO% 6.2", "NE% 60.3", "EO% 2.8", "BA% 0.6", "RBC 4.60", "HGB 13.5", "HCT 40.1", "MCV 87.2", "MCH 29.3", "MCHC 33.6" };
+    public static readonly string[] Lh750Y = { "LY# 2.2", "MO# 0.40", "NE# 4.50", "EO# 0.20", "BA# 0.05", "R1", "R2", "RDW 13.1", "PLT 250", "MPV 8.40", "PCT 0.21", "PDW 16.2", "RET 1.10", "MRV 98.3" };
+
+    public static string Lh750(string labNo)
+    {
+        var lines = Enumerable.Range(0, 14).Select(i => "H" + i.ToString("00") + new string('X', 40)).ToList();
+        lines.Add("ID1 " + labNo);
+        lines.AddRange(Lh750Wbc);
+        lines.AddRange(Lh750Y);
+        lines.AddRange(new[] { "END", "E1", "E2" });
+        string text = string.Join("\r", lines) + "\r";
+        var sb = new StringBuilder();
+        for (int k = 0; k * 250 < text.Length; k++)
+            sb.Append((k == 0 ? "" : "\u0002") + "0" + (k + 1) + text.Substring(k * 250, Math.Min(250, text.Length - k * 250)) + "0000\u0003");
+        return sb.ToString();
+    }
+
+    public static string[] Lh750Rows(string labNo, int wbcLines, IEnumerable<int> yLines) =>
+        Lh750Wbc.Take(wbcLines).Concat(yLines.Select(i => Lh750Y[i])).Select(l => labNo + "|" + l.Replace(' ', '|')).ToArray();
+
+    /// <summary>Electrolyte printout with ESC ! NUL before each line; the results follow the line
+    /// after ANALYZE SAMPLE.</summary>
+    public static string Sensacore(string labNo, string end) =>
+        E + "   ELECTROLYTE ANALYZER\n" + E + "  OPERATOR: ADMIN\n" + E + "  SAMPLE TYPE: SERUM\n" + E + "  SAMPLE NO: 12\n" +
+        E + " PATIENT ID:" + labNo + "\n" + E + "----------------------\n" + E + "ANALYZE SAMPLE\n" + E + "----------------------\n" +
+        E + "Na  = 135.8 mmol/L\n" + E + "K   = 4.96 mmol/L\n" + E + "iCa = 1.15 mmol/L\n" + E + "Cl  = 101.2 mmol/L\n" +
+        E + "Jan-05-17   13:52:35\n" + E + "  NORMAL RANGES PRINTED ON REQUEST ONLY\n" + end;
+
+    public static readonly string[] SensacoreRows = { "|Na|135.8", "|K|4.96", "|iCa|1.15", "|Cl|101.2" };
+}
+
+public class Serial4aTests
+{
+    public static IEnumerable<object[]> Jobs()
+    {
+        yield return new object[] { "DataServer.EVOLIS_BIORAD", "\u0005H|\\^&\r\nP|1||LAB41\r\nR|1|^^^HIV|0.12|S/CO\r\nR|2|^^^HBS|----\r\nL|1\r\n\u0004", new[] { "LAB41|HIV|0.12" }, "\u0006" };
+        // two samples in one session: each result goes under its own order's barcode
+        yield return new object[] { "DataServer.H500", "\u0005H|\\^&\nP|1\nO|1|BC501||\nR|1|^^^WBC^1|7.5|\nP|2\nO|1|BC502||\nR|1|^^^WBC^1|8.1|\nR|2|^^^RBC^2|----|\nL|1\n\u0004", new[] { "BC501|WBC|7.5", "BC502|WBC|8.1" }, "\u0006" };
+        string koden = string.Join("\r", Enumerable.Range(0, 17).Select(i => "F" + i)) + "\rLAB43\r7.5H\r" + string.Join("\r", Enumerable.Range(19, 8).Select(i => "F" + i))
+            + "\r4.60\r13.5\r40.1\r87.2\r29.3\r33.6\r13.1\r250\r0.21\r8.4\r16.2\r30.1\r6.2\r60.3\r2.3\r0.5\r4.5\r";
+        yield return new object[] { "DataServer.Koden3Part", "\u0002" + koden + "\u0003", new[] { "LAB43|WBC|7.5", "LAB43|LY_PER|30.1", "LAB43|MO_PER|6.2", "LAB43|NE_PER|60.3", "LAB43|LY_ABS|2.3", "LAB43|MO_ABS|0.5", "LAB43|NE_ABS|4.5",
+            "LAB43|RBC|4.60", "LAB43|HGB|13.5", "LAB43|HCT|40.1", "LAB43|MCV|87.2", "LAB43|MCH|29.3", "LAB43|MCHC|33.6", "LAB43|RDW_CV|13.1", "LAB43|PLT|250", "LAB43|PCT|0.21", "LAB43|MPV|8.4", "LAB43|PDW|16.2" }, "\u0006" };
+        string minicap = "\u0002RES01" + "LAB44".PadRight(15) + new string(' ', 236) + "05012017  " + string.Concat(new[] { "Albumin", "Alpha1", "Alpha2", "Beta", "Gamma" }.Select(n => n.PadRight(10))) + new string(' ', 50)
+            + "055.3004.1009.8012.2019.6" + new string('0', 75) + "\u0003\u0004";
+        yield return new object[] { "DataServer.MINICAP", minicap, new[] { "LAB44|Albumin|55.3", "LAB44|Alpha1|4.1", "LAB44|Alpha2|9.8", "LAB44|Beta|12.2", "LAB44|Gamma|19.6" }, "\u0006" };
+        string nova = "\u00021H\\NOVA CRT\\" + string.Join("\\", Enumerable.Range(0, 120).Select(i => "S" + i)) + "\r\n\u00021P\\1\\\\LAB45\\\r\n\u00021R\\Na\\140.1\\mmol/L\r\n\u00021R\\K\\4.12\\mmol/L\r\n\u00021C\\nCa\\1.15\\mmol/L\r\n\u00021L\\1\r\n";
+        yield return new object[] { "DataServer.NOVACRT", nova, new[] { "LAB45|Na|140.1", "LAB45|K|4.12", "LAB45|nCa|1.15" }, "\u0006" };
+        yield return new object[] { "DataServer.NX500", "\u0002" + "NX500 05/01/17 10:20 S1".PadRight(23) + "LAB46".PadRight(24) + "GLU-P 95 mg/dl 1 BUN-P 14 mg/dl 1 ALP-P 88 U/l 1 END\u0003", new[] { "LAB46|GLU|95", "LAB46|BUN|14", "LAB46|ALP|88" }, "\u0006" };
+    }
+
+    [Theory]
+    [MemberData(nameof(Jobs))]
+    public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
+    {
+        S4.Job(machineClass, message, rows, reply);
+    }
+
+    [Fact]
+    public void Irsis1test_StoresHexEncodedXml()
+    {
+        string xml = "H|1\r\nP|1\r\n<SM ID=\"1\" SampleID=\"LAB42\" Ty=\"x\"><AR ID=\"1\" Key=\"GLU1\" U=\"mg\" F=\"N\" R=\"x\">95</AR><AR ID=\"2\" Key=\"PH2\" U=\"-\" F=\"N\" R=\"x\">6.5</AR></SM>";
+        S4.Job("DataServer.Irsis1test", "\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004", new[] { "LAB42|GLU|95", "LAB42|PH|6.5" }, "\u0006");
+    }
+}
+
+public class Serial4bTests
+{
+    public static IEnumerable<object[]> Jobs()
+    {
+        yield return new object[] { "DataServer.MODEL.LH750CRL2", S4.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12 }) };
+        yield return new object[] { "DataServer.MODEL.LH750janak", S4.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12 }) };
+        yield return new object[] { "DataServer.MODEL.LH750max", S4.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 }) };
+        yield return new object[] { "DataServer.MODEL.LH750maxdrd", S4.Lh750Rows("LAB50", 10, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 }) };
+    }
+
+    /// <summary>The analyser's STX comes alone; the blocks follow.</summary>
+    [Theory]
+    [MemberData(nameof(Jobs))]
+    public void LH750_StoresPrintout(string machineClass, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
+        {
+            run.Send("\u0002");
+            Thread.Sleep(300);
+            run.Send(S4.Lh750("LAB50"));
+            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    [Fact]
+    public void LH750_DDN_StoresEveryNamedLine()
+    {
+        var rows = new[] { "LAB51|ID1|LAB51" }.Concat(S4.Lh750Rows("LAB51", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 })).ToArray();
+        S4.Job("DataServer.MODEL.LH750_DDN", S4.Lh750("LAB51"), rows, "\u0006");
+    }
+
+    [Fact]
+    public void All_Mac_BridgesSerialAndTcp()
+    {
+        int rp = ProgramRun.FreePort(), lp = ProgramRun.FreePort();
+        var remote = new TcpListener(IPAddress.Loopback, rp);
+        remote.Start();
+        try
+        {
+            using (var run = new ProgramRun("Dataserver.Machine.All_Mac", "ALLMAC", "Remote_IPAddress=127.0.0.1", "RemotePort=" + rp, "Local_ipAddress=127.0.0.1", "Local_Port=" + lp))
+            {
+                run.Send("ABC");
+                var accept = remote.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(10000));
+                using (var c = accept.Result)
+                {
+                    var buf = new byte[256];
+                    int n = c.GetStream().Read(buf, 0, buf.Length);
+                    Assert.Equal("41 42 43", Encoding.ASCII.GetString(buf, 0, n));
+                    c.GetStream().Write(Encoding.ASCII.GetBytes("MSA|AA"), 0, 6);
+                }
+                TcpClient host = null;
+                Assert.True(ProgramRun.Until(() => (host = new TcpClient("127.0.0.1", lp)) != null, 10000));
+                using (host)
+                {
+                    byte[] frame = Encoding.ASCII.GetBytes("\u000b3132330D\u001c\r\n\r");
+                    host.GetStream().Write(frame, 0, frame.Length);
+                }
+                Assert.Contains("123\r", run.WaitReply("123\r"));
+            }
+        }
+        finally { remote.Stop(); }
+    }
+}
+
+public class Serial4cTests
+{
+    const string Kx21Params = "Machine_Param:labno,strIndex:3,strLength:12,strDecimal:1\nMachine_Param:WBC,strIndex:15,strLength:4,strDecimal:10\nMachine_Param:RBC,strIndex:19,strLength:4,strDecimal:100\nMachine_Param:HGB,strIndex:23,strLength:4,strDecimal:10\n";
+
+    public static IEnumerable<object[]> MapJobs()
+    {
+        yield return new object[] { "DataServer.Electrolytes_welneto", "2017-01-05 10:20\nWELNETO\nSample number: 15\nNa = 140.2 mmol/L\nK  = 4.1 mmol/L\nCl = 101 mmol/L\n", null, new[] { "15|Na|140.2", "15|K|4.1", "15|Cl|101" } };
+        yield return new object[] { "DataServer.Ions", "0012 05/01/17 10:20 SER 1 140.1 4.12 101.3\r\n", null, new[] { "0012|Na|140.1", "0012|K|4.12", "0012|Cl|101.3" } };
+        yield return new object[] { "DataServer.Lisascan", "01/02/24 1000" + "LAB52".PadRight(7) + "HBsAg".PadRight(12) + "0.45".PadRight(8) + "IU/ml NEG\r\n", null, new[] { "LAB52|HBsAg|0.45" } };
+        yield return new object[] { "DataServer.NuLYTE", S4.Sensacore("LAB53", S4.E + "00056\n"), null, S4.SensacoreRows.Select(r => "LAB53" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR_Electrolize", S4.Sensacore("LAB54", string.Concat(Enumerable.Repeat(S4.E + "  .\n", 12)) + S4.E + "\t\t\t\t\t\t\n"), null, S4.SensacoreRows.Select(r => "LAB54" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR_kc", S4.Sensacore("LAB55", S4.E + string.Concat(Enumerable.Repeat(" _", 14)) + " \n" + S4.E), null, S4.SensacoreRows.Select(r => "LAB55" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR", S4.E + "PATIENT ID:LAB56\n" + S4.E + "Na = 135.84" + S4.E + "  mmol/L\n" + S4.E + "K  = 4.96\u00004" + S4.E + "  mmol/L\n" + S4.E + "iCa= 3.89\u00004" + S4.E + "  mmol/L\n"
+            + S4.E + "Cl = 0.00\u00004" + S4.E + "  mmol/L\n" + S4.E + "Date: " + S4.E + "Jan-05-17   13:52:16\n" + S4.E + "\t\t\t\t\t\t\n", null, new[] { "LAB56|Na|135.84", "LAB56|K|4.96", "LAB56|Ca|3.89" } };
+    }
+
+    [Theory]
+    [MemberData(nameof(MapJobs))]
+    public void StoresThroughMappingWindow(string machineClass, string message, string sampleId, string[] rows)
+    {
+        S4.Job(machineClass, message, rows, null, true, sampleId);
+    }
+
+    [Fact]
+    public void KX21_CutsFieldsByParamFile()
+    {
+        using (var run = new ProgramRun("DataServer.KX21", "DataServer_KX21"))
+        {
+            File.WriteAllText(Path.Combine(run.Dir, "MachineParam.txt"), Kx21Params);
+            run.Send("\u0002D1U0000000120490075" + "0452*135\u0003");
+            Assert.Contains("\u0006", run.WaitReply("\u0006"));
+            run.SaveMapBarcode("LAB49");
+            Assert.Equal(S4.Rows("DataServer.KX21", "LAB49|WBC|7.5", "LAB49|RBC|4.52", "LAB49|HGB|13.5"), run.Observations(3).ToArray());
+        }
+    }
+}
