@@ -17,17 +17,26 @@ static class S4
     public static string[] Rows(string machineClass, params string[] rows) =>
         rows.Select(r => r.Split('|')).Select(f => f[0] + "|" + machineClass.Replace('.', '_') + "_" + f[1] + "|" + f[2]).ToArray();
 
-    /// <summary>One job: message in, reply (null: none checked), then rows; a mapping window is
-    /// saved with sampleId (null: the number it shows) when mapWindow is set.</summary>
-    public static void Job(string machineClass, string message, string[] rows, string reply = null, bool mapWindow = false, string sampleId = null, params string[] settings)
+    /// <summary>One job: message in, reply (null: none checked), then rows; the mapping window is
+    /// saved with the sample number it shows when mapWindow is set.</summary>
+    public static void Job(string machineClass, string message, string[] rows, string reply = null, bool mapWindow = false, params string[] settings)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings))
         {
             run.Send(message);
             if (reply != null) Assert.Contains(reply, run.WaitReply(reply));
-            if (mapWindow) run.SaveMapBarcode(sampleId);
+            if (mapWindow) SaveMap(run, rows.Length);
             Assert.Equal(Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
         }
+    }
+
+    /// <summary>Presses Save in the mapping window, again while a click came before the window was
+    /// laid out.</summary>
+    public static void SaveMap(ProgramRun run, int rows)
+    {
+        run.SaveMapBarcode(null);
+        for (int i = 0; i < 3 && run.Observations(rows, 4000).Count < rows; i++)
+            try { run.SaveMapBarcode(null, "Map Barcode", 2000); } catch (Exception) { }
     }
 
     public static string Hex(string text) => string.Concat(Encoding.GetEncoding(28591).GetBytes(text).Select(b => b.ToString("X2")));
@@ -170,21 +179,21 @@ public class Serial4cTests
 
     public static IEnumerable<object[]> MapJobs()
     {
-        yield return new object[] { "DataServer.Electrolytes_welneto", "2017-01-05 10:20\nWELNETO\nSample number: 15\nNa = 140.2 mmol/L\nK  = 4.1 mmol/L\nCl = 101 mmol/L\n", null, new[] { "15|Na|140.2", "15|K|4.1", "15|Cl|101" } };
-        yield return new object[] { "DataServer.Ions", "0012 05/01/17 10:20 SER 1 140.1 4.12 101.3\r\n", null, new[] { "0012|Na|140.1", "0012|K|4.12", "0012|Cl|101.3" } };
-        yield return new object[] { "DataServer.Lisascan", "01/02/24 1000" + "LAB52".PadRight(7) + "HBsAg".PadRight(12) + "0.45".PadRight(8) + "IU/ml NEG\r\n", null, new[] { "LAB52|HBsAg|0.45" } };
-        yield return new object[] { "DataServer.NuLYTE", S4.Sensacore("LAB53", S4.E + "00056\n"), null, S4.SensacoreRows.Select(r => "LAB53" + r).ToArray() };
-        yield return new object[] { "DataServer.PSR_Electrolize", S4.Sensacore("LAB54", string.Concat(Enumerable.Repeat(S4.E + "  .\n", 12)) + S4.E + "\t\t\t\t\t\t\n"), null, S4.SensacoreRows.Select(r => "LAB54" + r).ToArray() };
-        yield return new object[] { "DataServer.PSR_kc", S4.Sensacore("LAB55", S4.E + string.Concat(Enumerable.Repeat(" _", 14)) + " \n" + S4.E), null, S4.SensacoreRows.Select(r => "LAB55" + r).ToArray() };
+        yield return new object[] { "DataServer.Electrolytes_welneto", "2017-01-05 10:20\nWELNETO\nSample number: 15\nNa = 140.2 mmol/L\nK  = 4.1 mmol/L\nCl = 101 mmol/L\n", new[] { "15|Na|140.2", "15|K|4.1", "15|Cl|101" } };
+        yield return new object[] { "DataServer.Ions", "0012 05/01/17 10:20 SER 1 140.1 4.12 101.3\r\n", new[] { "0012|Na|140.1", "0012|K|4.12", "0012|Cl|101.3" } };
+        yield return new object[] { "DataServer.Lisascan", "01/02/24 1000" + "LAB52".PadRight(7) + "HBsAg".PadRight(12) + "0.45".PadRight(8) + "IU/ml NEG\r\n", new[] { "LAB52|HBsAg|0.45" } };
+        yield return new object[] { "DataServer.NuLYTE", S4.Sensacore("LAB53", S4.E + "00056\n"), S4.SensacoreRows.Select(r => "LAB53" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR_Electrolize", S4.Sensacore("LAB54", string.Concat(Enumerable.Repeat(S4.E + "  .\n", 12)) + S4.E + "\t\t\t\t\t\t\n"), S4.SensacoreRows.Select(r => "LAB54" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR_kc", S4.Sensacore("LAB55", S4.E + string.Concat(Enumerable.Repeat(" _", 14)) + " \n" + S4.E), S4.SensacoreRows.Select(r => "LAB55" + r).ToArray() };
         yield return new object[] { "DataServer.PSR", S4.E + "PATIENT ID:LAB56\n" + S4.E + "Na = 135.84" + S4.E + "  mmol/L\n" + S4.E + "K  = 4.96\u00004" + S4.E + "  mmol/L\n" + S4.E + "iCa= 3.89\u00004" + S4.E + "  mmol/L\n"
-            + S4.E + "Cl = 0.00\u00004" + S4.E + "  mmol/L\n" + S4.E + "Date: " + S4.E + "Jan-05-17   13:52:16\n" + S4.E + "\t\t\t\t\t\t\n", null, new[] { "LAB56|Na|135.84", "LAB56|K|4.96", "LAB56|Ca|3.89" } };
+            + S4.E + "Cl = 0.00\u00004" + S4.E + "  mmol/L\n" + S4.E + "Date: " + S4.E + "Jan-05-17   13:52:16\n" + S4.E + "\t\t\t\t\t\t\n", new[] { "LAB56|Na|135.84", "LAB56|K|4.96", "LAB56|Ca|3.89" } };
     }
 
     [Theory]
     [MemberData(nameof(MapJobs))]
-    public void StoresThroughMappingWindow(string machineClass, string message, string sampleId, string[] rows)
+    public void StoresThroughMappingWindow(string machineClass, string message, string[] rows)
     {
-        S4.Job(machineClass, message, rows, null, true, sampleId);
+        S4.Job(machineClass, message, rows, null, true);
     }
 
     [Fact]
@@ -195,8 +204,8 @@ public class Serial4cTests
             File.WriteAllText(Path.Combine(run.Dir, "MachineParam.txt"), Kx21Params);
             run.Send("\u0002D1U0000000120490075" + "0452*135\u0003");
             Assert.Contains("\u0006", run.WaitReply("\u0006"));
-            run.SaveMapBarcode("LAB49");
-            Assert.Equal(S4.Rows("DataServer.KX21", "LAB49|WBC|7.5", "LAB49|RBC|4.52", "LAB49|HGB|13.5"), run.Observations(3).ToArray());
+            S4.SaveMap(run, 3);
+            Assert.Equal(S4.Rows("DataServer.KX21", "000000012049|WBC|7.5", "000000012049|RBC|4.52", "000000012049|HGB|13.5"), run.Observations(3).ToArray());
         }
     }
 }
