@@ -39,6 +39,29 @@ static class S4
             try { run.SaveMapBarcode(null, "Map Barcode", 2000); } catch (Exception) { }
     }
 
+    /// <summary>An ASTM frame: STX, frame number, text, ETX, checksum, CR LF.</summary>
+    public static string Astm(int fn, string text)
+    {
+        string body = fn + text + "\u0003";
+        return "\u0002" + body + (Encoding.ASCII.GetBytes(body).Sum(b => b) & 0xFF).ToString("X2") + "\r\n";
+    }
+
+    /// <summary>Sends and waits for one more ACK.</summary>
+    public static void SendAcked(ProgramRun run, string text)
+    {
+        int acks = run.Replies.Count(c => c == '\u0006');
+        run.Send(text);
+        Assert.True(ProgramRun.Until(() => run.Replies.Count(c => c == '\u0006') > acks, 10000), "no ACK for " + text);
+    }
+
+    /// <summary>One ASTM session: ENQ, each frame, EOT, every one answered with ACK.</summary>
+    public static void Session(ProgramRun run, params string[] frames)
+    {
+        SendAcked(run, "\u0005");
+        foreach (string f in frames) SendAcked(run, f);
+        SendAcked(run, "\u0004");
+    }
+
     public static string Hex(string text) => string.Concat(Encoding.GetEncoding(28591).GetBytes(text).Select(b => b.ToString("X2")));
 
     // Haematology printout in CR lines, cut in blocks "0n" text cs ETX (STX before every block but
@@ -206,6 +229,139 @@ public class Serial4cTests
             Assert.Contains("\u0006", run.WaitReply("\u0006"));
             S4.SaveMap(run, 3);
             Assert.Equal(S4.Rows("DataServer.KX21", "000000012049|WBC|7.5", "000000012049|RBC|4.52", "000000012049|HGB|13.5"), run.Observations(3).ToArray());
+        }
+    }
+}
+
+public class Serial4dTests
+{
+    public static IEnumerable<object[]> Jobs()
+    {
+        yield return new object[] { "DataServer.PrimeHbA1c9120", "\u0002R,0001,05/01/2017,10:20,1,2,3,4,5,6,ILAB57,06.5,48\u0003", new[] { "LAB57|HBA1C|6.5" }, "\u0006" };
+        yield return new object[] { "DataServer.ProDocreader2", "\u0002 ProDoc Reader\n 05-01-2017 10:20\n No. 0012\nPatient: LAB58\n ----------------\n Operator: 1\n ----------------\n"
+            + string.Concat(new[] { " GLU norm", " PRO neg", " BIL pos", " CRE 4.4umol/L" }.Select(l => l.PadRight(16) + "\n")) + "\n\n\u0003", new[] { "LAB58|GLU|Normal", "LAB58|PRO|Negative", "LAB58|BIL|Positive", "LAB58|CRE|4.4" }, null };
+        yield return new object[] { "DataServer.ProDocreader2new", "\u0002" + string.Concat(new[] { " ProDoc Reader", " 05-01-2017 10:20", " No. 0012", "Patient: LAB59", " ----", " Operator: 1", " ----" }.Select(l => l.PadRight(100) + "\n"))
+            + " GLU norm\n PRO neg\n ERY 2+  (50 Ery/ul)\n CRE 4.4 mmol/L\n\n\n\n\n\n\n", new[] { "LAB59|GLU|Normal", "LAB59|PRO|Negative", "LAB59|ERY|50 / 2+", "LAB59|CRE|4.4" }, null };
+        yield return new object[] { "DataServer.Prolight", "\u0002" + new string('0', 35) + "LAB60".PadRight(10) + new string(' ', 22) + "001234+000560+M00789+\u0003", new[] { "LAB60|1|12.34", "LAB60|2|5.6", "LAB60|3|7.89" }, null };
+        yield return new object[] { "DataServer.TreanningMachineApplication", "\u0005\u00021H|\\^&\rP|1\rO|1|LAB65||\rR|1|^^^PT|12.5|s\rR|2|^^^INR|1.10|\rL|1|N\r\u0003A5\r\n\u0004", new[] { "LAB65|PT|12.5", "LAB65|INR|1.10" }, "\u0006" };
+        yield return new object[] { "DataServer.URO120", "~DE URO120\r\nNo.0012\r\n05-01-2017 10:20\r\nID(LAB66)\r\nLEU     neg\r\nBLD     25 Ery/uL\r\nGLU     5.5mmol/L\r\nPRO     pos\r\nSG      1.015\r\nPH      6.0\r\n",
+            new[] { "LAB66|LEU|Negative", "LAB66|BLD|25", "LAB66|GLU|5.5", "LAB66|PRO|Positive", "LAB66|SG|1.015", "LAB66|PH|6.0" }, "\u0006" };
+        yield return new object[] { "DataServer.UROMeter720", "~URIT 720\r\nNo.0012\r\n05-01-2017 10:20\r\n----\r\nLEU    neg\r\nBLD    +-  10 Ery/uL\r\nBIL    -\r\nURO    norm\r\nPRO    pos\r\npH     6.5\r\nS.G    1.015\r\nKET    neg\r\nNIT    neg\r\nVC     neg\r\nCOL    Yellow\r\n(SN=12)\r\n",
+            new[] { "12|LEU|NEGATIVE", "12|BLD|TRACE", "12|BIL|NEGATIVE", "12|URO|NORMAL", "12|PRO|POSITIVE", "12|pH|6.5", "12|S.G|1.015", "12|KET|NEGATIVE", "12|NIT|NEGATIVE", "12|VC|neg", "12|COL|Yellow" }, "\u0006" };
+    }
+
+    [Theory]
+    [MemberData(nameof(Jobs))]
+    public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
+    {
+        S4.Job(machineClass, message, rows, reply);
+    }
+
+    [Fact]
+    public void URI200_StoresThroughMappingWindow()
+    {
+        S4.Job("DataServer.URI200", "\u0002 URI200\r\n 05-01-2017 10:20\r\n No.0012\r\n ID: 1\r\n LEU neg\r\n BLD 25 Ery/uL\r\n SG  1.020\r\n PH  6.5\r\n\u0003",
+            new[] { "0012|LEU|neg", "0012|BLD|25", "0012|SG|1.020", "0012|PH|6.5" }, "\u0006", true);
+    }
+}
+
+public class Serial4eTests
+{
+    /// <summary>Two ASTM sessions: each stores its own results once.</summary>
+    [Theory]
+    [InlineData("DataServer.SYS400")]
+    [InlineData("DataServer.Unicell_DXC_Batch")]
+    public void AstmSessions_StoreEachResultOnce(string machineClass)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
+        {
+            if (machineClass == "DataServer.SYS400")
+            {
+                S4.Session(run, S4.Astm(1, "H|\\^&|||SYS400\rP|1\rO|1|LAB61^1||\rR|1|^^^GLU|95|mg/dL\rR|2|^^^UREA|----|\rL|1|N\r"));
+                S4.Session(run, S4.Astm(1, "H|\\^&|||SYS400\rP|1\rO|1|LAB62^1||\rR|1|^^^ALT|31|U/L\rL|1|N\r"));
+                Assert.Equal(S4.Rows(machineClass, "LAB61|GLU|95", "LAB62|ALT|31"), run.Observations(2).ToArray());
+            }
+            else
+            {
+                S4.Session(run, S4.Astm(1, "H|\\^&|||DxC^123\r"), S4.Astm(2, "P|1\r"), S4.Astm(3, "O|1|LAB68^1||^^^GLU\r"), S4.Astm(4, "R|1|^^^GLU|95|mg/dL\r"), S4.Astm(5, "R|2|^^^05A|14|mg/dL\r"), S4.Astm(6, "L|1|N\r"));
+                S4.Session(run, S4.Astm(1, "H|\\^&|||DxC^123\r"), S4.Astm(2, "P|1\r"), S4.Astm(3, "O|1|LAB72^1||^^^ALT\r"), S4.Astm(4, "R|1|^^^ALT|31|U/L\r"), S4.Astm(5, "L|1|N\r"));
+                Assert.Equal(S4.Rows(machineClass, "LAB68|GLU|95", "LAB68|05ABUN|14", "LAB68|05A|14", "LAB72|ALT|31"), run.Observations(4).ToArray());
+            }
+        }
+    }
+
+    [Fact]
+    public void Unicell_DXC_Batch_SendsBatchOrder()
+    {
+        const string M = "DataServer_Unicell_DXC_Batch";
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", M);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,PName,Age,Gender,Machine_Param) values(@p0,'LAB73','LAB73','JOHN DOE','1980-04-20','Male','GLU')", M);
+        using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch", M, "SyncInterval=500"))
+        {
+            run.WaitReply("\u0005");
+            foreach (string frame in new[] { "\u00021H|\\^&|||DxC^123||||||||1394-97|", "\u00022P|1||'LAB73'||JOHN^^||19800420^", "^Y|M||||U\r\u0003", "\u00023O|1|LAB73||^^^GLU|R|", "\u00024L|1|N\r\u0003", "\u0004" })
+            {
+                run.Send("\u0006");
+                Assert.Contains(frame, run.WaitReply(frame));
+            }
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", M).Rows[0][0].ToString() == "1", 10000));
+        }
+    }
+}
+
+public class Serial4fTests
+{
+    static string Tosh(string labNo) => "\u0002R " + "0001" + labNo.PadRight(10) + new string(' ', 32) + "01 123.41A02  45.61A03 5.2EXP1\u0017\u0003";
+
+    [Theory]
+    [InlineData("DataServer.Toshiba_daldadex_bi", null)]
+    [InlineData("DataServer.Toshiba_pop", "\u0006")]
+    public void Toshiba_StoresResultFrame(string machineClass, string reply)
+    {
+        S4.Job(machineClass, Tosh("LAB63"), new[] { "LAB63|01|123.4", "LAB63|02|45.6", "LAB63|03|5.2" }, reply);
+    }
+
+    [Fact]
+    public void Toshiba_daldadex_bi_AnswersQuery_ResendsOnNak()
+    {
+        using (var run = new ProgramRun("DataServer.Toshiba_daldadex_bi", "TOSHQ"))
+        {
+            string order = "O 0001" + "LAB64".PadRight(20) + "  1   21";
+            run.Send("\u0002Q 0001" + "LAB64".PadRight(20) + "\u0003");
+            Assert.Equal("\u0002" + order + "\u0017\u0017\u0003", run.WaitReply("\u0003"));
+            run.Send("\u0015");
+            Assert.EndsWith("\u0002" + order + "\u0003", run.WaitReply("\u0003\u0002" + order + "\u0003"));
+            run.Send("\u0006");
+            Assert.EndsWith("\u0002SE\u0003", run.WaitReply("SE"));
+        }
+    }
+
+    [Fact]
+    public void ToshibaBid_StoresResultFrame()
+    {
+        string blocks = "005" + "95.0".PadLeft(6) + "  " + "012" + "140.1".PadLeft(6) + "  ";
+        S4.Job("DataServer.ToshibaBid", "\u0002D 0001" + "LAB70".PadRight(10) + new string(' ', 29) + blocks + "\u0003", new[] { "LAB70|005|95.0", "LAB70|012|140.1" });
+    }
+
+    [Fact]
+    public void ToshibaBid_AnswersOrderQuery()
+    {
+        const string M = "DataServer_ToshibaBid";
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID='TBID'");
+        ProgramRun.Exec("delete from mac_machineparam where MACHINEID='TBID'");
+        ProgramRun.Exec("delete from mac_param_master where LabObservation_ID='TBID-LO1'");
+        ProgramRun.Exec("delete from mac_data where LabNo='LAB71'");
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values('TBID',@p0)", M);
+        ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values('TBID_GLU','TBID','5')");
+        ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values('TBID-LO1','TBID_GLU')");
+        ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID) values('LAB71','TBID-LO1','JOHN','P71')");
+        using (var run = new ProgramRun("DataServer.ToshibaBid", M))
+        {
+            run.Send("\u0002R  0001" + "LAB71".PadRight(20) + "\u0003");
+            string order = "S  0001" + "LAB71".PadLeft(20) + "    EM00000" + "JOHN".PadLeft(20) + "P71".PadLeft(20) + new string(' ', 20) + "005";
+            Assert.Equal("\u0002" + order + "\u0003", run.WaitReply("\u0003"));
+            run.Send("\u0006");
+            Assert.EndsWith("\u0002SE\u0003", run.WaitReply("SE"));
         }
     }
 }

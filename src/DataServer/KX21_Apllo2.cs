@@ -78,9 +78,6 @@ namespace DataServer
             s.Append("00 31 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 20 20 20 20 20 20 20 20 01 20 43 31 30 20 00 00 00 00 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 ");
             s.Append("20 20 00 00 55 00 00 7D 03 ");
 
-            // Data is replaced by the fixed frame built above, so the argument does not affect
-            // parsing.
-            Data = s.ToString();
             try
             {
                 Data = Data.Replace("02", "").Replace("03", "").Trim();

@@ -143,6 +143,7 @@ namespace DataServer
                 dl.GeneralLog(MsgData);
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
                 Insert(MsgData);
+                MsgData = "";
             }
 
         }

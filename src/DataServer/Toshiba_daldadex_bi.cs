@@ -51,18 +51,16 @@ namespace DataServer
 
                 if (!msg.StartsWith("02"))
                     msg = "";
-                // While an order is waiting for a reply, 15 resends sendMsg and 06 ends the
+                // While an order is waiting for a reply, 15 resends sendMsg1 and 06 ends the
                 // transfer with "SE".
                 if (isTransfer)
                 {
                     if (p == "15")
                     {
                         msg = "";
-                        // sendOrder only fills sendMsg1, so sendMsg stays empty here and a 15
-                        // sends nothing.
-                        if (sendMsg != "")
+                        if (sendMsg1 != "")
                         {
-                            byte[] bytESend = Util.HexStringToByteArray("02 " + Util.ConvertToHex(sendMsg) + " 03");
+                            byte[] bytESend = Util.HexStringToByteArray("02 " + Util.ConvertToHex(sendMsg1) + " 03");
                             port.Write(bytESend, 0, bytESend.Length);
                             return;
                         }

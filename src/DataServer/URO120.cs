@@ -88,9 +88,7 @@ namespace DataServer
                     new DataLog() { strPrefix = "ITD" }.GeneralLog(i + "=>" + lines[i].ToString());
                 }
                 string Value_String = "";
-                // This loop has no upper bound. It only ends when lines[j] or Value[j] runs past
-                // the end and throws, and the catch below swallows that.
-                for (int j = 1; j >= 0; j++)
+                for (int j = 1; j < lines.Length - 1; j++)
                 {
                     if (lines[j].Contains("ID"))
                     {
@@ -150,6 +148,8 @@ namespace DataServer
                     }
 
                 }
+                if (objMac.dtRecord.Rows.Count > 0)
+                    objMac.Insert();
             }
             catch (Exception ex)
             {

@@ -93,9 +93,7 @@ namespace DataServer
                     dl.GeneralLog(j + " => " + lines[j].ToString());
                    
                 }
-                // There is no upper bound, so the loop runs until an index throws. The catch logs
-                // that as an error even after a successful parse.
-                for (int j = 1; j >= 0; j++)
+                for (int j = 1; j < lines.Length - 1; j++)
                 {
                      // lines[15] is read on every pass, so a report with fewer than 16 lines fails
                      // before any result is stored.
@@ -154,8 +152,7 @@ namespace DataServer
 
                         objMac.Reading = Value_String.Trim();
 
-                        // Records are only added once a sample number is known. Nothing in this
-                        // class calls Insert on objMac, so rows stay in its table.
+                        // Records are only added once a sample number is known.
                         if (LabNo != "")
                         {
                             if (objMac.Reading != "")
@@ -165,6 +162,8 @@ namespace DataServer
 
                     }
                 }
+                if (objMac.dtRecord.Rows.Count > 0)
+                    objMac.Insert();
             }
             catch (Exception ex)
             {

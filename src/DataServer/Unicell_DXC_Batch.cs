@@ -186,6 +186,7 @@ namespace DataServer
             {
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
                 Insert(MsgData);
+                MsgData = "";
             }
         }
 
