@@ -241,7 +241,7 @@ public class Serial4dTests
         yield return new object[] { "DataServer.ProDocreader2", "\u0002 ProDoc Reader\n 05-01-2017 10:20\n No. 0012\nPatient: LAB58\n ----------------\n Operator: 1\n ----------------\n"
             + string.Concat(new[] { " GLU norm", " PRO neg", " BIL pos", " CRE 4.4umol/L" }.Select(l => l.PadRight(16) + "\n")) + "\n\n\u0003", new[] { "LAB58|GLU|Normal", "LAB58|PRO|Negative", "LAB58|BIL|Positive", "LAB58|CRE|4.4" }, null };
         yield return new object[] { "DataServer.ProDocreader2new", "\u0002" + string.Concat(new[] { " ProDoc Reader", " 05-01-2017 10:20", " No. 0012", "Patient: LAB59", " ----", " Operator: 1", " ----" }.Select(l => l.PadRight(100) + "\n"))
-            + " GLU norm\n PRO neg\n ERY 2+  (50 Ery/ul)\n CRE 4.4 mmol/L\n\n\n\n\n\n\n", new[] { "LAB59|GLU|Normal", "LAB59|PRO|Negative", "LAB59|ERY|50 / 2+", "LAB59|CRE|4.4" }, null };
+            + " GLU norm\n PRO neg\n ERY 2+  (50 Ery/ul)\n CRE 4.4 mmol/L\n\n\n\n\n\n", new[] { "LAB59|GLU|Normal", "LAB59|PRO|Negative", "LAB59|ERY|50 / 2+", "LAB59|CRE|4.4" }, null };
         yield return new object[] { "DataServer.Prolight", "\u0002" + new string('0', 35) + "LAB60".PadRight(10) + new string(' ', 22) + "001234+000560+M00789+\u0003", new[] { "LAB60|1|12.34", "LAB60|2|5.6", "LAB60|3|7.89" }, null };
         yield return new object[] { "DataServer.TreanningMachineApplication", "\u0005\u00021H|\\^&\rP|1\rO|1|LAB65||\rR|1|^^^PT|12.5|s\rR|2|^^^INR|1.10|\rL|1|N\r\u0003A5\r\n\u0004", new[] { "LAB65|PT|12.5", "LAB65|INR|1.10" }, "\u0006" };
         yield return new object[] { "DataServer.URO120", "~DE URO120\r\nNo.0012\r\n05-01-2017 10:20\r\nID(LAB66)\r\nLEU     neg\r\nBLD     25 Ery/uL\r\nGLU     5.5mmol/L\r\nPRO     pos\r\nSG      1.015\r\nPH      6.0\r\n",
@@ -299,11 +299,12 @@ public class Serial4eTests
         using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch", M, "SyncInterval=500"))
         {
             run.WaitReply("\u0005");
-            foreach (string frame in new[] { "\u00021H|\\^&|||DxC^123||||||||1394-97|", "\u00022P|1||'LAB73'||JOHN^^||19800420^", "^Y|M||||U\r\u0003", "\u00023O|1|LAB73||^^^GLU|R|", "\u00024L|1|N\r\u0003", "\u0004" })
+            foreach (string frame in new[] { "\u00021H|\\^&|||DxC^123||||||||1394-97|", "\u00022P|1||'LAB73'||JOHN^^||19800420^", "\u00023O|1|LAB73||^^^GLU|R|", "\u00024L|1|N\r\u0003", "\u0004" })
             {
                 run.Send("\u0006");
                 Assert.Contains(frame, run.WaitReply(frame));
             }
+            Assert.Contains("^Y|M||||U\r\u0003", run.Replies);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", M).Rows[0][0].ToString() == "1", 10000));
         }
     }
