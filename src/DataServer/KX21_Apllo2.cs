@@ -17,8 +17,7 @@ namespace DataServer
         string LabNo;
 
         /// <summary>
-        /// Insert is called once before the port opens, running the parse on the frame built inside
-        /// Insert.
+        /// Insert is called once before the port opens, with an empty frame.
         /// </summary>
         public void load()
         {
