@@ -19,9 +19,9 @@ static class S4
 
     /// <summary>One job: message in, reply (null: none checked), then rows; the mapping window is
     /// saved with the sample number it shows when mapWindow is set.</summary>
-    public static void Job(string machineClass, string message, string[] rows, string reply = null, bool mapWindow = false, params string[] settings)
+    public static void Job(string machineClass, string message, string[] rows, string reply = null, bool mapWindow = false)
     {
-        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings))
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
             run.Send(message);
             if (reply != null) Assert.Contains(reply, run.WaitReply(reply));
