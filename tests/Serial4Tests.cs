@@ -345,7 +345,7 @@ public class Serial4fTests
     }
 
     [Fact]
-    public void ToshibaBid_AnswersOrderQuery()
+    public void ToshibaBid_AnswersOrderQuery_ResendsOnNak()
     {
         const string M = "DataServer_ToshibaBid";
         ProgramRun.Exec("delete from mac_machinemaster where MACHINEID='TBID'");
@@ -361,6 +361,8 @@ public class Serial4fTests
             run.Send("\u0002R  0001" + "LAB71".PadRight(20) + "\u0003");
             string order = "S  0001" + "LAB71".PadLeft(20) + "    EM00000" + "JOHN".PadLeft(20) + "P71".PadLeft(20) + new string(' ', 20) + "005";
             Assert.Equal("\u0002" + order + "\u0003", run.WaitReply("\u0003"));
+            run.Send("\u0015");
+            Assert.Equal("\u0002" + order + "\u0003\u0002" + order + "\u0003", run.WaitReply("\u0003\u0002" + order + "\u0003"));
             run.Send("\u0006");
             Assert.EndsWith("\u0002SE\u0003", run.WaitReply("SE"));
         }
