@@ -67,7 +67,7 @@ using System.Timers;
                     }
                     if (objMac.dtRecord.Rows.Count > 0)
                         objMac.Insert();
-                    string newFile = Util.getApp("Data_Path_BK") + @"\" + objFI.Name;
+                    string newFile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     // An older backup with the same name is replaced so File.Move does not throw.
                     if (File.Exists(newFile))
                         File.Delete(newFile);
@@ -80,7 +80,7 @@ using System.Timers;
                     // A failed file is still moved to the backup folder so it is not retried on
                     // every tick; its rows are not stored.
                     if (File.Exists(sFile))
-                        File.Move(sFile, Util.getApp("Data_Path_BK") + @"\" + objFI.Name);
+                        File.Move(sFile, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                 }
             }
         }

@@ -102,7 +102,7 @@ public class Autoview_Blood_Group_analyser
                     }
                     if (objMac.dtRecord.Rows.Count > 0)
                         objMac.Insert();
-                    string newFile = Util.getApp("Data_Path_BK") + @"\" + objFI.Name;
+                    string newFile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (File.Exists(newFile))
                         File.Delete(newFile);
                     File.Move(sFile, newFile);
@@ -114,7 +114,7 @@ public class Autoview_Blood_Group_analyser
                     // A failed file is moved to the backup folder without deleting an existing
                     // copy, so this Move throws if that name is already there.
                     if (File.Exists(sFile))
-                        File.Move(sFile, Util.getApp("Data_Path_BK") + @"\" + objFI.Name);
+                        File.Move(sFile, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                 }
             }
         }

@@ -240,7 +240,7 @@ try{
                             infomove = new FileInfo(filename1);
                             // The copy is named after the test id looked up for the barcode, so a
                             // second result for the same test overwrites it.
-                            moveImage = Util.getApp("ImageMove") + "\\" + imagecode + infomove.Extension;
+                            moveImage = Util.getApp("ImageMove") + "/" + imagecode + infomove.Extension;
                             File.Copy(filename1, moveImage, true);
                             // Reads the reaction fields at this moment, so they must be set by M
                             // records earlier in the file than the Anti-D record.
@@ -292,7 +292,7 @@ try{
                 }
                 if (objObs.dtRecord.Rows.Count > 0) objObs.Insert();
 
-                string NewFile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string NewFile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (File.Exists(NewFile)) File.Delete(NewFile);
                 File.Move(filename, NewFile);
             }
@@ -304,7 +304,7 @@ try{
 
                 // Moves the failed file out of the folder; if the backup name already exists this
                 // Move throws out of the catch.
-                if (File.Exists(filename)) File.Move(filename, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                if (File.Exists(filename)) File.Move(filename, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                 Image1 = "";
             }
 
@@ -385,7 +385,7 @@ img.Save(@"D:\CALLARO\NewApp\NameImage\" + imagecode + ".jpg");
                 
                 image = new FileInfo(filename123);
                 string[] txtt = File.ReadAllLines(filename123);
-string NewFile = Util.getApp("imageBK") + "\\" + image.Name;
+string NewFile = Util.getApp("imageBK") + "/" + image.Name;
                 if (File.Exists(NewFile)) File.Delete(NewFile);
                 File.Move(filename123, NewFile);
                 Image1 = "";

@@ -252,7 +252,7 @@ public class Autoview_Ultra_Max
 
                 // A processed file moves to the backup folder, replacing any file there with the
                 // same name.
-                string file1 = Util.getApp("Data_Path_BK") + @"\" + objFI.Name;
+                string file1 = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (File.Exists(file1))
                     File.Delete(file1);
                 File.Move(file, file1);
@@ -264,7 +264,7 @@ public class Autoview_Ultra_Max
                 dl.GeneralLog(ex.GetBaseException().ToString());
                 // On failure the file is still moved away, so it is not retried on the next poll.
                 if (File.Exists(file))
-                    File.Move(file, Util.getApp("Data_Path_BK") + @"\" + objFI.Name);
+                    File.Move(file, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
 
             }
 

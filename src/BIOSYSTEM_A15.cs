@@ -68,7 +68,7 @@ public class BIOSYSTEM_A15
                 if (ObjMac.dtRecord.Rows.Count > 0)
                     ObjMac.Insert();
 
-                string path = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string path = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 // Any backup file with the same name is replaced.
                 if (File.Exists(path))
                     File.Delete(path);
@@ -83,7 +83,7 @@ public class BIOSYSTEM_A15
                 // move does not delete an existing target first, so it throws if that name already
                 // exists.
                 if (File.Exists(file))
-                    File.Move(file, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    File.Move(file, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
 
             }
         }

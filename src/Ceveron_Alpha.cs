@@ -95,7 +95,7 @@ public class Ceveron_Alpha
                 // The file is moved only after a successful insert; in the catch it stays in
                 // Data_Path and is retried on every timer tick.
                 if (obs.dtRecord.Rows.Count > 0) { obs.Insert(); }
-                string newName = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string newName = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 // File.Move fails if the target exists, so an older backup with the same name is
                 // deleted first.
                 if (File.Exists(newName))

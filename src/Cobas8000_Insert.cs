@@ -55,7 +55,7 @@ public class Cobas8000_Insert
                 // written is left for a later pass.
                 if (System.IO.File.GetLastWriteTime(file).AddMinutes(1.1) < DateTime.Now)
                 {
-                    String DesFile = Util.getApp("Filestore") + "\\" + objFI.Name;
+                    String DesFile = Util.getApp("Filestore") + "/" + objFI.Name;
                     // An existing file of the same name in the store is replaced.
                     if (System.IO.File.Exists(DesFile)) System.IO.File.Delete(DesFile);
                     System.IO.File.Move(file, DesFile);
@@ -158,7 +158,7 @@ public class Cobas8000_Insert
 
                 // The file is moved to backup only after a successful insert; on error it stays
                 // and is retried on the next pass.
-                String desFile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                String desFile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (System.IO.File.Exists(desFile)) System.IO.File.Delete(desFile);
                 System.IO.File.Move(file, desFile);
               

@@ -68,7 +68,7 @@ using System.ComponentModel;
                         objMac.Insert();
                     }
 
-                    string strBk12 = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string strBk12 = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     // An earlier backup with the same name is deleted first, so GetNextFileName
                     // keeps the plain name.
                     if (File.Exists(strBk12))
@@ -83,7 +83,7 @@ using System.ComponentModel;
                     GlobalData.DisplayDataReading(ex.TargetSite.ToString());
 
                     // A failed file is moved as well, so it is not retried on every tick.
-                    string strBk = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string strBk = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (File.Exists(strFile)) filename = GetNextFileName(strBk);
                     File.Move(strFile, filename);
                 }

@@ -48,7 +48,7 @@ public class ECLAMPSIA
                 // instrument is still writing stays where it is.
                 if (File.GetLastWriteTime(file).AddMinutes(5.5) < DateTime.Now)
                 {
-                    var newfile = AppDomain.CurrentDomain.BaseDirectory + "mylocation\\" + objFI.Name;
+                    var newfile = AppDomain.CurrentDomain.BaseDirectory + "mylocation/" + objFI.Name;
                     // An older staged copy with the same name is replaced; File.Move throws if the
                     // target already exists.
                     if (File.Exists(newfile))
@@ -279,7 +279,7 @@ public class ECLAMPSIA
                 }
                 // Processed files go to the backup folder, with a numbered suffix so an earlier
                 // file of the same name is not overwritten.
-                var _filename = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                var _filename = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 var newname = GetNextFileName(_filename);
                 File.Move(file, newname);
             }
@@ -292,7 +292,7 @@ public class ECLAMPSIA
                 // On failure the file is still moved out of staging so it is not re-parsed every
                 // pass; this move has no suffix and throws if the name already exists in backup.
                 if (File.Exists(file))
-                    File.Move(file, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    File.Move(file, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
             }
         }
     }

@@ -94,7 +94,7 @@ public class Galileo_BloodGroup
                     objMac.dtRecord.Clear();
                 }
 
-                string destPath = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string destPath = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (File.Exists(destPath))
                     File.Delete(destPath);
                 File.Move(file, destPath);

@@ -162,7 +162,7 @@ public class HUMASTAR200_Bid
                         }
                         // An existing backup with the same name is overwritten so that File.Move
                         // does not fail.
-                        string NewPath = (Util.getApp("Data_Path_BK")) + "\\" + objFI.Name;
+                        string NewPath = (Util.getApp("Data_Path_BK")) + "/" + objFI.Name;
                         if (File.Exists(NewPath))
                             File.Delete(NewPath);
                         File.Move(Fi, NewPath);
@@ -177,7 +177,7 @@ public class HUMASTAR200_Bid
                         // Here the destination is not deleted first, so if a backup of the same
                         // name exists, File.Move throws from inside the catch block.
                         if (File.Exists(Fi))
-                            File.Move(Fi, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                            File.Move(Fi, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                     }
 
                 }

@@ -130,7 +130,7 @@ public class MINICAP_Filemove
                     objMac.Insert();
                 }
 
-                string newPath = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string newPath = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (File.Exists(newPath))
                     File.Delete(newPath);
 
@@ -143,7 +143,7 @@ public class MINICAP_Filemove
                 dl.GeneralLog(Ex.GetBaseException().ToString());
 
                 if (File.Exists(file))
-                    File.Move(file, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    File.Move(file, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
             }
         }
     }

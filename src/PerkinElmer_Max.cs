@@ -66,7 +66,7 @@ public class PerkinElmer_Max
                 if (File.GetLastWriteTime(obj).AddMinutes(5.5) < DateTime.Now)
                 {
 
-                    string destFile = Util.getApp("Filestore") + "\\" + objFI.Name;
+                    string destFile = Util.getApp("Filestore") + "/" + objFI.Name;
 
                     if (File.Exists(destFile))
                         File.Delete(destFile);
@@ -341,7 +341,7 @@ public class PerkinElmer_Max
 
 
                 }
-                string obj1 = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string obj1 = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (File.Exists(obj1))
                     File.Delete(obj1);
 

@@ -396,7 +396,7 @@ public class PerkinElmer_New
                     // A file named like the source is deleted from the archive, yet the move below
                     // uses a timestamp name. Two files moved within the same second collide, the
                     // move throws, and the source is left to be processed again.
-                    string dfile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string dfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (System.IO.File.Exists(dfile))
                         System.IO.File.Delete(dfile);
                     System.IO.File.Move(filecvs, System.IO.Path.Combine(Util.getApp("Data_Path_BK"), System.DateTime.Now.ToString("ddMMyyyyHHmmss") + ".txt"));

@@ -54,7 +54,7 @@ public class PerkinElmer_ra
                 // writing them. Newer files wait for a later timer run.
                 if (fileDate.AddMinutes(5.5) < DateTime.Now)
                 {
-                    string destinationfileName = Util.getApp("Filestore") + @"\" + objFI.Name;
+                    string destinationfileName = Util.getApp("Filestore") + "/" + objFI.Name;
 
                     if (File.Exists(destinationfileName)) File.Delete(destinationfileName);
                     // The file is stored under a timestamp name instead of its own. A name clash
@@ -619,7 +619,7 @@ public class PerkinElmer_ra
                 {
                     obj.Insert();//Inserting the Observation Objects to database
                 }
-                string destinationfileName = Util.getApp("Data_Path_BK") + @"\" + objFI.Name;
+                string destinationfileName = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
 
                 if (File.Exists(destinationfileName)) File.Delete(destinationfileName);
                 // The archived file is renamed to the current time as ddMMyyyyHHmmss. Two files

@@ -53,7 +53,7 @@ public class PerkinElmernewRA
                     objFI = new System.IO.FileInfo(filecvs);
                     if (System.IO.File.GetLastWriteTime(filecvs).AddMinutes(5.5) < System.DateTime.Now)
                     {
-                        string dfile = Util.getApp("Filestore") + "\\" + objFI.Name;
+                        string dfile = Util.getApp("Filestore") + "/" + objFI.Name;
                         if (System.IO.File.Exists(dfile))
                             System.IO.File.Delete(dfile);
                         System.IO.File.Move(filecvs, dfile);
@@ -346,7 +346,7 @@ public class PerkinElmernewRA
                         }
                     }
                   
-                    string dfile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string dfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     // Archiving never overwrites a file: an existing name gets a counter, e.g.
                     // a.txt, then a(1).txt, then a(2).txt.
                     string nextFilename = GetNextFileName(dfile); 

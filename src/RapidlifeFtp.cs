@@ -96,7 +96,7 @@ public class RapidlifeFtp
                     if (objObservation.dtRecord.Rows.Count > 0)
                         objObservation.Insert();
 
-                    string destFile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string destFile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (File.Exists(destFile))
                         File.Delete(destFile);
                     // The backup name is prefixed with the sample number, made valid as a file
@@ -112,7 +112,7 @@ public class RapidlifeFtp
                     // On failure the file is moved to the backup folder under its own name so it
                     // is not read again.
                     if (File.Exists(f))
-                        File.Move(f, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                        File.Move(f, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                 }
             }
         }

@@ -98,7 +98,7 @@ public class Responce5HResult
                         objMac.Insert();
                     }
 
-                    string destfile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string destfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (File.Exists(destfile)) File.Delete(destfile);
                     File.Move(F, destfile);
                 }
@@ -112,7 +112,7 @@ public class Responce5HResult
                 // On failure, the file is moved to the backup folder so the same error does not
                 // repeat on every pass.
                 if (File.Exists(F))
-                File.Move(F, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                File.Move(F, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
             }
         }
     }

@@ -51,7 +51,7 @@ public class Victor2D
                 // written by the instrument is left in place.
                 if (File.GetLastWriteTime(strFilePath).AddMinutes(1.1) < DateTime.Now)
                 {
-                    string strDestFilePath = Util.getApp("Filestore") + "\\" + objFI.Name;
+                    string strDestFilePath = Util.getApp("Filestore") + "/" + objFI.Name;
 
                     // An older file with the same name in the store folder is overwritten.
                     if (File.Exists(strDestFilePath)) File.Delete(strDestFilePath);
@@ -109,7 +109,7 @@ public class Victor2D
 
                 // A file is moved to the backup folder only after all its readings have been
                 // inserted, so a failed file is retried on the next tick.
-                string strBackupFilePath = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string strBackupFilePath = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
 
                 if (File.Exists(strBackupFilePath)) File.Delete(strBackupFilePath);
 

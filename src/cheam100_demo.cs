@@ -58,7 +58,7 @@ public class cheam100_demo
                     }
                 }
                 if (obs.dtRecord.Rows.Count > 0) obs.Insert();
-                string newName = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string newName = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (File.Exists(newName))
                     File.Delete(newName);
                 File.Move(file, newName);
@@ -71,7 +71,7 @@ public class cheam100_demo
                 // A failing file is still moved to the backup folder so it is not retried; this
                 // Move throws if a backup of that name already exists.
                 if (File.Exists(file))
-                    File.Move(file, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    File.Move(file, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
             }
         }
     }

@@ -61,7 +61,7 @@ public class chem_kc
                 }
                 if (obs.dtRecord.Rows.Count > 0)  {  obs.Insert(); }
 
-                string newName = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string newName = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 if (File.Exists(newName))
                     File.Delete(newName);
                 File.Move(file, newName);
@@ -74,7 +74,7 @@ public class chem_kc
                 // On error the file is still moved out of Data_Path so it is not retried; the move
                 // fails if a backup with that name exists.
                 if (File.Exists(file))
-                    File.Move(file, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    File.Move(file, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
             }
         }
     }

@@ -166,7 +166,7 @@ public class HUMASTAR200_Bi
                     objObservation.Insert();
                 }
 
-                String destinationPath1 = (Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                String destinationPath1 = (Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                 // Any file of the same name in the backup folder is replaced.
                 if (System.IO.File.Exists(destinationPath1))
                     System.IO.File.Delete(destinationPath1);
@@ -182,7 +182,7 @@ public class HUMASTAR200_Bi
                 // failure came before objFI was set, objFI belongs to the earlier file.
                 if (System.IO.File.Exists(filepath))
                 {
-                    System.IO.File.Move(filepath, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    System.IO.File.Move(filepath, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                 }
 
 

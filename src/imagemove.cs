@@ -63,7 +63,7 @@ public class imagemove
 
                 else
                 {
-                    string destinationPath = Util.getApp("data_path_bk") + "\\" + imagefinfo.Name;
+                    string destinationPath = Util.getApp("data_path_bk") + "/" + imagefinfo.Name;
                     System.IO.File.Move(imagefile, destinationPath);
                 }
 

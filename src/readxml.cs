@@ -78,7 +78,7 @@ public class readxml
                 if (objMac.dtRecord.Rows.Count > 0)
                     objMac.Insert();
 
-                string destfile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string destfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 // An existing backup with the same name is replaced, so File.Move does not fail.
                 if (File.Exists(destfile)) File.Delete(destfile);
                 File.Move(F, destfile);
@@ -92,7 +92,7 @@ public class readxml
                 // A file that failed is still moved out of Data_Path, so it is not picked up
                 // again.
                 if (File.Exists(F))
-                    File.Move(F, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    File.Move(F, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
             }
         }
     }   

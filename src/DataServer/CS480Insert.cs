@@ -59,9 +59,7 @@ namespace DataServer
                     string[] lines = System.IO.File.ReadAllLines(s);
                     Mac_Observation objmac = new Mac_Observation();
                         string strdata = "";
-                        // The last line of the file is skipped, so a reading on the final line is
-                        // never imported.
-                        for (int i = 0; i < lines.Length - 1; i++)
+                        for (int i = 0; i < lines.Length; i++)
                         {
                            
                             // NUL characters are stripped and lines are rejoined with CR so that
@@ -100,7 +98,7 @@ namespace DataServer
                         objmac.Insert();
                         objmac.dtRecord.Clear();
                         }                        
-                        String strpath = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                        String strpath = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
 
                         // A backup file with the same name is replaced, so re-importing a file of
                         // the same name overwrites its earlier copy.

@@ -56,7 +56,7 @@ namespace DataServer
                     if (File.GetLastWriteTime(FilePath).AddMinutes(5.5) < DateTime.Now)
                     {
                         string destinationFilePath =
-                                    AppDomain.CurrentDomain.BaseDirectory + "mylocation\\" + objFI.Name;
+                                    AppDomain.CurrentDomain.BaseDirectory + "mylocation/" + objFI.Name;
                         // Any earlier staged copy with the same name is replaced by the newer
                         // file.
                         if (File.Exists(destinationFilePath))
@@ -118,7 +118,7 @@ namespace DataServer
                         objObs.Insert();
                         objObs.dtRecord.Clear();
                     }
-                    string DestFile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string DestFile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     string DestFileWithRename = GetNextFileName(DestFile);
                     // GetNextFileName adds a counter so an existing backup is never overwritten.
                     File.Move(FilePath, DestFileWithRename);
@@ -130,7 +130,7 @@ namespace DataServer
                     // A file that fails to parse is still moved to backup, so it is not retried on
                     // the next pass.
                     if (File.Exists(FilePath))
-                        File.Move(FilePath, GetNextFileName(Util.getApp("Data_Path_BK") + "\\" + objFI.Name));
+                        File.Move(FilePath, GetNextFileName(Util.getApp("Data_Path_BK") + "/" + objFI.Name));
                 }
             }
         }

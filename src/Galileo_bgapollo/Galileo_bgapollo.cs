@@ -111,7 +111,7 @@ namespace Galileo_bgapollo
                         obj.Insert();
                     }
                     
-                    String destinationPath = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    String destinationPath = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (File.Exists(destinationPath))
                     {
                         File.Delete(destinationPath);
