@@ -41,6 +41,7 @@ public class HUMASTAR200_Bid
         }
         void bwWork_DoWork(object sender, DoWorkEventArgs e)
         {
+            ProcessData();
             MYDATA();
         }
         public void MYDATA()

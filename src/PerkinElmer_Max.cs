@@ -46,6 +46,7 @@ public class PerkinElmer_Max
     }
     private void bwWork_DoWork(object sender, DoWorkEventArgs e)
     {
+        filemove();
         ProcessData();
     }
     #region "ProcessData"

@@ -35,6 +35,7 @@ public class PerkinElmernewRA
 
         private void bwWork_DoWork(object sender, DoWorkEventArgs e)
         {
+            filemove();
             ProcessData();
         }
        

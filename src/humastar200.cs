@@ -87,7 +87,7 @@ public class HUMASTAR200
 
                 // The file name is appended straight to PathLocation, so the setting must end with
                 // a path separator.
-                System.IO.StreamReader sr1 = File.OpenText(PathLocation + fileInfo1[pos]);
+                System.IO.StreamReader sr1 = File.OpenText(PathLocation + fileInfo1[pos].Name);
 
                 string result1 = sr1.ReadToEnd();
                 sr1.Close();
@@ -142,8 +142,8 @@ public class HUMASTAR200
                         // The file is copied over any existing one and then deleted, so it moves
                         // only after the save succeeds; a failed file stays in place and is
                         // retried on the next poll.
-                        File.Copy(PathLocation + fileInfo1[pos], MoveLocation + fileInfo1[pos], true);
-                        File.Delete(PathLocation + fileInfo1[pos]);
+                        File.Copy(PathLocation + fileInfo1[pos].Name, MoveLocation + fileInfo1[pos].Name, true);
+                        File.Delete(PathLocation + fileInfo1[pos].Name);
                     }
                     catch (Exception E)
                     {

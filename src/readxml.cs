@@ -28,7 +28,6 @@ public class readxml
         time.Enabled = true;
         time.Start();
 
-        // Files are processed once, here, at load time. The timer only restarts the worker.
         ProcessData();
 
         bwWork.DoWork += new DoWorkEventHandler(bwWork_DoWork);
@@ -37,13 +36,14 @@ public class readxml
 
     void bwWork_DoWork(object sender, DoWorkEventArgs e)
     {        
+        ProcessData();
     }
 
     private void ProcessData()
     {
 
         DataSet ds = new DataSet();
-        ds.ReadXml(@"D:\Live_Machine (2)\win_Machine\bin\x86\Debug\1\FilmArray_181121_094518_0.xml");
+        ds.ReadXml(Util.getApp("XmlFile"));
 
         DataTable dt1 = ds.Tables[9];
 
