@@ -229,9 +229,10 @@ public class Autoview_Ultra
 
                         }
 
-                        // The name is searched only when it has no directory part, so a path in
-                        // the record cannot reach outside Image_Path.
-                        String[] files1 = Image1 == Path.GetFileName(Image1)
+                        // The name is searched only once an Anti-D record gave one, and only when it
+                        // has no directory part, so a path in the record cannot reach outside
+                        // Image_Path.
+                        String[] files1 = Image1 != "" && Image1 == Path.GetFileName(Image1)
                             ? Directory.GetFiles(Util.getApp("Image_Path"), Image1)
                             : new string[0];
                         foreach (string filename1 in files1)
@@ -343,11 +344,11 @@ try{
 
         myEncoderParameters.Param[0] = myEncoderParameter;
 
-        bmpImage.Save(@"D:\CALLARO\NewApp\ImageBKP\" +imagecode+".jpg", imageCodecInfo,myEncoderParameters);
+        bmpImage.Save(Util.getApp("ImageBKP") + "/" +imagecode+".jpg", imageCodecInfo,myEncoderParameters);
 // The source must be at least 1700x800; Bitmap.Clone throws when the rectangle lies outside the
 // image.
-Crop(Image.FromFile(@"D:\CALLARO\NewApp\ImageBKP\" +imagecode+".jpg"),new System.Drawing.Rectangle(0,0,1700,800)).Save(@"D:\CALLARO\NewApp\ImageBKP\" + imagecode + ".jpg",imageCodecInfo, myEncoderParameters);
-string inputImage=@"D:\CALLARO\NewApp\ImageBKP\" +imagecode+".jpg";
+Crop(Image.FromFile(Util.getApp("ImageBKP") + "/" +imagecode+".jpg"),new System.Drawing.Rectangle(0,0,1700,800)).Save(Util.getApp("ImageBKP") + "/" + imagecode + ".jpg",imageCodecInfo, myEncoderParameters);
+string inputImage=Util.getApp("ImageBKP") + "/" +imagecode+".jpg";
 
     //create bitmap of image
     Bitmap img = (Bitmap)System.Drawing.Image.FromFile(inputImage);
@@ -368,7 +369,7 @@ graphicsImage.DrawString("Anti-D ("+AntiD+")", new Font("Arial", 30, FontStyle.B
 graphicsImage.DrawString("Ctrl ("+Ctrl+")", new Font("Arial", 30, FontStyle.Bold), SystemBrushes.WindowText, new Point(950, 750));
 graphicsImage.DrawString("A1-Cells ("+A1Cells+")", new Font("Arial", 30, FontStyle.Bold), SystemBrushes.WindowText, new Point(1250, 750));
 graphicsImage.DrawString("B-Cells ("+BCells+")", new Font("Arial", 30, FontStyle.Bold), SystemBrushes.WindowText, new Point(1550, 750));
-img.Save(@"D:\CALLARO\NewApp\NameImage\" + imagecode + ".jpg");
+img.Save(Util.getApp("NameImage") + "/" + imagecode + ".jpg");
     
    
 

@@ -15,7 +15,7 @@ public sealed class FolderRun : IDisposable
 
     public FolderRun(string machineClass, string[] settings, Action<FolderRun> beforeStart = null, string machine = null)
     {
-        foreach (string d in new[] { "Data", "DataBK", "In", "Orders", "Error", "Images" })
+        foreach (string d in new[] { "Data", "DataBK", "In", "Orders", "Images", "Move" })
             Directory.CreateDirectory(Path.Combine(F, d));
         beforeStart?.Invoke(this);
         Run = new ProgramRun(machineClass, machine ?? machineClass.Replace('.', '_'), new[] { "SyncInterval=1000", "Data_Path={f}/Data", "Data_Path_BK={f}/DataBK", "data_path_bk={f}/DataBK" }
@@ -166,14 +166,23 @@ public class FolderTests4
         }
     }
 
+    /// <summary>The reading of a booked barcode, and its Anti-D image labelled and filed by test id.</summary>
     [Fact]
-    public void Autoview_Ultra_StoresResultOfABookedBarcode()
+    public void Autoview_Ultra_StoresResultAndLabelsItsImage()
     {
         Seed("Autoview_Ultra", true);
         ProgramRun.Exec("update mac_batch_list set IsSent=1 where Machine_ID='Autoview_Ultra'");
         ProgramRun.Exec("delete from mac_data where BarcodeNo='AU1'");
         ProgramRun.Exec("insert into mac_data(LabNo,BarcodeNo,LabObservation_ID,Test_ID) values('AU1','AU1','LO-Autoview_Ultra','T55')");
-        FolderRun.Job("Autoview_Ultra", "r.UPL", "H|\\^&\nO|1|AU1||GROUPING\nR|1|ABO|A|\nR|2|ABO|POS|\nL|1\n", new[] { "AU1|Autoview_Ultra_ABO|A Positive" }, "DataBK/r.UPL");
+        var bitmap = Type.GetType("System.Drawing.Bitmap, System.Drawing, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
+        using (var f = new FolderRun("Autoview_Ultra", new[] { "Image_Path={f}/Images", "checkpath={f}/Images", "ImageMove={f}/Move", "ImageBKP={f}/Move", "NameImage={f}/Orders", "imageBK={f}/In" }))
+        {
+            using (var bmp = (IDisposable)Activator.CreateInstance(bitmap, 1700, 800))
+                bitmap.GetMethod("Save", new[] { typeof(string) }).Invoke(bmp, new object[] { Path.Combine(f.F, "Images/img.jpg") });
+            f.Drop("Data/r.UPL", "H|\\^&\nO|1|AU1||GROUPING\nM|1|Anti-A|x|x|35^\nM|1|Anti-D|^^^^^img.jpg|x|40^\nR|1|ABO|A|\nR|2|ABO|POS|\nL|1\n");
+            Assert.Equal(new[] { "AU1|Autoview_Ultra_ABO|A Positive" }, f.Run.Observations(1).ToArray());
+            Assert.True(f.Ends("DataBK/r.UPL") && f.Ends("Orders/T55.jpg") && f.Ends("In/img.jpg"), f.Run.Window);
+        }
     }
 
     [Fact]
