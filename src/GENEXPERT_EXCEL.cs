@@ -80,6 +80,7 @@ using System.IO;
                                 if (resultData.StartsWith("Sample Type"))
                                 {
                                     addObj.Param = Machine + "SampleType";
+                                    addObj.Reading = resultData.Split(',')[1].Trim();
                                     addObj.AddRecord();
                                 }
                                 else if (resultData.StartsWith("Sample ID,"))
