@@ -81,6 +81,7 @@ public class PerkinElmer_New
                         {
                             
                             string o = p.ToString();
+                            mac.Reading = "";
                             // The switch works on the code as a string, so each case label must
                             // match the decimal text of p exactly.
                             switch (o)
@@ -93,8 +94,7 @@ public class PerkinElmer_New
                                     break;
                                 // Codes 14, 16, 23, 25, 32, 34, 45 and 47 are ratios stored as
                                 // "1:" plus the field, e.g. "250" becomes "1:250". An empty field
-                                // only writes a log line, so Reading keeps the value left by the
-                                // previous field.
+                                // only writes a log line and stores an empty reading.
                                 case "14":
                                    
                                     string s1 = fields[y].ToString();
@@ -309,7 +309,7 @@ public class PerkinElmer_New
                           
 
                                 // An ethnicity code outside the listed set, or an empty field,
-                                // leaves Reading as it was from the previous field.
+                                // stores an empty reading.
                                 case "93":
                                     string s93 = fields[y].ToString();
                                     if (s93 == "0") mac.Reading = "DEFAULT";
@@ -324,8 +324,7 @@ public class PerkinElmer_New
                                     string s95 = fields[y].ToString();
                                     mac.Reading = Util.GetString(Math.Round(Util.GetDouble(s95), 1));
                                     break;
-                                // Any text other than "0", "1" or empty leaves Reading unchanged
-                                // from the previous field.
+                                // Any text other than "0", "1" or empty stores an empty reading.
                                 case "96":
                                     string s96 = fields[y].ToString();
                                     if (s96 == "0") mac.Reading = "NO";
@@ -380,7 +379,7 @@ public class PerkinElmer_New
                             mac.Param = Machine + "_" + o;
                             mac.Machine = Machine;
                             // AddRecord runs once for every field in range, so each code yields a
-                            // row even when the switch left Reading unchanged.
+                            // row even when the switch set no Reading.
                             mac.AddRecord();
 
                             p = p + 1;

@@ -114,6 +114,7 @@ public class PerkinElmer_ra
                     // Adding or removing a column in the export shifts every later parameter.
                     for (int i = 2; i < str.Length - 6; i++)// Reading Each File parameter based on their index
                     {
+                        obj.Reading = "";
                         //Checking the index value and adding the paramerer to the database 
                         switch (count.ToString())
                         {
@@ -127,9 +128,8 @@ public class PerkinElmer_ra
                             case "14":
                                 string input14 = str[i].ToString();
                                 // For these columns only a non-empty value is written, with a "1:"
-                                // prefix. When the field is empty, Reading is not assigned and
-                                // still holds the value set for the previous column, and AddRecord
-                                // below still runs for this column.
+                                // prefix. When the field is empty, Reading stays empty, and
+                                // AddRecord below still runs for this column.
                                 if (input14 != "")
                                 {
                                     obj.Reading = "1:" + input14;
@@ -492,7 +492,7 @@ public class PerkinElmer_ra
                             case "93":
                                 string input93 = str[i].ToString();
                                 // Only the listed codes are mapped. Any other code, including an
-                                // empty field, leaves Reading as set by the previous column.
+                                // empty field, stores an empty reading.
                                 switch (input93)
                                 {
                                     case "0":
@@ -526,7 +526,7 @@ public class PerkinElmer_ra
                                 string input96 = str[i].ToString();
 
                                 // Empty maps to "NOT KNOWN". Any value other than "0", "1" or
-                                // empty leaves Reading unchanged from the previous column.
+                                // empty stores an empty reading.
                                 switch (input96)
                                 {
                                     case "0":
@@ -544,8 +544,8 @@ public class PerkinElmer_ra
                             case "97":
                                 string input97 = str[i].ToString();
 
-                                // Same mapping as column 96. Unlisted values leave Reading
-                                // unchanged.
+                                // Same mapping as column 96. Unlisted values store an empty
+                                // reading.
                                 switch (input97)
                                 {
                                     case "":

@@ -209,3 +209,23 @@ public class FolderTests4
         }
     }
 }
+
+public class FolderTests5
+{
+    /// <summary>An empty ratio field (code 14) stores an empty reading, not the field before it.</summary>
+    [Theory]
+    [InlineData("PerkinElmer_New", "Data/r.txt")]
+    [InlineData("PerkinElmer_ra", "In/r.txt")]
+    public void PerkinElmer_EmptyRatioStoresNoEarlierValue(string cls, string drop)
+    {
+        var fields = Enumerable.Repeat("", 20).ToArray();
+        fields[0] = "1"; fields[1] = "PE2"; fields[12] = "7";
+        using (var f = new FolderRun(cls, new[] { "Filepath={f}/In", "Filestore={f}/Data" }))
+        {
+            f.Drop(drop, string.Join(";", fields) + "\n");
+            var rows = f.Run.Observations(12);
+            Assert.Contains("PE2|" + cls + "_13|7", rows);
+            Assert.Contains("PE2|" + cls + "_14|", rows);
+        }
+    }
+}
