@@ -18,7 +18,7 @@ public sealed class FolderRun : IDisposable
         foreach (string d in new[] { "Data", "DataBK", "In", "Orders", "Images", "Move" })
             Directory.CreateDirectory(Path.Combine(F, d));
         beforeStart?.Invoke(this);
-        Run = new ProgramRun(machineClass, machine ?? machineClass.Replace('.', '_'), new[] { "SyncInterval=1000", "Data_Path={f}/Data", "Data_Path_BK={f}/DataBK", "data_path_bk={f}/DataBK" }
+        Run = new ProgramRun(machineClass, machine ?? machineClass.Replace('.', '_'), new[] { "SyncInterval=1000", "Data_Path={f}/Data", "Data_Path_BK={f}/DataBK" }
             .Concat(settings).Select(s => s.Replace("{f}", F)).ToArray());
     }
 
