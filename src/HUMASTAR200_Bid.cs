@@ -84,9 +84,9 @@ public class HUMASTAR200_Bid
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     string para = dt.Rows[i]["assayno"].ToString();
-                    // The O sequence number starts at 0 because it takes the loop index directly;
-                    // a sample with three assays gives O|0, O|1 and O|2.
-                    strTest = "O|" + i + "|||" + para + "|False||||||||||Serum|||||||||||||||\r\n";
+                    // The O sequence number starts at 1; a sample with three assays gives O|1, O|2
+                    // and O|3.
+                    strTest = "O|" + (i + 1) + "|||" + para + "|False||||||||||Serum|||||||||||||||\r\n";
                     data.Append(strTest);
                 }
                 data.Append("L||N\r\n");

@@ -151,7 +151,7 @@ public class FolderTests4
     [InlineData("Autoview_Ultra_Max", true, "Orders/", "O|1|C11||GROUPING|N|")]
     [InlineData("MINICAP_Filemove", true, "Orders/import.txt", "N\tSER\tC11             \tALB             \tT15")]
     [InlineData("HUMASTAR200_Bi", false, "Orders/C11.astm", "O|1|||ALB|false|")]
-    [InlineData("HUMASTAR200_Bid", false, "Orders/ORD1.txt", "O|0|||ALB|False|")]
+    [InlineData("HUMASTAR200_Bid", false, "Orders/ORD1.txt", "O|1|||ALB|False|")]
     public void WritesOrderFile(string cls, bool master, string file, string contains)
     {
         string machine = "O_" + cls;
