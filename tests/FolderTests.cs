@@ -175,13 +175,14 @@ public class FolderTests4
         ProgramRun.Exec("delete from mac_data where BarcodeNo='AU1'");
         ProgramRun.Exec("insert into mac_data(LabNo,BarcodeNo,LabObservation_ID,Test_ID) values('AU1','AU1','LO-Autoview_Ultra','T55')");
         var bitmap = Type.GetType("System.Drawing.Bitmap, System.Drawing, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-        using (var f = new FolderRun("Autoview_Ultra", new[] { "Image_Path={f}/Images", "checkpath={f}/Images", "ImageMove={f}/Move", "ImageBKP={f}/Move", "NameImage={f}/Orders", "imageBK={f}/In" }))
+        using (var f = new FolderRun("Autoview_Ultra", new[] { "Image_Path={f}/Images", "checkpath={f}/Images", "ImageMove={f}/Move", "ImageBKP={f}/Cropped", "NameImage={f}/Named", "imageBK={f}/ImagesBK" },
+            r => Array.ForEach(new[] { "Cropped", "Named", "ImagesBK" }, d => Directory.CreateDirectory(Path.Combine(r.F, d)))))
         {
             using (var bmp = (IDisposable)Activator.CreateInstance(bitmap, 1700, 800))
                 bitmap.GetMethod("Save", new[] { typeof(string) }).Invoke(bmp, new object[] { Path.Combine(f.F, "Images/img.jpg") });
             f.Drop("Data/r.UPL", "H|\\^&\nO|1|AU1||GROUPING\nM|1|Anti-A|x|x|35^\nM|1|Anti-D|^^^^^img.jpg|x|40^\nR|1|ABO|A|\nR|2|ABO|POS|\nL|1\n");
             Assert.Equal(new[] { "AU1|Autoview_Ultra_ABO|A Positive" }, f.Run.Observations(1).ToArray());
-            Assert.True(f.Ends("DataBK/r.UPL") && f.Ends("Orders/T55.jpg") && f.Ends("In/img.jpg"), f.Run.Window);
+            Assert.True(f.Ends("DataBK/r.UPL") && f.Ends("Move/T55.jpg") && f.Ends("Cropped/T55.jpg") && f.Ends("Named/T55.jpg") && f.Ends("ImagesBK/img.jpg"), f.Run.Window);
         }
     }
 
