@@ -35,6 +35,7 @@ public class PerkinElmernewRA
 
         private void bwWork_DoWork(object sender, DoWorkEventArgs e)
         {
+            filemove();
             ProcessData();
         }
        
@@ -53,7 +54,7 @@ public class PerkinElmernewRA
                     objFI = new System.IO.FileInfo(filecvs);
                     if (System.IO.File.GetLastWriteTime(filecvs).AddMinutes(5.5) < System.DateTime.Now)
                     {
-                        string dfile = Util.getApp("Filestore") + "\\" + objFI.Name;
+                        string dfile = Util.getApp("Filestore") + "/" + objFI.Name;
                         if (System.IO.File.Exists(dfile))
                             System.IO.File.Delete(dfile);
                         System.IO.File.Move(filecvs, dfile);
@@ -346,7 +347,7 @@ public class PerkinElmernewRA
                         }
                     }
                   
-                    string dfile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                    string dfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     // Archiving never overwrites a file: an existing name gets a counter, e.g.
                     // a.txt, then a(1).txt, then a(2).txt.
                     string nextFilename = GetNextFileName(dfile); 

@@ -28,7 +28,6 @@ public class readxml
         time.Enabled = true;
         time.Start();
 
-        // Files are processed once, here, at load time. The timer only restarts the worker.
         ProcessData();
 
         bwWork.DoWork += new DoWorkEventHandler(bwWork_DoWork);
@@ -37,13 +36,14 @@ public class readxml
 
     void bwWork_DoWork(object sender, DoWorkEventArgs e)
     {        
+        ProcessData();
     }
 
     private void ProcessData()
     {
 
         DataSet ds = new DataSet();
-        ds.ReadXml(@"D:\Live_Machine (2)\win_Machine\bin\x86\Debug\1\FilmArray_181121_094518_0.xml");
+        ds.ReadXml(Util.getApp("XmlFile"));
 
         DataTable dt1 = ds.Tables[9];
 
@@ -78,7 +78,7 @@ public class readxml
                 if (objMac.dtRecord.Rows.Count > 0)
                     objMac.Insert();
 
-                string destfile = Util.getApp("Data_Path_BK") + "\\" + objFI.Name;
+                string destfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                 // An existing backup with the same name is replaced, so File.Move does not fail.
                 if (File.Exists(destfile)) File.Delete(destfile);
                 File.Move(F, destfile);
@@ -92,7 +92,7 @@ public class readxml
                 // A file that failed is still moved out of Data_Path, so it is not picked up
                 // again.
                 if (File.Exists(F))
-                    File.Move(F, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                    File.Move(F, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
             }
         }
     }   
