@@ -1,0 +1,230 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+/// <summary>
+/// The analyser's (or peer's) end of a TCP link to the program on loopback: connects to the
+/// class's listener, or is accepted by a listener of the test, and keeps what the program sends.
+/// </summary>
+public sealed class Peer : IDisposable
+{
+    public const string ENQ = "\u0005", ACK = "\u0006", STX = "\u0002", ETX = "\u0003", EOT = "\u0004", VT = "\u000b", FS = "\u001c", CR = "\r", LF = "\n";
+    static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+    readonly TcpClient client;
+    readonly MemoryStream received = new MemoryStream();
+
+    public Peer(TcpClient client)
+    {
+        this.client = client;
+        var reader = new Thread(() =>
+        {
+            byte[] buf = new byte[4096];
+            try
+            {
+                int n;
+                while ((n = client.GetStream().Read(buf, 0, buf.Length)) > 0)
+                    lock (received) received.Write(buf, 0, n);
+            }
+            catch (Exception) { }
+        });
+        reader.IsBackground = true;
+        reader.Start();
+    }
+
+    /// <summary>Connects to the program's listener on the loopback port, once it listens.</summary>
+    public static Peer Connect(int port, int ms = 20000)
+    {
+        TcpClient c = null;
+        if (!ProgramRun.Until(() => { c = new TcpClient(); c.Connect(IPAddress.Loopback, port); return true; }, ms))
+            throw new Exception("nothing listens on " + port);
+        return new Peer(c);
+    }
+
+    /// <summary>Waits for the program to connect to the test's listener.</summary>
+    public static Peer Accept(TcpListener listener, int ms = 30000)
+    {
+        var task = listener.AcceptTcpClientAsync();
+        if (!task.Wait(ms)) throw new Exception("the program did not connect");
+        return new Peer(task.Result);
+    }
+
+    public void Send(string text)
+    {
+        byte[] b = Latin1.GetBytes(text);
+        client.GetStream().Write(b, 0, b.Length);
+    }
+
+    public string Replies
+    {
+        get { lock (received) return Latin1.GetString(received.ToArray()); }
+    }
+
+    public string WaitReply(string contains, int ms = 10000)
+    {
+        ProgramRun.Until(() => Replies.Contains(contains), ms);
+        return Replies;
+    }
+
+    /// <summary>Waits until the program has sent this many bytes in all.</summary>
+    public string WaitCount(int count, int ms = 10000)
+    {
+        ProgramRun.Until(() => Replies.Length >= count, ms);
+        return Replies;
+    }
+
+    /// <summary>An ASTM frame: STX, frame number, record, CR, ETX, checksum, CR LF.</summary>
+    public static string Frame(int no, string record)
+    {
+        string body = (no % 8) + record + CR + ETX;
+        return STX + body + CheckSum(body) + CR + LF;
+    }
+
+    /// <summary>Sum of the frame's characters after STX up to ETX, modulo 256, in hex.</summary>
+    public static string CheckSum(string body)
+    {
+        int sum = 0;
+        foreach (char c in body) { sum += c; if (c == '\u0003' || c == '\u0017') break; }
+        return (sum % 256).ToString("X2");
+    }
+
+    /// <summary>An ASTM transfer as an analyser sends it: ENQ, then each record in its own frame
+    /// once the last was acknowledged, then EOT.</summary>
+    public void Astm(params string[] records)
+    {
+        int acks = Replies.Count(c => c == '\u0006');
+        Send(ENQ);
+        WaitAcks(++acks);
+        for (int i = 0; i < records.Length; i++)
+        {
+            Send(Frame(i + 1, records[i]));
+            WaitAcks(++acks);
+        }
+        Send(EOT);
+    }
+
+    /// <summary>Takes an ASTM transfer the program sends after the given point of its replies:
+    /// waits for its ENQ, acknowledges it and each frame until EOT; returns the transfer.</summary>
+    public string TakeAstm(int from, int ms = 15000)
+    {
+        if (!ProgramRun.Until(() => Replies.IndexOf(ENQ, from) >= 0, ms)) return Replies.Substring(from);
+        int at = Replies.IndexOf(ENQ, from);
+        for (int i = 0; i < 50 && !Replies.Substring(at).Contains(EOT); i++)
+        {
+            int seen = Replies.Length;
+            Send(ACK);
+            ProgramRun.Until(() => Replies.Length > seen && (Replies.EndsWith(LF) || Replies.EndsWith(EOT)), 5000);
+        }
+        return Replies.Substring(at);
+    }
+
+    void WaitAcks(int n) => ProgramRun.Until(() => Replies.Count(c => c == '\u0006') >= n, 5000);
+
+    /// <summary>An HL7 message of CR-ended segments in its MLLP envelope.</summary>
+    public static string Mllp(params string[] segments) => VT + string.Join(CR, segments) + CR + FS + CR;
+
+    public void Dispose()
+    {
+        try { client.Close(); } catch (Exception) { }
+    }
+}
+
+/// <summary>TCP interfaces that listen on PortNo: one message from the analyser, the rows stored.</summary>
+public class Network1ListenTests
+{
+    const string CR = "\r";
+
+    /// <summary>One job: the program started with the class listening on a free loopback port, the
+    /// analyser connects and sends its message; the reply must contain the given text and the
+    /// rows "LabNo|Param|Reading" must be stored.</summary>
+    internal static void TcpJob(string machineClass, string message, string[] rows, string reply = null, params string[] settings)
+    {
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings.Concat(new[] { "PortNo=" + port }).ToArray()))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(message);
+            if (reply != null) Assert.Contains(reply, peer.WaitReply(reply));
+            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("ABL80_Network", "\u0005H|\\^&|||ABL80\rP|1||LAB1\rR|1|^^^pH|7.40\rR|1|^^^pO2|----\rR|2|^^^pCO2|41.0\rL|1|N\r\u0004", "\u0006", "LAB1|ABL80_Network_pH|7.40", "LAB1|ABL80_Network_pCO2|41.0")]
+    [InlineData("Advia360", "\u000bMSH|^~\\&|ADVIA360||||20240101||ORU^R01|LAB2|P|2.5.1\rPID|1\rPV1|1\rORC|RE\rOBR|1\rSPM|1\rOBX|1|NM|WBC||6.5|\rOBX|2|NM|RBC||4.9|\r\u001c\r", "MSA|AA|", "LAB2|Advia360_WBC|6.5", "LAB2|Advia360_RBC|4.9")]
+    [InlineData("ARCHITECT_Network", "\u000bMSH|^~\\&|ARCHITECT|LAB|||20240101||OUL^R22^OUL_R22|CTRL7|P|2.5.1\rSPM|1|LAB7\rOBX|1|NM|TSH&1&F^TSH|1|2.5|mIU/L\rOBX|2|NM|FT4&1&P^FT4|1|1.1|ng/dL\r\u001c\r", "MSA|AA|CTRL7", "LAB7|ARCHITECT_Network_TSH|2.5")]
+    public void StoresMessage(string machineClass, string message, string reply, params string[] rows)
+    {
+        TcpJob(machineClass, message, rows, reply);
+    }
+
+    /// <summary>Orders of a barcode for a machine (its MachineName), as select_MachineOrder joins them.</summary>
+    internal static void SeedOrder(string machine, string labNo, string pname, params string[] assays)
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
+        foreach (string a in assays)
+        {
+            ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", machine + "-" + a);
+            ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + a, machine, a);
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", machine + "-" + a, machine + "_" + a);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID) values(@p0,@p1,@p2,'PID9')", labNo, machine + "-" + a, pname);
+        }
+    }
+
+    [Fact]
+    public void ARCHITECT_Network_AnswersOrderQuery()
+    {
+        SeedOrder("ARCHITECT_Network", "QRY7", "JANE", "TSH");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("ARCHITECT_Network", "ARCHITECT_Network", "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(Peer.Mllp("MSH|^~\\&|ARCHITECT|LAB|||20240101||QBP^ZOS^QBP_Q11|CTRL8|P|2.5.1", "QPD|ZOS^Order for Specimen^ARCHITECT|QT1|QRY7"));
+            string reply = peer.WaitReply("NTE|1");
+            Assert.Contains("MSA|AA|CTRL8\rQAK|QT1|OK|", reply);
+            Assert.Contains("PID|1||QRY7||^JANE^|||\rPV1|1|N|||||\rORC|NW\rTQ1|1||||||||S\rOBR|1|||TSH^^ARCHITECT|", reply);
+        }
+    }
+
+    [Theory]
+    [InlineData("Afinion", new[] { "H|\\^&|||Afinion|||||||P|1|20240102030405", "P|1||LAB3", "O|1|LAB3", "R|1|^^^HbA1c|6.1|%", "R|2|^^^CRP|----", "L|1|N" }, new[] { "LAB3|Afinion_HbA1c|6.1" })]
+    [InlineData("Alinity_Astm", new[] { "H|\\^&|||ALINITY", "P|1", "O|1|LAB4||^^^TSH", "R|1|^^^TSH^^UNDILUTED^F|2.5|mIU/L", "L|1|N" }, new[] { "LAB4|Alinity_Astm_TSH|2.5" })]
+    [InlineData("Atelica_Astm", new[] { "H|\\^&|||UIW_LIS|||||||P|1|20240102030405", "P|1", "O|1|LAB5^1||^^^TSH", "R|1|^^^TSH^DOSE|3.1|mIU/L", "R|2|^^^TSH^INDX|9|", "L|1|N" }, new[] { "LAB5|Atelica_Astm_TSH|3.1" })]
+    [InlineData("AutoDelfiya", new[] { "H|\\^&|||AD3", "P|1", "O|1|LAB6||^^^HCG", "R|1|^^^HCG|12.5|IU/L", "L|1|N" }, new[] { "LAB6|AutoDelfiya_HCG|12.5" })]
+    public void StoresAstmTransfer(string machineClass, string[] records, string[] rows)
+    {
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm(records);
+            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("Alinity_Astm", "Q|1|^QRY4", "O|1|QRY4||^^^TSH|||||||N||||||||||||||O\r\u0003")]
+    [InlineData("Atelica_Astm", "Q|1|^QRY5", "O|1|QRY5||^^^TSH|R|")]
+    [InlineData("AutoDelfiya", "Q|1|^QRY6", "P|1|JANE\rO|1|QRY6||^^^TSH\rL|1\r\u0003")]
+    public void AnswersAstmQuery(string machineClass, string query, string order)
+    {
+        string labNo = query.Substring(query.LastIndexOf('^') + 1);
+        SeedOrder(machineClass, labNo, "JANE", "TSH");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&", query, "L|1|N");
+            string transfer = peer.TakeAstm(0);
+            Assert.True(transfer.Contains(order), transfer.Replace("\r", "<CR>"));
+            Assert.EndsWith(Peer.EOT, transfer);
+        }
+    }
+}
