@@ -157,6 +157,7 @@ public class Network1ListenTests
     [InlineData("ABL80_Network", "\u0005H|\\^&|||ABL80\rP|1||LAB1\rR|1|^^^pH|7.40\rR|1|^^^pO2|----\rR|2|^^^pCO2|41.0\rL|1|N\r\u0004", "\u0006", "LAB1|ABL80_Network_pH|7.40", "LAB1|ABL80_Network_pCO2|41.0")]
     [InlineData("Advia360", "\u000bMSH|^~\\&|ADVIA360||||20240101||ORU^R01|LAB2|P|2.5.1\rPID|1\rPV1|1\rORC|RE\rOBR|1\rSPM|1\rOBX|1|NM|WBC||6.5|\rOBX|2|NM|RBC||4.9|\r\u001c\r", "MSA|AA|", "LAB2|Advia360_WBC|6.5", "LAB2|Advia360_RBC|4.9")]
     [InlineData("ARCHITECT_Network", "\u000bMSH|^~\\&|ARCHITECT|LAB|||20240101||OUL^R22^OUL_R22|CTRL7|P|2.5.1\rSPM|1|LAB7\rOBX|1|NM|TSH&1&F^TSH|1|2.5|mIU/L\rOBX|2|NM|FT4&1&P^FT4|1|1.1|ng/dL\r\u001c\r", "MSA|AA|CTRL7", "LAB7|ARCHITECT_Network_TSH|2.5")]
+    [InlineData("AutoLumo2000Tcp", "\u0005H|\\^&\rO|1||^LAB8\rR|1|^^^1|^12.5||HCG\rR|2|^^^2|^----||FSH\rL|1|N\r\u0004", "\u0006", "LAB8|AutoLumo2000Tcp_HCG|12.5")]
     public void StoresMessage(string machineClass, string message, string reply, params string[] rows)
     {
         TcpJob(machineClass, message, rows, reply);
@@ -176,6 +177,13 @@ public class Network1ListenTests
             ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", machine + "-" + a, machine + "_" + a);
             ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID) values(@p0,@p1,@p2,'PID9')", labNo, machine + "-" + a, pname);
         }
+    }
+
+    [Fact]
+    public void AutoQuant_TCP_StoresTransferOpenedByEotEnq()
+    {
+        TcpJob("AutoQuant_TCP", "\u0004\u0005" + Peer.Frame(1, "H|\\^&|||AutoQuant") + Peer.Frame(2, "P|1||LAB9|") + Peer.Frame(3, "R|1|^^^GLU|95|mg/dL") + Peer.Frame(4, "L|1|N") + "\u0004",
+            new[] { "LAB9|AutoQuant_TCP_GLU|95" }, "\u0006");
     }
 
     [Fact]
@@ -206,6 +214,42 @@ public class Network1ListenTests
         {
             peer.Astm(records);
             Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    /// <summary>The BA400 family sends the whole message as one frame; readings are rounded to
+    /// two places (BA400 stores the test number without the machine prefix).</summary>
+    [Theory]
+    [InlineData("BA400", "LABB1|GLU|95.46")]
+    [InlineData("BA400_Modern", "LABB1|BA400_Modern_GLU|95.46")]
+    [InlineData("BA400_gallarel", "LABB1|BA400_gallarel_GLU|95.46")]
+    public void BA400_StoresResultFrame(string machineClass, string row)
+    {
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&|||BA400\rP|1\rO|1|LABB1||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N");
+            Assert.Equal(new[] { row }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("BA400")]
+    [InlineData("BA400_Modern")]
+    [InlineData("BA400_gallarel")]
+    public void BA400_AnswersQuery(string machineClass)
+    {
+        SeedOrder(machineClass, "QRYB2", "JANE", "GLU");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&|||BA400\rQ|1|QRYB2||^^^ALL\rL|1|N");
+            string transfer = peer.TakeAstm(peer.Replies.Length);
+            Assert.Contains("\rP|1||QRYB2||^|||M\rO|1|QRYB2||^^^GLU|R|", transfer);
+            Assert.Contains("\rL|1|N\r\u0003", transfer);
+            Assert.EndsWith(Peer.EOT, transfer);
         }
     }
 
