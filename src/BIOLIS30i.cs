@@ -56,6 +56,7 @@ public class BIOLIS30i
 
     private void bwWork_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
     {
+        MYDATA();
     }
 
     /// <summary>

@@ -164,6 +164,7 @@ public class BIOLISNET
             if (MSG.StartsWith("02") && MSG.EndsWith("04"))
             {
                 insert(MSG);
+                MSG = "";
             }
         }
         

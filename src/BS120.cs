@@ -38,9 +38,6 @@ public class BS120
         try
         {  
             MachineID = Util.getApp("Machine");
-            // Runs the one-argument overload once at startup. It parses a fixed ORU^R01 sample and
-            // stores its reading under this MachineID, but writes nothing to any stream.
-            saveMessage("");
             //setting up objects
             tcpListener = new TcpListener(System.Net.IPAddress.Any, Util.GetInt(Util.getApp("PortNo")));
             listenThread = new Thread(new ThreadStart(ListenForClients));
@@ -136,9 +133,8 @@ public class BS120
             if (hl7.getMessageSegment("MSH", 8) == "ORU^R01")
             {
                     Mac_Observation observe = new Mac_Observation();
-                    // Split on spaces, not on segment CRs, so a piece starting with "OBX" must
-                    // directly follow a space. The last piece is never examined.
-                    string[] recTxt = Rec_Message.Split(' ');
+                    // Split on segment CRs. The last piece is never examined.
+                    string[] recTxt = Rec_Message.Split('\r');
                     for (int i = 0; i < recTxt.Length - 1; i++)
                     {
                         if (recTxt[i].StartsWith("OBX"))

@@ -253,6 +253,119 @@ public class Network1ListenTests
         }
     }
 
+    /// <summary>BC-6800 HL7: results of ORU^R01 (WBC times the WBC setting), and an ORM^O01 query
+    /// answered with ORR^O02 and the test mode.</summary>
+    [Theory]
+    [InlineData("BC6800", "CBC")]
+    [InlineData("BC6800_Bidrectional", "CBC+DIFF")]
+    public void BC6800_StoresResultsAndAnswersQuery(string machineClass, string mode)
+    {
+        SeedOrder(machineClass, "QRYC2", "JANE DOE", mode);
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port, "WBC=2"))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(Peer.Mllp("MSH|^~\\&|BC-6800|Mindray|||20240101||ORU^R01|1|P|2.3.1", "PID|1", "OBR|1||LABC1", "OBX|1|NM|6690-2^WBC^LN||5.678|10*9/L", "OBX|2|NM|789-8^RBC^LN||4.5|10*12/L", "OBX|3|ST|1^Flag^99MRC||Abn|"));
+            Assert.Contains("ACK^R01", peer.WaitReply("MSA|AA|1"));
+            Assert.Equal(new[] { "LABC1|" + machineClass + "_WBC|11.36", "LABC1|" + machineClass + "_RBC|4.5", "LABC1|" + machineClass + "_Flag|Abn" }, run.Observations(3).ToArray());
+            peer.Send(Peer.Mllp("MSH|^~\\&|BC-6800|Mindray|||20240101||ORM^O01|2|P|2.3.1", "ORC|RF||QRYC2"));
+            string reply = peer.WaitReply("Remark");
+            Assert.Contains("ORR^O02", reply);
+            Assert.Contains("MSA|AA|4\rPID|1||PID9^^^^MR||JANE^DOE||19810506|NT\r", reply);
+            Assert.Contains("ORC|AF|QRYC2|||\rOBR|1|QRYC2|", reply);
+            Assert.Contains("08003^Test Mode^99MRC||" + mode + "|", reply);
+        }
+    }
+
+    /// <summary>Mindray HL7 (BS and CL series): an ORU^R01 result stored and acknowledged, then a
+    /// QRY^Q02 answered with QCK^Q02 and a DSR^Q03 carrying the sample's tests.</summary>
+    [Theory]
+    [InlineData("BS120", "7.3")]
+    [InlineData("BS200", "7.3")]
+    [InlineData("CL1000", "7.3")]
+    [InlineData("CL1200", "7.301")]
+    [InlineData("CL2000i", "7.300575")]
+    public void Mindray_StoresResultsAndAnswersQuery(string machineClass, string reading)
+    {
+        SeedOrder(machineClass, "QRYF2", "JANE", "CHOL");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(Peer.Mllp("MSH|^~\\&|Mindray|BS|||20171025144603||ORU^R01|29|P|2.3.1||||0||ASCII|||", "PID|29||||jane sample||19391026144603|F", "OBR|1|LABF1|1|Mindray^BS|N||20171013123315", "OBX|1|NM|CHOL|CHOL|7.300575|mmol/L|||||F||7.300575|20171013123315"));
+            Assert.Contains("ACK^R01|29|", peer.WaitReply("MSA|AA|"));
+            Assert.Equal(new[] { "LABF1|" + machineClass + "_CHOL|" + reading }, run.Observations(1).ToArray());
+            peer.Send(Peer.Mllp("MSH|^~\\&|Mindray|BS|||20240101||QRY^Q02|30|P|2.3.1||||0||ASCII|||", "QRD|20240101|R|D|1|||RD|QRYF2|OTH|||T", "QRF|BS|||||RCT|COR|ALL||"));
+            string reply = peer.WaitReply("DSC||");
+            Assert.Contains("QCK^Q02|30|", reply);
+            Assert.Contains("QAK|SR|OK|\r", reply);
+            Assert.Contains("DSP|21||QRYF2|||\r", reply);
+            Assert.Contains("DSP|29||CHOL^^^|||\rDSC||", reply);
+        }
+    }
+
+    [Fact]
+    public void BIOLIS30i_StoresResultsAndAnswersQuery()
+    {
+        SeedOrder("BIOLIS30i", "QRYD2", "JANE", "GLU");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("BIOLIS30i", "BIOLIS30i", "PortNo=" + port, "SyncInterval=60000"))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(Peer.Mllp("MSH|^~\\&|BiOLiS30i||LIS||20240101||OUL^R23^OUL_R23|1|P|2.5", "SPM|1", "SAC|||LABD1^1", "OBX|1|NM|GLU^Glucose||95.5^mg/dL|"));
+            Assert.Contains("ACK^A08", peer.WaitReply("MSA|AA|"));
+            Assert.Equal(new[] { "LABD1|BIOLIS30i_GLU|95.5" }, run.Observations(1).ToArray());
+            peer.Send(Peer.Mllp("MSH|^~\\&|BiOLiS30i||LIS||20240101||QBP^WOS^QBP_Q11|Q77|P|2.5", "QPD|WOS^Work Order^HL7|Q1||QRYD2^1"));
+            string reply = peer.WaitReply("OBX|1|");
+            Assert.Contains("RSP^WOS^RSP_K11", reply);
+            Assert.Contains("MSA|AA|Q77|||\r", reply);
+            Assert.Contains("QPD|^^^^^^^^|||QRYD2||\r", reply);
+            Assert.Contains("OBX|1||GLU^BIOLIS30i_GLU||||||||\r", reply);
+        }
+    }
+
+    /// <summary>The batch timer sends each unsent sample of mac_batch_list to the other system
+    /// (senderIPAddress/SenderPortNo) as OML^O35 and marks its rows sent.</summary>
+    [Fact]
+    public void BIOLIS30i_PushesBatchOrders()
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='BIOLIS30i'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,PName,AssayNo) values('BIOLIS30i','PUSHD3','JANE','GLU'),('BIOLIS30i','PUSHD3','JANE','UREA')");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            using (var run = new ProgramRun("BIOLIS30i", "BIOLIS30i", "PortNo=" + ProgramRun.FreePort(), "senderIPAddress=127.0.0.1", "SenderPortNo=" + ((IPEndPoint)listener.LocalEndpoint).Port, "SyncInterval=1000"))
+            using (var peer = Peer.Accept(listener))
+            {
+                string order = peer.WaitReply(Peer.FS);
+                Assert.StartsWith(Peer.VT + "MSH|^~\\&|^Laboratory Information System||^BiOLiS30i||", order);
+                Assert.Contains("OML^o35^OML_o35", order);
+                Assert.Contains("\rPID|||JANE|", order);
+                Assert.Contains("\rSAC|||PUSHD3|", order);
+                Assert.Contains("\rOBX|1||GLU|", order);
+                Assert.Contains("\rOBX|2||UREA|", order);
+                peer.Send(Peer.Mllp("MSH|^~\\&|BiOLiS30i||LIS||20240101||ACK|1|P|2.5", "MSA|AA|1"));
+                Assert.True(ProgramRun.Until(() => ProgramRun.Query("select count(*) from mac_batch_list where LabNo='PUSHD3' and IsSent=1").Rows[0][0].ToString() == "2", 10000));
+            }
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public void BIOLISNET_StoresEachTransferOnce()
+    {
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("BIOLISNET", "BIOLISNET", "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&|||BioLis", "P|1||LABE1|", "O|1|LABE1||^^^GLU", "R|1|^^^GLU|95|mg/dL", "L|1|N");
+            Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95" }, run.Observations(1).ToArray());
+            peer.Astm("H|\\^&|||BioLis", "P|1||LABE2|", "O|1|LABE2||^^^UREA", "R|1|^^^UREA|30|mg/dL", "L|1|N");
+            Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95", "LABE2|BIOLISNET_UREA|30" }, run.Observations(3, 3000).ToArray());
+        }
+    }
+
     [Theory]
     [InlineData("Alinity_Astm", "Q|1|^QRY4", "O|1|QRY4||^^^TSH|||||||N||||||||||||||O\r\u0003")]
     [InlineData("Atelica_Astm", "Q|1|^QRY5", "O|1|QRY5||^^^TSH|R|")]
