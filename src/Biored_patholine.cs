@@ -111,11 +111,10 @@ public class Biored_patholine
                 msg = msg + " " + data.Trim();
                 msg = msg.Trim();
 
-                // Only the current chunk is parsed; a message split over several reads is not
-                // reassembled, even though msg accumulates.
-                if (data.StartsWith("05"))
+                // The chunks gathered from ENQ to EOT are parsed as one message.
+                if (msg.StartsWith("05") && msg.EndsWith("04"))
                 {
-                    Insert(data);
+                    Insert(msg);
                 }
             }
             catch (Exception exp)

@@ -205,6 +205,7 @@ public class Network1ListenTests
     [InlineData("Afinion", new[] { "H|\\^&|||Afinion|||||||P|1|20240102030405", "P|1||LAB3", "O|1|LAB3", "R|1|^^^HbA1c|6.1|%", "R|2|^^^CRP|----", "L|1|N" }, new[] { "LAB3|Afinion_HbA1c|6.1" })]
     [InlineData("Alinity_Astm", new[] { "H|\\^&|||ALINITY", "P|1", "O|1|LAB4||^^^TSH", "R|1|^^^TSH^^UNDILUTED^F|2.5|mIU/L", "L|1|N" }, new[] { "LAB4|Alinity_Astm_TSH|2.5" })]
     [InlineData("Atelica_Astm", new[] { "H|\\^&|||UIW_LIS|||||||P|1|20240102030405", "P|1", "O|1|LAB5^1||^^^TSH", "R|1|^^^TSH^DOSE|3.1|mIU/L", "R|2|^^^TSH^INDX|9|", "L|1|N" }, new[] { "LAB5|Atelica_Astm_TSH|3.1" })]
+    [InlineData("Biored_patholine", new[] { "H|\\^&|||D-10", "P|1", "O|1||LABH1", "R|1|^^^^A1c|5.9|%", "L|1|N" }, new[] { "LABH1|Biored_patholine_A1c|5.9" })]
     [InlineData("AutoDelfiya", new[] { "H|\\^&|||AD3", "P|1", "O|1|LAB6||^^^HCG", "R|1|^^^HCG|12.5|IU/L", "L|1|N" }, new[] { "LAB6|AutoDelfiya_HCG|12.5" })]
     public void StoresAstmTransfer(string machineClass, string[] records, string[] rows)
     {
@@ -363,6 +364,27 @@ public class Network1ListenTests
             Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95" }, run.Observations(1).ToArray());
             peer.Astm("H|\\^&|||BioLis", "P|1||LABE2|", "O|1|LABE2||^^^UREA", "R|1|^^^UREA|30|mg/dL", "L|1|N");
             Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95", "LABE2|BIOLISNET_UREA|30" }, run.Observations(3, 3000).ToArray());
+        }
+    }
+
+    /// <summary>Central link receivers: results and QC records of several analysers, each stored
+    /// under the MACHINEID that mac_machinemaster gives its machine code.</summary>
+    [Theory]
+    [InlineData("CentreLinkResultTallara", "R|1|^^^GLU|95^N|mg/dL", "CentreLinkResultTallara|LABJ1|CentreLinkResultTallara_GLU|95")]
+    [InlineData("CentreLinktTallara", "R|1|^^^GLU|95^N|mg/dL||N||F|||||DXC7", "CLT_DXC7|LABJ1|CLT_DXC7_GLU|95")]
+    public void CentreLink_StoresResultsAndQcByMachineCode(string machineClass, string result, string row)
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID in ('CLT_DXC7','CLT_QC9')");
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName,MachineCode) values('CLT_DXC7','CLT_DXC7','DXC7'),('CLT_QC9','CLT_QC9','QC9')");
+        ProgramRun.Exec("delete from mac_observation where Machine_ID in ('CLT_DXC7','CLT_QC9')");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&|||CentreLink", "P|1", "O|1|LABJ1||^^^GLU", result, "M|1|QC|QCLOT^QC9|CHOL|180^mg/dL", "L|1|N");
+            string sql = "select concat(Machine_ID,'|',LabNo,'|',Machine_ParamID,'|',Reading) from mac_observation where Machine_ID in (@p0,'CLT_DXC7','CLT_QC9') order by ID";
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query(sql, machineClass).Rows.Count >= 2, 15000));
+            Assert.Equal(new[] { row, "CLT_QC9|QCLOT|CLT_QC9_CHOL|180" }, ProgramRun.Query(sql, machineClass).Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()).ToArray());
         }
     }
 
