@@ -407,3 +407,115 @@ public class Network1ListenTests
         }
     }
 }
+
+/// <summary>TCP interfaces, second part: ASTM hosts with queries, HL7 to files, a client of a
+/// central link, an order writer and fixed-width results.</summary>
+public class Network1MoreTests
+{
+    /// <summary>One frame carries the whole message; results are stored and a query is answered
+    /// with the sample's order, frame by frame on the analyser's ACKs.</summary>
+    [Theory]
+    [InlineData("ChemistryXPT_Net", "Q|1|^QRYK2^^|", "P|1|PID9|||^JANE^||", "O|1|QRYK2||^^^GLU|R|")]
+    [InlineData("EM200_Network", "Q|1|^QRYK2", "P|1|0|||QRYK2|||U|", "O|1|QRYK2||^^^GLU|R||||||A||||SERUM||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\r")]
+    public void AstmHost_StoresResultsAndAnswersQuery(string machineClass, string query, string patient, string order)
+    {
+        Network1ListenTests.SeedOrder(machineClass, "QRYK2", "JANE", "GLU");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&|||XPT\rP|1\rO|1|LABK1^1||^^^GLU\rR|1|^^^GLU|95|mg/dL\rR|2|^^^UREA|----|\rL|1|N");
+            Assert.Equal(new[] { "LABK1|" + machineClass + "_GLU|95" }, run.Observations(1).ToArray());
+            peer.Astm("H|\\^&|||XPT\r" + query + "\rL|1|N");
+            string transfer = peer.TakeAstm(peer.Replies.Length);
+            Assert.Contains(patient, transfer);
+            Assert.Contains(order, transfer);
+            Assert.EndsWith(Peer.EOT, transfer);
+        }
+    }
+
+    /// <summary>Result messages are written to the export folder for the file importer; queries
+    /// get QCK^Q02 and an OML^O33 with one OBR per test.</summary>
+    [Fact]
+    public void Cobas800_WritesResultFileAndAnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("Cobas800", "QRYN2", "JANE", "GLU");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("Cobas800", "Cobas800", "PortNo=" + port, "FileWriteLOCATION={dir}/Out_"))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(Peer.Mllp("MSH|^~\\&|cobas 8000||host||20240101||OUL^R22|77|P|2.5", "SPM|1|LABN1", "OBX|1|NM|GLU||95|mg/dL"));
+            Assert.Contains("MSA|AA|6259||", peer.WaitReply("MSA|AA|"));
+            string file = Directory.GetFiles(run.Dir, "Out_*.txt").Single();
+            Assert.Contains("SPM|1|LABN1\rOBX|1|NM|GLU||95|mg/dL\r", File.ReadAllText(file));
+            peer.Send(Peer.Mllp("MSH|^~\\&|cobas 8000||host||20240101||TSREQ|78|P|2.5", "QPD|TSREQ|Q1|QRYN2"));
+            string reply = peer.WaitReply("OBR|1|");
+            Assert.Contains("QCK^Q02|78|", reply);
+            Assert.Contains("OML^O33|", reply);
+            Assert.Contains("PID|1|QRYN2||||||\rSPM||QRYN2||S1|", reply);
+            Assert.Contains("TQ1|1||||||||R\rOBR|1|||GLU^|||||||A\r", reply);
+        }
+    }
+
+    /// <summary>The class connects to the central link (IPAddress/PortNo); each OBX is stored under
+    /// the machine whose MachineCode is in OBX-18, and the message is acknowledged.</summary>
+    [Fact]
+    public void ADM_Reciver_StoresResultsFromCentralLink()
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID='ADM_M1'");
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName,MachineCode) values('ADM_M1','ADM_M1','ADMC1')");
+        ProgramRun.Exec("delete from mac_observation where Machine_ID='ADM_M1'");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            using (var run = new ProgramRun("DataServer.ADM_Reciver", "ADM_Reciver", "IPAddress=127.0.0.1", "PortNo=" + ((IPEndPoint)listener.LocalEndpoint).Port))
+            using (var peer = Peer.Accept(listener))
+            {
+                peer.Send(Peer.Mllp("MSH|^~\\&|CentraLink|ResultExport|LIMS|ResultImport|20240101||OUL^R22|CTL5|P|2.5", "PID|1||LABP1", "OBX|1|NM|GLU||95|mg/dL|||||F|||||||ADMC1"));
+                Assert.Contains("ACK^R22^ACK|CTL5|", peer.WaitReply("MSA|AA|CTL5||"));
+                string sql = "select concat(Machine_ID,'|',LabNo,'|',Machine_ParamID,'|',Reading) from mac_observation where Machine_ID='ADM_M1'";
+                Assert.True(ProgramRun.Until(() => ProgramRun.Query(sql).Rows.Count > 0, 15000));
+                Assert.Equal("ADM_M1|LABP1|ADM_M1_GLU|95", ProgramRun.Query(sql).Rows[0][0]);
+            }
+        }
+        finally { listener.Stop(); }
+    }
+
+    /// <summary>The timer sends the next unsent sample of mac_batch_list to the connected analyser
+    /// (ENQ, a frame per record on each ACK, EOT) and marks its rows sent.</summary>
+    [Fact]
+    public void OrderWrite1_SendsBatchOrder()
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='OrderWrite1'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,PName,DOB,Gender,AssayNo) values('OrderWrite1','LABQ1','MACQ1','JANE DOE','1980-05-06','Female','GLU')");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("DataServer.OrderWrite1", "OrderWrite1", "PortNo=" + port, "SyncInterval=1000"))
+        using (var peer = Peer.Connect(port))
+        {
+            string transfer = peer.TakeAstm(0, 20000);
+            Assert.Contains(Peer.STX + "2P|1||MACQ1||^JANEDOE||19800506|F|", transfer);
+            Assert.Contains(Peer.STX + "3O|1|MACQ1||^^^GLU^|R||", transfer);
+            Assert.Contains(Peer.STX + "4L|1\r" + Peer.ETX, transfer);
+            Assert.EndsWith(Peer.EOT, transfer);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='MACQ1'").Rows[0][0].ToString() == "1", 10000));
+        }
+    }
+
+    [Fact]
+    public void ELite580_StoresResults()
+    {
+        Network1ListenTests.TcpJob("ELite580", Peer.Mllp("MSH|^~\\&|H560|Erba|||20240101||ORU^R01|5|P|2.3.1", "PID|1", "OBR|1||LABR1|", "OBX|1|NM|6690-2^WBC^LN||7.2|10*9/L", "OBX|2|NM|789-8^RBC^LN||4.6|10*12/L"),
+            new[] { "LABR1|ELite580_WBC|7.2", "LABR1|ELite580_RBC|4.6" }, "MSA|AA|1");
+    }
+
+    /// <summary>Fixed-width result: a 40-character header, the sample part (its number in comma
+    /// field 1) and 54-character test blocks; BUN is stored again as BUNUREA.</summary>
+    [Fact]
+    public void FUJI_Network_StoresFixedWidthResult()
+    {
+        string block(string name, string value) => (name.PadRight(8) + "," + value.PadLeft(8) + ",").PadRight(54);
+        string message = "\u0002" + "R,NX500,2024-01-02 03:04".PadRight(40) + "S,LABS1,".PadRight(44) + block("GLU-P", "95") + block("BUN", "14") + "\u0003";
+        Network1ListenTests.TcpJob("FUJI_Network", message, new[] { "LABS1|FUJI_Network_GLU-P|95", "LABS1|FUJI_Network_BUN|14", "LABS1|FUJI_Network_BUNUREA|14" }, "\u0005");
+    }
+}
