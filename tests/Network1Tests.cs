@@ -502,6 +502,29 @@ public class Network1MoreTests
         }
     }
 
+    /// <summary>A NAK during the transfer ends it with EOT; once the analyser has ended a
+    /// transfer of its own, the same order goes again from its first frame.</summary>
+    [Fact]
+    public void OrderWrite1_ResendsOrderAfterNak()
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='OrderWrite1N'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,PName,DOB,Gender,AssayNo) values('OrderWrite1N','LABQ2','MACQ2','JOHN','1970-01-02','Male','UREA')");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("DataServer.OrderWrite1", "OrderWrite1N", "PortNo=" + port, "SyncInterval=1000"))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.WaitReply(Peer.ENQ, 20000);
+            peer.Send(Peer.ACK);
+            peer.WaitReply(Peer.LF);
+            peer.Send("\u0015");
+            peer.WaitReply(Peer.EOT);
+            peer.Astm("H|\\^&", "L|1|N");
+            string transfer = peer.TakeAstm(peer.Replies.Length, 20000);
+            Assert.Equal(new[] { "1H", "2P", "3O", "4L" }, transfer.Split('\u0002').Skip(1).Select(f => f.Substring(0, 2)).ToArray());
+            Assert.EndsWith(Peer.EOT, transfer);
+        }
+    }
+
     [Fact]
     public void ELite580_StoresResults()
     {

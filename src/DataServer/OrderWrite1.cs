@@ -227,7 +227,8 @@ namespace DataServer
                             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                             sendMsg(Convert.ToChar(4).ToString());
                             isTransfer = false;
-                            sendData = "";
+                            sb = new StringBuilder();
+                            startIndex = 0;
                             Prefix = 1;
                             LastMsg = "";
                         }
