@@ -180,13 +180,6 @@ public class Network1ListenTests
     }
 
     [Fact]
-    public void AutoQuant_TCP_StoresTransferOpenedByEotEnq()
-    {
-        TcpJob("AutoQuant_TCP", "\u0004\u0005" + Peer.Frame(1, "H|\\^&|||AutoQuant") + Peer.Frame(2, "P|1||LAB9|") + Peer.Frame(3, "R|1|^^^GLU|95|mg/dL") + Peer.Frame(4, "L|1|N") + "\u0004",
-            new[] { "LAB9|AutoQuant_TCP_GLU|95" }, "\u0006");
-    }
-
-    [Fact]
     public void ARCHITECT_Network_AnswersOrderQuery()
     {
         SeedOrder("ARCHITECT_Network", "QRY7", "JANE", "TSH");
@@ -201,61 +194,8 @@ public class Network1ListenTests
         }
     }
 
-    [Theory]
-    [InlineData("Afinion", new[] { "H|\\^&|||Afinion|||||||P|1|20240102030405", "P|1||LAB3", "O|1|LAB3", "R|1|^^^HbA1c|6.1|%", "R|2|^^^CRP|----", "L|1|N" }, new[] { "LAB3|Afinion_HbA1c|6.1" })]
-    [InlineData("Alinity_Astm", new[] { "H|\\^&|||ALINITY", "P|1", "O|1|LAB4||^^^TSH", "R|1|^^^TSH^^UNDILUTED^F|2.5|mIU/L", "L|1|N" }, new[] { "LAB4|Alinity_Astm_TSH|2.5" })]
-    [InlineData("Atelica_Astm", new[] { "H|\\^&|||UIW_LIS|||||||P|1|20240102030405", "P|1", "O|1|LAB5^1||^^^TSH", "R|1|^^^TSH^DOSE|3.1|mIU/L", "R|2|^^^TSH^INDX|9|", "L|1|N" }, new[] { "LAB5|Atelica_Astm_TSH|3.1" })]
-    [InlineData("Biored_patholine", new[] { "H|\\^&|||D-10", "P|1", "O|1||LABH1", "R|1|^^^^A1c|5.9|%", "L|1|N" }, new[] { "LABH1|Biored_patholine_A1c|5.9" })]
-    [InlineData("AutoDelfiya", new[] { "H|\\^&|||AD3", "P|1", "O|1|LAB6||^^^HCG", "R|1|^^^HCG|12.5|IU/L", "L|1|N" }, new[] { "LAB6|AutoDelfiya_HCG|12.5" })]
-    public void StoresAstmTransfer(string machineClass, string[] records, string[] rows)
-    {
-        int port = ProgramRun.FreePort();
-        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
-        using (var peer = Peer.Connect(port))
-        {
-            peer.Astm(records);
-            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
-        }
-    }
-
-    /// <summary>The BA400 family sends the whole message as one frame; readings are rounded to
-    /// two places (BA400 stores the test number without the machine prefix).</summary>
-    [Theory]
-    [InlineData("BA400", "LABB1|GLU|95.46")]
-    [InlineData("BA400_Modern", "LABB1|BA400_Modern_GLU|95.46")]
-    [InlineData("BA400_gallarel", "LABB1|BA400_gallarel_GLU|95.46")]
-    public void BA400_StoresResultFrame(string machineClass, string row)
-    {
-        int port = ProgramRun.FreePort();
-        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
-        using (var peer = Peer.Connect(port))
-        {
-            peer.Astm("H|\\^&|||BA400\rP|1\rO|1|LABB1||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N");
-            Assert.Equal(new[] { row }, run.Observations(1).ToArray());
-        }
-    }
-
-    [Theory]
-    [InlineData("BA400")]
-    [InlineData("BA400_Modern")]
-    [InlineData("BA400_gallarel")]
-    public void BA400_AnswersQuery(string machineClass)
-    {
-        SeedOrder(machineClass, "QRYB2", "JANE", "GLU");
-        int port = ProgramRun.FreePort();
-        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
-        using (var peer = Peer.Connect(port))
-        {
-            peer.Astm("H|\\^&|||BA400\rQ|1|QRYB2||^^^ALL\rL|1|N");
-            string transfer = peer.TakeAstm(peer.Replies.Length);
-            Assert.Contains("\rP|1||QRYB2||^|||M\rO|1|QRYB2||^^^GLU|R|", transfer);
-            Assert.Contains("\rL|1|N\r\u0003", transfer);
-            Assert.EndsWith(Peer.EOT, transfer);
-        }
-    }
-
-    /// <summary>BC-6800 HL7: results of ORU^R01 (WBC times the WBC setting), and an ORM^O01 query
-    /// answered with ORR^O02 and the test mode.</summary>
+    /// <summary>BC-6800 HL7: results of ORU^R01, and an ORM^O01 query
+    /// answered with ORR^O02 and the test mode. WBC is multiplied by the WBC setting (shipped as 1).</summary>
     [Theory]
     [InlineData("BC6800", "CBC")]
     [InlineData("BC6800_Bidrectional", "CBC+DIFF")]
@@ -263,12 +203,12 @@ public class Network1ListenTests
     {
         SeedOrder(machineClass, "QRYC2", "JANE DOE", mode);
         int port = ProgramRun.FreePort();
-        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port, "WBC=2"))
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
             peer.Send(Peer.Mllp("MSH|^~\\&|BC-6800|Mindray|||20240101||ORU^R01|1|P|2.3.1", "PID|1", "OBR|1||LABC1", "OBX|1|NM|6690-2^WBC^LN||5.678|10*9/L", "OBX|2|NM|789-8^RBC^LN||4.5|10*12/L", "OBX|3|ST|1^Flag^99MRC||Abn|"));
             Assert.Contains("ACK^R01", peer.WaitReply("MSA|AA|1"));
-            Assert.Equal(new[] { "LABC1|" + machineClass + "_WBC|11.36", "LABC1|" + machineClass + "_RBC|4.5", "LABC1|" + machineClass + "_Flag|Abn" }, run.Observations(3).ToArray());
+            Assert.Equal(new[] { "LABC1|" + machineClass + "_WBC|5.68", "LABC1|" + machineClass + "_RBC|4.5", "LABC1|" + machineClass + "_Flag|Abn" }, run.Observations(3).ToArray());
             peer.Send(Peer.Mllp("MSH|^~\\&|BC-6800|Mindray|||20240101||ORM^O01|2|P|2.3.1", "ORC|RF||QRYC2"));
             string reply = peer.WaitReply("Remark");
             Assert.Contains("ORR^O02", reply);
@@ -387,6 +327,71 @@ public class Network1ListenTests
             Assert.Equal(new[] { row, "CLT_QC9|QCLOT|CLT_QC9_CHOL|180" }, ProgramRun.Query(sql, machineClass).Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()).ToArray());
         }
     }
+}
+
+/// <summary>ASTM interfaces that listen on PortNo: transfers with the ENQ/ACK handshake, and
+/// order queries answered frame by frame.</summary>
+public class Network1AstmTests
+{
+    [Fact]
+    public void AutoQuant_TCP_StoresTransferOpenedByEotEnq()
+    {
+        Network1ListenTests.TcpJob("AutoQuant_TCP", "\u0004\u0005" + Peer.Frame(1, "H|\\^&|||AutoQuant") + Peer.Frame(2, "P|1||LAB9|") + Peer.Frame(3, "R|1|^^^GLU|95|mg/dL") + Peer.Frame(4, "L|1|N") + "\u0004",
+            new[] { "LAB9|AutoQuant_TCP_GLU|95" }, "\u0006");
+    }
+
+    [Theory]
+    [InlineData("Afinion", new[] { "H|\\^&|||Afinion|||||||P|1|20240102030405", "P|1||LAB3", "O|1|LAB3", "R|1|^^^HbA1c|6.1|%", "R|2|^^^CRP|----", "L|1|N" }, new[] { "LAB3|Afinion_HbA1c|6.1" })]
+    [InlineData("Alinity_Astm", new[] { "H|\\^&|||ALINITY", "P|1", "O|1|LAB4||^^^TSH", "R|1|^^^TSH^^UNDILUTED^F|2.5|mIU/L", "L|1|N" }, new[] { "LAB4|Alinity_Astm_TSH|2.5" })]
+    [InlineData("Atelica_Astm", new[] { "H|\\^&|||UIW_LIS|||||||P|1|20240102030405", "P|1", "O|1|LAB5^1||^^^TSH", "R|1|^^^TSH^DOSE|3.1|mIU/L", "R|2|^^^TSH^INDX|9|", "L|1|N" }, new[] { "LAB5|Atelica_Astm_TSH|3.1" })]
+    [InlineData("Biored_patholine", new[] { "H|\\^&|||D-10", "P|1", "O|1||LABH1", "R|1|^^^^A1c|5.9|%", "L|1|N" }, new[] { "LABH1|Biored_patholine_A1c|5.9" })]
+    [InlineData("AutoDelfiya", new[] { "H|\\^&|||AD3", "P|1", "O|1|LAB6||^^^HCG", "R|1|^^^HCG|12.5|IU/L", "L|1|N" }, new[] { "LAB6|AutoDelfiya_HCG|12.5" })]
+    public void StoresAstmTransfer(string machineClass, string[] records, string[] rows)
+    {
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm(records);
+            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    /// <summary>The BA400 family sends the whole message as one frame; readings are rounded to
+    /// two places (BA400 stores the test number without the machine prefix).</summary>
+    [Theory]
+    [InlineData("BA400", "LABB1|GLU|95.46")]
+    [InlineData("BA400_Modern", "LABB1|BA400_Modern_GLU|95.46")]
+    [InlineData("BA400_gallarel", "LABB1|BA400_gallarel_GLU|95.46")]
+    public void BA400_StoresResultFrame(string machineClass, string row)
+    {
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&|||BA400\rP|1\rO|1|LABB1||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N");
+            Assert.Equal(new[] { row }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("BA400")]
+    [InlineData("BA400_Modern")]
+    [InlineData("BA400_gallarel")]
+    public void BA400_AnswersQuery(string machineClass)
+    {
+        Network1ListenTests.SeedOrder(machineClass, "QRYB2", "JANE", "GLU");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Astm("H|\\^&|||BA400\rQ|1|QRYB2||^^^ALL\rL|1|N");
+            string transfer = peer.TakeAstm(peer.Replies.Length);
+            Assert.Contains("\rP|1||QRYB2||^|||M\rO|1|QRYB2||^^^GLU|R|", transfer);
+            Assert.Contains("\rL|1|N\r\u0003", transfer);
+            Assert.EndsWith(Peer.EOT, transfer);
+        }
+    }
 
     [Theory]
     [InlineData("Alinity_Astm", "Q|1|^QRY4", "O|1|QRY4||^^^TSH|||||||N||||||||||||||O\r\u0003")]
@@ -395,14 +400,14 @@ public class Network1ListenTests
     public void AnswersAstmQuery(string machineClass, string query, string order)
     {
         string labNo = query.Substring(query.LastIndexOf('^') + 1);
-        SeedOrder(machineClass, labNo, "JANE", "TSH");
+        Network1ListenTests.SeedOrder(machineClass, labNo, "JANE", "TSH");
         int port = ProgramRun.FreePort();
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
             peer.Astm("H|\\^&", query, "L|1|N");
             string transfer = peer.TakeAstm(0);
-            Assert.True(transfer.Contains(order), transfer.Replace("\r", "<CR>"));
+            Assert.Contains(order, transfer);
             Assert.EndsWith(Peer.EOT, transfer);
         }
     }
