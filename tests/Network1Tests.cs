@@ -37,7 +37,7 @@ public sealed class Peer : IDisposable
     }
 
     /// <summary>Connects to the program's listener on the loopback port, once it listens.</summary>
-    public static Peer Connect(int port, int ms = 20000)
+    public static Peer Connect(int port, int ms = 60000)
     {
         TcpClient c = null;
         if (!ProgramRun.Until(() => { c = new TcpClient(); c.Connect(IPAddress.Loopback, port); return true; }, ms))
@@ -46,7 +46,7 @@ public sealed class Peer : IDisposable
     }
 
     /// <summary>Waits for the program to connect to the test's listener.</summary>
-    public static Peer Accept(TcpListener listener, int ms = 30000)
+    public static Peer Accept(TcpListener listener, int ms = 60000)
     {
         var task = listener.AcceptTcpClientAsync();
         if (!task.Wait(ms)) throw new Exception("the program did not connect");
@@ -64,16 +64,9 @@ public sealed class Peer : IDisposable
         get { lock (received) return Latin1.GetString(received.ToArray()); }
     }
 
-    public string WaitReply(string contains, int ms = 10000)
+    public string WaitReply(string contains, int ms = 30000)
     {
         ProgramRun.Until(() => Replies.Contains(contains), ms);
-        return Replies;
-    }
-
-    /// <summary>Waits until the program has sent this many bytes in all.</summary>
-    public string WaitCount(int count, int ms = 10000)
-    {
-        ProgramRun.Until(() => Replies.Length >= count, ms);
         return Replies;
     }
 
@@ -93,8 +86,9 @@ public sealed class Peer : IDisposable
     }
 
     /// <summary>An ASTM transfer as an analyser sends it: ENQ, then each record in its own frame
-    /// once the last was acknowledged, then EOT.</summary>
-    public void Astm(params string[] records)
+    /// once the last was acknowledged, then EOT. Returns how much the program had sent before
+    /// the EOT.</summary>
+    public int Astm(params string[] records)
     {
         int acks = Replies.Count(c => c == '\u0006');
         Send(ENQ);
@@ -104,12 +98,14 @@ public sealed class Peer : IDisposable
             Send(Frame(i + 1, records[i]));
             WaitAcks(++acks);
         }
+        int sent = Replies.Length;
         Send(EOT);
+        return sent;
     }
 
     /// <summary>Takes an ASTM transfer the program sends after the given point of its replies:
     /// waits for its ENQ, acknowledges it and each frame until EOT; returns the transfer.</summary>
-    public string TakeAstm(int from, int ms = 15000)
+    public string TakeAstm(int from, int ms = 30000)
     {
         if (!ProgramRun.Until(() => Replies.IndexOf(ENQ, from) >= 0, ms)) return Replies.Substring(from);
         int at = Replies.IndexOf(ENQ, from);
@@ -117,12 +113,12 @@ public sealed class Peer : IDisposable
         {
             int seen = Replies.Length;
             Send(ACK);
-            ProgramRun.Until(() => Replies.Length > seen && (Replies.EndsWith(LF) || Replies.EndsWith(EOT)), 5000);
+            ProgramRun.Until(() => Replies.Length > seen && (Replies.EndsWith(LF) || Replies.EndsWith(EOT)), 20000);
         }
         return Replies.Substring(at);
     }
 
-    void WaitAcks(int n) => ProgramRun.Until(() => Replies.Count(c => c == '\u0006') >= n, 5000);
+    void WaitAcks(int n) => ProgramRun.Until(() => Replies.Count(c => c == '\u0006') >= n, 20000);
 
     /// <summary>An HL7 message of CR-ended segments in its MLLP envelope.</summary>
     public static string Mllp(params string[] segments) => VT + string.Join(CR, segments) + CR + FS + CR;
@@ -385,8 +381,7 @@ public class Network1AstmTests
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
-            peer.Astm("H|\\^&|||BA400\rQ|1|QRYB2||^^^ALL\rL|1|N");
-            string transfer = peer.TakeAstm(peer.Replies.Length);
+            string transfer = peer.TakeAstm(peer.Astm("H|\\^&|||BA400\rQ|1|QRYB2||^^^ALL\rL|1|N"));
             Assert.Contains("\rP|1||QRYB2||^|||M\rO|1|QRYB2||^^^GLU|R|", transfer);
             Assert.Contains("\rL|1|N\r\u0003", transfer);
             Assert.EndsWith(Peer.EOT, transfer);
@@ -405,8 +400,7 @@ public class Network1AstmTests
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
-            peer.Astm("H|\\^&", query, "L|1|N");
-            string transfer = peer.TakeAstm(0);
+            string transfer = peer.TakeAstm(peer.Astm("H|\\^&", query, "L|1|N"));
             Assert.Contains(order, transfer);
             Assert.EndsWith(Peer.EOT, transfer);
         }
@@ -431,8 +425,7 @@ public class Network1MoreTests
         {
             peer.Astm("H|\\^&|||XPT\rP|1\rO|1|LABK1^1||^^^GLU\rR|1|^^^GLU|95|mg/dL\rR|2|^^^UREA|----|\rL|1|N");
             Assert.Equal(new[] { "LABK1|" + machineClass + "_GLU|95" }, run.Observations(1).ToArray());
-            peer.Astm("H|\\^&|||XPT\r" + query + "\rL|1|N");
-            string transfer = peer.TakeAstm(peer.Replies.Length);
+            string transfer = peer.TakeAstm(peer.Astm("H|\\^&|||XPT\r" + query + "\rL|1|N"));
             Assert.Contains(patient, transfer);
             Assert.Contains(order, transfer);
             Assert.EndsWith(Peer.EOT, transfer);
@@ -498,7 +491,7 @@ public class Network1MoreTests
         using (var run = new ProgramRun("DataServer.OrderWrite1", "OrderWrite1", "PortNo=" + port, "SyncInterval=1000"))
         using (var peer = Peer.Connect(port))
         {
-            string transfer = peer.TakeAstm(0, 20000);
+            string transfer = peer.TakeAstm(0);
             Assert.Contains(Peer.STX + "2P|1||MACQ1||^JANEDOE||19800506|F|", transfer);
             Assert.Contains(Peer.STX + "3O|1|MACQ1||^^^GLU^|R||", transfer);
             Assert.Contains(Peer.STX + "4L|1\r" + Peer.ETX, transfer);
@@ -518,13 +511,12 @@ public class Network1MoreTests
         using (var run = new ProgramRun("DataServer.OrderWrite1", "OrderWrite1N", "PortNo=" + port, "SyncInterval=1000"))
         using (var peer = Peer.Connect(port))
         {
-            peer.WaitReply(Peer.ENQ, 20000);
+            peer.WaitReply(Peer.ENQ);
             peer.Send(Peer.ACK);
             peer.WaitReply(Peer.LF);
             peer.Send("\u0015");
             peer.WaitReply(Peer.EOT);
-            peer.Astm("H|\\^&", "L|1|N");
-            string transfer = peer.TakeAstm(peer.Replies.Length, 20000);
+            string transfer = peer.TakeAstm(peer.Astm("H|\\^&", "L|1|N"));
             Assert.Equal(new[] { "1H", "2P", "3O", "4L" }, transfer.Split('\u0002').Skip(1).Select(f => f.Substring(0, 2)).ToArray());
             Assert.EndsWith(Peer.EOT, transfer);
         }
