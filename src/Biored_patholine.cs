@@ -5,8 +5,8 @@ using System.Text;
 using System.Diagnostics;
 
 /// <summary>
-/// TCP driver: listens on the PortNo setting and starts one thread per client; each chunk that
-/// begins with "05" is parsed on its own.
+/// TCP driver: listens on the PortNo setting and starts one thread per client; the chunks from
+/// ENQ ("05") to EOT ("04") are parsed as one message.
 /// </summary>
 public class Biored_patholine
 {
