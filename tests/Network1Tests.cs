@@ -132,8 +132,6 @@ public sealed class Peer : IDisposable
 /// <summary>TCP interfaces that listen on PortNo: one message from the analyser, the rows stored.</summary>
 public class Network1ListenTests
 {
-    const string CR = "\r";
-
     /// <summary>One job: the program started with the class listening on a free loopback port, the
     /// analyser connects and sends its message; the reply must contain the given text and the
     /// rows "LabNo|Param|Reading" must be stored.</summary>
