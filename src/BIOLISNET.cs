@@ -213,7 +213,7 @@ public class BIOLISNET
                 {
                     lNo = lines[i].Split('|')[3].Trim();
                 }
-                else if (lines[i].Contains("R|"))//R|1|------802|3.2||17/7/2017 12:27:26
+                else if (lines[i].Split('|')[0].EndsWith("R"))//R|1|------802|3.2||17/7/2017 12:27:26
                 {
                     reading = lines[i].Split('|')[2].ToString().Split('^')[3].Trim();
                     Result = lines[i].Split('|')[3].Trim();
