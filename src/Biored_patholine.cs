@@ -5,8 +5,8 @@ using System.Text;
 using System.Diagnostics;
 
 /// <summary>
-/// TCP driver: listens on the PortNo setting and starts one thread per client; each chunk that
-/// begins with "05" is parsed on its own.
+/// TCP driver: listens on the PortNo setting and starts one thread per client; the chunks from
+/// ENQ ("05") to EOT ("04") are parsed as one message.
 /// </summary>
 public class Biored_patholine
 {
@@ -111,11 +111,10 @@ public class Biored_patholine
                 msg = msg + " " + data.Trim();
                 msg = msg.Trim();
 
-                // Only the current chunk is parsed; a message split over several reads is not
-                // reassembled, even though msg accumulates.
-                if (data.StartsWith("05"))
+                // The chunks gathered from ENQ to EOT are parsed as one message.
+                if (msg.StartsWith("05") && msg.EndsWith("04"))
                 {
-                    Insert(data);
+                    Insert(msg);
                 }
             }
             catch (Exception exp)
