@@ -26,7 +26,7 @@ public sealed class ProgramRun : IDisposable
     public readonly string Machine;
     Process program, socat, xvfb;
     string display;
-    FileStream analyser;
+    FileStream analyser, analyserIn;
     readonly MemoryStream received = new MemoryStream();
 
     /// <param name="settings">"Key=Value" pairs that replace the config's values; a path-like
@@ -67,14 +67,17 @@ public sealed class ProgramRun : IDisposable
 
         socat = Run("socat", "pty,raw,echo=0,link=" + Path.Combine(Dir, "ttyAnalyser") + " pty,raw,echo=0,link=" + Path.Combine(Dir, "ttyTest"));
         Until(() => File.Exists(Path.Combine(Dir, "ttyAnalyser")) && File.Exists(Path.Combine(Dir, "ttyTest")), 10000);
-        analyser = new FileStream(Path.Combine(Dir, "ttyTest"), FileMode.Open, FileAccess.ReadWrite);
+        // One stream writes and another reads: a FileStream is not safe for a read on one thread
+        // and a write on another.
+        analyser = new FileStream(Path.Combine(Dir, "ttyTest"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
+        analyserIn = new FileStream(Path.Combine(Dir, "ttyTest"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
         var reader = new Thread(() =>
         {
             byte[] buf = new byte[4096];
             try
             {
                 int n;
-                while ((n = analyser.Read(buf, 0, buf.Length)) > 0)
+                while ((n = analyserIn.Read(buf, 0, buf.Length)) > 0)
                     lock (received) received.Write(buf, 0, n);
             }
             catch (Exception) { }
@@ -279,7 +282,7 @@ public sealed class ProgramRun : IDisposable
     {
         foreach (var p in new[] { program, socat, xvfb })
             try { if (p != null && !p.HasExited) p.Kill(); p?.WaitForExit(5000); } catch (Exception) { }
-        try { analyser?.Dispose(); } catch (Exception) { }
+        try { analyser?.Dispose(); analyserIn?.Dispose(); } catch (Exception) { }
         try { Directory.Delete(Dir, true); } catch (Exception) { }
     }
 }
