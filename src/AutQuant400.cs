@@ -274,7 +274,7 @@ public class AutQuant400
         }
         if (sb.ToString() == "")
             sb.Append("^^^0");
-        sbHash.Append("L|1\\r" + "\r\n");
+        sbHash.Append("L|1" + "\r\n");
         sendData = sbHash.ToString();
 
 

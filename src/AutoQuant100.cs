@@ -57,12 +57,12 @@ using System.Data;
                 msg = msg.Trim() + " " + data.Trim();
                 msg = msg.Trim();
 
-                if (!msg.StartsWith("04"))
+                if (!msg.StartsWith("05"))
                 {
                     msg = "";
                 }
 
-                if ((msg.StartsWith("04") && msg.EndsWith("04")))
+                if ((msg.StartsWith("05") && msg.EndsWith("04")))
                 {
                     SendACK();
                     Insert(msg);

@@ -55,11 +55,11 @@ public class AutoQuant200i
 
             msg = msg.Trim();
 
-            // The buffer must begin with EOT (04); parsing only starts once it also ends with 04.
-            if (!msg.StartsWith("04"))
+            // The buffer must begin with ENQ (05); parsing only starts once it ends with EOT (04).
+            if (!msg.StartsWith("05"))
                 msg = "";
 
-            if (msg.StartsWith("04")
+            if (msg.StartsWith("05")
                 && msg.EndsWith("04"))
             {
                 Insert(msg);

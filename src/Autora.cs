@@ -79,9 +79,8 @@ using System.IO.Ports;
                 // record and the trailing NAK.
                 for (int i = 0; i < strArr.Length - 2; i++)
                 {
-                    // Skipping the first character allows for a leading STX or frame digit before
-                    // "O|".
-                    if (strArr[i].Substring(1).StartsWith("O|"))
+                    // The order record may follow a CR, an STX or a frame digit.
+                    if (strArr[i].Contains("O|"))
                     {
                         LabNo = strArr[i].Split('|')[2].Split('^')[0].Trim() ;                        
                     }

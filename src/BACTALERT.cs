@@ -123,6 +123,7 @@ public class BACTALERT
     public void Insert(string Data)
     {
         msg = "";
+        MsgData = "";
          
         try
         {
