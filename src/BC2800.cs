@@ -19,7 +19,7 @@ public class BC2800
     public void load()
     {
         Machine = Util.getApp("Machine");
-        // Runs one parse before the port opens, so the form for checking appears once at start-up.
+        // Runs one parse of an empty message before the port opens; it finds no sample number.
         Insert("");
         GlobalData.OpenPort();
         port = GlobalData.comPort;
@@ -106,9 +106,8 @@ public class BC2800
         strBuilder.Append("63 00 19 00 44 04 D7 04 CF 00 05 64 F2 00 11 CC 5E 00 00 00 00 00 00 01 64 00 00 01 50 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 ");
         strBuilder.Append("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 08 04 0A 0F ");
 
-        // Data now holds the fixed sequence built above, so the argument passed in has no effect
-        // on what is parsed.
-        Data = strBuilder.ToString();
+        // The sequence built above is a sample message of the analyser, kept for reference; the
+        // argument passed in is what gets parsed.
         try
         {
             Mac_Observation obj = new Mac_Observation();

@@ -24,8 +24,7 @@ public class BIORADVARIANTTURBO
         Machine = Util.getApp("Machine");
         GlobalData.DtrEnable = true;
         GlobalData.OpenPort();
-        // Insert is called once at start-up; it ignores its argument and parses the built-in frame
-        // below.
+        // Insert is called once at start-up with an empty message, which stores nothing.
         Insert("");
         port = GlobalData.comPort;
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
@@ -69,8 +68,8 @@ public class BIORADVARIANTTURBO
     }
 
     /// <summary>
-    /// The Data argument is always overwritten by the fixed frame built below, so the received text
-    /// is never parsed.
+    /// The fixed frame built below is a sample session of the analyser, kept for reference; the
+    /// received text is what gets parsed.
     /// </summary>
     public void Insert(string Data)
         {
@@ -198,7 +197,6 @@ public class BIORADVARIANTTURBO
             sb.Append("0D 0A ");
             sb.Append("04 ");
 
-            Data = sb.ToString();
             
             try
             {

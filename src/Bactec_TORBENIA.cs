@@ -177,7 +177,7 @@ public class Bactec_TORBENIA
         try
         {
 
-            MsgData = "";
+            msg = "";
             Data = Data.Replace("05", "").Replace("04", "").Replace("16", "").Replace("01", "").Trim();
             Data = Util.HexString2Ascii(Data);
             Data = Data.Replace("\0", "");

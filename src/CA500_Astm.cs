@@ -83,7 +83,7 @@ public class CA500_Astm
 
                 if (LabNo != "")
                 {
-                    if(objMac.Reading != "")objMac.AddRecord();
+                    if(objMac.Reading != "")objMac.AddRecord(); Reading = "";
                 }
                 
             }

@@ -48,8 +48,8 @@ public class CHOLESTROL
 
     public void Insert(string Data)
     {
-        // The received data is overwritten with the fixed frame built below, so every call parses
-        // this same content.
+        // The fixed frame built below is a sample of the analyser, kept for reference; the received
+        // data is what gets parsed.
         msg = "";
         StringBuilder sb_Data = new StringBuilder();
         sb_Data.Append("02 7B 52 3B 4E 3B 20 20");
@@ -65,7 +65,6 @@ public class CHOLESTROL
         sb_Data.Append("20 3B 20 4C 3B 7D 0D 0A");
         sb_Data.Append("03");
 
-        Data = sb_Data.ToString();
         try
         {
             Data = Data.Replace("02", "").Replace("03", "").Trim();

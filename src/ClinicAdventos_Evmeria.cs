@@ -84,7 +84,7 @@ public class ClinicAdventos_Evmeria
                 {
                     objObs.LabNo = LabNo;
                     objObs.Machine = Machine;
-                    objObs.Param = Machine + "_" + sample[j].Substring(0, 4).Trim();
+                    objObs.Param = Machine + "_" + samp[j].Substring(0, 4).Trim();
                     objObs.Suffix = "";
 
                     readValue = samp[j].Substring(11).Replace("RB", "").Replace("WB", "").Replace("\r", "").Replace("umol/l", "").Replace("g/l", "").Replace("Ery/ul", "").Replace("mg/dl", "").Replace("C/ul", "").Replace("umol/L", "").Replace("mmol/L", "").Replace("Ery/uL", "").Replace("g/L", "").Replace("Leu/uL", "").Replace("E.U./d", "").Replace("L", "").Trim();

@@ -39,13 +39,34 @@ static class S2
         }
     }
 
-    /// <summary>A fixed-position layout file (MachineParam.txt): "name:index:length" items.</summary>
-    public static void Layout(ProgramRun run, params string[] items) =>
-        File.WriteAllLines(Path.Combine(run.Dir, "MachineParam.txt"), items.Select(i =>
+    /// <summary>
+    /// A job of a fixed-position reader: its layout file (MachineParam.txt) holds
+    /// "name:index:length:divisor" items.
+    /// </summary>
+    public static void LayoutJob(string machineClass, string[] layout, string message, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
-            string[] p = i.Split(':');
-            return "Machine_Param:" + p[0] + ",strIndex:" + p[1] + ",strLength:" + p[2] + ",strDecimal:1,strMul:1";
-        }));
+            File.WriteAllLines(Path.Combine(run.Dir, "MachineParam.txt"), layout.Select(i =>
+            {
+                string[] p = i.Split(':');
+                return "Machine_Param:" + p[0] + ",strIndex:" + p[1] + ",strLength:" + p[2] + ",strDecimal:" + p[3] + ",strMul:1";
+            }));
+            Steps(run, message);
+            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    /// <summary>A job whose readings go through the barcode-mapping window, saved as shown.</summary>
+    public static void MapJob(string machineClass, string message, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
+        {
+            run.Send(message);
+            run.SaveMapBarcode(null);
+            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
 
     /// <summary>An order booked for a machine: barcode, assay code, patient.</summary>
     public static void Order(string machine, string labNo, string assay, string name = "JOHN", string age = "30", string gender = "Male")
@@ -109,4 +130,102 @@ public class Serial2aTests
     [Fact]
     public void BACTALERT() => S2.Job("BACTALERT", S2.Astm("H|\\^&", "P|1", "O|1|BA1||^^^BC", "R|1|^^^1^^BCULT|-|", "L|1|N"),
         new[] { "BA1|BACTALERT_BCULT|NEGATIVE" }, ACK);
+}
+
+public class Serial2bTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+    static readonly string[] Wbc = { "labno:0:6:1", "WBC:6:4:10", "HGB:10:4:10" };
+
+    [Fact]
+    public void BC1800() => S2.LayoutJob("BC1800", new[] { "labno:1:5:1", "WBC:6:4:10" }, STX + "001810*86" + "\u001a", new[] { "181|BC1800_WBC|8.6" });
+
+    [Fact]
+    public void BC2800() => S2.MapJob("BC2800", "\u0010" + ENQ + "CTR" + ETX + "SampleInfo\fSampleID\u0016BC28\bMode\u00160\b"
+            + "\u0004WBC\fVal\u00168.6\bLow\u00164.0\b\u0004HGB\fVal\u0016102\bLow\u0016110\b"
+            + string.Concat(Enumerable.Repeat("\u0004PLT\fVal\u0016----\bLow\u0016100\b", 18)) + "\u0004\n\u000f",
+        new[] { "BC28|BC2800_WBC|8.6", "BC28|BC2800_HGB|102" });
+
+    [Fact]
+    public void BC2800_New() => S2.LayoutJob("BC2800_New", Wbc, STX + "LAB00100860450\u001a", new[] { "LAB001|BC2800_New_WBC|8.6", "LAB001|BC2800_New_HGB|45.0" });
+
+    [Fact]
+    public void BC3000() => S2.LayoutJob("BC3000", Wbc, ENQ + "00012300860450" + EOT + ETX, new[] { "123|BC3000_WBC|8.6", "123|BC3000_HGB|45" });
+
+    [Fact]
+    public void BC3000_22() => S2.LayoutJob("BC3000_22", Wbc, ENQ + "B3022A00860450" + ETX, new[] { "B3022A|BC3000_22_WBC|8.6", "B3022A|BC3000_22_HGB|45" });
+
+    [Fact]
+    public void BC3000_National() => S2.LayoutJob("BC3000_National", new[] { "labno:1:5:1", "WBC:6:4:10" }, STX + "NAT010086\u001a", new[] { "NAT01|BC3000_National_WBC|8.6" });
+
+    [Fact]
+    public void BIOLIS() => S2.Job("BIOLIS", S2.Astm("H|\\^&", "P|1", "O|1|BIO1||^^^^GLU^0", "R|1|^^^GLU|95|mg/dL", "L|1|N"),
+        new[] { "BIO1|BIOLIS_GLU|95" }, ACK);
+
+    [Fact]
+    public void BIOLIS50i() => S2.Job("BIOLIS50i", S2.Astm("H|\\^&", "P|1", "O|1|B50||^^^^GLU^0", "R|1|^^^^GLU^0|95|mg/dL", "L|1|N"),
+        new[] { "B50|BIOLIS50i_GLU|95" }, ACK);
+
+    [Fact]
+    public void BIORADVARIANTTURBO() => S2.Job("BIORADVARIANTTURBO", S2.Astm("H|\\^&|||^|||||||P||20261213061800", "P|1", "O|1|BRV1^001^01^0003||^^^4",
+            "R|1|^^^A1c^AREA|6.2|NGSP", "R|2|^^^TOTAL^AREA|1.31", "L|1|N"),
+        new[] { "BRV1|BIORADVARIANTTURBO_A1cAREA|6.2" }, ACK);
+
+    [Fact]
+    public void BX3010() => S2.Job("BX3010", S2.Astm("H|\\^&", "P|1", "O|1|BX1||^^^GLU", "R|1|^^^GLU|95|mg/dL", "L|1|N"),
+        new[] { "BX1|BX3010_GLU|95" }, ACK);
+
+    [Fact]
+    public void BioLis24i_New() => S2.Job("BioLis24i_New", S2.Astm("H|\\^&", "P|1|BL24", "O|1|1", "R|1|^^^GLU/1|95/1|mg/dL", "L|1|N"),
+        new[] { "BL24|BioLis24i_New_GLU|95" }, ACK);
+}
+
+public class Serial2cTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    [Fact]
+    public void Biolis24i_BI() => S2.Job("Biolis24i_BI", S2.Astm("H|\\^&", "P|1|BI24||DOE^JOHN", "O|1|1", "R|1|^^^GLU|95|mg/dL", "L|1|N"),
+        new[] { "BI24|Biolis24i_BI_GLU|95" }, ACK);
+
+    [Fact]
+    public void Biolis24i_test() => S2.Job("Biolis24i_test", S2.Astm("H|\\^&", "P|1|BT24||DOE^JOHN", "O|1|1", "R|1|^^^GLU|95|mg/dL", "L|1|N"),
+        new[] { "BT24|Biolis24i_test_GLU|95" }, ACK);
+
+    [Fact]
+    public void Bactec_TORBENIA() => S2.Job("Bactec_TORBENIA", new[] { "\u0001H|\\^&\rP|1\rO|1|BT1\rR|1|^^^^BACT|POS\rR|2|^^^^GROWTH|12\rL|1\r" + EOT },
+        new[] { "BT1|Bactec_TORBENIA_BACT|Positive" }, ACK);
+
+    [Fact]
+    public void BiomEriuxvidas() => S2.Job("BiomEriuxvidas", new[] { ENQ + STX + "mtrsl|ci1|piBV1|pnDOE|pb19800101|psM|so|si|ci|rnTSH|tt|td|ql|qn2.35 uUI/ml" + ETX + EOT },
+        new[] { "BV1|BiomEriuxvidas_TSH|2.35" }, ACK);
+
+    [Fact]
+    public void CA500() => S2.Job("CA500", new[] { STX + "D1UM^6".PadRight(30) + "CA5001".PadRight(20) + "040 12.3 050  2.5 " + ETX },
+        new[] { "CA5001|CA500_040|12.3", "CA5001|CA500_050|2.5" }, ACK);
+
+    [Fact]
+    public void CA500_Astm() => S2.Job("CA500_Astm", S2.Astm("H|\\^&", "P|1", "O|1||^^CA5A^B", "R|1|^^^040^100^6|12.3|sec", "R|2|^^^041^100^6|1.02|INR", "L|1|N"),
+        new[] { "CA5A|CA500_Astm_040|12.3", "CA5A|CA500_Astm_041|1.02" }, ACK);
+
+    [Fact]
+    public void CHOLESTROL() => S2.Job("CHOLESTROL", new[] { STX + "{R;N; ; ;CH001;1; 1;GLUCOSE ;0.0056;95.2;mg/dl ; N;}\r\n" + ETX },
+        new[] { "CH001|CHOLESTROL_GLUCOSE|95.2" }, ACK);
+
+    [Fact]
+    public void CKK200() => S2.Job("CKK200", new[] { "~1`R`Na`140.2`mmol/L`CK1\n2`R`K`4.10`mmol/L\n@" },
+        new[] { "CK1|CKK200_Na|140.2", "CK1|CKK200_K|4.10" }, ACK);
+
+    [Fact]
+    public void CkkElectrolyte() => S2.MapJob("CkkElectrolyte", "\u001b!\0\u0006P\u0006A\u0006TIENT ID:  CKE1\0DATE\0TIME\0-\0-\0"
+            + "Na = 140.2 mmol/L\0K  = 4.10 mmol/L\0iCa= 1.20 mmol/L\0Cl = 101 mmol/L\0END\0",
+        new[] { "CKE1|CkkElectrolyte_Na|140.2", "CKE1|CkkElectrolyte_K|4.10", "CKE1|CkkElectrolyte_Ca|1.20", "CKE1|CkkElectrolyte_Cl|101" });
+
+    [Fact]
+    public void ClinetakStalus() => S2.Job("ClinetakStalus", new[] { "0,20261213,1200,A,B,CS1,".PadRight(60) + ",Na,140,mmol/L,K,4.1,mmol/L,\r" },
+        new[] { "CS1|ClinetakStalus_Na|140", "CS1|ClinetakStalus_K|4.1" }, ACK);
+
+    [Fact]
+    public void ClinicAdventos_Evmeria() => S2.Job("ClinicAdventos_Evmeria", new[] { STX + "CLINITEK\r\n13.12.2026\r\nID=CA1)\r\nTEST RESULT\r\nGLU        neg\r\npH         6.0\r\nNITR       pos\r\n" + ETX },
+        new[] { "CA1|ClinicAdventos_Evmeria_GLU|Negative", "CA1|ClinicAdventos_Evmeria_pH|6.0", "CA1|ClinicAdventos_Evmeria_NITR|Positive" }, ACK);
 }
