@@ -154,7 +154,7 @@ public class BectonDicinson
 
             GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
             Insert(MsgData);
-            msg = "";
+            MsgData = "";
         }
     }
     public void Insert(string Data)

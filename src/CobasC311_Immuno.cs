@@ -168,12 +168,11 @@ public class CobasC311_Immuno
     #region SQL Insert
     public void Insert(string Data)
     {
-        #region Simulator
+        #region Simulator (a sample query session of the analyser, kept for reference)
 
         System.Text.StringBuilder sb3 = new System.Text.StringBuilder();
         sb3.Append("05 02 31 48 7C 5C 5E 26 7C 7C 7C 48 37 36 30 30 5E 31 7C 7C 7C 7C 7C 68 6F 73 74 7C 54 53 52 45 51 5E 52 45 41 4C 7C 50 7C 31 0D 50 7C 31 0D 51 7C 31 7C 5E 5E 30 2F 20 20 20 20 20 20 20 20 20 20 20 20 31 37 30 36 30 34 31 39 34 34 2F 30 2F 2F 30 30 34 2F 52 31 2F 52 7C 7C 7C 7C 7C 7C 7C 7C 7C 7C 4F 0D 4C 7C 31 7C 4E 0D 03 44 38 0D 0A 04");
 
-        Data = sb3.ToString();
         #endregion
 
         try

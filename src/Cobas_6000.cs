@@ -37,9 +37,8 @@ public class Cobas_6000
         // The handler can still fire while the port is closing, so reading then would throw.
         if (!port.IsOpen) return ;
 
-        // Always reads a fixed 240 bytes, so the read blocks until that many arrive or the port's
-        // read timeout ends.
-        int dataLength = 240;
+        // Reads the bytes that have arrived.
+        int dataLength = port.BytesToRead;
         Byte[] msgByte = new byte[dataLength];
         port.Read(msgByte, 0, dataLength);
         string s = Util.ByteArrayToHexString(msgByte).Trim();

@@ -153,6 +153,7 @@ public class Cobase411
     #region SQL Insert
     public void Insert(string Data)
     {
+        // A sample query session of the analyser, kept for reference; Data is what gets parsed.
         StringBuilder sb3 = new StringBuilder();
         sb3.Append("05 ");
         sb3.Append("02 31 48 7C 5C 5E 26 7C ");
@@ -166,7 +167,6 @@ public class Cobase411
         sb3.Append("41 4C 4C 7C 78 7C 7C 7C ");
         sb3.Append("7C 7C 7C 4F 0D 03 20 46 0D 0A 02 33 4C 7C 31 0C ");
         sb3.Append("03 33 43 0D 0A 04 ");
-        Data = sb3.ToString();
         try
         {
             MsgData = "";

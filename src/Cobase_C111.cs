@@ -176,6 +176,7 @@ public class Cobase_C111
                             m.Machine = Machine;
                             m.Reading = Reading;
                             m.Suffix = Suffix;
+                            m.AddRecord();
                             m.Insert();
 
                             DisplayData("Receive :", LabNo + " | " + assayNo + " | " + Reading);

@@ -229,3 +229,124 @@ public class Serial2cTests
     public void ClinicAdventos_Evmeria() => S2.Job("ClinicAdventos_Evmeria", new[] { STX + "CLINITEK\r\n13.12.2026\r\nID=CA1)\r\nTEST RESULT\r\nGLU        neg\r\npH         6.0\r\nNITR       pos\r\n" + ETX },
         new[] { "CA1|ClinicAdventos_Evmeria_GLU|Negative", "CA1|ClinicAdventos_Evmeria_pH|6.0", "CA1|ClinicAdventos_Evmeria_NITR|Positive" }, ACK);
 }
+
+public class Serial2dTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    /// <summary>A result session of the Roche serial family: one sample, one result.</summary>
+    static string[] Roche(string lab, string result = "R|1|^^^GLU/1|95|mg/dL||N||F") =>
+        S2.Astm("H|\\^&|||host", "P|1", "O|1|" + lab + "|0^50001^1^^S1^SC|^^^GLU^0|R", result, "L|1|N");
+
+    [Fact]
+    public void Cell_Counter() => S2.Job("Cell_Counter", new[] { STX + "H|\\^&\rP|1\rO|1|CC1^1\rR|1|^^^CBC^^^WBC|8.567\rR|2|^^^CBC^^^%N|61.4\rR|3|^^^CBC^^^%L|37.2\r"
+            + string.Concat(Enumerable.Repeat("C|1|I|flag\r", 20)) + "L|1\r" + EOT },
+        new[] { "CC1|Cell_Counter_WBC|8.57", "CC1|Cell_Counter_%N|63", "CC1|Cell_Counter_%L|37" }, ACK, "DLC=Cell_Counter_%N,Cell_Counter_%L");
+
+    [Fact]
+    public void COBASE411_Elecsys() => S2.Job("COBASE411_Elecsys", Roche("E41", "R|1|^^^TSH|2.35|mIU/L||N||F"), new[] { "E41|COBASE411_Elecsys_TSH|2.35" }, ACK);
+
+    [Fact]
+    public void CS400batch() => S2.Job("CS400batch", Roche("CS4^1", "R|1|^^^GLU|95|mg/dL||N||F"), new[] { "CS4|CS400batch_GLU|95" }, ACK);
+
+    [Fact]
+    public void CST240() => S2.Job("CST240", Roche("CST1^1", "R|1|^^^GLU|95|mg/dL||N||F"), new[] { "CST1|CST240_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobas6000_Elecsis() => S2.Job("Cobas6000_Elecsis", Roche("C6E"), new[] { "C6E|Cobas6000_Elecsis_GLU|95" }, ACK);
+
+    [Fact]
+    public void CobasC311_Immuno() => S2.Job("CobasC311_Immuno", Roche("C3I"), new[] { "C3I|CobasC311_Immuno_GLU|95" }, ACK);
+
+    [Fact]
+    public void CobasC311_Sampletype() => S2.Job("CobasC311_Sampletype", Roche("C3S"), new[] { "C3S|CobasC311_Sampletype_GLU|95" }, ACK);
+
+    [Fact]
+    public void CobasE411_Report()
+    {
+        using (var run = new ProgramRun("CobasE411_Report", "CobasE411_Report"))
+        {
+            S2.Steps(run, Roche("E4R", "R|1|^^^110|-1^0.250|COI||N||F"));
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select * from mac_observation where Machine_ID='CobasE411_Report'").Rows.Count > 0, 10000));
+            var r = ProgramRun.Query("select LabNo, Machine_ParamID, Reading, ResultMsg, SamplePosition, Flag from mac_observation where Machine_ID='CobasE411_Report'").Rows[0];
+            Assert.Equal("E4R|CobasE411_Report_110|0.250|-1|1|N", string.Join("|", r.ItemArray));
+        }
+    }
+
+    [Fact]
+    public void CobasE411_Star() => S2.Job("CobasE411_Star", Roche("E4S"), new[] { "E4S|CobasE411_Star_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobas_6000() => S2.Job("Cobas_6000", Roche("C60"), new[] { "C60|Cobas_6000_GLU|95" }, ACK);
+}
+
+public class Serial2eTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    static string[] Roche(string lab, string result = "R|1|^^^GLU/1|95|mg/dL||N||F") =>
+        S2.Astm("H|\\^&|||host", "P|1", "O|1|" + lab + "|0^50001^1^^S1^SC|^^^GLU^0|R", result, "L|1|N");
+
+    [Fact]
+    public void Cobas_6000DORMEVO() => S2.Job("Cobas_6000DORMEVO", Roche("C6D"), new[] { "C6D|Cobas_6000DORMEVO_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobas_6000_Accprobe() => S2.Job("Cobas_6000_Accprobe", Roche("C6A", "R|1|^^^GLU/1|950|mg/dL||HH||F"), new[] { "C6A|Cobas_6000_Accprobe_GLU|>950" }, ACK);
+
+    [Fact]
+    public void Cobas_6000_batch() => S2.Job("Cobas_6000_batch", Roche("C6B"), new[] { "C6B|Cobas_6000_batch_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobas_6000_sample() => S2.Job("Cobas_6000_sample", Roche("C6S"), new[] { "C6S|Cobas_6000_sample_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobas_6000_zalvera() => S2.Job("Cobas_6000_zalvera", Roche("C6Z"), new[] { "C6Z|Cobas_6000_zalvera_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobas_B221() => S2.Job("Cobas_B221", S2.Astm("H|\\^&|||b221", "P|1||B221", "O|1|B221", "R|1|^^^pH|7.40|", "L|1|N"), new[] { "B221|Cobas_B221_pH|7.40" }, ACK);
+
+    [Fact]
+    public void Cobasc311_BI() => S2.Job("Cobasc311_BI", Roche("C3B"), new[] { "C3B|Cobasc311_BI_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobase411() => S2.Job("Cobase411", Roche("CE4"), new[] { "CE4|Cobase411_GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobase_C111() => S2.Job("Cobase_C111", S2.Astm("H|\\^&|||c111", "P|1", "O|1||C11-2^1|^^^GLU", "R|1|^^^GLU|95|mg/dL||N||F", "L|1|N"), new[] { "C11|GLU|95" }, ACK);
+
+    [Fact]
+    public void Cobasu411() => S2.Job("Cobasu411", S2.Astm("H|\\^&|||u411", "P|1", "O|1|U41^1", "R|1|^GLU|neg|", "R|2|^PH|6.0|", "L|1|N"),
+        new[] { "U41|Cobasu411_GLU|NEGATIVE", "U41|Cobasu411_PH|6.0" }, ACK);
+}
+
+public class Serial2fTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    static string Rows(string table, string cols, string machine) => string.Join(";", ProgramRun.Query("select " + cols + " from " + table + " where Machine_ID=@p0 order by ID", machine)
+        .Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray)));
+
+    static void Culture(string machineClass, string[] pieces, string table, string cols, string expected)
+    {
+        ProgramRun.Exec("delete from " + table + " where Machine_ID=@p0", machineClass);
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            S2.Steps(run, pieces);
+            ProgramRun.Until(() => Rows(table, cols, machineClass) == expected, 10000);
+            Assert.Equal(expected, Rows(table, cols, machineClass));
+        }
+    }
+
+    [Fact]
+    public void BDBA() => Culture("BDBA", new[] { ENQ + STX + "mtrsl|piBD7|o1ECOLI|a1AM|a2Ampicillin|a38|a4S|a5S" + ETX + EOT }, "mac_observation_vitek",
+        "LabNo, Machine_ParamID, Reading, ParamName, Interpretation, Type, ObservationName",
+        "BD7|mt|rsl|||1|ECOLI;BD7|pi|BD7|||1|ECOLI;BD7|o1|ECOLI|||1|ECOLI;BD7|AM|8|Ampicillin|S|2|ECOLI");
+
+    [Fact]
+    public void BDBactec() => Culture("BDBactec", S2.Astm("H|\\^&", "P|1", "O|1|BDB1^^ECOLI", "R|1|^^^MIC^^AMP|^S^8|", "L|1|N"), "mac_observation_bd",
+        "LabNo, Machine_ParamID, Reading, mic, Type, ParamName", "BDB1|BDBactec_ORG|ECOLI||1|ECOLI;BDB1|BDBactec_AMP|S|8|2|ECOLI");
+
+    [Fact]
+    public void BectonDicinson() => Culture("BectonDicinson", S2.Astm("H|\\^&", "P|1", "O|1|BEC1^^ECOLI", "R|1|^^^MIC^^AMP|^S^^8|", "L|1|N"), "mac_observation_bd",
+        "LabNo, Machine_ParamID, Reading, mic, Type, ParamName", "BEC1|BectonDicinson_ECOLI|ECOLI||1|ECOLI;BEC1|BectonDicinson_AMP|S|8|2|ECOLI");
+}
