@@ -75,7 +75,7 @@ public class BACTALERT
         {
             if (hexValue == "06")
             {
-                if (sendData.Split('\n').Length == strIndex)
+                if (sendData.Split('\n').Length - 1 == strIndex)
                 {
                     GlobalData.DisplayDataReading(Util.HexString2Ascii("04"));
                     byte[] sendB = Util.HexStringToByteArray("04");

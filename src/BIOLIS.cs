@@ -283,8 +283,7 @@ public class BIOLIS
         }
         sb.Append("H|\\^&|||BiOLiS NEO^SYSTEM1|||||HOST^P_1||P|1|" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "\r");
         sb.Append("P|1\r");
-        // The O record holds full-width carets in field 3.
-        sb.Append("O|1|" + RequestCode + "|＾1＾1|" + restCodes.ToString() + "|R||||||N||||Serum||||||||||O\r");
+        sb.Append("O|1|" + RequestCode + "|^1^1|" + restCodes.ToString() + "|R||||||N||||Serum||||||||||O\r");
         sb.Append("L|1|N\r");
         sendData = sb.ToString();
         DataLog dlOrder = new DataLog();

@@ -235,10 +235,10 @@ public class BioLis24i_New
         string sex = "";
         for (int i = 0; i < dtResult.Rows.Count; i++)
         {
-            // Test entries are joined with '¥' between them, with none after the last.
+            // Test entries are joined with '\' between them, with none after the last.
             if (dtResult.Rows.Count - 1 != i)
             {
-                tt.Append("^^^" + dtResult.Rows[i]["AssayNo"].ToString() + "^^0¥");
+                tt.Append("^^^" + dtResult.Rows[i]["AssayNo"].ToString() + "^^0\\");
             }
             else
             {
@@ -257,7 +257,7 @@ public class BioLis24i_New
         }
         csmg.Append("H|\\^&|||BiOLiS NEO^SYSTEM1|||||HOST^P_1||P|1|" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "\r");//H|\^&|||BiOLiS NEO^SYSTEM1|||||HOST^P_1||P|1|20171228123445
         csmg.Append("P|1\r");
-        csmg.Append("O|1|" + RequestCode + "|＾1＾1|" + tt.ToString() + "|R||||||N||||Serum||||||||||O\r");
+        csmg.Append("O|1|" + RequestCode + "|^1^1|" + tt.ToString() + "|R||||||N||||Serum||||||||||O\r");
         csmg.Append("L|1|N\r");
 
 

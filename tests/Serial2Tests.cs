@@ -68,6 +68,36 @@ static class S2
         }
     }
 
+    /// <summary>
+    /// An order query: the order booked for the barcode, the analyser's query session sent, and
+    /// the host's order session taken as the analyser does (ACK to its ENQ and to each frame).
+    /// Returns all the host sent.
+    /// </summary>
+    public static string QueryJob(string machineClass, string lab, string assay, string[] query, params string[] settings)
+    {
+        Order(machineClass, lab, assay);
+        using (var run = new ProgramRun(machineClass, machineClass, settings))
+        {
+            Steps(run, query);
+            return Answer(run);
+        }
+    }
+
+    public static string Answer(ProgramRun run)
+    {
+        if (!ProgramRun.Until(() => run.Replies.Contains(ENQ), 10000)) return run.Replies;
+        int pos = run.Replies.IndexOf(ENQ) + 1;
+        run.Send(ACK);
+        while (ProgramRun.Until(() => run.Replies.IndexOfAny(new[] { '\n', '\u0004' }, pos) >= 0, 5000))
+        {
+            int i = run.Replies.IndexOfAny(new[] { '\n', '\u0004' }, pos);
+            pos = i + 1;
+            if (run.Replies[i] == '\u0004') break;
+            run.Send(ACK);
+        }
+        return run.Replies;
+    }
+
     /// <summary>An order booked for a machine: barcode, assay code, patient.</summary>
     public static void Order(string machine, string labNo, string assay, string name = "JOHN", string age = "30", string gender = "Male")
     {
@@ -349,4 +379,47 @@ public class Serial2fTests
     [Fact]
     public void BectonDicinson() => Culture("BectonDicinson", S2.Astm("H|\\^&", "P|1", "O|1|BEC1^^ECOLI", "R|1|^^^MIC^^AMP|^S^^8|", "L|1|N"), "mac_observation_bd",
         "LabNo, Machine_ParamID, Reading, mic, Type, ParamName", "BEC1|BectonDicinson_ECOLI|ECOLI||1|ECOLI;BEC1|BectonDicinson_AMP|S|8|2|ECOLI");
+}
+
+public class Serial2gTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    static string[] Q(string q) => S2.Astm("H|\\^&", q, "L|1|N");
+
+    [Fact]
+    public void BIOLIS_AnswersQuery() => Assert.Contains("O|1|BQ1|^1^1|^^^^GLU^0|R||||||N||||Serum||||||||||O\rL|1|N\r" + ETX,
+        S2.QueryJob("BIOLIS", "BQ1", "GLU", Q("Q|1|^BQ1||^^^ALL||||||||O")));
+
+    [Fact]
+    public void BIOLIS50i_AnswersQuery() => Assert.Contains("O|1|B5Q|0^1^1|^^^BIOLIS50i_GLU^^0|R||||||N||||Serum||||||||||O\r" + ETX,
+        S2.QueryJob("BIOLIS50i", "B5Q", "GLU", Q("Q|1|^B5Q||^^^ALL||||||||O")));
+
+    [Fact]
+    public void BioLis24i_New_AnswersQuery() => Assert.Contains("O|1|BNQ|^1^1|^^^GLU^^0|R||||||N||||Serum||||||||||O\rL|1|N\r" + ETX,
+        S2.QueryJob("BioLis24i_New", "BNQ", "GLU", Q("Q|1|^BNQ||^^^ALL||||||||O")));
+
+    [Fact]
+    public void Biolis24i_BI_AnswersQuery() => Assert.Contains("O|1|BIQ||^^^^GLU^0|R||||||N||||Serum||||||||||O\r" + ETX,
+        S2.QueryJob("Biolis24i_BI", "BIQ", "GLU", Q("Q|1|^BIQ||^^^ALL||||||||O")));
+
+    [Fact]
+    public void Biolis24i_test_AnswersQuery() => Assert.Contains("O|1|BTQ||^^^^GLU^0|R||||||N||||Serum||||||||||O\r" + ETX,
+        S2.QueryJob("Biolis24i_test", "BTQ", "GLU", Q("Q|1|^BTQ||^^^ALL||||||||O")));
+
+    [Fact]
+    public void BX3010_AnswersQuery()
+    {
+        string sent = S2.QueryJob("BX3010", "BXQ", "GLU", Q("Q|1|BXQ||^^^ALL||||||||O"));
+        Assert.Contains("P|1|P1||JOHN||30|M|Rac1|", sent);
+        Assert.Contains("O|1|BXQ||^^^GLU||||||||||||01\r" + ETX, sent);
+    }
+
+    [Fact]
+    public void BACTALERT_AnswersQuery()
+    {
+        string sent = S2.QueryJob("BACTALERT", "BAQ", "BC", Q("Q|1|BAQ||^^^ALL||||||||O"));
+        Assert.Contains(STX + "3O|1|BAQ||^^^BC|||||||||||^||||||||||O||||||\r" + ETX, sent);
+        Assert.EndsWith(STX + "4L|1|N\r" + ETX + "07\r\n" + EOT, sent);
+    }
 }
