@@ -252,7 +252,7 @@ public class Cobase411
             else
                 sbParam2.Append("^^^" + dt.Rows[i]["AssayNo"].ToString() + "^\\");
         }
-        sbParam.Append("H|\\^&||||||||||P||\\r\\n");
+        sbParam.Append("H|\\^&||||||||||P||\r\n");
         sbParam.Append("P|1|||||||||||||||||||||||||||||||||\r\n");
         // Lines end with LF because the sender splits sendData on LF into frames.
         sbParam.Append("O|1|" + RequestCode + "|" + RacNo + "^0^" + Pos + "^^SAMPLE^NORMAL|" + sbParam2.ToString() + "|R||||||N||||||||||||||Q\r\n");
@@ -260,7 +260,7 @@ public class Cobase411
 
         sendData = sbParam.ToString();
         new DataLog() { strPrefix = "Order" }.GeneralLog(sendData);
-        preFix = 1;
+        Prefix = 1;
         // Arms the ACK-driven sender before ENQ is written.
         isTransfer = true;
         GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));

@@ -83,9 +83,9 @@ public class Cobase_C111
                 else
                 {
                     msg = "";
-                    // Unlike the other instruments, the checksum here covers only the frame number
-                    // and the text, not the leading 02 or the 03.
-                    data_order = Convert.ToChar(2).ToString() + preFix.ToString() + arraydata[startIndex] + Convert.ToChar(3).ToString() + Util.computeCheckSum(preFix.ToString() + arraydata[startIndex]) + "\r\n";
+                    // The checksum covers the frame number, the text and the 03 (the Elecsys sum adds
+                    // the 03).
+                    data_order = Convert.ToChar(2).ToString() + preFix.ToString() + arraydata[startIndex] + Convert.ToChar(3).ToString() + Util.computeCheckSum_Elecsys(preFix.ToString() + arraydata[startIndex]) + "\r\n";
                     startIndex++;
                     preFix++;
                     if (preFix > 7)

@@ -95,7 +95,10 @@ static class S2
             if (run.Replies[i] == '\u0004') break;
             run.Send(ACK);
         }
-        return run.Replies;
+        string sent = run.Replies;
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(sent, "\u0002([^\u0002]*?[\u0003\u0017])(..)\r\n"))
+            Assert.Equal((m.Groups[1].Value.Sum(c => (int)c) % 256).ToString("X2"), m.Groups[2].Value);
+        return sent;
     }
 
     /// <summary>An order booked for a machine: barcode, assay code, patient.</summary>
@@ -421,5 +424,115 @@ public class Serial2gTests
         string sent = S2.QueryJob("BACTALERT", "BAQ", "BC", Q("Q|1|BAQ||^^^ALL||||||||O"));
         Assert.Contains(STX + "3O|1|BAQ||^^^BC|||||||||||^||||||||||O||||||\r" + ETX, sent);
         Assert.EndsWith(STX + "4L|1|N\r" + ETX + "07\r\n" + EOT, sent);
+    }
+}
+
+public class Serial2hTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    /// <summary>A Roche host query for a sample in rack 50001, position 2; returns what the host sent.</summary>
+    static string RocheQuery(string machineClass, string id) =>
+        S2.QueryJob(machineClass, id, "GLU", S2.Astm("H|\\^&", "Q|1|^^" + id + "^0^50001^2^^S1^SC||ALL||||||||O", "L|1|N"));
+
+    static string O(string id, string rack = "50001^2", string type = "1") =>
+        "O|1|" + id.PadLeft(22) + "|0^" + rack + "^^S1^SC|^^^GLU^|R||||||A||||" + type + "||||||||||O|||||\r";
+
+    const string C = "C|1|L|JOHN^P1^30^Male^|G\r";
+
+    [Fact]
+    public void Cobas6000_Elecsis_AnswersQuery()
+    {
+        string sent = RocheQuery("Cobas6000_Elecsis", "70011");
+        Assert.Contains(O("70011") + "C|1|L|", sent);
+        Assert.EndsWith("\r\n" + EOT, sent);
+    }
+
+    [Fact]
+    public void CobasC311_Sampletype_AnswersQuery() => Assert.Contains(O("70012") + C, RocheQuery("CobasC311_Sampletype", "70012"));
+
+    [Fact]
+    public void Cobas_6000_AnswersQuery() => Assert.Contains(O("70013", "^") + C, RocheQuery("Cobas_6000", "70013"));
+
+    [Fact]
+    public void Cobas_6000DORMEVO_AnswersQuery() => Assert.Contains(O("70014") + C, RocheQuery("Cobas_6000DORMEVO", "70014"));
+
+    [Fact]
+    public void Cobas_6000_Accprobe_AnswersQuery() => Assert.Contains(O("70015") + "C|1|L|JOHN^", RocheQuery("Cobas_6000_Accprobe", "70015"));
+
+    [Fact]
+    public void Cobas_6000_sample_AnswersQuery() => Assert.Contains(O("70016").Replace("||||1|||", "||||0|||") + "C|1|L|JOHN^", RocheQuery("Cobas_6000_sample", "70016"));
+
+    [Fact]
+    public void Cobas_6000_zalvera_AnswersQuery() => Assert.Contains(O("70017") + C, RocheQuery("Cobas_6000_zalvera", "70017"));
+
+    [Fact]
+    public void Cobasc311_BI_AnswersQuery() => Assert.Contains(O("70018") + C, RocheQuery("Cobasc311_BI", "70018"));
+}
+
+public class Serial2iTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    static string[] Q(string q) => S2.Astm("H|\\^&", q, "L|1|N");
+
+    [Fact]
+    public void AutQuant400_AnswersQuery()
+    {
+        string sent = S2.QueryJob("AutQuant400", "AQQ", "GLU", Q("Q|1|AQQ||^^^ALL||||||||O"));
+        Assert.Contains(STX + "3O|1|AQQ||^^^GLU|R|", sent);
+        Assert.Contains(STX + "4L|1\r" + ETX, sent);
+    }
+
+    [Fact]
+    public void Au480_sigma_AnswersQuery()
+    {
+        S2.Order("Au480_sigma", "AUQ1", "01");
+        using (var run = new ProgramRun("Au480_sigma", "Au480_sigma"))
+        {
+            run.Send(STX + "R 0101       AUQ1" + ETX);
+            Assert.Equal(STX + "S 0101       AUQ1    EM00000" + "JOHN".PadRight(20) + "01" + ETX, run.WaitReply(ETX));
+            run.Send(ACK);
+            Assert.EndsWith(STX + "SE" + ETX, run.WaitReply("SE"));
+        }
+    }
+
+    [Fact]
+    public void CobasE411_Star_AnswersQuery() => Assert.Contains("O|1|70024|0^0^2^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O\r",
+        S2.QueryJob("CobasE411_Star", "70024", "GLU", Q("Q|1|^^70024^0^50001^2^^S1^SC||ALL||||||||O")));
+
+    [Fact]
+    public void COBASE411_Elecsys_AnswersQuery() => Assert.Contains(STX + "3O|1|70022|7^50001^2^^SAMPLE^NORMAL|^^^GLU^|R||||||A||||||||||||||Q\r" + ETX,
+        S2.QueryJob("COBASE411_Elecsys", "70022", "GLU", Q("Q|1|^70022^7^50001^2||ALL||||||||O")));
+
+    [Fact]
+    public void CobasE411_Report_AnswersQuery() => Assert.Contains(STX + "3O|1|70023|7^50001^^^SAMPLE^NORMAL|^^^GLU^|R||||||A||||||||||||||Q\r" + ETX,
+        S2.QueryJob("CobasE411_Report", "70023", "GLU", Q("Q|1|^70023^7^50001^2||ALL||||||||O")));
+
+    [Fact]
+    public void Cobase411_AnswersQuery()
+    {
+        string sent = S2.QueryJob("Cobase411", "70021", "GLU", Q("Q|1|^70021^50001^0^2||ALL||||||||O"));
+        Assert.Contains(STX + "1H|\\^&||||||||||P||\r" + ETX, sent);
+        Assert.Contains(STX + "3O|1|70021|50001^0^2^^SAMPLE^NORMAL|^^^GLU^|R||||||N||||||||||||||Q\r" + ETX, sent);
+    }
+
+    [Fact]
+    public void Cobase_C111_AnswersQuery() => Assert.Contains(STX + "3O|1|70025||^^^GLU^|R||||||A||||||||||||||Q\r" + ETX,
+        S2.QueryJob("Cobase_C111", "70025", "GLU", Q("Q|1|^70025||ALL||||||||O")));
+
+    [Fact]
+    public void CS400batch_SendsBatchOrder()
+    {
+        S2.Order("CS400batch", "CSB1", "GLU");
+        ProgramRun.Exec("update mac_machinemaster set MACHINEID='CS400batch' where MachineName='CS400batch'");
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='CS400batch'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CS400batch','CSB1','GLU')");
+        using (var run = new ProgramRun("CS400batch", "CS400batch", "SyncInterval=1000"))
+        {
+            string sent = S2.Answer(run);
+            Assert.Contains(STX + "3O|1|CSB1^^^^N||^^^GLU|R|", sent);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where LabNo='CSB1'").Rows[0][0].ToString() == "1", 5000));
+        }
     }
 }
