@@ -256,14 +256,14 @@ public class CS400batch
     }
     /// <summary>
     /// Runs on the worker thread. It only builds an order while msg is empty, meaning no inbound
-    /// frame is half-received.
+    /// frame is half-received, and no order is being sent.
     /// </summary>
     public void SendMachineParam()
     {
 
         try
         {
-            if (msg == "")
+            if (msg == "" && !isTransfer)
             {
                 StringBuilder strsql = new StringBuilder();
                 dt = new DataTable();

@@ -63,7 +63,13 @@ static class S2
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
             run.Send(message);
-            run.SaveMapBarcode(null);
+            // Under load a click can reach the window before it is drawn; the window then stays
+            // open and is saved again.
+            for (int i = 0; i < 3; i++)
+            {
+                try { run.SaveMapBarcode(null, ms: i == 0 ? 20000 : 3000); } catch (System.Exception) { break; }
+                if (ProgramRun.Until(() => ProgramRun.Query("select ID from mac_observation where Machine_ID=@p0", run.Machine).Rows.Count >= rows.Length, 5000)) break;
+            }
             Assert.Equal(rows, run.Observations(rows.Length).ToArray());
         }
     }
@@ -75,8 +81,8 @@ static class S2
     /// </summary>
     public static string QueryJob(string machineClass, string lab, string assay, string[] query, params string[] settings)
     {
-        Order(machineClass, lab, assay);
-        using (var run = new ProgramRun(machineClass, machineClass, settings))
+        Order(machineClass + "Q", lab, assay);
+        using (var run = new ProgramRun(machineClass, machineClass + "Q", settings))
         {
             Steps(run, query);
             return Answer(run);
@@ -105,7 +111,7 @@ static class S2
     public static void Order(string machine, string labNo, string assay, string name = "JOHN", string age = "30", string gender = "Male")
     {
         string id = machine + "-ID", param = machine + "_" + assay, lo = machine + "-LO";
-        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", id);
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0 or MachineName=@p1", id, machine);
         ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", id);
         ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", lo);
         ProgramRun.Exec("delete from mac_data where LabObservation_ID=@p0", lo);
@@ -395,7 +401,7 @@ public class Serial2gTests
         S2.QueryJob("BIOLIS", "BQ1", "GLU", Q("Q|1|^BQ1||^^^ALL||||||||O")));
 
     [Fact]
-    public void BIOLIS50i_AnswersQuery() => Assert.Contains("O|1|B5Q|0^1^1|^^^BIOLIS50i_GLU^^0|R||||||N||||Serum||||||||||O\r" + ETX,
+    public void BIOLIS50i_AnswersQuery() => Assert.Contains("O|1|B5Q|0^1^1|^^^BIOLIS50iQ_GLU^^0|R||||||N||||Serum||||||||||O\r" + ETX,
         S2.QueryJob("BIOLIS50i", "B5Q", "GLU", Q("Q|1|^B5Q||^^^ALL||||||||O")));
 
     [Fact]
@@ -487,8 +493,8 @@ public class Serial2iTests
     [Fact]
     public void Au480_sigma_AnswersQuery()
     {
-        S2.Order("Au480_sigma", "AUQ1", "01");
-        using (var run = new ProgramRun("Au480_sigma", "Au480_sigma"))
+        S2.Order("Au480_sigmaQ", "AUQ1", "01");
+        using (var run = new ProgramRun("Au480_sigma", "Au480_sigmaQ"))
         {
             run.Send(STX + "R 0101       AUQ1" + ETX);
             Assert.Equal(STX + "S 0101       AUQ1    EM00000" + "JOHN".PadRight(20) + "01" + ETX, run.WaitReply(ETX));
@@ -524,11 +530,11 @@ public class Serial2iTests
     [Fact]
     public void CS400batch_SendsBatchOrder()
     {
-        S2.Order("CS400batch", "CSB1", "GLU");
-        ProgramRun.Exec("update mac_machinemaster set MACHINEID='CS400batch' where MachineName='CS400batch'");
-        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='CS400batch'");
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CS400batch','CSB1','GLU')");
-        using (var run = new ProgramRun("CS400batch", "CS400batch", "SyncInterval=1000"))
+        S2.Order("CS400batchQ", "CSB1", "GLU");
+        ProgramRun.Exec("update mac_machinemaster set MACHINEID='CS400batchQ' where MachineName='CS400batchQ'");
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='CS400batchQ'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CS400batchQ','CSB1','GLU')");
+        using (var run = new ProgramRun("CS400batch", "CS400batchQ", "SyncInterval=1000"))
         {
             string sent = S2.Answer(run);
             Assert.Contains(STX + "3O|1|CSB1^^^^N||^^^GLU|R|", sent);
