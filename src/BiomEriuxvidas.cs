@@ -80,7 +80,7 @@ public class BiomEriuxvidas
                 // also removed from the result so that only the value is stored.
                 leftSet = lines[i].Split('|')[2].Replace("pi", "").Replace("pn","").Trim();
                 reading = lines[i].Split('|')[9].Replace("rn", "").Trim();
-                result = lines[i].Split('|')[13].Replace("qn", "").Replace("uUI/ml", "").Replace("3 IS", "").Trim().Replace("ng/ml", "").Trim().Replace("ug/dl", "").Trim().Replace("pmol/l", "").Replace("ug/l", "").Replace("U/ml", "").Replace("U/ml", "").Replace("IU/ml", "").Replace("3IS", "").Replace("ng/dl","").Replace("pg/ml", "").Trim();
+                result = lines[i].Split('|')[13].Replace("qn", "").Replace("uUI/ml", "").Replace("3 IS", "").Trim().Replace("ng/ml", "").Trim().Replace("ug/dl", "").Trim().Replace("pmol/l", "").Replace("ug/l", "").Replace("IU/ml", "").Replace("U/ml", "").Replace("IU/ml", "").Replace("3IS", "").Replace("ng/dl","").Replace("pg/ml", "").Trim();
                                 
                 objMac.LabNo = leftSet;
                 objMac.Machine = Machine; ;

@@ -236,8 +236,9 @@ public class Serial2cTests
         new[] { "BT1|Bactec_TORBENIA_BACT|Positive" }, ACK);
 
     [Fact]
-    public void BiomEriuxvidas() => S2.Job("BiomEriuxvidas", new[] { ENQ + STX + "mtrsl|ci1|piBV1|pnDOE|pb19800101|psM|so|si|ci|rnTSH|tt|td|ql|qn2.35 uUI/ml" + ETX + EOT },
-        new[] { "BV1|BiomEriuxvidas_TSH|2.35" }, ACK);
+    public void BiomEriuxvidas() => S2.Job("BiomEriuxvidas", new[] { ENQ + STX + "mtrsl|ci1|piBV1|pnDOE|pb19800101|psM|so|si|ci|rnTSH|tt|td|ql|qn2.35 uUI/ml%"
+            + "mtrsl|ci1|piBV1|pnDOE|pb19800101|psM|so|si|ci|rnIGE|tt|td|ql|qn125 IU/ml" + ETX + EOT },
+        new[] { "BV1|BiomEriuxvidas_TSH|2.35", "BV1|BiomEriuxvidas_IGE|125" }, ACK);
 
     [Fact]
     public void CA500() => S2.Job("CA500", new[] { STX + "D1UM^6".PadRight(30) + "CA5001".PadRight(20) + "040 12.3 050  2.5 " + ETX },
@@ -539,6 +540,50 @@ public class Serial2iTests
             string sent = S2.Answer(run);
             Assert.Contains(STX + "3O|1|CSB1^^^^N||^^^GLU|R|", sent);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where LabNo='CSB1'").Rows[0][0].ToString() == "1", 5000));
+        }
+    }
+}
+
+/// <summary>Sessions that follow one another: each stores only its own readings.</summary>
+public class Serial2jTests
+{
+    const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
+
+    [Fact]
+    public void BACTALERT_SecondSession_StoresOnlyItsReadings()
+    {
+        using (var run = new ProgramRun("BACTALERT", "BACTALERT2"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&", "P|1", "O|1|BA1||^^^BC", "R|1|^^^1^^BCULT|+|", "L|1|N"));
+            run.Observations(1);
+            S2.Steps(run, S2.Astm("H|\\^&", "P|1", "O|1|BA2||^^^BC", "R|1|^^^1^^BCULT|-|", "L|1|N"));
+            Assert.Equal(new[] { "BA1|BACTALERT2_BCULT|POSITIVE", "BA2|BACTALERT2_BCULT|NEGATIVE" }, run.Observations(2));
+        }
+    }
+
+    [Fact]
+    public void BectonDicinson_SecondSession_StoresOnlyItsReadings()
+    {
+        ProgramRun.Exec("delete from mac_observation_bd where Machine_ID='BectonDicinson2'");
+        using (var run = new ProgramRun("BectonDicinson", "BectonDicinson2"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&", "P|1", "O|1|BEC1^^ECOLI", "L|1|N"));
+            S2.Steps(run, S2.Astm("H|\\^&", "P|1", "O|1|BEC2^^KPNEU", "L|1|N"));
+            ProgramRun.Until(() => ProgramRun.Query("select ID from mac_observation_bd where Machine_ID='BectonDicinson2'").Rows.Count >= 3, 5000);
+            Assert.Equal(new[] { "BEC1|ECOLI", "BEC2|KPNEU" }, ProgramRun.Query("select LabNo, Reading from mac_observation_bd where Machine_ID='BectonDicinson2' order by ID")
+                .Rows.Cast<System.Data.DataRow>().Select(d => d[0] + "|" + d[1]).ToArray());
+        }
+    }
+
+    [Fact]
+    public void Bactec_TORBENIA_SecondMessage_StoresOnlyItsReadings()
+    {
+        using (var run = new ProgramRun("Bactec_TORBENIA", "Bactec_TORBENIA2"))
+        {
+            run.Send("\u0001H|\\^&\rP|1\rO|1|BT1\rR|1|^^^^BACT|POS\rL|1\r" + EOT);
+            run.Observations(1);
+            run.Send("\u0001H|\\^&\rP|1\rO|1|BT2\rR|1|^^^^BACT|NEG\rL|1\r" + EOT);
+            Assert.Equal(new[] { "BT1|Bactec_TORBENIA2_BACT|Positive", "BT2|Bactec_TORBENIA2_BACT|Negative" }, run.Observations(2));
         }
     }
 }
