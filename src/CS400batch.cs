@@ -141,8 +141,8 @@ public class CS400batch
 
                         string tempData = Prefix + sendData.Split('\n')[strIndex];
 
-                        // The frame number runs 1 to 7 and then goes back to 1, not to 0.
-                        Prefix = Prefix + 1; if (Prefix > 7) Prefix = 1;
+                        // The frame number runs 1 to 7 and then goes back to 0.
+                        Prefix = Prefix + 1; if (Prefix > 7) Prefix = 0;
                         strIndex += 1;
                         // The checksum is worked out over the start character, the frame number,
                         // the line and ETX. The line keeps its own "\r", so the frame sent is "\r"

@@ -534,11 +534,14 @@ public class Serial2iTests
         S2.Order("CS400batchQ", "CSB1", "GLU");
         ProgramRun.Exec("update mac_machinemaster set MACHINEID='CS400batchQ' where MachineName='CS400batchQ'");
         ProgramRun.Exec("delete from mac_batch_list where Machine_ID='CS400batchQ'");
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CS400batchQ','CSB1','GLU')");
+        foreach (string assay in new[] { "GLU", "UREA", "CREA", "CHOL", "TG", "ALT" })
+            ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CS400batchQ','CSB1',@p0)", assay);
         using (var run = new ProgramRun("CS400batch", "CS400batchQ", "SyncInterval=1000"))
         {
             string sent = S2.Answer(run);
             Assert.Contains(STX + "3O|1|CSB1^^^^N||^^^GLU|R|", sent);
+            Assert.Contains(STX + "0O|6|CSB1^^^^N||^^^ALT|R|", sent);
+            Assert.Contains(STX + "1L|1|N\r" + ETX, sent);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where LabNo='CSB1'").Rows[0][0].ToString() == "1", 5000));
         }
     }
