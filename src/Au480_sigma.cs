@@ -89,6 +89,7 @@ public class Au480_sigma
                         // Logs the raw hex length and text before parsing.
                         vallavex.GeneralLog("msg lengthResult=> " + msg.Length + " : " + msg);
                         Insert(msg);
+                        SendACK();
                     }
                     catch (Exception ex)
                     {

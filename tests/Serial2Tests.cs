@@ -134,7 +134,7 @@ public class Serial2aTests
 
     [Fact]
     public void Au480_sigma() => S2.Job("Au480_sigma", new[] { Au480("AU1", "01  95.0  02   180  ") },
-        new[] { "AU1|01|95.0", "AU1|02|180" });
+        new[] { "AU1|01|95.0", "AU1|02|180" }, ACK);
 
     [Fact]
     public void AutQuant400() => S2.Job("AutQuant400", S2.Astm("H|\\^&", "P|1", "O|1|AQ4^1||^^^GLU", "R|1|^^^GLU|95|mg/dL", "L|1|N"),
