@@ -5,8 +5,8 @@ using System.Net.Sockets;
 using System.Data;
 
     /// <summary>
-    /// Serial driver for an ASTM-style analyser: the buffer is kept only while it starts with EOT
-    /// (04) and is processed once it also ends with EOT.
+    /// Serial driver for an ASTM-style analyser: the buffer is kept only while it starts with ENQ
+    /// (05) and is processed once it ends with EOT (04).
     /// </summary>
     public class AutoQuant100
     {
