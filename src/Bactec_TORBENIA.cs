@@ -322,7 +322,7 @@ public class Bactec_TORBENIA
         sb.Append("H|\\^&|||LIS|||||||P|1|" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "\r");
 
         sb.Append("P|1||" + RequestCode +  "||^"+Name+"| |19800806 |M||||||||||||||||||||||||ER|Example Clinic\r");
-        sb.Append("O|1|10467|||||" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "| | | | | | | |URINE^Clean Catch|\r");
+        sb.Append("O|1|" + RequestCode + "|||||" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "| | | | | | | |URINE^Clean Catch|\r");
         sb.Append("L|1|N\r");
 
          

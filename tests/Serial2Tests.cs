@@ -529,6 +529,22 @@ public class Serial2iTests
         S2.QueryJob("Cobase_C111", "70025", "GLU", Q("Q|1|^70025||ALL||||||||O")));
 
     [Fact]
+    public void BectonDicinson_AnswersQuery()
+    {
+        string sent = S2.QueryJob("BectonDicinson", "BDQ", "BC", Q("Q|1|^BDQ||^^^ALL||||||||O"));
+        Assert.Contains(STX + "2P|1||BDQ||JOHN||30|Male||", sent);
+        Assert.Contains(STX + "3O|1|BDQ^BDQ|||||", sent);
+    }
+
+    [Fact]
+    public void Bactec_TORBENIA_AnswersQuery()
+    {
+        string sent = S2.QueryJob("Bactec_TORBENIA", "BTQ", "BC", new[] { "\u0001H|\\^&\rQ|1|^BTQ\rL|1\r" + EOT });
+        Assert.Contains("P|1||BTQ||^JOHN|", sent);
+        Assert.Contains("\rO|1|BTQ|||||", sent);
+    }
+
+    [Fact]
     public void CS400batch_SendsBatchOrder()
     {
         S2.Order("CS400batchQ", "CSB1", "GLU");
