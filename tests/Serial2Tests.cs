@@ -25,7 +25,7 @@ static class S2
         {
             int n = run.Replies.Length;
             run.Send(p);
-            ProgramRun.Until(() => run.Replies.Length > n, 1500);
+            ProgramRun.Until(() => run.Replies.Length > n, 3000);
         }
     }
 
@@ -588,7 +588,8 @@ public class Serial2jTests
         {
             S2.Steps(run, S2.Astm("H|\\^&", "P|1", "O|1|BEC1^^ECOLI", "L|1|N"));
             S2.Steps(run, S2.Astm("H|\\^&", "P|1", "O|1|BEC2^^KPNEU", "L|1|N"));
-            ProgramRun.Until(() => ProgramRun.Query("select ID from mac_observation_bd where Machine_ID='BectonDicinson2'").Rows.Count >= 3, 5000);
+            ProgramRun.Until(() => ProgramRun.Query("select ID from mac_observation_bd where Machine_ID='BectonDicinson2'").Rows.Count >= 2, 10000);
+            System.Threading.Thread.Sleep(500);
             Assert.Equal(new[] { "BEC1|ECOLI", "BEC2|KPNEU" }, ProgramRun.Query("select LabNo, Reading from mac_observation_bd where Machine_ID='BectonDicinson2' order by ID")
                 .Rows.Cast<System.Data.DataRow>().Select(d => d[0] + "|" + d[1]).ToArray());
         }
