@@ -5,8 +5,8 @@ using System.Net.Sockets;
 using System.Data;
 
     /// <summary>
-    /// Serial driver for an ASTM-style analyser: the buffer is kept only while it starts with EOT
-    /// (04) and is processed once it also ends with EOT.
+    /// Serial driver for an ASTM-style analyser: the buffer is kept only while it starts with ENQ
+    /// (05) and is processed once it ends with EOT (04).
     /// </summary>
     public class AutoQuant100
     {
@@ -57,12 +57,12 @@ using System.Data;
                 msg = msg.Trim() + " " + data.Trim();
                 msg = msg.Trim();
 
-                if (!msg.StartsWith("04"))
+                if (!msg.StartsWith("05"))
                 {
                     msg = "";
                 }
 
-                if ((msg.StartsWith("04") && msg.EndsWith("04")))
+                if ((msg.StartsWith("05") && msg.EndsWith("04")))
                 {
                     SendACK();
                     Insert(msg);

@@ -153,6 +153,7 @@ public class Cobase411
     #region SQL Insert
     public void Insert(string Data)
     {
+        // A sample query session of the analyser, kept for reference; Data is what gets parsed.
         StringBuilder sb3 = new StringBuilder();
         sb3.Append("05 ");
         sb3.Append("02 31 48 7C 5C 5E 26 7C ");
@@ -166,7 +167,6 @@ public class Cobase411
         sb3.Append("41 4C 4C 7C 78 7C 7C 7C ");
         sb3.Append("7C 7C 7C 4F 0D 03 20 46 0D 0A 02 33 4C 7C 31 0C ");
         sb3.Append("03 33 43 0D 0A 04 ");
-        Data = sb3.ToString();
         try
         {
             MsgData = "";
@@ -252,7 +252,7 @@ public class Cobase411
             else
                 sbParam2.Append("^^^" + dt.Rows[i]["AssayNo"].ToString() + "^\\");
         }
-        sbParam.Append("H|\\^&||||||||||P||\\r\\n");
+        sbParam.Append("H|\\^&||||||||||P||\r\n");
         sbParam.Append("P|1|||||||||||||||||||||||||||||||||\r\n");
         // Lines end with LF because the sender splits sendData on LF into frames.
         sbParam.Append("O|1|" + RequestCode + "|" + RacNo + "^0^" + Pos + "^^SAMPLE^NORMAL|" + sbParam2.ToString() + "|R||||||N||||||||||||||Q\r\n");
@@ -260,7 +260,7 @@ public class Cobase411
 
         sendData = sbParam.ToString();
         new DataLog() { strPrefix = "Order" }.GeneralLog(sendData);
-        preFix = 1;
+        Prefix = 1;
         // Arms the ACK-driven sender before ENQ is written.
         isTransfer = true;
         GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));
