@@ -41,6 +41,7 @@ public class HUMASTAR200_Bid
         }
         void bwWork_DoWork(object sender, DoWorkEventArgs e)
         {
+            ProcessData();
             MYDATA();
         }
         public void MYDATA()
@@ -83,9 +84,9 @@ public class HUMASTAR200_Bid
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     string para = dt.Rows[i]["assayno"].ToString();
-                    // The O sequence number starts at 0 because it takes the loop index directly;
-                    // a sample with three assays gives O|0, O|1 and O|2.
-                    strTest = "O|" + i + "|||" + para + "|False||||||||||Serum|||||||||||||||\r\n";
+                    // The O sequence number starts at 1; a sample with three assays gives O|1, O|2
+                    // and O|3.
+                    strTest = "O|" + (i + 1) + "|||" + para + "|False||||||||||Serum|||||||||||||||\r\n";
                     data.Append(strTest);
                 }
                 data.Append("L||N\r\n");
@@ -162,7 +163,7 @@ public class HUMASTAR200_Bid
                         }
                         // An existing backup with the same name is overwritten so that File.Move
                         // does not fail.
-                        string NewPath = (Util.getApp("Data_Path_BK")) + "\\" + objFI.Name;
+                        string NewPath = (Util.getApp("Data_Path_BK")) + "/" + objFI.Name;
                         if (File.Exists(NewPath))
                             File.Delete(NewPath);
                         File.Move(Fi, NewPath);
@@ -177,7 +178,7 @@ public class HUMASTAR200_Bid
                         // Here the destination is not deleted first, so if a backup of the same
                         // name exists, File.Move throws from inside the catch block.
                         if (File.Exists(Fi))
-                            File.Move(Fi, Util.getApp("Data_Path_BK") + "\\" + objFI.Name);
+                            File.Move(Fi, Util.getApp("Data_Path_BK") + "/" + objFI.Name);
                     }
 
                 }
