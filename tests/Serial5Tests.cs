@@ -109,6 +109,7 @@ public class Serial5bTests
     [InlineData("DataServer.Vesmetic", "\u0005\u00021H|\\^&\r\n\u00022P|1\r\n\u00023O|1|LAB515\r\n\u00024R|1|^^^^ESR|12|mm/h\r\n\u00025L|1|N\r\n\u0003\u0004", new[] { "LAB515|DataServer_Vesmetic_ESR|12" }, "\u0006")]
     [InlineData("Dia_Lyte", "\u0002DIALYTE 2026-12-13 10:30 00001ID 000000LAB514 K  4.1 mmol/L  Na  140 mmol/L  Cl  101 mmol/L  \r\n", new[] { "LAB514|Dia_Lyte_K|4.1", "LAB514|Dia_Lyte_Na|140", "LAB514|Dia_Lyte_Cl|101" }, "\u0006")]
     [InlineData("Electrolytemolq", "\u0002HEADER01140.2 4.10 101.5 LAB528 X\u0003", new[] { "LAB528|Electrolytemolq_NA|140.2", "LAB528|Electrolytemolq_K|4.10", "LAB528|Electrolytemolq_CL|101.5" }, "\u0006")]
+    [InlineData("ExDx_Urin", "\u0002EXDX 2026-12-13 10:30:LAB531  ABCDEFGHIJKLXX140.2XXXXX4.10XXXX101.5\r\n\u0003", new[] { "LAB531|ExDx_Urin_Na|140.2", "LAB531|ExDx_Urin_K|4.10", "LAB531|ExDx_Urin_Cl|101.5" }, "\u0006")]
     public void StoresWhatTheAnalyserSends(string machineClass, string message, string[] rows, string reply)
     {
         ProgramRun.SerialJob(machineClass, message, rows, reply);
@@ -175,6 +176,8 @@ public class Serial5fTests
     [InlineData("EM200_Obnonex", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB523^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB523|EM200_Obnonex_GLU|95" })]
     [InlineData("EM360", new[] { "H|\\^&|||EM360", "P|1", "O|1|LAB524||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB524|EM360_GLU|95" })]
     [InlineData("ES60", new[] { "H|\\^&|||ES60", "P|1", "O|1|LAB525||^^^HB|R", "R|1|^^^HB|12|g/dL", "L|1|N" }, new[] { "LAB525|ES60_HB|12" })]
+    [InlineData("Evolis", new[] { "H|\\^&|||EVOLIS", "P|1||LAB530", "O|1|LAB530||^^^HBS|R", "R|1|^^^HBS|0.5|S/CO||N", "L|1|N" }, new[] { "LAB530|Evolis_HBS|0.5" })]
+    [InlineData("Evolis_Max", new[] { "H|\\!~|||EVOLIS", "P|1", "O|1|LAB532||!!!HIV|R", "R|1|!!!HIV|0.3!N|S/CO||N", "L|1|N" }, new[] { "LAB532|Evolis_Max_HIV|0.3" })]
     public void StoresAstmResults(string machineClass, string[] records, string[] rows)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
@@ -197,6 +200,17 @@ public class Serial5fTests
         {
             Serial5.Astm(run, "H|\\^&|||EM", query, "L|1|N");
             Assert.Contains(order, Serial5.TakeOrders(run));
+        }
+    }
+
+    [Fact]
+    public void Evolis_Max_AnswersQuery()
+    {
+        Serial5.Order("EVOQ", "ORD84", "HIV");
+        using (var run = new ProgramRun("Evolis_Max", "EVOQ"))
+        {
+            Serial5.Astm(run, "H|\\!~|||EVOLIS", "Q|1|!ORD84||||", "L|1|N");
+            Assert.Contains("O|1|ORD84||^^^HIV||", Serial5.TakeOrders(run));
         }
     }
 
