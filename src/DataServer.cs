@@ -101,7 +101,7 @@ public class PE6000
         msg = "";       
         StringBuilder sbarr = new StringBuilder();
 
-        // Data is replaced by this fixed hex text, so whatever frame is passed in is not what gets
+        // A sample frame of the analyser, kept for reference; the frame passed in is what gets
         // parsed.
         sbarr.Append("40 61 31 39 30 32 32 32 30 30 35 32 30 31 39 30 32 32 32 31 31 35 39 30 30 30 39 34 23 33 32 39 23 30 35 37 23 ");
         sbarr.Append("36 31 34 23 30 33 31 23 30 30 35 23 30 35 38 23 34 35 30 23 31 31 35 23 33 36 38 23 30 38 31 38 23 30 32 35 35 ");
@@ -202,8 +202,6 @@ public class PE6000
         sbarr.Append("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 ");
 
         
-
-        Data = sbarr.ToString();
 
         try
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -57,5 +58,43 @@ public class Serial3aTests
     public void D10Family_StoresA1c(string machineClass, string row)
     {
         Serial3.Job(machineClass, D10Message, new[] { row }, Serial3.ACK);
+    }
+
+    [Fact]
+    public void DIRUI_CS400_StoresResults()
+    {
+        Serial3.Job("DIRUI_CS400", Serial3.Astm("H|\\^&|||CS-400", "P|1", "O|1|S123^1^2||^^^GLU", "R|1|^^^GLU|5.4|mmol/L||N", "L|1|N"),
+            new[] { "S123|DIRUI_CS400_GLU|5.4" }, Serial3.ACK);
+    }
+
+    [Theory]
+    [InlineData("DIRUI_H_100", "\u0002No.0012\r\nID: LAB5\r\nDate:2024-03-05\r\nTime:10:15\r\n LEU Neg\r\n GLU 5.6 mmol/L\r\nOperator\r\n\u0003",
+        new[] { "LAB5|DIRUI_H_100_LEU|Negative", "LAB5|DIRUI_H_100_GLU|5.6" })]
+    [InlineData("DS100", "\u0002DS100\r\n2024/03/05 10:15\r\nNo.  LAB7\r\nGLU +-\r\nPRO +\r\nSG 1.020\r\nOperator\r\n\u0003",
+        new[] { "LAB7|DS100_No.|LAB7", "LAB7|DS100_GLU|TRACE", "LAB7|DS100_PRO|POSITIVE", "LAB7|DS100_SG|1.020" })]
+    public void UrinePrintouts_StoreResults(string machineClass, string message, string[] rows)
+    {
+        ProgramRun.SerialJob(machineClass, message, rows, Serial3.ACK);
+    }
+
+    [Fact]
+    public void PE6000_StoresFieldsAtConfiguredPositions()
+    {
+        using (var run = new ProgramRun("PE6000", "PE6000"))
+        {
+            File.WriteAllText(Path.Combine(run.Dir, "MachineParam.txt"), "Machine_Param:labno,strIndex:2,strLength:9,strDecimal:1\n"
+                + "Machine_Param:WBC,strIndex:25,strLength:3,strDecimal:10\nMachine_Param:LYM,strIndex:29,strLength:3,strDecimal:10\n");
+            run.Send("@aLAB00006120240305101500072#315#057#&\0\0\0");
+            Assert.Equal(new[] { "LAB000061|PE6000_WBC|7.2", "LAB000061|PE6000_LYM|31.5" }, run.Observations(2));
+            Assert.Contains(Serial3.ACK, run.Replies);
+        }
+    }
+
+    [Fact]
+    public void Pentra60_StoresResults()
+    {
+        Serial3.Job("Pentra60", Serial3.Astm("H|\\!~|||ABX|||||||P|LIS2-A|20240305101500", "P|1||PID1|LAB60|DOE", "O|1|LAB60||!!!DIF|R",
+            "R|1|^^^WBC^6690-2|7.2|10*3/uL||N", "R|2|^^^HGB^718-7|13.5|g/dL||N", "L|1|N"),
+            new[] { "LAB60|Pentra60_WBC|7.2", "LAB60|Pentra60_HGB|13.5" }, Serial3.ACK);
     }
 }
