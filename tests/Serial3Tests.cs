@@ -21,6 +21,22 @@ static class Serial3
     /// <summary>ENQ, one frame per record and EOT, each written on its own as an analyser does.</summary>
     public static string[] Astm(params string[] records) => new[] { ENQ }.Concat(Frames(records)).Concat(new[] { EOT }).ToArray();
 
+    /// <summary>Books the assays for a barcode on a machine, as select_MachineOrder reads them.</summary>
+    public static void Order(string machine, string labNo, string name, string patientId, params string[] assays)
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
+        foreach (string a in assays)
+        {
+            ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", machine + "-" + a);
+            ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + a, machine, a);
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", machine + "-" + a, machine + "_" + a);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID) values(@p0,@p1,@p2,@p3)", labNo, machine + "-" + a, name, patientId);
+        }
+    }
+
     /// <summary>One job: the pieces written one after another, the reply that must come back and the rows stored.</summary>
     public static void Job(string machineClass, string[] pieces, string[] rows, string reply = null, params string[] settings)
     {
@@ -96,5 +112,49 @@ public class Serial3aTests
         Serial3.Job("Pentra60", Serial3.Astm("H|\\!~|||ABX|||||||P|LIS2-A|20240305101500", "P|1||PID1|LAB60|DOE", "O|1|LAB60||!!!DIF|R",
             "R|1|^^^WBC^6690-2|7.2|10*3/uL||N", "R|2|^^^HGB^718-7|13.5|g/dL||N", "L|1|N"),
             new[] { "LAB60|Pentra60_WBC|7.2", "LAB60|Pentra60_HGB|13.5" }, Serial3.ACK);
+    }
+}
+
+public class Serial3bTests
+{
+    /// <summary>A Beckman AU text: type, rack and cup (chars 2-12), sample id at 13 (20 chars), results from the given column.</summary>
+    static string Au(string type, string sampleId, int resultsAt, string results) =>
+        Serial3.STX + (type + " 0101001 001") + sampleId.PadRight(20) + "".PadRight(resultsAt - 33) + results + Serial3.ETX;
+
+    [Theory]
+    [InlineData("DataServer.AU480", 70, "001  5.40  002 12.30  ", new[] { "AU1|DataServer_AU480_001|5.40", "AU1|DataServer_AU480_002|12.30" })]
+    [InlineData("DataServer.AU480NEW", 64, "01  5.40  02 12.30  ", new[] { "AU1|DataServer_AU480NEW_01|5.40", "AU1|DataServer_AU480NEW_02|12.30" })]
+    [InlineData("DataServer.AU480_LIFE", 64, "01  5.40  02 12.30  ", new[] { "AU1|01|5.40", "AU1|02|12.30" })]
+    [InlineData("DataServer.Au480_max", 64, "01  5.40  02 12.30  03  0.81  04 140.0  ",
+        new[] { "AU1|DataServer_Au480_max_01|5.40", "AU1|DataServer_Au480_max_02|12.30", "AU1|DataServer_Au480_max_03|0.81", "AU1|DataServer_Au480_max_04|140.0" })]
+    public void AuFamily_StoresResultText(string machineClass, int resultsAt, string results, string[] rows)
+    {
+        ProgramRun.SerialJob(machineClass, Au("D", "AU1", resultsAt, results), rows);
+    }
+
+    [Fact]
+    public void AU480_New_StoresResultsAfterE()
+    {
+        ProgramRun.SerialJob("DataServer.Classes.AU480_New", Serial3.STX + "D 0101001 0001 AU2      E" + "01   5.40 02  12.30 " + Serial3.ETX,
+            new[] { "AU2|DataServer_Classes_AU480_New_01|5.4", "AU2|DataServer_Classes_AU480_New_02|12.3" });
+    }
+
+    [Theory]
+    [InlineData("DataServer.AU480", "S 0101001 001AQ1                           EM00000           MAX  JOHN007")]
+    [InlineData("DataServer.AU480NEW", "S 0101001 001AQ1    EM00000                PID7 7")]
+    [InlineData("DataServer.AU480_LIFE", "S 0101001 001AQ1    EM00000                PID7 7")]
+    [InlineData("DataServer.Au480_max", "S 0101001 001AQ1    EM00000PID7                 7")]
+    public void AuFamily_AnswersOrderQuery(string machineClass, string order)
+    {
+        string machine = machineClass.Replace('.', '_');
+        Serial3.Order(machine, "AQ1", "MAX  JOHN", "PID7", "7");
+        string query = machineClass == "DataServer.AU480" ? Au("R", "AQ1", 39, "") : Serial3.STX + "R 0101001 001AQ1" + Serial3.ETX;
+        using (var run = new ProgramRun(machineClass, machine))
+        {
+            run.Send(query);
+            Assert.Equal(Serial3.STX + order + Serial3.ETX, run.WaitReply(Serial3.ETX));
+            run.Send(Serial3.ACK);
+            Assert.Contains(Serial3.STX + "SE" + Serial3.ETX, run.WaitReply("SE"));
+        }
     }
 }

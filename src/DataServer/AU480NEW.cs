@@ -25,7 +25,6 @@ namespace DataServer
 
         public void load()
 		{
-            sendOrder("");
             Machine = Util.getApp("Machine");            
             GlobalData.OpenPort();
             port = GlobalData.comPort;
@@ -125,7 +124,7 @@ namespace DataServer
         }
         /// <summary>
         /// The two marker frames "02 44 42 03" and "02 44 45 03" are removed before the split. Only
-        /// the result records stay, and Machine is read again for each frame.
+        /// the result records stay.
         /// </summary>
         public void Insert(String Data)
         {
@@ -136,7 +135,7 @@ namespace DataServer
             Data = "";
 
                 Mac_Observation objmac = new Mac_Observation();
-                Machine = Util.getApp("Machine");
+                objmac.Machine = Machine;
 
                 for (int i = 0; i < datasplit.Length - 1; i++)
                 {                                                      
@@ -180,7 +179,6 @@ namespace DataServer
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("02 52 20 30 30 31 35 30 31 20 30 30 30 31 20 20 20 20 20 20 20 20 20 30 31 31 30 30 30 34 36 2d 50 50 03 ");
-            Data = sb.ToString();
             Data = Data.Replace("02", "").Replace("03", "").Trim();
             Data = Util.HexString2Ascii(Data);
             msg = "";

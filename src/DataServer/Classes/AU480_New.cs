@@ -52,7 +52,7 @@ namespace DataServer.Classes
             Port.Read(_readBuffer, 0, _bytes);
             string IncomeData = Util.ByteArrayToHexString(_readBuffer).Trim();
             GlobalData.DisplayData(IncomeData); GlobalData.DisplayDataReading(Util.HexString2Ascii(IncomeData));
-            msg = msg.Trim() + " " + IncomeData.Trim();
+            msg = (msg.Trim() + " " + IncomeData.Trim()).Trim();
             // Each chunk and each buffer state is written to the log under the prefixes "INNER",
             // "IN_1", "IN_2" and "LOG2".
             DataLog dl = new DataLog();
@@ -107,7 +107,6 @@ namespace DataServer.Classes
             sbh.Append
            ("02 44 20 30 30 32 39 30 31 20 45 30 30 31 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 31 30 30 30 30 31 37 38 20 20 20 20 45 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 30 39 37 20 20 20 31 36 30 20 20 30 39 38 20 20 34 2E 31 33 20 20 30 39 39 20 20 20 31 33 32 70 20 03 ");
             sbh.Append("02 44 45 03 ");
-            Data = sbh.ToString();
             #endregion
             #region Convet 
             // Bytes 03 and 17 become 23 and byte 22 is removed before decoding. The decoded text
