@@ -158,3 +158,37 @@ public class Serial3bTests
         }
     }
 }
+
+public class Serial3cTests
+{
+    [Fact]
+    public void CLNITEKUrineAnalyzer_StoresLines()
+    {
+        ProgramRun.SerialJob("DataServer.CLNITEKUrineAnalyzer", "39,0001,05/03/24,10:15,LAB8\rx,x,x,YELLOW,CLEAR,GLU,NEG,x,BIL,1+\r"
+            + "KET,NEG\rSG,1.015\rBLO,NEG\rPH,6.0\rPRO,NEG,x,URO,0.2E.U./dL\r",
+            new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "BIL|1+", "KET|NEG", "SG|1.015", "BLO|NEG", "PH|6.0", "PRO|NEG", "URO|0.2" }
+                .Select(r => "LAB8|DataServer_CLNITEKUrineAnalyzer_" + r).ToArray(), Serial3.ACK);
+    }
+
+    [Fact]
+    public void CLNITEK_DALDADEX_SavesThroughMapBarcode()
+    {
+        using (var run = new ProgramRun("DataServer.CLNITEK_DALDADEX", "DALDADEX"))
+        {
+            run.Send("01,05/03/24,10:15,LABD1,4,5,6,7,8,9,YELLOW,CLEAR,GLU,NEG,u,,,u,,,u,,,u,,,u,,,u,,,u,URO,0.2E.U./dL,u,,,u,,\r");
+            run.SaveMapBarcode(null);
+            Assert.Equal(new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "URO|0.2" }.Select(r => "LABD1|DALDADEX_" + r), run.Observations(4));
+        }
+    }
+
+    [Fact]
+    public void Combiline_SavesThroughMapBarcode()
+    {
+        using (var run = new ProgramRun("DataServer.Combiline", "COMBILINE"))
+        {
+            run.Send("\u000280,CL3000\r81,25\r82,10:15,05.03.24\r0,0.0\r1,4.1\r2,7.400\r3,4.7\r4,136\r5,1.15\r6,0\r7,0.40\r\u0003");
+            run.SaveMapBarcode("LAB1");
+            Assert.Equal(new[] { "0|0.0", "1|4.1", "2|7.400", "3|4.7", "4|136", "5|1.15", "6|0" }.Select(r => "LAB1|COMBILINE_" + r), run.Observations(7));
+        }
+    }
+}

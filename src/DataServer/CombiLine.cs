@@ -23,8 +23,7 @@ namespace DataServer
         public void load()
         {
             Machine = Util.getApp("Machine");
-            // Called once at startup with an empty string. Insert replaces its argument with the
-            // built-in buffer below.
+            // Called once at startup with an empty string, which stores nothing.
             Insert("");
             GlobalData.OpenPort();
             port = GlobalData.comPort;
@@ -63,7 +62,6 @@ namespace DataServer
             str.Append("02 38 30 2C 43 4C 33 30 30 30 0D 38 31 2C 39 34 20 20 20 20 20 20 20 20 0D 38 32 2C 32 30 3A 32 36 2C 31 35 2E 31 31 2E 31 36 0D 30 2C 30 2E 30 0D 31 2C 30 2E 30 0D 32 2C 37 2E 34 30 30 0D 33 2C 34 2E 37 0D 34 2C 31 33 36 0D 35 2C 31 2E 31 35 0D 36 2C 30 0D 37 2C 30 2E 34 30 0D 38 2C 30 2E 30 0D 39 2C 30 2E 30 0D 31 30 2C 31 35 2E 30 0D 31 31 2C 30 2E 30 0D 31 32 2C 30 2E 30 0D 31 ");
             str.Append("33 2C 31 2E 31 35 0D 31 34 2C 30 0D 31 35 2C 33 37 2E 30 0D 31 36 2C 32 30 2E 39 0D 31 37 2C 30 2E 38 35 0D 31 38 2C 30 2E 30 0D 31 39 2C 30 2E 30 0D 32 30 2C 30 2E 30 0D 32 31 2C 30 2E 30 0D 32 32 2C 30 2E 30 0D 32 33 2C 30 2E 30 0D 32 34 2C 30 2E 30 0D 32 35 2C 30 2E 30 0D 32 36 2C 30 2E 30 30 0D 32 37 2C 30 2E 30 30 0D 32 38 2C 30 2E 30 0D 32 39 2C 30 2E 30 0D 33 30 2C 30 2E 30 ");
             str.Append("0D 33 31 2C 30 2E 30 30 0D 33 32 2C 30 2E 30 0D 33 33 2C 30 2E 30 30 0D 33 34 2C 37 2E 34 30 30 0D 33 35 2C 30 2E 30 30 0D 33 36 2C 30 2E 30 30 0D 33 37 2C 2D 31 31 0D 33 38 2C 2D 31 2E 35 0D 36 35 0D 30 0D 31 38 34 0D 03 ");
-            Data = str.ToString();
             try
             {
                 msg = "";
