@@ -9,13 +9,24 @@ static class Serial3
     public const string ENQ = "\u0005", STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ACK = "\u0006", CR = "\r", LF = "\n";
 
     /// <summary>One ASTM frame per record: STX, frame number, record, CR, ETX, checksum, CR LF.</summary>
-    public static string[] Frames(params string[] records)
+    public static string[] Frames(params string[] records) => records.Select((r, i) => Frame(i + 1, r + CR)).ToArray();
+
+    public static string Frame(int number, string text)
     {
-        return records.Select((r, i) =>
+        string body = (number % 8) + text + ETX;
+        return STX + body + (body.Sum(c => (int)c) % 256).ToString("X2") + CR + LF;
+    }
+
+    /// <summary>The analyser's ACKs to an order transfer, one after each frame; returns all replies.</summary>
+    public static string Acks(ProgramRun run, int count)
+    {
+        run.WaitReply(ENQ);
+        for (int i = 0; i < count; i++)
         {
-            string body = ((i + 1) % 8) + r + CR + ETX;
-            return STX + body + (body.Sum(c => (int)c) % 256).ToString("X2") + CR + LF;
-        }).ToArray();
+            run.Send(ACK);
+            Thread.Sleep(300);
+        }
+        return run.Replies;
     }
 
     /// <summary>ENQ, one frame per record and EOT, each written on its own as an analyser does.</summary>
@@ -187,8 +198,46 @@ public class Serial3cTests
         using (var run = new ProgramRun("DataServer.Combiline", "COMBILINE"))
         {
             run.Send("\u000280,CL3000\r81,25\r82,10:15,05.03.24\r0,0.0\r1,4.1\r2,7.400\r3,4.7\r4,136\r5,1.15\r6,0\r7,0.40\r\u0003");
-            run.SaveMapBarcode("LAB1");
-            Assert.Equal(new[] { "0|0.0", "1|4.1", "2|7.400", "3|4.7", "4|136", "5|1.15", "6|0" }.Select(r => "LAB1|COMBILINE_" + r), run.Observations(7));
+            run.SaveMapBarcode(null);
+            Assert.Equal(new[] { "0|0.0", "1|4.1", "2|7.400", "3|4.7", "4|136", "5|1.15", "6|0" }.Select(r => "25|COMBILINE_" + r), run.Observations(7));
+        }
+    }
+}
+
+public class Serial3dTests
+{
+    [Theory]
+    [InlineData("DataServer.CS400", "O|1|LAB400^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "LAB400|DataServer_CS400_GLU|5.4")]
+    [InlineData("DataServer.Cobas_C111", "O|1|LAB111^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "LAB111|DataServer_Cobas_C111_GLU|5.4")]
+    [InlineData("DataServer.Cobas_C111_New", "O|1||C11N^1|^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "C11N|GLU|5.4")]
+    [InlineData("DataServer.Cobasc311_BI1", "O|1|LAB311|0^50001^3^^S1^SC|^^^717^", "R|1|^^^717/|5.4|mmol/L||N", "LAB311|DataServer_Cobasc311_BI1_717|5.4")]
+    [InlineData("DataServer.CobasC501", "O|1|LAB501^1|0^50001^3^^S1^SC|^^^717^", "R|1|^^^717/|5.4|mmol/L||N", "LAB501|DataServer_CobasC501_717|5.4")]
+    public void Cobas_StoresResults(string machineClass, string order, string result, string row)
+    {
+        Serial3.Job(machineClass, Serial3.Astm("H|\\^&|||Analyzer", "P|1", order, result, "L|1|N"), new[] { row }, Serial3.ACK);
+    }
+
+    [Theory]
+    [InlineData("DataServer.CS400", "Q|1|LABQ4||^^^ALL", 5, "3O|1|LABQ4||^^^7|R|")]
+    [InlineData("DataServer.Cobas_C111_New", "Q|1|^LABQ5||^^^ALL", 5, "3O|1|LABQ5||^^^7^|R||||||A||||||||||||||Q\r\u0003")]
+    [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQ6^0^50001^3^^S1^SC||ALL", 2, "\rL|1|N\r\u0003")]
+    [InlineData("DataServer.CobasC501", "Q|1|^^LABQ7^0^50001^3^^S1^SC||ALL", 2, "\rL|1|N\r\u0003")]
+    public void Cobas_AnswersOrderQuery(string machineClass, string query, int acks, string frame)
+    {
+        string machine = machineClass.Replace('.', '_'), labNo = "LABQ" + query.Split(new[] { "LABQ" }, System.StringSplitOptions.None)[1][0];
+        Serial3.Order(machine, labNo, "JOHN", "PID7", "7");
+        using (var run = new ProgramRun(machineClass, machine))
+        {
+            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", query, "L|1|N"))
+            {
+                run.Send(p);
+                Thread.Sleep(300);
+            }
+            string replies = Serial3.Acks(run, acks);
+            Assert.Contains(frame, replies);
+            if (machineClass.EndsWith("C111_New")) Assert.Contains(Serial3.Frame(3, frame.Substring(1, frame.Length - 2)), replies);
+            if (acks == 2) Assert.Contains("O|1|" + labNo.PadLeft(22) + "|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r", replies);
+            Assert.EndsWith(Serial3.EOT, replies);
         }
     }
 }

@@ -83,9 +83,8 @@ namespace DataServer
                     else
                     {
                         msg = "";
-                        // The checksum covers the frame number and the text only. STX and ETX are
-                        // not included.
-                        dt = Convert.ToChar(0x2).ToString() + preFix.ToString() + aStr1[startIndex] + Convert.ToChar(0x3).ToString() + Util.computeCheckSum(preFix.ToString() + aStr1[startIndex]) + "\r\n";
+                        // The checksum covers the frame number, the text and ETX.
+                        dt = Convert.ToChar(0x2).ToString() + preFix.ToString() + aStr1[startIndex] + Convert.ToChar(0x3).ToString() + Util.computeCheckSum(preFix.ToString() + aStr1[startIndex] + Convert.ToChar(0x3).ToString()) + "\r\n";
                         startIndex++;
                         preFix++;
                         // Frame numbers cycle 1..7 and then 0, for example 6, 7, 0, 1.

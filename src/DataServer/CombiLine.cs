@@ -79,7 +79,7 @@ namespace DataServer
                 string Param = "";
                 Mac_Observation objObservation = new Mac_Observation();
 
-                LabNo = Msg[1].Trim();
+                LabNo = Msg[1].Split(',')[1].Trim();
 
                 // Only lines 3 to 9 are read as readings. A message with fewer lines throws, and
                 // the catch drops it silently.
