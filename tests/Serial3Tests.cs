@@ -241,3 +241,31 @@ public class Serial3dTests
         }
     }
 }
+
+public class Serial3eTests
+{
+    /// <summary>A block of the host-polled link: SOH, header, STX, lines, ETX, EOT, each followed by LF.</summary>
+    static string Block(string header, params string[] lines) =>
+        "\u0001\n" + header + "\n\u0002\n" + string.Concat(lines.Select(l => l + "\n")) + "\u0003\n\u0004\n";
+
+    [Theory]
+    [InlineData("DataServer.Cobas400sampletype")]
+    [InlineData("DataServer.Cobas400plus")]
+    public void Cobas400_PollCycle_OrdersAndStores(string machineClass)
+    {
+        string machine = machineClass.Replace('.', '_');
+        Serial3.Order(machine, "C4001", "JOHN", "PID7", "7");
+        using (var run = new ProgramRun(machineClass, machine, "SyncInterval=600000"))
+        {
+            Assert.Contains(Block("14 COSIM-Host       00"), run.WaitReply("00\n"));
+            run.Send(Block("09 COBAS INTEGRA400 00"));
+            Assert.Contains(Block("14 COSIM-Host       60", "40 1"), run.WaitReply("40 1"));
+            run.Send(Block("09 COBAS INTEGRA400 60", "42 1 01 001 C4001"));
+            string replies = run.WaitReply("10 05");
+            Assert.Contains(Block("14 COSIM-Host       10", "53 C4001           00/00/0000 SER", "54 000 00 A                      ", "55 007"), replies);
+            Assert.EndsWith(Block("14 COSIM-Host       09", "10 05"), replies);
+            run.Send(Block("09 COBAS INTEGRA400 09", "53 C4001 00/00/0000 SER", "55 007", "00 5.432 mmol/L"));
+            Assert.Equal(new[] { "C4001|" + machine + "_007|5.43" }, run.Observations(1));
+        }
+    }
+}
