@@ -218,11 +218,30 @@ public class Serial3dTests
     }
 
     [Theory]
-    [InlineData("DataServer.CS400", "Q|1|LABQ4||^^^ALL", 5, "3O|1|LABQ4||^^^7|R|")]
-    [InlineData("DataServer.Cobas_C111_New", "Q|1|^LABQ5||^^^ALL", 5, "3O|1|LABQ5||^^^7^|R||||||A||||||||||||||Q\r\u0003")]
-    [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQ6^0^50001^3^^S1^SC||ALL", 2, "\rL|1|N\r\u0003")]
-    [InlineData("DataServer.CobasC501", "Q|1|^^LABQ7^0^50001^3^^S1^SC||ALL", 2, "\rL|1|N\r\u0003")]
-    public void Cobas_AnswersOrderQuery(string machineClass, string query, int acks, string frame)
+    [InlineData("DataServer.CoulterAc_T", "^", "O|1|LABAC^1", "R|1|^^^WBC^26464-8|7.2|10*3/uL", "LABAC|DataServer_CoulterAc_T_WBC|7.2")]
+    [InlineData("DataServer.E411_Elvimex", "^", "O|1|x|E4110001^5", "R|1|^^^TSH|2.5|mIU/L", "E4110001|DataServer_E411_Elvimex_TSH|2.5")]
+    [InlineData("DataServer.DSH500", "!", "O|1|LABDS!1", "R|1|!!!WBC!6690-2|7.2!N|10*3/uL", "LABDS|DataServer_DSH500_WBC|7.2")]
+    [InlineData("DataServer.DXH500", "!", "O|1|LABDX5||!!!CD", "R|1|!!!WBC!6690-2|7.2!N|10*3/uL", "LABDX5|DataServer_DXH500_WBC|7.2")]
+    [InlineData("DataServer.DXH800_RS232", "!", "O|1|LABDX8||!!!CD", "R|1|!!!WBC!6690-2|7.2!N|10*3/uL", "LABDX8|DataServer_DXH800_RS232_WBC|7.2")]
+    [InlineData("DataServer.DXH_800GARVENIX", "!", "O|1|LABDXG||!!!CD", "R|1|!!!WBC!6690-2|7.2!N|10*3/uL", "LABDXG|DataServer_DXH_800GARVENIX_WBC|7.2")]
+    [InlineData("DataServer.EM200_New", "^", "O|1|LABEM^1", "R|1|^^^ALT/1|35/|U/L", "LABEM|DataServer_EM200_New_ALT|35")]
+    public void Astm_StoresResults(string machineClass, string component, string order, string result, string row)
+    {
+        Serial3.Job(machineClass, Serial3.Astm("H|\\" + component + "&|||Analyzer", "P|1", order, result, "L|1|N"), new[] { row }, Serial3.ACK);
+    }
+}
+
+public class Serial3fTests
+{
+    [Theory]
+    [InlineData("DataServer.CS400", "Q|1|LABQ4||^^^ALL", 5, 0, "\u00023O|1|LABQ4||^^^7|R|")]
+    [InlineData("DataServer.Cobas_C111_New", "Q|1|^LABQ5||^^^ALL", 5, 3, "O|1|LABQ5||^^^7^|R||||||A||||||||||||||Q\r")]
+    [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQ6^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ6|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
+    [InlineData("DataServer.CobasC501", "Q|1|^^LABQ7^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ7|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
+    [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 3, "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
+    [InlineData("DataServer.DXH_800GARVENIX", "Q|1|!LABQ9", 6, 0, "\u00023O|1|LABQ9||!!!7|R|")]
+    [InlineData("DataServer.EM200_New", "Q|1|^LABQA", 2, 0, "\rO|1|LABQA||^^^7|R||||||A||||1||||||||||O|||||\rC|1|L|JOHN^PID7^^^|G\rL|1|N\r\u0003")]
+    public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, string expected)
     {
         string machine = machineClass.Replace('.', '_'), labNo = "LABQ" + query.Split(new[] { "LABQ" }, System.StringSplitOptions.None)[1][0];
         Serial3.Order(machine, labNo, "JOHN", "PID7", "7");
@@ -234,9 +253,7 @@ public class Serial3dTests
                 Thread.Sleep(300);
             }
             string replies = Serial3.Acks(run, acks);
-            Assert.Contains(frame, replies);
-            if (machineClass.EndsWith("C111_New")) Assert.Contains(Serial3.Frame(3, frame.Substring(1, frame.Length - 2)), replies);
-            if (acks == 2) Assert.Contains("O|1|" + labNo.PadLeft(22) + "|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r", replies);
+            Assert.Contains(frameNo > 0 ? Serial3.Frame(frameNo, expected) : expected, replies);
             Assert.EndsWith(Serial3.EOT, replies);
         }
     }
