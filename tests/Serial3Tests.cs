@@ -32,6 +32,10 @@ static class Serial3
     /// <summary>ENQ, one frame per record and EOT, each written on its own as an analyser does.</summary>
     public static string[] Astm(params string[] records) => new[] { ENQ }.Concat(Frames(records)).Concat(new[] { EOT }).ToArray();
 
+    /// <summary>"LabNo|Param|Reading" rows with the machine's prefix put before each Param.</summary>
+    public static string[] Rows(string machineClass, string[] rows) =>
+        rows.Select(r => r.Substring(0, r.IndexOf('|') + 1) + machineClass.Replace('.', '_') + "_" + r.Substring(r.IndexOf('|') + 1)).ToArray();
+
     /// <summary>Books the assays for a barcode on a machine, as select_MachineOrder reads them.</summary>
     public static void Order(string machine, string labNo, string name, string patientId, params string[] assays)
     {
@@ -284,5 +288,30 @@ public class Serial3eTests
             run.Send(Block("09 COBAS INTEGRA400 09", "53 C4001 00/00/0000 SER", "55 007", "00 5.432 mmol/L"));
             Assert.Equal(new[] { "C4001|" + machine + "_007|5.43" }, run.Observations(1));
         }
+    }
+}
+
+public class Serial3gTests
+{
+    static readonly string[] AdvantusMessage = Serial3.Astm("H|\\^&|||Clinitek", "P|1|||LABCA|", "O|1|LABCA", "R|1||GLU||NEGATIVE^mg/dL|",
+        "R|2||URO||0.2^E.U./dL|", "P|2|||LABCB|", "O|1|LABCB", "R|1||SG||<=1.005|", "L|1|N");
+
+    [Theory]
+    [InlineData("DataServer.ClientikAdvantus_Beas", new[] { "LABCA|GLU|Not Detected", "LABCA|URO|Normal", "LABCB|SG|1.005" })]
+    [InlineData("DataServer.ClinitekAdvantusonemg", new[] { "LABCA|GLU|NEGATIVE", "LABCA|URO|0.2", "LABCB|SG|<=1.005" })]
+    public void ClinitekAdvantus_StoresEachResultOnce(string machineClass, string[] rows)
+    {
+        Serial3.Job(machineClass, AdvantusMessage, Serial3.Rows(machineClass, rows), Serial3.ACK);
+    }
+
+    [Theory]
+    [InlineData("DataServer.ClinitekAdvantus", "\u0005\u00021H|a|b|c|d|e|f|g|h|i|j|k|l|m|n|o|LABCK\rO|1|2|3|4|5|6|GLU|8|NEGATIVE\rC|1\rR|1|2|PRO|4|TRACE\r\u0003A5\r\n\u0004",
+        new[] { "LABCK|GLU|NEGATIVE", "LABCK|PRO|TRACE" })]
+    [InlineData("DataServer.ClinetakStalus1", "1,05/03/24,10:15,x,LABS1,a,b,c,d,GLU,NEG,u,PRO,30 mg/dL,u,URO,0.2 E.U./dL,u,\r", new[] { "LABS1|GLU|NEG", "LABS1|PRO|30", "LABS1|URO|0.2" })]
+    [InlineData("DataServer.ClinetakStalus20", "4,05/03/24,10:15,x,LABS2,a,b,c,d,GLU,NEG,u,PRO,30 mg/dL,u,\r", new[] { "LABS2|GLU|NEG", "LABS2|PRO|30" })]
+    [InlineData("DataServer.ClinetakStalus_", "0001,05/03/24,10:15,A,B,LABSX,------------------------------,GLU,NEG,u,PRO,30,u,URE,5.1umol/L,u,\r", new[] { "LABSX|GLU|NEG", "LABSX|PRO|30", "LABSX|URE|5.1" })]
+    public void ClinitekLines_StoreResults(string machineClass, string message, string[] rows)
+    {
+        ProgramRun.SerialJob(machineClass, message, Serial3.Rows(machineClass, rows), Serial3.ACK);
     }
 }

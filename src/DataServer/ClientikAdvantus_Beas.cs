@@ -232,10 +232,8 @@ namespace DataServer
                         objObservation.Param = Machine + "_" + param.Trim();
                         objObservation.Reading = reading.Trim();
                         objObservation.Suffix = "";
+                        objObservation.AddRecord();
                     }
-                    // AddRecord runs for every piece, not only for R records. Each extra call
-                    // re-adds whatever values objObservation still holds from the last R record.
-                    objObservation.AddRecord();
                 }
                 // dtRecord is never cleared here, so whether earlier rows are sent again depends
                 // on what Mac_Observation.Insert does.

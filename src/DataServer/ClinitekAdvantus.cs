@@ -4,7 +4,7 @@ using System.IO.Ports;
 namespace DataServer
 {
     /// <summary>
-    /// Collects a whole ENQ..EOT transmission and parses it. This variant never sends an ACK.
+    /// Collects a whole ENQ..EOT transmission and parses it. Every chunk is acknowledged.
     /// </summary>
     public class ClinitekAdvantus
     {
@@ -39,7 +39,7 @@ namespace DataServer
 
             GlobalData.DisplayData(msgData);
             GlobalData.DisplayDataReading(Util.HexString2Ascii(msgData));
-
+            SendACK();
             msg = msg.Trim() + " " + msgData.Trim();
 
             msg = msg.Trim();

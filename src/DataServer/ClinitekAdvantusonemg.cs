@@ -125,13 +125,12 @@ namespace DataServer
                         objObservation.Param = (Machine + "_" + Param);
                         objObservation.Reading = (Reading);
                         objObservation.Suffix = ("");
-                    }
-                  // This check runs for every piece, so values left over from the previous R
-                  // record can be added again as long as LabNo and Reading are not empty.
+                  // A result is added only with a lab number and a reading.
                   if (LabNo != "" && Reading != "")
                         {
                             objObservation.AddRecord();
                         }
+                    }
                 }
                 if(objObservation.dtRecord.Rows.Count > 0)
                     objObservation.Insert();
