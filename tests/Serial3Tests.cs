@@ -142,6 +142,7 @@ public class Serial3bTests
     [InlineData("DataServer.AU480_LIFE", 64, "01  5.40  02 12.30  ", new[] { "AU1|01|5.40", "AU1|02|12.30" })]
     [InlineData("DataServer.Au480_max", 64, "01  5.40  02 12.30  03  0.81  04 140.0  ",
         new[] { "AU1|DataServer_Au480_max_01|5.40", "AU1|DataServer_Au480_max_02|12.30", "AU1|DataServer_Au480_max_03|0.81", "AU1|DataServer_Au480_max_04|140.0" })]
+    [InlineData("DataServer.Au480_max", 64, "001 5.40r ", new[] { "AU1|DataServer_Au480_max_001|5.40" })]
     public void AuFamily_StoresResultText(string machineClass, int resultsAt, string results, string[] rows)
     {
         ProgramRun.SerialJob(machineClass, Au("D", "AU1", resultsAt, results), rows);
@@ -168,6 +169,8 @@ public class Serial3bTests
         {
             run.Send(query);
             Assert.Equal(Serial3.STX + order + Serial3.ETX, run.WaitReply(Serial3.ETX));
+            run.Send("\u0015");
+            Assert.True(ProgramRun.Until(() => run.Replies == Serial3.STX + order + Serial3.ETX + Serial3.STX + order + Serial3.ETX, 5000), "resent after NAK");
             run.Send(Serial3.ACK);
             Assert.Contains(Serial3.STX + "SE" + Serial3.ETX, run.WaitReply("SE"));
         }
@@ -191,6 +194,7 @@ public class Serial3cTests
         using (var run = new ProgramRun("DataServer.CLNITEK_DALDADEX", "DALDADEX"))
         {
             run.Send("01,05/03/24,10:15,LABD1,4,5,6,7,8,9,YELLOW,CLEAR,GLU,NEG,u,,,u,,,u,,,u,,,u,,,u,,,u,URO,0.2E.U./dL,u,,,u,,\r");
+            Thread.Sleep(1500);
             run.SaveMapBarcode(null);
             Assert.Equal(new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "URO|0.2" }.Select(r => "LABD1|DALDADEX_" + r), run.Observations(4));
         }
@@ -202,6 +206,7 @@ public class Serial3cTests
         using (var run = new ProgramRun("DataServer.Combiline", "COMBILINE"))
         {
             run.Send("\u000280,CL3000\r81,25\r82,10:15,05.03.24\r0,0.0\r1,4.1\r2,7.400\r3,4.7\r4,136\r5,1.15\r6,0\r7,0.40\r\u0003");
+            Thread.Sleep(1500);
             run.SaveMapBarcode(null);
             Assert.Equal(new[] { "0|0.0", "1|4.1", "2|7.400", "3|4.7", "4|136", "5|1.15", "6|0" }.Select(r => "25|COMBILINE_" + r), run.Observations(7));
         }
@@ -241,6 +246,7 @@ public class Serial3fTests
     [InlineData("DataServer.CS400", "Q|1|LABQ4||^^^ALL", 5, 0, "\u00023O|1|LABQ4||^^^7|R|")]
     [InlineData("DataServer.Cobas_C111_New", "Q|1|^LABQ5||^^^ALL", 5, 3, "O|1|LABQ5||^^^7^|R||||||A||||||||||||||Q\r")]
     [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQ6^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ6|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
+    [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQU^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQU|0^50001^3^^S2^SC|^^^7^|R||||||A||||2||||||||||O|||||\r")]
     [InlineData("DataServer.CobasC501", "Q|1|^^LABQ7^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ7|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
     [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 3, "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
     [InlineData("DataServer.DXH_800GARVENIX", "Q|1|!LABQ9", 6, 0, "\u00023O|1|LABQ9||!!!7|R|")]
@@ -261,6 +267,39 @@ public class Serial3fTests
             Assert.EndsWith(Serial3.EOT, replies);
         }
     }
+
+    [Fact]
+    public void CS400_NumbersOrderFramesModuloEight()
+    {
+        Serial3.Order("DataServer_CS400", "LABQC", "JOHN", "PID7", "1", "2", "3", "4", "5", "6");
+        using (var run = new ProgramRun("DataServer.CS400", "DataServer_CS400"))
+        {
+            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", "Q|1|LABQC||^^^ALL", "L|1|N"))
+            {
+                run.Send(p);
+                Thread.Sleep(300);
+            }
+            string replies = Serial3.Acks(run, 10);
+            Assert.Contains(Serial3.STX + "0O|1|LABQC||^^^", replies);
+            Assert.Contains(Serial3.STX + "1L|1\r" + Serial3.ETX, replies);
+            Assert.EndsWith(Serial3.EOT, replies);
+        }
+    }
+
+    [Fact]
+    public void DXH800_RS232_AnswersUnknownSampleWithNoOrder()
+    {
+        ProgramRun.Exec("delete from mac_data where LabNo='LABQN'");
+        using (var run = new ProgramRun("DataServer.DXH800_RS232", "DataServer_DXH800_RS232"))
+        {
+            foreach (string p in Serial3.Astm("H|\\!~|||DXH", "Q|1|!LABQN", "L|1|N"))
+            {
+                run.Send(p);
+                Thread.Sleep(300);
+            }
+            Assert.Contains(Serial3.Frame(2, "L|1|F\r"), Serial3.Acks(run, 3));
+        }
+    }
 }
 
 public class Serial3eTests
@@ -268,6 +307,19 @@ public class Serial3eTests
     /// <summary>A block of the host-polled link: SOH, header, STX, lines, ETX, EOT, each followed by LF.</summary>
     static string Block(string header, params string[] lines) =>
         "\u0001\n" + header + "\n\u0002\n" + string.Concat(lines.Select(l => l + "\n")) + "\u0003\n\u0004\n";
+
+    [Theory]
+    [InlineData("DataServer.Cobas400sampletype")]
+    [InlineData("DataServer.Cobas400plus")]
+    public void Cobas400_TimerPollsAgain(string machineClass)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), "SyncInterval=700"))
+        {
+            string sync = Block("14 COSIM-Host       00");
+            Assert.True(ProgramRun.Until(() => run.Replies.Length >= 3 * sync.Length, 10000), "polled on the timer");
+            Assert.Equal(string.Concat(Enumerable.Repeat(sync, 3)), run.Replies.Substring(0, 3 * sync.Length));
+        }
+    }
 
     [Theory]
     [InlineData("DataServer.Cobas400sampletype")]

@@ -107,8 +107,8 @@ namespace DataServer
                     {
                         string prefxfrm = Prefix + sendData.Split('\n')[strIndex];
                         Prefix++;
-                        // Frame numbers wrap back to 1 after 7 here, not to 0.
-                        if (Prefix > 7) Prefix = 1;
+                        // Frame numbers run 1 to 7 and then wrap to 0.
+                        if (Prefix > 7) Prefix = 0;
                         strIndex++;
                         prefxfrm = (Convert.ToChar(2).ToString() + prefxfrm + Convert.ToChar(3));
                         // The checksum covers STX through ETX.
