@@ -21,11 +21,7 @@ static class Serial3
     public static string Acks(ProgramRun run, int count)
     {
         run.WaitReply(ENQ);
-        for (int i = 0; i < count; i++)
-        {
-            run.Send(ACK);
-            Thread.Sleep(300);
-        }
+        for (int i = 0; i < count; i++) SendAndWait(run, ACK);
         return run.Replies;
     }
 
@@ -52,16 +48,21 @@ static class Serial3
         }
     }
 
+    /// <summary>Writes one piece and waits for the program's answer to it (at most 2 s), as an analyser waits before its next piece.</summary>
+    public static void SendAndWait(ProgramRun run, string piece)
+    {
+        int before = run.Replies.Length;
+        run.Send(piece);
+        ProgramRun.Until(() => run.Replies.Length > before, 2000);
+        Thread.Sleep(100);
+    }
+
     /// <summary>One job: the pieces written one after another, the reply that must come back and the rows stored.</summary>
     public static void Job(string machineClass, string[] pieces, string[] rows, string reply = null, params string[] settings)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings))
         {
-            foreach (string p in pieces)
-            {
-                run.Send(p);
-                Thread.Sleep(300);
-            }
+            foreach (string p in pieces) SendAndWait(run, p);
             if (reply != null) Assert.Contains(reply, run.WaitReply(reply));
             Assert.Equal(rows, run.Observations(rows.Length).ToArray());
         }
@@ -257,11 +258,7 @@ public class Serial3fTests
         Serial3.Order(machine, labNo, "JOHN", "PID7", "7");
         using (var run = new ProgramRun(machineClass, machine))
         {
-            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", query, "L|1|N"))
-            {
-                run.Send(p);
-                Thread.Sleep(300);
-            }
+            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", query, "L|1|N")) Serial3.SendAndWait(run, p);
             string replies = Serial3.Acks(run, acks);
             Assert.Contains(frameNo > 0 ? Serial3.Frame(frameNo, expected) : expected, replies);
             Assert.EndsWith(Serial3.EOT, replies);
@@ -274,11 +271,7 @@ public class Serial3fTests
         Serial3.Order("DataServer_CS400", "LABQC", "JOHN", "PID7", "1", "2", "3", "4", "5", "6");
         using (var run = new ProgramRun("DataServer.CS400", "DataServer_CS400"))
         {
-            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", "Q|1|LABQC||^^^ALL", "L|1|N"))
-            {
-                run.Send(p);
-                Thread.Sleep(300);
-            }
+            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", "Q|1|LABQC||^^^ALL", "L|1|N")) Serial3.SendAndWait(run, p);
             string replies = Serial3.Acks(run, 10);
             Assert.Contains(Serial3.STX + "0O|1|LABQC||^^^", replies);
             Assert.Contains(Serial3.STX + "1L|1\r" + Serial3.ETX, replies);
@@ -292,11 +285,7 @@ public class Serial3fTests
         ProgramRun.Exec("delete from mac_data where LabNo='LABQN'");
         using (var run = new ProgramRun("DataServer.DXH800_RS232", "DataServer_DXH800_RS232"))
         {
-            foreach (string p in Serial3.Astm("H|\\!~|||DXH", "Q|1|!LABQN", "L|1|N"))
-            {
-                run.Send(p);
-                Thread.Sleep(300);
-            }
+            foreach (string p in Serial3.Astm("H|\\!~|||DXH", "Q|1|!LABQN", "L|1|N")) Serial3.SendAndWait(run, p);
             Assert.Contains(Serial3.Frame(2, "L|1|F\r"), Serial3.Acks(run, 3));
         }
     }
