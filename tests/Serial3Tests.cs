@@ -241,6 +241,7 @@ public class Serial3dTests
     }
 }
 
+/// <summary>Order queries run under a machine name of their own ("Q" added), apart from the result jobs that run at the same time.</summary>
 public class Serial3fTests
 {
     [Theory]
@@ -254,7 +255,7 @@ public class Serial3fTests
     [InlineData("DataServer.EM200_New", "Q|1|^LABQA", 2, 0, "\rO|1|LABQA||^^^7|R||||||A||||1||||||||||O|||||\rC|1|L|JOHN^PID7^^^|G\rL|1|N\r\u0003")]
     public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, string expected)
     {
-        string machine = machineClass.Replace('.', '_'), labNo = "LABQ" + query.Split(new[] { "LABQ" }, System.StringSplitOptions.None)[1][0];
+        string machine = machineClass.Replace('.', '_') + "Q", labNo = "LABQ" + query.Split(new[] { "LABQ" }, System.StringSplitOptions.None)[1][0];
         Serial3.Order(machine, labNo, "JOHN", "PID7", "7");
         using (var run = new ProgramRun(machineClass, machine))
         {
@@ -268,8 +269,8 @@ public class Serial3fTests
     [Fact]
     public void CS400_NumbersOrderFramesModuloEight()
     {
-        Serial3.Order("DataServer_CS400", "LABQC", "JOHN", "PID7", "1", "2", "3", "4", "5", "6");
-        using (var run = new ProgramRun("DataServer.CS400", "DataServer_CS400"))
+        Serial3.Order("DataServer_CS400Q", "LABQC", "JOHN", "PID7", "1", "2", "3", "4", "5", "6");
+        using (var run = new ProgramRun("DataServer.CS400", "DataServer_CS400Q"))
         {
             foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", "Q|1|LABQC||^^^ALL", "L|1|N")) Serial3.SendAndWait(run, p);
             string replies = Serial3.Acks(run, 10);
@@ -283,7 +284,7 @@ public class Serial3fTests
     public void DXH800_RS232_AnswersUnknownSampleWithNoOrder()
     {
         ProgramRun.Exec("delete from mac_data where LabNo='LABQN'");
-        using (var run = new ProgramRun("DataServer.DXH800_RS232", "DataServer_DXH800_RS232"))
+        using (var run = new ProgramRun("DataServer.DXH800_RS232", "DataServer_DXH800_RS232Q"))
         {
             foreach (string p in Serial3.Astm("H|\\!~|||DXH", "Q|1|!LABQN", "L|1|N")) Serial3.SendAndWait(run, p);
             Assert.Contains(Serial3.Frame(2, "L|1|F\r"), Serial3.Acks(run, 3));
