@@ -146,14 +146,14 @@ public class Serial3bTests
     [InlineData("DataServer.Au480_max", 64, "001 5.40r ", new[] { "AU1|DataServer_Au480_max_001|5.40" })]
     public void AuFamily_StoresResultText(string machineClass, int resultsAt, string results, string[] rows)
     {
-        ProgramRun.SerialJob(machineClass, Au("D", "AU1", resultsAt, results), rows);
+        ProgramRun.SerialJob(machineClass, Au("D", "AU1", resultsAt, results), rows, Serial3.ACK);
     }
 
     [Fact]
     public void AU480_New_StoresResultsAfterE()
     {
         ProgramRun.SerialJob("DataServer.Classes.AU480_New", Serial3.STX + "D 0101001 0001 AU2      E" + "01   5.40 02  12.30 " + Serial3.ETX,
-            new[] { "AU2|DataServer_Classes_AU480_New_01|5.4", "AU2|DataServer_Classes_AU480_New_02|12.3" });
+            new[] { "AU2|DataServer_Classes_AU480_New_01|5.4", "AU2|DataServer_Classes_AU480_New_02|12.3" }, Serial3.ACK);
     }
 
     [Theory]

@@ -94,6 +94,7 @@ namespace DataServer
                         // Insert and sendOrder clear msg themselves. If they throw before that
                         // point, the old frame stays in msg and the next chunk is appended to it.
                         Insert(msg);
+                        SendACK();
                     }
                     catch (Exception ex)
                     {

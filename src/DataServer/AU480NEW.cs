@@ -83,6 +83,7 @@ namespace DataServer
                     try
                     {
                         Insert(msg);
+                        SendACK();
                     }
                     catch (Exception ex)
                     {
@@ -111,8 +112,8 @@ namespace DataServer
 
                 else
                 {                    
-                      // Other complete frames and partial buffers are acknowledged. Result frames
-                      // and order queries are not acknowledged here.
+                      // Other complete frames and partial buffers are acknowledged. Order queries
+                      // are not acknowledged here.
                       msg = ""; SendACK();                    
                 }
             }

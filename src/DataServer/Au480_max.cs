@@ -83,6 +83,7 @@ namespace DataServer
                     try
                     {
                         Insert(msg);
+                        SendACK();
                     }
                     catch (Exception ex)
                     {
@@ -102,8 +103,8 @@ namespace DataServer
                 }
                 else
                 {                    
-                      // Other complete frames and partial buffers are acknowledged; stored or
-                      // answered frames are not.
+                      // Other complete frames and partial buffers are acknowledged; answered
+                      // frames are not.
                       msg = ""; SendACK();                    
                 }
             }

@@ -41,8 +41,9 @@ namespace DataServer.Classes
         }
 
         /// <summary>
-        /// Every complete frame goes to Insert and msg is cleared afterwards. Partial buffers are
-        /// acknowledged. msg is never reset for buffers that do not start with pair 02.
+        /// Every complete frame goes to Insert, msg is cleared afterwards and the frame is
+        /// acknowledged. Partial buffers are acknowledged. msg is never reset for buffers that do
+        /// not start with pair 02.
         /// </summary>
         private void port_received(object sender, SerialDataReceivedEventArgs e)
         {
@@ -70,7 +71,7 @@ namespace DataServer.Classes
 
                         dl.strPrefix = "IN_2";
                         dl.GeneralLog("next");
-                        Insert(msg); msg = "";
+                        Insert(msg); msg = ""; SendACK();
                     }
                     catch (Exception ex)
                     {
