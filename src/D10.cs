@@ -100,7 +100,7 @@ public class D10
         {
 
             MsgData = "";
-            Data = Data.Replace("05", "").Replace("04", "").Trim();
+            Data = Data.Trim();
             Data = Util.HexString2Ascii(Data);
             string[] ResultString = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
             Data = "";

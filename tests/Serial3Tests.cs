@@ -79,14 +79,14 @@ public class Serial3aTests
         ProgramRun.SerialJob(machineClass, message, rows);
     }
 
-    static readonly string[] D10Message = Serial3.Astm("H|\\^&|||D-10|||||||P|1", "P|1", "O|1|LAB10||^^^A1c|R",
+    static readonly string[] D10Message = Serial3.Astm("H|\\^&|||D-10|||||||P|1", "P|1", "O|1|10A23||^^^A1c|R",
         "R|1|^^^A1c^AREA|5.6|%|||N||F||||20240305101500", "L|1|N");
 
     [Theory]
-    [InlineData("D10", "LAB10|D10_AREA|5.6")]
-    [InlineData("D10_New", "LAB10|D10_New_A1cAREA|5.6")]
-    [InlineData("DataServer.D10_New1", "LAB10|DataServer_D10_New1_AREA|5.6")]
-    [InlineData("D10_evmeria", "LAB10|D10_evmeria_A1cAREA|5.6")]
+    [InlineData("D10", "10A23|D10_AREA|5.6")]
+    [InlineData("D10_New", "10A23|D10_New_A1cAREA|5.6")]
+    [InlineData("DataServer.D10_New1", "10A23|DataServer_D10_New1_AREA|5.6")]
+    [InlineData("D10_evmeria", "10A23|D10_evmeria_A1cAREA|5.6")]
     public void D10Family_StoresA1c(string machineClass, string row)
     {
         Serial3.Job(machineClass, D10Message, new[] { row }, Serial3.ACK);
