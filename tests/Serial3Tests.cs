@@ -183,10 +183,10 @@ public class Serial3cTests
     [Fact]
     public void CLNITEKUrineAnalyzer_StoresLines()
     {
-        ProgramRun.SerialJob("DataServer.CLNITEKUrineAnalyzer", "39,0001,05/03/24,10:15,LAB8\rx,x,x,YELLOW,CLEAR,GLU,NEG,x,BIL,1+\r"
-            + "KET,NEG\rSG,1.015\rBLO,NEG\rPH,6.0\rPRO,NEG,x,URO,0.2E.U./dL\r",
+        ProgramRun.SerialJob("DataServer.CLNITEKUrineAnalyzer", "39,0001,05/03/24,10:15,LAB39,,x,x,x,YELLOW,CLEAR,GLU,NEG,x,BIL,1+,,"
+            + "KET,NEG,,SG,1.015,,BLO,NEG,,PH,6.0,,PRO,NEG,x,URO,0.2E.U./dL\r",
             new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "BIL|1+", "KET|NEG", "SG|1.015", "BLO|NEG", "PH|6.0", "PRO|NEG", "URO|0.2" }
-                .Select(r => "LAB8|DataServer_CLNITEKUrineAnalyzer_" + r).ToArray(), Serial3.ACK);
+                .Select(r => "LAB39|DataServer_CLNITEKUrineAnalyzer_" + r).ToArray(), Serial3.ACK);
     }
 
     [Fact]

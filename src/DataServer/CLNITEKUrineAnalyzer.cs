@@ -61,7 +61,7 @@ namespace DataServer
             {
                 // Every "2C 2C" pair becomes 0D, so an empty field between two commas also counts
                 // as a line break. The split indexes below depend on that.
-                Data = Data.Replace("33 39", "").Replace("2C 2C", "0D").Trim();
+                Data = Data.Remove(0, 5).Replace("2C 2C", "0D").Trim();
                 string hexString = Util.HexString2Ascii(Data.ToString());
                 string[] strArr = hexString.Split('\r');
                 // The lab number is the fifth comma field of the first line. A shorter line throws
