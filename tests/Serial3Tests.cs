@@ -242,7 +242,7 @@ public class Serial3dTests
 }
 
 /// <summary>Order queries run under a machine name of their own ("Q" added), apart from the result jobs that run at the same time.</summary>
-public class Serial3fTests
+public class Serial3eTests
 {
     [Theory]
     [InlineData("DataServer.CS400", "Q|1|LABQ4||^^^ALL", 5, 0, "\u00023O|1|LABQ4||^^^7|R|")]
@@ -292,7 +292,7 @@ public class Serial3fTests
     }
 }
 
-public class Serial3eTests
+public class Serial3fTests
 {
     /// <summary>A block of the host-polled link: SOH, header, STX, lines, ETX, EOT, each followed by LF.</summary>
     static string Block(string header, params string[] lines) =>
