@@ -41,8 +41,9 @@ namespace DataServer.Classes
         }
 
         /// <summary>
-        /// Every complete frame goes to Insert and msg is cleared afterwards. Partial buffers are
-        /// acknowledged. msg is never reset for buffers that do not start with pair 02.
+        /// Every complete frame goes to Insert, msg is cleared afterwards and the frame is
+        /// acknowledged. Partial buffers are acknowledged. msg is never reset for buffers that do
+        /// not start with pair 02.
         /// </summary>
         private void port_received(object sender, SerialDataReceivedEventArgs e)
         {
@@ -52,7 +53,7 @@ namespace DataServer.Classes
             Port.Read(_readBuffer, 0, _bytes);
             string IncomeData = Util.ByteArrayToHexString(_readBuffer).Trim();
             GlobalData.DisplayData(IncomeData); GlobalData.DisplayDataReading(Util.HexString2Ascii(IncomeData));
-            msg = msg.Trim() + " " + IncomeData.Trim();
+            msg = (msg.Trim() + " " + IncomeData.Trim()).Trim();
             // Each chunk and each buffer state is written to the log under the prefixes "INNER",
             // "IN_1", "IN_2" and "LOG2".
             DataLog dl = new DataLog();
@@ -70,7 +71,7 @@ namespace DataServer.Classes
 
                         dl.strPrefix = "IN_2";
                         dl.GeneralLog("next");
-                        Insert(msg); msg = "";
+                        Insert(msg); msg = ""; SendACK();
                     }
                     catch (Exception ex)
                     {
@@ -107,7 +108,6 @@ namespace DataServer.Classes
             sbh.Append
            ("02 44 20 30 30 32 39 30 31 20 45 30 30 31 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 31 30 30 30 30 31 37 38 20 20 20 20 45 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 30 39 37 20 20 20 31 36 30 20 20 30 39 38 20 20 34 2E 31 33 20 20 30 39 39 20 20 20 31 33 32 70 20 03 ");
             sbh.Append("02 44 45 03 ");
-            Data = sbh.ToString();
             #endregion
             #region Convet 
             // Bytes 03 and 17 become 23 and byte 22 is removed before decoding. The decoded text
