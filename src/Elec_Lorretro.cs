@@ -54,9 +54,9 @@ public class Elec_Lorretro
                     // least 70 hex characters have arrived.
                     if (!(msg.Length < 70))
                     {
-                        // A buffer containing the text SAMPLE is logged and discarded here rather
-                        // than parsed, so Insert only receives buffers without that text.
-                        if (Util.HexString2Ascii(msg).Contains("SAMPLE"))
+                        // A buffer containing the text SAMPLE that does not start with 1B is logged
+                        // and discarded here rather than parsed.
+                        if (Util.HexString2Ascii(msg).Contains("SAMPLE") && !msg.StartsWith("1B"))
                         {
                             DataLog dl1 = new DataLog();
                             dl1.strPrefix = "RAWDATA";

@@ -62,7 +62,7 @@ public class Elecsys2010
             // only logged.
             string LabNo = tokens[6].Split('|')[3].Split('^')[2].Trim();
             Mac_Observation objMac = new Mac_Observation();
-            for (int i = 0; i < tokens.Length; i++)
+            for (int i = 0; i < tokens.Length - 1; i++)
             {
                 string Param = "";
                 string Reading = "";

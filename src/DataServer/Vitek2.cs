@@ -82,8 +82,11 @@ namespace DataServer
                     }
                     // Once a "pi" field sets the id, a record is added for that field and every
                     // later one.
-                    if (patientId != "")
+                    if (patientId != "" && fields[index].Length > 2)
+                    {
+                        objObservation.LabNo = patientId; objObservation.Machine = Machine; objObservation.Param = Machine + "_" + fields[index].Substring(0, 2); objObservation.Reading = fields[index].Substring(2).Trim();
                         objObservation.AddRecord();
+                    }
                 }
                 if (objObservation.dtRecord.Rows.Count > 0)
                 {

@@ -1,0 +1,71 @@
+using System.Linq;
+using System.Text;
+using Xunit;
+
+/// <summary>Serial interfaces, part 5 (second half): each stores what its analyser sends.</summary>
+public static class Serial5x
+{
+    /// <summary>
+    /// An irsis-type packet: ENQ, one frame (STX, frame number, the text as hex digits, ETB,
+    /// checksum, CR LF), a closing frame (ETX, checksum, CR LF), EOT.
+    /// </summary>
+    public static string IrsisPacket(string text)
+    {
+        string hex = string.Concat(Encoding.ASCII.GetBytes(text).Select(b => b.ToString("X2")));
+        return "\u0005\u00021" + hex + "\u0017AB\r\n\u0003AB\r\n\u0004";
+    }
+
+    public const string IrsisText = "<?xml version=\"1.0\"?>\r\n<RESULTS>\r\n<SA ID=\"1\" NO=\"LAB601\" DATE=\"2026-12-13 10:30\">"
+        + "<AR N=\"1\" Key=\"PH1\" U=\"\" R=\"\" X=\"\">6.5</AR><AR N=\"2\" Key=\"GLU2\" U=\"\" R=\"\" X=\"\">Neg</AR>\r\n</RESULTS>\r\n";
+}
+
+public class Serial5x1Tests
+{
+    [Theory]
+    [InlineData("DataServer.irsis")]
+    [InlineData("DataServer.irsis1test")]
+    public void Irsis_StoresTheResultElements(string machineClass)
+    {
+        string m = machineClass.Replace('.', '_');
+        ProgramRun.SerialJob(machineClass, Serial5x.IrsisPacket(Serial5x.IrsisText), new[] { "LAB601|" + m + "_PH|6.5", "LAB601|" + m + "_GLU|Neg" }, "\u0006");
+    }
+
+    [Theory]
+    [InlineData("DataServer.Vitek2", "\u0002mtrsl|piLAB602|o1ECOLI|a1AM|a4S|zz|\u0004",
+        new[] { "LAB602|DataServer_Vitek2_pi|LAB602", "LAB602|DataServer_Vitek2_o1|ECOLI", "LAB602|DataServer_Vitek2_a1|AM", "LAB602|DataServer_Vitek2_a4|S" }, "\u0006")]
+    [InlineData("Elecsys2010", "\u00021H|\\^&|||Elecsys\r2P|1\r3C|1\r4C|2\r5C|3\r6C|4\r7O|1|LAB605|^^LAB605^^S1^SC|^^^^TSH|R\r0R|1|^^^^TSH|2.5|uIU/mL\r1R|2|^^^^FT4|----|ng/dL\r2L|1\r\u0003",
+        new[] { "LAB605|Elecsys2010_TSH|2.5" }, "\u0006")]
+    public void StoresWhatTheAnalyserSends(string machineClass, string message, string[] rows, string reply)
+    {
+        ProgramRun.SerialJob(machineClass, message, rows, reply);
+    }
+
+    [Fact]
+    public void Vitech2C_TELTAVAN_StoresOrganismAndDrugs()
+    {
+        ProgramRun.Exec("delete from mac_observation_vitek where LabNo='LAB603'");
+        using (var run = new ProgramRun("DataServer.Vitech2C_TELTAVAN", "VITEKT", "RemoveChar=~"))
+        {
+            run.Send("\u0005\u0002mtrsl|piLAB603|o1ECOLI|ad|a1AM|a2Ampicillin|a3<=2|a4S|a5S|zz|\u0003\u0004");
+            Assert.Contains("\u0006", run.WaitReply("\u0006"));
+            string sql = "select concat_ws('|',Machine_ParamID,ParamName,Reading,Interpretation,Type,ObservationName) from mac_observation_vitek where LabNo='LAB603' and isactive=1 order by ID";
+            ProgramRun.Until(() => ProgramRun.Query(sql).Rows.Count >= 5, 15000);
+            Assert.Equal(new[] { "mt||rsl||1|ECOLI", "pi||LAB603||1|ECOLI", "o1||ECOLI||1|ECOLI", "ad||||1|ECOLI", "AM|+Ampicillin|<=2|S|2|ECOLI" },
+                ProgramRun.Query(sql).Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()));
+        }
+    }
+}
+
+public class Serial5xWindowTests
+{
+    [Fact]
+    public void Elec_Lorretro_StoresThroughMapBarcode()
+    {
+        using (var run = new ProgramRun("Elec_Lorretro", "Elec_Lorretro"))
+        {
+            run.Send("\u001b!\u0000 ELECTROLYTE ANALYZER\n PATIENT ID: LAB604\n SAMPLE 001\nK   = 4.10 mmol/L\nNa  = 140 mmol/L\nCl  = 101 mmol/L\nCa  = 1.20 mmol/L\nV\n");
+            run.SaveMapBarcode(null);
+            Assert.Equal(new[] { "LAB604|Elec_Lorretro_K|4.10", "LAB604|Elec_Lorretro_Na|140", "LAB604|Elec_Lorretro_Cl|101", "LAB604|Elec_Lorretro_Ca|1.20" }, run.Observations(4));
+        }
+    }
+}
