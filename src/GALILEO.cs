@@ -202,9 +202,12 @@ public class GALILEO
         StringBuilder sbAST = new StringBuilder();
 
         sbBloodGroup.Append("H|\\^&|||JALVIVEX|||||BBX|||1394-97-02|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
-        sbBloodGroup.Append("P|1|404405|116223|116223|Doe^John^Sample||19501119|M\r\n");
+        // Sample order: P|1|404405|116223|116223|Doe^John^Sample||19501119|M, O|2|116223||^^^ABDLONG2|R|...
+        string assays = "";
+        foreach (DataRow dr in GlobalData.getOrder(RequestCode).Rows) assays += (assays == "" ? "" : "\\") + "^^^" + dr["AssayNo"];
+        sbBloodGroup.Append("P|1||" + RequestCode + "|" + RequestCode + "\r\n");
 
-        sbBloodGroup.Append("O|2|116223||^^^ABDLONG2|R|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|||||||||P||||||||||F||||\r\n");
+        sbBloodGroup.Append("O|2|" + RequestCode + "||" + assays + "|R|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|||||||||P||||||||||F||||\r\n");
 
 
         sbBloodGroup.Append("L|1|N\r");

@@ -194,8 +194,8 @@ public class Gem3000
             for (int i = 0; i < lines.Length - 1; i++)
             {
                 // Removes the frame number in front, and the ETX and two checksum characters at
-                // the end, of each frame line. Lines shorter than 5 characters throw.
-                Data += lines[i].Substring(2, lines[i].Length - 5);
+                // the end, of each frame line. Lines shorter than 4 characters throw.
+                Data += lines[i].Substring(1, lines[i].Length - 4);
             }
             lines = Data.Split('\r');
             string SampId = "";
@@ -211,8 +211,9 @@ public class Gem3000
                 else if (lines[i].StartsWith("Q|"))
                 {
                     // A query (Q) record ends parsing. SampId is then taken from the second
-                    // component of field 3, and any records after it are ignored.
+                    // component of field 3, its order is sent, and any records after it are ignored.
                     SampId = lines[i].Split('|')[2].Split('^')[1].Trim();
+                    sendMachineParam(SampId);
                     break;
                 }
                 else if (lines[i].StartsWith("R|"))

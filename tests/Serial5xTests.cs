@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
@@ -56,8 +57,64 @@ public class Serial5x1Tests
     }
 }
 
+public class Serial5x2Tests
+{
+    [Fact]
+    public void FUJIPORT_StoresResults()
+    {
+        ProgramRun.SerialJob("FUJIPORT", "\u0002:LAB606 U/l\r\n1GLU-P= 95 mg/dl\r\n1BUN-P= 14 mg/dl\r\n\u0003", new[] { "LAB606|FUJIPORT_GLU-P|95", "LAB606|FUJIPORT_BUN-P|14" }, "\u0006");
+    }
+
+    [Fact]
+    public void FUJIcom_StoresFixedBlocks()
+    {
+        string message = "\u0002" + "FUJICOM13-12-202610:30:0".PadRight(35) + "LAB607".PadRight(15) + "GLU-P =   95".PadRight(36) + "BUN-P =   14".PadRight(36) + "\u0003";
+        ProgramRun.SerialJob("FUJIcom", message, new[] { "LAB607|FUJIcom_GLU-P|95", "LAB607|FUJIcom_BUN-P|14" }, "\u0006");
+    }
+
+    [Theory]
+    [InlineData("FUS2000", new[] { "H|\\^&|||FUS", "P|1", "O|1||LAB608", "R|1|GLU|*^^Neg", "R|2|PH|6.0", "L|1|N" }, new[] { "LAB608|FUS2000_GLU|Neg", "LAB608|FUS2000_PH|6.0" })]
+    [InlineData("GALILEO", new[] { "H|\\^&|||GALILEO", "P|1", "O|1|LAB609^1^2||^^^ABO|R", "R|1|^^^ABO|A^Pos|", "L|1|N" }, new[] { "LAB609|GALILEO_ABO|A Pos" })]
+    [InlineData("Gem3000", new[] { "H|\\^&|||GEM", "P|1||LAB613", "O|1|LAB613||^^^pH", "R|1|^^^pH|7.40|", "R|2|^^^pO2|95|mmHg", "L|1|N" }, new[] { "LAB613|Gem3000_pH|7.40", "LAB613|Gem3000_pO2|95" })]
+    public void StoresAstmResults(string machineClass, string[] records, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Serial5.Astm(run, records);
+            Assert.Equal(rows, run.Observations(rows.Length));
+        }
+    }
+
+    [Theory]
+    [InlineData("GALILEO", "Q|1|ORD86||^^^ALL", "ORD86", "ABO", "O|2|ORD86||^^^ABO|R|")]
+    [InlineData("Gem3000", "Q|1|^ORD87||^^^ALL", "ORD87", "pH", "O|1|ORD87||^^^pH|R|")]
+    public void AnswersQuery(string machineClass, string query, string barcode, string assay, string order)
+    {
+        Serial5.Order(machineClass, barcode, assay);
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Serial5.Astm(run, "H|\\^&|||HOST", query, "L|1|N");
+            string sent = Serial5.TakeOrders(run);
+            Assert.Contains(order, sent);
+            Assert.EndsWith("\u0004", sent);
+        }
+    }
+}
+
 public class Serial5xWindowTests
 {
+    [Fact]
+    public void GE200_StoresThroughMapBarcode()
+    {
+        using (var run = new ProgramRun("GE200", "GE200"))
+        {
+            File.WriteAllLines(Path.Combine(run.Dir, "MachineParam.txt"), new[] { "Machine_Param:labno,strIndex:0,strLength:6", "Machine_Param:GLU,strIndex:10,strLength:4,strDecimal:1", "Machine_Param:HB,strIndex:15,strLength:4,strDecimal:10" });
+            run.Send("\u0002LAB611    0095 0132\u0003\r\n");
+            run.SaveMapBarcode(null);
+            Assert.Equal(new[] { "LAB611|GE200_GLU|95", "LAB611|GE200_HB|13.2" }, run.Observations(2));
+        }
+    }
+
     [Fact]
     public void Elec_Lorretro_StoresThroughMapBarcode()
     {
