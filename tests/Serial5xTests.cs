@@ -101,6 +101,69 @@ public class Serial5x2Tests
     }
 }
 
+public class Serial5x3Tests
+{
+    [Theory]
+    [InlineData("H100", "\u0002\r\nNo.000001\r\n2026-12-13 10:30\r\nID:LAB612\r\n LEU Neg\r\n*GLU 5.5 mmol/L\r\n\u0003", new[] { "LAB612|H100_LEU|Negative", "LAB612|H100_GLU|5.5" })]
+    [InlineData("H_100", "\u0002\r\nNo.000002\r\n2026-12-13 10:30\r\nID:LAB-614\r\nCOLOR Yellow\r\nCLARITY Clear\r\n LEU Neg\r\n*GLU 5.5 mmol/L\r\n\u0003", new[] { "LAB614|H_100_LEU|Negative", "LAB614|H_100_GLU|5.5" })]
+    public void StoresWhatTheAnalyserSends(string machineClass, string message, string[] rows)
+    {
+        ProgramRun.SerialJob(machineClass, message, rows, "\u0006");
+    }
+
+    [Fact]
+    public void HumanCount_StoresTheResultRows()
+    {
+        // The class keeps 905 characters from "SerialNo.:" and reads up to the third line from
+        // the end of that window; the header line is padded so that the window ends in the tail.
+        string head = "SerialNo.:0001\r\nDate:2026-12-13{0}\r\nMode:WB\r\nPatientID:LAB615\r\nName:X\r\nAge:40\r\nSex:M\r\nL7\r\nL8\r\nL9\r\nL10\r\nL11\r\nWBC\tH\t12.5\t10^9/l\r\nRBC\t\t4.50\t10^12/l\r\nEND\r\n";
+        string report = string.Format(head, new string('.', 905 - 200 - string.Format(head, "").Length)) + new string('#', 400) + "\r\n";
+        ProgramRun.SerialJob("HumanCount", "\u0001" + report + "\u0004", new[] { "LAB615|HumanCount_WBC|12.5", "LAB615|HumanCount_RBC|4.50" }, "\u0006");
+    }
+
+    [Fact]
+    public void ICount3CP_StoresTheResultRows()
+    {
+        // Results run from the line after "Param" to line 41 of the report.
+        string report = "\u0001" + string.Concat(Enumerable.Repeat("HEADER\n", 7)) + "Patient ID:\tLAB616\n" + string.Concat(Enumerable.Repeat("-\n", 31))
+            + "Param\tFlag\tResult\tUnit\nWBC\t\t7.5\t10^9/L\nHGB\tL\t11.2\tg/dL\n\u0004";
+        ProgramRun.SerialJob("ICount3CP", report, new[] { "LAB616|ICount3CP_WBC|7.5", "LAB616|ICount3CP_HGB|11.2" }, "\u0006");
+    }
+}
+
+public class Serial5x4Tests
+{
+    [Theory]
+    [InlineData("IQ300Smart", new[] { "H|\\^&|||IQ", "P|1||LAB617||JOHN", "O|1|LAB617||^^^UA|R||||||||||||", "R|1|^^^RBC|2|/uL||||||||20261213103000", "R|2|^^^WBC|5|/uL||||||||20261213103000", "L|1|N" }, new[] { "LAB617|IQ300Smart_RBC|2", "LAB617|IQ300Smart_WBC|5" })]
+    [InlineData("IMMAGE800", new[] { "H|\\^&|||IMMAGE", "P|1", "O|1|LAB618^1||^^^ALB|R", "R|1|^^^ALB/1|3.5|g/dL|||", "R|2|^^^IGG/1|1200|mg/dL||>|", "L|1|N" }, new[] { "LAB618|IMMAGE800_ALB|3.5", "LAB618|IMMAGE800_IGG|>1200" })]
+    [InlineData("Immulite2000BI", new[] { "H|\\^&|||IMMULITE", "P|1", "O|1|LAB619^1||^^^TSH|R", "R|1|^^^TSH/1|2.5|uIU/mL||||||||20261213103000", "L|1|N" }, new[] { "LAB619|Immulite2000BI_TSH|2.5" })]
+    [InlineData("Immulite200_bid", new[] { "H|\\^&|||IMMULITE", "P|1", "O|1|LAB620^1||^^^FT4|R", "R|1|^^^FT4/1|1.1|ng/dL|", "L|1|N" }, new[] { "LAB620|Immulite200_bid_FT4|1.1" })]
+    public void StoresAstmResults(string machineClass, string[] records, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Serial5.Astm(run, records);
+            Assert.Equal(rows, run.Observations(rows.Length));
+        }
+    }
+
+    [Theory]
+    [InlineData("IMMAGE800", "Q|1|^ORD88||^^^ALL", "ORD88", "ALB", "O|1|ORD88||^^^ALB|R|")]
+    [InlineData("Immulite2000BI", "Q|1|^ORD89||^^^ALL", "ORD89", "TSH", "O|1|ORD89||^^^TSH^|R|")]
+    [InlineData("Immulite200_bid", "Q|1|^ORD90||^^^ALL", "ORD90", "FT4", "3O|1|ORD90||^^^FT4^|R|")]
+    public void AnswersQuery(string machineClass, string query, string barcode, string assay, string order)
+    {
+        Serial5.Order(machineClass, barcode, assay);
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Serial5.Astm(run, "H|\\^&|||HOST", query, "L|1|N");
+            string sent = Serial5.TakeOrders(run);
+            Assert.Contains(order, sent);
+            Assert.EndsWith("\u0004", sent);
+        }
+    }
+}
+
 public class Serial5xWindowTests
 {
     [Fact]
