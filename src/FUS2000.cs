@@ -134,6 +134,7 @@ public class FUS2000
             dlog.GeneralLog(MsgData);
             GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
             Insert(MsgData);
+            MsgData = "";
 
         }
 

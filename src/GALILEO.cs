@@ -126,6 +126,7 @@ public class GALILEO
                 new DataLog() { strPrefix = "Hex" }.GeneralLog(MsgData);
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
                 Insert(MsgData);
+                MsgData = "";
             }
         }
     }

@@ -86,6 +86,20 @@ public class Serial5x2Tests
     }
 
     [Theory]
+    [InlineData("FUS2000", "O|1||{0}", "R|1|GLU|*^^Neg", "FUS2000_GLU|Neg")]
+    [InlineData("GALILEO", "O|1|{0}^1^2||^^^ABO|R", "R|1|^^^ABO|A^Pos|", "GALILEO_ABO|A Pos")]
+    public void StoresEachSessionOnce(string machineClass, string order, string result, string row)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Serial5.Astm(run, "H|\\^&", "P|1", string.Format(order, "LAB621"), result, "L|1|N");
+            run.Observations(1);
+            Serial5.Astm(run, "H|\\^&", "P|1", string.Format(order, "LAB622"), result, "L|1|N");
+            Assert.Equal(new[] { "LAB621|" + row, "LAB622|" + row }, run.Observations(2));
+        }
+    }
+
+    [Theory]
     [InlineData("GALILEO", "Q|1|ORD86||^^^ALL", "ORD86", "ABO", "O|2|ORD86||^^^ABO|R|")]
     [InlineData("Gem3000", "Q|1|^ORD87||^^^ALL", "ORD87", "pH", "O|1|ORD87||^^^pH|R|")]
     public void AnswersQuery(string machineClass, string query, string barcode, string assay, string order)
