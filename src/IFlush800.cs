@@ -352,8 +352,8 @@ public class IQ300Smart
     {
         Machine = Util.getApp("Machine");
         DlMsgLog.strPrefix = "Trace";
-        GlobalData.OpenPort();
         GlobalData.DtrEnable = true;
+        GlobalData.OpenPort();
         port = GlobalData.comPort;
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
     }

@@ -8,16 +8,17 @@ public static class Serial5x
 {
     /// <summary>
     /// An irsis-type packet: ENQ, one frame (STX, frame number, the text as hex digits, ETB,
-    /// checksum, CR LF), a closing frame (ETX, checksum, CR LF), EOT.
+    /// checksum, CR LF), a closing frame (ETX, checksum, CR LF), EOT. The checksum "30" is also
+    /// the hex of '0' in the text.
     /// </summary>
     public static string IrsisPacket(string text)
     {
         string hex = string.Concat(Encoding.ASCII.GetBytes(text).Select(b => b.ToString("X2")));
-        return "\u0005\u00021" + hex + "\u0017AB\r\n\u0003AB\r\n\u0004";
+        return "\u0005\u00021" + hex + "\u001730\r\n\u000330\r\n\u0004";
     }
 
     public const string IrsisText = "<?xml version=\"1.0\"?>\r\n<RESULTS>\r\n<SA ID=\"1\" NO=\"LAB601\" DATE=\"2026-12-13 10:30\">"
-        + "<AR N=\"1\" Key=\"PH1\" U=\"\" R=\"\" X=\"\">6.5</AR><AR N=\"2\" Key=\"GLU2\" U=\"\" R=\"\" X=\"\">Neg</AR>\r\n</RESULTS>\r\n";
+        + "<AR N=\"1\" Key=\"PH1\" U=\"\" R=\"\" X=\"\">6.0</AR><AR N=\"2\" Key=\"GLU2\" U=\"\" R=\"\" X=\"\">Neg</AR>\r\n</RESULTS>\r\n";
 }
 
 public class Serial5x1Tests
@@ -28,7 +29,7 @@ public class Serial5x1Tests
     public void Irsis_StoresTheResultElements(string machineClass)
     {
         string m = machineClass.Replace('.', '_');
-        ProgramRun.SerialJob(machineClass, Serial5x.IrsisPacket(Serial5x.IrsisText), new[] { "LAB601|" + m + "_PH|6.5", "LAB601|" + m + "_GLU|Neg" }, "\u0006");
+        ProgramRun.SerialJob(machineClass, Serial5x.IrsisPacket(Serial5x.IrsisText), new[] { "LAB601|" + m + "_PH|6.0", "LAB601|" + m + "_GLU|Neg" }, "\u0006");
     }
 
     [Theory]

@@ -124,7 +124,7 @@ namespace DataServer
                         decimalVal.Contains("0C") | decimalVal.Contains("9F") | decimalVal.Contains("1A") |
                         decimalVal.Contains("3B") | decimalVal.Contains("E7") | decimalVal.Contains("00")
                         )
-                    { da2 = s.Replace(decimalVal, ""); }
+                    { da2 = s.Remove(s.Length - 2); }
                     else
                     { da2 = s; }
                   
