@@ -43,9 +43,10 @@ public class Serial5x1Tests
     }
 
     [Fact]
-    public void Vitech2C_TELTAVAN_StoresOrganismAndDrugs()
+    public void Vitech2C_TELTAVAN_StoresOrganismAndDrugs_AndRetiresEarlierRows()
     {
         ProgramRun.Exec("delete from mac_observation_vitek where LabNo='LAB603'");
+        ProgramRun.Exec("insert into mac_observation_vitek(LabNo,Machine_ParamID,Reading) values('LAB603','OLD','earlier run')");
         using (var run = new ProgramRun("DataServer.Vitech2C_TELTAVAN", "VITEKT", "RemoveChar=~"))
         {
             run.Send("\u0005\u0002mtrsl|piLAB603|o1ECOLI|ad|a1AM|a2Ampicillin|a3<=2|a4S|a5S|zz|\u0003\u0004");
