@@ -57,6 +57,7 @@ public class HL7Server
         string RecMsg = "";
         byte[] message = new byte[4096];
         NetworkStream stream = ((TcpClient)client).GetStream();
+        clientStream = stream;
         while (true)
         {
             int bytesRead = 0;
@@ -90,13 +91,13 @@ public class HL7Server
             hl7ACK = "MSH|^~\\&|||PARAS|MIRTH|20120129160935||ACK|0032066|T|2.5"
                     + System.Convert.ToChar(13).ToString()
                     + "MSA|AA|0032066";
-            // The ACK is built wrapped in the MLLP start byte 11 and end bytes 28 and 13, but this
-            // loop never sends it.
+            // The ACK is wrapped in the MLLP start byte 11 and end bytes 28 and 13 and sent back.
             RecMsg = "";
             hl7ACK = System.Convert.ToChar(11).ToString()
                     + hl7ACK
                     + System.Convert.ToChar(28).ToString()
                     + System.Convert.ToChar(13).ToString();
+            writeToclient(hl7ACK);
         }
     }
     private void saveMessage(string Rec_Message)

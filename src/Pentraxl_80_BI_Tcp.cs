@@ -279,6 +279,10 @@ public class Pentraxl_80_BI_Tcp
                             objObs.AddRecord();
                         }
                     }
+                    else if (strResult.Contains("Q|"))
+                    {
+                        sendMachineParam(arrResult[i].Split('|')[2].Split('^')[1].Trim());
+                    }
 
                 }
                 catch (Exception ex)

@@ -98,7 +98,7 @@ namespace Machine
                     {
                         if (rec_msg == "06")
                         {
-                            if (sendData.Split('\n').Length == strIndex)
+                            if (sendData == "")
                             {
                                 GlobalData.DisplayDataReading(Util.HexString2Ascii("04"));
 

@@ -1,0 +1,283 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+/// <summary>Helpers of the network interfaces, part 2: the analyser or peer on loopback TCP.</summary>
+static class N2
+{
+    public const string ENQ = "\u0005", ACK = "\u0006", EOT = "\u0004", VT = "\u000b", FS = "\u001c";
+
+    /// <summary>The program started with the class listening on a free loopback port.</summary>
+    public static ProgramRun Start(string machineClass, out int port, params string[] settings)
+    {
+        port = ProgramRun.FreePort();
+        return new ProgramRun(machineClass, machineClass.Replace('.', '_'),
+            new[] { "PortNo=" + port, "IPAddress=127.0.0.1" }.Concat(settings).ToArray());
+    }
+
+    /// <summary>"LabNo|Param|Reading" rows (';' between rows) with the machine's prefix put
+    /// before each Param.</summary>
+    public static string[] Rows(string machineClass, string rows) =>
+        rows.Split(';').Select(r => r.Split('|')).Select(f => f[0] + "|" + machineClass.Replace('.', '_') + "_" + f[1] + "|" + f[2]).ToArray();
+
+    /// <summary>An ASTM frame: STX, frame number, record, CR, ETX, checksum, CR LF.</summary>
+    public static string Astm(int fn, string record)
+    {
+        string body = fn + record + "\r\u0003";
+        return "\u0002" + body + (Encoding.ASCII.GetBytes(body).Sum(b => b) & 0xFF).ToString("X2") + "\r\n";
+    }
+
+    /// <summary>An HL7 message (segments separated by '\n' in the text) wrapped in MLLP.</summary>
+    public static string Mllp(string segments) => VT + segments.Replace("\n", "\r") + "\r" + FS + "\r";
+
+    public static void Seed(string machineId, string machineName, string labNo, params string[] assays)
+    {
+        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
+        ProgramRun.Exec("insert ignore into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p1)", machineId, machineName);
+        foreach (string a in assays)
+        {
+            ProgramRun.Exec("insert ignore into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machineId + "_" + a, machineId, a);
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", labNo + "-" + a, machineId + "_" + a);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN SMITH','PT1','40','Male')", labNo, labNo + "-" + a);
+        }
+    }
+}
+
+/// <summary>The analyser's or peer's end of a TCP connection.</summary>
+sealed class Peer : IDisposable
+{
+    readonly TcpClient client;
+    readonly NetworkStream stream;
+    readonly MemoryStream received = new MemoryStream();
+
+    Peer(TcpClient c)
+    {
+        client = c;
+        stream = c.GetStream();
+        var reader = new Thread(() =>
+        {
+            byte[] buf = new byte[8192];
+            try
+            {
+                int n;
+                while ((n = stream.Read(buf, 0, buf.Length)) > 0)
+                    lock (received) received.Write(buf, 0, n);
+            }
+            catch (Exception) { }
+        });
+        reader.IsBackground = true;
+        reader.Start();
+    }
+
+    /// <summary>Connects to the program's listener, again until it listens.</summary>
+    public static Peer Connect(int port, int ms = 20000)
+    {
+        TcpClient c = null;
+        ProgramRun.Until(() => { try { c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, ms);
+        if (c == null) throw new Exception("nothing listens on " + port);
+        return new Peer(c);
+    }
+
+    /// <summary>Waits for the program's connection on the listener.</summary>
+    public static Peer Accept(TcpListener l, int ms = 20000)
+    {
+        var t = l.AcceptTcpClientAsync();
+        if (!t.Wait(ms)) throw new Exception("no connection");
+        return new Peer(t.Result);
+    }
+
+    public void Send(string text)
+    {
+        byte[] b = Encoding.GetEncoding(28591).GetBytes(text);
+        stream.Write(b, 0, b.Length);
+        stream.Flush();
+    }
+
+    public string Replies { get { lock (received) return Encoding.GetEncoding(28591).GetString(received.ToArray()); } }
+
+    public string WaitReply(string contains, int ms = 10000)
+    {
+        ProgramRun.Until(() => Replies.Contains(contains), ms);
+        return Replies;
+    }
+
+    public int Count(string s) => (Replies.Length - Replies.Replace(s, "").Length) / s.Length;
+
+    /// <summary>Sends and waits for one more ACK.</summary>
+    public void SendAcked(string text)
+    {
+        int acks = Count(N2.ACK);
+        Send(text);
+        Assert.True(ProgramRun.Until(() => Count(N2.ACK) > acks, 10000), "no ACK for " + text + ": " + Replies);
+    }
+
+    /// <summary>One ASTM session: ENQ, each record in a frame, every one answered with ACK, EOT.</summary>
+    public void Session(params string[] records)
+    {
+        SendAcked(N2.ENQ);
+        for (int i = 0; i < records.Length; i++) SendAcked(N2.Astm((i + 1) % 8, records[i]));
+        Send(N2.EOT);
+    }
+
+    /// <summary>Takes the analyser's side of an order transfer: after the ENQ, ACKs each thing
+    /// that comes until the EOT, and returns what came from the ENQ on.</summary>
+    public string ReceiveOrder(int ms = 15000)
+    {
+        Assert.Contains(N2.ENQ, WaitReply(N2.ENQ, ms));
+        int acked = -1;
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < ms)
+        {
+            string r = Replies;
+            string after = r.Substring(r.IndexOf(N2.ENQ));
+            if (after.Contains(N2.EOT)) return after;
+            Thread.Sleep(300);
+            if (Replies.Length == r.Length && r.Length > acked) { acked = r.Length; Send(N2.ACK); }
+        }
+        return Replies;
+    }
+
+    public void Dispose()
+    {
+        try { client.Close(); } catch (Exception) { }
+    }
+}
+
+/// <summary>ASTM interfaces on TCP: each stores the readings of one session.</summary>
+public class Network2AstmTests
+{
+    [Theory]
+    [InlineData("GlobalCentralLink", "H|\\^&|||Analyser\nP|1\nO|1|LAB1||^^^CBC\nR|1|^^^WBC|7.5^N|10^3/uL\nR|2|^^^HGB|----|g/dL\nL|1|N", "LAB1|WBC|7.5")]
+    [InlineData("Machine.Responce910_Net", "H|\\^&|||R910\nP|1\nO|1|LAB2||^^^GLU\nR|1|^^^GLU|95|mg/dL\nL|1|N", "LAB2|GLU|95")]
+    [InlineData("IFlush1800_ASTM", "H|\\^&|||IFlash\nP|1\nO|1|1|LAB3|^^^TSH\nR|1|TSH^1|2.5^N|uIU/mL\nL|1|N", "LAB3|TSH|2.5")]
+    [InlineData("HL7Server_Vitros", "H|\\^&|||VITROS\nP|1\nO|1|LAB4^1||^^^1.0+GLU+1.0\nR|1|^^^1.0+GLU+1.0|95|mg/dL\nR|2|^^^1.0+NA+1.0|NoResult|\nL|1|N", "LAB4|GLU|95")]
+    [InlineData("Hl7Server.HL7Server_Vitros", "H|\\^&|||VITROS\nP|1\nO|1|LAB5^1||^^^1.0+CREA+1.0\nR|1|^^^1.0+CREA+1.0|1.1|mg/dL\nL|1|N", "LAB5|CREA|1.1")]
+    [InlineData("Pentraxl_80_BI_Tcp", "H|\\^&|||ABX\nP|1\nO|1|LAB10^1||^^^CBC\nR|1|^^^WBC^804-5|7.5|10^3/uL||||||||20260101120000\nL|1|N", "LAB10|WBC|7.5")]
+    [InlineData("SysmexTcp", "H|\\^&|||XN\nP|1\nO|1||^^LAB11^B|^^^^WBC\nR|1|^^^^WBC^1|7.5|10*3/uL\nR|2|^^^^HGB^1|----|g/dL\nL|1|N", "LAB11|WBC|7.5")]
+    [InlineData("Xn350BI_TCP", "H|\\^&|||XN\nP|1\nO|1||^^LAB12^B|^^^^RBC\nR|1|^^^^RBC^1|4.52/x|10*6/uL\nL|1|N", "LAB12|RBC|4.52")]
+    public void StoresSession(string machineClass, string records, string rows)
+    {
+        using (var run = N2.Start(machineClass, out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Session(records.Split('\n'));
+            Assert.Equal(N2.Rows(machineClass, rows), run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("IFlush1800_ASTM", "Q|1|^ORD1||^^^ALL", "O|1|1^1|ORD1|TSH^TSH^1.000000^|R|")]
+    [InlineData("HL7Server_Vitros", "Q|1|^ORD2||^^^ALL\nL|1|N", "O|1|ORD2||^^^1.0+TSH+1.0|R||")]
+    [InlineData("Hl7Server.HL7Server_Vitros", "Q|1|^ORD3||^^^ALL\nL|1|N", "O|1|ORD3||^^^1.0+TSH+1.0|R||")]
+    [InlineData("Machine.Responce910_Net", "Q|1|^ORD4||^^^ALL", "O|1|ORD4||^^^TSH\\|||")]
+    [InlineData("SysmexTcp", "Q|1|1^2^ORD5^B||^^^ALL", "O|1|1^2^ORD5^B||^^^^TSH||")]
+    [InlineData("Xn350BI_TCP", "Q|1|1^2^ORD6^B||^^^ALL", "O|1|1^2^ORD6^B||^^^^TSH||")]
+    [InlineData("Pentraxl_80_BI_Tcp", "Q|1|^ORD8||^^^ALL", "O|1|ORD8||^^^CBC+DIF|R||")]
+    public void AnswersOrderQuery(string machineClass, string records, string order)
+    {
+        string machine = machineClass.Replace('.', '_');
+        string labNo = System.Text.RegularExpressions.Regex.Match(records, "ORD\\d").Value;
+        N2.Seed("Q" + machine, machine, labNo, "TSH");
+        using (var run = N2.Start(machineClass, out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Session(("H|\\^&|||A\n" + records).Split('\n'));
+            Assert.Contains(order, peer.ReceiveOrder());
+        }
+    }
+
+    [Fact]
+    public void Maglumi800TcpBI_StoresAndAnswersQuery()
+    {
+        N2.Seed("QMaglumi800TcpBI", "Maglumi800TcpBI", "ORD9", "TSH");
+        using (var run = N2.Start("Maglumi800TcpBI", out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            foreach (string part in new[] { N2.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rP|1\rO|1|LAB13||^^^TSH\rR|1|^^^TSH|2.5|uIU/mL\rL|1|N\r", "\u0003", N2.EOT })
+            {
+                if (part.Length == 1) peer.SendAcked(part); else { peer.Send(part); Thread.Sleep(300); }
+            }
+            Assert.Equal(N2.Rows("Maglumi800TcpBI", "LAB13|TSH|2.5"), run.Observations(1).ToArray());
+            foreach (string part in new[] { N2.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rQ|1|^ORD9||^^^ALL\rL|1|N\r", "\u0003", N2.EOT })
+            {
+                if (part.Length == 1) peer.SendAcked(part); else { peer.Send(part); Thread.Sleep(300); }
+            }
+            Assert.Contains("\u0002H|\\^&||PSWD|Maglumi User|||||Lis||P|E1394-97", peer.ReceiveOrder());
+            Assert.Contains("O|1|ORD9||^^^TSH|R\r\n", peer.Replies);
+        }
+    }
+
+    [Theory]
+    [InlineData("XT2000i_server_dia", "\u0002H|\\^&|||XT-2000i\rP|1\rO|1||^^LAB14^B|^^^^WBC\rR|1|^^^^WBC^1|7.5|10*3/uL||||||||20260101120000\rL|1|N\r\u0003")]
+    [InlineData("XS800i_Brirerel", "H|\\^&|||XS-800i\rP|1\rO|1||^^LAB14^B|^^^^WBC\rR|1|^^^^WBC^1|7.5|10*3/uL\rL|1|N\r")]
+    public void StoresRecordsOfOneRead(string machineClass, string message)
+    {
+        using (var run = N2.Start(machineClass, out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.SendAcked(message);
+            Assert.Equal(N2.Rows(machineClass, "LAB14|WBC|7.5"), run.Observations(1).ToArray());
+        }
+    }
+
+    [Fact]
+    public void GENEXPERT_StoresFrames()
+    {
+        using (var run = N2.Start("GENEXPERT", out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.SendAcked(N2.ENQ);
+            peer.SendAcked(N2.Astm(1, "H|\\^&|||GX"));
+            peer.SendAcked(N2.Astm(2, "P|1||LAB6"));
+            peer.SendAcked(N2.Astm(3, "O|1|LAB6||^^^MTB"));
+            peer.SendAcked(N2.Astm(4, "R|1|^MTB^|DETECTED|"));
+            peer.SendAcked(N2.Astm(5, "L|1|N") + N2.EOT);
+            Assert.Equal(N2.Rows("GENEXPERT", "LAB6|MTB|DETECTED"), run.Observations(1).ToArray());
+        }
+    }
+}
+
+/// <summary>HL7 interfaces on TCP (MLLP).</summary>
+public class Network2Hl7Tests
+{
+    [Fact]
+    public void FUS1000_StoresResultAndAcks()
+    {
+        using (var run = N2.Start("FUS1000", out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|5-8||"));
+            Assert.Contains("MSA|AA|M17\r", peer.WaitReply("MSA|AA|M17"));
+            Assert.Equal(N2.Rows("FUS1000", "LAB7|GLU|Negative;LAB7|RBC|5-8"), run.Observations(2).ToArray());
+        }
+    }
+
+    [Fact]
+    public void FUS1000_AnswersOrderQuery()
+    {
+        N2.Seed("FUSQ", "FUS1000", "ORD7", "GLU");
+        using (var run = N2.Start("FUS1000", out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORM^O01|M18|P|2.3.1\nORC|NW||ORD7"));
+            string reply = peer.WaitReply("ORC|AF|ORD7");
+            Assert.Contains("MSA|AA|4\rPID|1||PT1^^^^MR||JOHN^SMITH||", reply);
+        }
+    }
+
+    [Fact]
+    public void HL7Server_ShowsMessageAndAcks()
+    {
+        using (var run = N2.Start("HL7Server", out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(N2.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M19|P|2.5\nPID|1||PT9"));
+            Assert.Contains("MSA|AA|", peer.WaitReply("MSA|AA|"));
+            Assert.True(ProgramRun.Until(() => run.Traffic.Contains("PID|1||PT9"), 10000), run.Traffic);
+        }
+    }
+}
