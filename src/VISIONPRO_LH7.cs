@@ -187,9 +187,9 @@ public class VISIONPRO_LH7
 
                 // The ACK echoes the sender's application, facility and message control ID, so the
                 // analyzer can match the reply to its message.
-                myResponse = " MSH|^~\\&|" + strMshSendingApp + "|" + strMshSendingFac +
+                myResponse = "MSH|^~\\&|" + strMshSendingApp + "|" + strMshSendingFac +
                 "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^R01|" + strResponseMessageId + "|P|2.3.1||||||UNICODE UTF-8" + Convert.ToChar(0x0d).ToString() +
-                " MSA|AA|" + strResponseMessageId + "|Message accepted|||0|" + Convert.ToChar(0x0d).ToString();
+                "MSA|AA|" + strResponseMessageId + "|Message accepted|||0|" + Convert.ToChar(0x0d).ToString();
 
                 GlobalData.DisplayDataReading(myResponse);
 

@@ -159,6 +159,8 @@ public class Network2AstmTests
     [InlineData("Pentraxl_80_BI_Tcp", "H|\\^&|||ABX\nP|1\nO|1|LAB10^1||^^^CBC\nR|1|^^^WBC^804-5|7.5|10^3/uL||||||||20260101120000\nL|1|N", "LAB10|WBC|7.5")]
     [InlineData("SysmexTcp", "H|\\^&|||XN\nP|1\nO|1||^^LAB11^B|^^^^WBC\nR|1|^^^^WBC^1|7.5|10*3/uL\nR|2|^^^^HGB^1|----|g/dL\nL|1|N", "LAB11|WBC|7.5")]
     [InlineData("Xn350BI_TCP", "H|\\^&|||XN\nP|1\nO|1||^^LAB12^B|^^^^RBC\nR|1|^^^^RBC^1|4.52/x|10*6/uL\nL|1|N", "LAB12|RBC|4.52")]
+    [InlineData("Streamlab_Bidrectional", "H|\\^&|||RXL\nP|1\nO|1|LAB17||^^^GLU\nR|1|^^^GLU|95|mg/dL\nL|1|N", "LAB17|GLU|95")]
+    [InlineData("vitrso5600network", "H|\\^&|||VITROS5600\nP|1\nO|1|LAB18^1||^^^1.0+GLU+1.0\nR|1|^^^1.0+GLU+1.0|95|mg/dL\nL|1|N", "LAB18|GLU|95")]
     public void StoresSession(string machineClass, string records, string rows)
     {
         using (var run = N2.Start(machineClass, out int port))
@@ -177,10 +179,11 @@ public class Network2AstmTests
     [InlineData("SysmexTcp", "Q|1|1^2^ORD5^B||^^^ALL", "O|1|1^2^ORD5^B||^^^^TSH||")]
     [InlineData("Xn350BI_TCP", "Q|1|1^2^ORD6^B||^^^ALL", "O|1|1^2^ORD6^B||^^^^TSH||")]
     [InlineData("Pentraxl_80_BI_Tcp", "Q|1|^ORD8||^^^ALL", "O|1|ORD8||^^^CBC+DIF|R||")]
+    [InlineData("vitrso5600network", "Q|1|^ORDA||^^^ALL\nL|1|N", "O|1|ORDA||^^^1.0+TSH+1.0|R||")]
     public void AnswersOrderQuery(string machineClass, string records, string order)
     {
         string machine = machineClass.Replace('.', '_');
-        string labNo = System.Text.RegularExpressions.Regex.Match(records, "ORD\\d").Value;
+        string labNo = System.Text.RegularExpressions.Regex.Match(records, "ORD\\w").Value;
         N2.Seed("Q" + machine, machine, labNo, "TSH");
         using (var run = N2.Start(machineClass, out int port))
         using (var peer = Peer.Connect(port))
@@ -221,6 +224,23 @@ public class Network2AstmTests
         {
             peer.SendAcked(message);
             Assert.Equal(N2.Rows(machineClass, "LAB14|WBC|7.5"), run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("OrderWrite_old", "OrderWrite_old", "GLU", "MAC1", "O|1|MAC1||^^^GLU^|R|")]
+    [InlineData("OrderWrite_tallara", "OrderWrite_tallara", "GLU", "MAC2", "P|1||PT1||JOHNSMITH^JOHNSMITH||19800506|Male||")]
+    [InlineData("Streamlab_Bidrectional", "Stream_Lab_RXL", "12", "MAC3", "O|1|MAC3||^^^0012^0401^Stream_Lab_RXL_12|R||")]
+    public void SendsBatchOrder(string machineClass, string machineId, string assay, string macNo, string order)
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineId);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,@p2,@p3,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
+            machineId, macNo, assay, machineId + "_" + assay);
+        using (var run = N2.Start(machineClass, out int port, "SyncInterval=1000"))
+        using (var peer = Peer.Connect(port))
+        {
+            Assert.Contains(order, peer.ReceiveOrder());
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo=@p0", macNo).Rows[0][0].ToString() == "1", 10000));
         }
     }
 
@@ -278,6 +298,71 @@ public class Network2Hl7Tests
             peer.Send(N2.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M19|P|2.5\nPID|1||PT9"));
             Assert.Contains("MSA|AA|", peer.WaitReply("MSA|AA|"));
             Assert.True(ProgramRun.Until(() => run.Traffic.Contains("PID|1||PT9"), 10000), run.Traffic);
+        }
+    }
+}
+
+/// <summary>HL7 analysers on TCP (MLLP): results stored and acknowledged, order queries answered.</summary>
+public class Network2Hl7ResultTests
+{
+    [Theory]
+    [InlineData("Star150", "MSH|^~\\&|STAR150||||20260101||ORU^R01|S1|P|2.3.1\nOBR|1||LAB19\nOBX|1|NM|GLU||95.456|mg/dL", "\u0006", "LAB19|GLU|95.46")]
+    [InlineData("VISIONPRO_LH7", "MSH|^~\\&|VP|LAB|||20260101||ORU^R01|V1|P|2.3.1\nOBR|1||LAB20\nOBX|1|NM|GLU^Glucose|GLU|95|mg/dL", "\u000bMSH|^~\\&|VP|LAB|||", "LAB20|GLU|95")]
+    [InlineData("YumizenP8000", "MSH|^~\\&|P8000||||20260101||OUL^R22^OUL_R22|Y1|P|2.5\nPID|1||LAB21^^^\nOBR|1||||S1\nOBX|1|NM|WBC^White||7.5|", "\rMSA|AA|Y1\r", "LAB21|WBC|7.5")]
+    [InlineData("bs380_Trust", "MSH|^~\\&|Mindray|BS-380|||20260101||ORU^R01|B1|P|2.3.1\nOBR|1|LAB.22\nOBX|1|NM|ALT|ALT|25.3|U/L|-|N|||F||25.3|20260101", "|ACK^R01|B1|", "LAB22|ALT|25.3")]
+    [InlineData("mispanano", "MSH|^~\\&|Mindray|BS-400|||20260101||ORU^R01|M1|P|2.3.1\nOBR|1|LAB23\nOBX|1|NM|ALB|ALB|4.256|g/dL", "|ACK^R01|M1|", "LAB23|ALB|4.26")]
+    public void StoresResultAndAcks(string machineClass, string message, string ack, string rows)
+    {
+        using (var run = N2.Start(machineClass, out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(N2.Mllp(message));
+            Assert.Contains(ack, peer.WaitReply(ack));
+            Assert.Equal(N2.Rows(machineClass, rows), run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("bs380_Trust", "MSH|^~\\&|Mindray|BS-380|||20260101||QRY^Q02|Q1|P|2.3.1\nQRD|20260101120000|R|D|1|||RD|ORDB|OTH|||T", "QAK|SR|OK|\rQRD|", "DSP|29||TSH^^^|||\rDSC||")]
+    [InlineData("mispanano", "MSH|^~\\&|Mindray|BS-400|||20260101||QRY^Q02|Q2|P|2.3.1\nQRD|20260101120000|R|D|1|||RD|ORDC|OTH|||T", "QAK|SR|OK|\rQRD|", "DSP|29||TSH^^^|||")]
+    [InlineData("reponse5h_Hl7", "MSH|^~\\&|cobas||host||20260101||TSREQ|R1|P|2.5\nQPD|1|TSREQ|ORDD", "|QCK^Q02|R1|", "OBR|1|||TSH^|||||||A\r")]
+    public void AnswersOrderQuery(string machineClass, string message, string first, string order)
+    {
+        string labNo = System.Text.RegularExpressions.Regex.Match(message, "ORD[A-Z]").Value;
+        N2.Seed("Q" + machineClass, machineClass, labNo, "TSH");
+        using (var run = N2.Start(machineClass, out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(N2.Mllp(message));
+            Assert.Contains(first, peer.WaitReply(order));
+            Assert.Contains(order, peer.Replies);
+        }
+    }
+
+    [Fact]
+    public void reponse5h_Hl7_SavesResultFile()
+    {
+        using (var run = N2.Start("reponse5h_Hl7", out int port, "FileWriteLOCATION={dir}/"))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(N2.Mllp("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\nOBX|1|NM|GLU||95|mg/dL"));
+            Assert.Contains("MSA|AA|6259||\r", peer.WaitReply("MSA|AA|"));
+            string file = Directory.GetFiles(run.Dir, "*.hl7").Single();
+            Assert.StartsWith("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\rOBX|1|NM|GLU||95|mg/dL\r", File.ReadAllText(file));
+        }
+    }
+
+    [Fact]
+    public void SEBIA_StoresFixedRecord()
+    {
+        string record = "\u0002" + "00001" + "LAB24".PadRight(15) + new string(' ', 246) + "ALBUMIN".PadRight(10) + "ALPHA1".PadRight(10) + new string(' ', 80)
+            + "060.1" + "004.2" + new string(' ', 40) + "\u0003";
+        using (var run = N2.Start("SEBIA", out int port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(record);
+            Assert.Contains("\u0002\u0006\u0003", peer.WaitReply("\u0002\u0006\u0003"));
+            Assert.Equal(new[] { "LAB24|ALBUMIN|60.1", "LAB24|ALPHA1|4.2" }, run.Observations(2).ToArray());
         }
     }
 }
