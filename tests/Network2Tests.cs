@@ -34,6 +34,16 @@ static class N2
     /// <summary>An HL7 message (segments separated by '\n' in the text) wrapped in MLLP.</summary>
     public static string Mllp(string segments) => VT + segments.Replace("\n", "\r") + "\r" + FS + "\r";
 
+    /// <summary>The hospital's web services (stubs/HisHl7Services.py) on a free loopback port;
+    /// the settings that point the class at them are returned in "settings".</summary>
+    public static System.Diagnostics.Process WebServices(string log, out string[] settings)
+    {
+        int port = ProgramRun.FreePort();
+        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3", Path.Combine(ProgramRun.Repo, "stubs", "HisHl7Services.py") + " " + port + " " + log) { UseShellExecute = false });
+        settings = new[] { "HL7WebService=http://127.0.0.1:" + port + "/HL7WebService", "BookingService=http://127.0.0.1:" + port + "/BookingService", "ServiceID=LAB1", "SyncInterval=1000" };
+        return p;
+    }
+
     public static void Seed(string machineId, string machineName, string labNo, params string[] assays)
     {
         ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
@@ -364,5 +374,70 @@ public class Network2Hl7ResultTests
             Assert.Contains("\u0002\u0006\u0003", peer.WaitReply("\u0002\u0006\u0003"));
             Assert.Equal(new[] { "LAB24|ALBUMIN|60.1", "LAB24|ALPHA1|4.2" }, run.Observations(2).ToArray());
         }
+    }
+}
+
+/// <summary>The hospital HL7 links: orders kept from the hospital, messages sent back, web services
+/// called each tick.</summary>
+public class Network2HospitalTests
+{
+    const string Order = "MSH|^~\\&|HIS|HOSP|LIS|LAB|20260101120000||ORM^O01|{0}|P|2.3\nPID|1||PT77||DOE^JANE\nORC|NW|{1}\nOBR|1|||GLU|||||||||SER#OPD-12";
+
+    [Theory]
+    [InlineData("HL7_JalvaNia")]
+    [InlineData("HL7_Metro")]
+    public void KeepsOrderAndCallsServices(string machineClass)
+    {
+        string log = Path.GetTempFileName();
+        ProgramRun.Exec("delete from hl7_incomming where WorkOrderID=@p0", "WO-" + machineClass);
+        using (var web = N2.WebServices(log, out string[] settings))
+        using (var run = N2.Start(machineClass, out int port, settings))
+        using (var peer = Peer.Connect(port))
+        {
+            try
+            {
+                peer.Send(N2.Mllp(string.Format(Order, "C-" + machineClass, "WO-" + machineClass)));
+                Assert.Contains("MSA|AA|C-" + machineClass, peer.WaitReply("MSA|AA|C-" + machineClass));
+                Assert.True(ProgramRun.Until(() => File.ReadAllText(log).Contains("POST /HL7WebService ServiceID=LAB1") && File.ReadAllText(log).Contains("POST /BookingService"), 10000), File.ReadAllText(log));
+                if (machineClass == "HL7_JalvaNia")
+                {
+                    Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from hl7_incomming where WorkOrderID=@p0", "WO-" + machineClass).Rows.Count == 1, 10000));
+                    var row = ProgramRun.Query("select Type, OPInfo, dtOrder, HL7Message from hl7_incomming where WorkOrderID=@p0", "WO-" + machineClass).Rows[0];
+                    Assert.Equal(new object[] { "NW", "OPD-12", new DateTime(2026, 1, 1, 12, 0, 0) }, new[] { row[0], row[1], row[2] });
+                    Assert.StartsWith("MSH|^~\\&|HIS|HOSP|", (string)row[3]);
+                    Assert.Empty(Directory.GetFiles(Path.Combine(run.Dir, "Incoming")));
+                }
+                else
+                    Assert.Contains("ORC|NW|WO-HL7_Metro\r", File.ReadAllText(Directory.GetFiles(Path.Combine(run.Dir, "Incoming")).Single()));
+            }
+            finally { web.Kill(); }
+        }
+    }
+
+    [Fact]
+    public void HL7_JalvaNia_SendsPendingMessage()
+    {
+        ProgramRun.Exec("delete from hl7_outgoing where TestSource='T1'");
+        ProgramRun.Exec("insert into hl7_outgoing(Interface_companyName,Status,TestSource,BarcodeNo) values('ACME','Received','T1','B123')");
+        var his = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        his.Start();
+        try
+        {
+            using (var run = N2.Start("HL7_JalvaNia", out int port, "SyncInterval=1000", "OutboundIP=127.0.0.1", "OutboundPort=" + ((System.Net.IPEndPoint)his.LocalEndpoint).Port))
+            {
+                Directory.CreateDirectory(Path.Combine(run.Dir, "Order"));
+                File.WriteAllText(Path.Combine(run.Dir, "Order", "T1.txt"), "MSH|^~\\&|HIS|HOSP|LIS|LAB|20260101||ORM^O01|55|P|2.3\rPID|1||PT77||DOE^JANE\rORC|NW|WO1\rOBR|1|||GLU\r");
+                Directory.CreateDirectory(Path.Combine(run.Dir, "templates"));
+                File.WriteAllText(Path.Combine(run.Dir, "templates", "ACME_Received.txt"), "MSH|^~\\&|LIS|LAB|||{DateTime}||ORR^O02|1|P|2.3\rPID|1||\rOBR|1|{BarcodeNo}|\r");
+                using (var hospital = Peer.Accept(his))
+                {
+                    string got = hospital.WaitReply(N2.FS);
+                    Assert.Contains("\rPID|1||PT77\rOBR|1|B123|\r", got);
+                    hospital.Send(N2.Mllp("MSH|^~\\&|HIS||LIS||20260101||ACK|9|P|2.3\nMSA|AA|1"));
+                    Assert.True(ProgramRun.Until(() => ProgramRun.Query("select isSent from hl7_outgoing where TestSource='T1'").Rows[0][0].ToString() == "1", 10000));
+                }
+            }
+        }
+        finally { his.Stop(); }
     }
 }
