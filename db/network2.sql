@@ -27,3 +27,41 @@ CREATE TABLE IF NOT EXISTS hl7_outgoing (
 );
 
 CREATE OR REPLACE VIEW hl7_pending AS SELECT * FROM hl7_outgoing WHERE isSent = 0;
+
+-- The histology slides that TELTAVANSyncApp orders on the staining system (OML^O21), with the
+-- running message and sample numbers it sends them under.
+ALTER TABLE patient_labinvestigation_opd ADD COLUMN IF NOT EXISTS ItemId VARCHAR(50) NOT NULL DEFAULT '';
+ALTER TABLE patient_labinvestigation_opd ADD COLUMN IF NOT EXISTS IsVentanaSend TINYINT NOT NULL DEFAULT 0;
+ALTER TABLE patient_labinvestigation_opd ADD COLUMN IF NOT EXISTS VentaSendDate DATETIME NULL;
+ALTER TABLE patient_labinvestigation_opd ADD COLUMN IF NOT EXISTS `Date` DATE NULL;
+ALTER TABLE patient_labinvestigation_opd ADD COLUMN IF NOT EXISTS `Time` TIME NULL;
+ALTER TABLE patient_labinvestigation_opd ADD COLUMN IF NOT EXISTS histosecno VARCHAR(50) NOT NULL DEFAULT '';
+ALTER TABLE f_ledgertransaction ADD COLUMN IF NOT EXISTS Patient_ID VARCHAR(50) NOT NULL DEFAULT '';
+ALTER TABLE patient_master ADD COLUMN IF NOT EXISTS Title VARCHAR(20) NOT NULL DEFAULT '';
+ALTER TABLE patient_master ADD COLUMN IF NOT EXISTS PName VARCHAR(100) NOT NULL DEFAULT '';
+ALTER TABLE patient_master ADD COLUMN IF NOT EXISTS Gender VARCHAR(10) NOT NULL DEFAULT '';
+ALTER TABLE patient_master ADD COLUMN IF NOT EXISTS AgeYear VARCHAR(20) NOT NULL DEFAULT '';
+ALTER TABLE patient_master ADD COLUMN IF NOT EXISTS TotalAgeInDays INT NOT NULL DEFAULT 0;
+
+CREATE TABLE IF NOT EXISTS f_itemmaster (
+  ItemID VARCHAR(50) PRIMARY KEY,
+  SubCategoryID VARCHAR(50) NOT NULL DEFAULT '',
+  TypeName VARCHAR(100) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE IF NOT EXISTS patient_labhisto_slides (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  testid VARCHAR(50) NOT NULL DEFAULT '',
+  labno VARCHAR(50) NOT NULL DEFAULT '',
+  blockid VARCHAR(20) NOT NULL DEFAULT '',
+  slideno INT NOT NULL DEFAULT 1,
+  Barcode VARCHAR(100) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE IF NOT EXISTS Ventana_Send_Status (
+  messageid INT NOT NULL DEFAULT 1,
+  SampleID INT NOT NULL DEFAULT 1,
+  Sampleid1 INT NOT NULL DEFAULT 1
+);
+INSERT INTO Ventana_Send_Status (messageid, SampleID, Sampleid1) SELECT 1, 1, 1 FROM DUAL
+  WHERE NOT EXISTS (SELECT 1 FROM Ventana_Send_Status);

@@ -441,3 +441,36 @@ public class Network2HospitalTests
         finally { his.Stop(); }
     }
 }
+
+/// <summary>TELTAVANSyncApp: histology slides ordered on the staining system.</summary>
+public class Network2StainerTests
+{
+    [Fact]
+    public void TELTAVANSyncApp_SendsSlideOrder()
+    {
+        ProgramRun.Exec("delete from patient_labinvestigation_opd where Test_ID='TST9'");
+        ProgramRun.Exec("delete from patient_labhisto_slides where testid='TST9'");
+        ProgramRun.Exec("update Ventana_Send_Status set messageid=1, SampleID=1, Sampleid1=1");
+        ProgramRun.Exec("replace into f_itemmaster(ItemID,SubCategoryID,TypeName) values('IT1','LSHHI18','Biopsy')");
+        ProgramRun.Exec("replace into patient_master(Patient_ID,Title,PName,Gender,AgeYear,TotalAgeInDays) values('P9','Mr','JOHN SMITH','Male','40',14600)");
+        ProgramRun.Exec("replace into f_ledgertransaction(LedgerTransactionNo,Patient_ID) values('LT9','P9')");
+        ProgramRun.Exec("insert into patient_labinvestigation_opd(LedgerTransactionNo,Test_ID,ItemId,`Date`,`Time`,histosecno) values('LT9','TST9','IT1',curdate(),curtime(),'HS-9')");
+        ProgramRun.Exec("insert into patient_labhisto_slides(testid,labno,blockid,slideno) values('TST9','LAB9','B1',1)");
+        var stainer = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        stainer.Start();
+        try
+        {
+            using (var run = N2.Start("TELTAVANSyncApp", out int port, "SyncInterval=1000", "senderIPAddress=127.0.0.1", "SenderPortNo=" + ((System.Net.IPEndPoint)stainer.LocalEndpoint).Port))
+            using (var peer = Peer.Accept(stainer))
+            {
+                string got = peer.WaitReply(N2.FS);
+                Assert.Contains("||OML^O21|00000001|P|2.4\rPID|||HS-9||Mr^JOHN SMITH^||", got);
+                Assert.Contains("\rORC|NW|VEN-0001|||||||||||||||||||VMSI^Ventana Medical Systems|\rOBR|1|VEN-0001 001B1-1||123^HER2^STAIN|||||||||||Biopsy||||VEN-0001;001;B1;1^1|", got);
+                peer.Send(N2.Mllp("MSH|^~\\&|Ventana||LIS||20260101||ACK|1|P|2.4\nMSA|AA|00000001"));
+                Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsVentanaSend from patient_labinvestigation_opd where Test_ID='TST9'").Rows[0][0].ToString() == "1", 10000));
+                Assert.Equal("VEN-0001;001;B1;1", ProgramRun.Query("select Barcode from patient_labhisto_slides where testid='TST9'").Rows[0][0]);
+            }
+        }
+        finally { stainer.Stop(); }
+    }
+}
