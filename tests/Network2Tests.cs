@@ -446,6 +446,17 @@ public class Network2HospitalTests
 public class Network2StainerTests
 {
     [Fact]
+    public void TELTAVANSyncApp_AcksOrder()
+    {
+        using (var run = N2.Start("TELTAVANSyncApp", out int port, "SenderPortNo=" + ProgramRun.FreePort()))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send(N2.Mllp("MSH|^~\\&|HIS||LIS||20260101||ORM^O01|T7|P|2.3.1\nPID|1||PT7\nORC|NW|HIS7\nOBR|1||HIS7|T01^HER2"));
+            Assert.Contains("||ACK^R01|T7|P|2.3.1||||0||ASCII|||\rMSA|AA|1|", peer.WaitReply("MSA|AA|"));
+        }
+    }
+
+    [Fact]
     public void TELTAVANSyncApp_SendsSlideOrder()
     {
         ProgramRun.Exec("delete from patient_labinvestigation_opd where Test_ID='TST9'");
