@@ -79,7 +79,7 @@ public class XS800i_Brirerel
                 encoder = new ASCIIEncoding();
                 Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
                 // The whole 4096-byte buffer is converted, and the text is then cut at the first
-                // "00", which drops the stale bytes left over from earlier reads.
+                // "00"; a fresh buffer is made below for the next read.
                 string strData = Util.ByteArrayToHexString(message);
                 // IndexOf searches the hex text, so it can match a "00" that straddles two pairs,
                 // as in "30 0D".
@@ -87,6 +87,7 @@ public class XS800i_Brirerel
                 if (count == -1)
                     count = strData.Length;
                 strData = strData.Substring(0, count).Trim();
+                message = new byte[4096];
 
                 GlobalData.DisplayData(strData); //Send to UI
                 GlobalData.DisplayDataReading(Util.HexString2Ascii(strData));

@@ -97,11 +97,11 @@ public class reponse5h_Hl7
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(arrb, 0, bytesRead));
 
-            int l = arrb.Length;
+            int l = bytesRead + 2;
 
 
             // Copying starts at index 1 to drop the first byte, which is the 0x0B frame-start
-            // character.
+            // character, and ends before the closing 0x1C 0x0D of the bytes read.
             for (int i = 1; i < l - 4; i++)
                 Rec_Message += Convert.ToChar(arrb[i]);
 

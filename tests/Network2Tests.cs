@@ -226,13 +226,13 @@ public class Network2AstmTests
 
     [Theory]
     [InlineData("XT2000i_server_dia", "\u0002H|\\^&|||XT-2000i\rP|1\rO|1||^^LAB14^B|^^^^WBC\rR|1|^^^^WBC^1|7.5|10*3/uL||||||||20260101120000\rL|1|N\r\u0003")]
-    [InlineData("XS800i_Brirerel", "H|\\^&|||XS-800i\rP|1\rO|1||^^LAB14^B|^^^^WBC\rR|1|^^^^WBC^1|7.5|10*3/uL\rL|1|N\r")]
-    public void StoresRecordsOfOneRead(string machineClass, string message)
+    [InlineData("XS800i_Brirerel", "H|\\^&|||XS-800i\rP|1\rO|1||^^LAB14^B|^^^^WBC\n\rR|1|^^^^WBC^1|7.5|10*3/uL\rL|1|N\r")]
+    public void StoresRecords(string machineClass, string message)
     {
         using (var run = N2.Start(machineClass, out int port))
         using (var peer = Peer.Connect(port))
         {
-            peer.SendAcked(message);
+            foreach (string read in message.Split('\n')) peer.SendAcked(read);
             Assert.Equal(N2.Rows(machineClass, "LAB14|WBC|7.5"), run.Observations(1).ToArray());
         }
     }
@@ -358,7 +358,7 @@ public class Network2Hl7ResultTests
             peer.Send(N2.Mllp("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\nOBX|1|NM|GLU||95|mg/dL"));
             Assert.Contains("MSA|AA|6259||\r", peer.WaitReply("MSA|AA|"));
             string file = Directory.GetFiles(run.Dir, "*.hl7").Single();
-            Assert.StartsWith("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\rOBX|1|NM|GLU||95|mg/dL\r", File.ReadAllText(file));
+            Assert.Equal("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\rOBX|1|NM|GLU||95|mg/dL", File.ReadAllText(file));
         }
     }
 
