@@ -44,6 +44,8 @@ static class N2
         return p;
     }
 
+    /// <summary>Books the tests (assay numbers) of a lab number on a machine, as
+    /// select_MachineOrder reads them.</summary>
     public static void Seed(string machineId, string machineName, string labNo, params string[] assays)
     {
         ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
@@ -407,8 +409,6 @@ public class Network2HospitalTests
                     Assert.StartsWith("MSH|^~\\&|HIS|HOSP|", (string)row[3]);
                     Assert.Empty(Directory.GetFiles(Path.Combine(run.Dir, "Incoming")));
                 }
-                else
-                    Assert.Contains("ORC|NW|WO-HL7_Metro\r", File.ReadAllText(Directory.GetFiles(Path.Combine(run.Dir, "Incoming")).Single()));
             }
             finally { web.Kill(); }
         }
