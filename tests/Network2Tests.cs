@@ -150,7 +150,7 @@ sealed class Peer : IDisposable
             Thread.Sleep(300);
             if (Replies.Length == r.Length && r.Length > acked) { acked = r.Length; Send(N2.ACK); }
         }
-        return Replies;
+        throw new Exception("no EOT after the order: " + Replies);
     }
 
     public void Dispose()
