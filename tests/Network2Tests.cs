@@ -53,6 +53,7 @@ static class N2
         foreach (string a in assays)
         {
             ProgramRun.Exec("insert ignore into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machineId + "_" + a, machineId, a);
+            ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", labNo + "-" + a);
             ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", labNo + "-" + a, machineId + "_" + a);
             ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN SMITH','PT1','40','Male')", labNo, labNo + "-" + a);
         }
