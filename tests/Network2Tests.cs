@@ -258,6 +258,17 @@ public class Network2AstmTests
     }
 
     [Fact]
+    public void GlobalCentralLink_RoundsDifferentialToHundred()
+    {
+        using (var run = N2.Start("GlobalCentralLink", out int port, "DLC=GlobalCentralLink_%NEUTF,GlobalCentralLink_%LYMF"))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Session("H|\\^&|||Analyser", "O|1|LAB25||^^^CBC", "R|1|^^^%NEUTF|60.4^N|%", "R|2|^^^%LYMF|38.2^N|%", "R|3|^^^WBC|7.5^N|10^3/uL", "L|1|N");
+            Assert.Equal(N2.Rows("GlobalCentralLink", "LAB25|%NEUTF|62;LAB25|%LYMF|38;LAB25|WBC|7.5"), run.Observations(3).ToArray());
+        }
+    }
+
+    [Fact]
     public void GENEXPERT_StoresFrames()
     {
         using (var run = N2.Start("GENEXPERT", out int port))
