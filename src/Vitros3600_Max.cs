@@ -262,7 +262,7 @@ public class Vitros3600_Max
             sb = new StringBuilder();
             sb.Append("H|\\^&|||Ixreto||||||||LIS2-A|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
             sb.Append("P|1\r\n");
-            sb.Append("O|1" + _RequestCode.Trim() + rangeData + "||^^^1.0+0.0+1.0|R||20130415110157||||N||||" + sampleType + "||||||||||O\r\n");
+            sb.Append("O|1|" + _RequestCode.Trim() + rangeData + "||^^^1.0+0.0+1.0|R||20130415110157||||N||||" + sampleType + "||||||||||O\r\n");
             sb.Append("L|1|N\r\n");
 
             DataLog dataLog001 = new DataLog();

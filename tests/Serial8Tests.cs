@@ -12,14 +12,14 @@ static class S8
     public static string Soh(char seq, char type, string text)
     {
         string body = "!" + seq + type + text;
-        return "\u0001" + body + Util_ECI(body) + "\r";
+        return "\u0001" + body + Eci(body) + "\r";
     }
 
     /// <summary>The reply to a block: SOH, text, checksum, CR.</summary>
-    public static string SohReply(string text) => "\u0001" + text + Util_ECI(text) + "\r";
+    public static string SohReply(string text) => "\u0001" + text + Eci(text) + "\r";
 
     /// <summary>The one-character checksum of the dry-chemistry blocks.</summary>
-    public static string Util_ECI(string frame)
+    public static string Eci(string frame)
     {
         int sum = frame.Sum(c => (int)c);
         return ((char)((((long)Math.Round(sum + (sum & 192) / 64.0)) & 63) + 32)).ToString();
@@ -29,6 +29,70 @@ static class S8
     /// character test code and a reading, each ended by "}".</summary>
     public static string Vitros250(string labNo, params string[] results) =>
         new string('0', 16) + labNo.PadRight(19) + new string(' ', 11) + "]  " + string.Concat(results.Select(r => r[0] + " " + r.Substring(1).PadRight(8) + "}"));
+
+    /// <summary>An order for the lab number on this machine (name), one test per assay number.</summary>
+    public static void Order(string machine, string labNo, params string[] assays)
+    {
+        string id = "S8" + machine.GetHashCode().ToString("X");
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", id);
+        ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", id);
+        ProgramRun.Exec("delete from mac_param_master where LabObservation_ID like @p0", id + "-%");
+        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p1)", id, machine);
+        foreach (string a in assays)
+        {
+            ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", id + "_" + a, id, a);
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", id + "-" + a, id + "_" + a);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID) values(@p0,@p1,'JOHN DOE','P1')", labNo, id + "-" + a);
+        }
+    }
+
+    /// <summary>One ASTM session: ENQ and each frame answered with ACK, then EOT.</summary>
+    public static void Session(ProgramRun run, params string[] records)
+    {
+        S4.SendAcked(run, "\u0005");
+        for (int i = 0; i < records.Length; i++) S4.SendAcked(run, S4.Astm((i + 1) % 8, records[i]));
+        run.Send("\u0004");
+    }
+
+    /// <summary>Takes the host's session: waits for its ENQ and answers each frame with ACK until EOT.</summary>
+    public static string Take(ProgramRun run, int ms = 20000)
+    {
+        Assert.Contains("\u0005", run.WaitReply("\u0005", ms));
+        int start = run.Replies.IndexOf('\u0005');
+        for (int i = 0; i < 20 && run.Replies.IndexOf('\u0004', start) < 0; i++)
+        {
+            int n = run.Replies.Length;
+            run.Send("\u0006");
+            ProgramRun.Until(() => run.Replies.Length > n, 3000);
+        }
+        return run.Replies.Substring(start);
+    }
+
+    /// <summary>Results in ASTM records: the sample's order and its results.</summary>
+    public static string[] AstmResults(string o, params string[] r) =>
+        new[] { "H|\\^&|||V51\r", "P|1\r", o + "\r" }.Concat(r.Select((x, i) => "R|" + (i + 1) + "|" + x + "\r")).Concat(new[] { "L|1|N\r" }).ToArray();
+
+    public static void AstmJob(string machineClass, string[] records, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
+        {
+            Session(run, records);
+            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    /// <summary>An order query in one ASTM session, and the host's answer.</summary>
+    public static string AstmQuery(string machineClass, string labNo, string[] assays, params string[] records)
+    {
+        string machine = machineClass.Replace('.', '_');
+        Order(machine, labNo, assays);
+        using (var run = new ProgramRun(machineClass, machine))
+        {
+            Session(run, records);
+            return Take(run);
+        }
+    }
 }
 
 public class Serial8aTests
@@ -49,5 +113,27 @@ public class Serial8aTests
     public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
     {
         S4.Job(machineClass, message, rows, reply);
+    }
+}
+
+public class Serial8bTests
+{
+    static readonly string[] Vitros = { "Vitros3600_Max", "Vitros4600", "Vitros5600", "Vitros5600_Hod", "Vitros5600_sample", "Vitros_astm" };
+    public static IEnumerable<object[]> VitrosClasses() => Vitros.Select(c => new object[] { c });
+
+    [Theory]
+    [MemberData(nameof(VitrosClasses))]
+    public void Vitros_StoresResults(string machineClass)
+    {
+        S8.AstmJob(machineClass, S8.AstmResults("O|1|LAB810^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|140.5|mg/dL", "^^^1.0+302+1.0|4.12|mmol/L"), new[] { "LAB810|301|140.5", "LAB810|302|4.12" });
+    }
+
+    [Theory]
+    [MemberData(nameof(VitrosClasses))]
+    public void Vitros_AnswersOrderQuery(string machineClass)
+    {
+        string reply = S8.AstmQuery(machineClass, "LAB811", new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^LAB811||^^^ALL\r", "L|1|N\r");
+        Assert.Contains("|LAB811||^^^1.0+301+1.0|R||", reply);
+        Assert.EndsWith("\u0004", reply);
     }
 }
