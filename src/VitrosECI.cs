@@ -88,8 +88,7 @@ public class VitrosECI
                     Assayno = s[i].Split('|')[2].Split('+')[1].Trim();
                     value = s[i].Split('|')[3];                   
                 }
-                // The values carry over between lines, so a later line can save the same lab
-                // number and assay again until a new R line replaces them.
+                // An R line is saved once: its reading is cleared after it is stored.
                 if (labno != "" && Assayno != "" && value != "")
                 {
                     objMac.LabNo = labno;
@@ -99,6 +98,7 @@ public class VitrosECI
                     objMac.Reading = value;
                     objMac.AddRecord();
                     objMac.Insert();
+                    value = "";
 
                 }
             }

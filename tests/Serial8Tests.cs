@@ -129,6 +129,16 @@ public class Serial8bTests
     }
 
     [Theory]
+    [InlineData("VitrosECI")]
+    [InlineData("VitrosECI_Max")]
+    [InlineData("Vitros_ECI")]
+    [InlineData("Vitros_ECI_max")]
+    public void VitrosECI_StoresResults(string machineClass)
+    {
+        S8.AstmJob(machineClass, S8.AstmResults("O|1|LAB812^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|1.25|S/CO", "^^^1.0+302+1.0|40.5|IU/L"), new[] { "LAB812|301|1.25", "LAB812|302|40.5" });
+    }
+
+    [Theory]
     [MemberData(nameof(VitrosClasses))]
     public void Vitros_AnswersOrderQuery(string machineClass)
     {
