@@ -182,7 +182,6 @@ public class XL1000_Uni
         sbHex.Append("61 67 20 41 2C 48 0D 4C ");
         sbHex.Append("7E 31 7E 4E 0D 03 45 37 ");
         sbHex.Append("0D 0A 04 ");
-        Data = sbHex.ToString();
 
         try
         {

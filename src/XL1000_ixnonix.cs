@@ -173,13 +173,13 @@ public class XL1000_ixnonix
             MsgData = "";
             Data = Data.Replace("05", "").Replace("04", "").Trim();
             Data = Util.HexString2Ascii(Data);
-            // Splits on '\n' only, so each piece keeps its CR, and Substring(2, len-5) also
-            // removes that CR.
+            // Splits on '\n' only, so each piece keeps its CR; Substring(2, len-6) removes STX and
+            // the frame number, and ETX, the checksum and that CR.
             string[] v = Regex.Split(Data, "\n");
             Data = "";
             for (int i = 0; i < v.Length - 1; i++)
             {
-                Data = Data + v[i].Substring(2, v[i].Length - 5);
+                Data = Data + v[i].Substring(2, v[i].Length - 6);
             }
             v = Data.Split('\r');
             string LabNo = "";

@@ -180,13 +180,13 @@ public class XL640
             MsgData = "";
             Data = Data.Replace("05", "").Replace("04", "").Trim();
             Data = Util.HexString2Ascii(Data);
-            // Frames are split on '\n' only. The two characters removed at the start and three at
-            // the end are meant to be STX plus frame number and the checksum plus CR.
+            // Frames are split on '\n' only. The two characters removed at the start are STX plus
+            // frame number, and the four at the end ETX, the checksum and CR.
             string[] lines = Regex.Split(Data, "\n");
             Data = "";
             for (int i = 0; i < lines.Length - 1; i++)
             {
-                Data += lines[i].Substring(2, lines[i].Length - 5);
+                Data += lines[i].Substring(2, lines[i].Length - 6);
             }
             lines = Data.Split('\r');
 

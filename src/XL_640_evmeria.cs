@@ -29,9 +29,6 @@ public class XL_640_evmeria
     {
         Machine = Util.getApp("Machine");
         dlMsgLog.strPrefix = "Trace";
-        // An empty argument makes Insert parse the built-in sample messages, so each load stores
-        // those sample results once before the port opens.
-        Insert("");
         GlobalData.OpenPort();
         port = GlobalData.comPort;
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);

@@ -147,3 +147,38 @@ public class Serial8bTests
         Assert.EndsWith("\u0004", reply);
     }
 }
+
+public class Serial8cTests
+{
+    static readonly string[] Xl = { "H|\\^&|||XL\r", "P|1\r", "O|1|LAB820||^^^GLU\r", "R|1|^^^GLU|95|mg/dl\r", "R|2|^^^UREA|30|mg/dl\r", "L|1|N\r" };
+    static readonly string[] XlRows = { "LAB820|GLU|95", "LAB820|UREA|30" };
+
+    public static IEnumerable<object[]> Jobs()
+    {
+        yield return new object[] { "XL1000_Uni", Xl.Select(r => r.Replace('|', '~')).ToArray(), XlRows };
+        yield return new object[] { "XL1000_ixnonix", Xl.Select(r => r.Replace('|', '~')).ToArray(), XlRows };
+        yield return new object[] { "XL640", Xl, XlRows };
+        yield return new object[] { "XL_640", Xl, XlRows.Concat(new[] { "LAB820|UREABUN|14.02" }).ToArray() };
+        yield return new object[] { "XL_640_evmeria", Xl, XlRows };
+    }
+
+    [Theory]
+    [MemberData(nameof(Jobs))]
+    public void XL_StoresResults(string machineClass, string[] records, string[] rows)
+    {
+        S8.AstmJob(machineClass, records, rows);
+    }
+
+    [Theory]
+    [InlineData("XL1000_ixnonix", "~")]
+    [InlineData("XL640", "|")]
+    [InlineData("XL_640", "|")]
+    [InlineData("XL_640_evmeria", "|")]
+    public void XL_AnswersOrderQuery(string machineClass, string sep)
+    {
+        string[] query = { "H|\\^&|||XL\r", "Q|1|^LAB821||^^^ALL\r", "L|1|N\r" };
+        string reply = S8.AstmQuery(machineClass, "LAB821", new[] { "GLU", "UREA" }, query.Select(r => r.Replace("|", sep)).ToArray());
+        Assert.Contains("O|1|LAB821|", reply);
+        Assert.Contains("^^^GLU`^^^UREA|", reply);
+    }
+}
