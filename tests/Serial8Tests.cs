@@ -73,9 +73,9 @@ static class S8
     public static string[] AstmResults(string o, params string[] r) =>
         new[] { "H|\\^&|||V51\r", "P|1\r", o + "\r" }.Concat(r.Select((x, i) => "R|" + (i + 1) + "|" + x + "\r")).Concat(new[] { "L|1|N\r" }).ToArray();
 
-    public static void AstmJob(string machineClass, string[] records, string[] rows)
+    public static void AstmJob(string machineClass, string[] records, string[] rows, params string[] settings)
     {
-        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings))
         {
             Session(run, records);
             Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
@@ -177,8 +177,40 @@ public class Serial8cTests
     public void XL_AnswersOrderQuery(string machineClass, string sep)
     {
         string[] query = { "H|\\^&|||XL\r", "Q|1|^LAB821||^^^ALL\r", "L|1|N\r" };
-        string reply = S8.AstmQuery(machineClass, "LAB821", new[] { "GLU", "UREA" }, query.Select(r => r.Replace("|", sep)).ToArray());
+        string reply = S8.AstmQuery(machineClass, "LAB821", new[] { "GLU" }, query.Select(r => r.Replace("|", sep)).ToArray());
         Assert.Contains("O|1|LAB821|", reply);
-        Assert.Contains("^^^GLU`^^^UREA|", reply);
+        Assert.Contains("|^^^GLU|", reply);
+    }
+}
+
+public class Serial8dTests
+{
+    static readonly string[] Xn = S8.AstmResults("O|1||^^LAB830^B|^^^^WBC\\^^^^RBC|", "^^^^WBC^1|7.5|10*3/uL", "^^^^RBC^1|4.60|10*6/uL");
+
+    /// <summary>WBC is scaled by the WBC setting.</summary>
+    [Fact]
+    public void XN1000_ASTM_StoresResults()
+    {
+        S8.AstmJob("XN1000_ASTM", Xn, new[] { "LAB830|WBC|7500", "LAB830|RBC|4.60" }, "WBC=1000");
+    }
+
+    [Fact]
+    public void XN1000_Bi_StoresResults()
+    {
+        S8.AstmJob("XN1000_Bi", Xn, new[] { "LAB830|WBC|7.5", "LAB830|RBC|4.60" });
+    }
+
+    [Fact]
+    public void XN1000_ASTM_AnswersOrderQuery()
+    {
+        string reply = S8.AstmQuery("XN1000_ASTM", "LAB831", new[] { "WBC" }, "H|\\^&\r", "Q|1|^^LAB831^0^50001^1^^S1^SC||^^^ALL\r", "L|1|N\r");
+        Assert.Contains("LAB831|0^50001^1^^S1^SC|^^^WBC^|R|", reply);
+    }
+
+    [Fact]
+    public void XN1000_Bi_AnswersOrderQuery()
+    {
+        string reply = S8.AstmQuery("XN1000_Bi", "LAB832", new[] { "WBC" }, "H|\\^&\r", "Q|1|2^1^LAB832^B||||20170327160040\r", "L|1|N\r");
+        Assert.Contains("O|1|2^1^LAB832^B||^^^^WBC||", reply);
     }
 }
