@@ -13,14 +13,12 @@ public class XP100_ASTM
     string Machine = "";
 
     /// <summary>
-    /// Reads the machine name that prefixes every parameter code and then parses the built-in
-    /// sample. After that, it hooks the shared port so later data comes from the analyzer.
+    /// Reads the machine name that prefixes every parameter code, then hooks the shared port so
+    /// the data comes from the analyzer.
     /// </summary>
     public void load()
     {
         Machine = Util.getApp("Machine");
-        // An empty argument makes Insert parse the built-in sample message instead of live data.
-        Insert("");
 
         GlobalData.OpenPort();
         port = GlobalData.comPort;

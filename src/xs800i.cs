@@ -18,14 +18,9 @@ public class xs800i
     string Machine = "";
     Mac_Observation objMac = new Mac_Observation();
 
-    /// <summary>
-    /// The call to fillData with an empty string runs before the port is opened, so at startup it
-    /// only reads the config and stores nothing.
-    /// </summary>
     public void load()
     {
         Machine = Util.getApp("Machine");
-        fillData("");
         GlobalData.OpenPort();
         port = GlobalData.comPort;
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);

@@ -69,6 +69,19 @@ static class S8
         return run.Replies.Substring(start);
     }
 
+    /// <summary>A job of a class that cuts its fields by the MachineParam file ("name,index,length,decimal"
+    /// lines), which is in place when the program starts.</summary>
+    public static void ParamJob(string machineClass, string[] fields, string message, string[] rows)
+    {
+        string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "s8-" + machineClass + ".txt");
+        System.IO.File.WriteAllLines(file, fields.Select(f => f.Split(',')).Select(f => "Machine_Param:" + f[0] + ",strIndex:" + f[1] + ",strLength:" + f[2] + ",strDecimal:" + f[3]));
+        using (var run = new ProgramRun(machineClass, machineClass, "MachineParam=../" + System.IO.Path.GetFileName(file)))
+        {
+            run.Send(message);
+            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+        }
+    }
+
     /// <summary>Results in ASTM records: the sample's order and its results.</summary>
     public static string[] AstmResults(string o, params string[] r) =>
         new[] { "H|\\^&|||V51\r", "P|1\r", o + "\r" }.Concat(r.Select((x, i) => "R|" + (i + 1) + "|" + x + "\r")).Concat(new[] { "L|1|N\r" }).ToArray();
@@ -212,5 +225,54 @@ public class Serial8dTests
     {
         string reply = S8.AstmQuery("XN1000_Bi", "LAB832", new[] { "WBC" }, "H|\\^&\r", "Q|1|2^1^LAB832^B||||20170327160040\r", "L|1|N\r");
         Assert.Contains("O|1|2^1^LAB832^B||^^^^WBC||", reply);
+    }
+}
+
+public class Serial8eTests
+{
+    static readonly string[] XpRows = { "WBC", "RBC", "HGB", "HCT", "MCV", "MCH", "MCHC", "PLT", "W-SCR", "W-MCR", "W-LCR", "W-SCC", "W-MCC", "W-LCC", "RDW-SD", "RDW-CV", "PDW", "MPV", "P-LCR" };
+
+    /// <summary>Sysmex records: H, P, O with the 15-digit sample number, 19 results, L.</summary>
+    static string[] Xp(string sampleNo) => S8.AstmResults("O|1||^^" + sampleNo + "^B|^^^^WBC\\^^^^RBC|", XpRows.Select((p, i) => "^^^^" + p + "^1|" + (i + 1) + ".5|u").ToArray());
+
+    public static IEnumerable<object[]> Jobs()
+    {
+        yield return new object[] { "XP100_Daldadex", "84000123", new string[0] };
+        yield return new object[] { "XP100_NewApp", "4000123", new string[0] };
+        yield return new object[] { "XP100_Real", "000000084000123", new string[0] };
+        // WBC is scaled by the WBC setting, the sample number loses its leading zeros
+        yield return new object[] { "XP100_ASTM", "84000123", new[] { "WBC=1000" } };
+    }
+
+    [Theory]
+    [MemberData(nameof(Jobs))]
+    public void XP100_StoresResults(string machineClass, string labNo, string[] settings)
+    {
+        var rows = XpRows.Select((p, i) => labNo + "|" + p + "|" + (i + 1) + ".5").ToArray();
+        if (machineClass == "XP100_ASTM") rows[0] = labNo + "|WBC|1500";
+        S8.AstmJob(machineClass, Xp("000000084000123"), rows, settings);
+    }
+
+    static readonly string Fixed = "D1U" + "LAB850" + "D2U" + "00075" + "00460" + new string('0', 420);
+
+    public static IEnumerable<object[]> ParamJobs()
+    {
+        yield return new object[] { "XP100_Galnolia", 1 };
+        yield return new object[] { "XS1000i_arg", 1 };
+        yield return new object[] { "XS1000i_Belbera", 0 };
+    }
+
+    [Theory]
+    [MemberData(nameof(ParamJobs))]
+    public void StoresFixedFields(string machineClass, int stx)
+    {
+        S8.ParamJob(machineClass, new[] { "labno," + (3 + stx) + ",6,1", "WBC," + (12 + stx) + ",5,10", "RBC," + (17 + stx) + ",5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
+    }
+
+    /// <summary>The readings are cut from the text after the second 'D'.</summary>
+    [Fact]
+    public void xs800i_StoresFixedFields()
+    {
+        S8.ParamJob("xs800i", new[] { "labno,4,6,1", "WBC,2,5,10", "RBC,7,5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
     }
 }
