@@ -82,6 +82,9 @@ static class S8
         }
     }
 
+    /// <summary>A frame of FS-separated fields: STX, fields, ETX.</summary>
+    public static string Fs(params string[] fields) => "\u0002" + string.Join("\u001c", fields) + "\u0003";
+
     /// <summary>Results in ASTM records: the sample's order and its results.</summary>
     public static string[] AstmResults(string o, params string[] r) =>
         new[] { "H|\\^&|||V51\r", "P|1\r", o + "\r" }.Concat(r.Select((x, i) => "R|" + (i + 1) + "|" + x + "\r")).Concat(new[] { "L|1|N\r" }).ToArray();
@@ -274,5 +277,36 @@ public class Serial8eTests
     public void xs800i_StoresFixedFields()
     {
         S8.ParamJob("xs800i", new[] { "labno,4,6,1", "WBC,2,5,10", "RBC,7,5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
+    }
+}
+
+public class Serial8fTests
+{
+    [Theory]
+    [InlineData("XPandPlus_1Mg", new[] { "LAB860|GLU|95", "LAB860|BUN|14" })]
+    [InlineData("XPandPlustellevik", new[] { "LAB860|GLU|95", "LAB860|BUN|14", "LAB860|BUNOFUREA1|14" })]
+    public void XPand_StoresResults(string machineClass, string[] rows)
+    {
+        string message = S8.Fs("R", "1", "2", "LAB860", "4", "5", "6", "201510050117", "8", "9", "10", "GLU", "95", "mg/dl", "", "BUN", "14", "mg/dl", "", "CS");
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            run.Send(message);
+            Assert.StartsWith("\u0006\u0002M\u001cA\u001c\u001c", run.WaitReply("\u0003"));
+            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("XPandPlus_1Mg", "1")]
+    [InlineData("XPandPlustellevik", "2")]
+    public void XPand_AnswersOrderQuery(string machineClass, string sampleType)
+    {
+        S8.Order(machineClass, "LAB861", "GLU");
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            run.Send(S8.Fs("I", "LAB861", ""));
+            string body = string.Join("\u001c", "D", "0", "0", "A", "JOHN DOE", "LAB861", sampleType, "", "0", "1", "**", "1", "1", "GLU", "");
+            Assert.Contains("\u0002" + body, run.WaitReply("GLU\u001c"));
+        }
     }
 }
