@@ -19,14 +19,12 @@ public class XS800i_Lordania
 
 
     /// <summary>
-    /// Sets the machine name before any message is parsed. Then it stores the built-in sample
-    /// message and attaches the receive handler.
+    /// Sets the machine name before any message is parsed. Then it parses an empty message, which
+    /// stores nothing, and attaches the receive handler.
     /// </summary>
     public void load()
     {
         Machine = Util.getApp("Machine");
-        // Insert ignores its argument and always parses the fixed message built inside it. So this
-        // call stores that sample's results at every startup, before the port is opened.
         Insert("");
 
         GlobalData.OpenPort();
@@ -458,9 +456,6 @@ public class XS800i_Lordania
         str.Append("33 30 0D 03 42 45 0D 0A ");
         str.Append("02 34 4C 7C 31 7C 4E 0D ");
         str.Append("03 30 37 0D 0A 04 ");
-        // The argument passed in is overwritten here, so this class always parses this built-in
-        // text.
-        Data = str.ToString(); 
 
         try
         {

@@ -85,6 +85,34 @@ static class S8
     /// <summary>A frame of FS-separated fields: STX, fields, ETX.</summary>
     public static string Fs(params string[] fields) => "\u0002" + string.Join("\u001c", fields) + "\u0003";
 
+    /// <summary>An ASTM frame ended by ETB: the record goes on in the next frame.</summary>
+    public static string AstmEtb(int fn, string text)
+    {
+        string body = fn + text + "\u0017";
+        return "\u0002" + body + (Encoding.ASCII.GetBytes(body).Sum(b => b) & 0xFF).ToString("X2") + "\r\n";
+    }
+
+    public static readonly string[] XsParams = { "WBC", "RBC", "HGB", "HCT", "MCV", "MCH", "MCHC", "PLT", "NEUT%", "LYMPH%", "MONO%", "EO%", "BASO%", "NEUT#", "LYMPH#", "MONO#", "EO#", "BASO#", "RDW-SD", "RDW-CV", "PDW", "MPV", "P-LCR", "PCT" };
+
+    /// <summary>The frames of a haematology session: H, P, C, the O record over two frames, C,
+    /// 24 results, L.</summary>
+    public static List<string> XsFrames(string sampleNo)
+    {
+        var frames = new List<string> { "H|\\^&|||XS^00-22||||||||E1394-97\r", "P|1|||076|^P JONES^CBC|||U\r", "C|1\r" };
+        var rest = new List<string> { "PCT|||||||N||||||||||||||F\r", "C|1\r" };
+        rest.AddRange(XsParams.Select((p, i) => "R|" + (i + 1) + "|^^^^" + p + "^1|" + (i + 1) + ".1|u||N||||||20161105144130\r"));
+        rest.Add("L|1|N\r");
+        var all = frames.Select((f, i) => S4.Astm(i + 1, f)).ToList();
+        all.Add(AstmEtb(4, "O|1||^^       " + sampleNo + "^M|^^^^WBC\\^^^^PL"));
+        all.AddRange(rest.Select((f, i) => S4.Astm((i + 5) % 8, f)));
+        return all;
+    }
+
+    /// <summary>The session as one write, ENQ to EOT.</summary>
+    public static string Xs(string sampleNo) => "\u0005" + string.Concat(XsFrames(sampleNo)) + "\u0004";
+
+    public static string[] XsRows(string labNo) => XsParams.Select((p, i) => labNo + "|" + p + "|" + (i + 1) + ".1").ToArray();
+
     /// <summary>Results in ASTM records: the sample's order and its results.</summary>
     public static string[] AstmResults(string o, params string[] r) =>
         new[] { "H|\\^&|||V51\r", "P|1\r", o + "\r" }.Concat(r.Select((x, i) => "R|" + (i + 1) + "|" + x + "\r")).Concat(new[] { "L|1|N\r" }).ToArray();
@@ -129,6 +157,26 @@ public class Serial8aTests
     public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
     {
         S4.Job(machineClass, message, rows, reply);
+    }
+
+    [Fact]
+    public void XS800i_ASTM_StoresSession()
+    {
+        using (var run = new ProgramRun("XS800i_ASTM", "XS800i_ASTM"))
+        {
+            S4.SendAcked(run, "\u0005");
+            foreach (string f in S8.XsFrames("LAB870")) S4.SendAcked(run, f);
+            run.Send("\u0004");
+            Assert.Equal(S4.Rows("XS800i_ASTM", S8.XsRows("LAB870")), run.Observations(24).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("XS800i_Daldadex")]
+    [InlineData("XS800i_Lordania")]
+    public void XS800i_StoresSession(string machineClass)
+    {
+        S4.Job(machineClass, S8.Xs("LAB870"), S8.XsRows("LAB870"), "\u0006");
     }
 }
 
