@@ -358,3 +358,20 @@ public class Serial8fTests
         }
     }
 }
+
+public class Serial8gTests
+{
+    [Fact]
+    public void Access2_Max_StoresResults()
+    {
+        S8.AstmJob("Access2_Max", S8.AstmResults("O|1|LAB880||^^^TSH", "^^^TSH^1|2.35|uIU/mL", "^^^FT4^1|1.10|ng/dL"), new[] { "LAB880|TSH|2.35", "LAB880|FT4|1.10" });
+    }
+
+    [Fact]
+    public void Access2_Max_AnswersOrderQuery()
+    {
+        string reply = S8.AstmQuery("Access2_Max", "LAB881", new[] { "TSH" }, "H|\\^&\r", "Q|1|^LAB881||^^^ALL\r", "L|1|N\r");
+        Assert.Contains("O|1|LAB881||^^^TSH|R||||||A||||Serum", reply);
+        Assert.EndsWith("\u0004", reply);
+    }
+}
