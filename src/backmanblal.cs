@@ -102,9 +102,8 @@ public class backmanblal
                 // Record lines carry two characters before the record type, hence Substring(2).
                 if (LineData[i].Substring(2).StartsWith("O|"))
                 {
-                    // The sample number is always read from the third line's third field,
-                    // whichever O line matched.
-                    LabNo = LineData[2].Split('|')[2].Trim();
+                    // The sample number is the third field of the O line that matched.
+                    LabNo = LineData[i].Split('|')[2].Trim();
                 }
                 else if (LineData[i].Substring(2).StartsWith("R|"))
                 {

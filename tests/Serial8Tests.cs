@@ -322,6 +322,12 @@ public class Serial8eTests
 
     /// <summary>The readings are cut from the text after the second 'D'.</summary>
     [Fact]
+    public void bc1800_StoresFixedFields()
+    {
+        S8.ParamJob("bc1800", new[] { "labno,3,6,1", "WBC,12,5,10", "RBC,17,5,100" }, "\u0005" + Fixed + "\u0004\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
+    }
+
+    [Fact]
     public void xs800i_StoresFixedFields()
     {
         S8.ParamJob("xs800i", new[] { "labno,4,6,1", "WBC,2,5,10", "RBC,7,5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
@@ -361,6 +367,32 @@ public class Serial8fTests
 
 public class Serial8gTests
 {
+    /// <summary>CR lines; the readings' lines are numbered from 1 in the parameter names.</summary>
+    static string Lines(int count, Func<int, string> line) => string.Join("\r", Enumerable.Range(0, count).Select(line));
+
+    [Fact]
+    public void abx_micro60_old_StoresPrintout()
+    {
+        string text = Lines(30, i => i >= 2 && i < 28 ? "P" + i + " " + (10 + i) + ".25 H" : i == 28 ? "uLAB891" : "ABX" + i);
+        S4.Job("abx_micro60_old", "\u0002" + text + "\u0003", Enumerable.Range(2, 26).Select(i => "LAB891|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
+    }
+
+    [Fact]
+    public void backman_cbc_StoresPrintout()
+    {
+        string text = Lines(47, i => i >= 2 && i < 22 ? "P " + (10 + i) + ".25" : i == 45 ? "ID" + "LAB892".PadRight(10) : "\u0001HD" + i);
+        S4.Job("backman_cbc", "\u0001" + text + "\u0004", Enumerable.Range(2, 20).Select(i => "LAB892|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
+    }
+
+    /// <summary>Two samples in one session: each result goes under its own O line's sample; NE# is
+    /// cut to two decimals.</summary>
+    [Fact]
+    public void backmanblal_StoresEachSample()
+    {
+        S8.AstmJob("backmanblal", new[] { "H|\\^&\r", "P|1\r", "O|1|LAB893||!!!CBC\r", "R|1|!!!WBC!1|7.5!H|\r", "R|2|!!!NE#!1|4.567|\r", "P|2\r", "O|1|LAB894||!!!CBC\r", "R|1|!!!WBC!1|8.1|\r", "L|1|N\r" },
+            new[] { "LAB893|WBC|7.5", "LAB893|NE#|4.56", "LAB894|WBC|8.1" });
+    }
+
     [Fact]
     public void Access2_Max_StoresResults()
     {
