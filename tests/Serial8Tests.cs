@@ -149,6 +149,8 @@ public class Serial8aTests
         yield return new object[] { "Vitros250_evmeria", v250, v250Rows, S8.SohReply("#1Y") };
         yield return new object[] { "Vitros250_rallevio", v250, v250Rows, S8.SohReply("#1Y") };
         yield return new object[] { "Vitros250_ni", "!" + "VITROS 250 05/01/17 10:20 S1" + "LAB802".PadRight(13) + "fGLU   140.5" + "fK     4.123" + "\r\n", new[] { "LAB802|GLU|140.5", "LAB802|K|4.12" }, "\u0006" };
+        yield return new object[] { "Alliphax_talvitia", "\u0002R01LAB901 1 2 ESR0000045 END\u0003", new[] { "LAB901|1|45" }, "\u0006" };
+        yield return new object[] { "Arba_5", "*0000LAB902 GLU 95 \u001c", new[] { "LAB902|GLU|95" }, null };
         yield return new object[] { "Vitros250_rentelor", "!000a" + "\n" + "FF01.000".PadRight(28) + "LAB803".PadRight(10) + "\n0000GLU   140.50 mg/dL\n0000K      4.12 mmol/L\nEND\nh0000000\n", new[] { "LAB803|GLU|140.50", "LAB803|K|4.12" }, null };
     }
 
@@ -157,6 +159,14 @@ public class Serial8aTests
     public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
     {
         S4.Job(machineClass, message, rows, reply);
+    }
+
+    [Theory]
+    [InlineData("Arba_Camp5")]
+    [InlineData("Arba_Camp7")]
+    public void ArbaCamp_StoresThroughMappingWindow(string machineClass)
+    {
+        S4.Job(machineClass, "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r", new[] { "1903|TSH|2.35" }, null, true);
     }
 
     [Fact]
@@ -382,6 +392,14 @@ public class Serial8gTests
     {
         string text = Lines(47, i => i >= 2 && i < 22 ? "P " + (10 + i) + ".25" : i == 45 ? "ID" + "LAB892".PadRight(10) : "\u0001HD" + i);
         S4.Job("backman_cbc", "\u0001" + text + "\u0004", Enumerable.Range(2, 20).Select(i => "LAB892|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
+    }
+
+    [Fact]
+    public void alera380_StoresPrintout()
+    {
+        string[] results = { "WBC 7.50", "RBC 4.60", "HGB 13.5", "HCT 40.1", "MCV 87.2", "MCH 29.3", "PLT 250", "LYM% 30.1", "MID% 6.20", "GRA% 63.7", "LYM# 2.20", "MID# 0.40", "GRA# 4.90" };
+        string text = Lines(30, i => i == 5 ? "Patient ID: LAB900" : "ALERA " + i) + "\n" + string.Join("\n", results.Select(r => r.PadRight(12))) + "\nEND\n";
+        S4.Job("alera380", "\u0001" + text.Replace('\r', '\n') + "\u0004", results.Select(r => "LAB900|" + r.Replace(" ", "|")).ToArray(), "\u0006");
     }
 
     /// <summary>Two samples in one session: each result goes under its own O line's sample; NE# is
