@@ -425,3 +425,40 @@ public class Serial8gTests
         Assert.EndsWith("\u0004", reply);
     }
 }
+
+public class Serial8hTests
+{
+    public static IEnumerable<object[]> Jobs()
+    {
+        yield return new object[] { "H_stallite", S8.AstmResults("O|1|LAB904||^^^GLU", "^^^GLU|95|mg/dl", "^^^UREA|30|mg/dl"), new[] { "LAB904|GLU|95", "LAB904|UREA|30" } };
+        yield return new object[] { "response", S8.AstmResults("O|1||LAB000905^B|^^^^WBC", "^^^^WBC^1|7.5|10*3/uL", "^^^^RBC^1|4.60|10*6/uL"), new[] { "LAB000905|WBC|7.5", "LAB000905|RBC|4.60" } };
+        yield return new object[] { "HORIBA_H550", S8.AstmResults("O|1|LAB906^1||^^^WBC", "^^^WBC^1|7.5|10*3/uL", "^^^RBC^1|4.60|10*6/uL"), new[] { "LAB906|WBC|7.5", "LAB906|RBC|4.60" } };
+        yield return new object[] { "imulite2000", S8.AstmResults("O|1|LAB907||^^^TSH", "^^^TSH^1|2.35|uIU/mL", "^^^FT4^1|1.10|ng/dL"), new[] { "LAB907|TSH|2.35", "LAB907|FT4|1.10" } };
+    }
+
+    [Theory]
+    [MemberData(nameof(Jobs))]
+    public void StoresSession(string machineClass, string[] records, string[] rows)
+    {
+        S8.AstmJob(machineClass, records, rows);
+    }
+
+    [Fact]
+    public void imulite2000_AnswersOrderQuery()
+    {
+        string reply = S8.AstmQuery("imulite2000", "LAB908", new[] { "TSH" }, "H|\\^&\r", "Q|1|^LAB908||^^^ALL\r", "L|1|N\r");
+        Assert.Contains("O|1|LAB908||^^^TSH|R|", reply);
+        Assert.EndsWith("\u0004", reply);
+    }
+
+    /// <summary>HL7: the sample number in the second segment, OBX segments from the third to the 24th.</summary>
+    [Theory]
+    [InlineData("HS30")]
+    [InlineData("HS301")]
+    public void HS30_StoresHl7(string machineClass)
+    {
+        var obx = S8.XsParams.Take(22).Select((p, i) => "OBX|" + (i + 1) + "|NM|" + p + "||" + (i + 1) + ".1|u");
+        string message = "\u000bMSH|^~\\&|HS30|||||ORU^R01|1|P|2.3.1\rPID|1|||P1|LAB909\r" + string.Join("\r", obx) + "\r\u001c\r";
+        S4.Job(machineClass, message, S8.XsRows("LAB909").Take(22).ToArray(), "\u0006");
+    }
+}
