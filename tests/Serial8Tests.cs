@@ -451,6 +451,51 @@ public class Serial8hTests
         Assert.EndsWith("\u0004", reply);
     }
 
+    [Fact]
+    public void lh750_maxdd_StoresPrintout()
+    {
+        using (var run = new ProgramRun("lh750_maxdd", "lh750_maxdd"))
+        {
+            run.Send("\u0002");
+            Thread.Sleep(300);
+            run.Send(S4.Lh750("LAB911"));
+            var rows = S4.Lh750Rows("LAB911", 10, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 });
+            Assert.Equal(S4.Rows("lh750_maxdd", rows), run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    /// <summary>"25OH" is cut from the test code.</summary>
+    [Fact]
+    public void liaison_Gallarel_StoresResults()
+    {
+        S8.AstmJob("liaison_Gallarel", S8.AstmResults("O|1|LAB913||^^^25OHVITD", "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
+    }
+
+    /// <summary>The sample number follows the smpinfo line; the results are lines 83 to 103.</summary>
+    [Fact]
+    public void medonic_StoresResults()
+    {
+        var lines = Enumerable.Range(0, 82).Select(i => i == 10 ? "<smpinfo>" : i == 11 ? "<p><n>ID</n><v>LAB912</v></p>" : "<l" + i + ">").ToList();
+        lines.Add("<smpresults>");
+        lines.AddRange(S8.XsParams.Take(21).Select((p, i) => "<p><n>" + p + "</n><v>" + (i + 1) + ".1</v></p>"));
+        lines.Add("</smpresults>");
+        S4.Job("medonic", "\u0005" + string.Join("\n", lines) + "\n\u0004", S8.XsRows("LAB912").Take(21).ToArray(), "\u0006");
+    }
+
+    [Fact]
+    public void Randox_sampletype_StoresResults()
+    {
+        S8.AstmJob("Randox_sampletype", new[] { "H|\\^&\r", "P|1|LAB914\r", "O|1|LAB914||^^^GLU\r", "R|1|^^^GLU/1|95/1|mg/dl\r", "R|2|^^^CHOL/2|180|mg/dl\r", "L|1|N\r" }, new[] { "LAB914|GLU|95", "LAB914|CHOL|180" });
+    }
+
+    [Fact]
+    public void Randox_sampletype_AnswersOrderQuery()
+    {
+        string reply = S8.AstmQuery("Randox_sampletype", "LAB915", new[] { "GLU" }, "H|\\^&\r", "Q|1|LAB915||ALL\r", "L|1|N\r");
+        Assert.Contains("O|1|LAB915||^^^GLU||||||||||||04|", reply);
+        Assert.EndsWith("\u0004", reply);
+    }
+
     /// <summary>HL7: the sample number in the second segment, OBX segments from the third to the 24th.</summary>
     [Theory]
     [InlineData("HS30")]
