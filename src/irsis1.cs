@@ -68,12 +68,12 @@ public class irsis1
                 string[] str1 = System.Text.RegularExpressions.Regex.Split(Data2, "\r\n");
 
 
-                     // The last two pieces of the split are skipped, and the first character of
-                     // each line is dropped as the frame number.
+                     // The last two pieces of the split are skipped, the first character of each
+                     // line is dropped as the frame number, and a "D2" at its end is cut off.
                      for (int i = 0; i <= str1.Length - 3; i++)
                     {
 
-                        string str2 = str1[i].Replace("D2", "");
+                        string str2 = str1[i].EndsWith("D2") ? str1[i].Remove(str1[i].Length - 2) : str1[i];
                         ConvertHex(str2.Substring(1));
                     }
 

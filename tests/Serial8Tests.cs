@@ -496,6 +496,15 @@ public class Serial8hTests
         Assert.EndsWith("\u0004", reply);
     }
 
+    /// <summary>The XML comes as hex text; each AR element holds Key as its third attribute.
+    /// Every attribute's '="' is 3D22 in that text.</summary>
+    [Fact]
+    public void irsis1_StoresHexEncodedXml()
+    {
+        string xml = "H|1\r\nP|1\r\n<SM ID=\"1\" SampleID=\"LAB916\" Ty=\"x\"><AR ID=\"1\" Ty=\"x\" Key=\"GLU\" U=\"mg\" F=\"N\">95</AR><AR ID=\"2\" Ty=\"x\" Key=\"PH\" U=\"-\" F=\"N\">6.0</AR>\r\n</SM>\r\n";
+        S4.Job("irsis1", "\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004", new[] { "LAB916|GLU|95", "LAB916|PH|6.0" }, "\u0006");
+    }
+
     /// <summary>HL7: the sample number in the second segment, OBX segments from the third to the 24th.</summary>
     [Theory]
     [InlineData("HS30")]
