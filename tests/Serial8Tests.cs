@@ -216,6 +216,18 @@ public class Serial8bTests
         S8.AstmJob(machineClass, S8.AstmResults("O|1|LAB810^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|140.5|mg/dL", "^^^1.0+302+1.0|4.12|mmol/L"), new[] { "LAB810|301|140.5", "LAB810|302|4.12" });
     }
 
+    /// <summary>A sample without tests still gets an order, with an empty test.</summary>
+    [Fact]
+    public void Vitros3600_Max_AnswersQueryWithoutTests()
+    {
+        ProgramRun.Exec("delete from mac_data where LabNo='LAB813'");
+        using (var run = new ProgramRun("Vitros3600_Max", "Vitros3600_Max"))
+        {
+            S8.Session(run, "H|\\^&|||V51\r", "Q|1|^LAB813||^^^ALL\r", "L|1|N\r");
+            Assert.Contains("O|1|LAB813||^^^1.0+0.0+1.0|R||", S8.Take(run));
+        }
+    }
+
     [Theory]
     [InlineData("VitrosECI")]
     [InlineData("VitrosECI_Max")]
