@@ -392,11 +392,16 @@ public class Serial8fTests
     public void XPand_AnswersOrderQuery(string machineClass, string sampleType)
     {
         S8.Order(machineClass, "LAB861", "GLU");
+        ProgramRun.Exec("delete from mac_batch_list where LabNo='LAB861'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo) values(@p0,'LAB861','LAB861')", machineClass);
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             run.Send(S8.Fs("I", "LAB861", ""));
             string body = string.Join("\u001c", "D", "0", "0", "A", "JOHN DOE", "LAB861", sampleType, "", "0", "1", "**", "1", "1", "GLU", "");
             Assert.Contains("\u0002" + body, run.WaitReply("GLU\u001c"));
+            // the analyser's acceptance marks the queried sample's batch rows sent
+            run.Send(S8.Fs("M", "A", "", "CS"));
+            Assert.True(ProgramRun.Until(() => S8.IsSent("LAB861") == "1", 5000));
         }
     }
 }
