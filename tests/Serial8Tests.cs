@@ -408,8 +408,9 @@ public class Serial8fTests
 
 public class Serial8gTests
 {
-    /// <summary>CR lines; the readings' lines are numbered from 1 in the parameter names.</summary>
-    static string Lines(int count, Func<int, string> line) => string.Join("\r", Enumerable.Range(0, count).Select(line));
+    /// <summary>Printout lines (CR-separated unless told); the readings' lines are numbered from 1
+    /// in the parameter names.</summary>
+    static string Lines(int count, Func<int, string> line, string separator = "\r") => string.Join(separator, Enumerable.Range(0, count).Select(line));
 
     [Fact]
     public void abx_micro60_old_StoresPrintout()
@@ -421,7 +422,7 @@ public class Serial8gTests
     [Fact]
     public void backman_cbc_StoresPrintout()
     {
-        string text = Lines(47, i => i >= 2 && i < 22 ? "P " + (10 + i) + ".25" : i == 45 ? "ID" + "LAB892".PadRight(10) : "\u0001HD" + i);
+        string text = Lines(47, i => i >= 2 && i < 22 ? "P " + (10 + i) + ".25" : i == 45 ? "ID" + "LAB892".PadRight(10) : "HD" + i);
         S4.Job("backman_cbc", "\u0001" + text + "\u0004", Enumerable.Range(2, 20).Select(i => "LAB892|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
     }
 
@@ -429,8 +430,8 @@ public class Serial8gTests
     public void alera380_StoresPrintout()
     {
         string[] results = { "WBC 7.50", "RBC 4.60", "HGB 13.5", "HCT 40.1", "MCV 87.2", "MCH 29.3", "PLT 250", "LYM% 30.1", "MID% 6.20", "GRA% 63.7", "LYM# 2.20", "MID# 0.40", "GRA# 4.90" };
-        string text = Lines(30, i => i == 5 ? "Patient ID: LAB900" : "ALERA " + i) + "\n" + string.Join("\n", results.Select(r => r.PadRight(12))) + "\nEND\n";
-        S4.Job("alera380", "\u0001" + text.Replace('\r', '\n') + "\u0004", results.Select(r => "LAB900|" + r.Replace(" ", "|")).ToArray(), "\u0006");
+        string text = Lines(30, i => i == 5 ? "Patient ID: LAB900" : "ALERA " + i, "\n") + "\n" + string.Join("\n", results.Select(r => r.PadRight(12))) + "\nEND\n";
+        S4.Job("alera380", "\u0001" + text + "\u0004", results.Select(r => "LAB900|" + r.Replace(" ", "|")).ToArray(), "\u0006");
     }
 
     /// <summary>Two samples in one session: each result goes under its own O line's sample; NE# is
