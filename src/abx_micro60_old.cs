@@ -130,14 +130,14 @@ public class abx_micro60_old
 							objMac.Reading = Param;
 						}
 						objMac.AddRecord();
-						z++;
 					}
 					else if (Reading == "")
 					{
-						// An empty reading ends parsing; "--.--" is skipped but still counts
-						// toward no parameter number.
+						// An empty reading ends parsing; "--.--" is skipped but keeps its
+						// parameter number.
 						break;
 					}
+					z++;
 				}
 			}
 			if (objMac.dtRecord.Rows.Count > 0)

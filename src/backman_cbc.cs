@@ -122,8 +122,7 @@ public class backman_cbc
                 objObs.Machine = Machine;
 
                 // Lines 3 to 22 each hold a value in characters 3 to 7. Parameters are numbered by
-                // position among non-empty values only, so if line 4 is blank, line 5 is stored as
-                // _2.
+                // line, so if line 4 is blank, line 5 is still stored as _3.
                 for (int i = 2; i < 22; i++)
                 {
                     string result = LineData[i].Substring(2, 5).Replace("l", "").Trim();
@@ -134,8 +133,8 @@ public class backman_cbc
                       
                         objObs.Param = Machine + "_"+inx.ToString();
                         objObs.AddRecord();
-                        inx++;
                     }
+                    inx++;
 
                 }
             }

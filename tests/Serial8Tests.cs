@@ -415,15 +415,17 @@ public class Serial8gTests
     [Fact]
     public void abx_micro60_old_StoresPrintout()
     {
-        string text = Lines(30, i => i >= 2 && i < 28 ? "P" + i + " " + (10 + i) + ".25 H" : i == 28 ? "uLAB891" : "ABX" + i);
-        S4.Job("abx_micro60_old", "\u0002" + text + "\u0003", Enumerable.Range(2, 26).Select(i => "LAB891|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
+        // the fourth reading is missing ("--.--"): the ones after it keep their numbers
+        string text = Lines(30, i => i == 5 ? "P5 --.--" : i >= 2 && i < 28 ? "P" + i + " " + (10 + i) + ".25 H" : i == 28 ? "uLAB891" : "ABX" + i);
+        S4.Job("abx_micro60_old", "\u0002" + text + "\u0003", Enumerable.Range(2, 26).Where(i => i != 5).Select(i => "LAB891|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
     }
 
     [Fact]
     public void backman_cbc_StoresPrintout()
     {
-        string text = Lines(47, i => i >= 2 && i < 22 ? "P " + (10 + i) + ".25" : i == 45 ? "ID" + "LAB892".PadRight(10) : "HD" + i);
-        S4.Job("backman_cbc", "\u0001" + text + "\u0004", Enumerable.Range(2, 20).Select(i => "LAB892|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
+        // the fourth value is blank: the ones after it keep their numbers
+        string text = Lines(47, i => i == 5 ? "P      " : i >= 2 && i < 22 ? "P " + (10 + i) + ".25" : i == 45 ? "ID" + "LAB892".PadRight(10) : "HD" + i);
+        S4.Job("backman_cbc", "\u0001" + text + "\u0004", Enumerable.Range(2, 20).Where(i => i != 5).Select(i => "LAB892|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
     }
 
     [Fact]
