@@ -61,13 +61,13 @@ static class N2
 }
 
 /// <summary>The analyser's or peer's end of a TCP connection.</summary>
-sealed class Peer : IDisposable
+sealed class Network2Peer : IDisposable
 {
     readonly TcpClient client;
     readonly NetworkStream stream;
     readonly MemoryStream received = new MemoryStream();
 
-    Peer(TcpClient c)
+    Network2Peer(TcpClient c)
     {
         client = c;
         stream = c.GetStream();
@@ -87,20 +87,20 @@ sealed class Peer : IDisposable
     }
 
     /// <summary>Connects to the program's listener, again until it listens.</summary>
-    public static Peer Connect(int port, int ms = 20000)
+    public static Network2Peer Connect(int port, int ms = 20000)
     {
         TcpClient c = null;
         ProgramRun.Until(() => { try { c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, ms);
         if (c == null) throw new Exception("nothing listens on " + port);
-        return new Peer(c);
+        return new Network2Peer(c);
     }
 
     /// <summary>Waits for the program's connection on the listener.</summary>
-    public static Peer Accept(TcpListener l, int ms = 20000)
+    public static Network2Peer Accept(TcpListener l, int ms = 20000)
     {
         var t = l.AcceptTcpClientAsync();
         if (!t.Wait(ms)) throw new Exception("no connection");
-        return new Peer(t.Result);
+        return new Network2Peer(t.Result);
     }
 
     public void Send(string text)
@@ -177,7 +177,7 @@ public class Network2AstmTests
     public void StoresSession(string machineClass, string records, string rows)
     {
         using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Session(records.Split('\n'));
             Assert.Equal(N2.Rows(machineClass, rows), run.Observations(1).ToArray());
@@ -199,7 +199,7 @@ public class Network2AstmTests
         string labNo = System.Text.RegularExpressions.Regex.Match(records, "ORD\\w").Value;
         N2.Seed("Q" + machine, machine, labNo, "TSH");
         using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Session(("H|\\^&|||A\n" + records).Split('\n'));
             Assert.Contains(order, peer.ReceiveOrder());
@@ -211,7 +211,7 @@ public class Network2AstmTests
     {
         N2.Seed("QMaglumi800TcpBI", "Maglumi800TcpBI", "ORD9", "TSH");
         using (var run = N2.Start("Maglumi800TcpBI", out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             foreach (string part in new[] { N2.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rP|1\rO|1|LAB13||^^^TSH\rR|1|^^^TSH|2.5|uIU/mL\rL|1|N\r", "\u0003", N2.EOT })
             {
@@ -233,7 +233,7 @@ public class Network2AstmTests
     public void StoresRecords(string machineClass, string message)
     {
         using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             foreach (string read in message.Split('\n')) peer.SendAcked(read);
             Assert.Equal(N2.Rows(machineClass, "LAB14|WBC|7.5"), run.Observations(1).ToArray());
@@ -250,7 +250,7 @@ public class Network2AstmTests
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,@p2,@p3,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
             machineId, macNo, assay, machineId + "_" + assay);
         using (var run = N2.Start(machineClass, out int port, "SyncInterval=1000"))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             Assert.Contains(order, peer.ReceiveOrder());
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo=@p0", macNo).Rows[0][0].ToString() == "1", 10000));
@@ -261,7 +261,7 @@ public class Network2AstmTests
     public void GlobalCentralLink_RoundsDifferentialToHundred()
     {
         using (var run = N2.Start("GlobalCentralLink", out int port, "DLC=GlobalCentralLink_%NEUTF,GlobalCentralLink_%LYMF"))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Session("H|\\^&|||Analyser", "O|1|LAB25||^^^CBC", "R|1|^^^%NEUTF|60.4^N|%", "R|2|^^^%LYMF|38.2^N|%", "R|3|^^^WBC|7.5^N|10^3/uL", "L|1|N");
             Assert.Equal(N2.Rows("GlobalCentralLink", "LAB25|%NEUTF|62;LAB25|%LYMF|38;LAB25|WBC|7.5"), run.Observations(3).ToArray());
@@ -272,7 +272,7 @@ public class Network2AstmTests
     public void GENEXPERT_StoresFrames()
     {
         using (var run = N2.Start("GENEXPERT", out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.SendAcked(N2.ENQ);
             peer.SendAcked(N2.Astm(1, "H|\\^&|||GX"));
@@ -292,7 +292,7 @@ public class Network2Hl7Tests
     public void FUS1000_StoresResultAndAcks()
     {
         using (var run = N2.Start("FUS1000", out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|5-8||"));
             Assert.Contains("MSA|AA|M17\r", peer.WaitReply("MSA|AA|M17"));
@@ -305,7 +305,7 @@ public class Network2Hl7Tests
     {
         N2.Seed("FUSQ", "FUS1000", "ORD7", "GLU");
         using (var run = N2.Start("FUS1000", out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORM^O01|M18|P|2.3.1\nORC|NW||ORD7"));
             string reply = peer.WaitReply("ORC|AF|ORD7");
@@ -317,7 +317,7 @@ public class Network2Hl7Tests
     public void HL7Server_ShowsMessageAndAcks()
     {
         using (var run = N2.Start("HL7Server", out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(N2.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M19|P|2.5\nPID|1||PT9"));
             Assert.Contains("MSA|AA|", peer.WaitReply("MSA|AA|"));
@@ -338,7 +338,7 @@ public class Network2Hl7ResultTests
     public void StoresResultAndAcks(string machineClass, string message, string ack, string rows)
     {
         using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(N2.Mllp(message));
             Assert.Contains(ack, peer.WaitReply(ack));
@@ -355,7 +355,7 @@ public class Network2Hl7ResultTests
         string labNo = System.Text.RegularExpressions.Regex.Match(message, "ORD[A-Z]").Value;
         N2.Seed("Q" + machineClass, machineClass, labNo, "TSH");
         using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(N2.Mllp(message));
             Assert.Contains(first, peer.WaitReply(order));
@@ -367,7 +367,7 @@ public class Network2Hl7ResultTests
     public void reponse5h_Hl7_SavesResultFile()
     {
         using (var run = N2.Start("reponse5h_Hl7", out int port, "FileWriteLOCATION={dir}/"))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(N2.Mllp("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\nOBX|1|NM|GLU||95|mg/dL"));
             Assert.Contains("MSA|AA|6259||\r", peer.WaitReply("MSA|AA|"));
@@ -382,7 +382,7 @@ public class Network2Hl7ResultTests
         string record = "\u0002" + "00001" + "LAB24".PadRight(15) + new string(' ', 246) + "ALBUMIN".PadRight(10) + "ALPHA1".PadRight(10) + new string(' ', 80)
             + "060.1" + "004.2" + new string(' ', 40) + "\u0003";
         using (var run = N2.Start("SEBIA", out int port))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(record);
             Assert.Contains("\u0002\u0006\u0003", peer.WaitReply("\u0002\u0006\u0003"));
@@ -406,7 +406,7 @@ public class Network2HospitalTests
         ProgramRun.Exec("delete from hl7_incomming where WorkOrderID=@p0", "WO-" + machineClass);
         using (var web = N2.WebServices(log, out string[] settings))
         using (var run = N2.Start(machineClass, out int port, settings))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             try
             {
@@ -441,7 +441,7 @@ public class Network2HospitalTests
                 File.WriteAllText(Path.Combine(run.Dir, "Order", "T1.txt"), "MSH|^~\\&|HIS|HOSP|LIS|LAB|20260101||ORM^O01|55|P|2.3\rPID|1||PT77||DOE^JANE\rORC|NW|WO1\rOBR|1|||GLU\r");
                 Directory.CreateDirectory(Path.Combine(run.Dir, "templates"));
                 File.WriteAllText(Path.Combine(run.Dir, "templates", "ACME_Received.txt"), "MSH|^~\\&|LIS|LAB|||{DateTime}||ORR^O02|1|P|2.3\rPID|1||\rOBR|1|{BarcodeNo}|\r");
-                using (var hospital = Peer.Accept(his))
+                using (var hospital = Network2Peer.Accept(his))
                 {
                     string got = hospital.WaitReply(N2.FS);
                     Assert.Contains("\rPID|1||PT77\rOBR|1|B123|\r", got);
@@ -461,7 +461,7 @@ public class Network2StainerTests
     public void TELTAVANSyncApp_AcksOrder()
     {
         using (var run = N2.Start("TELTAVANSyncApp", out int port, "SenderPortNo=" + ProgramRun.FreePort()))
-        using (var peer = Peer.Connect(port))
+        using (var peer = Network2Peer.Connect(port))
         {
             peer.Send(N2.Mllp("MSH|^~\\&|HIS||LIS||20260101||ORM^O01|T7|P|2.3.1\nPID|1||PT7\nORC|NW|HIS7\nOBR|1||HIS7|T01^HER2"));
             Assert.Contains("||ACK^R01|T7|P|2.3.1||||0||ASCII|||\rMSA|AA|1|", peer.WaitReply("MSA|AA|"));
@@ -484,7 +484,7 @@ public class Network2StainerTests
         try
         {
             using (var run = N2.Start("TELTAVANSyncApp", out int port, "SyncInterval=1000", "senderIPAddress=127.0.0.1", "SenderPortNo=" + ((System.Net.IPEndPoint)stainer.LocalEndpoint).Port))
-            using (var peer = Peer.Accept(stainer))
+            using (var peer = Network2Peer.Accept(stainer))
             {
                 string got = peer.WaitReply(N2.FS);
                 Assert.Contains("||OML^O21|00000001|P|2.4\rPID|||HS-9||Mr^JOHN SMITH^||", got);
