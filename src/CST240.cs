@@ -223,6 +223,15 @@ public class CST240
                             objMac.AddRecord();
                         }
                     }
+                    else if (dataSplit[i].Split('|')[0].Contains("Q"))
+                    {
+                        // A query: sample id, rack and position are '^' components 2, 4 and 5 of
+                        // field 2, as the Roche drivers read them; the order goes back for it.
+                        RacNo = dataSplit[i].Split('|')[2].Split('^')[4].Trim();
+                        Pos = dataSplit[i].Split('|')[2].Split('^')[5].Trim();
+                        sendMachineParam(dataSplit[i].Split('|')[2].Split('^')[2].Trim());
+                        break;
+                    }
 
                 }
 

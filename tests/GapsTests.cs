@@ -1,0 +1,44 @@
+using System.Linq;
+using Xunit;
+
+/// <summary>Order halves of serial and network interfaces: the analyser's query (or the class's
+/// batch timer) -> the order frames the class sends, with the tables updated as its code does.</summary>
+static class Gaps
+{
+    public const string STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ENQ = "\u0005", ACK = "\u0006";
+
+    /// <summary>Answers each ENQ or frame of the program with ACK until it sends EOT; returns all replies.</summary>
+    public static string AckUntilEot(ProgramRun run, int from, int ms = 15000)
+    {
+        int sent = 0;
+        ProgramRun.Until(() =>
+        {
+            string r = run.Replies.Substring(from);
+            if (r.Contains(EOT)) return true;
+            int acks = r.Count(c => c == '\u0005' || c == '\n');
+            if (acks > sent) { sent++; run.Send(ACK); }
+            return false;
+        }, ms);
+        return run.Replies.Substring(from);
+    }
+}
+
+public class Gaps1Tests
+{
+    const string ENQ = Gaps.ENQ, ACK = Gaps.ACK, EOT = Gaps.EOT;
+
+    /// <summary>A Roche query session (TSREQ): the lab number after the first '/' of field 2,
+    /// rack and position in its '^' components 4 and 5; answered with ENQ, then the order per ACK.</summary>
+    [Fact]
+    public void CobasC311_Immuno_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("CobasC311_Immuno", "QC3I", "JANE", "GLU");
+        using (var run = new ProgramRun("CobasC311_Immuno", "CobasC311_Immuno"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||H7600^1|||||host|TSREQ^REAL|P|1", "P|1", "Q|1|^^0/QC3I/0^^50001^003||||||||||O", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains("O|1|" + "QC3I".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
