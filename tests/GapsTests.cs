@@ -42,3 +42,23 @@ public class Gaps1Tests
         }
     }
 }
+
+public class Gaps2Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT;
+
+    /// <summary>CST240: a query record (sample, rack, position in '^' components 2, 4, 5) gets the
+    /// PowerLink order, one frame per ACK, then EOT.</summary>
+    [Fact]
+    public void CST240_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("CST240", "QCST", "JANE", "GLU");
+        using (var run = new ProgramRun("CST240", "CST240"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||host|||||host|TSREQ^REAL|P|1", "Q|1|^^QCST^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains("O|1|" + "QCST".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
