@@ -204,6 +204,15 @@ public class DIRUI_CS400
                             objMac.AddRecord();
                         }
                     }
+                    else if (dataSplit[i].Split('|')[0].Contains("Q"))
+                    {
+                        // A query: sample id, rack and position are '^' components 2, 4 and 5 of
+                        // field 2, as in CST240; the order goes back for it.
+                        RacNo = dataSplit[i].Split('|')[2].Split('^')[4].Trim();
+                        Pos = dataSplit[i].Split('|')[2].Split('^')[5].Trim();
+                        sendMachineParam(dataSplit[i].Split('|')[2].Split('^')[2].Trim());
+                        break;
+                    }
 
                 }
 

@@ -62,3 +62,44 @@ public class Gaps2Tests
         }
     }
 }
+
+public class Gaps3Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+
+    /// <summary>DXH500: a query (lab number in '!' component 1 of field 2) gets the LIS2-A order,
+    /// one record a frame per ACK, then EOT.</summary>
+    [Fact]
+    public void DXH500_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("DataServer_DXH500", "QDX5", "JANE", "CBC");
+        using (var run = new ProgramRun("DataServer.DXH500", "DataServer_DXH500"))
+        {
+            S2.Steps(run, S2.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "2P|1||PID9||JANE!!||", r);
+            Assert.Contains(STX + "3O|1|QDX5||!!!CBC|R|", r);
+            Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
+
+public class Gaps4Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT;
+
+    /// <summary>DIRUI_CS400 (CST240's code, records split on LF): a query gets the PowerLink order.</summary>
+    [Fact]
+    public void DIRUI_CS400_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("DIRUI_CS400", "QCS4", "JANE", "GLU");
+        using (var run = new ProgramRun("DIRUI_CS400", "DIRUI_CS400"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||CS-400", "Q|1|^^QCS4^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains("O|1|" + "QCS4".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}

@@ -201,7 +201,11 @@ namespace DataServer
                     }
                     else if (strArr[i].StartsWith("Q|"))
                     {
-
+                        // A query takes the lab number from the second '!' component of field 2,
+                        // and the loop ends after the order reply starts.
+                        LabNo = strArr[i].Split('|')[2].Split('!')[1].Trim();
+                        sendMachineParam(LabNo);
+                        break;
                     }
                 }
                 if (objMac.dtRecord.Rows.Count > 0)
