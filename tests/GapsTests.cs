@@ -7,7 +7,7 @@ static class Gaps
 {
     public const string STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ENQ = "\u0005", ACK = "\u0006";
 
-    /// <summary>Answers each ENQ or frame of the program with ACK until it sends EOT; returns all replies.</summary>
+    /// <summary>Answers each ENQ or frame (ETX/ETB) of the program with ACK until it sends EOT; returns all replies.</summary>
     public static string AckUntilEot(ProgramRun run, int from, int ms = 15000)
     {
         int sent = 0;
@@ -15,7 +15,7 @@ static class Gaps
         {
             string r = run.Replies.Substring(from);
             if (r.Contains(EOT)) return true;
-            int acks = r.Count(c => c == '\u0005' || c == '\n');
+            int acks = r.Count(c => c == '\u0005' || c == '\u0003' || c == '\u0017');
             if (acks > sent) { sent++; run.Send(ACK); }
             return false;
         }, ms);
@@ -100,6 +100,27 @@ public class Gaps4Tests
             string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
             Assert.Contains("O|1|" + "QCS4".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
             Assert.EndsWith(EOT, r);
+        }
+    }
+}
+
+public class Gaps5Tests
+{
+    const string STX = Gaps.STX, ETX = Gaps.ETX;
+
+    /// <summary>AU480_New: a query frame ('R ') is answered with 'S ' + the query + EM00000 + name +
+    /// 3-digit assays; the sample number is cut to the width the last result frame ('D ') had.</summary>
+    [Fact]
+    public void AU480_New_AnswersQueryAfterResult()
+    {
+        string machine = "DataServer_Classes_AU480_New";
+        Network1ListenTests.SeedOrder(machine, "QAU", "JANE", "7");
+        using (var run = new ProgramRun("DataServer.Classes.AU480_New", machine))
+        {
+            run.Send(STX + "D 0101001 0001 AU2      E" + "01   5.40 02  12.30 " + ETX);
+            Assert.Equal(new[] { "AU2|" + machine + "_01|5.4", "AU2|" + machine + "_02|12.3" }, run.Observations(2));
+            run.Send(STX + "R 0101002 0002 QAU      E" + ETX);
+            Assert.EndsWith(STX + "S 0101002 0002 QAU      E    EM00000" + "JANE".PadLeft(20) + "007" + ETX, run.WaitReply("007" + ETX));
         }
     }
 }

@@ -41,8 +41,8 @@ namespace DataServer.Classes
         }
 
         /// <summary>
-        /// Every complete frame goes to Insert, msg is cleared afterwards and the frame is
-        /// acknowledged. Partial buffers are acknowledged. msg is never reset for buffers that do
+        /// Every complete frame goes to Insert (a query frame to sendOrder), msg is cleared
+        /// afterwards and the frame is acknowledged. Partial buffers are acknowledged. msg is never reset for buffers that do
         /// not start with pair 02.
         /// </summary>
         private void port_received(object sender, SerialDataReceivedEventArgs e)
@@ -71,7 +71,8 @@ namespace DataServer.Classes
 
                         dl.strPrefix = "IN_2";
                         dl.GeneralLog("next");
-                        Insert(msg); msg = ""; SendACK();
+                        // A query frame ('R ') is answered with the order, as AU480 does.
+                        if (msg.StartsWith("02 52 20")) sendOrder(msg); else { Insert(msg); msg = ""; SendACK(); }
                     }
                     catch (Exception ex)
                     {
