@@ -68,6 +68,8 @@ namespace DataServer
             string ReceivedMessage = Util.ByteArrayToHexString(data).Trim();
 
 
+            // While an order is out, the analyser's ACK sends the next frame, as in Cobas_C111_New.
+            if (isTransfer && ReceivedMessage == "06") { purgeOrder(); return; }
             // Every chunk is acknowledged before it is parsed, so the instrument keeps sending
             // frames whatever the parse result is.
             SendACK();
@@ -210,7 +212,6 @@ namespace DataServer
 
 
             sendData = sbs.ToString();
-            sendData = sb.ToString();
             DataLog prntLog = new DataLog();
             prntLog.strPrefix = "Order";
             prntLog.GeneralLog(sendData);
@@ -224,10 +225,6 @@ namespace DataServer
             port.Write(sendByte, 0, sendByte.Length);
             // Debug
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
-
-            while (sendData.Length > 0)
-            {
-            }
         }
 
         /// <summary>
