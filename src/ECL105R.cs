@@ -152,6 +152,13 @@ public class ECL105R
                 {
                     LabNo = strArr1[i].Split('|')[2].Trim();
                 }
+                if (strArr1[i].Substring(2).StartsWith("Q|"))
+                {
+                    // A query answers with the orders of the second '^' part of field 2, and stops
+                    // reading the transfer, as DxH_800 does.
+                    sendMachineParam(strArr1[i].Split('|')[2].Split('^')[1].Trim());
+                    break;
+                }
                 if (strArr1[i].Substring(2).StartsWith("R|"))
                 {
                     string strP1 = "";

@@ -113,7 +113,7 @@ public class Gaps5Tests
     [Fact]
     public void AU480_New_AnswersQueryAfterResult()
     {
-        string machine = "DataServer_Classes_AU480_New";
+        string machine = "DataServer_Classes_AU480_NewQ";
         Network1ListenTests.SeedOrder(machine, "QAU", "JANE", "7");
         using (var run = new ProgramRun("DataServer.Classes.AU480_New", machine))
         {
@@ -121,6 +121,63 @@ public class Gaps5Tests
             Assert.Equal(new[] { "AU2|" + machine + "_01|5.4", "AU2|" + machine + "_02|12.3" }, run.Observations(2));
             run.Send(STX + "R 0101002 0002 QAU      E" + ETX);
             Assert.EndsWith(STX + "S 0101002 0002 QAU      E    EM00000" + "JANE".PadLeft(20) + "007" + ETX, run.WaitReply("007" + ETX));
+        }
+    }
+}
+
+public class Gaps6Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+
+    /// <summary>Cobas_C111: every O record of a session sends that sample's order, as one frame
+    /// after the analyser's ACK, then EOT; the session's results are stored as before.</summary>
+    [Fact]
+    public void Cobas_C111_SendsOrderOfSampleInSession()
+    {
+        string machine = "DataServer_Cobas_C111";
+        Network1ListenTests.SeedOrder(machine, "QC11", "JANE", "7");
+        using (var run = new ProgramRun("DataServer.Cobas_C111", machine))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||c111", "P|1", "O|1|QC11^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "1H|\\^&|||Operator|||||c111|TSDWN^BATCH|P|1|20050720003527\r\nP|1\r\nO|1|QC11||^^^7^|R||||||A||||||||||||||Q\r\nL|1|N\r\n" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+            Assert.Equal(new[] { "QC11|" + machine + "_GLU|5.4" }, run.Observations(1));
+        }
+    }
+}
+
+public class Gaps7Tests
+{
+    /// <summary>KX21_Apllo2: the field with Z (from field 8 on) is the sample number; the short
+    /// fields after it are readings numbered 1, 2, ...</summary>
+    [Fact]
+    public void KX21_Apllo2_StoresNumberedReadings()
+    {
+        const string m = "DataServer_KX21_Apllo2";
+        ProgramRun.SerialJob("DataServer.KX21_Apllo2", Gaps.STX + "19/ 5/22 9:42        12345Z  9.3 4.93 13.4 " + Gaps.ETX,
+            new[] { "12345|" + m + "_1|9.3", "12345|" + m + "_2|4.93", "12345|" + m + "_3|13.4" }, Gaps.ACK);
+    }
+}
+
+public class Gaps8Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+
+    /// <summary>ECL105R: a query (sample in '^' part 1 of field 2) gets H, P, one O record a test, L,
+    /// a frame per ACK, then EOT.</summary>
+    [Fact]
+    public void ECL105R_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("ECL105R", "QECL", "JANE", "PT", "APTT");
+        using (var run = new ProgramRun("ECL105R", "ECL105R"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||ECL", "Q|1|^QECL||^^^ALL", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "3O|1|QECL||^^^PT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
+            Assert.Contains(STX + "4O|2|QECL||^^^APTT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
+            Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
         }
     }
 }

@@ -91,9 +91,8 @@ namespace DataServer
 
                 if (LabNo != "")
                 {
-                    // Only fields 8 to 10 are examined; a frame with fewer fields throws and is
-                    // logged.
-                    for (int i = 8; i <= 10; i++)
+                    // Fields from 8 on are examined: the sample number, then the readings.
+                    for (int i = 8; i < testLine.Length; i++)
                     {
                         // A field containing Z gives the sample number after removing non-word
                         // characters and the Z.
