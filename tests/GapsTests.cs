@@ -1,8 +1,8 @@
 using System.Linq;
 using Xunit;
 
-/// <summary>Order halves of serial and network interfaces: the analyser's query (or the class's
-/// batch timer) -> the order frames the class sends, with the tables updated as its code does.</summary>
+/// <summary>Order halves of serial interfaces: the analyser's query -> the order frames the class
+/// sends. Each runs under a machine name of its own ("Q" added), apart from the result jobs.</summary>
 static class Gaps
 {
     public const string STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ENQ = "\u0005", ACK = "\u0006";
@@ -32,8 +32,8 @@ public class Gaps1Tests
     [Fact]
     public void CobasC311_Immuno_AnswersQuery()
     {
-        Network1ListenTests.SeedOrder("CobasC311_Immuno", "QC3I", "JANE", "GLU");
-        using (var run = new ProgramRun("CobasC311_Immuno", "CobasC311_Immuno"))
+        Network1ListenTests.SeedOrder("CobasC311_ImmunoQ", "QC3I", "JANE", "GLU");
+        using (var run = new ProgramRun("CobasC311_Immuno", "CobasC311_ImmunoQ"))
         {
             S2.Steps(run, S2.Astm("H|\\^&|||H7600^1|||||host|TSREQ^REAL|P|1", "P|1", "Q|1|^^0/QC3I/0^^50001^003||||||||||O", "L|1|N"));
             string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
@@ -52,8 +52,8 @@ public class Gaps2Tests
     [Fact]
     public void CST240_AnswersQuery()
     {
-        Network1ListenTests.SeedOrder("CST240", "QCST", "JANE", "GLU");
-        using (var run = new ProgramRun("CST240", "CST240"))
+        Network1ListenTests.SeedOrder("CST240Q", "QCST", "JANE", "GLU");
+        using (var run = new ProgramRun("CST240", "CST240Q"))
         {
             S2.Steps(run, S2.Astm("H|\\^&|||host|||||host|TSREQ^REAL|P|1", "Q|1|^^QCST^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
             string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
@@ -72,8 +72,8 @@ public class Gaps3Tests
     [Fact]
     public void DXH500_AnswersQuery()
     {
-        Network1ListenTests.SeedOrder("DataServer_DXH500", "QDX5", "JANE", "CBC");
-        using (var run = new ProgramRun("DataServer.DXH500", "DataServer_DXH500"))
+        Network1ListenTests.SeedOrder("DataServer_DXH500Q", "QDX5", "JANE", "CBC");
+        using (var run = new ProgramRun("DataServer.DXH500", "DataServer_DXH500Q"))
         {
             S2.Steps(run, S2.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
             string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
@@ -93,8 +93,8 @@ public class Gaps4Tests
     [Fact]
     public void DIRUI_CS400_AnswersQuery()
     {
-        Network1ListenTests.SeedOrder("DIRUI_CS400", "QCS4", "JANE", "GLU");
-        using (var run = new ProgramRun("DIRUI_CS400", "DIRUI_CS400"))
+        Network1ListenTests.SeedOrder("DIRUI_CS400Q", "QCS4", "JANE", "GLU");
+        using (var run = new ProgramRun("DIRUI_CS400", "DIRUI_CS400Q"))
         {
             S2.Steps(run, S2.Astm("H|\\^&|||CS-400", "Q|1|^^QCS4^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
             string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
@@ -134,7 +134,7 @@ public class Gaps6Tests
     [Fact]
     public void Cobas_C111_SendsOrderOfSampleInSession()
     {
-        string machine = "DataServer_Cobas_C111";
+        string machine = "DataServer_Cobas_C111Q";
         Network1ListenTests.SeedOrder(machine, "QC11", "JANE", "7");
         using (var run = new ProgramRun("DataServer.Cobas_C111", machine))
         {
@@ -169,8 +169,8 @@ public class Gaps8Tests
     [Fact]
     public void ECL105R_AnswersQuery()
     {
-        Network1ListenTests.SeedOrder("ECL105R", "QECL", "JANE", "PT", "APTT");
-        using (var run = new ProgramRun("ECL105R", "ECL105R"))
+        Network1ListenTests.SeedOrder("ECL105RQ", "QECL", "JANE", "PT", "APTT");
+        using (var run = new ProgramRun("ECL105R", "ECL105RQ"))
         {
             S2.Steps(run, S2.Astm("H|\\^&|||ECL", "Q|1|^QECL||^^^ALL", "L|1|N"));
             string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
