@@ -42,8 +42,8 @@ namespace DataServer.Classes
 
         /// <summary>
         /// Every complete frame goes to Insert (a query frame to sendOrder), msg is cleared
-        /// afterwards and the frame is acknowledged. Partial buffers are acknowledged. msg is never reset for buffers that do
-        /// not start with pair 02.
+        /// afterwards and the frame is acknowledged. Partial buffers are acknowledged. msg is
+        /// never reset for buffers that do not start with pair 02.
         /// </summary>
         private void port_received(object sender, SerialDataReceivedEventArgs e)
         {
