@@ -1,0 +1,183 @@
+using System.Linq;
+using Xunit;
+
+/// <summary>Order halves of serial interfaces: the analyser's query -> the order frames the class
+/// sends. Each runs under a machine name of its own ("Q" added), apart from the result jobs.</summary>
+static class Gaps
+{
+    public const string STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ENQ = "\u0005", ACK = "\u0006";
+
+    /// <summary>Answers each ENQ or frame (ETX/ETB) of the program with ACK until it sends EOT; returns all replies.</summary>
+    public static string AckUntilEot(ProgramRun run, int from, int ms = 15000)
+    {
+        int sent = 0;
+        ProgramRun.Until(() =>
+        {
+            string r = run.Replies.Substring(from);
+            if (r.Contains(EOT)) return true;
+            int acks = r.Count(c => c == '\u0005' || c == '\u0003' || c == '\u0017');
+            if (acks > sent) { sent++; run.Send(ACK); }
+            return false;
+        }, ms);
+        return run.Replies.Substring(from);
+    }
+}
+
+public class Gaps1Tests
+{
+    const string ENQ = Gaps.ENQ, ACK = Gaps.ACK, EOT = Gaps.EOT;
+
+    /// <summary>A Roche query session (TSREQ): the lab number after the first '/' of field 2,
+    /// rack and position in its '^' components 4 and 5; answered with ENQ, then the order per ACK.</summary>
+    [Fact]
+    public void CobasC311_Immuno_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("CobasC311_ImmunoQ", "QC3I", "JANE", "GLU");
+        using (var run = new ProgramRun("CobasC311_Immuno", "CobasC311_ImmunoQ"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||H7600^1|||||host|TSREQ^REAL|P|1", "P|1", "Q|1|^^0/QC3I/0^^50001^003||||||||||O", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains("O|1|" + "QC3I".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
+
+public class Gaps2Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT;
+
+    /// <summary>CST240: a query record (sample, rack, position in '^' components 2, 4, 5) gets the
+    /// PowerLink order, one frame per ACK, then EOT.</summary>
+    [Fact]
+    public void CST240_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("CST240Q", "QCST", "JANE", "GLU");
+        using (var run = new ProgramRun("CST240", "CST240Q"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||host|||||host|TSREQ^REAL|P|1", "Q|1|^^QCST^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains("O|1|" + "QCST".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
+
+public class Gaps3Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+
+    /// <summary>DXH500: a query (lab number in '!' component 1 of field 2) gets the LIS2-A order,
+    /// one record a frame per ACK, then EOT.</summary>
+    [Fact]
+    public void DXH500_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("DataServer_DXH500Q", "QDX5", "JANE", "CBC");
+        using (var run = new ProgramRun("DataServer.DXH500", "DataServer_DXH500Q"))
+        {
+            S2.Steps(run, S2.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "2P|1||PID9||JANE!!||", r);
+            Assert.Contains(STX + "3O|1|QDX5||!!!CBC|R|", r);
+            Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
+
+public class Gaps4Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT;
+
+    /// <summary>DIRUI_CS400 (CST240's code, records split on LF): a query gets the PowerLink order.</summary>
+    [Fact]
+    public void DIRUI_CS400_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("DIRUI_CS400Q", "QCS4", "JANE", "GLU");
+        using (var run = new ProgramRun("DIRUI_CS400", "DIRUI_CS400Q"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||CS-400", "Q|1|^^QCS4^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains("O|1|" + "QCS4".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
+
+public class Gaps5Tests
+{
+    const string STX = Gaps.STX, ETX = Gaps.ETX;
+
+    /// <summary>AU480_New: a query frame ('R ') is answered with 'S ' + the query + EM00000 + name +
+    /// 3-digit assays; the sample number is cut to the width the last result frame ('D ') had.</summary>
+    [Fact]
+    public void AU480_New_AnswersQueryAfterResult()
+    {
+        string machine = "DataServer_Classes_AU480_NewQ";
+        Network1ListenTests.SeedOrder(machine, "QAU", "JANE", "7");
+        using (var run = new ProgramRun("DataServer.Classes.AU480_New", machine))
+        {
+            run.Send(STX + "D 0101001 0001 AU2      E" + "01   5.40 02  12.30 " + ETX);
+            Assert.Equal(new[] { "AU2|" + machine + "_01|5.4", "AU2|" + machine + "_02|12.3" }, run.Observations(2));
+            run.Send(STX + "R 0101002 0002 QAU      E" + ETX);
+            Assert.EndsWith(STX + "S 0101002 0002 QAU      E    EM00000" + "JANE".PadLeft(20) + "007" + ETX, run.WaitReply("007" + ETX));
+        }
+    }
+}
+
+public class Gaps6Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+
+    /// <summary>Cobas_C111: every O record of a session sends that sample's order, as one frame
+    /// after the analyser's ACK, then EOT; the session's results are stored as before.</summary>
+    [Fact]
+    public void Cobas_C111_SendsOrderOfSampleInSession()
+    {
+        string machine = "DataServer_Cobas_C111Q";
+        Network1ListenTests.SeedOrder(machine, "QC11", "JANE", "7");
+        using (var run = new ProgramRun("DataServer.Cobas_C111", machine))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||c111", "P|1", "O|1|QC11^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "1H|\\^&|||Operator|||||c111|TSDWN^BATCH|P|1|20050720003527\r\nP|1\r\nO|1|QC11||^^^7^|R||||||A||||||||||||||Q\r\nL|1|N\r\n" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+            Assert.Equal(new[] { "QC11|" + machine + "_GLU|5.4" }, run.Observations(1));
+        }
+    }
+}
+
+public class Gaps7Tests
+{
+    /// <summary>KX21_Apllo2: the field with Z (from field 8 on) is the sample number; the short
+    /// fields after it are readings numbered 1, 2, ...</summary>
+    [Fact]
+    public void KX21_Apllo2_StoresNumberedReadings()
+    {
+        const string m = "DataServer_KX21_Apllo2";
+        ProgramRun.SerialJob("DataServer.KX21_Apllo2", Gaps.STX + "19/ 5/22 9:42        12345Z  9.3 4.93 13.4 " + Gaps.ETX,
+            new[] { "12345|" + m + "_1|9.3", "12345|" + m + "_2|4.93", "12345|" + m + "_3|13.4" }, Gaps.ACK);
+    }
+}
+
+public class Gaps8Tests
+{
+    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+
+    /// <summary>ECL105R: a query (sample in '^' part 1 of field 2) gets H, P, one O record a test, L,
+    /// a frame per ACK, then EOT.</summary>
+    [Fact]
+    public void ECL105R_AnswersQuery()
+    {
+        Network1ListenTests.SeedOrder("ECL105RQ", "QECL", "JANE", "PT", "APTT");
+        using (var run = new ProgramRun("ECL105R", "ECL105RQ"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||ECL", "Q|1|^QECL||^^^ALL", "L|1|N"));
+            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "3O|1|QECL||^^^PT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
+            Assert.Contains(STX + "4O|2|QECL||^^^APTT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
+            Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
+}
