@@ -225,8 +225,8 @@ public class ARBAXL640
         }
         sbData.Append("H|`^&||||||||||P|E 1394-97|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r");
         sbData.Append("P|1|" + RequestCode + "|" + RequestCode + "|||||||||||||||||||||||||||||\r");
-        // This O record is fixed text and does not use sb or the rows returned by the query.
-        sbData.Append("O|1|5762^01||^^^BC^BloodCulture^POSCOMBO|R|19890501530|198905020700|||456^Marlowe|N|||198905021130|BL^Blood|123^Dr.Penrose||||||||Instrument#1|||ERR|N");
+        // Sample O record: O|1|5762^01||^^^BC^BloodCulture^POSCOMBO|R|19890501530|198905020700|||456^Marlowe|N|||198905021130|BL^Blood|123^Dr.Penrose||||||||Instrument#1|||ERR|N
+        sbData.Append("O|1|" + RequestCode + "||" + sb.ToString() + "|R||||||N||||||||||||||Q\r");
         sbData.Append("");
         sbData.Append("L|1|N\r");
         sendData = sbData.ToString();

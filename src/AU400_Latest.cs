@@ -31,9 +31,6 @@ public class AU400_Latest
     {
         Machine = Util.getApp("Machine");
 
-        // Processes the built-in sample result once before the port is opened.
-        Insert("");
-
 
         GlobalData.OpenPort();
         port = GlobalData.comPort;
@@ -177,7 +174,6 @@ public class AU400_Latest
 
         xData.Append("02 44 45 03"); // Close
 
-        Data = xData.ToString();
 
         msg = "";
         Data = Data.Replace("02 44 42 03", "").Replace("02 44 45 03", "").Trim();
@@ -193,7 +189,7 @@ public class AU400_Latest
         {
             Data = line[i].Replace("02", "").Trim();
             Data = Util.HexString2Ascii(Data);
-            string tempData = Util.HexString2Ascii(Data);
+            string tempData = Data;
 
             
 

@@ -29,7 +29,6 @@ public class AU400_Polo
         GlobalData.OpenPort();
         port = GlobalData.comPort;
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
-        Insert("");
     }
     private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
@@ -117,9 +116,6 @@ public class AU400_Polo
         strBuild.Append("02 44 20 30 30 32 39 30 31 20 45 30 30 31 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 31 30 30 30 30 31 37 38 20 20 20 20 45 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 30 39 37 20 20 20 31 36 30 20 20 30 39 38 20 20 34 2E 31 33 20 20 30 39 39 20 20 20 31 33 32 70 20 03 ");
 
         strBuild.Append("02 44 45 03 ");
-        Data = strBuild.ToString();
-        // The Data argument is not used. The text parsed here is the fixed result block built
-        // above.
         Data = Data.Replace("02 44 42 03", "").Replace("02 44 45 03", "").Trim();
         string[] Temp = System.Text.RegularExpressions.Regex.Split(Data, "03");
         Data = "";

@@ -58,8 +58,8 @@ public class AU680_CrlUni
 
         if (msg.StartsWith("02") && msg.EndsWith("03"))
         {
-            // Only frames starting "D " (02 44 20) are result data; other complete frames stay in
-            // msg until a non-STX chunk clears it.
+            // Only frames starting "D " (02 44 20) are result data; other complete frames are
+            // dropped.
             if (msg.StartsWith("02 44 20") && msg.EndsWith("03"))
             {
                 try
@@ -71,6 +71,7 @@ public class AU680_CrlUni
                     GlobalData.DisplayDataReading(ex.Message);
                 }
             }
+            else msg = "";
         }
 
 
@@ -121,9 +122,8 @@ public class AU680_CrlUni
                     {
                         string s = ParameterReading.Substring(j, i);
 
-                        Observe.Param = Machine+"_" + s.Substring(0, 3);
-                        // The reading is taken from offset 2 of the field, which overlaps the last
-                        // character of the 3-character code.
+                        Observe.Param = Machine+"_" + s.Substring(0, 2);
+                        // A field is a 2-character code, then the reading from offset 2.
                         Observe.Reading = Regex.Replace(s.Substring(2, 6).Trim(), @"\s", "");
                         Observe.AddRecord();
 

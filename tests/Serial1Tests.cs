@@ -1,0 +1,223 @@
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+/// <summary>Frames an analyser sends, built as its interface class reads them, and its orders.</summary>
+static class S1
+{
+    public const string ENQ = "\u0005", STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ACK = "\u0006", CR = "\r", LF = "\n";
+
+    /// <summary>One ASTM frame: STX n text ETX checksum CR LF.</summary>
+    public static string Frame(int n, string text)
+    {
+        string body = (n % 8) + text + ETX;
+        return STX + body + (body.Sum(c => (int)c) % 256).ToString("X2") + CR + LF;
+    }
+
+    /// <summary>ASTM frames, one record (ending CR) a frame.</summary>
+    public static string Frames(params string[] records) =>
+        string.Concat(records.Select((r, i) => Frame(i + 1, r + CR)));
+
+    /// <summary>A whole ASTM session in one write: ENQ, the frames, EOT.</summary>
+    public static string Astm(params string[] records) => ENQ + Frames(records) + EOT;
+
+    /// <summary>Sends the parts one at a time, each after the program's ACK to the one before.</summary>
+    public static void Handshake(ProgramRun run, params string[] parts)
+    {
+        foreach (string p in parts)
+        {
+            int acks = run.Replies.Count(c => c == '\u0006');
+            run.Send(p);
+            ProgramRun.Until(() => run.Replies.Count(c => c == '\u0006') > acks, 5000);
+        }
+    }
+
+    /// <summary>After the program's ENQ, ACKs each frame it sends until its EOT; returns what it sent.</summary>
+    public static string TakeOrder(ProgramRun run)
+    {
+        ProgramRun.Until(() => run.Replies.Contains(ENQ), 15000);
+        for (int i = 0; i < 12 && !run.Replies.Substring(run.Replies.IndexOf(ENQ)).Contains(EOT); i++)
+        {
+            int n = run.Replies.Length;
+            run.Send(ACK);
+            ProgramRun.Until(() => run.Replies.Length > n, 3000);
+            Thread.Sleep(100);
+        }
+        return run.Replies.Substring(run.Replies.IndexOf(ENQ));
+    }
+
+    /// <summary>A Beckman AU text frame: STX, kind ("D ", "R "...), the sample number at labAt, blocks at blocksAt, ETX.</summary>
+    public static string Au(string kind, string labNo, int labAt, int blocksAt, string blocks) =>
+        STX + (kind.PadRight(labAt) + labNo).PadRight(blocksAt) + blocks + ETX;
+
+    /// <summary>A batch of AU frames: DB, the frame, DE, each written after a pause.</summary>
+    public static void AuBatch(ProgramRun run, string frame)
+    {
+        foreach (string f in new[] { STX + "DB" + ETX, frame, STX + "DE" + ETX })
+        {
+            run.Send(f);
+            Thread.Sleep(400);
+        }
+    }
+
+    /// <summary>An order for the lab number on the analyser named machine, as select_MachineOrder reads it.</summary>
+    public static void Order(string machine, string labNo, string pname, params string[] assays)
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
+        foreach (string a in assays)
+        {
+            ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + a, machine, a);
+            ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", machine + "-" + a);
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", machine + "-" + a, machine + "_" + a);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,@p2,'PID9','40','Male')", labNo, machine + "-" + a, pname);
+        }
+    }
+}
+
+/// <summary>ASTM analysers that send a whole session, ENQ to EOT, and get ACKs.</summary>
+public class Serial1aTests
+{
+    [Theory]
+    [InlineData("ABL80", new[] { "H|\\^&|||ABL80", "P|1||LAB1", "O|1|LAB1||^^^ALL|R||||||||||Blood|||", "R|1|^^^pH|7.40|", "R|2|^^^pO2|95.0|mmHg", "L|1|N" },
+        new[] { "LAB1|ABL80_sampletype|Blood", "LAB1|ABL80_pH|7.40", "LAB1|ABL80_pO2|95.0" })]
+    [InlineData("ABX_CS_60", new[] { "H|\\^&|||CS60", "P|1", "O|1|LAB2||^^^CBC", "R|1|^^^WBC|7.5|10^3/uL", "R|2|^^^RBC|4.50|10^6/uL", "R|3|^^^PLT|----|", "L|1|N" },
+        new[] { "LAB2|ABX_CS_60_WBC|7.5", "LAB2|ABX_CS_60_RBC|4.50" })]
+    [InlineData("ACL10000", new[] { "H|\\^&|||ACL", "P|1", "O|1|LAB3||^^^PT", "R|1|^^^PT|12.5|s", "R|2|^^^INR|1.10|INR", "L|1|N" },
+        new[] { "LAB3|ACL10000_PT|12.5" })]
+    [InlineData("AIA360", new[] { "H|\\^&|||AIA", "P|1", "O|1|LAB4||^^^CEA", "R|1|^^^CEA|2.5|ng/mL", "R|2|^^^AFP|8.1|ng/mL", "L|1|N" },
+        new[] { "LAB4|AIA360_CEA|2.5", "LAB4|AIA360_AFP|8.1" })]
+    public void AstmSession_StoresReadings(string cls, string[] records, string[] rows)
+    {
+        ProgramRun.SerialJob(cls, S1.Astm(records), rows, S1.ACK);
+    }
+
+    [Theory]
+    [InlineData("AIA360_NotASTM", "SampleID=,LAB5,Test,#AFP,Conc,12.3\r\nSampleID=,LAB5,Test,#CEA,Conc,1.4\r\n", new[] { "LAB5|AIA360_NotASTM_AFP|12.3", "LAB5|AIA360_NotASTM_CEA|1.4" })]
+    public void TextMessage_StoresReadings(string cls, string message, string[] rows)
+    {
+        ProgramRun.SerialJob(cls, message, rows);
+    }
+
+    [Theory]
+    [InlineData("ACL10000", "Q|1|^LAB6^1^2^3", "O|1|LAB6|1^2^3^^SAMPLE^NORMAL|^^^PT^|R")]
+    public void AstmQuery_SendsOrder(string cls, string query, string order)
+    {
+        S1.Order(cls, "LAB6", "JOHN SMITH", "PT");
+        using (var run = new ProgramRun(cls, cls))
+        {
+            run.Send(S1.Astm("H|\\^&", query, "L|1|N"));
+            string sent = S1.TakeOrder(run);
+            Assert.True(sent.Contains(order), sent);
+        }
+    }
+}
+
+/// <summary>Beckman AU analysers: STX/ETX text frames, results in fixed-width blocks, orders on "R " frames.</summary>
+public class Serial1cTests
+{
+    const string RQ = "R 01010001   1001                ", SQ = "S 01010001   1001                ";
+
+    [Theory]
+    [InlineData("AU400", 13, 110, "    95.0 r     180 r", "AU400_1", "AU400_2")]
+    [InlineData("AU400_LIFE", 13, 64, "01  95.0  02   180  ", "01", "02")]
+    [InlineData("AU400_Latest", 13, 104, "001 95.0  002  180  ", "AU400_Latest_001", "AU400_Latest_002")]
+    [InlineData("AU400_Polo", 13, 64, "097   95.0098    180", "097  ", "098  ")]
+    [InlineData("AU480_DNA", 13, 64, "01  95.0  02   180  ", "AU480_DNA_01", "AU480_DNA_02")]
+    [InlineData("AU480_MAXGalrerel", 13, 64, "001  95.0  002   180  ", "AU480_MAXGalrerel_001", "AU480_MAXGalrerel_002")]
+    [InlineData("AU480_MAXGalrerel_1", 13, 64, "001  95.0  002   180  ", "AU480_MAXGalrerel_1_001", "AU480_MAXGalrerel_1_002")]
+    [InlineData("AU480_evmeria_3", 13, 64, "001  95.0  002   180  ", "AU480_evmeria_3_001", "AU480_evmeria_3_002")]
+    [InlineData("AU5800", 13, 64, "001  95.0  002   180  ", "AU5800_001", "AU5800_002")]
+    [InlineData("AU680", 13, 64, "01  95.0  02   180  ", "AU680_01", "AU680_02")]
+    [InlineData("AU680_CRL", 13, 64, "01  95.0  02   180  ", "AU680_CRL_01", "AU680_CRL_02")]
+    [InlineData("AU680_CrlUni", 27, 64, "01  95.0  02   180  ", "AU680_CrlUni_01", "AU680_CrlUni_02")]
+    [InlineData("AU680_Max", 13, 64, "001  95.0  002   180  ", "AU680_Max_001", "AU680_Max_002")]
+    [InlineData("AU700", 13, 64, "001  95.0  002   180  ", "AU700_001", "AU700_002")]
+    public void AuResults_StoresReadings(string cls, int labAt, int blocksAt, string blocks, string param1, string param2)
+    {
+        using (var run = new ProgramRun(cls, cls))
+        {
+            S1.AuBatch(run, S1.Au("D 0101000100", "1001", labAt, blocksAt, blocks));
+            Assert.Equal(new[] { "1001|" + param1 + "|95.0", "1001|" + param2 + "|180" }, run.Observations(2));
+        }
+    }
+
+    [Theory]
+    [InlineData("AU400_LIFE", RQ, SQ + "    EM00000", "          JOHN SMITH0102")]
+    [InlineData("AU400_Latest", "R  0101" + "1001                ", "S  0101                1001    EM00000", "          JOHN SMITH                PID9                    001002")]
+    [InlineData("AU400_Polo", RQ, SQ + "    EM00000", "                PID90102")]
+    [InlineData("AU480_DNA", RQ, SQ + "    EM00000", "JOHN SMITH          0102")]
+    [InlineData("AU480_MAXGalrerel", RQ, SQ + "    EM00000", "JOHN SMITH            1  2")]
+    [InlineData("AU480_MAXGalrerel_1", RQ, "S 01010001   1001       1001    EM00000", "JOHN SMITH            1  2")]
+    [InlineData("AU480_evmeria_3", RQ, SQ + "    EM00000", "JOHN SMITH            1  2")]
+    [InlineData("AU5800", RQ, SQ + "    EM", "JOHN SMITH            1  2")]
+    [InlineData("AU680", RQ, SQ + "    E      PID9", "0102")]
+    [InlineData("AU680_CRL", RQ, SQ + "    EM00000PID9", "0102")]
+    [InlineData("AU680_Max", RQ, SQ + "    EM", "JOHN SMITH            1  2")]
+    [InlineData("AU700", RQ, SQ + "    EM00000", "JOHN SMITH            1  2")]
+    public void AuQuery_SendsOrder(string cls, string request, string head, string tail)
+    {
+        bool three = tail.EndsWith("1  2") || tail.EndsWith("001002");
+        S1.Order(cls, "1001", "JOHN SMITH", three ? new[] { "1", "2" } : new[] { "01", "02" });
+        using (var run = new ProgramRun(cls, cls, "SampleType=URINE"))
+        {
+            run.Send(S1.STX + "RB" + S1.ETX);
+            Thread.Sleep(400);
+            run.Send(S1.STX + request + S1.ETX);
+            string reply = run.WaitReply(tail + S1.ETX);
+            Assert.Contains(S1.STX + head, reply);
+            Assert.Contains(tail + S1.ETX, reply);
+        }
+    }
+}
+
+/// <summary>ACL analysers: ENQ, frames and EOT each wait for the ACK; records share frames.</summary>
+public class Serial1bTests
+{
+    static readonly string[] Acls = { "ACL500", "ACLTOP300", "ACLTOP300vsh", "ACLTOP700" };
+
+    [Theory]
+    [InlineData("ACL500")]
+    [InlineData("ACLTOP300")]
+    [InlineData("ACLTOP300vsh")]
+    [InlineData("ACLTOP700")]
+    public void AclSession_StoresReadings(string cls)
+    {
+        using (var run = new ProgramRun(cls, cls))
+        {
+            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rP|1\rO|1|LAB7||^^^PT\rR|1|^^^PT|12.5|s\rR|2|^^^FIB|310|mg/dL\rL|1|N\r"), S1.EOT);
+            Assert.Equal(new[] { "LAB7|" + cls + "_PT_s|12.5", "LAB7|" + cls + "_FIB_mg/dL|310" }, run.Observations(2));
+        }
+    }
+
+    [Theory]
+    [InlineData("ARBAXL640", new[] { "H|\\^&", "P|1", "O|1|LAB9^1||^^^MIC", "R|1|^^^CEF/30^MIC|4|", "R|2|^^^AMP^MIC|16|", "L|1|N" }, new[] { "LAB9|ARBAXL640_CEF|4", "LAB9|ARBAXL640_AMP|16" })]
+    public void FramedSession_StoresReadings(string cls, string[] records, string[] rows)
+    {
+        using (var run = new ProgramRun(cls, cls))
+        {
+            S1.Handshake(run, new[] { S1.ENQ }.Concat(records.Select((r, i) => S1.Frame(i + 1, r + S1.CR))).Concat(new[] { S1.EOT }).ToArray());
+            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("ARBAXL640", "O|1|LAB8||^^^APTT^\\^^^PT^|R|")]
+    [InlineData("ACL500", "P|1||||^JOHN-SMITH||||||||\rO|1|LAB8||^^^APTT@^^^PT|||||||||||P||||||||||Q\rL|1|F\r")]
+    [InlineData("ACLTOP300", "O|1|LAB8||^^^APTT@^^^PT|")]
+    [InlineData("ACLTOP300vsh", "O|1|LAB8||^^^APTT@^^^PT|R|")]
+    [InlineData("ACLTOP700", "O|1|LAB8||^^^APTT@^^^PT|")]
+    public void AclQuery_SendsOrder(string cls, string order)
+    {
+        S1.Order(cls, "LAB8", "JOHN SMITH", "APTT", "PT");
+        using (var run = new ProgramRun(cls, cls))
+        {
+            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rQ|1|^LAB8||||\rL|1|N\r"), S1.EOT);
+            string sent = S1.TakeOrder(run);
+            Assert.True(sent.Contains(order), sent);
+        }
+    }
+}
