@@ -174,6 +174,72 @@ public class Serial1cTests
     }
 }
 
+/// <summary>Printed reports and other plain-text messages.</summary>
+public class Serial1dTests
+{
+    static string Lines(int count, params string[] at)
+    {
+        var l = Enumerable.Range(0, count).Select(i => "").ToArray();
+        for (int i = 0; i < at.Length; i += 2) l[int.Parse(at[i])] = at[i + 1];
+        return string.Join("\r\n", l);
+    }
+
+    [Fact]
+    public void AVGHIS_StoresReport()
+    {
+        string report = Lines(17, "0", "--- Sample Report ---", "3", "Operator ID  LAB11", "8", "pH         7.400", "9", "pCO2       40.0 mmHg",
+            "10", "pO2        95.0 mmHg", "14", "Reference Ranges", "15", "pH         7.350 7.450") + "\r\n\n\n\n\n";
+        ProgramRun.SerialJob("AVGHIS", report, new[] { "LAB11|AVGHIS_pH|7.400", "LAB11|AVGHIS_pCO2|40.0", "LAB11|AVGHIS_pO2|95.0" }, S1.ACK);
+    }
+
+    [Theory]
+    [InlineData("AVL9180", "Sample ID LAB12", 9, new[] { "Na =140 mmol/L", "K  =4.12 mmol/L", "Cl =101 mmol/L" }, "140", "4.12", "101")]
+    [InlineData("AVL9180_g", "Sample ID LAB12", 9, new[] { "Na =140 mmol/L", "K  =4.12 mmol/L", "Cl =101 mmol/L" }, "140", "4.12", "101")]
+    [InlineData("AVL9180_max", "Sample ID LAB12", 10, new[] { "Na=140.2 mmol/L", "K =4.12 mmol/L", "Cl=101.0 mmol/L" }, "140.2", "4.12", "101.0")]
+    public void AvlReport_SavedThroughMapBarcode(string cls, string idLine, int idAt, string[] readings, string na, string k, string cl)
+    {
+        string report = Lines(idAt + 6, idAt.ToString(), idLine, "11", readings[0], "12", readings[1], "13", readings[2]);
+        using (var run = new ProgramRun(cls, cls))
+        {
+            run.Send(S1.STX + report + S1.ETX);
+            run.SaveMapBarcode("LAB12");
+            Assert.Equal(new[] { "LAB12|" + cls + "_Na|" + na, "LAB12|" + cls + "_K|" + k, "LAB12|" + cls + "_Cl|" + cl }, run.Observations(3));
+        }
+    }
+
+    [Fact]
+    public void AVLNEW_vallavex_StoresIdentifiedSample()
+    {
+        ProgramRun.SerialJob("AVLNEW_vallavex", S1.Astm("H|\\^&", "P|1||LAB13|", "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"),
+            new[] { "LAB13|AVLNEW_vallavex_Na|140", "LAB13|AVLNEW_vallavex_K|4.1" }, S1.ACK);
+    }
+
+    [Fact]
+    public void Abacus_StoresReport()
+    {
+        string[] tests = { "WBC", "RBC", "HGB", "HCT", "MCV", "MCH", "MCHC", "PLT" };
+        var lines = Enumerable.Range(0, 31).Select(i => "Abacus report line " + i + " ......................").ToArray();
+        lines[0] = "\u0001Abacus";
+        lines[9] = "Patient ID\tLAB14";
+        for (int i = 0; i < 8; i++) lines[21 + i] = tests[i] + "\t\t" + (i + 1) + ".5\tunit";
+        ProgramRun.SerialJob("Abacus", string.Join("\n", lines) + "\n\u0004", tests.Select((t, i) => "LAB14|Abacus_" + t + "|" + (i + 1) + ".5").ToArray(), S1.ACK);
+    }
+
+    [Fact]
+    public void Accurex_Talnovan_SavedThroughMapBarcode()
+    {
+        string report = "2026-12-13 10:00\nAccurex chemistry analyser report, printed result sheet\nLAB15\n"
+            + "Operator: lab technician on duty, morning shift, bench 3\nGLU= 95 mg/dL\nUREA=30 mg/dL\n"
+            + "End of report, please verify the results before release\n";
+        using (var run = new ProgramRun("Accurex_Talnovan", "Accurex_Talnovan"))
+        {
+            run.Send(report);
+            run.SaveMapBarcode("LAB15");
+            Assert.Equal(new[] { "LAB15|Accurex_Talnovan_GLU|95", "LAB15|Accurex_Talnovan_UREA|30" }, run.Observations(2));
+        }
+    }
+}
+
 /// <summary>ACL analysers: ENQ, frames and EOT each wait for the ACK; records share frames.</summary>
 public class Serial1bTests
 {
