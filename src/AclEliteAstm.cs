@@ -49,9 +49,8 @@ public class AclEliteAstm {
             string AssayReading = "";
             string AssayNo = "";
             Mac_Observation objObs = new Mac_Observation();
-            // Only lines 2 to 20 are read. A session with fewer lines throws an exception, which
-            // is shown on screen, and those results are not stored.
-            for (int i = 2; i < 21; i++) {
+            // Only lines 2 to 20 are read; the piece after the last line feed is not a line.
+            for (int i = 2; i < 21 && i < strArr.Length - 1; i++) {
                 // The first two characters of each line are skipped before the record type is
                 // checked.
                 if (strArr[i].Substring(2).StartsWith("O|"))

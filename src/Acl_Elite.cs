@@ -14,8 +14,6 @@ public class Acl_Elite
             Machine = Util.getApp("Machine");
            
 
-            Insert("");
-
             GlobalData.OpenPort();
             port = GlobalData.comPort;
             port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
@@ -61,7 +59,7 @@ public class Acl_Elite
         {
             // The buffer is cleared here so that the next transmission starts empty.
             msg = "";
-            Data = "05" + "02 31 48 7C 5C 5E 26 7C" + "7C 7C 41 43 4C 39 30 30" +
+            string sample = "05" + "02 31 48 7C 5C 5E 26 7C" + "7C 7C 41 43 4C 39 30 30" +
                    "30 7C 7C 7C 7C 7C 7C 7C" + "50 7C 31 7C 32 30 31 36" +
                    "30 37 31 39 31 36 35 30" + "31 39 0D 03 39 46 0D 0A" +
                    "02 32 50 7C 31 7C 7C 7C" + "7C 7C 7C 7C 55 7C 7C 7C" +

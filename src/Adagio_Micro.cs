@@ -24,7 +24,6 @@ public class Adagio_Micro
         Machine = Util.getApp("Machine");
         dlMsgLog.strPrefix = "Trace";
 
-        Insert("");
         GlobalData.OpenPort();
         port = GlobalData.comPort;
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
@@ -483,8 +482,7 @@ public class Adagio_Micro
        a.Append("35 0D 03 41 37 0D 0A 02 ");
        a.Append("32 4C 7C 31 7C 4E 0D 03 ");
        a.Append("30 35 0D 0A 04 ");
-    
-        Data = a.ToString();
+
         
         try
         {

@@ -66,12 +66,12 @@ static class S1
     {
         ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
         ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", machine);
-        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
         ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
         foreach (string a in assays)
         {
             ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + a, machine, a);
             ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", machine + "-" + a);
+            ProgramRun.Exec("delete from mac_data where LabObservation_ID=@p0", machine + "-" + a);
             ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", machine + "-" + a, machine + "_" + a);
             ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,@p2,'PID9','40','Male')", labNo, machine + "-" + a, pname);
         }
@@ -106,8 +106,8 @@ public class Serial1aTests
     [InlineData("ACL10000", "Q|1|^LAB6^1^2^3", "O|1|LAB6|1^2^3^^SAMPLE^NORMAL|^^^PT^|R")]
     public void AstmQuery_SendsOrder(string cls, string query, string order)
     {
-        S1.Order(cls, "LAB6", "JOHN SMITH", "PT");
-        using (var run = new ProgramRun(cls, cls))
+        S1.Order(cls + "Q", "LAB6", "JOHN SMITH", "PT");
+        using (var run = new ProgramRun(cls, cls + "Q"))
         {
             run.Send(S1.Astm("H|\\^&", query, "L|1|N"));
             string sent = S1.TakeOrder(run);
@@ -161,8 +161,8 @@ public class Serial1cTests
     public void AuQuery_SendsOrder(string cls, string request, string head, string tail)
     {
         bool three = tail.EndsWith("1  2") || tail.EndsWith("001002");
-        S1.Order(cls, "1001", "JOHN SMITH", three ? new[] { "1", "2" } : new[] { "01", "02" });
-        using (var run = new ProgramRun(cls, cls, "SampleType=URINE"))
+        S1.Order(cls + "Q", "1001", "JOHN SMITH", three ? new[] { "1", "2" } : new[] { "01", "02" });
+        using (var run = new ProgramRun(cls, cls + "Q", "SampleType=URINE"))
         {
             run.Send(S1.STX + "RB" + S1.ETX);
             Thread.Sleep(400);
@@ -240,6 +240,56 @@ public class Serial1dTests
     }
 }
 
+/// <summary>ASTM analysers that send one record a frame and answer order queries.</summary>
+public class Serial1eTests
+{
+    [Theory]
+    [InlineData("Access2", "O|1|LAB8||^^^APTT\\^^^PT|R||||||A||||Serum")]
+    [InlineData("Access2_evmeria", "O|1|LAB8||^^^APTT\\^^^PT|R||||||A||||Serum")]
+    [InlineData("Access2_heal", "P|1|LAB8|||JOHN SMITH^^^^||40|M|||||")]
+    [InlineData("AceElite_Bi", "O|2|LAB8||^^^PT|||||||||||^||||||||||O||||||")]
+    public void FramedQuery_SendsOrder(string cls, string order)
+    {
+        S1.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
+        using (var run = new ProgramRun(cls, cls + "Q"))
+        {
+            if (cls == "AceElite_Bi") run.Send(S1.Astm("H|\\^&", "Q|1|^LAB8||||", "L|1|N"));
+            else S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|\\^&\r"), S1.Frame(2, "Q|1|^LAB8||||\r"), S1.Frame(3, "L|1|N\r"), S1.EOT);
+            string sent = S1.TakeOrder(run);
+            Assert.True(sent.Contains(order), sent);
+        }
+    }
+
+    [Theory]
+    [InlineData("AceElite_Bi", new[] { "H|\\^&", "P|1", "O|1|LAB17||^^^PT", "R|1|^^^PT|12.5|s||N||F", "R|2|^^^PT|1.10|INR||N||F", "L|1|N" }, new[] { "LAB17|AceElite_Bi_PT_s|12.5", "LAB17|AceElite_Bi_PT_INR|1.10" })]
+    [InlineData("AclEliteAstm", new[] { "H|\\^&", "P|1", "O|1|17-42^1||^^^PT", "R|1|^^^PT|12.5|s", "R|2|^^^INR|1.10|", "L|1|N" }, new[] { "1742|AclEliteAstm_PT|12.5", "1742|AclEliteAstm_INR|1.10" })]
+    public void AstmSession_StoresReadings(string cls, string[] records, string[] rows)
+    {
+        ProgramRun.SerialJob(cls, S1.Astm(records), rows, S1.ACK);
+    }
+
+    [Fact]
+    public void Acl_Elite_StoresElectrolytes()
+    {
+        char[] line = new string(' ', 69).ToCharArray();
+        foreach (var (at, text) in new[] { (22, "LAB18"), (44, "140.2"), (54, "4.12"), (62, "101.5") }) text.CopyTo(0, line, at, text.Length);
+        ProgramRun.SerialJob("Acl_Elite", S1.ENQ + new string(line) + "\r\n" + S1.EOT,
+            new[] { "LAB18|Acl_Elite_Na|140.2", "LAB18|Acl_Elite_K|4.12", "LAB18|Acl_Elite_Cl|101.5" }, S1.ACK);
+    }
+
+    [Fact]
+    public void Adagio_Micro_StoresSusceptibility()
+    {
+        ProgramRun.Exec("delete from mac_observation_adagio where Machine_ID='Adagio_Micro'");
+        ProgramRun.SerialJob("Adagio_Micro", S1.Astm("H|\\^&|||AdagioMicro", "P|1|LAB19|||DOE^JANE", "O|1|LAB19^1^A^Escherichia coli||",
+            "R|1|^^^AMP^NOR^RIS|S|", "R|2|^^^AMP^NOR^MIC|<=2|", "R|3|^^^AMP^NOR^DIA|Susceptible|", "L|1|N"), new string[0], S1.ACK);
+        ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_observation_adagio where Machine_ID='Adagio_Micro'").Rows.Count > 0, 10000);
+        var row = ProgramRun.Query("select LabNo, Machine_ParamID, ParamName, Reading, RIS, Interpretation from mac_observation_adagio where Machine_ID='Adagio_Micro'").Rows.Cast<System.Data.DataRow>()
+            .Select(r => string.Join("|", r.ItemArray)).ToArray();
+        Assert.Equal(new[] { "LAB19|Escherichia coli|AMP|<=2|S|Susceptible" }, row);
+    }
+}
+
 /// <summary>ACL analysers: ENQ, frames and EOT each wait for the ACK; records share frames.</summary>
 public class Serial1bTests
 {
@@ -261,6 +311,9 @@ public class Serial1bTests
 
     [Theory]
     [InlineData("ARBAXL640", new[] { "H|\\^&", "P|1", "O|1|LAB9^1||^^^MIC", "R|1|^^^CEF/30^MIC|4|", "R|2|^^^AMP^MIC|16|", "L|1|N" }, new[] { "LAB9|ARBAXL640_CEF|4", "LAB9|ARBAXL640_AMP|16" })]
+    [InlineData("Access2", new[] { "H|\\^&", "P|1", "O|1|LAB16||^^^TSH", "R|1|^^^TSH^1|2.45|uIU/mL", "R|2|^^^FT4^1|1.10|ng/dL", "L|1|N" }, new[] { "LAB16|Access2_TSH|2.45", "LAB16|Access2_FT4|1.10" })]
+    [InlineData("Access2_evmeria", new[] { "H|\\^&", "P|1", "O|1|LAB16||^^^TSH", "R|1|^^^TSH^1|2.45^N|uIU/mL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB16|Access2_evmeria_TSH|2.45" })]
+    [InlineData("Access2_heal", new[] { "H|\\^&", "P|1", "O|1|LAB16||^^^TSH", "R|1|^^^TSH^1|2.45|uIU/mL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB16|Access2_heal_TSH|2.45" })]
     public void FramedSession_StoresReadings(string cls, string[] records, string[] rows)
     {
         using (var run = new ProgramRun(cls, cls))
@@ -278,8 +331,8 @@ public class Serial1bTests
     [InlineData("ACLTOP700", "O|1|LAB8||^^^APTT@^^^PT|")]
     public void AclQuery_SendsOrder(string cls, string order)
     {
-        S1.Order(cls, "LAB8", "JOHN SMITH", "APTT", "PT");
-        using (var run = new ProgramRun(cls, cls))
+        S1.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
+        using (var run = new ProgramRun(cls, cls + "Q"))
         {
             S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rQ|1|^LAB8||||\rL|1|N\r"), S1.EOT);
             string sent = S1.TakeOrder(run);
