@@ -22,14 +22,14 @@ static class S1
     /// <summary>A whole ASTM session in one write: ENQ, the frames, EOT.</summary>
     public static string Astm(params string[] records) => ENQ + Frames(records) + EOT;
 
-    /// <summary>Sends the parts one at a time, each after the program's ACK to the one before.</summary>
+    /// <summary>Sends the parts one at a time, each after the program's answer to the one before.</summary>
     public static void Handshake(ProgramRun run, params string[] parts)
     {
         foreach (string p in parts)
         {
-            int acks = run.Replies.Count(c => c == '\u0006');
+            int n = run.Replies.Length;
             run.Send(p);
-            ProgramRun.Until(() => run.Replies.Count(c => c == '\u0006') > acks, 5000);
+            ProgramRun.Until(() => run.Replies.Length > n, 3000);
         }
     }
 
@@ -248,6 +248,17 @@ public class Serial1eTests
     [InlineData("Access2_evmeria", "O|1|LAB8||^^^APTT\\^^^PT|R||||||A||||Serum")]
     [InlineData("Access2_heal", "P|1|LAB8|||JOHN SMITH^^^^||40|M|||||")]
     [InlineData("AceElite_Bi", "O|2|LAB8||^^^PT|||||||||||^||||||||||O||||||")]
+    [InlineData("AdviaCentaurXP", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
+    [InlineData("AdviaCentaurXPT", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
+    [InlineData("AdviaCentaurXP_New", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
+    [InlineData("AdviaCentaurXP_TORBENIA", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
+    [InlineData("Advia_CenturaCP", "O|1|LAB8||^^^PT^^|||")]
+    [InlineData("Advia_CenturaCP_New", "O|1|LAB8||^^^PT^^|||")]
+    [InlineData("Advia_CenturaCP_tellevik", "O|1|LAB8||^^^PT^^|||")]
+    [InlineData("Advia_CenturaCpNew", "O|1|LAB8||^^^PT^^|||")]
+    [InlineData("ArchitectCi800", "O|1|LAB8||^^^APTT")]
+    [InlineData("Architect_i1000SR", "O|1|LAB8||^^^APTT")]
+    [InlineData("Architect_i1000Sig", "O|1|LAB8||^^^APTT")]
     public void FramedQuery_SendsOrder(string cls, string order)
     {
         S1.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
@@ -314,6 +325,17 @@ public class Serial1bTests
     [InlineData("Access2", new[] { "H|\\^&", "P|1", "O|1|LAB16||^^^TSH", "R|1|^^^TSH^1|2.45|uIU/mL", "R|2|^^^FT4^1|1.10|ng/dL", "L|1|N" }, new[] { "LAB16|Access2_TSH|2.45", "LAB16|Access2_FT4|1.10" })]
     [InlineData("Access2_evmeria", new[] { "H|\\^&", "P|1", "O|1|LAB16||^^^TSH", "R|1|^^^TSH^1|2.45^N|uIU/mL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB16|Access2_evmeria_TSH|2.45" })]
     [InlineData("Access2_heal", new[] { "H|\\^&", "P|1", "O|1|LAB16||^^^TSH", "R|1|^^^TSH^1|2.45|uIU/mL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB16|Access2_heal_TSH|2.45" })]
+    [InlineData("AdviaCentaurXP", new[] { "H|\\^&", "P|1", "O|1|LAB20^1||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|AdviaCentaurXP_TSH|2.45", "LAB20|AdviaCentaurXP_FT4|1.10" })]
+    [InlineData("AdviaCentaurXPT", new[] { "H|\\^&", "P|1", "O|1|LAB20^1||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|AdviaCentaurXPT_TSH|2.45", "LAB20|AdviaCentaurXPT_FT4|1.10" })]
+    [InlineData("AdviaCentaurXP_New", new[] { "H|\\^&", "P|1", "O|1|LAB20^1||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|AdviaCentaurXP_New_TSH|2.45", "LAB20|AdviaCentaurXP_New_FT4|1.10" })]
+    [InlineData("AdviaCentaurXP_TORBENIA", new[] { "H|\\^&", "P|1", "O|1|LAB20^1||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|AdviaCentaurXP_TORBENIA_TSH|2.45", "LAB20|AdviaCentaurXP_TORBENIA_FT4|1.10" })]
+    [InlineData("Advia_CenturaCP", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCP_TSH|2.45", "LAB20|Advia_CenturaCP_FT4|1.10" })]
+    [InlineData("Advia_CenturaCP_New", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCP_New_TSH|2.45", "LAB20|Advia_CenturaCP_New_FT4|1.10" })]
+    [InlineData("Advia_CenturaCP_tellevik", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCP_tellevik_TSH|2.45", "LAB20|Advia_CenturaCP_tellevik_FT4|1.10" })]
+    [InlineData("Advia_CenturaCpNew", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCpNew_TSH|2.45", "LAB20|Advia_CenturaCpNew_FT4|1.10" })]
+    [InlineData("ArchitectCi800", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^UNDILUTED^1^F|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^UNDILUTED^1^F|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|ArchitectCi800_TSH|2.45", "LAB20|ArchitectCi800_FT4|1.10" })]
+    [InlineData("Architect_i1000SR", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^UNDILUTED^1^F|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^UNDILUTED^1^F|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Architect_i1000SR_TSH|2.45", "LAB20|Architect_i1000SR_FT4|1.10" })]
+    [InlineData("Architect_i1000Sig", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^UNDILUTED^1^F|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^UNDILUTED^1^F|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Architect_i1000Sig_TSH|2.45", "LAB20|Architect_i1000Sig_FT4|1.10" })]
     public void FramedSession_StoresReadings(string cls, string[] records, string[] rows)
     {
         using (var run = new ProgramRun(cls, cls))
