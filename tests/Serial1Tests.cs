@@ -271,6 +271,20 @@ public class Serial1eTests
         }
     }
 
+    [Fact]
+    public void Advia_CenturaCP_tellevik_SendsBatchOnTimer()
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='CPBATCH'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CPBATCH','LAB21','TSH'),('CPBATCH','LAB21','FT4')");
+        using (var run = new ProgramRun("Advia_CenturaCP_tellevik", "CPBATCH", "SyncInterval=1000"))
+        {
+            string sent = S1.TakeOrder(run);
+            Assert.Contains("O|1|LAB21||^^^TSH^^|||", sent);
+            Assert.Contains("O|1|LAB21||^^^FT4^^|||", sent);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_batch_list where Machine_ID='CPBATCH' and IsSent=1").Rows.Count == 2, 5000));
+        }
+    }
+
     [Theory]
     [InlineData("AceElite_Bi", new[] { "H|\\^&", "P|1", "O|1|LAB17||^^^PT", "R|1|^^^PT|12.5|s||N||F", "R|2|^^^PT|1.10|INR||N||F", "L|1|N" }, new[] { "LAB17|AceElite_Bi_PT_s|12.5", "LAB17|AceElite_Bi_PT_INR|1.10" })]
     [InlineData("AclEliteAstm", new[] { "H|\\^&", "P|1", "O|1|17-42^1||^^^PT", "R|1|^^^PT|12.5|s", "R|2|^^^INR|1.10|", "L|1|N" }, new[] { "1742|AclEliteAstm_PT|12.5", "1742|AclEliteAstm_INR|1.10" })]
@@ -298,6 +312,51 @@ public class Serial1eTests
         var row = ProgramRun.Query("select LabNo, Machine_ParamID, ParamName, Reading, RIS, Interpretation from mac_observation_adagio where Machine_ID='Adagio_Micro'").Rows.Cast<System.Data.DataRow>()
             .Select(r => string.Join("|", r.ItemArray)).ToArray();
         Assert.Equal(new[] { "LAB19|Escherichia coli|AMP|<=2|S|Susceptible" }, row);
+    }
+}
+
+/// <summary>Analysers with protocols of their own: polls, sequence characters, FS-separated fields.</summary>
+public class Serial1fTests
+{
+    const char FS = '\u001c';
+
+    static string FsFrame(params string[] fields) => S1.STX + string.Join(FS.ToString(), fields) + S1.ETX;
+
+    [Fact]
+    public void Advia_XPandPlus_StoresResultMessage()
+    {
+        ProgramRun.SerialJob("Advia_XPandPlus", FsFrame("R", "1", "2", "LAB24", "4", "5", "6", "7", "8", "9", "10", "GLU", "95", "mg/dl", "", "CHOL", "180", "mg/dl", "", "CS"),
+            new[] { "LAB24|Advia_XPandPlus_GLU|95", "LAB24|Advia_XPandPlus_CHOL|180" }, S1.ACK + S1.STX + "M" + FS + "A" + FS + FS);
+    }
+
+    [Fact]
+    public void Advia_XPandPlus_AnswersPollWithBatchAndMarksItSent()
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID='XPB'");
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values('XPB','XPB')");
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='XPB'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo) values('XPB','LAB25','M77','GLU'),('XPB','LAB25','M77','CHOL')");
+        using (var run = new ProgramRun("Advia_XPandPlus", "XPB"))
+        {
+            run.Send(FsFrame("P", "1"));
+            string order = "D" + FS + "0" + FS + "0" + FS + "A" + FS + FS + "M77" + FS + "2" + FS + FS + "0" + FS + "1" + FS + "**" + FS + "1" + FS + "2" + FS + "GLU" + FS + "CHOL" + FS;
+            Assert.Contains(S1.STX + order, run.WaitReply("CHOL" + FS));
+            run.Send(FsFrame("M", "A", ""));
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_batch_list where MacNo='M77' and IsSent=1").Rows.Count == 2, 5000));
+        }
+    }
+
+    [Fact]
+    public void Alliphax_StoresReading()
+    {
+        ProgramRun.SerialJob("Alliphax", S1.STX + "R01LAB22 A1C 01 02 03 04 05 RESULT=6.54% END" + S1.ETX, new[] { "LAB22|Alliphax_1|6.5" }, S1.ACK);
+    }
+
+    [Fact]
+    public void Advia2120_StoresResultFrameAndAnswersZ()
+    {
+        ProgramRun.SerialJob("Advia2120", S1.STX + "1R 000000000LAB23\r\n002 7.50 003 4.50 |F|\r\n" + "\u007f" + S1.ETX,
+            new[] { "LAB23|Advia2120_002|7.50", "LAB23|Advia2120_003|4.50" }, "1" + S1.STX + "1Z                 0\r\n");
     }
 }
 
