@@ -237,7 +237,7 @@ using System.Text.RegularExpressions;
                 string Sex = "";
                 // Order record: fixed header with a 3-digit test count, e.g. 5 tests gives "005",
                 // then the sample number padded to 13 columns.
-                str.Append("1O 0101" + dr.Rows.Count.ToString().PadLeft(3, '0') + "N0");
+                str.Append("O 0101" + dr.Rows.Count.ToString().PadLeft(3, '0') + "N0");
                 str.Append(RequestCode.PadRight(13, ' '));
                 str.Append("                                       ");
                 str.Append("M           ");

@@ -271,9 +271,8 @@ public class AdviaImmulite
         }
 
         // This order text is stored as-is and framed later with a frame number, STX/ETX and a
-        // checksum. The embedded "02", "[]", "03", "0D0A" and checksum are literal characters
-        // inside that text.
-        sbQueryParam.Append("02" + "[]" + "O|1|" + RequestCode + "||" + sbTestNo.ToString() + "|R|19931011091233|1993101109123303" + Util.computeCheckSum(Convert.ToChar(0x02).ToString()) + "0D0A");
+        // checksum.
+        sbQueryParam.Append("O|1|" + RequestCode + "||" + sbTestNo.ToString() + "|R|19931011091233|19931011091233\r");
         sendData = sbQueryParam.ToString();
         DataLog dl = new DataLog();
         dl.strPrefix = "Order";

@@ -259,6 +259,7 @@ public class Serial1eTests
     [InlineData("ArchitectCi800", "O|1|LAB8||^^^APTT")]
     [InlineData("Architect_i1000SR", "O|1|LAB8||^^^APTT")]
     [InlineData("Architect_i1000Sig", "O|1|LAB8||^^^APTT")]
+    [InlineData("AdviaImmulite", "1O|1|LAB8||^^^APTT^\\^^^PT^|R|19931011091233|19931011091233\r\u0003")]
     public void FramedQuery_SendsOrder(string cls, string order)
     {
         S1.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
@@ -346,6 +347,41 @@ public class Serial1fTests
         }
     }
 
+    /// <summary>An Advia 1800 record: the text after STX and frame digit, fields at their columns.</summary>
+    static string Columns(int length, params object[] at)
+    {
+        char[] line = new string(' ', length).ToCharArray();
+        for (int i = 0; i < at.Length; i += 2) ((string)at[i + 1]).CopyTo(0, line, (int)at[i], ((string)at[i + 1]).Length);
+        return new string(line);
+    }
+
+    [Theory]
+    [InlineData("Advia1800")]
+    [InlineData("Advia1800_bi")]
+    public void Advia1800_StoresResultRecord(string cls)
+    {
+        string record = Columns(83, 0, "R", 4, "02", 17, "1", 25, "LAB26", 45, "001     95.00      ", 64, "002    180.00H     ");
+        using (var run = new ProgramRun(cls, cls))
+        {
+            S1.Handshake(run, S1.ENQ, S1.Frame(1, record + S1.CR), S1.EOT);
+            Assert.Equal(new[] { "LAB26|" + cls + "_001|95.00", "LAB26|" + cls + "_002|180.00" }, run.Observations(2));
+        }
+    }
+
+    [Theory]
+    [InlineData("Advia1800", "1O 0101002N0LAB1800Q     ", "001M002M \u0003")]
+    [InlineData("Advia1800_bi", "1O 0101002N0LAB1800Q     ", "  1M  2M \u0003")]
+    public void Advia1800_AnswersQuery(string cls, string head, string tail)
+    {
+        S1.Order(cls + "Q", "LAB1800Q", "JOHN SMITH", "1", "2");
+        using (var run = new ProgramRun(cls, cls + "Q"))
+        {
+            S1.Handshake(run, S1.ENQ, S1.Frame(1, "Q        LAB1800Q  " + S1.CR), S1.EOT);
+            string sent = S1.TakeOrder(run);
+            Assert.True(sent.Contains(S1.STX + head) && sent.Contains(tail), sent);
+        }
+    }
+
     [Fact]
     public void Alliphax_StoresReading()
     {
@@ -395,6 +431,7 @@ public class Serial1bTests
     [InlineData("ArchitectCi800", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^UNDILUTED^1^F|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^UNDILUTED^1^F|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|ArchitectCi800_TSH|2.45", "LAB20|ArchitectCi800_FT4|1.10" })]
     [InlineData("Architect_i1000SR", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^UNDILUTED^1^F|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^UNDILUTED^1^F|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Architect_i1000SR_TSH|2.45", "LAB20|Architect_i1000SR_FT4|1.10" })]
     [InlineData("Architect_i1000Sig", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^UNDILUTED^1^F|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^UNDILUTED^1^F|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Architect_i1000Sig_TSH|2.45", "LAB20|Architect_i1000Sig_FT4|1.10" })]
+    [InlineData("AdviaImmulite", new[] { "H|\\^&", "P|1", "O|1|LAB20^1||^^^TSH", "R|1|^^^TSH|2.45|uIU/mL", "R|2|^^^FT4|1.10/2|ng/dL", "L|1|N" }, new[] { "LAB20|AdviaImmulite_TSH|2.45", "LAB20|AdviaImmulite_FT4|1.10" })]
     public void FramedSession_StoresReadings(string cls, string[] records, string[] rows)
     {
         using (var run = new ProgramRun(cls, cls))
