@@ -139,6 +139,7 @@ public class ACL500 {
             if (MsgData.StartsWith("05") && MsgData.EndsWith("04")) {
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
                 Insert(MsgData);
+                MsgData = "";
             }
         }
     }

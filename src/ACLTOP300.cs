@@ -155,6 +155,7 @@ public class ACLTOP300
             {
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
                 Insert(MsgData);
+                MsgData = "";
             }
         }
     }

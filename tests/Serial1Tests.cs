@@ -172,6 +172,22 @@ public class Serial1cTests
             Assert.Contains(tail + S1.ETX, reply);
         }
     }
+
+    [Fact]
+    public void AuQuery_ResendsOrderOnNakAndEndsOnAck()
+    {
+        S1.Order("AU480_DNAN", "1001", "JOHN SMITH", "01");
+        using (var run = new ProgramRun("AU480_DNA", "AU480_DNAN"))
+        {
+            run.Send(S1.STX + RQ + S1.ETX);
+            string order = S1.STX + SQ + "    EM00000JOHN SMITH          01" + S1.ETX;
+            run.WaitReply(order);
+            run.Send("\u0015");
+            Assert.True(ProgramRun.Until(() => run.Replies.Split(new[] { order }, System.StringSplitOptions.None).Length == 3, 5000), run.Replies);
+            run.Send(S1.ACK);
+            Assert.EndsWith(order + S1.STX + "SE" + S1.ETX, run.WaitReply("SE" + S1.ETX));
+        }
+    }
 }
 
 /// <summary>Printed reports and other plain-text messages.</summary>
@@ -410,8 +426,12 @@ public class Serial1bTests
     {
         using (var run = new ProgramRun(cls, cls))
         {
+            // Two sessions: the second stores its own rows only.
             S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rP|1\rO|1|LAB7||^^^PT\rR|1|^^^PT|12.5|s\rR|2|^^^FIB|310|mg/dL\rL|1|N\r"), S1.EOT);
-            Assert.Equal(new[] { "LAB7|" + cls + "_PT_s|12.5", "LAB7|" + cls + "_FIB_mg/dL|310" }, run.Observations(2));
+            run.Observations(2);
+            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rP|1\rO|1|LAB7B||^^^PT\rR|1|^^^PT|13.0|s\rL|1|N\r"), S1.EOT);
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { "LAB7|" + cls + "_PT_s|12.5", "LAB7|" + cls + "_FIB_mg/dL|310", "LAB7B|" + cls + "_PT_s|13.0" }, run.Observations(3));
         }
     }
 
