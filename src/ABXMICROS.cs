@@ -132,7 +132,6 @@ public class ABXMICROS
         sb.Append("49 43 52 4F 53 36 30 0D ");
         sb.Append("FE 20 56 32 2E 38 20 0D FD 20 41 38 42 38 0D 03 ");
 
-        Data = sb.ToString();
 
         try
         {

@@ -79,8 +79,8 @@ public class Advia_CenturaCP_New
                 {
                     msg = "";
                     // Frame layout is STX, frame number, record, ETX, checksum, CR LF; the
-                    // checksum covers only the frame number and the record text.
-                    ss1 = Convert.ToChar(2).ToString() + "" + preFix.ToString() + "" + sendMsg[startIndex] + "" + Convert.ToChar(3).ToString() + "" + Util.computeCheckSum(preFix.ToString() + sendMsg[startIndex]) + "\r\n";
+                    // checksum covers the frame number, the record text and ETX.
+                    ss1 = Convert.ToChar(2).ToString() + "" + preFix.ToString() + "" + sendMsg[startIndex] + "" + Convert.ToChar(3).ToString() + "" + Util.computeCheckSum(preFix.ToString() + sendMsg[startIndex] + Convert.ToChar(3)) + "\r\n";
                     startIndex++;
                     preFix++;
                     // Frame numbers run 1 to 7 and then wrap to 0, so the eighth frame carries 0.

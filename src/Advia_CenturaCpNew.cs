@@ -79,9 +79,9 @@ public class Advia_CenturaCpNew
                     msg = "";
 
                     str = preFix + order[startIndex];
-                    // The checksum covers the frame number and text only, without STX or ETX.
+                    // The checksum covers the frame number, text and ETX, without STX.
                     str = Convert.ToChar(0x02).ToString() + preFix + order[startIndex] +
-                          Convert.ToChar(0x03) + Util.computeCheckSum(preFix + order[startIndex]) + "\r\n";
+                          Convert.ToChar(0x03) + Util.computeCheckSum(preFix + order[startIndex] + Convert.ToChar(0x03)) + "\r\n";
                     startIndex++;
                     preFix++;
                     if (preFix > 7)

@@ -61,6 +61,13 @@ static class S1
         }
     }
 
+    /// <summary>The frames in what was sent whose checksum (the sum after STX up to ETX or ETB) is wrong.</summary>
+    public static string[] BadChecksums(string sent) =>
+        System.Text.RegularExpressions.Regex.Matches(sent, "\u0002([^\u0002\u0003\u0017]*[\u0003\u0017])(..)")
+            .Cast<System.Text.RegularExpressions.Match>()
+            .Where(m => (m.Groups[1].Value.Sum(c => (int)c) % 256).ToString("X2") != m.Groups[2].Value)
+            .Select(m => m.Value).ToArray();
+
     /// <summary>An order for the lab number on the analyser named machine, as select_MachineOrder reads it.</summary>
     public static void Order(string machine, string labNo, string pname, params string[] assays)
     {
@@ -112,6 +119,7 @@ public class Serial1aTests
             run.Send(S1.Astm("H|\\^&", query, "L|1|N"));
             string sent = S1.TakeOrder(run);
             Assert.True(sent.Contains(order), sent);
+            Assert.Empty(S1.BadChecksums(sent));
         }
     }
 }
@@ -285,6 +293,7 @@ public class Serial1eTests
             else S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|\\^&\r"), S1.Frame(2, "Q|1|^LAB8||||\r"), S1.Frame(3, "L|1|N\r"), S1.EOT);
             string sent = S1.TakeOrder(run);
             Assert.True(sent.Contains(order), sent);
+            Assert.Empty(S1.BadChecksums(sent));
         }
     }
 
@@ -298,6 +307,7 @@ public class Serial1eTests
             string sent = S1.TakeOrder(run);
             Assert.Contains("O|1|LAB21||^^^TSH^^|||", sent);
             Assert.Contains("O|1|LAB21||^^^FT4^^|||", sent);
+            Assert.Empty(S1.BadChecksums(sent));
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_batch_list where Machine_ID='CPBATCH' and IsSent=1").Rows.Count == 2, 5000));
         }
     }
@@ -475,6 +485,7 @@ public class Serial1bTests
             S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rQ|1|^LAB8||||\rL|1|N\r"), S1.EOT);
             string sent = S1.TakeOrder(run);
             Assert.True(sent.Contains(order), sent);
+            Assert.Empty(S1.BadChecksums(sent));
         }
     }
 }
