@@ -414,6 +414,19 @@ public class Serial1fTests
         ProgramRun.SerialJob("Alliphax", S1.STX + "R01LAB22 A1C 01 02 03 04 05 RESULT=6.54% END" + S1.ETX, new[] { "LAB22|Alliphax_1|6.5" }, S1.ACK);
     }
 
+    static string Lrc(string text) => S1.STX + text + (char)text.Aggregate(0, (x, c) => x ^ c) + S1.ETX;
+
+    [Fact]
+    public void Advia2120_PollsAtStartAndAfterEachEcho()
+    {
+        using (var run = new ProgramRun("Advia2120", "Advia2120P"))
+        {
+            Assert.Contains(Lrc("0I \r\n"), run.WaitReply(Lrc("0I \r\n")));
+            run.Send("0");
+            Assert.EndsWith(Lrc("0I \r\n") + Lrc("1S \r\n"), run.WaitReply(Lrc("1S \r\n")));
+        }
+    }
+
     [Fact]
     public void Advia2120_StoresResultFrameAndAnswersZ()
     {
