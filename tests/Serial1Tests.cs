@@ -239,6 +239,17 @@ public class Serial1dTests
     }
 
     [Fact]
+    public void AVLNEW_vallavex_UnidentifiedSampleGoesThroughMapBarcode()
+    {
+        using (var run = new ProgramRun("AVLNEW_vallavex", "AVLNEW_vallavexU"))
+        {
+            run.Send(S1.Astm("H|\\^&", "P|1", "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"));
+            run.SaveMapBarcode("LAB13U");
+            Assert.Equal(new[] { "LAB13U|AVLNEW_vallavexU_Na|140", "LAB13U|AVLNEW_vallavexU_K|4.1" }, run.Observations(2));
+        }
+    }
+
+    [Fact]
     public void Abacus_StoresReport()
     {
         string[] tests = { "WBC", "RBC", "HGB", "HCT", "MCV", "MCH", "MCHC", "PLT" };
