@@ -36,7 +36,8 @@ static class S1
     /// <summary>After the program's ENQ, ACKs each frame it sends until its EOT; returns what it sent.</summary>
     public static string TakeOrder(ProgramRun run)
     {
-        ProgramRun.Until(() => run.Replies.Contains(ENQ), 15000);
+        if (!ProgramRun.Until(() => run.Replies.Contains(ENQ), 30000))
+            throw new System.Exception("no ENQ; traffic: " + run.Traffic + " window: " + run.Window);
         for (int i = 0; i < 12 && !run.Replies.Substring(run.Replies.IndexOf(ENQ)).Contains(EOT); i++)
         {
             int n = run.Replies.Length;
@@ -244,6 +245,7 @@ public class Serial1dTests
         using (var run = new ProgramRun("AVLNEW_vallavex", "AVLNEW_vallavexU"))
         {
             run.Send(S1.Astm("H|\\^&", "P|1", "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"));
+            Thread.Sleep(1500);
             run.SaveMapBarcode("LAB13U");
             Assert.Equal(new[] { "LAB13U|AVLNEW_vallavexU_Na|140", "LAB13U|AVLNEW_vallavexU_K|4.1" }, run.Observations(2));
         }
