@@ -145,7 +145,6 @@ public class Imola
 
 
         StringBuilder SB = new StringBuilder();
-        Data = SB.ToString();
         string labNo = "";
         string[] Frames = Data.Split('\n');
         string param = "";
@@ -202,7 +201,7 @@ public class Imola
                             double sVal = Math.Round(Util.GetFloat(value), 2);
                             obs.Reading = string.Format("{0:0.0###}", sVal);
                             obs.Suffix = fd;
-
+                            obs.AddRecord();
                             obs.Insert();
                         }
                         else

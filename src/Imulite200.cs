@@ -225,7 +225,7 @@ public class Imulite200
 
             }
 
-        MyStringBuilder.Append("02[]O|1|" + RequestCode + "||" + PARAM.ToString() + "|R|19931011091233|1993101109123303" + Util.computeCheckSum(Convert.ToChar(0x02).ToString())+"0D0A");
+        MyStringBuilder.Append("O|1|" + RequestCode + "||" + PARAM.ToString() + "|R|19931011091233|19931011091233\r");
         sendData = MyStringBuilder.ToString();
         DataLog dlData = new DataLog();
         dlData.strPrefix = "Order";

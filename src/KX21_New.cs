@@ -320,9 +320,6 @@ public class KX21_New
         sb.Append("35 35 36 35 32 42 47 0D 4C 7C 31 7C 4E 0D");
         sb.Append("03 30 41 0D 0A 04");
 
-
-        // From this point Data holds the text built just above.
-        Data = sb.ToString();
         try
         {
             Data = Util.HexString2Ascii(Data);

@@ -77,7 +77,7 @@ public class Koden5Part
     /// <param name="Data">Required data to export in database.</param>
     public void Insert(string Data)
     {
-        // Builds a fixed frame of hex pairs. The parsing below works on this built frame, not on
+        // A fixed frame of hex pairs, kept as a sample of the layout; the parsing below works on
         // the value passed in as Data.
         StringBuilder str = new StringBuilder();
         str.Append("02 4D 45 4B 2D 36 34 30 ");
@@ -215,7 +215,6 @@ public class Koden5Part
         str.Append("20 20 20 20 20 20 20 20 ");
         str.Append("20 20 20 20 20 20 0D 03 ");
 
-        Data = str.ToString();
         msg = "";
 
         {

@@ -161,6 +161,7 @@ public class LH500
                             objObs.Machine = Machine;
                             objObs.Reading = reading;
                             objObs.Suffix = suffix;
+                            objObs.AddRecord();
                             objObs.Insert();
 
                         }
