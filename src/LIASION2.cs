@@ -76,10 +76,10 @@ public class LIASION2
             {
                 if (msgInHex == "06")
                 {
-                    // Splitting on '\n' leaves an empty last element after the final CR LF, so the
-                    // count includes it.
+                    // Splitting on '\n' leaves an empty last element after the final CR LF, so EOT
+                    // goes once every line before it has gone.
                     string[] dataArr = sendData.Split('\n');
-                    if (dataArr.Length == strIndex)
+                    if (dataArr.Length - 1 == strIndex)
                     {
                         /* Go to next stage of communication */
                         /* Step 1   Send EOT             */

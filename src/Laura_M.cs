@@ -94,9 +94,6 @@ using System.Text.RegularExpressions;
             sb.Append("20 20 0D 0A 20 53 47 09 ");
             sb.Append("31 2E 30 32 35 20 20 20 ");
             sb.Append("20 20 20 0D 0A 0D 0A ");
-            // The Data argument is replaced by the fixed hex text built above, so whatever the
-            // caller passes never reaches the parser.
-            Data = sb.ToString();
             msg = "";
             try
             {

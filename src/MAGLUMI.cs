@@ -155,6 +155,7 @@ public class MAGLUMI
                             objMac.Machine = Machine;
                             objMac.Reading = Util.GetString(Math.Round(Util.GetFloat(Reading),2));
                             objMac.Suffix = strTemp;
+                            objMac.AddRecord();
                             objMac.Insert();
                         }
                         else

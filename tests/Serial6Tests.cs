@@ -55,10 +55,26 @@ public static class S6
         run.Send(EOT);
     }
 
-    /// <summary>A booked test: the machine (by name), its assay code, and the lab number's order in mac_data.</summary>
-    public static void Book(string machine, string labNo, params string[] assays)
+    /// <summary>Plays the analyser while the host sends an order: waits for its ENQ, ACKs it and each
+    /// frame, and returns what the host sent from its ENQ on, up to EOT.</summary>
+    public static string TakeOrder(ProgramRun run, int ms = 20000)
     {
-        string id = "M-" + machine;
+        int start = -1;
+        ProgramRun.Until(() => (start = run.Replies.IndexOf(ENQ)) >= 0, ms);
+        for (int i = 0; i < 20 && start >= 0 && !run.Replies.Substring(start).Contains(EOT); i++)
+        {
+            int before = run.Replies.Length;
+            run.Send(ACK);
+            ProgramRun.Until(() => run.Replies.Length > before && (run.Replies.EndsWith(LF) || run.Replies.EndsWith(EOT)), 5000);
+        }
+        return start < 0 ? "" : run.Replies.Substring(start);
+    }
+
+    /// <summary>A booked test: the machine (by name; its MACHINEID is id), its assay codes, and the
+    /// lab number's order in mac_data.</summary>
+    public static void Book(string machine, string labNo, string[] assays, string id = null)
+    {
+        id = id ?? "M-" + machine;
         ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", id);
         ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p1)", id, machine);
         foreach (string a in assays)
@@ -110,7 +126,7 @@ public class Serial6aTests
     [Fact]
     public void Imulite200_AnswersOrderQuery()
     {
-        S6.Book("Imulite200", "ORD1", "TSH");
+        S6.Book("Imulite200", "ORD1", new[] { "TSH" });
         using (var run = new ProgramRun("Imulite200", "Imulite200"))
         {
             S6.Handshake(run, "H|\\^&|||IMMULITE", "Q|1|^ORD1||ALL", "L|1|N");
@@ -158,6 +174,103 @@ public class Serial6bTests
             run.Send(S6.STX + "LAB0010075**" + S6.ETX);
             run.SaveMapBarcode("LAB1");
             Assert.Equal(new[] { "LAB1|KX21_prime_WBC|7.5" }, run.Observations(1).ToArray());
+        }
+    }
+}
+
+/// <summary>Hosts that answer order queries or send batches, and their results.</summary>
+public class Serial6cTests
+{
+    [Theory]
+    [InlineData("LIASION2")]
+    [InlineData("LIASION_bi")]
+    [InlineData("LIASION_batch")]
+    public void Liaison_StoresResults(string machineClass) =>
+        S6.AstmJob(machineClass, new[] { "LAB1|" + machineClass + "_TSH|2.5" }, "H|\\^&|||LIAISON", "P|1||", "O|1|LAB1||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||||20260105101010", "L|1|N");
+
+    [Theory]
+    [InlineData("LIASION2", "P|1|ORD2|||||||||||", "O|1|ORD2||^^^TSH||{0}|||||||||||||||||||Q")]
+    [InlineData("LIASION_bi", "P|1||||DUMMY||35|F", "O|1|ORD2||^^^TSH|||||||||||||||||||||")]
+    public void Liaison_AnswersOrderQuery(string machineClass, string patient, string order)
+    {
+        S6.Book(machineClass, "ORD2", new[] { "TSH" }, machineClass);
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            S6.Handshake(run, "H|\\^&|||LIAISON", "Q|1|ORD2||^^^ALL", "L|1|N");
+            string sent = S6.TakeOrder(run);
+            Assert.Contains(S6.Frame(2, patient) + S6.Frame(3, string.Format(order, DateTime.Now.ToString("yyyyMMdd"))) + S6.Frame(4, "L|1|N") + S6.EOT, sent);
+        }
+    }
+
+    [Fact]
+    public void LIASION_batch_SendsPendingBatch()
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='LIASION_batch'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,Machine_Param,IsSent) values('LIASION_batch','LAB7','B7','TSH',0)");
+        using (var run = new ProgramRun("LIASION_batch", "LIASION_batch", "SyncInterval=1000"))
+        {
+            string sent = S6.TakeOrder(run);
+            Assert.Contains(S6.Frame(2, "P|1|||||||||||||||||||||||||") + S6.Frame(3, "O|1|B7||^^^TSH|N|" + DateTime.Now.ToString("yyyyMMdd") + "|||||||||S||||||||||O|") + S6.Frame(4, "L|1|N") + S6.EOT, sent);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='B7'").Rows[0][0].ToString() == "1", 5000));
+        }
+    }
+
+    [Fact]
+    public void MAGLUMI_StoresResults() => ProgramRun.SerialJob("MAGLUMI",
+        S6.One("H|\\^&||PSWD|Maglumi 1000", "P|1", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.456|uIU/mL", "L|1|N"), new[] { "LAB1|TSH|2.46" }, S6.ACK);
+}
+
+/// <summary>Printed reports and short strings.</summary>
+public class Serial6dTests
+{
+    const string Urine = "{0}8/04/2017\r\n14:10:24\r\nLAB1\r\nLAB1R\r\n BLD\tneg.\r\n BIL\tneg.\r\n URO\tnorm.\r\n KET\tneg.\r\n GLU\tpos.\r\n PRO\t30\r\n PH \t6\r\n NIT\tneg.\r\n LEU\tneg.\r\n SG \t1.025\r\n\r\n";
+
+    [Theory]
+    [InlineData("Laura_M", "1", "Negative", "Normal", "Positive")]
+    [InlineData("LauraUrine", "2", "Negative", "Normal", "Positive")]
+    [InlineData("LauraM_Cylevan", "2", "neg.", "norm.", "pos.")]
+    public void Laura_StoresStrip(string machineClass, string first, string neg, string norm, string pos)
+    {
+        string[] rows = { "BLD|" + neg, "BIL|" + neg, "URO|" + norm, "KET|" + neg, "GLU|" + pos, "PRO|30", "PH|6", "NIT|" + neg, "LEU|" + neg, "SG|1.025" };
+        ProgramRun.SerialJob(machineClass, string.Format(Urine, first), rows.Select(r => (machineClass == "LauraUrine" ? "LAB1R" : "LAB1") + "|" + machineClass + "_" + r).ToArray(), S6.ACK);
+    }
+
+    [Theory]
+    [InlineData("MINIVIDAS")]
+    [InlineData("MINIVIDAS_Evmeria")]
+    [InlineData("MINIVIDAS_VALLAVEX")]
+    public void Vidas_StoresResult(string machineClass) => ProgramRun.SerialJob(machineClass,
+        S6.ENQ + S6.STX + "mtmpr|pi1|ciLAB1|rtTSH|rnTSH|qn2.5 uUI/ml|\u001e" + S6.ETX + S6.EOT, new[] { "LAB1|" + machineClass + "_TSH|2.5" }, S6.ACK);
+
+    [Fact]
+    public void MISPA_StoresResult() => ProgramRun.SerialJob("MISPA", "Test : CRP\nSample   Result\nLAB1     12.5 mg/L\n", new[] { "LAB1|MISPA_CRP|12.5" }, S6.ACK);
+
+    [Fact]
+    public void MINCAP_old_StoresHbA1c() => ProgramRun.SerialJob("MINCAP_old",
+        S6.STX + "R0001LAB1      ".PadRight(365, ' ') + "0005.6" + S6.ETX + S6.EOT, new[] { "LAB1|MINCAP_old_HBA1C|5.6" }, S6.ACK);
+
+    [Fact]
+    public void LabuReader_StoresStrip()
+    {
+        using (var run = new ProgramRun("LabuReader", "LabuReader"))
+        {
+            run.Send("\rUrilyzer\rNo.0001\rPat.ID:LAB1\r GLU neg\r PRO  1+  30 mg/dl\r\r*" + new string('-', 22) + "*\r\r\r\r");
+            Assert.Equal(new[] { "LAB1|LabuReader_GLU|Negative", "LAB1|LabuReader_PRO|30 / 1+" }, run.Observations(2).Take(2).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("LabLife", "1234")]
+    [InlineData("LabLifepopup", "1234")]
+    public void LabLife_StoresPositions(string machineClass, string typed)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass, "MachineParam=param.txt"))
+        {
+            System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
+                "Machine_Param:labno,strIndex:1,strLength:6,strMul:1,strDecimal:1\nMachine_Param:WBC,strIndex:7,strLength:4,strMul:1,strDecimal:10\n");
+            run.Send(S6.STX + "0012340075" + "\u001a");
+            if (machineClass == "LabLifepopup") run.SaveMapBarcode(typed);
+            Assert.Equal(new[] { "1234|" + machineClass + "_WBC|7.5" }, run.Observations(1).ToArray());
         }
     }
 }
