@@ -65,7 +65,8 @@ public static class S6
         {
             int before = run.Replies.Length;
             run.Send(ACK);
-            ProgramRun.Until(() => run.Replies.Length > before && (run.Replies.EndsWith(LF) || run.Replies.EndsWith(EOT)), 5000);
+            ProgramRun.Until(() => run.Replies.Length > before, 5000);
+            System.Threading.Thread.Sleep(300);
         }
         return start < 0 ? "" : run.Replies.Substring(start);
     }
@@ -101,6 +102,59 @@ public static class S6
 /// <summary>ASTM analysers answered frame by frame.</summary>
 public class Serial6aTests
 {
+    [Theory]
+    [InlineData("YumizenH550", "LAB1|YumizenH550_WBC|7.5")]
+    [InlineData("Machine.Randox_Modern", "LAB1|Machine_Randox_Modern_GLU|5.5")]
+    public void AstmHandshake_Stored(string machineClass, string row) => S6.AstmJob(machineClass, new[] { row },
+        "H|\\^&|||Analyser", "P|1|LAB1||", "O|1|LAB1||^^^WBC", machineClass == "YumizenH550" ? "R|1|^^^WBC|7.5|10*3/uL||N||F||||20260105101010" : "R|1|GLU|5.5|mmol/l", "L|1|N");
+
+    [Fact]
+    public void Randox_Modern_AnswersOrderQuery()
+    {
+        S6.Book("Machine_Randox_Modern", "ORD3", new[] { "GLU" });
+        using (var run = new ProgramRun("Machine.Randox_Modern", "Machine_Randox_Modern"))
+        {
+            S6.Handshake(run, "H|\\^&|||Analyser", "Q|1|ORD3||ALL", "L|1|N");
+            string sent = S6.TakeOrder(run);
+            Assert.Contains(S6.STX + "2P|1|ORD3|||^^|||||||||\r" + S6.ETX, sent);
+            Assert.Contains(S6.STX + "3O|1|ORD3||GLU\r" + S6.ETX, sent);
+            Assert.Contains(S6.STX + "4C|1|I|JOHN DOE|G\r" + S6.ETX, sent);
+            Assert.EndsWith(S6.EOT, sent);
+        }
+    }
+
+    [Fact]
+    public void Maglumi_BI_StoresResultAndAnswersQuery()
+    {
+        S6.Book("Maglumi_BI", "ORD4", new[] { "TSH" });
+        using (var run = new ProgramRun("Maglumi_BI", "Maglumi_BI"))
+        {
+            foreach (string p in new[] { S6.ENQ, S6.STX, "H|\\^&||PSWD|Maglumi 1000\rP|1\rO|1|LAB1||^^^TSH\rR|1|^^^TSH|2.5|uIU/mL\rL|1|N\r", S6.ETX, S6.EOT })
+            {
+                run.Send(p);
+                System.Threading.Thread.Sleep(300);
+            }
+            Assert.Equal(new[] { "LAB1|Maglumi_BI_TSH|2.5" }, run.Observations(1).ToArray());
+            Assert.Equal(4, run.Replies.Count(c => c == '\u0006'));
+            foreach (string p in new[] { S6.ENQ, S6.STX, "H|\\^&||PSWD|Maglumi 1000\rQ|1|^ORD4||ALL\rL|1|N\r", S6.ETX, S6.EOT })
+            {
+                run.Send(p);
+                System.Threading.Thread.Sleep(300);
+            }
+            string sent = S6.TakeOrder(run);
+            Assert.Contains(S6.ENQ + S6.STX + "H|", sent);
+            Assert.Contains("P|1\r\nO|1|ORD4||^^^TSH|R\r\nL|1|N\r\n" + S6.ETX + S6.EOT, sent);
+        }
+    }
+
+    [Fact]
+    public void Xt1800iSerialReceiver_StoresResults()
+    {
+        var records = new[] { "H|\\^&|||XT-1800i", "P|1", "C|1", "O|1||^^LAB1^B|^^^^WBC|||||||N", "R|1|^^^^WBC^1|7.80|10*3/uL||N" }
+            .Concat(Enumerable.Range(2, 29).Select(i => "R|" + i + "|^^^^T" + i + "^1|----|")).Concat(new[] { "L|1|N" }).ToArray();
+        ProgramRun.SerialJob("Xt1800iSerialReceiver", S6.Astm(records), new[] { "LAB1|Xt1800iSerialReceiver_WBC|7.80" }, S6.ACK);
+    }
+
     [Theory]
     [InlineData("Koni", "LAB1|Koni_TSH|2.5")]
     [InlineData("KX21_New", "10037697|KX21_New_WBC|3.344")]
@@ -163,6 +217,36 @@ public class Serial6bTests
     [InlineData("LH750_TELTAVAN", "DIFF", "LAB16|LH750_TELTAVAN_WBC|7.5")]
     public void Coulter_StoresReport(string machineClass, string kind, string row) =>
         ProgramRun.SerialJob(machineClass, S6.Coulter(kind, "WBC 7.5"), new[] { row }, S6.ACK);
+
+    [Fact]
+    public void Galranix_StoresAreasAndTimes() => ProgramRun.SerialJob("Machine.Galranix",
+        S6.Astm("H|\\^&|||D10^01^3.00", "P|1", "O||410108|410108-01|^^^4", "R|1|^^^A1c^AREA|13.0|||||||||20160229152412", "R|2|^^^A1c^TIME|0.88|||||||||20160229152412", "L|1|N"),
+        new[] { "410108|Machine_Galranix_A1c_Area|13.0", "410108|Machine_Galranix_A1c_Time|0.88" }, S6.ACK);
+
+    [Fact]
+    public void XS800i_serial_StoresPositions()
+    {
+        using (var run = new ProgramRun("XS800i_serial", "XS800i_serial", "MachineParam=param.txt"))
+        {
+            System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
+                "Machine_Param:labno,strIndex:0,strLength:6,strDecimal:1\nMachine_Param:WBC,strIndex:6,strLength:4,strDecimal:10\n");
+            run.Send(S6.STX + "LAB0010075 0000" + S6.ETX);
+            Assert.Equal(new[] { "LAB001|XS800i_serial_WBC|7.5" }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Fact]
+    public void MaydonicBM800_StoresReport()
+    {
+        var lines = Enumerable.Range(0, 120).Select(i => "<p><n>X" + i + "</n><v>0.0</v></p>").ToArray();
+        lines[0] = ""; lines[1] = "<smpinfo>"; lines[2] = "<p><n>ID</n><v>LAB1</v></p>"; lines[82] = "<smpresults>";
+        for (int i = 83; i < 104; i++) lines[i] = "<p><n>P" + i + "</n><v>" + i + ".5</v></p>";
+        using (var run = new ProgramRun("MaydonicBM800", "MaydonicBM800"))
+        {
+            run.Send(string.Join("\r\n", lines));
+            Assert.Equal(Enumerable.Range(83, 21).Select(i => "LAB1|MaydonicBM800_P" + i + "|" + i + ".5").ToArray(), run.Observations(21).ToArray());
+        }
+    }
 
     [Fact]
     public void KX21_prime_MapsThroughWindow()

@@ -168,7 +168,6 @@ namespace Machine
             sb.Append("44 0D 0A 02 33 4C 7C 31");
             sb.Append("7C 4E 0D 03 30 36 0D 0A");
             sb.Append("04");
-            Data = sb.ToString();
 
             try
             {
@@ -196,7 +195,7 @@ namespace Machine
                             objMac.Reading = strResult;
                             objMac.AddRecord();
                         }
-                        if (dataPkt[i].Contains("Time"))
+                        if (dataPkt[i].Contains("TIME"))
                         {
                             paramName = (dataPkt[i].Split('|')[2].Split('^')[3]).Trim() + "_Time";
                             strResult = dataPkt[i].Split('|')[3].Trim();
