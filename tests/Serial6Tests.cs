@@ -358,3 +358,46 @@ public class Serial6dTests
         }
     }
 }
+
+/// <summary>Immunoassay and protein hosts: results, and the orders they send back for a query.</summary>
+public class Serial6eTests
+{
+    [Theory]
+    [InlineData("NEPH630", "O|1|LAB1||^^^^IGG", "R|1|^^^^IGG|12.5|g/L||N||F||||20260105101010", "LAB1|NEPH630_IGG|12.5")]
+    [InlineData("PHDIA", "O|1|SPL|LAB1||", "R|1|^^^f1^sIgE^1|0.35^0|kUA/l||N||F", "LAB1|PHDIA_f1|0.35")]
+    [InlineData("PHDIA_Max", "O|1|LAB1||!!!f1", "R|1|!!!f1!sIgE|0.35!0|kUA/l||N||F", "LAB1|PHDIA_Max_f1|0.35")]
+    [InlineData("Pentra400", "O|1|LAB1||^^^GLU", "R|1|^^^GLU|5.5/1|mmol/l||N||F", "LAB1|Pentra400_GLU|5.5")]
+    [InlineData("Phadia_Healdiance", "O|1|SPL|LAB1|^^^^U1", "R|1|^^^f1^sIgE|0.35^0|kU/l||N||F", "LAB1|Phadia_Healdiance_f1^U1|0.35")]
+    public void Astm_StoresResults(string machineClass, string order, string result, string row) =>
+        S6.AstmJob(machineClass, new[] { row }, "H|\\^&|||Analyser", "P|1||", order, result, "L|1|N");
+
+    [Theory]
+    [InlineData("PHDIA", "Q|1|^ORD5||ALL", "f1", "2P|1|ORD5|ORD5\r", "3O|1|ORD5^N^01^5||^^^f1^sIgE^1|||")]
+    [InlineData("PHDIA_Max", "Q|1|!ORD5||ALL", "f1", "2P|1|PID9|ORD5\r", "3O|1|ORD5||!!!f1|R|")]
+    [InlineData("Pentra400", "Q|1|^ORD5||ALL", "GLU", "2P|1||ORD5||JOHN DOE||19641223||||||||||||||||||\r", "3O|1|ORD5||^^^GLU|||")]
+    [InlineData("Phadia_Healdiance", "Q|1|^ORD5||ALL", "f1", "P|1|ORD5|ORD5\r", "O|1|ORD5||^^^f1^1|||")]
+    public void Astm_AnswersOrderQuery(string machineClass, string query, string assay, string patient, string order)
+    {
+        S6.Book(machineClass, "ORD5", new[] { assay });
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            S6.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
+            string sent = S6.TakeOrder(run);
+            Assert.Contains(patient, sent);
+            Assert.Contains(order, sent);
+            Assert.EndsWith(S6.EOT, sent);
+        }
+    }
+
+    [Fact]
+    public void PCI20_StoresPositions()
+    {
+        using (var run = new ProgramRun("PCI20", "PCI20", "MachineParam=param.txt"))
+        {
+            System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
+                "Machine_Param:labno,strIndex:2,strLength:6,strDecimal:1,strMul:1\nMachine_Param:WBC,strIndex:9,strLength:4,strDecimal:10,strMul:1\n");
+            run.Send("@001234 0075h&");
+            Assert.Equal(new[] { "1234|PCI20_WBC|7.5" }, run.Observations(1).ToArray());
+        }
+    }
+}
