@@ -28,8 +28,7 @@ public class PHOENIX_100
            
             // The configured machine name is used as the prefix of every stored parameter name.
             Machine = Util.getApp("Machine");
-            // Parses the built-in sample before the port is opened, so it runs even when no
-            // analyser is connected.
+            // Parses an empty message before the port is opened; nothing is stored.
             Insert("");
             GlobalData.OpenPort();
             // The SerialPort created in the field initialiser is replaced here. The handler below
@@ -90,8 +89,7 @@ public class PHOENIX_100
 
           /// <summary>
           /// Parses one message of hex text into results and stores them in one batch. The
-          /// parameter is always replaced by the built-in sample below, so every call parses that
-          /// sample and not the received text.
+          /// built-in sample below shows the layout; the received text is what is parsed.
           /// </summary>
           public void Insert(string Data)
           {
@@ -371,8 +369,6 @@ public class PHOENIX_100
               str.Append("31 5E 42 31 37 03 35 36 ");
               str.Append("0D 0A 02 33 7C 31 7C 4E ");
               str.Append("0D 03 30 0D 0A 04 ");
-              // Data now holds the sample built above, whatever was passed in.
-              Data = str.ToString();
               
               try
               {
@@ -396,11 +392,11 @@ public class PHOENIX_100
                   {
                       asd[i].Trim();
 
-                      // Once a segment containing "O1" is seen, the lab number comes from segment
-                      // 4. It is the first '^' part of that segment's second '|' field.
+                      // Once a segment containing "O1" is seen, the lab number comes from that
+                      // segment. It is the first '^' part of its second '|' field.
                       if (asd[i].Contains("O1"))
                       {
-                          labNo = asd[4].Split('|')[1].Split('^')[0].Trim();
+                          labNo = asd[i].Split('|')[1].Split('^')[0].Trim();
                       }
                       else if (asd[i].Contains("R|") && asd[i].Contains("^"))
                       {

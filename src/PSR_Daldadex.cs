@@ -131,7 +131,6 @@ public class PSR_Daldadex
         msg.Append("00 20 ");
         msg.Append("0A "); 
 
-        Data = msg.ToString();
         DataLog dlData = new DataLog();
         dlData.strPrefix = "Insert function Data";
         dlData.GeneralLog(Data);

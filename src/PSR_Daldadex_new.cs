@@ -233,7 +233,6 @@ public class PSR_Daldadex_new
         msg.Append("00 20 ");
         msg.Append("0A "); 
 
-        Data = msg.ToString();
             try
             {
 

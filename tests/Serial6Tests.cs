@@ -401,3 +401,53 @@ public class Serial6eTests
         }
     }
 }
+
+/// <summary>Haematology and microbiology reports of the Pentra, Phoenix and PSR kinds.</summary>
+public class Serial6fTests
+{
+    [Theory]
+    [InlineData("Pentar_AbxMicro", false)]
+    [InlineData("Pentra80", false)]
+    [InlineData("Pentra80NRL", false)]
+    [InlineData("PentraXL80", true)]
+    [InlineData("PentraXLabx", true)]
+    public void Pentra_StoresResults(string machineClass, bool keepsDashes) => S6.AstmJob(machineClass,
+        new[] { "LAB1|" + machineClass + "_WBC|7.5", "LAB1|" + machineClass + "_RBC|----" }.Take(keepsDashes ? 2 : 1).ToArray(),
+        "H|\\^&|||ABX", "P|1||", "O|1|LAB1||^^^CBC", "R|1|^^^WBC|7.5|10^3/uL||N||F||||20260105101010", "R|2|^^^RBC|----|10^6/uL||N||F", "L|1|N");
+
+    [Theory]
+    [InlineData("PentraDx120", "4.57")]
+    [InlineData("PentraDF120", "4.6")]
+    public void PentraDx120_StoresFields(string machineClass, string second) => ProgramRun.SerialJob(machineClass,
+        "\"" + "DX;1;2;3;LAB1;".PadRight(104, 'x') + ";7.52;4.567" + ";" + new string('0', 1596) + "\n",
+        new[] { "LAB1|" + machineClass + "_1|7.5", "LAB1|" + machineClass + "_2|" + second });
+
+    [Fact]
+    public void PentraDx120_arch_StoresLines()
+    {
+        var lines = Enumerable.Range(0, 53).Select(i => "L      ").ToArray();
+        lines[2] = "W 7.52 x"; lines[3] = "R 4.56 x"; lines[51] = "IDLAB1      x";
+        ProgramRun.SerialJob("PentraDx120_arch", S6.STX + string.Join("\r", lines) + S6.ETX,
+            new[] { "LAB1|PentraDx120_arch_1|7.5", "LAB1|PentraDx120_arch_2|4.6" });
+    }
+
+    [Fact]
+    public void PHOENIX_100_StoresMic() => ProgramRun.SerialJob("PHOENIX_100",
+        S6.Astm("H|\\^&|||BD", "P|1", "O1|LAB1^1^ENTAER||^^^MIC/ID|R", "R|1|^^^MIC^X^AM^|I^>=8^R|||||F", "L|1|N"),
+        new[] { "LAB1|PHOENIX_100_AM|8" }, S6.ACK);
+
+    [Theory]
+    [InlineData("PSR_Daldadex")]
+    [InlineData("PSR_Daldadex_new")]
+    public void PSR_MapsThroughWindow(string machineClass)
+    {
+        const string E = "\u001b!\0", B = "\u001b!";
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            run.Send(E + "PATIENT ID: 014234\n" + E + "ANALYZE SAMPLE\n" + E + "Feb-17-17 10:06\n" + E + "Na = " + B + " 140.1" + E + " \n" + E + "K  = " + B + " 4.25" + E + " \n"
+                + E + "iCa= " + B + " 1.20" + E + " \n" + E + "Cl = " + B + " 101.0" + E + " \n" + E + " \n");
+            run.SaveMapBarcode("014234");
+            Assert.Equal(new[] { "Na|140.1", "K|4.25", "iCa|1.20", "Cl|101.0" }.Select(r => "014234|" + machineClass + "_" + r).ToArray(), run.Observations(4).ToArray());
+        }
+    }
+}
