@@ -88,6 +88,14 @@ public static class S6
         }
     }
 
+    /// <summary>Rows the microbiology classes stored for the machine, as "LabNo|Param|Reading|Type|ParamName|Interpretation".</summary>
+    public static string[] Vitek(string machine, int atLeast)
+    {
+        const string sql = "select concat_ws('|',LabNo,Machine_ParamID,Reading,Type,ParamName,Interpretation) from mac_observation_vitek where Machine_ID=@p0 order by ID";
+        ProgramRun.Until(() => ProgramRun.Query(sql, machine).Rows.Count >= atLeast, 15000);
+        return ProgramRun.Query(sql, machine).Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()).ToArray();
+    }
+
     /// <summary>The class started, its analyser's records sent in the ASTM handshake, and the rows it stored.</summary>
     public static void AstmJob(string machineClass, string[] rows, params string[] records)
     {
@@ -450,4 +458,37 @@ public class Serial6fTests
             Assert.Equal(new[] { "Na|140.1", "K|4.25", "iCa|1.20", "Cl|101.0" }.Select(r => "014234|" + machineClass + "_" + r).ToArray(), run.Observations(4).ToArray());
         }
     }
+}
+
+/// <summary>Microbiology and strip readers.</summary>
+public class Serial6gTests
+{
+    [Fact]
+    public void PhoinexBD_StoresOrganismAndMic()
+    {
+        ProgramRun.Exec("delete from mac_observation_vitek where Machine_ID='PhoinexBD'");
+        ProgramRun.Exec("delete from antibiotic where code='AM'");
+        ProgramRun.Exec("insert into antibiotic(code,Name) values('AM','Ampicillin')");
+        using (var run = new ProgramRun("PhoinexBD", "PhoinexBD"))
+        {
+            run.Send(S6.Astm("H|\\^&|||BD", "P|1", "O|1|LAB1^1^E.COLI", "R|1|^^^AST_MIC^123^AM|^>=32^R|||||F", "L|1|N"));
+            Assert.Equal(new[] { "LAB1|PhoinexBD_ORG|E.COLI|1||", "LAB1|AM|>=32|2|Ampicillin|R" }, S6.Vitek("PhoinexBD", 2));
+        }
+    }
+
+    [Fact]
+    public void MicroScan_StoresMic()
+    {
+        ProgramRun.Exec("delete from mac_observation_vitek where Machine_ID='MicroScan'");
+        using (var run = new ProgramRun("MicroScan", "MicroScan"))
+        {
+            run.Send(S6.ENQ + S6.STX + "R,1,2,LAB1,4,5,6,7,8,9,10,11,URINE\r\nad\r\na1AM\r\na2Ampicillin\r\na3>=32\r\na4R\r\na5R" + S6.ETX + S6.EOT);
+            Assert.Contains("LAB1|AM|>=32|2|+Ampicillin|R", S6.Vitek("MicroScan", 3));
+        }
+    }
+
+    [Fact]
+    public void ProDocreader_old_StoresStrip() => ProgramRun.SerialJob("ProDocreader_old",
+        S6.STX + "ProDoc\n\nNo. 12\nPatient: LAB1\n\n\n\n GLU neg        \n PRO 30 umol/L  \n" + string.Concat(Enumerable.Repeat(new string('-', 150) + "\n", 5)),
+        new[] { "LAB1|ProDocreader_old_GLU|Negative", "LAB1|ProDocreader_old_PRO|30" });
 }
