@@ -69,7 +69,7 @@ public class LH750
 
         // These replaces run on the spaced hex, so they remove whole pairs, including every pair
         // with that value inside the data.
-        Data = Data.Replace("03", "").Replace("02", "").Replace("46", "").Replace("30", "");
+        Data = Data.Replace("03", "").Replace("02", "").Replace("46", "");
         Data = Util.HexString2Ascii(Data);
         Data = Data.Replace("\r", "");
         string ID = "";

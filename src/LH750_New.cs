@@ -104,7 +104,7 @@ public class LH750_New
     public void Insert(String Data)
     {
         // Rutin 2
-        Data = "30 35 02 30 31 0D 0A 0D 0A 0D 0A 0D 0A 0D 0A 0D 0A 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 0D 0A 53 30 32 0D 0A 43 42 43 0D 0A 44 49 46 46 0D " +
+        string Sample = "30 35 02 30 31 0D 0A 0D 0A 0D 0A 0D 0A 0D 0A 0D 0A 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 2D 0D 0A 53 30 32 0D 0A 43 42 43 0D 0A 44 49 46 46 0D " +
 "0A 54 43 42 43 0D 0A 30 38 0D 0A 47 30 31 0D 0A 30 41 0D 0A 44 41 54 45 20 30 31 2F 32 33 2F 31 37 0D 0A 54 49 4D 45 20 31 34 3A 35 35 3A 34 36 0D 0A 49 44 31 20 31 30 30 30 30 38 35 31 0D 0A 43 41 53 53 50 4F 53 20 41 30 30 30 37 30 33 0D 0A 49 44 31 53 54 41 54 55 53 20 50 0D 0A 43 2F 50 53 54 41 54 55 53 20 20 0D 0A 53 41 53 54 41 54 55 53 20 4E 4F 20 4D 41 54 43 48 0D 0A 49 4E 53 54 20 43 4F 55 4C 54 45 52 4C 48 37 38 30 0D 0A 4F 50 52 20 4C 41 42 " +
 "41 44 4D 49 4E 0D 0A 44 " +
 "46 41 43 54 20 20 31 2E " +
@@ -244,7 +244,7 @@ public class LH750_New
 "20 20 20 20 20 20 20 20 " +
 "20 20 20 20 20 20 20 20 " +
 "38 45 34 44 03 ";
-        // rress is decoded here but is not used again in this method.
+        // rress keeps the text before the "46" pairs (every 'F') are removed, for the DIFF check.
         string rress = Util.HexString2Ascii(Data);
         // The hex text has the 03 02 block joins removed, then every remaining "02" and "46" pair,
         // before decoding. The split below depends on this layout.
@@ -265,7 +265,7 @@ public class LH750_New
             obj.LabNo = LabNo;
             // The sample number sits one line lower when the frame contains a DIFF section:
             // lines[16] instead of lines[15]. It is the second space-separated token on that line.
-            if (Data.Contains("DIFF"))
+            if (rress.Contains("DIFF"))
             {
 
                 LabNo = lines[16].ToString().Split(' ')[1].Trim();

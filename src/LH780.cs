@@ -707,7 +707,6 @@ public class LH780
             r.Append("20 20 20 20 20 20 20 20 ");
             r.Append("34 30 42 34 03 ");
 
-            Data = r.ToString();
             // The text is logged before it is cleaned, so the log holds exactly the hex that was
             // parsed.
             DataLog l = new DataLog() { strPrefix = "Insert" };

@@ -42,6 +42,17 @@ public static class S6
         return "01" + string.Join(CR, lines.Concat(readings).Concat(new[] { "END" })) + CR + "1234" + ETX;
     }
 
+    public static readonly string[] LhCbc = { "WBC 8.9 ", "RBC 3.54 L", "HGB 7.6 aL", "HCT 25.8 aL", "MCV 73.0 aL", "MCH 21.6 aL", "MCHC 29.6 aL", "RDW 19.5 aH", "PLT 187 R", "PCT 0.285 R" };
+    public static readonly string[] LhCounts = { "LY# 1.21 L", "MO# 0.89 aH", "NE# 6.20 H", "EO# 0.53 H", "BA# 0.05 ", "NRBC# 0.95 RcH" };
+    public static readonly string[] LhPercents = { "LY% 13.6 L", "MO% 10.0 aH", "NE% 69.9 H", "EO% 5.9 H", "BA% 0.6 ", "NRBC% 10.7 RcH" };
+
+    /// <summary>A Coulter LH 750/780 DIFF report in one block: "05", STX, block 01, the report's lines
+    /// (sample ID1 on line 16), spaces, a 4-character checksum and ETX.</summary>
+    public static string Lh750(string labNo) => "05" + STX + "01" + string.Concat(Enumerable.Repeat("\r\n", 6))
+        + string.Join("\r\n", new[] { "--------------", "S02", "CBC", "DIFF", "TCBC", "08", "G01", "0A", "DATE 01/23/17", "TIME 14:55:46", "ID1 " + labNo, "CASSPOS A000703", "ID1STATUS P", "G02", "0C" }
+            .Concat(LhCbc).Concat(new[] { "G03", "06" }).Concat(LhCounts).Concat(new[] { "G04", "06" }).Concat(LhPercents).Concat(new[] { "", "", "--------------", new string(' ', 600) }))
+        + "8E4D" + ETX;
+
     /// <summary>Sends ENQ, each frame and EOT one at a time, each after the program's ACK of the one before.</summary>
     public static void Handshake(ProgramRun run, params string[] records)
     {
@@ -491,4 +502,22 @@ public class Serial6gTests
     public void ProDocreader_old_StoresStrip() => ProgramRun.SerialJob("ProDocreader_old",
         S6.STX + "ProDoc\n\nNo. 12\nPatient: LAB1\n\n\n\n GLU neg        \n PRO 30 umol/L  \n" + string.Concat(Enumerable.Repeat(new string('-', 150) + "\n", 5)),
         new[] { "LAB1|ProDocreader_old_GLU|Negative", "LAB1|ProDocreader_old_PRO|30" });
+}
+
+/// <summary>Coulter LH 750/780 reports.</summary>
+public class Serial6hTests
+{
+    [Theory]
+    [InlineData("LH750", false)]
+    [InlineData("LH750_New", false)]
+    [InlineData("LH780", true)]
+    public void Lh750_StoresNumberedReadings(string machineClass, bool keepsNrbc)
+    {
+        var readings = S6.LhCbc.Concat(S6.LhCounts.Take(keepsNrbc ? 6 : 5)).Concat(S6.LhPercents.Take(5)).Select(l => l.Split(' ')[1]).ToArray();
+        ProgramRun.SerialJob(machineClass, S6.Lh750("LAB751"), readings.Select((r, i) => "LAB751|" + machineClass + "_" + (i + 1) + "|" + r).ToArray());
+    }
+
+    [Fact]
+    public void LH750apollo_StoresNamedReadings() => ProgramRun.SerialJob("LH750apollo", S6.Lh750("LAB751"),
+        S6.LhCbc.Concat(S6.LhCounts.Take(5)).Concat(S6.LhPercents).Select(l => "LAB751|LH750apollo_" + l.Split(' ')[0] + "|" + l.Split(' ')[1]).ToArray());
 }
