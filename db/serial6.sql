@@ -33,3 +33,6 @@ BEGIN
 END //
 
 DELIMITER ;
+
+-- MAGLUMI orders only the assays of its sample type S1.
+ALTER TABLE mac_machineparam ADD COLUMN IF NOT EXISTS SampleType VARCHAR(20) NOT NULL DEFAULT '';

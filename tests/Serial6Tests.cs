@@ -319,6 +319,19 @@ public class Serial6cTests
     }
 
     [Fact]
+    public void MAGLUMI_AnswersOrderQuery()
+    {
+        S6.Book("MAGLUMI", "ORD9", new[] { "TSH" });
+        ProgramRun.Exec("update mac_machineparam set SampleType='S1' where Machine_ParamID='MAGLUMI_TSH'");
+        using (var run = new ProgramRun("MAGLUMI", "MAGLUMI"))
+        {
+            run.Send(S6.One("H|\\^&||PSWD|Maglumi 1000", "Q|1|^ORD9||ALL", "L|1|N"));
+            string sent = S6.TakeOrder(run);
+            Assert.Contains("P|1\r\r\nO|0|ORD9||^^^TSH|R\r\r\nL|1|N\r\r\n" + S6.EOT, sent);
+        }
+    }
+
+    [Fact]
     public void MAGLUMI_StoresResults() => ProgramRun.SerialJob("MAGLUMI",
         S6.One("H|\\^&||PSWD|Maglumi 1000", "P|1", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.456|uIU/mL", "L|1|N"), new[] { "LAB1|TSH|2.46" }, S6.ACK);
 }
