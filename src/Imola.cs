@@ -36,6 +36,10 @@ public class Imola
         GlobalData.DtrEnable = true;
 
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
+        System.Timers.Timer timer = new System.Timers.Timer();
+        timer.Interval = Util.GetInt(Util.getApp("SyncInterval"));
+        timer.Elapsed += delegate { batchRequest(); };
+        timer.Start();
     }
     private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
