@@ -119,6 +119,7 @@ public class LIASION2
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
 
             }

@@ -106,6 +106,7 @@ public class LIASION_bi
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
                 
             }
         }

@@ -142,6 +142,7 @@ public class PHDIA
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
 

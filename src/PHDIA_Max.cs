@@ -80,7 +80,7 @@ public class PHDIA_Max
         }
         MsgData = MsgData.Trim();
         // While an order is going out, each ACK releases the next line of sendData as a frame. Any
-        // other reply ends the transfer with EOT and resets the frame number.
+        // other reply ends the transfer with EOT and resets the frame number and line count.
         if (isTransfer)
         {
             if (data == "06")
@@ -120,6 +120,7 @@ public class PHDIA_Max
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
 

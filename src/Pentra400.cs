@@ -131,6 +131,7 @@ public class Pentra400
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
                 }
                 #endregion
@@ -286,8 +287,8 @@ public class Pentra400
                 dlOrder.strPrefix = "Order";
                 dlOrder.GeneralLog(sendData);
 
-                // strIndex is not reset here; it is reset only when a previous transfer finishes
-                // normally.
+                // strIndex is not reset here; it is reset when a previous transfer finishes or is
+                // aborted.
                 Prefix = 1;
                 isTransfer = true;
 

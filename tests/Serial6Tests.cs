@@ -441,6 +441,33 @@ public class Serial6eTests
         }
     }
 
+    [Theory]
+    [InlineData("LIASION2", "Q|1|ORD6||^^^ALL", "H|\\^&||||||||||||")]
+    [InlineData("LIASION_bi", "Q|1|ORD6||^^^ALL", "H|\\^&|||Host|||||Liaison||P|1|")]
+    [InlineData("PHDIA", "Q|1|^ORD6||ALL", "H|\\^&|||Host|||||||P|1|")]
+    [InlineData("PHDIA_Max", "Q|1|!ORD6||ALL", "H|\\^&|||Host|||||||P|1|")]
+    [InlineData("Pentra400", "Q|1|^ORD6||ALL", "H|\\^&|||GPP_100|||||||P|E1394-97|")]
+    public void Astm_OrderAfterNakStartsAtHeader(string machineClass, string query, string header)
+    {
+        S6.Book(machineClass, "ORD6", new[] { "TSH" }, machineClass);
+        S6.Book(machineClass, "ORD6", new[] { "TSH" });
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            S6.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
+            run.WaitReply(S6.ENQ);
+            run.Send(S6.ACK);
+            run.WaitReply("1H|");
+            run.Send(S6.NAK);
+            run.WaitReply(S6.EOT);
+            int before = run.Replies.Length;
+            S6.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
+            ProgramRun.Until(() => run.Replies.Substring(before).Contains(S6.ENQ), 10000);
+            run.Send(S6.ACK);
+            ProgramRun.Until(() => run.Replies.Substring(before).Contains(S6.ETX), 5000);
+            Assert.Contains(S6.STX + "1" + header, run.Replies.Substring(before));
+        }
+    }
+
     [Fact]
     public void PCI20_StoresPositions()
     {
