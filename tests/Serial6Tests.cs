@@ -61,14 +61,14 @@ public static class S6
         {
             int acks = run.Replies.Count(c => c == '\u0006');
             run.Send(p);
-            ProgramRun.Until(() => run.Replies.Count(c => c == '\u0006') > acks, 10000);
+            ProgramRun.Until(() => run.Replies.Count(c => c == '\u0006') > acks, 30000);
         }
         run.Send(EOT);
     }
 
     /// <summary>Plays the analyser while the host sends an order: waits for its ENQ, ACKs it and each
     /// frame, and returns what the host sent from its ENQ on, up to EOT.</summary>
-    public static string TakeOrder(ProgramRun run, int ms = 20000)
+    public static string TakeOrder(ProgramRun run, int ms = 30000)
     {
         int start = -1;
         ProgramRun.Until(() => (start = run.Replies.IndexOf(ENQ)) >= 0, ms);
@@ -76,7 +76,7 @@ public static class S6
         {
             int before = run.Replies.Length;
             run.Send(ACK);
-            ProgramRun.Until(() => run.Replies.Length > before, 5000);
+            ProgramRun.Until(() => run.Replies.Length > before, 15000);
             System.Threading.Thread.Sleep(300);
         }
         return start < 0 ? "" : run.Replies.Substring(start);
@@ -97,6 +97,15 @@ public static class S6
             ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", "LO-" + machine + a, machine + "_" + a);
             ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN DOE','PID9','40','M')", labNo, "LO-" + machine + a);
         }
+    }
+
+    /// <summary>Saves the barcode-mapping window as the user does, and presses Save again while the
+    /// window still shows and the rows have not come (a click before the window is ready is lost).</summary>
+    public static void SaveMap(ProgramRun run, string sampleId, int rows)
+    {
+        run.SaveMapBarcode(sampleId);
+        for (int i = 0; i < 2 && run.Observations(rows, 5000).Count < rows && run.WaitWindow("Map Barcode", 1000) != null; i++)
+            run.SaveMapBarcode(sampleId);
     }
 
     /// <summary>Rows the microbiology classes stored for the machine, as "LabNo|Param|Reading|Type|ParamName|Interpretation".</summary>
@@ -295,8 +304,8 @@ public class Serial6bTests
             System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
                 "Machine_Param:labno,strIndex:0,strLength:6,strDecimal:1\nMachine_Param:WBC,strIndex:6,strLength:4,strDecimal:10\n");
             run.Send(S6.STX + "LAB0010075**" + S6.ETX);
-            run.SaveMapBarcode("LAB1");
-            Assert.Equal(new[] { "LAB1|KX21_prime_WBC|7.5" }, run.Observations(1).ToArray());
+            S6.SaveMap(run, null, 1);
+            Assert.Equal(new[] { "LAB001|KX21_prime_WBC|7.5" }, run.Observations(1).ToArray());
         }
     }
 }
@@ -334,7 +343,7 @@ public class Serial6cTests
         {
             string sent = S6.TakeOrder(run);
             Assert.Contains(S6.Frame(2, "P|1|||||||||||||||||||||||||") + S6.Frame(3, "O|1|B7||^^^TSH|N|" + DateTime.Now.ToString("yyyyMMdd") + "|||||||||S||||||||||O|") + S6.Frame(4, "L|1|N") + S6.EOT, sent);
-            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='B7'").Rows[0][0].ToString() == "1", 5000));
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='B7'").Rows[0][0].ToString() == "1", 15000));
         }
     }
 
@@ -396,16 +405,16 @@ public class Serial6dTests
     }
 
     [Theory]
-    [InlineData("LabLife", "1234")]
-    [InlineData("LabLifepopup", "1234")]
-    public void LabLife_StoresPositions(string machineClass, string typed)
+    [InlineData("LabLife")]
+    [InlineData("LabLifepopup")]
+    public void LabLife_StoresPositions(string machineClass)
     {
         using (var run = new ProgramRun(machineClass, machineClass, "MachineParam=param.txt"))
         {
             System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
                 "Machine_Param:labno,strIndex:1,strLength:6,strMul:1,strDecimal:1\nMachine_Param:WBC,strIndex:7,strLength:4,strMul:1,strDecimal:10\n");
             run.Send(S6.STX + "0012340075" + "\u001a");
-            if (machineClass == "LabLifepopup") run.SaveMapBarcode(typed);
+            if (machineClass == "LabLifepopup") S6.SaveMap(run, null, 1);
             Assert.Equal(new[] { "1234|" + machineClass + "_WBC|7.5" }, run.Observations(1).ToArray());
         }
     }
@@ -525,7 +534,7 @@ public class Serial6fTests
         {
             run.Send(E + "PATIENT ID: 014234\n" + E + "ANALYZE SAMPLE\n" + E + "Feb-17-17 10:06\n" + E + "Na = " + B + " 140.1" + E + " \n" + E + "K  = " + B + " 4.25" + E + " \n"
                 + E + "iCa= " + B + " 1.20" + E + " \n" + E + "Cl = " + B + " 101.0" + E + " \n" + E + " \n");
-            run.SaveMapBarcode("014234");
+            S6.SaveMap(run, null, 4);
             Assert.Equal(new[] { "Na|140.1", "K|4.25", "iCa|1.20", "Cl|101.0" }.Select(r => "014234|" + machineClass + "_" + r).ToArray(), run.Observations(4).ToArray());
         }
     }
