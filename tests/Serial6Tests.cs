@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using Xunit;
 
 /// <summary>Messages of the serial analysers of part 6, and the steps they are sent in.</summary>
@@ -459,7 +458,6 @@ public class Serial6eTests
     public void Astm_OrderAfterNakStartsAtHeader(string machineClass, string query, string header)
     {
         S6.Book(machineClass, "ORD6", new[] { "TSH" }, machineClass);
-        S6.Book(machineClass, "ORD6", new[] { "TSH" });
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             S6.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
