@@ -36,6 +36,10 @@ public class Imola
         GlobalData.DtrEnable = true;
 
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
+        System.Timers.Timer timer = new System.Timers.Timer();
+        timer.Interval = Util.GetInt(Util.getApp("SyncInterval"));
+        timer.Elapsed += delegate { batchRequest(); };
+        timer.Start();
     }
     private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
@@ -145,7 +149,6 @@ public class Imola
 
 
         StringBuilder SB = new StringBuilder();
-        Data = SB.ToString();
         string labNo = "";
         string[] Frames = Data.Split('\n');
         string param = "";
@@ -202,7 +205,7 @@ public class Imola
                             double sVal = Math.Round(Util.GetFloat(value), 2);
                             obs.Reading = string.Format("{0:0.0###}", sVal);
                             obs.Suffix = fd;
-
+                            obs.AddRecord();
                             obs.Insert();
                         }
                         else
