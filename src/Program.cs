@@ -659,10 +659,9 @@ public class AdviaCentura
 
                 msg = "";
                 code = preFix.ToString() + ss[startIndex];
-                // The checksum here covers only the frame number and the text, not STX or ETX,
-                // unlike the XP_tellevik frames. Each line of sendData up to the last '\n' goes
-                // out as its own frame.
-                code = Convert.ToChar(2).ToString() + preFix.ToString() + ss[startIndex] + Convert.ToChar(3).ToString() + Util.computeCheckSum(preFix.ToString() + ss[startIndex]) + "\r\n";
+                // The checksum covers the frame number, the text and ETX. Each line of sendData
+                // up to the last '\n' goes out as its own frame.
+                code = Convert.ToChar(2).ToString() + preFix.ToString() + ss[startIndex] + Convert.ToChar(3).ToString() + Util.computeCheckSum(preFix.ToString() + ss[startIndex] + Convert.ToChar(3).ToString()) + "\r\n";
                 startIndex++;
                 preFix++;
                 if (preFix > 7) preFix = 0;
@@ -714,6 +713,7 @@ public class AdviaCentura
     public void Insert(string Data)
     {
         string PID = "";
+        Data = System.Text.RegularExpressions.Regex.Replace(Data, "\u0003..\r\n[0-7]", "");
         string[] strDataArray = Data.Split(new char[] { '\r' });
         string prevparam = "";
         string prevPID = "";
@@ -765,6 +765,7 @@ public class AdviaCentura
                             // as "3.46".
                             objMac.Reading = Util.GetString(Math.Round(Util.GetFloat(reading), 2));
                             objMac.Suffix=suffix;
+                            objMac.AddRecord();
                             objMac.Insert();
                         }
                         else

@@ -1,0 +1,116 @@
+using System.Linq;
+using Xunit;
+
+/// <summary>The analyser's side of an ASTM serial session (ENQ, frames, EOT), and order seeds.</summary>
+static class Astm
+{
+    public const string ENQ = "\u0005", ACK = "\u0006", EOT = "\u0004", STX = "\u0002", ETX = "\u0003";
+
+    /// <summary>STX, frame number, text, ETX, checksum (number to ETX, mod 256), CR LF.</summary>
+    public static string Frame(int n, string text)
+    {
+        string body = n + text + ETX;
+        return STX + body + (body.Sum(c => c) % 256).ToString("X2") + "\r\n";
+    }
+
+    static void WaitAcks(ProgramRun run, int n) => ProgramRun.Until(() => run.Replies.Count(c => c == '\u0006') >= n, 5000);
+
+    /// <summary>Sends the records (CR-separated) as an analyser does: ENQ, one acknowledged frame
+    /// per record, EOT.</summary>
+    public static void Send(ProgramRun run, string records)
+    {
+        int acks = run.Replies.Count(c => c == '\u0006');
+        run.Send(ENQ);
+        WaitAcks(run, ++acks);
+        int n = 1;
+        foreach (string r in records.Split('\r'))
+        {
+            run.Send(Frame(n++ % 8, r + "\r"));
+            WaitAcks(run, ++acks);
+        }
+        run.Send(EOT);
+    }
+
+    /// <summary>Waits for the program's ENQ and acknowledges each frame until its EOT; returns
+    /// what it sent from the ENQ on.</summary>
+    public static string Receive(ProgramRun run, string ack = ACK)
+    {
+        ProgramRun.Until(() => run.Replies.Contains(ENQ), 15000);
+        int at = run.Replies.IndexOf(ENQ);
+        for (int i = 0; i < 20 && !run.Replies.Substring(at).EndsWith(EOT); i++)
+        {
+            int len = run.Replies.Length;
+            run.Send(ack);
+            ProgramRun.Until(() => run.Replies.Length > len && (run.Replies.EndsWith("\n") || run.Replies.EndsWith(EOT)), 5000);
+        }
+        return run.Replies.Substring(at);
+    }
+
+    /// <summary>One pending test of a barcode on a machine, as select_MachineOrder joins it.</summary>
+    public static void Order(string machine, string labNo, string assay, string pname = "JOHN")
+    {
+        string lo = machine + "-" + assay;
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_machineparam where Machine_ParamID=@p0", machine + "_" + assay);
+        ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", lo);
+        ProgramRun.Exec("delete from mac_data where LabObservation_ID=@p0", lo);
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
+        ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + assay, machine, assay);
+        ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", lo, machine + "_" + assay);
+        ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName) values(@p0,@p1,@p2)", labNo, lo, pname);
+    }
+}
+
+/// <summary>ASTM serial interfaces of part 7: results stored, order queries answered.</summary>
+public class Serial7aTests
+{
+    [Theory]
+    [InlineData("XP_tellevik", "H|\\^&\rP|1\rO|1|LAB1^1||^^^TSH\rR|1|^^^TSH^DOSE|2.5|uIU/mL\rL|1|N", "LAB1|XP_tellevik_TSH|2.5")]
+    [InlineData("AdviaCentura", "H|\\^&\rP|1\rO|1|LAB1^1||^^^TSH|R||||||||||||||||||||F\rR|1|^^^TSH^DOSE|2.456|uIU/mL\rL|1|N", "LAB1|TSH|2.46")]
+    [InlineData("Randox", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|GLU|5.4/x|mmol/l\rL|1|N", "LAB1|Randox_GLU|5.4")]
+    [InlineData("RandoxDaldadex", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxDaldadex_GLU|5.4")]
+    [InlineData("RandoxDytona", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxDytona_GLU|5.4")]
+    [InlineData("RandoxImmolla", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxImmolla_GLU|5.4")]
+    [InlineData("RandoxMonaco", "H|\\^&|||RX\rP|1\rO|1|LAB1^2||^^^GLU\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxMonaco_GLU|5.4")]
+    public void StoresAstmResults(string machineClass, string records, string row)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Astm.Send(run, records);
+            Assert.Equal(new[] { row }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("AdviaCentura", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU| R | | | | | | | | | | | | | | | | | | | | O\r")]
+    [InlineData("Randox", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
+    [InlineData("RandoxDaldadex", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
+    [InlineData("RandoxDytona", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
+    [InlineData("RandoxImmolla", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
+    [InlineData("RandoxMonaco", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
+    public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
+    {
+        Astm.Order(machineClass, "ORD1", "GLU");
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Astm.Send(run, records);
+            string sent = Astm.Receive(run);
+            Assert.Contains(Astm.Frame(3, orderRecord), sent);
+            Assert.EndsWith(Astm.EOT, sent);
+        }
+    }
+}
+
+/// <summary>Printed reports of part 7: the readings of each report stored.</summary>
+public class Serial7bTests
+{
+    const string Radeance = "\0RADEANCE\r\nCalibrated\r\n--\r\n--\r\n1) GLUCOSE\r\nPATIENT ID: LAB1\r\nCONC.: 98.50 mg/dl\r\n\r\n\r\n\r\n";
+
+    [Theory]
+    [InlineData("RADEANCE", Radeance, "LAB1|RADEANCE_GLU|98.50")]
+    [InlineData("RADEANCEarogya", Radeance, "LAB1|RADEANCEarogya_GLU|98.50")]
+    public void StoresReport(string machineClass, string report, string rows)
+    {
+        ProgramRun.SerialJob(machineClass, report, rows.Split(','));
+    }
+}
