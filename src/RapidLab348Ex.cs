@@ -140,7 +140,7 @@ public class RapidLab348Ex
         sb.Append("2D 2D 2D 2D 2D 2D 2D 2D ");
         sb.Append("2D 2D 2D 2D 2D 2D 0D 0A ");
         sb.Append("0D 0A 0A 0A 0A ");
-        Data = sb.ToString();
+        string sample = sb.ToString();
         try
         {
             msg = "";
@@ -172,6 +172,8 @@ public class RapidLab348Ex
                 if (rec_data[i].Contains("Measured") || rec_data[i].Contains("Calculated Data"))
                 {
                     _Is10_2 = true;
+                    _result = "";
+                    continue;
                 }
                 // Reference ranges and corrected values share the same column layout as results.
                 // They must be excluded here, or they would be stored as readings.

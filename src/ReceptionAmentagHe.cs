@@ -96,7 +96,7 @@ public class Vitros5600_RALLEVIO
                     if (Prefix > 7) Prefix = 0;
 
                     strIndex++;
-                    src = Convert.ToChar(2).ToString() + src + Convert.ToChar(3).ToString() + computeCheckSum(Convert.ToChar(2).ToString() + src + Convert.ToChar(3).ToString()) + "\r\n";
+                    src = Convert.ToChar(2).ToString() + src + Convert.ToChar(3).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + src + Convert.ToChar(3).ToString()) + "\r\n";
                     GlobalData.DisplayDataReading(src);
                     dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + src);
                     byte[] buffer1 = System.Text.ASCIIEncoding.ASCII.GetBytes(src);
@@ -380,7 +380,7 @@ public class Vitros5600_met
             if (hexString == "06")
             {
 
-                if (sendData.Split('\n').Length == strIndex)
+                if (sendData.Split('\n').Length - 1 == strIndex)
                 {
                     GlobalData.DisplayDataReading(Util.HexString2Ascii("04"));
                     byte[] send = Util.HexStringToByteArray("04");
@@ -720,7 +720,7 @@ public class VitrosFusion
         try
         {
             MsgData = "";
-            Data = Data.Replace("05", "").Replace("04", "").Replace("", "").Replace("\u0002", "").Trim();
+            Data = Data.Replace("05", "").Replace("04", "").Replace("\u0002", "").Trim();
             Data = Util.HexString2Ascii(Data);
             string[] msgHex = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
             Data = "";

@@ -46,6 +46,13 @@ static class Astm
         return run.Replies.Substring(at);
     }
 
+    /// <summary>Asserts that every frame in the text carries the right checksum.</summary>
+    public static void AssertChecksums(string sent)
+    {
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(sent, "\u0002([^\u0002]*?[\u0003\u0017])(..)\r\n"))
+            Assert.Equal((m.Groups[1].Value.Sum(c => c) % 256).ToString("X2"), m.Groups[2].Value);
+    }
+
     /// <summary>One pending test of a barcode on a machine, as select_MachineOrder joins it.</summary>
     public static void Order(string machine, string labNo, string assay, string pname = "JOHN")
     {
@@ -95,7 +102,8 @@ public class Serial7aTests
         {
             Astm.Send(run, records);
             string sent = Astm.Receive(run);
-            Assert.Contains(Astm.Frame(3, orderRecord), sent);
+            Assert.Contains(Astm.STX + "3" + orderRecord, sent);
+            Astm.AssertChecksums(sent);
             Assert.EndsWith(Astm.EOT, sent);
         }
     }
@@ -106,11 +114,58 @@ public class Serial7bTests
 {
     const string Radeance = "\0RADEANCE\r\nCalibrated\r\n--\r\n--\r\n1) GLUCOSE\r\nPATIENT ID: LAB1\r\nCONC.: 98.50 mg/dl\r\n\r\n\r\n\r\n";
 
+    const string RapidLabEx = "--- Siemens Diagnostics  348 ---\r\nBlood Gas Report\r\n348-B738  09:37    20 Dec 2016\r\nSample No.   3644      Syringe\r\nOperator ID    \r\nPatient  ID    18904\r\n\r\n"
+        + "Measured      37 'C\r\n  pH          7.373      \r\n  pCO2        46.5^   mmHg\r\n^ ,v  = outside ref. range\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n"
+        + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n  pO2(a/A)(T)      0.85\r\n\r\n\r\n\n\n\n";
+    const string RapidLab = "--- Siemens 348\r\nBlood Gas\r\n20 Dec 2016\r\nSample 3644\r\nOperator\r\nPatient  ID 123\r\n\r\nMeasured 37 C\r\n\r\n"
+        + "  pH          7.373\r\n  pCO2        46.5^   mmHg\r\n\r\n\r\n  Na+          137    mmol/L\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n\r\n\r\n\r\n"
+        + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n\r\n\r\n\r\n\r\n\r\n\n\n\n";
+
     [Theory]
+    [InlineData("RapidLab348Ex", RapidLabEx, "18904|RapidLab348Ex_pH|7.373,18904|RapidLab348Ex_pCO2|46.5,18904|RapidLab348Ex_HCO3act|26.4,18904|RapidLab348Ex_pO2(a/A)(T)|0.85")]
+    [InlineData("RapidLab_348", RapidLab, "123|RapidLab_348_pH|7.373,123|RapidLab_348_pCO2|46.5,123|RapidLab_348_Na+|137,123|RapidLab_348_HCO3act|26.4")]
+    [InlineData("RapidLab_348_his", RapidLab, "123|RapidLab_348_his_pH|7.373,123|RapidLab_348_his_pCO2|46.5,123|RapidLab_348_his_Na+|137,123|RapidLab_348_his_HCO3act|26.4")]
     [InlineData("RADEANCE", Radeance, "LAB1|RADEANCE_GLU|98.50")]
     [InlineData("RADEANCEarogya", Radeance, "LAB1|RADEANCEarogya_GLU|98.50")]
     public void StoresReport(string machineClass, string report, string rows)
     {
         ProgramRun.SerialJob(machineClass, report, rows.Split(','));
+    }
+}
+
+/// <summary>ASTM serial interfaces of part 7 (Vitros and others): results stored, order queries answered.</summary>
+public class Serial7cTests
+{
+    const string VitrosResult = "H|\\^&|||VITROS\rP|1\rO|1|LAB1^1||^^^1.0+GLU+1.0\rR|1|^^^1.0+GLU+1.0|98|mg/dL||N^mg/dL||F||||20240101120000\rL|1|N";
+    const string VitrosQuery = "H|\\^&|||VITROS\rQ|1|^ORD1||^^^ALL\rL|1|N";
+
+    [Theory]
+    [InlineData("Vitros5600_RALLEVIO", VitrosResult, "LAB1|Vitros5600_RALLEVIO_GLU|98")]
+    [InlineData("Vitros5600_met", VitrosResult, "LAB1|Vitros5600_met_GLU|98")]
+    [InlineData("VitrosFusion", VitrosResult, "LAB1|VitrosFusion_GLU|98")]
+    public void StoresAstmResults(string machineClass, string records, string row)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Astm.Send(run, records);
+            Assert.Equal(new[] { row }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("Vitros5600_RALLEVIO", VitrosQuery, "O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("Vitros5600_met", VitrosQuery, "O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("VitrosFusion", VitrosQuery, "O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
+    {
+        Astm.Order(machineClass, "ORD1", "GLU");
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Astm.Send(run, records);
+            string sent = Astm.Receive(run);
+            Assert.Contains(Astm.STX + "3" + orderRecord, sent);
+            Assert.DoesNotContain(Astm.STX + "5", sent);
+            Astm.AssertChecksums(sent);
+        }
     }
 }
