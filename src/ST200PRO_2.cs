@@ -27,9 +27,6 @@ public class ST200PRO_2
     {
         Machine = Util.getApp("Machine");
 
-        // Runs the parser once on the built-in sample printout before the port is opened.
-        Insert("");
-
         GlobalData.OpenPort();
         port = GlobalData.comPort;
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
@@ -76,8 +73,6 @@ public class ST200PRO_2
 
     public void Insert(string Data)
     {
-        // Data is overwritten by the fixed sample below, so whatever is passed in is not the text
-        // that gets parsed.
         msg = "";
 
         StringBuilder sb = new StringBuilder();
@@ -105,7 +100,7 @@ public class ST200PRO_2
         sb.Append("5F 20 5F 20 5F 20 5F 20 5F 20 5F 20 5F "); 
         sb.Append("20 5F 20 5F 20 5F 20 5F 20 5F 20 5F 20 0A "); 
         sb.Append("1B 00 20 0A ");
-        Data = sb.ToString();
+        string sample = sb.ToString();
 
         try
         {

@@ -121,6 +121,25 @@ public class Serial7bTests
         + "  pH          7.373\r\n  pCO2        46.5^   mmHg\r\n\r\n\r\n  Na+          137    mmol/L\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n\r\n\r\n\r\n"
         + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n\r\n\r\n\r\n\r\n\r\n\n\n\n";
 
+    static readonly string St200 = "\u001b\0Sample test: 27\n\u001b\0Date  time: 2017-12-14 11:05:49\n" + string.Concat(Enumerable.Repeat("\u001b\0 - - - - - - - - - - - - - - \n", 12))
+        + "\u001b\0Patient ID : LAB1\n\u001b\0Na  = 143.4 mmol/L \n\u001b\0K   = 4.12  mmol/L \n\u001b\0Cl  = 99.2  mmol/L \n\u001b\0 _ _ _ _ _ _ _ \n\u001b\0 \n";
+
+    [Theory]
+    [InlineData("ST200PRO")]
+    [InlineData("ST200PRO_2")]
+    [InlineData("ST200PRO_Beng")]
+    public void StoresSt200Printout(string machineClass)
+    {
+        ProgramRun.SerialJob(machineClass, St200, new[] { "LAB1|" + machineClass + "_Na|143.4", "LAB1|" + machineClass + "_K|4.12", "LAB1|" + machineClass + "_Cl|99.2" });
+    }
+
+    [Fact]
+    public void SWELAB_StoresHl7Result()
+    {
+        ProgramRun.SerialJob("SWELAB", "\u000bMSH|^~\\&|SWELAB|||||20240101||ORU^R01|1|P|2.3.1\rPID|1||P1\rOBR|1||7|LAB1\rOBX|1|NM|WBC||7.5|10^9/L\r\u001c\r",
+            new[] { "LAB1|SWELAB_WBC|7.5" }, "\u0006");
+    }
+
     [Theory]
     [InlineData("RapidLab348Ex", RapidLabEx, "18904|RapidLab348Ex_pH|7.373,18904|RapidLab348Ex_pCO2|46.5,18904|RapidLab348Ex_HCO3act|26.4,18904|RapidLab348Ex_pO2(a/A)(T)|0.85")]
     [InlineData("RapidLab_348", RapidLab, "123|RapidLab_348_pH|7.373,123|RapidLab_348_pCO2|46.5,123|RapidLab_348_Na+|137,123|RapidLab_348_HCO3act|26.4")]
@@ -143,6 +162,7 @@ public class Serial7cTests
     [InlineData("Vitros5600_RALLEVIO", VitrosResult, "LAB1|Vitros5600_RALLEVIO_GLU|98")]
     [InlineData("Vitros5600_met", VitrosResult, "LAB1|Vitros5600_met_GLU|98")]
     [InlineData("VitrosFusion", VitrosResult, "LAB1|VitrosFusion_GLU|98")]
+    [InlineData("STAT_Compact", "H|\\^&\rP|1\rO|1|LAB1|0^1^2|^^^GLU^\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|STAT_Compact_GLU|5.4")]
     public void StoresAstmResults(string machineClass, string records, string row)
     {
         using (var run = new ProgramRun(machineClass, machineClass))
@@ -153,9 +173,10 @@ public class Serial7cTests
     }
 
     [Theory]
-    [InlineData("Vitros5600_RALLEVIO", VitrosQuery, "O|1|ORD1||^^^1.0+GLU+1.0|R||")]
-    [InlineData("Vitros5600_met", VitrosQuery, "O|1|ORD1||^^^1.0+GLU+1.0|R||")]
-    [InlineData("VitrosFusion", VitrosQuery, "O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("Vitros5600_RALLEVIO", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("Vitros5600_met", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("VitrosFusion", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("STAT_Compact", "H|\\^&\rQ|1|^^ORD1^^1^2||^^^ALL\rL|1|N", "\rO|1|                  ORD1|0^1^2^^S1^SC|^^^GLU^|R||")]
     public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
     {
         Astm.Order(machineClass, "ORD1", "GLU");
@@ -163,7 +184,7 @@ public class Serial7cTests
         {
             Astm.Send(run, records);
             string sent = Astm.Receive(run);
-            Assert.Contains(Astm.STX + "3" + orderRecord, sent);
+            Assert.Contains(orderRecord, sent);
             Assert.DoesNotContain(Astm.STX + "5", sent);
             Astm.AssertChecksums(sent);
         }
