@@ -190,3 +190,96 @@ public class Serial7cTests
         }
     }
 }
+
+/// <summary>Printed and line reports of part 7 (S to V): the readings of each stored.</summary>
+public class Serial7dTests
+{
+    [Fact]
+    public void SamsungLABGEOHC10_StoresReport()
+    {
+        string report = "\u0001LABGEO HC10\n\n\n\n\n\n\nSample ID:\tLAB1\n" + string.Concat(Enumerable.Repeat("\n", 29)) + "Param\tFlag\tValue\nWBC\t\t7.5\nRBC\tH\t4.8\nHGB\t\t14.2\n\u0004";
+        ProgramRun.SerialJob("SamsungLABGEOHC10", report, new[] { "LAB1|SamsungLABGEOHC10_WBC|7.5", "LAB1|SamsungLABGEOHC10_RBC|4.8", "LAB1|SamsungLABGEOHC10_HGB|14.2" }, "\u0006");
+    }
+
+    [Fact]
+    public void SefiBio_StoresFixedPositions()
+    {
+        using (var run = new ProgramRun("SefiBio", "SefiBio"))
+        {
+            System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "MachineParam.txt"),
+                "Machine_Param:labno,strIndex:1,strLength:6,strDecimal:1,strMul:1\nMachine_Param:GLU,strIndex:8,strLength:4,strDecimal:10,strMul:1\nMachine_Param:UREA,strIndex:13,strLength:4,strDecimal:1,strMul:1\n");
+            run.Send("@LAB001 *123 0456&");
+            Assert.Equal(new[] { "LAB001|SefiBio_GLU|12.3", "LAB001|SefiBio_UREA|456" }, run.Observations(2).ToArray());
+        }
+    }
+
+    [Fact]
+    public void Spectralab_StoresThroughMapWindow()
+    {
+        using (var run = new ProgramRun("Spectralab", "Spectralab"))
+        {
+            run.Send("1001 URIC a b c d e f g h i j k l 6.2\r\n");
+            run.SaveMapBarcode(null);
+            Assert.Equal(new[] { "1001|Spectralab_URIC|6.2" }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Theory]
+    [InlineData("Stago", "\u0002H01 H02 H03 H04 H05 H06 SPT H07 H08 H09 S1001 N 12.30 sec\u0003\0", "1001|Stago_PT|12.30")]
+    [InlineData("Star_Fax_3300", "0,1,2,3,4,2.35 uUI/ml,6,LAB1,12)TSH\r\n", "LAB1|Star_Fax_3300_TSH|2.35")]
+    public void StoresLine(string machineClass, string message, string row)
+    {
+        ProgramRun.SerialJob(machineClass, message, new[] { row }, "\u0006");
+    }
+
+    [Fact]
+    public void Sysaro_Vitros250_StoresEciResult()
+    {
+        string payload = "0000000000000000" + "LAB1".PadRight(19) + "00000000000000" + "A 12.5   }B .5     }]";
+        ProgramRun.SerialJob("Sysaro_Vitros250", "\u0001?0D" + payload + "X\r", new[] { "LAB1|Sysaro_Vitros250_65|12.5", "LAB1|Sysaro_Vitros250_66|0.5" }, "\u0001#0Y");
+    }
+}
+
+/// <summary>ASTM serial interfaces of part 7 (S): results, queries and batch orders.</summary>
+public class Serial7eTests
+{
+    [Theory]
+    [InlineData("Selectra_Bach", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^GLU\rR|1|^^^GLU|5.4|mg/dl||N||F\rL|1|N", "LAB1|Selectra_Bach_GLU|5.4")]
+    [InlineData("Spaplus_batchHCG", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^^HCG\rR|1|^^^^HCG|25.4|mIU/ml||N||F\rL|1|N", "LAB1|Spaplus_batchHCG_HCG|25.4")]
+    public void StoresAstmResults(string machineClass, string records, string row)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Astm.Send(run, records);
+            Assert.Equal(new[] { row }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Fact]
+    public void Selectra_Bach_AnswersQuery()
+    {
+        Astm.Order("Selectra_Bach", "ORD1", "GLU");
+        using (var run = new ProgramRun("Selectra_Bach", "Selectra_Bach"))
+        {
+            Astm.Send(run, "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N");
+            string sent = Astm.Receive(run);
+            Assert.Contains("\rO|1|ORD1||^^^GLU|R|", sent);
+            Astm.AssertChecksums(sent);
+        }
+    }
+
+    [Fact]
+    public void Spaplus_batchHCG_SendsBatchOrder()
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='Spaplus_batchHCG'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,Machine_Param) values('Spaplus_batchHCG','LAB9','B9','HCG')");
+        using (var run = new ProgramRun("Spaplus_batchHCG", "Spaplus_batchHCG", "SyncInterval=1000"))
+        {
+            string sent = Astm.Receive(run);
+            Assert.Contains(Astm.STX + "3O|1|B9|^1^4|^^^HCG|R||||||N||||Serum||||||||||O\r" + Astm.ETX, sent);
+            Astm.AssertChecksums(sent);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='B9'").Rows[0][0].ToString() == "1", 5000));
+        }
+    }
+}
+
