@@ -75,7 +75,7 @@ public class URIT
 
             // The first line carries the lab number after "ID:". The dash and plus signs and the
             // STX character are removed, so "ID: 12-3" becomes "123".
-            LabNo = split[0].Replace("ID:", "").Trim().Replace("-", "").Replace("+", "").Replace("\u0002", "");
+            LabNo = split[0].Replace("ID:", "").Replace("-", "").Replace("+", "").Replace("\u0002", "").Trim();
             
             // Lines 4 through 13 are taken as the ten test lines; a shorter message throws, and
             // whatever was added before the failure is not saved.

@@ -162,6 +162,8 @@ public class Serial7cTests
     [InlineData("Vitros5600_RALLEVIO", VitrosResult, "LAB1|Vitros5600_RALLEVIO_GLU|98")]
     [InlineData("Vitros5600_met", VitrosResult, "LAB1|Vitros5600_met_GLU|98")]
     [InlineData("VitrosFusion", VitrosResult, "LAB1|VitrosFusion_GLU|98")]
+    [InlineData("VITROS4600NRL", VitrosResult, "LAB1|VITROS4600NRL_GLU|98")]
+    [InlineData("Vasmetic80", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^^ESR\rR|1|^^^^ESR|12|mm/h||N\rL|1|N", "LAB1|Vasmetic80_ESR|12")]
     [InlineData("STAT_Compact", "H|\\^&\rP|1\rO|1|LAB1|0^1^2|^^^GLU^\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|STAT_Compact_GLU|5.4")]
     public void StoresAstmResults(string machineClass, string records, string row)
     {
@@ -176,6 +178,7 @@ public class Serial7cTests
     [InlineData("Vitros5600_RALLEVIO", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
     [InlineData("Vitros5600_met", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
     [InlineData("VitrosFusion", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("VITROS4600NRL", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
     [InlineData("STAT_Compact", "H|\\^&\rQ|1|^^ORD1^^1^2||^^^ALL\rL|1|N", "\rO|1|                  ORD1|0^1^2^^S1^SC|^^^GLU^|R||")]
     public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
     {
@@ -280,6 +283,39 @@ public class Serial7eTests
             Astm.AssertChecksums(sent);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='B9'").Rows[0][0].ToString() == "1", 5000));
         }
+    }
+}
+
+/// <summary>Urine strip and ESR/HbA1c line reports of part 7: the readings of each stored.</summary>
+public class Serial7fTests
+{
+    [Fact]
+    public void URIT_StoresStripReport()
+    {
+        string report = "\u0002ID: 1001\r\nNO.0012\r\n2024-01-01 10:00\r\n\r\n LEU -\r\n NIT -\r\n UBG 3.2 umol/L\r\n BIL -\r\n BLD -\r\n KET -\r\n GLU -\r\n SG  1.020\r\n PH  6.0\r\n VC  -\r\n\u0003";
+        ProgramRun.SerialJob("URIT", report, new[] { "1001|URIT_LEU|Negative", "1001|URIT_NIT|Negative", "1001|URIT_UBG|3.2", "1001|URIT_BIL|Negative", "1001|URIT_BLD|-",
+            "1001|URIT_KET|Negative", "1001|URIT_GLU|Negative", "1001|URIT_SG|1.020", "1001|URIT_PH|6.0", "1001|URIT_VC|-" }, "\u0006");
+    }
+
+    [Theory]
+    [InlineData("URIT500B", "\u0002URIT-500B\r\nID: 1001\r\nDate\r\nTime\r\n LEU   ne      \r\n UBG 3.2 umol/L\r\n GLU   small   \r\n SG    1.020   \r\n\u0003",
+        "1001|URIT500B_LEU|Negative,1001|URIT500B_UBG|3.2,1001|URIT500B_GLU|1+,1001|URIT500B_SG|1.020")]
+    [InlineData("URITRuby", "\u0002\r\nNO.001\r\nID:1001\r\n2024-01-01\r\n10:00\r\n-----\r\n*LEU      NEG   Leu/uL\r\n GLU      +1    mmol/L\r\n SG       1.020   \r\n\u0003",
+        "1001|URITRuby_LEU|NEG,1001|URITRuby_GLU|+1,1001|URITRuby_SG|1.020")]
+    [InlineData("UroErba", "\u0002\r\nNO.001\r\nID:1001\r\n2024-01-01\r\n10:00\r\n-----\r\n*LEU  NEG  Leu/uL\r\n GLU  NORM mg/dL\r\n SG   1.020      \r\n\u0003",
+        "1001|UroErba_LEU|NEGATIVE,1001|UroErba_GLU|NORMAL,1001|UroErba_SG|1.020")]
+    [InlineData("Uro720Pune", "~240101\r\nID(1001)\r\nLEU    -\r\nGLU    norm mg/dl\r\npH     6.0\r\nS.G    1.020\r\nOP1 LOT\r\n~\r\n",
+        "1001|Uro720Pune_LEU|NEGATIVE,1001|Uro720Pune_GLU|NORMAL,1001|Uro720Pune_pH|6.0,1001|Uro720Pune_S.G|1.020")]
+    [InlineData("Vasmetic80Max", "N=1001_________    12\n", "1001|Vasmetic80Max_ESR|12")]
+    [InlineData("Vasmetic_20_daldadex", "ID = 1001_________ 6.5\r", "1001|A1c|6.5")]
+    [InlineData("Vasmetic_Evmeria", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria_A1c|6.50")]
+    [InlineData("Vasmetic_Evmeria1", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria1_A1c|6.50")]
+    [InlineData("VectorVa5", "\u0001VA5\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nSample ID: 1001\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nParam\tFlag\tValue\r\nWBC\t\t7.5\r\nRBC\tH\t4.8\r\nHGB\t\t14.2\r\n"
+        + "-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n\u0004",
+        "1001|VectorVa5_WBC|7.5,1001|VectorVa5_RBC|4.8,1001|VectorVa5_HGB|14.2")]
+    public void StoresReport(string machineClass, string report, string rows)
+    {
+        ProgramRun.SerialJob(machineClass, report, rows.Split(','));
     }
 }
 
