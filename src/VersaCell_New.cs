@@ -163,8 +163,8 @@ public class VersaCell_New
 
 				//R|1||^^1^CRP^CRP|7.12|mg/dL||||F||||123012
 				if (str.StartsWith("R|")) {
-					param = Records[x].Split('|')[2].ToString().Split('^')[3].Split('/')[0].Trim();
-					reading = Records[x].Split('|')[3].Split('/')[0].Trim();
+					param = Records[x].Split('|')[3].ToString().Split('^')[3].Split('/')[0].Trim();
+					reading = Records[x].Split('|')[4].Split('/')[0].Trim();
 
 					objM.LabNo=labno;
 					objM.Machine=Machine;

@@ -163,6 +163,7 @@ public class Serial7cTests
     [InlineData("Vitros5600_met", VitrosResult, "LAB1|Vitros5600_met_GLU|98")]
     [InlineData("VitrosFusion", VitrosResult, "LAB1|VitrosFusion_GLU|98")]
     [InlineData("VITROS4600NRL", VitrosResult, "LAB1|VITROS4600NRL_GLU|98")]
+    [InlineData("VersaCell_New", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^CRP\rR|1||^^1^CRP^CRP|7.12|mg/dL||||F\rL|1|N", "LAB1|VersaCell_New_CRP|7.12")]
     [InlineData("Vasmetic80", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^^ESR\rR|1|^^^^ESR|12|mm/h||N\rL|1|N", "LAB1|Vasmetic80_ESR|12")]
     [InlineData("STAT_Compact", "H|\\^&\rP|1\rO|1|LAB1|0^1^2|^^^GLU^\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|STAT_Compact_GLU|5.4")]
     public void StoresAstmResults(string machineClass, string records, string row)
@@ -179,6 +180,7 @@ public class Serial7cTests
     [InlineData("Vitros5600_met", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
     [InlineData("VitrosFusion", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
     [InlineData("VITROS4600NRL", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
+    [InlineData("VersaCell_New", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N", "\u00023O|1|ORD1||^^^GLU|R|")]
     [InlineData("STAT_Compact", "H|\\^&\rQ|1|^^ORD1^^1^2||^^^ALL\rL|1|N", "\rO|1|                  ORD1|0^1^2^^S1^SC|^^^GLU^|R||")]
     public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
     {
@@ -316,6 +318,44 @@ public class Serial7fTests
     public void StoresReport(string machineClass, string report, string rows)
     {
         ProgramRun.SerialJob(machineClass, report, rows.Split(','));
+    }
+}
+
+/// <summary>Haematology reports (Velrara_BS) and Vitros ECI results of part 7.</summary>
+public class Serial7gTests
+{
+    static readonly string Celltex = "\u0002" + string.Concat(Enumerable.Repeat("--\r\n", 17)) + "1001\r\n7.5 L\r\n4.8\r\n14.2H\r\n" + string.Concat(Enumerable.Repeat("\r\n", 26)) + "\u0003";
+
+    [Theory]
+    [InlineData("Velrara_BS.CELLTEX", "7.5")]
+    [InlineData("Velrara_BS.celltex_wellness", "7.5")]
+    public void StoresCelltexReport(string machineClass, string first)
+    {
+        string m = machineClass.Replace('.', '_');
+        ProgramRun.SerialJob(machineClass, Celltex, new[] { "1001|" + m + "_18|" + first, "1001|" + m + "_19|4.8", "1001|" + m + "_20|" + (m.EndsWith("wellness") ? "14.2" : "14.2H") }, "\u0006");
+    }
+
+    [Fact]
+    public void Celltek_StoresReport()
+    {
+        var rows = Enumerable.Range(1, 22);
+        string report = "\u0001CELLTEK\r\n" + string.Concat(Enumerable.Repeat("--\r\n", 7)) + "Patient ID: 1001\r\n" + string.Concat(Enumerable.Repeat("--\r\n", 12))
+            + string.Concat(rows.Select(n => "P" + n + "\t\t" + n + "\r\n")) + "\u0004";
+        ProgramRun.SerialJob("Velrara_BS.celltek", report, rows.Select(n => "1001|Velrara_BS_celltek_P" + n + "|" + n).ToArray());
+    }
+
+    [Fact]
+    public void Vitros250_StoresEciResult()
+    {
+        string payload = "0000000000000000" + "LAB1".PadRight(19) + "00000000000000" + "A 12.5   }B .5     ]}";
+        ProgramRun.SerialJob("Vitros250", "\u0001?0D" + payload + "X\r", new[] { "LAB1|Vitros250_65|12.5", "LAB1|Vitros250_66|0.5" }, "\u0001#0Y");
+    }
+
+    [Fact]
+    public void Vitros250Elite_StoresEciResult()
+    {
+        string payload = "0000000000000000" + "LAB1".PadRight(22) + "00000000000" + "A     12.5 0}B       .5 4]}";
+        ProgramRun.SerialJob("Vitros250Elite", "\u0001?0D" + payload + "X\r", new[] { "LAB1|Vitros250Elite_65|12.5", "LAB1|Vitros250Elite_66|>0.5" }, "\u0001#0Y");
     }
 }
 
