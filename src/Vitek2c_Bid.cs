@@ -187,13 +187,12 @@ public class Vitek2c_Bid
                         string msg2 = Util.HexString2Ascii(msg1);
 
 
-                        // Framing pairs are removed and spaces dropped, so HexString2Ascii
-                        // receives continuous hex. Insert therefore gets text, not hex.
+                        // Insert takes the hex text as received and removes the framing itself.
                         msg = msg.Replace("05", "").Replace("04", "").Replace("0A", "").Replace("02", "").Replace("03", "").Trim();
                          msg = msg.Replace(" ", "");
                         string msg3 = Util.HexString2Ascii(msg);
                         
-                        Insert(msg3);
+                        Insert(msg1);
                         msg = "";
                     }
                     else

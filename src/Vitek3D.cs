@@ -23,11 +23,6 @@ public class Vitek3D{
        DataLog dlMsgLog = new DataLog();
         public void load()
         {
-            #region "Testing"
-            // Insert ignores its argument and parses a built-in message, so every load writes
-            // those rows.
-            Insert("");
-            #endregion
             Machine = Util.getApp("Machine");
             dlMsgLog.strPrefix = "Trace";
             GlobalData.OpenPort();
@@ -62,7 +57,7 @@ public class Vitek3D{
             }
         }
             /// <summary>
-            /// The Data parameter is replaced by the built-in hex message before parsing.
+            /// Parses the received hex message.
             /// </summary>
             public void Insert(string Data)
         {
@@ -108,7 +103,7 @@ public class Vitek3D{
             sb.Append("03 ");
             sb.Append("04 ");
             
-            Data = sb.ToString();
+            string sample = sb.ToString();
             try
             {
                 MsgData = "";

@@ -359,3 +359,26 @@ public class Serial7gTests
     }
 }
 
+/// <summary>Vitek identification and susceptibility results of part 7, stored in mac_observation_vitek.</summary>
+public class Serial7hTests
+{
+    [Theory]
+    [InlineData("Vitek2c")]
+    [InlineData("Vitek2cASTM")]
+    [InlineData("Vitek2cNRL")]
+    [InlineData("Vitek2c_Bid")]
+    [InlineData("Vitek3D")]
+    public void StoresVitekResult(string machineClass)
+    {
+        ProgramRun.Exec("delete from mac_observation_vitek where Machine_ID=@p0", machineClass);
+        using (var run = new ProgramRun(machineClass, machineClass, "RemoveChar=~"))
+        {
+            run.Send("\u0005\u0002mtrsl|pi1001|o1esccol|o2Escherichia coli|a1AM|anAmpicillin|am>=32|aiR|atR|zz|\u001d5c\u0003\r\n\u0004");
+            string sql = "select concat_ws('|',LabNo,Machine_ParamID,Reading,ParamName,Interpretation) from mac_observation_vitek where Machine_ID=@p0 order by ID";
+            ProgramRun.Until(() => ProgramRun.Query(sql, machineClass).Rows.Count >= 5, 15000);
+            Assert.Equal(new[] { "1001|mt|rsl||", "1001|pi|1001||", "1001|o1|esccol||", "1001|o2|Escherichia coli||", "1001|AM|>=32|Ampicillin|R" },
+                ProgramRun.Query(sql, machineClass).Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()).ToArray());
+        }
+    }
+}
+
