@@ -344,6 +344,20 @@ public class Serial7gTests
         ProgramRun.SerialJob("Velrara_BS.celltek", report, rows.Select(n => "1001|Velrara_BS_celltek_P" + n + "|" + n).ToArray());
     }
 
+    const string Digits = "1234567890123456789012345678901234567890123456789012345678901234567";
+
+    [Theory]
+    [InlineData("Velrara_BS.Cellenium", "XXXXXXXXXXXXX00001001YYYYYYYYYYYYY" + Digits, "1001",
+        "1|123400,2|567.8,3|901.2,4|345.6,5|78.9,6|1.2,7|34.5,8|6.78,9|90.1,10|234.5,11|678.9,12|12.3,13|45.6,14|78.9,15|1.23,16|45.6,17|78.9,18|0.012,19|345")]
+    [InlineData("Velrara_BS.CelleniumNEW", "XLAB01001YYYYYYYYYYYYYY" + Digits, "LAB01001",
+        "0|12.34,4|56.78,8|90.12,12|34.5,15|67.8,18|90.1,21|23.4,24|5.67,27|89,30|123.4,34|567.8,38|901.2,42|34.5,45|67.8,48|9012,52|34.5,55|67.8,58|0.901,61|234")]
+    public void StoresCelleniumFrame(string machineClass, string frame, string labNo, string readings)
+    {
+        string m = machineClass.Replace('.', '_');
+        if (m.EndsWith("NEW")) frame = frame.Substring(0, frame.Length - 1);
+        ProgramRun.SerialJob(machineClass, "\u0002" + frame + "\u001a", readings.Split(',').Select(r => labNo + "|" + m + "_" + r).ToArray());
+    }
+
     [Fact]
     public void Vitros250_StoresEciResult()
     {
