@@ -28,3 +28,7 @@ BEGIN
 END //
 
 DELIMITER ;
+
+-- The Vitros ECI classes mark mac_batch_list rows sent by the LabObservation_ID of the pending
+-- batch rows they sent.
+ALTER TABLE Mac_Pending_Batch ADD COLUMN IF NOT EXISTS LabObservation_ID VARCHAR(50) NOT NULL DEFAULT '';

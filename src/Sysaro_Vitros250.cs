@@ -27,8 +27,8 @@ public class Sysaro_Vitros250
     private string LabNo = "";
     private DataTable dt = new DataTable();
     /// <summary>
-    /// Opens the shared port and hooks the receive handler. The timer calls an empty handler here,
-    /// so orders go out only when batchRequest is called directly or through bwWork.
+    /// Opens the shared port and hooks the receive handler. Each timer tick runs batchRequest
+    /// through bwWork, unless the previous one is still running.
     /// </summary>
     public void load()
     {
@@ -52,6 +52,8 @@ public class Sysaro_Vitros250
     }
     private void time_Elapsed(object sender, ElapsedEventArgs e)
     {
+        if (!bwWork.IsBusy)
+            bwWork.RunWorkerAsync();
     }
     private static string EscapeSql(string value)
     {

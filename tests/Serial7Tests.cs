@@ -90,6 +90,7 @@ public class Serial7aTests
 
     [Theory]
     [InlineData("AdviaCentura", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU| R | | | | | | | | | | | | | | | | | | | | O\r")]
+    [InlineData("XP_tellevik", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N", "\rO|1|ORD1||^^^GLU^|R||")]
     [InlineData("Randox", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
     [InlineData("RandoxDaldadex", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
     [InlineData("RandoxDytona", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
@@ -102,7 +103,7 @@ public class Serial7aTests
         {
             Astm.Send(run, records);
             string sent = Astm.Receive(run);
-            Assert.Contains(Astm.STX + "3" + orderRecord, sent);
+            Assert.Contains(orderRecord.StartsWith("\r") ? orderRecord : Astm.STX + "3" + orderRecord, sent);
             Astm.AssertChecksums(sent);
             Assert.EndsWith(Astm.EOT, sent);
         }
@@ -363,6 +364,31 @@ public class Serial7gTests
     {
         string payload = "0000000000000000" + "LAB1".PadRight(19) + "00000000000000" + "A 12.5   }B .5     ]}";
         ProgramRun.SerialJob("Vitros250", "\u0001?0D" + payload + "X\r", new[] { "LAB1|Vitros250_65|12.5", "LAB1|Vitros250_66|0.5" }, "\u0001#0Y");
+    }
+
+    [Theory]
+    [InlineData("Vitros250", "LAB5")]
+    [InlineData("Vitros250Elite", "LAB5")]
+    [InlineData("Sysaro_Vitros250", "M5")]
+    public void SendsEciBatchOrder(string machineClass, string sampleId)
+    {
+        Astm.Order(machineClass, "LAB5", "X");
+        ProgramRun.Exec("delete from Mac_Pending_Batch where Machine_ID=@p0", machineClass);
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineClass);
+        ProgramRun.Exec("insert into Mac_Pending_Batch(Machine_ID,LabNo,MacNo,AssayNo,LabObservation_ID) values(@p0,'LAB5','M5','65','LO5')", machineClass);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,LabObservation_ID) values(@p0,'LAB5','LO5')", machineClass);
+        using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=1000"))
+        {
+            Assert.Contains("\u0001, S~R @-#N1 ", run.WaitReply("S~R", 15000));
+            for (int k = 0; k < 4; k++)
+            {
+                run.Send("\u0001?" + k + "YX\r");
+                System.Threading.Thread.Sleep(700);
+            }
+            Assert.Contains("\"D" + sampleId.PadLeft(15) + "10 1.000A]", run.Replies);
+            Assert.Contains("\u0001#$B", run.Replies);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", machineClass).Rows[0][0].ToString() == "1", 5000));
+        }
     }
 
     [Fact]
