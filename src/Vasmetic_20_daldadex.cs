@@ -34,10 +34,10 @@ public class Vasmetic_20_daldadex
 			string str1 = Util.ByteArrayToHexString(m).Trim();
 			GlobalData.DisplayData(str1);
 			GlobalData.DisplayDataReading(Util.HexString2Ascii(str1));
-			// The whole accumulated buffer is parsed again on every chunk, and msg is replaced
-			// with the ASCII text that Insert returns.
+			// The buffer is parsed on every chunk and then cleared for the next one.
 			msg += str1;
-			msg =Insert(msg);
+			Insert(msg);
+			msg = "";
 		}
 	}
 

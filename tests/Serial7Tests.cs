@@ -310,7 +310,6 @@ public class Serial7fTests
     [InlineData("Uro720Pune", "~240101\r\nID(1001)\r\nLEU    -\r\nGLU    norm mg/dl\r\npH     6.0\r\nS.G    1.020\r\nOP1 LOT\r\n~\r\n",
         "1001|Uro720Pune_LEU|NEGATIVE,1001|Uro720Pune_GLU|NORMAL,1001|Uro720Pune_pH|6.0,1001|Uro720Pune_S.G|1.020")]
     [InlineData("Vasmetic80Max", "N=1001_________    12\n", "1001|Vasmetic80Max_ESR|12")]
-    [InlineData("Vasmetic_20_daldadex", "ID = 1001_________ 6.5\r", "1001|A1c|6.5")]
     [InlineData("Vasmetic_Evmeria", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria_A1c|6.50")]
     [InlineData("Vasmetic_Evmeria1", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria1_A1c|6.50")]
     [InlineData("VectorVa5", "\u0001VA5\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nSample ID: 1001\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nParam\tFlag\tValue\r\nWBC\t\t7.5\r\nRBC\tH\t4.8\r\nHGB\t\t14.2\r\n"
@@ -319,6 +318,18 @@ public class Serial7fTests
     public void StoresReport(string machineClass, string report, string rows)
     {
         ProgramRun.SerialJob(machineClass, report, rows.Split(','));
+    }
+
+    [Fact]
+    public void Vasmetic_20_daldadex_StoresEachLine()
+    {
+        using (var run = new ProgramRun("Vasmetic_20_daldadex", "Vasmetic_20_daldadex"))
+        {
+            run.Send("ID = 1001_________ 6.5\r");
+            run.Observations(1);
+            run.Send("ID = 1002_________ 7.1\r");
+            Assert.Equal(new[] { "1001|A1c|6.5", "1002|A1c|7.1" }, run.Observations(2).ToArray());
+        }
     }
 }
 
