@@ -177,7 +177,7 @@ public class Randox
                     
                     
                 }
-                else if (aData[i].Contains("R|"))
+                else if (aData[i].IndexOf("R|") == 2)
                 {
                     rochModelcode = aData[i].Split('|')[2].Trim();
                     // Only the part before '/' is kept. Example: "R|1|GLU|5.4/x" gives Param "GLU"

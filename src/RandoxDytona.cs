@@ -159,7 +159,7 @@ public class RandoxDytona
                     labno = listData[j].Split('|')[2].Trim();
                 }
 
-                else if (listData[j].Contains("R|1"))
+                else if (listData[j].IndexOf("R|") == 2)
                 {
                     // The test name is the fourth component of the universal test ID, cut before
                     // any '/'.

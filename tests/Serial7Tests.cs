@@ -74,9 +74,9 @@ public class Serial7aTests
     [Theory]
     [InlineData("XP_tellevik", "H|\\^&\rP|1\rO|1|LAB1^1||^^^TSH\rR|1|^^^TSH^DOSE|2.5|uIU/mL\rL|1|N", "LAB1|XP_tellevik_TSH|2.5")]
     [InlineData("AdviaCentura", "H|\\^&\rP|1\rO|1|LAB1^1||^^^TSH|R||||||||||||||||||||F\rR|1|^^^TSH^DOSE|2.456|uIU/mL\rL|1|N", "LAB1|TSH|2.46")]
-    [InlineData("Randox", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|GLU|5.4/x|mmol/l\rL|1|N", "LAB1|Randox_GLU|5.4")]
+    [InlineData("Randox", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rO|1|LAB1||^^^GLU\\^^^UREA|R||||||N\rR|1|GLU|5.4/x|mmol/l\rR|2|UREA|30|mg/dl\rL|1|N", "LAB1|Randox_GLU|5.4,LAB1|Randox_UREA|30")]
     [InlineData("RandoxDaldadex", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxDaldadex_GLU|5.4")]
-    [InlineData("RandoxDytona", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxDytona_GLU|5.4")]
+    [InlineData("RandoxDytona", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rO|1|LAB1||^^^GLU\\^^^UREA|R||||||N\rR|1|^^^GLU|5.4|mmol/l\rR|2|^^^UREA|30|mg/dl\rL|1|N", "LAB1|RandoxDytona_GLU|5.4,LAB1|RandoxDytona_UREA|30")]
     [InlineData("RandoxImmolla", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxImmolla_GLU|5.4")]
     [InlineData("RandoxMonaco", "H|\\^&|||RX\rP|1\rO|1|LAB1^2||^^^GLU\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxMonaco_GLU|5.4")]
     public void StoresAstmResults(string machineClass, string records, string row)
@@ -84,7 +84,7 @@ public class Serial7aTests
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             Astm.Send(run, records);
-            Assert.Equal(new[] { row }, run.Observations(1).ToArray());
+            Assert.Equal(row.Split(','), run.Observations(row.Split(',').Length).ToArray());
         }
     }
 
