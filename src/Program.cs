@@ -713,6 +713,8 @@ public class AdviaCentura
     public void Insert(string Data)
     {
         string PID = "";
+        // Each frame's ETX, checksum and CR LF and the next frame's number are dropped, so every
+        // record starts with its type letter.
         Data = System.Text.RegularExpressions.Regex.Replace(Data, "\u0003..\r\n[0-7]", "");
         string[] strDataArray = Data.Split(new char[] { '\r' });
         string prevparam = "";

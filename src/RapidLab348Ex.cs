@@ -19,7 +19,6 @@ public class RapidLab348Ex
     public void load()
     {
         Machine = Util.getApp("Machine");
-        Insert("");
         GlobalData.OpenPort();
         port = GlobalData.comPort;
         // The handler is attached to the shared port from GlobalData, so this class never opens or
