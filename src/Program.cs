@@ -865,9 +865,9 @@ public class AdviaCentura
             TestCodes.Append("P|1\r\n");
         }
         SQL = new StringBuilder();
-        // With a suffix, the barcode goes out with the suffix appended again. When there are no
-        // pending tests, "^^^0" is sent as a placeholder test.
-        if (suffix == "") SQL.Append("O|1|" + RequestCode + "||"); else SQL.Append("O|1|" + RequestCode + suffix + "||");
+        // The barcode goes out as it was asked for, suffix included. When there are no pending
+        // tests, "^^^0" is sent as a placeholder test.
+        if (suffix == "") SQL.Append("O|1|" + RequestCode + "||"); else SQL.Append("O|1|" + RequestCode + "||");
         if (dtOrder.Rows.Count > 0)
         {
             for (int i = 0; i < dtOrder.Rows.Count; i++)

@@ -90,6 +90,7 @@ public class Serial7aTests
 
     [Theory]
     [InlineData("AdviaCentura", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU| R | | | | | | | | | | | | | | | | | | | | O\r")]
+    [InlineData("AdviaCentura", "H|\\^&\rQ|1|^ORD2-2||^^^ALL\rL|1|N", "O|1|ORD2-2||^^^GLU| R | | | | | | | | | | | | | | | | | | | | O\r")]
     [InlineData("XP_tellevik", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N", "\rO|1|ORD1||^^^GLU^|R||")]
     [InlineData("Randox", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
     [InlineData("RandoxDaldadex", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N", "O|1|ORD1||^^^GLU\r")]
@@ -99,6 +100,7 @@ public class Serial7aTests
     public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
     {
         Astm.Order(machineClass, "ORD1", "GLU");
+        if (machineClass == "AdviaCentura") ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,Suffix) values('ORD2','AdviaCentura-GLU','2')");
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             Astm.Send(run, records);
@@ -357,10 +359,11 @@ public class Serial7gTests
     }
 
     const string Digits = "1234567890123456789012345678901234567890123456789012345678901234567";
+    const string Digits10 = "123456789012345678901234567890123456789012345678901234567";
 
     [Theory]
-    [InlineData("Velrara_BS.Cellenium", "XXXXXXXXXXXXX00001001YYYYYYYYYYYYY" + Digits, "1001",
-        "1|123400,2|567.8,3|901.2,4|345.6,5|78.9,6|1.2,7|34.5,8|6.78,9|90.1,10|234.5,11|678.9,12|12.3,13|45.6,14|78.9,15|1.23,16|45.6,17|78.9,18|0.012,19|345")]
+    [InlineData("Velrara_BS.Cellenium", "XXXXXXXXXXXXX00001001YYYYYYYYYYYYY1234****90" + Digits10, "1001",
+        "1|123400,2|****,3|901.2,4|345.6,5|78.9,6|1.2,7|34.5,8|6.78,9|90.1,10|234.5,11|678.9,12|12.3,13|45.6,14|78.9,15|1.23,16|45.6,17|78.9,18|0.012,19|345")]
     [InlineData("Velrara_BS.CelleniumNEW", "XLAB01001YYYYYYYYYYYYYY" + Digits, "LAB01001",
         "0|12.34,4|56.78,8|90.12,12|34.5,15|67.8,18|90.1,21|23.4,24|5.67,27|89,30|123.4,34|567.8,38|901.2,42|34.5,45|67.8,48|9012,52|34.5,55|67.8,58|0.901,61|234")]
     public void StoresCelleniumFrame(string machineClass, string frame, string labNo, string readings)

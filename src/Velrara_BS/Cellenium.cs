@@ -137,14 +137,15 @@ namespace Velrara_BS
                         mac.Param = param;
                         reading = EResult.Substring(flRes, 4);
 
-                        // A field containing "*" is stored as raw text and does not advance i, so
-                        // the next value reuses the same parameter number.
+                        // A field containing "*" is stored as raw text under its own parameter
+                        // number.
                         if (reading.Contains("*"))
                         {
                             if (flRes != 16)
                                 flRes = flRes + 3;
                             mac.Reading = reading;
                             mac.AddRecord();
+                            i++;
                         }
                         else
                         {
@@ -188,6 +189,7 @@ namespace Velrara_BS
                                 flRes = flRes + 2;
                             mac.Reading = reading;
                             mac.AddRecord();
+                            i++;
                         }
                         else
                         {
