@@ -97,6 +97,7 @@ public class Randox
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
             else if (sendData.Split('\n').Length == strIndex)
             {

@@ -93,6 +93,7 @@ public class RandoxDaldadex
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
                     else if (sendData.Split('\n').Length == strIndex)
                     {

@@ -110,6 +110,7 @@ public class Vitros5600_RALLEVIO
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
 
@@ -414,6 +415,7 @@ public class Vitros5600_met
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
 
@@ -699,6 +701,7 @@ public class VitrosFusion
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
 

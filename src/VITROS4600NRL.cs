@@ -117,6 +117,7 @@ public class VITROS4600NRL
                         this.isTransfer = false;
                         this.sendData = "";
                         this.Prefix = 1;
+                        this.strIndex = 0;
                     }
                 }
                 if (!MsgData.StartsWith("05"))

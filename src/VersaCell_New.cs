@@ -115,6 +115,7 @@ public class VersaCell_New
 				isTransfer=false;
 				sendData="";
 				Prefix=1;
+				strIndex=0;
 			}
 		}
 		if (!MsgData.StartsWith("05")){

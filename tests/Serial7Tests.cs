@@ -33,14 +33,14 @@ static class Astm
 
     /// <summary>Waits for the program's ENQ and acknowledges each frame until its EOT; returns
     /// what it sent from the ENQ on.</summary>
-    public static string Receive(ProgramRun run, string ack = ACK)
+    public static string Receive(ProgramRun run, int from = 0)
     {
-        ProgramRun.Until(() => run.Replies.Contains(ENQ), 15000);
-        int at = run.Replies.IndexOf(ENQ);
+        ProgramRun.Until(() => run.Replies.IndexOf(ENQ, from) >= 0, 15000);
+        int at = run.Replies.IndexOf(ENQ, from);
         for (int i = 0; i < 20 && !run.Replies.Substring(at).EndsWith(EOT); i++)
         {
             int len = run.Replies.Length;
-            run.Send(ack);
+            run.Send(ACK);
             ProgramRun.Until(() => run.Replies.Length > len && (run.Replies.EndsWith("\n") || run.Replies.EndsWith(EOT)), 5000);
         }
         return run.Replies.Substring(at);
@@ -159,7 +159,7 @@ public class Serial7bTests
 public class Serial7cTests
 {
     const string VitrosResult = "H|\\^&|||VITROS\rP|1\rO|1|LAB1^1||^^^1.0+GLU+1.0\rR|1|^^^1.0+GLU+1.0|98|mg/dL||N^mg/dL||F||||20240101120000\rL|1|N";
-    const string VitrosQuery = "H|\\^&|||VITROS\rQ|1|^ORD1||^^^ALL\rL|1|N";
+    public const string VitrosQuery = "H|\\^&|||VITROS\rQ|1|^ORD1||^^^ALL\rL|1|N";
 
     [Theory]
     [InlineData("Vitros5600_RALLEVIO", VitrosResult, "LAB1|Vitros5600_RALLEVIO_GLU|98")]
@@ -371,6 +371,32 @@ public class Serial7gTests
         string m = machineClass.Replace('.', '_');
         if (m.EndsWith("NEW")) frame = frame.Substring(0, frame.Length - 1);
         ProgramRun.SerialJob(machineClass, "\u0002" + frame + "\u001a", readings.Split(',').Select(r => labNo + "|" + m + "_" + r).ToArray());
+    }
+
+    [Theory]
+    [InlineData("Randox", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N")]
+    [InlineData("RandoxDaldadex", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N")]
+    [InlineData("Vitros5600_RALLEVIO", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros5600_met", Serial7cTests.VitrosQuery)]
+    [InlineData("VitrosFusion", Serial7cTests.VitrosQuery)]
+    [InlineData("VITROS4600NRL", Serial7cTests.VitrosQuery)]
+    [InlineData("VersaCell_New", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
+    public void RestartsOrderAfterNak(string machineClass, string query)
+    {
+        Astm.Order(machineClass, "ORD1", "GLU");
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            Astm.Send(run, query);
+            ProgramRun.Until(() => run.Replies.Contains(Astm.ENQ), 15000);
+            int len = run.Replies.Length;
+            run.Send(Astm.ACK);
+            ProgramRun.Until(() => run.Replies.Length > len && run.Replies.EndsWith("\n"), 5000);
+            run.Send("\u0015");
+            ProgramRun.Until(() => run.Replies.EndsWith(Astm.EOT), 5000);
+            int at = run.Replies.Length;
+            Astm.Send(run, query);
+            Assert.StartsWith(Astm.ENQ + Astm.STX + "1H|", Astm.Receive(run, at));
+        }
     }
 
     [Fact]
