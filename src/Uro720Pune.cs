@@ -149,7 +149,7 @@ public class Uro720Pune
                         }
                         else if (ValTmp.Contains("+"))
                         {
-                            ValTmp = "POSITIVE " + ValTmp.Substring(0,5).Replace("+","+").Trim();
+                            ValTmp = "POSITIVE " + ValTmp.PadRight(5).Substring(0,5).Replace("+","+").Trim();
                         }
                         else if (ValTmp.Contains("norm"))
                         {

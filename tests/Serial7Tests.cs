@@ -309,8 +309,8 @@ public class Serial7fTests
         "1001|URITRuby_LEU|NEG,1001|URITRuby_GLU|+1,1001|URITRuby_SG|1.020")]
     [InlineData("UroErba", "\u0002\r\nNO.001\r\nID:1001\r\n2024-01-01\r\n10:00\r\n-----\r\n*LEU  NEG  Leu/uL\r\n GLU  NORM mg/dL\r\n SG   1.020      \r\n\u0003",
         "1001|UroErba_LEU|NEGATIVE,1001|UroErba_GLU|NORMAL,1001|UroErba_SG|1.020")]
-    [InlineData("Uro720Pune", "~240101\r\nID(1001)\r\nLEU    -\r\nGLU    norm mg/dl\r\npH     6.0\r\nS.G    1.020\r\nOP1 LOT\r\n~\r\n",
-        "1001|Uro720Pune_LEU|NEGATIVE,1001|Uro720Pune_GLU|NORMAL,1001|Uro720Pune_pH|6.0,1001|Uro720Pune_S.G|1.020")]
+    [InlineData("Uro720Pune", "~240101\r\nID(1001)\r\nLEU    -\r\nGLU    norm mg/dl\r\nPRO    +\r\npH     6.0\r\nS.G    1.020\r\nOP1 LOT\r\n~\r\n",
+        "1001|Uro720Pune_LEU|NEGATIVE,1001|Uro720Pune_GLU|NORMAL,1001|Uro720Pune_PRO|POSITIVE +,1001|Uro720Pune_pH|6.0,1001|Uro720Pune_S.G|1.020")]
     [InlineData("Vasmetic80Max", "N=1001_________    12\n", "1001|Vasmetic80Max_ESR|12")]
     [InlineData("Vasmetic_Evmeria", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria_A1c|6.50")]
     [InlineData("Vasmetic_Evmeria1", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria1_A1c|6.50")]
