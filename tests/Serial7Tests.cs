@@ -369,7 +369,6 @@ public class Serial7gTests
     public void StoresCelleniumFrame(string machineClass, string frame, string labNo, string readings)
     {
         string m = machineClass.Replace('.', '_');
-        if (m.EndsWith("NEW")) frame = frame.Substring(0, frame.Length - 1);
         ProgramRun.SerialJob(machineClass, "\u0002" + frame + "\u001a", readings.Split(',').Select(r => labNo + "|" + m + "_" + r).ToArray());
     }
 
