@@ -659,10 +659,9 @@ public class AdviaCentura
 
                 msg = "";
                 code = preFix.ToString() + ss[startIndex];
-                // The checksum here covers only the frame number and the text, not STX or ETX,
-                // unlike the XP_tellevik frames. Each line of sendData up to the last '\n' goes
-                // out as its own frame.
-                code = Convert.ToChar(2).ToString() + preFix.ToString() + ss[startIndex] + Convert.ToChar(3).ToString() + Util.computeCheckSum(preFix.ToString() + ss[startIndex]) + "\r\n";
+                // The checksum covers the frame number, the text and ETX. Each line of sendData
+                // up to the last '\n' goes out as its own frame.
+                code = Convert.ToChar(2).ToString() + preFix.ToString() + ss[startIndex] + Convert.ToChar(3).ToString() + Util.computeCheckSum(preFix.ToString() + ss[startIndex] + Convert.ToChar(3).ToString()) + "\r\n";
                 startIndex++;
                 preFix++;
                 if (preFix > 7) preFix = 0;
@@ -714,6 +713,9 @@ public class AdviaCentura
     public void Insert(string Data)
     {
         string PID = "";
+        // Each frame's ETX, checksum and CR LF and the next frame's number are dropped, so every
+        // record starts with its type letter.
+        Data = System.Text.RegularExpressions.Regex.Replace(Data, "\u0003..\r\n[0-7]", "");
         string[] strDataArray = Data.Split(new char[] { '\r' });
         string prevparam = "";
         string prevPID = "";
@@ -765,6 +767,7 @@ public class AdviaCentura
                             // as "3.46".
                             objMac.Reading = Util.GetString(Math.Round(Util.GetFloat(reading), 2));
                             objMac.Suffix=suffix;
+                            objMac.AddRecord();
                             objMac.Insert();
                         }
                         else
@@ -862,9 +865,9 @@ public class AdviaCentura
             TestCodes.Append("P|1\r\n");
         }
         SQL = new StringBuilder();
-        // With a suffix, the barcode goes out with the suffix appended again. When there are no
-        // pending tests, "^^^0" is sent as a placeholder test.
-        if (suffix == "") SQL.Append("O|1|" + RequestCode + "||"); else SQL.Append("O|1|" + RequestCode + suffix + "||");
+        // The barcode goes out as it was asked for, suffix included. When there are no pending
+        // tests, "^^^0" is sent as a placeholder test.
+        if (suffix == "") SQL.Append("O|1|" + RequestCode + "||"); else SQL.Append("O|1|" + RequestCode + "||");
         if (dtOrder.Rows.Count > 0)
         {
             for (int i = 0; i < dtOrder.Rows.Count; i++)

@@ -97,6 +97,7 @@ public class Randox
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
             else if (sendData.Split('\n').Length == strIndex)
             {
@@ -177,7 +178,7 @@ public class Randox
                     
                     
                 }
-                else if (aData[i].Contains("R|"))
+                else if (aData[i].IndexOf("R|") == 2)
                 {
                     rochModelcode = aData[i].Split('|')[2].Trim();
                     // Only the part before '/' is kept. Example: "R|1|GLU|5.4/x" gives Param "GLU"

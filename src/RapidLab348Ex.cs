@@ -19,7 +19,6 @@ public class RapidLab348Ex
     public void load()
     {
         Machine = Util.getApp("Machine");
-        Insert("");
         GlobalData.OpenPort();
         port = GlobalData.comPort;
         // The handler is attached to the shared port from GlobalData, so this class never opens or
@@ -140,7 +139,7 @@ public class RapidLab348Ex
         sb.Append("2D 2D 2D 2D 2D 2D 2D 2D ");
         sb.Append("2D 2D 2D 2D 2D 2D 0D 0A ");
         sb.Append("0D 0A 0A 0A 0A ");
-        Data = sb.ToString();
+        string sample = sb.ToString();
         try
         {
             msg = "";
@@ -172,6 +171,8 @@ public class RapidLab348Ex
                 if (rec_data[i].Contains("Measured") || rec_data[i].Contains("Calculated Data"))
                 {
                     _Is10_2 = true;
+                    _result = "";
+                    continue;
                 }
                 // Reference ranges and corrected values share the same column layout as results.
                 // They must be excluded here, or they would be stored as readings.
