@@ -28,6 +28,3 @@ BEGIN
 END //
 
 DELIMITER ;
-
--- The suffix of an assay, as the Advia Centaur CP drivers match a lab number 'x-y' to it.
-ALTER TABLE mac_machineparam ADD COLUMN IF NOT EXISTS Suffix VARCHAR(20) NOT NULL DEFAULT '';

@@ -48,14 +48,15 @@ static class N2
     /// select_MachineOrder reads them.</summary>
     public static void Seed(string machineId, string machineName, string labNo, params string[] assays)
     {
-        ProgramRun.Exec("delete from mac_data where LabNo=@p0", labNo);
         ProgramRun.Exec("insert ignore into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p1)", machineId, machineName);
         foreach (string a in assays)
         {
+            string lo = machineId + "-" + labNo + "-" + a;
             ProgramRun.Exec("insert ignore into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machineId + "_" + a, machineId, a);
-            ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", labNo + "-" + a);
-            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", labNo + "-" + a, machineId + "_" + a);
-            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN SMITH','PT1','40','Male')", labNo, labNo + "-" + a);
+            ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", lo);
+            ProgramRun.Exec("delete from mac_data where LabObservation_ID=@p0", lo);
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", lo, machineId + "_" + a);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN SMITH','PT1','40','Male')", labNo, lo);
         }
     }
 }

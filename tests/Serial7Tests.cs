@@ -100,7 +100,13 @@ public class Serial7aTests
     public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
     {
         Astm.Order(machineClass, "ORD1", "GLU");
-        if (machineClass == "AdviaCentura") ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,Suffix) values('ORD2','AdviaCentura-GLU','2')");
+        if (machineClass == "AdviaCentura")
+        {
+            ProgramRun.Exec("delete from mac_machineparam where Machine_ParamID='AdviaCentura_GLU2'");
+            ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo,Suffix) values('AdviaCentura_GLU2','AdviaCentura','GLU','2')");
+            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values('AdviaCentura-GLU','AdviaCentura_GLU2')");
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID) values('ORD2','AdviaCentura-GLU')");
+        }
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             Astm.Send(run, records);
