@@ -397,7 +397,6 @@ public class H31
         sbResult.Append("36 30 30 36 30 30 36 30 ");
         sbResult.Append("30 36 30 30 36 04 03 ");
         #endregion
-        Data = sbResult.ToString();
         try
         {
             Data = Data.Replace("05", "").Replace("03", "");

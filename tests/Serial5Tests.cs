@@ -228,6 +228,20 @@ public class Serial5fTests
     }
 }
 
+public class Serial5gTests
+{
+    [Fact]
+    public void H31_StoresFieldsAtConfiguredPositions()
+    {
+        using (var run = new ProgramRun("H31", "H31"))
+        {
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(run.Dir, "MachineParam.txt"), new[] { "Machine_Param:labno,strIndex:0,strLength:6", "Machine_Param:WBC,strIndex:10,strLength:4,strDecimal:10", "Machine_Param:HGB,strIndex:15,strLength:4,strDecimal:10" });
+            run.Send("\u0005LAB612    0075 0132\u0003");
+            Assert.Equal(new[] { "LAB612|H31_WBC|7.5", "LAB612|H31_HGB|13.2" }, run.Observations(2));
+        }
+    }
+}
+
 public class Serial5WindowTests
 {
     [Theory]
