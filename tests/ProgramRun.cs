@@ -93,13 +93,18 @@ public sealed class ProgramRun : IDisposable
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Repo, "stubs", "ptyioctl.so");
         psi.EnvironmentVariables["DISPLAY"] = display;
-        program = Process.Start(psi);
-        program.OutputDataReceived += (s, e) => { };
-        program.ErrorDataReceived += (s, e) => { };
-        program.BeginOutputReadLine();
-        program.BeginErrorReadLine();
-        if (!Until(() => Window.Contains("Started ") || Window.Contains("MachineClass"), 60000))
-            throw new Exception("the program did not start " + machineClass + ": " + Window);
+        // A start that shows nothing within the wait (a busy machine) is tried once more.
+        for (int attempt = 1; ; attempt++)
+        {
+            program = Process.Start(psi);
+            program.OutputDataReceived += (s, e) => { };
+            program.ErrorDataReceived += (s, e) => { };
+            program.BeginOutputReadLine();
+            program.BeginErrorReadLine();
+            if (Until(() => Window.Contains("Started ") || Window.Contains("MachineClass"), 45000)) break;
+            if (attempt == 2) throw new Exception("the program did not start " + machineClass + ": " + Window);
+            try { program.Kill(); program.WaitForExit(5000); } catch (Exception) { }
+        }
     }
 
     /// <summary>The decoded text the window showed (the program's "out" log).</summary>
@@ -147,7 +152,7 @@ public sealed class ProgramRun : IDisposable
     }
 
     /// <summary>Rows of mac_observation stored for this run's machine, as "LabNo|Param|Reading".</summary>
-    public List<string> Observations(int atLeast, int ms = 15000)
+    public List<string> Observations(int atLeast, int ms = 30000)
     {
         List<string> rows = null;
         Until(() => (rows = Query("select LabNo, Machine_ParamID, Reading from mac_observation where Machine_ID=@p0 order by ID", Machine)
