@@ -64,6 +64,20 @@ public static class Serial5
         }
     }
 
+    /// <summary>
+    /// One order-query job: the order booked, the program started under that machine, the
+    /// analyser's query session, and all the program sent back until its EOT.
+    /// </summary>
+    public static string QueryJob(string machineClass, string machine, string header, string query, string barcode, string assay)
+    {
+        Order(machine, barcode, assay);
+        using (var run = new ProgramRun(machineClass, machine))
+        {
+            Astm(run, header, query, "L|1|N");
+            return TakeOrders(run);
+        }
+    }
+
     public static string Checksum(string frame) => (frame.Sum(c => (int)c) % 256).ToString("X2");
 }
 
@@ -194,37 +208,21 @@ public class Serial5fTests
     [InlineData("EM360", "Q|1|^^ORD83^^1^2||^^^ALL", "ORD83", "O|1|                 ORD83|0^1^2^^S1^SC|^^^GLU")]
     public void AnswersQuery(string machineClass, string query, string barcode, string order)
     {
-        string machine = machineClass.Replace('.', '_');
-        Serial5.Order(machine, barcode, "GLU");
-        using (var run = new ProgramRun(machineClass, machine))
-        {
-            Serial5.Astm(run, "H|\\^&|||EM", query, "L|1|N");
-            Assert.Contains(order, Serial5.TakeOrders(run));
-        }
+        Assert.Contains(order, Serial5.QueryJob(machineClass, machineClass.Replace('.', '_'), "H|\\^&|||EM", query, barcode, "GLU"));
     }
 
     [Fact]
     public void Evolis_Max_AnswersQuery()
     {
-        Serial5.Order("EVOQ", "ORD84", "HIV");
-        using (var run = new ProgramRun("Evolis_Max", "EVOQ"))
-        {
-            Serial5.Astm(run, "H|\\!~|||EVOLIS", "Q|1|!ORD84||||", "L|1|N");
-            Assert.Contains("O|1|ORD84||^^^HIV||", Serial5.TakeOrders(run));
-        }
+        Assert.Contains("O|1|ORD84||^^^HIV||", Serial5.QueryJob("Evolis_Max", "EVOQ", "H|\\!~|||EVOLIS", "Q|1|!ORD84||||", "ORD84", "HIV"));
     }
 
     [Fact]
     public void DxH_800_AnswersQuery()
     {
-        Serial5.Order("DXHQ", "ORD79", "WBC");
-        using (var run = new ProgramRun("DxH_800", "DXHQ"))
-        {
-            Serial5.Astm(run, "H|\\!~|||DXH", "Q|1|!ORD79||||", "L|1|N");
-            string sent = Serial5.TakeOrders(run);
-            Assert.Contains("O|1|ORD79||!!!WBC|R|", sent);
-            Assert.EndsWith("\u0004", sent);
-        }
+        string sent = Serial5.QueryJob("DxH_800", "DXHQ", "H|\\!~|||DXH", "Q|1|!ORD79||||", "ORD79", "WBC");
+        Assert.Contains("O|1|ORD79||!!!WBC|R|", sent);
+        Assert.EndsWith("\u0004", sent);
     }
 }
 

@@ -106,14 +106,9 @@ public class Serial5x2Tests
     [InlineData("Gem3000", "Q|1|^ORD87||^^^ALL", "ORD87", "pH", "O|1|ORD87||^^^pH|R|")]
     public void AnswersQuery(string machineClass, string query, string barcode, string assay, string order)
     {
-        Serial5.Order(machineClass, barcode, assay);
-        using (var run = new ProgramRun(machineClass, machineClass))
-        {
-            Serial5.Astm(run, "H|\\^&|||HOST", query, "L|1|N");
-            string sent = Serial5.TakeOrders(run);
-            Assert.Contains(order, sent);
-            Assert.EndsWith("\u0004", sent);
-        }
+        string sent = Serial5.QueryJob(machineClass, machineClass, "H|\\^&|||HOST", query, barcode, assay);
+        Assert.Contains(order, sent);
+        Assert.EndsWith("\u0004", sent);
     }
 }
 
@@ -169,14 +164,9 @@ public class Serial5x4Tests
     [InlineData("Immulite200_bid", "Q|1|^ORD90||^^^ALL", "ORD90", "FT4", "3O|1|ORD90||^^^FT4^|R|")]
     public void AnswersQuery(string machineClass, string query, string barcode, string assay, string order)
     {
-        Serial5.Order(machineClass, barcode, assay);
-        using (var run = new ProgramRun(machineClass, machineClass))
-        {
-            Serial5.Astm(run, "H|\\^&|||HOST", query, "L|1|N");
-            string sent = Serial5.TakeOrders(run);
-            Assert.Contains(order, sent);
-            Assert.EndsWith("\u0004", sent);
-        }
+        string sent = Serial5.QueryJob(machineClass, machineClass, "H|\\^&|||HOST", query, barcode, assay);
+        Assert.Contains(order, sent);
+        Assert.EndsWith("\u0004", sent);
     }
 }
 
