@@ -28,15 +28,16 @@ CREATE TABLE mac_machineparam (
   QCStatus TINYINT NOT NULL DEFAULT 1
 );
 
+-- HL7_Metro books a hospital order with the whole message as LabObservation_ID and no PName.
 CREATE TABLE mac_data (
   ID INT AUTO_INCREMENT PRIMARY KEY,
   LabNo VARCHAR(50) NOT NULL DEFAULT '',
   BarcodeNo VARCHAR(50) NOT NULL DEFAULT '',
-  LabObservation_ID VARCHAR(50) NOT NULL DEFAULT '',
+  LabObservation_ID TEXT NOT NULL DEFAULT '',
   Test_ID VARCHAR(50) NOT NULL DEFAULT '',
   PatientID VARCHAR(50) NOT NULL DEFAULT '',
   LedgerTransactionNo VARCHAR(50) NOT NULL DEFAULT '',
-  PName VARCHAR(100) NOT NULL DEFAULT '',
+  PName VARCHAR(100) NULL DEFAULT '',
   Age VARCHAR(20) NOT NULL DEFAULT '',
   DOB VARCHAR(20) NOT NULL DEFAULT '',
   Gender VARCHAR(10) NOT NULL DEFAULT '',

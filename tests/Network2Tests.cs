@@ -405,6 +405,7 @@ public class Network2HospitalTests
     {
         string log = Path.GetTempFileName();
         ProgramRun.Exec("delete from hl7_incomming where WorkOrderID=@p0", "WO-" + machineClass);
+        ProgramRun.Exec("delete from mac_data where Age=@p0", "WO-" + machineClass);
         using (var web = N2.WebServices(log, out string[] settings))
         using (var run = N2.Start(machineClass, out int port, settings))
         using (var peer = Network2Peer.Connect(port))
@@ -420,8 +421,16 @@ public class Network2HospitalTests
                     var row = ProgramRun.Query("select Type, OPInfo, dtOrder, HL7Message from hl7_incomming where WorkOrderID=@p0", "WO-" + machineClass).Rows[0];
                     Assert.Equal(new object[] { "NW", "OPD-12", new DateTime(2026, 1, 1, 12, 0, 0) }, new[] { row[0], row[1], row[2] });
                     Assert.StartsWith("MSH|^~\\&|HIS|HOSP|", (string)row[3]);
-                    Assert.Empty(Directory.GetFiles(Path.Combine(run.Dir, "Incoming")));
                 }
+                else
+                {
+                    // HL7_Metro books ORC-1 as LabNo, ORC-2 as Age, OBR-13 after '#' as Gender and MSH-7 as dtEntry.
+                    Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_data where Age=@p0", "WO-" + machineClass).Rows.Count == 1, 10000));
+                    var row = ProgramRun.Query("select LabNo, Gender, dtEntry, LabObservationName, PName, LabObservation_ID from mac_data where Age=@p0", "WO-" + machineClass).Rows[0];
+                    Assert.Equal(new object[] { "NW", "OPD-12", new DateTime(2026, 1, 1, 12, 0, 0), "20260101120000", DBNull.Value }, new[] { row[0], row[1], row[2], row[3], row[4] });
+                    Assert.StartsWith("MSH|^~\\&|HIS|HOSP|", (string)row[5]);
+                }
+                Assert.Empty(Directory.GetFiles(Path.Combine(run.Dir, "Incoming")));
             }
             finally { web.Kill(); }
         }
