@@ -163,7 +163,7 @@ public class Vitek2c_Bid
                         {
                             for (int i = 0; i < dt.Rows.Count; i++)
                             {
-                                string qry = "update batch_list_vitek set isSent=1,dtSent=now() where machine_id='" + MySqlHelper.EscapeString(dt.Rows[0]["machine_ID"].ToString()) + "' and labno ='" + MySqlHelper.EscapeString(dt.Rows[0]["macNo"].ToString()) + "' ";
+                                string qry = "update batch_list_vitek set isSent=1,dtSent=now() where machine_id='" + MySqlHelper.EscapeString(dt.Rows[0]["machine_ID"].ToString()) + "' and labno ='" + MySqlHelper.EscapeString(dt.Rows[0]["LabNo"].ToString()) + "' ";
                                 Util_local.exeQuery(qry);
                             }
                         }
@@ -388,7 +388,7 @@ public class Vitek2c_Bid
                          gender = dt.Rows[i]["Gender"].ToString();
                         
                     }
-                    sb1.Append("mtmpr|piMB5247|pnDoe,Jane|pl4|ppsu|pda|w1475|uaf|si|ssu|slzer|spsor|s102/21/1994|s208:40|s302/21/94|s411:04|ci77150|ctr|zz|\r\n");                             
+                    sb1.Append("mtmpr|pi" + LabNo + "|pn" + pname + "|pl4|ppsu|pda|w1475|uaf|si|ssu|slzer|spsor|s1" + modtime + "|s2" + lastname + "|s3" + dateId + "|s411:04|ci77150|ctr|zz|\r\n");                             
                     // msg is checked again because data may have arrived while the queries ran.
                     if (msg == "")
                     {

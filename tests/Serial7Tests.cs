@@ -447,6 +447,27 @@ public class Serial7gTests
 /// <summary>Vitek identification and susceptibility results of part 7, stored in mac_observation_vitek.</summary>
 public class Serial7hTests
 {
+    [Fact]
+    public void Vitek2c_Bid_SendsPendingOrder()
+    {
+        ProgramRun.Exec("delete from batch_list_vitek where machine_ID='Vitek2c_Bid'");
+        ProgramRun.Exec("replace into mac_machinemaster(MACHINEID,MachineName) values('Vitek2c_Bid','Vitek2c_Bid')");
+        ProgramRun.Exec("insert into batch_list_vitek(machine_ID,LabNo,macNo,Pname,Age,Gender,dtEntry) values('Vitek2c_Bid','V55','M55','DOE, JANE','1994-21-02','F','21-02-2026 08:40')");
+        using (var run = new ProgramRun("Vitek2c_Bid", "Vitek2c_Bid", "SyncInterval=1000", "RemoveChar=~"))
+        {
+            run.WaitReply("\u0005", 15000);
+            run.Send("\u0006");
+            Assert.Contains("\u0002\r\n\u001emtmpr|piV55|pnDOE,JANE|pl4|ppsu|pda|w1475|uaf|si|ssu|slzer|spsor|s102/21/2026|s208:40|s302/21/26|s411:04|ci77150|ctr|zz|\r\r\n\u001d", run.WaitReply("zz|"));
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select isSent from batch_list_vitek where LabNo='V55'").Rows[0][0].ToString() == "1", 5000));
+            for (int k = 0; k < 2; k++)
+            {
+                run.Send("\u0006");
+                System.Threading.Thread.Sleep(700);
+            }
+            Assert.Contains("\u0003 \u0004", run.WaitReply("\u0003 \u0004"));
+        }
+    }
+
     [Theory]
     [InlineData("Vitek2c")]
     [InlineData("Vitek2cASTM")]
