@@ -246,14 +246,24 @@ public sealed class ProgramRun : IDisposable
         }
     }
 
-    /// <summary>A loopback port that nothing listens on now.</summary>
+    static int nextPort = new Random().Next(12000);
+
+    /// <summary>A port that nothing listens on now, below the range the system gives outgoing
+    /// connections, so that no client socket takes it before the program listens.</summary>
     public static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        while (true)
+        {
+            int port = 20000 + Interlocked.Increment(ref nextPort) % 12000;
+            try
+            {
+                var l = new TcpListener(IPAddress.Any, port);
+                l.Start();
+                l.Stop();
+                return port;
+            }
+            catch (SocketException) { }
+        }
     }
 
     public static bool Until(Func<bool> done, int ms)
