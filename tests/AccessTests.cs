@@ -254,7 +254,7 @@ public class AccessGraphTests
         using (var run = new ProgramRun("G8_Accuprobe", "G8ACF", "Oledb_ConStr=Data Source=" + db, "file=" + inbox, "Destination=" + done))
         {
             Assert.Equal(new[] { "GX55|G8ACF_TestResult|MTB DETECTED", "GX55|G8ACF_StartTime|01/05/26 10:00" }, run.Observations(2));
-            Assert.True(File.Exists(Path.Combine(done, "R1.mdb")));
+            Assert.True(ProgramRun.Until(() => File.Exists(Path.Combine(done, "R1.mdb")), 5000));
         }
         Directory.Delete(inbox, true);
         File.Delete(db);

@@ -430,7 +430,7 @@ public class Network2HospitalTests
                     Assert.Equal(new object[] { "NW", "OPD-12", new DateTime(2026, 1, 1, 12, 0, 0), "20260101120000", DBNull.Value }, new[] { row[0], row[1], row[2], row[3], row[4] });
                     Assert.StartsWith("MSH|^~\\&|HIS|HOSP|", (string)row[5]);
                 }
-                Assert.Empty(Directory.GetFiles(Path.Combine(run.Dir, "Incoming")));
+                Assert.True(ProgramRun.Until(() => Directory.GetFiles(Path.Combine(run.Dir, "Incoming")).Length == 0, 5000));
             }
             finally { web.Kill(); }
         }
@@ -501,7 +501,7 @@ public class Network2StainerTests
                 Assert.Contains("\rORC|NW|VEN-0001|||||||||||||||||||VMSI^Ventana Medical Systems|\rOBR|1|VEN-0001 001B1-1||123^HER2^STAIN|||||||||||Biopsy||||VEN-0001;001;B1;1^1|", got);
                 peer.Send(N2.Mllp("MSH|^~\\&|Ventana||LIS||20260101||ACK|1|P|2.4\nMSA|AA|00000001"));
                 Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsVentanaSend from patient_labinvestigation_opd where Test_ID='TST9'").Rows[0][0].ToString() == "1", 10000));
-                Assert.Equal("VEN-0001;001;B1;1", ProgramRun.Query("select Barcode from patient_labhisto_slides where testid='TST9'").Rows[0][0]);
+                Assert.True(ProgramRun.Until(() => ProgramRun.Query("select Barcode from patient_labhisto_slides where testid='TST9'").Rows[0][0].ToString() == "VEN-0001;001;B1;1", 5000));
             }
         }
         finally { stainer.Stop(); }
