@@ -158,20 +158,8 @@ public class Network1ListenTests
     }
 
     /// <summary>Orders of a barcode for a machine (its MachineName), as select_MachineOrder joins them.</summary>
-    internal static void SeedOrder(string machine, string labNo, string pname, params string[] assays)
-    {
-        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
-        ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", machine);
-        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
-        foreach (string a in assays)
-        {
-            ProgramRun.Exec("delete from mac_param_master where LabObservation_ID=@p0", machine + "-" + a);
-            ProgramRun.Exec("delete from mac_data where LabObservation_ID=@p0", machine + "-" + a);
-            ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + a, machine, a);
-            ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", machine + "-" + a, machine + "_" + a);
-            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID) values(@p0,@p1,@p2,'PID9')", labNo, machine + "-" + a, pname);
-        }
-    }
+    internal static void SeedOrder(string machine, string labNo, string pname, params string[] assays) =>
+        Serial3.Order(machine, labNo, pname, "PID9", assays);
 
     [Fact]
     public void ARCHITECT_Network_AnswersOrderQuery()
