@@ -55,6 +55,7 @@ public static class Serial5
         ProgramRun.Exec("delete from mac_machinemaster where MachineName=@p0", machine);
         ProgramRun.Exec("delete from mac_machineparam where MACHINEID=@p0", machine);
         ProgramRun.Exec("delete from mac_data where LabObservation_ID like @p0", labNo + "%");
+        ProgramRun.Exec("delete from mac_param_master where LabObservation_ID like @p0", labNo + "%");
         ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
         foreach (string assay in assays)
         {
