@@ -28,12 +28,17 @@ public sealed class ProgramRun : IDisposable
     string display;
     FileStream analyser, analyserIn;
     readonly MemoryStream received = new MemoryStream();
+    // Runs of one machine in parallel collections would delete each other's rows: one at a time.
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> Busy = new System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim>();
+    SemaphoreSlim busy;
 
     /// <param name="settings">"Key=Value" pairs that replace the config's values; a path-like
     /// value may use {dir} for the program's folder.</param>
     public ProgramRun(string machineClass, string machine, params string[] settings)
     {
         Machine = machine;
+        busy = Busy.GetOrAdd(machine.ToUpperInvariant(), m => new SemaphoreSlim(1));
+        if (!busy.Wait(300000)) busy = null;
         Exec("delete from mac_observation where Machine_ID=@p0", machine);
         Dir = Path.Combine(Path.GetTempPath(), "ds-" + machineClass.Replace('.', '_') + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         string bin = Path.Combine(Repo, "bin", "Debug", "net48");
@@ -299,5 +304,7 @@ public sealed class ProgramRun : IDisposable
             try { if (p != null && !p.HasExited) p.Kill(); p?.WaitForExit(5000); } catch (Exception) { }
         try { analyser?.Dispose(); analyserIn?.Dispose(); } catch (Exception) { }
         try { Directory.Delete(Dir, true); } catch (Exception) { }
+        busy?.Release();
+        busy = null;
     }
 }
