@@ -21,6 +21,20 @@ static class Gaps
         }, ms);
         return run.Replies.Substring(from);
     }
+
+    /// <summary>Sends the analyser's query records for the lab number (GLU booked under the class's
+    /// "Q" machine) and checks the PowerLink order it gets, frame per ACK, then EOT.</summary>
+    public static void AnswersPowerLinkQuery(string machineClass, string labNo, params string[] records)
+    {
+        Network1ListenTests.SeedOrder(machineClass + "Q", labNo, "JANE", "GLU");
+        using (var run = new ProgramRun(machineClass, machineClass + "Q"))
+        {
+            S2.Steps(run, S2.Astm(records));
+            string r = AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains("O|1|" + labNo.PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + ETX, r);
+            Assert.EndsWith(EOT, r);
+        }
+    }
 }
 
 public class Gaps1Tests
@@ -30,17 +44,8 @@ public class Gaps1Tests
     /// <summary>A Roche query session (TSREQ): the lab number after the first '/' of field 2,
     /// rack and position in its '^' components 4 and 5; answered with ENQ, then the order per ACK.</summary>
     [Fact]
-    public void CobasC311_Immuno_AnswersQuery()
-    {
-        Network1ListenTests.SeedOrder("CobasC311_ImmunoQ", "QC3I", "JANE", "GLU");
-        using (var run = new ProgramRun("CobasC311_Immuno", "CobasC311_ImmunoQ"))
-        {
-            S2.Steps(run, S2.Astm("H|\\^&|||H7600^1|||||host|TSREQ^REAL|P|1", "P|1", "Q|1|^^0/QC3I/0^^50001^003||||||||||O", "L|1|N"));
-            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
-            Assert.Contains("O|1|" + "QC3I".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
-            Assert.EndsWith(EOT, r);
-        }
-    }
+    public void CobasC311_Immuno_AnswersQuery() => Gaps.AnswersPowerLinkQuery("CobasC311_Immuno", "QC3I",
+        "H|\\^&|||H7600^1|||||host|TSREQ^REAL|P|1", "P|1", "Q|1|^^0/QC3I/0^^50001^003||||||||||O", "L|1|N");
 }
 
 public class Gaps2Tests
@@ -50,17 +55,8 @@ public class Gaps2Tests
     /// <summary>CST240: a query record (sample, rack, position in '^' components 2, 4, 5) gets the
     /// PowerLink order, one frame per ACK, then EOT.</summary>
     [Fact]
-    public void CST240_AnswersQuery()
-    {
-        Network1ListenTests.SeedOrder("CST240Q", "QCST", "JANE", "GLU");
-        using (var run = new ProgramRun("CST240", "CST240Q"))
-        {
-            S2.Steps(run, S2.Astm("H|\\^&|||host|||||host|TSREQ^REAL|P|1", "Q|1|^^QCST^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
-            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
-            Assert.Contains("O|1|" + "QCST".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
-            Assert.EndsWith(EOT, r);
-        }
-    }
+    public void CST240_AnswersQuery() => Gaps.AnswersPowerLinkQuery("CST240", "QCST",
+        "H|\\^&|||host|||||host|TSREQ^REAL|P|1", "Q|1|^^QCST^0^50001^003^^S1^SC||||||||||O", "L|1|N");
 }
 
 public class Gaps3Tests
@@ -91,17 +87,8 @@ public class Gaps4Tests
 
     /// <summary>DIRUI_CS400 (CST240's code, records split on LF): a query gets the PowerLink order.</summary>
     [Fact]
-    public void DIRUI_CS400_AnswersQuery()
-    {
-        Network1ListenTests.SeedOrder("DIRUI_CS400Q", "QCS4", "JANE", "GLU");
-        using (var run = new ProgramRun("DIRUI_CS400", "DIRUI_CS400Q"))
-        {
-            S2.Steps(run, S2.Astm("H|\\^&|||CS-400", "Q|1|^^QCS4^0^50001^003^^S1^SC||||||||||O", "L|1|N"));
-            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
-            Assert.Contains("O|1|" + "QCS4".PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + Gaps.ETX, r);
-            Assert.EndsWith(EOT, r);
-        }
-    }
+    public void DIRUI_CS400_AnswersQuery() => Gaps.AnswersPowerLinkQuery("DIRUI_CS400", "QCS4",
+        "H|\\^&|||CS-400", "Q|1|^^QCS4^0^50001^003^^S1^SC||||||||||O", "L|1|N");
 }
 
 public class Gaps5Tests
