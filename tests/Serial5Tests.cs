@@ -25,12 +25,13 @@ public static class Serial5
 
     /// <summary>
     /// Plays the analyser receiving the host's batch: waits for its ENQ, then ACKs each frame
-    /// until the host's EOT; returns all the host sent.
+    /// until the host's EOT; returns all the host sent. The first ACK always goes: a host whose
+    /// idle timer sends EOT (EM360) may have sent one just after its ENQ.
     /// </summary>
     public static string TakeOrders(ProgramRun run, int ms = 15000)
     {
         run.WaitReply("\u0005", ms);
-        for (int i = 0; i < 20 && !run.Replies.EndsWith("\u0004"); i++)
+        for (int i = 0; i < 20 && (i == 0 || !run.Replies.EndsWith("\u0004")); i++)
         {
             int seen = run.Replies.Length;
             run.Send("\u0006");
