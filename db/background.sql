@@ -59,9 +59,6 @@ CREATE TABLE IF NOT EXISTS patient_labinvestigation_opd (
   Approved TINYINT NOT NULL DEFAULT 0
 );
 
--- The same table under the name the SMS job's updates use (names are case-sensitive here).
-CREATE OR REPLACE VIEW Patient_labinvestigation_opd AS SELECT * FROM patient_labinvestigation_opd;
-
 CREATE TABLE IF NOT EXISTS f_ledgertransaction (
   LedgerTransactionNo VARCHAR(50) PRIMARY KEY,
   AgainstPONo VARCHAR(50) NOT NULL DEFAULT '',

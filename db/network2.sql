@@ -65,3 +65,26 @@ CREATE TABLE IF NOT EXISTS Ventana_Send_Status (
 );
 INSERT INTO Ventana_Send_Status (messageid, SampleID, Sampleid1) SELECT 1, 1, 1 FROM DUAL
   WHERE NOT EXISTS (SELECT 1 FROM Ventana_Send_Status);
+
+-- The report values of each test that HL7_JalvaNia sends with an approved report, one OBX a
+-- row; IsText marks a text report (Value then holds its HTML).
+CREATE TABLE IF NOT EXISTS hl7_obxdata (
+  id INT AUTO_INCREMENT PRIMARY KEY,
+  Test_ID VARCHAR(50) NOT NULL DEFAULT '',
+  IsText TINYINT NOT NULL DEFAULT 0,
+  LabObservation_ID VARCHAR(100) NOT NULL DEFAULT '',
+  OrganismID VARCHAR(50) NOT NULL DEFAULT '',
+  Value TEXT,
+  ReadingFormat VARCHAR(50) NOT NULL DEFAULT '',
+  DisplayReading VARCHAR(100) NOT NULL DEFAULT '',
+  Flag VARCHAR(10) NOT NULL DEFAULT ''
+);
+
+DELIMITER //
+CREATE PROCEDURE sp_hl7_obxdata(IN _Test_ID VARCHAR(50))
+BEGIN
+  SELECT IF(IsText = 1, 'text', Test_ID) AS test_id, Value, OrganismID, LabObservation_ID,
+         ReadingFormat, DisplayReading, Flag
+  FROM hl7_obxdata WHERE Test_ID = _Test_ID ORDER BY id;
+END //
+DELIMITER ;

@@ -69,17 +69,8 @@ CREATE TABLE mac_batch_list (
   dtSent DATETIME NULL
 );
 
-CREATE TABLE Mac_Pending_Batch (
-  ID INT AUTO_INCREMENT PRIMARY KEY,
-  Machine_ID VARCHAR(50) NOT NULL DEFAULT '',
-  LabNo VARCHAR(50) NOT NULL DEFAULT '',
-  MacNo VARCHAR(50) NOT NULL DEFAULT '',
-  AssayNo VARCHAR(50) NOT NULL DEFAULT '',
-  Machine_Param VARCHAR(100) NOT NULL DEFAULT '',
-  PName VARCHAR(100) NOT NULL DEFAULT '',
-  Age VARCHAR(20) NOT NULL DEFAULT '',
-  Gender VARCHAR(10) NOT NULL DEFAULT ''
-);
+-- The batches still to send: the rows of mac_batch_list not sent yet.
+CREATE VIEW Mac_Pending_Batch AS SELECT * FROM mac_batch_list WHERE IsSent = 0;
 
 CREATE TABLE qc_control_centre_mapping (
   BarcodeNo VARCHAR(50) NOT NULL DEFAULT '',

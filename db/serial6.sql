@@ -7,7 +7,3 @@ CREATE TABLE IF NOT EXISTS antibiotic (
 
 -- MAGLUMI orders only the assays of its sample type S1.
 ALTER TABLE mac_machineparam ADD COLUMN IF NOT EXISTS SampleType VARCHAR(20) NOT NULL DEFAULT '';
-
--- Imola's batch query names the pending batch table in lower case too; on a server whose table
--- names are case sensitive both names must lead to the same rows.
-CREATE VIEW IF NOT EXISTS mac_pending_batch AS SELECT * FROM Mac_Pending_Batch;

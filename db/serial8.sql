@@ -1,8 +1,6 @@
--- Serial interfaces, parts 7 and 8: the pending-batch rows that the Vitros drivers send as orders carry
--- the test (LabObservation_ID) they mark sent in mac_batch_list; the ECI max driver reads its
--- own pending list.
-ALTER TABLE Mac_Pending_Batch ADD COLUMN IF NOT EXISTS LabObservation_ID VARCHAR(50) NOT NULL DEFAULT '';
-CREATE TABLE IF NOT EXISTS mac_pending_batch_eci LIKE Mac_Pending_Batch;
+-- The ECI max driver reads its pending batches under a name of its own: the rows of
+-- mac_batch_list not sent yet, as Mac_Pending_Batch.
+CREATE OR REPLACE VIEW mac_pending_batch_eci AS SELECT * FROM mac_batch_list WHERE IsSent = 0;
 
 -- Vitek2c_Bid's pending orders, one row a test, marked isSent once its order frame has gone out.
 -- Age (year-day-month) and dtEntry (day-month-year hours:minutes) are the texts it splits.

@@ -27,11 +27,11 @@ public class Auto_SMS
         DataLog DefaultDataLog = new DataLog();
         try {
             StringBuilder sb = new StringBuilder();
-            sb.Append(" SELECT plo.LedgerTransactionNo,lt.AgainstPONo web_password,GROUP_CONCAT(plo.Test_ID)Test_ID,pm.Mobile,pm.Email,lt.AllowPrint, ");
+            sb.Append(" SELECT PLO.LedgerTransactionNo,lt.AgainstPONo web_password,GROUP_CONCAT(PLO.Test_ID)Test_ID,pm.Mobile,pm.Email,lt.AllowPrint, ");
             sb.Append(" (SELECT COUNT(*) FROM patient_labinvestigation_opd pli WHERE pli.LedgerTransactionNo=plo.LedgerTransactionNo ");
             sb.Append(" AND pli.Special_Flag=1 AND pli.SampleCentre_Flag<>2)Pending_Slide FROM patient_labinvestigation_opd plo  ");
             sb.Append(" INNER JOIN f_ledgertransaction lt ON lt.LedgerTransactionNo=plo.LedgerTransactionNo  ");
-            sb.Append(" INNER JOIN patient_master pm ON pm.Patient_ID=plo.Patient_ID AND LENGTH(pm.Mobile)=10 ");
+            sb.Append(" INNER JOIN patient_master PM ON pm.Patient_ID=plo.Patient_ID AND LENGTH(pm.Mobile)=10 ");
             sb.Append(" WHERE (DATE(plo.DeliveryDate)<=CURRENT_DATE OR DATE(plo.dtSampleReceivedByCentre)=CURRENT_DATE) AND plo.isSms=0  AND plo.isPrint=0 ");
             sb.Append(" GROUP BY plo.LedgerTransactionNo HAVING COUNT(*)=SUM(plo.Approved*IF(plo.Special_Flag=1 AND plo.SampleCentre_Flag<>2,0,1))  ");
             DataTable dt = Util_local.getDT(sb.ToString());

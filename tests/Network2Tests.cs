@@ -436,11 +436,17 @@ public class Network2HospitalTests
         }
     }
 
-    [Fact]
-    public void HL7_JalvaNia_SendsPendingMessage()
+    /// <summary>A pending message goes out through its status's template; an approved one
+    /// carries one OBX a report value of its test.</summary>
+    [Theory]
+    [InlineData("Received", "\rPID|1||PT77\rOBR|1|B123|\r")]
+    [InlineData("Approved", "\rOBR|1|B123|\rOBX|1|SN|GLU||95|mg/dL|70-110|N\rOBX|2|SN|UREA||60|mg/dL|15-45|H\r")]
+    public void HL7_JalvaNia_SendsPendingMessage(string status, string expected)
     {
         ProgramRun.Exec("delete from hl7_outgoing where TestSource='T1'");
-        ProgramRun.Exec("insert into hl7_outgoing(Interface_companyName,Status,TestSource,BarcodeNo) values('ACME','Received','T1','B123')");
+        ProgramRun.Exec("insert into hl7_outgoing(Interface_companyName,Status,TestSource,Test_ID,BarcodeNo) values('ACME',@p0,'T1','TA1','B123')", status);
+        ProgramRun.Exec("delete from hl7_obxdata where Test_ID='TA1'");
+        ProgramRun.Exec("insert into hl7_obxdata(Test_ID,LabObservation_ID,Value,ReadingFormat,DisplayReading,Flag) values('TA1','GLU','95','mg/dL','70-110','N'),('TA1','UREA','60','mg/dL','15-45','H')");
         var his = new TcpListener(System.Net.IPAddress.Loopback, 0);
         his.Start();
         try
@@ -450,11 +456,11 @@ public class Network2HospitalTests
                 Directory.CreateDirectory(Path.Combine(run.Dir, "Order"));
                 File.WriteAllText(Path.Combine(run.Dir, "Order", "T1.txt"), "MSH|^~\\&|HIS|HOSP|LIS|LAB|20260101||ORM^O01|55|P|2.3\rPID|1||PT77||DOE^JANE\rORC|NW|WO1\rOBR|1|||GLU\r");
                 Directory.CreateDirectory(Path.Combine(run.Dir, "templates"));
-                File.WriteAllText(Path.Combine(run.Dir, "templates", "ACME_Received.txt"), "MSH|^~\\&|LIS|LAB|||{DateTime}||ORR^O02|1|P|2.3\rPID|1||\rOBR|1|{BarcodeNo}|\r");
+                File.WriteAllText(Path.Combine(run.Dir, "templates", "ACME_" + status + ".txt"), "MSH|^~\\&|LIS|LAB|||{DateTime}||ORR^O02|1|P|2.3\rPID|1||\rOBR|1|{BarcodeNo}|\r");
                 using (var hospital = Network2Peer.Accept(his))
                 {
                     string got = hospital.WaitReply(N2.FS);
-                    Assert.Contains("\rPID|1||PT77\rOBR|1|B123|\r", got);
+                    Assert.Contains(expected, got);
                     hospital.Send(N2.Mllp("MSH|^~\\&|HIS||LIS||20260101||ACK|9|P|2.3\nMSA|AA|1"));
                     Assert.True(ProgramRun.Until(() => ProgramRun.Query("select isSent from hl7_outgoing where TestSource='T1'").Rows[0][0].ToString() == "1", 10000));
                 }

@@ -98,6 +98,7 @@ public sealed class ProgramRun : IDisposable
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Repo, "stubs", "ptyioctl.so");
         psi.EnvironmentVariables["DISPLAY"] = display;
+        psi.EnvironmentVariables["PATH"] = Path.Combine(Repo, "stubs", "browser") + ":" + Environment.GetEnvironmentVariable("PATH");
         // A start that shows nothing within the wait (a busy machine) is tried once more.
         for (int attempt = 1; ; attempt++)
         {
@@ -154,6 +155,14 @@ public sealed class ProgramRun : IDisposable
     {
         Until(() => Replies.Contains(contains), ms);
         return Replies;
+    }
+
+    /// <summary>Asserts that the program writes nothing more to the analyser within the time.</summary>
+    public void SendsNothingFor(int ms)
+    {
+        string before = Replies;
+        Thread.Sleep(ms);
+        Xunit.Assert.Equal(before, Replies);
     }
 
     /// <summary>Rows of mac_observation stored for this run's machine, as "LabNo|Param|Reading".</summary>

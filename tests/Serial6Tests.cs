@@ -205,18 +205,16 @@ public class Serial6aTests
     {
         ProgramRun.Exec("delete from mac_machinemaster where MACHINEID='M-IMOLAB'");
         ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values('M-IMOLAB','IMOLAB')");
-        ProgramRun.Exec("delete from Mac_Pending_Batch where Machine_ID='M-IMOLAB'");
-        ProgramRun.Exec("insert into Mac_Pending_Batch(Machine_ID,LabNo,MacNo,Machine_Param) values('M-IMOLAB','LAB8','B8','TSH')");
         ProgramRun.Exec("delete from mac_batch_list where LabNo='LAB8'");
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,Machine_Param,IsSent) values('M-IMOLAB','LAB8','B8','TSH',0)");
         using (var run = new ProgramRun("Imola", "IMOLAB", "SyncInterval=3000"))
         {
             string sent = S6.TakeOrder(run);
-            ProgramRun.Exec("delete from Mac_Pending_Batch where Machine_ID='M-IMOLAB'");
             string o = "3O|0|B8||^^^TSH|N|20040528|||||||||S||||||||||O|\r";
             Assert.Contains(S6.STX + o + S6.ETX + (o.Sum(c => (int)c) % 256).ToString("X2") + "\r\n" + S6.STX + "4L|1|F\r" + S6.ETX, sent);
             Assert.Contains(S6.EOT, sent);
             Assert.Equal("1", ProgramRun.Query("select IsSent from mac_batch_list where LabNo='LAB8'").Rows[0][0].ToString());
+            run.SendsNothingFor(7000);
         }
     }
 

@@ -418,10 +418,8 @@ public class Serial7gTests
     public void SendsEciBatchOrder(string machineClass, string sampleId)
     {
         Astm.Order(machineClass, "LAB5", "X");
-        ProgramRun.Exec("delete from Mac_Pending_Batch where Machine_ID=@p0", machineClass);
         ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineClass);
-        ProgramRun.Exec("insert into Mac_Pending_Batch(Machine_ID,LabNo,MacNo,AssayNo,LabObservation_ID) values(@p0,'LAB5','M5','65','LO5')", machineClass);
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,LabObservation_ID) values(@p0,'LAB5','LO5')", machineClass);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,LabObservation_ID) values(@p0,'LAB5','M5','65','LO5')", machineClass);
         using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=1000"))
         {
             Assert.Contains("\u0001, S~R @-#N1 ", run.WaitReply("S~R", 15000));
@@ -433,6 +431,7 @@ public class Serial7gTests
             Assert.Contains("\"D" + sampleId.PadLeft(15) + "10 1.000A]", run.Replies);
             Assert.Contains("\u0001#$B", run.Replies);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", machineClass).Rows[0][0].ToString() == "1", 5000));
+            run.SendsNothingFor(3000);
         }
     }
 

@@ -55,16 +55,14 @@ static class S8
         run.Send("\u0004");
     }
 
-    /// <summary>A pending batch order of one test for the machine (its id is its name), and the
-    /// batch row it marks sent.</summary>
-    public static void Batch(string machine, string table, string labNo, string macNo, string assay)
+    /// <summary>A batch order of one test booked for the machine (its id is its name), pending
+    /// until it is marked sent.</summary>
+    public static void Batch(string machine, string labNo, string macNo, string assay)
     {
         ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
         ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
-        ProgramRun.Exec("delete from " + table + " where Machine_ID=@p0", machine);
-        ProgramRun.Exec("insert into " + table + "(Machine_ID,LabNo,MacNo,AssayNo,PName,LabObservation_ID) values(@p0,@p1,@p2,@p3,'JOHN DOE','LO-" + labNo + "')", machine, labNo, macNo, assay);
-        ProgramRun.Exec("delete from mac_batch_list where LabNo=@p0", labNo);
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,LabObservation_ID,AssayNo) values(@p0,@p1,@p2,'LO-" + labNo + "',@p3)", machine, labNo, macNo, assay);
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0 or LabNo=@p1", machine, labNo);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,PName,LabObservation_ID) values(@p0,@p1,@p2,@p3,'JOHN DOE','LO-" + labNo + "')", machine, labNo, macNo, assay);
     }
 
     public static string IsSent(string labNo) => ProgramRun.Query("select IsSent from mac_batch_list where LabNo=@p0", labNo).Rows[0][0].ToString();
@@ -555,16 +553,17 @@ public class Serial8iTests
 {
     /// <summary>The timer sends the pending batch as an ASTM order and marks it sent with the L record.</summary>
     [Theory]
-    [InlineData("Vitros_ECI", "Mac_Pending_Batch", "LAB920")]
-    [InlineData("VitrosECI_Max", "Mac_Pending_Batch", "LAB921")]
-    [InlineData("Vitros_ECI_max", "mac_pending_batch_eci", "LAB922")]
-    public void VitrosECI_SendsBatchOrder(string machineClass, string table, string labNo)
+    [InlineData("Vitros_ECI", "LAB920")]
+    [InlineData("VitrosECI_Max", "LAB921")]
+    [InlineData("Vitros_ECI_max", "LAB922")]
+    public void VitrosECI_SendsBatchOrder(string machineClass, string labNo)
     {
-        S8.Batch(machineClass, table, labNo, "M" + labNo, "301");
-        using (var run = new ProgramRun(machineClass, machineClass))
+        S8.Batch(machineClass, labNo, "M" + labNo, "301");
+        using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=2000"))
         {
             Assert.Contains("|M" + labNo + "||^^^1.000000+301+1.0|R||", S8.Take(run));
             Assert.True(ProgramRun.Until(() => S8.IsSent(labNo) == "1", 5000));
+            run.SendsNothingFor(5000);
         }
     }
 
@@ -576,8 +575,8 @@ public class Serial8iTests
     [InlineData("Vitros250_rallevio", "LAB925")]
     public void Vitros250_SendsBatchOrder(string machineClass, string labNo)
     {
-        S8.Batch(machineClass, "Mac_Pending_Batch", labNo, "M" + labNo, "65");
-        using (var run = new ProgramRun(machineClass, machineClass))
+        S8.Batch(machineClass, labNo, "M" + labNo, "65");
+        using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=2000"))
         {
             Assert.Contains(S8.SohReply(", S~R @-#N1 "), run.WaitReply(", S~R @-#N1 "));
             for (int i = 0; i < 4; i++)
@@ -589,6 +588,7 @@ public class Serial8iTests
             string id = (machineClass == "Vitros250_rallevio" ? "M" + labNo : labNo).PadLeft(15);
             Assert.Contains("\"D" + id + "10 1.000A]", run.Replies);
             Assert.True(ProgramRun.Until(() => S8.IsSent(labNo) == "1", 5000));
+            run.SendsNothingFor(5000);
         }
     }
 }
