@@ -222,4 +222,21 @@ public class BackgroundTests
             Assert.Contains("Status: Success IP: 127.0.0.1", run.Traffic);
         }
     }
+
+    /// <summary>myurl opens its address nine times in the registry's browser, in iexplore and in
+    /// chrome (the browser stand-in answers to all three).</summary>
+    [Fact]
+    public void myurl_OpensAddressInBrowsers()
+    {
+        using (var key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"htmlfile\shell\open\command"))
+            key.SetValue(null, "\"" + Path.Combine(ProgramRun.Repo, "stubs", "browser", "browser") + "\" %1");
+        using (var run = new ProgramRun("myurl", "MYURL"))
+        {
+            Assert.True(ProgramRun.Until(() => run.Window.Contains("count = > 10"), 15000), run.Window);
+            string log = Path.Combine(run.Dir, "browser.log");
+            ProgramRun.Until(() => File.ReadAllLines(log).Length >= 27, 10000);
+            Assert.Equal(new[] { "browser", "chrome", "iexplore" }.SelectMany(b => Enumerable.Repeat(b + " http://www.google.co.in", 9)),
+                File.ReadAllLines(log).OrderBy(l => l, StringComparer.Ordinal));
+        }
+    }
 }
