@@ -176,8 +176,8 @@ public class ARCHITECT_Network
             // nowhere gets no reply.
             if (parser.getMessageSegment("MSH", 8) == "OUL^R24^OUL_R24")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^R24^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                             " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^R24^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                             "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 // MLLP envelope: 0x0B before the text, 0x1C 0x0D after it.
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
@@ -188,8 +188,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "NMD^N02^NMD_N02")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^N02^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                             " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^N02^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                             "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
 
@@ -199,8 +199,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "LSU^U12^LSU_U12")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U12^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U12^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
 
@@ -210,8 +210,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "ESU^U01^ESU_U01")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U01^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U01^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
 
@@ -221,8 +221,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "ESR^U02^ESR_U02")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U02^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U02^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
 
@@ -233,8 +233,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "INU^U06^INU_U06")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U06^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U06^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
                 byte[] AckBytes = encoder.GetBytes(AckMsg);
@@ -243,8 +243,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "INU^U05^INU_U05")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U05^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U05^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
                 byte[] AckBytes = encoder.GetBytes(AckMsg);
@@ -253,8 +253,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "INR^U06^INR_U06")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U06^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U06^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
                 byte[] AckBytes = encoder.GetBytes(AckMsg);
@@ -263,8 +263,8 @@ public class ARCHITECT_Network
             }
             if (parser.getMessageSegment("MSH", 8) == "EAN^U09^EAN_U09")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U09^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^U09^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
 
@@ -275,8 +275,8 @@ public class ARCHITECT_Network
             // ZIC queries get an RSP with only MSH and MSA, without QAK or order data.
             if (parser.getMessageSegment("MSH", 8) == "QBP^ZIC^QBP_Q11")
             {
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||RSP^ZIC^RSP_K11|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                            " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||RSP^ZIC^RSP_K11|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                            "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
                 byte[] AckBytes = encoder.GetBytes(AckMsg);
@@ -331,8 +331,8 @@ public class ARCHITECT_Network
                 {
                     obs.Insert();
                 }
-                string AckMsg = " MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^R22^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
-                             " MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
+                string AckMsg = "MSH|^~\\&|" + SendingApp + "|" + SendingFac + "|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^R22^ACK|" + Guid.NewGuid().ToString() + "|P|2.5.1||||||UNICODE UTF-8" + Convert.ToChar(13).ToString() +
+                             "MSA|AA|" + MsgId + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(AckMsg);
                 AckMsg = Convert.ToChar(11).ToString() + AckMsg + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
 
