@@ -182,9 +182,7 @@ public class Imola
                         // suffix.
                         if (labNo.Split('-').Length > 1)
                         {
-                            string str = labNo;
-                            labNo = labNo.Split('-')[0];
-                            fd = str.Split('-')[1];
+                            fd = labNo.Split('-')[1];
                         }
                         string comp = Frames[i].Split('|')[2];
                         comp = comp.Split('^')[3];
@@ -197,7 +195,7 @@ public class Imola
                             param = comp;
                             labno = labNo;
                             Mac_Observation obs = new Mac_Observation();
-                            obs.LabNo = labNo;
+                            obs.LabNo = labNo.Split('-')[0];
                             obs.Param = param;
                             obs.Machine = Machine;
                             // Readings are rounded to 2 places. The format then shows at least one

@@ -156,16 +156,19 @@ public sealed class ProgramRun : IDisposable
         return Replies;
     }
 
-    /// <summary>Rows of mac_observation stored for this run's machine, as "LabNo|Param|Reading".</summary>
-    public List<string> Observations(int atLeast, int ms = 30000)
+    /// <summary>Rows of mac_observation stored for this run's machine, as "LabNo|Param|Reading"
+    /// ("LabNo|Param|Reading|Suffix" with suffix).</summary>
+    public List<string> Observations(int atLeast, int ms = 30000, bool suffix = false)
     {
-        List<string> rows = null;
-        Until(() => (rows = Query("select LabNo, Machine_ParamID, Reading from mac_observation where Machine_ID=@p0 order by ID", Machine)
-            .Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1] + "|" + r[2]).ToList()).Count >= atLeast, ms);
+        Func<List<string>> rows = () => Query("select LabNo, Machine_ParamID, Reading, Suffix from mac_observation where Machine_ID=@p0 order by ID", Machine)
+            .Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1] + "|" + r[2] + (suffix ? "|" + r[3] : "")).ToList();
+        Until(() => rows().Count >= atLeast, ms);
         Thread.Sleep(300);
-        return Query("select LabNo, Machine_ParamID, Reading from mac_observation where Machine_ID=@p0 order by ID", Machine)
-            .Rows.Cast<DataRow>().Select(r => r[0] + "|" + r[1] + "|" + r[2]).ToList();
+        return rows();
     }
+
+    /// <summary>Whether expected rows name the suffix too ("LabNo|Param|Reading|Suffix").</summary>
+    public static bool WithSuffix(string[] rows) => rows.Any(r => r.Split('|').Length > 3);
 
     public static DataTable Query(string sql, params object[] args)
     {
@@ -201,7 +204,7 @@ public sealed class ProgramRun : IDisposable
         {
             run.Send(message);
             if (reply != null) Xunit.Assert.Contains(reply, run.WaitReply(reply));
-            Xunit.Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+            Xunit.Assert.Equal(rows, run.Observations(rows.Length, suffix: WithSuffix(rows)).ToArray());
         }
     }
 

@@ -197,8 +197,8 @@ public class Serial6aTests
 
     [Fact]
     public void Imola_StoresResults() => ProgramRun.SerialJob("Imola",
-        S6.Astm("H|\\^&|||Imola", "P|1|LAB1||", "O|1|LAB1||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL", "L|1|N"),
-        new[] { "LAB1|TSH|2.5" }, S6.ACK);
+        S6.Astm("H|\\^&|||Imola", "P|1|LAB1-2||", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL", "R|2|^^^FT4|1.1|ng/dL", "L|1|N"),
+        new[] { "LAB1|TSH|2.5|2", "LAB1|FT4|1.1|2" }, S6.ACK);
 
     [Fact]
     public void Imola_SendsPendingBatch()
