@@ -141,7 +141,6 @@ public class MAGLUMI
                         if (Assay.Split('-').Length > 1)
                         {
                             strTemp = Assay.Split('-')[1];
-                            Assay = Assay.Split('-')[0];
                         }
                         string AssayNo = strLIS[i].Split('|')[2];
                         AssayNo = AssayNo.Split('^')[3];
@@ -150,7 +149,7 @@ public class MAGLUMI
                         {
                             LastAssayNo = AssayNo;
                             Mac_Observation objMac = new Mac_Observation();
-                            objMac.LabNo = Assay;
+                            objMac.LabNo = Assay.Split('-')[0];
                             objMac.Param = AssayNo;
                             objMac.Machine = Machine;
                             objMac.Reading = Util.GetString(Math.Round(Util.GetFloat(Reading),2));

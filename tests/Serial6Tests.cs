@@ -361,7 +361,8 @@ public class Serial6cTests
 
     [Fact]
     public void MAGLUMI_StoresResults() => ProgramRun.SerialJob("MAGLUMI",
-        S6.One("H|\\^&||PSWD|Maglumi 1000", "P|1", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.456|uIU/mL", "L|1|N"), new[] { "LAB1|TSH|2.46" }, S6.ACK);
+        S6.One("H|\\^&||PSWD|Maglumi 1000", "P|1", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.456|uIU/mL", "R|2|^^^FT4|1.1|ng/dL", "L|1|N"),
+        new[] { "LAB1|TSH|2.46|2", "LAB1|FT4|1.1|2" }, S6.ACK);
 }
 
 /// <summary>Printed reports and short strings.</summary>
