@@ -64,7 +64,7 @@ static class Serial3
         {
             foreach (string p in pieces) SendAndWait(run, p);
             if (reply != null) Assert.Contains(reply, run.WaitReply(reply));
-            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+            Assert.Equal(rows, run.Observations(rows.Length, suffix: ProgramRun.WithSuffix(rows)).ToArray());
         }
     }
 }
@@ -220,12 +220,12 @@ public class Serial3dTests
     [Theory]
     [InlineData("DataServer.CS400", "O|1|LAB400^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "LAB400|DataServer_CS400_GLU|5.4")]
     [InlineData("DataServer.Cobas_C111", "O|1|LAB111^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "LAB111|DataServer_Cobas_C111_GLU|5.4")]
-    [InlineData("DataServer.Cobas_C111_New", "O|1||C11N^1|^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "C11N|GLU|5.4")]
+    [InlineData("DataServer.Cobas_C111_New", "O|1||C11N-2^1|^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N\nR|2|^^^ALB^1|40|g/L||N", "C11N|GLU|5.4|2", "C11N|ALB|40|2")]
     [InlineData("DataServer.Cobasc311_BI1", "O|1|LAB311|0^50001^3^^S1^SC|^^^717^", "R|1|^^^717/|5.4|mmol/L||N", "LAB311|DataServer_Cobasc311_BI1_717|5.4")]
     [InlineData("DataServer.CobasC501", "O|1|LAB501^1|0^50001^3^^S1^SC|^^^717^", "R|1|^^^717/|5.4|mmol/L||N", "LAB501|DataServer_CobasC501_717|5.4")]
-    public void Cobas_StoresResults(string machineClass, string order, string result, string row)
+    public void Cobas_StoresResults(string machineClass, string order, string results, params string[] rows)
     {
-        Serial3.Job(machineClass, Serial3.Astm("H|\\^&|||Analyzer", "P|1", order, result, "L|1|N"), new[] { row }, Serial3.ACK);
+        Serial3.Job(machineClass, Serial3.Astm(new[] { "H|\\^&|||Analyzer", "P|1", order }.Concat(results.Split('\n')).Concat(new[] { "L|1|N" }).ToArray()), rows, Serial3.ACK);
     }
 
     [Theory]

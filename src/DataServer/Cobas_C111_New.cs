@@ -163,9 +163,7 @@ namespace DataServer
                             // suffix "2".
                             if (LabNo.Split('-').Length > 1)
                             {
-                                string LabNo2 = LabNo;
-                                LabNo = LabNo.Split('-')[0];
-                                sSeqno = LabNo2.Split('-')[1];
+                                sSeqno = LabNo.Split('-')[1];
                             }
                             string Param = MsgArr[i].Split('|')[2].Split('^')[3].Trim();
 
@@ -184,7 +182,7 @@ namespace DataServer
                             if (param1 != Param)
                             {
                                 param1 = Param;
-                                objObservation.LabNo = LabNo;
+                                objObservation.LabNo = LabNo.Split('-')[0];
                                 objObservation.Param = Param;
                                 objObservation.Machine = Machine;
                                 objObservation.Reading = Reading;
