@@ -80,7 +80,7 @@ namespace DataServer
                     {
                         LabNo = str[k].Split('|')[2].Trim();
                     }
-                    if (str[k].Contains("R|"))
+                    else if (str[k].Contains("R|"))
                     {
                         Param = str[k].Split('|')[2].Split('^')[3].Trim();
                         Reading = str[k].Split('|')[3].Trim();
