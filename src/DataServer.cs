@@ -69,13 +69,9 @@ public class PE6000
 
 
 
-            // Both branches call Insert, so Insert runs after every chunk that begins a "40"
-            // frame, complete or not.
-            if (msg.StartsWith("40") && msg.EndsWith("26"))
-            {
-                Insert(msg);
-            }
-            else if (msg.StartsWith("40"))
+            // A frame is parsed once its "26" end byte has arrived; the "00" padding after it may
+            // come in the same read.
+            if (msg.StartsWith("40") && msg.Contains(" 26"))
             {
                 Insert(msg);
             }

@@ -117,7 +117,9 @@ public class Serial3aTests
         {
             File.WriteAllText(Path.Combine(run.Dir, "MachineParam.txt"), "Machine_Param:labno,strIndex:2,strLength:9,strDecimal:1\n"
                 + "Machine_Param:WBC,strIndex:25,strLength:3,strDecimal:10\nMachine_Param:LYM,strIndex:29,strLength:3,strDecimal:10\n");
-            run.Send("@aLAB00006120240305101500072#315#057#&\0\0\0");
+            run.Send("@aLAB00006120240305");
+            Thread.Sleep(1000);
+            run.Send("101500072#315#057#&\0\0\0");
             Assert.Equal(new[] { "LAB000061|PE6000_WBC|7.2", "LAB000061|PE6000_LYM|31.5" }, run.Observations(2));
             Assert.Contains(Serial3.ACK, run.Replies);
         }
