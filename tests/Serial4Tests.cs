@@ -244,8 +244,8 @@ public class Serial4dTests
             + " GLU norm\n PRO neg\n ERY 2+  (50 Ery/ul)\n CRE 4.4 mmol/L\n\n\n\n\n\n", new[] { "LAB59|GLU|Normal", "LAB59|PRO|Negative", "LAB59|ERY|50 / 2+", "LAB59|CRE|4.4" }, null };
         yield return new object[] { "DataServer.Prolight", "\u0002" + new string('0', 35) + "LAB60".PadRight(10) + new string(' ', 22) + "001234+000560+M00789+\u0003", new[] { "LAB60|1|12.34", "LAB60|2|5.6", "LAB60|3|7.89" }, null };
         yield return new object[] { "DataServer.TreanningMachineApplication", "\u0005\u00021H|\\^&\rP|1\rO|1|LAB65||^^^PT|R|\rR|1|^^^PT|12.5|s\rR|2|^^^INR|1.10|\rL|1|N\r\u0003A5\r\n\u0004", new[] { "LAB65|PT|12.5", "LAB65|INR|1.10" }, "\u0006" };
-        yield return new object[] { "DataServer.URO120", "~DE URO120\r\nNo.0012\r\n05-01-2017 10:20\r\nID(LAB66)\r\nLEU     neg\r\nBLD     25 Ery/uL\r\nGLU     5.5mmol/L\r\nPRO     pos\r\nSG      1.015\r\nPH      6.0\r\n",
-            new[] { "LAB66|LEU|Negative", "LAB66|BLD|25", "LAB66|GLU|5.5", "LAB66|PRO|Positive", "LAB66|SG|1.015", "LAB66|PH|6.0" }, "\u0006" };
+        yield return new object[] { "DataServer.URO120", "~DE URO120\r\nNo.0012\r\n05-01-2017 10:20\r\nID(LAB66)\r\nLEU     neg\r\nBLD     25 Ery/uL\r\nGLU     5.5mmol/L\r\nPRO     pos\r\nURO     norm\r\nSG      1.015\r\nPH      6.0\r\n",
+            new[] { "LAB66|LEU|Negative", "LAB66|BLD|25", "LAB66|GLU|5.5", "LAB66|PRO|Positive", "LAB66|URO|Normal", "LAB66|SG|1.015", "LAB66|PH|6.0" }, "\u0006" };
         yield return new object[] { "DataServer.UROMeter720", "~URIT 720\r\nNo.0012\r\n05-01-2017 10:20\r\n----\r\nLEU    neg\r\nBLD    +-  10 Ery/uL\r\nBIL    -\r\nURO    norm\r\nPRO    pos\r\npH     6.5\r\nS.G    1.015\r\nKET    neg\r\nNIT    neg\r\nVC     neg\r\nCOL    Yellow\r\n(SN=12)\r\n",
             new[] { "12|LEU|NEGATIVE", "12|BLD|TRACE", "12|BIL|NEGATIVE", "12|URO|NORMAL", "12|PRO|POSITIVE", "12|pH|6.5", "12|S.G|1.015", "12|KET|NEGATIVE", "12|NIT|NEGATIVE", "12|VC|neg", "12|COL|Yellow" }, "\u0006" };
     }

@@ -121,9 +121,7 @@ namespace DataServer
                         }
                         else
                         {
-                            // Because "orm" is cut out, "norm" becomes "n", so the norm branch
-                            // below is never reached on this path.
-                            Value_String = lines[j].Substring(8).Replace("RB", "").Replace("WB", "").Replace("\r", "").Replace("umol/l", "").Replace("g/l", "").Replace("Ery/ul", "").Replace("mg/dl", "").Replace("C/ul", "").Replace("umol/L", "").Replace("mmol/L", "").Replace("Ery/uL", "").Replace("g/L", "").Replace("Leu/uL", "").Replace(")", "").Replace("orm", "").Replace("-", "").Trim();
+                            Value_String = lines[j].Substring(8).Replace("RB", "").Replace("WB", "").Replace("\r", "").Replace("umol/l", "").Replace("g/l", "").Replace("Ery/ul", "").Replace("mg/dl", "").Replace("C/ul", "").Replace("umol/L", "").Replace("mmol/L", "").Replace("Ery/uL", "").Replace("g/L", "").Replace("Leu/uL", "").Replace(")", "").Replace("-", "").Trim();
                             if (Value_String == "neg")
                             {
                                 Value_String = "Negative";
