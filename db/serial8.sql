@@ -1,6 +1,5 @@
--- The ECI max driver reads its pending batches under a name of its own: the rows of
--- mac_batch_list not sent yet, as Mac_Pending_Batch.
-CREATE OR REPLACE VIEW mac_pending_batch_eci AS SELECT * FROM mac_batch_list WHERE IsSent = 0;
+-- The ECI max driver reads the pending batches under a name of its own.
+CREATE OR REPLACE VIEW mac_pending_batch_eci AS SELECT * FROM Mac_Pending_Batch;
 
 -- Vitek2c_Bid's pending orders, one row a test, marked isSent once its order frame has gone out.
 -- Age (year-day-month) and dtEntry (day-month-year hours:minutes) are the texts it splits.

@@ -417,9 +417,7 @@ public class Serial7gTests
     [InlineData("Sysaro_Vitros250", "M5")]
     public void SendsEciBatchOrder(string machineClass, string sampleId)
     {
-        Astm.Order(machineClass, "LAB5", "X");
-        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineClass);
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,LabObservation_ID) values(@p0,'LAB5','M5','65','LO5')", machineClass);
+        S8.Batch(machineClass, "LAB5", "M5", "65");
         using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=1000"))
         {
             Assert.Contains("\u0001, S~R @-#N1 ", run.WaitReply("S~R", 15000));
