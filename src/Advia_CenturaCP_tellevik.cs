@@ -294,7 +294,7 @@ public class Advia_CenturaCP_tellevik
             }
 
             objSQL = new StringBuilder();
-            objSQL.Append(" select * from mac_batch_list where labno='" + _RequestCode.Trim() + "' and issent=0 and machine_ID='" + Util.getApp("Machine") + "'");
+            objSQL.Append(" select * from mac_batch_list where labno='" + _RequestCode1.Trim() + "' and issent=0 and machine_ID='" + Util.getApp("Machine") + "'");
             DataTable dtbatch = Util_local.getDT(objSQL.ToString());
             if (dtbatch.Rows.Count > 0)
             {

@@ -314,7 +314,7 @@ public class Serial1eTests
     public void Advia_CenturaCP_tellevik_SendsBatchOnTimer()
     {
         ProgramRun.Exec("delete from mac_batch_list where Machine_ID='CPBATCH'");
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CPBATCH','LAB21','TSH'),('CPBATCH','LAB21','FT4')");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CPBATCH','LAB21-2','TSH'),('CPBATCH','LAB21-2','FT4')");
         using (var run = new ProgramRun("Advia_CenturaCP_tellevik", "CPBATCH", "SyncInterval=1000"))
         {
             string sent = S1.TakeOrder(run);
@@ -322,6 +322,7 @@ public class Serial1eTests
             Assert.Contains("O|1|LAB21||^^^FT4^^|||", sent);
             Assert.Empty(S1.BadChecksums(sent));
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_batch_list where Machine_ID='CPBATCH' and IsSent=1").Rows.Count == 2, 5000));
+            run.SendsNothingFor(3000);
         }
     }
 
