@@ -22,7 +22,6 @@ public class AU480_MAXGalrerel_1
     string sequenceNo = "";
     int preFix = 1;
     string sendMsg = "";
-    string Pname = "";
 
     StringBuilder sbOrder;
     public void load()
@@ -172,6 +171,7 @@ public class AU480_MAXGalrerel_1
             DataTable dtT = Util_local.getDT("CALL select_MachineOrder('" + Machine + "','" + sID.Replace("\\", "\\\\").Replace("'", "''") + "','') ");
 
             string assayNo = "";
+            string Pname = "";
             string pId = "";
             string sex = "";
             int Age = 0;
@@ -192,7 +192,8 @@ public class AU480_MAXGalrerel_1
                 string age = dr["Age"].ToString().Replace("-", ",");
 
                 int iAge = Util.GetInt(dr["Age"].ToString().Replace("-", ""));
-                Int32 iCurrent = Util.GetInt(DateTime.Now.ToString("yyyymmdd"));
+                Int32 iCurrent = Util.GetInt(DateTime.Now.ToString("yyyyMMdd"));
+                Age = (iCurrent - iAge) / 10000;
             }
             isTransfer = true;
 
