@@ -17,7 +17,6 @@ public class AU480_evmeria_3
     string Machine = "";
     bool isTransfer = false;
     string sendMsg = "";
-    string Pname = "";
     
     private void port_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
     {
@@ -225,13 +224,14 @@ public class AU480_evmeria_3
                 string rest;
         for (int is1 = 0; is1 < sampletype.Length; is1++)
         {
-            if (dtcount1.Rows[0]["VialID"].ToString() == sampletype[is1].ToString())
+            if (dtcount1.Rows.Count > 0 && dtcount1.Rows[0]["VialID"].ToString() == sampletype[is1].ToString())
             {
                 Type = "U";
             }
         }
 
             rest = "";
+            string Pname = "";
             foreach(System.Data.DataRow dr in dtcount1.Rows)
             {
                 rest += dr["AssayNo"].ToString().PadLeft(3, ' ');
