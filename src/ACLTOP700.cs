@@ -204,7 +204,6 @@ using System.Text;
             StringBuilder str = new StringBuilder();
             _RequestCode = RequestCode;
             #region sporder
-            string patientid = "";
             str.Append("H|@^\\|||LinkPro|||||ACLTOP2||P|1394-97|\r");
 
             int index = 1;
@@ -212,6 +211,7 @@ using System.Text;
             {
                 RequestCode = OrderArr[i];
                 StringBuilder assay = new StringBuilder();
+                string patientid = "";
                 DataTable dr = Util_local.getDT("CALL select_MachineOrder('" + MySqlHelper.EscapeString(Machine) + "','" + MySqlHelper.EscapeString(RequestCode) + "','') ");
                 for (int j = 0; j < dr.Rows.Count; j++)
                 {

@@ -237,7 +237,6 @@ public class AU480_MAXGalrerel
     int preFix = 1;
 
     string sendMsg = "";
-    string Pname = "";
 
     private void sendOrder(string Data)
     {
@@ -256,6 +255,7 @@ public class AU480_MAXGalrerel
 
 
             string assayNo = "";
+            string Pname = "";
             foreach (DataRow drr in dt.Rows)
             {
                 // Assay numbers are 3 characters, left-padded, to match the 3-character codes.
@@ -278,7 +278,6 @@ public class AU480_MAXGalrerel
 
             isTransfer = true;
 
-            // Pname is a field, so with no rows it keeps the previous sample's name.
             sendMsg = "S" + Data.Replace("N", " ").Substring(1) + "    EM00000" + Pname.PadRight(20,' ') + assayNo;
 
             GlobalData.DisplayDataReading(sendMsg);

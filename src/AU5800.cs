@@ -14,7 +14,6 @@ public class AU5800
     string Machine = "";
     bool isTransfer = false;
     string sendMsg = "";
-    string Pname = "";
 
     public void load()
     {
@@ -196,6 +195,7 @@ public class AU5800
         DataTable dtT = Util_local.getDT("CALL select_MachineOrder('" + Machine + "','" + sID.Replace("\\", "\\\\").Replace("'", "''") + "','') ");
 
         string assayNo = "";
+        string Pname = "";
         string pId = "";
         int Age = 0;
         string sex = "";

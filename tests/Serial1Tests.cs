@@ -129,6 +129,7 @@ public class Serial1aTests
 public class Serial1cTests
 {
     const string RQ = "R 01010001   1001                ", SQ = "S 01010001   1001                ";
+    const string UQ = "S 01010001   1002                ", NoName = "                    ";
 
     [Theory]
     [InlineData("AU400", 13, 110, "    95.0 r     180 r", "AU400_1", "AU400_2")]
@@ -154,23 +155,27 @@ public class Serial1cTests
         }
     }
 
+    /// <param name="head">{age}: the age of one born 1980-05-20, as booked.</param>
+    /// <param name="unbooked">The reply to the unbooked sample 1002 asked next (null: not asked).</param>
     [Theory]
     [InlineData("AU400_LIFE", RQ, SQ + "    EM00000", "          JOHN SMITH0102")]
     [InlineData("AU400_Latest", "R  0101" + "1001                ", "S  0101                1001    EM00000", "          JOHN SMITH                PID9                    001002")]
     [InlineData("AU400_Polo", RQ, SQ + "    EM00000", "                PID90102")]
     [InlineData("AU480_DNA", RQ, SQ + "    EM00000", "JOHN SMITH          0102")]
-    [InlineData("AU480_MAXGalrerel", RQ, SQ + "    EM00000", "JOHN SMITH            1  2")]
-    [InlineData("AU480_MAXGalrerel_1", RQ, "S 01010001   1001       1001    EM00000", "JOHN SMITH            1  2")]
-    [InlineData("AU480_evmeria_3", RQ, SQ + "    EM00000", "JOHN SMITH            1  2")]
-    [InlineData("AU5800", RQ, SQ + "    EM", "JOHN SMITH            1  2")]
+    [InlineData("AU480_MAXGalrerel", RQ, SQ + "    EM00000", "JOHN SMITH            1  2", UQ + "    EM00000" + NoName)]
+    [InlineData("AU480_MAXGalrerel_1", RQ, "S 01010001   1001       1001    EM{age}00", "JOHN SMITH            1  2", "S 01010001   1002       1002    E00000" + NoName)]
+    [InlineData("AU480_evmeria_3", RQ, SQ + "    EM00000", "JOHN SMITH            1  2", UQ + "    EM00000" + NoName)]
+    [InlineData("AU5800", RQ, SQ + "    EM{age}00", "JOHN SMITH            1  2", UQ + "    E00000" + NoName)]
     [InlineData("AU680", RQ, SQ + "    E      PID9", "0102")]
     [InlineData("AU680_CRL", RQ, SQ + "    EM00000PID9", "0102")]
     [InlineData("AU680_Max", RQ, SQ + "    EM", "JOHN SMITH            1  2")]
-    [InlineData("AU700", RQ, SQ + "    EM00000", "JOHN SMITH            1  2")]
-    public void AuQuery_SendsOrder(string cls, string request, string head, string tail)
+    [InlineData("AU700", RQ, SQ + "    EM00000", "JOHN SMITH            1  2", UQ + "    EM00000" + NoName)]
+    public void AuQuery_SendsOrder(string cls, string request, string head, string tail, string unbooked = null)
     {
         bool three = tail.EndsWith("1  2") || tail.EndsWith("001002");
         S1.Order(cls + "Q", "1001", "JOHN SMITH", three ? new[] { "1", "2" } : new[] { "01", "02" });
+        ProgramRun.Exec("update mac_data set Age='1980-05-20' where LabObservation_ID like @p0", cls + "Q-%");
+        head = head.Replace("{age}", ((int.Parse(System.DateTime.Now.ToString("yyyyMMdd")) - 19800520) / 10000).ToString("000"));
         using (var run = new ProgramRun(cls, cls + "Q", "SampleType=URINE"))
         {
             run.Send(S1.STX + "RB" + S1.ETX);
@@ -179,6 +184,11 @@ public class Serial1cTests
             string reply = run.WaitReply(tail + S1.ETX);
             Assert.Contains(S1.STX + head, reply);
             Assert.Contains(tail + S1.ETX, reply);
+            if (unbooked == null) return;
+            run.Send(S1.ACK);
+            run.WaitReply("SE" + S1.ETX);
+            run.Send(S1.STX + request.Replace("1001", "1002") + S1.ETX);
+            Assert.Contains(S1.STX + unbooked + S1.ETX, run.WaitReply(unbooked + S1.ETX));
         }
     }
 
@@ -498,20 +508,21 @@ public class Serial1bTests
         }
     }
 
+    /// <param name="unbooked">The records for a second, unbooked sample LAB8X asked in the same query (null: not asked).</param>
     [Theory]
     [InlineData("ARBAXL640", "O|1|LAB8||^^^APTT^\\^^^PT^|R|")]
     [InlineData("ACL500", "P|1||||^JOHN-SMITH||||||||\rO|1|LAB8||^^^APTT@^^^PT|||||||||||P||||||||||Q\rL|1|F\r")]
     [InlineData("ACLTOP300", "O|1|LAB8||^^^APTT@^^^PT|")]
-    [InlineData("ACLTOP300vsh", "O|1|LAB8||^^^APTT@^^^PT|R|")]
-    [InlineData("ACLTOP700", "O|1|LAB8||^^^APTT@^^^PT|")]
-    public void AclQuery_SendsOrder(string cls, string order)
+    [InlineData("ACLTOP300vsh", "O|1|LAB8||^^^APTT@^^^PT|R|", "P|2||||^||||||||\rO|1|LAB8X||")]
+    [InlineData("ACLTOP700", "O|1|LAB8||^^^APTT@^^^PT|", "P|2||||^||||||||\rO|1|LAB8X||")]
+    public void AclQuery_SendsOrder(string cls, string order, string unbooked = null)
     {
         S1.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
         using (var run = new ProgramRun(cls, cls + "Q"))
         {
-            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rQ|1|^LAB8||||\rL|1|N\r"), S1.EOT);
+            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rQ|1|^LAB8" + (unbooked == null ? "" : "@^LAB8X") + "||||\rL|1|N\r"), S1.EOT);
             string sent = S1.TakeOrder(run);
-            Assert.True(sent.Contains(order), sent);
+            Assert.True(sent.Contains(order) && sent.Contains(unbooked ?? ""), sent);
             Assert.Empty(S1.BadChecksums(sent));
         }
     }
