@@ -115,6 +115,7 @@ public class Vitros3600_Max
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
             if (!MsgData.StartsWith("05"))

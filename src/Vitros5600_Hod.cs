@@ -138,6 +138,7 @@ public class Vitros5600_Hod
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
 
             }

@@ -103,6 +103,7 @@ public class Vitros5600_sample
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
 

@@ -122,6 +122,7 @@ public class Vitros_astm
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
             if (!MsgData.StartsWith("05"))

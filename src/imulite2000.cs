@@ -117,6 +117,7 @@ using System.Data;
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
             
             }

@@ -386,6 +386,12 @@ public class Serial7gTests
     [InlineData("VitrosFusion", Serial7cTests.VitrosQuery)]
     [InlineData("VITROS4600NRL", Serial7cTests.VitrosQuery)]
     [InlineData("VersaCell_New", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
+    [InlineData("Vitros4600", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros_astm", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros5600_Hod", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros5600_sample", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros3600_Max", Serial7cTests.VitrosQuery)]
+    [InlineData("imulite2000", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
     public void RestartsOrderAfterNak(string machineClass, string query)
     {
         Astm.Order(machineClass, "ORD1", "GLU");
