@@ -16,7 +16,6 @@ public class Access2_Max
 	bool isTransfer = false;
 	int preFix = 1;
 	int startIndex = 0;
-	int Prefix = 1;
 	string pname = "";
 	string Age = "";
 	string Gender = "";
@@ -69,6 +68,12 @@ public class Access2_Max
 					GlobalData.DisplayDataReading(cmd);
 					byte[] dataToSend = System.Text.Encoding.ASCII.GetBytes(cmd);
 					port.Write(dataToSend, 0, dataToSend.Length);
+				}
+				else if (isTransfer && indata.Contains("15"))
+				{
+					byte[] dataToSend = Util.HexStringToByteArray("04");
+					port.Write(dataToSend, 0, dataToSend.Length);
+					isTransfer = false;
 				}
 				else
 				{
@@ -204,7 +209,8 @@ public class Access2_Max
 		DataLog DL = new DataLog();
 		DL.strPrefix = "Order";
 		DL.GeneralLog(sendData);
-		Prefix = 1;
+		preFix = 1;
+		startIndex = 0;
 		isTransfer = true;
 		GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));
 		byte[] dataToSend = Util.HexStringToByteArray("05");

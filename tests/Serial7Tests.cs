@@ -392,6 +392,7 @@ public class Serial7gTests
     [InlineData("Vitros5600_sample", Serial7cTests.VitrosQuery)]
     [InlineData("Vitros3600_Max", Serial7cTests.VitrosQuery)]
     [InlineData("imulite2000", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
+    [InlineData("Access2_Max", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
     public void RestartsOrderAfterNak(string machineClass, string query)
     {
         Astm.Order(machineClass, "ORD1", "GLU");
@@ -403,7 +404,7 @@ public class Serial7gTests
             run.Send(Astm.ACK);
             ProgramRun.Until(() => run.Replies.Length > len && run.Replies.EndsWith("\n"), 5000);
             run.Send("\u0015");
-            ProgramRun.Until(() => run.Replies.EndsWith(Astm.EOT), 5000);
+            Assert.True(ProgramRun.Until(() => run.Replies.EndsWith(Astm.EOT), 5000));
             int at = run.Replies.Length;
             Astm.Send(run, query);
             Assert.StartsWith(Astm.ENQ + Astm.STX + "1H|", Astm.Receive(run, at));
