@@ -209,7 +209,7 @@ public class BIOLISNET
             Mac_Observation objMac = new Mac_Observation();
             for (int i = 0; i < lines.Length - 1; i++)
             {
-                if (lines[i].Contains("P|"))//P|1
+                if (lines[i].Split('|')[0].EndsWith("P"))//P|1
                 {
                     lNo = lines[i].Split('|')[3].Trim();
                 }

@@ -275,8 +275,8 @@ public class Network1ListenTests
         finally { listener.Stop(); }
     }
 
-    /// <summary>Results are the R records (an O record's routine priority "R|" is not one), and
-    /// each transfer on the link is stored once.</summary>
+    /// <summary>Results are the R records (an O record's routine priority "R|" is not one), the
+    /// sample is the P record's (a result "ALP|" is not one), and each transfer is stored once.</summary>
     [Fact]
     public void BIOLISNET_StoresEachTransferOnce()
     {
@@ -284,10 +284,10 @@ public class Network1ListenTests
         using (var run = new ProgramRun("BIOLISNET", "BIOLISNET", "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
-            peer.Astm("H|\\^&|||BioLis", "P|1||LABE1|", "O|1|LABE1||^^^GLU|R|", "R|1|^^^GLU|95|mg/dL", "L|1|N");
-            Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95" }, run.Observations(1).ToArray());
+            peer.Astm("H|\\^&|||BioLis", "P|1||LABE1|", "O|1|LABE1||^^^GLU|R|", "R|1|^^^ALP|118|U/L", "R|2|^^^GLU|95|mg/dL", "L|1|N");
+            Assert.Equal(new[] { "LABE1|BIOLISNET_ALP|118", "LABE1|BIOLISNET_GLU|95" }, run.Observations(2).ToArray());
             peer.Astm("H|\\^&|||BioLis", "P|1||LABE2|", "O|1|LABE2||^^^UREA|R|", "R|1|^^^UREA|30|mg/dL", "L|1|N");
-            Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95", "LABE2|BIOLISNET_UREA|30" }, run.Observations(3, 3000).ToArray());
+            Assert.Equal(new[] { "LABE1|BIOLISNET_ALP|118", "LABE1|BIOLISNET_GLU|95", "LABE2|BIOLISNET_UREA|30" }, run.Observations(4, 3000).ToArray());
         }
     }
 
