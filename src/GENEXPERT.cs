@@ -155,6 +155,7 @@ using System.Data;
                 if (MSG.StartsWith("02") && MSG.EndsWith("04"))
                 {
                     insert(MSG);
+                    MSG = "";
                 }
             }
 
@@ -203,7 +204,7 @@ using System.Data;
 
 
                     }
-                    else if (resData[i].Contains("R|"))
+                    else if (resData[i].Split('|')[0].EndsWith("R"))
                     {
 
                         param = resData[i].Split('|')[2].ToString().Split('^')[1].Trim();

@@ -275,13 +275,16 @@ public class Network2AstmTests
         using (var run = N2.Start("GENEXPERT", out int port))
         using (var peer = Network2Peer.Connect(port))
         {
-            peer.SendAcked(N2.ENQ);
-            peer.SendAcked(N2.Astm(1, "H|\\^&|||GX"));
-            peer.SendAcked(N2.Astm(2, "P|1||LAB6"));
-            peer.SendAcked(N2.Astm(3, "O|1|LAB6||^^^MTB"));
-            peer.SendAcked(N2.Astm(4, "R|1|^MTB^|DETECTED|"));
-            peer.SendAcked(N2.Astm(5, "L|1|N") + N2.EOT);
-            Assert.Equal(N2.Rows("GENEXPERT", "LAB6|MTB|DETECTED"), run.Observations(1).ToArray());
+            foreach (string lab in new[] { "LAB6", "LAB8" })
+            {
+                peer.SendAcked(N2.ENQ);
+                peer.SendAcked(N2.Astm(1, "H|\\^&|||GX"));
+                peer.SendAcked(N2.Astm(2, "P|1||" + lab));
+                peer.SendAcked(N2.Astm(3, "O|1|" + lab + "||^^^MTB-RIF|R|"));
+                peer.SendAcked(N2.Astm(4, "R|1|^MTB^|DETECTED|"));
+                peer.SendAcked(N2.Astm(5, "L|1|N") + N2.EOT);
+            }
+            Assert.Equal(N2.Rows("GENEXPERT", "LAB6|MTB|DETECTED;LAB8|MTB|DETECTED"), run.Observations(3, 5000).ToArray());
         }
     }
 }
