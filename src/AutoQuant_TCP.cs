@@ -154,10 +154,9 @@ using System.Net;
                 dlog.strPrefix = "DATA";
                 dlog.GeneralLog(MSG);
 
-                // Only a message opened by EOT followed by ENQ is kept; this is checked before the
-                // 02 test below, so that branch can match only if the buffer is cleared and a new
-                // packet starts with 02 and ends with 04.
-                if (!MSG.StartsWith("04 05"))
+                // Only a message opened by EOT followed by ENQ, or by STX (the frames after an ENQ
+                // of its own), is kept.
+                if (!MSG.StartsWith("04 05") && !MSG.StartsWith("02"))
                 {
                     MSG = "";
                 }

@@ -317,11 +317,21 @@ public class Network1ListenTests
 /// order queries answered frame by frame.</summary>
 public class Network1AstmTests
 {
+    /// <summary>A transfer is stored whether it opens with EOT ENQ in one piece or with an ENQ
+    /// of its own followed by the frames.</summary>
     [Fact]
-    public void AutoQuant_TCP_StoresTransferOpenedByEotEnq()
+    public void AutoQuant_TCP_StoresTransferOpenedByEotEnqOrEnq()
     {
-        Network1ListenTests.TcpJob("AutoQuant_TCP", "\u0004\u0005" + Peer.Frame(1, "H|\\^&|||AutoQuant") + Peer.Frame(2, "P|1||LAB9|") + Peer.Frame(3, "R|1|^^^GLU|95|mg/dL") + Peer.Frame(4, "L|1|N") + "\u0004",
-            new[] { "LAB9|AutoQuant_TCP_GLU|95" }, "\u0006");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("AutoQuant_TCP", "AutoQuant_TCP", "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send("\u0004\u0005" + Peer.Frame(1, "H|\\^&|||AutoQuant") + Peer.Frame(2, "P|1||LAB9|") + Peer.Frame(3, "R|1|^^^GLU|95|mg/dL") + Peer.Frame(4, "L|1|N") + "\u0004");
+            Assert.Equal(new[] { "LAB9|AutoQuant_TCP_GLU|95" }, run.Observations(1).ToArray());
+            Assert.Contains(Peer.ACK, peer.Replies);
+            peer.Astm("H|\\^&|||AutoQuant", "P|1||LAB10|", "R|1|^^^GLU|96|mg/dL", "L|1|N");
+            Assert.Equal(new[] { "LAB9|AutoQuant_TCP_GLU|95", "LAB10|AutoQuant_TCP_GLU|96" }, run.Observations(2).ToArray());
+        }
     }
 
     [Theory]
