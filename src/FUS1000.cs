@@ -169,7 +169,7 @@ public class FUS1000
                         {
                             rt = "Positive";
                         }
-                        else if (rt.Contains("0"))
+                        else if (rt == "0")
                         {
                             rt = "NIL";
                         }

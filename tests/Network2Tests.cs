@@ -298,9 +298,9 @@ public class Network2Hl7Tests
         using (var run = N2.Start("FUS1000", out int port))
         using (var peer = Network2Peer.Connect(port))
         {
-            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|5-8||"));
+            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|10-20||\nOBX|3|ST|WBC|Sediment|0||"));
             Assert.Contains("MSA|AA|M17\r", peer.WaitReply("MSA|AA|M17"));
-            Assert.Equal(N2.Rows("FUS1000", "LAB7|GLU|Negative;LAB7|RBC|5-8"), run.Observations(2).ToArray());
+            Assert.Equal(N2.Rows("FUS1000", "LAB7|GLU|Negative;LAB7|RBC|10-20;LAB7|WBC|NIL"), run.Observations(3).ToArray());
         }
     }
 
