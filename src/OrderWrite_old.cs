@@ -211,11 +211,13 @@ public class OrderWrite_old
                     }
                     else
                     {
-                        // A NAK or any other reply ends the transfer. Unlike the success path, sb
-                        // is not cleared here, so a retry appends to the records already there.
+                        // A NAK or any other reply ends the transfer; sb and startIndex are reset
+                        // so that a retry sends the whole order again.
                         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                         sendMsg(Convert.ToChar(4).ToString());
                         isTransfer = false;
+                        sb = new StringBuilder();
+                        startIndex = 0;
                         sendData = "";
                         Prefix = 1;
                         LastMsg = "";

@@ -247,6 +247,7 @@ public class OrderWrite_tallara
                         sendMsg(Convert.ToChar(4).ToString());
                         isTransfer = false;
                         sb = new StringBuilder();
+                        startIndex = 0;
                         Prefix = 1;
                         LastMsg = "";
                     }

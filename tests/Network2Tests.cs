@@ -137,17 +137,18 @@ sealed class Network2Peer : IDisposable
         Send(N2.EOT);
     }
 
-    /// <summary>Takes the analyser's side of an order transfer: after the ENQ, ACKs each thing
-    /// that comes until the EOT, and returns what came from the ENQ on.</summary>
-    public string ReceiveOrder(int ms = 15000)
+    /// <summary>Takes the analyser's side of an order transfer: after the ENQ (the first one sent
+    /// from the given point of the replies on), ACKs each thing that comes until the EOT, and
+    /// returns what came from the ENQ on.</summary>
+    public string ReceiveOrder(int ms = 15000, int from = 0)
     {
-        Assert.Contains(N2.ENQ, WaitReply(N2.ENQ, ms));
+        Assert.True(ProgramRun.Until(() => Replies.IndexOf(N2.ENQ, from) >= 0, ms), "no ENQ: " + Replies);
         int acked = -1;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         while (sw.ElapsedMilliseconds < ms)
         {
             string r = Replies;
-            string after = r.Substring(r.IndexOf(N2.ENQ));
+            string after = r.Substring(r.IndexOf(N2.ENQ, from));
             if (after.Contains(N2.EOT)) return after;
             Thread.Sleep(300);
             if (Replies.Length == r.Length && r.Length > acked) { acked = r.Length; Send(N2.ACK); }
@@ -254,6 +255,31 @@ public class Network2AstmTests
         using (var peer = Network2Peer.Connect(port))
         {
             Assert.Contains(order, peer.ReceiveOrder());
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo=@p0", macNo).Rows[0][0].ToString() == "1", 10000));
+        }
+    }
+
+    /// <summary>A NAK ends the transfer with EOT; once the analyser has ended a transfer of its
+    /// own, the whole order goes again from its first frame and the sample is marked sent.</summary>
+    [Theory]
+    [InlineData("OrderWrite_old", "MAC4")]
+    [InlineData("OrderWrite_tallara", "MAC5")]
+    public void ResendsBatchOrderAfterNak(string machineClass, string macNo)
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineClass);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,'GLU',@p2,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
+            machineClass, macNo, machineClass + "_GLU");
+        using (var run = N2.Start(machineClass, out int port, "SyncInterval=1000"))
+        using (var peer = Network2Peer.Connect(port))
+        {
+            peer.WaitReply(N2.ENQ);
+            peer.Send(N2.ACK);
+            peer.WaitReply("\n");
+            peer.Send("\u0015");
+            peer.WaitReply(N2.EOT);
+            peer.Session("H|\\^&", "L|1|N");
+            string transfer = peer.ReceiveOrder(from: peer.Replies.Length);
+            Assert.Equal(new[] { "1H", "2P", "3O", "4L" }, transfer.Split('\u0002').Skip(1).Select(f => f.Substring(0, 2)).ToArray());
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo=@p0", macNo).Rows[0][0].ToString() == "1", 10000));
         }
     }
