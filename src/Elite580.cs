@@ -213,9 +213,7 @@ public class ELite580
                 }
 
 
-                // The MSA segment follows directly after the text "UNICODE" with no CR between
-                // them, so it ends up inside the MSH field.
-                string Response = "MSH|^~\\&|H560|Erba Mannheim|||" + System.DateTime.Now.ToString("yyyyMMdd") + "||ACK^R01|" + Guid.NewGuid().ToString() + " |P|2.3.1||||||UNICODEMSA|AA|1\r" + Convert.ToChar(13).ToString();
+                string Response = "MSH|^~\\&|H560|Erba Mannheim|||" + System.DateTime.Now.ToString("yyyyMMdd") + "||ACK^R01|" + Guid.NewGuid().ToString() + " |P|2.3.1||||||UNICODE\rMSA|AA|1\r" + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(Response);
                 // The response is wrapped as 0x0B, fi (also 0x0B), the message, fi1 (0x1C), 0x1C
                 // and CR, so each framing byte is sent twice.

@@ -524,7 +524,7 @@ public class Network1MoreTests
     public void ELite580_StoresResults()
     {
         Network1ListenTests.TcpJob("ELite580", Peer.Mllp("MSH|^~\\&|H560|Erba|||20240101||ORU^R01|5|P|2.3.1", "PID|1", "OBR|1||LABR1|", "OBX|1|NM|6690-2^WBC^LN||7.2|10*9/L", "OBX|2|NM|789-8^RBC^LN||4.6|10*12/L"),
-            new[] { "LABR1|ELite580_WBC|7.2", "LABR1|ELite580_RBC|4.6" }, "MSA|AA|1");
+            new[] { "LABR1|ELite580_WBC|7.2", "LABR1|ELite580_RBC|4.6" }, "|UNICODE\rMSA|AA|1\r");
     }
 
     /// <summary>Fixed-width result: a 40-character header, the sample part (its number in comma
