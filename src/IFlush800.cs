@@ -300,13 +300,13 @@ public class IFlush1800_ASTM
         if (string.IsNullOrEmpty(sb.ToString()))
         {
             query = new StringBuilder();
-            query.Append("H|\\\\^&|||^^|||||||QA|1394" + " 97|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
+            query.Append("H|\\^&|||^^|||||||QA|1394" + " 97|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
             query.Append("P|0||" + Pat_ID + "|" + Pname + "||19870518^0^Y||||B|||||||||||||||||||||||^^^WEST\r\nO|1|2^2|" + RequestCode + "||" + sb.ToString() + "|Serum|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|||||N||||||||||||||Q\r\n");
             query.Append("L|1|N\r");
         }
         else
         {
-            query.Append("H|\\\\^&|||^^|||||||QA|1394" + " 97|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
+            query.Append("H|\\^&|||^^|||||||QA|1394" + " 97|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
             query.Append("P|0||" + Pat_ID + "|" + Pname + "||19870518^0^Y||||B|||||||||||||||||||||||^^^WEST\r\n");
             query.Append("O|1|" + (Index).ToString() + "^" + (Index).ToString() + "|" + RequestCode + "|" + sb.ToString() +
                 "|R|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||1.0|||||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|Serum|CCL|BIO|1.000000|||||||Q|||||\r\n");

@@ -187,7 +187,7 @@ public class Network2AstmTests
     }
 
     [Theory]
-    [InlineData("IFlush1800_ASTM", "Q|1|^ORD1||^^^ALL", "O|1|1^1|ORD1|TSH^TSH^1.000000^|R|")]
+    [InlineData("IFlush1800_ASTM", "Q|1|^ORD1||^^^ALL", "\u00021H|\\^&|||\nO|1|1^1|ORD1|TSH^TSH^1.000000^|R|")]
     [InlineData("HL7Server_Vitros", "Q|1|^ORD2||^^^ALL\nL|1|N", "O|1|ORD2||^^^1.0+TSH+1.0|R||")]
     [InlineData("Hl7Server.HL7Server_Vitros", "Q|1|^ORD3||^^^ALL\nL|1|N", "O|1|ORD3||^^^1.0+TSH+1.0|R||")]
     [InlineData("Machine.Responce910_Net", "Q|1|^ORD4||^^^ALL", "O|1|ORD4||^^^TSH\\|||")]
@@ -204,7 +204,8 @@ public class Network2AstmTests
         using (var peer = Network2Peer.Connect(port))
         {
             peer.Session(("H|\\^&|||A\n" + records).Split('\n'));
-            Assert.Contains(order, peer.ReceiveOrder());
+            string transfer = peer.ReceiveOrder();
+            foreach (string part in order.Split('\n')) Assert.Contains(part, transfer);
         }
     }
 
