@@ -275,8 +275,8 @@ public class Network1ListenTests
         finally { listener.Stop(); }
     }
 
-    /// <summary>Results are the R records (an O record's routine priority "R|" is not one), and
-    /// each transfer on the link is stored once.</summary>
+    /// <summary>Results are the R records (an O record's routine priority "R|" is not one), the
+    /// sample is the P record's (a result "ALP|" is not one), and each transfer is stored once.</summary>
     [Fact]
     public void BIOLISNET_StoresEachTransferOnce()
     {
@@ -284,10 +284,10 @@ public class Network1ListenTests
         using (var run = new ProgramRun("BIOLISNET", "BIOLISNET", "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
-            peer.Astm("H|\\^&|||BioLis", "P|1||LABE1|", "O|1|LABE1||^^^GLU|R|", "R|1|^^^GLU|95|mg/dL", "L|1|N");
-            Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95" }, run.Observations(1).ToArray());
+            peer.Astm("H|\\^&|||BioLis", "P|1||LABE1|", "O|1|LABE1||^^^GLU|R|", "R|1|^^^ALP|118|U/L", "R|2|^^^GLU|95|mg/dL", "L|1|N");
+            Assert.Equal(new[] { "LABE1|BIOLISNET_ALP|118", "LABE1|BIOLISNET_GLU|95" }, run.Observations(2).ToArray());
             peer.Astm("H|\\^&|||BioLis", "P|1||LABE2|", "O|1|LABE2||^^^UREA|R|", "R|1|^^^UREA|30|mg/dL", "L|1|N");
-            Assert.Equal(new[] { "LABE1|BIOLISNET_GLU|95", "LABE2|BIOLISNET_UREA|30" }, run.Observations(3, 3000).ToArray());
+            Assert.Equal(new[] { "LABE1|BIOLISNET_ALP|118", "LABE1|BIOLISNET_GLU|95", "LABE2|BIOLISNET_UREA|30" }, run.Observations(4, 3000).ToArray());
         }
     }
 
@@ -317,11 +317,21 @@ public class Network1ListenTests
 /// order queries answered frame by frame.</summary>
 public class Network1AstmTests
 {
+    /// <summary>A transfer is stored whether it opens with EOT ENQ in one piece or with an ENQ
+    /// of its own followed by the frames.</summary>
     [Fact]
-    public void AutoQuant_TCP_StoresTransferOpenedByEotEnq()
+    public void AutoQuant_TCP_StoresTransferOpenedByEotEnqOrEnq()
     {
-        Network1ListenTests.TcpJob("AutoQuant_TCP", "\u0004\u0005" + Peer.Frame(1, "H|\\^&|||AutoQuant") + Peer.Frame(2, "P|1||LAB9|") + Peer.Frame(3, "R|1|^^^GLU|95|mg/dL") + Peer.Frame(4, "L|1|N") + "\u0004",
-            new[] { "LAB9|AutoQuant_TCP_GLU|95" }, "\u0006");
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("AutoQuant_TCP", "AutoQuant_TCP", "PortNo=" + port))
+        using (var peer = Peer.Connect(port))
+        {
+            peer.Send("\u0004\u0005" + Peer.Frame(1, "H|\\^&|||AutoQuant") + Peer.Frame(2, "P|1||LAB9|") + Peer.Frame(3, "R|1|^^^GLU|95|mg/dL") + Peer.Frame(4, "L|1|N") + "\u0004");
+            Assert.Equal(new[] { "LAB9|AutoQuant_TCP_GLU|95" }, run.Observations(1).ToArray());
+            Assert.Contains(Peer.ACK, peer.Replies);
+            peer.Astm("H|\\^&|||AutoQuant", "P|1||LAB10|", "R|1|^^^GLU|96|mg/dL", "L|1|N");
+            Assert.Equal(new[] { "LAB9|AutoQuant_TCP_GLU|95", "LAB10|AutoQuant_TCP_GLU|96" }, run.Observations(2).ToArray());
+        }
     }
 
     [Theory]
@@ -514,7 +524,7 @@ public class Network1MoreTests
     public void ELite580_StoresResults()
     {
         Network1ListenTests.TcpJob("ELite580", Peer.Mllp("MSH|^~\\&|H560|Erba|||20240101||ORU^R01|5|P|2.3.1", "PID|1", "OBR|1||LABR1|", "OBX|1|NM|6690-2^WBC^LN||7.2|10*9/L", "OBX|2|NM|789-8^RBC^LN||4.6|10*12/L"),
-            new[] { "LABR1|ELite580_WBC|7.2", "LABR1|ELite580_RBC|4.6" }, "MSA|AA|1");
+            new[] { "LABR1|ELite580_WBC|7.2", "LABR1|ELite580_RBC|4.6" }, "|UNICODE\rMSA|AA|1\r");
     }
 
     /// <summary>Fixed-width result: a 40-character header, the sample part (its number in comma

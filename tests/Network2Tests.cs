@@ -137,17 +137,18 @@ sealed class Network2Peer : IDisposable
         Send(N2.EOT);
     }
 
-    /// <summary>Takes the analyser's side of an order transfer: after the ENQ, ACKs each thing
-    /// that comes until the EOT, and returns what came from the ENQ on.</summary>
-    public string ReceiveOrder(int ms = 15000)
+    /// <summary>Takes the analyser's side of an order transfer: after the ENQ (the first one sent
+    /// from the given point of the replies on), ACKs each thing that comes until the EOT, and
+    /// returns what came from the ENQ on.</summary>
+    public string ReceiveOrder(int ms = 15000, int from = 0)
     {
-        Assert.Contains(N2.ENQ, WaitReply(N2.ENQ, ms));
+        Assert.True(ProgramRun.Until(() => Replies.IndexOf(N2.ENQ, from) >= 0, ms), "no ENQ: " + Replies);
         int acked = -1;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         while (sw.ElapsedMilliseconds < ms)
         {
             string r = Replies;
-            string after = r.Substring(r.IndexOf(N2.ENQ));
+            string after = r.Substring(r.IndexOf(N2.ENQ, from));
             if (after.Contains(N2.EOT)) return after;
             Thread.Sleep(300);
             if (Replies.Length == r.Length && r.Length > acked) { acked = r.Length; Send(N2.ACK); }
@@ -186,7 +187,7 @@ public class Network2AstmTests
     }
 
     [Theory]
-    [InlineData("IFlush1800_ASTM", "Q|1|^ORD1||^^^ALL", "O|1|1^1|ORD1|TSH^TSH^1.000000^|R|")]
+    [InlineData("IFlush1800_ASTM", "Q|1|^ORD1||^^^ALL", "\u00021H|\\^&|||\nO|1|1^1|ORD1|TSH^TSH^1.000000^|R|")]
     [InlineData("HL7Server_Vitros", "Q|1|^ORD2||^^^ALL\nL|1|N", "O|1|ORD2||^^^1.0+TSH+1.0|R||")]
     [InlineData("Hl7Server.HL7Server_Vitros", "Q|1|^ORD3||^^^ALL\nL|1|N", "O|1|ORD3||^^^1.0+TSH+1.0|R||")]
     [InlineData("Machine.Responce910_Net", "Q|1|^ORD4||^^^ALL", "O|1|ORD4||^^^TSH\\|||")]
@@ -203,7 +204,8 @@ public class Network2AstmTests
         using (var peer = Network2Peer.Connect(port))
         {
             peer.Session(("H|\\^&|||A\n" + records).Split('\n'));
-            Assert.Contains(order, peer.ReceiveOrder());
+            string transfer = peer.ReceiveOrder();
+            foreach (string part in order.Split('\n')) Assert.Contains(part, transfer);
         }
     }
 
@@ -258,6 +260,31 @@ public class Network2AstmTests
         }
     }
 
+    /// <summary>A NAK ends the transfer with EOT; once the analyser has ended a transfer of its
+    /// own, the whole order goes again from its first frame and the sample is marked sent.</summary>
+    [Theory]
+    [InlineData("OrderWrite_old", "MAC4")]
+    [InlineData("OrderWrite_tallara", "MAC5")]
+    public void ResendsBatchOrderAfterNak(string machineClass, string macNo)
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineClass);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,'GLU',@p2,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
+            machineClass, macNo, machineClass + "_GLU");
+        using (var run = N2.Start(machineClass, out int port, "SyncInterval=1000"))
+        using (var peer = Network2Peer.Connect(port))
+        {
+            peer.WaitReply(N2.ENQ);
+            peer.Send(N2.ACK);
+            peer.WaitReply("\n");
+            peer.Send("\u0015");
+            peer.WaitReply(N2.EOT);
+            peer.Session("H|\\^&", "L|1|N");
+            string transfer = peer.ReceiveOrder(from: peer.Replies.Length);
+            Assert.Equal(new[] { "1H", "2P", "3O", "4L" }, transfer.Split('\u0002').Skip(1).Select(f => f.Substring(0, 2)).ToArray());
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo=@p0", macNo).Rows[0][0].ToString() == "1", 10000));
+        }
+    }
+
     [Fact]
     public void GlobalCentralLink_RoundsDifferentialToHundred()
     {
@@ -275,13 +302,16 @@ public class Network2AstmTests
         using (var run = N2.Start("GENEXPERT", out int port))
         using (var peer = Network2Peer.Connect(port))
         {
-            peer.SendAcked(N2.ENQ);
-            peer.SendAcked(N2.Astm(1, "H|\\^&|||GX"));
-            peer.SendAcked(N2.Astm(2, "P|1||LAB6"));
-            peer.SendAcked(N2.Astm(3, "O|1|LAB6||^^^MTB"));
-            peer.SendAcked(N2.Astm(4, "R|1|^MTB^|DETECTED|"));
-            peer.SendAcked(N2.Astm(5, "L|1|N") + N2.EOT);
-            Assert.Equal(N2.Rows("GENEXPERT", "LAB6|MTB|DETECTED"), run.Observations(1).ToArray());
+            foreach (string lab in new[] { "LAB6", "LAB8" })
+            {
+                peer.SendAcked(N2.ENQ);
+                peer.SendAcked(N2.Astm(1, "H|\\^&|||GX"));
+                peer.SendAcked(N2.Astm(2, "P|1||" + lab));
+                peer.SendAcked(N2.Astm(3, "O|1|" + lab + "||^^^MTB-RIF|R|"));
+                peer.SendAcked(N2.Astm(4, "R|1|^MTB^|DETECTED|"));
+                peer.SendAcked(N2.Astm(5, "L|1|N") + N2.EOT);
+            }
+            Assert.Equal(N2.Rows("GENEXPERT", "LAB6|MTB|DETECTED;LAB8|MTB|DETECTED"), run.Observations(3, 5000).ToArray());
         }
     }
 }
@@ -295,9 +325,9 @@ public class Network2Hl7Tests
         using (var run = N2.Start("FUS1000", out int port))
         using (var peer = Network2Peer.Connect(port))
         {
-            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|5-8||"));
+            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|10-20||\nOBX|3|ST|WBC|Sediment|0||"));
             Assert.Contains("MSA|AA|M17\r", peer.WaitReply("MSA|AA|M17"));
-            Assert.Equal(N2.Rows("FUS1000", "LAB7|GLU|Negative;LAB7|RBC|5-8"), run.Observations(2).ToArray());
+            Assert.Equal(N2.Rows("FUS1000", "LAB7|GLU|Negative;LAB7|RBC|10-20;LAB7|WBC|NIL"), run.Observations(3).ToArray());
         }
     }
 
