@@ -33,7 +33,7 @@ public class medonic
             SendACK();
             msg = msg.Trim() + " " + msg1.Trim();
             msg = msg.Trim();
-            if (!msg.StartsWith("05"))
+            if (!msg.StartsWith("05") && !msg.StartsWith("3C 21"))
             {
                 msg = "";
             }

@@ -503,15 +503,18 @@ public class Serial8hTests
         S8.AstmJob("liaison_Gallarel", S8.AstmResults("O|1|LAB913||^^^25OHVITD", "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
     }
 
-    /// <summary>The sample number follows the smpinfo line; the results are lines 83 to 103.</summary>
-    [Fact]
-    public void medonic_StoresResults()
+    /// <summary>The sample number follows the smpinfo line; the results are lines 83 to 103. The
+    /// report comes between ENQ and EOT or between two "&lt;!".</summary>
+    [Theory]
+    [InlineData("\u0005", "\u0004")]
+    [InlineData("<!", "<!")]
+    public void medonic_StoresResults(string start, string end)
     {
         var lines = Enumerable.Range(0, 82).Select(i => i == 10 ? "<smpinfo>" : i == 11 ? "<p><n>ID</n><v>LAB912</v></p>" : "<l" + i + ">").ToList();
         lines.Add("<smpresults>");
         lines.AddRange(S8.XsParams.Take(21).Select((p, i) => "<p><n>" + p + "</n><v>" + (i + 1) + ".1</v></p>"));
         lines.Add("</smpresults>");
-        S4.Job("medonic", "\u0005" + string.Join("\n", lines) + "\n\u0004", S8.XsRows("LAB912").Take(21).ToArray(), "\u0006");
+        S4.Job("medonic", start + string.Join("\n", lines) + "\n" + end, S8.XsRows("LAB912").Take(21).ToArray(), "\u0006");
     }
 
     [Fact]
