@@ -39,8 +39,8 @@ public class Arba_Camp5
             GlobalData.DisplayData(strData);
             GlobalData.DisplayDataReading(Util.HexString2Ascii(strData));
             msg = msg.Trim() + " " + strData.Trim();
-            // Every "FF" substring is removed, including a match that spans a pair boundary such
-            // as "0F F0", so the "31 ... FF" branch below can never match.
+            // FF bytes are removed from the buffer; the "31 ... FF" branch looks for one in what
+            // was just read.
             msg = msg.Trim().Replace("FF", "");
 
 
@@ -54,7 +54,7 @@ public class Arba_Camp5
                 Insert(msg);
                 msg = "";
             }
-            else if ((msg.StartsWith("31")) && (msg.Contains("FF")))
+            else if ((msg.StartsWith("31")) && (strData.Contains("FF")))
             {
                 Insert(msg);
                 msg = "";

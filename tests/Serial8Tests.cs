@@ -173,12 +173,17 @@ public class Serial8aTests
         S4.Job(machineClass, message, rows, reply);
     }
 
+    /// <summary>Each line's result is saved from its own window; Arba_Camp5 also ends a line at FF.</summary>
     [Theory]
-    [InlineData("Arba_Camp5")]
-    [InlineData("Arba_Camp7")]
-    public void ArbaCamp_StoresThroughMappingWindow(string machineClass)
+    [InlineData("Arba_Camp5", new[] { "10092ci 1 rnTSH 1 qn4.40\u00ff", "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "10092|TSH|4.40", "1903|TSH|2.35" })]
+    [InlineData("Arba_Camp7", new[] { "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "1903|TSH|2.35" })]
+    public void ArbaCamp_StoresThroughMappingWindow(string machineClass, string[] lines, string[] rows)
     {
-        S4.Job(machineClass, "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r", new[] { "1903|TSH|2.35" }, null, true);
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            for (int i = 0; i < lines.Length; i++) { run.Send(lines[i]); S4.SaveMap(run, i + 1); }
+            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+        }
     }
 
     [Fact]
