@@ -39,7 +39,7 @@ public class Arba_5
             msg = msg.Trim() + " " + strData.Trim();
             msg = msg.Trim();
             if (!msg.StartsWith("2A")) msg = "";
-            if ((msg.StartsWith("2A")) && (msg.EndsWith("1c")))
+            if ((msg.StartsWith("2A")) && (msg.EndsWith("1C")))
             {
                 Insert(msg);
                 msg = "";

@@ -162,7 +162,6 @@ public class Serial8aTests
         yield return new object[] { "Vitros250_rallevio", v250, v250Rows, S8.SohReply("#1Y") };
         yield return new object[] { "Vitros250_ni", "!" + "VITROS 250 05/01/17 10:20 S1" + "LAB802".PadRight(13) + "fGLU   140.5" + "fK     4.123" + "\r\n", new[] { "LAB802|GLU|140.5", "LAB802|K|4.12" }, "\u0006" };
         yield return new object[] { "Alliphax_talvitia", "\u0002R01LAB901 1 2 ESR0000045 END\u0003", new[] { "LAB901|1|45" }, "\u0006" };
-        yield return new object[] { "Arba_5", "*0000LAB902 GLU 95 \u001c", new[] { "LAB902|GLU|95" }, null };
         yield return new object[] { "Vitros250_rentelor", "!000a" + "\n" + "FF01.000".PadRight(28) + "LAB803".PadRight(10) + "\n0000GLU   140.50 mg/dL\n0000K      4.12 mmol/L\nEND\nh0000000\n", new[] { "LAB803|GLU|140.50", "LAB803|K|4.12" }, null };
     }
 
@@ -171,6 +170,19 @@ public class Serial8aTests
     public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
     {
         S4.Job(machineClass, message, rows, reply);
+    }
+
+    /// <summary>A message ends at FS: a short one is stored before the next arrives.</summary>
+    [Fact]
+    public void Arba_5_StoresEachMessage()
+    {
+        using (var run = new ProgramRun("Arba_5", "Arba_5"))
+        {
+            run.Send("*7 K 4 \u001c");
+            run.Observations(1);
+            run.Send("*0000LAB902 GLU 95 \u001c");
+            Assert.Equal(S4.Rows("Arba_5", "7|K|4", "LAB902|GLU|95"), run.Observations(2).ToArray());
+        }
     }
 
     /// <summary>Each line's result is saved from its own window; Arba_Camp5 also ends a line at FF.</summary>
