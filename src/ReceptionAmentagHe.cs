@@ -212,14 +212,6 @@ public class Vitros5600_RALLEVIO
         {
             Clsify = "3";
         }
-        else if (_RequestCode.Contains("F") || _RequestCode.Contains("PP") || _RequestCode.Contains("R"))
-        {
-            Clsify = "6";
-        }
-        else if (_RequestCode.Contains("WB"))
-        {
-            Clsify = "4";
-        }
         else if (_RequestCode.Contains("AF"))
         {
             Clsify = "7";
@@ -227,6 +219,14 @@ public class Vitros5600_RALLEVIO
         else if (_RequestCode.Contains("CSF"))
         {
             Clsify = "2";
+        }
+        else if (_RequestCode.Contains("F") || _RequestCode.Contains("PP") || _RequestCode.Contains("R"))
+        {
+            Clsify = "6";
+        }
+        else if (_RequestCode.Contains("WB"))
+        {
+            Clsify = "4";
         }
         DataTable DTOrderLog = Util_local.getDT("CALL select_MachineOrder('" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(Machine ?? "") + "','" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(RequestCode.Trim()) + "','') ");
 

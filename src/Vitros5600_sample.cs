@@ -178,8 +178,7 @@ public class Vitros5600_sample
 
     /// <summary>
     /// Picks the sample type code from letters in the request code. The first match wins, so a code
-    /// containing "U" gets 3 even if it also contains "CSF", and "CSF" gets 6 because it contains
-    /// "F".
+    /// containing "U" gets 3 even if it also contains "CSF".
     /// </summary>
     public void sendMachineParam(string RequestCode)
     {
@@ -190,6 +189,15 @@ public class Vitros5600_sample
         {
             sampletype = "3";
         }
+        else if (_RequestCode.Trim().Contains("AF"))
+        {
+            sampletype = "7";
+
+        }
+        else if (_RequestCode.Contains("CSF"))
+        {
+            sampletype = "2";
+        }
         else if (_RequestCode.Contains("F") || _RequestCode.Contains("PP") || _RequestCode.Contains("R"))
         {
             sampletype = "6";
@@ -199,15 +207,6 @@ public class Vitros5600_sample
         {
             sampletype = "4";
 
-        }
-        else if (_RequestCode.Trim().Contains("AF"))
-        {
-            sampletype = "7";
-
-        }
-        else if (_RequestCode.Contains("CSF"))
-        {
-            sampletype = "2";
         }
         // Values are escaped before being placed in the CALL text.
         DataTable dt = Util_local.getDT("CALL select_MachineOrder('" + MySqlHelper.EscapeString(Machine) + "','" + MySqlHelper.EscapeString(RequestCode.Trim()) + "','') ");

@@ -191,9 +191,12 @@ public class Serial7cTests
     [InlineData("VITROS4600NRL", VitrosQuery, "\u00023O|1|ORD1||^^^1.0+GLU+1.0|R||")]
     [InlineData("VersaCell_New", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N", "\u00023O|1|ORD1||^^^GLU|R|")]
     [InlineData("STAT_Compact", "H|\\^&\rQ|1|^^ORD1^^1^2||^^^ALL\rL|1|N", "\rO|1|                  ORD1|0^1^2^^S1^SC|^^^GLU^|R||")]
-    public void AnswersAstmQuery(string machineClass, string records, string orderRecord)
+    // the sample type follows the sample number's letters: AF is 7, CSF is 2
+    [InlineData("Vitros5600_RALLEVIO", "H|\\^&|||VITROS\rQ|1|^ORD1AF||^^^ALL\rL|1|N", "||||N||||7||", "ORD1AF")]
+    [InlineData("Vitros5600_RALLEVIO", "H|\\^&|||VITROS\rQ|1|^ORD1CSF||^^^ALL\rL|1|N", "||||N||||2||", "ORD1CSF")]
+    public void AnswersAstmQuery(string machineClass, string records, string orderRecord, string labNo = "ORD1")
     {
-        Astm.Order(machineClass, "ORD1", "GLU");
+        Astm.Order(machineClass, labNo, "GLU");
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             Astm.Send(run, records);

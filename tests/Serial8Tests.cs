@@ -253,12 +253,15 @@ public class Serial8bTests
         S8.AstmJob(machineClass, S8.AstmResults("O|1|LAB812^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|1.25|S/CO", "^^^1.0+302+1.0|40.5|IU/L"), new[] { "LAB812|301|1.25", "LAB812|302|40.5" });
     }
 
+    /// <summary>Vitros5600_sample takes the sample type from the sample number: AF is 7, CSF is 2.</summary>
     [Theory]
     [MemberData(nameof(VitrosClasses))]
-    public void Vitros_AnswersOrderQuery(string machineClass)
+    [InlineData("Vitros5600_sample", "LAB811AF", "20130415110157||||N||||7||")]
+    [InlineData("Vitros5600_sample", "LAB811CSF", "20130415110157||||N||||2||")]
+    public void Vitros_AnswersOrderQuery(string machineClass, string labNo = "LAB811", string rest = "")
     {
-        string reply = S8.AstmQuery(machineClass, "LAB811", new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^LAB811||^^^ALL\r", "L|1|N\r");
-        Assert.Contains("|LAB811||^^^1.0+301+1.0|R||", reply);
+        string reply = S8.AstmQuery(machineClass, labNo, new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^" + labNo + "||^^^ALL\r", "L|1|N\r");
+        Assert.Contains("|" + labNo + "||^^^1.0+301+1.0|R||" + rest, reply);
         Assert.EndsWith("\u0004", reply);
     }
 }
