@@ -162,7 +162,6 @@ public class Serial8aTests
         yield return new object[] { "Vitros250_rallevio", v250, v250Rows, S8.SohReply("#1Y") };
         yield return new object[] { "Vitros250_ni", "!" + "VITROS 250 05/01/17 10:20 S1" + "LAB802".PadRight(13) + "fGLU   140.5" + "fK     4.123" + "\r\n", new[] { "LAB802|GLU|140.5", "LAB802|K|4.12" }, "\u0006" };
         yield return new object[] { "Alliphax_talvitia", "\u0002R01LAB901 1 2 ESR0000045 END\u0003", new[] { "LAB901|1|45" }, "\u0006" };
-        yield return new object[] { "Arba_5", "*0000LAB902 GLU 95 \u001c", new[] { "LAB902|GLU|95" }, null };
         yield return new object[] { "Vitros250_rentelor", "!000a" + "\n" + "FF01.000".PadRight(28) + "LAB803".PadRight(10) + "\n0000GLU   140.50 mg/dL\n0000K      4.12 mmol/L\nEND\nh0000000\n", new[] { "LAB803|GLU|140.50", "LAB803|K|4.12" }, null };
     }
 
@@ -173,12 +172,30 @@ public class Serial8aTests
         S4.Job(machineClass, message, rows, reply);
     }
 
-    [Theory]
-    [InlineData("Arba_Camp5")]
-    [InlineData("Arba_Camp7")]
-    public void ArbaCamp_StoresThroughMappingWindow(string machineClass)
+    /// <summary>A message ends at FS: a short one is stored before the next arrives.</summary>
+    [Fact]
+    public void Arba_5_StoresEachMessage()
     {
-        S4.Job(machineClass, "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r", new[] { "1903|TSH|2.35" }, null, true);
+        using (var run = new ProgramRun("Arba_5", "Arba_5"))
+        {
+            run.Send("*7 K 4 \u001c");
+            run.Observations(1);
+            run.Send("*0000LAB902 GLU 95 \u001c");
+            Assert.Equal(S4.Rows("Arba_5", "7|K|4", "LAB902|GLU|95"), run.Observations(2).ToArray());
+        }
+    }
+
+    /// <summary>Each line's result is saved from its own window; Arba_Camp5 also ends a line at FF.</summary>
+    [Theory]
+    [InlineData("Arba_Camp5", new[] { "10092ci 1 rnTSH 1 qn4.40\u00ff", "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "10092|TSH|4.40", "1903|TSH|2.35" })]
+    [InlineData("Arba_Camp7", new[] { "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "1903|TSH|2.35" })]
+    public void ArbaCamp_StoresThroughMappingWindow(string machineClass, string[] lines, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            for (int i = 0; i < lines.Length; i++) { run.Send(lines[i]); S4.SaveMap(run, i + 1); }
+            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+        }
     }
 
     [Fact]
@@ -236,12 +253,15 @@ public class Serial8bTests
         S8.AstmJob(machineClass, S8.AstmResults("O|1|LAB812^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|1.25|S/CO", "^^^1.0+302+1.0|40.5|IU/L"), new[] { "LAB812|301|1.25", "LAB812|302|40.5" });
     }
 
+    /// <summary>Vitros5600_sample takes the sample type from the sample number: AF is 7, CSF is 2.</summary>
     [Theory]
     [MemberData(nameof(VitrosClasses))]
-    public void Vitros_AnswersOrderQuery(string machineClass)
+    [InlineData("Vitros5600_sample", "LAB811AF", "20130415110157||||N||||7||")]
+    [InlineData("Vitros5600_sample", "LAB811CSF", "20130415110157||||N||||2||")]
+    public void Vitros_AnswersOrderQuery(string machineClass, string labNo = "LAB811", string rest = "")
     {
-        string reply = S8.AstmQuery(machineClass, "LAB811", new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^LAB811||^^^ALL\r", "L|1|N\r");
-        Assert.Contains("|LAB811||^^^1.0+301+1.0|R||", reply);
+        string reply = S8.AstmQuery(machineClass, labNo, new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^" + labNo + "||^^^ALL\r", "L|1|N\r");
+        Assert.Contains("|" + labNo + "||^^^1.0+301+1.0|R||" + rest, reply);
         Assert.EndsWith("\u0004", reply);
     }
 }
@@ -503,15 +523,18 @@ public class Serial8hTests
         S8.AstmJob("liaison_Gallarel", S8.AstmResults("O|1|LAB913||^^^25OHVITD", "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
     }
 
-    /// <summary>The sample number follows the smpinfo line; the results are lines 83 to 103.</summary>
-    [Fact]
-    public void medonic_StoresResults()
+    /// <summary>The sample number follows the smpinfo line; the results are lines 83 to 103. The
+    /// report comes between ENQ and EOT or between two "&lt;!".</summary>
+    [Theory]
+    [InlineData("\u0005", "\u0004")]
+    [InlineData("<!", "<!")]
+    public void medonic_StoresResults(string start, string end)
     {
         var lines = Enumerable.Range(0, 82).Select(i => i == 10 ? "<smpinfo>" : i == 11 ? "<p><n>ID</n><v>LAB912</v></p>" : "<l" + i + ">").ToList();
         lines.Add("<smpresults>");
         lines.AddRange(S8.XsParams.Take(21).Select((p, i) => "<p><n>" + p + "</n><v>" + (i + 1) + ".1</v></p>"));
         lines.Add("</smpresults>");
-        S4.Job("medonic", "\u0005" + string.Join("\n", lines) + "\n\u0004", S8.XsRows("LAB912").Take(21).ToArray(), "\u0006");
+        S4.Job("medonic", start + string.Join("\n", lines) + "\n" + end, S8.XsRows("LAB912").Take(21).ToArray(), "\u0006");
     }
 
     [Fact]
