@@ -16,6 +16,7 @@ public class Access2_Max
 	bool isTransfer = false;
 	int preFix = 1;
 	int startIndex = 0;
+	int Prefix = 1;
 	string pname = "";
 	string Age = "";
 	string Gender = "";
