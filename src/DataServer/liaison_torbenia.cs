@@ -74,7 +74,7 @@ namespace DataServer
                 int i = 0;
                 for (i = 0; i < arr.Length; i++)
                 {
-                    if (arr[i].Contains("O|"))
+                    if (arr[i].Split('|')[0].EndsWith("O"))
                     {
                         barcode = arr[i].Split('|')[2].Trim();
                     }
