@@ -135,14 +135,14 @@ public class Serial5bTests
 public class Serial5cTests
 {
     [Theory]
-    [InlineData("DataServer.liaison2", new[] { "LAB510|AntiHCV|0.25", "LAB510|FT4|1.25" })]
-    [InlineData("DataServer.liaison_torbenia", new[] { "LAB510|DataServer_liaison_torbenia_AntiHCV|0.25", "LAB510|DataServer_liaison_torbenia_FT4|1.25" })]
-    public void StoresAstmResults(string machineClass, string[] rows)
+    [InlineData("DataServer.liaison2", "LAB510-2", new[] { "LAB510|AntiHCV|0.25|2", "LAB510|FT4|1.25|2" })]
+    [InlineData("DataServer.liaison_torbenia", "LAB510", new[] { "LAB510|DataServer_liaison_torbenia_AntiHCV|0.25", "LAB510|DataServer_liaison_torbenia_FT4|1.25" })]
+    public void StoresAstmResults(string machineClass, string sample, string[] rows)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
-            Serial5.Astm(run, "H|\\^&|||LIAISON", "P|1", "O|1|LAB510||^^^AntiHCV", "R|1|^^^AntiHCV|0.25|S/CO|<1|N", "R|2|^^^FT4|1.25|ng/dL|0.8-1.8|N", "L|1|N");
-            Assert.Equal(rows, run.Observations(2));
+            Serial5.Astm(run, "H|\\^&|||LIAISON", "P|1", "O|1|" + sample + "||^^^AntiHCV", "R|1|^^^AntiHCV|0.25|S/CO|<1|N", "R|2|^^^FT4|1.25|ng/dL|0.8-1.8|N", "L|1|N");
+            Assert.Equal(rows, run.Observations(2, suffix: ProgramRun.WithSuffix(rows)));
         }
     }
 }

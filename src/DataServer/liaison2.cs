@@ -159,7 +159,6 @@ namespace DataServer
                             if ((Nm.Split('-').Length) > 1)
                             {
                                 spp = Nm.Split('-')[1];
-                                Nm = Nm.Split('-')[0];
                             }
                             string paramName = arr[i].Split('|')[2].Split('^')[3];
                             string result = arr[i].Split('|')[3];
@@ -171,7 +170,7 @@ namespace DataServer
                                 
                                 barcode = Nm;
                                 Mac_Observation objmac = new Mac_Observation();
-                                objmac.LabNo = Nm;
+                                objmac.LabNo = Nm.Split('-')[0];
                                 objmac.Param = paramName;
                                 objmac.Machine = Machine;
                                 // Readings are rounded to 2 decimal places before saving, so 4.567
