@@ -84,19 +84,16 @@ namespace DataServer
                 string[] lines = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
                 Data = "";
 
-                // The sample number is taken from line 10, after column 6, up to the first '.'.
-                string LabNo = lines[10].Substring(6);
-                LabNo = LabNo.Split('.')[0];
-
                 objMac = new Mac_Observation();
                 // Lines 10 to 14 are each stored as an ESR reading under the same parameter. The
-                // value comes from column 20 on.
+                // sample number is that line's text after column 6, up to the first '.'; the value
+                // comes from column 20 on.
                 for (int i = 10; i <= 14; i++)
                 {
 
                     {
                         objMac.Machine = Machine;
-                        objMac.LabNo = LabNo;
+                        objMac.LabNo = lines[i].Substring(6).Split('.')[0];
                         objMac.Param = Machine + "_ESR";
                         objMac.Reading = lines[i].Substring(20).Trim();
                         objMac.AddRecord();
