@@ -134,6 +134,7 @@ public class ECL105R
     public void Insert(string Data)
     {
         msg = "";
+        MsgData = "";
         try
         {
             Data = Data.Replace("05", "").Replace("04", "");            

@@ -11,7 +11,7 @@ public static class Serial5
     /// </summary>
     public static void Astm(ProgramRun run, params string[] records)
     {
-        int acks = 0;
+        int acks = run.Replies.Count(c => c == '\u0006');
         run.Send("\u0005");
         WaitAck(run, ++acks);
         for (int i = 0; i < records.Length; i++)
@@ -186,7 +186,6 @@ public class Serial5fTests
     [Theory]
     [InlineData("DxH_800", new[] { "H|\\!~|||DXH", "P|1", "O|1|LAB518", "R|1|!!!WBC|7.5|10^3/uL", "R|2|!!!HGB|13.2|g/dL", "L|1|N" }, new[] { "LAB518|DxH_800_WBC|7.5", "LAB518|DxH_800_HGB|13.2" })]
     [InlineData("ECL105", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB519||^^^PT|R", "R|1|^^^PT|12.5|s", "L|1|N" }, new[] { "LAB519|ECL105_1_PT|12.5" })]
-    [InlineData("ECL105R", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N" }, new[] { "LAB520|ECL105R_GLUmg/dL|95" })]
     [InlineData("EM200", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB521^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N" }, new[] { "LAB521|EM200_GLU|95", "LAB521|EM200_UREA|30" })]
     [InlineData("EM200_BI", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB522||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB522|EM200_BI_GLU|95" })]
     [InlineData("EM200_Obnonex", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB523^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB523|EM200_Obnonex_GLU|95" })]
@@ -200,6 +199,18 @@ public class Serial5fTests
         {
             Serial5.Astm(run, records);
             Assert.Equal(rows, run.Observations(rows.Length));
+        }
+    }
+
+    [Fact]
+    public void ECL105R_StoresEachTransferOnce()
+    {
+        using (var run = new ProgramRun("ECL105R", "ECL105R"))
+        {
+            Serial5.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N");
+            run.Observations(1);
+            Serial5.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB533||^^^GLU|R", "R|1|^^^GLU|101|mg/dL||N", "L|1|N");
+            Assert.Equal(new[] { "LAB520|ECL105R_GLUmg/dL|95", "LAB533|ECL105R_GLUmg/dL|101" }, run.Observations(2));
         }
     }
 
