@@ -65,6 +65,7 @@ namespace DataServer
         public void Insert(String Data)
         {
             msg = "";
+            objObservation = new Mac_Observation();
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             try
             {
