@@ -359,6 +359,7 @@ public class Serial3gTests
     [InlineData("DataServer.ClinitekAdvantus", "\u0005\u00021H|a|b|c|d|e|f|g|h|i|j|k|l|m|n|o|LABCK\rO|1|2|3|4|5|6|GLU|8|NEGATIVE\rC|1\rR|1|2|PRO|4|TRACE\r\u0003A5\r\n\u0004",
         new[] { "LABCK|GLU|NEGATIVE", "LABCK|PRO|TRACE" })]
     [InlineData("DataServer.ClinetakStalus1", "1,05/03/24,10:15,x,LABS1,a,b,c,d,GLU,NEG,u,PRO,30 mg/dL,u,URO,0.2 E.U./dL,u,\r", new[] { "LABS1|GLU|NEG", "LABS1|PRO|30", "LABS1|URO|0.2" })]
+    [InlineData("DataServer.ClinetakStalus1", "5,05/03/24,10:20,x,LABS5,a,b,c,d,GLU,1+,u,\r", new[] { "LABS5|GLU|1+" })]
     [InlineData("DataServer.ClinetakStalus20", "4,05/03/24,10:15,x,LABS2,a,b,c,d,GLU,NEG,u,PRO,30 mg/dL,u,\r", new[] { "LABS2|GLU|NEG", "LABS2|PRO|30" })]
     [InlineData("DataServer.ClinetakStalus_", "0001,05/03/24,10:15,A,B,LABSX,------------------------------,GLU,NEG,u,PRO,30,u,URE,5.1umol/L,u,\r", new[] { "LABSX|GLU|NEG", "LABSX|PRO|30", "LABSX|URE|5.1" })]
     public void ClinitekLines_StoreResults(string machineClass, string message, string[] rows)

@@ -47,9 +47,8 @@ namespace DataServer
 
             msg = msg.Trim();
 
-            // Any accumulated text that does not begin with "31" is discarded. Because this runs
-            // first, the "35" and "36" branches below can never match.
-            if (!msg.StartsWith("31"))
+            // Any accumulated text that does not begin with "31", "35" or "36" is discarded.
+            if (!msg.StartsWith("31") && !msg.StartsWith("35") && !msg.StartsWith("36"))
             {
                 msg = "";
             }
