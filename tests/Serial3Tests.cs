@@ -259,18 +259,20 @@ public class Serial3eTests
     [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQ6^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ6|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
     [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQU^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQU|0^50001^3^^S2^SC|^^^7^|R||||||A||||2||||||||||O|||||\r")]
     [InlineData("DataServer.CobasC501", "Q|1|^^LABQ7^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ7|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
-    [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 3, "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
+    [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 2, "P|1||PID7||!JOHN!||52!Y|F|W||||||||||||||||\r", "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
     [InlineData("DataServer.DXH_800GARVENIX", "Q|1|!LABQ9", 6, 0, "\u00023O|1|LABQ9||!!!7|R|")]
-    [InlineData("DataServer.EM200_New", "Q|1|^LABQA", 2, 0, "\rO|1|LABQA||^^^7|R||||||A||||1||||||||||O|||||\rC|1|L|JOHN^PID7^^^|G\rL|1|N\r\u0003")]
-    public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, string expected)
+    [InlineData("DataServer.EM200_New", "Q|1|^LABQA", 2, 0, "\rO|1|LABQA||^^^7|R||||||A||||1||||||||||O|||||\rC|1|L|JOHN^PID7^52^^|G\rL|1|N\r\u0003")]
+    public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, params string[] expected)
     {
         string machine = machineClass.Replace('.', '_') + "Q", labNo = "LABQ" + query.Split(new[] { "LABQ" }, System.StringSplitOptions.None)[1][0];
         Serial3.Order(machine, labNo, "JOHN", "PID7", "7");
+        ProgramRun.Exec("update mac_data set Age='52' where LabNo=@p0", labNo);
         using (var run = new ProgramRun(machineClass, machine))
         {
             foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", query, "L|1|N")) Serial3.SendAndWait(run, p);
             string replies = Serial3.Acks(run, acks);
-            Assert.Contains(frameNo > 0 ? Serial3.Frame(frameNo, expected) : expected, replies);
+            for (int i = 0; i < expected.Length; i++)
+                Assert.Contains(frameNo > 0 ? Serial3.Frame(frameNo + i, expected[i]) : expected[i], replies);
             Assert.EndsWith(Serial3.EOT, replies);
         }
     }

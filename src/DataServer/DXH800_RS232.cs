@@ -237,6 +237,7 @@ namespace DataServer
                     // ones that are sent.
                     pname = dt.Rows[iOrder]["Pname"].ToString().Replace(" ", "");
                     pid = dt.Rows[iOrder]["PatientID"].ToString();
+                    age = dt.Rows[iOrder]["Age"].ToString();
                     DateTime dob = System.DateTime.Now;
                     gender = dt.Rows[iOrder]["Gender"].ToString(); ;
                     if (gender == "Male")
@@ -249,7 +250,6 @@ namespace DataServer
                     }
                 }
         strOrder.Append("H|\\!~|||LISHOST|||||||P|1|\r\n");
-        // The age field is always empty here.
         strOrder.Append("P|1||" + pid + "||!" + pname +  "!||" + age + "!Y|" + gender + "|W||||||||||||||||\r\n");
         strOrder.Append("O|1|" + RequestCode + "||" + strAssayNo.ToString() + "|R||||||N||||Whole blood\r\n");
         strOrder.Append("L|1|N\r");
