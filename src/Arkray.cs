@@ -75,7 +75,7 @@ public class Arkray
             // lines past the fifth are ignored.
             for (int i = 0; i < 5; i++)
             {
-                if (strFrame[i].Contains("O|"))
+                if (strFrame[i].Split('|')[0].EndsWith("O"))
                 {
                     // The lab number is the first seven characters of the order's third field; a
                     // shorter field throws.

@@ -127,8 +127,8 @@ public class Serial2aTests
     const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
 
     [Fact]
-    public void Arkray() => S2.Job("Arkray", new[] { ENQ + "H|\\^&\nP|1\nO|1|ARK0001|\nR|1|^^^GLU|95|mg/dL\nL|1\n" + EOT },
-        new[] { "ARK0001|Arkray_GLU|95" }, ACK);
+    public void Arkray() => S2.Job("Arkray", new[] { ENQ + "H|\\^&\nP|1\nO|1|ARK0001|\nR|1|^^^GLU|95|mg/dL\nR|2|^^^PRO|30|mg/dL\nL|1\n" + EOT },
+        new[] { "ARK0001|Arkray_GLU|95", "ARK0001|Arkray_PRO|30" }, ACK);
 
     static string Au480(string lab, string blocks) => STX + ("D 0101").PadRight(13) + lab.PadRight(20) + "".PadRight(7) + ("0000").PadRight(24) + blocks + ETX;
 
