@@ -257,6 +257,7 @@ public class BIOLIS50i
             {
                 str.Append("H|\\^&|||HOST^P_1|||||BiOLiS NEO^SYSTEM1||P|1|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
                 str.Append("L|1|N\r");
+                sendData = str.ToString();
                 DataLog aaDl = new DataLog();
                 aaDl.strPrefix = "NoOrder";
                 aaDl.GeneralLog(sendData);
@@ -266,6 +267,7 @@ public class BIOLIS50i
                 byte[] bArry = Util.HexStringToByteArray("05");
                 port.Write(bArry, 0, bArry.Length);
                 dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
+                return;
             }
 
             str.Append("H|\\^&|||HOST^P_1|||||BiOLiS NEO^SYSTEM1||P|1|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");

@@ -406,6 +406,18 @@ public class Serial2gTests
         S2.QueryJob("BIOLIS50i", "B5Q", "GLU", Q("Q|1|^B5Q||^^^ALL||||||||O")));
 
     [Fact]
+    public void BIOLIS50i_AnswersUnbookedSampleWithNoOrder()
+    {
+        ProgramRun.Exec("delete from mac_data where LabNo='B5N'");
+        using (var run = new ProgramRun("BIOLIS50i", "BIOLIS50iQ"))
+        {
+            S2.Steps(run, Q("Q|1|^B5N||^^^ALL||||||||O"));
+            string sent = S2.Answer(run);
+            Assert.Matches("^" + ACK + "+" + ENQ + STX + "1H\\|[^\r]*\r" + ETX + "..\r\n" + STX + "2L\\|1\\|N\r" + ETX + "..\r\n" + EOT + "$", sent);
+        }
+    }
+
+    [Fact]
     public void BioLis24i_New_AnswersQuery() => Assert.Contains("O|1|BNQ|^1^1|^^^GLU^^0|R||||||N||||Serum||||||||||O\rL|1|N\r" + ETX,
         S2.QueryJob("BioLis24i_New", "BNQ", "GLU", Q("Q|1|^BNQ||^^^ALL||||||||O")));
 
