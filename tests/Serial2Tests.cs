@@ -127,8 +127,8 @@ public class Serial2aTests
     const string STX = S2.STX, ETX = S2.ETX, EOT = S2.EOT, ENQ = S2.ENQ, ACK = S2.ACK;
 
     [Fact]
-    public void Arkray() => S2.Job("Arkray", new[] { ENQ + "H|\\^&\nP|1\nO|1|ARK0001|\nR|1|^^^GLU|95|mg/dL\nL|1\n" + EOT },
-        new[] { "ARK0001|Arkray_GLU|95" }, ACK);
+    public void Arkray() => S2.Job("Arkray", new[] { ENQ + "H|\\^&\nP|1\nO|1|ARK0001|\nR|1|^^^GLU|95|mg/dL\nR|2|^^^PRO|30|mg/dL\nL|1\n" + EOT },
+        new[] { "ARK0001|Arkray_GLU|95", "ARK0001|Arkray_PRO|30" }, ACK);
 
     static string Au480(string lab, string blocks) => STX + ("D 0101").PadRight(13) + lab.PadRight(20) + "".PadRight(7) + ("0000").PadRight(24) + blocks + ETX;
 
@@ -404,6 +404,18 @@ public class Serial2gTests
     [Fact]
     public void BIOLIS50i_AnswersQuery() => Assert.Contains("O|1|B5Q|0^1^1|^^^BIOLIS50iQ_GLU^^0|R||||||N||||Serum||||||||||O\r" + ETX,
         S2.QueryJob("BIOLIS50i", "B5Q", "GLU", Q("Q|1|^B5Q||^^^ALL||||||||O")));
+
+    [Fact]
+    public void BIOLIS50i_AnswersUnbookedSampleWithNoOrder()
+    {
+        ProgramRun.Exec("delete from mac_data where LabNo='B5N'");
+        using (var run = new ProgramRun("BIOLIS50i", "BIOLIS50iQ"))
+        {
+            S2.Steps(run, Q("Q|1|^B5N||^^^ALL||||||||O"));
+            string sent = S2.Answer(run);
+            Assert.Matches("^" + ACK + "+" + ENQ + STX + "1H\\|[^\r]*\r" + ETX + "..\r\n" + STX + "2L\\|1\\|N\r" + ETX + "..\r\n" + EOT + "$", sent);
+        }
+    }
 
     [Fact]
     public void BioLis24i_New_AnswersQuery() => Assert.Contains("O|1|BNQ|^1^1|^^^GLU^^0|R||||||N||||Serum||||||||||O\rL|1|N\r" + ETX,

@@ -201,6 +201,12 @@ public class Serial3cTests
             Thread.Sleep(1500);
             run.SaveMapBarcode(null);
             Assert.Equal(new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "URO|0.2" }.Select(r => "LABD1|DALDADEX_" + r), run.Observations(4));
+            // The next sample's window holds that sample alone.
+            run.Send("01,05/03/24,10:20,LABD2,4,5,6,7,8,9,AMBER,CLOUDY,GLU,1+,u,,,u,,,u,,,u,,,u,,,u,,,u,URO,1.0E.U./dL,u,,,u,,\r");
+            Thread.Sleep(1500);
+            run.SaveMapBarcode(null);
+            Assert.Equal(new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "URO|0.2" }.Select(r => "LABD1|DALDADEX_" + r)
+                .Concat(new[] { "Color|AMBER", "Clarity|CLOUDY", "GLU|1+", "URO|1.0" }.Select(r => "LABD2|DALDADEX_" + r)), run.Observations(8, 4000));
         }
     }
 
@@ -253,18 +259,20 @@ public class Serial3eTests
     [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQ6^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ6|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
     [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQU^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQU|0^50001^3^^S2^SC|^^^7^|R||||||A||||2||||||||||O|||||\r")]
     [InlineData("DataServer.CobasC501", "Q|1|^^LABQ7^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ7|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
-    [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 3, "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
+    [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 2, "P|1||PID7||!JOHN!||52!Y|F|W||||||||||||||||\r", "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
     [InlineData("DataServer.DXH_800GARVENIX", "Q|1|!LABQ9", 6, 0, "\u00023O|1|LABQ9||!!!7|R|")]
-    [InlineData("DataServer.EM200_New", "Q|1|^LABQA", 2, 0, "\rO|1|LABQA||^^^7|R||||||A||||1||||||||||O|||||\rC|1|L|JOHN^PID7^^^|G\rL|1|N\r\u0003")]
-    public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, string expected)
+    [InlineData("DataServer.EM200_New", "Q|1|^LABQA", 2, 0, "\rO|1|LABQA||^^^7|R||||||A||||1||||||||||O|||||\rC|1|L|JOHN^PID7^52^^|G\rL|1|N\r\u0003")]
+    public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, params string[] expected)
     {
         string machine = machineClass.Replace('.', '_') + "Q", labNo = "LABQ" + query.Split(new[] { "LABQ" }, System.StringSplitOptions.None)[1][0];
         Serial3.Order(machine, labNo, "JOHN", "PID7", "7");
+        ProgramRun.Exec("update mac_data set Age='52' where LabNo=@p0", labNo);
         using (var run = new ProgramRun(machineClass, machine))
         {
             foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", query, "L|1|N")) Serial3.SendAndWait(run, p);
             string replies = Serial3.Acks(run, acks);
-            Assert.Contains(frameNo > 0 ? Serial3.Frame(frameNo, expected) : expected, replies);
+            for (int i = 0; i < expected.Length; i++)
+                Assert.Contains(frameNo > 0 ? Serial3.Frame(frameNo + i, expected[i]) : expected[i], replies);
             Assert.EndsWith(Serial3.EOT, replies);
         }
     }
@@ -353,6 +361,7 @@ public class Serial3gTests
     [InlineData("DataServer.ClinitekAdvantus", "\u0005\u00021H|a|b|c|d|e|f|g|h|i|j|k|l|m|n|o|LABCK\rO|1|2|3|4|5|6|GLU|8|NEGATIVE\rC|1\rR|1|2|PRO|4|TRACE\r\u0003A5\r\n\u0004",
         new[] { "LABCK|GLU|NEGATIVE", "LABCK|PRO|TRACE" })]
     [InlineData("DataServer.ClinetakStalus1", "1,05/03/24,10:15,x,LABS1,a,b,c,d,GLU,NEG,u,PRO,30 mg/dL,u,URO,0.2 E.U./dL,u,\r", new[] { "LABS1|GLU|NEG", "LABS1|PRO|30", "LABS1|URO|0.2" })]
+    [InlineData("DataServer.ClinetakStalus1", "5,05/03/24,10:20,x,LABS5,a,b,c,d,GLU,1+,u,\r", new[] { "LABS5|GLU|1+" })]
     [InlineData("DataServer.ClinetakStalus20", "4,05/03/24,10:15,x,LABS2,a,b,c,d,GLU,NEG,u,PRO,30 mg/dL,u,\r", new[] { "LABS2|GLU|NEG", "LABS2|PRO|30" })]
     [InlineData("DataServer.ClinetakStalus_", "0001,05/03/24,10:15,A,B,LABSX,------------------------------,GLU,NEG,u,PRO,30,u,URE,5.1umol/L,u,\r", new[] { "LABSX|GLU|NEG", "LABSX|PRO|30", "LABSX|URE|5.1" })]
     public void ClinitekLines_StoreResults(string machineClass, string message, string[] rows)

@@ -11,7 +11,7 @@ public static class Serial5
     /// </summary>
     public static void Astm(ProgramRun run, params string[] records)
     {
-        int acks = 0;
+        int acks = run.Replies.Count(c => c == '\u0006');
         run.Send("\u0005");
         WaitAck(run, ++acks);
         for (int i = 0; i < records.Length; i++)
@@ -116,8 +116,8 @@ public class Serial5bTests
     [InlineData("DataServer.VIDAS_Rubi", "\u0005\u0002mt|1|2|3|4|5|6|ciLAB502|rnTSH|9|10|11|12|qn2.5 U/ml|\u001e%mt|1|2|3|4|5|6|ciLAB502|rnFT4|9|10|11|12|qn1.1|\u0003\u0004",
         new[] { "LAB502|DataServer_VIDAS_Rubi_TSH|2.5", "LAB502|DataServer_VIDAS_Rubi_FT4|1.1" }, "\u0006")]
     [InlineData("DataServer.Vasmetic_Evmeria_30", "00001LAB503=========  5.6\n", new[] { "LAB503|DataServer_Vasmetic_Evmeria_30_A1c|5.6" }, null)]
-    [InlineData("DataServer.Vesmatic30_New", " ESR = RESULTS\r\n1\r\n2\r\n3\r\n4\r\n5\r\n6\r\n7\r\n8\r\n9\r\n000000LAB504.       12\r\n                    13\r\n                    14\r\n                    15\r\n                    16\r\n",
-        new[] { "LAB504|DataServer_Vesmatic30_New_ESR|12", "LAB504|DataServer_Vesmatic30_New_ESR|13", "LAB504|DataServer_Vesmatic30_New_ESR|14", "LAB504|DataServer_Vesmatic30_New_ESR|15", "LAB504|DataServer_Vesmatic30_New_ESR|16" }, "\u0006")]
+    [InlineData("DataServer.Vesmatic30_New", " ESR = RESULTS\r\n1\r\n2\r\n3\r\n4\r\n5\r\n6\r\n7\r\n8\r\n9\r\n000000LAB504.       12\r\n000000LAB534.       13\r\n000000LAB535.       14\r\n000000LAB536.       15\r\n000000LAB537.       16\r\n",
+        new[] { "LAB504|DataServer_Vesmatic30_New_ESR|12", "LAB534|DataServer_Vesmatic30_New_ESR|13", "LAB535|DataServer_Vesmatic30_New_ESR|14", "LAB536|DataServer_Vesmatic30_New_ESR|15", "LAB537|DataServer_Vesmatic30_New_ESR|16" }, "\u0006")]
     [InlineData("DataServer.Vesmatic30_Sellanex", ">0031015200LAB505     \u00102512261030  12\r", new[] { "LAB505|DataServer_Vesmatic30_Sellanex_ESR|12" }, "\u000601\r")]
     [InlineData("DataServer.Vitros250_MM", "!000axxxxxxxxxxxxxxxxxxxxxxxxLAB507         GLyyyyyyyyyyyyyyyyyyyy95.5\r\n!000hxxxxxxxxxxxxxxxxxxxxxxxxLAB507         URyyyyyyyyyyyyyyyyyyyy30.2\r\n", new[] { "LAB507|DataServer_Vitros250_MM_GL|95.5", "LAB507|DataServer_Vitros250_MM_UR|30.2" }, "\u0006")]
     [InlineData("DataServer.act_diff", "\u0002ACT\r\rLAB508\r3\r4\r5\r12.5\r4.1H\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r\u0003", new[] { "LAB508|DataServer_act_diff_1|12.5", "LAB508|DataServer_act_diff_2|4.1" }, "\u0006")]
@@ -135,14 +135,14 @@ public class Serial5bTests
 public class Serial5cTests
 {
     [Theory]
-    [InlineData("DataServer.liaison2", new[] { "LAB510|TSH|2.5", "LAB510|FT4|1.25" })]
-    [InlineData("DataServer.liaison_torbenia", new[] { "LAB510|DataServer_liaison_torbenia_TSH|2.5", "LAB510|DataServer_liaison_torbenia_FT4|1.25" })]
-    public void StoresAstmResults(string machineClass, string[] rows)
+    [InlineData("DataServer.liaison2", "LAB510-2", new[] { "LAB510|AntiHCV|0.25|2", "LAB510|FT4|1.25|2" })]
+    [InlineData("DataServer.liaison_torbenia", "LAB510", new[] { "LAB510|DataServer_liaison_torbenia_AntiHCV|0.25", "LAB510|DataServer_liaison_torbenia_FT4|1.25" })]
+    public void StoresAstmResults(string machineClass, string sample, string[] rows)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
-            Serial5.Astm(run, "H|\\^&|||LIAISON", "P|1", "O|1|LAB510||^^^TSH", "R|1|^^^TSH|2.5|mIU/L|0.4-4|N", "R|2|^^^FT4|1.25|ng/dL|0.8-1.8|N", "L|1|N");
-            Assert.Equal(rows, run.Observations(2));
+            Serial5.Astm(run, "H|\\^&|||LIAISON", "P|1", "O|1|" + sample + "||^^^AntiHCV", "R|1|^^^AntiHCV|0.25|S/CO|<1|N", "R|2|^^^FT4|1.25|ng/dL|0.8-1.8|N", "L|1|N");
+            Assert.Equal(rows, run.Observations(2, suffix: ProgramRun.WithSuffix(rows)));
         }
     }
 }
@@ -186,7 +186,6 @@ public class Serial5fTests
     [Theory]
     [InlineData("DxH_800", new[] { "H|\\!~|||DXH", "P|1", "O|1|LAB518", "R|1|!!!WBC|7.5|10^3/uL", "R|2|!!!HGB|13.2|g/dL", "L|1|N" }, new[] { "LAB518|DxH_800_WBC|7.5", "LAB518|DxH_800_HGB|13.2" })]
     [InlineData("ECL105", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB519||^^^PT|R", "R|1|^^^PT|12.5|s", "L|1|N" }, new[] { "LAB519|ECL105_1_PT|12.5" })]
-    [InlineData("ECL105R", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N" }, new[] { "LAB520|ECL105R_GLUmg/dL|95" })]
     [InlineData("EM200", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB521^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N" }, new[] { "LAB521|EM200_GLU|95", "LAB521|EM200_UREA|30" })]
     [InlineData("EM200_BI", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB522||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB522|EM200_BI_GLU|95" })]
     [InlineData("EM200_Obnonex", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB523^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB523|EM200_Obnonex_GLU|95" })]
@@ -200,6 +199,18 @@ public class Serial5fTests
         {
             Serial5.Astm(run, records);
             Assert.Equal(rows, run.Observations(rows.Length));
+        }
+    }
+
+    [Fact]
+    public void ECL105R_StoresEachTransferOnce()
+    {
+        using (var run = new ProgramRun("ECL105R", "ECL105R"))
+        {
+            Serial5.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N");
+            run.Observations(1);
+            Serial5.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB533||^^^GLU|R", "R|1|^^^GLU|101|mg/dL||N", "L|1|N");
+            Assert.Equal(new[] { "LAB520|ECL105R_GLUmg/dL|95", "LAB533|ECL105R_GLUmg/dL|101" }, run.Observations(2));
         }
     }
 
