@@ -63,10 +63,10 @@ public class AVL9180
             Data = Util.HexString2Ascii(Data);
             string[] msgSplit = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
             Data = "";
+            objMac = new Mac_Observation();
             // Line 9 from character 10 is the sample id; lines 11 to 13 hold one "XX = value"
             // reading each.
             string id = msgSplit[9].Substring(10);
-            objMac = new Mac_Observation();
             for (int f = 11; f <= 13; f++)
             {
                 if (msgSplit[f].Contains("="))

@@ -59,8 +59,8 @@ public class AVL9180_g
             Data = Util.HexString2Ascii(Data);
             string[] msgSplit = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
             Data = "";
-            string id = msgSplit[9].Substring(10);
             objMac = new Mac_Observation();
+            string id = msgSplit[9].Substring(10);
             for (int f = 11; f <= 13; f++)
             {
                 objMac.Machine = Machine;

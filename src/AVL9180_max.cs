@@ -87,10 +87,10 @@ using System.Text.RegularExpressions;
                 Data = Util.HexString2Ascii(Data);
                 string[] arr = Regex.Split(Data, "\r\n");
                 Data = "";
+                objMac = new Mac_Observation();
 
                 // Line 11 of the report holds the sample id after a 10-character label.
                 string LabID = arr[10].Substring(10);
-                objMac = new Mac_Observation();
                 for (int i = 11; i < arr.Length; i++)
                 {
                     // Only "name=value" lines are results: a 2-character parameter name and a

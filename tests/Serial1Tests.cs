@@ -228,7 +228,13 @@ public class Serial1dTests
         {
             run.Send(S1.STX + report + S1.ETX);
             run.SaveMapBarcode("LAB12");
-            Assert.Equal(new[] { "LAB12|" + cls + "_Na|" + na, "LAB12|" + cls + "_K|" + k, "LAB12|" + cls + "_Cl|" + cl }, run.Observations(3));
+            run.Observations(3);
+            // A short printout (an error page) stores nothing, and the next report only its own rows.
+            run.Send(S1.STX + "Error\r\n" + S1.ETX);
+            Thread.Sleep(1000);
+            run.Send(S1.STX + report + S1.ETX);
+            run.SaveMapBarcode("LAB16");
+            Assert.Equal(new[] { "LAB12", "LAB16" }.SelectMany(l => new[] { l + "|" + cls + "_Na|" + na, l + "|" + cls + "_K|" + k, l + "|" + cls + "_Cl|" + cl }), run.Observations(6));
         }
     }
 
