@@ -126,7 +126,7 @@ public class Serial4aTests
     [Fact]
     public void Irsis1test_StoresHexEncodedXml()
     {
-        string xml = "H|1\r\nP|1\r\n<SM ID=\"1\" SampleID=\"LAB42\" Ty=\"x\"><AR ID=\"1\" Key=\"GLU1\" U=\"mg\" F=\"N\" R=\"x\">95</AR><AR ID=\"2\" Key=\"PH2\" U=\"-\" F=\"N\" R=\"x\">6.5</AR></SM>";
+        string xml = "H|1\r\nP|10\r\n<SM ID=\"1\" SampleID=\"LAB42\" Ty=\"x\"><AR ID=\"1\" Key=\"GLU1\" U=\"mg\" F=\"N\" R=\"x\">95</AR><AR ID=\"2\" Key=\"PH2\" U=\"-\" F=\"N\" R=\"x\">6.5</AR></SM>";
         S4.Job("DataServer.Irsis1test", "\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004", new[] { "LAB42|GLU|95", "LAB42|PH|6.5" }, "\u0006");
     }
 }

@@ -134,8 +134,8 @@ namespace DataServer
 
 
                     pp.strPrefix = "valueI";
-                    // Every "00" substring is removed before the second hex decode.
-                    string strResult = s1.Replace("00", "").Trim();
+                    // Every 00 byte is removed before the second hex decode.
+                    string strResult = Regex.Replace(s1, "..", m => m.Value == "00" ? "" : m.Value).Trim();
                     
                     string strValue = Util.HexString2Ascii(strResult);
                     s9 = s9 + strValue;
