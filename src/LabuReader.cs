@@ -97,9 +97,9 @@ public class LabuReader
                 for (int i = 1; i < st.Length - 1; i++)
                 {
 
-                    // Lines of three characters or fewer count as blank or separator lines. This
-                    // also keeps Substring(1, 3) below in range.
-                    if (st[i].Length > 3)
+                    // Lines of three characters or fewer count as blank or separator lines, as does
+                    // the closing *---* line. This also keeps Substring(1, 3) below in range.
+                    if (st[i].Length > 3 && st[i].Trim('*', '-') != "")
                     {
                         if (st[i].Contains("Pat.ID:"))
                         {

@@ -398,7 +398,7 @@ public class Serial6dTests
         using (var run = new ProgramRun("LabuReader", "LabuReader"))
         {
             run.Send("\rUrilyzer\rNo.0001\rPat.ID:LAB1\r GLU neg\r PRO  1+  30 mg/dl\r\r*" + new string('-', 22) + "*\r\r\r\r");
-            Assert.Equal(new[] { "LAB1|LabuReader_GLU|Negative", "LAB1|LabuReader_PRO|30 / 1+" }, run.Observations(2).Take(2).ToArray());
+            Assert.Equal(new[] { "LAB1|LabuReader_GLU|Negative", "LAB1|LabuReader_PRO|30 / 1+" }, run.Observations(2).ToArray());
         }
     }
 
