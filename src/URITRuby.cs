@@ -72,7 +72,6 @@ public class URITRuby
                 {
                     if (readingOn == 1 && objObservation.LabNo!="")
                     {
-                        objObservation.Param = Dataarr[i].Substring(0, 5).Trim();
                         // Only lines longer than 16 characters carry a reading, which is taken
                         // from columns 10-14.
                         if (Dataarr[i].Length > 16)

@@ -311,7 +311,7 @@ public class Serial7fTests
     [Theory]
     [InlineData("URIT500B", "\u0002URIT-500B\r\nID: 1001\r\nDate\r\nTime\r\n LEU   ne      \r\n UBG 3.2 umol/L\r\n GLU   small   \r\n SG    1.020   \r\n\u0003",
         "1001|URIT500B_LEU|Negative,1001|URIT500B_UBG|3.2,1001|URIT500B_GLU|1+,1001|URIT500B_SG|1.020")]
-    [InlineData("URITRuby", "\u0002\r\nNO.001\r\nID:1001\r\n2024-01-01\r\n10:00\r\n-----\r\n*LEU      NEG   Leu/uL\r\n GLU      +1    mmol/L\r\n SG       1.020   \r\n\u0003",
+    [InlineData("URITRuby", "\u0002\r\nNO.001\r\nID:1001\r\n2024-01-01\r\n10:00\r\n-----\r\n*LEU      NEG   Leu/uL\r\n GLU      +1    mmol/L\r\n SG       1.020   \r\n\r\n\u0003",
         "1001|URITRuby_LEU|NEG,1001|URITRuby_GLU|+1,1001|URITRuby_SG|1.020")]
     [InlineData("UroErba", "\u0002\r\nNO.001\r\nID:1001\r\n2024-01-01\r\n10:00\r\n-----\r\n*LEU  NEG  Leu/uL\r\n GLU  NORM mg/dL\r\n SG   1.020      \r\n\u0003",
         "1001|UroErba_LEU|NEGATIVE,1001|UroErba_GLU|NORMAL,1001|UroErba_SG|1.020")]
