@@ -744,9 +744,7 @@ public class AdviaCentura
                         // part after the first '-' saved in Suffix.
                         if (PID.Split(new char[] { '-' }).Length > 1)
                         {
-                            string tmpPID = PID;
-                            PID = PID.Split(new char[] { '-' })[0];
-                            suffix = tmpPID.Split(new char[] { '-' })[1];
+                            suffix = PID.Split(new char[] { '-' })[1];
                         }
 
                         prevparam = "";
@@ -760,7 +758,7 @@ public class AdviaCentura
                             prevparam = param;
                             prevPID = PID;
                             Mac_Observation objMac = new Mac_Observation();
-                            objMac.LabNo = PID;
+                            objMac.LabNo = PID.Split(new char[] { '-' })[0];
                             objMac.Param = param;
                             objMac.Machine = Machine;
                             // Readings are rounded to 2 decimals. For example, "3.456" is stored

@@ -73,7 +73,7 @@ public class Serial7aTests
 {
     [Theory]
     [InlineData("XP_tellevik", "H|\\^&\rP|1\rO|1|LAB1^1||^^^TSH\rR|1|^^^TSH^DOSE|2.5|uIU/mL\rL|1|N", "LAB1|XP_tellevik_TSH|2.5")]
-    [InlineData("AdviaCentura", "H|\\^&\rP|1\rO|1|LAB1^1||^^^TSH|R||||||||||||||||||||F\rR|1|^^^TSH^DOSE|2.456|uIU/mL\rL|1|N", "LAB1|TSH|2.46")]
+    [InlineData("AdviaCentura", "H|\\^&\rP|1\rO|1|AC5512-2^1||^^^TSH\\^^^FT4|R||||||||||||||||||||F\rR|1|^^^TSH^DOSE|2.456|uIU/mL\rR|2|^^^FT4^DOSE|1.234|ng/dL\rL|1|N", "AC5512|TSH|2.46|2,AC5512|FT4|1.23|2")]
     [InlineData("Randox", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rO|1|LAB1||^^^GLU\\^^^UREA|R||||||N\rR|1|GLU|5.4/x|mmol/l\rR|2|UREA|30|mg/dl\rL|1|N", "LAB1|Randox_GLU|5.4,LAB1|Randox_UREA|30")]
     [InlineData("RandoxDaldadex", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rR|1|^^^GLU|5.4|mmol/l\rL|1|N", "LAB1|RandoxDaldadex_GLU|5.4")]
     [InlineData("RandoxDytona", "H|\\^&|||RX\rP|1|LAB1||^^|||M\rO|1|LAB1||^^^GLU\\^^^UREA|R||||||N\rR|1|^^^GLU|5.4|mmol/l\rR|2|^^^UREA|30|mg/dl\rL|1|N", "LAB1|RandoxDytona_GLU|5.4,LAB1|RandoxDytona_UREA|30")]
@@ -84,7 +84,8 @@ public class Serial7aTests
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             Astm.Send(run, records);
-            Assert.Equal(row.Split(','), run.Observations(row.Split(',').Length).ToArray());
+            string[] rows = row.Split(',');
+            Assert.Equal(rows, run.Observations(rows.Length, suffix: ProgramRun.WithSuffix(rows)).ToArray());
         }
     }
 
