@@ -238,7 +238,13 @@ public class Serial1dTests
         {
             run.Send(S1.STX + report + S1.ETX);
             run.SaveMapBarcode("LAB12");
-            Assert.Equal(new[] { "LAB12|" + cls + "_Na|" + na, "LAB12|" + cls + "_K|" + k, "LAB12|" + cls + "_Cl|" + cl }, run.Observations(3));
+            run.Observations(3);
+            // A short printout (an error page) stores nothing, and the next report only its own rows.
+            run.Send(S1.STX + "Error\r\n" + S1.ETX);
+            Thread.Sleep(1000);
+            run.Send(S1.STX + report + S1.ETX);
+            run.SaveMapBarcode("LAB16");
+            Assert.Equal(new[] { "LAB12", "LAB16" }.SelectMany(l => new[] { l + "|" + cls + "_Na|" + na, l + "|" + cls + "_K|" + k, l + "|" + cls + "_Cl|" + cl }), run.Observations(6));
         }
     }
 
@@ -454,8 +460,9 @@ public class Serial1fTests
     [Fact]
     public void Advia2120_StoresResultFrameAndAnswersZ()
     {
-        ProgramRun.SerialJob("Advia2120", S1.STX + "1R 000000000LAB23\r\n002 7.50 003 4.50 |F|\r\n" + "\u007f" + S1.ETX,
-            new[] { "LAB23|Advia2120_002|7.50", "LAB23|Advia2120_003|4.50" }, "1" + S1.STX + "1Z                 0\r\n");
+        // Code 001 is multiplied by the shipped PLT setting.
+        ProgramRun.SerialJob("Advia2120", S1.STX + "1R 000000000LAB23\r\n001  250 002 7.50 003 4.50 |F|\r\n" + "\u007f" + S1.ETX,
+            new[] { "LAB23|Advia2120_001|250", "LAB23|Advia2120_002|7.50", "LAB23|Advia2120_003|4.50" }, "1" + S1.STX + "1Z                 0\r\n");
     }
 }
 
