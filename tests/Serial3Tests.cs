@@ -200,13 +200,13 @@ public class Serial3cTests
             run.Send("01,05/03/24,10:15,LABD1,4,5,6,7,8,9,YELLOW,CLEAR,GLU,NEG,u,,,u,,,u,,,u,,,u,,,u,,,u,URO,0.2E.U./dL,u,,,u,,\r");
             Thread.Sleep(1500);
             run.SaveMapBarcode(null);
-            Assert.Equal(new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "URO|0.2" }.Select(r => "LABD1|DALDADEX_" + r), run.Observations(4));
+            var first = new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "URO|0.2" }.Select(r => "LABD1|DALDADEX_" + r).ToArray();
+            Assert.Equal(first, run.Observations(4));
             // The next sample's window holds that sample alone.
             run.Send("01,05/03/24,10:20,LABD2,4,5,6,7,8,9,AMBER,CLOUDY,GLU,1+,u,,,u,,,u,,,u,,,u,,,u,,,u,URO,1.0E.U./dL,u,,,u,,\r");
             Thread.Sleep(1500);
             run.SaveMapBarcode(null);
-            Assert.Equal(new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "URO|0.2" }.Select(r => "LABD1|DALDADEX_" + r)
-                .Concat(new[] { "Color|AMBER", "Clarity|CLOUDY", "GLU|1+", "URO|1.0" }.Select(r => "LABD2|DALDADEX_" + r)), run.Observations(8, 4000));
+            Assert.Equal(first.Concat(new[] { "Color|AMBER", "Clarity|CLOUDY", "GLU|1+", "URO|1.0" }.Select(r => "LABD2|DALDADEX_" + r)), run.Observations(8, 4000));
         }
     }
 
