@@ -232,9 +232,7 @@ public class Advia2120
                     Mac_Obj.AddRecord();                    
                 }
             }
-            // Rows are inserted only when more than one was read, so a lone reading is never
-            // stored.
-            if (Mac_Obj.dtRecord.Rows.Count > 1)
+            if (Mac_Obj.dtRecord.Rows.Count > 0)
                 Mac_Obj.Insert();
         }
         catch (Exception ex)

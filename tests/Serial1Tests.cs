@@ -457,12 +457,14 @@ public class Serial1fTests
         }
     }
 
-    [Fact]
-    public void Advia2120_StoresResultFrameAndAnswersZ()
+    [Theory]
+    [InlineData("LAB23", "001  250 002 7.50 003 4.50 ", new[] { "LAB23|Advia2120_001|250", "LAB23|Advia2120_002|7.50", "LAB23|Advia2120_003|4.50" })]
+    [InlineData("LAB24", "002 7.05 ", new[] { "LAB24|Advia2120_002|7.05" })]
+    public void Advia2120_StoresResultFrameAndAnswersZ(string labNo, string blocks, string[] rows)
     {
         // Code 001 is multiplied by the shipped PLT setting.
-        ProgramRun.SerialJob("Advia2120", S1.STX + "1R 000000000LAB23\r\n001  250 002 7.50 003 4.50 |F|\r\n" + "\u007f" + S1.ETX,
-            new[] { "LAB23|Advia2120_001|250", "LAB23|Advia2120_002|7.50", "LAB23|Advia2120_003|4.50" }, "1" + S1.STX + "1Z                 0\r\n");
+        ProgramRun.SerialJob("Advia2120", S1.STX + "1R 000000000" + labNo + "\r\n" + blocks + "|F|\r\n" + "\u007f" + S1.ETX,
+            rows, "1" + S1.STX + "1Z                 0\r\n");
     }
 }
 
