@@ -33,7 +33,6 @@ public class AU680_Max
     int preFix = 1;
     string sendMsg = "";
     StringBuilder sbOrder = null;
-    String Pname = "";
     public void load()
     {
 
@@ -225,6 +224,7 @@ public class AU680_Max
        string sAssay = "";
 
        String LabNo = "";
+       String Pname = "";
 
        string gender = "";
        int age = 0;

@@ -168,7 +168,7 @@ public class Serial1cTests
     [InlineData("AU5800", RQ, SQ + "    EM{age}00", "JOHN SMITH            1  2", UQ + "    E00000" + NoName)]
     [InlineData("AU680", RQ, SQ + "    E      PID9", "0102")]
     [InlineData("AU680_CRL", RQ, SQ + "    EM00000PID9", "0102")]
-    [InlineData("AU680_Max", RQ, SQ + "    EM", "JOHN SMITH            1  2")]
+    [InlineData("AU680_Max", RQ, SQ + "    EM", "JOHN SMITH            1  2", UQ + "    E00000" + NoName)]
     [InlineData("AU700", RQ, SQ + "    EM00000", "JOHN SMITH            1  2", UQ + "    EM00000" + NoName)]
     public void AuQuery_SendsOrder(string cls, string request, string head, string tail, string unbooked = null)
     {
