@@ -204,13 +204,13 @@ public class ACL500 {
         
         System.Text.StringBuilder sbOrder = new System.Text.StringBuilder();
         _RequestCode = RequestCode;
-        string PatientName = "";
         sbOrder.Append("H|@^\\|||Linkpro|||||ACLTOP1||P|1394-97|\r");
         int iPindex = 1;
         for (int i = 0; i < strBarcode.Length; i++) {
             RequestCode = strBarcode[i];
 
             System.Text.StringBuilder sbAssay = new System.Text.StringBuilder();
+            string PatientName = "";
 
             DataTable dtRequestInfo = Util_local.getDT("CALL select_MachineOrder('" + Machine + "','" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(RequestCode) + "','') ");
 

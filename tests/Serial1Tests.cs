@@ -520,7 +520,7 @@ public class Serial1bTests
     /// <param name="unbooked">The records for a second, unbooked sample LAB8X asked in the same query (null: not asked).</param>
     [Theory]
     [InlineData("ARBAXL640", "O|1|LAB8||^^^APTT^\\^^^PT^|R|")]
-    [InlineData("ACL500", "P|1||||^JOHN-SMITH||||||||\rO|1|LAB8||^^^APTT@^^^PT|||||||||||P||||||||||Q\rL|1|F\r")]
+    [InlineData("ACL500", "P|1||||^JOHN-SMITH||||||||\rO|1|LAB8||^^^APTT@^^^PT|||||||||||P||||||||||Q\r", "P|2||||^||||||||\rO|1|LAB8X|||||||||||||P||||||||||Q\rL|1|F\r")]
     [InlineData("ACLTOP300", "O|1|LAB8||^^^APTT@^^^PT|")]
     [InlineData("ACLTOP300vsh", "O|1|LAB8||^^^APTT@^^^PT|R|", "P|2||||^||||||||\rO|1|LAB8X||")]
     [InlineData("ACLTOP700", "O|1|LAB8||^^^APTT@^^^PT|", "P|2||||^||||||||\rO|1|LAB8X||")]
