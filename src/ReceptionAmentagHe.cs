@@ -461,7 +461,6 @@ public class Vitros5600_met
                 {
                     string Param = msgHex[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
                     string ParamReading = msgHex[i].Split('|')[3].Trim();
-                    string unit = msgHex[i].Split('|')[6].Split('^')[1].Trim();
 
                     observation.LabNo = LabNo;
                     observation.Machine = Machine;

@@ -171,6 +171,7 @@ public class Serial7cTests
     [Theory]
     [InlineData("Vitros5600_RALLEVIO", VitrosResult, "LAB1|Vitros5600_RALLEVIO_GLU|98")]
     [InlineData("Vitros5600_met", VitrosResult, "LAB1|Vitros5600_met_GLU|98")]
+    [InlineData("Vitros5600_met", "H|\\^&|||VITROS\rP|1\rO|1|LAB1^1||^^^1.0+NA+1.0\rR|1|^^^1.0+NA+1.0|138.6|mmol/L||N||F\rL|1|N", "LAB1|Vitros5600_met_NA|138.6")]
     [InlineData("VitrosFusion", VitrosResult, "LAB1|VitrosFusion_GLU|98")]
     [InlineData("VITROS4600NRL", VitrosResult, "LAB1|VITROS4600NRL_GLU|98")]
     [InlineData("VersaCell_New", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^CRP\rR|1||^^1^CRP^CRP|7.12|mg/dL||||F\rL|1|N", "LAB1|VersaCell_New_CRP|7.12")]
