@@ -64,8 +64,7 @@ public class VectorVa5
 			int i=19;
 			while(i<44)
 			{
-				// Rows that are too short are skipped, but reading then keeps the previous row's
-				// value, so that value is added again under the new param.
+				reading = "";
 				try{
 					param = Records[i].Split('\t')[0].Trim();
 					reading = Records[i].Split('\t')[2].Trim();

@@ -326,7 +326,7 @@ public class Serial7fTests
     [InlineData("Vasmetic_Evmeria", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria_A1c|6.50")]
     [InlineData("Vasmetic_Evmeria1", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria1_A1c|6.50")]
     [InlineData("VectorVa5", "\u0001VA5\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nSample ID: 1001\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nParam\tFlag\tValue\r\nWBC\t\t7.5\r\nRBC\tH\t4.8\r\nHGB\t\t14.2\r\n"
-        + "-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n\u0004",
+        + "Differential\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n\u0004",
         "1001|VectorVa5_WBC|7.5,1001|VectorVa5_RBC|4.8,1001|VectorVa5_HGB|14.2")]
     public void StoresReport(string machineClass, string report, string rows)
     {
