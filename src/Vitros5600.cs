@@ -122,6 +122,7 @@ public class Vitros5600
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
 
         }

@@ -392,6 +392,7 @@ public class Serial7gTests
     [InlineData("VITROS4600NRL", Serial7cTests.VitrosQuery)]
     [InlineData("VersaCell_New", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
     [InlineData("Vitros4600", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros5600", Serial7cTests.VitrosQuery)]
     [InlineData("Vitros_astm", Serial7cTests.VitrosQuery)]
     [InlineData("Vitros5600_Hod", Serial7cTests.VitrosQuery)]
     [InlineData("Vitros5600_sample", Serial7cTests.VitrosQuery)]
