@@ -171,6 +171,7 @@ public class Serial7cTests
     [Theory]
     [InlineData("Vitros5600_RALLEVIO", VitrosResult, "LAB1|Vitros5600_RALLEVIO_GLU|98")]
     [InlineData("Vitros5600_met", VitrosResult, "LAB1|Vitros5600_met_GLU|98")]
+    [InlineData("Vitros5600_met", "H|\\^&|||VITROS\rP|1\rO|1|LAB1^1||^^^1.0+NA+1.0\rR|1|^^^1.0+NA+1.0|138.6|mmol/L||N||F\rL|1|N", "LAB1|Vitros5600_met_NA|138.6")]
     [InlineData("VitrosFusion", VitrosResult, "LAB1|VitrosFusion_GLU|98")]
     [InlineData("VITROS4600NRL", VitrosResult, "LAB1|VITROS4600NRL_GLU|98")]
     [InlineData("VersaCell_New", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^CRP\rR|1||^^1^CRP^CRP|7.12|mg/dL||||F\rL|1|N", "LAB1|VersaCell_New_CRP|7.12")]
@@ -325,7 +326,7 @@ public class Serial7fTests
     [InlineData("Vasmetic_Evmeria", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria_A1c|6.50")]
     [InlineData("Vasmetic_Evmeria1", "ID = 1001.........  6.50\r", "1001|Vasmetic_Evmeria1_A1c|6.50")]
     [InlineData("VectorVa5", "\u0001VA5\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nSample ID: 1001\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\n\r\nParam\tFlag\tValue\r\nWBC\t\t7.5\r\nRBC\tH\t4.8\r\nHGB\t\t14.2\r\n"
-        + "-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n\u0004",
+        + "Differential\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n-\t\t\r\n\u0004",
         "1001|VectorVa5_WBC|7.5,1001|VectorVa5_RBC|4.8,1001|VectorVa5_HGB|14.2")]
     public void StoresReport(string machineClass, string report, string rows)
     {
@@ -391,6 +392,7 @@ public class Serial7gTests
     [InlineData("VITROS4600NRL", Serial7cTests.VitrosQuery)]
     [InlineData("VersaCell_New", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
     [InlineData("Vitros4600", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros5600", Serial7cTests.VitrosQuery)]
     [InlineData("Vitros_astm", Serial7cTests.VitrosQuery)]
     [InlineData("Vitros5600_Hod", Serial7cTests.VitrosQuery)]
     [InlineData("Vitros5600_sample", Serial7cTests.VitrosQuery)]
