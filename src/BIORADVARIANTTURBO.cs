@@ -221,8 +221,7 @@ public class BIORADVARIANTTURBO
                 string paramCode = "";
                 string paramValue = "";
                 objMac = new Mac_Observation();
-                // The last three elements after splitting on CR are skipped and never parsed.
-                for (int i = 0; i < param.Length - 3; i++)
+                for (int i = 0; i < param.Length; i++)
                 {
                     if (param[i].StartsWith("O|"))
                     {

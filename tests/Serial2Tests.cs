@@ -208,7 +208,7 @@ public class Serial2bTests
     [Fact]
     public void BIORADVARIANTTURBO() => S2.Job("BIORADVARIANTTURBO", S2.Astm("H|\\^&|||^|||||||P||20261213061800", "P|1", "O|1|BRV1^001^01^0003||^^^4",
             "R|1|^^^A1c^AREA|6.2|NGSP", "R|2|^^^TOTAL^AREA|1.31", "L|1|N"),
-        new[] { "BRV1|BIORADVARIANTTURBO_A1cAREA|6.2" }, ACK);
+        new[] { "BRV1|BIORADVARIANTTURBO_A1cAREA|6.2", "BRV1|BIORADVARIANTTURBO_TOTALAREA|1.31" }, ACK);
 
     [Fact]
     public void BX3010() => S2.Job("BX3010", S2.Astm("H|\\^&", "P|1", "O|1|BX1||^^^GLU", "R|1|^^^GLU|95|mg/dL", "L|1|N"),
