@@ -44,14 +44,14 @@ using System.Text.RegularExpressions;
                     SendACK();
                     msg = msg.Trim() + " " + strBuff.Trim();
                     msg = msg.Trim();
-                    // Keeps the buffer only while it begins with the expected prefix, and clears
-                    // it otherwise.
-                    if (!msg.StartsWith("31"))
+                    // Keeps the buffer only while it begins with a report's date (first digit 0-3),
+                    // and clears it otherwise.
+                    if (!Regex.IsMatch(msg, "^3[0-3]"))
                     {
                         msg = "";
                     }
                     // A double CR LF marks the end of a report. Insert resets msg.
-                    if (msg.StartsWith("31") && msg.EndsWith("0D 0A 0D 0A"))
+                    if (msg.EndsWith("0D 0A 0D 0A"))
                     {
                         Insert(msg);
                     }

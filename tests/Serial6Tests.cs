@@ -366,16 +366,16 @@ public class Serial6cTests
 /// <summary>Printed reports and short strings.</summary>
 public class Serial6dTests
 {
-    const string Urine = "{0}8/04/2017\r\n14:10:24\r\nLAB1\r\nLAB1R\r\n BLD\tneg.\r\n BIL\tneg.\r\n URO\tnorm.\r\n KET\tneg.\r\n GLU\tpos.\r\n PRO\t30\r\n PH \t6\r\n NIT\tneg.\r\n LEU\tneg.\r\n SG \t1.025\r\n\r\n";
+    const string Urine = "{0}/04/2017\r\n14:10:24\r\nLAB1\r\nLAB1R\r\n BLD\tneg.\r\n BIL\tneg.\r\n URO\tnorm.\r\n KET\tneg.\r\n GLU\tpos.\r\n PRO\t30\r\n PH \t6\r\n NIT\tneg.\r\n LEU\tneg.\r\n SG \t1.025\r\n\r\n";
 
     [Theory]
-    [InlineData("Laura_M", "1", "Negative", "Normal", "Positive")]
-    [InlineData("LauraUrine", "2", "Negative", "Normal", "Positive")]
-    [InlineData("LauraM_Cylevan", "2", "neg.", "norm.", "pos.")]
-    public void Laura_StoresStrip(string machineClass, string first, string neg, string norm, string pos)
+    [InlineData("Laura_M", "23", "Negative", "Normal", "Positive")]
+    [InlineData("LauraUrine", "28", "Negative", "Normal", "Positive")]
+    [InlineData("LauraM_Cylevan", "28", "neg.", "norm.", "pos.")]
+    public void Laura_StoresStrip(string machineClass, string day, string neg, string norm, string pos)
     {
         string[] rows = { "BLD|" + neg, "BIL|" + neg, "URO|" + norm, "KET|" + neg, "GLU|" + pos, "PRO|30", "PH|6", "NIT|" + neg, "LEU|" + neg, "SG|1.025" };
-        ProgramRun.SerialJob(machineClass, string.Format(Urine, first), rows.Select(r => (machineClass == "LauraUrine" ? "LAB1R" : "LAB1") + "|" + machineClass + "_" + r).ToArray(), S6.ACK);
+        ProgramRun.SerialJob(machineClass, string.Format(Urine, day), rows.Select(r => (machineClass == "LauraUrine" ? "LAB1R" : "LAB1") + "|" + machineClass + "_" + r).ToArray(), S6.ACK);
     }
 
     [Theory]
