@@ -52,8 +52,7 @@ public class Responce5HResult
                     string[] ret_text = File.ReadAllLines(F);
                     Mac_Observation objMac1 = new Mac_Observation();
 
-                    // The final line of each file is not examined.
-                    for (int m = 0; m < ret_text.Length - 1; m++)
+                    for (int m = 0; m < ret_text.Length; m++)
                     {
                         try
                         {

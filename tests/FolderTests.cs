@@ -99,7 +99,7 @@ public class FolderTests2
     [InlineData("Galileo_bgapollo.Galileo_bgapollo", "r.astm", "H|\\^&\nP|1\nO|1|GA1||^^^ABO\nR|1|^^^ABOD Full|A Pos|||||||F||20261213120000\nL|1|N\n", new[] { "GA1|Galileo_bgapollo_Galileo_bgapollo_ABOD Full1|A", "GA1|Galileo_bgapollo_Galileo_bgapollo_ABOD Full2|Positive" }, "DataBK/r.astm")]
     [InlineData("Cobas8000_Insert", "In/r.txt", "MSH|^~\\&|cobas8000\rPID|1\rSPM|1|CB1\rOBX|1|NM|GLU||95|mg/dL\rNTE|1|L|26^above\r", new[] { "CB1|Cobas8000_Insert_GLU|>95" }, "DataBK/r.txt", "Filepath={f}/In", "Filestore={f}/Data")]
     [InlineData("Victor2D", "In/r.txt", "1\tVC1\tTSH\tx\tx\t2.5\n", new[] { "VC1|Victor2D_TSH|2.5" }, "DataBK/r.txt", "Filepath={f}/In", "Filestore={f}/Data")]
-    [InlineData("Responce5HResult", "r.hl7", "MSH|^~\\&|respons910\nPID|1\nOBR|1|||^^^^R51\nOBX|1|NM|^GLU||95|mg/dL\n\0\0\0\n", new[] { "R51|Responce5HResult_GLU|95" }, "DataBK/r.hl7", "Time=0")]
+    [InlineData("Responce5HResult", "r.hl7", "MSH|^~\\&|respons910\nPID|1\nOBR|1|||^^^^R51\nOBX|1|NM|^GLU||95|mg/dL\nOBX|2|NM|^HGB||13.5|g/dL\nOBX|3|NM|^PLT||251|10^3/uL", new[] { "R51|Responce5HResult_GLU|95", "R51|Responce5HResult_HGB|13.5", "R51|Responce5HResult_PLT|251" }, "DataBK/r.hl7", "Time=0")]
     [InlineData("RapidlifeFtp", "r.txt", "\u001CiPID\u001DRL1\u001CpH\u001D7.40\u0004\n", new[] { "RL1|RapidlifeFtp_iPID|RL1", "RL1|RapidlifeFtp_pH|7.40" }, "DataBK/RL1_r.txt")]
     [InlineData("DataServer.nrlapollo", "PLGF.001", "1\n2\n3\n4\n5\n6\n7\n8\n9\n1  A1  NR1  x  45.6\n", new[] { "NR1|DataServer_nrlapollo_CONC|45.6" }, "DataBK/PLGF.001")]
     public void StoresFileAndMovesIt(string cls, string drop, string content, string[] rows, string endsAt, params string[] settings) =>
