@@ -248,9 +248,7 @@ public class Alinity_Astm
                         if (records[i].StartsWith("R|"))
                         {
                             string param = records[i].Split(new char[] { '|' })[2].Split(new char[] { '^' })[3].Trim();
-                            // The reading is taken only when the seventh component of the test ID
-                            // is "F". Otherwise the reading from the previous result is stored
-                            // again.
+                            // Only a final result (seventh component of the test ID "F") is stored.
                             string measStatus = records[i].Split(new char[] { '|' })[2].Split(new char[] { '^' })[6].Trim();
                             if (measStatus == "F")
                             {
@@ -261,7 +259,7 @@ public class Alinity_Astm
                             OBX.Param = Machine + "_" + param;
                             OBX.Machine = Machine;
                             OBX.Reading = reading;
-                            if (SID != "")
+                            if (SID != "" && measStatus == "F")
                             {
                                 if (OBX.Reading != "----")
                                 {

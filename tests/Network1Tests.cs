@@ -336,7 +336,7 @@ public class Network1AstmTests
 
     [Theory]
     [InlineData("Afinion", new[] { "H|\\^&|||Afinion|||||||P|1|20240102030405", "P|1||LAB3", "O|1|LAB3", "R|1|^^^HbA1c|6.1|%", "R|2|^^^CRP|----", "L|1|N" }, new[] { "LAB3|Afinion_HbA1c|6.1" })]
-    [InlineData("Alinity_Astm", new[] { "H|\\^&|||ALINITY", "P|1", "O|1|LAB4||^^^TSH", "R|1|^^^TSH^^UNDILUTED^F|2.5|mIU/L", "L|1|N" }, new[] { "LAB4|Alinity_Astm_TSH|2.5" })]
+    [InlineData("Alinity_Astm", new[] { "H|\\^&|||ALINITY", "P|1", "O|1|LAB4||^^^TSH", "R|1|^^^TSH^^UNDILUTED^F|2.5|mIU/L", "R|2|^^^TRIG^^UNDILUTED^F|142|mg/dL", "R|3|^^^HDL^^UNDILUTED^P|55|mg/dL", "L|1|N" }, new[] { "LAB4|Alinity_Astm_TSH|2.5", "LAB4|Alinity_Astm_TRIG|142" })]
     [InlineData("Atelica_Astm", new[] { "H|\\^&|||UIW_LIS|||||||P|1|20240102030405", "P|1", "O|1|LAB5^1||^^^TSH", "R|1|^^^TSH^DOSE|3.1|mIU/L", "R|2|^^^TSH^INDX|9|", "L|1|N" }, new[] { "LAB5|Atelica_Astm_TSH|3.1" })]
     [InlineData("Biored_patholine", new[] { "H|\\^&|||D-10", "P|1", "O|1||LABH1", "R|1|^^^^A1c|5.9|%", "L|1|N" }, new[] { "LABH1|Biored_patholine_A1c|5.9" })]
     [InlineData("AutoDelfiya", new[] { "H|\\^&|||AD3", "P|1", "O|1|LAB6||^^^HCG", "R|1|^^^HCG|12.5|IU/L", "L|1|N" }, new[] { "LAB6|AutoDelfiya_HCG|12.5" })]
