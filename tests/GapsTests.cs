@@ -96,18 +96,21 @@ public class Gaps5Tests
     const string STX = Gaps.STX, ETX = Gaps.ETX;
 
     /// <summary>AU480_New: a query frame ('R ') is answered with 'S ' + the query + EM00000 + name +
-    /// 3-digit assays; the sample number is cut to the width the last result frame ('D ') had.</summary>
+    /// 3-digit assays, the sample number cut from the query itself, before and after a result frame ('D ').</summary>
     [Fact]
-    public void AU480_New_AnswersQueryAfterResult()
+    public void AU480_New_AnswersQueryBeforeAndAfterResult()
     {
         string machine = "DataServer_Classes_AU480_NewQ";
         Network1ListenTests.SeedOrder(machine, "QAU", "JANE", "7");
         using (var run = new ProgramRun("DataServer.Classes.AU480_New", machine))
         {
+            string query = STX + "R 0101002 0002 QAU      E" + ETX, reply = STX + "S 0101002 0002 QAU      E    EM00000" + "JANE".PadLeft(20) + "007" + ETX;
+            run.Send(query);
+            Assert.EndsWith(reply, run.WaitReply(reply));
             run.Send(STX + "D 0101001 0001 AU2      E" + "01   5.40 02  12.30 " + ETX);
             Assert.Equal(new[] { "AU2|" + machine + "_01|5.4", "AU2|" + machine + "_02|12.3" }, run.Observations(2));
-            run.Send(STX + "R 0101002 0002 QAU      E" + ETX);
-            Assert.EndsWith(STX + "S 0101002 0002 QAU      E    EM00000" + "JANE".PadLeft(20) + "007" + ETX, run.WaitReply("007" + ETX));
+            run.Send(query);
+            Assert.True(ProgramRun.Until(() => run.Replies.Split(new[] { reply }, System.StringSplitOptions.None).Length == 3, 10000));
         }
     }
 }

@@ -186,7 +186,7 @@ namespace DataServer.Classes
         #region Send Order
 
         /// <summary>
-        /// The position length depends on indxred, which was left by the last Insert. AssayNo
+        /// The position is cut up to the query's own " E", as Insert does from its frame. AssayNo
         /// values are zero-padded to 3 digits, and pName and Pid come from the last row.
         /// </summary>
         private void sendOrder(String Data)
@@ -194,7 +194,7 @@ namespace DataServer.Classes
             Data = Data.Replace("02", "").Replace("03", "").Trim();
             Data = Util.HexString2Ascii(Data);
             msg = "";
-            string Pos = Data.Substring(15, indxred-16).Trim();
+            string Pos = Data.Substring(15, Data.IndexOf(" E")-16).Trim();
             DataTable dt = Util_local.getDT("CALL select_MachineOrder('" + SqlLiteral(Machine) + "','" + SqlLiteral(Pos) + "','') ");
             string _AssayNo = ""; string pName = ""; string Pid = "";
 
