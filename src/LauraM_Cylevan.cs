@@ -40,9 +40,9 @@ public class LauraM_Cylevan
                     SendACK();
                     msg = msg.Trim() + " " + strBuff.Trim();
                     msg = msg.Trim();
-                    // Only a buffer that begins with the report prefix is kept, so the check below
-                    // runs only on a report that is in progress.
-                    if (!msg.StartsWith("32"))
+                    // Keeps the buffer only while it begins with a report's date (first digit 0-3),
+                    // and clears it otherwise.
+                    if (!Regex.IsMatch(msg, "^3[0-3]"))
                     {
                         msg = "";
                     }

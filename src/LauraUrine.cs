@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Windows.Forms;
 using System.Data;
+using System.Text.RegularExpressions;
 
     /// <summary>
     /// Parses a strip report in which line 3 holds the ID and lines 4 to 13 hold ten readings. The
@@ -39,14 +40,14 @@ using System.Data;
                     SendACK();
                     msg = msg.Trim() + " " + strBuff.Trim();
                     msg = msg.Trim();
-                    // A buffer not beginning with the prefix is dropped, so msg only accumulates a
-                    // report that is in progress.
-                    if (!msg.StartsWith("32"))
+                    // Keeps the buffer only while it begins with a report's date (first digit 0-3),
+                    // and clears it otherwise.
+                    if (!Regex.IsMatch(msg, "^3[0-3]"))
                     {
                         msg = "";
                     }
                     // A report ends on a double CR LF. Insert clears msg before it parses.
-                    if (msg.StartsWith("32") && msg.EndsWith("0D 0A 0D 0A"))
+                    if (msg.EndsWith("0D 0A 0D 0A"))
                     {
                         Insert(msg);
                     }

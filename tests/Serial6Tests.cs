@@ -370,8 +370,8 @@ public class Serial6dTests
 
     [Theory]
     [InlineData("Laura_M", "23", "Negative", "Normal", "Positive")]
-    [InlineData("LauraUrine", "28", "Negative", "Normal", "Positive")]
-    [InlineData("LauraM_Cylevan", "28", "neg.", "norm.", "pos.")]
+    [InlineData("LauraUrine", "14", "Negative", "Normal", "Positive")]
+    [InlineData("LauraM_Cylevan", "14", "neg.", "norm.", "pos.")]
     public void Laura_StoresStrip(string machineClass, string day, string neg, string norm, string pos)
     {
         string[] rows = { "BLD|" + neg, "BIL|" + neg, "URO|" + norm, "KET|" + neg, "GLU|" + pos, "PRO|30", "PH|6", "NIT|" + neg, "LEU|" + neg, "SG|1.025" };
