@@ -9,7 +9,7 @@ using System.Diagnostics;
 
 /// <summary>
 /// Listens on the configured TCP port and handles each connecting instrument on its own thread,
-/// sharing one message buffer across all clients.
+/// with its own message buffer; one client's message is stored at a time.
 /// </summary>
 public class ABL80_Network
 {
@@ -18,6 +18,7 @@ public class ABL80_Network
 	private ASCIIEncoding encoder;
 	DataLog dl = new DataLog();
 	protected string msg = "";
+	private readonly object msgLock = new object();
 	string Machine = "";
 
 	public void load()
@@ -57,6 +58,7 @@ public class ABL80_Network
 		TcpClient tcpClient = (TcpClient)client;
 		NetworkStream clientStream = tcpClient.GetStream();
 		byte[] buffer = new byte[4096];
+		string msg = "";
 		while (true)
 		{
 			int bytesRead = 0;
@@ -95,27 +97,30 @@ public class ABL80_Network
 
 				sendAck(clientStream);
 
-				// The prefix set here is overwritten by "Hex" before any insert, so it only
-				// affects logging done in between.
-				if (indata.StartsWith("05") || indata.EndsWith("0A"))
+				lock (msgLock)
 				{
-					dl.strPrefix = "log";
-				}
-				msg = msg + " " + indata;
-				msg = msg.Trim();
-				// Two completion forms are accepted: a 01..04 envelope, or any buffer ending in
-				// "|N", CR, EOT.
-				if (msg.StartsWith("01") && msg.EndsWith("04"))
-				{
-					dl.strPrefix = "Hex";
-					Insert(msg);
-					msg = "";
-				}
-				else if (msg.EndsWith("7C 4E 0D 04"))
-				{
-					dl.strPrefix = "Hex";
-					Insert(msg);
-					msg = "";
+					// The prefix set here is overwritten by "Hex" before any insert, so it only
+					// affects logging done in between.
+					if (indata.StartsWith("05") || indata.EndsWith("0A"))
+					{
+						dl.strPrefix = "log";
+					}
+					msg = msg + " " + indata;
+					msg = msg.Trim();
+					// Two completion forms are accepted: a 01..04 envelope, or any buffer ending in
+					// "|N", CR, EOT.
+					if (msg.StartsWith("01") && msg.EndsWith("04"))
+					{
+						dl.strPrefix = "Hex";
+						Insert(msg);
+						msg = "";
+					}
+					else if (msg.EndsWith("7C 4E 0D 04"))
+					{
+						dl.strPrefix = "Hex";
+						Insert(msg);
+						msg = "";
+					}
 				}
 			}
 			catch (Exception ex)

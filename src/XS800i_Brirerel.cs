@@ -18,6 +18,7 @@ public class XS800i_Brirerel
     ASCIIEncoding encoder;
     DataLog dl = new DataLog();
     string msg = "";
+    private readonly object insertLock = new object();
     string Machine = "";
 
     public void load()
@@ -42,7 +43,7 @@ public class XS800i_Brirerel
         tcpListener.Start();
         while (true)
         {
-            // Each client gets its own thread, but all of them share msg and encoder.
+            // Each client gets its own thread and message buffer; they share encoder and store one at a time.
             TcpClient client = tcpListener.AcceptTcpClient();
             Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
             clientThread.Start(client);
@@ -53,6 +54,7 @@ public class XS800i_Brirerel
         TcpClient tcpClient = (TcpClient)client;
         NetworkStream clientStream = tcpClient.GetStream();
         string Data = "";
+        string msg = "";
 
         byte[] message = new byte[4096];
         while (true)
@@ -99,7 +101,8 @@ public class XS800i_Brirerel
                 // A message is complete once it begins with 'H' (48) and ends with "N\r" (4E 0D).
                 if (msg.StartsWith("48") && msg.EndsWith("4E 0D"))
                 {
-                    Insert(msg);
+                    lock (insertLock) Insert(msg);
+                    msg = "";
                 }
             }
             catch (Exception ex)

@@ -157,6 +157,22 @@ public class Network1ListenTests
         TcpJob(machineClass, message, rows, reply);
     }
 
+    [Fact]
+    public void ABL80_Network_KeepsTwoAnalysersApart()
+    {
+        int port = ProgramRun.FreePort();
+        using (var run = new ProgramRun("ABL80_Network", "ABL80_Network2", "PortNo=" + port))
+        using (Peer a = Peer.Connect(port), b = Peer.Connect(port))
+        {
+            a.Send("\u0005H|\\^&|||ABL80\rP|1||LAB1\r");
+            a.WaitReply(Peer.ACK);
+            b.Send("\u0005H|\\^&|||ABL80\rP|1||LAB2\rR|1|^^^pH|7.30\rL|1|N\r\u0004");
+            b.WaitReply(Peer.ACK);
+            a.Send("R|1|^^^pH|7.40\rL|1|N\r\u0004");
+            Assert.Equal(new[] { "LAB2|ABL80_Network2_pH|7.30", "LAB1|ABL80_Network2_pH|7.40" }, run.Observations(2));
+        }
+    }
+
     /// <summary>Orders of a barcode for a machine (its MachineName), as select_MachineOrder joins them.</summary>
     internal static void SeedOrder(string machine, string labNo, string pname, params string[] assays) =>
         Serial3.Order(machine, labNo, pname, "PID9", assays);
