@@ -35,9 +35,9 @@ public class ABXMICROS
         msg = msg.Trim() + " " + data.Trim();
         msg = msg.Trim();
         // The buffer is kept only while it starts with STX. The message is complete when it ends
-        // with "64 03".
+        // with "0D 03".
         if (!msg.StartsWith("02")) msg = "";
-        if (msg.StartsWith("02") && msg.EndsWith("64 03"))
+        if (msg.StartsWith("02") && msg.EndsWith("0D 03"))
         {
             Insert(msg);
         }
