@@ -45,8 +45,8 @@ public class ACL10000
 
             if (isTransfer)
             {
-                // Only an ACK arriving alone in a read advances the transfer; other replies during
-                // a transfer are ignored.
+                // Only an ACK arriving alone in a read advances the transfer; a NAK, EOT or ENQ from
+                // the analyzer ends it, and other replies during a transfer are ignored.
                 if (data == "06")
                 {
                     string[] arrStrMsg = sbOrder.ToString().Split(new char[] { '\n' });
@@ -73,6 +73,18 @@ public class ACL10000
                         GlobalData.DisplayDataReading(subdata);
                         byte[] bytesToSend = System.Text.Encoding.ASCII.GetBytes(subdata);
                         port.Write(bytesToSend, 0, bytesToSend.Length);
+                    }
+                }
+                else if (data == "15" || data == "04" || data.StartsWith("05"))
+                {
+                    isTransfer = false;
+                    _starIndex = 0;
+                    preFix = 1;
+                    if (data.StartsWith("05"))
+                    {
+                        // The analyzer has priority; accept its message.
+                        SendACK();
+                        msg = data;
                     }
                 }
             }

@@ -121,6 +121,11 @@ public class Serial1aTests
             string sent = S1.TakeOrder(run);
             Assert.True(sent.Contains(order), sent);
             Assert.Empty(S1.BadChecksums(sent));
+            // The analyser answers the host's next ENQ with its own: its session goes first and is stored.
+            run.Send(S1.Astm("H|\\^&", query, "L|1|N"));
+            ProgramRun.Until(() => run.Replies.Split(S1.ENQ[0]).Length > 2, 30000);
+            S1.Handshake(run, S1.ENQ, S1.Frames("H|\\^&", "P|1", "O|1|LAB6||^^^PT", "R|1|^^^PT|12.5|s", "L|1|N"), S1.EOT);
+            Assert.Equal(new[] { "LAB6|" + cls + "Q_PT|12.5" }, run.Observations(1));
         }
     }
 }
