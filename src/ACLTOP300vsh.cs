@@ -158,8 +158,10 @@ public class ACLTOP300vsh
         msg = "";
         try
         {
-            Data = Data.Replace("05", "").Replace("04", "").Replace("02", "");
+            Data = Data.Replace("05", "").Replace("04", "");
             Data = Util.HexString2Ascii(Data.Trim());
+            // Each frame's STX and number, and its end byte, checksum and CR LF, go so records rejoin.
+            Data = System.Text.RegularExpressions.Regex.Replace(Data, "\x02[0-7]|[\x17\x03][0-9A-Fa-f]{2}\r\n", "");
             string[] strMsg = Data.Split(new char[] { '\r' });
             string SampleID = "";
 
@@ -167,8 +169,6 @@ public class ACLTOP300vsh
             for (int i = 0; i < strMsg.Length - 1; i++)
             {
              
-                // Records are matched without skipping a frame digit because the split is on '\r'
-                // and each frame's digit stays on its first record.
                 if (strMsg[i].StartsWith("O|"))
                 {
                     SampleID = strMsg[i].Split(new char[] { '|' })[2].Trim();
