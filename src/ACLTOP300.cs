@@ -5,8 +5,7 @@ using System.Data;
 using System.Data.Common;
 
 /// <summary>
-/// Same protocol handling as ACL500, except that the closing EOT is also acknowledged and the P
-/// record carries no patient name.
+/// Same protocol handling as ACL500, except that the P record carries no patient name.
 /// </summary>
 public class ACLTOP300
 {
@@ -67,7 +66,6 @@ public class ACLTOP300
             {
                 MsgData += " " + msg;
                 msg = "";
-                SendACK();
             }
             else if (msg.Contains("06"))
             {

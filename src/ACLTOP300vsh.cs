@@ -48,8 +48,8 @@ public class ACLTOP300vsh
             GlobalData.DisplayData(data);
             dlMsgLog.GeneralLog("ACLTOP300:".PadLeft(15, ' ') + Util.HexString2Ascii(data));
 
-            // ENQ, complete frames ending CR LF, and EOT are each acknowledged and appended to
-            // MsgData; partial frames stay in msg until complete.
+            // ENQ and complete frames ending CR LF are each acknowledged; they and EOT are appended
+            // to MsgData; partial frames stay in msg until complete.
             if (msg == "05")
             {
                 MsgData = MsgData + " " + msg;
@@ -66,7 +66,6 @@ public class ACLTOP300vsh
             {
                 MsgData = MsgData + " " + msg;
                 msg = "";
-                SendACK();
             }
             else if (msg.Contains("06"))
             {

@@ -6,6 +6,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 
     /// <summary>
     /// Serial driver for an analyser that frames messages with ENQ/STX/ETX/EOT bytes; received data
@@ -52,9 +53,12 @@ using System.Text;
                 // hex buffer until a whole message is present.
                 msg = msg.Trim() + " " + strOut.Trim();
                 msg = msg.Trim();
-                // An ACK goes back for every chunk read, before the content is examined, including
-                // chunks that are only the analyser's ACK to an outgoing frame.
-                SendACK();
+                // An ACK goes back for every chunk read while the analyser is the sender, before the
+                // content is examined, except for the analyser's closing EOT.
+                if (!isTransfer && strOut != "04")
+                {
+                    SendACK();
+                }
                 dlMsgLog.GeneralLog("ACL500:".PadLeft(15, ' ') + Util.HexString2Ascii(strOut));
                 if (isTransfer)
                 {
@@ -141,10 +145,11 @@ using System.Text;
             try
             {
 
-                // Stripping "05", "04" and "02" works on the hex text, so any byte pair with those
-                // digits inside the payload hex is removed too.
-                Data = Data.Replace("05", "").Replace("04", "").Replace("02", "");
+                // ENQ and EOT are stripped on the hex text; after conversion each frame's STX and
+                // frame number, and its end byte, checksum and CR LF, are removed so records rejoin.
+                Data = Data.Replace("05", "").Replace("04", "");
                 Data = Util.HexString2Ascii(Data.Trim());
+                Data = Regex.Replace(Data, "\x02[0-7]|[\x17\x03][0-9A-Fa-f]{2}\r\n", "");
                 string[] s = Data.Split('\r');
                 string labno = "";
                 Mac_Observation obs = new Mac_Observation();

@@ -487,10 +487,12 @@ public class Serial1bTests
     {
         using (var run = new ProgramRun(cls, cls))
         {
-            // Two sessions: the second stores its own rows only.
+            // Two sessions: the second stores its own rows only; its R record is split over two
+            // frames (ETB, then the next frame).
             S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rP|1\rO|1|LAB7||^^^PT\rR|1|^^^PT|12.5|s\rR|2|^^^FIB|310|mg/dL\rL|1|N\r"), S1.EOT);
             run.Observations(2);
-            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rP|1\rO|1|LAB7B||^^^PT\rR|1|^^^PT|13.0|s\rL|1|N\r"), S1.EOT);
+            string etb = "1H|@^\\|||ACL\rP|1\rO|1|LAB7B||^^^PT\rR|1|^^^P\u0017";
+            S1.Handshake(run, S1.ENQ, S1.STX + etb + (etb.Sum(c => (int)c) % 256).ToString("X2") + S1.CR + S1.LF, S1.Frame(2, "T|13.0|s\rL|1|N\r"), S1.EOT);
             Thread.Sleep(1000);
             Assert.Equal(new[] { "LAB7|" + cls + "_PT_s|12.5", "LAB7|" + cls + "_FIB_mg/dL|310", "LAB7B|" + cls + "_PT_s|13.0" }, run.Observations(3));
         }
