@@ -38,7 +38,6 @@ public class AIA360
             GlobalData.DisplayData(hex);
 
             GlobalData.DisplayDataReading(Util.HexString2Ascii(hex));
-            SendACK();
             msg = msg.Trim() + " " + hex.Trim();
             msg = msg.Trim();
 
