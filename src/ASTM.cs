@@ -105,12 +105,13 @@ public void Insert()
 					if (SampleID != "")
 					{
 						string suff = "";
+						string SampleLabNo = SampleID;
 						// A sample ID longer than seven characters is split: the first seven are
 						// the lab number and the rest is the suffix.
-						if (SampleID.Length > 7)
+						if (SampleLabNo.Length > 7)
 						{
-							suff = SampleID.Substring(7);
-							SampleID = SampleID.Substring(0, 7);
+							suff = SampleLabNo.Substring(7);
+							SampleLabNo = SampleLabNo.Substring(0, 7);
 						}
 						string Param =StrData[j].Split('|')[2];
 							Param = Param.Split('^')[4];
@@ -118,14 +119,14 @@ public void Insert()
 						Unit = StrData[j].Split('|')[4];
 						flag = StrData[j].Split('|')[6];
 						// Every value is passed through Esc before it is placed in the SQL text.
-						Util_local.exeQuery("INSERT INTO mac_review(Rack,POSITION,SampleID,Assay,Result,Flag) VALUES ('" + Esc(Rack) + "','" + Esc(SamplePOS) + "','" + Esc(SampleID + suff) + "','" + Esc(Param) + "','" + Esc(Reading + " " + Unit) + "','" + Esc(flag) + "')");
+						Util_local.exeQuery("INSERT INTO mac_review(Rack,POSITION,SampleID,Assay,Result,Flag) VALUES ('" + Esc(Rack) + "','" + Esc(SamplePOS) + "','" + Esc(SampleLabNo + suff) + "','" + Esc(Param) + "','" + Esc(Reading + " " + Unit) + "','" + Esc(flag) + "')");
 						AssayID = Param;
-						SID = SampleID;
+						SID = SampleLabNo;
 						// dtRecord is cleared once it holds more than 20 rows.
 						if (dtRecord.Rows.Count > 20)
 							dtRecord.Clear();
 						Mac_Observation objMac = new Mac_Observation();
-						objMac.LabNo = SampleID;
+						objMac.LabNo = SampleLabNo;
 						objMac.Param = Param;
 						objMac.Machine = Machine;
 						objMac.Reading = Reading;
