@@ -67,7 +67,7 @@ public class AU400
             // space in a block is the reading, and the parameters are numbered 1, 2, 3 in order.
             for (int i = 0; i < code.Length - 4; i++)
             {
-                string value = code.ToString().Substring(i, 10);
+                string value = code.ToString().Substring(i, Math.Min(10, code.Length - i));
 
                 int in1 = value.LastIndexOf(' ');
                 Reading = value.Substring(0, in1);
