@@ -84,6 +84,7 @@ public class AU400_Polo
                     {
                         GlobalData.DisplayDataReading(ex.Message);
                     }
+                    SendACK();
                 }
                 else if (msg.StartsWith("02 52 20") && msg.EndsWith("03"))//Query
                 {
