@@ -142,7 +142,7 @@ public class AU680
             Data = str[k].Replace("02", "").Trim();
             Data = Util.HexString2Ascii(Data);
 
-            if (Data.Length > 50)
+            if (Data.Length >= 64)
             {
                 string ResultID = Data.Substring(13, 20).Trim();
                 ob.LabNo = ResultID;
