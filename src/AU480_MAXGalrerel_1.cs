@@ -199,16 +199,16 @@ public class AU480_MAXGalrerel_1
 
             if (sID.Length == 8)
             {
-                sendMsg = "S" + asasasd.Replace("N", uVal).Substring(1) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+                sendMsg = "S" + asasasd.Substring(1, 12).Replace("N", uVal) + asasasd.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
             }
             else if (sID.Length == 10)
             {
 
-                sendMsg = "S" + asasasd2.Replace("N", uVal).Substring(1) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+                sendMsg = "S" + asasasd2.Substring(1, 12).Replace("N", uVal) + asasasd2.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
             }
             else
             {
-                sendMsg = "S" + asasa.Replace("N", uVal).Substring(1) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+                sendMsg = "S" + asasa.Substring(1, 12).Replace("N", uVal) + asasa.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
             }
             GlobalData.DisplayDataReading(sendMsg);
             byte[] b = Util.HexStringToByteArray("02 " + Util.ConvertToHex(sendMsg) + " 03");

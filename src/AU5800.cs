@@ -220,7 +220,7 @@ public class AU5800
             Age = (iCurrent - iAge) / 10000;
         }
         isTransfer = true;
-        sendMsg = "S" + asasasd.Replace("N", uVal).Substring(1) + sID2 + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+        sendMsg = "S" + asasasd.Substring(1, 12).Replace("N", uVal) + asasasd.Substring(13) + sID2 + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
         GlobalData.DisplayDataReading(sendMsg);
         byte[] b = Util.HexStringToByteArray("02 " + Util.ConvertToHex(sendMsg) + " 03");
         port.Write(b, 0, b.Length);

@@ -176,7 +176,7 @@ public class AU700
 
             }
             isTransfer = true;
-            sendMsg = "S" + Data.Replace("N", uVal).Substring(1) + "    EM00000" + Pname.PadRight(20, ' ') + assayNo;
+            sendMsg = "S" + Data.Substring(1, 12).Replace("N", uVal) + Data.Substring(13) + "    EM00000" + Pname.PadRight(20, ' ') + assayNo;
 
             GlobalData.DisplayDataReading(Util.HexString2Ascii("02 ") + sendMsg + Util.HexString2Ascii(" 03"));
             byte[] b = Util.HexStringToByteArray("02 " + Util.ConvertToHex(sendMsg) + " 03");

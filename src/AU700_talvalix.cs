@@ -317,7 +317,7 @@ public class AU700_talvalix
                 assayNo += dr["EquipmentTestCode"].ToString().PadLeft(3, ' ');
                 Pname = dr["PatientName"].ToString();
                 pId = dr["RegCode"].ToString();
-                Gender = dr["Gender"].ToString().Trim().Substring(0, 1);
+                Gender = dr["Gender"].ToString().Trim().PadRight(1).Substring(0, 1);
                 PatientAge = dr["Age"].ToString();               
                 sbData.Append(dr["TestComponentname"].ToString() + "|testCode : " + dr["EquipmentTestCode"] + "\r\n");
                 
@@ -336,7 +336,7 @@ public class AU700_talvalix
             if (pad1.Length >20) pad1 = pad1.Substring(0, 20);
             string pad2 = pId.PadRight(40, ' ');
 
-            sendMsg = "S" + Data.Replace("N", uVal).Substring(1) + "    E" + Gender + PatientAge.PadLeft(3, '0') + "00" + pad1 + pad2 + assayNo;
+            sendMsg = "S" + Data.Substring(1, 12).Replace("N", uVal) + Data.Substring(13) + "    E" + Gender + PatientAge.PadLeft(3, '0') + "00" + pad1 + pad2 + assayNo;
             DataLog dL = new DataLog();
             dL.strPrefix = "OrderDetails";
             dL.GeneralLog("BarcodeNo:" + sID + " => Pname:" + pad1 + " => PnameLength:" + pad1.Length + ":" + "=> Regcode:" + pad2 + ":" + "=> Reglength:" + pad2.Length + " => AssayNo:"+ assayNo + " => Testnaame:" + sbData);

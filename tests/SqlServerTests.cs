@@ -137,6 +137,12 @@ public class SqlServerTests
             run.Send(STX + query + ETX);
             string order = "S" + query.Substring(1) + "    EM04500" + "RAM KUMAR".PadRight(20) + "REG9".PadRight(40) + " 20";
             Assert.Equal(ACK + (STX + order + ETX), run.WaitReply(ETX.ToString()));
+            // A sample number with an N, booked with no gender: the order keeps both as they are.
+            ProgramRun.Exec("insert into eisample_tests(SampleNo,EquipmentID,EquipmentTestCode,PatientName,RegCode,Gender,Age,TestComponentname,SampleType) values('AUN2',7,'20','SITA','REG8','','45','Creatinine','Serum')");
+            query = "R 0101002    AUN2        ";
+            run.Send(STX + query + ETX);
+            order = "S" + query.Substring(1) + "    E 04500" + "SITA".PadRight(20) + "REG8".PadRight(40) + " 20";
+            Assert.EndsWith(STX + order + ETX, run.WaitReply(order + ETX));
         }
     }
 
