@@ -40,7 +40,7 @@ public class AVGHIS
 
             msg = msg.Trim() + " " + s.Trim();
             msg = msg.Trim();
-            if (!msg.StartsWith("2D 2D 2D 20 53"))
+            if (!msg.StartsWith("2D 2D 2D 20 53") && !"2D 2D 2D 20 53".StartsWith(msg))
             {
                 msg = "";
             }

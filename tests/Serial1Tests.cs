@@ -224,12 +224,21 @@ public class Serial1dTests
         return string.Join("\r\n", l);
     }
 
-    [Fact]
-    public void AVGHIS_StoresReport()
+    /// <param name="firstPart">The length of a first piece sent alone (0: none).</param>
+    [Theory]
+    [InlineData("AVGHIS", 0)]
+    [InlineData("AVGHIS2", 2)]
+    public void AVGHIS_StoresReport(string machine, int firstPart)
     {
         string report = Lines(17, "0", "--- Sample Report ---", "3", "Operator ID  LAB11", "8", "pH         7.400", "9", "pCO2       40.0 mmHg",
             "10", "pO2        95.0 mmHg", "14", "Reference Ranges", "15", "pH         7.350 7.450") + "\r\n\n\n\n\n";
-        ProgramRun.SerialJob("AVGHIS", report, new[] { "LAB11|AVGHIS_pH|7.400", "LAB11|AVGHIS_pCO2|40.0", "LAB11|AVGHIS_pO2|95.0" }, S1.ACK);
+        using (var run = new ProgramRun("AVGHIS", machine))
+        {
+            if (firstPart > 0) S1.Handshake(run, report.Substring(0, firstPart));
+            run.Send(report.Substring(firstPart));
+            Assert.Contains(S1.ACK, run.WaitReply(S1.ACK));
+            Assert.Equal(new[] { "LAB11|" + machine + "_pH|7.400", "LAB11|" + machine + "_pCO2|40.0", "LAB11|" + machine + "_pO2|95.0" }, run.Observations(3));
+        }
     }
 
     [Theory]
