@@ -82,12 +82,15 @@ public class AVLNEW_vallavex
                 if (splitMsg[i].Substring(2).StartsWith("P|"))
                 {
                     // k persists across calls and is reset only after records are handled, so a P
-                    // line with more than 15 characters marks the sample as identified.
+                    // line with more than 15 characters and a non-empty id marks the sample as identified.
                     k = splitMsg[i].Length;
                     if (k > 15)
                     {
                         orderId = splitMsg[i].Split('|')[3].Replace("?.....", "").Replace("-", "").Trim();
-
+                        if (orderId == "")
+                        {
+                            k = 0;
+                        }
                     }
                 }
                 if (k > 15)

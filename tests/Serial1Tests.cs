@@ -269,15 +269,17 @@ public class Serial1dTests
             new[] { "LAB13|AVLNEW_vallavex_Na|140", "LAB13|AVLNEW_vallavex_K|4.1" }, S1.ACK);
     }
 
-    [Fact]
-    public void AVLNEW_vallavex_UnidentifiedSampleGoesThroughMapBarcode()
+    [Theory]
+    [InlineData("P|1", "AVLNEW_vallavexU")]
+    [InlineData("P|1||||JOHN SMITH", "AVLNEW_vallavexP")]
+    public void AVLNEW_vallavex_UnidentifiedSampleGoesThroughMapBarcode(string pRecord, string machine)
     {
-        using (var run = new ProgramRun("AVLNEW_vallavex", "AVLNEW_vallavexU"))
+        using (var run = new ProgramRun("AVLNEW_vallavex", machine))
         {
-            run.Send(S1.Astm("H|\\^&", "P|1", "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"));
+            run.Send(S1.Astm("H|\\^&", pRecord, "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"));
             Thread.Sleep(1500);
             run.SaveMapBarcode("LAB13U");
-            Assert.Equal(new[] { "LAB13U|AVLNEW_vallavexU_Na|140", "LAB13U|AVLNEW_vallavexU_K|4.1" }, run.Observations(2));
+            Assert.Equal(new[] { "LAB13U|" + machine + "_Na|140", "LAB13U|" + machine + "_K|4.1" }, run.Observations(2));
         }
     }
 
