@@ -72,11 +72,12 @@ public class Abacus
 					this.objMac.LabNo = LabNo;
 				}
 			}
-			// More than 40 lines selects the long layout (lines 20 to 42); otherwise lines 21 to
-			// 28 are read, with the reading in the third tab field.
+			// More than 40 lines selects the long layout (lines 20 to 42, ending before the piece
+			// after the last line feed); otherwise lines 21 to 28 are read, with the reading in the
+			// third tab field.
 			if (strdataline.Length > 40)
 			{
-				for (int i = 20; i <= 42; i++)
+				for (int i = 20; i <= 42 && i < strdataline.Length - 1; i++)
 				{
 					Param = strdataline[i].Split('\t')[0].Trim();
 					Reading = strdataline[i].Split('\t')[2].Trim();
