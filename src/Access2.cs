@@ -190,7 +190,8 @@ public class Access2
 		DataLog DL = new DataLog();
 		DL.strPrefix = "Order";
 		DL.GeneralLog(sendData);
-		Prefix = 1;
+		preFix = 1;
+		startIndex = 0;
 		isTransfer = true;
 		// ENQ starts the transfer; the first frame goes out when the instrument ACKs it.
 		GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));

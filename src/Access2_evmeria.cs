@@ -206,6 +206,7 @@ public class Access2_evmeria
         dl.strPrefix = "Order";
         dl.GeneralLog(sendData);
         preFix = 1;
+        startIndex = 0;
         isTransfer = true;
         GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));
         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
