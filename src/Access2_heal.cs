@@ -238,6 +238,8 @@ public class Access2_heal
             dl.strPrefix = "Order";
             dl.GeneralLog(sendData);
             Prefix = 1;
+            preFix = 1;
+            startIndex = 0;
             isTransfer = true;
             GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
