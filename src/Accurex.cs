@@ -123,7 +123,7 @@ public class Accurex
                     objMac.Param = Machine + "_" + AssayNo;
                     // Unit and flag text is removed so only the value remains, e.g. "GLU  = 95
                     // mg/dL" gives "95".
-                    Data = strMsg[i].Substring(5, strMsg[i].Length - 5).Replace("mgdL", "").Replace("mmolL", "").Replace("LOW", "").Replace("mmol/L", "").Replace("mg/dL", "").Replace("mEq/L ", "").Trim();
+                    Data = strMsg[i].Substring(5, strMsg[i].Length - 5).Replace("mgdL", "").Replace("mmolL", "").Replace("LOW", "").Replace("mmol/L", "").Replace("mg/dL", "").Replace("mEq/L", "").Trim();
 
                     
 

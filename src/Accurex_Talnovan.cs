@@ -77,7 +77,7 @@ public class Accurex_Talnovan
                     objMac.LabNo = SampleID;
                     objMac.Param = Machine + "_" + Param;
 
-                    string Reading = strdata[i].Substring(5, strdata[i].Length - 5).Replace("mgdL", "").Replace("mmolL", "").Replace("LOW", "").Replace("mmol/L", "").Replace("mg/dL", "").Replace("mEq/L ", "").Trim();
+                    string Reading = strdata[i].Substring(5, strdata[i].Length - 5).Replace("mgdL", "").Replace("mmolL", "").Replace("LOW", "").Replace("mmol/L", "").Replace("mg/dL", "").Replace("mEq/L", "").Trim();
                     objMac.Reading = Reading;
                     if (Reading != "")
                     {
