@@ -217,8 +217,9 @@ public class AceElite_Bi
                 Pname = dtOrder.Rows[i]["Pname"].ToString().Replace(" ", "").Trim();
                 PatientID = dtOrder.Rows[i]["PatientID"].ToString();
                 Age = dtOrder.Rows[i]["Age"].ToString().Replace("-","");
-                // Gender is cut to its first letter; an empty value throws here.
-                Gender = dtOrder.Rows[i]["Gender"].ToString().Trim().Substring(0,1).Trim();
+                // Gender is cut to its first letter; an empty value stays empty.
+                Gender = dtOrder.Rows[i]["Gender"].ToString().Trim();
+                Gender = Gender.Length > 0 ? Gender.Substring(0, 1).Trim() : "";
 
                 // One O record is written per ordered test, each with its own sequence number.
                 sendData += ("O|" + Prefix + "|" + RequestCode + "||" + AssayNo.ToString() + "|||||||||||^||||||||||O||||||" + "\r\n");
@@ -240,9 +241,11 @@ public class AceElite_Bi
         
         this.sendData = sendData.ToString();
         new DataLog() { strPrefix = "Order" }.GeneralLog(this.sendData);
-        // This sets the Prefix field, while framing uses preFix, which is reset only after a full
-        // transfer.
+        // This sets the Prefix field; framing uses preFix and startIndex, which are reset here
+        // for each new transfer.
         this.Prefix = 1;
+        this.startIndex = 0;
+        this.preFix = 1;
         this.isTransfer = true;
         GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));
         byte[] bytes = Util.HexStringToByteArray("05");
