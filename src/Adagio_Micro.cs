@@ -527,7 +527,7 @@ public class Adagio_Micro
                 if (arrRslData[i].Contains("R|") && arrRslData[i].Contains("RIS"))
                 {
                     ParamName = arrRslData[i].Split('|')[2].Split('^')[3].Trim();
-                    str_RIS = arrRslData[i].Split('|')[3].Split('^')[0].Trim();
+                    str_RIS = arrRslData[i].Split('|')[3].Split('\r')[0].Split('^')[0].Trim();
                     objRecord.ParamName = ParamName;
                     objRecord.RIS = str_RIS;
                 }
