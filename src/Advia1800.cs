@@ -218,8 +218,9 @@ using System.Text.RegularExpressions;
                     obs.Insert();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                dlog.GeneralLog(ex.ToString());
             }
         }
 
@@ -266,7 +267,6 @@ using System.Text.RegularExpressions;
                 string strF = Convert.ToChar(2) + sendData + Convert.ToChar(23) + Util.computeCheckSum(Convert.ToChar(2).ToString()) + Convert.ToChar(23) + "\r\n";
                 new DataLog() { strPrefix = "Order" }.GeneralLog(strF);
                 GlobalData.DisplayDataReading(strF);
-                port.Write(data, 0, data.Length);
 
             }
             catch (Exception ex)
