@@ -132,6 +132,7 @@ public class Advia1800_bi
                isTransfer = false;
                sendData = "";
                Prefix = 1;
+               strIndex = 0;
            }
        }
 
@@ -171,6 +172,8 @@ public class Advia1800_bi
             string[] msg1 = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
             for (int j = 0; j < msg1.Length; j++)
             {
+                try
+                {
                 Data = msg1[j];
                 // Lines of 10 characters or fewer, such as the empty part after the last CR LF,
                 // are skipped.
@@ -249,6 +252,12 @@ public class Advia1800_bi
                     Mac_Obj.Insert();
                     Mac_Obj.dtRecord.Clear();
                 }
+                }
+                catch (Exception ex)
+                {
+                    Mac_Obj.dtRecord.Clear();
+                    GlobalData.DisplayDataReading(ex.ToString());
+                }
             }
         }
         catch (Exception ex)
@@ -325,8 +334,9 @@ public class Advia1800_bi
                 }
             }
             
-            // ENQ is sent even when no record was built. In that case isTransfer stays as it was,
-            // so the reply ACK may release nothing.
+            // ENQ is sent even when no record was built. In that case sendData holds no record,
+            // so the reply ACK is answered with EOT at once.
+            isTransfer = true;
             GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));
             byte[] arrByte1 = Util.HexStringToByteArray("05");
             port.Write(arrByte1, 0, arrByte1.Length);
