@@ -112,7 +112,14 @@ public class Advia360
             dlLog2.strPrefix = "HEX";
             dlLog2.GeneralLog(curdata2);
             // The ACK goes out before parsing, so it does not depend on whether storage succeeds.
-            sendAck(clientStream);
+            try
+            {
+                sendAck(clientStream);
+            }
+            catch
+            {
+                //a socket error has occured; the next read ends the connection
+            }
             saveMessage(curdata2);
             curdata = "";            
         }
@@ -142,7 +149,6 @@ public class Advia360
                         // The lab number is the tenth '|'-separated part of the MSH segment. OBX
                         // segments are used only after it is set.
                         LabNo = msg1[j].Split('|')[9].Trim();
-                        j = 5;
                     }
                     else if (msg1[j].Contains("OBX|") && LabNo != "")
                     {

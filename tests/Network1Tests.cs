@@ -150,6 +150,7 @@ public class Network1ListenTests
     [Theory]
     [InlineData("ABL80_Network", "\u0005H|\\^&|||ABL80\rP|1||LAB1\rR|1|^^^pH|7.40\rR|1|^^^pO2|----\rR|2|^^^pCO2|41.0\rL|1|N\r\u0004", "\u0006", "LAB1|ABL80_Network_pH|7.40", "LAB1|ABL80_Network_pCO2|41.0")]
     [InlineData("Advia360", "\u000bMSH|^~\\&|ADVIA360||||20240101||ORU^R01|LAB2|P|2.5.1\rPID|1\rPV1|1\rORC|RE\rOBR|1\rSPM|1\rOBX|1|NM|WBC||6.5|\rOBX|2|NM|RBC||4.9|\r\u001c\r", "MSA|AA|", "LAB2|Advia360_WBC|6.5", "LAB2|Advia360_RBC|4.9")]
+    [InlineData("Advia360", "\u000bMSH|^~\\&|ADVIA360||||20240101||ORU^R01|LAB3|P|2.5.1\rPID|1\rOBX|1|NM|WBC||6.5|\r\u001c\r", "MSA|AA|", "LAB3|Advia360_WBC|6.5")]
     [InlineData("ARCHITECT_Network", "\u000bMSH|^~\\&|ARCHITECT|LAB|||20240101||OUL^R22^OUL_R22|CTRL7|P|2.5.1\rSPM|1|LAB7\rOBX|1|NM|TSH&1&F^TSH|1|2.5|mIU/L\rOBX|2|NM|FT4&1&P^FT4|1|1.1|ng/dL\r\u001c\r", "\u000bMSH|^~\\&|ARCHITECT|LAB|||\n\rMSA|AA|CTRL7\r", "LAB7|ARCHITECT_Network_TSH|2.5")]
     [InlineData("AutoLumo2000Tcp", "\u0005H|\\^&\rO|1||^LAB8\rR|1|^^^1|^12.5||HCG\rR|2|^^^2|^----||FSH\rL|1|N\r\u0004", "\u0006", "LAB8|AutoLumo2000Tcp_HCG|12.5")]
     public void StoresMessage(string machineClass, string message, string reply, params string[] rows)
