@@ -25,6 +25,7 @@ public class AdviaCentaurXP
     public string Pos;
     string sendData = "";
     bool isTransfer = false;
+    System.Collections.Generic.Queue<string> pendingRequests = new System.Collections.Generic.Queue<string>();
     string _RequestCode = "";
     int Prefix = 1;
 
@@ -125,6 +126,7 @@ public class AdviaCentaurXP
                         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                         port.Write(arrByte, 0, arrByte.Length);
                         isTransfer = false;
+                        if (pendingRequests.Count > 0) sendMachineParam(pendingRequests.Dequeue());
                     }
                     else if (sendData.Length > 240)
                     {
@@ -166,6 +168,7 @@ public class AdviaCentaurXP
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    pendingRequests.Clear();
                 }
             }
 
@@ -287,6 +290,7 @@ public class AdviaCentaurXP
     {
         StringBuilder orderHeader = new StringBuilder();
         StringBuilder Param = new StringBuilder();
+        if (isTransfer) { pendingRequests.Enqueue(RequestCode); return; }
 
         if (RequestCode != "")
         {

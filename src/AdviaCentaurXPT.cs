@@ -18,6 +18,7 @@ public class AdviaCentaurXPT
     string Machine = "";
     private string sendData = "";
     private bool isTransfer = false;
+    private System.Collections.Generic.Queue<string> pendingRequests = new System.Collections.Generic.Queue<string>();
     private string _RequestCode = "";
     private int Prefix = 1;
     string MsgData = "";
@@ -137,6 +138,7 @@ public class AdviaCentaurXPT
                             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                             port.Write(dataTo, 0, dataTo.Length);
                             isTransfer = false;
+                            if (pendingRequests.Count > 0) sendMachineParam(pendingRequests.Dequeue());
 
                         }
                         else if (sendData.Length > 240)
@@ -183,6 +185,7 @@ public class AdviaCentaurXPT
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        pendingRequests.Clear();
                     }
                 }
 
@@ -310,6 +313,7 @@ public class AdviaCentaurXPT
     {
         StringBuilder MSH = new StringBuilder();
         StringBuilder ORC = new StringBuilder();
+        if (isTransfer) { pendingRequests.Enqueue(RequestCode); return; }
         if (RequestCode != "")
         {
             _RequestCode = RequestCode;

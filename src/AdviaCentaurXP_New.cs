@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using System.IO;
 using MySql.Data.MySqlClient;
 using System.Timers;
+using System.Collections.Generic;
 /// <summary>
 /// Handles the same line protocol, with empty reads ignored, an ACK withheld for query sessions,
 /// and orders looked up through GlobalData.
@@ -115,6 +116,10 @@ public class AdviaCentaurXP_New
                             port.Write(z1, 0, z1.Length);
 
                             isTransfer = false;
+                            if (pendingRequests.Count > 0)
+                            {
+                                sendMachineParam(pendingRequests.Dequeue());
+                            }
                         }
                         else
                         {
@@ -172,6 +177,7 @@ public class AdviaCentaurXP_New
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        pendingRequests.Clear();
                     }
                 }
 
@@ -253,7 +259,7 @@ public class AdviaCentaurXP_New
                         }
 
                         // Parsing continues after a query, so several queries in one session each
-                        // start a reply.
+                        // get a reply in turn.
                         sendMachineParam(order_id);
                     }
                 }
@@ -275,6 +281,11 @@ public class AdviaCentaurXP_New
     {
         StringBuilder sb = new StringBuilder();
         StringBuilder sbAssayNo = new StringBuilder();
+        if (isTransfer)
+        {
+            pendingRequests.Enqueue(RequestCode);
+            return;
+        }
         // With no sample number, or no orders found, the reply is a header and a terminator with
         // code I. Otherwise an order record with the requested assays is sent, ending with F.
         if (RequestCode != "")
@@ -380,6 +391,7 @@ public class AdviaCentaurXP_New
     string Machine = "";
     string sendData = "";
     bool isTransfer = false;
+    Queue<string> pendingRequests = new Queue<string>();
     int Prefix = 1;
     string MsgData = "";
 }
