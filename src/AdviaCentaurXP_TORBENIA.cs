@@ -146,7 +146,7 @@ public class AdviaCentaurXP_TORBENIA
                         }
                     }
                 }
-                else
+                else if (msg_RecordCheck.Length > 0)
                 {
                     byte[] z = Util.HexStringToByteArray("04");
                     port.Write(z, 0, z.Length);
