@@ -203,6 +203,7 @@ public class AdviaImmulite
                 // Each line drops the STX and frame digit at the front and three characters at the
                 // end, presumably ETX/ETB plus two checksum digits. The last split piece is
                 // skipped because it follows the final CR LF.
+                if (a1[i].Length < 5) continue;
                 Data +=a1[i].Substring(2,a1[i].Length-5);
             }
             a1 = Data.Split('\r');
@@ -219,14 +220,23 @@ public class AdviaImmulite
                 }
                 else if (a1[i].StartsWith("R|"))
                 {
-                    TestName = a1[i].Split('|')[2].Split('^')[3].Split('/')[0].Trim();
-                    value = a1[i].Split('|')[3].Split('/')[0].Trim();
-                    objMac.LabNo = LabNo;
-                    objMac.Machine = Machine;
-                    objMac.Param = Machine + "_" + TestName;
-                    objMac.Suffix = "";
-                    objMac.Reading = value;
-                    objMac.AddRecord();
+                    try
+                    {
+                        TestName = a1[i].Split('|')[2].Split('^')[3].Split('/')[0].Trim();
+                        value = a1[i].Split('|')[3].Split('/')[0].Trim();
+                        objMac.LabNo = LabNo;
+                        objMac.Machine = Machine;
+                        objMac.Param = Machine + "_" + TestName;
+                        objMac.Suffix = "";
+                        objMac.Reading = value;
+                        objMac.AddRecord();
+                    }
+                    catch (Exception recEx)
+                    {
+                        DataLog dlRec = new DataLog();
+                        dlRec.strPrefix = "error";
+                        dlRec.GeneralLog(recEx.GetBaseException().ToString());
+                    }
                 }
                 else if (a1[i].StartsWith("Q|"))
                 {
