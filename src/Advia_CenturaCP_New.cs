@@ -182,12 +182,13 @@ public class Advia_CenturaCP_New
                     if (Lab != "")
                     {
                         string servcode = "";
+                        string labNo = Lab;
                         // A lab number such as "123-4" is split into lab "123" and suffix "4";
                         // without a dash the suffix stays empty.
                         if (Lab.Split('-').Length > 1)
                         {
                             servcode = Lab;
-                            Lab = Lab.Split('-')[0];
+                            labNo = Lab.Split('-')[0];
                             servcode = servcode.Split('-')[1];
                         }
                         string code = "";
@@ -201,7 +202,7 @@ public class Advia_CenturaCP_New
                         // name is not empty.
                         if (code != Reagent)
                         {
-                            MO.LabNo = Lab;
+                            MO.LabNo = labNo;
                             MO.Param = Machine + '_' + Reagent;
                             MO.Machine = Machine;
                             MO.Reading = Reading;
@@ -324,11 +325,11 @@ public class Advia_CenturaCP_New
         {
             if (dt.Rows.Count - 1 != i)
             {
-                sb.Append("O|1|" + RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                sb.Append("O|" + (i + 1).ToString() + "|" + RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
             }
             else
             {
-                sb.Append("O|1|" + RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                sb.Append("O|" + (i + 1).ToString() + "|" + RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
 
             }
         }

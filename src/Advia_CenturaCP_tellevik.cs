@@ -305,11 +305,11 @@ public class Advia_CenturaCP_tellevik
                 {
                     if (!(dtbatch.Rows.Count - 1 == j))
                     {
-                        objSQL.Append("O|1|" + _RequestCode + "||^^^" + dtbatch.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                        objSQL.Append("O|" + (j + 1) + "|" + _RequestCode + "||^^^" + dtbatch.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
                     }
                     else
                     {
-                        objSQL.Append("O|1|" + _RequestCode + "||^^^" + dtbatch.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                        objSQL.Append("O|" + (j + 1) + "|" + _RequestCode + "||^^^" + dtbatch.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
                     }
                 }
 
@@ -373,11 +373,11 @@ public class Advia_CenturaCP_tellevik
         {
             if (!(dt.Rows.Count - 1 == j))
             {
-                msg1.Append("O|1|" + RequestCode + "||^^^" + dt.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                msg1.Append("O|" + (j + 1) + "|" + RequestCode + "||^^^" + dt.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
             }
             else
             {
-                msg1.Append("O|1|" + RequestCode + "||^^^" + dt.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                msg1.Append("O|" + (j + 1) + "|" + RequestCode + "||^^^" + dt.Rows[j]["AssayNo"] + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
             }
         }
 

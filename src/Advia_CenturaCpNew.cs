@@ -244,9 +244,9 @@ public class Advia_CenturaCpNew
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 if (dt.Rows.Count - 1 == i)
-                    sbdt.Append("O|1|" + _RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                    sbdt.Append("O|" + (i + 1) + "|" + _RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
                 else
-                    sbdt.Append("O|1|" + _RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
+                    sbdt.Append("O|" + (i + 1) + "|" + _RequestCode + "||^^^" + dt.Rows[i]["AssayNo"].ToString() + "^^|||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||A|Hep|lipemic||serum||||||||||Q\r\n");
 
 
             }

@@ -321,10 +321,10 @@ public class Serial1eTests
     [InlineData("AdviaCentaurXPT", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
     [InlineData("AdviaCentaurXP_New", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
     [InlineData("AdviaCentaurXP_TORBENIA", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
-    [InlineData("Advia_CenturaCP", "O|1|LAB8||^^^PT^^|||")]
-    [InlineData("Advia_CenturaCP_New", "O|1|LAB8||^^^PT^^|||")]
-    [InlineData("Advia_CenturaCP_tellevik", "O|1|LAB8||^^^PT^^|||")]
-    [InlineData("Advia_CenturaCpNew", "O|1|LAB8||^^^PT^^|||")]
+    [InlineData("Advia_CenturaCP", "O|2|LAB8||^^^PT^^|||")]
+    [InlineData("Advia_CenturaCP_New", "O|2|LAB8||^^^PT^^|||")]
+    [InlineData("Advia_CenturaCP_tellevik", "O|2|LAB8||^^^PT^^|||")]
+    [InlineData("Advia_CenturaCpNew", "O|2|LAB8||^^^PT^^|||")]
     [InlineData("ArchitectCi800", "O|1|LAB8||^^^APTT")]
     [InlineData("Architect_i1000SR", "O|1|LAB8||^^^APTT")]
     [InlineData("Architect_i1000Sig", "O|1|LAB8||^^^APTT")]
@@ -351,7 +351,7 @@ public class Serial1eTests
         {
             string sent = S1.TakeOrder(run);
             Assert.Contains("O|1|LAB21||^^^TSH^^|||", sent);
-            Assert.Contains("O|1|LAB21||^^^FT4^^|||", sent);
+            Assert.Contains("O|2|LAB21||^^^FT4^^|||", sent);
             Assert.Empty(S1.BadChecksums(sent));
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_batch_list where Machine_ID='CPBATCH' and IsSent=1").Rows.Count == 2, 5000));
             run.SendsNothingFor(3000);
@@ -520,6 +520,7 @@ public class Serial1bTests
     [InlineData("AdviaCentaurXP_TORBENIA", new[] { "H|\\^&", "P|1", "O|1|LAB20^1||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|AdviaCentaurXP_TORBENIA_TSH|2.45", "LAB20|AdviaCentaurXP_TORBENIA_FT4|1.10" })]
     [InlineData("Advia_CenturaCP", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCP_TSH|2.45", "LAB20|Advia_CenturaCP_FT4|1.10" })]
     [InlineData("Advia_CenturaCP_New", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCP_New_TSH|2.45", "LAB20|Advia_CenturaCP_New_FT4|1.10" })]
+    [InlineData("Advia_CenturaCP_New", new[] { "H|\\^&", "P|1", "O|1|LAB21-2||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB21|Advia_CenturaCP_New_TSH|2.45|2", "LAB21|Advia_CenturaCP_New_FT4|1.10|2" })]
     [InlineData("Advia_CenturaCP_tellevik", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCP_tellevik_TSH|2.45", "LAB20|Advia_CenturaCP_tellevik_FT4|1.10" })]
     [InlineData("Advia_CenturaCpNew", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^DOSE|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^DOSE|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|Advia_CenturaCpNew_TSH|2.45", "LAB20|Advia_CenturaCpNew_FT4|1.10" })]
     [InlineData("ArchitectCi800", new[] { "H|\\^&", "P|1", "O|1|LAB20||^^^TSH", "R|1|^^^TSH^UNDILUTED^1^F|2.45|uIU/mL||N||F||||20261213100000", "R|2|^^^FT4^UNDILUTED^1^F|1.10|ng/dL||N||F||||20261213100000", "L|1|N" }, new[] { "LAB20|ArchitectCi800_TSH|2.45", "LAB20|ArchitectCi800_FT4|1.10" })]
@@ -531,7 +532,7 @@ public class Serial1bTests
         using (var run = new ProgramRun(cls, cls))
         {
             S1.Handshake(run, new[] { S1.ENQ }.Concat(records.Select((r, i) => S1.Frame(i + 1, r + S1.CR))).Concat(new[] { S1.EOT }).ToArray());
-            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+            Assert.Equal(rows, run.Observations(rows.Length, suffix: ProgramRun.WithSuffix(rows)).ToArray());
         }
     }
 
