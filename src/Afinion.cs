@@ -231,8 +231,11 @@ public class Afinion
    
     public void closeCon()
     {
-        tcpClient.GetStream().Close();
-        tcpClient.Close();
+        if (tcpClient != null)
+        {
+            tcpClient.GetStream().Close();
+            tcpClient.Close();
+        }
         listenThread.Abort();
         tcpListener.Stop();
     }
