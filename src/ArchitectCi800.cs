@@ -130,6 +130,7 @@ public class ArchitectCi800
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
 
