@@ -115,6 +115,7 @@ public class Architect_i1000SR
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
         // MsgData must begin with ENQ. Anything else clears both buffers, so a block cannot begin
@@ -210,7 +211,7 @@ public class Architect_i1000SR
         }
         catch (Exception Ex)
         {
-
+            dlMsgLog.GeneralLog("Architect_i1000SR:".PadLeft(15, ' ') + Ex.ToString());
         }
 
         #endregion

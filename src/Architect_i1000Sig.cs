@@ -133,6 +133,7 @@ public class Architect_i1000Sig
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
 
             }
