@@ -217,8 +217,9 @@ public class Architect_i1000Sig
                 objMac.dtRecord.Clear();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + ex.ToString());
         }
     }
 
