@@ -148,8 +148,8 @@ public class Au480_sigma
             Data = Util.HexString2Ascii(Data);
             vallavex.GeneralLog(Data);
             // A frame counts as a routine layout when characters 40 to 43 are "0000" or 40 to 54
-            // are blank. A frame under 55 characters throws here.
-            if (Data.Substring(40, 4) == "0000" || (Data.Substring(40, 15) == "               "))
+            // are blank. A frame under 55 characters takes the other layout.
+            if (Data.Length >= 55 && (Data.Substring(40, 4) == "0000" || (Data.Substring(40, 15) == "               ")))
             {
                 samplenobarcode = Data.Substring(13, 20).Trim();
                 ob.LabNo = samplenobarcode;
@@ -181,9 +181,9 @@ public class Au480_sigma
             }
             else
             {
-                // Other layout: re-parses every frame, not just the current one, from character
-                // 38. Rows can repeat once for each non-routine frame.
-                for (int k1 = 0; k1 < str.Length - 1; k1++)
+                // Other layout: parses the current frame from character
+                // 38.
+                for (int k1 = k; k1 <= k; k1++)
                 {
                     Data = str[k1].Replace("02", "").Trim();
                     Data = Util.HexString2Ascii(Data);
@@ -263,9 +263,9 @@ public class Au480_sigma
             assayNo = assayNo + (drr["AssayNo"].ToString() ).PadLeft(2, ' ');
             pName = drr["pname"].ToString();
             pno = drr["PatientID"].ToString();
-            // Throws for an empty Gender, which ends the order with no reply sent. The last row's
+            // An empty Gender gives a blank. The last row's
             // first letter is used.
-            Gender = drr["Gender"].ToString().Substring(0, 1).Trim();
+            Gender = drr["Gender"].ToString().PadRight(1).Substring(0, 1);
             }
 
         isTransfer = true;

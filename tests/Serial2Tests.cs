@@ -133,8 +133,8 @@ public class Serial2aTests
     static string Au480(string lab, string blocks) => STX + ("D 0101").PadRight(13) + lab.PadRight(20) + "".PadRight(7) + ("0000").PadRight(24) + blocks + ETX;
 
     [Fact]
-    public void Au480_sigma() => S2.Job("Au480_sigma", new[] { Au480("AU1", "01  95.0  02   180  ") },
-        new[] { "AU1|01|95.0", "AU1|02|180" }, ACK);
+    public void Au480_sigma() => S2.Job("Au480_sigma", new[] { Au480("AU1", "01  95.0  02   180  ") + STX + "D 0101".PadRight(13) + "AU2".PadRight(25) + "03  4.10  04   120  " + ETX },
+        new[] { "AU1|01|95.0", "AU1|02|180", "AU2|03|4.10", "AU2|04|120" }, ACK);
 
     [Fact]
     public void AutQuant400() => S2.Job("AutQuant400", S2.Astm("H|\\^&", "P|1", "O|1|AQ4^1||^^^GLU", "R|1|^^^GLU|95|mg/dL", "L|1|N"),
