@@ -121,6 +121,8 @@ public class AutQuant400
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
+                    sbHash.Remove(0, sbHash.Length);
                 }
             }
 
@@ -211,7 +213,7 @@ public class AutQuant400
                         }
 
 
-                        // Orders accumulate in sbHash and are cleared only after a full transfer,
+                        // Orders accumulate in sbHash and are cleared only when a transfer ends,
                         // so repeated queries append.
                         sendMachineParam(OBX);
                     }
