@@ -38,6 +38,8 @@ public class AutoLumo2000
             // frame is present.
             msg = msg.Trim() + " " + data.Trim();
             msg = msg.Trim();
+            int start = msg.IndexOf("7B", StringComparison.Ordinal);
+            msg = start < 0 ? "" : msg.Substring(start);
 
             dlMsgLog.GeneralLog("2000:".PadLeft(15, ' ') + Util.HexString2Ascii(data));
 
@@ -72,6 +74,8 @@ public class AutoLumo2000
                 // Lines of 50 characters or fewer are treated as non-result lines and skipped.
                 if (str.Length > 50)
                 {
+                    try
+                    {
                     string[] raw = str.Split(',');
 
                     obRecord.LabNo = raw[2].Replace("[S]", "").Trim();
@@ -93,10 +97,16 @@ public class AutoLumo2000
                     string ACK = "{5,0," + barcode + "," + labid + ",[S]," + parm + "}";
 
                     SendACK(ACK);
+                    }
+                    catch (Exception ex)
+                    {
+                        DataLog dl = new DataLog();
+                        dl.GeneralLog(ex.ToString());
+                    }
                 }
             }
-            // Rows are written in one batch after the loop; an exception in any line skips the
-            // whole batch.
+            // Rows are written in one batch after the loop; a malformed line is logged and
+            // skipped.
             if (obRecord.dtRecord.Rows.Count > 0)
             {
                 obRecord.Insert();

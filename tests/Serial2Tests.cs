@@ -141,8 +141,8 @@ public class Serial2aTests
         new[] { "AQ4|AutQuant400_GLU|95" }, ACK);
 
     [Fact]
-    public void AutoLumo2000() => S2.Job("AutoLumo2000", new[] { "{1,0,LUMO5,TSH,BC5,1,2.35F,mIU/L,20261213,120000,NORMAL}" },
-        new[] { "LUMO5|AutoLumo2000_TSH|2.35" }, "{5,0,BC5,LUMO5,[S],TSH}");
+    public void AutoLumo2000() => S2.Job("AutoLumo2000", new[] { "{1,0,LUMO5,TSH,BC5,1,2.35F,mIU/L,20261213,120000,NORMAL}", "\r\n{1,0,LUMO6,FT4,BC6,1,1.10,ng/dL,20261213,120000,NORMAL}" },
+        new[] { "LUMO5|AutoLumo2000_TSH|2.35", "LUMO6|AutoLumo2000_FT4|1.10" }, "{5,0,BC5,LUMO5,[S],TSH}");
 
     [Fact]
     public void AutoQuant100() => S2.Job("AutoQuant100", S2.Astm("H|\\^&|||^^AQ1", "R|1|^GLU|95|mg/dL", "L|1"),
