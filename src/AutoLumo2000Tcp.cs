@@ -17,7 +17,7 @@ public class AutoLumo2000Tcp
 {
     private TcpListener tcpListener;
     private Thread listenThread;
-    private ASCIIEncoding encoder;
+    private ASCIIEncoding encoder = new ASCIIEncoding();
     private TcpClient client;
     DataLog dl = new DataLog();
     string msg = "";
@@ -107,10 +107,10 @@ public class AutoLumo2000Tcp
                 buffer = new byte[4096];
                 GlobalData.DisplayData(data);
                 GlobalData.DisplayDataReading(Util.HexString2Ascii(data));
+                rec_msg = data;
                 if (isTransfer)
                 {
-                    // rec_msg is never assigned in this class, so as shown this branch depends on
-                    // its initial value.
+                    // rec_msg holds the hex text of the latest reply from the analyzer.
                     if (rec_msg == "06")
                     {
                         // Nothing left to send: EOT ends the order transfer and resets the
@@ -210,6 +210,7 @@ public class AutoLumo2000Tcp
     private void sendMsg(string _msg)
     {
        
+        if (client == null) return;
         byte[] arr = encoder.GetBytes(_msg);
          client.GetStream().Write(arr, 0, arr.Length);
         client.GetStream().Flush();
