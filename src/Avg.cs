@@ -43,9 +43,9 @@ public class Avg
         msg = msg.Trim();
 
 
-        // Any data not starting with the report header is dropped, so a partial report lost at its
-        // start is never parsed.
-        if (!msg.StartsWith("2D 2D 2D 20 53")) msg = "";
+        // Any data not starting with the report header (or a leading part of it) is dropped, so a
+        // partial report lost at its start is never parsed.
+        if (!msg.StartsWith("2D 2D 2D 20 53") && !"2D 2D 2D 20 53".StartsWith(msg)) msg = "";
         if (msg.StartsWith("2D 2D 2D 20 53") && msg.EndsWith("0A 0A 0A 0A"))
         {
             Insert(msg);
