@@ -112,11 +112,18 @@ public class B121omni
         }
         catch (Exception ex)
         {
-            // Rows added before the failure are still written.
-            if (obj.dtRecord.Rows.Count > 0)
-                obj.Insert();
-           
             DataLog dl = new DataLog();
+            // Rows added before the failure are still written.
+            try
+            {
+                if (obj.dtRecord.Rows.Count > 0)
+                    obj.Insert();
+            }
+            catch (Exception ex2)
+            {
+                dl.GeneralLog(ex2.Message);
+            }
+           
             dl.GeneralLog(ex.Message);
             
         }
