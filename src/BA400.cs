@@ -58,6 +58,7 @@ public class BA400
             Machine = Util.getApp("Machine");
 
             tcpListener = new TcpListener(IPAddress.Any, Util.GetInt(Util.getApp("PortNo")));
+            tcpListener.Start();
             listenThread = new Thread(new ThreadStart(ListenForClients));
             listenThread.Start();
 

@@ -54,6 +54,7 @@ public class BA400_Modern
             Machine = Util.getApp("Machine");
 
             this.tcpListener = new TcpListener(IPAddress.Any, Util.GetInt(Util.getApp("PortNo")));
+            this.tcpListener.Start();
             this.listenThread = new Thread(new ThreadStart(ListenForClients));
             this.listenThread.Start();
             dl.GeneralLog("ASTM Server(Port No."+Util.GetInt(Util.getApp("PortNo"))+") : " + DateTime.Now.ToString());

@@ -65,6 +65,7 @@ public class BA400_gallarel
             Machine = Util.getApp("Machine");
 
             tcpListener = new TcpListener(IPAddress.Any, Util.GetInt(Util.getApp("PortNo")));
+            tcpListener.Start();
             listenThread = new Thread(new ThreadStart(ListenForClients));
             listenThread.Start();
             dl.GeneralLog("ASTM Server(Port No." + Util.GetInt(Util.getApp("PortNo")) + ") : " + DateTime.Now.ToString());
