@@ -101,8 +101,9 @@ public class BC1800
                     }
 
                 }
-                catch (Exception)
+                catch (Exception e2)
                 {
+                    dl.GeneralLog(e2.Message);
                 }
             }
             if (objMac.dtRecord.Rows.Count > 0)
