@@ -119,7 +119,7 @@ public class BC2800_New
                     foreach (DataRow row in dt1.Rows)
                     {
 
-                        if (Util.GetString(row["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(row["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             string strParam = Data.Substring(Util.GetInt(row["strIndex"]), Util.GetInt(row["strLength"]));
                             // The raw field is divided by the configured divisor, for example
@@ -143,6 +143,7 @@ public class BC2800_New
                 }
                 catch (Exception exp)
                 {
+                    objLog.GeneralLog(exp.Message);
                 }
             }
 

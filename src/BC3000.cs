@@ -127,7 +127,7 @@ public class BC3000
                     foreach (DataRow row in dt1.Rows)
                     {
 
-                        if (Util.GetString(row["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(row["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             string strParam = Data.Substring(Util.GetInt(row["strIndex"]), Util.GetInt(row["strLength"]));
                             // Raw digits are divided by the configured divisor, for example "0123"
@@ -145,6 +145,7 @@ public class BC3000
                 }
                 catch (Exception exp)
                 {
+                    objLog.GeneralLog(exp.Message);
                 }
             }
 

@@ -121,7 +121,7 @@ public class BC3000_22
                     foreach (DataRow row in dt1.Rows)
                     {
 
-                        if (Util.GetString(row["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(row["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             string strParam = Data.Substring(Util.GetInt(row["strIndex"]), Util.GetInt(row["strLength"]));
                             // The raw field is divided by the configured divisor, for example
@@ -139,6 +139,7 @@ public class BC3000_22
                 }
                 catch (Exception exp)
                 {
+                    objLog.GeneralLog(exp.Message);
                 }
             }
 

@@ -94,7 +94,7 @@ public class BC3000_National
                 {
                     foreach (DataRow dr in dt.Rows)
                     {
-                        if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             string strReading = Data.Substring(Util.GetInt(dr["strIndex"]), Util.GetInt(dr["strLength"]));
                             strReading = Util.GetString(Util.GetFloat(strReading) / Util.GetFloat(dr["strDecimal"]));
@@ -107,8 +107,9 @@ public class BC3000_National
                     }
                    
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    dl.GeneralLog(ex.Message);
                 }
             }
             if (objMac.dtRecord.Rows.Count > 0)

@@ -262,7 +262,7 @@ public class PE6000
                     // below.
                     foreach (DataRow dtrow in dt.Rows)
                     {
-                        if (Util.GetString(dtrow["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(dtrow["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
 
                             // A trailing "h" flag is removed before the number is parsed; any
@@ -292,9 +292,9 @@ public class PE6000
                     }
                 }
 
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    objLogger.GeneralLog(ex.Message);
                 }
             }
 

@@ -454,10 +454,7 @@ public class H31
                 {
                     foreach (DataRow dr in dtparam.Rows)
                     {
-                        // This comparison does not strip tabs the way the lab number search does.
-                        // A row named "labno" with a tab in it is therefore read here as an
-                        // ordinary parameter.
-                        if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             // The field is cut out at its configured position and divided by
                             // strDecimal. For example, text "0125" with strDecimal 10 is stored as
@@ -477,8 +474,9 @@ public class H31
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    objLog.GeneralLog(ex.Message);
                 }
             }
             // Insert is called only when at least one reading was added, so an empty message

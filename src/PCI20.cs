@@ -117,7 +117,7 @@ public class PCI20
                 {
                     foreach (DataRow dr in dtTemp.Rows)
                     {
-                        if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             // The flag characters h, # and l are removed before the number is
                             // read.

@@ -102,7 +102,7 @@ public class SefiBio
                 {
                     foreach (DataRow dr in dtRef.Rows)
                     {
-                        if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             String Reading = Data.Substring(Util.GetInt(dr["strIndex"]), (Util.GetInt(dr["strLength"])));
 
@@ -120,7 +120,7 @@ public class SefiBio
                 }
                 catch (Exception ex)
                 {
-
+                    dl.GeneralLog(ex.Message);
                 }
             }
 

@@ -77,8 +77,7 @@ public class XP100_Galnolia
             string LabNo = "";
             foreach (DataRow dr in dtParam.Rows)
             {
-                // Tabs are removed only in this lookup. The exclusion check below does not remove
-                // them, so a "labno" row containing a tab would also be read as a result.
+                // Tabs are removed here and in the exclusion check below.
                 if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() == "labno")
                 {
                     LabNo = Data.Substring(Util.GetInt(dr["strIndex"]), Util.GetInt(dr["strLength"]));
@@ -101,7 +100,7 @@ public class XP100_Galnolia
                 {
                     foreach (DataRow dr in dtParam.Rows)
                     {
-                        if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             string param = Data.Substring(Util.GetInt(dr["strIndex"]), Util.GetInt(dr["strLength"]));
                             // The raw digits are divided by strDecimal. For example, "0123" with
@@ -116,7 +115,7 @@ public class XP100_Galnolia
                     }
                 }
                 catch (System.Exception ex)
-                { }
+                { dl.GeneralLog(ex.Message); }
             }
             if (objMac.dtRecord.Rows.Count > 0)
             {

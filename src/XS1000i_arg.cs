@@ -111,7 +111,7 @@ public class XS1000i_arg
                         {
 
 
-                            if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
+                            if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                             {
 
                                 string strReading = Data.Substring(Util.GetInt(dr["strIndex"]), Util.GetInt(dr["strLength"])).Trim();

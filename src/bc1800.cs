@@ -138,7 +138,7 @@ public class bc1800
                     foreach (DataRow row in dt1.Rows)
                     {
 
-                        if (Util.GetString(row["Machine_Param"]).ToLower() != "labno")
+                        if (Util.GetString(row["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
                             // An offset or length past the end of Data throws. The catch below
                             // ends the loop, and rows already added are still inserted.

@@ -113,7 +113,7 @@ public class xs800i
                 objMac = new Mac_Observation();
                 foreach (DataRow dr in dtConfig.Rows)
                 {
-                    if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
+                    if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                     {
                         // If a field is out of range or does not parse, only that parameter is
                         // skipped.
@@ -131,7 +131,7 @@ public class xs800i
                             objMac.Reading = strReading;
                             objMac.AddRecord();
                         }
-                        catch { }
+                        catch (Exception ex) { dlog.GeneralLog(ex.Message); }
                     }
                 }
                 if (objMac.dtRecord.Rows.Count > 0)
