@@ -154,7 +154,11 @@ public class BC6800_Bidrectional
                 LabNo = objparser.getMessageSegment("ORC", 3);
                 string strMsgString = "MSH|^~\\&|||||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ORR^O02|1|P|2.3.1||||0||UNICODE|||" + Convert.ToChar(13);
                 DataTable dt = Util_local.getDT(" CALL select_MachineOrder('" + MachineID + "','" + MySqlHelper.EscapeString(LabNo ?? "") + "','')  ");
-                if (dt.Select("AssayNo='CBC+DIFF'").Length > 0)
+                if (dt.Rows.Count == 0)
+                {
+                    strMsgString = strMsgString + "MSA|AR|4" + Convert.ToChar(13);
+                }
+                else if (dt.Select("AssayNo='CBC+DIFF'").Length > 0)
                 {
                     DataRow dr = dt.Rows[0];
                     strMsgString = strMsgString + "MSA|AA|4" + Convert.ToChar(13);
