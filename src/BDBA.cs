@@ -83,9 +83,9 @@ public class BDBA
             for (int i = 0; i < strData.Length; i++)
             {
                 string str = strData[i];
-                // Every '|'-separated field must be at least two characters long; a shorter one,
-                // such as an empty trailing field, throws here and the whole message is dropped by
-                // the catch below.
+                // A '|'-separated field shorter than two characters, such as an empty trailing
+                // field, carries no tag and is skipped.
+                if (str.Length < 2) continue;
                 string x = str.Substring(0, 2).Trim();
                 string y = str.Substring(2);
                 if (x == "pi")
@@ -104,6 +104,7 @@ public class BDBA
             for (int i = 0; i < strData.Length; i++)
             {
                 string str = strData[i];
+                if (str.Length < 2) continue;
                 string x = str.Substring(0, 2).Trim();
                 string y = str.Substring(2);
 
@@ -115,9 +116,9 @@ public class BDBA
                     // The field just before "a1" decides the prefix added to the drug name: "ad"
                     // gives "+" and "ae" gives "#". When "a1" is the first field, i - 1 is -1 and
                     // the lookup throws.
-                    if (strData[i - 1].Substring(0, 2) == "ad")
+                    if (strData[i - 1].StartsWith("ad"))
                         szSign = "+";
-                    else if (strData[i - 1].Substring(0, 2) == "ae")
+                    else if (strData[i - 1].StartsWith("ae"))
                         szSign = "#";
                    
                     int s = 1;
@@ -127,16 +128,16 @@ public class BDBA
                     Obj.Machine = Machine;
                     Obj.Param = y;
                     // The three fields after "a1" are read by position as drug name, reading and
-                    // interpretation, and the fourth is compared with the interpretation; any "a1"
-                    // closer than four fields to the end throws.
-                    Obj.ParamName = strData[i + s].Substring(2);
+                    // interpretation, and the fourth is compared with the interpretation; fields
+                    // missing past the end of the message are read as empty.
+                    Obj.ParamName = FieldValue(strData, i + s);
                     if (szSign != "")
                         Obj.ParamName = szSign + Obj.ParamName;
-                    Obj.Reading = strData[i + s + 1].Substring(2);
-                    Obj.Interpretation = strData[i + s + 2].Substring(2);
+                    Obj.Reading = FieldValue(strData, i + s + 1);
+                    Obj.Interpretation = FieldValue(strData, i + s + 2);
                     // When that fourth value is non-empty and differs from the interpretation, the
                     // stored interpretation is marked with a leading "*".
-                    if (strData[i + s + 3].Substring(2) != "" && Obj.Interpretation != strData[i + s + 3].Substring(2))
+                    if (FieldValue(strData, i + s + 3) != "" && Obj.Interpretation != FieldValue(strData, i + s + 3))
                         Obj.Interpretation = "*" + Obj.Interpretation;
                     Obj.Type = Type;
                     Obj.dtrun = "";
@@ -229,6 +230,12 @@ public class BDBA
         // follows, tracked by isTransfer and Prefix.
         port.Write(byts3, 0, byts3.Length);
         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + (Util.HexString2Ascii("05")));
+    }
+
+    private static string FieldValue(string[] fields, int index)
+    {
+        if (index < 0 || index >= fields.Length || fields[index].Length < 2) return "";
+        return fields[index].Substring(2);
     }
 
     private void SendACK()
