@@ -17,6 +17,8 @@ public class ARCHITECT_Network
     private TcpListener tcpListener;
     private Thread listenThread;
     private ASCIIEncoding encoder;
+    [ThreadStatic]
+    private static string pendingMessage;
 
     DataLog dl = new DataLog();
 
@@ -104,12 +106,12 @@ public class ARCHITECT_Network
                 encoder = new ASCIIEncoding();
                 Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
-                processMultipleOrder(message, clientStream, tcpClient);
+                byte[] received = new byte[bytesRead];
+                Array.Copy(message, received, bytesRead);
+                processMultipleOrder(received, clientStream, tcpClient);
             }
 
-            // A fresh zeroed buffer is needed because processMultipleOrder scans every byte of the
-            // array, not just bytesRead, and leftovers from a longer earlier read would be parsed
-            // again.
+            // A fresh zeroed buffer for the next read.
             message = new byte[4096];
             DataLog dl = new DataLog();
             dl.strPrefix = "EX";
@@ -122,16 +124,15 @@ public class ARCHITECT_Network
 
     /// <summary>
     /// Splits a buffer into MLLP frames: 0x0B discards anything gathered so far, and 0x1C hands the
-    /// gathered text to SaveMessage. Several frames in one read each get their own call. Gathered
-    /// text is local to one call, so anything after the last 0x1C is dropped when the method
-    /// returns. Example: &lt;0B&gt;A&lt;1C&gt;&lt;0D&gt;&lt;0B&gt;B&lt;1C&gt;&lt;0D&gt; gives
+    /// gathered text to SaveMessage. Several frames in one read each get their own call. Text after
+    /// the last 0x1C is kept for the next read of the same connection. Example: &lt;0B&gt;A&lt;1C&gt;&lt;0D&gt;&lt;0B&gt;B&lt;1C&gt;&lt;0D&gt; gives
     /// SaveMessage("A") then SaveMessage("B"), and the 0x0D after the first 0x1C is cleared by the
     /// next 0x0B.
     /// </summary>
     private void processMultipleOrder(byte[] message, NetworkStream clientStream, TcpClient tcpClient)
     {
         int LengthMsg = message.Length;
-        string str = "";
+        string str = pendingMessage ?? "";
         for (int i = 0; i < LengthMsg; i++)
         {
             if (Convert.ToChar(message[i]) == 11)
@@ -148,6 +149,7 @@ public class ARCHITECT_Network
                 str += Convert.ToChar(message[i]).ToString();
             }
         }
+        pendingMessage = str;
     }
 
     /// <summary>

@@ -20,6 +20,8 @@ public class BIOLIS30i
     private ASCIIEncoding encoder;
     private int _seq = 0;
     private string MachineID = "";
+    [ThreadStatic]
+    private static string pendingMessage;
     BackgroundWorker bwWork = new BackgroundWorker();
     /// <summary>
     /// HL7 MLLP framing: a message starts with 0x0B and ends with 0x1C followed by CR.
@@ -122,9 +124,11 @@ public class BIOLIS30i
 
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
-            // The whole 4096-byte buffer is scanned, not just bytesRead; a message cut off by a
-            // read boundary is dropped, because the partial text is not kept between calls.
-            processMultipleOrder(message, clientStream, tcpClient);
+            // Only the bytes just read are scanned; text of a message not yet ended is kept
+            // between calls until its end byte arrives.
+            byte[] received = new byte[bytesRead];
+            Array.Copy(message, received, bytesRead);
+            processMultipleOrder(received, clientStream, tcpClient);
 
             message = new byte[4096];
             DataLog ldl = new DataLog();
@@ -139,7 +143,7 @@ public class BIOLIS30i
     private void processMultipleOrder(byte[] message, NetworkStream clientStream, TcpClient tcpClient)
     {
         int messageLength = message.Length;
-        string tempMessage = "";
+        string tempMessage = pendingMessage ?? "";
 
         for (int i = 0; i < messageLength; i++)
         {
@@ -162,6 +166,7 @@ public class BIOLIS30i
             }
 
         }
+        pendingMessage = tempMessage;
 
     }
 
@@ -230,7 +235,7 @@ public class BIOLIS30i
                 GlobalData.DisplayDataReading(_receive);
 
                 // MLLP envelope around the ACK: start byte, then payload, then end byte 28 and CR.
-                _receive = System.Convert.ToChar(11).ToString() + fi + _receive + fi1 + System.Convert.ToChar(28).ToString() + System.Convert.ToChar(13).ToString();
+                _receive = fi + _receive + fi1 + System.Convert.ToChar(13).ToString();
                 byte[] responseFrame = encoder.GetBytes(_receive);
                 clientStream.Write(responseFrame, 0, responseFrame.Length);
                 clientStream.Flush();
@@ -318,7 +323,7 @@ public class BIOLIS30i
 
             if (dt.Rows.Count > 0)
             {
-                MESS.Append(" SELECT  * FROM mac_batch_list WHERE labno='" + MySqlHelper.EscapeString(dt.Rows[0]["LabNo"].ToString()) + "' AND issent=0 ");
+                MESS.Append(" SELECT  * FROM mac_batch_list WHERE labno='" + MySqlHelper.EscapeString(dt.Rows[0]["LabNo"].ToString()) + "' AND machine_ID='" + MySqlHelper.EscapeString(Util.getApp("Machine") ?? "") + "' AND issent=0 ");
                 dt = Util_local.getDT(MESS.ToString());
 
                 StringBuilder sb = new StringBuilder();
@@ -342,7 +347,7 @@ public class BIOLIS30i
                 smmessage.SendHL7(Util.getApp("senderIPAddress"), int.Parse(Util.getApp("SenderPortNo")), sb.ToString());
                 // Rows are marked sent only after SendHL7 returns; if it throws, the catch leaves
                 // them unsent and they are retried on a later call.
-                string req = "update mac_batch_list set IsSent=1 where labno='" + MySqlHelper.EscapeString(dt.Rows[0]["LabNo"].ToString()) + "'";
+                string req = "update mac_batch_list set IsSent=1 where labno='" + MySqlHelper.EscapeString(dt.Rows[0]["LabNo"].ToString()) + "' and machine_ID='" + MySqlHelper.EscapeString(Util.getApp("Machine") ?? "") + "'";
                 Util_local.exeQuery(req);
             }
         }

@@ -25,6 +25,8 @@ public class ELite580
     
     Thread listenThread;
     ASCIIEncoding encoder;
+    [ThreadStatic]
+    private static string pendingMessage;
     DataLog dl = new DataLog();
     int _seq = 0;
     string MachineID = "";
@@ -124,10 +126,11 @@ public class ELite580
             encoder = new ASCIIEncoding();
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
          
-            // The whole 4096-byte buffer is passed, not just bytesRead, so bytes left over from a
-            // shorter read are scanned too. A message split across two reads loses its first part,
-            // because each call starts with an empty accumulator.
-            processMultipleOrder(message, clientStream, tcpClient);
+            // Only the bytes just read are scanned; text of a message not yet ended is kept
+            // between calls until its end byte arrives.
+            byte[] received = new byte[bytesRead];
+            Array.Copy(message, received, bytesRead);
+            processMultipleOrder(received, clientStream, tcpClient);
             
             message = new byte[4096];
             DataLog dle = new DataLog();
@@ -141,12 +144,12 @@ public class ELite580
     /// <summary>
     /// Splits the buffer on 0x0B (message start) and 0x1C (message end) and hands each complete
     /// message to saveMessage. Text that follows a start byte but has no end byte in the buffer is
-    /// dropped.
+    /// kept until the next read.
     /// </summary>
     private void processMultipleOrder(byte[] message, NetworkStream clientStream, TcpClient tcpClient)
     {
         int len = message.Length;
-        string Rec_Message = "";
+        string Rec_Message = pendingMessage ?? "";
         for (int i = 0; i < len; i++)
         {
             if ((Convert.ToChar(message[i]) == (char)11))
@@ -163,6 +166,7 @@ public class ELite580
                 Rec_Message += Convert.ToChar(message[i]).ToString();
             }
         }
+        pendingMessage = Rec_Message;
     }
     private void saveMessage(string Rec_Message, NetworkStream clientStream, TcpClient tcpClient)
     {
@@ -215,9 +219,8 @@ public class ELite580
 
                 string Response = "MSH|^~\\&|H560|Erba Mannheim|||" + System.DateTime.Now.ToString("yyyyMMdd") + "||ACK^R01|" + Guid.NewGuid().ToString() + " |P|2.3.1||||||UNICODE\rMSA|AA|1\r" + Convert.ToChar(13).ToString();
                 GlobalData.DisplayDataReading(Response);
-                // The response is wrapped as 0x0B, fi (also 0x0B), the message, fi1 (0x1C), 0x1C
-                // and CR, so each framing byte is sent twice.
-                Response = Convert.ToChar(11).ToString() + fi + Response + fi1 + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
+                // MLLP envelope: fi (0x0B), the message, fi1 (0x1C) and CR.
+                Response = fi + Response + fi1 + Convert.ToChar(13).ToString();
                 // encoder is set in HandleClientComm before any data reaches this point, and it is
                 // a field shared by all client threads.
                 byte[] responseMessage = encoder.GetBytes(Response);

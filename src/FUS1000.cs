@@ -18,6 +18,8 @@ public class FUS1000
     private DataLog dl = new DataLog();
     int _seq = 0;
     ASCIIEncoding encoder;
+    [ThreadStatic]
+    private static string pendingMessage;
     private string MachineID = "";
     public void load()
     {
@@ -84,7 +86,9 @@ public class FUS1000
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
             //The following code handles client input and output.
-            processMultipleOrder(message, clientStream, tcpClient);
+            byte[] received = new byte[bytesRead];
+            Array.Copy(message, received, bytesRead);
+            processMultipleOrder(received, clientStream, tcpClient);
             message = new byte[tcpClient.ReceiveBufferSize];
             Rec_Message = "";
         }
@@ -92,7 +96,7 @@ public class FUS1000
     private void processMultipleOrder(byte[] message, NetworkStream clientStream, TcpClient tcpClient)
     {
         int messageSize = message.Length;
-        string Rec_Message = "";
+        string Rec_Message = pendingMessage ?? "";
         for (int i = 0; i < messageSize; i++)
         {
             if (Convert.ToChar(message[i]) == 11)
@@ -110,6 +114,7 @@ public class FUS1000
                 Rec_Message = Rec_Message + Convert.ToChar(message[i]).ToString();
             }
         }
+        pendingMessage = Rec_Message;
     }
     private void SaveMessage(string Rec_Message, NetworkStream clientStream, TcpClient tcpClient)
     {

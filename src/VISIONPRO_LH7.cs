@@ -13,6 +13,8 @@ public class VISIONPRO_LH7
     private TcpListener tcpListener;
     private Thread listenThread;
     private ASCIIEncoding encoder;
+    [ThreadStatic]
+    private static string pendingMessage;
     private DataLog dl = new DataLog();
     private int _seq = 0;
     string MachineID = "";
@@ -79,9 +81,11 @@ public class VISIONPRO_LH7
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(inbuffer, 0, bytesRead));
 
-            // The whole 4096-byte buffer is scanned, but the bytes after bytesRead are zero, so
-            // they add nothing before the next frame.
-            processMultipleOrder(inbuffer, clientStream, tcpClient);
+            // Only the bytes just read are scanned; text of a message not yet ended is kept
+            // between calls until its end byte arrives.
+            byte[] received = new byte[bytesRead];
+            Array.Copy(inbuffer, received, bytesRead);
+            processMultipleOrder(received, clientStream, tcpClient);
 
             //clear the buffer
             inbuffer = new byte[4096];
@@ -102,7 +106,7 @@ public class VISIONPRO_LH7
     
         int intLen = message.Length;
 
-        string rec_Message = "";
+        string rec_Message = pendingMessage ?? "";
 
         for (int i = 0; i < intLen; i++)
         {
@@ -121,6 +125,7 @@ public class VISIONPRO_LH7
                 rec_Message = rec_Message + Convert.ToChar(message[i]);
             }
         }
+        pendingMessage = rec_Message;
     }
 
     private void saveMessage(string Rec_Message, NetworkStream clientStream, TcpClient tcpClient)

@@ -14,6 +14,8 @@ public class YumizenP8000
     TcpListener tcpListener;
     Thread listenThread;
     ASCIIEncoding encoder;
+    [ThreadStatic]
+    private static string pendingMessage;
     DataLog dl = new DataLog();
     int _seq = 0;
     string MachineID = "";
@@ -98,8 +100,7 @@ public class YumizenP8000
 
         string message_request = "";
 
-        // Each read uses a new zeroed 100000-byte buffer; processMultipleOrder scans all of it,
-        // and zeros never form a message because text is only saved on FS.
+        // Each read uses a new zeroed 100000-byte buffer; processMultipleOrder scans the bytes read.
         byte[] message = new byte[100000];
 
         while (true)
@@ -123,7 +124,9 @@ public class YumizenP8000
             System.Diagnostics.Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
 
-            processMultipleOrder(message, clientStream, tcpClient);
+            byte[] received = new byte[bytesRead];
+            Array.Copy(message, received, bytesRead);
+            processMultipleOrder(received, clientStream, tcpClient);
 
             message = new byte[100000];
 
@@ -136,11 +139,11 @@ public class YumizenP8000
 
     /// <summary>
     /// Splits a read into MLLP messages: VT starts one, FS ends and saves it; a message cut across
-    /// two reads is lost since str starts empty each call.
+    /// two reads is completed by the next read.
     /// </summary>
     private void processMultipleOrder(byte[] message, NetworkStream clientStream, TcpClient tcpClient) {
         int size = message.Length;
-        string str = "";
+        string str = pendingMessage ?? "";
         for (int i = 0; i < size; i++) {
             if(Convert.ToChar(message[i]) == 11){
                 str = "";
@@ -151,6 +154,7 @@ public class YumizenP8000
                 str = str + Convert.ToChar(message[i]).ToString();
             }
         }
+        pendingMessage = str;
     }
 
     private void saveMessage(string Rec_Message, NetworkStream clientStream, TcpClient tcpClient) {

@@ -252,7 +252,11 @@ public class Network1ListenTests
         using (var run = new ProgramRun("BIOLIS30i", "BIOLIS30i", "PortNo=" + port, "SyncInterval=60000"))
         using (var peer = Peer.Connect(port))
         {
-            peer.Send(Peer.Mllp("MSH|^~\\&|BiOLiS30i||LIS||20240101||OUL^R23^OUL_R23|1|P|2.5", "SPM|1", "SAC|||LABD1^1", "OBX|1|NM|GLU^Glucose||95.5^mg/dL|"));
+            // The result message arrives in two reads.
+            string oul = Peer.Mllp("MSH|^~\\&|BiOLiS30i||LIS||20240101||OUL^R23^OUL_R23|1|P|2.5", "SPM|1", "SAC|||LABD1^1", "OBX|1|NM|GLU^Glucose||95.5^mg/dL|");
+            peer.Send(oul.Substring(0, 60));
+            Thread.Sleep(300);
+            peer.Send(oul.Substring(60));
             Assert.Contains("ACK^A08", peer.WaitReply("MSA|AA|"));
             Assert.Equal(new[] { "LABD1|BIOLIS30i_GLU|95.5" }, run.Observations(1).ToArray());
             peer.Send(Peer.Mllp("MSH|^~\\&|BiOLiS30i||LIS||20240101||QBP^WOS^QBP_Q11|Q77|P|2.5", "QPD|WOS^Work Order^HL7|Q1||QRYD2^1"));
