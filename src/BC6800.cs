@@ -96,22 +96,23 @@ public class BC6800
 
             Debug.WriteLine(encoder.GetString(Rec_Message, 0, bytesRead));
 
-            int t = Rec_Message.Length;
-            // Skips the first byte and the last four bytes of the whole 4096-byte buffer, not of
-            // bytesRead. With a 4096 buffer this copies bytes 1 to 4090, and anything past
-            // bytesRead is still zero from the fresh buffer, so it ends up in the string as NUL
-            // characters.
-            for (int p = 1; p < t - 4; p++)
+            int t = bytesRead;
+            // Copies the bytes of this read; each message ended by 0x1C is passed on without its
+            // 0x0B start byte, and the rest waits for the next read.
+            for (int p = 0; p < t; p++)
                 Rec_Messag += System.Convert.ToChar(Rec_Message[p]).ToString();
             // A fresh zeroed buffer keeps bytes from the previous message out of the next read.
             Rec_Message = new byte[4096];
             DataLog dl = new DataLog();
             dl.strPrefix = "NEWCODE";
             dl.GeneralLog(Rec_Messag);
-            saveMessage(Rec_Messag, clientStream, tcpClient);
-            // Cleared so each read is parsed as one message on its own; a message split across two
-            // reads is parsed as two pieces.
-            Rec_Messag = "";
+            int end;
+            while ((end = Rec_Messag.IndexOf(System.Convert.ToChar(28))) >= 0)
+            {
+                string frame = Rec_Messag.Substring(0, end);
+                Rec_Messag = Rec_Messag.Substring(end + 1);
+                saveMessage(frame.Substring(frame.IndexOf(System.Convert.ToChar(11)) + 1), clientStream, tcpClient);
+            }
         }
     }
 

@@ -88,13 +88,18 @@ public class BC6800_Bidrectional
             //message has successfully been received
             encoder = new ASCIIEncoding();
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
-            for (int i = 1; i < (message.Length - 4); i++)
+            for (int i = 0; i < bytesRead; i++)
                 Rec_Message = Rec_Message + Convert.ToChar(message[i]).ToString();
 
             message = new byte[4096];
             new DataLog() { strPrefix = "NEWCODE" }.GeneralLog(Rec_Message);
-            saveMessage(Rec_Message, clientStream, tcpClient);
-            Rec_Message = "";
+            int end;
+            while ((end = Rec_Message.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+                string frame = Rec_Message.Substring(0, end);
+                Rec_Message = Rec_Message.Substring(end + 1);
+                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1), clientStream, tcpClient);
+            }
         }
     }
     int _seq = 0;

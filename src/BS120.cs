@@ -69,7 +69,7 @@ public class BS120
     }
 
     /// <summary>
-    /// Handles one analyzer connection. Each successful Read is treated as one whole message; the
+    /// Handles one analyzer connection. Reads are joined and split into messages at 0x1C; the
     /// loop ends when the peer closes (0 bytes) or the read throws.
     /// </summary>
     private void HandleClientComm(object client)
@@ -101,19 +101,24 @@ public class BS120
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(message, 0, byteRead));
             //build a string out of these characters
-            int MessageLength = message.Length;
+            int MessageLength = byteRead;
             
-            // Starts at byte 1 to drop the 0x0B MLLP start byte. Always walks the full 4096-byte
-            // buffer, stopping 4 bytes short, whatever byteRead was.
-            for (int s = 1; s < MessageLength - 4; s++)
+            // Appends the bytes of this read; each message ended by 0x1C is passed on without its
+            // 0x0B start byte, and the rest waits for the next read.
+            for (int s = 0; s < MessageLength; s++)
             {
               
                 Rec_Message += Convert.ToChar(message[s]).ToString();
             }
             // A fresh zeroed buffer for the next read, so bytes from this read do not carry over.
             message = new byte[4096];
-            saveMessage(Rec_Message, clientStream, tcpClient);
-            Rec_Message = "";
+            int end;
+            while ((end = Rec_Message.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+                string frame = Rec_Message.Substring(0, end);
+                Rec_Message = Rec_Message.Substring(end + 1);
+                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1), clientStream, tcpClient);
+            }
         }
         
 

@@ -85,15 +85,22 @@ public class BS200
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(message, 0, byteRead));
             //build a string out of these characters
-            int MessageLength = message.Length;
+            int MessageLength = byteRead;
             
-            // Skips the 0x0B start byte and walks the whole 4096-byte buffer less 4, not just
-            // byteRead.
-            for (int s = 1; s < MessageLength - 4; s++){
+            // Appends only the bytes read; the 0x0B start byte and the 0x1C end byte are removed
+            // once a whole message has arrived.
+            for (int s = 0; s < MessageLength; s++){
                 Rec_Message += Convert.ToChar(message[s]).ToString();
             }
 
             message = new byte[4096];
+
+            int endIdx;
+            while ((endIdx = Rec_Message.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+            int startIdx = Rec_Message.LastIndexOf(Convert.ToChar(11), endIdx) + 1;
+            string Remaining = Rec_Message.Substring(endIdx + 1);
+            Rec_Message = Rec_Message.Substring(startIdx, endIdx - startIdx);
 
 
             // Logs the raw text before and after handling under the "NEWCODE" prefix, with a
@@ -107,7 +114,8 @@ public class BS200
             logs.GeneralLog(Rec_Message);
 
             byteRead = 0;
-            Rec_Message = "";
+            Rec_Message = Remaining;
+            }
         }
         
 

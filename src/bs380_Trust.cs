@@ -81,15 +81,20 @@ public class bs380_Trust
 
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
-            for (int idx = message.Length, i = 1; i < idx - 4; i++)
+            for (int i = 0; i < bytesRead; i++)
                 Rec_msg += Convert.ToChar(message[i]).ToString();
             message = new byte[4096];
-            saveMessage(Rec_msg, clientStream, tcpClient);
             DataLog objWriteLog = new DataLog();
             objWriteLog.strPrefix = "EX";
             objWriteLog.GeneralLog(Rec_msg + "\n\n\n");
             bytesRead = 0;
-            Rec_msg = "";
+            int end;
+            while ((end = Rec_msg.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+                string frame = Rec_msg.Substring(0, end);
+                Rec_msg = Rec_msg.Substring(end + 1);
+                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1), clientStream, tcpClient);
+            }
         }
     }
 

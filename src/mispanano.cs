@@ -78,14 +78,19 @@ public class mispanano
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(buffer, 0, bytesRead));
 
-            int l = buffer.Length;
-            for (int i = 1; i < l - 4; i++)
+            int l = bytesRead;
+            for (int i = 0; i < l; i++)
             {
                 rec_message = rec_message + Convert.ToChar(buffer[i]).ToString();
             }
             buffer = new byte[4096];
-            saveMessage(rec_message, clientStream, tcpClient);
-            rec_message = "";
+            int end;
+            while ((end = rec_message.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+                string frame = rec_message.Substring(0, end);
+                rec_message = rec_message.Substring(end + 1);
+                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1), clientStream, tcpClient);
+            }
         }
     }
 

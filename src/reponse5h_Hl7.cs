@@ -97,19 +97,24 @@ public class reponse5h_Hl7
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(arrb, 0, bytesRead));
 
-            int l = bytesRead + 2;
+            int l = bytesRead;
 
 
-            // Copying starts at index 1 to drop the first byte, which is the 0x0B frame-start
-            // character, and ends before the closing 0x1C 0x0D of the bytes read.
-            for (int i = 1; i < l - 4; i++)
+            // The bytes read are joined to any partial message; each message ended by 0x1C is
+            // passed on without its 0x0B frame-start byte, and the rest waits for the next read.
+            for (int i = 0; i < l; i++)
                 Rec_Message += Convert.ToChar(arrb[i]);
 
             // A fresh buffer is used for each read, so bytes from the previous read do not carry
             // over.
             arrb = new byte[50000];
-            saveMessage(Rec_Message.Trim(), clientStream, tcpClient);
-            Rec_Message = "";
+            int end;
+            while ((end = Rec_Message.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+                string frame = Rec_Message.Substring(0, end);
+                Rec_Message = Rec_Message.Substring(end + 1);
+                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1).Trim(), clientStream, tcpClient);
+            }
         }
     }
 

@@ -232,7 +232,11 @@ public class Network1ListenTests
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
-            peer.Send(Peer.Mllp("MSH|^~\\&|Mindray|BS|||20171025144603||ORU^R01|29|P|2.3.1||||0||ASCII|||", "PID|29||||jane sample||19391026144603|F", "OBR|1|LABF1|1|Mindray^BS|N||20171013123315", "OBX|1|NM|CHOL|CHOL|7.300575|mmol/L|||||F||7.300575|20171013123315"));
+            // The result message arrives in two reads.
+            string oru = Peer.Mllp("MSH|^~\\&|Mindray|BS|||20171025144603||ORU^R01|29|P|2.3.1||||0||ASCII|||", "PID|29||||jane sample||19391026144603|F", "OBR|1|LABF1|1|Mindray^BS|N||20171013123315", "OBX|1|NM|CHOL|CHOL|7.300575|mmol/L|||||F||7.300575|20171013123315");
+            peer.Send(oru.Substring(0, 100));
+            Thread.Sleep(300);
+            peer.Send(oru.Substring(100));
             Assert.Contains("ACK^R01|29|", peer.WaitReply("MSA|AA|"));
             Assert.Equal(new[] { "LABF1|" + machineClass + "_CHOL|" + reading }, run.Observations(1).ToArray());
             peer.Send(Peer.Mllp("MSH|^~\\&|Mindray|BS|||20240101||QRY^Q02|30|P|2.3.1||||0||ASCII|||", "QRD|20240101|R|D|1|||RD|QRYF2|OTH|||T", "QRF|BS|||||RCT|COR|ALL||"));
