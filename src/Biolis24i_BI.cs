@@ -159,11 +159,11 @@ public class Biolis24i_BI
 
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             DataLog objLog = new DataLog();
             objLog.strPrefix = "Exception";
-            objLog.GeneralLog(msg);
+            objLog.GeneralLog(Util.GetString(ex) + "\r\n" + Data);
         }
     }
 
