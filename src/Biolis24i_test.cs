@@ -156,7 +156,7 @@ public class Biolis24i_test
             DataLog dlMsgLog = new DataLog();
             dlMsgLog.strPrefix = "Exception";
 
-            dlMsgLog.GeneralLog(msg);
+            dlMsgLog.GeneralLog(Util.GetString(ex) + " " + Data);
         }
     }
 
