@@ -42,6 +42,11 @@ public class CA500
 
             msg = msg.Trim() + " " + Data.Trim();
             msg = msg.Trim();
+            if (!msg.StartsWith("02"))
+            {
+                int start = msg.IndexOf("02");
+                msg = start >= 0 ? msg.Substring(start) : "";
+            }
 
             if (msg.StartsWith("02") && msg.EndsWith("03"))
             {
@@ -62,7 +67,7 @@ public class CA500
         try
         {
            
-            String[] sample = Data.Split((char)0x0D);
+            String[] sample = Data.Split(new string[] { "0D" }, StringSplitOptions.None);
             string LabNo = "";
             for (int j = 0; j < sample.Length; j++)
             {
