@@ -64,6 +64,7 @@ public class CA500_Astm
             Mac_Observation objMac = new Mac_Observation();
             for (int j = 0; j < sample.Length; j++)
             {
+                Param = ""; Reading = "";
                 if (sample[j].Contains("O|"))
                 {
                     LabNo = sample[j].Split('|')[3].Split('^')[2].Trim();
