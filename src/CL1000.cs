@@ -90,9 +90,9 @@ public class CL1000
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
 
-            int Len = message.Length;
+            int Len = bytesRead;
 
-            for (int i = 1; i < Len - 4; i++)
+            for (int i = 0; i < Len; i++)
             {
               
                 Rec_Message += Convert.ToChar(message[i]).ToString();
@@ -103,8 +103,16 @@ public class CL1000
             message = new byte[4096];
 
 
-            saveMessage(Rec_Message, clientStream, tcpClient);
-            Rec_Message = "";
+            int end;
+            while ((end = Rec_Message.IndexOf((char)28)) >= 0)
+            {
+                string frame = Rec_Message.Substring(0, end);
+                int start = frame.IndexOf((char)11);
+                if (start >= 0)
+                    frame = frame.Substring(start + 1);
+                Rec_Message = Rec_Message.Substring(end + 1);
+                saveMessage(frame, clientStream, tcpClient);
+            }
         }
     }
 
