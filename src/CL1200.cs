@@ -99,9 +99,9 @@ public class CL1200
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
 
-            int Len = message.Length;
+            int Len = bytesRead;
 
-            for (int i = 1; i < Len - 4; i++)
+            for (int i = 0; i < Len; i++)
             {
 
                 Rec_Message += Convert.ToChar(message[i]).ToString();
@@ -111,8 +111,14 @@ public class CL1200
             message = new byte[4096];
 
 
-            saveMessage(Rec_Message, clientStream, tcpClient);
-            Rec_Message = "";
+            int End = Rec_Message.IndexOf((char)28);
+            while (End >= 0)
+            {
+                int Start = Rec_Message.LastIndexOf((char)11, End);
+                saveMessage(Rec_Message.Substring(Start + 1, End - Start - 1), clientStream, tcpClient);
+                Rec_Message = Rec_Message.Substring(End + 1);
+                End = Rec_Message.IndexOf((char)28);
+            }
         }
     }
 
