@@ -84,20 +84,26 @@ public class CL2000i
 
             encoder = new ASCIIEncoding();
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
-            int len = message.Length;
+            int len = bytesRead;
 
-            // Skips byte 0 (the 0x0B start byte) and the last four buffer positions. The loop runs
-            // over the whole 4096-byte buffer, not bytesRead, so a short read still yields 4091
-            // characters, padded with '\0'. Each read is treated as one whole message.
-            for (int i = 1; i < len - 4; i++)
+            // Appends the bytes of this read to any partial message kept from earlier reads.
+            // Each complete frame, ended by the 0x1C byte, is passed on without its 0x0B start
+            // byte; anything after it waits for the next read.
+            for (int i = 0; i < len; i++)
             {
                 finaldata = finaldata + Convert.ToChar(message[i]).ToString();
             }
             // A zeroed buffer stops bytes from a longer earlier read from reaching the next
             // message.
             message = new byte[4096];
-            saveMessage(finaldata, clientStream, tcpClient);
-            finaldata = "";
+            int end;
+            while ((end = finaldata.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+                string frame = finaldata.Substring(0, end);
+                finaldata = finaldata.Substring(end + 1);
+                int start = frame.IndexOf(Convert.ToChar(11));
+                saveMessage(frame.Substring(start + 1), clientStream, tcpClient);
+            }
         }
     }
 
