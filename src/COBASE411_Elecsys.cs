@@ -54,6 +54,21 @@ public class COBASE411_Elecsys
         GlobalData.DisplayDataReading(Util.HexString2Ascii(strHexString));
         dlMsgLog.GeneralLog("COBAS:".PadLeft(15, ' ') + Util.HexString2Ascii(strHexString));
 
+        // Any reply other than ACK ends the order transfer; an ENQ is then handled as incoming data.
+        if (isTransfer && strHexString != "06")
+        {
+            isTransfer = false;
+            _starIndex = 0;
+            preFix = 1;
+            if (!strHexString.StartsWith("05"))
+            {
+                byte[] E = Util.HexStringToByteArray("04");
+                port.Write(E, 0, E.Length);
+                dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
+                return;
+            }
+        }
+
         if (isTransfer)
         {
 
