@@ -181,11 +181,12 @@ public class CST240
         }
     }
     /// <summary>
-    /// Expects the hex text of a whole ENQ..EOT session. Errors are swallowed, so a malformed
-    /// message produces no rows.
+    /// Expects the hex text of a whole ENQ..EOT session. Errors are logged together with the raw
+    /// message, and a malformed message produces no rows.
     /// </summary>
     public void Insert(string Data)
     {
+        string rawData = Data;
         try
         {
             MsgData = "";
@@ -244,6 +245,7 @@ public class CST240
         }
         catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Insert error:".PadLeft(15, ' ') + ex.ToString() + " Data: " + rawData);
         }
     }
     /// <summary>
