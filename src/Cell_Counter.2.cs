@@ -22,7 +22,7 @@ public partial class Cell_Counter
         string it = "";
 
         Mac_Observation m = new Mac_Observation();
-        for (int i = 0; i < 25; i++)
+        for (int i = 0; i < lines.Length; i++)
         {
           if (lines[i].StartsWith("O|"))
           {
@@ -35,15 +35,16 @@ public partial class Cell_Counter
             reading = lines[i].Split('|')[3].Trim();
 
             m.LabNo = labno;
-            // Flagged or blank readings such as ">" or "----" are kept as text, because
-            // decimal.Parse would throw on them.
-            if (reading.Contains(">") | reading.Contains("<") | reading.Contains("----"))
+            // Flagged, blank or other non-numeric readings such as ">" or "----" are kept
+            // as text, because they cannot be parsed as numbers.
+            decimal val;
+            if (reading.Contains(">") | reading.Contains("<") | reading.Contains("----") | !decimal.TryParse(reading, out val))
             {
               rr = reading.Trim();
             }
             else
             {
-              rr = System.Math.Round(decimal.Parse(reading), 2).ToString();
+              rr = System.Math.Round(val, 2).ToString();
             }
             m.Machine = Machine;
             m.Param = Machine + "_" + it;
@@ -101,6 +102,7 @@ public partial class Cell_Counter
       }
       catch (Exception excpt)
       {
+        new DataLog() { strPrefix = "Exception" }.GeneralLog(excpt.Message);
       }
     }
 }
