@@ -85,7 +85,8 @@ public class CentreLinkResultTallara
     private void HandleClientComm(object client)
     {
         TcpClient tcpClient = (TcpClient)client;
-        clientStream = tcpClient.GetStream();
+        NetworkStream clientStream = tcpClient.GetStream();
+        string msg = "";
 
         byte[] message = new byte[tcpClient.ReceiveBufferSize];
         while (true)
@@ -137,7 +138,8 @@ public class CentreLinkResultTallara
                     if (tmpRcvStr.StartsWith("05") || tmpRcvStr.EndsWith("0A"))
                     {
                         dl.strPrefix = "log";
-                        sendAck();
+                        byte[] AckData = encoder.GetBytes(Convert.ToChar(6).ToString());
+                        clientStream.Write(AckData, 0, AckData.Length);
                     }
 
                     // Chunks are joined until the text ends in 04; anything not starting with 05
@@ -238,6 +240,8 @@ public class CentreLinkResultTallara
                         {
                             string MachineCode = allInsString[i].Split(new char[] { '|' })[3].Split(new char[] { '^' })[1].Trim();
                             obs.LabNo = allInsString[i].Split(new char[] { '|' })[3].Split(new char[] { '^' })[0].Trim();
+                            obs.Machine = "";
+                            obs.Param = "";
                             for (int K = 0; K < dtMachineMaster.Rows.Count; K++)
                             {
                                 if (dtMachineMaster.Rows[K]["MachineCode"].ToString() == MachineCode)
@@ -248,7 +252,10 @@ public class CentreLinkResultTallara
                             }
                             obs.Reading = allInsString[i].Split(new char[] { '|' })[5].Split(new char[] { '^' })[0].Trim();
 
-                            obs.AddRecord();
+                            if (obs.Param != "")
+                            {
+                                obs.AddRecord();
+                            }
                         }
                     }
                 }

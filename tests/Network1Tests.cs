@@ -317,7 +317,7 @@ public class Network1ListenTests
     }
 
     /// <summary>Central link receivers: results and QC records of several analysers, each stored
-    /// under the MACHINEID that mac_machinemaster gives its machine code.</summary>
+    /// under the MACHINEID that mac_machinemaster gives its machine code (none for an unknown code).</summary>
     [Theory]
     [InlineData("CentreLinkResultTallara", "R|1|^^^GLU|95^N|mg/dL", "CentreLinkResultTallara|LABJ1|CentreLinkResultTallara_GLU|95")]
     [InlineData("CentreLinktTallara", "R|1|^^^GLU|95^N|mg/dL||N||F|||||DXC7", "CLT_DXC7|LABJ1|CLT_DXC7_GLU|95")]
@@ -330,7 +330,7 @@ public class Network1ListenTests
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
         {
-            peer.Astm("H|\\^&|||CentreLink", "P|1", "O|1|LABJ1||^^^GLU", result, "M|1|QC|QCLOT^QC9|CHOL|180^mg/dL", "L|1|N");
+            peer.Astm("H|\\^&|||CentreLink", "P|1", "O|1|LABJ1||^^^GLU", result, "M|1|QC|QCLOT^QC9|CHOL|180^mg/dL", "M|2|QC|QCLOT2^NOQC|CHOL|200^mg/dL", "L|1|N");
             string sql = "select concat(Machine_ID,'|',LabNo,'|',Machine_ParamID,'|',Reading) from mac_observation where Machine_ID in (@p0,'CLT_DXC7','CLT_QC9') order by ID";
             Assert.True(ProgramRun.Until(() => ProgramRun.Query(sql, machineClass).Rows.Count >= 2, 15000));
             Assert.Equal(new[] { row, "CLT_QC9|QCLOT|CLT_QC9_CHOL|180" }, ProgramRun.Query(sql, machineClass).Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()).ToArray());
