@@ -66,8 +66,8 @@ public class CentreLinktTallara
         tcpListener.Start();
         while (true)
         {
-            // The shared client field is overwritten on every accept. sendAck and sendMsg always
-            // write to the most recently accepted connection.
+            // The shared client field is overwritten on every accept. sendMsg always writes to
+            // the most recently accepted connection.
             client = this.tcpListener.AcceptTcpClient();
             Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
             clientThread.Start(client);
@@ -85,7 +85,8 @@ public class CentreLinktTallara
     private void HandleClientComm(object client)
     {
         TcpClient tcpClient = (TcpClient)client;
-        clientStream = tcpClient.GetStream();
+        NetworkStream clientStream = tcpClient.GetStream();
+        string msg = "";
         byte[] message = new byte[tcpClient.ReceiveBufferSize];
 
 
@@ -137,7 +138,7 @@ public class CentreLinktTallara
                
                 // Acknowledges the opening ENQ and every chunk ending in LF (0A), which ends each
                 // frame.
-                if (hexstr.StartsWith("05") || hexstr.EndsWith("0A")) { dl.strPrefix = "log"; sendAck(); }
+                if (hexstr.StartsWith("05") || hexstr.EndsWith("0A")) { dl.strPrefix = "log"; sendAck(clientStream); }
                 msg = msg + " " + hexstr;
                 msg = msg.Trim();
 
@@ -164,6 +165,12 @@ public class CentreLinktTallara
         byte[] array = encoder.GetBytes(Convert.ToChar(6).ToString());
         client.GetStream().Write(array, 0, array.Length);
 
+    }
+
+    private void sendAck(NetworkStream stream)
+    {
+        byte[] array = encoder.GetBytes(Convert.ToChar(6).ToString());
+        stream.Write(array, 0, array.Length);
     }
 
     private void sendMsg(string _msg)
@@ -221,12 +228,13 @@ public class CentreLinktTallara
                         objObservation.LabNo = LabNo;
                         objObservation.Reading = _Value;
                         string _MachineCode = lines[i].Split('|')[13].Split('^')[0].Trim();
-                        // If no master row matches, Machine and Param keep whatever the previous
-                        // record set, because objObservation is reused.
+                        // If no master row matches, the reading is not stored.
+                        bool _matched = false;
                         foreach (DataRow dr in dtMachineMaster.Rows)
                         {
                             if (dr["MachineCode"].ToString() == _MachineCode)
                             {
+                                _matched = true;
                                 objObservation.Machine = dr["MACHINEID"].ToString().Trim();
                                 objObservation.Param = dr["MACHINEID"].ToString().Trim() + "_" + _Param.Trim();
 
@@ -234,7 +242,7 @@ public class CentreLinktTallara
                         }
 
                         // Readings of "----" are not stored.
-                        if (objObservation.Reading != "----")
+                        if (_matched && objObservation.Reading != "----")
                         {
                             objObservation.AddRecord();
                         }
@@ -246,10 +254,12 @@ public class CentreLinktTallara
                         // and the reading in field 5.
                         string _MachineCode = lines[i].Split('|')[3].Split('^')[1].Trim();
                         objObservation.LabNo = lines[i].Split('|')[3].Split('^')[0].Trim();
+                        bool _matched = false;
                         foreach (DataRow dr in dtMachineMaster.Rows)
                         {
                             if (dr["MachineCode"].ToString() == _MachineCode)
                             {
+                                _matched = true;
                                 objObservation.Machine = dr["MACHINEID"].ToString().Trim();
                                 objObservation.Param = dr["MACHINEID"].ToString().Trim() + "_" + lines[i].Split('|')[4].Trim();
 
@@ -257,7 +267,8 @@ public class CentreLinktTallara
                         }
 
                         objObservation.Reading = lines[i].Split('|')[5].Split('^')[0].Trim();
-                        objObservation.AddRecord();
+                        if (_matched)
+                            objObservation.AddRecord();
                     
                     }
                   
