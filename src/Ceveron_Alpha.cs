@@ -61,7 +61,9 @@ public class Ceveron_Alpha
                 foreach (string no in content)
                 {
                      // Substring(2) skips a two-character line prefix; a line shorter than two
-                     // characters throws and aborts the whole file into the catch.
+                     // characters carries no record and is skipped.
+                     if (no.Length < 2)
+                         continue;
                      if (no.Substring(2).StartsWith("O|"))
                      {
                          LabNo = no.Split('|')[2].Trim();
