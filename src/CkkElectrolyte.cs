@@ -46,13 +46,11 @@ public class CkkElectrolyte
         msg = msg.Trim();
 
 
-        if (msg.StartsWith("1B 21 00 06 50 06 41 06 54 49 45 4E 54") && msg.Length >= 400)
-        {
-            Insert(msg);
-            msg = "";
-        }
+        // A report comes in several chunks; it is parsed once no more bytes follow a short pause.
+        System.Threading.Thread.Sleep(500);
+        if (port.BytesToRead > 0) return;
 
-        if (msg.StartsWith("1B 21 00 06 50 06 41 06 54 49 45 4E 54") && msg.Length <= 400)
+        if (msg.StartsWith("1B 21 00 06 50 06 41 06 54 49 45 4E 54"))
         {
             Insert(msg);
             msg = "";

@@ -58,11 +58,14 @@ static class S2
     }
 
     /// <summary>A job whose readings go through the barcode-mapping window, saved as shown.</summary>
-    public static void MapJob(string machineClass, string message, string[] rows)
+    public static void MapJob(string machineClass, string message, string[] rows) => MapJob(machineClass, new[] { message }, rows);
+
+    /// <summary>The same, with the message written in pieces a moment apart.</summary>
+    public static void MapJob(string machineClass, string[] pieces, string[] rows)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
-            run.Send(message);
+            foreach (string p in pieces) { run.Send(p); System.Threading.Thread.Sleep(200); }
             // Under load a click can reach the window before it is drawn; the window then stays
             // open and is saved again.
             for (int i = 0; i < 3; i++)
@@ -257,8 +260,8 @@ public class Serial2cTests
         new[] { "CK1|CKK200_Na|140.2", "CK1|CKK200_K|4.10" }, ACK);
 
     [Fact]
-    public void CkkElectrolyte() => S2.MapJob("CkkElectrolyte", "\u001b!\0\u0006P\u0006A\u0006TIENT ID:  CKE1\0DATE\0TIME\0-\0-\0"
-            + "Na = 140.2 mmol/L\0K  = 4.10 mmol/L\0iCa= 1.20 mmol/L\0Cl = 101 mmol/L\0END\0",
+    public void CkkElectrolyte() => S2.MapJob("CkkElectrolyte", new[] { "\u001b!\0\u0006P\u0006A\u0006TIENT ID:  CKE1\0DATE\0TIME\0-\0-\0"
+            + "Na = 140.2 mmol/L\0K  = ", "4.10 mmol/L\0iCa= 1.20 mmol/L\0Cl = 101 mmol/L\0END\0" },
         new[] { "CKE1|CkkElectrolyte_Na|140.2", "CKE1|CkkElectrolyte_K|4.10", "CKE1|CkkElectrolyte_Ca|1.20", "CKE1|CkkElectrolyte_Cl|101" });
 
     [Fact]
