@@ -114,8 +114,9 @@ public class ClinicAdventos_Evmeria
             }
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            new DataLog() { strPrefix = "Exception" }.GeneralLog(ex.ToString());
         }
     }
 
