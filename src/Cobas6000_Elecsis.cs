@@ -271,8 +271,9 @@ public class Cobas6000_Elecsis
                 mo.Insert();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Insert error:".PadLeft(15, ' ') + ex.ToString());
         }
 
     }
