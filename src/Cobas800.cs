@@ -88,12 +88,11 @@ public class Cobas800
             encoder = new System.Text.ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
-            int len = message.Length;
+            int len = bytesRead;
 
-            // Skips the leading framing byte at index 0 and the last 4 bytes of the whole
-            // 50000-byte buffer, not just the bytes read; unused bytes are zero and become NUL
-            // characters in the message.
-            for (int i = 1; i < len - 4; i++)
+            // Skips the leading framing byte at index 0 and the trailing FS and CR framing
+            // bytes of the bytes read.
+            for (int i = 1; i < len - 2; i++)
             {
                 Rec_Message = Rec_Message + Convert.ToChar(message[i]);
             }
@@ -116,7 +115,7 @@ public class Cobas800
             // up, and then acknowledged.
             if (Msg.getMessageSegment("MSH", 8) == "OUL^R22")
             {
-                String File = Util.getApp("FileWriteLOCATION") + DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt";
+                String File = Util.getApp("FileWriteLOCATION") + DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + Interlocked.Increment(ref _seq) + ".txt";
                 WriteMessagetoFile(Rec_Message, File);
 
                 String ASCIIpart = "MSH|^~\\&|cobas 8000||host||" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK|8260||2.5||||NE||UNICODE UTF-8|" + Convert.ToChar(13) + "MSA|AA|6259||" + Convert.ToChar(13);
@@ -203,6 +202,7 @@ public class Cobas800
         {
             LogWarning("Failed to write file " + filename);
             LogWarning(ex.Message);
+            throw;
         }
     }
 

@@ -468,7 +468,7 @@ public class Network1MoreTests
             peer.Send(Peer.Mllp("MSH|^~\\&|cobas 8000||host||20240101||OUL^R22|77|P|2.5", "SPM|1|LABN1", "OBX|1|NM|GLU||95|mg/dL"));
             Assert.Contains("MSA|AA|6259||", peer.WaitReply("MSA|AA|"));
             string file = Directory.GetFiles(run.Dir, "Out_*.txt").Single();
-            Assert.Contains("SPM|1|LABN1\rOBX|1|NM|GLU||95|mg/dL\r", File.ReadAllText(file));
+            Assert.EndsWith("SPM|1|LABN1\rOBX|1|NM|GLU||95|mg/dL\r", File.ReadAllText(file));
             peer.Send(Peer.Mllp("MSH|^~\\&|cobas 8000||host||20240101||TSREQ|78|P|2.5", "QPD|TSREQ|Q1|QRYN2"));
             string reply = peer.WaitReply("OBR|1|");
             Assert.Contains("QCK^Q02|78|", reply);
