@@ -58,6 +58,20 @@ public class CobasE411_Report
             GlobalData.DisplayData(hexstr);
             GlobalData.DisplayDataReading(Util.HexString2Ascii(hexstr));
 
+            // Any reply other than ACK ends the order transfer; an ENQ is then handled as incoming data.
+            if (isTransfer && hexstr != "06")
+            {
+                isTransfer = false;
+                _starIndex = 0;
+                preFix = 1;
+                if (!hexstr.StartsWith("05"))
+                {
+                    byte[] dd = Util.HexStringToByteArray("04");
+                    port.Write(dd, 0, dd.Length);
+                    return;
+                }
+            }
+
             if (isTransfer)
             {
                 if (hexstr == "06")
@@ -132,7 +146,8 @@ public class CobasE411_Report
                     LabNo = lines[i].Split('|')[2].Trim();
                     // Sequence number and position are kept in fields for the order reply built by
                     // sendOrder.
-                    Pos = lines[i].Split('|')[3].Split('^')[2].Trim();
+                    string[] posParts = lines[i].Split('|')[3].Split('^');
+                    Pos = posParts.Length > 2 ? posParts[2].Trim() : "";
                     DilAll = lines[i].Split('|')[4].Trim();
                 }
                 else if (lines[i].Substring(1).StartsWith("R|"))
