@@ -82,8 +82,8 @@ public class Cobas_6000_batch
                             Prefix = 0;
                         }
                         sendData = sendData.Substring(240);
-                        // Here the checksum is computed over buff alone, without STX or ETB.
-                        buff = Convert.ToChar(2).ToString() + buff + Convert.ToChar(0x17).ToString() + Util.computeCheckSum(buff) + "\r\n";
+                        // Here the checksum is computed over buff and ETB, without STX.
+                        buff = Convert.ToChar(2).ToString() + buff + Convert.ToChar(0x17).ToString() + Util.computeCheckSum(buff + Convert.ToChar(0x17).ToString()) + "\r\n";
                         GlobalData.DisplayDataReading(buff);
                         byte[] txByte = System.Text.Encoding.ASCII.GetBytes(buff);
                         port.Write(txByte, 0, txByte.Length);
@@ -95,7 +95,7 @@ public class Cobas_6000_batch
                         }
                         // The final frame ends with ETX; the empty sendData then sends EOT on the
                         // next ACK.
-                        buff = Convert.ToChar(2).ToString() + buff + Convert.ToChar(3).ToString() + Util.computeCheckSum(buff) + "\r\n";
+                        buff = Convert.ToChar(2).ToString() + buff + Convert.ToChar(3).ToString() + Util.computeCheckSum(buff + Convert.ToChar(3).ToString()) + "\r\n";
                         GlobalData.DisplayDataReading(buff);
                         byte[] txByte = System.Text.Encoding.ASCII.GetBytes(buff);
                         port.Write(txByte, 0, txByte.Length);
@@ -158,7 +158,7 @@ public class Cobas_6000_batch
                 }
             }
             if (obs.dtRecord.Rows.Count>0) obs.Insert();
-        } catch (Exception ex) { }
+        } catch (Exception ex) { new DataLog() { strPrefix = "Error" }.GeneralLog(ex.ToString()); }
     }
 
     public void sendMachineParam(DataRow dr) {
