@@ -230,8 +230,9 @@ public class Cobas_6000_sample
     {
 
         _RequestCode = RequestCode;
-        // Sample type stays as it was unless the code contains U (2) or C (3); C is checked last
+        // Sample type is 0 unless the code contains U (2) or C (3); C is checked last
         // and wins when both appear.
+        sampleType = 0;
         if (RequestCode.Contains("U"))
         {
             sampleType = 2;
