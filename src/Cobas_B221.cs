@@ -73,7 +73,7 @@ public class Cobas_B221
                     // the R records after it.
                     LabNo = temp[i].Split('|')[3].Trim();
                 }
-                if (temp[i].Contains("R|"))
+                if (temp[i].Contains("R|") && temp[i].Split('|')[0].EndsWith("R"))
                 {
                     Param = temp[i].Split('|')[2].Split('^')[3];
                     Reading = temp[i].Split('|')[3];
@@ -94,8 +94,10 @@ public class Cobas_B221
             if ( objObs.dtRecord.Rows.Count > 0)
                    objObs.Insert();
         }
-        catch (Exception)
-        { }
+        catch (Exception ex)
+        {
+            new DataLog() { strPrefix = "Error" }.GeneralLog(ex.ToString());
+        }
     }
     private void SendACK()
     {

@@ -346,7 +346,7 @@ public class Serial2eTests
     public void Cobas_6000_zalvera() => S2.Job("Cobas_6000_zalvera", Roche("C6Z"), new[] { "C6Z|Cobas_6000_zalvera_GLU|95" }, ACK);
 
     [Fact]
-    public void Cobas_B221() => S2.Job("Cobas_B221", S2.Astm("H|\\^&|||b221", "P|1||B221", "O|1|B221", "R|1|^^^pH|7.40|", "L|1|N"), new[] { "B221|Cobas_B221_pH|7.40" }, ACK);
+    public void Cobas_B221() => S2.Job("Cobas_B221", S2.Astm("H|\\^&|||b221", "P|1||B221", "O|1|B221||^^^pH|R||||||N", "R|1|^^^pH|7.40|", "L|1|N"), new[] { "B221|Cobas_B221_pH|7.40" }, ACK);
 
     [Fact]
     public void Cobasc311_BI() => S2.Job("Cobasc311_BI", Roche("C3B"), new[] { "C3B|Cobasc311_BI_GLU|95" }, ACK);
