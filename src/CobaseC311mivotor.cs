@@ -350,12 +350,13 @@ public class CobaseC311mivotor
         {
             try
             {
+                _objCon = Util.GetMySqlCon();
                 _objCon.Open();
                 string sqlQry = "insert_mac_data";
                 MySqlCommand cmd = new MySqlCommand(sqlQry, _objCon);
                 cmd.CommandType = System.Data.CommandType.StoredProcedure;
-                // A row is deleted only after its insert succeeds. If an insert throws, the same
-                // row is tried again and the loop keeps going.
+                // A row is deleted once its insert is done. If an insert throws, the error is
+                // logged, the row is dropped and the loop keeps going.
                 do
                 {
                     DataRow dr = dtRecord.Rows[0];
@@ -385,6 +386,9 @@ public class CobaseC311mivotor
                     {
 
                         dlog.GeneralLog("Macdata InsertError:" + exe23.Message);
+                        cmd.Parameters.Clear();
+                        dr.Delete();
+                        dtRecord.AcceptChanges();
                     }
                 }
                 while (dtRecord.Rows.Count > 0);
@@ -395,8 +399,7 @@ public class CobaseC311mivotor
             }
             finally
             {
-                // The shared connection is disposed here, so later calls work with a disposed
-                // object.
+                // The connection is disposed here; each call opens a new one.
                 _objCon.Close();
                 _objCon.Dispose();
             }
