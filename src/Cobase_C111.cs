@@ -150,13 +150,13 @@ public class Cobase_C111
                     if (LabNo != "")
                     {
                         string Suffix = "";
-                        // A lab number such as "123-2" is split into LabNo "123" and Suffix "2";
+                        // A lab number such as "123-2" is split into "123" and Suffix "2";
                         // only the first hyphen part and the part after it are kept.
+                        String Str = LabNo;
                         if (LabNo.Split('-').Length > 1)
                         {
-                            String Str = LabNo;
-                            LabNo = LabNo.Split('-')[0];
-                            Suffix = Str.Split('-')[1];
+                            Str = LabNo.Split('-')[0];
+                            Suffix = LabNo.Split('-')[1];
 
                         }
                         string assayNo = readLine[i].Split('|')[2].Split('^')[3].Trim();
@@ -171,7 +171,7 @@ public class Cobase_C111
                         {
                             reading_prev = assayNo;
                             Mac_Observation m = new Mac_Observation();
-                            m.LabNo = LabNo;
+                            m.LabNo = Str;
                             m.Param = assayNo;
                             m.Machine = Machine;
                             m.Reading = Reading;
@@ -179,7 +179,7 @@ public class Cobase_C111
                             m.AddRecord();
                             m.Insert();
 
-                            DisplayData("Receive :", LabNo + " | " + assayNo + " | " + Reading);
+                            DisplayData("Receive :", Str + " | " + assayNo + " | " + Reading);
                         }
                         else
                         {

@@ -355,7 +355,15 @@ public class Serial2eTests
     public void Cobase411() => S2.Job("Cobase411", Roche("CE4"), new[] { "CE4|Cobase411_GLU|95" }, ACK);
 
     [Fact]
-    public void Cobase_C111() => S2.Job("Cobase_C111", S2.Astm("H|\\^&|||c111", "P|1", "O|1||C11-2^1|^^^GLU", "R|1|^^^GLU|95|mg/dL||N||F", "L|1|N"), new[] { "C11|GLU|95" }, ACK);
+    public void Cobase_C111()
+    {
+        using (var run = new ProgramRun("Cobase_C111", "Cobase_C111"))
+        {
+            S2.Steps(run, S2.Astm("H|\\^&|||c111", "P|1", "O|1||C11-2^1|^^^GLU", "R|1|^^^GLU|95|mg/dL||N||F", "R|2|^^^ALB|4.1|g/dL||N||F", "L|1|N"));
+            Assert.Contains(ACK, run.WaitReply(ACK));
+            Assert.Equal(new[] { "C11|GLU|95|2", "C11|ALB|4.1|2" }, run.Observations(2, suffix: true).ToArray());
+        }
+    }
 
     [Fact]
     public void Cobasu411() => S2.Job("Cobasu411", S2.Astm("H|\\^&|||u411", "P|1", "O|1|U41^1", "R|1|^GLU|neg|", "R|2|^PH|6.0|", "L|1|N"),
