@@ -52,7 +52,7 @@ public class Cobasu411
         // MsgData is rebuilt from msg on each read, so msg alone holds the accumulated
         // transmission.
         MsgData = msg.Trim();
-        if (!MsgData.StartsWith("05")) MsgData = "";
+        if (!MsgData.StartsWith("05")) { MsgData = ""; msg = ""; }
         if (MsgData.StartsWith("05") && MsgData.EndsWith("04"))
         {
             GlobalData.DisplayData(Util.HexString2Ascii(MsgData));

@@ -366,7 +366,7 @@ public class Serial2eTests
     }
 
     [Fact]
-    public void Cobasu411() => S2.Job("Cobasu411", S2.Astm("H|\\^&|||u411", "P|1", "O|1|U41^1", "R|1|^GLU|neg|", "R|2|^PH|6.0|", "L|1|N"),
+    public void Cobasu411() => S2.Job("Cobasu411", new[] { ACK }.Concat(S2.Astm("H|\\^&|||u411", "P|1", "O|1|U41^1", "R|1|^GLU|neg|", "R|2|^PH|6.0|", "L|1|N")).ToArray(),
         new[] { "U41|Cobasu411_GLU|NEGATIVE", "U41|Cobasu411_PH|6.0" }, ACK);
 }
 
