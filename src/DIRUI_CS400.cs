@@ -225,6 +225,7 @@ public class DIRUI_CS400
         }
         catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Insert error:".PadLeft(15, ' ') + ex.ToString());
         }
     }
     /// <summary>
