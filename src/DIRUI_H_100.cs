@@ -120,6 +120,7 @@ public class DIRUI_H_100
         }
         catch (Exception ax)
         {
+            GlobalData.DisplayData("Result block not stored: " + ax.Message);
         }
     }
     #endregion " Insert "
