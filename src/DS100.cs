@@ -128,9 +128,9 @@ public class DS100
                 objMacObservation.LabNo = strLabNo;
                 objMacObservation.Param = Machine + "_" + strParam1;
                 objMacObservation.Reading = strReading;
-                // strReading is not reset between lines, so a line that sets nothing repeats the
-                // previous reading.
-                if (!string.IsNullOrEmpty(strReading)) objMacObservation.AddRecord();
+                // strReading is not reset between lines, so a line without a name is skipped
+                // rather than repeating the previous reading.
+                if (!string.IsNullOrEmpty(strReading) && !string.IsNullOrEmpty(strParam1)) objMacObservation.AddRecord();
             }
             if (objMacObservation.dtRecord.Rows.Count > 0)
             {

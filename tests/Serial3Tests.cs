@@ -103,7 +103,7 @@ public class Serial3aTests
     [Theory]
     [InlineData("DIRUI_H_100", "\u0002No.0012\r\nID: LAB5\r\nDate:2024-03-05\r\nTime:10:15\r\n LEU Neg\r\n GLU 5.6 mmol/L\r\nOperator\r\n\u0003",
         new[] { "LAB5|DIRUI_H_100_LEU|Negative", "LAB5|DIRUI_H_100_GLU|5.6" })]
-    [InlineData("DS100", "\u0002DS100\r\n2024/03/05 10:15\r\nNo.  LAB7\r\nGLU +-\r\nPRO +\r\nSG 1.020\r\nOperator\r\n\u0003",
+    [InlineData("DS100", "\u0002DS100\r\n2024/03/05 10:15\r\nNo.  LAB7\r\nGLU +-\r\nPRO +\r\n\r\nSG 1.020\r\nOperator\r\n\u0003",
         new[] { "LAB7|DS100_No.|LAB7", "LAB7|DS100_GLU|TRACE", "LAB7|DS100_PRO|POSITIVE", "LAB7|DS100_SG|1.020" })]
     public void UrinePrintouts_StoreResults(string machineClass, string message, string[] rows)
     {
