@@ -172,7 +172,7 @@ public sealed class Util
         cmd.Transaction = tnx;
 
         cmd.CommandType = CommandType.Text;
-        return cmd.ExecuteScalar().ToString();
+        return Util.GetString(cmd.ExecuteScalar());
 
     }
     public static int GetInt(object obj)
