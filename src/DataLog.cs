@@ -125,8 +125,8 @@ public class DataLog
                     string colVal = "";
                     foreach (DataColumn col in dt.Columns)
                     {
-                        // Values are not escaped, so a comma or colon in a value breaks the split
-                        // when the file is read back.
+                        // Values are not escaped, so a comma in a value breaks the split when the
+                        // file is read back.
                         if (colVal == "") colVal = col.ColumnName + ":" + dr[col].ToString();
                         else
                             colVal += "," + col.ColumnName + ":" + dr[col].ToString();
@@ -183,7 +183,7 @@ public class DataLog
                         DataRow dr = dt.NewRow();
                         for (int j = 0; j < cols.Length; j++)
                         {
-                            dr[cols[j].Split(':')[0]] = cols[j].Split(':')[1];
+                            dr[cols[j].Split(':')[0]] = cols[j].Split(new char[] { ':' }, 2)[1];
                         }
                         dt.Rows.Add(dr);
                         dt.AcceptChanges();
