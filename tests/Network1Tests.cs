@@ -498,6 +498,14 @@ public class Network1MoreTests
                 string sql = "select concat(Machine_ID,'|',LabNo,'|',Machine_ParamID,'|',Reading) from mac_observation where Machine_ID='ADM_M1'";
                 Assert.True(ProgramRun.Until(() => ProgramRun.Query(sql).Rows.Count > 0, 15000));
                 Assert.Equal("ADM_M1|LABP1|ADM_M1_GLU|95", ProgramRun.Query(sql).Rows[0][0]);
+                // A message that arrives in two reads is stored whole and acknowledged once.
+                string split = Peer.Mllp("MSH|^~\\&|CentraLink|ResultExport|LIMS|ResultImport|20240101||OUL^R22|CTL6|P|2.5", "PID|1||LABP2", "OBX|1|NM|GLU||96|mg/dL|||||F|||||||ADMC1");
+                peer.Send(split.Substring(0, 110));
+                Thread.Sleep(1000);
+                peer.Send(split.Substring(110));
+                peer.WaitReply("MSA|AA|CTL6||");
+                Assert.True(ProgramRun.Until(() => ProgramRun.Query(sql).Rows.Count > 1, 15000));
+                Assert.Equal("ADM_M1|LABP2|ADM_M1_GLU|96", ProgramRun.Query(sql).Rows[1][0]);
             }
         }
         finally { listener.Stop(); }

@@ -64,24 +64,43 @@ namespace DataServer
         }
 
         private System.Text.ASCIIEncoding encoder;
+        private StringBuilder pending = new StringBuilder();
+        private bool saveFailed = false;
 
         void ReadCallback(IAsyncResult result)
         {
             NetworkStream clientStream = null;
+            int bytesRead = 0;
             try
             {
                 clientStream = this.tcpClient.GetStream();
+                bytesRead = clientStream.EndRead(result);
             }
             catch (Exception ex)
             {
                 dl.GeneralLog(ex.GetBaseException().ToString());
                 return;
             }
+            if (bytesRead <= 0)
+            {
+                // The peer closed the connection; no further reads are posted.
+                tcpClient.Close();
+                return;
+            }
             byte[] buffer = result.AsyncState as byte[];
-            // The whole buffer is decoded, not just the bytes read, so unused trailing zero bytes
-            // are part of the text; a message split across two reads is parsed as two separate
-            // pieces.
-            string text = System.Text.Encoding.ASCII.GetString(buffer, 0, buffer.Length); 
+            // Only the bytes read are decoded and appended to the pending text; each complete
+            // MLLP frame (ending with FS) is handled separately and any incomplete remainder is
+            // kept for the next read.
+            pending.Append(System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead));
+            string all = pending.ToString();
+            int frameEnd;
+            while ((frameEnd = all.IndexOf(Convert.ToChar(28))) >= 0)
+            {
+            string text = all.Substring(0, frameEnd);
+            all = all.Substring(frameEnd + 1);
+            int frameStart = text.IndexOf(Convert.ToChar(11));
+            if (frameStart >= 0)
+                text = text.Substring(frameStart + 1);
 
             if (text.Contains("MSH"))
             {
@@ -94,7 +113,7 @@ namespace DataServer
                     // The acknowledgement reuses MSH-10 from the received message as its own
                     // control id and in MSA.
                     string reply = "MSH|^~\\&|CentraLink|ResultExport|LIMS|ResultImport|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK^R22^ACK|"+controlid+"|P|2.5||||||8859/1"+
-                    Convert.ToChar(13) + "MSA|AA|"+controlid+"||" + Convert.ToChar(13);
+                    Convert.ToChar(13) + "MSA|" + (saveFailed ? "AE" : "AA") + "|"+controlid+"||" + Convert.ToChar(13);
                     // MLLP framing: VT (11) before, FS (28) and CR after the message.
                     reply = Convert.ToChar(11) + reply + Convert.ToChar(28) + Convert.ToChar(13);
                    GlobalData.DisplayDataReading(reply);
@@ -111,16 +130,27 @@ namespace DataServer
                     log.GeneralLog(ex.GetBaseException().ToString());
                 }
             }
+            }
+            pending.Clear();
+            pending.Append(all);
+            try
+            {
             buffer = new byte[tcpClient.ReceiveBufferSize];
             // A new read is posted after every message so reception continues; if this is skipped,
             // nothing further is received.
             clientStream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback(ReadCallback), buffer);
+            }
+            catch (Exception ex)
+            {
+                dl.GeneralLog(ex.GetBaseException().ToString());
+            }
         }
 
         private void SaveMessage(string Rec_Message, NetworkStream clientStream, TcpClient tcpClient)
         {
             try
             {
+                saveFailed = false;
                 Mac_Observation objObs=new Mac_Observation();
                 string[] arrMessage = Rec_Message.Split('\r');
                 for (int i = 0; i < arrMessage.Length - 1; i++)
@@ -167,6 +197,7 @@ namespace DataServer
             }
             catch (Exception ex)
             {
+                saveFailed = true;
                 GlobalData.DisplayDataReading(ex.Message);
             }
         }
