@@ -151,8 +151,8 @@ namespace DataServer
                             String LabNo = Data.Substring(13, 20).Trim();                            
                             objmac.LabNo = LabNo;
 
-                            String Results = Data.Substring(70, (Data.Length - 70));
-                            do
+                            String Results = Data.Length > 70 ? Data.Substring(70, (Data.Length - 70)) : "";
+                            while (Results.Length >= 9)
                             {
                                 // Param takes the form Machine_code.
                                 objmac.Param = Machine + "_" + Results.Substring(0, 3);
@@ -164,7 +164,7 @@ namespace DataServer
                                 }
                                 else
                                     Results = "";
-                            } while (Results.Length > 0);
+                            }
                         }
                                }
                 // Nothing is written to the database if no group was read.
