@@ -86,6 +86,7 @@ namespace DataServer
 
                 if (!labno.Contains("NULL") && !(labno == ""))
                 {
+                    objObservation.dtRecord.Clear();
 
                     // Fields 10 and 11 are stored under the fixed names Color and Clarity, unless
                     // their value is "NOT Entered".
