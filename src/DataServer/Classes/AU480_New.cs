@@ -42,8 +42,8 @@ namespace DataServer.Classes
 
         /// <summary>
         /// Every complete frame goes to Insert (a query frame to sendOrder), msg is cleared
-        /// afterwards and the frame is acknowledged. Partial buffers are acknowledged. msg is
-        /// never reset for buffers that do not start with pair 02.
+        /// afterwards and the frame is acknowledged. Partial buffers are acknowledged. A buffer
+        /// that does not start with pair 02 is dropped.
         /// </summary>
         private void port_received(object sender, SerialDataReceivedEventArgs e)
         {
@@ -83,6 +83,7 @@ namespace DataServer.Classes
                 {
                     dl.strPrefix = "LOG2";
                     dl.GeneralLog(msg);
+                    if (!msg.TrimStart().StartsWith("02")) msg = "";
                     SendACK();
                 }
             }
@@ -138,20 +139,21 @@ namespace DataServer.Classes
                     {
                         string obs = datasplit[i].Substring(indxred + 2);
                         // Groups are 10 characters, from j += 9 plus the loop step: a 2-character
-                        // code, then a 6-character reading from offset 3. The last group takes 9
-                        // characters. Flag letters and "*" are stripped, and numeric text is
+                        // code, then a 6-character reading from offset 3. The last group takes the
+                        // rest. Flag letters and "*" are stripped, and numeric text is
                         // normalised through GetFloat.
                         for (int j = 0; j < obs.Length; j++)
                         {
                             Param = obs.Substring(j, 2);
-                            // If a reading cannot be cut, the exception is swallowed and the
-                            // previous Reading is stored under the new code.
+                            // If a reading cannot be cut, the exception is swallowed and an
+                            // empty Reading is stored under the new code.
+                            Reading = "";
                             try
                             {
                                 if(obs.Length > j+9)
                                  Reading = obs.Substring(j + 3, 6);
                                 else
-                                    Reading = obs.Substring(j + 3, 9);
+                                    Reading = obs.Substring(j + 3);
 
                                 Reading = Reading.Replace("r", "").Replace("p", "").Replace("E", "").Replace("B", "").Replace("G", "").Replace("*", "").Replace("F", "").Trim();
                                 if (Util.isNumeric(Reading))
