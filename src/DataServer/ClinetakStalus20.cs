@@ -66,6 +66,10 @@ namespace DataServer
                 msg = "";
 
             }
+            else if (!msg.StartsWith("34") && !msg.StartsWith("35") && msg.EndsWith("0D"))
+            {
+                msg = "";
+            }
             
         }
         /// <summary>
