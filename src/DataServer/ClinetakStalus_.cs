@@ -68,6 +68,11 @@ namespace DataServer
                 Insert(msg);
                 msg = "";
             }
+
+            else if (msg.EndsWith("0D"))
+            {
+                msg = "";
+            }
         }
         /// <summary>
         /// Comma-separated field 5 is the lab number. Values that contain "NULL" or are empty are
