@@ -21,6 +21,7 @@ namespace DataServer
         bool isSync = false;
         bool isSample = false;
         bool isResult = false;
+        bool isTickSkipped = false;
         public void load()
         {
             Machine = Util.getApp("Machine");
@@ -90,6 +91,7 @@ namespace DataServer
                             if (isResult)
                             {
                                 processResult(mstmp);
+                                isResult = false;
                             }
                             else if (isSync)
                             {
@@ -188,6 +190,13 @@ namespace DataServer
 
         void time_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            // If a sample-list or result exchange is still pending, one timer tick is skipped.
+            if ((isSample || isResult) && !isTickSkipped)
+            {
+                isTickSkipped = true;
+                return;
+            }
+            isTickSkipped = false;
             // If a sync is still running, that timer tick is skipped.
             if (!bwWork.IsBusy)
             {
