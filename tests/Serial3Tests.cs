@@ -338,8 +338,8 @@ public class Serial3fTests
             string replies = run.WaitReply("10 05");
             Assert.Contains(Block("14 COSIM-Host       10", "53 C4001           00/00/0000 SER", "54 000 00 A                      ", "55 007"), replies);
             Assert.EndsWith(Block("14 COSIM-Host       09", "10 05"), replies);
-            run.Send(Block("09 COBAS INTEGRA400 09", "53 C4001 00/00/0000 SER", "55 007", "00 5.432 mmol/L"));
-            Assert.Equal(new[] { "C4001|" + machine + "_007|5.43" }, run.Observations(1));
+            run.Send(Block("09 COBAS INTEGRA400 09", "53 C4001 00/00/0000 SER", "55 007", "00 5.432 mmol/L", "55 008", "00 >50.0 mmol/L"));
+            Assert.Equal(new[] { "C4001|" + machine + "_007|5.43", "C4001|" + machine + "_008|>50.0" }, run.Observations(2));
         }
     }
 }

@@ -168,9 +168,10 @@ namespace DataServer
                         objObservation.LabNo = LabNo;
                         objObservation.Machine = Machine;
                         objObservation.Param = Machine + "_" + Param;
-                        // The reading is rounded to two decimals. A value that does not parse
-                        // throws, and nothing from that frame is inserted.
-                        objObservation.Reading = Math.Round(decimal.Parse(Reading, System.Globalization.NumberStyles.Any), 2).ToString();
+                        // The reading is rounded to two decimals. A value that does not parse is
+                        // stored as received.
+                        decimal value;
+                        objObservation.Reading = decimal.TryParse(Reading, System.Globalization.NumberStyles.Any, null, out value) ? Math.Round(value, 2).ToString() : Reading;
                         objObservation.Suffix = "";
                         objObservation.AddRecord();
                         Param = "";

@@ -22,6 +22,9 @@ namespace DataServer
         bool isSync = false;
         bool isSample = false;
         bool isResult = false;
+        readonly object syncLock = new object();
+        bool awaitingReply = false;
+        bool tickSkipped = false;
         public void  load()
         {
             Machine = Util.getApp("Machine");
@@ -43,7 +46,18 @@ namespace DataServer
 
         void bwWork_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            Send_SyncBlock();
+            lock (syncLock)
+            {
+                // A tick that comes while a reply is still awaited is skipped once, so the
+                // running cycle can finish.
+                if (awaitingReply && !tickSkipped)
+                {
+                    tickSkipped = true;
+                    return;
+                }
+                tickSkipped = false;
+                Send_SyncBlock();
+            }
         }
 
         private void Send_SyncBlock()
@@ -61,6 +75,7 @@ namespace DataServer
                 isSync = true;
                 isSample = false;
                 isResult = false;
+                awaitingReply = true;
             }
             catch (Exception ex)
             {
@@ -93,22 +108,26 @@ namespace DataServer
                             GlobalData.DisplayDataReading(Util.HexString2Ascii(msg));
                             string mstmp = msg;
                             msg = "";
-                            // The order of the checks follows the order of the cycle: sync reply,
-                            // then sample list, then results.
-                            if (isResult)
+                            lock (syncLock)
                             {
-                                processResult(mstmp);
-                            }
-                            else if (isSync)
-                            {
-                                Req();
-                            }
-                            else if (isSample)
-                            {
-                                processSample(mstmp);
-                                // Results are requested right after all orders from this sample
-                                // list have been written.
-                                Result_Request();
+                                awaitingReply = false;
+                                // The order of the checks follows the order of the cycle: sync reply,
+                                // then sample list, then results.
+                                if (isResult)
+                                {
+                                    processResult(mstmp);
+                                }
+                                else if (isSync)
+                                {
+                                    Req();
+                                }
+                                else if (isSample)
+                                {
+                                    processSample(mstmp);
+                                    // Results are requested right after all orders from this sample
+                                    // list have been written.
+                                    Result_Request();
+                                }
                             }
                         }
                     }
@@ -178,9 +197,9 @@ namespace DataServer
                         objObservation.Machine = Machine;
                         objObservation.Param = Machine + "_" + Param;
                         // The reading is rounded to two decimals. For example, "1.236" becomes
-                        // "1.24". A value that does not parse throws, and nothing from that frame
-                        // is inserted.
-                        objObservation.Reading = Math.Round(decimal.Parse(Reading, System.Globalization.NumberStyles.Any), 2).ToString();
+                        // "1.24". A value that does not parse is stored as received.
+                        decimal value;
+                        objObservation.Reading = decimal.TryParse(Reading, System.Globalization.NumberStyles.Any, null, out value) ? Math.Round(value, 2).ToString() : Reading;
                         objObservation.Suffix = "";
                         objObservation.AddRecord();
                         // The lab number is kept, so further 55 and 00 pairs for the same sample
@@ -219,6 +238,7 @@ namespace DataServer
                 isSync = false;
                 isSample = false;
                 isResult = true;
+                awaitingReply = true;
             }
             catch (Exception ex)
             {
@@ -238,6 +258,7 @@ namespace DataServer
                 isSync = false;
                 isSample = true;
                 isResult = false;
+                awaitingReply = true;
             }
             catch (Exception ex)
             {
