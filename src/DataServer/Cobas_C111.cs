@@ -123,8 +123,8 @@ namespace DataServer
                 for (int i = 0; i < DataArr.Length; i++)
                 {
 
-                    // An empty record makes Substring(1) throw. The catch below then ends the
-                    // whole parse silently.
+                    // Records too short to hold a frame number and type are skipped.
+                    if (DataArr[i].Length < 2) continue;
                     if (DataArr[i].Substring(1).StartsWith("O|"))
                     {
                         //Reading Start
@@ -169,6 +169,7 @@ namespace DataServer
             }
             catch (Exception ex)
             {
+                dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + ex.ToString());
             }
         }
 
