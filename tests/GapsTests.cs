@@ -64,7 +64,7 @@ public class Gaps3Tests
     const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
 
     /// <summary>DXH500: a query (lab number in '!' component 1 of field 2) gets the LIS2-A order,
-    /// one record a frame per ACK, then EOT.</summary>
+    /// one record a frame per ACK, then EOT; again whole after an order cut short by a NAK.</summary>
     [Fact]
     public void DXH500_AnswersQuery()
     {
@@ -72,7 +72,12 @@ public class Gaps3Tests
         using (var run = new ProgramRun("DataServer.DXH500", "DataServer_DXH500Q"))
         {
             S2.Steps(run, S2.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
-            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            run.WaitReply(ENQ);
+            S2.Steps(run, Gaps.ACK, "\u0015");
+            int n = run.WaitReply(EOT).Length;
+            S2.Steps(run, S2.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
+            Assert.True(ProgramRun.Until(() => run.Replies.LastIndexOf(ENQ) >= n, 10000));
+            string r = Gaps.AckUntilEot(run, run.Replies.LastIndexOf(ENQ));
             Assert.Contains(STX + "2P|1||PID9||JANE!!||", r);
             Assert.Contains(STX + "3O|1|QDX5||!!!CBC|R|", r);
             Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);

@@ -127,6 +127,7 @@ namespace DataServer
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                     sbHash = new StringBuilder();
                 }
             }

@@ -132,6 +132,7 @@ namespace DataServer
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
 
                 }
             }

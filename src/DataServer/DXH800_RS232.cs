@@ -121,6 +121,7 @@ namespace DataServer
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
             if (!MsgData.StartsWith("05"))
