@@ -248,6 +248,16 @@ public class Serial3dTests
     {
         Serial3.Job(machineClass, Serial3.Astm("H|\\" + component + "&|||Analyzer", "P|1", order, result, "L|1|N"), new[] { row }, Serial3.ACK);
     }
+
+    /// <summary>DXH800_RS232: the EOT of one message and the ENQ of the next come in one read.</summary>
+    [Fact]
+    public void DXH800_RS232_StoresMessageEndingWithNextEnq()
+    {
+        string[] first = Serial3.Astm("H|\\!&|||Analyzer", "P|1", "O|1|LABDX8||!!!CD", "R|1|!!!WBC!6690-2|7.2!N|10*3/uL", "L|1|N");
+        string[] next = Serial3.Astm("H|\\!&|||Analyzer", "P|1", "O|1|LABDX9||!!!CD", "R|1|!!!WBC!6690-2|7.3!N|10*3/uL", "L|1|N");
+        Serial3.Job("DataServer.DXH800_RS232", first.Take(first.Length - 1).Concat(new[] { Serial3.EOT + Serial3.ENQ }).Concat(next.Skip(1)).ToArray(),
+            new[] { "LABDX8|DataServer_DXH800_RS232_WBC|7.2", "LABDX9|DataServer_DXH800_RS232_WBC|7.3" });
+    }
 }
 
 /// <summary>Order queries run under a machine name of their own ("Q" added), apart from the result jobs that run at the same time.</summary>

@@ -60,7 +60,11 @@ namespace DataServer
             }
             else if (msg.StartsWith("04 05"))
             {                
-                MsgData = "";
+                if (MsgData.StartsWith("05"))
+                {
+                    Insert(MsgData);
+                }
+                MsgData = "05";
                 msg = "";
                 SendACK();
             }
