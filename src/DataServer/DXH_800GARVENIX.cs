@@ -55,7 +55,7 @@ namespace DataServer
                     msg = "";
                     SendACK();
                 }
-                else if (msg.StartsWith("04"))
+                else if (msg.StartsWith("04") && !msg.StartsWith("04 05"))
                 {
                     MsgData = MsgData + " " + msg;
                     msg = "";
