@@ -74,7 +74,7 @@ namespace DataServer
 
                 objObs = new Mac_Observation();
                 // The lab number is the first 8 characters of field 3 of the fifth CR-separated
-                // record. A shorter field throws, and the whole message is then dropped silently.
+                // record. A shorter field throws, and the whole message is then dropped and logged.
                 LabNo = strArr[4].Split('|')[3].Substring(0, 8).Trim();
                 for (int i = 5; i < strArr.Length; i++)
                 {
@@ -104,8 +104,9 @@ namespace DataServer
                     objObs.Insert();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                new DataLog() { strPrefix = "Error" }.GeneralLog(ex.ToString());
             }
 
         }
