@@ -224,8 +224,9 @@ namespace DataServer
                     objMac.Insert();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + ex.ToString());
             }
 
         }
