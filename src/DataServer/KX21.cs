@@ -130,8 +130,9 @@ namespace DataServer
 
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    new DataLog() { strPrefix = "Exception" }.GeneralLog(ex.Message);
                 }
 
                 // Results are not stored here. They are passed to a form on the UI thread, because
