@@ -38,7 +38,7 @@ namespace DataServer
                 GlobalData.DisplayDataReading(Util.HexString2Ascii(raw_msg));
                 msg = msg.Trim() + " " + raw_msg.Trim(); msg = msg.Trim();              
                 string[] arr = Util.HexString2Ascii(msg).Split('\n');
-                string s = msg;
+                string s = Util.HexString2Ascii(msg);
                 for (int i = 0; i < arr.Length; i++)
                 {
                      string s1 = arr[i].Replace("\r","");
