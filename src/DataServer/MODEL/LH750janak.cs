@@ -221,15 +221,15 @@ namespace DataServer.MODEL
 
                         {
 
-                            // The WBC block has twelve lines, and a shorter frame ends the parse
-                            // through the catch.
-                            for (int Rw = rw; Rw < (rw + 12); Rw++)
+                            // The WBC block has up to twelve lines; a shorter frame stops at its last
+                            // line.
+                            for (int Rw = rw; Rw < (rw + 12) && Rw < d.Length; Rw++)
 
                             {
 
                                 string param = d[Rw].ToString().Split(' ')[0].Trim();
 
-                                string Value = d[Rw].ToString().Split(' ')[1].Trim();
+                                string Value = d[Rw].Contains(" ") ? d[Rw].ToString().Split(' ')[1].Trim() : "";
 
                                 mo.Param = Machine + "_" + param;
 
@@ -255,7 +255,7 @@ namespace DataServer.MODEL
 
                     {
 
-                        for (int Rw = rw; Rw < (rw + 13); Rw++)
+                        for (int Rw = rw; Rw < (rw + 13) && Rw < d.Length; Rw++)
 
                         {
 

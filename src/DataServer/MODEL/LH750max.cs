@@ -212,15 +212,15 @@ namespace DataServer.MODEL
 
                         {
 
-                            // Twelve lines from WBC are read. A shorter frame throws, and the
-                            // catch clears all rows.
-                            for (int Rw = rw; Rw < (rw + 12); Rw++)
+                            // Up to twelve lines from WBC are read; a shorter frame stops at its last
+                            // line.
+                            for (int Rw = rw; Rw < (rw + 12) && Rw < d.Length; Rw++)
 
                             {
 
                                 string param = d[Rw].ToString().Split(' ')[0].Trim();
 
-                                string Value = d[Rw].ToString().Split(' ')[1].Trim();
+                                string Value = d[Rw].Contains(" ") ? d[Rw].ToString().Split(' ')[1].Trim() : "";
 
                                 mo.Param = Machine + "_" + param;
 
@@ -248,7 +248,7 @@ namespace DataServer.MODEL
 
                         // Fourteen lines from Y# are taken, and only those longer than six
                         // characters are used.
-                        for (int Rw = rw; Rw < (rw + 14); Rw++)
+                        for (int Rw = rw; Rw < (rw + 14) && Rw < d.Length; Rw++)
 
                         {
 

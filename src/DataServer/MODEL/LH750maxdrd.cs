@@ -228,18 +228,17 @@ namespace DataServer.MODEL
 
                         {
 
-                            // The ten lines starting at the WBC line are read as one block. Fewer
-                            // than ten remaining lines throws, and the catch below drops the whole
-                            // frame.
-                            for (int Rw = rw; Rw < (rw + 10); Rw++)
+                            // The ten lines starting at the WBC line are read as one block; a shorter
+                            // frame stops at its last line.
+                            for (int Rw = rw; Rw < (rw + 10) && Rw < d.Length; Rw++)
 
                             {
 
                                 string param = d[Rw].ToString().Split(' ')[0].Trim();
 
-                                // A line with no space throws here. Only a non-empty value is
+                                // A line with no space has no value. Only a non-empty value is
                                 // saved.
-                                string Value = d[Rw].ToString().Split(' ')[1].Trim();
+                                string Value = d[Rw].Contains(" ") ? d[Rw].ToString().Split(' ')[1].Trim() : "";
 
                                 mo.Param = Machine + "_" + param;
 
@@ -267,7 +266,7 @@ namespace DataServer.MODEL
 
                         // The fourteen lines starting at the Y# line are taken, but only lines
                         // longer than six characters are read.
-                        for (int Rw = rw; Rw < (rw + 14); Rw++)
+                        for (int Rw = rw; Rw < (rw + 14) && Rw < d.Length; Rw++)
 
                         {
 
