@@ -56,6 +56,12 @@ public class LH250_New
                     msg = msg.Trim();
                     SendACK();
                 }
+            // Bytes buffered ahead of the first 0x30 are dropped.
+            if (!msg.StartsWith("30"))
+            {
+                int p = (" " + msg + " ").IndexOf(" 30 ");
+                msg = p >= 0 ? msg.Substring(p) : "";
+            }
             // A message is complete when the buffer starts with "30" and ends with "03"; the
             // length check rejects a buffer that is only those two bytes.
             if (msg.StartsWith("30") && msg.EndsWith("03") && msg.Length > 4)

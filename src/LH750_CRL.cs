@@ -50,6 +50,12 @@ public class LH750_CRL
                     msg = msg.Trim();
                     SendACK();
                 }
+            // Bytes buffered ahead of the first 0x30 are dropped.
+            if (!msg.StartsWith("30"))
+            {
+                int p = (" " + msg + " ").IndexOf(" 30 ");
+                msg = p >= 0 ? msg.Substring(p) : "";
+            }
             // A full message begins with "30" and ends with "03"; the length check skips a buffer
             // that is only those two bytes.
             if (msg.StartsWith("30") && msg.EndsWith("03") && msg.Length > 4)

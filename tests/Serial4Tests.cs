@@ -160,6 +160,14 @@ public class Serial4bTests
     {
         var rows = new[] { "LAB51|ID1|LAB51" }.Concat(S4.Lh750Rows("LAB51", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 })).ToArray();
         S4.Job("DataServer.MODEL.LH750_DDN", S4.Lh750("LAB51"), rows, "\u0006");
+        // The session may start with the 0x16 handshake byte alone.
+        using (var run = new ProgramRun("DataServer.MODEL.LH750_DDN", "DataServer_MODEL_LH750_DDN"))
+        {
+            run.Send("\u0016");
+            run.WaitReply("\u0016");
+            run.Send(S4.Lh750("LAB51"));
+            Assert.Equal(S4.Rows("DataServer.MODEL.LH750_DDN", rows), run.Observations(rows.Length).ToArray());
+        }
     }
 
     [Fact]

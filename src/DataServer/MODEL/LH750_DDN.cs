@@ -121,6 +121,17 @@ namespace DataServer.MODEL
 
                 }
 
+                // Bytes buffered ahead of the first 0x30 are dropped.
+                if (!msg.StartsWith("30"))
+
+                {
+
+                    int p = (" " + msg + " ").IndexOf(" 30 ");
+
+                    msg = p >= 0 ? msg.Substring(p) : "";
+
+                }
+
                 // The length check drops lone "30" or "03" bytes. There is no minimum of 2000
                 // here.
                 if (msg.StartsWith("30") && msg.EndsWith("03") && msg.Length > 4)
