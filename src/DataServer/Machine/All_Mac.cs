@@ -73,6 +73,9 @@ namespace Dataserver.Machine
             }
             catch (Exception ex)
             {
+                DataLog dl = new DataLog();
+                dl.strPrefix = "Exception";
+                dl.GeneralLog(ex.Message);
                 return false;
             }
         }
