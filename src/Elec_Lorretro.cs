@@ -128,7 +128,7 @@ public class Elec_Lorretro
                                 // Parsing stops once four results have been collected, and this is
                                 // checked only before a line, so one starred line can push the
                                 // count past four.
-                                if (objMac.dtRecord.Rows.Count == 4)
+                                if (objMac.dtRecord.Rows.Count >= 4)
                                 { break; }
                                 string[] star_token = tokens[i].Split('*');
                                 for (int x = 0; x < star_token.Length; x++)
@@ -146,7 +146,7 @@ public class Elec_Lorretro
                             }
                             else
                             {
-                                if (objMac.dtRecord.Rows.Count == 4)
+                                if (objMac.dtRecord.Rows.Count >= 4)
                                 { break; }
                                 string Param = tokens[i].Substring(0, 5).Replace("=", "").Replace("\0", "").Trim();
                                 objMac.Machine = Machine;

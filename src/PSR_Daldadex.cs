@@ -178,7 +178,7 @@ public class PSR_Daldadex
                             {
                                 // At most four readings are kept per report. Further lines are
                                 // ignored.
-                                if (objMac.dtRecord.Rows.Count == 4)
+                                if (objMac.dtRecord.Rows.Count >= 4)
                                     break;
                                 String[] arrArraystring = arrData[j].Split('*');
                                 for (int i1 = 0; i1 < arrArraystring.Length; i1++)
@@ -198,7 +198,7 @@ public class PSR_Daldadex
                             }
                             else
                             {
-                                if (objMac.dtRecord.Rows.Count == 4)
+                                if (objMac.dtRecord.Rows.Count >= 4)
                                     break;
                                 string Param1 = arrData[j].Substring(0, 5).Replace("=", "").Trim();
                                 objMac.Machine = Machine;

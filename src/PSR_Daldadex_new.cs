@@ -268,7 +268,7 @@ public class PSR_Daldadex_new
                         if (arrData[j].Contains("*"))
                         {
                             // The table is capped at four readings.
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                                 break;
                             String[] arrArraystring = arrData[j].Split('*');
                             for (int i1 = 0; i1 < arrArraystring.Length; i1++)
@@ -283,7 +283,7 @@ public class PSR_Daldadex_new
                         }
                         else
                         {
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                                 break;
                             // Example: "Na = 141.6 mmol/L" gives Param "Na". Lines under five
                             // characters throw into the catch.

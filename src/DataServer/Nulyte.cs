@@ -150,7 +150,7 @@ namespace DataServer
                         {
                             // Parsing stops once four results are held, so any further result
                             // lines are ignored.
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                             {
                                 break;
                             }
@@ -171,7 +171,7 @@ namespace DataServer
                         else
                         {
                            
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                             {
                                 break;
                             }

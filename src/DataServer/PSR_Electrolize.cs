@@ -85,6 +85,10 @@ namespace DataServer
                                     dlMsgLog.GeneralLog("1B and lenght >650");
                                     Insert(msg);
                                 }
+                                else if (!msg.StartsWith("1B") || (msg.EndsWith("09 09 0A") && msg.Length <= 826))
+                                {
+                                    msg = "";
+                                }
                             }
                         }
 
@@ -146,7 +150,7 @@ namespace DataServer
                             // Reading stops after four rows. A line with '*' holds several
                             // results, each with a five-character name followed by its value. A
                             // piece shorter than five characters throws.
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                             {
                                 break;
                             }
@@ -163,7 +167,7 @@ namespace DataServer
                         }
                         else
                         {
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                             {
                                 break;
                             }

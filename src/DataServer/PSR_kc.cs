@@ -212,7 +212,7 @@ namespace DataServer
                             // Reading stops after four rows. A line with '*' holds several
                             // results, each with a five-character name followed by its value. A
                             // piece shorter than five characters throws.
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                             {
                                 break;
                             }
@@ -229,7 +229,7 @@ namespace DataServer
                         }
                         else
                         {
-                            if (objMac.dtRecord.Rows.Count == 4)
+                            if (objMac.dtRecord.Rows.Count >= 4)
                             {
                                 break;
                             }
