@@ -91,14 +91,13 @@ public class ProDocreader_old
                     }
                     // Lines from the eighth on are read as results: characters 1-4 are the test
                     // code, characters 5-14 the reading.
-                    if (i > 6)
+                    if (i > 6 && sp[i].Length >= 15)
                     {
                         objObservation.LabNo = LabNo;
                         objObservation.Machine = Machine;
                         objObservation.Param = Machine + "_" + sp[i].Substring(1, 4).Trim();
                         objObservation.Suffix = "";
-                        // Substring(5, 10) throws on a line shorter than 15 characters, and the
-                        // exception ends parsing of the rest of the report.
+                        // A line shorter than 15 characters is skipped.
                         Reading = sp[i].Substring(5, 10).Replace("umol/L", "").Trim();
 
                         // Short qualitative readings are stored as full words; numeric readings

@@ -248,6 +248,8 @@ public class Serial4dTests
         yield return new object[] { "DataServer.PrimeHbA1c9120", "\u0002R,0001,05/01/2017,10:20,1,2,3,4,5,6,ILAB57,06.5,48\u0003", new[] { "LAB57|HBA1C|6.5" }, "\u0006" };
         yield return new object[] { "DataServer.ProDocreader2", "\u0002 ProDoc Reader\n 05-01-2017 10:20\n No. 0012\nPatient: LAB58\n ----------------\n Operator: 1\n ----------------\n"
             + string.Concat(new[] { " GLU norm", " PRO neg", " BIL pos", " CRE 4.4umol/L" }.Select(l => l.PadRight(16) + "\n")) + "\n\n\u0003", new[] { "LAB58|GLU|Normal", "LAB58|PRO|Negative", "LAB58|BIL|Positive", "LAB58|CRE|4.4" }, null };
+        yield return new object[] { "DataServer.ProDocreader2", "\u0002 ProDoc Reader\n 05-01-2017 10:20\n No. 0013\nPatient: LAB67\n ----------------\n Operator: 1\n ----------------\n"
+            + string.Concat(new[] { " GLU norm", "", " CRE 4.4umol/L" }.Select(l => (l == "" ? l : l.PadRight(16)) + "\n")) + "\n\n\u0003", new[] { "LAB67|GLU|Normal", "LAB67|CRE|4.4" }, null };
         yield return new object[] { "DataServer.ProDocreader2new", "\u0002" + string.Concat(new[] { " ProDoc Reader", " 05-01-2017 10:20", " No. 0012", "Patient: LAB59", " ----", " Operator: 1", " ----" }.Select(l => l.PadRight(100) + "\n"))
             + " GLU norm\n PRO neg\n ERY 2+  (50 Ery/ul)\n CRE 4.4 mmol/L\n\n\n\n\n\n", new[] { "LAB59|GLU|Normal", "LAB59|PRO|Negative", "LAB59|ERY|50 / 2+", "LAB59|CRE|4.4" }, null };
         yield return new object[] { "DataServer.Prolight", "\u0002" + new string('0', 35) + "LAB60".PadRight(10) + new string(' ', 22) + "001234+000560+M00789+\u0003", new[] { "LAB60|1|12.34", "LAB60|2|5.6", "LAB60|3|7.89" }, null };

@@ -99,9 +99,8 @@ namespace DataServer
 
                     // Lines 0 to 6 are treated as header. From index 7 on, characters 1 to 4 hold
                     // the parameter and 5 to 14 hold the value. A line shorter than 15 characters
-                    // throws, and the catch then skips the Insert call, so none of the rows are
-                    // saved.
-                    if (i > 6)
+                    // is skipped.
+                    if (i > 6 && Listdata[i].Length >= 15)
                     {
                         objObservation.LabNo = LabNo;
                         objObservation.Machine = Machine;

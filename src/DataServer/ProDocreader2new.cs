@@ -112,7 +112,7 @@ namespace DataServer
 
                     // Lines from index 7 on are result lines: characters 1 to 4 hold the parameter
                     // and the rest holds the value.
-                    if (i > 6)
+                    if (i > 6 && Listdata[i].Length >= 5)
                     {
                         objObservation.LabNo = LabNo;
                         objObservation.Machine = Machine;
