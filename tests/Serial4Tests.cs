@@ -351,7 +351,7 @@ public class Serial4fTests
     public void ToshibaBid_StoresResultFrame()
     {
         string blocks = "005" + "95.0".PadLeft(6) + "  " + "012" + "140.1".PadLeft(6) + "  ";
-        S4.Job("DataServer.ToshibaBid", "\u0002D 0001" + "LAB70".PadRight(10) + new string(' ', 29) + blocks + "\u0003", new[] { "LAB70|005|95.0", "LAB70|012|140.1" });
+        S4.Job("DataServer.ToshibaBid", "\u0002D 0001" + "LAB70".PadRight(10) + new string(' ', 29) + blocks + "\u0003", new[] { "LAB70|005|95.0", "LAB70|012|140.1" }, "\u0006");
     }
 
     [Fact]

@@ -87,6 +87,7 @@ namespace DataServer
                     try
                     {
                         Insert(msg);
+                        SendACK();
                     }
                     catch (Exception ex)
                     {
