@@ -333,6 +333,18 @@ public class Serial4fTests
     }
 
     [Fact]
+    public void Toshiba_pop_StoresFrameAfterLoneStx()
+    {
+        using (var run = new ProgramRun("DataServer.Toshiba_pop", "DataServer_Toshiba_pop"))
+        {
+            run.Send("\u0002");
+            run.WaitReply("\u0006");
+            run.Send(Tosh("LAB63").Substring(1));
+            Assert.Equal(S4.Rows("DataServer.Toshiba_pop", "LAB63|01|123.4", "LAB63|02|45.6", "LAB63|03|5.2"), run.Observations(3).ToArray());
+        }
+    }
+
+    [Fact]
     public void Toshiba_daldadex_bi_AnswersQuery_ResendsOnNak()
     {
         using (var run = new ProgramRun("DataServer.Toshiba_daldadex_bi", "TOSHQ"))

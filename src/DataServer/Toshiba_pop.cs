@@ -39,7 +39,7 @@ namespace DataServer
                     SendACK();
                     msg = msg.Trim() + " " + p.Trim();
                     msg = msg.Trim();
-                    if (!msg.StartsWith("02 52"))
+                    if (!msg.StartsWith("02 52") && !"02 52".StartsWith(msg))
                     {
                         msg = "";
                     }
