@@ -258,6 +258,8 @@ public class Serial4dTests
             new[] { "LAB66|LEU|Negative", "LAB66|BLD|25", "LAB66|GLU|5.5", "LAB66|PRO|Positive", "LAB66|URO|Normal", "LAB66|SG|1.015", "LAB66|PH|6.0" }, "\u0006" };
         yield return new object[] { "DataServer.UROMeter720", "~URIT 720\r\nNo.0012\r\n05-01-2017 10:20\r\n----\r\nLEU    neg\r\nBLD    +-  10 Ery/uL\r\nBIL    -\r\nURO    norm\r\nPRO    pos\r\npH     6.5\r\nS.G    1.015\r\nKET    neg\r\nNIT    neg\r\nVC     neg\r\nCOL    Yellow\r\n(SN=12)\r\n",
             new[] { "12|LEU|NEGATIVE", "12|BLD|TRACE", "12|BIL|NEGATIVE", "12|URO|NORMAL", "12|PRO|POSITIVE", "12|pH|6.5", "12|S.G|1.015", "12|KET|NEGATIVE", "12|NIT|NEGATIVE", "12|VC|neg", "12|COL|Yellow" }, "\u0006" };
+        yield return new object[] { "DataServer.UROMeter720", "~URIT 720\r\nNo.0013\r\n05-01-2017 10:20\r\n----\r\nLEU    neg\r\nBLD    +-  10 Ery/uL\r\nBIL    -\r\nURO    norm\r\nPRO    1+\r\npH     6.5\r\nS.G    1.015\r\nKET    neg\r\nNIT    neg\r\nVC     neg\r\nCOL    Yellow\r\n(SN=13)\r\n",
+            new[] { "13|LEU|NEGATIVE", "13|BLD|TRACE", "13|BIL|NEGATIVE", "13|URO|NORMAL", "13|PRO|POSITIVE 1+", "13|pH|6.5", "13|S.G|1.015", "13|KET|NEGATIVE", "13|NIT|NEGATIVE", "13|VC|neg", "13|COL|Yellow" }, "\u0006" };
     }
 
     [Theory]

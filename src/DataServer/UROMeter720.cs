@@ -127,9 +127,8 @@ namespace DataServer
                             }
                             else if (Value_String.Contains("+"))
                             {
-                                // Substring(0, 5) throws on values shorter than five characters.
-                                // That aborts the rest of the report.
-                                Value_String = "POSITIVE " + Value_String.Substring(0, 5).Replace("+", "+").Trim();
+                                // At most the first five characters of the value are kept.
+                                Value_String = "POSITIVE " + Value_String.Substring(0, Math.Min(5, Value_String.Length)).Replace("+", "+").Trim();
                             }
                             else if (Value_String.Contains("norm"))
                             {
