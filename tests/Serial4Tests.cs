@@ -311,6 +311,9 @@ public class Serial4eTests
         using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch", M, "SyncInterval=500"))
         {
             run.WaitReply("\u0005");
+            // A NAK aborts the transfer; the timer offers the order again.
+            run.Send("\u0015");
+            Assert.True(ProgramRun.Until(() => run.Replies.Count(c => c == '\u0005') >= 2, 10000));
             foreach (string frame in new[] { "\u00021H|\\^&|||DxC^123||||||||1394-97|", "\u00022P|1||'LAB73'||JOHN^^||19800420^", "\u00023O|1|LAB73||^^^GLU|R|", "\u00024L|1|N\r\u0003", "\u0004" })
             {
                 run.Send("\u0006");
@@ -319,6 +322,10 @@ public class Serial4eTests
             Assert.Contains("^Y|M||||U\r\u0003", run.Replies);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", M).Rows[0][0].ToString() == "1", 10000));
         }
+        // A row with no date of birth is offered too.
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,PName,Age,Gender,Machine_Param) values(@p0,'LAB74','LAB74','JANE DOE','','Female','GLU')", M);
+        using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch", M, "SyncInterval=500"))
+            Assert.Contains("\u0005", run.WaitReply("\u0005"));
     }
 }
 

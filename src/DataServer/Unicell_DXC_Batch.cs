@@ -171,6 +171,7 @@ namespace DataServer
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    LastMsg = "";
                 }
             }
 
@@ -269,8 +270,8 @@ namespace DataServer
             strAge = dr["Age"].ToString().Replace("-", "");
             // Age is a dash-free yyyyMMdd date of birth, so the age in years is the date
             // difference divided by 10000: for example, (20240315 - 19800420) / 10000 = 43.
-            age = int.Parse(dr["Age"].ToString().Replace("-", ""));
-            int age1 = (int.Parse(DateTime.Now.ToString("yyyyMMdd")) - age) / 10000;
+            int.TryParse(dr["Age"].ToString().Replace("-", ""), out age);
+            int age1 = age > 0 ? (int.Parse(DateTime.Now.ToString("yyyyMMdd")) - age) / 10000 : 0;
             strGender = dr["Gender"].ToString();
             if (strGender == "Male")
             {
