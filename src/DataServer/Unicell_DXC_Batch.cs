@@ -140,12 +140,13 @@ namespace DataServer
                     {
                         // Frames carry at most 240 characters of payload. The frame number runs 1
                         // to 7 and then wraps to 0, and the checksum is taken over STX, payload
-                        // and ETX.
-                        String sendData1 = Prefix+sendData.Substring(0, 240).Trim()+"\r";
+                        // and ETX (ETB for a piece that does not end its record).
+                        bool recordEnds = sendData.Substring(0, 240).TrimEnd(' ').EndsWith("\r");
+                        String sendData1 = Prefix + sendData.Substring(0, 240).Trim() + (recordEnds ? "\r" : "");
                         Prefix++;
                         if (Prefix > 7) Prefix = 0;
                         sendData = sendData.Substring(240);
-                        sendData1 = Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(3).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(3).ToString()) + "\r\n";
+                        sendData1 = Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(recordEnds ? 3 : 23).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(recordEnds ? 3 : 23).ToString()) + "\r\n";
                         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + sendData1);
                         GlobalData.DisplayDataReading(sendData1);
                         received1 = Encoding.ASCII.GetBytes(sendData1);

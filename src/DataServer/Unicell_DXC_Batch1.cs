@@ -124,12 +124,13 @@ namespace DataServer
                         }
                         else if (sendData.Length > 240)
                         {
-                            String sendData1 = Prefix + sendData.Substring(0, 240).Trim() + "\r";
+                            bool recordEnds = sendData.Substring(0, 240).TrimEnd(' ').EndsWith("\r");
+                            String sendData1 = Prefix + sendData.Substring(0, 240).Trim() + (recordEnds ? "\r" : "");
                             Prefix++;
                             // Frame numbers cycle 1 to 7, then 0.
                             if (Prefix > 7) Prefix = 0;
                             sendData = sendData.Substring(240);
-                            sendData1 = Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(3).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(3).ToString()) + "\r\n";
+                            sendData1 = Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(recordEnds ? 3 : 23).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(recordEnds ? 3 : 23).ToString()) + "\r\n";
                             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + sendData1);
                             GlobalData.DisplayDataReading(sendData1);
                             received1 = Encoding.ASCII.GetBytes(sendData1);
@@ -155,6 +156,7 @@ namespace DataServer
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        LastMsg = "";
                     }
                 }
 
