@@ -52,10 +52,16 @@ namespace DataServer
 			com.CommandText = qstr;
 			com.CommandType = CommandType.Text;
 			com.Connection = con;
-			con.Open();
-			// If ExecuteNonQuery throws, the Close below is skipped and the connection stays open.
-			com.ExecuteNonQuery();
-			con.Close();
+			try
+			{
+				con.Open();
+				// The Close in finally runs even if ExecuteNonQuery throws.
+				com.ExecuteNonQuery();
+			}
+			finally
+			{
+				con.Close();
+			}
 		}
 
 		public static DataSet getDS( string qstr )
@@ -101,11 +107,18 @@ namespace DataServer
 			com.CommandText = qstr;
 			com.CommandType = CommandType.Text;
 			com.Connection = con;
-			con.Open();
-			// If ExecuteScalar throws, the Close and Dispose calls below do not run.
-			string sResult = Util.GetString( com.ExecuteScalar() );				
-			con.Close();
-			con.Dispose();
+			string sResult;
+			try
+			{
+				con.Open();
+				// The Close and Dispose calls in finally run even if ExecuteScalar throws.
+				sResult = Util.GetString( com.ExecuteScalar() );
+			}
+			finally
+			{
+				con.Close();
+				con.Dispose();
+			}
 			return sResult;
 		}
 		
