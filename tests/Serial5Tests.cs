@@ -130,6 +130,22 @@ public class Serial5bTests
     {
         ProgramRun.SerialJob(machineClass, message, rows, reply);
     }
+
+    /// <summary>A stray byte on the line before the analyser's first message.</summary>
+    [Theory]
+    [InlineData("DataServer.VIDAS_Rubi", "\u0005\u0002mt|1|2|3|4|5|6|ciLAB502|rnTSH|9|10|11|12|qn2.5 U/ml|\u001e%mt|1|2|3|4|5|6|ciLAB502|rnFT4|9|10|11|12|qn1.1|\u0003\u0004",
+        new[] { "LAB502|DataServer_VIDAS_Rubi_TSH|2.5", "LAB502|DataServer_VIDAS_Rubi_FT4|1.1" })]
+    public void StoresAfterStrayByte(string machineClass, string message, string[] rows)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
+        {
+            run.Send("\u00ff");
+            run.WaitReply("\u0006");
+            run.Send(message);
+            Assert.Equal(rows, run.Observations(rows.Length).ToArray());
+        }
+    }
+
 }
 
 public class Serial5cTests

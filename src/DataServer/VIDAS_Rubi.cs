@@ -51,8 +51,9 @@ namespace DataServer
 
                 msg = msg.Trim() + " " + Readings_.Trim();
                 msg = msg.Trim();
-                // Unlike the other readers, a buffer without a leading 05 is kept, so stray bytes
-                // before ENQ block completion until an exception or a matching end.
+                // A buffer without a leading 05 is discarded, so stray bytes before ENQ are dropped.
+                if (!msg.StartsWith("05"))
+                    msg = "";
                 if (msg.StartsWith("05") && msg.EndsWith("04"))
                 {
                     Insert(msg);
@@ -86,7 +87,9 @@ namespace DataServer
                 for (int i = 0; i <= arrOuts.Length - 1; i++)
                 {
                     // Each "%" section needs at least 14 pipe fields; a short one, such as an
-                    // empty trailing section, throws and drops records not yet inserted.
+                    // empty trailing section, is skipped.
+                    if (arrOuts[i].Split('|').Length < 14)
+                        continue;
                     labno = arrOuts[i].Split('|')[7].Replace("ci", "").Trim();
                     param = arrOuts[i].Split('|')[8].Replace("rn", "").Replace("rt", "").Trim();
                     // Known unit and flag tokens are removed to leave only the numeric value; any
