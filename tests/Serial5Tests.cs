@@ -146,6 +146,20 @@ public class Serial5bTests
         }
     }
 
+    /// <summary>Vitros250_MM: a status frame, then a result whose lines come one at a time.</summary>
+    [Fact]
+    public void Vitros250_MM_StoresResultAfterStatusFrame()
+    {
+        using (var run = new ProgramRun("DataServer.Vitros250_MM", "DataServer_Vitros250_MM"))
+        {
+            foreach (string line in new[] { "!000sSTATUS\r\n", "!000axxxxxxxxxxxxxxxxxxxxxxxxLAB509         GLyyyyyyyyyyyyyyyyyyyy95.5\r\n", "!000hxxxxxxxxxxxxxxxxxxxxxxxxLAB509         URyyyyyyyyyyyyyyyyyyyy30.2\r\n" })
+            {
+                run.Send(line);
+                Thread.Sleep(500);
+            }
+            Assert.Equal(new[] { "LAB509|DataServer_Vitros250_MM_GL|95.5", "LAB509|DataServer_Vitros250_MM_UR|30.2" }, run.Observations(2));
+        }
+    }
 }
 
 public class Serial5cTests

@@ -46,7 +46,8 @@ namespace DataServer
                 SendACK();
                 msg = msg.Trim() + " " + str.Trim();
                 msg = msg.Trim();
-                if (!msg.StartsWith("21")) 
+                // A complete frame that is not a result ("!000a") is dropped.
+                if (!msg.StartsWith("21") || (!msg.StartsWith("21 30 30 30 61") && msg.EndsWith("0D 0A"))) 
                     msg = "";
                 // A frame is handled only when its hex starts with "!000a" and ends in CR LF; the
                 // buffer is not cleared here unless Insert runs.
