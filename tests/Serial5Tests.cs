@@ -135,6 +135,7 @@ public class Serial5bTests
     [Theory]
     [InlineData("DataServer.VIDAS_Rubi", "\u0005\u0002mt|1|2|3|4|5|6|ciLAB502|rnTSH|9|10|11|12|qn2.5 U/ml|\u001e%mt|1|2|3|4|5|6|ciLAB502|rnFT4|9|10|11|12|qn1.1|\u0003\u0004",
         new[] { "LAB502|DataServer_VIDAS_Rubi_TSH|2.5", "LAB502|DataServer_VIDAS_Rubi_FT4|1.1" })]
+    [InlineData("DataServer.act_diff", "\u0002ACT\r\rLAB508\r3\r4\r5\r12.5\r4.1H\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r.....\r\u0003", new[] { "LAB508|DataServer_act_diff_1|12.5", "LAB508|DataServer_act_diff_2|4.1" })]
     public void StoresAfterStrayByte(string machineClass, string message, string[] rows)
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))

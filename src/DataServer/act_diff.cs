@@ -48,6 +48,9 @@ namespace DataServer
 
                     msg = msg.Trim() + " " + strOut.Trim();
                     msg = msg.Trim();
+                    // Data that does not begin with a start byte cannot form a message; drop it.
+                    if (!msg.StartsWith("02") && !msg.StartsWith("01"))
+                        msg = "";
                    
                     // A message is handled once the buffer starts with STX (02) and ends with ETX
                     // (03).
