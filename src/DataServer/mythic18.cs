@@ -47,6 +47,7 @@ namespace DataServer
         }
         public void Insert(string Data)
         {
+            Mac_Observation objmac = new Mac_Observation();
             try
             {
                 msg = "";
@@ -57,10 +58,9 @@ namespace DataServer
                 string barcode = "";
                 string reading = "";
                 string column = "";
-                Mac_Observation objmac = new Mac_Observation();
                 int i = 5;
-                // Only lines 5 to 29 are read; fewer than 30 lines makes indexing throw, and rows
-                // saved before that are lost.
+                // Only lines 5 to 29 are read; fewer than 30 lines makes indexing throw, and the
+                // catch stores the rows read before that.
                 for (i = 5; i < 30; i++)
                 {
                     if (arr[i].StartsWith("ID"))
@@ -96,7 +96,7 @@ namespace DataServer
             }
             catch (Exception ex)
             {
-                if(objMac.dtRecord.Rows.Count>0)objMac.Insert();
+                if(objmac.dtRecord.Rows.Count>0)objmac.Insert();
                 DataLog pp = new DataLog();
                 pp.GeneralLog(ex.Message);
             }
