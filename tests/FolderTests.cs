@@ -102,6 +102,7 @@ public class FolderTests2
     [InlineData("Responce5HResult", "r.hl7", "MSH|^~\\&|respons910\nPID|1\nOBR|1|||^^^^R51\nOBX|1|NM|^GLU||95|mg/dL\nOBX|2|NM|^HGB||13.5|g/dL\nOBX|3|NM|^PLT||251|10^3/uL", new[] { "R51|Responce5HResult_GLU|95", "R51|Responce5HResult_HGB|13.5", "R51|Responce5HResult_PLT|251" }, "DataBK/r.hl7", "Time=0")]
     [InlineData("RapidlifeFtp", "r.txt", "\u001CiPID\u001DRL1\u001CpH\u001D7.40\u0004\n", new[] { "RL1|RapidlifeFtp_iPID|RL1", "RL1|RapidlifeFtp_pH|7.40" }, "DataBK/RL1_r.txt")]
     [InlineData("DataServer.nrlapollo", "PLGF.001", "1\n2\n3\n4\n5\n6\n7\n8\n9\n1  A1  NR1  x  45.6\n", new[] { "NR1|DataServer_nrlapollo_CONC|45.6" }, "DataBK/PLGF.001")]
+    [InlineData("DataServer.nrlapollo", "PLGF.002", "1\n2\n3\n4\n5\n6\n7\n8\n9\n1  A1  NR2  x  45.6\n\n2  A2  NR3  x  46.1\n", new[] { "NR2|DataServer_nrlapollo_CONC|45.6", "NR3|DataServer_nrlapollo_CONC|46.1" }, "DataBK/PLGF.002")]
     public void StoresFileAndMovesIt(string cls, string drop, string content, string[] rows, string endsAt, params string[] settings) =>
         FolderRun.Job(cls, drop, content, rows, endsAt, settings);
 

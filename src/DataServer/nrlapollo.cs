@@ -96,6 +96,8 @@ namespace DataServer
                         var res = strLines[i].Split(' ');
 
                         res = res.Where(item => item.Length > 0).ToArray();
+                        if (res.Length < 5)
+                            continue;
 
                         labno = res[2].Trim();
                         praam = "_CONC";
