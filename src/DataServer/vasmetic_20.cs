@@ -56,7 +56,7 @@ namespace DataServer
       string tempData = Data;
       // Only one 26-character record is handled per call; extra whole records stay buffered until
       // more data arrives.
-      if (tempData.Length > 26)
+      if (tempData.Length >= 26)
       {
         Data = tempData.Substring(26);
         tempData = tempData.Substring(0, 26);
