@@ -15,8 +15,8 @@ using System.ComponentModel;
     public class DataSyncApp
     {
         /// <summary>
-        /// One connection is created per instance and is disposed in the finally block after the
-        /// first pass.
+        /// One connection is created per instance; the finally block closes and disposes it after
+        /// each pass, and the next pass opens it again.
         /// </summary>
         MySqlConnection _objCon = Util_local.GetMySqlCon();
         BackgroundWorker bwWork = new BackgroundWorker();
@@ -93,8 +93,8 @@ using System.ComponentModel;
                             Cmd.Parameters.Add(new MySqlParameter("@_STATUS", dr["STATUS"].ToString()));
                             string opdno = dt.Rows[0]["OPDNo"].ToString();
 
-                            // Reconnects until the connection opens, which blocks this worker for
-                            // as long as the database cannot be reached.
+                            // Reconnects before each row; if the connection cannot be opened this
+                            // pass stops and the next timer tick tries again.
                             do
                             {
                                 try
@@ -104,6 +104,7 @@ using System.ComponentModel;
                                 }
                                 catch (Exception ex)
                                 {
+                                    throw;
                                 }
                             } while (_objCon.State == ConnectionState.Closed);
 
