@@ -113,7 +113,7 @@ public class Dimensionexl200 {
 
 
                         // The second field of a query is the sample code. Its text after '-' is
-                        // the config key for the assay count, and a code without '-' throws here.
+                        // the config key for the assay count; a code without '-' uses the default count.
                         RequestCode = returnData.Split('\n')[1];
                         strAck = getOrderString(Util_local.getDT("CALL select_MachineOrder('" + MySqlHelper.EscapeString(Machine) + "','" + MySqlHelper.EscapeString(RequestCode) + "','') "), RequestCode);
 
@@ -132,7 +132,8 @@ public class Dimensionexl200 {
         }
         catch (Exception exe)
         {
-
+            msg = "";
+            GlobalData.DisplayDataReading(exe.Message);
         }
     }
     public char[] bsortfunction(char[] letters)
@@ -160,7 +161,8 @@ public class Dimensionexl200 {
     private string getOrderString(DataTable dt, string reqCode)
     {
         string strassaycount = "";
-        strassaycount = Util.getApp(reqCode.Split('-')[1]);
+        string[] codeParts = reqCode.Split('-');
+        strassaycount = codeParts.Length > 1 ? Util.getApp(codeParts[1]) : null;
         // When the config has no entry for the key, the assay count defaults to "1".
         if (strassaycount == null)
         {

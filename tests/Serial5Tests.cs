@@ -209,6 +209,9 @@ public class Serial5eTests
             run.Send("\u0002I" + FS + "ORD78-1" + FS + "\u0003");
             string order = string.Join(FS, "D", "0", "0", "A", "", "ORD78-1", "1", "", "0", "1", "**", "1", "1", "GLU", "");
             Assert.Contains("\u0002" + order + Serial5.Checksum(order) + "\u0003", run.WaitReply("GLU" + FS));
+            Serial5.Order("DIMQ", "ORD79", "GLU");
+            run.Send("\u0002I" + FS + "ORD79" + FS + "\u0003");
+            Assert.Contains(FS + "ORD79" + FS + "1" + FS, run.WaitReply("ORD79" + FS));
         }
     }
 }
