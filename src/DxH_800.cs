@@ -127,6 +127,7 @@ public class DxH_800
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
             // Anything that does not begin with ENQ is discarded, and a complete transfer runs
@@ -172,6 +173,7 @@ public class DxH_800
 
             string strLabNo = "";
             Mac_Observation objMacObservation = new Mac_Observation();
+            string strNoFlag = objMacObservation.Result;
             for (int i = 0; i < strArr.Length; i++)
             {
                 if (strArr[i].StartsWith("O|"))
@@ -201,14 +203,18 @@ public class DxH_800
                         tsDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
                     }
                     
-                    // The flag is set only when FlagCheck is "1" and persists on objMacObservation
-                    // for later records.
+                    // The flag is set only when FlagCheck is "1", and is cleared for records
+                    // without one.
                     if (Util.getApp("FlagCheck") == "1")
                     {
                         if (strArr[i].Split('|')[3].Contains("!"))
                         {
                             string strFlag = strArr[i].Split('|')[3].Split('!')[1].Trim();
                             objMacObservation.Result = strFlag;
+                        }
+                        else
+                        {
+                            objMacObservation.Result = strNoFlag;
                         }
                     }
 
