@@ -83,7 +83,7 @@ public class ECL105
             {
                 // Contains is used rather than StartsWith, so frame bytes before the record type
                 // are allowed.
-                if (strArr1[i].Contains("O|"))
+                if (strArr1[i].Contains("O|") && strArr1[i].Split('|')[0].EndsWith("O"))
                 {
                     LabNo = strArr1[i].Split('|')[2].Trim();
                 }

@@ -221,6 +221,7 @@ public class Serial5fTests
     [Theory]
     [InlineData("DxH_800", new[] { "H|\\!~|||DXH", "P|1", "O|1|LAB518", "R|1|!!!WBC|7.5|10^3/uL", "R|2|!!!HGB|13.2|g/dL", "L|1|N" }, new[] { "LAB518|DxH_800_WBC|7.5", "LAB518|DxH_800_HGB|13.2" })]
     [InlineData("ECL105", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB519||^^^PT|R", "R|1|^^^PT|12.5|s", "L|1|N" }, new[] { "LAB519|ECL105_1_PT|12.5" })]
+    [InlineData("ECL105", new[] { "H|\\^&|||ECL", "P|1", "O|1|LAB540||^^^INFO|R", "R|1|^^^INFO|5|s", "L|1|N" }, new[] { "LAB540|ECL105_1_INFO|5" })]
     [InlineData("EM200", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB521^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N" }, new[] { "LAB521|EM200_GLU|95", "LAB521|EM200_UREA|30" })]
     [InlineData("EM200_BI", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB522||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB522|EM200_BI_GLU|95" })]
     [InlineData("EM200_Obnonex", new[] { "H|\\^&|||EM200", "P|1", "O|1|LAB523^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "L|1|N" }, new[] { "LAB523|EM200_Obnonex_GLU|95" })]
