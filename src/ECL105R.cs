@@ -83,7 +83,7 @@ public class ECL105R
             // chunk ends the transfer with EOT.
             if (Data == "06")
             {
-                if (sendData.Split('\n').Length == strIndex)
+                if (sendData.Split('\n').Length - 1 == strIndex)
                 {
                     GlobalData.DisplayDataReading(Util.HexString2Ascii("04"));
                     byte[] tempx = Util.HexStringToByteArray("04");
@@ -115,6 +115,7 @@ public class ECL105R
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
         if (!MsgData.StartsWith("05"))

@@ -172,6 +172,7 @@ public class Gaps8Tests
             Assert.Contains(STX + "3O|1|QECL||^^^PT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
             Assert.Contains(STX + "4O|2|QECL||^^^APTT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
             Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);
+            Assert.DoesNotContain(STX + "6", r);
             Assert.EndsWith(EOT, r);
         }
     }
