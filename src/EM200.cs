@@ -164,7 +164,7 @@ public class EM200
 
     /// <summary>
     /// Parses one full transmission. Control bytes are stripped, each frame is unwrapped, and then
-    /// each record line is handled by its type letter. Any exception is swallowed, so a bad message
+    /// each record line is handled by its type letter. Any exception is logged, so a bad message
     /// saves nothing.
     /// </summary>
     public void Insert(string Data)
@@ -215,7 +215,7 @@ public class EM200
                 else if (v[i].StartsWith("Q|"))
                 {
                     // Takes 8 characters starting at index 1 of the query's field 3 and removes
-                    // backslashes. A shorter field throws, and the catch swallows it.
+                    // backslashes. A shorter field throws, and the catch logs it.
                     LabNo = v[i].Split('|')[2].Substring(1, 8).Replace("\\", "").Trim();
                     RacNo = "";
                     Pos = "";
@@ -231,8 +231,9 @@ public class EM200
             }
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Insert:".PadLeft(15, ' ') + ex.ToString());
         }
     }
 
