@@ -73,6 +73,10 @@ public class EM200_BI
             {
                 msg = "";
                 MsgData = "";
+                if (isTransfer)
+                {
+                    purgeOrder();
+                }
             }
 
             MsgData = MsgData.Trim();
@@ -85,16 +89,17 @@ public class EM200_BI
                 msg = "";
             }
 
-            // An ENQ to EOT span is one whole transmission. It is stored before the host writes
-            // its own EOT.
+            // An ENQ to EOT span is one whole transmission. The host writes its own EOT before
+            // it is stored, so an order sent in reply starts afterwards.
             if (MsgData.StartsWith("05") && MsgData.EndsWith("04"))
             {
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
-                Insert(MsgData);
+                string session = MsgData;
                 byte[] ack = Util.HexStringToByteArray("04");
                 port.Write(ack, 0, ack.Length);
                 dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                 msg = "";
+                Insert(session);
             }
 
         }
@@ -233,12 +238,8 @@ public class EM200_BI
             port.Write(orderQ, 0, orderQ.Length);
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
 
-            // purgeOrder empties sendData on its first pass, so this loop sends the whole message
-            // as a single frame right after ENQ, without waiting for the analyzer's ACK.
-            while (sendData.Length > 0)
-            {
-                purgeOrder();
-            }
+            // The frame and the closing EOT are sent by purgeOrder, each one after the analyzer's
+            // ACK arrives in port_DataReceived.
         }
         catch (Exception ex)
         {
@@ -262,8 +263,7 @@ public class EM200_BI
 
             if (_RequestCode != "")
             {
-                // This is only reached if purgeOrder is called with sendData already empty. The
-                // loop in sendMachineParam exits before that happens.
+                // This is reached on the ACK that follows the last frame, once sendData is empty.
                 sendMachineParam(_RequestCode);
             }
         }
