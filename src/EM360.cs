@@ -40,7 +40,7 @@ public class EM360
         port = GlobalData.comPort;
 
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
-        // Once a second, while no partial message is buffered, the host sends 04 (EOT).
+        // Once a second, while no message is being received or sent, the host sends 04 (EOT).
         System.Timers.Timer t = new System.Timers.Timer();
         t.Interval = Util.GetInt(1000); // In milliseconds   
         t.Elapsed += new ElapsedEventHandler(time_Elapsed);
@@ -50,7 +50,7 @@ public class EM360
 
     private void time_Elapsed(object sender, ElapsedEventArgs e)
     {
-        if (msg == "")
+        if (msg == "" && MsgData == "" && !isTransfer)
         {
             Byte[] SendBytes = Util.HexStringToByteArray("04");
             port.Write(SendBytes, 0, SendBytes.Length);
