@@ -103,7 +103,7 @@ public class ES60
         }
         catch(Exception Ex)
         {
-
+            new DataLog().GeneralLog(Ex.ToString());
         }
     }
 
