@@ -47,7 +47,7 @@ public class EmailProcess
                 // If CreatePDF throws, the update below is skipped, the row stays marked -1 and
                 // the whole loop ends, leaving later rows for the next run.
                 CreatePDF(Util.GetString(dr["EmailAddress"]), Util.GetString(dr["TestID"]), Util.GetString(dr["LedgerTransactionNo"]));
-                Util_local.exeQuery("update email_record set isSent=1,dtSent=now() where LedgerTransactionNo='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.GetString(dr["LedgerTransactionNo"]) ?? "") + "'");
+                Util_local.exeQuery("update email_record set isSent=1,dtSent=now() where LedgerTransactionNo='" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.GetString(dr["LedgerTransactionNo"]) ?? "") + "' and isSent=0 and FIND_IN_SET(Test_ID,'" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.GetString(dr["TestID"]) ?? "") + "')");
                 dl.GeneralLog(DateTime.Now.ToString() + " Email Sent for " + Util.GetString(dr["EmailAddress"]) + "," + Util.GetString(dr["TestID"]) + "," + Util.GetString(dr["LedgerTransactionNo"]));
             }
         }

@@ -46,7 +46,7 @@ public class EmailProcess1
                 // The row is marked sent only after CreatePDF returns. A failed send sets
                 // isSent=-1 and rethrows, which ends this pass, and the query above no longer
                 // picks that row up.
-                Util_local.exeQuery("update email_record set isSent=1,dtSent=now() where LedgerTransactionNo='"+ MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.GetString(dr["LedgerTransactionNo"]))+"'");
+                Util_local.exeQuery("update email_record set isSent=1,dtSent=now() where LedgerTransactionNo='"+ MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.GetString(dr["LedgerTransactionNo"]))+"' and isSent=0 and FIND_IN_SET(Test_ID,'"+ MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.GetString(dr["TestID"]))+"')");
                 dl.GeneralLog(DateTime.Now.ToString() + " Email Sent for " + Util.GetString(dr["EmailAddress"]) + "," + Util.GetString(dr["TestID"]) + "," + Util.GetString(dr["LedgerTransactionNo"]));
             }
         }
