@@ -130,6 +130,7 @@ public class Evolis_Max
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         } if (!MsgData.StartsWith("05"))
         {
