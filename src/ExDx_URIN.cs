@@ -47,6 +47,11 @@ public class ExDx_Urin
         string[] register = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
         // Positions are fixed: the sample number is 8 characters at offset 23 of the first line,
         // and the readings start at offset 43.
+        if (register[0].Length < 68)
+        {
+            new DataLog().GeneralLog("Message shorter than the fixed layout: " + register[0]);
+            return;
+        }
         string LabNo = register[0].Substring(23, 8).Trim();
         string Readings = register[0].Substring(43);
         objMac.Machine = Machine;
