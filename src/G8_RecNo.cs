@@ -79,7 +79,7 @@ public class G8_RecNo
             fi.Dispose();
         }
         
-        // If the file was only just created, it is empty and str[0] throws outside the try block.
+        // If the file was only just created, it is empty and has no str[0].
         string[] str = System.IO.File.ReadAllLines(FilePath);
 
 
@@ -95,10 +95,11 @@ public class G8_RecNo
         }
         catch (Exception Ex)
         {
-            GlobalData.DisplayData(Ex.Message + "  " + str[0].ToString());
+            GlobalData.DisplayData(Ex.Message + "  " + (str.Length > 0 ? str[0] : ""));
         }
         // Rows are sorted descending, so the first row holds the new maximum RecNo. The index is
-        // written before the rows are inserted, so a failed Insert is not retried.
+        // written before the rows are inserted; rows that fail to store wait in the result file
+        // and Mac_Observation.Insert sends them again on its next call.
         if (dt.Rows.Count>0) System.IO.File.WriteAllText(FilePath , dt.Rows[0]["RecNo"].ToString());
 
         foreach (DataRow dRow in dt.Rows)
