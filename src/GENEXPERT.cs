@@ -135,10 +135,26 @@ using System.Data;
                          hexData = Convert.ToChar(2).ToString() + "" + (startIndex + 1).ToString() + "" + aa[startIndex] + "" + Convert.ToChar(3).ToString() + "" + computeCheckSum((startIndex + 1).ToString() + aa[startIndex]) + "\r\n";
                         startIndex++;
                     }
-                    write_To_Port(hexData);
+                    try
+                    {
+                        write_To_Port(hexData);
+                    }
+                    catch
+                    {
+                        //a socket error has occured
+                        break;
+                    }
                 }
 
-                write_To_Port(Convert.ToChar(6).ToString());
+                try
+                {
+                    write_To_Port(Convert.ToChar(6).ToString());
+                }
+                catch
+                {
+                    //a socket error has occured
+                    break;
+                }
            
 
                 GlobalData.DisplayDataReading(Util.HexString2Ascii(flag));
