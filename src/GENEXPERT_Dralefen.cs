@@ -202,16 +202,16 @@ public class GENEXPERT_Dralefen
         catch (Exception ex)
         {
             DataLog dlp = new DataLog();
-            // If the exception happened before any file was opened, objreader is null and this
-            // line throws.
-            objreader.Close();
+            // If the exception happened before any file was opened, objreader is null and there
+            // is nothing to close.
+            if (objreader != null) objreader.Close();
             dlp.strPrefix = "fileName";
             dlp.GeneralLog(flname);
             String failedFile = Util.getApp("ERRORFILE");
 
             failedFile = Path.Combine(failedFile, Path.GetFileName(flname));
 
-            File.Move(flname, failedFile);
+            if (File.Exists(flname)) File.Move(flname, failedFile);
 
 
             dlp.strPrefix = "ERRORInsert";
