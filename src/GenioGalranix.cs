@@ -50,7 +50,7 @@ public class GenioGalranix
 
                         Param = result[i].Split(',')[14];
                         Reading = result[i].Split(',')[59];
-                        Decimal d = Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
+                        Decimal d = Reading.Contains("NULL") ? 0m : Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
 
                         if (!Param.Contains("NULL") && !Reading.Contains("NULL"))
                         {
@@ -66,7 +66,7 @@ public class GenioGalranix
 
                         Param = result[i].Split(',')[16];
                         Reading = result[i].Split(',')[60];
-                        Decimal d1 = Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
+                        Decimal d1 = Reading.Contains("NULL") ? 0m : Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
                         if (!Param.Contains("NULL") && !Reading.Contains("NULL"))
                         {
                             objObservation.LabNo = LabNo;
@@ -83,7 +83,7 @@ public class GenioGalranix
 
                         Param = result[i].Split(',')[18];
                         Reading = result[i].Split(',')[61];
-                        Decimal d2 = Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
+                        Decimal d2 = Reading.Contains("NULL") ? 0m : Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
                         if (!Param.Contains("NULL") && !Reading.Contains("NULL"))
                         {
                             objObservation.LabNo = LabNo;
@@ -99,7 +99,7 @@ public class GenioGalranix
 
                         Param = result[i].Split(',')[20];
                         Reading = result[i].Split(',')[62];
-                        Decimal d3 = Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
+                        Decimal d3 = Reading.Contains("NULL") ? 0m : Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
                         if (!Param.Contains("NULL") && !Reading.Contains("NULL"))
                         {
                             objObservation.LabNo = LabNo;
@@ -114,7 +114,7 @@ public class GenioGalranix
 
                         Param = result[i].Split(',')[22];
                         Reading = result[i].Split(',')[63];
-                        Decimal d4 = Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
+                        Decimal d4 = Reading.Contains("NULL") ? 0m : Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
                         if (!Param.Contains("NULL") && !Reading.Contains("NULL"))
                         {
                             objObservation.LabNo = LabNo;
@@ -133,7 +133,7 @@ public class GenioGalranix
 
 
                         Reading = result[i].Split(',')[2];
-                        Decimal dTot = Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
+                        Decimal dTot = Reading.Contains("NULL") ? 0m : Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
                         if (!Reading.Contains("NULL"))
                         {
                             objObservation.LabNo = LabNo;
@@ -148,7 +148,7 @@ public class GenioGalranix
 
                         Param = result[i].Split(',')[36];
                         Reading = result[i].Split(',')[37];
-                        Decimal dTot1 = Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
+                        Decimal dTot1 = Reading.Contains("NULL") ? 0m : Math.Round(Convert.ToDecimal(Reading.ToString()), 1);
                         if (!Param.Contains("NULL") && !Reading.Contains("NULL"))
                         {
                             objObservation.LabNo = LabNo;
@@ -167,9 +167,9 @@ public class GenioGalranix
             }
             File.Delete(PathLocation);
         }
-        catch
+        catch (Exception ex)
         {
-
+            new DataLog().GeneralLog(ex.ToString());
         }
 
     }

@@ -193,6 +193,7 @@ public class FolderTests4
         var cols = Enumerable.Repeat("0", 64).ToArray();
         cols[1] = "GG1"; cols[2] = "6.84"; cols[14] = "Albumin"; cols[59] = "55.12";
         foreach (int i in new[] { 16, 18, 20, 22, 36 }) cols[i] = "NULL";
+        cols[16] = "Globulin"; cols[60] = "NULL";
         using (var f = new FolderRun("GenioGalranix", new[] { "PathLocation={f}/Data/genio.csv" }, r => r.Drop("Data/genio.csv", "head\n" + string.Join(",", cols) + "\n")))
         {
             Assert.Equal(new[] { "GG1|GenioGalranix_Albumin|55.1", "GG1|GenioGalranix_TotProtein|6.8" }, f.Run.Observations(2).ToArray());
