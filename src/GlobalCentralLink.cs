@@ -67,7 +67,8 @@ public class GlobalCentralLink
     private void HandleClientComm(object client)
     {
         TcpClient tcpClient = (TcpClient)client;
-        clientStream = tcpClient.GetStream();
+        NetworkStream clientStream = tcpClient.GetStream();
+        string msg = "";
         byte[] message = new byte[tcpClient.ReceiveBufferSize];
         while (true)
         {
@@ -117,7 +118,7 @@ public class GlobalCentralLink
                 {
                     dl.strPrefix = "log";
                     
-                    sendAck();
+                    sendAck(clientStream);
 
                 }
 
@@ -143,11 +144,11 @@ public class GlobalCentralLink
       
     }
 
-    private void sendAck()
+    private void sendAck(NetworkStream stream)
     {
         GlobalData.DisplayDataReading("Host: ACK");
         byte[] ack = encoder.GetBytes(Convert.ToChar(6).ToString());
-        client.GetStream().Write(ack, 0, ack.Length);
+        stream.Write(ack, 0, ack.Length);
     }
 
 
