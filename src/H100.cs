@@ -99,7 +99,7 @@ public class H100
                         // Lines with index 3 or lower are header lines and are skipped. For later
                         // lines, characters 1..3 give the test code and everything from character
                         // 4 gives the value.
-                        if (q > 3)
+                        if (q > 3 && data[q].Length >= 4)
                         {
                             objRecord.LabNo = Labno;
                             objRecord.Machine = Machine;

@@ -81,7 +81,7 @@ public class H_100
                 }
 
 
-                if (i > 3)
+                if (i > 3 && result[i].Length >= 4)
                 {
                     objObservation.LabNo = LabNo;
                     objObservation.Machine = Machine;

@@ -117,6 +117,8 @@ public class Serial5x3Tests
     [Theory]
     [InlineData("H100", "\u0002\r\nNo.000001\r\n2026-12-13 10:30\r\nID:LAB612\r\n LEU Neg\r\n*GLU 5.5 mmol/L\r\n\u0003", new[] { "LAB612|H100_LEU|Negative", "LAB612|H100_GLU|5.5" })]
     [InlineData("H_100", "\u0002\r\nNo.000002\r\n2026-12-13 10:30\r\nID:LAB-614\r\nCOLOR Yellow\r\nCLARITY Clear\r\n LEU Neg\r\n*GLU 5.5 mmol/L\r\n\u0003", new[] { "LAB614|H_100_LEU|Negative", "LAB614|H_100_GLU|5.5" })]
+    [InlineData("H100", "\u0002\r\nNo.000003\r\n2026-12-13 10:30\r\nID:LAB613\r\n LEU Neg\r\n\r\n*GLU 5.5 mmol/L\r\n\u0003", new[] { "LAB613|H100_LEU|Negative", "LAB613|H100_GLU|5.5" })]
+    [InlineData("H_100", "\u0002\r\nNo.000004\r\n2026-12-13 10:30\r\nID:LAB-616\r\nCOLOR Yellow\r\nCLARITY Clear\r\n LEU Neg\r\n\r\n*GLU 5.5 mmol/L\r\n\u0003", new[] { "LAB616|H_100_LEU|Negative", "LAB616|H_100_GLU|5.5" })]
     public void StoresWhatTheAnalyserSends(string machineClass, string message, string[] rows)
     {
         ProgramRun.SerialJob(machineClass, message, rows, "\u0006");
