@@ -72,12 +72,12 @@ public class H9Database
         try
         {
             string Query = " select LIS_ID,LIS_MACHNAME,LIS_LABID,LIS_MACHTESTID,LIS_RESULT,LIS_CREATDDTTM "+ 
-                "FROM LIS_CHROMOTOGRAM where (LIS_ID) >" + int.Parse(str[0]) + " ;";
+                "FROM LIS_CHROMOTOGRAM where (LIS_ID) >" + int.Parse(str[0]) + " order by LIS_ID ;";
             dt = Sql_Util.getDT(Query);
         }
         catch (Exception Ex)
         {
-            GlobalData.DisplayData(Ex.Message + "  " + str[0].ToString());
+            GlobalData.DisplayData(Ex.Message + "  " + (str.Length > 0 ? str[0] : ""));
         }
         foreach (DataRow dRow in dt.Rows)
         {
