@@ -61,7 +61,8 @@ public class HL7Server_Vitros
             //blocks until a client has connected to the server
             TcpClient client = tcpListener.AcceptTcpClient();
             //create a thread to handle communication with connected client
-            Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
+            HL7Server_Vitros handler = new HL7Server_Vitros();
+            Thread clientThread = new Thread(new ParameterizedThreadStart(handler.HandleClientComm));
             clientThread.Start(client);
         }
     }
@@ -158,9 +159,9 @@ public class HL7Server_Vitros
             clientStream.Write(buffer, 0, buffer.Length);
             clientStream.Flush();
         }
-        finally
+        catch (Exception ex)
         {
-            clientStream.Flush();
+            dl.GeneralLog(ex.Message);
         }
     }
 

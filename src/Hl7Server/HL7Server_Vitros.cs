@@ -58,6 +58,11 @@ namespace Hl7Server
             }
         }
 
+        // A handler of one connection: its own stream and message state, and no listener.
+        private HL7Server_Vitros(TcpClient client)
+        {
+        }
+
         private void ListenForClients()
         {
             this.tcpListener.Start();
@@ -66,7 +71,7 @@ namespace Hl7Server
             {
                 TcpClient client = this.tcpListener.AcceptTcpClient();
 
-                Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
+                Thread clientThread = new Thread(new ParameterizedThreadStart(new HL7Server_Vitros(client).HandleClientComm));
                 clientThread.Start(client);
             }
         }
