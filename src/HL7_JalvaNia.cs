@@ -127,7 +127,8 @@ public class HL7_JalvaNia
             foreach (string file in files)
             {
                 string todo = "";
-
+                try
+                {
                 string strMsg = File.ReadAllText(file);
                 HL7_Parser hl7 = new HL7_Parser(strMsg.Replace('~', '^'));
 
@@ -166,10 +167,16 @@ public class HL7_JalvaNia
                     MyCon.Dispose();
                     dl.GeneralLog(ex.ToString());
                 }
+                }
+                catch (Exception exFile)
+                {
+                    dl.GeneralLog(exFile.ToString());
+                }
             }
         }
         catch (Exception ex)
         {
+            dl.GeneralLog(ex.ToString());
         }
     }
     #endregion
@@ -253,10 +260,15 @@ public class HL7_JalvaNia
                 Debug.WriteLine(encoder.GetString(byMessage, 0, bytesRead));
 
                 //message has successfully been received
-                int msglen = byMessage.Length;
+                int msglen = bytesRead;
 
-                for (int i = 1; i < msglen - 4; i++)
+                for (int i = 0; i < msglen; i++)
                     Rec_Message += Convert.ToChar(byMessage[i]);
+
+                //wait until the end of block character has been received
+                if (Rec_Message.IndexOf(Convert.ToChar(28)) < 0)
+                    continue;
+                Rec_Message = Rec_Message.TrimStart(Convert.ToChar(11));
 
                 //Process incoming message & save it to a file here
                 saveMessage(Rec_Message, clientStream, tcpClient);
@@ -284,7 +296,9 @@ public class HL7_JalvaNia
     {
         try
         {
-            Rec_Message = Rec_Message.Remove(Rec_Message.IndexOf(Convert.ToChar(0)));
+            int end = Rec_Message.IndexOf(Convert.ToChar(0));
+            if (end >= 0)
+                Rec_Message = Rec_Message.Remove(end);
 
             File.AppendAllText(msgDirectory + "/" + System.DateTime.Now.ToString("yyyyMMddhhmmss") + System.Guid.NewGuid().ToString() + ".txt", Rec_Message);
             DataLog dl = new DataLog();
@@ -293,7 +307,9 @@ public class HL7_JalvaNia
 
         }
         catch
-        { }
+        {
+            throw;
+        }
     }
 
     private void writeToclient(string hl7Ack)
