@@ -253,10 +253,15 @@ public class HL7_Metro
                 Debug.WriteLine(encoder.GetString(byMessage, 0, bytesRead));
 
                 //message has successfully been received
-                int msglen = byMessage.Length;
+                int msglen = bytesRead;
 
-                for (int i = 1; i < msglen - 4; i++)
+                for (int i = 0; i < msglen; i++)
                     Rec_Message += Convert.ToChar(byMessage[i]);
+
+                //wait until the end of block character has been received
+                if (Rec_Message.IndexOf(Convert.ToChar(28)) < 0)
+                    continue;
+                Rec_Message = Rec_Message.TrimStart(Convert.ToChar(11));
 
                 //Process incoming message & save it to a file here
                 saveMessage(Rec_Message, clientStream, tcpClient);
@@ -284,7 +289,9 @@ public class HL7_Metro
     {
         try
         {
-            Rec_Message = Rec_Message.Remove(Rec_Message.IndexOf(Convert.ToChar(0)));
+            int nullIndex = Rec_Message.IndexOf(Convert.ToChar(0));
+            if (nullIndex >= 0)
+                Rec_Message = Rec_Message.Remove(nullIndex);
 
             File.AppendAllText(msgDirectory + "/" + System.DateTime.Now.ToString("yyyyMMddhhmmss") + System.Guid.NewGuid().ToString() + ".txt", Rec_Message);
             DataLog dl = new DataLog();
@@ -293,7 +300,9 @@ public class HL7_Metro
 
         }
         catch
-        { }
+        {
+            throw;
+        }
     }
 
     private void writeToclient(string hl7Ack)
