@@ -171,6 +171,10 @@ namespace Hl7Server
                 clientStream.Write(buffer, 0, buffer.Length);
                 clientStream.Flush();
             }
+            catch (Exception ex)
+            {
+                dl.GeneralLog(ex.Message);
+            }
             finally
             {
                 clientStream.Flush();
@@ -239,7 +243,11 @@ namespace Hl7Server
                     obj.Insert();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                dl.GeneralLog(ex.Message);
+                GlobalData.DisplayData(ex.Message);
+            }
          
         }
 
