@@ -31,6 +31,13 @@ public class HumanCount
         GlobalData.DisplayData(strRecvData);
         GlobalData.DisplayDataReading(Util.HexString2Ascii(strRecvData));
         SendACK();
+        int startIdx = Array.IndexOf(inBuf, (byte)0x01);
+        if (msg == "" && startIdx > 0)
+        {
+            byte[] rest = new byte[intBufSize - startIdx];
+            Array.Copy(inBuf, startIdx, rest, 0, rest.Length);
+            strRecvData = Util.ByteArrayToHexString(rest).Trim();
+        }
         msg = msg.Trim() + " " + strRecvData.Trim();
         msg = msg.Trim();
         // Data that does not start with 01 is discarded until a report begins.
@@ -67,9 +74,9 @@ public class HumanCount
             // Spaces are removed, so the markers below are matched in their space-free form.
             Data = Data.Replace(" ", "");
             int start = Data.IndexOf("SerialNo.:");
-            // Exactly 905 characters from "SerialNo.:" are kept; a shorter report, or one without
-            // the marker, throws and is only logged.
-            Data = Data.Substring(start, 905);
+            // At most 905 characters from "SerialNo.:" are kept (a shorter report is kept whole);
+            // a report without the marker throws and is only logged.
+            Data = Data.Substring(start, Math.Min(905, Data.Length - start));
           
                 string[] line = System.Text.RegularExpressions.Regex.Split(Data, "\r\n");
                 Machine = Util.getApp("Machine");

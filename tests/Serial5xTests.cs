@@ -127,11 +127,13 @@ public class Serial5x3Tests
     [Fact]
     public void HumanCount_StoresTheResultRows()
     {
-        // The class keeps 905 characters from "SerialNo.:" and reads up to the third line from
-        // the end of that window; the header line is padded so that the window ends in the tail.
+        // The class keeps at most 905 characters from "SerialNo.:" and reads up to the third line
+        // from the end of that window; the header line is padded so that the window ends in the tail.
         string head = "SerialNo.:0001\r\nDate:2026-12-13{0}\r\nMode:WB\r\nPatientID:LAB615\r\nName:X\r\nAge:40\r\nSex:M\r\nL7\r\nL8\r\nL9\r\nL10\r\nL11\r\nWBC\tH\t12.5\t10^9/l\r\nRBC\t\t4.50\t10^12/l\r\nEND\r\n";
         string report = string.Format(head, new string('.', 905 - 200 - string.Format(head, "").Length)) + new string('#', 400) + "\r\n";
         ProgramRun.SerialJob("HumanCount", "\u0001" + report + "\u0004", new[] { "LAB615|HumanCount_WBC|12.5", "LAB615|HumanCount_RBC|4.50" }, "\u0006");
+        // A report shorter than 905 characters from "SerialNo.:" is read whole.
+        ProgramRun.SerialJob("HumanCount", "\u0001" + string.Format(head, "") + "\u0004", new[] { "LAB615|HumanCount_WBC|12.5", "LAB615|HumanCount_RBC|4.50" }, "\u0006");
     }
 
     [Fact]
