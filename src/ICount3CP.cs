@@ -86,14 +86,14 @@ public class ICount3CP
                     if (strdata[i].Contains("Param"))
                     {
                         i = i + 1;
-                        // Result lines run from the line after "Param" up to line 41, so a report
-                        // with fewer lines throws IndexOutOfRange and nothing from it is stored.
-                        for (int j = i; j < 42; j++)
+                        // Result lines run from the line after "Param" up to line 41, or to the end of
+                        // a shorter report.
+                        for (int j = i; j < Math.Min(42, strdata.Length - 1); j++)
                         {
-                           
+                            if (strdata[j].Split('\t').Length < 3) continue;
                             string p = strdata[j].Split('\t')[0].Trim();
-                            // Column 2 holds the value, and each line needs at least three
-                            // tab-separated columns.
+                            // Column 2 holds the value; lines with fewer than three
+                            // tab-separated columns are skipped.
                             string r = strdata[j].Split('\t')[2].Trim();
                             objMac.LabNo = LabNo;
                             objMac.Machine = Machine;
@@ -108,11 +108,11 @@ public class ICount3CP
                 if(objMac.dtRecord.Rows.Count>0)
                 objMac.Insert();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 DataLog dtl = new DataLog();
                 dtl.strPrefix = "_Exception";
-                dtl.GeneralLog(msg);
+                dtl.GeneralLog(ex.Message + " " + Data);
             }
         }
         void SendACK()

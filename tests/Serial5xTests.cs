@@ -139,10 +139,12 @@ public class Serial5x3Tests
     [Fact]
     public void ICount3CP_StoresTheResultRows()
     {
-        // Results run from the line after "Param" to line 41 of the report.
+        // Results run from the line after "Param" to line 41 of the report, or to its end.
         string report = "\u0001" + string.Concat(Enumerable.Repeat("HEADER\n", 7)) + "Patient ID:\tLAB616\n" + string.Concat(Enumerable.Repeat("-\n", 31))
             + "Param\tFlag\tResult\tUnit\nWBC\t\t7.5\t10^9/L\nHGB\tL\t11.2\tg/dL\n\u0004";
         ProgramRun.SerialJob("ICount3CP", report, new[] { "LAB616|ICount3CP_WBC|7.5", "LAB616|ICount3CP_HGB|11.2" }, "\u0006");
+        // A report that ends before line 41 is read to its end.
+        ProgramRun.SerialJob("ICount3CP", report.Replace(string.Concat(Enumerable.Repeat("-\n", 31)), ""), new[] { "LAB616|ICount3CP_WBC|7.5", "LAB616|ICount3CP_HGB|11.2" }, "\u0006");
     }
 }
 
