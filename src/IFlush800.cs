@@ -18,6 +18,7 @@ public class IFlush1800_ASTM
 {
     //TCP listenner
     private System.Net.Sockets.TcpListener tcpListener;
+    private readonly object connLock = new object();
     private System.Threading.Thread listenThread;
     private System.Text.ASCIIEncoding encoder;
     private NetworkStream clientStream;
@@ -66,8 +67,13 @@ public class IFlush1800_ASTM
 
     private void HandleClientComm(object client)
     {
+        TcpClient previous = tcpClient;
+        if (previous != null) previous.Close();
+        lock (connLock)
+        {
         tcpClient = (TcpClient)client;
         clientStream = tcpClient.GetStream();
+        msg = "";
         Byte[] aRecBytes = new Byte[4096];
 
         while (true)
@@ -184,6 +190,7 @@ public class IFlush1800_ASTM
                 DataLog dl = new DataLog();
                 dl.GeneralLog(ex.Message);
             }
+        }
         }
     }
 
@@ -326,8 +333,11 @@ public class IFlush1800_ASTM
 
     public void closeCon()
     {
-        tcpClient.GetStream().Close();
-        tcpClient.Close();
+        if (tcpClient != null)
+        {
+            tcpClient.GetStream().Close();
+            tcpClient.Close();
+        }
         listenThread.Abort();
         tcpListener.Stop();
     }
