@@ -159,6 +159,7 @@ public class IFlush1800_ASTM
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
                 }
 

@@ -128,6 +128,7 @@ public class IMMAGE800
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
 
         }

@@ -117,6 +117,7 @@ public class Immulite2000BI
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
 
         }
