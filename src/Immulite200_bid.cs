@@ -77,8 +77,8 @@ using System.Text;
                 byte[] IACK;
                 if (isTransfer)
                 {
-                    // After the host's ENQ, the instrument's ACK lets all prepared frames go out
-                    // in a single write.
+                    // After the host's ENQ, each instrument ACK lets the next prepared frame go
+                    // out, one frame per write.
                     if (data == "06")
                     {
                         if (sendData.Length == 0)
@@ -89,23 +89,23 @@ using System.Text;
                           dtl.GeneralLog("Host:" + Util.HexString2Ascii("05"));
                             Orderstart = 1;
                             isTransfer = false;
+                            Osent = 1;
                         }
                         else
                         {
 
-                            GlobalData.DisplayDataReading(sendData);
-                            IACK = System.Text.Encoding.ASCII.GetBytes(sendData);
+                            int frameEnd = sendData.IndexOf("\r\n") + 2;
+                            string frame = sendData.Substring(0, frameEnd);
+                            GlobalData.DisplayDataReading(frame);
+                            IACK = System.Text.Encoding.ASCII.GetBytes(frame);
                            Port.Write(IACK, 0, IACK.Length);
-                            sendData = "";
-                            isTransfer = false;
-                            Osent = 1;
+                            sendData = sendData.Substring(frameEnd);
                         }
 
 
                     }
                 }
-               // EOT goes out immediately after the frames, without waiting for the instrument to
-               // acknowledge the last one.
+               // EOT goes out once the instrument has acknowledged the last frame.
                if (Osent == 1)
                 {
                     IACK = Util.HexStringToByteArray("04");
