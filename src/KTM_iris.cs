@@ -123,7 +123,7 @@ using System.Text.RegularExpressions;
             }
             catch (Exception ex)
             {
-
+                dlMsgLog.GeneralLog("KTM_iris:".PadLeft(15, ' ') + "Insert failed: " + ex.ToString());
             }
         }
 
