@@ -60,7 +60,8 @@ using DataServer;
                     // begins with 02.
                     if (!msg.StartsWith("02"))
                     {
-                        msg = "";
+                        int start = msg.IndexOf("02");
+                        msg = start >= 0 ? msg.Substring(start) : "";
                     }
 
 
@@ -153,6 +154,11 @@ using DataServer;
                         {
                             if (Util.GetString(r["Machine_Param"]).ToLower() != "labno")
                             {
+                                if (Util.GetInt(r["strIndex"]) + Util.GetInt(r["strLength"]) > Data.Length)
+                                {
+                                    dl.GeneralLog("Parameter " + Util.GetString(r["Machine_Param"]) + " lies outside the received frame");
+                                    continue;
+                                }
                                 string ReadingParam = Data.Substring(Util.GetInt(r["strIndex"]), (Util.GetInt(r["strLength"])));
                                 // The raw digits are scaled by the row's divisor, e.g. "1234" with
                                 // divisor 10 gives 123.4.
@@ -169,7 +175,7 @@ using DataServer;
                     }
                     catch (Exception ex)
                     {
-
+                        dl.GeneralLog(ex.Message);
                     }
 
                 }

@@ -137,6 +137,11 @@ public class XS800i_serial
                     {
                         if (Util.GetString(dr["Machine_Param"]).ToLower() != "labno")
                         {
+                            if (Util.GetInt(dr["strIndex"]) + Util.GetInt(dr["strLength"]) > Data.Length)
+                            {
+                                dl.GeneralLog("Parameter " + Util.GetString(dr["Machine_Param"]) + " lies outside the received frame");
+                                continue;
+                            }
                             string strReading = Data.Substring(Util.GetInt(dr["strIndex"]), Util.GetInt(dr["strLength"]));
 
                             // strDecimal is the divisor that restores the decimal point. For
