@@ -55,11 +55,12 @@ public class KX21_New
         // e.g. "05" then "02 31" becomes "05 02 31".
         msg = msg.Trim() + " " + strMsg.Trim();
         msg = msg.Trim();
-        // A buffer that does not begin with 05 is thrown away, so any bytes before the start of a
-        // message are dropped and never parsed.
+        // Bytes before the start of a message (05) are dropped; a buffer without 05 is thrown
+        // away.
         if (!msg.StartsWith("05"))
         {
-            msg = "";
+            int start = msg.IndexOf("05");
+            msg = start >= 0 ? msg.Substring(start) : "";
         }
         // Only a buffer that both starts with 05 and ends with 0A 04 is handed on, then cleared,
         // so the next chunk starts a new message.
@@ -344,10 +345,10 @@ public class KX21_New
                     // message is stored under.
                     if (ary[a].Contains("O|"))
                     {
-                        // The lab number is always taken from ary[2], field 2, first 8 characters.
-                        // If that field is shorter than 8, Substring throws, the error is logged,
-                        // and strLabNo keeps its previous value.
-                        strLabNo = ary[2].Split('|')[2].Substring(0, 8).Trim();
+                        // The lab number is always taken from ary[2], field 2, at most its first 8
+                        // characters.
+                        string sField = ary[2].Split('|')[2];
+                        strLabNo = sField.Substring(0, Math.Min(8, sField.Length)).Trim();
                        
                        
                     }

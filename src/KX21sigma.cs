@@ -45,7 +45,8 @@ using System.IO.Ports;
                 // A frame must begin with 05; earlier data is thrown away.
                 if (!msg.StartsWith("05"))
                 {
-                    msg = "";
+                    int start = msg.IndexOf("05");
+                    msg = start >= 0 ? msg.Substring(start) : "";
                 }
 
                 // The buffer is parsed and cleared only when it starts with 05 and ends with 04.
@@ -81,9 +82,9 @@ using System.IO.Ports;
                     {
                         if (testLine[i].StartsWith("O|"))
                         {
-                            // The sample number is the first eight characters of field 2, so a
-                            // shorter field throws and that line is logged and skipped.
-                            sLabNo = testLine[i].Split('|')[2].Substring(0, 8).Trim();
+                            // The sample number is at most the first eight characters of field 2.
+                            string sField = testLine[i].Split('|')[2];
+                            sLabNo = sField.Substring(0, Math.Min(8, sField.Length)).Trim();
                         }
                         else if (testLine[i].Contains("R|"))
                         {
