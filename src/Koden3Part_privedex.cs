@@ -67,12 +67,19 @@ public class Koden3Part_privedex
                 msg = "";
             }
 
-            // The check is on the text of the hex string, so the frame is handled once the last
-            // pair received is "03". msg is then cleared for the next frame.
-            if (msg.StartsWith("02") && msg.EndsWith("03"))
+            // The check is on the text of the hex string, so each frame is handled once a pair
+            // "03" is found. Whatever follows it is kept in msg as the start of the next frame.
+            int end = (msg + " ").IndexOf(" 03 ");
+            while (msg.StartsWith("02") && end >= 0)
             {
-                Insert(msg);
-                msg = "";
+                string rest = msg.Substring(end + 3).Trim();
+                Insert(msg.Substring(0, end + 3));
+                msg = rest;
+                if (msg.StartsWith("02") == false)
+                {
+                    msg = "";
+                }
+                end = (msg + " ").IndexOf(" 03 ");
             }
         }
     }

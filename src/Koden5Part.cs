@@ -63,12 +63,19 @@ public class Koden5Part
             msg = "";
         }
 
-        // A frame is complete when the text starts with "02" and ends with "03". It is parsed and
-        // msg is cleared.
-        if (msg.StartsWith("02") && msg.EndsWith("03"))
+        // A frame is handled once a pair "03" is found; whatever follows it is kept in msg as
+        // the start of the next frame.
+        int end = (msg + " ").IndexOf(" 03 ");
+        while (msg.StartsWith("02") && end >= 0)
         {
-            Insert(msg);
-            msg = "";
+            string rest = msg.Substring(end + 3).Trim();
+            Insert(msg.Substring(0, end + 3));
+            msg = rest;
+            if (msg.StartsWith("02") == false)
+            {
+                msg = "";
+            }
+            end = (msg + " ").IndexOf(" 03 ");
         }
     }
     /// <summary>

@@ -253,8 +253,8 @@ public class Serial6bTests
     [InlineData("Koden3Part_privedex", 17, 18, 30)]
     [InlineData("Koden5Part", 16, 17, 29)]
     public void Koden_StoresFields(string machineClass, int lab, int wbc, int hgb) => ProgramRun.SerialJob(machineClass,
-        S6.STX + S6.Fields(46, (0, "MEK"), (lab, "LAB17"), (wbc, "7.5H"), (hgb, "12.3")) + S6.ETX,
-        new[] { "LAB17|" + machineClass + "_WBC|7.5", "LAB17|" + machineClass + "_HGB|12.3" }, S6.ACK);
+        S6.STX + S6.Fields(46, (0, "MEK"), (lab, "LAB17"), (wbc, "7.5H"), (hgb, "12.3")) + S6.ETX + S6.STX + S6.Fields(46, (0, "MEK"), (lab, "LAB18"), (wbc, "8.1"), (hgb, "13.0")) + S6.ETX,
+        new[] { "LAB17|" + machineClass + "_WBC|7.5", "LAB17|" + machineClass + "_HGB|12.3", "LAB18|" + machineClass + "_WBC|8.1", "LAB18|" + machineClass + "_HGB|13.0" }, S6.ACK);
 
     [Theory]
     [InlineData("LH250_New", "RETIC", "LAB16|LH250_New_WBC|7.5")]
