@@ -106,12 +106,9 @@ public class BC6800
             DataLog dl = new DataLog();
             dl.strPrefix = "NEWCODE";
             dl.GeneralLog(Rec_Messag);
-            int end;
-            while ((end = Rec_Messag.IndexOf(System.Convert.ToChar(28))) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref Rec_Messag))
             {
-                string frame = Rec_Messag.Substring(0, end);
-                Rec_Messag = Rec_Messag.Substring(end + 1);
-                saveMessage(frame.Substring(frame.IndexOf(System.Convert.ToChar(11)) + 1), clientStream, tcpClient);
+                saveMessage(frame, clientStream, tcpClient);
             }
         }
     }

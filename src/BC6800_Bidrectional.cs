@@ -93,12 +93,9 @@ public class BC6800_Bidrectional
 
             message = new byte[4096];
             new DataLog() { strPrefix = "NEWCODE" }.GeneralLog(Rec_Message);
-            int end;
-            while ((end = Rec_Message.IndexOf(Convert.ToChar(28))) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref Rec_Message))
             {
-                string frame = Rec_Message.Substring(0, end);
-                Rec_Message = Rec_Message.Substring(end + 1);
-                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1), clientStream, tcpClient);
+                saveMessage(frame, clientStream, tcpClient);
             }
         }
     }

@@ -95,26 +95,19 @@ public class BS200
 
             message = new byte[4096];
 
-            int endIdx;
-            while ((endIdx = Rec_Message.IndexOf(Convert.ToChar(28))) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref Rec_Message))
             {
-            int startIdx = Rec_Message.LastIndexOf(Convert.ToChar(11), endIdx) + 1;
-            string Remaining = Rec_Message.Substring(endIdx + 1);
-            Rec_Message = Rec_Message.Substring(startIdx, endIdx - startIdx);
-
-
             // Logs the raw text before and after handling under the "NEWCODE" prefix, with a
             // marker line in between.
             DataLog logs = new DataLog();
             logs.strPrefix = "NEWCODE";
-            logs.GeneralLog(Rec_Message);
+            logs.GeneralLog(frame);
             logs.GeneralLog("MESSagefinish");
-            saveMessage(Rec_Message, clientStream, tcpClient);
+            saveMessage(frame, clientStream, tcpClient);
 
-            logs.GeneralLog(Rec_Message);
+            logs.GeneralLog(frame);
 
             byteRead = 0;
-            Rec_Message = Remaining;
             }
         }
         

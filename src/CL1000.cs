@@ -103,14 +103,8 @@ public class CL1000
             message = new byte[4096];
 
 
-            int end;
-            while ((end = Rec_Message.IndexOf((char)28)) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref Rec_Message))
             {
-                string frame = Rec_Message.Substring(0, end);
-                int start = frame.IndexOf((char)11);
-                if (start >= 0)
-                    frame = frame.Substring(start + 1);
-                Rec_Message = Rec_Message.Substring(end + 1);
                 saveMessage(frame, clientStream, tcpClient);
             }
         }

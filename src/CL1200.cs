@@ -111,13 +111,9 @@ public class CL1200
             message = new byte[4096];
 
 
-            int End = Rec_Message.IndexOf((char)28);
-            while (End >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref Rec_Message))
             {
-                int Start = Rec_Message.LastIndexOf((char)11, End);
-                saveMessage(Rec_Message.Substring(Start + 1, End - Start - 1), clientStream, tcpClient);
-                Rec_Message = Rec_Message.Substring(End + 1);
-                End = Rec_Message.IndexOf((char)28);
+                saveMessage(frame, clientStream, tcpClient);
             }
         }
     }

@@ -96,13 +96,9 @@ public class CL2000i
             // A zeroed buffer stops bytes from a longer earlier read from reaching the next
             // message.
             message = new byte[4096];
-            int end;
-            while ((end = finaldata.IndexOf(Convert.ToChar(28))) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref finaldata))
             {
-                string frame = finaldata.Substring(0, end);
-                finaldata = finaldata.Substring(end + 1);
-                int start = frame.IndexOf(Convert.ToChar(11));
-                saveMessage(frame.Substring(start + 1), clientStream, tcpClient);
+                saveMessage(frame, clientStream, tcpClient);
             }
         }
     }

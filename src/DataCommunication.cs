@@ -304,6 +304,23 @@ public sealed class Util
     }
 
     /// <summary>
+    /// Takes each MLLP message ended by 0x1C off the front of buffer, without the text up to its
+    /// 0x0B start byte; what follows the last 0x1C stays in buffer for the next read.
+    /// </summary>
+    public static List<string> TakeMllpMessages(ref string buffer)
+    {
+        List<string> messages = new List<string>();
+        int end;
+        while ((end = buffer.IndexOf((char)28)) >= 0)
+        {
+            string frame = buffer.Substring(0, end);
+            buffer = buffer.Substring(end + 1);
+            messages.Add(frame.Substring(frame.IndexOf((char)11) + 1));
+        }
+        return messages;
+    }
+
+    /// <summary>
     /// Removes four characters from index 2, then the character at index 4 of what remains, so
     /// "AB1234CDE" gives "ABCD". Input shorter than nine characters throws.
     /// </summary>

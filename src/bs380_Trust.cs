@@ -88,12 +88,9 @@ public class bs380_Trust
             objWriteLog.strPrefix = "EX";
             objWriteLog.GeneralLog(Rec_msg + "\n\n\n");
             bytesRead = 0;
-            int end;
-            while ((end = Rec_msg.IndexOf(Convert.ToChar(28))) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref Rec_msg))
             {
-                string frame = Rec_msg.Substring(0, end);
-                Rec_msg = Rec_msg.Substring(end + 1);
-                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1), clientStream, tcpClient);
+                saveMessage(frame, clientStream, tcpClient);
             }
         }
     }

@@ -84,12 +84,9 @@ public class mispanano
                 rec_message = rec_message + Convert.ToChar(buffer[i]).ToString();
             }
             buffer = new byte[4096];
-            int end;
-            while ((end = rec_message.IndexOf(Convert.ToChar(28))) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref rec_message))
             {
-                string frame = rec_message.Substring(0, end);
-                rec_message = rec_message.Substring(end + 1);
-                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1), clientStream, tcpClient);
+                saveMessage(frame, clientStream, tcpClient);
             }
         }
     }

@@ -108,12 +108,9 @@ public class reponse5h_Hl7
             // A fresh buffer is used for each read, so bytes from the previous read do not carry
             // over.
             arrb = new byte[50000];
-            int end;
-            while ((end = Rec_Message.IndexOf(Convert.ToChar(28))) >= 0)
+            foreach (string frame in Util.TakeMllpMessages(ref Rec_Message))
             {
-                string frame = Rec_Message.Substring(0, end);
-                Rec_Message = Rec_Message.Substring(end + 1);
-                saveMessage(frame.Substring(frame.IndexOf(Convert.ToChar(11)) + 1).Trim(), clientStream, tcpClient);
+                saveMessage(frame.Trim(), clientStream, tcpClient);
             }
         }
     }

@@ -64,7 +64,7 @@ namespace DataServer
         }
 
         private System.Text.ASCIIEncoding encoder;
-        private StringBuilder pending = new StringBuilder();
+        private string pending = "";
         private bool saveFailed = false;
 
         void ReadCallback(IAsyncResult result)
@@ -91,17 +91,9 @@ namespace DataServer
             // Only the bytes read are decoded and appended to the pending text; each complete
             // MLLP frame (ending with FS) is handled separately and any incomplete remainder is
             // kept for the next read.
-            pending.Append(System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead));
-            string all = pending.ToString();
-            int frameEnd;
-            while ((frameEnd = all.IndexOf(Convert.ToChar(28))) >= 0)
+            pending += System.Text.Encoding.ASCII.GetString(buffer, 0, bytesRead);
+            foreach (string text in Util.TakeMllpMessages(ref pending))
             {
-            string text = all.Substring(0, frameEnd);
-            all = all.Substring(frameEnd + 1);
-            int frameStart = text.IndexOf(Convert.ToChar(11));
-            if (frameStart >= 0)
-                text = text.Substring(frameStart + 1);
-
             if (text.Contains("MSH"))
             {
                 // SaveMessage has to run first because it fills in the control id that the ACK
@@ -131,8 +123,6 @@ namespace DataServer
                 }
             }
             }
-            pending.Clear();
-            pending.Append(all);
             try
             {
             buffer = new byte[tcpClient.ReceiveBufferSize];
