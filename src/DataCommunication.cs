@@ -321,6 +321,24 @@ public sealed class Util
     }
 
     /// <summary>
+    /// Takes each whole frame, from pair "02" to the first pair "03", off the front of a buffer of
+    /// hex pairs; what follows stays in buffer if it opens the next frame, else buffer is emptied.
+    /// </summary>
+    public static List<string> TakeHexFrames(ref string buffer)
+    {
+        List<string> frames = new List<string>();
+        int end = (buffer + " ").IndexOf(" 03 ");
+        while (buffer.StartsWith("02") && end >= 0)
+        {
+            frames.Add(buffer.Substring(0, end + 3));
+            buffer = buffer.Substring(end + 3).Trim();
+            if (!buffer.StartsWith("02")) buffer = "";
+            end = (buffer + " ").IndexOf(" 03 ");
+        }
+        return frames;
+    }
+
+    /// <summary>
     /// Removes four characters from index 2, then the character at index 4 of what remains, so
     /// "AB1234CDE" gives "ABCD". Input shorter than nine characters throws.
     /// </summary>

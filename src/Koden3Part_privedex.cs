@@ -67,20 +67,14 @@ public class Koden3Part_privedex
                 msg = "";
             }
 
-            // The check is on the text of the hex string, so each frame is handled once a pair
-            // "03" is found. Whatever follows it is kept in msg as the start of the next frame.
-            int end = (msg + " ").IndexOf(" 03 ");
-            while (msg.StartsWith("02") && end >= 0)
+            // Each whole frame, up to a pair "03", is handled; what follows is put back in msg, which
+            // Insert clears, as the start of the next frame.
+            string rest = msg;
+            foreach (string frame in Util.TakeHexFrames(ref rest))
             {
-                string rest = msg.Substring(end + 3).Trim();
-                Insert(msg.Substring(0, end + 3));
-                msg = rest;
-                if (msg.StartsWith("02") == false)
-                {
-                    msg = "";
-                }
-                end = (msg + " ").IndexOf(" 03 ");
+                Insert(frame);
             }
+            msg = rest;
         }
     }
     /// <summary>

@@ -55,20 +55,14 @@ namespace DataServer
                 msg = "";
             }
 
-            // A frame is handled once a pair "03" is found; whatever follows it is kept in msg as
-            // the start of the next frame.
-            int end = (msg + " ").IndexOf(" 03 ");
-            while (msg.StartsWith("02") && end >= 0)
+            // Each whole frame, up to a pair "03", is handled; what follows is put back in msg, which
+            // Insert clears, as the start of the next frame.
+            string rest = msg;
+            foreach (string frame in Util.TakeHexFrames(ref rest))
             {
-                string rest = msg.Substring(end + 3).Trim();
-                Insert(msg.Substring(0, end + 3));
-                msg = rest;
-                if (msg.StartsWith("02") == false)
-                {
-                    msg = "";
-                }
-                end = (msg + " ").IndexOf(" 03 ");
+                Insert(frame);
             }
+            msg = rest;
         }
 
         public void Insert(string Data)
