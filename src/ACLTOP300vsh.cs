@@ -159,8 +159,7 @@ public class ACLTOP300vsh
         {
             Data = Data.Replace("05", "").Replace("04", "");
             Data = Util.HexString2Ascii(Data.Trim());
-            // Each frame's STX and number, and its end byte, checksum and CR LF, go so records rejoin.
-            Data = System.Text.RegularExpressions.Regex.Replace(Data, "\x02[0-7]|[\x17\x03][0-9A-Fa-f]{2}\r\n", "");
+            Data = Util.StripAstmFraming(Data);
             string[] strMsg = Data.Split(new char[] { '\r' });
             string SampleID = "";
 

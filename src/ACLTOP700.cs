@@ -6,7 +6,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 
     /// <summary>
     /// Serial driver for an analyser that frames messages with ENQ/STX/ETX/EOT bytes; received data
@@ -149,7 +148,7 @@ using System.Text.RegularExpressions;
                 // frame number, and its end byte, checksum and CR LF, are removed so records rejoin.
                 Data = Data.Replace("05", "").Replace("04", "");
                 Data = Util.HexString2Ascii(Data.Trim());
-                Data = Regex.Replace(Data, "\x02[0-7]|[\x17\x03][0-9A-Fa-f]{2}\r\n", "");
+                Data = Util.StripAstmFraming(Data);
                 string[] s = Data.Split('\r');
                 string labno = "";
                 Mac_Observation obs = new Mac_Observation();

@@ -339,6 +339,15 @@ public sealed class Util
     }
 
     /// <summary>
+    /// Removes each ASTM frame's STX and frame number, and its ETB or ETX, checksum and CR LF, so
+    /// a record split over two frames is joined again.
+    /// </summary>
+    public static string StripAstmFraming(string text)
+    {
+        return System.Text.RegularExpressions.Regex.Replace(text, "\x02[0-7]|[\x17\x03][0-9A-Fa-f]{2}\r\n", "");
+    }
+
+    /// <summary>
     /// Removes four characters from index 2, then the character at index 4 of what remains, so
     /// "AB1234CDE" gives "ABCD". Input shorter than nine characters throws.
     /// </summary>
