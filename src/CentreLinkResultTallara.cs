@@ -15,8 +15,8 @@ public class CentreLinkResultTallara
     private Thread listenThread;
     private ASCIIEncoding encoder;
     /// <summary>
-    /// client and clientStream are replaced by each accepted connection, so sendAck and sendMsg
-    /// write to the most recently accepted client.
+    /// client and clientStream are replaced by each accepted connection, so sendMsg writes to the
+    /// most recently accepted client.
     /// </summary>
     private NetworkStream clientStream;
     private TcpClient client;
@@ -138,8 +138,7 @@ public class CentreLinkResultTallara
                     if (tmpRcvStr.StartsWith("05") || tmpRcvStr.EndsWith("0A"))
                     {
                         dl.strPrefix = "log";
-                        byte[] AckData = encoder.GetBytes(Convert.ToChar(6).ToString());
-                        clientStream.Write(AckData, 0, AckData.Length);
+                        sendAck(clientStream);
                     }
 
                     // Chunks are joined until the text ends in 04; anything not starting with 05
@@ -166,10 +165,10 @@ public class CentreLinkResultTallara
             }
         }
     }
-    private void sendAck()
+    private void sendAck(NetworkStream stream)
     {
         byte[] Senddata = encoder.GetBytes(Convert.ToChar(6).ToString());
-        client.GetStream().Write(Senddata, 0, Senddata.Length);
+        stream.Write(Senddata, 0, Senddata.Length);
     }
     private void sendMsg(string _msg)
     {

@@ -160,17 +160,11 @@ public class CentreLinktTallara
         }
     }
 
-    private void sendAck()
-    {
-        byte[] array = encoder.GetBytes(Convert.ToChar(6).ToString());
-        client.GetStream().Write(array, 0, array.Length);
-
-    }
-
     private void sendAck(NetworkStream stream)
     {
         byte[] array = encoder.GetBytes(Convert.ToChar(6).ToString());
         stream.Write(array, 0, array.Length);
+
     }
 
     private void sendMsg(string _msg)
