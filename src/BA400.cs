@@ -74,7 +74,6 @@ public class BA400
 
     private void ListenForClients()
     {
-        tcpListener.Start();
 
         while (true)
         {

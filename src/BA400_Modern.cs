@@ -70,7 +70,6 @@ public class BA400_Modern
 
     private void ListenForClients()
     {
-        this.tcpListener.Start();
 
         while (true)
         {

@@ -84,7 +84,6 @@ public class BA400_gallarel
     /// </summary>
     private void ListenForClients()
     {
-        tcpListener.Start();
 
         while (true)
         {
