@@ -104,10 +104,10 @@ public class Koni
             string[] strdata = Regex.Split(Data.ToString(), "\r\n");
             for (Int32 jj = 1; jj < strdata.Length; jj++)
             {
-                // An order record, starting "3O", sets the lab number from the first ^ part of its
+                // An order record, whose first | field holds "O", sets the lab number from the first ^ part of its
                 // third | field. Every result record after it uses that number until the next
                 // order record.
-                if (strdata[jj].StartsWith("3O"))
+                if (strdata[jj].Split(new Char[] { '|' })[0].Contains("O"))
                 {
                     LabNo = strdata[jj].Split(new Char[] { '|' })[2].Split(new Char[] { '^' })[0].Trim();
                 }

@@ -75,9 +75,9 @@ public class Vasmetic80
 			Mac_Observation objM = new Mac_Observation();
 			for (int x = 0; x < i; x++) {
 				string str = Records[x].Split('|')[0].ToString();
-				// Record lines keep their leading frame number, so an order line reads "3O" and a
-				// result line "4R".
-				if (str.StartsWith("3O")) {
+				// Record lines keep their leading frame number, so an order line reads e.g. "3O"
+				// and a result line "4R", whatever the frame number.
+				if (str.Length == 2 && char.IsDigit(str[0]) && str[1] == 'O') {
 					labno = Records[x].Split('|')[2].ToString();
 					objM.LabNo=labno;
 				}
