@@ -139,12 +139,13 @@ public class LH500
                     if (LabNo != "")
                     {
                         string suffix = "";
+                        string resultLabNo = LabNo;
                         // A lab number such as "123-2" splits into lab number "123" and suffix
                         // "2".
                         if (LabNo.Split('-').Length > 1)
                         {
                             suffix = LabNo.Split('-')[1];
-                            LabNo = LabNo.Split('-')[0];
+                            resultLabNo = LabNo.Split('-')[0];
                         }
                         string pp = lines[i].Split('|')[2];
                         pp = pp.Split('^')[3];
@@ -154,9 +155,9 @@ public class LH500
                         if (ParaComp != pp)
                         {
                             ParaComp = pp;
-                            parameter = LabNo;
+                            parameter = resultLabNo;
                             Mac_Observation objObs = new Mac_Observation();
-                            objObs.LabNo = LabNo;
+                            objObs.LabNo = resultLabNo;
                             objObs.Param = pp;
                             objObs.Machine = Machine;
                             objObs.Reading = reading;

@@ -190,11 +190,14 @@ public class Serial6aTests
     [InlineData("KX21sigma", "10037697|KX21sigma_WBC|3.344")]
     [InlineData("KX21sigma", "LAB7|KX21sigma_WBC|3.344")]
     [InlineData("LH500", "10037697|TSH|2.5")]
+    // every result of a lab number with a suffix keeps that suffix
+    [InlineData("LH500", "10037697|TSH|2.5|2", "10037697|FT4|1.1|2")]
     public void AstmMessage_Stored(string machineClass, params string[] rows)
     {
         string msg = machineClass == "Koni" ? S6.Astm(new[] { "H|\\^&|||KONI", "P|1||", "O|1|LAB1||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F" }
                 .Concat(rows.Length > 1 ? new[] { "P|2||", "O|1|LAB2||^^^FT4", "R|1|^^^FT4|1.1|ng/dL||N||F" } : new string[0]).Concat(new[] { "L|1|N" }).ToArray())
-            : machineClass == "LH500" ? S6.One("H|\\^&|||LH500", "P|1||", "O|1|10037697||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||", "L|1|N")
+            : machineClass == "LH500" ? S6.One(new[] { "H|\\^&|||LH500", "P|1||", "O|1|10037697" + (rows.Length > 1 ? "-2" : "") + "||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||" }
+                .Concat(rows.Length > 1 ? new[] { "R|2|^^^FT4|1.1|ng/dL||N||F||" } : new string[0]).Concat(new[] { "L|1|N" }).ToArray())
             : S6.One("H|\\^&|||CDRuby", "P|1||", "O|1|" + rows[0].Split('|')[0] + "|0124|^^^CBC^1^1", "R|1|^^^CBC^^^WBC|3.344|||||F", "R|2|^^^CBC^^^NEU|----|||||F", "L|1|N");
         ProgramRun.SerialJob(machineClass, msg, rows, S6.ACK);
     }
