@@ -125,11 +125,11 @@ public class LH750apollo
                         if (st[i].StartsWith("WBC"))
                         {
                             // Reads the ten lines from the WBC line onward. The first word is the
-                            // parameter name, and a line without a space throws.
-                            for (int j = i; j < i + 10; j++)
+                            // parameter name, and a line without a space has no reading.
+                            for (int j = i; j < i + 10 && j < st.Length; j++)
                             {
                                 string Param = st[j].ToString().Split(' ')[0].Trim();
-                                string reading = st[j].ToString().Split(' ')[1].Trim();
+                                string reading = st[j].Contains(" ") ? st[j].ToString().Split(' ')[1].Trim() : "";
                                 objMac.Param = Machine + "_" + Param;
                                 objMac.Machine = Machine;
                                 objMac.Reading = reading.Trim();
@@ -146,7 +146,7 @@ public class LH750apollo
 
                     // Fourteen lines from Y#, skipping offsets 5 and 6 and any line of six
                     // characters or fewer.
-                    for (int j = i; j < i + 14; j++)
+                    for (int j = i; j < i + 14 && j < st.Length; j++)
                     {
                         if (j != i + 5 && j != i + 6 && st[j].Length > 6)
                         {

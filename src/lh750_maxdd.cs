@@ -107,11 +107,11 @@ public class lh750_maxdd
                     else if (arrStr[j].StartsWith("WBC"))
                     {
                         // The WBC block is read as ten lines from the WBC line; a line without a
-                        // space throws, and the whole message is dropped.
-                        for (int i = j; i < j + 10; i++)
+                        // space has no reading.
+                        for (int i = j; i < j + 10 && i < arrStr.Length; i++)
                         {
                             string Param = arrStr[i].ToString().Split(' ')[0].Trim();
-                            string Result = arrStr[i].ToString().Split(' ')[1].Trim();
+                            string Result = arrStr[i].Contains(" ") ? arrStr[i].ToString().Split(' ')[1].Trim() : "";
                             objAnalizerResult.Param = Machine + "_" + Param;
                             objAnalizerResult.Machine = Machine;
                             objAnalizerResult.Reading = Result.Trim();
@@ -130,7 +130,7 @@ public class lh750_maxdd
                 // skipped.
                 if (arrStr[j].Contains("Y#"))
                 {
-                    for (int i = j; i < j + 14; i++)
+                    for (int i = j; i < j + 14 && i < arrStr.Length; i++)
                     {
                         if (arrStr[i].Length > 6)
                         {

@@ -590,7 +590,10 @@ public class Serial6hTests
         ProgramRun.SerialJob(machineClass, S6.Lh750("LAB751"), readings.Select((r, i) => "LAB751|" + machineClass + "_" + (i + 1) + "|" + r).ToArray());
     }
 
-    [Fact]
-    public void LH750apollo_StoresNamedReadings() => ProgramRun.SerialJob("LH750apollo", S6.Lh750("LAB751"),
-        S6.LhCbc.Concat(S6.LhCounts.Take(5)).Concat(S6.LhPercents).Select(l => "LAB751|LH750apollo_" + l.Split(' ')[0] + "|" + l.Split(' ')[1]).ToArray());
+    [Theory]
+    [InlineData(true)]
+    // without the PCT line the tenth line from WBC is "G03", which has no space
+    [InlineData(false)]
+    public void LH750apollo_StoresNamedReadings(bool withPct) => ProgramRun.SerialJob("LH750apollo", withPct ? S6.Lh750("LAB751") : S6.Lh750("LAB751").Replace("\r\nPCT 0.285 R", ""),
+        S6.LhCbc.Where(l => withPct || !l.StartsWith("PCT")).Concat(S6.LhCounts.Take(5)).Concat(S6.LhPercents).Select(l => "LAB751|LH750apollo_" + l.Split(' ')[0] + "|" + l.Split(' ')[1]).ToArray());
 }
