@@ -159,6 +159,8 @@ public class LIASION_batch
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
+                    LastMsg = "";
                 }
             }
             // Data gathered without a leading ENQ is thrown away.
@@ -171,6 +173,7 @@ public class LIASION_batch
            {
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
                 Insert(MsgData);
+                MsgData = "";
             }
         
 

@@ -65,12 +65,13 @@ public static class S6
         run.Send(EOT);
     }
 
-    /// <summary>Plays the analyser while the host sends an order: waits for its ENQ, ACKs it and each
-    /// frame, and returns what the host sent from its ENQ on, up to EOT.</summary>
-    public static string TakeOrder(ProgramRun run, int ms = 30000)
+    /// <summary>Plays the analyser while the host sends an order: waits for its ENQ (the first one
+    /// sent after the reply text's position from), ACKs it and each frame, and returns what the host
+    /// sent from its ENQ on, up to EOT.</summary>
+    public static string TakeOrder(ProgramRun run, int ms = 30000, int from = 0)
     {
         int start = -1;
-        ProgramRun.Until(() => (start = run.Replies.IndexOf(ENQ)) >= 0, ms);
+        ProgramRun.Until(() => (start = run.Replies.IndexOf(ENQ, from)) >= 0, ms);
         for (int i = 0; i < 20 && start >= 0 && !run.Replies.Substring(start).Contains(EOT); i++)
         {
             int before = run.Replies.Length;
@@ -321,8 +322,19 @@ public class Serial6cTests
     [InlineData("LIASION2")]
     [InlineData("LIASION_bi")]
     [InlineData("LIASION_batch")]
-    public void Liaison_StoresResults(string machineClass) =>
-        S6.AstmJob(machineClass, new[] { "LAB1|" + machineClass + "_TSH|2.5" }, "H|\\^&|||LIAISON", "P|1||", "O|1|LAB1||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||||20260105101010", "L|1|N");
+    // a second session from the analyser stores only its own result
+    [InlineData("LIASION_batch", 2)]
+    public void Liaison_StoresResults(string machineClass, int sessions = 1)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            for (int n = 1; n <= sessions; n++)
+            {
+                S6.Handshake(run, "H|\\^&|||LIAISON", "P|1||", "O|1|LAB" + n + "||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||||20260105101010", "L|1|N");
+                Assert.Equal(Enumerable.Range(1, n).Select(i => "LAB" + i + "|" + machineClass + "_TSH|2.5").ToArray(), run.Observations(n).ToArray());
+            }
+        }
+    }
 
     [Theory]
     [InlineData("LIASION2", "P|1|ORD2|||||||||||", "O|1|ORD2||^^^TSH||{0}|||||||||||||||||||Q")]
@@ -338,14 +350,25 @@ public class Serial6cTests
         }
     }
 
-    [Fact]
-    public void LIASION_batch_SendsPendingBatch()
+    [Theory]
+    [InlineData(false)]
+    // the analyser answers the first frame with NAK; the host ends that transfer and sends the order again whole
+    [InlineData(true)]
+    public void LIASION_batch_SendsPendingBatch(bool nakFirstFrame)
     {
         ProgramRun.Exec("delete from mac_batch_list where Machine_ID='LIASION_batch'");
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,Machine_Param,IsSent) values('LIASION_batch','LAB7','B7','TSH',0)");
         using (var run = new ProgramRun("LIASION_batch", "LIASION_batch", "SyncInterval=1000"))
         {
-            string sent = S6.TakeOrder(run);
+            if (nakFirstFrame)
+            {
+                run.WaitReply(S6.ENQ, 30000);
+                run.Send(S6.ACK);
+                run.WaitReply(S6.LF, 15000);
+                run.Send(S6.NAK);
+                run.WaitReply(S6.EOT, 15000);
+            }
+            string sent = S6.TakeOrder(run, from: nakFirstFrame ? run.Replies.IndexOf(S6.EOT) + 1 : 0);
             Assert.Contains(S6.Frame(2, "P|1|||||||||||||||||||||||||") + S6.Frame(3, "O|1|B7||^^^TSH|N|" + DateTime.Now.ToString("yyyyMMdd") + "|||||||||S||||||||||O|") + S6.Frame(4, "L|1|N") + S6.EOT, sent);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='B7'").Rows[0][0].ToString() == "1", 15000));
         }
