@@ -89,6 +89,8 @@ public class LabLife
             // the first such row is used.
             if (Util.GetString(r["Machine_Param"]).ToLower() == "labno")
             {
+                if (Util.GetInt(r["strIndex"]) + Util.GetInt(r["strLength"]) > Data.Length)
+                    return;
                 strLabNo = Data.Substring(Util.GetInt(r["strIndex"]), Util.GetInt(r["strLength"]));
                 break;
             }
@@ -127,9 +129,9 @@ public class LabLife
                         // The reading is value × strMul / strDecimal, e.g. "01234" with a
                         // multiplier of 1 and a divisor of 100 gives 12.34.
                         strValue = Util.GetString(Util.GetFloat(strValue) * Util.GetInt(r["strMul"]) / Util.GetFloat(r["strDecimal"]));
-                        // This removes only one leading "0" per parameter row, so repeated rows
-                        // can strip further zeros.
-                        if (strLabNo.StartsWith("0"))
+                        // This removes all leading "0" characters, so every parameter row uses
+                        // the same lab number.
+                        while (strLabNo.StartsWith("0"))
                         {
                             strLabNo = strLabNo.Substring(1);
                         }

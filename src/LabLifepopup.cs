@@ -103,7 +103,7 @@ public class LabLifepopup
                             // Scaling example: raw "1234" with multiplier 1 and divisor 100 gives
                             // 12.34.
                             Reading = Util.GetString(Util.GetFloat(Reading) * Util.GetInt(dr["strMul"]) / Util.GetFloat(dr["strDecimal"]));
-                            if (LabNo.StartsWith("0"))
+                            while (LabNo.StartsWith("0"))
                             {
                                 LabNo = LabNo.Substring(1);
                             }

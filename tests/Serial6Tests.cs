@@ -435,15 +435,17 @@ public class Serial6dTests
     [Theory]
     [InlineData("LabLife")]
     [InlineData("LabLifepopup")]
-    public void LabLife_StoresPositions(string machineClass)
+    // a lab number that is no whole number loses all its leading zeros, the same for every reading
+    [InlineData("LabLife", "00A123", "A123")]
+    public void LabLife_StoresPositions(string machineClass, string labField = "001234", string labNo = "1234")
     {
         using (var run = new ProgramRun(machineClass, machineClass, "MachineParam=param.txt"))
         {
             System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
-                "Machine_Param:labno,strIndex:1,strLength:6,strMul:1,strDecimal:1\nMachine_Param:WBC,strIndex:7,strLength:4,strMul:1,strDecimal:10\n");
-            run.Send(S6.STX + "0012340075" + "\u001a");
-            if (machineClass == "LabLifepopup") S6.SaveMap(run, null, 1);
-            Assert.Equal(new[] { "1234|" + machineClass + "_WBC|7.5" }, run.Observations(1).ToArray());
+                "Machine_Param:labno,strIndex:1,strLength:6,strMul:1,strDecimal:1\nMachine_Param:WBC,strIndex:7,strLength:4,strMul:1,strDecimal:10\nMachine_Param:RBC,strIndex:11,strLength:4,strMul:1,strDecimal:10\n");
+            run.Send(S6.STX + labField + "0075" + "0042" + "\u001a");
+            if (machineClass == "LabLifepopup") S6.SaveMap(run, null, 2);
+            Assert.Equal(new[] { labNo + "|" + machineClass + "_WBC|7.5", labNo + "|" + machineClass + "_RBC|4.2" }, run.Observations(2).ToArray());
         }
     }
 }
