@@ -75,6 +75,8 @@ public class LabLifepopup
             // multiplier and decimal divisor for each machine parameter.
             dtParam = dl.ReadParam(dtParam).Copy();
          
+            try
+            {
             foreach (DataRow dr in dtParam.Rows)
             {
                 if (Util.GetString(dr["Machine_Param"]).ToLower() == "labno")
@@ -83,6 +85,8 @@ public class LabLifepopup
                     break;
                 }
             }
+            }
+            catch (Exception ex) { dl.strPrefix = "_Exception"; dl.GeneralLog(ex.Message); }
             try
             {
             // Going through an integer drops leading zeros and non-digit padding, so "00123"
