@@ -123,12 +123,12 @@ public class LabuReader
                                 // from column 6 on, and the first four characters are the grade.
                                 // For example, "+++ 500" gives grade "+++", value "500" and
                                 // reading "500 / +++". A remainder shorter than four characters
-                                // throws, and the whole report is lost.
+                                // is taken whole as the grade.
                                 if (st[i].Contains("+"))
                                 {
                                     sendData = st[i].Substring(6).Replace("umol/l", "").Replace("g/l", "").Replace("Ery/ul", "").Replace("Leu/ul", "").Replace("mg/dl", "").Replace("umol/L", "").Replace("mmol/L", "").Replace("Ery/uL","").Replace("g/L","").Replace("Leu/uL","").Trim();
 
-                                    strData1 = sendData.Substring(0, 4).Trim();
+                                    strData1 = sendData.Substring(0, Math.Min(4, sendData.Length)).Trim();
                                     // Replace removes every occurrence of the grade text, not only
                                     // the leading one.
                                     strData = sendData.Replace(strData1, "").Trim();
