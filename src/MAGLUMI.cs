@@ -195,7 +195,7 @@ public class MAGLUMI
         objSb.Append(" INNER JOIN mac_machineparam mpm ON mpm.Machine_ParamID=pm.Machine_ParamID  ");
         objSb.Append(" INNER JOIN mac_machinemaster mm ON mm.MACHINEID=mpm.MACHINEID ");
         objSb.Append(" AND mm.MACHINENAME='" + EscapeSql(Machine) + "' AND md.Reading='' AND md.LabNo='" + EscapeSql(Util.getMachine_To_LabNo(RequestCode)) + "' AND Suffix='" + EscapeSql(strSubcategoryID) + "' and mpm.SampleType='S1' limit " + _testCount + ",4 ");
-        RequestCode = RequestCode + strSubcategoryID;
+        RequestCode = _RequestCode;
         DataTable dt = Util_local.getDT(objSb.ToString());
         if (dt.Rows.Count > 0)
         {

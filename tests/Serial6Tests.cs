@@ -374,16 +374,19 @@ public class Serial6cTests
         }
     }
 
-    [Fact]
-    public void MAGLUMI_AnswersOrderQuery()
+    [Theory]
+    [InlineData("ORD9", "")]
+    // the order carries the sample number the analyser asked for, hyphen and all
+    [InlineData("ORD9-2", "2")]
+    public void MAGLUMI_AnswersOrderQuery(string sampleNo, string suffix)
     {
         S6.Book("MAGLUMI", "ORD9", new[] { "TSH" });
-        ProgramRun.Exec("update mac_machineparam set SampleType='S1' where Machine_ParamID='MAGLUMI_TSH'");
+        ProgramRun.Exec("update mac_machineparam set SampleType='S1', Suffix=@p0 where Machine_ParamID='MAGLUMI_TSH'", suffix);
         using (var run = new ProgramRun("MAGLUMI", "MAGLUMI"))
         {
-            run.Send(S6.One("H|\\^&||PSWD|Maglumi 1000", "Q|1|^ORD9||ALL", "L|1|N"));
+            run.Send(S6.One("H|\\^&||PSWD|Maglumi 1000", "Q|1|^" + sampleNo + "||ALL", "L|1|N"));
             string sent = S6.TakeOrder(run);
-            Assert.Contains("P|1\r\r\nO|0|ORD9||^^^TSH|R\r\r\nL|1|N\r\r\n" + S6.EOT, sent);
+            Assert.Contains("P|1\r\r\nO|0|" + sampleNo + "||^^^TSH|R\r\r\nL|1|N\r\r\n" + S6.EOT, sent);
         }
     }
 
