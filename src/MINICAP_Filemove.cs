@@ -107,9 +107,9 @@ public class MINICAP_Filemove
                     string Param = val.Substring(0, 100);
                     string Reading = val.Substring(100, 100);
 
-                    while (Param.Length > ParamLength)
+                    while (Param.Length >= ParamLength)
                     {
-                        if (Param.Length > ParamLength)
+                        if (Param.Length >= ParamLength)
                         {
                             string sParam = Param.Substring(0, ParamLength);
                             Param = Param.Substring(ParamLength);

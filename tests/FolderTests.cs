@@ -85,9 +85,10 @@ public class FolderTests
     [Fact]
     public void MINICAP_Filemove_StoresFractionsOfADatLine()
     {
-        string line = "00001" + "MC1".PadRight(15) + new string(' ', 246) + "ALB".PadRight(10) + "GAM".PadRight(10) + new string(' ', 80)
-            + "00562" + "00123" + new string('0', 90) + new string(' ', 12);
-        var rows = new[] { "MC1|MINICAP_Filemove_ALB|562", "MC1|MINICAP_Filemove_GAM|123" }.Concat(Enumerable.Repeat("MC1|MINICAP_Filemove_|", 7)).ToArray();
+        string line = "00001" + "MC1".PadRight(15) + new string(' ', 246) + "ALB".PadRight(10) + "GAM".PadRight(10) + new string(' ', 70) + "TP".PadRight(10)
+            + "00562" + "00123" + new string('0', 35) + "00045" + new string('0', 50) + new string(' ', 12);
+        var rows = new[] { "MC1|MINICAP_Filemove_ALB|562", "MC1|MINICAP_Filemove_GAM|123" }.Concat(Enumerable.Repeat("MC1|MINICAP_Filemove_|", 7))
+            .Concat(new[] { "MC1|MINICAP_Filemove_TP|45" }).ToArray();
         FolderRun.Job("MINICAP_Filemove", "r.DAT", line + "\r\n", rows, "DataBK/r.DAT");
     }
 }
