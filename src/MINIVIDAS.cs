@@ -87,8 +87,9 @@ public class MINIVIDAS
                 }
                 if (qn.Contains(">") | qn.Contains("<"))
                 {
-                    string v = qn.Split(' ')[0].Trim();
-                    qn = v + qn.Split(' ')[1].Trim();
+                    string[] parts = qn.Split(' ');
+                    string v = parts[0].Trim();
+                    qn = v + (parts.Length > 1 ? parts[1].Trim() : "");
                 }
                 else if (qn != "")
                 {

@@ -412,11 +412,12 @@ public class Serial6dTests
     }
 
     [Theory]
-    [InlineData("MINIVIDAS")]
-    [InlineData("MINIVIDAS_Evmeria")]
-    [InlineData("MINIVIDAS_VALLAVEX")]
-    public void Vidas_StoresResult(string machineClass) => ProgramRun.SerialJob(machineClass,
-        S6.ENQ + S6.STX + "mtmpr|pi1|ciLAB1|rtTSH|rnTSH|qn2.5 uUI/ml|\u001e" + S6.ETX + S6.EOT, new[] { "LAB1|" + machineClass + "_TSH|2.5" }, S6.ACK);
+    [InlineData("MINIVIDAS", "2.5 uUI/ml", "2.5")]
+    [InlineData("MINIVIDAS", "<0.05 uUI/ml", "<0.05")]
+    [InlineData("MINIVIDAS_Evmeria", "2.5 uUI/ml", "2.5")]
+    [InlineData("MINIVIDAS_VALLAVEX", "2.5 uUI/ml", "2.5")]
+    public void Vidas_StoresResult(string machineClass, string qn, string reading) => ProgramRun.SerialJob(machineClass,
+        S6.ENQ + S6.STX + "mtmpr|pi1|ciLAB1|rtTSH|rnTSH|qn" + qn + "|\u001e" + S6.ETX + S6.EOT, new[] { "LAB1|" + machineClass + "_TSH|" + reading }, S6.ACK);
 
     [Fact]
     public void MISPA_StoresResult() => ProgramRun.SerialJob("MISPA", "Test : CRP\nSample   Result\nLAB1     12.5 mg/L\n", new[] { "LAB1|MISPA_CRP|12.5" }, S6.ACK);
