@@ -99,7 +99,7 @@ public class MINIVIDAS_Evmeria
                     if (Reading.Contains(">") | Reading.Contains("<"))
                     {
                         string Sign = Reading.Split(' ')[0].Trim();
-                        Reading = Sign + Reading.Split(' ')[1].Trim();
+                        Reading = Reading.Split(' ').Length > 1 ? Sign + Reading.Split(' ')[1].Trim() : Sign;
                     }
                     else if (Reading != "")
                     {
