@@ -77,7 +77,7 @@ public class MINIVIDAS_VALLAVEX
                         try
                         {
                             DateTime = alist[i].Replace("td", "").Trim();
-                            DateTime = System.Convert.ToDateTime(DateTime).ToString("yyyyddMMHHmmss");
+                            DateTime = System.Convert.ToDateTime(DateTime).ToString("yyyyMMddHHmmss");
                             if (string.IsNullOrEmpty(DateTime)) DateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
                         }
                         catch (Exception ex)
@@ -99,7 +99,7 @@ public class MINIVIDAS_VALLAVEX
                     if (Reading.Contains(">") | Reading.Contains("<"))
                     {
                         string Sign = Reading.Split(' ')[0].Trim();
-                        Reading = Sign + Reading.Split(' ')[1].Trim();
+                        Reading = Reading.Split(' ').Length > 1 ? Sign + Reading.Split(' ')[1].Trim() : Sign;
                     }
                     else if (Reading != "")
                     {

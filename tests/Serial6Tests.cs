@@ -417,6 +417,7 @@ public class Serial6dTests
     [InlineData("MINIVIDAS_Evmeria", "2.5 uUI/ml", "2.5")]
     [InlineData("MINIVIDAS_Evmeria", "<0.05 uUI/ml", "<0.05")]
     [InlineData("MINIVIDAS_VALLAVEX", "2.5 uUI/ml", "2.5")]
+    [InlineData("MINIVIDAS_VALLAVEX", "<0.05 uUI/ml", "<0.05")]
     public void Vidas_StoresResult(string machineClass, string qn, string reading) => ProgramRun.SerialJob(machineClass,
         S6.ENQ + S6.STX + "mtmpr|pi1|ciLAB1|rtTSH|rnTSH|qn" + qn + "|\u001e" + S6.ETX + S6.EOT, new[] { "LAB1|" + machineClass + "_TSH|" + reading }, S6.ACK);
 
