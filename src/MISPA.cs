@@ -46,7 +46,7 @@ public class MISPA
             {
                 msg = "";
             }
-            if (msg.StartsWith("54") && msg.EndsWith("0A"))
+            if (msg.StartsWith("54") && msg.EndsWith("0A") && Util.HexString2Ascii(msg).Split('\n').Length > 3)
             {
                 new DataLog { strPrefix = "31_0D" }.GeneralLog(msg);
                 new DataLog { strPrefix = "Length" }.GeneralLog(msg.Length.ToString());

@@ -425,6 +425,16 @@ public class Serial6dTests
     public void MISPA_StoresResult() => ProgramRun.SerialJob("MISPA", "Test : CRP\nSample   Result\nLAB1     12.5 mg/L\n", new[] { "LAB1|MISPA_CRP|12.5" }, S6.ACK);
 
     [Fact]
+    public void MISPA_StoresResultSentLineByLine()
+    {
+        using (var run = new ProgramRun("MISPA", "MISPA"))
+        {
+            foreach (string line in new[] { "Test : CRP\n", "Sample   Result\n", "LAB1     12.5 mg/L\n" }) { run.Send(line); System.Threading.Thread.Sleep(300); }
+            Assert.Equal(new[] { "LAB1|MISPA_CRP|12.5" }, run.Observations(1).ToArray());
+        }
+    }
+
+    [Fact]
     public void MINCAP_old_StoresHbA1c() => ProgramRun.SerialJob("MINCAP_old",
         S6.STX + "R0001LAB1      ".PadRight(365, ' ') + "0005.6" + S6.ETX + S6.EOT, new[] { "LAB1|MINCAP_old_HBA1C|5.6" }, S6.ACK);
 
