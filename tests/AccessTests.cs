@@ -125,6 +125,20 @@ public class AccessOtherTests
         }
         File.Delete(db);
     }
+
+    [Fact]
+    public void QuantimateAuto_SyncsArchiveThatIsNotThereYetAtStart()
+    {
+        string db = AnalyserDb.Create();
+        using (var run = new ProgramRun("Machine.QuantimateAuto", "QUANT", "Oledb_ConStr=Data Source=" + db, "SyncInterval=1000"))
+        {
+            System.Threading.Thread.Sleep(3000);
+            AnalyserDb.Exec(db, "create table Archive(SampleID TEXT, Method TEXT, Result REAL, TestDate DATETIME, IsSync INTEGER)",
+                "insert into Archive values('Q8','CRP',12.5,'2026-01-05 10:00:00',0)");
+            Assert.Equal(new[] { "Q8|QUANT_CRP|12.5" }, run.Observations(1));
+        }
+        File.Delete(db);
+    }
 }
 
 /// <summary>The G8 classes that keep their place in INDEX.txt, and the one that asks for the barcode.</summary>

@@ -31,19 +31,19 @@ namespace Machine
                 Machine = Util.getApp("Machine");
                 dlog.strPrefix = "LOAD";
                 dlog.GeneralLog(DateTime.Now.ToString("dd-MMM-yyyy HH:mm:ss"));
-                getData();
 
                 _timer = new System.Windows.Forms.Timer();
                 _timer.Interval = Util.GetInt(Util.getApp("SyncInterval")); ;
-                _timer.Start();
                 _timer.Tick += new EventHandler(timer1_Tick);
+                _timer.Start();
+                getData();
 
             }
             catch (Exception ex)
             {
                 DataLog dl = new DataLog();
                 dl.strPrefix = "Error";
-                dl.GeneralLog("Error");
+                dl.GeneralLog(ex.ToString());
             }
 
         }
@@ -58,7 +58,16 @@ namespace Machine
 
         private void timer1_Tick(Object sender, EventArgs e)
         {
-            getData();
+            try
+            {
+                getData();
+            }
+            catch (Exception ex)
+            {
+                DataLog dl = new DataLog();
+                dl.strPrefix = "ERROR";
+                dl.GeneralLog(ex.ToString());
+            }
         }
       
 
