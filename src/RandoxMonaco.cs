@@ -176,8 +176,9 @@ public class RandoxMonaco
             if (obj.dtRecord.Rows.Count > 0)
                 obj.Insert();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Insert Error:".PadLeft(15, ' ') + ex.ToString());
         }
     }
     public void sendMachineParam(string RequestCode)

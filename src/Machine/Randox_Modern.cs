@@ -167,8 +167,9 @@ namespace Machine
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                dlMsgLog.GeneralLog("Insert Error:".PadLeft(15, ' ') + ex.ToString());
             }
 
         }
