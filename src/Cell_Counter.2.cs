@@ -83,7 +83,7 @@ public partial class Cell_Counter
           // Differential counts must total 100, so the shortfall goes to neutrophils: rounded
           // values summing 98 give per = 2, and a neutrophil reading of 61 becomes 63. A sum of
           // 101 gives -1.
-          per = 100 - pp;
+          per = pp == 0 ? 0 : 100 - pp;
           if (per != 0)
           {
             foreach (DataRow dr in m.dtRecord.Rows)

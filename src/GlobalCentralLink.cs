@@ -242,7 +242,7 @@ public class GlobalCentralLink
 
                     }
                     objMac.dtRecord.AcceptChanges();
-                    Replace_DLC = 100 - isDlc;
+                    Replace_DLC = isDlc == 0 ? 0 : 100 - isDlc;
 
                     if (Replace_DLC != 0)
                     {

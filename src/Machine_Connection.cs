@@ -265,7 +265,7 @@ public class Xt1800iSerialReceiver
             // number.
             string LabNo = lines[6].Split('|')[3].Split('^')[2].Trim();
             Mac_Observation obj = new Mac_Observation();
-            for (int j = 7; j < 65; j++)
+            for (int j = 7; j < 65 && j < lines.Length - 1; j++)
             {
                 string TestCode = "";
                 string Reading = "";
@@ -311,7 +311,7 @@ public class Xt1800iSerialReceiver
                 obj.dtRecord.AcceptChanges();
                 // The shortfall from 100 is added to NEUT% so the listed percentages total 100.
                 // For example, rounded values summing to 98 add 2 to NEUT%.
-                nLinT = 100 - dTemp;
+                nLinT = dTemp == 0 ? 0 : 100 - dTemp;
 
 
                 if (nLinT != 0)
@@ -355,7 +355,8 @@ public class Xt1800iSerialReceiver
 
 }
 /// <summary>
-/// TCP receiver. Every received chunk is acknowledged and parsed as soon as it is read.
+/// TCP receiver. Every received chunk is acknowledged as soon as it is read and parsed once the
+/// transmission ends with EOT, or a block opened by STX ends with ETX.
 /// </summary>
 public class XT2000i_server_dia
 {
@@ -417,6 +418,7 @@ public class XT2000i_server_dia
 
         byte[] message = new byte[54096];
         int bytesRead;
+        string msg = "";
 
         while (true)
         {
@@ -475,8 +477,13 @@ public class XT2000i_server_dia
                 msg = msg + " " + hexValue;
                 msg = msg.Trim();
                
-                // Insert clears msg, so each read must carry whole records.
-                Insert(msg);
+                // Chunks build up per client until the transmission ends with EOT, or a block
+                // opened by STX ends with ETX.
+                if (msg.EndsWith("04") || (msg.StartsWith("02") && msg.EndsWith("03")))
+                {
+                    Insert(msg);
+                    msg = "";
+                }
 
 
             }

@@ -175,12 +175,17 @@ public class Serial6aTests
         }
     }
 
-    [Fact]
-    public void Xt1800iSerialReceiver_StoresResults()
+    [Theory]
+    [InlineData(29, false)]
+    [InlineData(0, false)]
+    [InlineData(29, true)]
+    public void Xt1800iSerialReceiver_StoresResults(int blanks, bool neut)
     {
         var records = new[] { "H|\\^&|||XT-1800i", "P|1", "C|1", "O|1||^^LAB1^B|^^^^WBC|||||||N", "R|1|^^^^WBC^1|7.80|10*3/uL||N" }
-            .Concat(Enumerable.Range(2, 29).Select(i => "R|" + i + "|^^^^T" + i + "^1|----|")).Concat(new[] { "L|1|N" }).ToArray();
-        ProgramRun.SerialJob("Xt1800iSerialReceiver", S6.Astm(records), new[] { "LAB1|Xt1800iSerialReceiver_WBC|7.80" }, S6.ACK);
+            .Concat(neut ? new[] { "R|2|^^^^NEUT%^1|61.4|%||N" } : new string[0])
+            .Concat(Enumerable.Range(2, blanks).Select(i => "R|" + i + "|^^^^T" + i + "^1|----|")).Concat(new[] { "L|1|N" }).ToArray();
+        ProgramRun.SerialJob("Xt1800iSerialReceiver", S6.Astm(records), new[] { "LAB1|Xt1800iSerialReceiver_WBC|7.80" }
+            .Concat(neut ? new[] { "LAB1|Xt1800iSerialReceiver_NEUT%|61.4" } : new string[0]).ToArray(), S6.ACK);
     }
 
     [Theory]
