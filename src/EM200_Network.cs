@@ -338,12 +338,15 @@ public class EM200_Network
     }
 
     /// <summary>
-    /// This assumes a client has connected, since tcpClient is null until one does.
+    /// The client is closed only when one has connected, since tcpClient is null until one does.
     /// </summary>
     public void closeCon()
     {
-        tcpClient.GetStream().Close();
-        tcpClient.Close();
+        if (tcpClient != null)
+        {
+            tcpClient.GetStream().Close();
+            tcpClient.Close();
+        }
         listenThread.Abort();
         tcpListener.Stop();
     }

@@ -354,8 +354,11 @@ public class Maglumi800TcpBI
     }
     public void closeCon()
     {
-        this.tcpClient.GetStream().Close();
-        this.tcpClient.Close();
+        if (this.tcpClient != null)
+        {
+            this.tcpClient.GetStream().Close();
+            this.tcpClient.Close();
+        }
         this.listenThread.Abort();
         this.tcpListener.Stop();
     }
