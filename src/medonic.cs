@@ -70,12 +70,14 @@ public class medonic
                 {
                     int j = i;
                     Assay = strLIS[++j].Split('<')[4].Replace("v>", "").Trim();
-                    i = 82;
+                    i = j;
                 }
                 if (strLIS[i].Contains("<smpresults>"))
                 {
-                    for (int j = i = i + 1; j < 104; j++)
+                    for (int j = i = i + 1; j < strLIS.Length; j++)
                     {
+                        if (strLIS[j].Split('<').Length < 5)
+                            break;
                         AssayNo = strLIS[j].Split('<')[2].Replace("n>", "").Trim();
                         Reading = strLIS[j].Split('<')[4].Replace("v>", "").Trim();                        
                         objMac.LabNo = Assay;

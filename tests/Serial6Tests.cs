@@ -293,16 +293,18 @@ public class Serial6bTests
         }
     }
 
-    [Fact]
-    public void MaydonicBM800_StoresReport()
+    [Theory]
+    [InlineData(82, 21)]
+    [InlineData(60, 5)]
+    public void MaydonicBM800_StoresReport(int at, int count)
     {
         var lines = Enumerable.Range(0, 120).Select(i => "<p><n>X" + i + "</n><v>0.0</v></p>").ToArray();
-        lines[0] = ""; lines[1] = "<smpinfo>"; lines[2] = "<p><n>ID</n><v>LAB1</v></p>"; lines[82] = "<smpresults>";
-        for (int i = 83; i < 104; i++) lines[i] = "<p><n>P" + i + "</n><v>" + i + ".5</v></p>";
+        lines[0] = ""; lines[1] = "<smpinfo>"; lines[2] = "<p><n>ID</n><v>LAB1</v></p>"; lines[at] = "<smpresults>"; lines[at + count + 1] = "</smpresults>";
+        for (int i = at + 1; i <= at + count; i++) lines[i] = "<p><n>P" + i + "</n><v>" + i + ".5</v></p>";
         using (var run = new ProgramRun("MaydonicBM800", "MaydonicBM800"))
         {
             run.Send(string.Join("\r\n", lines));
-            Assert.Equal(Enumerable.Range(83, 21).Select(i => "LAB1|MaydonicBM800_P" + i + "|" + i + ".5").ToArray(), run.Observations(21).ToArray());
+            Assert.Equal(Enumerable.Range(at + 1, count).Select(i => "LAB1|MaydonicBM800_P" + i + "|" + i + ".5").ToArray(), run.Observations(count).ToArray());
         }
     }
 

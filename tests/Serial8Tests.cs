@@ -523,7 +523,7 @@ public class Serial8hTests
         S8.AstmJob("liaison_Gallarel", S8.AstmResults("O|1|LAB913||^^^25OHVITD", "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
     }
 
-    /// <summary>The sample number follows the smpinfo line; the results are lines 83 to 103. The
+    /// <summary>The sample number follows the smpinfo line; the results follow the smpresults line. The
     /// report comes between ENQ and EOT or between two "&lt;!".</summary>
     [Theory]
     [InlineData("\u0005", "\u0004")]
