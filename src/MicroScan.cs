@@ -83,6 +83,7 @@ public class MicroScan
                 for (int j = 0; j < arrl.Length; j++)
                 {
                     string rec = arrl[j];
+                    if (rec.Length < 2) continue;
                     string subStringrec = rec.Substring(2);
                     if (rec.StartsWith("B"))
                     {
@@ -103,6 +104,7 @@ public class MicroScan
                 for (int j = 0; j < arrl.Length; j++)
                 {
                     string rec = arrl[j];
+                    if (rec.Length < 2) continue;
                     string subStringrec = rec.Substring(2);
                     string firstTwoStrings = rec.Substring(0, 2).Trim();
 

@@ -608,13 +608,15 @@ public class Serial6gTests
         }
     }
 
-    [Fact]
-    public void MicroScan_StoresMic()
+    [Theory]
+    [InlineData("")]
+    [InlineData("\r\n")]
+    public void MicroScan_StoresMic(string end)
     {
         ProgramRun.Exec("delete from mac_observation_vitek where Machine_ID='MicroScan'");
         using (var run = new ProgramRun("MicroScan", "MicroScan"))
         {
-            run.Send(S6.ENQ + S6.STX + "R,1,2,LAB1,4,5,6,7,8,9,10,11,URINE\r\nad\r\na1AM\r\na2Ampicillin\r\na3>=32\r\na4R\r\na5R" + S6.ETX + S6.EOT);
+            run.Send(S6.ENQ + S6.STX + "R,1,2,LAB1,4,5,6,7,8,9,10,11,URINE\r\nad\r\na1AM\r\na2Ampicillin\r\na3>=32\r\na4R\r\na5R" + end + S6.ETX + S6.EOT);
             Assert.Contains("LAB1|AM|>=32|2|+Ampicillin|R", S6.Vitek("MicroScan", 3));
         }
     }
