@@ -50,7 +50,7 @@ public class MivotorMacSync2
                 "FROM mac_observation mo INNER JOIN `mac_param_master` mpm ON mpm.Machine_ParamID=mo.Machine_ParamID " +
                 "INNER JOIN mac_data md ON md.`LabObservation_ID`=mpm.`LabObservation_id` AND md.`LabNo`=mo.`LabNo` " +
                 "WHERE mo.issync=0 " +
-                "GROUP BY testcode,`LabObservation_ID`  ");
+                "GROUP BY mo.`Labno`,testcode,`LabObservation_ID`  ");
 
 
 
