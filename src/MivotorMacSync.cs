@@ -81,8 +81,10 @@ public class MivotorMacSync
                     catch (Exception e1)
                     {
                         dLog.GeneralLog("SqlInsert Error Barcode "+ dr["Labno"].ToString()+ e1.Message.ToString());
-                        Util.exeQuery("update mac_observation set issync=1 where labno='" + MySqlHelper.EscapeString(dr["Labno"].ToString()) + "' and  Machine_ParamID = '" + MySqlHelper.EscapeString(dr["Machine_ParamID"].ToString()) + "'  and  reading = '" + MySqlHelper.EscapeString(dr["reading"].ToString()) + "' ");
                         GlobalData.DisplayDataReading(e1.Message);
+                        // A row whose insert fails is left unsynced, so it is retried on a
+                        // later pass.
+                        continue;
                     }
 
                 }

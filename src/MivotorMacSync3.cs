@@ -110,10 +110,10 @@ public class MivotorMacSync3
                         catch (Exception ex)
                         {
                             dl.GeneralLog("SqlInsert Error Barcode " + dr["Labno"].ToString() + ex.Message.ToString());
-                            // A row whose insert fails is still flagged as synced, so it is never
-                            // retried.
-                            Util.exeQuery(@"update mac_data set issync=1 where labno='" + MySqlText(dr["Labno"]) + "' and  Machine_ParamID = '" + MySqlText(dr["Machine_ParamID"]) + "'  and  reading = '" + MySqlText(dr["reading"]) + "' and TestCode= '" + MySqlText(dr["TestCode"]) + "' ");
                             GlobalData.DisplayDataReading(ex.Message);
+                            // A row whose insert fails is left unsynced, so it is retried on a
+                            // later pass.
+                            continue;
                         }
                         
                     }

@@ -200,6 +200,16 @@ public class SqlServerTests
             Assert.Equal(new[] { "1" }, Rows(1, "select IsSync from mac_data where LabNo='MS3A-R' and IsSync=1"));
             Assert.Equal(new[] { "MS3B|VED|88|704" }, Rows(1, "select LabNo,PName,TestCode,LabObservation_ID from mac_data where LabNo='MS3B'"));
             Assert.Equal(new[] { "1" }, Rows(1, "select Macissync from mac_observation where LabNo='MS3B' and Macissync=1"));
+            // A reading the hospital table refuses for a while is sent once the table takes it again.
+            ProgramRun.Exec("rename table InterfaceData_CallaRo to InterfaceData_CallaRo_off");
+            try
+            {
+                ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,Reading,MachineName,Machine_ParamID,TestCode,SyncdtEntry) values('MS3C','705','9.4','MS3','MS3_UREA','79',now())");
+                Assert.True(ProgramRun.Until(() => run.Window.IndexOf("InterfaceData_CallaRo", StringComparison.OrdinalIgnoreCase) >= 0, 10000), run.Window);
+            }
+            finally { ProgramRun.Exec("rename table InterfaceData_CallaRo_off to InterfaceData_CallaRo"); }
+            Assert.Equal(new[] { "MS3|MS3C|705|9.4|MS3_UREA|79" },
+                Rows(1, "select TmMachineId,VstDestination,TmParamCode,TmResult,Machine_ParamID,Testcode from InterfaceData_CallaRo where VstDestination='MS3C'"));
         }
     }
 }
