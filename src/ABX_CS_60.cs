@@ -64,7 +64,7 @@ public class ABX_CS_60
             string Param = "";
             string Reading = "";
             // The lab number comes from field 2 of the fifth CR-separated record. A shorter
-            // message throws and is silently dropped.
+            // message throws and is dropped; the error is shown.
             LabNo = findMSG[4].Split('|')[2].Trim();             
             Mac_Observation obj = new Mac_Observation();
             for (int n = 2; n < findMSG.Length; n++)
@@ -98,9 +98,9 @@ public class ABX_CS_60
             }
             if (obj.dtRecord.Rows.Count > 0) obj.Insert();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            GlobalData.DisplayDataReading("Result not saved: " + ex.Message);
         }
     }
 

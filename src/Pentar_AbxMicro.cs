@@ -115,10 +115,9 @@ public class Pentar_AbxMicro
             if (objOb.dtRecord.Rows.Count > 0)
                 objOb.Insert();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
-           
+            GlobalData.DisplayDataReading("Result not saved: " + ex.Message);
         }
 
     }
