@@ -106,7 +106,7 @@ public class PentraDF120
             // removed.
             string Prefix = Data.Split(';')[4].Trim();
             // Fixed offsets: the first 105 characters and the last 1597 are skipped. A decoded
-            // message shorter than 1702 characters throws, and the exception is swallowed.
+            // message shorter than 1702 characters throws, and the exception is logged.
             int length = Data.Length - 1702;
 
 
@@ -139,8 +139,9 @@ public class PentraDF120
                 objOb.Insert();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            objLog.GeneralLog(ex.ToString());
 
             
         }
