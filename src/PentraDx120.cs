@@ -107,8 +107,8 @@ public class PentraDx120
             // number, nothing is saved.
             string Prefix = Data.Split(';')[4].Trim();
             // The numbers 105 and 1702 are fixed positions in the decoded text. Data.Length must
-            // be at least 1702, otherwise Substring throws and the message is lost without a
-            // trace.
+            // be at least 1702, otherwise Substring throws and the message is lost; the error is
+            // written to the log.
             int length = Data.Length - 1702;
 
 
@@ -149,8 +149,9 @@ public class PentraDx120
                 objOb.Insert();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            objLog.GeneralLog(ex.ToString());
         }
     }
 
