@@ -330,8 +330,9 @@ public class Pentraxl_80_BI_Tcp
             m_strPatientName = dtQueryResult.Rows[i]["Pname"].ToString().Replace(" ", "").Trim();
             m_strPatientId = dtQueryResult.Rows[i]["PatientID"].ToString();
             m_strPatientAge = dtQueryResult.Rows[i]["Age"].ToString();
-            // Taking the first letter of Gender throws when the value is empty.
-            m_strPatientSex = dtQueryResult.Rows[i]["Gender"].ToString().Substring(0, 1).Trim();
+            // The first letter of Gender is taken; an empty value gives an empty sex field.
+            string strGender = dtQueryResult.Rows[i]["Gender"].ToString();
+            m_strPatientSex = strGender.Length > 0 ? strGender.Substring(0, 1).Trim() : "";
         }
 
         // With no assays found, a bare order with an empty test field is sent; otherwise a CBC+DIF

@@ -194,12 +194,14 @@ public class Network2AstmTests
     [InlineData("SysmexTcp", "Q|1|1^2^ORD5^B||^^^ALL", "O|1|1^2^ORD5^B||^^^^TSH||")]
     [InlineData("Xn350BI_TCP", "Q|1|1^2^ORD6^B||^^^ALL", "O|1|1^2^ORD6^B||^^^^TSH||")]
     [InlineData("Pentraxl_80_BI_Tcp", "Q|1|^ORD8||^^^ALL", "O|1|ORD8||^^^CBC+DIF|R||")]
+    [InlineData("Pentraxl_80_BI_Tcp", "Q|1|^ORDG||^^^ALL", "P|1||ORDG||^JOHNSMITH||19900830||||||Prescriptor\nO|1|ORDG||^^^CBC+DIF|R||", "")]
     [InlineData("vitrso5600network", "Q|1|^ORDA||^^^ALL\nL|1|N", "O|1|ORDA||^^^1.0+TSH+1.0|R||")]
-    public void AnswersOrderQuery(string machineClass, string records, string order)
+    public void AnswersOrderQuery(string machineClass, string records, string order, string gender = "Male")
     {
         string machine = machineClass.Replace('.', '_');
         string labNo = System.Text.RegularExpressions.Regex.Match(records, "ORD\\w").Value;
         N2.Seed("Q" + machine, machine, labNo, "TSH");
+        ProgramRun.Exec("update mac_data set Gender=@p0 where LabNo=@p1", gender, labNo);
         using (var run = N2.Start(machineClass, out int port))
         using (var peer = Network2Peer.Connect(port))
         {
