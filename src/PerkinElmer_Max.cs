@@ -132,10 +132,14 @@ public class PerkinElmer_Max
                                 string F1Ratio = arrdata[i].ToString();
                                 // Splits the integer into weeks and days. For example 45 becomes
                                 // "6/3", because 45 / 7 = 6 and 45 % 7 = 3. Text that is not an
-                                // integer throws, which abandons the whole file.
-                                int I1Quotient = (int.Parse(F1Ratio)) / 7;
-                                int I1Remainder = (int.Parse(F1Ratio)) % 7;
-                                F1Ratio = I1Quotient + "/" + I1Remainder;
+                                // integer is stored as it is.
+                                int F1Days;
+                                if (int.TryParse(F1Ratio, out F1Days))
+                                {
+                                    int I1Quotient = F1Days / 7;
+                                    int I1Remainder = F1Days % 7;
+                                    F1Ratio = I1Quotient + "/" + I1Remainder;
+                                }
                                 dr["Reading"] = F1Ratio.Trim();
                                 break;
                             case "14":
@@ -347,9 +351,17 @@ public class PerkinElmer_Max
                     File.Delete(obj1);
 
                 // The backup file is named by timestamp, not by the original name, so the delete
-                // above removes a same-named file that this move never writes. Two files moved in
-                // the same second collide and the Move throws.
-                File.Move(obj, Path.Combine(Util.getApp("Data_Path_BK"), DateTime.Now.ToString("ddMMyyyyHHmmss") + ".txt"));
+                // above removes a same-named file that this move never writes. Files moved in the
+                // same second get a numbered suffix so they do not collide.
+                string bkStamp = DateTime.Now.ToString("ddMMyyyyHHmmss");
+                string bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + ".txt");
+                int bkNo = 1;
+                while (File.Exists(bkFile))
+                {
+                    bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + "_" + bkNo + ".txt");
+                    bkNo++;
+                }
+                File.Move(obj, bkFile);
             }
 
             catch (Exception ex)
@@ -358,6 +370,7 @@ public class PerkinElmer_Max
                 DataLog dm = new DataLog();
                 dm.strPrefix = "Error";
                 dm.GeneralLog(ex.ToString());
+                dt_result.Clear();
 
             }
 

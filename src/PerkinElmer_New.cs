@@ -393,12 +393,16 @@ public class PerkinElmer_New
                     }
 
                     // A file named like the source is deleted from the archive, yet the move below
-                    // uses a timestamp name. Two files moved within the same second collide, the
-                    // move throws, and the source is left to be processed again.
+                    // uses a timestamp name. Files moved within the same second get a numbered
+                    // suffix so they do not collide.
                     string dfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (System.IO.File.Exists(dfile))
                         System.IO.File.Delete(dfile);
-                    System.IO.File.Move(filecvs, System.IO.Path.Combine(Util.getApp("Data_Path_BK"), System.DateTime.Now.ToString("ddMMyyyyHHmmss") + ".txt"));
+                    string bkStamp = System.DateTime.Now.ToString("ddMMyyyyHHmmss");
+                    string bkFile = System.IO.Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + ".txt");
+                    for (int bkNo = 1; System.IO.File.Exists(bkFile); bkNo++)
+                        bkFile = System.IO.Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + "_" + bkNo + ".txt");
+                    System.IO.File.Move(filecvs, bkFile);
                 }
                 catch (Exception ex)
                 {

@@ -622,10 +622,13 @@ public class PerkinElmer_ra
                 string destinationfileName = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
 
                 if (File.Exists(destinationfileName)) File.Delete(destinationfileName);
-                // The archived file is renamed to the current time as ddMMyyyyHHmmss. Two files
-                // processed within the same second get the same name, so the second Move throws
-                // and that file is logged and left in Data_Path.
-                File.Move(fn, Path.Combine(Util.getApp("Data_Path_BK"), DateTime.Now.ToString("ddMMyyyyHHmmss") + ".txt"));
+                // The archived file is renamed to the current time as ddMMyyyyHHmmss. Files
+                // processed within the same second get a numbered suffix so they do not collide.
+                string bkStamp = DateTime.Now.ToString("ddMMyyyyHHmmss");
+                string bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + ".txt");
+                for (int bkNo = 1; File.Exists(bkFile); bkNo++)
+                    bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + "_" + bkNo + ".txt");
+                File.Move(fn, bkFile);
 
             }
             catch (Exception Ex)//If any error occurs during the Process Will Log it

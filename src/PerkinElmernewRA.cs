@@ -123,13 +123,13 @@ public class PerkinElmernewRA
                                     rw["Reading"] = Util.GetString(Math.Round(Util.GetDouble(s), 2));
                                     break;
                                 // Splits a count of days into whole weeks and leftover days, e.g.
-                                // "93" gives "13/2". Text that is not an integer throws and
-                                // abandons the file.
+                                // "93" gives "13/2". Text that is not an integer is stored as it
+                                // is.
                                 case "8":
                                     string s1 = fields[y].ToString();
-                                     if (!string.IsNullOrEmpty(s1))
+                                     int totaldays;
+                                     if (int.TryParse(s1, out totaldays))
                                      {
-                                         int totaldays = int.Parse(s1);
                                          int years = (totaldays / 7);
                                          int days = (totaldays % 7);
                                          s1 = years + "/" + days;
@@ -360,6 +360,7 @@ public class PerkinElmernewRA
                     DataLog dm = new DataLog();
                     dm.strPrefix = "Error";
                     dm.GeneralLog(ex.ToString());
+                    dtRecord.Clear();
                 }
 
             }

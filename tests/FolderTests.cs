@@ -125,6 +125,7 @@ public class FolderTests3
     [Theory]
     [InlineData("PerkinElmer_New", "r.txt", "1;PN1;12.5;a;b;c;d;e;f\n", new[] { "PN1|PerkinElmer_New_3|12.5" }, "DataBK/")]
     [InlineData("PerkinElmer_Max", "In/r.txt", "1;PM1;12.5;a;b;c;d;e;f\n", new[] { "PM1|PerkinElmer_Max_3|12.5" }, "DataBK/", "Filepath={f}/In", "Filestore={f}/Data")]
+    [InlineData("PerkinElmer_Max", "In/r.txt", "1;PM2;12.5;1;2;3.456;4;;a;b;c;d;e;f\n", new[] { "PM2|PerkinElmer_Max_3|12.5", "PM2|PerkinElmer_Max_4|1", "PM2|PerkinElmer_Max_5|2", "PM2|PerkinElmer_Max_6|3.46", "PM2|PerkinElmer_Max_7|4", "PM2|PerkinElmer_Max_8|" }, "DataBK/", "Filepath={f}/In", "Filestore={f}/Data")]
     [InlineData("PerkinElmer_ra", "In/r.txt", "1;PR1;12.5;a;b;c;d;e;f\n", new[] { "PR1|PerkinElmer_ra_3|12.5" }, "DataBK/", "Filepath={f}/In", "Filestore={f}/Data")]
     [InlineData("PerkinElmernewRA", "In/r.txt", "1;PA1;12.5\n", new[] { "PA1|PerkinElmernewRA_3|12.5" }, "DataBK/r.txt", "Filepath={f}/In", "Filestore={f}/Data")]
     [InlineData("GENEXPERT_EXCEL", "r.csv", "Sample ID,GX1\nSample Type,Sputum\nTest Result,MTB NOT DETECTED\nStart Time,2026/12/13 10:00\n", new[] { "GX1|GENEXPERT_EXCELSampleType|Sputum", "GX1|GENEXPERT_EXCEL_TestResult|MTB NOT DETECTED", "GX1|GENEXPERT_EXCEL_StartTime|2026/12/13 10:00" }, "DataBK/r.csv")]
