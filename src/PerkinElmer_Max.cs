@@ -112,8 +112,9 @@ public class PerkinElmer_Max
                 {
                     int j = 3;
                     string[] arrdata = b.Split(';');
-                    // A line with fewer than two fields throws here, and the catch then skips the
-                    // rest of that file and leaves it in place.
+                    // A line with fewer than two fields, such as an empty one, is skipped.
+                    if (arrdata.Length < 2)
+                        continue;
                     string labno1 = arrdata[1].Trim();
                     for (int i = 2; i < arrdata.Length - 6; i++)
                     {

@@ -72,8 +72,9 @@ public class PerkinElmer_New
                         // index 2, so the code is always y + 1 (field 5 carries code 6).
                         int p = 3;
                         string[] fields = line.Split(';');
-                        // A line with fewer than two fields throws here, which abandons the whole
-                        // file, including lines already read.
+                        // A line with fewer than two fields, such as an empty one, is skipped.
+                        if (fields.Length < 2)
+                            continue;
                         mac.LabNo = fields[1].Trim();
                         // The last six fields of each line are never read; a line with eight or
                         // fewer fields adds no rows.

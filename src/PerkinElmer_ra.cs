@@ -100,10 +100,12 @@ public class PerkinElmer_ra
 
                     int count = 3;
                     string[] str = strLine.Split(';');// Spliting Each Line By Semicolon
-                    // Every line must have at least two fields, or str[1] throws. Any exception
-                    // jumps to the catch below before Insert and the move, so nothing from that
-                    // file is saved and the file stays in Data_Path to be read again on the next
-                    // run.
+                    // A line with fewer than two fields, such as an empty one, is skipped. Any
+                    // exception jumps to the catch below before Insert and the move, so nothing
+                    // from that file is saved and the file stays in Data_Path to be read again on
+                    // the next run.
+                    if (str.Length < 2)
+                        continue;
                     obj.LabNo = str[1].Trim();//Second Part of the Split contains LabNO
 
 

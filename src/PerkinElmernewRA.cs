@@ -106,6 +106,8 @@ public class PerkinElmernewRA
                         lab = xmlString[j].Split(';')[0];
                         p = 3;
                         string[] fields = xmlString[j].Split(';');
+                        if (fields.Length < 2)
+                            continue;
 
                         lab1 = fields[1].Trim();
                         // Unlike the older class, every field from index 2 to the end is read, so
