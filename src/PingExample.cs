@@ -70,15 +70,22 @@ public class PingExample
         }
         catch (Exception exx)
         {
-            // On error the ping is repeated to log the reply; an exception here is not caught and
-            // ends the worker run.
-            Ping ping = new Ping();
-            PingReply pe = ping.Send(Util.getApp("IPAddress"), 1000);
-
+            // On error the message is shown and the ping is repeated to log the reply; if the
+            // repeat also throws, its message is logged instead.
             GlobalData.DisplayData("Error: You have Some TimeOut issue: " + exx.Message);
-            dl.GeneralLog(String.Format("EX {0} bytes from {1}:",
+            try
+            {
+                Ping ping = new Ping();
+                PingReply pe = ping.Send(Util.getApp("IPAddress"), 1000);
+
+                dl.GeneralLog(String.Format("EX {0} bytes from {1}:",
 pe.Buffer.Length, pe.Address) +
     String.Format(" icmp_seq= {0} status= {1}  time= {2}ms", i, pe.Status, pe.RoundtripTime));
+            }
+            catch (Exception exRetry)
+            {
+                dl.GeneralLog(String.Format("EX icmp_seq= {0} error= {1}", i, exRetry.Message));
+            }
         }
     }
 

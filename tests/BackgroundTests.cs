@@ -221,6 +221,9 @@ public class BackgroundTests
             Assert.Contains("from 127.0.0.1: icmp_seq= 1 status= Success", log);
             Assert.Contains("Status: Success IP: 127.0.0.1", run.Traffic);
         }
+        // An address that cannot be resolved shows the error.
+        using (var run = new ProgramRun("PingExample", "PING", Settings("IPAddress=nohost.invalid")))
+            Assert.True(ProgramRun.Until(() => run.Traffic.Contains("Error: You have Some TimeOut issue"), 15000), run.Traffic);
     }
 
     /// <summary>myurl opens its address nine times in the registry's browser, in iexplore and in
