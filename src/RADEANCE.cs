@@ -116,6 +116,7 @@ public class RADEANCE
             if (objMac.dtRecord.Rows.Count >0)
             {
                 objMac.Insert();
+                objMac.dtRecord.Rows.Clear();
                
                
             }
