@@ -204,8 +204,9 @@ public class RandoxDaldadex
                     objObservation.Insert();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                dlMsgLog.GeneralLog("Insert error:".PadLeft(15, ' ') + ex.ToString());
             }
         }
 
