@@ -183,8 +183,9 @@ public class RandoxImmolla
                 obj.Insert();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + ex.ToString());
         }
     }
     public void sendMachineParam(string RequestCode)
