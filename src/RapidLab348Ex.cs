@@ -45,9 +45,9 @@ public class RapidLab348Ex
 
         msg = msg.Trim() + " " + st.Trim();
         msg = msg.Trim();
-        // A buffer that does not begin with the report header is thrown away. Bytes that arrive
-        // before a header, or between reports, never build up.
-        if (!msg.StartsWith("2D 2D 2D 20 53 69 65 6D"))
+        // A buffer that does not begin with the report header (or a leading part of it) is thrown
+        // away. Bytes that arrive before a header, or between reports, never build up.
+        if (!msg.StartsWith("2D 2D 2D 20 53 69 65 6D") && !"2D 2D 2D 20 53 69 65 6D".StartsWith(msg))
         
         {
             msg = "";
@@ -175,8 +175,9 @@ public class RapidLab348Ex
                     continue;
                 }
                 // Reference ranges and corrected values share the same column layout as results.
-                // They must be excluded here, or they would be stored as readings.
-                if (rec_data[i].Contains("Reference Ranges") || rec_data[i].Contains("Corrected"))
+                // They must be excluded here, or they would be stored as readings. A blank line
+                // ends a block too, so the closing dashes are not read as a result.
+                if (rec_data[i].Contains("Reference Ranges") || rec_data[i].Contains("Corrected") || rec_data[i].Trim() == "")
                 {
                     _Is10_2 = false;
                 }
@@ -197,11 +198,11 @@ public class RapidLab348Ex
                         // flags are stripped, so for example "46.5^" becomes "46.5".
                         _result = temp.Split(' ')[0].Replace("^", "").Replace("v", "").Trim();
                     }
+                    // A row with a name but no value after the code column is skipped.
+                    else if (rec_data[i].Trim().Length <= 11)
+                        _result = "NotAvailable";
                     else
                     {
-                        // Any line in an active block that is shorter than 11 characters after
-                        // trimming makes Substring throw. That aborts the whole report, including
-                        // results collected earlier.
                         _TestCode = rec_data[i].Substring(0, 10).Trim();
                         string temp = rec_data[i].Trim().Substring(11).Trim();
                         _result = temp.Split(' ')[0].Replace("^", "").Replace("v", "").Trim();

@@ -124,9 +124,11 @@ public class Serial7bTests
 {
     const string Radeance = "\0RADEANCE\r\nCalibrated\r\n--\r\n--\r\n1) GLUCOSE\r\nPATIENT ID: LAB1\r\nCONC.: 98.50 mg/dl\r\n\r\n\r\n\r\n";
 
-    const string RapidLabEx = "--- Siemens Diagnostics  348 ---\r\nBlood Gas Report\r\n348-B738  09:37    20 Dec 2016\r\nSample No.   3644      Syringe\r\nOperator ID    \r\nPatient  ID    18904\r\n\r\n"
-        + "Measured      37 'C\r\n  pH          7.373      \r\n  pCO2        46.5^   mmHg\r\n^ ,v  = outside ref. range\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n"
-        + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n  pO2(a/A)(T)      0.85\r\n\r\n\r\n\n\n\n";
+    const string RapidLabExHead = "--- Siemens Diagnostics  348 ---\r\nBlood Gas Report\r\n348-B738  09:37    20 Dec 2016\r\nSample No.   3644      Syringe\r\nOperator ID    \r\nPatient  ID    18904\r\n\r\n"
+        + "Measured      37 'C\r\n  pH          7.373      \r\n  pCO2        46.5^   mmHg\r\n^ ,v  = outside ref. range\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n";
+    const string RapidLabEx = RapidLabExHead + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n  pO2(a/A)(T)      0.85\r\n\r\n\r\n\n\n\n";
+    // a calculated row printed with no value, and the printout's closing line of dashes
+    const string RapidLabExNoValue = RapidLabExHead + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n  pO2/FIO2\r\n\r\n\r\n--------------------------------\r\n\r\n\n\n\n";
     const string RapidLab = "--- Siemens 348\r\nBlood Gas\r\n20 Dec 2016\r\nSample 3644\r\nOperator\r\nPatient  ID 123\r\n\r\nMeasured 37 C\r\n\r\n"
         + "  pH          7.373\r\n  pCO2        46.5^   mmHg\r\n\r\n\r\n  Na+          137    mmol/L\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n\r\n\r\n\r\n"
         + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n\r\n\r\n\r\n\r\n\r\n\n\n\n";
@@ -152,6 +154,7 @@ public class Serial7bTests
 
     [Theory]
     [InlineData("RapidLab348Ex", RapidLabEx, "18904|RapidLab348Ex_pH|7.373,18904|RapidLab348Ex_pCO2|46.5,18904|RapidLab348Ex_HCO3act|26.4,18904|RapidLab348Ex_pO2(a/A)(T)|0.85")]
+    [InlineData("RapidLab348Ex", RapidLabExNoValue, "18904|RapidLab348Ex_pH|7.373,18904|RapidLab348Ex_pCO2|46.5,18904|RapidLab348Ex_HCO3act|26.4")]
     [InlineData("RapidLab_348", RapidLab, "123|RapidLab_348_pH|7.373,123|RapidLab_348_pCO2|46.5,123|RapidLab_348_Na+|137,123|RapidLab_348_HCO3act|26.4")]
     [InlineData("RapidLab_348_his", RapidLab, "123|RapidLab_348_his_pH|7.373,123|RapidLab_348_his_pCO2|46.5,123|RapidLab_348_his_Na+|137,123|RapidLab_348_his_HCO3act|26.4")]
     [InlineData("RADEANCE", Radeance, "LAB1|RADEANCE_GLU|98.50")]
