@@ -63,18 +63,21 @@ public class AVGHIS
             string val = "";
             Mac_Observation objObservation = new Mac_Observation();
             bool Flg = true;
-            // Starts at line 3; finding the ID line moves t to 8 so parsing continues from line 9.
+            // Starts at line 3; finding the ID line moves t to 8 so parsing continues from line 9,
+            // or from the next line if that is later.
             for (int t = 3; t < msgSplit.Length-1; t++)
             {
                 if (msgSplit[t].StartsWith("Operator ID"))
                 {
                     strLabNo = msgSplit[t].Replace("Operator ID", "").Trim();
-                    t = 8;
+                    if (t < 8) t = 8;
+                    else continue;
                 }
                 if (msgSplit[t].StartsWith("Level"))
                 {
                     strLabNo = msgSplit[t];
-                    t = 8;
+                    if (t < 8) t = 8;
+                    else continue;
                 }
                 if (msgSplit[t].Contains("Reference"))
                 {

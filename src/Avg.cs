@@ -66,18 +66,21 @@ public class Avg
             string lin = "";
             Mac_Observation objObservation = new Mac_Observation();
             bool Flg = true;
-            // Parsing starts at line 3; the ID line moves t to 8 so the loop resumes at line 9.
+            // Parsing starts at line 3; the ID line moves t to 8 so the loop resumes at line 9, or
+            // goes on at the next line if that is later.
             for (int t = 3; t < msgSplit.Length - 1; t++)
             {
                 if (msgSplit[t].StartsWith("Operator ID"))
                 {
                     strLabNo = msgSplit[t].Replace("Operator ID", "").Trim();
-                    t = 8;
+                    if (t < 8) t = 8;
+                    else continue;
                 }
                 if (msgSplit[t].StartsWith("Level"))
                 {
                     strLabNo = msgSplit[t];
-                    t = 8;
+                    if (t < 8) t = 8;
+                    else continue;
                 } if (msgSplit[t].Contains("Reference"))
                 {
                     // Lines after "Reference" are skipped until a "Calculated" line turns reading

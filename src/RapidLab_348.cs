@@ -41,7 +41,7 @@ public class RapidLab_348
 
         msg = msg.Trim() + " " + st.Trim();
         msg = msg.Trim();
-        if (!msg.StartsWith("2D 2D 2D 20 53"))
+        if (!msg.StartsWith("2D 2D 2D 20 53") && !"2D 2D 2D 20 53".StartsWith(msg))
             msg = "";
         // msg is cleared at the start of Insert, so a finished report is never parsed twice.
         if (msg.StartsWith("2D 2D 2D 20 53") && msg.EndsWith("0A 0A 0A 0A"))
@@ -77,8 +77,9 @@ public class RapidLab_348
                 {
                     _Labno = rec_data[i];
                     // After a "Level" line, scanning jumps ahead to line 9 (i becomes 8, then the
-                    // loop increments it).
-                    i = 8;
+                    // loop increments it), or goes on at the next line if that is later.
+                    if (i < 8) i = 8;
+                    else continue;
                 }
 
                 if (rec_data[i].Contains("Reference"))

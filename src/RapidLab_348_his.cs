@@ -41,8 +41,8 @@ public class RapidLab_348_his
         msg = msg.Trim() + " " + st.Trim();
         msg = msg.Trim();
         // The header checked for resetting is shorter than the one checked for completion. A
-        // buffer is kept as long as it begins with the shorter prefix.
-        if (!msg.StartsWith("2D 2D 2D 20 53 69 65"))
+        // buffer is kept as long as it begins with the shorter prefix (or a leading part of it).
+        if (!msg.StartsWith("2D 2D 2D 20 53 69 65") && !"2D 2D 2D 20 53 69 65".StartsWith(msg))
             msg = "";
         if (msg.StartsWith("2D 2D 2D 20 53 69 65 6D") && msg.EndsWith("0D 0A 0A 0A 0A"))
         {

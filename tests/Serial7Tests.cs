@@ -129,9 +129,11 @@ public class Serial7bTests
     const string RapidLabEx = RapidLabExHead + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n  pO2(a/A)(T)      0.85\r\n\r\n\r\n\n\n\n";
     // a calculated row printed with no value, and the printout's closing line of dashes
     const string RapidLabExNoValue = RapidLabExHead + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n  pO2/FIO2\r\n\r\n\r\n--------------------------------\r\n\r\n\n\n\n";
-    const string RapidLab = "--- Siemens 348\r\nBlood Gas\r\n20 Dec 2016\r\nSample 3644\r\nOperator\r\nPatient  ID 123\r\n\r\nMeasured 37 C\r\n\r\n"
-        + "  pH          7.373\r\n  pCO2        46.5^   mmHg\r\n\r\n\r\n  Na+          137    mmol/L\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n\r\n\r\n\r\n"
-        + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n\r\n\r\n\r\n\r\n\r\n\n\n\n";
+    const string RapidLabHead = "--- Siemens 348\r\nBlood Gas\r\n20 Dec 2016\r\nSample 3644\r\nOperator\r\nPatient  ID 123\r\n\r\nMeasured 37 C\r\n\r\n"
+        + "  pH          7.373\r\n  pCO2        46.5^   mmHg\r\n\r\n\r\n  Na+          137    mmol/L\r\n\r\nReference Ranges\r\n  pCO2         32.0 -  45.0\r\n\r\n\r\n\r\n\r\n";
+    const string RapidLab = RapidLabHead + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\n\r\n\r\n\r\n\r\n\r\n\n\n\n";
+    // a "Level" line after line 9
+    const string RapidLabLevel = RapidLabHead + "Calculated Data\r\n  HCO3act      26.4    mmol/L\r\nLevel 2\r\n\r\n\r\n\r\n\r\n\n\n\n";
 
     static readonly string St200 = "\u001b\0Sample test: 27\n\u001b\0Date  time: 2017-12-14 11:05:49\n" + string.Concat(Enumerable.Repeat("\u001b\0 - - - - - - - - - - - - - - \n", 12))
         + "\u001b\0Patient ID : LAB1\n\u001b\0Na  = 143.4 mmol/L \n\u001b\0K   = 4.12  mmol/L \n\u001b\0Cl  = 99.2  mmol/L \n\u001b\0 _ _ _ _ _ _ _ \n\u001b\0 \n";
@@ -156,6 +158,7 @@ public class Serial7bTests
     [InlineData("RapidLab348Ex", RapidLabEx, "18904|RapidLab348Ex_pH|7.373,18904|RapidLab348Ex_pCO2|46.5,18904|RapidLab348Ex_HCO3act|26.4,18904|RapidLab348Ex_pO2(a/A)(T)|0.85")]
     [InlineData("RapidLab348Ex", RapidLabExNoValue, "18904|RapidLab348Ex_pH|7.373,18904|RapidLab348Ex_pCO2|46.5,18904|RapidLab348Ex_HCO3act|26.4")]
     [InlineData("RapidLab_348", RapidLab, "123|RapidLab_348_pH|7.373,123|RapidLab_348_pCO2|46.5,123|RapidLab_348_Na+|137,123|RapidLab_348_HCO3act|26.4")]
+    [InlineData("RapidLab_348", RapidLabLevel, "123|RapidLab_348_pH|7.373,123|RapidLab_348_pCO2|46.5,123|RapidLab_348_Na+|137,123|RapidLab_348_HCO3act|26.4")]
     [InlineData("RapidLab_348_his", RapidLab, "123|RapidLab_348_his_pH|7.373,123|RapidLab_348_his_pCO2|46.5,123|RapidLab_348_his_Na+|137,123|RapidLab_348_his_HCO3act|26.4")]
     [InlineData("RADEANCE", Radeance, "LAB1|RADEANCE_GLU|98.50")]
     [InlineData("RADEANCEarogya", Radeance, "LAB1|RADEANCEarogya_GLU|98.50")]
