@@ -71,14 +71,16 @@ public class RapidLab_348_his
                 {
                     _Labno = rec_data[i].Replace("Patient  ID", "").Trim();
                     // After the ID or "Level" line, scanning resumes at line 9, where the results
-                    // begin.
-                    i = 8;
+                    // begin, or at the next line if that is later.
+                    if (i < 8) i = 8;
+                    else continue;
                 }
 
                 if (rec_data[i].StartsWith("Level"))
                 {
                     _Labno = rec_data[i];
-                    i = 8;
+                    if (i < 8) i = 8;
+                    else continue;
                 }
 
                 if (rec_data[i].Contains("Reference"))

@@ -160,6 +160,7 @@ public class Serial7bTests
     [InlineData("RapidLab_348", RapidLab, "123|RapidLab_348_pH|7.373,123|RapidLab_348_pCO2|46.5,123|RapidLab_348_Na+|137,123|RapidLab_348_HCO3act|26.4")]
     [InlineData("RapidLab_348", RapidLabLevel, "123|RapidLab_348_pH|7.373,123|RapidLab_348_pCO2|46.5,123|RapidLab_348_Na+|137,123|RapidLab_348_HCO3act|26.4")]
     [InlineData("RapidLab_348_his", RapidLab, "123|RapidLab_348_his_pH|7.373,123|RapidLab_348_his_pCO2|46.5,123|RapidLab_348_his_Na+|137,123|RapidLab_348_his_HCO3act|26.4")]
+    [InlineData("RapidLab_348_his", RapidLabLevel, "123|RapidLab_348_his_pH|7.373,123|RapidLab_348_his_pCO2|46.5,123|RapidLab_348_his_Na+|137,123|RapidLab_348_his_HCO3act|26.4")]
     [InlineData("RADEANCE", Radeance, "LAB1|RADEANCE_GLU|98.50")]
     [InlineData("RADEANCEarogya", Radeance, "LAB1|RADEANCEarogya_GLU|98.50")]
     public void StoresReport(string machineClass, string report, string rows)
