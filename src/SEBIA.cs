@@ -31,6 +31,7 @@ public class SEBIA
     public static byte[] EOT_BUFF = new byte[] { EOT };
 
     DataLog dl = new DataLog();
+    private readonly object syncRoot = new object();
     String MSG = "";
     String ReqCode = "";
     int startIndex = 0;
@@ -76,7 +77,8 @@ public class SEBIA
     private void HandleClientComm(object client)
     {
         TcpClient tcpClient = (TcpClient)client;
-        clientStream = tcpClient.GetStream();
+        NetworkStream stream = tcpClient.GetStream();
+        String MSG = "";
         byte[] message = new byte[150];
         DataLog dl1 = new DataLog();
         dl1.strPrefix = "TCPDATA";
@@ -88,7 +90,7 @@ public class SEBIA
             message = new byte[150];
             try
             {
-                bytesRead = clientStream.Read(message, 0, 150);
+                bytesRead = stream.Read(message, 0, 150);
             }
             catch
             {
@@ -102,6 +104,9 @@ public class SEBIA
 
                 break;
             }
+            lock (syncRoot)
+            {
+            clientStream = stream;
             encoder = new ASCIIEncoding();
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
             string hexString = Util.ByteArrayToHexString(message);
@@ -167,6 +172,7 @@ public class SEBIA
                 write_To_Port(Util.HexString2Ascii("02 06 03"));
                 MSG = "";
             }
+            }
         }
         tcpClient.Close();
     }
@@ -178,6 +184,10 @@ public class SEBIA
         {
             clientStream.Write(buffer, 0, buffer.Length);
             clientStream.Flush();
+        }
+        catch (Exception ex)
+        {
+            dl.GeneralLog(ex.Message);
         }
         finally
         {
@@ -196,6 +206,10 @@ public class SEBIA
                 if (strs[j].Length > 267)
                 {
                     Data = Util.HexString2Ascii(strs[j]);
+                    if (Data.Length < 417)
+                    {
+                        continue;
+                    }
                     objMac.Machine = MachineID;
                     DataLog dl1 = new DataLog();
                     dl1.GeneralLog(Data);
@@ -233,7 +247,7 @@ public class SEBIA
         }
         catch (Exception ex)
         {
-
+            dl.GeneralLog(ex.Message);
         }
     }
     public void Order()
