@@ -100,14 +100,17 @@ public class SamsungLABGEOHC10
                 {
 
                     // The outer index i is moved past the header line as well, and rows are read
-                    // up to line 40, so a frame shorter than 41 lines throws and the catch logs
-                    // it.
-                    for (int j = i = i + 1; j < 41; j++)
+                    // up to the line before the last one; rows with fewer than three fields are
+                    // skipped.
+                    for (int j = i = i + 1; j < strInTemp.Length - 1; j++)
                     {
-                        param = strInTemp[j].Split('\t')[0].Trim();
+                        string[] fields = strInTemp[j].Split('\t');
+                        if (fields.Length < 3)
+                            continue;
+                        param = fields[0].Trim();
                         // Each parameter row needs at least three tab-separated fields; the third
                         // one is the reading.
-                        reading = strInTemp[j].Split('\t')[2].Trim();
+                        reading = fields[2].Trim();
 
                         dm.LabNo = labno;
                         dm.Machine = Machine;

@@ -220,10 +220,12 @@ public class Serial7cTests
 /// <summary>Printed and line reports of part 7 (S to V): the readings of each stored.</summary>
 public class Serial7dTests
 {
-    [Fact]
-    public void SamsungLABGEOHC10_StoresReport()
+    [Theory]
+    [InlineData(29)]
+    [InlineData(2)] // a frame of fewer than 41 lines
+    public void SamsungLABGEOHC10_StoresReport(int blankLines)
     {
-        string report = "\u0001LABGEO HC10\n\n\n\n\n\n\nSample ID:\tLAB1\n" + string.Concat(Enumerable.Repeat("\n", 29)) + "Param\tFlag\tValue\nWBC\t\t7.5\nRBC\tH\t4.8\nHGB\t\t14.2\n\u0004";
+        string report = "\u0001LABGEO HC10\n\n\n\n\n\n\nSample ID:\tLAB1\n" + string.Concat(Enumerable.Repeat("\n", blankLines)) + "Param\tFlag\tValue\nWBC\t\t7.5\nRBC\tH\t4.8\nHGB\t\t14.2\n\u0004";
         ProgramRun.SerialJob("SamsungLABGEOHC10", report, new[] { "LAB1|SamsungLABGEOHC10_WBC|7.5", "LAB1|SamsungLABGEOHC10_RBC|4.8", "LAB1|SamsungLABGEOHC10_HGB|14.2" }, "\u0006");
     }
 
