@@ -246,7 +246,14 @@ public class Selectra_Bach
         }
 
         sb.Append("H|\\^&||||||||||||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r");
-        sb.Append("P|1|" + RequestCode + "|" + RequestCode + "||" + PName + "||19880518|M||||MNY\r");
+        string birthDate = "";
+        int ageYears;
+        if (int.TryParse(Regex.Match(Age, @"\d+").Value, out ageYears))
+        {
+            birthDate = DateTime.Now.AddYears(-ageYears).ToString("yyyyMMdd");
+        }
+        string sex = Gender.Trim().ToUpper().StartsWith("F") ? "F" : (Gender.Trim().ToUpper().StartsWith("M") ? "M" : "U");
+        sb.Append("P|1|" + RequestCode + "|" + RequestCode + "||" + PName + "||" + birthDate + "|" + sex + "||||MNY\r");
        
             sb.Append("O|1|" + RequestCode + "||" + sb1.ToString() + "|R|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|||||N||||||||||||||Q\r");
        
