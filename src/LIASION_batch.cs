@@ -20,7 +20,7 @@ public class LIASION_batch
     int Prefix = 1;
     string MsgData = "";
     string LastMsg = "";
-    
+    readonly object syncLock = new object();
     DataLog dlMsgLog = new DataLog();
     public string RacNo;
     public string Pos;
@@ -51,6 +51,7 @@ public class LIASION_batch
     {
         // A new order is only started when the line is idle: the last byte seen was EOT (04) or
         // nothing, and no transfer is under way.
+        lock (syncLock)
         if ((LastMsg == "04" || LastMsg == "") && !isTransfer)
         {
             if (dtList.Rows.Count == 0)
@@ -74,7 +75,8 @@ public class LIASION_batch
     private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
         if (!port.IsOpen) return;
-
+        lock (syncLock)
+        {
             int length = port.BytesToRead;
             byte[] array = new byte[length];
             port.Read(array, 0, length);
@@ -175,8 +177,7 @@ public class LIASION_batch
                 Insert(MsgData);
                 MsgData = "";
             }
-        
-
+        }
     }
     public  void Insert(string Data)
     {

@@ -26,6 +26,7 @@ public class Spaplus_batchHCG
     private int Prefix = 1;
     private string MsgData = string.Empty;
     private string LastMsg = string.Empty;
+    private readonly object syncLock = new object();
     DataLog dlMsgLog = new DataLog();
     DataTable dtList = new DataTable();
     DataTable dtList1 = new DataTable();
@@ -54,6 +55,7 @@ public class Spaplus_batchHCG
     {
         // A new order is started only when the line is idle, meaning the last chunk was EOT or
         // nothing, and no upload is running.
+        lock (syncLock)
         if ((LastMsg == "04" || LastMsg == "") && !isTransfer)
         {
             // The batch number is kept until the upload ends, so every timer tick retries the same
@@ -79,6 +81,7 @@ public class Spaplus_batchHCG
 
     private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
+        lock (syncLock)
         if (port.IsOpen)
         {
             int bytes = port.BytesToRead;
@@ -260,8 +263,9 @@ public class Spaplus_batchHCG
                 dm.Insert();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Insert error: " + ex.ToString());
         }
     }
 
