@@ -46,6 +46,10 @@ public class Spectralab
             {
                 msg = "";
             }
+            else if (msg.EndsWith("0D 0A"))
+            {
+                msg = "";
+            }
         }
 
     }

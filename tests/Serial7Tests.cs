@@ -241,11 +241,14 @@ public class Serial7dTests
         }
     }
 
-    [Fact]
-    public void Spectralab_StoresThroughMapWindow()
+    [Theory]
+    [InlineData("")]
+    [InlineData("5001 URIC a b c d e f g h i j k l 5.1\r\n")] // a line whose lab number starts with a digit the reader does not take
+    public void Spectralab_StoresThroughMapWindow(string before)
     {
         using (var run = new ProgramRun("Spectralab", "Spectralab"))
         {
+            if (before != "") { run.Send(before); System.Threading.Thread.Sleep(1000); }
             run.Send("1001 URIC a b c d e f g h i j k l 6.2\r\n");
             run.SaveMapBarcode(null);
             Assert.Equal(new[] { "1001|Spectralab_URIC|6.2" }, run.Observations(1).ToArray());
