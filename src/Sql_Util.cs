@@ -119,7 +119,7 @@ public sealed class Sql_Util
         objSqlCmd.Connection = tnx.Connection;
         objSqlCmd.Transaction = tnx;
         objSqlCmd.CommandType = CommandType.Text;
-        return objSqlCmd.ExecuteScalar().ToString();
+        return Sql_Util.GetString(objSqlCmd.ExecuteScalar());
     }
 
     public static int GetInt(Object obj)

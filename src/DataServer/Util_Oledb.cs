@@ -129,8 +129,7 @@ namespace DataServer
 			com.Connection = tnx.Connection;
 			com.Transaction = tnx;
 			com.CommandType = CommandType.Text;
-			// A query that returns no row makes ExecuteScalar null and ToString throw.
-			return com.ExecuteScalar().ToString();
+			return Util.GetString( com.ExecuteScalar() );
 		}
 
 	}

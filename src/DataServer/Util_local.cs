@@ -140,9 +140,7 @@ namespace DataServer
 			com.Connection = tnx.Connection;
 			com.Transaction = tnx;
 			com.CommandType = CommandType.Text;
-			// ExecuteScalar gives null when no row comes back, so ToString throws; the query must
-			// return a row.
-			return com.ExecuteScalar().ToString();
+			return Util.GetString( com.ExecuteScalar() );
 		}
 
 	}
