@@ -119,7 +119,7 @@ public sealed class Sql_Util_local
         objSqlCmd.Connection = tnx.Connection;
         objSqlCmd.Transaction = tnx;
         objSqlCmd.CommandType = CommandType.Text;
-        return objSqlCmd.ExecuteScalar().ToString();
+        return Convert.ToString(objSqlCmd.ExecuteScalar());
     }
 
     public static int GetInt(Object obj)
