@@ -66,23 +66,23 @@ public class Stago
             if (TestCode != "")
             {
                 // Tokens from index 10 on whose text contains S or F are sample IDs, and the
-                // reading is the token two places after it; if that token is missing, the
-                // exception drops the whole message.
+                // reading is the token two places after it; if that token is missing, no
+                // reading is recorded for that sample.
                 for (int i = 10; i < strReader.Length; i++)
                 {
                     if (strReader[i].Contains("S") | strReader[i].Contains("F"))
                     {
                         lblNo = strReader[i].Replace("S", "").Replace("F", "").Trim();
-                        Reading = strReader[i + 2].Trim();
+                        Reading = i + 2 < strReader.Length ? strReader[i + 2].Trim() : "";
                     }
                     if (lblNo != "")
                     {
                         objObservation.LabNo = lblNo;
                         objObservation.Param = Machine + "_" + TestCode;
                         objObservation.Machine = Machine;
-                        // Only the first 5 characters of the reading are kept, so a reading
-                        // shorter than that throws.
-                        objObservation.Reading = Reading.Substring(0, 5);
+                        // Only the first 5 characters of the reading are kept; a shorter
+                        // reading is kept whole.
+                        objObservation.Reading = Reading.Length > 5 ? Reading.Substring(0, 5) : Reading;
                         objObservation.Suffix = "";
                         if (objObservation.Reading != "")
                             objObservation.AddRecord();

@@ -257,6 +257,7 @@ public class Serial7dTests
 
     [Theory]
     [InlineData("Stago", "\u0002H01 H02 H03 H04 H05 H06 SPT H07 H08 H09 S1001 N 12.30 sec\u0003\0", "1001|Stago_PT|12.30")]
+    [InlineData("Stago", "\u0002H01 H02 H03 H04 H05 H06 SPT H07 H08 H09 S1001 N 9.8 sec\u0003\0", "1001|Stago_PT|9.8")]
     [InlineData("Star_Fax_3300", "0,1,2,3,4,2.35 uUI/ml,6,LAB1,12)TSH\r\n", "LAB1|Star_Fax_3300_TSH|2.35")]
     public void StoresLine(string machineClass, string message, string row)
     {
