@@ -7,9 +7,8 @@ using System.Net.Sockets;
 using System.Net;
 
     /// <summary>
-    /// TCP listener for an ASTM analyser. Each connection runs on its own thread, but the stream,
-    /// buffers and state fields are shared, so overlapping connections overwrite each other's
-    /// state.
+    /// TCP listener for an ASTM analyser. Each connection runs on its own thread with its own
+    /// stream and message buffer; the shared state fields are used one connection at a time.
     /// </summary>
     public class AutoQuant_TCP
     {
@@ -29,6 +28,7 @@ using System.Net;
         ASCIIEncoding encoder;
         string hexData = "";
         DataLog dl = new DataLog ();
+        readonly object syncRoot = new object();
         string MSG = "", ReqCode = "";
         int startIndex = 0;
         StringBuilder sb = new StringBuilder();
@@ -81,7 +81,10 @@ using System.Net;
        private void HandleClientComm(object client)
         {
             TcpClient tcpClient = (TcpClient)client;
-            clientStream = tcpClient.GetStream();
+            // Each client reads from its own stream and keeps its own message buffer; the shared
+            // fields of this object are used only while holding syncRoot.
+            NetworkStream stream = tcpClient.GetStream();
+            string MSG = "";
 
             byte[] message1 = new byte[150];
             
@@ -98,7 +101,7 @@ using System.Net;
                 message1 = new Byte[150];
                 try
                 {
-                    bytesRead = clientStream.Read(message1, 0, 150);
+                    bytesRead = stream.Read(message1, 0, 150);
                     
                 }
                 catch
@@ -111,6 +114,9 @@ using System.Net;
                     break;
                 }
 
+                lock (syncRoot)
+                {
+                clientStream = stream;
                 encoder = new ASCIIEncoding();
                 System.Diagnostics.Debug.WriteLine(encoder.GetString(message1, 0, bytesRead));
                 // The whole 150-byte buffer is converted and cut at the first "00", which drops
@@ -171,6 +177,7 @@ using System.Net;
                     Insert(MSG);
                     MSG = "";
                 }
+                }
             }
             tcpClient.Close();
         }
@@ -183,6 +190,10 @@ using System.Net;
             {
                 clientStream.Write(comBuffer, 0, comBuffer.Length);
                 clientStream.Flush();
+            }
+            catch (Exception ex)
+            {
+                dl.GeneralLog(ex.Message);
             }
             finally
             {

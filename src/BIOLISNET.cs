@@ -6,8 +6,8 @@ using System.Threading;
 using System.IO.Ports;
 
 /// <summary>
-/// TCP variant. Each client gets its own thread, but the stream, buffers and send state are fields
-/// shared by all clients.
+/// TCP variant. Each client gets its own thread, stream and message buffer; the send state fields
+/// are shared by all clients and used one client at a time.
 /// </summary>
 public class BIOLISNET
 {
@@ -31,6 +31,7 @@ public class BIOLISNET
     ASCIIEncoding encoder;
     String hexData = "";
     DataLog dl = new DataLog();
+    readonly object syncRoot = new object();
     String MSG = "";
     String MachineID = "";
     string ReqCode = "";
@@ -80,9 +81,10 @@ public class BIOLISNET
     private void HandleClientComm(object client)
     {
         TcpClient tcpClient = (TcpClient)client;
-        // A later client replaces clientStream, so replies from every thread go to the most recent
-        // connection.
-        this.clientStream = tcpClient.GetStream();
+        // Each client reads from its own stream and keeps its own message buffer; the shared
+        // fields of this object are used only while holding syncRoot.
+        NetworkStream stream = tcpClient.GetStream();
+        string MSG = "";
 
         byte[] message = new byte[4096];
         DataLog dl = new DataLog();
@@ -97,7 +99,7 @@ public class BIOLISNET
             try
             {
                 //blocks until a client sends a message
-                bytesRead = clientStream.Read(message, 0, message.Length);
+                bytesRead = stream.Read(message, 0, message.Length);
             }
             catch
             {
@@ -111,6 +113,9 @@ public class BIOLISNET
                 break;
             }
 
+            lock (syncRoot)
+            {
+            clientStream = stream;
             //message has successfully been received
             encoder = new ASCIIEncoding();
             System.Diagnostics.Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
@@ -166,6 +171,7 @@ public class BIOLISNET
                 insert(MSG);
                 MSG = "";
             }
+            }
         }
         
         tcpClient.Close();
@@ -183,6 +189,10 @@ public class BIOLISNET
         {
             clientStream.Write(buffer, 0, buffer.Length);
             clientStream.Flush();
+        }
+        catch (Exception ex)
+        {
+            dl.GeneralLog(ex.Message);
         }
         finally
         {

@@ -28,6 +28,7 @@ using System.Data;
         private ASCIIEncoding encoder;
         String hexData = "";
         DataLog dl = new DataLog();
+        readonly object syncRoot = new object();
         string MSG = "";
         string ReqCode = "";
         int startIndex = 0;
@@ -76,7 +77,10 @@ using System.Data;
         private void HandleClientComm(object client)
         {
             TcpClient tcpClient = (TcpClient)client;
-           clientStream = tcpClient.GetStream();
+            // Each client reads from its own stream and keeps its own message buffer; the shared
+            // fields of this object are used only while holding syncRoot.
+            NetworkStream stream = tcpClient.GetStream();
+            string MSG = "";
             byte[] buffer = new byte[150];
             int bytesRead;
 
@@ -90,7 +94,7 @@ using System.Data;
                 try
                 {
                     //blocks until a client sends a message
-                    bytesRead = clientStream.Read(buffer, 0, 150);
+                    bytesRead = stream.Read(buffer, 0, 150);
                 }
                 catch
                 {
@@ -105,6 +109,9 @@ using System.Data;
                 }
 
 
+                lock (syncRoot)
+                {
+                clientStream = stream;
                 encoder = new ASCIIEncoding();
                 System.Diagnostics.Debug.WriteLine(encoder.GetString(buffer, 0, bytesRead));
 
@@ -172,6 +179,7 @@ using System.Data;
                 {
                     insert(MSG);
                     MSG = "";
+                }
                 }
             }
 

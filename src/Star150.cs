@@ -27,6 +27,7 @@ public class Star150
     NetworkStream clientStream;
     ASCIIEncoding encoder;
     DataLog dlMsgLog = new DataLog();
+    readonly object syncRoot = new object();
 
     string MSG = "";
     public static byte[] ACK_BUFF = { 0x06 };
@@ -80,9 +81,10 @@ public class Star150
     {
 
         TcpClient tcpClient = (TcpClient)client;
-        // clientStream and the parse state are fields of this object, so when several clients
-        // connect at once they share one stream and one buffer.
-        clientStream = tcpClient.GetStream();
+        // Each client reads from its own stream and keeps its own message buffer; the shared
+        // fields of this object are used only while holding syncRoot.
+        NetworkStream stream = tcpClient.GetStream();
+        string MSG = "";
 
         byte[] message = new byte[150];
 
@@ -99,7 +101,7 @@ public class Star150
             try
             {
                 //blocks until a client sends a message
-                bytesRead = clientStream.Read(message, 0, 150);
+                bytesRead = stream.Read(message, 0, 150);
             }
             catch
             {
@@ -113,6 +115,9 @@ public class Star150
                 break;
             }
 
+            lock (syncRoot)
+            {
+            clientStream = stream;
             //message has successfully been received
             encoder = new ASCIIEncoding();
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
@@ -166,6 +171,7 @@ public class Star150
                 insert(MSG);
                 MSG = "";
             }
+            }
 
 
             
@@ -182,6 +188,10 @@ public class Star150
         {
             clientStream.Write(sendBytes, 0, sendBytes.Length);
             clientStream.Flush();
+        }
+        catch (Exception ex)
+        {
+            dlMsgLog.GeneralLog(ex.Message);
         }
         finally
         {

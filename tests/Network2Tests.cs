@@ -410,6 +410,23 @@ public class Network2Hl7ResultTests
         }
     }
 
+    /// <summary>Two analysers connected at once, their messages arriving in turns: each is ACKed on
+    /// its own connection and stored under its own lab number.</summary>
+    [Fact]
+    public void Star150_StoresTwoConnectionsApart()
+    {
+        using (var run = N2.Start("Star150", out int port))
+        using (var a = Network2Peer.Connect(port))
+        using (var b = Network2Peer.Connect(port))
+        {
+            a.SendAcked(N2.VT + "MSH|^~\\&|STAR150||||20260101||ORU^R01|S2|P|2.3.1\r");
+            b.SendAcked(N2.VT + "MSH|^~\\&|STAR150||||20260101||ORU^R01|S3|P|2.3.1\r");
+            a.SendAcked("OBR|1||LAB25\rOBX|1|NM|GLU||95|mg/dL\r" + N2.FS + "\r");
+            b.SendAcked("OBR|1||LAB26\rOBX|1|NM|GLU||96|mg/dL\r" + N2.FS + "\r");
+            Assert.Equal(N2.Rows("Star150", "LAB25|GLU|95;LAB26|GLU|96"), run.Observations(2).ToArray());
+        }
+    }
+
     [Fact]
     public void SEBIA_StoresFixedRecord()
     {
