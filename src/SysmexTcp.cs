@@ -287,7 +287,7 @@ public class SysmexTcp
             pid = dt.Rows[i]["PatientID"].ToString();
             pname = dt.Rows[i]["Pname"].ToString().Trim();
             Age = dt.Rows[i]["Age"].ToString().Trim();
-            sex = dt.Rows[i]["Gender"].ToString().Trim().Substring(0,1);
+            sex = dt.Rows[i]["Gender"].ToString().Trim().PadRight(1).Substring(0,1).Trim();
             if (pname.Length > 20)
             {
                 pname = pname.Substring(0, 20).Trim();

@@ -192,6 +192,8 @@ public class Network2AstmTests
     [InlineData("Hl7Server.HL7Server_Vitros", "Q|1|^ORD3||^^^ALL\nL|1|N", "O|1|ORD3||^^^1.0+TSH+1.0|R||")]
     [InlineData("Machine.Responce910_Net", "Q|1|^ORD4||^^^ALL", "O|1|ORD4||^^^TSH\\|||")]
     [InlineData("SysmexTcp", "Q|1|1^2^ORD5^B||^^^ALL", "O|1|1^2^ORD5^B||^^^^TSH||")]
+    // no gender on the order: the sex field is left empty
+    [InlineData("SysmexTcp", "Q|1|1^2^ORDG^B||^^^ALL", "P|1|||PT1|^JOHN SMITH^||40||||||^\nO|1|1^2^ORDG^B||^^^^TSH||", "")]
     [InlineData("Xn350BI_TCP", "Q|1|1^2^ORD6^B||^^^ALL", "O|1|1^2^ORD6^B||^^^^TSH||")]
     [InlineData("Pentraxl_80_BI_Tcp", "Q|1|^ORD8||^^^ALL", "O|1|ORD8||^^^CBC+DIF|R||")]
     [InlineData("Pentraxl_80_BI_Tcp", "Q|1|^ORDG||^^^ALL", "P|1||ORDG||^JOHNSMITH||19900830||||||Prescriptor\nO|1|ORDG||^^^CBC+DIF|R||", "")]

@@ -93,8 +93,8 @@ namespace DataServer
         public void sendMachineParam(DataRow dr)
         {
             string Name = dr["PName"].ToString().Replace(" ", "").Trim();
-            // Only the first letter of gender is sent; an empty gender makes Substring throw.
-            string Gender = dr["Gender"].ToString().Trim().Substring(0, 1).Trim();
+            // Only the first letter of gender is sent; an empty gender is sent empty.
+            string Gender = dr["Gender"].ToString().Trim().PadRight(1).Substring(0, 1).Trim();
             string PatientCode = Convert.ToDateTime(dr["DOB"]).ToString("yyyyMMdd").Replace("-", "").Trim();
             _RequestCode = dr["Macno"].ToString();
             StringBuilder sb = new StringBuilder();
