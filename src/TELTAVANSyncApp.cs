@@ -111,10 +111,17 @@ public class TELTAVANSyncApp
             
              encoder = new ASCIIEncoding();
             Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
-            int len = message.Length;
-            for (int bt = 1; bt < len - 4; bt++)
+            int len = bytesRead;
+            for (int bt = 0; bt < len; bt++)
                 Rec_Message = Rec_Message + Convert.ToChar(message[bt]).ToString();
             message = new byte[50000];
+            // A message split over reads is kept until its end byte (FS) has come; the start
+            // byte (VT) and what follows FS are dropped.
+            int end = Rec_Message.IndexOf(Convert.ToChar(28));
+            if (end < 0)
+                continue;
+            int start = Rec_Message.LastIndexOf(Convert.ToChar(11), end) + 1;
+            Rec_Message = Rec_Message.Substring(start, end - start);
             saveMessage(Rec_Message, clientStream, tcpClient);
             DataLog dl = new DataLog();
             dl.strPrefix = "EX";
@@ -150,7 +157,7 @@ public class TELTAVANSyncApp
 
                 for (int i = 0; i < (messageLines.Length - 1); i++)
                 {
-                    if (messageLines[i].Substring(1).StartsWith("MSH"))
+                    if (messageLines[i].StartsWith("MSH") && messageLines[i].Split('|').Length > 19)
                     {
                         PatientName = messageLines[i].Split('|')[16].Split('^')[1].Trim();
                         PatientAge = messageLines[i].Split('|')[18].Trim();
