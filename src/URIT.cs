@@ -65,11 +65,9 @@ public class URIT
         try
         {
             string m = Util.HexString2Ascii(Data.ToString());
-            // Unit text is removed so that only the value remains. "g/L" is removed after "mg/L",
-            // and every "R" is removed, which also strips that letter from test names and
-            // readings.
+            // Unit text is removed so that only the value remains. "g/L" is removed after "mg/L".
             m = m.Replace("\n", "").Replace("mg/L", "").Replace("mg/dL", "").Replace("g/L", "").Replace("Leu/uL", "").Replace("mmol/L", "")
-                .Replace("Cell/uL", "").Replace("umol/L", "").Replace("mg/mmol", "").Replace("R", "").Trim();                                    
+                .Replace("Cell/uL", "").Replace("umol/L", "").Replace("mg/mmol", "").Trim();                                    
             string[] split = m.Split(new char[1] { '\r' });
             
 
