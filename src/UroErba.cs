@@ -74,7 +74,7 @@ public class UroErba
                     {
                         // The test name is the first five characters. Lines of 11 characters or
                         // fewer are skipped as results.
-                        objObservation.Param = _sdata[y].Substring(0, 5).Trim();
+                        objObservation.Param = _sdata[y].Length >= 5 ? _sdata[y].Substring(0, 5).Trim() : _sdata[y].Trim();
                         if (_sdata[y].Length > 11)
                         {
                             string tempReading = _sdata[y].Substring(6).Trim();

@@ -336,6 +336,9 @@ public class Serial7fTests
     // test names with the letter R keep it
     [InlineData("URIT", "\u0002ID: 1002\r\nNO.0013\r\n2024-01-01 10:00\r\n\r\n URO 3.2 umol/L\r\n PRO -\r\n ERY -\r\n LEU -\r\n NIT -\r\n BIL -\r\n KET -\r\n GLU -\r\n SG  1.020\r\n PH  6.0\r\n\u0003",
         "1002|URIT_URO|3.2,1002|URIT_PRO|Negative,1002|URIT_ERY|Negative,1002|URIT_LEU|Negative,1002|URIT_NIT|-,1002|URIT_BIL|Negative,1002|URIT_KET|Negative,1002|URIT_GLU|Negative,1002|URIT_SG|1.020,1002|URIT_PH|6.0")]
+    // a blank line among the results
+    [InlineData("UroErba", "\u0002\r\nNO.002\r\nID:1002\r\n2024-01-01\r\n10:00\r\n-----\r\n*LEU  NEG  Leu/uL\r\n\r\n GLU  NORM mg/dL\r\n SG   1.020      \r\n\u0003",
+        "1002|UroErba_LEU|NEGATIVE,1002|UroErba_GLU|NORMAL,1002|UroErba_SG|1.020")]
     [InlineData("Uro720Pune", "~240101\r\nID(1001)\r\nLEU    -\r\nGLU    norm mg/dl\r\nPRO    +\r\npH     6.0\r\nS.G    1.020\r\nOP1 LOT\r\n~\r\n",
         "1001|Uro720Pune_LEU|NEGATIVE,1001|Uro720Pune_GLU|NORMAL,1001|Uro720Pune_PRO|POSITIVE +,1001|Uro720Pune_pH|6.0,1001|Uro720Pune_S.G|1.020")]
     [InlineData("Vasmetic80Max", "N=1001_________    12\n", "1001|Vasmetic80Max_ESR|12")]
