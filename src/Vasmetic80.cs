@@ -82,9 +82,9 @@ public class Vasmetic80
 					objM.LabNo=labno;
 				}
 
-				// Each result line overwrites the fields of objM, and only one AddRecord runs
-				// after the loop, so only the last result is kept.
-				if (str.StartsWith("4R")) {
+				// Each result line, whatever its frame number, fills the fields of objM and is
+				// added as its own record.
+				if (str.Length == 2 && char.IsDigit(str[0]) && str[1] == 'R') {
 					param = Machine+"_"+Records[x].Split('|')[2].ToString().Split('^')[4].ToString();
 					reading = Records[x].Split('|')[3].ToString();
 
@@ -92,12 +92,12 @@ public class Vasmetic80
 					objM.Param=param;
 					objM.Suffix="";
 					objM.Reading=reading;
+					if (objM.LabNo!="")
+						objM.AddRecord();
 				}
 			}
 
 			//Upload Final records
-			if (objM.LabNo!="")
-				objM.AddRecord();
 			if(objM.dtRecord.Rows.Count>0)
 			{
 				objM.Insert();

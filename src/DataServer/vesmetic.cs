@@ -93,13 +93,13 @@ namespace DataServer
         {
           string Identifier = Buffer[i].Split('|')[0].ToString();
 
-          if (Identifier.StartsWith("3O"))
+          if (Identifier.Length == 2 && char.IsDigit(Identifier[0]) && Identifier[1] == 'O')
           {
             labno = Buffer[i].Split('|')[2].ToString();
             objmac.LabNo = labno;
 
           }
-          if (Identifier.StartsWith("4R"))
+          if (Identifier.Length == 2 && char.IsDigit(Identifier[0]) && Identifier[1] == 'R')
           {
             // The test name is the fifth caret field of the third pipe field; a shorter record
             // throws and the whole message is logged and skipped.
@@ -109,13 +109,10 @@ namespace DataServer
             objmac.Param = param;
             objmac.Suffix = "";
             objmac.Reading = reading;
-
+            if (objmac.LabNo != "")
+              objmac.AddRecord();
           }
         }
-        // Only the last result line survives, since each 4R line overwrites the same fields before
-        // a single AddRecord.
-        if (objmac.LabNo != "")
-          objmac.AddRecord();
 
         if (objmac.dtRecord.Rows.Count > 0)
         {
