@@ -91,7 +91,7 @@ namespace Velrara_BS
         }
         /// <summary>
         /// Positions below are offsets into the decoded ASCII text; a shorter frame makes Substring
-        /// throw, and the outer catch then drops the whole sample without logging it.
+        /// throw, and the outer catch then logs the exception and drops the whole sample.
         /// </summary>
         public void Insert(string Data)
         {
@@ -225,8 +225,9 @@ namespace Velrara_BS
                     mac.Insert();
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                dl.GeneralLog(ex.ToString());
             }
         }
     }
