@@ -110,8 +110,8 @@ namespace Velrara_BS
                 string param = "";
                 string reading = "";
                 int i = 0;
-                // This requires at least 89 decoded characters; a shorter frame throws and is
-                // dropped without a log.
+                // This requires at least 89 decoded characters; a shorter frame throws, is
+                // logged and is dropped.
                 string EResult = Data.Substring(23, 66);
                 int total = EResult.Length;
                 for (i = 0; i <= total; i++)
@@ -193,8 +193,9 @@ namespace Velrara_BS
                     mac.Insert();
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                dl.GeneralLog(ex.ToString());
             }
         }
     }
