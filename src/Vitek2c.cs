@@ -172,7 +172,7 @@ using System.Data;
                             string[] toReplace = Util.getApp("RemoveChar").Split(',');
                             for(int t=0;t<toReplace.Length;t++)
                             {
-                                if(Result.Contains(toReplace[t]))
+                                if(toReplace[t] != "" && Result.Contains(toReplace[t]))
                                {
                                     Result = Result.Replace(toReplace[t], "").Trim();
                                 }

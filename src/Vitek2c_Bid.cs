@@ -287,7 +287,7 @@ public class Vitek2c_Bid
                          string[] removeChar = Util.getApp("RemoveChar").Split(',');
                          for (int j = 0; j < removeChar.Length; j++)
                          {
-                             if (RESULTS.Contains(removeChar[j]))
+                             if (removeChar[j] != "" && RESULTS.Contains(removeChar[j]))
                              {
                                  RESULTS = RESULTS.Replace(removeChar[j], "").Trim();
                              }

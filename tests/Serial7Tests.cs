@@ -503,10 +503,13 @@ public class Serial7hTests
     [InlineData("Vitek2cNRL")]
     [InlineData("Vitek2c_Bid")]
     [InlineData("Vitek3D")]
-    public void StoresVitekResult(string machineClass)
+    // nothing to remove from readings
+    [InlineData("Vitek2c", "")]
+    [InlineData("Vitek2c_Bid", "")]
+    public void StoresVitekResult(string machineClass, string removeChar = "~")
     {
         ProgramRun.Exec("delete from mac_observation_vitek where Machine_ID=@p0", machineClass);
-        using (var run = new ProgramRun(machineClass, machineClass, "RemoveChar=~"))
+        using (var run = new ProgramRun(machineClass, machineClass, "RemoveChar=" + removeChar))
         {
             run.Send("\u0005\u0002mtrsl|pi1001|o1esccol|o2Escherichia coli|a1AM|anAmpicillin|am>=32|aiR|atR|zz|\u001d5c\u0003\r\n\u0004");
             string sql = "select concat_ws('|',LabNo,Machine_ParamID,Reading,ParamName,Interpretation) from mac_observation_vitek where Machine_ID=@p0 order by ID";

@@ -172,7 +172,7 @@ namespace DataServer
                             string[] rmChar = Util.getApp("RemoveChar").Split(',');
                             for (int j = 0; j < rmChar.Length; j++)
                             {
-                                if (bItem.Contains(rmChar[j]))
+                                if (rmChar[j] != "" && bItem.Contains(rmChar[j]))
                                 {
                                     bItem = bItem.Replace(rmChar[j], "").Trim();
                                 }
