@@ -37,6 +37,7 @@ using System.Data;
             port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             if (!port.IsOpen) return;

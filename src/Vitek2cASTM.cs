@@ -10,6 +10,7 @@ using MySql.Data.MySqlClient;
 public class Vitek2cASTM{
 System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
         string msg = "";
+        private readonly object msgLock = new object();
         string Machine = "";
         string sendData = "";
         bool isTransfer = false;
@@ -32,6 +33,7 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
         }
         private void port_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
+            lock (msgLock)
             if (port.IsOpen)
             {
                 // The 100 ms pause lets more of the current burst arrive, so one read takes a

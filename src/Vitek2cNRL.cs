@@ -12,6 +12,7 @@ public class Vitek2cNRL
 {
     System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
     string msg = "";
+    private readonly object msgLock = new object();
     string Machine = "";
     string sendData = "";
     bool isTransfer = false;
@@ -31,6 +32,7 @@ public class Vitek2cNRL
     }
     private void port_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
     {
+        lock (msgLock)
         if (port.IsOpen)
         {
             // The pause collects more of the burst into one read; partial messages still

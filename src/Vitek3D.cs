@@ -12,6 +12,7 @@ using MySql.Data.MySqlClient;
 public class Vitek3D{
     System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
         string msg = "";
+        private readonly object msgLock = new object();
         string Machine = "";
         string sendData = "";
         bool isTransfer = false;
@@ -31,6 +32,7 @@ public class Vitek3D{
         }
         private void port_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {
+            lock (msgLock)
             if (port.IsOpen)
             {
                 System.Threading.Thread.Sleep(100);

@@ -34,6 +34,7 @@ namespace DataServer
            
 
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             if (!port.IsOpen) return;
