@@ -101,6 +101,7 @@ using System.Data;
                 for (int i = 0; i < arrReading.Length; i++)
                 {
                     string _arrReading = arrReading[i];
+                    if (_arrReading.Length < 2) continue;
                     string lbCode = _arrReading.Substring(0, 2).Trim();
                     string Result = _arrReading.Substring(2);
                    
@@ -122,12 +123,13 @@ using System.Data;
                 for (int i = 0; i < arrReading.Length-1; i++)
                 {
                     string _arrReading = arrReading[i];
+                    if (_arrReading.Length < 2) continue;
                     string lbCode = _arrReading.Substring(0, 2).Trim();
                     string Result = _arrReading.Substring(2);
                 
                     // An "a1" field starts a susceptibility block and reads the next four fields
-                    // as name, reading and two interpretations, so those four fields must follow
-                    // it.
+                    // as name, reading and two interpretations; a field missing at the end reads
+                    // as empty.
                     if (lbCode == "a1")
                     {
                         
@@ -135,9 +137,9 @@ using System.Data;
                         string suffix = "";
                         // The field before "a1" picks a marker for the name: "ad" gives "+" and
                         // "ae" gives "#".
-                        if (arrReading[i-1].Substring(0, 2) == "ad")
+                        if (i > 0 && arrReading[i - 1].StartsWith("ad"))
                             suffix = "+";
-                        else if(arrReading[i-1].Substring(0, 2) == "ae")
+                        else if(i > 0 && arrReading[i - 1].StartsWith("ae"))
                             suffix = "#";
 
                         int index = 1;
@@ -146,14 +148,14 @@ using System.Data;
                         objMac.ObservationName = ObservationName;
                         objMac.Machine = Machine;
                         objMac.Param = Result; 
-                        objMac.ParamName = arrReading[i+index].Substring(2); 
+                        objMac.ParamName = FieldValue(arrReading, i + index); 
                         if(suffix != "")
                             objMac.ParamName = suffix + objMac.ParamName;
-                        objMac.Reading = arrReading[i + index + 1].Substring(2);
-                        objMac.Interpretation = arrReading[i + index + 2].Substring(2);
+                        objMac.Reading = FieldValue(arrReading, i + index + 1);
+                        objMac.Interpretation = FieldValue(arrReading, i + index + 2);
                         // When the second interpretation is present and differs from the first,
                         // the stored one gets a "*" in front.
-                        if (arrReading[i + index + 3].Substring(2)!="" && objMac.Interpretation != arrReading[i + index + 3].Substring(2))
+                        if (FieldValue(arrReading, i + index + 3)!="" && objMac.Interpretation != FieldValue(arrReading, i + index + 3))
                             objMac.Interpretation = "*"+objMac.Interpretation;
                         objMac.Type = Type;
                         objMac.dtrun = "";
@@ -249,6 +251,10 @@ using System.Data;
 
         }
 
+        private static string FieldValue(string[] arrReading, int k)
+        {
+            return (k < arrReading.Length && arrReading[k].Length >= 2) ? arrReading[k].Substring(2) : "";
+        }
         private void SendACK()
         {
              dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));

@@ -107,7 +107,7 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                     string ObservationName = "";
                     // Fields are split on '|'. Each field is a two-character code followed by its
                     // value; for example, "pi12345" gives code "pi" and value "12345". A field
-                    // shorter than 2 characters makes Substring throw.
+                    // shorter than 2 characters is skipped.
                     string[] ss = Data.Split('|');
                     Mac_Observation_Vitek obj = new Mac_Observation_Vitek();
                     string type = "1";
@@ -116,6 +116,7 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                     for (int i = 0; i < ss.Length - 1; i++)
                     {
                         string Res = ss[i];
+                        if (Res.Length < 2) continue;
                         string TEST_CODE = Res.Substring(0, 2).Trim();
                         string RESULTS = Res.Substring(2);
 
@@ -132,6 +133,7 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                     for (int i = 0; i < ss.Length - 1; i++)
                     {
                         string Res = ss[i];
+                        if (Res.Length < 2) continue;
                         string TEST_CODE = Res.Substring(0, 2).Trim();
                         string RESULTS = Res.Substring(2);
 
@@ -143,11 +145,10 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                             type = "2";
                             string isPlus = "";
                             // The field just before a1 marks the drug name: "ad" prefixes "+" and
-                            // "ae" prefixes "#". If a1 is the first field, i - 1 is out of range
-                            // and throws.
-                            if (ss[i - 1].Substring(0, 2) == "ad")
+                            // "ae" prefixes "#".
+                            if (i > 0 && ss[i - 1].StartsWith("ad"))
                             { isPlus = "+"; }
-                            else if (ss[i - 1].Substring(0, 2) == "ae")
+                            else if (i > 0 && ss[i - 1].StartsWith("ae"))
                             { isPlus = "#"; }
 
                             int v = 1;
@@ -155,14 +156,14 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                             obj.ObservationName = ObservationName;
                             obj.Machine = Machine;
                             obj.Param = RESULTS;
-                            obj.ParamName = ss[i + v].Substring(2); //for ParamName
+                            obj.ParamName = FieldValue(ss, i + v); //for ParamName
                             if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
-                            obj.Reading = ss[i + v + 1].Substring(2); // for test result 
-                            obj.Interpretation = ss[i + v + 2].Substring(2); // for interpretation
+                            obj.Reading = FieldValue(ss, i + v + 1); // for test result 
+                            obj.Interpretation = FieldValue(ss, i + v + 2); // for interpretation
                             // If the fourth field after a1 holds a value that differs from the
                             // interpretation, the interpretation is prefixed with "*". For
                             // example, "S" against "R" stores "*S".
-                            if (ss[i + v + 3].Substring(2) != "" && obj.Interpretation != ss[i + v + 3].Substring(2)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
+                            if (FieldValue(ss, i + v + 3) != "" && obj.Interpretation != FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
                             obj.Type = type;
                             obj.dtrun = "";
                             obj.AddRecord();
@@ -195,6 +196,10 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
             }
         }
 
+        private static string FieldValue(string[] ss, int k)
+        {
+            return (k < ss.Length && ss[k].Length >= 2) ? ss[k].Substring(2) : "";
+        }
         /// <summary>
         /// Writes the single ACK byte and logs it in the trace log.
         /// </summary>

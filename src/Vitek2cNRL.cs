@@ -89,8 +89,8 @@ public class Vitek2cNRL
                 string Sample_Id = "";
                 string ObservationName = "";
                 Data = Util.HexString2Ascii(Data);
-                // Each field must hold at least two characters, because a two-character code is
-                // read from the front of every field.
+                // A two-character code is read from the front of every field; fields shorter
+                // than two characters are skipped.
                 string[] ss = Data.Split('|');
                 Mac_Observation_Vitek obj = new Mac_Observation_Vitek();
                 string type = "1";
@@ -98,6 +98,7 @@ public class Vitek2cNRL
                 for (int i = 0; i < ss.Length; i++)
                 {
                     string Res = ss[i];
+                    if (Res.Length < 2) continue;
                     string TEST_CODE = Res.Substring(0, 2).Trim();
                     string RESULTS = Res.Substring(2);
 
@@ -114,6 +115,7 @@ public class Vitek2cNRL
                 for (int i = 0; i < ss.Length; i++)
                 {
                     string Res = ss[i];
+                    if (Res.Length < 2) continue;
                     string TEST_CODE = Res.Substring(0, 2).Trim();
                     string RESULTS = Res.Substring(2);
 
@@ -125,9 +127,9 @@ public class Vitek2cNRL
                         string isPlus = "";
                         // The marker just before a1 decides the prefix: "ad" gives "+" and "ae"
                         // gives "#".
-                        if (ss[i - 1].Substring(0, 2) == "ad")
+                        if (i > 0 && ss[i - 1].StartsWith("ad"))
                         { isPlus = "+"; }
-                        else if (ss[i - 1].Substring(0, 2) == "ae")
+                        else if (i > 0 && ss[i - 1].StartsWith("ae"))
                         { isPlus = "#"; }
 
                         int v = 1;
@@ -135,13 +137,13 @@ public class Vitek2cNRL
                         obj.ObservationName = ObservationName;
                         obj.Machine = Machine;
                         obj.Param = RESULTS;
-                        obj.ParamName = ss[i + v].Substring(2); //for ParamName
+                        obj.ParamName = FieldValue(ss, i + v); //for ParamName
                         if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
-                        obj.Reading = ss[i + v + 1].Substring(2); // for test result 
-                        obj.Interpretation = ss[i + v + 2].Substring(2); // for interpretation
+                        obj.Reading = FieldValue(ss, i + v + 1); // for test result 
+                        obj.Interpretation = FieldValue(ss, i + v + 2); // for interpretation
                         // When the fourth field after a1 is non-empty and differs from the
                         // interpretation, the interpretation is flagged with "*".
-                        if (ss[i + v + 3].Substring(2) != "" && obj.Interpretation != ss[i + v + 3].Substring(2)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
+                        if (FieldValue(ss, i + v + 3) != "" && obj.Interpretation != FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
                         obj.Type = type;
                         obj.dtrun = "";
                         obj.AddRecord();
@@ -172,6 +174,10 @@ public class Vitek2cNRL
         {
             new DataLog() { strPrefix = "vitek_error" }.GeneralLog(ex.GetBaseException().ToString());
         }
+    }
+    private static string FieldValue(string[] ss, int k)
+    {
+        return (k < ss.Length && ss[k].Length >= 2) ? ss[k].Substring(2) : "";
     }
     void SendACK()
     {

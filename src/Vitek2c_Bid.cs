@@ -230,6 +230,7 @@ public class Vitek2c_Bid
             for (int i = 0; i < ss.Length; i++)
             {
                 string Res = ss[i];
+                if (Res.Length < 2) continue;
                 string TEST_CODE = Res.Substring(0, 2).Trim();
                 string RESULTS = Res.Substring(2);
 
@@ -249,6 +250,7 @@ public class Vitek2c_Bid
             {
                 string Res = ss[i];
                
+                if (Res.Length < 2) continue;
                 string TEST_CODE = Res.Substring(0, 2).Trim();
                 string RESULTS = Res.Substring(2);
 
@@ -256,20 +258,20 @@ public class Vitek2c_Bid
                 {
                     type = "2";
                     string isPlus = "";
-                    if (ss[i - 1].Substring(0, 2) == "ad") isPlus = "+"; 
-                    else if (ss[i - 1].Substring(0, 2) == "ae") isPlus = "#";                    
+                    if (i > 0 && ss[i - 1].StartsWith("ad")) isPlus = "+"; 
+                    else if (i > 0 && ss[i - 1].StartsWith("ae")) isPlus = "#";                    
 
                     int v = 1;
                     obj.LabNo = Sample_Id;
                     obj.ObservationName = ObservationName;
                     obj.Machine = Machine;
                     obj.Param = RESULTS;
-                    obj.ParamName = ss[i + v].Substring(2); //for ParamName
+                    obj.ParamName = FieldValue(ss, i + v); //for ParamName
                     if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
-                    obj.Reading = ss[i + v + 1].Substring(2); // for test result 
-                    obj.Interpretation = ss[i + v + 2].Substring(2); // for interpretation
+                    obj.Reading = FieldValue(ss, i + v + 1); // for test result 
+                    obj.Interpretation = FieldValue(ss, i + v + 2); // for interpretation
 
-                    if (ss[i + v + 3].Substring(2) != "" && obj.Interpretation != ss[i + v + 3].Substring(2)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
+                    if (FieldValue(ss, i + v + 3) != "" && obj.Interpretation != FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
                     obj.Type = type;
                     obj.dtrun = "";
                     obj.AddRecord();
@@ -455,6 +457,10 @@ public class Vitek2c_Bid
         return txSum.Length == 1 ? "0" + txSum : txSum;
     }
 
+    private static string FieldValue(string[] ss, int k)
+    {
+        return (k < ss.Length && ss[k].Length >= 2) ? ss[k].Substring(2) : "";
+    }
     void SendACK()
     {
         byte[] ACK_BUFF = Util.HexStringToByteArray("06");

@@ -125,6 +125,7 @@ public class Vitek3D{
                 for (int i = 0; i < ss.Length; i++)
                 {
                     string Res = ss[i];
+                    if (Res.Length < 2) continue;
                     string TEST_CODE = Res.Substring(0, 2).Trim();
                     string RESULTS = Res.Substring(2);
 
@@ -137,6 +138,7 @@ public class Vitek3D{
                 for (int i = 0; i < ss.Length; i++)
                 {
                     string Res = ss[i];
+                    if (Res.Length < 2) continue;
                     string TEST_CODE = Res.Substring(0, 2).Trim();
                     string RESULTS = Res.Substring(2);
 
@@ -146,18 +148,18 @@ public class Vitek3D{
                     {
                         type = "2";
                         string isPlus = "";
-                        if (ss[i - 1].Substring(0, 2) == "ad") { isPlus = "+"; }
-                        else if (ss[i - 1].Substring(0, 2) == "ae") { isPlus = "#"; }
+                        if (i > 0 && ss[i - 1].StartsWith("ad")) { isPlus = "+"; }
+                        else if (i > 0 && ss[i - 1].StartsWith("ae")) { isPlus = "#"; }
 
                         int v = 1;
                         obj.LabNo = Sample_Id;                        
                         obj.Machine = Machine;
                         obj.Param = RESULTS;
-                        obj.ParamName = ss[i + v].Substring(2);
+                        obj.ParamName = FieldValue(ss, i + v);
                         if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
-                        obj.Reading = ss[i + v + 1].Substring(2);
-                        obj.Interpretation = ss[i + v + 2].Substring(2);
-                        if (ss[i + v + 3].Substring(2) != "" && obj.Interpretation != ss[i + v + 3].Substring(2)) obj.Interpretation = "*" + obj.Interpretation;
+                        obj.Reading = FieldValue(ss, i + v + 1);
+                        obj.Interpretation = FieldValue(ss, i + v + 2);
+                        if (FieldValue(ss, i + v + 3) != "" && obj.Interpretation != FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation;
                         obj.Type = type;
                         obj.dtrun = "";
                         obj.AddRecord();
@@ -241,6 +243,10 @@ public class Vitek3D{
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
         }
 
+        private static string FieldValue(string[] ss, int k)
+        {
+            return (k < ss.Length && ss[k].Length >= 2) ? ss[k].Substring(2) : "";
+        }
         void SendACK()
         {
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));

@@ -87,8 +87,8 @@ namespace DataServer
 
                 Data = Util.HexString2Ascii(Data);
                 // The message is a list of '|' fields. The first two characters of each field are
-                // its tag and the rest is its value. A field shorter than two characters throws
-                // and the message is lost.
+                // its tag and the rest is its value. A field shorter than two characters is
+                // skipped.
                 string[] str = Data.Split('|');
 
                 Mac_Observation_VitekTeltavan objMac= new Mac_Observation_VitekTeltavan();
@@ -99,6 +99,7 @@ namespace DataServer
                 for (int i = 0; i < str.Length; i++)
                 {
                     string Value = str[i];
+                    if (Value.Length < 2) continue;
                     string hItem = Value.Substring(0, 2).Trim();
                     string bItem = Value.Substring(2);
 
@@ -117,23 +118,22 @@ namespace DataServer
                 for (int i = 0; i < str.Length-1; i++)
                 {
                     string Value = str[i];
+                    if (Value.Length < 2) continue;
                     string hItem = Value.Substring(0, 2).Trim();
                     string bItem = Value.Substring(2);
 
                                     
                     // An a1 field starts a group: code, name, reading, interpretation, then a
-                    // second interpretation. Reading past the end throws and drops the whole
-                    // message.
+                    // second interpretation. A field past the end reads as empty.
                     if (hItem == "a1")
                     {
                         Type = "2";
                         string type5 = "";
 
-                        // An a1 as the first field would make i - 1 = -1 and throw. The field
-                        // before decides the prefix: ad gives "+", ae gives "#".
-                        if (str[i - 1].Substring(0, 2) == "ad")
+                        // The field before decides the prefix: ad gives "+", ae gives "#".
+                        if (i > 0 && str[i - 1].StartsWith("ad"))
                             type5 = "+";
-                        else if (str[i - 1].Substring(0, 2) == "ae")
+                        else if (i > 0 && str[i - 1].StartsWith("ae"))
                             type5 = "#";
 
                         int plus_index = 1;
@@ -141,15 +141,15 @@ namespace DataServer
                         objMac.ObservationName = ObservationName;
                         objMac.Machine = Machine;
                         objMac.Param = bItem;
-                        objMac.ParamName = str[i + plus_index].Substring(2);
+                        objMac.ParamName = FieldValue(str, i + plus_index);
                         if (type5 != "")
                             objMac.ParamName = type5 + objMac.ParamName;
-                        objMac.Reading = str[i + plus_index + 1].Substring(2);
-                        objMac.Interpretation = str[i + plus_index + 2].Substring(2);
+                        objMac.Reading = FieldValue(str, i + plus_index + 1);
+                        objMac.Interpretation = FieldValue(str, i + plus_index + 2);
                         // If the second interpretation is present and differs from the first, the
                         // stored interpretation is marked with '*'.
-                        if (str[i + plus_index + 3].Substring(2) != "")
-                            if (objMac.Interpretation != str[i + plus_index + 3].Substring(2))
+                        if (FieldValue(str, i + plus_index + 3) != "")
+                            if (objMac.Interpretation != FieldValue(str, i + plus_index + 3))
                                 objMac.Interpretation = "*" + objMac.Interpretation;
                         objMac.Type = Type;
                         objMac.dtrun = "";
@@ -261,6 +261,10 @@ namespace DataServer
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
         }
 
+        private static string FieldValue(string[] str, int k)
+        {
+            return (k < str.Length && str[k].Length >= 2) ? str[k].Substring(2) : "";
+        }
         private void SendACK()
         {
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));
