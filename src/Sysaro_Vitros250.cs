@@ -24,6 +24,7 @@ public class Sysaro_Vitros250
     private StringBuilder sbOrder = new StringBuilder();
     private BackgroundWorker bwWork = new BackgroundWorker();
     private int _index = 0;
+    private int _tickIndex = -1;
     private string LabNo = "";
     private DataTable dt = new DataTable();
     /// <summary>
@@ -65,13 +66,17 @@ public class Sysaro_Vitros250
         // never interleaves with a reply in progress.
         if (port.IsOpen)
         {
-            if (msg == "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first line.
+            if (isTransfer && _index != _tickIndex)
+                _tickIndex = _index;
+            else if (msg == "")
             {
                 LabNo = "";
                 StringBuilder sbQuery = new StringBuilder();
                 // The first query only picks one lab number. The second loads every pending row
                 // for it, so a sample's tests travel as one order.
-                sbQuery.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + EscapeSql(Util.getApp("Machine")) + "' LIMIT 1 ");
+                sbQuery.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + EscapeSql(Util.getApp("Machine")) + "') LIMIT 1 ");
                 dt = Util_local.getDT(sbQuery.ToString());
                 sbQuery = new StringBuilder();
                 if (dt.Rows.Count > 0)
@@ -118,6 +123,7 @@ public class Sysaro_Vitros250
                         // isTransfer makes the "Y" replies step through sbOrder one line at a
                         // time. The four lines are the FS header, the data frame, Z and B.
                         isTransfer = true;
+                        _index = 0;
                         string ValidateOrder = ", S~R @-#N1 ";
                         ValidateOrder = ValidateOrder + Util.computeCheckSum_ECI(ValidateOrder);
                         // Every outbound frame starts with SOH (0x01), then the body and its ECI
@@ -221,7 +227,7 @@ public class Sysaro_Vitros250
                                 // observations are marked sent.
                                 for (int j = 0; j < dt.Rows.Count; j++)
                                 {
-                                    string squery = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + EscapeSql(LabNo.Trim()) + "' and labObservation_ID='" + EscapeSql(dt.Rows[j]["labObservation_ID"].ToString()) + "' and Machine_ID='" + EscapeSql(Machine) + "'";
+                                    string squery = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + EscapeSql(LabNo.Trim()) + "' and labObservation_ID='" + EscapeSql(dt.Rows[j]["labObservation_ID"].ToString()) + "' and Machine_ID=(select machineid from mac_machinemaster where machineName='" + EscapeSql(Machine) + "')";
                                     Util_local.exeQuery(squery);
                                 }
                                 isTransfer = false;

@@ -24,6 +24,8 @@ public class Vitros250
     private StringBuilder sbOrder = new StringBuilder();
     private BackgroundWorker bwWork = new BackgroundWorker();
     private int _index = 0;
+    private int _tickIndex = -1;
+    private readonly object _sync = new object();
     private string LabNo = "";
     private DataTable dt = new DataTable(); 
 	
@@ -48,8 +50,8 @@ public class Vitros250
     }
     private void time_Elapsed(object sender, ElapsedEventArgs e)
     {
-            // Runs on a thread-pool thread, so it can overlap port_DataReceived, and both share
-            // msg, dt and sbOrder.
+            // Runs on a thread-pool thread; batchRequest takes the same lock as port_DataReceived,
+            // since both share msg, dt and sbOrder.
             batchRequest();
     }
     private static string EscapeSql(string value)
@@ -58,13 +60,18 @@ public class Vitros250
     }
     public void batchRequest()
     {
+        lock (_sync)
         if (port.IsOpen)
         {
-            if (msg == "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first line.
+            if (isTransfer && _index != _tickIndex)
+                _tickIndex = _index;
+            else if (msg == "")
             {
                 LabNo = "";
                 StringBuilder sbQuery = new StringBuilder();
-                sbQuery.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + EscapeSql(Util.getApp("Machine")) + "' LIMIT 1 ");
+                sbQuery.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + EscapeSql(Util.getApp("Machine")) + "') LIMIT 1 ");
                 dt = Util_local.getDT(sbQuery.ToString());
                 sbQuery = new StringBuilder();
                 if (dt.Rows.Count > 0)
@@ -106,6 +113,7 @@ public class Vitros250
                         objLog.strPrefix = "compileorders";
                         objLog.GeneralLog(sbOrder.ToString());
                         isTransfer = true;
+                        _index = 0;
                         string ValidateOrder = ", S~R @-#N1 ";
                         ValidateOrder = ValidateOrder + Util.computeCheckSum_ECI(ValidateOrder);
                         port.Write(((char)1).ToString() + ValidateOrder + "\r");
@@ -119,6 +127,7 @@ public class Vitros250
     {
         try
         {
+            lock (_sync)
             if (port.IsOpen)
             {
                 // Waits before reading so a frame is less likely to be split across events.
@@ -186,7 +195,7 @@ public class Vitros250
                             {
                                 for (int j = 0; j < dt.Rows.Count; j++)
                                 {
-                                    string squery = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + EscapeSql(LabNo.Trim()) + "' and labObservation_ID='" + EscapeSql(dt.Rows[j]["labObservation_ID"].ToString()) + "' and Machine_ID='" + EscapeSql(Machine) + "'";
+                                    string squery = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + EscapeSql(LabNo.Trim()) + "' and labObservation_ID='" + EscapeSql(dt.Rows[j]["labObservation_ID"].ToString()) + "' and Machine_ID=(select machineid from mac_machinemaster where machineName='" + EscapeSql(Machine) + "')";
                                     Util_local.exeQuery(squery);
                                 }
                                 isTransfer = false;
@@ -247,11 +256,11 @@ public class Vitros250
             
 			string[] Parameter = Data.Split('}');
             Mac_Observation objMac = new Mac_Observation();
-            // Unlike the other class, every part is visited, and empty parts, such as the one
-            // after the final '}', are skipped.
+            // Unlike the other class, every part is visited, and empty or short parts, such as the
+            // one after the final '}', are skipped.
             for (int index = 0; index < Parameter.Length; index++)
             {
-                if (String.IsNullOrEmpty(Parameter[index]))
+                if (String.IsNullOrEmpty(Parameter[index]) || Parameter[index].Length < 9)
                 {
                     GlobalData.DisplayData("Null Value: " + Parameter[index]);
                     continue;

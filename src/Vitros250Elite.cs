@@ -71,15 +71,13 @@ public class Vitros250Elite
 
                 LabNo = "";
                 StringBuilder sb = new StringBuilder();
-                sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + EscapeSql(Util.getApp("Machine")) + "' LIMIT 1 ");
+                sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + EscapeSql(Util.getApp("Machine")) + "') LIMIT 1 ");
                 dt = Util_local.getDT(sb.ToString());
 
                 sb = new StringBuilder();
 
                 if (dt.Rows.Count > 0)
                 {
-                    // The second query matches on machine id looked up through machineName; the
-                    // first query uses the name directly.
                     sb.Append("  SELECT * FROM Mac_Pending_Batch WHERE machine_id=(select machineid from mac_machinemaster where machineName='" + EscapeSql(Util.getApp("Machine")) + "')   ");
 
                     sb.Append("  and labno='" + EscapeSql(dt.Rows[0]["LabNo"].ToString()) + "'  ");
@@ -218,7 +216,7 @@ public class Vitros250Elite
                                 {
                                     for (int j = 0; j < dt.Rows.Count; j++)
                                     {
-                                        string sql = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + EscapeSql(LabNo.Trim()) + "' and labObservation_ID='" + EscapeSql(dt.Rows[j]["labObservation_ID"].ToString()) + "' and Machine_ID='" + EscapeSql(Machine) + "'";
+                                        string sql = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + EscapeSql(LabNo.Trim()) + "' and labObservation_ID='" + EscapeSql(dt.Rows[j]["labObservation_ID"].ToString()) + "' and Machine_ID=(select machineid from mac_machinemaster where machineName='" + EscapeSql(Machine) + "')";
                                         Util_local.exeQuery(sql);
                                     }
                                     isTransfer = false;

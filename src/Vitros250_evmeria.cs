@@ -56,7 +56,7 @@ public class Vitros250_evmeria
             {
                 LabNo = "";
                 StringBuilder sb = new StringBuilder();
-                sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + Util.getApp("Machine") + "' LIMIT 1 ");
+                sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + Util.getApp("Machine") + "') LIMIT 1 ");
                 dt = Util_local.getDT(sb.ToString());
 
 
@@ -174,7 +174,7 @@ public class Vitros250_evmeria
                                 {
                                     for (int ii = 0; ii < dt.Rows.Count; ii++)
                                     {
-                                        string query = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + MySqlHelper.EscapeString(LabNo.Trim()) + "' and labObservation_ID='" + MySqlHelper.EscapeString(dt.Rows[ii]["labObservation_ID"].ToString()) + "' and Machine_ID='" + Machine + "'";
+                                        string query = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + MySqlHelper.EscapeString(LabNo.Trim()) + "' and labObservation_ID='" + MySqlHelper.EscapeString(dt.Rows[ii]["labObservation_ID"].ToString()) + "' and Machine_ID=(select machineid from mac_machinemaster where machineName='" + Machine + "')";
                                         Util_local.exeQuery(query);
                                     }
                                     isTransfer = false;
@@ -234,7 +234,7 @@ public class Vitros250_evmeria
             Mac_Observation mysql = new Mac_Observation();
             for (int k = 0; k <= (_totalresult.Length - 1); k++)
             {
-                if (string.IsNullOrEmpty(_totalresult[k])) { continue; }
+                if (string.IsNullOrEmpty(_totalresult[k]) || _totalresult[k].Length < 10) { continue; }
                 string Param = _totalresult[k].Substring(0, 1);
                 string Reading = _totalresult[k].Substring(1, 9).Trim();
 

@@ -63,7 +63,7 @@ using System.ComponentModel;
                 {
                     LabNo = "";
                     StringBuilder sb = new StringBuilder();
-                    sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + SqlEscape(Util.getApp("Machine")) + "' LIMIT 1 ");
+                    sb.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + SqlEscape(Util.getApp("Machine")) + "') LIMIT 1 ");
                     dt = DataServer.Util_local.getDT(sb.ToString());
 
                     sb = new StringBuilder();
@@ -212,7 +212,7 @@ using System.ComponentModel;
                                     {
                                         for (int i = 0; i < dt.Rows.Count; i++)
                                         {
-                                            string qry = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + SqlEscape(LabNo.Trim()) + "' and labObservation_ID='" + SqlEscape(dt.Rows[i]["labObservation_ID"].ToString()) + "' and Machine_ID='" + SqlEscape(Machine) + "'";
+                                            string qry = "update mac_batch_list set isSent=1,dtSent=now() where labno='" + SqlEscape(LabNo.Trim()) + "' and labObservation_ID='" + SqlEscape(dt.Rows[i]["labObservation_ID"].ToString()) + "' and Machine_ID=(select machineid from mac_machinemaster where machineName='" + SqlEscape(Machine) + "')";
                                             DataServer.Util_local.exeQuery(qry);
                                         }
                                         isTransfer = false;

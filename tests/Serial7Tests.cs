@@ -436,10 +436,12 @@ public class Serial7gTests
         }
     }
 
-    [Fact]
-    public void Vitros250_StoresEciResult()
+    [Theory]
+    [InlineData("A 12.5   }B .5     ]}")]
+    [InlineData("A 12.5   }B .5     }]")]
+    public void Vitros250_StoresEciResult(string results)
     {
-        string payload = "0000000000000000" + "LAB1".PadRight(19) + "00000000000000" + "A 12.5   }B .5     ]}";
+        string payload = "0000000000000000" + "LAB1".PadRight(19) + "00000000000000" + results;
         ProgramRun.SerialJob("Vitros250", "\u0001?0D" + payload + "X\r", new[] { "LAB1|Vitros250_65|12.5", "LAB1|Vitros250_66|0.5" }, "\u0001#0Y");
     }
 
@@ -447,9 +449,15 @@ public class Serial7gTests
     [InlineData("Vitros250", "LAB5")]
     [InlineData("Vitros250Elite", "LAB5")]
     [InlineData("Sysaro_Vitros250", "M5")]
-    public void SendsEciBatchOrder(string machineClass, string sampleId)
+    [InlineData("Vitros250", "LAB5", "7")]
+    public void SendsEciBatchOrder(string machineClass, string sampleId, string machineId = null)
     {
         S8.Batch(machineClass, "LAB5", "M5", "65");
+        if (machineId != null)
+        {
+            ProgramRun.Exec("update mac_machinemaster set MACHINEID=@p0 where MACHINEID=@p1", machineId, machineClass);
+            ProgramRun.Exec("update mac_batch_list set Machine_ID=@p0 where Machine_ID=@p1", machineId, machineClass);
+        }
         using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=1000"))
         {
             Assert.Contains("\u0001, S~R @-#N1 ", run.WaitReply("S~R", 15000));
@@ -460,7 +468,8 @@ public class Serial7gTests
             }
             Assert.Contains("\"D" + sampleId.PadLeft(15) + "10 1.000A]", run.Replies);
             Assert.Contains("\u0001#$B", run.Replies);
-            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", machineClass).Rows[0][0].ToString() == "1", 5000));
+            Assert.Equal(2, run.Replies.Split(new[] { "S~R" }, System.StringSplitOptions.None).Length);
+            Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", machineId ?? machineClass).Rows[0][0].ToString() == "1", 5000));
             run.SendsNothingFor(3000);
         }
     }

@@ -59,7 +59,7 @@ static class S8
     /// until it is marked sent.</summary>
     public static void Batch(string machine, string labNo, string macNo, string assay)
     {
-        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0", machine);
+        ProgramRun.Exec("delete from mac_machinemaster where MACHINEID=@p0 or MachineName=@p0", machine);
         ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p0)", machine);
         ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0 or LabNo=@p1", machine, labNo);
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,PName,LabObservation_ID) values(@p0,@p1,@p2,@p3,'JOHN DOE','LO-" + labNo + "')", machine, labNo, macNo, assay);
@@ -160,6 +160,7 @@ public class Serial8aTests
         yield return new object[] { "Vitros250_HOD", v250, v250Rows, S8.SohReply("#1Y") };
         yield return new object[] { "Vitros250_evmeria", v250, v250Rows, S8.SohReply("#1Y") };
         yield return new object[] { "Vitros250_rallevio", v250, v250Rows, S8.SohReply("#1Y") };
+        yield return new object[] { "Vitros250_evmeria", S8.Soh('1', 'D', S8.Vitros250("LAB801", "A140.5", "B4.12") + "]"), v250Rows, S8.SohReply("#1Y") };
         yield return new object[] { "Vitros250_ni", "!" + "VITROS 250 05/01/17 10:20 S1" + "LAB802".PadRight(13) + "fGLU   140.5" + "fK     4.123" + "\r\n", new[] { "LAB802|GLU|140.5", "LAB802|K|4.12" }, "\u0006" };
         yield return new object[] { "Alliphax_talvitia", "\u0002R01LAB901 1 2 ESR0000045 END\u0003", new[] { "LAB901|1|45" }, "\u0006" };
         yield return new object[] { "Vitros250_rentelor", "!000a" + "\n" + "FF01.000".PadRight(28) + "LAB803".PadRight(10) + "\n0000GLU   140.50 mg/dL\n0000K      4.12 mmol/L\nEND\nh0000000\n", new[] { "LAB803|GLU|140.50", "LAB803|K|4.12" }, null };
