@@ -22,6 +22,7 @@ public class Vitros250Elite
     private StringBuilder sbOrder = new StringBuilder();
     private System.ComponentModel.BackgroundWorker bwWork = new System.ComponentModel.BackgroundWorker();
     private int _index = 0;
+    private int _tickIndex = -1;
     string LabNo = "";
 
     public void load()
@@ -66,7 +67,11 @@ public class Vitros250Elite
         {
 
             // A new batch is sent only when no incoming frame is half assembled.
-            if (msg == "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first line.
+            if (isTransfer && _index != _tickIndex)
+                _tickIndex = _index;
+            else if (msg == "")
             {
 
                 LabNo = "";
@@ -121,6 +126,7 @@ public class Vitros250Elite
                         dlTemp.strPrefix="compileorders";
                         dlTemp.GeneralLog(sbOrder.ToString());
                         isTransfer = true;
+                        _index = 0;
                         // This opens the session; the order lines in sbOrder are sent later, one
                         // per 'Y' reply.
                         port.Write(Convert.ToChar(1) +", S~R @-#N1 " + Util.computeCheckSum_ECI(", S~R @-#N1 ") + Convert.ToChar(0x0d));
@@ -278,7 +284,7 @@ public class Vitros250Elite
             for (int i = 0; i <= strInLines.Length - 1; i++)
             {
                 
-                if (string.IsNullOrEmpty(strInLines[i]))
+                if (string.IsNullOrEmpty(strInLines[i]) || strInLines[i].Length < 12)
                 {
                     continue;
                 }

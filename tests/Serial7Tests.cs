@@ -474,10 +474,12 @@ public class Serial7gTests
         }
     }
 
-    [Fact]
-    public void Vitros250Elite_StoresEciResult()
+    [Theory]
+    [InlineData("A     12.5 0}B       .5 4]}")]
+    [InlineData("A     12.5 0}B       .5 4}]")]
+    public void Vitros250Elite_StoresEciResult(string results)
     {
-        string payload = "0000000000000000" + "LAB1".PadRight(22) + "00000000000" + "A     12.5 0}B       .5 4]}";
+        string payload = "0000000000000000" + "LAB1".PadRight(22) + "00000000000" + results;
         ProgramRun.SerialJob("Vitros250Elite", "\u0001?0D" + payload + "X\r", new[] { "LAB1|Vitros250Elite_65|12.5", "LAB1|Vitros250Elite_66|>0.5" }, "\u0001#0Y");
     }
 }
