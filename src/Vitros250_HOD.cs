@@ -25,6 +25,7 @@ public class Vitros250_HOD
    private StringBuilder sbOrder = new StringBuilder();
     private BackgroundWorker bwWork = new BackgroundWorker();
     private int _index = 0;
+    private int _tickIndex = -1;
     private string LabNo="";
     private DataTable dt=new DataTable();
     public void load()
@@ -60,7 +61,11 @@ public class Vitros250_HOD
         {
             // A new order is built only while no frame is half read, so order traffic does not mix
             // with an incoming message.
-            if (msg == "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first line.
+            if (isTransfer && _index != _tickIndex)
+                _tickIndex = _index;
+            else if (msg == "")
         {
             LabNo = "";
             StringBuilder sb = new StringBuilder();
@@ -113,6 +118,7 @@ public class Vitros250_HOD
                 sbOrder.Append("#$B");
                 new DataLog { strPrefix = "compileorders" }.GeneralLog(sbOrder.ToString());
                 isTransfer = true;
+                _index = 0;
                 // This first message asks the instrument to get ready; its replies then set off
                 // the sending of the blocks.
                 port.Write("\x01" + ", S~R @-#N1 " + Util.computeCheckSum_ECI(", S~R @-#N1 ") + "\r");
