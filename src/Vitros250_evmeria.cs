@@ -18,6 +18,7 @@ public class Vitros250_evmeria
     StringBuilder sbOrder = new StringBuilder();
     System.ComponentModel.BackgroundWorker bwWork = new System.ComponentModel.BackgroundWorker();
     int _index = 0;
+    int _tickIndex = -1;
     string LabNo = ""; DataTable dt = new DataTable();
     public void load()
     {
@@ -52,7 +53,11 @@ public class Vitros250_evmeria
     {
         if (port.IsOpen)
         {
-            if (msg == "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first line.
+            if (isTransfer && _index != _tickIndex)
+                _tickIndex = _index;
+            else if (msg == "")
             {
                 LabNo = "";
                 StringBuilder sb = new StringBuilder();
@@ -96,6 +101,7 @@ public class Vitros250_evmeria
 
                         new DataLog() { strPrefix = "compileorders" }.GeneralLog(this.sbOrder.ToString());
                         isTransfer = true;
+                        _index = 0;
                         port.Write("\x01" + ", S~R @-#N1 " + Util.computeCheckSum_ECI(", S~R @-#N1 ") + "\r");
                     }
 
