@@ -27,6 +27,7 @@ using System.ComponentModel;
         private StringBuilder sbOrder = new StringBuilder();
         private BackgroundWorker bwWork = new BackgroundWorker();
         private int _index = 0;
+        private int _tickIndex = -1;
         private string LabNo = "";
         private DataTable dt = new DataTable();
         public void load()
@@ -59,7 +60,11 @@ using System.ComponentModel;
         {
             if (port.IsOpen)
             {
-                if (msg == "")
+                // A transfer that moved on since the last tick is left to finish; one that did not is
+                // started again from its first line.
+                if (isTransfer && _index != _tickIndex)
+                    _tickIndex = _index;
+                else if (msg == "")
                 {
                     LabNo = "";
                     StringBuilder sb = new StringBuilder();
@@ -113,6 +118,7 @@ using System.ComponentModel;
                             sbOrder.Append("#$B");
                             new DataLog { strPrefix = "compileorders" }.GeneralLog(sbOrder.ToString());
                             isTransfer = true;
+                            _index = 0;
                             // This is the opening message, framed as 01, text, checksum, CR; it
                             // starts the exchange that sends the order blocks.
                             string pc = ", S~R @-#N1 ";
