@@ -46,9 +46,9 @@ public class Vitros250_rentelor
                     msg = msg.Trim() + " " + s.Trim();
                     msg = msg.Trim();
 
-                    // Anything not starting with this prefix is treated as noise and the buffer is
-                    // dropped, so a block must begin a fresh read to be kept.
-                    if (!msg.StartsWith("21 30 30 30 61")) msg = "";
+                    // Anything that neither starts with this prefix nor could be the start of it is
+                    // treated as noise and the buffer is dropped, so a block must begin a fresh read to be kept.
+                    if (!msg.StartsWith("21 30 30 30 61") && !"21 30 30 30 61".StartsWith(msg)) msg = "";
 
                     int abc = 0;
                     // The end-of-block check looks at a fixed offset 26 characters from the end;

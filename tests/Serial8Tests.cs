@@ -173,6 +173,19 @@ public class Serial8aTests
         S4.Job(machineClass, message, rows, reply);
     }
 
+    /// <summary>Vitros250_rentelor keeps a block whose first read holds only part of its "!000a" start.</summary>
+    [Fact]
+    public void Vitros250_rentelor_StoresBlockWhoseStartIsSplit()
+    {
+        using (var run = new ProgramRun("Vitros250_rentelor", "Vitros250_rentelor"))
+        {
+            run.Send("!00");
+            Thread.Sleep(500);
+            run.Send("0a" + "\n" + "FF01.000".PadRight(28) + "LAB804".PadRight(10) + "\n0000GLU   140.50 mg/dL\nEND\nh0000000\n");
+            Assert.Equal(S4.Rows("Vitros250_rentelor", "LAB804|GLU|140.50"), run.Observations(1).ToArray());
+        }
+    }
+
     /// <summary>A message ends at FS: a short one is stored before the next arrives.</summary>
     [Fact]
     public void Arba_5_StoresEachMessage()
