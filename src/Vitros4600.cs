@@ -193,9 +193,9 @@ public class Vitros4600
             if (objMac.dtRecord.Rows.Count > 0)
                 objMac.Insert();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + ex.ToString());
         }   
         
     }
