@@ -175,8 +175,16 @@ public class Vitros5600_RALLEVIO
                         dtentry = DateTime.Now.ToString("yyyyMMddHHmmss");
                     }
                     observation.dtentry = dtentry;
-                    Param = msgHex[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    ParamReading = msgHex[i].Split('|')[3].Trim();//ParamReading
+                    try
+                    {
+                        Param = msgHex[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        ParamReading = msgHex[i].Split('|')[3].Trim();//ParamReading
+                    }
+                    catch (Exception exRec)
+                    {
+                        new DataLog() { strPrefix = "ExceptionInsert" }.GeneralLog(exRec.ToString());
+                        continue;
+                    }
                     observation.LabNo = LabNo;
                     observation.Machine = Machine;
                     observation.Param = Machine + "_" + Param;
@@ -459,8 +467,17 @@ public class Vitros5600_met
                 }
                 else if (msgHex[i].StartsWith("R|"))
                 {
-                    string Param = msgHex[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    string ParamReading = msgHex[i].Split('|')[3].Trim();
+                    string Param, ParamReading;
+                    try
+                    {
+                        Param = msgHex[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        ParamReading = msgHex[i].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        new DataLog() { strPrefix = "exceptionInsert" }.GeneralLog(exRec.ToString());
+                        continue;
+                    }
 
                     observation.LabNo = LabNo;
                     observation.Machine = Machine;
@@ -741,8 +758,17 @@ public class VitrosFusion
                 }
                 else if (msgHex[i].StartsWith("R|"))
                 {
-                    string Param = msgHex[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    string ParamReading = msgHex[i].Split('|')[3].Trim();
+                    string Param, ParamReading;
+                    try
+                    {
+                        Param = msgHex[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        ParamReading = msgHex[i].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        GlobalData.DisplayDataReading(exRec.Message);
+                        continue;
+                    }
 
                     observation.LabNo = LabNo;
                     observation.Machine = Machine;

@@ -179,8 +179,17 @@ public class VITROS4600NRL
                     }
                     
                     mysql.dtentry = pdate;
-                    string Param = result[k].Split(new char[] { '|' })[2].Split(new char[] { '^' })[3].Split(new char[] { '+' })[1].Trim();
-                    string Reading = result[k].Split(new char[] { '|' })[3].Trim();
+                    string Param, Reading;
+                    try
+                    {
+                        Param = result[k].Split(new char[] { '|' })[2].Split(new char[] { '^' })[3].Split(new char[] { '+' })[1].Trim();
+                        Reading = result[k].Split(new char[] { '|' })[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        GlobalData.DisplayData(exRec.Message);
+                        continue;
+                    }
                     mysql.LabNo = strLabNo;
                     mysql.Machine = Machine;
                     mysql.Param = Machine + "_" + Param;

@@ -78,7 +78,7 @@ public class Vitros3600_Max
             {
                 if (ReceivedData == "06")
                 {
-                    if (sendData.Split('\n').Length == strIndex)
+                    if (sendData.TrimEnd('\n').Split('\n').Length == strIndex)
                     {
                         GlobalData.DisplayDataReading(Util.HexString2Ascii("04"));
                         byte[] rsData001 = Util.HexStringToByteArray("04");
@@ -163,8 +163,17 @@ public class Vitros3600_Max
                 else if (msg[i].StartsWith("R|"))
                 {
                     // The result ID is taken from the fourth '^' part of field 2, after its '+'.
-                    string ID = msg[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    string Reading = msg[i].Split('|')[3].Trim();
+                    string ID, Reading;
+                    try
+                    {
+                        ID = msg[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        Reading = msg[i].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        new DataLog() { strPrefix = "exceptionInsert" }.GeneralLog(exRec.ToString());
+                        continue;
+                    }
                     objmac.LabNo = LabNo;
                     objmac.Machine = Machine;
                     objmac.Param = Machine + "_" + ID;

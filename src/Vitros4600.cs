@@ -168,8 +168,16 @@ public class Vitros4600
                 }
                 else if (s[i].StartsWith("R|"))
                 {
-                    Assayno = s[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    rValue = s[i].Split('|')[3].Trim();
+                    try
+                    {
+                        Assayno = s[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        rValue = s[i].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + exRec.ToString());
+                        continue;
+                    }
 
                     objMac.LabNo = labno;
                     objMac.Machine = Machine;

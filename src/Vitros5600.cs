@@ -81,9 +81,9 @@ public class Vitros5600
             {
 
                
-                // The frame count compares strIndex against how many pieces there are after
-                // splitting on LF, so the last piece after the final LF is also sent as a frame.
-                if (sendData.Split('\n').Length == strIndex)
+                // The frame count compares strIndex against how many records there are after
+                // splitting on LF; the final LF is trimmed first, so no empty frame follows L.
+                if (sendData.TrimEnd('\n').Split('\n').Length == strIndex)
                 {
 
                     GlobalData.DisplayDataReading(Util.HexString2Ascii("04"));
@@ -165,8 +165,16 @@ public class Vitros5600
                 }
                 else if (s[i].StartsWith("R|"))
                 {
-                    Assayno = s[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    rValue = s[i].Split('|')[3].Trim();
+                    try
+                    {
+                        Assayno = s[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        rValue = s[i].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        new DataLog() { strPrefix = "exceptionInsert" }.GeneralLog(exRec.ToString());
+                        continue;
+                    }
 
                     objMac.LabNo = labno;
                     objMac.Machine = Machine;

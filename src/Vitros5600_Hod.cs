@@ -196,9 +196,16 @@ public class Vitros5600_Hod
                 {
                     // The test code is the part after '+' in the fourth component of the third
                     // field.
-                    Param = strArr[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-
-                    Reading = strArr[i].Split('|')[3].Trim();
+                    try
+                    {
+                        Param = strArr[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        Reading = strArr[i].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        new DataLog() { strPrefix = "exceptionInsert" }.GeneralLog(exRec.ToString());
+                        continue;
+                    }
 
 
                     objMac.LabNo = LabNo;

@@ -72,7 +72,7 @@ public class Vitros5600_sample
         {
             if (data == "06")
             {
-                if (sendData.Split('\n').Length == strIndex)
+                if (sendData.TrimEnd('\n').Split('\n').Length == strIndex)
                 {
                     GlobalData.DisplayDataReading(Util.HexString2Ascii("04"));
                     byte[] buffer11 = Util.HexStringToByteArray("04");
@@ -149,10 +149,18 @@ public class Vitros5600_sample
                 else if (findMSG[n].StartsWith("R|"))
                 {
                     // The parameter is the text after '+' in the fourth '^' component of field 2,
-                    // so "1.0+ALB" gives "ALB". A component without '+' throws and lands in the
-                    // catch.
-                    Param = findMSG[n].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    Reading = findMSG[n].Split('|')[3].Trim();
+                    // so "1.0+ALB" gives "ALB". A component without '+' throws, is logged and the
+                    // record is skipped.
+                    try
+                    {
+                        Param = findMSG[n].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        Reading = findMSG[n].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        new DataLog() { strPrefix = "exceptionInsert" }.GeneralLog(exRec.ToString());
+                        continue;
+                    }
                     objObs.LabNo = LabNo;
                     objObs.Machine = Machine;
                     objObs.Param = Machine + "_" + Param;

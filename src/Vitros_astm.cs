@@ -172,8 +172,17 @@ public class Vitros_astm
                 {
                     // The assay number is the part after '+' in the fourth '^' component of the
                     // test ID.
-                    string assayNo = lines[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
-                    string reading = lines[i].Split('|')[3].Trim();
+                    string assayNo, reading;
+                    try
+                    {
+                        assayNo = lines[i].Split('|')[2].Split('^')[3].Split('+')[1].Trim();
+                        reading = lines[i].Split('|')[3].Trim();
+                    }
+                    catch (Exception exRec)
+                    {
+                        dlMsgLog.GeneralLog("Insert error:".PadLeft(15, ' ') + exRec.ToString());
+                        continue;
+                    }
 
                     observation.LabNo = LabNo;
                     observation.Machine = Machine;

@@ -276,6 +276,7 @@ public class Serial8bTests
     {
         string reply = S8.AstmQuery(machineClass, labNo, new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^" + labNo + "||^^^ALL\r", "L|1|N\r");
         Assert.Contains("|" + labNo + "||^^^1.0+301+1.0|R||" + rest, reply);
+        Assert.DoesNotMatch("\u0002[0-7]\u0003", reply);
         Assert.EndsWith("\u0004", reply);
     }
 }
