@@ -271,22 +271,28 @@ public class VitrosECI_Max
     {
         if (port.IsOpen)
         {
-            if (msg != "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first frame.
+            if (isTransfer && startIndex != _tickIndex)
+            {
+                _tickIndex = startIndex;
+            }
+            else if (msg != "")
             {
             }
             else
             {
                 LabNo = "";
                 StringBuilder sql = new StringBuilder();
-                sql.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + Util.getApp("Machine") + "' LIMIT 1 ");
+                sql.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + Util.getApp("Machine") + "') LIMIT 1 ");
                 dt = Util_local.getDT(sql.ToString());
 
                 sql = new StringBuilder();
 
                 if (dt.Rows.Count > 0)
                 {
-                    // The first query picks a lab number by machine_ID; this one then loads all of
-                    // that lab number's assay rows through the machine name.
+                    // The first query picks a lab number; this one then loads all of that lab
+                    // number's assay rows.
                     sql.Append("  SELECT * FROM Mac_Pending_Batch WHERE machine_id=(select machineid from mac_machinemaster where machineName='" + Util.getApp("Machine") + "')   ");
                     sql.Append("  and labno='" + MySqlHelper.EscapeString(dt.Rows[0]["LabNo"].ToString()) + "'  ");
                     dt = Util_local.getDT(sql.ToString());
@@ -332,6 +338,7 @@ public class VitrosECI_Max
                         // Only ENQ goes out here; the frames are sent from port_DataReceived, one
                         // per ACK received while isTransfer is set.
                         isTransfer = true;
+                        startIndex = 0;
                     }
                 }
                 else
@@ -398,6 +405,7 @@ public class VitrosECI_Max
     }
     int _starIndex = 0;
     int startIndex = 0;
+    int _tickIndex = -1;
     SerialPort port = new SerialPort();
     int preFix = 1;
     string L = "";
