@@ -239,11 +239,17 @@ public class Vitros_ECI
     {
         if (port.IsOpen)
         {
-            if (msg == "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first frame.
+            if (isTransfer && startIndex != _tickIndex)
+            {
+                _tickIndex = startIndex;
+            }
+            else if (msg == "")
             {
                 LabNo = "";
                 StringBuilder query = new StringBuilder();
-                query.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID='" + Util.getApp("Machine") + "' LIMIT 1 ");
+                query.Append(" SELECT Labno,macNo FROM Mac_Pending_Batch WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + Util.getApp("Machine") + "') LIMIT 1 ");
                 dt = Util_local.getDT(query.ToString());
                 query = new StringBuilder();
                 if (dt.Rows.Count > 0)
@@ -291,6 +297,7 @@ public class Vitros_ECI
                         byte[] buff = Util.HexStringToByteArray("05");
                         port.Write(buff, 0, buff.Length);
                         isTransfer = true;
+                        startIndex = 0;
                     }
                 }
                 else
@@ -377,6 +384,7 @@ public class Vitros_ECI
     bool isTransfer = false;
     private int _starIndex = 0;
     private int startIndex = 0;
+    private int _tickIndex = -1;
     String Pos = "";
     String RacNo = ""; String sequenceNo = "";
     int preFix = 1;

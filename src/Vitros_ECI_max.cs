@@ -231,7 +231,7 @@ public class Vitros_ECI_max
             {
                 LabNo = "";
                 StringBuilder query = new StringBuilder();
-                query.Append(" SELECT Labno,macNo FROM mac_pending_batch_eci WHERE machine_ID='" + Util.getApp("Machine") + "' LIMIT 1 ");
+                query.Append(" SELECT Labno,macNo FROM mac_pending_batch_eci WHERE machine_ID=(select machineid from mac_machinemaster where machineName='" + Util.getApp("Machine") + "') LIMIT 1 ");
                 dt = Util_local.getDT(query.ToString());
                 query = new StringBuilder();
                 if (dt.Rows.Count > 0)
