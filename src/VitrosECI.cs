@@ -38,15 +38,16 @@ public class VitrosECI
             String strReadData = Util.ByteArrayToHexString(data).Trim();
             GlobalData.DisplayData(strReadData);
             GlobalData.DisplayDataReading(Util.HexString2Ascii(strReadData));
-            // Every chunk is acknowledged with ACK before it is parsed, so the analyzer keeps
-            // sending.
-            SendACK();
             msg = msg.Trim() + " " + strReadData.Trim();
             msg = msg.Trim();
             // A buffer that does not open with ENQ is dropped, so stray bytes never start a
             // message.
             if (!msg.StartsWith("05"))
                 msg = "";
+            // The ENQ and each frame, once its closing LF has arrived, are acknowledged, so the
+            // analyzer sends the next one.
+            if (msg == "05" || msg.EndsWith("0A"))
+                SendACK();
             // Parsing waits for EOT at the end; a message with ENQ but no EOT stays in msg.
             if (msg.StartsWith("05") && msg.EndsWith("04"))
             {

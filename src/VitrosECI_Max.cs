@@ -188,10 +188,10 @@ public class VitrosECI_Max
                     Insert(recData);
                     msg = "";
                 }
-                else
+                else if (msg == "05" || msg.EndsWith("0A"))
                 {
-                    // Every partial receive of an open session is ACKed, so the analyzer sends its
-                    // next frame.
+                    // The ENQ and each frame, once its closing LF has arrived, are ACKed, so the
+                    // analyzer sends its next frame.
                     SendACK();
                 }
             }

@@ -152,7 +152,7 @@ public class Vitros_ECI
                     Insert(strMsg2Insert);
                     msg = "";
                 }
-                else
+                else if (msg == "05" || msg.EndsWith("0A"))
                 {
                     SendACK();
                 }

@@ -152,7 +152,7 @@ public class Vitros_ECI_max
                     Insert(strMsg2Insert);
                     msg = "";
                 }
-                else
+                else if (msg == "05" || msg.EndsWith("0A"))
                 {
                     SendACK();
                 }
@@ -227,7 +227,13 @@ public class Vitros_ECI_max
     {
         if (port.IsOpen)
         {
-            if (msg == "")
+            // A transfer that moved on since the last tick is left to finish; one that did not is
+            // started again from its first frame.
+            if (isTransfer && startIndex != _tickIndex)
+            {
+                _tickIndex = startIndex;
+            }
+            else if (msg == "")
             {
                 LabNo = "";
                 StringBuilder query = new StringBuilder();
@@ -279,6 +285,7 @@ public class Vitros_ECI_max
                         byte[] buff = Util.HexStringToByteArray("05");
                         port.Write(buff, 0, buff.Length);
                         isTransfer = true;
+                        startIndex = 0;
                     }
                 }
                 else
@@ -365,6 +372,7 @@ public class Vitros_ECI_max
     bool isTransfer = false;
     private int _starIndex = 0;
     private int startIndex = 0;
+    private int _tickIndex = -1;
     String Pos = "";
     String RacNo = ""; String sequenceNo = "";
     int preFix = 1;
