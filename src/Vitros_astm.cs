@@ -141,7 +141,7 @@ public class Vitros_astm
     /// <summary>
     /// Session text is hex, so removing "05" and "04" also strips those digit pairs inside data.
     /// Each CR LF line is unwrapped by removing two leading characters and three trailing ones
-    /// before records are rejoined. Errors are swallowed.
+    /// before records are rejoined. Errors are logged.
     /// </summary>
     public void Insert(string Data)
     {
@@ -209,7 +209,7 @@ public class Vitros_astm
         }
         catch (Exception ex)
         {
-
+            dlMsgLog.GeneralLog("Insert error:".PadLeft(15, ' ') + ex.ToString());
         }
     }
 
