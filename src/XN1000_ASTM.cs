@@ -230,8 +230,9 @@ public class XN1000_ASTM
                 objXN1000.Insert();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + ex.ToString());
         }
     }
 
