@@ -104,8 +104,9 @@ public class XP100_Daldadex
             if (objMac.dtRecord.Rows.Count > 0)
                 objMac.Insert();
         }
-        catch (System.Exception)
+        catch (System.Exception ex)
         {
+            GlobalData.DisplayData("Insert error: " + ex.ToString());
 
 
         }
