@@ -97,8 +97,9 @@ public class XP100_NewApp{
                 
                 objMac.Insert();
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                GlobalData.DisplayData("Insert error: " + ex.Message);
 
 
             }
