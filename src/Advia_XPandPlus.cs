@@ -156,6 +156,7 @@ public class Advia_XPandPlus
         }
         catch (Exception ex)
         {
+            msg = "";
             DataLog obj = new DataLog();
             obj.strPrefix = "Exception";
             obj.GeneralLog(ex.Message);

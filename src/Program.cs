@@ -118,6 +118,7 @@ public class XPandPlus_Remedies
         }
         catch (Exception err)
         {
+            msg = "";
             DataLog dl = new DataLog() { strPrefix = "Exception" };
             dl.GeneralLog(err.Message);
         }

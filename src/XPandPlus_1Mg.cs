@@ -114,6 +114,7 @@ public class XPandPlus_1Mg
         }
         catch (Exception ex)
         {
+            msg = "";
             new DataLog { strPrefix = "Exception" }.GeneralLog(ex.Message);
         }
     }
