@@ -120,6 +120,7 @@ public class XPandPlustellevik
         }
         catch (Exception ex)
         {
+          msg = "";
           new DataLog(){strPrefix="Exception"}.GeneralLog(ex.Message);
         }
     }
