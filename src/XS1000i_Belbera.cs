@@ -38,13 +38,18 @@ public class XS1000i_Belbera
             SendACK();
             msg = msg.Trim() + " " + d.Trim();
             msg = msg.Trim();
-            // The buffer is never cleared when it does not start with 02. Any length over 1200 hex
+            // A buffer that does not start with 02 is dropped up to the next 02. Any length over 1200 hex
             // characters, which is more than 400 bytes, triggers processing, so the configured
             // offsets must fall within that first part.
             if (msg.StartsWith("02") && msg.Length > 1200)
             {
                 Insert(msg);
                 msg = "";
+            }
+            else if (!msg.StartsWith("02"))
+            {
+                int stx = msg.IndexOf(" 02");
+                msg = stx >= 0 ? msg.Substring(stx + 1) : "";
             }
         }
         catch (System.Exception ex)

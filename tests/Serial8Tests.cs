@@ -82,14 +82,16 @@ static class S8
     }
 
     /// <summary>A job of a class that cuts its fields by the MachineParam file ("name,index,length,decimal"
-    /// lines), which is in place when the program starts.</summary>
-    public static void ParamJob(string machineClass, string[] fields, string message, string[] rows)
+    /// lines), which is in place when the program starts; "more" are written one second apart after
+    /// the message.</summary>
+    public static void ParamJob(string machineClass, string[] fields, string message, string[] rows, params string[] more)
     {
         string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "s8-" + machineClass + ".txt");
         System.IO.File.WriteAllLines(file, fields.Select(f => f.Split(',')).Select(f => "Machine_Param:" + f[0] + ",strIndex:" + f[1] + ",strLength:" + f[2] + ",strDecimal:" + f[3]));
         using (var run = new ProgramRun(machineClass, machineClass, "MachineParam=../" + System.IO.Path.GetFileName(file)))
         {
             run.Send(message);
+            foreach (string m in more) { Thread.Sleep(1000); run.Send(m); }
             Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
         }
     }
@@ -387,6 +389,16 @@ public class Serial8eTests
     public void StoresFixedFields(string machineClass, int stx)
     {
         S8.ParamJob(machineClass, new[] { "labno," + (3 + stx) + ",6,1", "WBC," + (12 + stx) + ",5,10", "RBC," + (17 + stx) + ",5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
+    }
+
+    /// <summary>A message read past its first 400 bytes before its last part arrives: the part
+    /// left over is dropped and the next message is stored.</summary>
+    [Fact]
+    public void XS1000i_Belbera_StoresMessageAfterTail()
+    {
+        string m = "\u0002" + Fixed + "\u0003";
+        S8.ParamJob("XS1000i_Belbera", new[] { "labno,3,6,1", "WBC,12,5,10", "RBC,17,5,100" }, m.Substring(0, 420),
+            new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6", "LAB851|WBC|7.5", "LAB851|RBC|4.6" }, m.Substring(420), m.Replace("LAB850", "LAB851"));
     }
 
     /// <summary>The readings are cut from the text after the second 'D'.</summary>
