@@ -143,8 +143,9 @@ public class XS800i_Daldadex
             if (objObs.dtRecord.Rows.Count > 0)
                 objObs.Insert();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            GlobalData.DisplayData("Insert error: " + ex.ToString());
         }
     }
     
