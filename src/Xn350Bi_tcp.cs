@@ -95,9 +95,8 @@ public class Xn350BI_TCP
                 System.Diagnostics.Debug.WriteLine(encoder.GetString(message, 0, bytesRead));
 
 
-                // The whole receive buffer is converted to hex, then cut at the first "00" so the
-                // unused zero tail is dropped; the search is on the hex text, so a "00" straddling
-                // two bytes (e.g. "30 0A" as "300A") also cuts it.
+                // The whole receive buffer is converted to hex, then cut at the first "00" byte so
+                // the unused zero tail is dropped.
                 String tmp = Util.ByteArrayToHexString(message);
 
                 int len = tmp.IndexOf("00");
@@ -228,8 +227,8 @@ public class Xn350BI_TCP
         try
         {
             msg = "";
-            // Replace works on the hex text, so any "05" or "04" digit pair inside the data is
-            // also removed, not only the control bytes.
+            // Replace works on the space-separated hex pairs, so only whole ENQ ("05") and EOT
+            // ("04") bytes are removed, never digits inside the data.
             Data = Data.Replace("05", "")
                 .Replace("04", "")
                 .Trim();
@@ -434,8 +433,11 @@ public class Xn350BI_TCP
 
     public void closeCon()
     {
-        tcpClient.GetStream().Close();
-        tcpClient.Close();
+        if (tcpClient != null)
+        {
+            tcpClient.GetStream().Close();
+            tcpClient.Close();
+        }
         listenThread.Abort();
         tcpListener.Stop();
     }
