@@ -156,6 +156,9 @@ public class Access2_Max
 		System.Text.StringBuilder strSpcId = new System.Text.StringBuilder();
 		System.Text.StringBuilder strSpcId1 = new System.Text.StringBuilder();
 		string PatientID = "";
+		pname = "";
+		Age = "";
+		Gender = "";
 		int k = 1;
 		if (dt.Rows.Count != 0)
 		{
