@@ -44,7 +44,7 @@ public class Alliphax
                 msg = msg.Trim() + " " + hex.Trim();
                 msg = msg.Trim();
 
-                if (!msg.StartsWith("02 "))
+                if (!msg.StartsWith("02 ") && msg != "02")
                 {
                     msg = "";
                 }

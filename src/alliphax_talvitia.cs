@@ -50,7 +50,7 @@ public class Alliphax_talvitia
 
                 // Any buffer that does not open with STX (02) is dropped, so bytes that arrive
                 // before a frame starts never reach Insert.
-                if (!msg.StartsWith("02 "))
+                if (!msg.StartsWith("02 ") && msg != "02")
                 {
                     msg = "";
                 }

@@ -201,6 +201,21 @@ public class Serial8aTests
         }
     }
 
+    /// <summary>STX may come alone in a read: the frame is kept from it.</summary>
+    [Theory]
+    [InlineData("Alliphax_talvitia", "R01LAB901 1 2 ESR0000045 END", "LAB901|1|45")]
+    [InlineData("Alliphax", "R01LAB22 A1C 01 02 03 04 05 RESULT=6.54% END", "LAB22|1|6.5")]
+    public void Alliphax_KeepsFrameAfterLoneStx(string machineClass, string text, string row)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            run.Send("\u0002");
+            run.WaitReply("\u0006");
+            run.Send(text + "\u0003");
+            Assert.Equal(S4.Rows(machineClass, row), run.Observations(1).ToArray());
+        }
+    }
+
     /// <summary>Each line's result is saved from its own window; Arba_Camp5 also ends a line at FF.</summary>
     [Theory]
     [InlineData("Arba_Camp5", new[] { "10092ci 1 rnTSH 1 qn4.40\u00ff", "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "10092|TSH|4.40", "1903|TSH|2.35" })]
