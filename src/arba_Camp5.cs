@@ -42,6 +42,12 @@ public class Arba_Camp5
             // FF bytes are removed from the buffer; the "31 ... FF" branch looks for one in what
             // was just read.
             msg = msg.Trim().Replace("FF", "");
+            // Leading byte pairs that cannot begin a record are dropped so the buffer resynchronises.
+            while (msg.Length > 0 && !msg.StartsWith("30") && !msg.StartsWith("31"))
+            {
+                int sp = msg.IndexOf(' ');
+                msg = sp < 0 ? "" : msg.Substring(sp + 1);
+            }
 
 
             if ((msg.StartsWith("30")) && (msg.EndsWith("0A 0D")))

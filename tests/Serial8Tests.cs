@@ -216,9 +216,11 @@ public class Serial8aTests
         }
     }
 
-    /// <summary>Each line's result is saved from its own window; Arba_Camp5 also ends a line at FF.</summary>
+    /// <summary>Each line's result is saved from its own window; Arba_Camp5 also ends a line at FF,
+    /// and drops stray bytes before a record.</summary>
     [Theory]
     [InlineData("Arba_Camp5", new[] { "10092ci 1 rnTSH 1 qn4.40\u00ff", "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "10092|TSH|4.40", "1903|TSH|2.35" })]
+    [InlineData("Arba_Camp5", new[] { "x1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "1903|TSH|2.35" })]
     [InlineData("Arba_Camp7", new[] { "1903ci 1 rnTSH 1 qn2.35 uUI/ml\n\r" }, new[] { "1903|TSH|2.35" })]
     public void ArbaCamp_StoresThroughMappingWindow(string machineClass, string[] lines, string[] rows)
     {
