@@ -57,6 +57,10 @@ public class Arba_Camp7
                 Insert(msg);
                 msg = "";
             }
+            else if (msg.EndsWith("0A 0D"))
+            {
+                msg = "";
+            }
         }
         catch (Exception Ex)
         {
