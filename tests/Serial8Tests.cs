@@ -503,8 +503,8 @@ public class Serial8gTests
     [Fact]
     public void backmanblal_StoresEachSample()
     {
-        S8.AstmJob("backmanblal", new[] { "H|\\^&\r", "P|1\r", "O|1|LAB893||!!!CBC\r", "R|1|!!!WBC!1|7.5!H|\r", "R|2|!!!NE#!1|4.567|\r", "P|2\r", "O|1|LAB894||!!!CBC\r", "R|1|!!!WBC!1|8.1|\r", "L|1|N\r" },
-            new[] { "LAB893|WBC|7.5", "LAB893|NE#|4.56", "LAB894|WBC|8.1" });
+        S8.AstmJob("backmanblal", new[] { "H|\\^&\r", "P|1\r", "O|1|LAB893||!!!CBC\r", "R|1|!!!WBC!1|7.5!H|\r", "R|2|!!!NE#!1|4.567|\r", "P|2\r", "O|1|LAB894||!!!CBC\r", "R|1|!!!WBC!1|8.1|\r", "R|2|!!!RBC!1|4.60!|\r", "L|1|N\r" },
+            new[] { "LAB893|WBC|7.5", "LAB893|NE#|4.56", "LAB894|WBC|8.1", "LAB894|RBC|4.60" });
     }
 
     [Fact]
