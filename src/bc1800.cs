@@ -158,6 +158,7 @@ public class bc1800
                 }
                 catch (Exception exp)
                 {
+                    objLog.GeneralLog(exp.Message);
                 }
             }
 
