@@ -77,9 +77,8 @@ public class G8_Accuprobe
                 index = lines[0];
             }
 
-            // Both sides go through Format$ as strings, so the compare is text order of mm/dd/yyyy
-            // and not time order; for example 12/31/2023 sorts after 01/01/2024.
-            string strQry = "SELECT Element5,IFCC,Barcode,datetime FROM MeasureData where Format$(datetime, 'mm/dd/yyyy hh:nn:ss')> Format$(?, 'mm/dd/yyyy hh:nn:ss')";
+            // Both sides go through Format$ as yyyy/mm/dd text, whose order is time order.
+            string strQry = "SELECT Element5,IFCC,Barcode,datetime FROM MeasureData where Format$(datetime, 'yyyy/mm/dd hh:nn:ss')> Format$(?, 'yyyy/mm/dd hh:nn:ss')";
             OleDbDataAdapter da = new OleDbDataAdapter(strQry, Util_Oledb.GetOleDbCon());
             da.SelectCommand.Parameters.AddWithValue("@index", index);
             DataTable dt = new DataTable();

@@ -125,9 +125,8 @@ public class G8_New
                 index = lines[0];
             }
 
-            // String compare of mm/dd/yyyy values, so the year is weighed last; for example
-            // 12/31/2023 counts as newer than 01/01/2024.
-            string strQry = "SELECT Element5,IFCC,Barcode,datetime FROM MeasureData where Format$(datetime, 'mm/dd/yyyy hh:nn:ss')> Format$(?, 'mm/dd/yyyy hh:nn:ss')";
+            // String compare of yyyy/mm/dd values, so the year is weighed first.
+            string strQry = "SELECT Element5,IFCC,Barcode,datetime FROM MeasureData where Format$(datetime, 'yyyy/mm/dd hh:nn:ss')> Format$(?, 'yyyy/mm/dd hh:nn:ss')";
             OleDbDataAdapter da = new OleDbDataAdapter(strQry, Util_Oledb.GetOleDbCon());
             da.SelectCommand.Parameters.AddWithValue("@index", index);
             DataTable dt = new DataTable();

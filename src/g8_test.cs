@@ -62,16 +62,16 @@ public class g8_test
         try
         {
             string str = " select Barcode,Element5,Element3,DateTime FROM MeasureData where  " +
-                           "format(DateTime) > '" + arr[0].ToString().Replace("'", "''") + "' and barcode not like '%-%' order by DateTime desc ";
+                           "Format$(DateTime, 'yyyy/mm/dd hh:nn:ss') > Format$(?, 'yyyy/mm/dd hh:nn:ss') and barcode not like '%-%' order by DateTime desc ";
 
-            dt = Util_Oledb.getDT(str);
+            OleDbDataAdapter da = new OleDbDataAdapter(str, Util_Oledb.GetOleDbCon());
+            da.SelectCommand.Parameters.AddWithValue("@index", arr[0].ToString());
+            da.Fill(dt);
         }
         catch (Exception ex)
         {
             GlobalData.DisplayData(ex.Message + "  " + arr[0].ToString());
         }
-        if (dt.Rows.Count > 0)
-            File.WriteAllText(path, dt.Rows[0]["DateTime"].ToString());
         foreach (DataRow dr in dt.Rows)
         {
             objMac.LabNo = dr[0].ToString();
@@ -99,6 +99,8 @@ public class g8_test
             {
                 objMac.Insert();
             }
+            if (dt.Rows.Count > 0)
+                File.WriteAllText(path, dt.Rows[0]["DateTime"].ToString());
         }
         catch (Exception ex)
         {

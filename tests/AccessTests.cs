@@ -152,6 +152,7 @@ public class AccessG8IndexTests
     {
         string db = AnalyserDb.Create(AnalyserDb.MeasureData,
             "insert into MeasureData values('1','OLD1',0.7,5.1,32,'2025-01-01 08:00:00','',0)",
+            "insert into MeasureData values('3','OLD3',0.7,5.1,32,'2025-12-31 08:00:00','',0)",
             "insert into MeasureData values('2','G8LAB2',0.8,5.6,38,'2026-01-05 10:00:00','',0)");
         using (var run = new ProgramRun(machineClass, machine, "Oledb_ConStr=Data Source=" + db, "SyncInterval=2000", "file={dir}"))
         {
@@ -189,6 +190,9 @@ public class AccessG8IndexTests
             Assert.Equal(new[] { "G8LAB2|G8TEST_F|0.8", "G8LAB2|G8TEST_HbA1c|5.6" }, run.Observations(2));
             System.Threading.Thread.Sleep(2000);
             Assert.Equal(2, run.Observations(2).Count);
+            // A row of the next year is newer, though its month and day come earlier.
+            AnalyserDb.Exec(db, "insert into MeasureData values('3','G8LAB3',0.9,6.2,44,'2027-01-01 09:00:00','',0)");
+            Assert.Equal(new[] { "G8LAB2|G8TEST_F|0.8", "G8LAB2|G8TEST_HbA1c|5.6", "G8LAB3|G8TEST_F|0.9", "G8LAB3|G8TEST_HbA1c|6.2" }, run.Observations(4));
         }
         File.Delete(db);
     }
