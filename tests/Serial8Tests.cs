@@ -604,15 +604,17 @@ public class Serial8hTests
         S4.Job("irsis1", "\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004", new[] { "LAB916|GLU|95", "LAB916|PH|6.0" }, "\u0006");
     }
 
-    /// <summary>HL7: the sample number in the second segment, OBX segments from the third to the 24th.</summary>
+    /// <summary>HL7: the sample number in the second segment, OBX segments from the third on.</summary>
     [Theory]
-    [InlineData("HS30")]
-    [InlineData("HS301")]
-    public void HS30_StoresHl7(string machineClass)
+    [InlineData("HS30", 22)]
+    [InlineData("HS301", 22)]
+    [InlineData("HS30", 3)]
+    [InlineData("HS301", 3)]
+    public void HS30_StoresHl7(string machineClass, int count)
     {
-        var obx = S8.XsParams.Take(22).Select((p, i) => "OBX|" + (i + 1) + "|NM|" + p + "||" + (i + 1) + ".1|u");
+        var obx = S8.XsParams.Take(count).Select((p, i) => "OBX|" + (i + 1) + "|NM|" + p + "||" + (i + 1) + ".1|u");
         string message = "\u000bMSH|^~\\&|HS30|||||ORU^R01|1|P|2.3.1\rPID|1|||P1|LAB909\r" + string.Join("\r", obx) + "\r\u001c\r";
-        S4.Job(machineClass, message, S8.XsRows("LAB909").Take(22).ToArray(), "\u0006");
+        S4.Job(machineClass, message, S8.XsRows("LAB909").Take(count).ToArray(), "\u0006");
     }
 }
 
