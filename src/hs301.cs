@@ -67,8 +67,8 @@ public class HS301
             Mac_Observation objObs = new Mac_Observation();
             // The sample number is field six of the second segment.
             LabNo = line[1].Split('|')[5].Trim();
-            // Only segments 2 to 23 are scanned; a shorter message throws and is ignored silently.
-            for (int i = 2; i < 24; i++)
+            // Every segment from the third onward is scanned.
+            for (int i = 2; i < line.Length; i++)
             {
                 if (line[i].Contains("OBX|"))
                 {
