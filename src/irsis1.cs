@@ -62,9 +62,9 @@ public class irsis1
                 sr = "";
                 // Control byte values are removed from the whole hex string, so the same pairs are
                 // also lost where they appear inside data.
-                string Data1 = Data.Replace("05", "").Replace("04", "").Replace(" ", "").Replace("02", "").Replace("06", "").Replace("7E", "").Trim();
+                string Data1 = Data.Replace("05", "").Replace("04", "").Replace("02", "").Replace("06", "").Replace("7E", "").Trim();
                 string test = Util.HexString2Ascii(Data);
-                string Data2 = Util.HexString2Ascii(Data1.Replace("17", "").Replace("05", ""));
+                string Data2 = Util.HexString2Ascii(Data1.Replace("17", "").Replace("05", "").Replace(" ", ""));
                 string[] str1 = System.Text.RegularExpressions.Regex.Split(Data2, "\r\n");
 
 
@@ -86,6 +86,8 @@ public class irsis1
                 {
                     if (str[i].Length > 35)
                     {
+                        Param = "";
+                        Reading = "";
                         // A parameter is read only after LabNo is known, so the first block of the
                         // very first message only sets LabNo.
                         if (LabNo != "" && str[i].Contains("Key"))
@@ -97,8 +99,8 @@ public class irsis1
                                 Reading = "";
                             }
                         }
-                        // LabNo comes from the first block, and Param and Reading keep the last
-                        // values set, so a block without "Key" repeats the previous pair.
+                        // LabNo comes from the first block, and Param and Reading are cleared for
+                        // each block, so a block without "Key" adds no record.
                         LabNo = str[0].Split('"')[3].Trim();
                         objObs.LabNo = LabNo.Trim();
                         objObs.Machine = Machine;

@@ -596,12 +596,19 @@ public class Serial8hTests
     }
 
     /// <summary>The XML comes as hex text; each AR element holds Key as its third attribute.
-    /// Every attribute's '="' is 3D22 in that text.</summary>
+    /// Every attribute's '="' is 3D22 in that text. The next sample gets its own results only.</summary>
     [Fact]
     public void irsis1_StoresHexEncodedXml()
     {
         string xml = "H|1\r\nP|1\r\n<SM ID=\"1\" SampleID=\"LAB916\" Ty=\"x\"><AR ID=\"1\" Ty=\"x\" Key=\"GLU\" U=\"mg\" F=\"N\">95</AR><AR ID=\"2\" Ty=\"x\" Key=\"PH\" U=\"-\" F=\"N\">6.0</AR>\r\n</SM>\r\n";
-        S4.Job("irsis1", "\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004", new[] { "LAB916|GLU|95", "LAB916|PH|6.0" }, "\u0006");
+        using (var run = new ProgramRun("irsis1", "irsis1"))
+        {
+            run.Send("\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004");
+            Assert.Contains("\u0006", run.WaitReply("\u0006"));
+            Assert.Equal(S4.Rows("irsis1", "LAB916|GLU|95", "LAB916|PH|6.0"), run.Observations(2).ToArray());
+            run.Send("\u00051" + S4.Hex(xml.Replace("LAB916", "LAB917").Replace("<AR ID=\"2\" Ty=\"x\" Key=\"PH\" U=\"-\" F=\"N\">6.0</AR>", "")) + "\r\n99\r\n\u0004");
+            Assert.Equal(S4.Rows("irsis1", "LAB916|GLU|95", "LAB916|PH|6.0", "LAB917|GLU|95"), run.Observations(3).ToArray());
+        }
     }
 
     /// <summary>HL7: the sample number in the second segment, OBX segments from the third on.</summary>

@@ -99,12 +99,11 @@ namespace DataServer
                 }
 
 
-                // Runs a further substring strip on the joined hex. Without spaces this can also
-                // remove digit pairs that straddle two bytes.
-                string Dte1 = sr2Dte.Replace("05", "").Replace("04", "").Replace(" ", "")
+                // Runs a further strip of whole bytes on the spaced hex.
+                string Dte1 = sr2Dte.Replace("05", "").Replace("04", "")
                     .Replace("02", "").Replace("06", "").Replace("7E", "").Replace("1D", "").Replace("01", "").Trim();
                 
-                Data = Util.HexString2Ascii(Dte1.Replace("17", "").Replace("06", ""));
+                Data = Util.HexString2Ascii(Dte1.Replace("17", "").Replace("06", "").Replace(" ", ""));
 
                 Mac_Observation objObservation = new Mac_Observation();
 

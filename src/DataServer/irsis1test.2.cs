@@ -95,10 +95,10 @@ namespace DataServer
                     }
                 }
 
-                // A second pass removes more control pairs from the joined hex; because spaces are
-                // already gone, matches can straddle two original bytes.
-                string str = decodedMessage.Replace("05", "").Replace("04", "").Replace(" ", "").Replace("02", "").Replace("06", "").Replace("7E", "").Replace("1D", "").Replace("01", "").Trim();
-                string str11 = Util.HexString2Ascii(str.Replace("17", "").Replace("06", ""));
+                // A second pass removes more control pairs from the spaced hex, so only whole bytes
+                // match.
+                string str = decodedMessage.Replace("05", "").Replace("04", "").Replace("02", "").Replace("06", "").Replace("7E", "").Replace("1D", "").Replace("01", "").Trim();
+                string str11 = Util.HexString2Ascii(str.Replace("17", "").Replace("06", "").Replace(" ", ""));
                 Mac_Observation objmac = new Mac_Observation();
                 string[] a2 = System.Text.RegularExpressions.Regex.Split(str11, "\r\n");
                 string hexa = "";
