@@ -116,7 +116,7 @@ public class liaison_Gallarel
                 {
                     LabNo = lines[i].Split('|')[2].Trim();
                 }
-                if (lines[i].Contains("R|"))
+                if (lines[i].Split('|')[0].EndsWith("R"))
                 {
                     // The parameter code is the fourth '^' component of field 2, with "25OH"
                     // removed. The reading is field 3.
@@ -138,12 +138,15 @@ public class liaison_Gallarel
 
 
             }
-           // Parse errors are caught without logging, so a bad message leaves no rows.
+           // Parse errors are caught and logged, so a bad message leaves no rows.
            if (obj.dtRecord.Rows.Count > 0)
                 obj.Insert();
         }
-        catch(Exception)
+        catch(Exception ex)
         {
+            DataLog objDataLog = new DataLog();
+            objDataLog.strPrefix = "Error";
+            objDataLog.GeneralLog(ex.GetBaseException().ToString());
         }
 
     }
@@ -201,9 +204,9 @@ public class liaison_Gallarel
                 
             }
 
-            SB.Append("H|\\^&|||Liaison|||||LaborEDV|||1|19941115202738");
+            SB.Append("H|\\^&|||Liaison|||||LaborEDV|||1|19941115202738\r");
             SB.Append("P|1|L|" + PatName.Trim() + "^" + PatID + "^" + PatAge + "^" + PatGender + "^|G\r");
-            SB.Append("Q|1|Sample01\\Sample02\\Barcode0815\\12345||ALL||||||||O\r");
+            SB.Append("Q|1|" + RequestCode + "||" + parameter.ToString() + "||||||||O\r");
             SB.Append("L|1|N\r");
 
             sendData = SB.ToString();

@@ -560,11 +560,13 @@ public class Serial8hTests
         }
     }
 
-    /// <summary>"25OH" is cut from the test code.</summary>
-    [Fact]
-    public void liaison_Gallarel_StoresResults()
+    /// <summary>"25OH" is cut from the test code; the order's priority R makes it no result.</summary>
+    [Theory]
+    [InlineData("O|1|LAB913||^^^25OHVITD")]
+    [InlineData("O|1|LAB913||^^^25OHVITD|R||||||N")]
+    public void liaison_Gallarel_StoresResults(string order)
     {
-        S8.AstmJob("liaison_Gallarel", S8.AstmResults("O|1|LAB913||^^^25OHVITD", "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
+        S8.AstmJob("liaison_Gallarel", S8.AstmResults(order, "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
     }
 
     /// <summary>The sample number follows the smpinfo line; the results follow the smpresults line. The
