@@ -178,8 +178,9 @@ public class Randox_sampletype
                 obj.Insert();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            dlMsgLog.GeneralLog("Error:".PadLeft(15, ' ') + ex.ToString());
         }
     }
     public void sendMachineParam(string RequestCode)
