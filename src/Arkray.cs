@@ -78,8 +78,9 @@ public class Arkray
                 if (strFrame[i].Split('|')[0].EndsWith("O"))
                 {
                     // The lab number is the first seven characters of the order's third field; a
-                    // shorter field throws.
-                    labno = strFrame[i].Split('|')[2].Substring(0, 7).Trim();
+                    // shorter field is taken whole.
+                    string specimen = strFrame[i].Split('|')[2];
+                    labno = specimen.Substring(0, Math.Min(7, specimen.Length)).Trim();
                 }
                 else if (strFrame[i].Contains("R|"))
                 {

@@ -86,8 +86,9 @@ public class response
                 if (splitdata[i].Contains("O|"))
                 {
                     // The lab number is the first nine characters of the fourth field. A shorter
-                    // field throws, and the catch below drops the whole transmission.
-                    labno = splitdata[i].Split('|')[3].Substring(0, 9).Trim();
+                    // field is taken whole.
+                    string specimen = splitdata[i].Split('|')[3];
+                    labno = specimen.Substring(0, Math.Min(9, specimen.Length)).Trim();
                 }
                 else if (splitdata[i].Contains("R|"))
                 {

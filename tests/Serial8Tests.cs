@@ -528,6 +528,7 @@ public class Serial8hTests
     {
         yield return new object[] { "H_stallite", S8.AstmResults("O|1|LAB904||^^^GLU", "^^^GLU|95|mg/dl", "^^^UREA|30|mg/dl"), new[] { "LAB904|GLU|95", "LAB904|UREA|30" } };
         yield return new object[] { "response", S8.AstmResults("O|1||LAB000905^B|^^^^WBC", "^^^^WBC^1|7.5|10*3/uL", "^^^^RBC^1|4.60|10*6/uL"), new[] { "LAB000905|WBC|7.5", "LAB000905|RBC|4.60" } };
+        yield return new object[] { "response", S8.AstmResults("O|1||LAB905|^^^^WBC", "^^^^WBC^1|7.5|10*3/uL"), new[] { "LAB905|WBC|7.5" } };
         yield return new object[] { "HORIBA_H550", S8.AstmResults("O|1|LAB906^1||^^^WBC", "^^^WBC^1|7.5|10*3/uL", "^^^RBC^1|4.60|10*6/uL"), new[] { "LAB906|WBC|7.5", "LAB906|RBC|4.60" } };
         yield return new object[] { "imulite2000", S8.AstmResults("O|1|LAB907||^^^TSH", "^^^TSH^1|2.35|uIU/mL", "^^^FT4^1|1.10|ng/dL"), new[] { "LAB907|TSH|2.35", "LAB907|FT4|1.10" } };
     }
