@@ -164,9 +164,9 @@ public class vitrso5600network
             this.clientStream.Write(sendACK, 0, sendACK.Length);
             this.clientStream.Flush();
         }
-        finally
+        catch (Exception ex)
         {
-            this.clientStream.Flush();
+            dl.GeneralLog(ex.Message);
         }
     }
     //used to insert data.
@@ -244,7 +244,10 @@ public class vitrso5600network
                 mysql.Insert();
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            dl.GeneralLog(ex.Message);
+        }
     }
     /// <summary>
     /// This method is to send orders in ASTM Protocol Version "LIS2-A"
