@@ -98,9 +98,9 @@ public class SefiBio
 
             if (LabNo != "")
             {
-                try
+                foreach (DataRow dr in dtRef.Rows)
                 {
-                    foreach (DataRow dr in dtRef.Rows)
+                    try
                     {
                         if (Util.GetString(dr["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
@@ -115,12 +115,10 @@ public class SefiBio
                             objMac.AddRecord();
                         }
                     }
-
-
-                }
-                catch (Exception ex)
-                {
-                    dl.GeneralLog(ex.Message);
+                    catch (Exception ex)
+                    {
+                        dl.GeneralLog(ex.Message);
+                    }
                 }
             }
 

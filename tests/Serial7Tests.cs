@@ -229,15 +229,17 @@ public class Serial7dTests
         ProgramRun.SerialJob("SamsungLABGEOHC10", report, new[] { "LAB1|SamsungLABGEOHC10_WBC|7.5", "LAB1|SamsungLABGEOHC10_RBC|4.8", "LAB1|SamsungLABGEOHC10_HGB|14.2" }, "\u0006");
     }
 
-    [Fact]
-    public void SefiBio_StoresFixedPositions()
+    [Theory]
+    [InlineData("@LAB001 *123 0456&", "LAB001|SefiBio_GLU|12.3,LAB001|SefiBio_UREA|456")]
+    [InlineData("@LAB001 ---- 0456&", "LAB001|SefiBio_UREA|456")] // a field that is no number
+    public void SefiBio_StoresFixedPositions(string message, string rows)
     {
         using (var run = new ProgramRun("SefiBio", "SefiBio"))
         {
             System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "MachineParam.txt"),
                 "Machine_Param:labno,strIndex:1,strLength:6,strDecimal:1,strMul:1\nMachine_Param:GLU,strIndex:8,strLength:4,strDecimal:10,strMul:1\nMachine_Param:UREA,strIndex:13,strLength:4,strDecimal:1,strMul:1\n");
-            run.Send("@LAB001 *123 0456&");
-            Assert.Equal(new[] { "LAB001|SefiBio_GLU|12.3", "LAB001|SefiBio_UREA|456" }, run.Observations(2).ToArray());
+            run.Send(message);
+            Assert.Equal(rows.Split(','), run.Observations(rows.Split(',').Length).ToArray());
         }
     }
 
