@@ -98,10 +98,15 @@ public class XS800i_Brirerel
 
                 msg = msg + " " + strData;
                 msg = msg.Trim();
-                // A message is complete once it begins with 'H' (48) and ends with "N\r" (4E 0D).
+                // A message is complete once it begins with 'H' (48) and ends with "N\r" (4E 0D);
+                // text that does not begin with 'H' is dropped.
                 if (msg.StartsWith("48") && msg.EndsWith("4E 0D"))
                 {
                     lock (insertLock) Insert(msg);
+                    msg = "";
+                }
+                else if (!msg.StartsWith("48"))
+                {
                     msg = "";
                 }
             }

@@ -238,6 +238,7 @@ public class Network2AstmTests
     [InlineData("XT2000i_server_dia", "\u0002H|\\^&|||XT-2000i\rP|1\rO|1||^^LAB14^B|^^^^WBC\rR|1|^^^^WBC^1|7.5|10*3/uL||||||||20260101120000\rL|1|N\r\u0003")]
     [InlineData("XT2000i_server_dia", "\u0002H|\\^&|||XT-2000i\rP|1\rO|1||^^LAB14^B|^^^^WBC\r\nR|1|^^^^WBC^1|7.5|10*3/uL||||||||20260101120000\rL|1|N\r\u0003")]
     [InlineData("XS800i_Brirerel", "H|\\^&|||XS-800i\rP|1\rO|1||^^LAB14^B|^^^^WBC\n\rR|1|^^^^WBC^1|7.5|10*3/uL\rL|1|N\r")]
+    [InlineData("XS800i_Brirerel", "\u0005\nH|\\^&|||XS-800i\rP|1\rO|1||^^LAB14^B|^^^^WBC\n\rR|1|^^^^WBC^1|7.5|10*3/uL\rL|1|N\r")]
     public void StoresRecords(string machineClass, string message)
     {
         using (var run = N2.Start(machineClass, out int port))
