@@ -130,14 +130,14 @@ public class BDBA
                     // The three fields after "a1" are read by position as drug name, reading and
                     // interpretation, and the fourth is compared with the interpretation; fields
                     // missing past the end of the message are read as empty.
-                    Obj.ParamName = FieldValue(strData, i + s);
+                    Obj.ParamName = Util.FieldValue(strData, i + s);
                     if (szSign != "")
                         Obj.ParamName = szSign + Obj.ParamName;
-                    Obj.Reading = FieldValue(strData, i + s + 1);
-                    Obj.Interpretation = FieldValue(strData, i + s + 2);
+                    Obj.Reading = Util.FieldValue(strData, i + s + 1);
+                    Obj.Interpretation = Util.FieldValue(strData, i + s + 2);
                     // When that fourth value is non-empty and differs from the interpretation, the
                     // stored interpretation is marked with a leading "*".
-                    if (FieldValue(strData, i + s + 3) != "" && Obj.Interpretation != FieldValue(strData, i + s + 3))
+                    if (Util.FieldValue(strData, i + s + 3) != "" && Obj.Interpretation != Util.FieldValue(strData, i + s + 3))
                         Obj.Interpretation = "*" + Obj.Interpretation;
                     Obj.Type = Type;
                     Obj.dtrun = "";
@@ -230,12 +230,6 @@ public class BDBA
         // follows, tracked by isTransfer and Prefix.
         port.Write(byts3, 0, byts3.Length);
         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + (Util.HexString2Ascii("05")));
-    }
-
-    private static string FieldValue(string[] fields, int index)
-    {
-        if (index < 0 || index >= fields.Length || fields[index].Length < 2) return "";
-        return fields[index].Substring(2);
     }
 
     private void SendACK()

@@ -348,6 +348,16 @@ public sealed class Util
     }
 
     /// <summary>
+    /// The value of a field whose first two characters are its tag, so "a1AMP" gives "AMP"; a
+    /// field that is missing or shorter than its tag gives "".
+    /// </summary>
+    public static string FieldValue(string[] fields, int index)
+    {
+        if (index < 0 || index >= fields.Length || fields[index].Length < 2) return "";
+        return fields[index].Substring(2);
+    }
+
+    /// <summary>
     /// Removes four characters from index 2, then the character at index 4 of what remains, so
     /// "AB1234CDE" gives "ABCD". Input shorter than nine characters throws.
     /// </summary>

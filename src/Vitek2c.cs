@@ -148,14 +148,14 @@ using System.Data;
                         objMac.ObservationName = ObservationName;
                         objMac.Machine = Machine;
                         objMac.Param = Result; 
-                        objMac.ParamName = FieldValue(arrReading, i + index); 
+                        objMac.ParamName = Util.FieldValue(arrReading, i + index); 
                         if(suffix != "")
                             objMac.ParamName = suffix + objMac.ParamName;
-                        objMac.Reading = FieldValue(arrReading, i + index + 1);
-                        objMac.Interpretation = FieldValue(arrReading, i + index + 2);
+                        objMac.Reading = Util.FieldValue(arrReading, i + index + 1);
+                        objMac.Interpretation = Util.FieldValue(arrReading, i + index + 2);
                         // When the second interpretation is present and differs from the first,
                         // the stored one gets a "*" in front.
-                        if (FieldValue(arrReading, i + index + 3)!="" && objMac.Interpretation != FieldValue(arrReading, i + index + 3))
+                        if (Util.FieldValue(arrReading, i + index + 3)!="" && objMac.Interpretation != Util.FieldValue(arrReading, i + index + 3))
                             objMac.Interpretation = "*"+objMac.Interpretation;
                         objMac.Type = Type;
                         objMac.dtrun = "";
@@ -251,10 +251,6 @@ using System.Data;
 
         }
 
-        private static string FieldValue(string[] arrReading, int k)
-        {
-            return (k < arrReading.Length && arrReading[k].Length >= 2) ? arrReading[k].Substring(2) : "";
-        }
         private void SendACK()
         {
              dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));

@@ -156,14 +156,14 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                             obj.ObservationName = ObservationName;
                             obj.Machine = Machine;
                             obj.Param = RESULTS;
-                            obj.ParamName = FieldValue(ss, i + v); //for ParamName
+                            obj.ParamName = Util.FieldValue(ss, i + v); //for ParamName
                             if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
-                            obj.Reading = FieldValue(ss, i + v + 1); // for test result 
-                            obj.Interpretation = FieldValue(ss, i + v + 2); // for interpretation
+                            obj.Reading = Util.FieldValue(ss, i + v + 1); // for test result 
+                            obj.Interpretation = Util.FieldValue(ss, i + v + 2); // for interpretation
                             // If the fourth field after a1 holds a value that differs from the
                             // interpretation, the interpretation is prefixed with "*". For
                             // example, "S" against "R" stores "*S".
-                            if (FieldValue(ss, i + v + 3) != "" && obj.Interpretation != FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
+                            if (Util.FieldValue(ss, i + v + 3) != "" && obj.Interpretation != Util.FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
                             obj.Type = type;
                             obj.dtrun = "";
                             obj.AddRecord();
@@ -196,10 +196,6 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
             }
         }
 
-        private static string FieldValue(string[] ss, int k)
-        {
-            return (k < ss.Length && ss[k].Length >= 2) ? ss[k].Substring(2) : "";
-        }
         /// <summary>
         /// Writes the single ACK byte and logs it in the trace log.
         /// </summary>

@@ -266,12 +266,12 @@ public class Vitek2c_Bid
                     obj.ObservationName = ObservationName;
                     obj.Machine = Machine;
                     obj.Param = RESULTS;
-                    obj.ParamName = FieldValue(ss, i + v); //for ParamName
+                    obj.ParamName = Util.FieldValue(ss, i + v); //for ParamName
                     if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
-                    obj.Reading = FieldValue(ss, i + v + 1); // for test result 
-                    obj.Interpretation = FieldValue(ss, i + v + 2); // for interpretation
+                    obj.Reading = Util.FieldValue(ss, i + v + 1); // for test result 
+                    obj.Interpretation = Util.FieldValue(ss, i + v + 2); // for interpretation
 
-                    if (FieldValue(ss, i + v + 3) != "" && obj.Interpretation != FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
+                    if (Util.FieldValue(ss, i + v + 3) != "" && obj.Interpretation != Util.FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation; // for interpretation
                     obj.Type = type;
                     obj.dtrun = "";
                     obj.AddRecord();
@@ -457,10 +457,6 @@ public class Vitek2c_Bid
         return txSum.Length == 1 ? "0" + txSum : txSum;
     }
 
-    private static string FieldValue(string[] ss, int k)
-    {
-        return (k < ss.Length && ss[k].Length >= 2) ? ss[k].Substring(2) : "";
-    }
     void SendACK()
     {
         byte[] ACK_BUFF = Util.HexStringToByteArray("06");

@@ -155,11 +155,11 @@ public class Vitek3D{
                         obj.LabNo = Sample_Id;                        
                         obj.Machine = Machine;
                         obj.Param = RESULTS;
-                        obj.ParamName = FieldValue(ss, i + v);
+                        obj.ParamName = Util.FieldValue(ss, i + v);
                         if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
-                        obj.Reading = FieldValue(ss, i + v + 1);
-                        obj.Interpretation = FieldValue(ss, i + v + 2);
-                        if (FieldValue(ss, i + v + 3) != "" && obj.Interpretation != FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation;
+                        obj.Reading = Util.FieldValue(ss, i + v + 1);
+                        obj.Interpretation = Util.FieldValue(ss, i + v + 2);
+                        if (Util.FieldValue(ss, i + v + 3) != "" && obj.Interpretation != Util.FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation;
                         obj.Type = type;
                         obj.dtrun = "";
                         obj.AddRecord();
@@ -243,10 +243,6 @@ public class Vitek3D{
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
         }
 
-        private static string FieldValue(string[] ss, int k)
-        {
-            return (k < ss.Length && ss[k].Length >= 2) ? ss[k].Substring(2) : "";
-        }
         void SendACK()
         {
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));

@@ -141,15 +141,15 @@ namespace DataServer
                         objMac.ObservationName = ObservationName;
                         objMac.Machine = Machine;
                         objMac.Param = bItem;
-                        objMac.ParamName = FieldValue(str, i + plus_index);
+                        objMac.ParamName = Util.FieldValue(str, i + plus_index);
                         if (type5 != "")
                             objMac.ParamName = type5 + objMac.ParamName;
-                        objMac.Reading = FieldValue(str, i + plus_index + 1);
-                        objMac.Interpretation = FieldValue(str, i + plus_index + 2);
+                        objMac.Reading = Util.FieldValue(str, i + plus_index + 1);
+                        objMac.Interpretation = Util.FieldValue(str, i + plus_index + 2);
                         // If the second interpretation is present and differs from the first, the
                         // stored interpretation is marked with '*'.
-                        if (FieldValue(str, i + plus_index + 3) != "")
-                            if (objMac.Interpretation != FieldValue(str, i + plus_index + 3))
+                        if (Util.FieldValue(str, i + plus_index + 3) != "")
+                            if (objMac.Interpretation != Util.FieldValue(str, i + plus_index + 3))
                                 objMac.Interpretation = "*" + objMac.Interpretation;
                         objMac.Type = Type;
                         objMac.dtrun = "";
@@ -261,10 +261,6 @@ namespace DataServer
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
         }
 
-        private static string FieldValue(string[] str, int k)
-        {
-            return (k < str.Length && str[k].Length >= 2) ? str[k].Substring(2) : "";
-        }
         private void SendACK()
         {
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));
