@@ -358,6 +358,19 @@ public sealed class Util
     }
 
     /// <summary>
+    /// A free path in the Data_Path_BK folder for a file archived now, named by the time as
+    /// ddMMyyyyHHmmss; files archived in the same second get a numbered suffix.
+    /// </summary>
+    public static string BackupFileName()
+    {
+        string stamp = DateTime.Now.ToString("ddMMyyyyHHmmss");
+        string file = System.IO.Path.Combine(getApp("Data_Path_BK"), stamp + ".txt");
+        for (int no = 1; System.IO.File.Exists(file); no++)
+            file = System.IO.Path.Combine(getApp("Data_Path_BK"), stamp + "_" + no + ".txt");
+        return file;
+    }
+
+    /// <summary>
     /// Removes four characters from index 2, then the character at index 4 of what remains, so
     /// "AB1234CDE" gives "ABCD". Input shorter than nine characters throws.
     /// </summary>

@@ -354,15 +354,7 @@ public class PerkinElmer_Max
                 // The backup file is named by timestamp, not by the original name, so the delete
                 // above removes a same-named file that this move never writes. Files moved in the
                 // same second get a numbered suffix so they do not collide.
-                string bkStamp = DateTime.Now.ToString("ddMMyyyyHHmmss");
-                string bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + ".txt");
-                int bkNo = 1;
-                while (File.Exists(bkFile))
-                {
-                    bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + "_" + bkNo + ".txt");
-                    bkNo++;
-                }
-                File.Move(obj, bkFile);
+                File.Move(obj, Util.BackupFileName());
             }
 
             catch (Exception ex)

@@ -399,11 +399,7 @@ public class PerkinElmer_New
                     string dfile = Util.getApp("Data_Path_BK") + "/" + objFI.Name;
                     if (System.IO.File.Exists(dfile))
                         System.IO.File.Delete(dfile);
-                    string bkStamp = System.DateTime.Now.ToString("ddMMyyyyHHmmss");
-                    string bkFile = System.IO.Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + ".txt");
-                    for (int bkNo = 1; System.IO.File.Exists(bkFile); bkNo++)
-                        bkFile = System.IO.Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + "_" + bkNo + ".txt");
-                    System.IO.File.Move(filecvs, bkFile);
+                    System.IO.File.Move(filecvs, Util.BackupFileName());
                 }
                 catch (Exception ex)
                 {

@@ -626,11 +626,7 @@ public class PerkinElmer_ra
                 if (File.Exists(destinationfileName)) File.Delete(destinationfileName);
                 // The archived file is renamed to the current time as ddMMyyyyHHmmss. Files
                 // processed within the same second get a numbered suffix so they do not collide.
-                string bkStamp = DateTime.Now.ToString("ddMMyyyyHHmmss");
-                string bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + ".txt");
-                for (int bkNo = 1; File.Exists(bkFile); bkNo++)
-                    bkFile = Path.Combine(Util.getApp("Data_Path_BK"), bkStamp + "_" + bkNo + ".txt");
-                File.Move(fn, bkFile);
+                File.Move(fn, Util.BackupFileName());
 
             }
             catch (Exception Ex)//If any error occurs during the Process Will Log it
