@@ -104,9 +104,9 @@ public class Koni
             string[] strdata = Regex.Split(Data.ToString(), "\r\n");
             for (Int32 jj = 1; jj < strdata.Length; jj++)
             {
-                // An order record, whose first | field holds "O", sets the lab number from the first ^ part of its
-                // third | field. Every result record after it uses that number until the next
-                // order record.
+                // An order record, whose first | field holds "O", sets the lab number from the
+                // first ^ part of its third | field. Every result record after it uses that number
+                // until the next order record.
                 if (strdata[jj].Split(new Char[] { '|' })[0].Contains("O"))
                 {
                     LabNo = strdata[jj].Split(new Char[] { '|' })[2].Split(new Char[] { '^' })[0].Trim();

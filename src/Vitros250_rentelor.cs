@@ -47,7 +47,7 @@ public class Vitros250_rentelor
                     msg = msg.Trim();
 
                     // Anything that neither starts with this prefix nor could be the start of it is
-                    // treated as noise and the buffer is dropped, so a block must begin a fresh read to be kept.
+                    // treated as noise and the buffer is dropped.
                     if (!msg.StartsWith("21 30 30 30 61") && !"21 30 30 30 61".StartsWith(msg)) msg = "";
 
                     int abc = 0;

@@ -38,9 +38,9 @@ public class XS1000i_Belbera
             SendACK();
             msg = msg.Trim() + " " + d.Trim();
             msg = msg.Trim();
-            // A buffer that does not start with 02 is dropped up to the next 02. Any length over 1200 hex
-            // characters, which is more than 400 bytes, triggers processing, so the configured
-            // offsets must fall within that first part.
+            // A buffer that does not start with 02 is dropped up to the next 02. Any length over
+            // 1200 hex characters, which is more than 400 bytes, triggers processing, so the
+            // configured offsets must fall within that first part.
             if (msg.StartsWith("02") && msg.Length > 1200)
             {
                 Insert(msg);
