@@ -41,7 +41,7 @@ public class ControlCodes
     public const byte ETX = 0x03;
     public const byte ETB = 0x17;
     public const byte STX = 0x02;
-    public const byte NEWLINE = (byte)(char)10;
+    public const byte NEWLINE = 10;
 
 
     public static byte[] ACK_BUFF = { 0x06 };
@@ -59,7 +59,7 @@ public sealed class Util
     public const byte ETX = 0x03;
     public const byte ETB = 0x17;
     public const byte STX = 0x02;
-    public const byte NEWLINE = (byte)(char)10;
+    public const byte NEWLINE = 10;
 
 
     public static byte[] ACK_BUFF = { 0x06 };

@@ -273,14 +273,14 @@ public class Vitros4600
             int ch = Convert.ToInt32(frame[i]);
             switch (ch)
             {
-                case (int)ControlCodes.STX:
+                case ControlCodes.STX:
                     sum = 0;
                     break;
-                case (int)ControlCodes.ETX:
+                case ControlCodes.ETX:
                     sum = sum + ch;
                     checkSumOver = true;
                     break;
-                case (int)ControlCodes.ETB:
+                case ControlCodes.ETB:
                     sum = sum + ch;
                     checkSumOver = true;
                     break;
