@@ -58,7 +58,7 @@ public sealed class FolderRun : IDisposable
     }
 }
 
-public class FolderTests
+public class FolderAToMTests
 {
     [Theory]
     [InlineData("Autoplex", "r.txt", "1\tR-AP1\tHBs_Ag\tx\t0.52 Abs\n", "AP1|Autoplex_HBsAg|0.52")]
@@ -93,7 +93,7 @@ public class FolderTests
     }
 }
 
-public class FolderTests2
+public class FolderGToRTests
 {
     [Theory]
     [InlineData("Galileo_BloodGroup", "r.txt", "H|\\^&\nP|1\nO|1|^GB1||^^^ABO\nR|1|^^^ABD|A^RH+|||||||F||20261213120000\nL|1|N\n", new[] { "GB1|Galileo_BloodGroup_ABDFULL2|A", "GB1|Galileo_BloodGroup_Group|Positive" }, "DataBK/r.txt")]
@@ -120,7 +120,7 @@ public class FolderTests2
     }
 }
 
-public class FolderTests3
+public class PerkinElmerGenexpertHumastarTests
 {
     [Theory]
     [InlineData("PerkinElmer_New", "r.txt", "1;PN1;12.5;a;b;c;d;e;f\n", new[] { "PN1|PerkinElmer_New_3|12.5" }, "DataBK/")]
@@ -139,7 +139,7 @@ public class FolderTests3
         FolderRun.Job(cls, drop, content, rows, endsAt, settings);
 }
 
-public class FolderTests4
+public class FolderOrderAndImageTests
 {
     static void Seed(string machine, bool master)
     {
@@ -216,7 +216,7 @@ public class FolderTests4
     }
 }
 
-public class FolderTests5
+public class PerkinElmerRatioTests
 {
     /// <summary>An empty ratio field (code 14) stores an empty reading, not the field before it.</summary>
     [Theory]

@@ -5,8 +5,9 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-/// <summary>Helpers of the serial interfaces, part 8: messages of each analyser kind.</summary>
-static class S8
+/// <summary>Helpers of the serial interfaces from Vitros to XS800i and of those whose source files have
+/// lower-case names: messages of each analyser kind.</summary>
+static class SerialVToX
 {
     /// <summary>A block of the dry-chemistry analyser: SOH, length, sequence, type, text, checksum, CR.</summary>
     public static string Soh(char seq, char type, string text)
@@ -50,8 +51,8 @@ static class S8
     /// <summary>One ASTM session: ENQ and each frame answered with ACK, then EOT.</summary>
     public static void Session(ProgramRun run, params string[] records)
     {
-        S4.SendAcked(run, "\u0005");
-        for (int i = 0; i < records.Length; i++) S4.SendAcked(run, S4.Astm((i + 1) % 8, records[i]));
+        DataServerEToU.SendAcked(run, "\u0005");
+        for (int i = 0; i < records.Length; i++) DataServerEToU.SendAcked(run, DataServerEToU.Astm((i + 1) % 8, records[i]));
         run.Send("\u0004");
     }
 
@@ -92,7 +93,7 @@ static class S8
         {
             run.Send(message);
             foreach (string m in more) { Thread.Sleep(1000); run.Send(m); }
-            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+            Assert.Equal(DataServerEToU.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
         }
     }
 
@@ -116,9 +117,9 @@ static class S8
         var rest = new List<string> { "PCT|||||||N||||||||||||||F\r", "C|1\r" };
         rest.AddRange(XsParams.Select((p, i) => "R|" + (i + 1) + "|^^^^" + p + "^1|" + (i + 1) + ".1|u||N||||||20161105144130\r"));
         rest.Add("L|1|N\r");
-        var all = frames.Select((f, i) => S4.Astm(i + 1, f)).ToList();
+        var all = frames.Select((f, i) => DataServerEToU.Astm(i + 1, f)).ToList();
         all.Add(AstmEtb(4, "O|1||^^       " + sampleNo + "^M|^^^^WBC\\^^^^PL"));
-        all.AddRange(rest.Select((f, i) => S4.Astm((i + 5) % 8, f)));
+        all.AddRange(rest.Select((f, i) => DataServerEToU.Astm((i + 5) % 8, f)));
         return all;
     }
 
@@ -136,7 +137,7 @@ static class S8
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_'), settings))
         {
             Session(run, records);
-            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+            Assert.Equal(DataServerEToU.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
         }
     }
 
@@ -153,16 +154,16 @@ static class S8
     }
 }
 
-public class Serial8aTests
+public class Vitros250ToXs800iTests
 {
     public static IEnumerable<object[]> Jobs()
     {
-        string v250 = S8.Soh('1', 'D', S8.Vitros250("LAB801", "A140.5", "B4.12"));
+        string v250 = SerialVToX.Soh('1', 'D', SerialVToX.Vitros250("LAB801", "A140.5", "B4.12"));
         string[] v250Rows = { "LAB801|65|140.5", "LAB801|66|4.12" };
-        yield return new object[] { "Vitros250_HOD", v250, v250Rows, S8.SohReply("#1Y") };
-        yield return new object[] { "Vitros250_evmeria", v250, v250Rows, S8.SohReply("#1Y") };
-        yield return new object[] { "Vitros250_rallevio", v250, v250Rows, S8.SohReply("#1Y") };
-        yield return new object[] { "Vitros250_evmeria", S8.Soh('1', 'D', S8.Vitros250("LAB801", "A140.5", "B4.12") + "]"), v250Rows, S8.SohReply("#1Y") };
+        yield return new object[] { "Vitros250_HOD", v250, v250Rows, SerialVToX.SohReply("#1Y") };
+        yield return new object[] { "Vitros250_evmeria", v250, v250Rows, SerialVToX.SohReply("#1Y") };
+        yield return new object[] { "Vitros250_rallevio", v250, v250Rows, SerialVToX.SohReply("#1Y") };
+        yield return new object[] { "Vitros250_evmeria", SerialVToX.Soh('1', 'D', SerialVToX.Vitros250("LAB801", "A140.5", "B4.12") + "]"), v250Rows, SerialVToX.SohReply("#1Y") };
         yield return new object[] { "Vitros250_ni", "!" + "VITROS 250 05/01/17 10:20 S1" + "LAB802".PadRight(13) + "fGLU   140.5" + "fK     4.123" + "\r\n", new[] { "LAB802|GLU|140.5", "LAB802|K|4.12" }, "\u0006" };
         yield return new object[] { "Alliphax_talvitia", "\u0002R01LAB901 1 2 ESR0000045 END\u0003", new[] { "LAB901|1|45" }, "\u0006" };
         yield return new object[] { "Vitros250_rentelor", "!000a" + "\n" + "FF01.000".PadRight(28) + "LAB803".PadRight(10) + "\n0000GLU   140.50 mg/dL\n0000K      4.12 mmol/L\nEND\nh0000000\n", new[] { "LAB803|GLU|140.50", "LAB803|K|4.12" }, null };
@@ -172,7 +173,7 @@ public class Serial8aTests
     [MemberData(nameof(Jobs))]
     public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
     {
-        S4.Job(machineClass, message, rows, reply);
+        DataServerEToU.Job(machineClass, message, rows, reply);
     }
 
     /// <summary>Vitros250_rentelor keeps a block whose first read holds only part of its "!000a" start.</summary>
@@ -184,7 +185,7 @@ public class Serial8aTests
             run.Send("!00");
             Thread.Sleep(500);
             run.Send("0a" + "\n" + "FF01.000".PadRight(28) + "LAB804".PadRight(10) + "\n0000GLU   140.50 mg/dL\nEND\nh0000000\n");
-            Assert.Equal(S4.Rows("Vitros250_rentelor", "LAB804|GLU|140.50"), run.Observations(1).ToArray());
+            Assert.Equal(DataServerEToU.Rows("Vitros250_rentelor", "LAB804|GLU|140.50"), run.Observations(1).ToArray());
         }
     }
 
@@ -197,7 +198,7 @@ public class Serial8aTests
             run.Send("*7 K 4 \u001c");
             run.Observations(1);
             run.Send("*0000LAB902 GLU 95 \u001c");
-            Assert.Equal(S4.Rows("Arba_5", "7|K|4", "LAB902|GLU|95"), run.Observations(2).ToArray());
+            Assert.Equal(DataServerEToU.Rows("Arba_5", "7|K|4", "LAB902|GLU|95"), run.Observations(2).ToArray());
         }
     }
 
@@ -212,7 +213,7 @@ public class Serial8aTests
             run.Send("\u0002");
             run.WaitReply("\u0006");
             run.Send(text + "\u0003");
-            Assert.Equal(S4.Rows(machineClass, row), run.Observations(1).ToArray());
+            Assert.Equal(DataServerEToU.Rows(machineClass, row), run.Observations(1).ToArray());
         }
     }
 
@@ -226,8 +227,8 @@ public class Serial8aTests
     {
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            for (int i = 0; i < lines.Length; i++) { run.Send(lines[i]); S4.SaveMap(run, i + 1); }
-            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+            for (int i = 0; i < lines.Length; i++) { run.Send(lines[i]); DataServerEToU.SaveMap(run, i + 1); }
+            Assert.Equal(DataServerEToU.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
         }
     }
 
@@ -236,10 +237,10 @@ public class Serial8aTests
     {
         using (var run = new ProgramRun("XS800i_ASTM", "XS800i_ASTM"))
         {
-            S4.SendAcked(run, "\u0005");
-            foreach (string f in S8.XsFrames("LAB870")) S4.SendAcked(run, f);
+            DataServerEToU.SendAcked(run, "\u0005");
+            foreach (string f in SerialVToX.XsFrames("LAB870")) DataServerEToU.SendAcked(run, f);
             run.Send("\u0004");
-            Assert.Equal(S4.Rows("XS800i_ASTM", S8.XsRows("LAB870")), run.Observations(24).ToArray());
+            Assert.Equal(DataServerEToU.Rows("XS800i_ASTM", SerialVToX.XsRows("LAB870")), run.Observations(24).ToArray());
         }
     }
 
@@ -248,11 +249,11 @@ public class Serial8aTests
     [InlineData("XS800i_Lordania")]
     public void XS800i_StoresSession(string machineClass)
     {
-        S4.Job(machineClass, S8.Xs("LAB870"), S8.XsRows("LAB870"), "\u0006");
+        DataServerEToU.Job(machineClass, SerialVToX.Xs("LAB870"), SerialVToX.XsRows("LAB870"), "\u0006");
     }
 }
 
-public class Serial8bTests
+public class VitrosTests
 {
     static readonly string[] Vitros = { "Vitros3600_Max", "Vitros4600", "Vitros5600", "Vitros5600_Hod", "Vitros5600_sample", "Vitros_astm" };
     public static IEnumerable<object[]> VitrosClasses() => Vitros.Select(c => new object[] { c });
@@ -261,7 +262,7 @@ public class Serial8bTests
     [MemberData(nameof(VitrosClasses))]
     public void Vitros_StoresResults(string machineClass)
     {
-        S8.AstmJob(machineClass, S8.AstmResults("O|1|LAB810^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|140.5|mg/dL", "^^^1.0+302+1.0|4.12|mmol/L"), new[] { "LAB810|301|140.5", "LAB810|302|4.12" });
+        SerialVToX.AstmJob(machineClass, SerialVToX.AstmResults("O|1|LAB810^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|140.5|mg/dL", "^^^1.0+302+1.0|4.12|mmol/L"), new[] { "LAB810|301|140.5", "LAB810|302|4.12" });
     }
 
     /// <summary>A sample without tests still gets an order, with an empty test.</summary>
@@ -271,8 +272,8 @@ public class Serial8bTests
         ProgramRun.Exec("delete from mac_data where LabNo='LAB813'");
         using (var run = new ProgramRun("Vitros3600_Max", "Vitros3600_Max"))
         {
-            S8.Session(run, "H|\\^&|||V51\r", "Q|1|^LAB813||^^^ALL\r", "L|1|N\r");
-            Assert.Contains("O|1|LAB813||^^^1.0+0.0+1.0|R||", S8.Take(run));
+            SerialVToX.Session(run, "H|\\^&|||V51\r", "Q|1|^LAB813||^^^ALL\r", "L|1|N\r");
+            Assert.Contains("O|1|LAB813||^^^1.0+0.0+1.0|R||", SerialVToX.Take(run));
         }
     }
 
@@ -283,7 +284,7 @@ public class Serial8bTests
     [InlineData("Vitros_ECI_max")]
     public void VitrosECI_StoresResults(string machineClass)
     {
-        S8.AstmJob(machineClass, S8.AstmResults("O|1|LAB812^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|1.25|S/CO", "^^^1.0+302+1.0|40.5|IU/L"), new[] { "LAB812|301|1.25", "LAB812|302|40.5" });
+        SerialVToX.AstmJob(machineClass, SerialVToX.AstmResults("O|1|LAB812^1||^^^1.0+301+1.0", "^^^1.0+301+1.0|1.25|S/CO", "^^^1.0+302+1.0|40.5|IU/L"), new[] { "LAB812|301|1.25", "LAB812|302|40.5" });
     }
 
     /// <summary>Vitros5600_sample takes the sample type from the sample number: AF is 7, CSF is 2.</summary>
@@ -293,14 +294,14 @@ public class Serial8bTests
     [InlineData("Vitros5600_sample", "LAB811CSF", "20130415110157||||N||||2||")]
     public void Vitros_AnswersOrderQuery(string machineClass, string labNo = "LAB811", string rest = "")
     {
-        string reply = S8.AstmQuery(machineClass, labNo, new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^" + labNo + "||^^^ALL\r", "L|1|N\r");
+        string reply = SerialVToX.AstmQuery(machineClass, labNo, new[] { "301" }, "H|\\^&|||V51\r", "Q|1|^" + labNo + "||^^^ALL\r", "L|1|N\r");
         Assert.Contains("|" + labNo + "||^^^1.0+301+1.0|R||" + rest, reply);
         Assert.DoesNotMatch("\u0002[0-7]\u0003", reply);
         Assert.EndsWith("\u0004", reply);
     }
 }
 
-public class Serial8cTests
+public class XlTests
 {
     static readonly string[] Xl = { "H|\\^&|||XL\r", "P|1\r", "O|1|LAB820||^^^GLU\r", "R|1|^^^GLU|95|mg/dl\r", "R|2|^^^UREA|30|mg/dl\r", "L|1|N\r" };
     static readonly string[] XlRows = { "LAB820|GLU|95", "LAB820|UREA|30" };
@@ -318,7 +319,7 @@ public class Serial8cTests
     [MemberData(nameof(Jobs))]
     public void XL_StoresResults(string machineClass, string[] records, string[] rows)
     {
-        S8.AstmJob(machineClass, records, rows);
+        SerialVToX.AstmJob(machineClass, records, rows);
     }
 
     [Theory]
@@ -329,50 +330,50 @@ public class Serial8cTests
     public void XL_AnswersOrderQuery(string machineClass, string sep)
     {
         string[] query = { "H|\\^&|||XL\r", "Q|1|^LAB821||^^^ALL\r", "L|1|N\r" };
-        string reply = S8.AstmQuery(machineClass, "LAB821", new[] { "GLU" }, query.Select(r => r.Replace("|", sep)).ToArray());
+        string reply = SerialVToX.AstmQuery(machineClass, "LAB821", new[] { "GLU" }, query.Select(r => r.Replace("|", sep)).ToArray());
         Assert.Contains("O|1|LAB821|", reply);
         Assert.Contains("|^^^GLU|", reply);
     }
 }
 
-public class Serial8dTests
+public class Xn1000Tests
 {
-    static readonly string[] Xn = S8.AstmResults("O|1||^^LAB830^B|^^^^WBC\\^^^^RBC|", "^^^^WBC^1|7.5|10*3/uL", "^^^^RBC^1|4.60|10*6/uL");
+    static readonly string[] Xn = SerialVToX.AstmResults("O|1||^^LAB830^B|^^^^WBC\\^^^^RBC|", "^^^^WBC^1|7.5|10*3/uL", "^^^^RBC^1|4.60|10*6/uL");
 
     /// <summary>WBC is scaled by the WBC setting.</summary>
     [Fact]
     public void XN1000_ASTM_StoresResults()
     {
-        S8.AstmJob("XN1000_ASTM", Xn, new[] { "LAB830|WBC|7500", "LAB830|RBC|4.60" }, "WBC=1000");
+        SerialVToX.AstmJob("XN1000_ASTM", Xn, new[] { "LAB830|WBC|7500", "LAB830|RBC|4.60" }, "WBC=1000");
     }
 
     [Fact]
     public void XN1000_Bi_StoresResults()
     {
-        S8.AstmJob("XN1000_Bi", Xn, new[] { "LAB830|WBC|7.5", "LAB830|RBC|4.60" });
+        SerialVToX.AstmJob("XN1000_Bi", Xn, new[] { "LAB830|WBC|7.5", "LAB830|RBC|4.60" });
     }
 
     [Fact]
     public void XN1000_ASTM_AnswersOrderQuery()
     {
-        string reply = S8.AstmQuery("XN1000_ASTM", "LAB831", new[] { "WBC" }, "H|\\^&\r", "Q|1|^^LAB831^0^50001^1^^S1^SC||^^^ALL\r", "L|1|N\r");
+        string reply = SerialVToX.AstmQuery("XN1000_ASTM", "LAB831", new[] { "WBC" }, "H|\\^&\r", "Q|1|^^LAB831^0^50001^1^^S1^SC||^^^ALL\r", "L|1|N\r");
         Assert.Contains("LAB831|0^50001^1^^S1^SC|^^^WBC^|R|", reply);
     }
 
     [Fact]
     public void XN1000_Bi_AnswersOrderQuery()
     {
-        string reply = S8.AstmQuery("XN1000_Bi", "LAB832", new[] { "WBC" }, "H|\\^&\r", "Q|1|2^1^LAB832^B||||20170327160040\r", "L|1|N\r");
+        string reply = SerialVToX.AstmQuery("XN1000_Bi", "LAB832", new[] { "WBC" }, "H|\\^&\r", "Q|1|2^1^LAB832^B||||20170327160040\r", "L|1|N\r");
         Assert.Contains("O|1|2^1^LAB832^B||^^^^WBC||", reply);
     }
 }
 
-public class Serial8eTests
+public class Xp100AndXs1000iTests
 {
     static readonly string[] XpRows = { "WBC", "RBC", "HGB", "HCT", "MCV", "MCH", "MCHC", "PLT", "W-SCR", "W-MCR", "W-LCR", "W-SCC", "W-MCC", "W-LCC", "RDW-SD", "RDW-CV", "PDW", "MPV", "P-LCR" };
 
     /// <summary>Sysmex records: H, P, O with the 15-digit sample number, 19 results, L.</summary>
-    static string[] Xp(string sampleNo) => S8.AstmResults("O|1||^^" + sampleNo + "^B|^^^^WBC\\^^^^RBC|", XpRows.Select((p, i) => "^^^^" + p + "^1|" + (i + 1) + ".5|u").ToArray());
+    static string[] Xp(string sampleNo) => SerialVToX.AstmResults("O|1||^^" + sampleNo + "^B|^^^^WBC\\^^^^RBC|", XpRows.Select((p, i) => "^^^^" + p + "^1|" + (i + 1) + ".5|u").ToArray());
 
     public static IEnumerable<object[]> Jobs()
     {
@@ -389,7 +390,7 @@ public class Serial8eTests
     {
         var rows = XpRows.Select((p, i) => labNo + "|" + p + "|" + (i + 1) + ".5").ToArray();
         if (machineClass == "XP100_ASTM") rows[0] = labNo + "|WBC|1500";
-        S8.AstmJob(machineClass, Xp("000000084000123"), rows, settings);
+        SerialVToX.AstmJob(machineClass, Xp("000000084000123"), rows, settings);
     }
 
     static readonly string Fixed = "D1U" + "LAB850" + "D2U" + "00075" + "00460" + new string('0', 420);
@@ -405,7 +406,7 @@ public class Serial8eTests
     [MemberData(nameof(ParamJobs))]
     public void StoresFixedFields(string machineClass, int stx)
     {
-        S8.ParamJob(machineClass, new[] { "labno," + (3 + stx) + ",6,1", "WBC," + (12 + stx) + ",5,10", "RBC," + (17 + stx) + ",5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
+        SerialVToX.ParamJob(machineClass, new[] { "labno," + (3 + stx) + ",6,1", "WBC," + (12 + stx) + ",5,10", "RBC," + (17 + stx) + ",5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
     }
 
     /// <summary>A message read past its first 400 bytes before its last part arrives: the part
@@ -414,7 +415,7 @@ public class Serial8eTests
     public void XS1000i_Belbera_StoresMessageAfterTail()
     {
         string m = "\u0002" + Fixed + "\u0003";
-        S8.ParamJob("XS1000i_Belbera", new[] { "labno,3,6,1", "WBC,12,5,10", "RBC,17,5,100" }, m.Substring(0, 420),
+        SerialVToX.ParamJob("XS1000i_Belbera", new[] { "labno,3,6,1", "WBC,12,5,10", "RBC,17,5,100" }, m.Substring(0, 420),
             new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6", "LAB851|WBC|7.5", "LAB851|RBC|4.6" }, m.Substring(420), m.Replace("LAB850", "LAB851"));
     }
 
@@ -422,29 +423,29 @@ public class Serial8eTests
     [Fact]
     public void bc1800_StoresFixedFields()
     {
-        S8.ParamJob("bc1800", new[] { "labno,3,6,1", "WBC,12,5,10", "RBC,17,5,100" }, "\u0005" + Fixed + "\u0004\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
+        SerialVToX.ParamJob("bc1800", new[] { "labno,3,6,1", "WBC,12,5,10", "RBC,17,5,100" }, "\u0005" + Fixed + "\u0004\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
     }
 
     [Fact]
     public void xs800i_StoresFixedFields()
     {
-        S8.ParamJob("xs800i", new[] { "labno,4,6,1", "WBC,2,5,10", "RBC,7,5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
+        SerialVToX.ParamJob("xs800i", new[] { "labno,4,6,1", "WBC,2,5,10", "RBC,7,5,100" }, "\u0002" + Fixed + "\u0003", new[] { "LAB850|WBC|7.5", "LAB850|RBC|4.6" });
     }
 }
 
-public class Serial8fTests
+public class XPandTests
 {
     [Theory]
     [InlineData("XPandPlus_1Mg", new[] { "LAB860|GLU|95", "LAB860|BUN|14" })]
     [InlineData("XPandPlustellevik", new[] { "LAB860|GLU|95", "LAB860|BUN|14", "LAB860|BUNOFUREA1|14" })]
     public void XPand_StoresResults(string machineClass, string[] rows)
     {
-        string message = S8.Fs("R", "1", "2", "LAB860", "4", "5", "6", "201510050117", "8", "9", "10", "GLU", "95", "mg/dl", "", "BUN", "14", "mg/dl", "", "CS");
+        string message = SerialVToX.Fs("R", "1", "2", "LAB860", "4", "5", "6", "201510050117", "8", "9", "10", "GLU", "95", "mg/dl", "", "BUN", "14", "mg/dl", "", "CS");
         using (var run = new ProgramRun(machineClass, machineClass))
         {
             run.Send(message);
             Assert.StartsWith("\u0006\u0002M\u001cA\u001c\u001c", run.WaitReply("\u0003"));
-            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+            Assert.Equal(DataServerEToU.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
         }
     }
 
@@ -453,22 +454,22 @@ public class Serial8fTests
     [InlineData("XPandPlustellevik", "2")]
     public void XPand_AnswersOrderQuery(string machineClass, string sampleType)
     {
-        S8.Order(machineClass, "LAB861", "GLU");
+        SerialVToX.Order(machineClass, "LAB861", "GLU");
         ProgramRun.Exec("delete from mac_batch_list where LabNo='LAB861'");
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo) values(@p0,'LAB861','LAB861')", machineClass);
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            run.Send(S8.Fs("I", "LAB861", ""));
+            run.Send(SerialVToX.Fs("I", "LAB861", ""));
             string body = string.Join("\u001c", "D", "0", "0", "A", "JOHN DOE", "LAB861", sampleType, "", "0", "1", "**", "1", "1", "GLU", "");
             Assert.Contains("\u0002" + body, run.WaitReply("GLU\u001c"));
             // the analyser's acceptance marks the queried sample's batch rows sent
-            run.Send(S8.Fs("M", "A", "", "CS"));
-            Assert.True(ProgramRun.Until(() => S8.IsSent("LAB861") == "1", 5000));
+            run.Send(SerialVToX.Fs("M", "A", "", "CS"));
+            Assert.True(ProgramRun.Until(() => SerialVToX.IsSent("LAB861") == "1", 5000));
         }
     }
 }
 
-public class Serial8gTests
+public class AbxToAccess2MaxTests
 {
     /// <summary>Printout lines (CR-separated unless told); the readings' lines are numbered from 1
     /// in the parameter names.</summary>
@@ -479,7 +480,7 @@ public class Serial8gTests
     {
         // the fourth reading is missing ("--.--"): the ones after it keep their numbers
         string text = Lines(30, i => i == 5 ? "P5 --.--" : i >= 2 && i < 28 ? "P" + i + " " + (10 + i) + ".25 H" : i == 28 ? "uLAB891" : "ABX" + i);
-        S4.Job("abx_micro60_old", "\u0002" + text + "\u0003", Enumerable.Range(2, 26).Where(i => i != 5).Select(i => "LAB891|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
+        DataServerEToU.Job("abx_micro60_old", "\u0002" + text + "\u0003", Enumerable.Range(2, 26).Where(i => i != 5).Select(i => "LAB891|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
     }
 
     [Fact]
@@ -487,7 +488,7 @@ public class Serial8gTests
     {
         // the fourth value is blank: the ones after it keep their numbers
         string text = Lines(47, i => i == 5 ? "P      " : i >= 2 && i < 22 ? "P " + (10 + i) + ".25" : i == 45 ? "ID" + "LAB892".PadRight(10) : "HD" + i);
-        S4.Job("backman_cbc", "\u0001" + text + "\u0004", Enumerable.Range(2, 20).Where(i => i != 5).Select(i => "LAB892|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
+        DataServerEToU.Job("backman_cbc", "\u0001" + text + "\u0004", Enumerable.Range(2, 20).Where(i => i != 5).Select(i => "LAB892|" + (i - 1) + "|" + (10 + i) + ".25").ToArray());
     }
 
     [Fact]
@@ -495,7 +496,7 @@ public class Serial8gTests
     {
         string[] results = { "WBC 7.50", "RBC 4.60", "HGB 13.5", "HCT 40.1", "MCV 87.2", "MCH 29.3", "PLT 250", "LYM% 30.1", "MID% 6.20", "GRA% 63.7", "LYM# 2.20", "MID# 0.40", "GRA# 4.90" };
         string text = Lines(30, i => i == 5 ? "Patient ID: LAB900" : "ALERA " + i, "\n") + "\n" + string.Join("\n", results.Select(r => r.PadRight(12))) + "\nEND\n";
-        S4.Job("alera380", "\u0001" + text + "\u0004", results.Select(r => "LAB900|" + r.Replace(" ", "|")).ToArray(), "\u0006");
+        DataServerEToU.Job("alera380", "\u0001" + text + "\u0004", results.Select(r => "LAB900|" + r.Replace(" ", "|")).ToArray(), "\u0006");
     }
 
     /// <summary>Two samples in one session: each result goes under its own O line's sample; NE# is
@@ -503,47 +504,47 @@ public class Serial8gTests
     [Fact]
     public void backmanblal_StoresEachSample()
     {
-        S8.AstmJob("backmanblal", new[] { "H|\\^&\r", "P|1\r", "O|1|LAB893||!!!CBC\r", "R|1|!!!WBC!1|7.5!H|\r", "R|2|!!!NE#!1|4.567|\r", "P|2\r", "O|1|LAB894||!!!CBC\r", "R|1|!!!WBC!1|8.1|\r", "R|2|!!!RBC!1|4.60!|\r", "L|1|N\r" },
+        SerialVToX.AstmJob("backmanblal", new[] { "H|\\^&\r", "P|1\r", "O|1|LAB893||!!!CBC\r", "R|1|!!!WBC!1|7.5!H|\r", "R|2|!!!NE#!1|4.567|\r", "P|2\r", "O|1|LAB894||!!!CBC\r", "R|1|!!!WBC!1|8.1|\r", "R|2|!!!RBC!1|4.60!|\r", "L|1|N\r" },
             new[] { "LAB893|WBC|7.5", "LAB893|NE#|4.56", "LAB894|WBC|8.1", "LAB894|RBC|4.60" });
     }
 
     [Fact]
     public void Access2_Max_StoresResults()
     {
-        S8.AstmJob("Access2_Max", S8.AstmResults("O|1|LAB880||^^^TSH", "^^^TSH^1|2.35|uIU/mL", "^^^FT4^1|1.10|ng/dL"), new[] { "LAB880|TSH|2.35", "LAB880|FT4|1.10" });
+        SerialVToX.AstmJob("Access2_Max", SerialVToX.AstmResults("O|1|LAB880||^^^TSH", "^^^TSH^1|2.35|uIU/mL", "^^^FT4^1|1.10|ng/dL"), new[] { "LAB880|TSH|2.35", "LAB880|FT4|1.10" });
     }
 
     [Fact]
     public void Access2_Max_AnswersOrderQuery()
     {
-        string reply = S8.AstmQuery("Access2_Max", "LAB881", new[] { "TSH" }, "H|\\^&\r", "Q|1|^LAB881||^^^ALL\r", "L|1|N\r");
+        string reply = SerialVToX.AstmQuery("Access2_Max", "LAB881", new[] { "TSH" }, "H|\\^&\r", "Q|1|^LAB881||^^^ALL\r", "L|1|N\r");
         Assert.Contains("O|1|LAB881||^^^TSH|R||||||A||||Serum", reply);
         Assert.EndsWith("\u0004", reply);
     }
 }
 
-public class Serial8hTests
+public class HStalliteToHs30Tests
 {
     public static IEnumerable<object[]> Jobs()
     {
-        yield return new object[] { "H_stallite", S8.AstmResults("O|1|LAB904||^^^GLU", "^^^GLU|95|mg/dl", "^^^UREA|30|mg/dl"), new[] { "LAB904|GLU|95", "LAB904|UREA|30" } };
-        yield return new object[] { "response", S8.AstmResults("O|1||LAB000905^B|^^^^WBC", "^^^^WBC^1|7.5|10*3/uL", "^^^^RBC^1|4.60|10*6/uL"), new[] { "LAB000905|WBC|7.5", "LAB000905|RBC|4.60" } };
-        yield return new object[] { "response", S8.AstmResults("O|1||LAB905|^^^^WBC", "^^^^WBC^1|7.5|10*3/uL"), new[] { "LAB905|WBC|7.5" } };
-        yield return new object[] { "HORIBA_H550", S8.AstmResults("O|1|LAB906^1||^^^WBC", "^^^WBC^1|7.5|10*3/uL", "^^^RBC^1|4.60|10*6/uL"), new[] { "LAB906|WBC|7.5", "LAB906|RBC|4.60" } };
-        yield return new object[] { "imulite2000", S8.AstmResults("O|1|LAB907||^^^TSH", "^^^TSH^1|2.35|uIU/mL", "^^^FT4^1|1.10|ng/dL"), new[] { "LAB907|TSH|2.35", "LAB907|FT4|1.10" } };
+        yield return new object[] { "H_stallite", SerialVToX.AstmResults("O|1|LAB904||^^^GLU", "^^^GLU|95|mg/dl", "^^^UREA|30|mg/dl"), new[] { "LAB904|GLU|95", "LAB904|UREA|30" } };
+        yield return new object[] { "response", SerialVToX.AstmResults("O|1||LAB000905^B|^^^^WBC", "^^^^WBC^1|7.5|10*3/uL", "^^^^RBC^1|4.60|10*6/uL"), new[] { "LAB000905|WBC|7.5", "LAB000905|RBC|4.60" } };
+        yield return new object[] { "response", SerialVToX.AstmResults("O|1||LAB905|^^^^WBC", "^^^^WBC^1|7.5|10*3/uL"), new[] { "LAB905|WBC|7.5" } };
+        yield return new object[] { "HORIBA_H550", SerialVToX.AstmResults("O|1|LAB906^1||^^^WBC", "^^^WBC^1|7.5|10*3/uL", "^^^RBC^1|4.60|10*6/uL"), new[] { "LAB906|WBC|7.5", "LAB906|RBC|4.60" } };
+        yield return new object[] { "imulite2000", SerialVToX.AstmResults("O|1|LAB907||^^^TSH", "^^^TSH^1|2.35|uIU/mL", "^^^FT4^1|1.10|ng/dL"), new[] { "LAB907|TSH|2.35", "LAB907|FT4|1.10" } };
     }
 
     [Theory]
     [MemberData(nameof(Jobs))]
     public void StoresSession(string machineClass, string[] records, string[] rows)
     {
-        S8.AstmJob(machineClass, records, rows);
+        SerialVToX.AstmJob(machineClass, records, rows);
     }
 
     [Fact]
     public void imulite2000_AnswersOrderQuery()
     {
-        string reply = S8.AstmQuery("imulite2000", "LAB908", new[] { "TSH" }, "H|\\^&\r", "Q|1|^LAB908||^^^ALL\r", "L|1|N\r");
+        string reply = SerialVToX.AstmQuery("imulite2000", "LAB908", new[] { "TSH" }, "H|\\^&\r", "Q|1|^LAB908||^^^ALL\r", "L|1|N\r");
         Assert.Contains("O|1|LAB908||^^^TSH|R|", reply);
         Assert.EndsWith("\u0004", reply);
     }
@@ -555,9 +556,9 @@ public class Serial8hTests
         {
             run.Send("\u0002");
             Thread.Sleep(300);
-            run.Send(S4.Lh750("LAB911"));
-            var rows = S4.Lh750Rows("LAB911", 10, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 });
-            Assert.Equal(S4.Rows("lh750_maxdd", rows), run.Observations(rows.Length).ToArray());
+            run.Send(DataServerEToU.Lh750("LAB911"));
+            var rows = DataServerEToU.Lh750Rows("LAB911", 10, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 });
+            Assert.Equal(DataServerEToU.Rows("lh750_maxdd", rows), run.Observations(rows.Length).ToArray());
         }
     }
 
@@ -567,7 +568,7 @@ public class Serial8hTests
     [InlineData("O|1|LAB913||^^^25OHVITD|R||||||N")]
     public void liaison_Gallarel_StoresResults(string order)
     {
-        S8.AstmJob("liaison_Gallarel", S8.AstmResults(order, "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
+        SerialVToX.AstmJob("liaison_Gallarel", SerialVToX.AstmResults(order, "^^^25OHVITD^1|32.5|ng/mL", "^^^FERR^1|120|ng/mL"), new[] { "LAB913|VITD|32.5", "LAB913|FERR|120" });
     }
 
     /// <summary>The sample number follows the smpinfo line; the results follow the smpresults line. The
@@ -579,21 +580,21 @@ public class Serial8hTests
     {
         var lines = Enumerable.Range(0, 82).Select(i => i == 10 ? "<smpinfo>" : i == 11 ? "<p><n>ID</n><v>LAB912</v></p>" : "<l" + i + ">").ToList();
         lines.Add("<smpresults>");
-        lines.AddRange(S8.XsParams.Take(21).Select((p, i) => "<p><n>" + p + "</n><v>" + (i + 1) + ".1</v></p>"));
+        lines.AddRange(SerialVToX.XsParams.Take(21).Select((p, i) => "<p><n>" + p + "</n><v>" + (i + 1) + ".1</v></p>"));
         lines.Add("</smpresults>");
-        S4.Job("medonic", start + string.Join("\n", lines) + "\n" + end, S8.XsRows("LAB912").Take(21).ToArray(), "\u0006");
+        DataServerEToU.Job("medonic", start + string.Join("\n", lines) + "\n" + end, SerialVToX.XsRows("LAB912").Take(21).ToArray(), "\u0006");
     }
 
     [Fact]
     public void Randox_sampletype_StoresResults()
     {
-        S8.AstmJob("Randox_sampletype", new[] { "H|\\^&\r", "P|1|LAB914\r", "O|1|LAB914||^^^GLU\r", "R|1|^^^GLU/1|95/1|mg/dl\r", "R|2|^^^CHOL/2|180|mg/dl\r", "L|1|N\r" }, new[] { "LAB914|GLU|95", "LAB914|CHOL|180" });
+        SerialVToX.AstmJob("Randox_sampletype", new[] { "H|\\^&\r", "P|1|LAB914\r", "O|1|LAB914||^^^GLU\r", "R|1|^^^GLU/1|95/1|mg/dl\r", "R|2|^^^CHOL/2|180|mg/dl\r", "L|1|N\r" }, new[] { "LAB914|GLU|95", "LAB914|CHOL|180" });
     }
 
     [Fact]
     public void Randox_sampletype_AnswersOrderQuery()
     {
-        string reply = S8.AstmQuery("Randox_sampletype", "LAB915", new[] { "GLU" }, "H|\\^&\r", "Q|1|LAB915||ALL\r", "L|1|N\r");
+        string reply = SerialVToX.AstmQuery("Randox_sampletype", "LAB915", new[] { "GLU" }, "H|\\^&\r", "Q|1|LAB915||ALL\r", "L|1|N\r");
         Assert.Contains("O|1|LAB915||^^^GLU||||||||||||04|", reply);
         Assert.EndsWith("\u0004", reply);
     }
@@ -606,11 +607,11 @@ public class Serial8hTests
         string xml = "H|1\r\nP|1\r\n<SM ID=\"1\" SampleID=\"LAB916\" Ty=\"x\"><AR ID=\"1\" Ty=\"x\" Key=\"GLU\" U=\"mg\" F=\"N\">95</AR><AR ID=\"2\" Ty=\"x\" Key=\"PH\" U=\"-\" F=\"N\">6.0</AR>\r\n</SM>\r\n";
         using (var run = new ProgramRun("irsis1", "irsis1"))
         {
-            run.Send("\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004");
+            run.Send("\u00051" + DataServerEToU.Hex(xml) + "\r\n99\r\n\u0004");
             Assert.Contains("\u0006", run.WaitReply("\u0006"));
-            Assert.Equal(S4.Rows("irsis1", "LAB916|GLU|95", "LAB916|PH|6.0"), run.Observations(2).ToArray());
-            run.Send("\u00051" + S4.Hex(xml.Replace("LAB916", "LAB917").Replace("<AR ID=\"2\" Ty=\"x\" Key=\"PH\" U=\"-\" F=\"N\">6.0</AR>", "")) + "\r\n99\r\n\u0004");
-            Assert.Equal(S4.Rows("irsis1", "LAB916|GLU|95", "LAB916|PH|6.0", "LAB917|GLU|95"), run.Observations(3).ToArray());
+            Assert.Equal(DataServerEToU.Rows("irsis1", "LAB916|GLU|95", "LAB916|PH|6.0"), run.Observations(2).ToArray());
+            run.Send("\u00051" + DataServerEToU.Hex(xml.Replace("LAB916", "LAB917").Replace("<AR ID=\"2\" Ty=\"x\" Key=\"PH\" U=\"-\" F=\"N\">6.0</AR>", "")) + "\r\n99\r\n\u0004");
+            Assert.Equal(DataServerEToU.Rows("irsis1", "LAB916|GLU|95", "LAB916|PH|6.0", "LAB917|GLU|95"), run.Observations(3).ToArray());
         }
     }
 
@@ -622,13 +623,13 @@ public class Serial8hTests
     [InlineData("HS301", 3)]
     public void HS30_StoresHl7(string machineClass, int count)
     {
-        var obx = S8.XsParams.Take(count).Select((p, i) => "OBX|" + (i + 1) + "|NM|" + p + "||" + (i + 1) + ".1|u");
+        var obx = SerialVToX.XsParams.Take(count).Select((p, i) => "OBX|" + (i + 1) + "|NM|" + p + "||" + (i + 1) + ".1|u");
         string message = "\u000bMSH|^~\\&|HS30|||||ORU^R01|1|P|2.3.1\rPID|1|||P1|LAB909\r" + string.Join("\r", obx) + "\r\u001c\r";
-        S4.Job(machineClass, message, S8.XsRows("LAB909").Take(count).ToArray(), "\u0006");
+        DataServerEToU.Job(machineClass, message, SerialVToX.XsRows("LAB909").Take(count).ToArray(), "\u0006");
     }
 }
 
-public class Serial8iTests
+public class VitrosBatchOrderTests
 {
     /// <summary>The timer sends the pending batch as an ASTM order and marks it sent with the L record.</summary>
     [Theory]
@@ -637,11 +638,11 @@ public class Serial8iTests
     [InlineData("Vitros_ECI_max", "LAB922")]
     public void VitrosECI_SendsBatchOrder(string machineClass, string labNo)
     {
-        S8.Batch(machineClass, labNo, "M" + labNo, "301");
+        SerialVToX.Batch(machineClass, labNo, "M" + labNo, "301");
         using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=2000"))
         {
-            Assert.Contains("|M" + labNo + "||^^^1.000000+301+1.0|R||", S8.Take(run));
-            Assert.True(ProgramRun.Until(() => S8.IsSent(labNo) == "1", 5000));
+            Assert.Contains("|M" + labNo + "||^^^1.000000+301+1.0|R||", SerialVToX.Take(run));
+            Assert.True(ProgramRun.Until(() => SerialVToX.IsSent(labNo) == "1", 5000));
             run.SendsNothingFor(5000);
         }
     }
@@ -654,19 +655,19 @@ public class Serial8iTests
     [InlineData("Vitros250_rallevio", "LAB925")]
     public void Vitros250_SendsBatchOrder(string machineClass, string labNo)
     {
-        S8.Batch(machineClass, labNo, "M" + labNo, "65");
+        SerialVToX.Batch(machineClass, labNo, "M" + labNo, "65");
         using (var run = new ProgramRun(machineClass, machineClass, "SyncInterval=2000"))
         {
-            Assert.Contains(S8.SohReply(", S~R @-#N1 "), run.WaitReply(", S~R @-#N1 "));
+            Assert.Contains(SerialVToX.SohReply(", S~R @-#N1 "), run.WaitReply(", S~R @-#N1 "));
             for (int i = 0; i < 4; i++)
             {
                 int n = run.Replies.Length;
-                run.Send(S8.Soh((char)('1' + i), 'Y', ""));
+                run.Send(SerialVToX.Soh((char)('1' + i), 'Y', ""));
                 Assert.True(ProgramRun.Until(() => run.Replies.Length > n, 5000));
             }
             string id = (machineClass == "Vitros250_rallevio" ? "M" + labNo : labNo).PadLeft(15);
             Assert.Contains("\"D" + id + "10 1.000A]", run.Replies);
-            Assert.True(ProgramRun.Until(() => S8.IsSent(labNo) == "1", 5000));
+            Assert.True(ProgramRun.Until(() => SerialVToX.IsSent(labNo) == "1", 5000));
             run.SendsNothingFor(5000);
         }
     }

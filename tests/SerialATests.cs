@@ -4,7 +4,7 @@ using System.Threading;
 using Xunit;
 
 /// <summary>Frames an analyser sends, built as its interface class reads them, and its orders.</summary>
-static class S1
+static class SerialA
 {
     public const string ENQ = "\u0005", STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ACK = "\u0006", CR = "\r", LF = "\n";
 
@@ -87,7 +87,7 @@ static class S1
 }
 
 /// <summary>ASTM analysers that send a whole session, ENQ to EOT, and get ACKs.</summary>
-public class Serial1aTests
+public class AstmSessionAbToAiTests
 {
     [Theory]
     [InlineData("ABL80", new[] { "H|\\^&|||ABL80", "P|1||LAB1", "O|1|LAB1||^^^ALL|R||||||||||Blood|||", "R|1|^^^pH|7.40|", "R|2|^^^pO2|95.0|mmHg", "L|1|N" },
@@ -100,7 +100,7 @@ public class Serial1aTests
         new[] { "LAB4|AIA360_CEA|2.5", "LAB4|AIA360_AFP|8.1" })]
     public void AstmSession_StoresReadings(string cls, string[] records, string[] rows)
     {
-        ProgramRun.SerialJob(cls, S1.Astm(records), rows, S1.ACK);
+        ProgramRun.SerialJob(cls, SerialA.Astm(records), rows, SerialA.ACK);
     }
 
     [Theory]
@@ -114,24 +114,24 @@ public class Serial1aTests
     [InlineData("ACL10000", "Q|1|^LAB6^1^2^3", "O|1|LAB6|1^2^3^^SAMPLE^NORMAL|^^^PT^|R")]
     public void AstmQuery_SendsOrder(string cls, string query, string order)
     {
-        S1.Order(cls + "Q", "LAB6", "JOHN SMITH", "PT");
+        SerialA.Order(cls + "Q", "LAB6", "JOHN SMITH", "PT");
         using (var run = new ProgramRun(cls, cls + "Q"))
         {
-            run.Send(S1.Astm("H|\\^&", query, "L|1|N"));
-            string sent = S1.TakeOrder(run);
+            run.Send(SerialA.Astm("H|\\^&", query, "L|1|N"));
+            string sent = SerialA.TakeOrder(run);
             Assert.True(sent.Contains(order), sent);
-            Assert.Empty(S1.BadChecksums(sent));
+            Assert.Empty(SerialA.BadChecksums(sent));
             // The analyser answers the host's next ENQ with its own: its session goes first and is stored.
-            run.Send(S1.Astm("H|\\^&", query, "L|1|N"));
-            ProgramRun.Until(() => run.Replies.Split(S1.ENQ[0]).Length > 2, 30000);
-            S1.Handshake(run, S1.ENQ, S1.Frames("H|\\^&", "P|1", "O|1|LAB6||^^^PT", "R|1|^^^PT|12.5|s", "L|1|N"), S1.EOT);
+            run.Send(SerialA.Astm("H|\\^&", query, "L|1|N"));
+            ProgramRun.Until(() => run.Replies.Split(SerialA.ENQ[0]).Length > 2, 30000);
+            SerialA.Handshake(run, SerialA.ENQ, SerialA.Frames("H|\\^&", "P|1", "O|1|LAB6||^^^PT", "R|1|^^^PT|12.5|s", "L|1|N"), SerialA.EOT);
             Assert.Equal(new[] { "LAB6|" + cls + "Q_PT|12.5" }, run.Observations(1));
         }
     }
 }
 
 /// <summary>Beckman AU analysers: STX/ETX text frames, results in fixed-width blocks, orders on "R " frames.</summary>
-public class Serial1cTests
+public class AuTests
 {
     const string RQ = "R 01010001   1001                ", SQ = "S 01010001   1001                ";
     const string UQ = "S 01010001   1002                ", NoName = "                    ";
@@ -155,7 +155,7 @@ public class Serial1cTests
     {
         using (var run = new ProgramRun(cls, cls))
         {
-            S1.AuBatch(run, S1.Au("D 0101000100", "1001", labAt, blocksAt, blocks));
+            SerialA.AuBatch(run, SerialA.Au("D 0101000100", "1001", labAt, blocksAt, blocks));
             Assert.Equal(new[] { "1001|" + param1 + "|95.0", "1001|" + param2 + "|180" }, run.Observations(2));
         }
     }
@@ -178,44 +178,44 @@ public class Serial1cTests
     public void AuQuery_SendsOrder(string cls, string request, string head, string tail, string unbooked = null)
     {
         bool three = tail.EndsWith("1  2") || tail.EndsWith("001002");
-        S1.Order(cls + "Q", "1001", "JOHN SMITH", three ? new[] { "1", "2" } : new[] { "01", "02" });
+        SerialA.Order(cls + "Q", "1001", "JOHN SMITH", three ? new[] { "1", "2" } : new[] { "01", "02" });
         ProgramRun.Exec("update mac_data set Age='1980-05-20' where LabObservation_ID like @p0", cls + "Q-%");
         head = head.Replace("{age}", ((int.Parse(System.DateTime.Now.ToString("yyyyMMdd")) - 19800520) / 10000).ToString("000"));
         using (var run = new ProgramRun(cls, cls + "Q", "SampleType=URINE"))
         {
-            run.Send(S1.STX + "RB" + S1.ETX);
+            run.Send(SerialA.STX + "RB" + SerialA.ETX);
             Thread.Sleep(400);
-            run.Send(S1.STX + request + S1.ETX);
-            string reply = run.WaitReply(tail + S1.ETX);
-            Assert.Contains(S1.STX + head, reply);
-            Assert.Contains(tail + S1.ETX, reply);
+            run.Send(SerialA.STX + request + SerialA.ETX);
+            string reply = run.WaitReply(tail + SerialA.ETX);
+            Assert.Contains(SerialA.STX + head, reply);
+            Assert.Contains(tail + SerialA.ETX, reply);
             if (unbooked == null) return;
-            run.Send(S1.ACK);
-            run.WaitReply("SE" + S1.ETX);
-            run.Send(S1.STX + request.Replace("1001", "1002") + S1.ETX);
-            Assert.Contains(S1.STX + unbooked + S1.ETX, run.WaitReply(unbooked + S1.ETX));
+            run.Send(SerialA.ACK);
+            run.WaitReply("SE" + SerialA.ETX);
+            run.Send(SerialA.STX + request.Replace("1001", "1002") + SerialA.ETX);
+            Assert.Contains(SerialA.STX + unbooked + SerialA.ETX, run.WaitReply(unbooked + SerialA.ETX));
         }
     }
 
     [Fact]
     public void AuQuery_ResendsOrderOnNakAndEndsOnAck()
     {
-        S1.Order("AU480_DNAN", "1001", "JOHN SMITH", "01");
+        SerialA.Order("AU480_DNAN", "1001", "JOHN SMITH", "01");
         using (var run = new ProgramRun("AU480_DNA", "AU480_DNAN"))
         {
-            run.Send(S1.STX + RQ + S1.ETX);
-            string order = S1.STX + SQ + "    EM00000JOHN SMITH          01" + S1.ETX;
+            run.Send(SerialA.STX + RQ + SerialA.ETX);
+            string order = SerialA.STX + SQ + "    EM00000JOHN SMITH          01" + SerialA.ETX;
             run.WaitReply(order);
             run.Send("\u0015");
             Assert.True(ProgramRun.Until(() => run.Replies.Split(new[] { order }, System.StringSplitOptions.None).Length == 3, 5000), run.Replies);
-            run.Send(S1.ACK);
-            Assert.EndsWith(order + S1.STX + "SE" + S1.ETX, run.WaitReply("SE" + S1.ETX));
+            run.Send(SerialA.ACK);
+            Assert.EndsWith(order + SerialA.STX + "SE" + SerialA.ETX, run.WaitReply("SE" + SerialA.ETX));
         }
     }
 }
 
 /// <summary>Printed reports and other plain-text messages.</summary>
-public class Serial1dTests
+public class AvghisToAccurexTests
 {
     static string Lines(int count, params string[] at)
     {
@@ -234,9 +234,9 @@ public class Serial1dTests
             "10", "pO2        95.0 mmHg", "14", "Reference Ranges", "15", "pH         7.350 7.450") + "\r\n\n\n\n\n";
         using (var run = new ProgramRun("AVGHIS", machine))
         {
-            if (firstPart > 0) S1.Handshake(run, report.Substring(0, firstPart));
+            if (firstPart > 0) SerialA.Handshake(run, report.Substring(0, firstPart));
             run.Send(report.Substring(firstPart));
-            Assert.Contains(S1.ACK, run.WaitReply(S1.ACK));
+            Assert.Contains(SerialA.ACK, run.WaitReply(SerialA.ACK));
             Assert.Equal(new[] { "LAB11|" + machine + "_pH|7.400", "LAB11|" + machine + "_pCO2|40.0", "LAB11|" + machine + "_pO2|95.0" }, run.Observations(3));
         }
     }
@@ -250,13 +250,13 @@ public class Serial1dTests
         string report = Lines(idAt + 6, idAt.ToString(), idLine, "11", readings[0], "12", readings[1], "13", readings[2]);
         using (var run = new ProgramRun(cls, cls))
         {
-            run.Send(S1.STX + report + S1.ETX);
+            run.Send(SerialA.STX + report + SerialA.ETX);
             run.SaveMapBarcode("LAB12");
             run.Observations(3);
             // A short printout (an error page) stores nothing, and the next report only its own rows.
-            run.Send(S1.STX + "Error\r\n" + S1.ETX);
+            run.Send(SerialA.STX + "Error\r\n" + SerialA.ETX);
             Thread.Sleep(1000);
-            run.Send(S1.STX + report + S1.ETX);
+            run.Send(SerialA.STX + report + SerialA.ETX);
             run.SaveMapBarcode("LAB16");
             Assert.Equal(new[] { "LAB12", "LAB16" }.SelectMany(l => new[] { l + "|" + cls + "_Na|" + na, l + "|" + cls + "_K|" + k, l + "|" + cls + "_Cl|" + cl }), run.Observations(6));
         }
@@ -265,8 +265,8 @@ public class Serial1dTests
     [Fact]
     public void AVLNEW_vallavex_StoresIdentifiedSample()
     {
-        ProgramRun.SerialJob("AVLNEW_vallavex", S1.Astm("H|\\^&", "P|1||LAB13|", "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"),
-            new[] { "LAB13|AVLNEW_vallavex_Na|140", "LAB13|AVLNEW_vallavex_K|4.1" }, S1.ACK);
+        ProgramRun.SerialJob("AVLNEW_vallavex", SerialA.Astm("H|\\^&", "P|1||LAB13|", "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"),
+            new[] { "LAB13|AVLNEW_vallavex_Na|140", "LAB13|AVLNEW_vallavex_K|4.1" }, SerialA.ACK);
     }
 
     [Theory]
@@ -276,7 +276,7 @@ public class Serial1dTests
     {
         using (var run = new ProgramRun("AVLNEW_vallavex", machine))
         {
-            run.Send(S1.Astm("H|\\^&", pRecord, "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"));
+            run.Send(SerialA.Astm("H|\\^&", pRecord, "O|1|||^^^LYTE|R||||||||", "R|1|^^^Na|140|mmol/L", "R|2|^^^K|4.1|mmol/L", "L|1|N"));
             Thread.Sleep(1500);
             run.SaveMapBarcode("LAB13U");
             Assert.Equal(new[] { "LAB13U|" + machine + "_Na|140", "LAB13U|" + machine + "_K|4.1" }, run.Observations(2));
@@ -291,7 +291,7 @@ public class Serial1dTests
         lines[0] = "\u0001Abacus";
         lines[9] = "Patient ID\tLAB14";
         for (int i = 0; i < 8; i++) lines[21 + i] = tests[i] + "\t\t" + (i + 1) + ".5\tunit";
-        ProgramRun.SerialJob("Abacus", string.Join("\n", lines) + "\n\u0004", tests.Select((t, i) => "LAB14|Abacus_" + t + "|" + (i + 1) + ".5").ToArray(), S1.ACK);
+        ProgramRun.SerialJob("Abacus", string.Join("\n", lines) + "\n\u0004", tests.Select((t, i) => "LAB14|Abacus_" + t + "|" + (i + 1) + ".5").ToArray(), SerialA.ACK);
     }
 
     [Fact]
@@ -310,7 +310,7 @@ public class Serial1dTests
 }
 
 /// <summary>ASTM analysers that send one record a frame and answer order queries.</summary>
-public class Serial1eTests
+public class Access2ToAdagioTests
 {
     [Theory]
     [InlineData("Access2", "O|1|LAB8||^^^APTT\\^^^PT|R||||||A||||Serum")]
@@ -331,14 +331,14 @@ public class Serial1eTests
     [InlineData("AdviaImmulite", "1O|1|LAB8||^^^APTT^\\^^^PT^|R|19931011091233|19931011091233\r\u0003")]
     public void FramedQuery_SendsOrder(string cls, string order)
     {
-        S1.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
+        SerialA.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
         using (var run = new ProgramRun(cls, cls + "Q"))
         {
-            if (cls == "AceElite_Bi") run.Send(S1.Astm("H|\\^&", "Q|1|^LAB8||||", "L|1|N"));
-            else S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|\\^&\r"), S1.Frame(2, "Q|1|^LAB8||||\r"), S1.Frame(3, "L|1|N\r"), S1.EOT);
-            string sent = S1.TakeOrder(run);
+            if (cls == "AceElite_Bi") run.Send(SerialA.Astm("H|\\^&", "Q|1|^LAB8||||", "L|1|N"));
+            else SerialA.Handshake(run, SerialA.ENQ, SerialA.Frame(1, "H|\\^&\r"), SerialA.Frame(2, "Q|1|^LAB8||||\r"), SerialA.Frame(3, "L|1|N\r"), SerialA.EOT);
+            string sent = SerialA.TakeOrder(run);
             Assert.True(sent.Contains(order), sent);
-            Assert.Empty(S1.BadChecksums(sent));
+            Assert.Empty(SerialA.BadChecksums(sent));
         }
     }
 
@@ -349,10 +349,10 @@ public class Serial1eTests
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CPBATCH','LAB21-2','TSH'),('CPBATCH','LAB21-2','FT4')");
         using (var run = new ProgramRun("Advia_CenturaCP_tellevik", "CPBATCH", "SyncInterval=1000"))
         {
-            string sent = S1.TakeOrder(run);
+            string sent = SerialA.TakeOrder(run);
             Assert.Contains("O|1|LAB21||^^^TSH^^|||", sent);
             Assert.Contains("O|2|LAB21||^^^FT4^^|||", sent);
-            Assert.Empty(S1.BadChecksums(sent));
+            Assert.Empty(SerialA.BadChecksums(sent));
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_batch_list where Machine_ID='CPBATCH' and IsSent=1").Rows.Count == 2, 5000));
             run.SendsNothingFor(3000);
         }
@@ -363,7 +363,7 @@ public class Serial1eTests
     [InlineData("AclEliteAstm", new[] { "H|\\^&", "P|1", "O|1|17-42^1||^^^PT", "R|1|^^^PT|12.5|s", "R|2|^^^INR|1.10|", "L|1|N" }, new[] { "1742|AclEliteAstm_PT|12.5", "1742|AclEliteAstm_INR|1.10" })]
     public void AstmSession_StoresReadings(string cls, string[] records, string[] rows)
     {
-        ProgramRun.SerialJob(cls, S1.Astm(records), rows, S1.ACK);
+        ProgramRun.SerialJob(cls, SerialA.Astm(records), rows, SerialA.ACK);
     }
 
     [Fact]
@@ -371,16 +371,16 @@ public class Serial1eTests
     {
         char[] line = new string(' ', 69).ToCharArray();
         foreach (var (at, text) in new[] { (22, "LAB18"), (44, "140.2"), (54, "4.12"), (62, "101.5") }) text.CopyTo(0, line, at, text.Length);
-        ProgramRun.SerialJob("Acl_Elite", S1.ENQ + new string(line) + "\r\n" + S1.EOT,
-            new[] { "LAB18|Acl_Elite_Na|140.2", "LAB18|Acl_Elite_K|4.12", "LAB18|Acl_Elite_Cl|101.5" }, S1.ACK);
+        ProgramRun.SerialJob("Acl_Elite", SerialA.ENQ + new string(line) + "\r\n" + SerialA.EOT,
+            new[] { "LAB18|Acl_Elite_Na|140.2", "LAB18|Acl_Elite_K|4.12", "LAB18|Acl_Elite_Cl|101.5" }, SerialA.ACK);
     }
 
     [Fact]
     public void Adagio_Micro_StoresSusceptibility()
     {
         ProgramRun.Exec("delete from mac_observation_adagio where Machine_ID='Adagio_Micro'");
-        ProgramRun.SerialJob("Adagio_Micro", S1.Astm("H|\\^&|||AdagioMicro", "P|1|LAB19|||DOE^JANE", "O|1|LAB19^1^A^Escherichia coli||",
-            "R|1|^^^AMP^NOR^RIS|S|", "R|2|^^^AMP^NOR^MIC|<=2|", "R|3|^^^AMP^NOR^DIA|Susceptible|", "L|1|N"), new string[0], S1.ACK);
+        ProgramRun.SerialJob("Adagio_Micro", SerialA.Astm("H|\\^&|||AdagioMicro", "P|1|LAB19|||DOE^JANE", "O|1|LAB19^1^A^Escherichia coli||",
+            "R|1|^^^AMP^NOR^RIS|S|", "R|2|^^^AMP^NOR^MIC|<=2|", "R|3|^^^AMP^NOR^DIA|Susceptible|", "L|1|N"), new string[0], SerialA.ACK);
         ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_observation_adagio where Machine_ID='Adagio_Micro'").Rows.Count > 0, 10000);
         var row = ProgramRun.Query("select LabNo, Machine_ParamID, ParamName, Reading, RIS, Interpretation from mac_observation_adagio where Machine_ID='Adagio_Micro'").Rows.Cast<System.Data.DataRow>()
             .Select(r => string.Join("|", r.ItemArray)).ToArray();
@@ -389,17 +389,17 @@ public class Serial1eTests
 }
 
 /// <summary>Analysers with protocols of their own: polls, sequence characters, FS-separated fields.</summary>
-public class Serial1fTests
+public class AdviaXPandPlusToAdvia2120Tests
 {
     const char FS = '\u001c';
 
-    static string FsFrame(params string[] fields) => S1.STX + string.Join(FS.ToString(), fields) + S1.ETX;
+    static string FsFrame(params string[] fields) => SerialA.STX + string.Join(FS.ToString(), fields) + SerialA.ETX;
 
     [Fact]
     public void Advia_XPandPlus_StoresResultMessage()
     {
         ProgramRun.SerialJob("Advia_XPandPlus", FsFrame("R", "1", "2", "LAB24", "4", "5", "6", "7", "8", "9", "10", "GLU", "95", "mg/dl", "", "CHOL", "180", "mg/dl", "", "CS"),
-            new[] { "LAB24|Advia_XPandPlus_GLU|95", "LAB24|Advia_XPandPlus_CHOL|180" }, S1.ACK + S1.STX + "M" + FS + "A" + FS + FS);
+            new[] { "LAB24|Advia_XPandPlus_GLU|95", "LAB24|Advia_XPandPlus_CHOL|180" }, SerialA.ACK + SerialA.STX + "M" + FS + "A" + FS + FS);
     }
 
     [Fact]
@@ -413,7 +413,7 @@ public class Serial1fTests
         {
             run.Send(FsFrame("P", "1"));
             string order = "D" + FS + "0" + FS + "0" + FS + "A" + FS + FS + "M77" + FS + "2" + FS + FS + "0" + FS + "1" + FS + "**" + FS + "1" + FS + "2" + FS + "GLU" + FS + "CHOL" + FS;
-            Assert.Contains(S1.STX + order, run.WaitReply("CHOL" + FS));
+            Assert.Contains(SerialA.STX + order, run.WaitReply("CHOL" + FS));
             run.Send(FsFrame("M", "A", ""));
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select 1 from mac_batch_list where MacNo='M77' and IsSent=1").Rows.Count == 2, 5000));
         }
@@ -435,7 +435,7 @@ public class Serial1fTests
         string record = Columns(83, 0, "R", 4, "02", 17, "1", 25, "LAB26", 45, "001     95.00      ", 64, "002    180.00H     ");
         using (var run = new ProgramRun(cls, cls))
         {
-            S1.Handshake(run, S1.ENQ, S1.Frame(1, record + S1.CR), S1.EOT);
+            SerialA.Handshake(run, SerialA.ENQ, SerialA.Frame(1, record + SerialA.CR), SerialA.EOT);
             Assert.Equal(new[] { "LAB26|" + cls + "_001|95.00", "LAB26|" + cls + "_002|180.00" }, run.Observations(2));
         }
     }
@@ -445,22 +445,22 @@ public class Serial1fTests
     [InlineData("Advia1800_bi", "1O 0101002N0LAB1800Q     ", "  1M  2M \u0003")]
     public void Advia1800_AnswersQuery(string cls, string head, string tail)
     {
-        S1.Order(cls + "Q", "LAB1800Q", "JOHN SMITH", "1", "2");
+        SerialA.Order(cls + "Q", "LAB1800Q", "JOHN SMITH", "1", "2");
         using (var run = new ProgramRun(cls, cls + "Q"))
         {
-            S1.Handshake(run, S1.ENQ, S1.Frame(1, "Q        LAB1800Q  " + S1.CR), S1.EOT);
-            string sent = S1.TakeOrder(run);
-            Assert.True(sent.Contains(S1.STX + head) && sent.Contains(tail), sent);
+            SerialA.Handshake(run, SerialA.ENQ, SerialA.Frame(1, "Q        LAB1800Q  " + SerialA.CR), SerialA.EOT);
+            string sent = SerialA.TakeOrder(run);
+            Assert.True(sent.Contains(SerialA.STX + head) && sent.Contains(tail), sent);
         }
     }
 
     [Fact]
     public void Alliphax_StoresReading()
     {
-        ProgramRun.SerialJob("Alliphax", S1.STX + "R01LAB22 A1C 01 02 03 04 05 RESULT=6.54% END" + S1.ETX, new[] { "LAB22|Alliphax_1|6.5" }, S1.ACK);
+        ProgramRun.SerialJob("Alliphax", SerialA.STX + "R01LAB22 A1C 01 02 03 04 05 RESULT=6.54% END" + SerialA.ETX, new[] { "LAB22|Alliphax_1|6.5" }, SerialA.ACK);
     }
 
-    static string Lrc(string text) => S1.STX + text + (char)text.Aggregate(0, (x, c) => x ^ c) + S1.ETX;
+    static string Lrc(string text) => SerialA.STX + text + (char)text.Aggregate(0, (x, c) => x ^ c) + SerialA.ETX;
 
     [Fact]
     public void Advia2120_PollsAtStartAndAfterEachEcho()
@@ -479,13 +479,13 @@ public class Serial1fTests
     public void Advia2120_StoresResultFrameAndAnswersZ(string labNo, string blocks, string[] rows)
     {
         // Code 001 is multiplied by the shipped PLT setting.
-        ProgramRun.SerialJob("Advia2120", S1.STX + "1R 000000000" + labNo + "\r\n" + blocks + "|F|\r\n" + "\u007f" + S1.ETX,
-            rows, "1" + S1.STX + "1Z                 0\r\n");
+        ProgramRun.SerialJob("Advia2120", SerialA.STX + "1R 000000000" + labNo + "\r\n" + blocks + "|F|\r\n" + "\u007f" + SerialA.ETX,
+            rows, "1" + SerialA.STX + "1Z                 0\r\n");
     }
 }
 
 /// <summary>ACL analysers: ENQ, frames and EOT each wait for the ACK; records share frames.</summary>
-public class Serial1bTests
+public class AclTests
 {
     static readonly string[] Acls = { "ACL500", "ACLTOP300", "ACLTOP300vsh", "ACLTOP700" };
 
@@ -500,10 +500,10 @@ public class Serial1bTests
         {
             // Two sessions: the second stores its own rows only; its R record is split over two
             // frames (ETB, then the next frame).
-            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rP|1\rO|1|LAB7||^^^PT\rR|1|^^^PT|12.5|s\rR|2|^^^FIB|310|mg/dL\rL|1|N\r"), S1.EOT);
+            SerialA.Handshake(run, SerialA.ENQ, SerialA.Frame(1, "H|@^\\|||ACL\rP|1\rO|1|LAB7||^^^PT\rR|1|^^^PT|12.5|s\rR|2|^^^FIB|310|mg/dL\rL|1|N\r"), SerialA.EOT);
             run.Observations(2);
             string etb = "1H|@^\\|||ACL\rP|1\rO|1|LAB7B||^^^PT\rR|1|^^^P\u0017";
-            S1.Handshake(run, S1.ENQ, S1.STX + etb + (etb.Sum(c => (int)c) % 256).ToString("X2") + S1.CR + S1.LF, S1.Frame(2, "T|13.0|s\rL|1|N\r"), S1.EOT);
+            SerialA.Handshake(run, SerialA.ENQ, SerialA.STX + etb + (etb.Sum(c => (int)c) % 256).ToString("X2") + SerialA.CR + SerialA.LF, SerialA.Frame(2, "T|13.0|s\rL|1|N\r"), SerialA.EOT);
             Thread.Sleep(1000);
             Assert.Equal(new[] { "LAB7|" + cls + "_PT_s|12.5", "LAB7|" + cls + "_FIB_mg/dL|310", "LAB7B|" + cls + "_PT_s|13.0" }, run.Observations(3));
         }
@@ -531,7 +531,7 @@ public class Serial1bTests
     {
         using (var run = new ProgramRun(cls, cls))
         {
-            S1.Handshake(run, new[] { S1.ENQ }.Concat(records.Select((r, i) => S1.Frame(i + 1, r + S1.CR))).Concat(new[] { S1.EOT }).ToArray());
+            SerialA.Handshake(run, new[] { SerialA.ENQ }.Concat(records.Select((r, i) => SerialA.Frame(i + 1, r + SerialA.CR))).Concat(new[] { SerialA.EOT }).ToArray());
             Assert.Equal(rows, run.Observations(rows.Length, suffix: ProgramRun.WithSuffix(rows)).ToArray());
         }
     }
@@ -545,13 +545,13 @@ public class Serial1bTests
     [InlineData("ACLTOP700", "O|1|LAB8||^^^APTT@^^^PT|", "P|2||||^||||||||\rO|1|LAB8X||")]
     public void AclQuery_SendsOrder(string cls, string order, string unbooked = null)
     {
-        S1.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
+        SerialA.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
         using (var run = new ProgramRun(cls, cls + "Q"))
         {
-            S1.Handshake(run, S1.ENQ, S1.Frame(1, "H|@^\\|||ACL\rQ|1|^LAB8" + (unbooked == null ? "" : "@^LAB8X") + "||||\rL|1|N\r"), S1.EOT);
-            string sent = S1.TakeOrder(run);
+            SerialA.Handshake(run, SerialA.ENQ, SerialA.Frame(1, "H|@^\\|||ACL\rQ|1|^LAB8" + (unbooked == null ? "" : "@^LAB8X") + "||||\rL|1|N\r"), SerialA.EOT);
+            string sent = SerialA.TakeOrder(run);
             Assert.True(sent.Contains(order) && sent.Contains(unbooked ?? ""), sent);
-            Assert.Empty(S1.BadChecksums(sent));
+            Assert.Empty(SerialA.BadChecksums(sent));
         }
     }
 }

@@ -6,8 +6,8 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-/// <summary>Helpers of the network interfaces, part 2: the analyser or peer on loopback TCP.</summary>
-static class N2
+/// <summary>Helpers of the TCP interfaces with ASTM or HL7 sessions: the analyser or peer on loopback TCP.</summary>
+static class TcpAstmAndHl7
 {
     public const string ENQ = "\u0005", ACK = "\u0006", EOT = "\u0004", VT = "\u000b", FS = "\u001c";
 
@@ -62,13 +62,13 @@ static class N2
 }
 
 /// <summary>The analyser's or peer's end of a TCP connection.</summary>
-sealed class Network2Peer : IDisposable
+sealed class TcpPeer : IDisposable
 {
     readonly TcpClient client;
     readonly NetworkStream stream;
     readonly MemoryStream received = new MemoryStream();
 
-    Network2Peer(TcpClient c)
+    TcpPeer(TcpClient c)
     {
         client = c;
         stream = c.GetStream();
@@ -88,20 +88,20 @@ sealed class Network2Peer : IDisposable
     }
 
     /// <summary>Connects to the program's listener, again until it listens.</summary>
-    public static Network2Peer Connect(int port, int ms = 20000)
+    public static TcpPeer Connect(int port, int ms = 20000)
     {
         TcpClient c = null;
         ProgramRun.Until(() => { try { c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }, ms);
         if (c == null) throw new Exception("nothing listens on " + port);
-        return new Network2Peer(c);
+        return new TcpPeer(c);
     }
 
     /// <summary>Waits for the program's connection on the listener.</summary>
-    public static Network2Peer Accept(TcpListener l, int ms = 20000)
+    public static TcpPeer Accept(TcpListener l, int ms = 20000)
     {
         var t = l.AcceptTcpClientAsync();
         if (!t.Wait(ms)) throw new Exception("no connection");
-        return new Network2Peer(t.Result);
+        return new TcpPeer(t.Result);
     }
 
     public void Send(string text)
@@ -124,17 +124,17 @@ sealed class Network2Peer : IDisposable
     /// <summary>Sends and waits for one more ACK.</summary>
     public void SendAcked(string text)
     {
-        int acks = Count(N2.ACK);
+        int acks = Count(TcpAstmAndHl7.ACK);
         Send(text);
-        Assert.True(ProgramRun.Until(() => Count(N2.ACK) > acks, 10000), "no ACK for " + text + ": " + Replies);
+        Assert.True(ProgramRun.Until(() => Count(TcpAstmAndHl7.ACK) > acks, 10000), "no ACK for " + text + ": " + Replies);
     }
 
     /// <summary>One ASTM session: ENQ, each record in a frame, every one answered with ACK, EOT.</summary>
     public void Session(params string[] records)
     {
-        SendAcked(N2.ENQ);
-        for (int i = 0; i < records.Length; i++) SendAcked(N2.Astm((i + 1) % 8, records[i]));
-        Send(N2.EOT);
+        SendAcked(TcpAstmAndHl7.ENQ);
+        for (int i = 0; i < records.Length; i++) SendAcked(TcpAstmAndHl7.Astm((i + 1) % 8, records[i]));
+        Send(TcpAstmAndHl7.EOT);
     }
 
     /// <summary>Takes the analyser's side of an order transfer: after the ENQ (the first one sent
@@ -142,16 +142,16 @@ sealed class Network2Peer : IDisposable
     /// returns what came from the ENQ on.</summary>
     public string ReceiveOrder(int ms = 15000, int from = 0)
     {
-        Assert.True(ProgramRun.Until(() => Replies.IndexOf(N2.ENQ, from) >= 0, ms), "no ENQ: " + Replies);
+        Assert.True(ProgramRun.Until(() => Replies.IndexOf(TcpAstmAndHl7.ENQ, from) >= 0, ms), "no ENQ: " + Replies);
         int acked = -1;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         while (sw.ElapsedMilliseconds < ms)
         {
             string r = Replies;
-            string after = r.Substring(r.IndexOf(N2.ENQ, from));
-            if (after.Contains(N2.EOT)) return after;
+            string after = r.Substring(r.IndexOf(TcpAstmAndHl7.ENQ, from));
+            if (after.Contains(TcpAstmAndHl7.EOT)) return after;
             Thread.Sleep(300);
-            if (Replies.Length == r.Length && r.Length > acked) { acked = r.Length; Send(N2.ACK); }
+            if (Replies.Length == r.Length && r.Length > acked) { acked = r.Length; Send(TcpAstmAndHl7.ACK); }
         }
         throw new Exception("no EOT after the order: " + Replies);
     }
@@ -163,7 +163,7 @@ sealed class Network2Peer : IDisposable
 }
 
 /// <summary>ASTM interfaces on TCP: each stores the readings of one session.</summary>
-public class Network2AstmTests
+public class TcpAstmTests
 {
     [Theory]
     [InlineData("GlobalCentralLink", "H|\\^&|||Analyser\nP|1\nO|1|LAB1||^^^CBC\nR|1|^^^WBC|7.5^N|10^3/uL\nR|2|^^^HGB|----|g/dL\nL|1|N", "LAB1|WBC|7.5")]
@@ -178,11 +178,11 @@ public class Network2AstmTests
     [InlineData("vitrso5600network", "H|\\^&|||VITROS5600\nP|1\nO|1|LAB18^1||^^^1.0+GLU+1.0\nR|1|^^^1.0+GLU+1.0|95|mg/dL\nL|1|N", "LAB18|GLU|95")]
     public void StoresSession(string machineClass, string records, string rows)
     {
-        using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
             peer.Session(records.Split('\n'));
-            Assert.Equal(N2.Rows(machineClass, rows), run.Observations(1).ToArray());
+            Assert.Equal(TcpAstmAndHl7.Rows(machineClass, rows), run.Observations(1).ToArray());
         }
     }
 
@@ -202,10 +202,10 @@ public class Network2AstmTests
     {
         string machine = machineClass.Replace('.', '_');
         string labNo = System.Text.RegularExpressions.Regex.Match(records, "ORD\\w").Value;
-        N2.Seed("Q" + machine, machine, labNo, "TSH");
+        TcpAstmAndHl7.Seed("Q" + machine, machine, labNo, "TSH");
         ProgramRun.Exec("update mac_data set Gender=@p0 where LabNo=@p1", gender, labNo);
-        using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
             peer.Session(("H|\\^&|||A\n" + records).Split('\n'));
             string transfer = peer.ReceiveOrder();
@@ -216,16 +216,16 @@ public class Network2AstmTests
     [Fact]
     public void Maglumi800TcpBI_StoresAndAnswersQuery()
     {
-        N2.Seed("QMaglumi800TcpBI", "Maglumi800TcpBI", "ORD9", "TSH");
-        using (var run = N2.Start("Maglumi800TcpBI", out int port))
-        using (var peer = Network2Peer.Connect(port))
+        TcpAstmAndHl7.Seed("QMaglumi800TcpBI", "Maglumi800TcpBI", "ORD9", "TSH");
+        using (var run = TcpAstmAndHl7.Start("Maglumi800TcpBI", out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
-            foreach (string part in new[] { N2.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rP|1\rO|1|LAB13||^^^TSH\rR|1|^^^TSH|2.5|uIU/mL\rL|1|N\r", "\u0003", N2.EOT })
+            foreach (string part in new[] { TcpAstmAndHl7.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rP|1\rO|1|LAB13||^^^TSH\rR|1|^^^TSH|2.5|uIU/mL\rL|1|N\r", "\u0003", TcpAstmAndHl7.EOT })
             {
                 if (part.Length == 1) peer.SendAcked(part); else { peer.Send(part); Thread.Sleep(300); }
             }
-            Assert.Equal(N2.Rows("Maglumi800TcpBI", "LAB13|TSH|2.5"), run.Observations(1).ToArray());
-            foreach (string part in new[] { N2.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rQ|1|^ORD9||^^^ALL\rL|1|N\r", "\u0003", N2.EOT })
+            Assert.Equal(TcpAstmAndHl7.Rows("Maglumi800TcpBI", "LAB13|TSH|2.5"), run.Observations(1).ToArray());
+            foreach (string part in new[] { TcpAstmAndHl7.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rQ|1|^ORD9||^^^ALL\rL|1|N\r", "\u0003", TcpAstmAndHl7.EOT })
             {
                 if (part.Length == 1) peer.SendAcked(part); else { peer.Send(part); Thread.Sleep(300); }
             }
@@ -241,11 +241,11 @@ public class Network2AstmTests
     [InlineData("XS800i_Brirerel", "\u0005\nH|\\^&|||XS-800i\rP|1\rO|1||^^LAB14^B|^^^^WBC\n\rR|1|^^^^WBC^1|7.5|10*3/uL\rL|1|N\r")]
     public void StoresRecords(string machineClass, string message)
     {
-        using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
             foreach (string read in message.Split('\n')) peer.SendAcked(read);
-            Assert.Equal(N2.Rows(machineClass, "LAB14|WBC|7.5"), run.Observations(1).ToArray());
+            Assert.Equal(TcpAstmAndHl7.Rows(machineClass, "LAB14|WBC|7.5"), run.Observations(1).ToArray());
         }
     }
 
@@ -258,8 +258,8 @@ public class Network2AstmTests
         ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineId);
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,@p2,@p3,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
             machineId, macNo, assay, machineId + "_" + assay);
-        using (var run = N2.Start(machineClass, out int port, "SyncInterval=1000"))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port, "SyncInterval=1000"))
+        using (var peer = TcpPeer.Connect(port))
         {
             Assert.Contains(order, peer.ReceiveOrder());
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo=@p0", macNo).Rows[0][0].ToString() == "1", 10000));
@@ -276,14 +276,14 @@ public class Network2AstmTests
         ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineClass);
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,'GLU',@p2,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
             machineClass, macNo, machineClass + "_GLU");
-        using (var run = N2.Start(machineClass, out int port, "SyncInterval=1000"))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port, "SyncInterval=1000"))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.WaitReply(N2.ENQ);
-            peer.Send(N2.ACK);
+            peer.WaitReply(TcpAstmAndHl7.ENQ);
+            peer.Send(TcpAstmAndHl7.ACK);
             peer.WaitReply("\n");
             peer.Send("\u0015");
-            peer.WaitReply(N2.EOT);
+            peer.WaitReply(TcpAstmAndHl7.EOT);
             peer.Session("H|\\^&", "L|1|N");
             string transfer = peer.ReceiveOrder(from: peer.Replies.Length);
             Assert.Equal(new[] { "1H", "2P", "3O", "4L" }, transfer.Split('\u0002').Skip(1).Select(f => f.Substring(0, 2)).ToArray());
@@ -294,57 +294,57 @@ public class Network2AstmTests
     [Fact]
     public void GlobalCentralLink_RoundsDifferentialToHundred()
     {
-        using (var run = N2.Start("GlobalCentralLink", out int port, "DLC=GlobalCentralLink_%NEUTF,GlobalCentralLink_%LYMF"))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("GlobalCentralLink", out int port, "DLC=GlobalCentralLink_%NEUTF,GlobalCentralLink_%LYMF"))
+        using (var peer = TcpPeer.Connect(port))
         {
             peer.Session("H|\\^&|||Analyser", "O|1|LAB25||^^^CBC", "R|1|^^^%NEUTF|60.4^N|%", "R|2|^^^%LYMF|38.2^N|%", "R|3|^^^WBC|7.5^N|10^3/uL", "L|1|N");
-            Assert.Equal(N2.Rows("GlobalCentralLink", "LAB25|%NEUTF|62;LAB25|%LYMF|38;LAB25|WBC|7.5"), run.Observations(3).ToArray());
+            Assert.Equal(TcpAstmAndHl7.Rows("GlobalCentralLink", "LAB25|%NEUTF|62;LAB25|%LYMF|38;LAB25|WBC|7.5"), run.Observations(3).ToArray());
         }
     }
 
     [Fact]
     public void GENEXPERT_StoresFrames()
     {
-        using (var run = N2.Start("GENEXPERT", out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("GENEXPERT", out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
             foreach (string lab in new[] { "LAB6", "LAB8" })
             {
-                peer.SendAcked(N2.ENQ);
-                peer.SendAcked(N2.Astm(1, "H|\\^&|||GX"));
-                peer.SendAcked(N2.Astm(2, "P|1||" + lab));
-                peer.SendAcked(N2.Astm(3, "O|1|" + lab + "||^^^MTB-RIF|R|"));
-                peer.SendAcked(N2.Astm(4, "R|1|^MTB^|DETECTED|"));
-                peer.SendAcked(N2.Astm(5, "L|1|N") + N2.EOT);
+                peer.SendAcked(TcpAstmAndHl7.ENQ);
+                peer.SendAcked(TcpAstmAndHl7.Astm(1, "H|\\^&|||GX"));
+                peer.SendAcked(TcpAstmAndHl7.Astm(2, "P|1||" + lab));
+                peer.SendAcked(TcpAstmAndHl7.Astm(3, "O|1|" + lab + "||^^^MTB-RIF|R|"));
+                peer.SendAcked(TcpAstmAndHl7.Astm(4, "R|1|^MTB^|DETECTED|"));
+                peer.SendAcked(TcpAstmAndHl7.Astm(5, "L|1|N") + TcpAstmAndHl7.EOT);
             }
-            Assert.Equal(N2.Rows("GENEXPERT", "LAB6|MTB|DETECTED;LAB8|MTB|DETECTED"), run.Observations(3, 5000).ToArray());
+            Assert.Equal(TcpAstmAndHl7.Rows("GENEXPERT", "LAB6|MTB|DETECTED;LAB8|MTB|DETECTED"), run.Observations(3, 5000).ToArray());
         }
     }
 }
 
 /// <summary>HL7 interfaces on TCP (MLLP).</summary>
-public class Network2Hl7Tests
+public class Hl7ServerTests
 {
     [Fact]
     public void FUS1000_StoresResultAndAcks()
     {
-        using (var run = N2.Start("FUS1000", out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("FUS1000", out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|10-20||\nOBX|3|ST|WBC|Sediment|0||"));
+            peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORU^R01|M17|P|2.3.1\nPID|1|||LAB7\nOBR|1|||||20260101120000\nOBX|1|ST|GLU|Chemistry|GLU^Glucose^Neg||\nOBX|2|ST|RBC|Sediment|10-20||\nOBX|3|ST|WBC|Sediment|0||"));
             Assert.Contains("MSA|AA|M17\r", peer.WaitReply("MSA|AA|M17"));
-            Assert.Equal(N2.Rows("FUS1000", "LAB7|GLU|Negative;LAB7|RBC|10-20;LAB7|WBC|NIL"), run.Observations(3).ToArray());
+            Assert.Equal(TcpAstmAndHl7.Rows("FUS1000", "LAB7|GLU|Negative;LAB7|RBC|10-20;LAB7|WBC|NIL"), run.Observations(3).ToArray());
         }
     }
 
     [Fact]
     public void FUS1000_AnswersOrderQuery()
     {
-        N2.Seed("FUSQ", "FUS1000", "ORD7", "GLU");
-        using (var run = N2.Start("FUS1000", out int port))
-        using (var peer = Network2Peer.Connect(port))
+        TcpAstmAndHl7.Seed("FUSQ", "FUS1000", "ORD7", "GLU");
+        using (var run = TcpAstmAndHl7.Start("FUS1000", out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.Send(N2.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORM^O01|M18|P|2.3.1\nORC|NW||ORD7"));
+            peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|FUS-1000||||20260101||ORM^O01|M18|P|2.3.1\nORC|NW||ORD7"));
             string reply = peer.WaitReply("ORC|AF|ORD7");
             Assert.Contains("MSA|AA|4\rPID|1||PT1^^^^MR||JOHN^SMITH||", reply);
         }
@@ -353,10 +353,10 @@ public class Network2Hl7Tests
     [Fact]
     public void HL7Server_ShowsMessageAndAcks()
     {
-        using (var run = N2.Start("HL7Server", out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("HL7Server", out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.Send(N2.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M19|P|2.5\nPID|1||PT9"));
+            peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M19|P|2.5\nPID|1||PT9"));
             Assert.Contains("MSA|AA|", peer.WaitReply("MSA|AA|"));
             Assert.True(ProgramRun.Until(() => run.Traffic.Contains("PID|1||PT9"), 10000), run.Traffic);
         }
@@ -364,7 +364,7 @@ public class Network2Hl7Tests
 }
 
 /// <summary>HL7 analysers on TCP (MLLP): results stored and acknowledged, order queries answered.</summary>
-public class Network2Hl7ResultTests
+public class Hl7AnalyserTests
 {
     [Theory]
     [InlineData("Star150", "MSH|^~\\&|STAR150||||20260101||ORU^R01|S1|P|2.3.1\nOBR|1||LAB19\nOBX|1|NM|GLU||95.456|mg/dL", "\u0006", "LAB19|GLU|95.46")]
@@ -374,12 +374,12 @@ public class Network2Hl7ResultTests
     [InlineData("mispanano", "MSH|^~\\&|Mindray|BS-400|||20260101||ORU^R01|M1|P|2.3.1\nOBR|1|LAB23\nOBX|1|NM|ALB|ALB|4.256|g/dL", "|ACK^R01|M1|", "LAB23|ALB|4.26")]
     public void StoresResultAndAcks(string machineClass, string message, string ack, string rows)
     {
-        using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.Send(N2.Mllp(message));
+            peer.Send(TcpAstmAndHl7.Mllp(message));
             Assert.Contains(ack, peer.WaitReply(ack));
-            Assert.Equal(N2.Rows(machineClass, rows), run.Observations(1).ToArray());
+            Assert.Equal(TcpAstmAndHl7.Rows(machineClass, rows), run.Observations(1).ToArray());
         }
     }
 
@@ -390,11 +390,11 @@ public class Network2Hl7ResultTests
     public void AnswersOrderQuery(string machineClass, string message, string first, string order)
     {
         string labNo = System.Text.RegularExpressions.Regex.Match(message, "ORD[A-Z]").Value;
-        N2.Seed("Q" + machineClass, machineClass, labNo, "TSH");
-        using (var run = N2.Start(machineClass, out int port))
-        using (var peer = Network2Peer.Connect(port))
+        TcpAstmAndHl7.Seed("Q" + machineClass, machineClass, labNo, "TSH");
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.Send(N2.Mllp(message));
+            peer.Send(TcpAstmAndHl7.Mllp(message));
             Assert.Contains(first, peer.WaitReply(order));
             Assert.Contains(order, peer.Replies);
         }
@@ -403,10 +403,10 @@ public class Network2Hl7ResultTests
     [Fact]
     public void reponse5h_Hl7_SavesResultFile()
     {
-        using (var run = N2.Start("reponse5h_Hl7", out int port, "FileWriteLOCATION={dir}/"))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("reponse5h_Hl7", out int port, "FileWriteLOCATION={dir}/"))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.Send(N2.Mllp("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\nOBX|1|NM|GLU||95|mg/dL"));
+            peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\nOBX|1|NM|GLU||95|mg/dL"));
             Assert.Contains("MSA|AA|6259||\r", peer.WaitReply("MSA|AA|"));
             string file = Directory.GetFiles(run.Dir, "*.hl7").Single();
             Assert.Equal("MSH|^~\\&|cobas||host||20260101||ORU^R01|R2|P|2.5\rOBX|1|NM|GLU||95|mg/dL", File.ReadAllText(file));
@@ -418,15 +418,15 @@ public class Network2Hl7ResultTests
     [Fact]
     public void Star150_StoresTwoConnectionsApart()
     {
-        using (var run = N2.Start("Star150", out int port))
-        using (var a = Network2Peer.Connect(port))
-        using (var b = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("Star150", out int port))
+        using (var a = TcpPeer.Connect(port))
+        using (var b = TcpPeer.Connect(port))
         {
-            a.SendAcked(N2.VT + "MSH|^~\\&|STAR150||||20260101||ORU^R01|S2|P|2.3.1\r");
-            b.SendAcked(N2.VT + "MSH|^~\\&|STAR150||||20260101||ORU^R01|S3|P|2.3.1\r");
-            a.SendAcked("OBR|1||LAB25\rOBX|1|NM|GLU||95|mg/dL\r" + N2.FS + "\r");
-            b.SendAcked("OBR|1||LAB26\rOBX|1|NM|GLU||96|mg/dL\r" + N2.FS + "\r");
-            Assert.Equal(N2.Rows("Star150", "LAB25|GLU|95;LAB26|GLU|96"), run.Observations(2).ToArray());
+            a.SendAcked(TcpAstmAndHl7.VT + "MSH|^~\\&|STAR150||||20260101||ORU^R01|S2|P|2.3.1\r");
+            b.SendAcked(TcpAstmAndHl7.VT + "MSH|^~\\&|STAR150||||20260101||ORU^R01|S3|P|2.3.1\r");
+            a.SendAcked("OBR|1||LAB25\rOBX|1|NM|GLU||95|mg/dL\r" + TcpAstmAndHl7.FS + "\r");
+            b.SendAcked("OBR|1||LAB26\rOBX|1|NM|GLU||96|mg/dL\r" + TcpAstmAndHl7.FS + "\r");
+            Assert.Equal(TcpAstmAndHl7.Rows("Star150", "LAB25|GLU|95;LAB26|GLU|96"), run.Observations(2).ToArray());
         }
     }
 
@@ -435,8 +435,8 @@ public class Network2Hl7ResultTests
     {
         string record = "\u0002" + "00001" + "LAB24".PadRight(15) + new string(' ', 246) + "ALBUMIN".PadRight(10) + "ALPHA1".PadRight(10) + new string(' ', 80)
             + "060.1" + "004.2" + new string(' ', 40) + "\u0003";
-        using (var run = N2.Start("SEBIA", out int port))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("SEBIA", out int port))
+        using (var peer = TcpPeer.Connect(port))
         {
             peer.Send(record);
             Assert.Contains("\u0002\u0006\u0003", peer.WaitReply("\u0002\u0006\u0003"));
@@ -447,7 +447,7 @@ public class Network2Hl7ResultTests
 
 /// <summary>The hospital HL7 links: orders kept from the hospital, messages sent back, web services
 /// called each tick.</summary>
-public class Network2HospitalTests
+public class HospitalHl7Tests
 {
     const string Order = "MSH|^~\\&|HIS|HOSP|LIS|LAB|20260101120000||ORM^O01|{0}|P|2.3\nPID|1||PT77||DOE^JANE\nORC|NW|{1}\nOBR|1|||GLU|||||||||SER#OPD-12";
 
@@ -459,13 +459,13 @@ public class Network2HospitalTests
         string log = Path.GetTempFileName();
         ProgramRun.Exec("delete from hl7_incomming where WorkOrderID=@p0", "WO-" + machineClass);
         ProgramRun.Exec("delete from mac_data where Age=@p0", "WO-" + machineClass);
-        using (var web = N2.WebServices(log, out string[] settings))
-        using (var run = N2.Start(machineClass, out int port, settings))
-        using (var peer = Network2Peer.Connect(port))
+        using (var web = TcpAstmAndHl7.WebServices(log, out string[] settings))
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port, settings))
+        using (var peer = TcpPeer.Connect(port))
         {
             try
             {
-                peer.Send(N2.Mllp(string.Format(Order, "C-" + machineClass, "WO-" + machineClass)));
+                peer.Send(TcpAstmAndHl7.Mllp(string.Format(Order, "C-" + machineClass, "WO-" + machineClass)));
                 Assert.Contains("MSA|AA|C-" + machineClass, peer.WaitReply("MSA|AA|C-" + machineClass));
                 Assert.True(ProgramRun.Until(() => File.ReadAllText(log).Contains("POST /HL7WebService ServiceID=LAB1") && File.ReadAllText(log).Contains("POST /BookingService"), 10000), File.ReadAllText(log));
                 if (machineClass == "HL7_JalvaNia")
@@ -504,17 +504,17 @@ public class Network2HospitalTests
         his.Start();
         try
         {
-            using (var run = N2.Start("HL7_JalvaNia", out int port, "SyncInterval=1000", "OutboundIP=127.0.0.1", "OutboundPort=" + ((System.Net.IPEndPoint)his.LocalEndpoint).Port))
+            using (var run = TcpAstmAndHl7.Start("HL7_JalvaNia", out int port, "SyncInterval=1000", "OutboundIP=127.0.0.1", "OutboundPort=" + ((System.Net.IPEndPoint)his.LocalEndpoint).Port))
             {
                 Directory.CreateDirectory(Path.Combine(run.Dir, "Order"));
                 File.WriteAllText(Path.Combine(run.Dir, "Order", "T1.txt"), "MSH|^~\\&|HIS|HOSP|LIS|LAB|20260101||ORM^O01|55|P|2.3\rPID|1||PT77||DOE^JANE\rORC|NW|WO1\rOBR|1|||GLU\r");
                 Directory.CreateDirectory(Path.Combine(run.Dir, "templates"));
                 File.WriteAllText(Path.Combine(run.Dir, "templates", "ACME_" + status + ".txt"), "MSH|^~\\&|LIS|LAB|||{DateTime}||ORR^O02|1|P|2.3\rPID|1||\rOBR|1|{BarcodeNo}|\r");
-                using (var hospital = Network2Peer.Accept(his))
+                using (var hospital = TcpPeer.Accept(his))
                 {
-                    string got = hospital.WaitReply(N2.FS);
+                    string got = hospital.WaitReply(TcpAstmAndHl7.FS);
                     Assert.Contains(expected, got);
-                    hospital.Send(N2.Mllp("MSH|^~\\&|HIS||LIS||20260101||ACK|9|P|2.3\nMSA|AA|1"));
+                    hospital.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|HIS||LIS||20260101||ACK|9|P|2.3\nMSA|AA|1"));
                     Assert.True(ProgramRun.Until(() => ProgramRun.Query("select isSent from hl7_outgoing where TestSource='T1'").Rows[0][0].ToString() == "1", 10000));
                 }
             }
@@ -524,15 +524,15 @@ public class Network2HospitalTests
 }
 
 /// <summary>TELTAVANSyncApp: histology slides ordered on the staining system.</summary>
-public class Network2StainerTests
+public class StainerTests
 {
     [Fact]
     public void TELTAVANSyncApp_AcksOrder()
     {
-        using (var run = N2.Start("TELTAVANSyncApp", out int port, "SenderPortNo=" + ProgramRun.FreePort()))
-        using (var peer = Network2Peer.Connect(port))
+        using (var run = TcpAstmAndHl7.Start("TELTAVANSyncApp", out int port, "SenderPortNo=" + ProgramRun.FreePort()))
+        using (var peer = TcpPeer.Connect(port))
         {
-            peer.Send(N2.Mllp("MSH|^~\\&|HIS||LIS||20260101||ORM^O01|T7|P|2.3.1\nPID|1||PT7\nORC|NW|HIS7\nOBR|1||HIS7|T01^HER2"));
+            peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|HIS||LIS||20260101||ORM^O01|T7|P|2.3.1\nPID|1||PT7\nORC|NW|HIS7\nOBR|1||HIS7|T01^HER2"));
             Assert.Contains("||ACK^R01|T7|P|2.3.1||||0||ASCII|||\rMSA|AA|1|", peer.WaitReply("MSA|AA|"));
         }
     }
@@ -552,13 +552,13 @@ public class Network2StainerTests
         stainer.Start();
         try
         {
-            using (var run = N2.Start("TELTAVANSyncApp", out int port, "SyncInterval=1000", "senderIPAddress=127.0.0.1", "SenderPortNo=" + ((System.Net.IPEndPoint)stainer.LocalEndpoint).Port))
-            using (var peer = Network2Peer.Accept(stainer))
+            using (var run = TcpAstmAndHl7.Start("TELTAVANSyncApp", out int port, "SyncInterval=1000", "senderIPAddress=127.0.0.1", "SenderPortNo=" + ((System.Net.IPEndPoint)stainer.LocalEndpoint).Port))
+            using (var peer = TcpPeer.Accept(stainer))
             {
-                string got = peer.WaitReply(N2.FS);
+                string got = peer.WaitReply(TcpAstmAndHl7.FS);
                 Assert.Contains("||OML^O21|00000001|P|2.4\rPID|||HS-9||Mr^JOHN SMITH^||", got);
                 Assert.Contains("\rORC|NW|VEN-0001|||||||||||||||||||VMSI^Ventana Medical Systems|\rOBR|1|VEN-0001 001B1-1||123^HER2^STAIN|||||||||||Biopsy||||VEN-0001;001;B1;1^1|", got);
-                peer.Send(N2.Mllp("MSH|^~\\&|Ventana||LIS||20260101||ACK|1|P|2.4\nMSA|AA|00000001"));
+                peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|Ventana||LIS||20260101||ACK|1|P|2.4\nMSA|AA|00000001"));
                 Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsVentanaSend from patient_labinvestigation_opd where Test_ID='TST9'").Rows[0][0].ToString() == "1", 10000));
                 Assert.True(ProgramRun.Until(() => ProgramRun.Query("select Barcode from patient_labhisto_slides where testid='TST9'").Rows[0][0].ToString() == "VEN-0001;001;B1;1", 5000));
             }

@@ -8,8 +8,9 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-/// <summary>Helpers of the serial interfaces, part 4: messages of each analyser kind.</summary>
-static class S4
+/// <summary>Helpers of the serial interfaces of the DataServer namespace from EVOLIS_BIORAD to URI200:
+/// messages of each analyser kind.</summary>
+static class DataServerEToU
 {
     public const string E = "\u001b!\0";
 
@@ -97,7 +98,7 @@ static class S4
     public static readonly string[] SensacoreRows = { "|Na|135.8", "|K|4.96", "|iCa|1.15", "|Cl|101.2" };
 }
 
-public class Serial4aTests
+public class EvolisToNx500Tests
 {
     public static IEnumerable<object[]> Jobs()
     {
@@ -120,25 +121,25 @@ public class Serial4aTests
     [MemberData(nameof(Jobs))]
     public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
     {
-        S4.Job(machineClass, message, rows, reply);
+        DataServerEToU.Job(machineClass, message, rows, reply);
     }
 
     [Fact]
     public void Irsis1test_StoresHexEncodedXml()
     {
         string xml = "H|1\r\nP|10\r\n<SM ID=\"1\" SampleID=\"LAB42\" Ty=\"x\"><AR ID=\"1\" Key=\"GLU1\" U=\"mg\" F=\"N\" R=\"x\">95</AR><AR ID=\"2\" Key=\"PH2\" U=\"-\" F=\"N\" R=\"x\">6.5</AR></SM>";
-        S4.Job("DataServer.Irsis1test", "\u00051" + S4.Hex(xml) + "\r\n99\r\n\u0004", new[] { "LAB42|GLU|95", "LAB42|PH|6.5" }, "\u0006");
+        DataServerEToU.Job("DataServer.Irsis1test", "\u00051" + DataServerEToU.Hex(xml) + "\r\n99\r\n\u0004", new[] { "LAB42|GLU|95", "LAB42|PH|6.5" }, "\u0006");
     }
 }
 
-public class Serial4bTests
+public class Lh750AndAllMacTests
 {
     public static IEnumerable<object[]> Jobs()
     {
-        yield return new object[] { "DataServer.MODEL.LH750CRL2", S4.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12 }) };
-        yield return new object[] { "DataServer.MODEL.LH750janak", S4.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12 }) };
-        yield return new object[] { "DataServer.MODEL.LH750max", S4.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 }) };
-        yield return new object[] { "DataServer.MODEL.LH750maxdrd", S4.Lh750Rows("LAB50", 10, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 }) };
+        yield return new object[] { "DataServer.MODEL.LH750CRL2", DataServerEToU.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12 }) };
+        yield return new object[] { "DataServer.MODEL.LH750janak", DataServerEToU.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12 }) };
+        yield return new object[] { "DataServer.MODEL.LH750max", DataServerEToU.Lh750Rows("LAB50", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 }) };
+        yield return new object[] { "DataServer.MODEL.LH750maxdrd", DataServerEToU.Lh750Rows("LAB50", 10, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 }) };
     }
 
     /// <summary>The analyser's STX comes alone; the blocks follow.</summary>
@@ -150,23 +151,23 @@ public class Serial4bTests
         {
             run.Send("\u0002");
             Thread.Sleep(300);
-            run.Send(S4.Lh750("LAB50"));
-            Assert.Equal(S4.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
+            run.Send(DataServerEToU.Lh750("LAB50"));
+            Assert.Equal(DataServerEToU.Rows(machineClass, rows), run.Observations(rows.Length).ToArray());
         }
     }
 
     [Fact]
     public void LH750_DDN_StoresEveryNamedLine()
     {
-        var rows = new[] { "LAB51|ID1|LAB51" }.Concat(S4.Lh750Rows("LAB51", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 })).ToArray();
-        S4.Job("DataServer.MODEL.LH750_DDN", S4.Lh750("LAB51"), rows, "\u0006");
+        var rows = new[] { "LAB51|ID1|LAB51" }.Concat(DataServerEToU.Lh750Rows("LAB51", 12, new[] { 0, 1, 2, 3, 4, 7, 8, 9, 10, 11, 12, 13 })).ToArray();
+        DataServerEToU.Job("DataServer.MODEL.LH750_DDN", DataServerEToU.Lh750("LAB51"), rows, "\u0006");
         // The session may start with the 0x16 handshake byte alone.
         using (var run = new ProgramRun("DataServer.MODEL.LH750_DDN", "DataServer_MODEL_LH750_DDN"))
         {
             run.Send("\u0016");
             run.WaitReply("\u0016");
-            run.Send(S4.Lh750("LAB51"));
-            Assert.Equal(S4.Rows("DataServer.MODEL.LH750_DDN", rows), run.Observations(rows.Length).ToArray());
+            run.Send(DataServerEToU.Lh750("LAB51"));
+            Assert.Equal(DataServerEToU.Rows("DataServer.MODEL.LH750_DDN", rows), run.Observations(rows.Length).ToArray());
         }
     }
 
@@ -204,7 +205,7 @@ public class Serial4bTests
     }
 }
 
-public class Serial4cTests
+public class ElectrolyteAndKx21Tests
 {
     const string Kx21Params = "Machine_Param:labno,strIndex:3,strLength:12,strDecimal:1\nMachine_Param:WBC,strIndex:15,strLength:4,strDecimal:10\nMachine_Param:RBC,strIndex:19,strLength:4,strDecimal:100\nMachine_Param:HGB,strIndex:23,strLength:4,strDecimal:10\n";
 
@@ -213,18 +214,18 @@ public class Serial4cTests
         yield return new object[] { "DataServer.Electrolytes_welneto", "2017-01-05 10:20\nWELNETO\nSample number: 15\nNa = 140.2 mmol/L\nK  = 4.1 mmol/L\nCl = 101 mmol/L\n", new[] { "15|Na|140.2", "15|K|4.1", "15|Cl|101" } };
         yield return new object[] { "DataServer.Ions", "0012 05/01/17 10:20 SER 1 140.1 4.12 101.3\r\n", new[] { "0012|Na|140.1", "0012|K|4.12", "0012|Cl|101.3" } };
         yield return new object[] { "DataServer.Lisascan", "01/02/24 1000" + "LAB52".PadRight(7) + "HBsAg".PadRight(12) + "0.45".PadRight(8) + "IU/ml NEG\r\n", new[] { "LAB52|HBsAg|0.45" } };
-        yield return new object[] { "DataServer.NuLYTE", S4.Sensacore("LAB53", S4.E + "00056\n"), S4.SensacoreRows.Select(r => "LAB53" + r).ToArray() };
-        yield return new object[] { "DataServer.PSR_Electrolize", S4.Sensacore("LAB54", string.Concat(Enumerable.Repeat(S4.E + "  .\n", 12)) + S4.E + "\t\t\t\t\t\t\n"), S4.SensacoreRows.Select(r => "LAB54" + r).ToArray() };
-        yield return new object[] { "DataServer.PSR_kc", S4.Sensacore("LAB55", S4.E + string.Concat(Enumerable.Repeat(" _", 14)) + " \n" + S4.E), S4.SensacoreRows.Select(r => "LAB55" + r).ToArray() };
-        yield return new object[] { "DataServer.PSR", S4.E + "PATIENT ID:LAB56\n" + S4.E + "Na = 135.84" + S4.E + "  mmol/L\n" + S4.E + "K  = 4.96\u00004" + S4.E + "  mmol/L\n" + S4.E + "iCa= 3.89\u00004" + S4.E + "  mmol/L\n"
-            + S4.E + "Cl = 0.00\u00004" + S4.E + "  mmol/L\n" + S4.E + "Date: " + S4.E + "Jan-05-17   13:52:16\n" + S4.E + "\t\t\t\t\t\t\n", new[] { "LAB56|Na|135.84", "LAB56|K|4.96", "LAB56|Ca|3.89" } };
+        yield return new object[] { "DataServer.NuLYTE", DataServerEToU.Sensacore("LAB53", DataServerEToU.E + "00056\n"), DataServerEToU.SensacoreRows.Select(r => "LAB53" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR_Electrolize", DataServerEToU.Sensacore("LAB54", string.Concat(Enumerable.Repeat(DataServerEToU.E + "  .\n", 12)) + DataServerEToU.E + "\t\t\t\t\t\t\n"), DataServerEToU.SensacoreRows.Select(r => "LAB54" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR_kc", DataServerEToU.Sensacore("LAB55", DataServerEToU.E + string.Concat(Enumerable.Repeat(" _", 14)) + " \n" + DataServerEToU.E), DataServerEToU.SensacoreRows.Select(r => "LAB55" + r).ToArray() };
+        yield return new object[] { "DataServer.PSR", DataServerEToU.E + "PATIENT ID:LAB56\n" + DataServerEToU.E + "Na = 135.84" + DataServerEToU.E + "  mmol/L\n" + DataServerEToU.E + "K  = 4.96\u00004" + DataServerEToU.E + "  mmol/L\n" + DataServerEToU.E + "iCa= 3.89\u00004" + DataServerEToU.E + "  mmol/L\n"
+            + DataServerEToU.E + "Cl = 0.00\u00004" + DataServerEToU.E + "  mmol/L\n" + DataServerEToU.E + "Date: " + DataServerEToU.E + "Jan-05-17   13:52:16\n" + DataServerEToU.E + "\t\t\t\t\t\t\n", new[] { "LAB56|Na|135.84", "LAB56|K|4.96", "LAB56|Ca|3.89" } };
     }
 
     [Theory]
     [MemberData(nameof(MapJobs))]
     public void StoresThroughMappingWindow(string machineClass, string message, string[] rows)
     {
-        S4.Job(machineClass, message, rows, null, true);
+        DataServerEToU.Job(machineClass, message, rows, null, true);
     }
 
     [Fact]
@@ -235,13 +236,13 @@ public class Serial4cTests
             File.WriteAllText(Path.Combine(run.Dir, "MachineParam.txt"), Kx21Params);
             run.Send("\u0002D1U0000000120490075" + "0452*135\u0003");
             Assert.Contains("\u0006", run.WaitReply("\u0006"));
-            S4.SaveMap(run, 3);
-            Assert.Equal(S4.Rows("DataServer.KX21", "000000012049|WBC|7.5", "000000012049|RBC|4.52", "000000012049|HGB|13.5"), run.Observations(3).ToArray());
+            DataServerEToU.SaveMap(run, 3);
+            Assert.Equal(DataServerEToU.Rows("DataServer.KX21", "000000012049|WBC|7.5", "000000012049|RBC|4.52", "000000012049|HGB|13.5"), run.Observations(3).ToArray());
         }
     }
 }
 
-public class Serial4dTests
+public class PrimeHbA1cToUri200Tests
 {
     public static IEnumerable<object[]> Jobs()
     {
@@ -266,18 +267,18 @@ public class Serial4dTests
     [MemberData(nameof(Jobs))]
     public void StoresWhatArrives(string machineClass, string message, string[] rows, string reply)
     {
-        S4.Job(machineClass, message, rows, reply);
+        DataServerEToU.Job(machineClass, message, rows, reply);
     }
 
     [Fact]
     public void URI200_StoresThroughMappingWindow()
     {
-        S4.Job("DataServer.URI200", "\u0002 URI200\r\n 05-01-2017 10:20\r\n No.0012\r\n ID: 1\r\n LEU neg\r\n BLD 25 Ery/uL\r\n SG  1.020\r\n PH  6.5\r\n\u0003",
+        DataServerEToU.Job("DataServer.URI200", "\u0002 URI200\r\n 05-01-2017 10:20\r\n No.0012\r\n ID: 1\r\n LEU neg\r\n BLD 25 Ery/uL\r\n SG  1.020\r\n PH  6.5\r\n\u0003",
             new[] { "0012|LEU|neg", "0012|BLD|25", "0012|SG|1.020", "0012|PH|6.5" }, "\u0006", true);
     }
 }
 
-public class Serial4eTests
+public class Sys400AndUnicellTests
 {
     /// <summary>Two ASTM sessions: each stores its own results once.</summary>
     [Theory]
@@ -289,15 +290,15 @@ public class Serial4eTests
         {
             if (machineClass == "DataServer.SYS400")
             {
-                S4.Session(run, S4.Astm(1, "H|\\^&|||SYS400\rP|1\rO|1|LAB61^1||\rR|1|^^^GLU|95|mg/dL\rR|2|^^^UREA|----|\rL|1|N\r"));
-                S4.Session(run, S4.Astm(1, "H|\\^&|||SYS400\rP|1\rO|1|LAB62^1||\rR|1|^^^ALT|31|U/L\rL|1|N\r"));
-                Assert.Equal(S4.Rows(machineClass, "LAB61|GLU|95", "LAB62|ALT|31"), run.Observations(2).ToArray());
+                DataServerEToU.Session(run, DataServerEToU.Astm(1, "H|\\^&|||SYS400\rP|1\rO|1|LAB61^1||\rR|1|^^^GLU|95|mg/dL\rR|2|^^^UREA|----|\rL|1|N\r"));
+                DataServerEToU.Session(run, DataServerEToU.Astm(1, "H|\\^&|||SYS400\rP|1\rO|1|LAB62^1||\rR|1|^^^ALT|31|U/L\rL|1|N\r"));
+                Assert.Equal(DataServerEToU.Rows(machineClass, "LAB61|GLU|95", "LAB62|ALT|31"), run.Observations(2).ToArray());
             }
             else
             {
-                S4.Session(run, S4.Astm(1, "H|\\^&|||DxC^123\r"), S4.Astm(2, "P|1\r"), S4.Astm(3, "O|1|LAB68^1||^^^GLU\r"), S4.Astm(4, "R|1|^^^GLU|95|mg/dL\r"), S4.Astm(5, "R|2|^^^05A|14|mg/dL\r"), S4.Astm(6, "L|1|N\r"));
-                S4.Session(run, S4.Astm(1, "H|\\^&|||DxC^123\r"), S4.Astm(2, "P|1\r"), S4.Astm(3, "O|1|LAB72^1||^^^ALT\r"), S4.Astm(4, "R|1|^^^ALT|31|U/L\r"), S4.Astm(5, "L|1|N\r"));
-                Assert.Equal(S4.Rows(machineClass, "LAB68|GLU|95", "LAB68|05ABUN|14", "LAB68|05A|14", "LAB72|ALT|31"), run.Observations(4).ToArray());
+                DataServerEToU.Session(run, DataServerEToU.Astm(1, "H|\\^&|||DxC^123\r"), DataServerEToU.Astm(2, "P|1\r"), DataServerEToU.Astm(3, "O|1|LAB68^1||^^^GLU\r"), DataServerEToU.Astm(4, "R|1|^^^GLU|95|mg/dL\r"), DataServerEToU.Astm(5, "R|2|^^^05A|14|mg/dL\r"), DataServerEToU.Astm(6, "L|1|N\r"));
+                DataServerEToU.Session(run, DataServerEToU.Astm(1, "H|\\^&|||DxC^123\r"), DataServerEToU.Astm(2, "P|1\r"), DataServerEToU.Astm(3, "O|1|LAB72^1||^^^ALT\r"), DataServerEToU.Astm(4, "R|1|^^^ALT|31|U/L\r"), DataServerEToU.Astm(5, "L|1|N\r"));
+                Assert.Equal(DataServerEToU.Rows(machineClass, "LAB68|GLU|95", "LAB68|05ABUN|14", "LAB68|05A|14", "LAB72|ALT|31"), run.Observations(4).ToArray());
             }
         }
     }
@@ -329,7 +330,7 @@ public class Serial4eTests
     }
 }
 
-public class Serial4fTests
+public class ToshibaTests
 {
     static string Tosh(string labNo) => "\u0002R " + "0001" + labNo.PadRight(10) + new string(' ', 32) + "01 123.41A02  45.61A03 5.2EXP1\u0017\u0003";
 
@@ -338,7 +339,7 @@ public class Serial4fTests
     [InlineData("DataServer.Toshiba_pop", "\u0006")]
     public void Toshiba_StoresResultFrame(string machineClass, string reply)
     {
-        S4.Job(machineClass, Tosh("LAB63"), new[] { "LAB63|01|123.4", "LAB63|02|45.6", "LAB63|03|5.2" }, reply);
+        DataServerEToU.Job(machineClass, Tosh("LAB63"), new[] { "LAB63|01|123.4", "LAB63|02|45.6", "LAB63|03|5.2" }, reply);
     }
 
     [Fact]
@@ -349,7 +350,7 @@ public class Serial4fTests
             run.Send("\u0002");
             run.WaitReply("\u0006");
             run.Send(Tosh("LAB63").Substring(1));
-            Assert.Equal(S4.Rows("DataServer.Toshiba_pop", "LAB63|01|123.4", "LAB63|02|45.6", "LAB63|03|5.2"), run.Observations(3).ToArray());
+            Assert.Equal(DataServerEToU.Rows("DataServer.Toshiba_pop", "LAB63|01|123.4", "LAB63|02|45.6", "LAB63|03|5.2"), run.Observations(3).ToArray());
         }
     }
 
@@ -372,7 +373,7 @@ public class Serial4fTests
     public void ToshibaBid_StoresResultFrame()
     {
         string blocks = "005" + "95.0".PadLeft(6) + "  " + "012" + "140.1".PadLeft(6) + "  ";
-        S4.Job("DataServer.ToshibaBid", "\u0002D 0001" + "LAB70".PadRight(10) + new string(' ', 29) + blocks + "\u0003", new[] { "LAB70|005|95.0", "LAB70|012|140.1" }, "\u0006");
+        DataServerEToU.Job("DataServer.ToshibaBid", "\u0002D 0001" + "LAB70".PadRight(10) + new string(' ', 29) + blocks + "\u0003", new[] { "LAB70|005|95.0", "LAB70|012|140.1" }, "\u0006");
     }
 
     [Fact]

@@ -130,7 +130,7 @@ public sealed class Peer : IDisposable
 }
 
 /// <summary>TCP interfaces that listen on PortNo: one message from the analyser, the rows stored.</summary>
-public class Network1ListenTests
+public class TcpListenTests
 {
     /// <summary>One job: the program started with the class listening on a free loopback port, the
     /// analyser connects and sends its message; the reply must contain the given text (each of its
@@ -176,7 +176,7 @@ public class Network1ListenTests
 
     /// <summary>Orders of a barcode for a machine (its MachineName), as select_MachineOrder joins them.</summary>
     internal static void SeedOrder(string machine, string labNo, string pname, params string[] assays) =>
-        Serial3.Order(machine, labNo, pname, "PID9", assays);
+        DataServerAToE.Order(machine, labNo, pname, "PID9", assays);
 
     [Fact]
     public void ARCHITECT_Network_AnswersOrderQuery()
@@ -340,7 +340,7 @@ public class Network1ListenTests
 
 /// <summary>ASTM interfaces that listen on PortNo: transfers with the ENQ/ACK handshake, and
 /// order queries answered frame by frame.</summary>
-public class Network1AstmTests
+public class TcpAstmListenTests
 {
     /// <summary>A transfer is stored whether it opens with EOT ENQ in one piece or with an ENQ
     /// of its own followed by the frames.</summary>
@@ -399,7 +399,7 @@ public class Network1AstmTests
     [InlineData("BA400_gallarel")]
     public void BA400_AnswersQuery(string machineClass)
     {
-        Network1ListenTests.SeedOrder(machineClass, "QRYB2", "JANE", "GLU");
+        TcpListenTests.SeedOrder(machineClass, "QRYB2", "JANE", "GLU");
         int port = ProgramRun.FreePort();
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
@@ -418,7 +418,7 @@ public class Network1AstmTests
     public void AnswersAstmQuery(string machineClass, string query, string order)
     {
         string labNo = query.Substring(query.LastIndexOf('^') + 1);
-        Network1ListenTests.SeedOrder(machineClass, labNo, "JANE", "TSH");
+        TcpListenTests.SeedOrder(machineClass, labNo, "JANE", "TSH");
         int port = ProgramRun.FreePort();
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
@@ -432,7 +432,7 @@ public class Network1AstmTests
 
 /// <summary>TCP interfaces, second part: ASTM hosts with queries, HL7 to files, a client of a
 /// central link, an order writer and fixed-width results.</summary>
-public class Network1MoreTests
+public class TcpHostTests
 {
     /// <summary>One frame carries the whole message; results are stored and a query is answered
     /// with the sample's order, frame by frame on the analyser's ACKs.</summary>
@@ -441,7 +441,7 @@ public class Network1MoreTests
     [InlineData("EM200_Network", "Q|1|^QRYK2", "P|1|0|||QRYK2|||U|", "O|1|QRYK2||^^^GLU|R||||||A||||SERUM||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\r")]
     public void AstmHost_StoresResultsAndAnswersQuery(string machineClass, string query, string patient, string order)
     {
-        Network1ListenTests.SeedOrder(machineClass, "QRYK2", "JANE", "GLU");
+        TcpListenTests.SeedOrder(machineClass, "QRYK2", "JANE", "GLU");
         int port = ProgramRun.FreePort();
         using (var run = new ProgramRun(machineClass, machineClass, "PortNo=" + port))
         using (var peer = Peer.Connect(port))
@@ -460,7 +460,7 @@ public class Network1MoreTests
     [Fact]
     public void Cobas800_WritesResultFileAndAnswersQuery()
     {
-        Network1ListenTests.SeedOrder("Cobas800", "QRYN2", "JANE", "GLU");
+        TcpListenTests.SeedOrder("Cobas800", "QRYN2", "JANE", "GLU");
         int port = ProgramRun.FreePort();
         using (var run = new ProgramRun("Cobas800", "Cobas800", "PortNo=" + port, "FileWriteLOCATION={dir}/Out_"))
         using (var peer = Peer.Connect(port))
@@ -556,7 +556,7 @@ public class Network1MoreTests
     [Fact]
     public void ELite580_StoresResults()
     {
-        Network1ListenTests.TcpJob("ELite580", Peer.Mllp("MSH|^~\\&|H560|Erba|||20240101||ORU^R01|5|P|2.3.1", "PID|1", "OBR|1||LABR1|", "OBX|1|NM|6690-2^WBC^LN||7.2|10*9/L", "OBX|2|NM|789-8^RBC^LN||4.6|10*12/L"),
+        TcpListenTests.TcpJob("ELite580", Peer.Mllp("MSH|^~\\&|H560|Erba|||20240101||ORU^R01|5|P|2.3.1", "PID|1", "OBR|1||LABR1|", "OBX|1|NM|6690-2^WBC^LN||7.2|10*9/L", "OBX|2|NM|789-8^RBC^LN||4.6|10*12/L"),
             new[] { "LABR1|ELite580_WBC|7.2", "LABR1|ELite580_RBC|4.6" }, "|UNICODE\rMSA|AA|1\r");
     }
 
@@ -567,6 +567,6 @@ public class Network1MoreTests
     {
         string block(string name, string value) => (name.PadRight(8) + "," + value.PadLeft(8) + ",").PadRight(54);
         string message = "\u0002" + "R,NX500,2024-01-02 03:04".PadRight(40) + "S,LABS1,".PadRight(44) + block("GLU-P", "95") + block("BUN", "14") + "\u0003";
-        Network1ListenTests.TcpJob("FUJI_Network", message, new[] { "LABS1|FUJI_Network_GLU-P|95", "LABS1|FUJI_Network_BUN|14", "LABS1|FUJI_Network_BUNUREA|14" }, "\u0005");
+        TcpListenTests.TcpJob("FUJI_Network", message, new[] { "LABS1|FUJI_Network_GLU-P|95", "LABS1|FUJI_Network_BUN|14", "LABS1|FUJI_Network_BUNUREA|14" }, "\u0005");
     }
 }

@@ -2,8 +2,9 @@ using System;
 using System.Linq;
 using Xunit;
 
-/// <summary>Messages of the serial analysers of part 6, and the steps they are sent in.</summary>
-public static class S6
+/// <summary>Messages of the serial analysers from Imola to ProDocreader_old (with Galranix, Randox_Modern,
+/// XS800i_serial, Xt1800iSerialReceiver and YumizenH550), and the steps they are sent in.</summary>
+public static class SerialIToP
 {
     public const string ENQ = "\u0005", ACK = "\u0006", NAK = "\u0015", EOT = "\u0004", STX = "\u0002", ETX = "\u0003", CR = "\r", LF = "\n";
 
@@ -128,50 +129,50 @@ public static class S6
 }
 
 /// <summary>ASTM analysers answered frame by frame.</summary>
-public class Serial6aTests
+public class AstmFrameByFrameTests
 {
     [Theory]
     [InlineData("YumizenH550", "LAB1|YumizenH550_WBC|7.5")]
     [InlineData("Machine.Randox_Modern", "LAB1|Machine_Randox_Modern_GLU|5.5")]
-    public void AstmHandshake_Stored(string machineClass, string row) => S6.AstmJob(machineClass, new[] { row },
+    public void AstmHandshake_Stored(string machineClass, string row) => SerialIToP.AstmJob(machineClass, new[] { row },
         "H|\\^&|||Analyser", "P|1|LAB1||", "O|1|LAB1||^^^WBC", machineClass == "YumizenH550" ? "R|1|^^^WBC|7.5|10*3/uL||N||F||||20260105101010" : "R|1|GLU|5.5|mmol/l", "L|1|N");
 
     [Fact]
     public void Randox_Modern_AnswersOrderQuery()
     {
-        S6.Book("Machine_Randox_Modern", "ORD3", new[] { "GLU" });
+        SerialIToP.Book("Machine_Randox_Modern", "ORD3", new[] { "GLU" });
         using (var run = new ProgramRun("Machine.Randox_Modern", "Machine_Randox_Modern"))
         {
-            S6.Handshake(run, "H|\\^&|||Analyser", "Q|1|ORD3||ALL", "L|1|N");
-            string sent = S6.TakeOrder(run);
-            Assert.Contains(S6.STX + "2P|1|ORD3|||^^|||||||||\r" + S6.ETX, sent);
-            Assert.Contains(S6.STX + "3O|1|ORD3||GLU\r" + S6.ETX, sent);
-            Assert.Contains(S6.STX + "4C|1|I|JOHN DOE|G\r" + S6.ETX, sent);
-            Assert.EndsWith(S6.EOT, sent);
+            SerialIToP.Handshake(run, "H|\\^&|||Analyser", "Q|1|ORD3||ALL", "L|1|N");
+            string sent = SerialIToP.TakeOrder(run);
+            Assert.Contains(SerialIToP.STX + "2P|1|ORD3|||^^|||||||||\r" + SerialIToP.ETX, sent);
+            Assert.Contains(SerialIToP.STX + "3O|1|ORD3||GLU\r" + SerialIToP.ETX, sent);
+            Assert.Contains(SerialIToP.STX + "4C|1|I|JOHN DOE|G\r" + SerialIToP.ETX, sent);
+            Assert.EndsWith(SerialIToP.EOT, sent);
         }
     }
 
     [Fact]
     public void Maglumi_BI_StoresResultAndAnswersQuery()
     {
-        S6.Book("Maglumi_BI", "ORD4", new[] { "TSH" });
+        SerialIToP.Book("Maglumi_BI", "ORD4", new[] { "TSH" });
         using (var run = new ProgramRun("Maglumi_BI", "Maglumi_BI"))
         {
-            foreach (string p in new[] { S6.ENQ, S6.STX, "H|\\^&||PSWD|Maglumi 1000\rP|1\rO|1|LAB1||^^^TSH\rR|1|^^^TSH|2.5|uIU/mL\rL|1|N\r", S6.ETX, S6.EOT })
+            foreach (string p in new[] { SerialIToP.ENQ, SerialIToP.STX, "H|\\^&||PSWD|Maglumi 1000\rP|1\rO|1|LAB1||^^^TSH\rR|1|^^^TSH|2.5|uIU/mL\rL|1|N\r", SerialIToP.ETX, SerialIToP.EOT })
             {
                 run.Send(p);
                 System.Threading.Thread.Sleep(300);
             }
             Assert.Equal(new[] { "LAB1|Maglumi_BI_TSH|2.5" }, run.Observations(1).ToArray());
             Assert.Equal(4, run.Replies.Count(c => c == '\u0006'));
-            foreach (string p in new[] { S6.ENQ, S6.STX, "H|\\^&||PSWD|Maglumi 1000\rQ|1|^ORD4||ALL\rL|1|N\r", S6.ETX, S6.EOT })
+            foreach (string p in new[] { SerialIToP.ENQ, SerialIToP.STX, "H|\\^&||PSWD|Maglumi 1000\rQ|1|^ORD4||ALL\rL|1|N\r", SerialIToP.ETX, SerialIToP.EOT })
             {
                 run.Send(p);
                 System.Threading.Thread.Sleep(300);
             }
-            string sent = S6.TakeOrder(run);
-            Assert.Contains(S6.ENQ + S6.STX + "H|", sent);
-            Assert.Contains("P|1\r\nO|1|ORD4||^^^TSH|R\r\nL|1|N\r\n" + S6.ETX + S6.EOT, sent);
+            string sent = SerialIToP.TakeOrder(run);
+            Assert.Contains(SerialIToP.ENQ + SerialIToP.STX + "H|", sent);
+            Assert.Contains("P|1\r\nO|1|ORD4||^^^TSH|R\r\nL|1|N\r\n" + SerialIToP.ETX + SerialIToP.EOT, sent);
         }
     }
 
@@ -184,8 +185,8 @@ public class Serial6aTests
         var records = new[] { "H|\\^&|||XT-1800i", "P|1", "C|1", "O|1||^^LAB1^B|^^^^WBC|||||||N", "R|1|^^^^WBC^1|7.80|10*3/uL||N" }
             .Concat(neut ? new[] { "R|2|^^^^NEUT%^1|61.4|%||N" } : new string[0])
             .Concat(Enumerable.Range(2, blanks).Select(i => "R|" + i + "|^^^^T" + i + "^1|----|")).Concat(new[] { "L|1|N" }).ToArray();
-        ProgramRun.SerialJob("Xt1800iSerialReceiver", S6.Astm(records), new[] { "LAB1|Xt1800iSerialReceiver_WBC|7.80" }
-            .Concat(neut ? new[] { "LAB1|Xt1800iSerialReceiver_NEUT%|61.4" } : new string[0]).ToArray(), S6.ACK);
+        ProgramRun.SerialJob("Xt1800iSerialReceiver", SerialIToP.Astm(records), new[] { "LAB1|Xt1800iSerialReceiver_WBC|7.80" }
+            .Concat(neut ? new[] { "LAB1|Xt1800iSerialReceiver_NEUT%|61.4" } : new string[0]).ToArray(), SerialIToP.ACK);
     }
 
     [Theory]
@@ -200,18 +201,18 @@ public class Serial6aTests
     [InlineData("LH500", "10037697|TSH|2.5|2", "10037697|FT4|1.1|2")]
     public void AstmMessage_Stored(string machineClass, params string[] rows)
     {
-        string msg = machineClass == "Koni" ? S6.Astm(new[] { "H|\\^&|||KONI", "P|1||", "O|1|LAB1||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F" }
+        string msg = machineClass == "Koni" ? SerialIToP.Astm(new[] { "H|\\^&|||KONI", "P|1||", "O|1|LAB1||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F" }
                 .Concat(rows.Length > 1 ? new[] { "P|2||", "O|1|LAB2||^^^FT4", "R|1|^^^FT4|1.1|ng/dL||N||F" } : new string[0]).Concat(new[] { "L|1|N" }).ToArray())
-            : machineClass == "LH500" ? S6.One(new[] { "H|\\^&|||LH500", "P|1||", "O|1|10037697" + (rows.Length > 1 ? "-2" : "") + "||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||" }
+            : machineClass == "LH500" ? SerialIToP.One(new[] { "H|\\^&|||LH500", "P|1||", "O|1|10037697" + (rows.Length > 1 ? "-2" : "") + "||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||" }
                 .Concat(rows.Length > 1 ? new[] { "R|2|^^^FT4|1.1|ng/dL||N||F||" } : new string[0]).Concat(new[] { "L|1|N" }).ToArray())
-            : S6.One("H|\\^&|||CDRuby", "P|1||", "O|1|" + rows[0].Split('|')[0] + "|0124|^^^CBC^1^1", "R|1|^^^CBC^^^WBC|3.344|||||F", "R|2|^^^CBC^^^NEU|----|||||F", "L|1|N");
-        ProgramRun.SerialJob(machineClass, msg, rows, S6.ACK);
+            : SerialIToP.One("H|\\^&|||CDRuby", "P|1||", "O|1|" + rows[0].Split('|')[0] + "|0124|^^^CBC^1^1", "R|1|^^^CBC^^^WBC|3.344|||||F", "R|2|^^^CBC^^^NEU|----|||||F", "L|1|N");
+        ProgramRun.SerialJob(machineClass, msg, rows, SerialIToP.ACK);
     }
 
     [Fact]
     public void Imola_StoresResults() => ProgramRun.SerialJob("Imola",
-        S6.Astm("H|\\^&|||Imola", "P|1|LAB1-2||", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL", "R|2|^^^FT4|1.1|ng/dL", "L|1|N"),
-        new[] { "LAB1|TSH|2.5|2", "LAB1|FT4|1.1|2" }, S6.ACK);
+        SerialIToP.Astm("H|\\^&|||Imola", "P|1|LAB1-2||", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL", "R|2|^^^FT4|1.1|ng/dL", "L|1|N"),
+        new[] { "LAB1|TSH|2.5|2", "LAB1|FT4|1.1|2" }, SerialIToP.ACK);
 
     [Fact]
     public void Imola_SendsPendingBatch()
@@ -222,51 +223,51 @@ public class Serial6aTests
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,Machine_Param,IsSent) values('M-IMOLAB','LAB8','B8','TSH',0)");
         using (var run = new ProgramRun("Imola", "IMOLAB", "SyncInterval=3000"))
         {
-            string sent = S6.TakeOrder(run);
+            string sent = SerialIToP.TakeOrder(run);
             string o = "3O|0|B8||^^^TSH|N|20040528|||||||||S||||||||||O|\r";
-            Assert.Contains(S6.STX + o + S6.ETX + (o.Sum(c => (int)c) % 256).ToString("X2") + "\r\n" + S6.STX + "4L|1|F\r" + S6.ETX, sent);
-            Assert.Contains(S6.EOT, sent);
+            Assert.Contains(SerialIToP.STX + o + SerialIToP.ETX + (o.Sum(c => (int)c) % 256).ToString("X2") + "\r\n" + SerialIToP.STX + "4L|1|F\r" + SerialIToP.ETX, sent);
+            Assert.Contains(SerialIToP.EOT, sent);
             Assert.Equal("1", ProgramRun.Query("select IsSent from mac_batch_list where LabNo='LAB8'").Rows[0][0].ToString());
             run.SendsNothingFor(7000);
         }
     }
 
     [Fact]
-    public void Imulite200_StoresResults() => S6.AstmJob("Imulite200", new[] { "LAB1|Imulite200_TSH|2.5" },
+    public void Imulite200_StoresResults() => SerialIToP.AstmJob("Imulite200", new[] { "LAB1|Imulite200_TSH|2.5" },
         "H|\\^&|||IMMULITE", "P|1", "O|1|LAB1||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL", "L|1|N");
 
     [Fact]
     public void Imulite200_AnswersOrderQuery()
     {
-        S6.Book("Imulite200", "ORD1", new[] { "TSH" });
+        SerialIToP.Book("Imulite200", "ORD1", new[] { "TSH" });
         using (var run = new ProgramRun("Imulite200", "Imulite200"))
         {
-            S6.Handshake(run, "H|\\^&|||IMMULITE", "Q|1|^ORD1||ALL", "L|1|N");
-            run.WaitReply(S6.ENQ);
-            run.Send(S6.ACK);
-            Assert.Contains(S6.Frame(1, "O|1|ORD1||^^^TSH^|R|19931011091233|19931011091233"), run.WaitReply(S6.ETX));
+            SerialIToP.Handshake(run, "H|\\^&|||IMMULITE", "Q|1|^ORD1||ALL", "L|1|N");
+            run.WaitReply(SerialIToP.ENQ);
+            run.Send(SerialIToP.ACK);
+            Assert.Contains(SerialIToP.Frame(1, "O|1|ORD1||^^^TSH^|R|19931011091233|19931011091233"), run.WaitReply(SerialIToP.ETX));
         }
     }
 }
 
 /// <summary>Fixed-layout reports: fields at set places, lines, or positions from the MachineParam file.</summary>
-public class Serial6bTests
+public class FixedLayoutReportTests
 {
     [Fact]
     public void KTM_iris_StoresLine() => ProgramRun.SerialJob("KTM_iris", "NO. LAB1 ISE 4.1 140 101 1.20 7.40\r\n",
-        new[] { "LAB1|KTM_iris_K|4.1", "LAB1|KTM_iris_Na|140", "LAB1|KTM_iris_Cl|101", "LAB1|KTM_iris_Cal|1.20", "LAB1|KTM_iris_pH|7.40" }, S6.ACK);
+        new[] { "LAB1|KTM_iris_K|4.1", "LAB1|KTM_iris_Na|140", "LAB1|KTM_iris_Cl|101", "LAB1|KTM_iris_Cal|1.20", "LAB1|KTM_iris_pH|7.40" }, SerialIToP.ACK);
 
     [Fact]
     public void KX21_Apllo_StoresFields() => ProgramRun.SerialJob("KX21_Apllo",
-        S6.STX + "D1 U 0 0 0 0 0 0 123456 0 0 7.5 12.345 " + string.Join(" ", Enumerable.Repeat("--", 23)) + S6.ETX,
-        new[] { "123456|KX21_Apllo_1|7.5", "123456|KX21_Apllo_2|12.3" }, S6.ACK);
+        SerialIToP.STX + "D1 U 0 0 0 0 0 0 123456 0 0 7.5 12.345 " + string.Join(" ", Enumerable.Repeat("--", 23)) + SerialIToP.ETX,
+        new[] { "123456|KX21_Apllo_1|7.5", "123456|KX21_Apllo_2|12.3" }, SerialIToP.ACK);
 
     [Theory]
     [InlineData("Koden3Part_privedex", 17, 18, 30)]
     [InlineData("Koden5Part", 16, 17, 29)]
     public void Koden_StoresFields(string machineClass, int lab, int wbc, int hgb) => ProgramRun.SerialJob(machineClass,
-        S6.STX + S6.Fields(46, (0, "MEK"), (lab, "LAB17"), (wbc, "7.5H"), (hgb, "12.3")) + S6.ETX + S6.STX + S6.Fields(46, (0, "MEK"), (lab, "LAB18"), (wbc, "8.1"), (hgb, "13.0")) + S6.ETX,
-        new[] { "LAB17|" + machineClass + "_WBC|7.5", "LAB17|" + machineClass + "_HGB|12.3", "LAB18|" + machineClass + "_WBC|8.1", "LAB18|" + machineClass + "_HGB|13.0" }, S6.ACK);
+        SerialIToP.STX + SerialIToP.Fields(46, (0, "MEK"), (lab, "LAB17"), (wbc, "7.5H"), (hgb, "12.3")) + SerialIToP.ETX + SerialIToP.STX + SerialIToP.Fields(46, (0, "MEK"), (lab, "LAB18"), (wbc, "8.1"), (hgb, "13.0")) + SerialIToP.ETX,
+        new[] { "LAB17|" + machineClass + "_WBC|7.5", "LAB17|" + machineClass + "_HGB|12.3", "LAB18|" + machineClass + "_WBC|8.1", "LAB18|" + machineClass + "_HGB|13.0" }, SerialIToP.ACK);
 
     [Theory]
     [InlineData("LH250_New", "RETIC", "LAB16|LH250_New_WBC|7.5")]
@@ -274,12 +275,12 @@ public class Serial6bTests
     [InlineData("LH750_CRL", "CBC", "LAB15|WBC|7.5")]
     [InlineData("LH750_TELTAVAN", "DIFF", "LAB16|LH750_TELTAVAN_WBC|7.5")]
     public void Coulter_StoresReport(string machineClass, string kind, string row) =>
-        ProgramRun.SerialJob(machineClass, S6.Coulter(kind, "WBC 7.5"), new[] { row }, S6.ACK);
+        ProgramRun.SerialJob(machineClass, SerialIToP.Coulter(kind, "WBC 7.5"), new[] { row }, SerialIToP.ACK);
 
     [Fact]
     public void Galranix_StoresAreasAndTimes() => ProgramRun.SerialJob("Machine.Galranix",
-        S6.Astm("H|\\^&|||D10^01^3.00", "P|1", "O||410108|410108-01|^^^4", "R|1|^^^A1c^AREA|13.0|||||||||20160229152412", "R|2|^^^A1c^TIME|0.88|||||||||20160229152412", "L|1|N"),
-        new[] { "410108|Machine_Galranix_A1c_Area|13.0", "410108|Machine_Galranix_A1c_Time|0.88" }, S6.ACK);
+        SerialIToP.Astm("H|\\^&|||D10^01^3.00", "P|1", "O||410108|410108-01|^^^4", "R|1|^^^A1c^AREA|13.0|||||||||20160229152412", "R|2|^^^A1c^TIME|0.88|||||||||20160229152412", "L|1|N"),
+        new[] { "410108|Machine_Galranix_A1c_Area|13.0", "410108|Machine_Galranix_A1c_Time|0.88" }, SerialIToP.ACK);
 
     [Fact]
     public void XS800i_serial_StoresPositions()
@@ -288,7 +289,7 @@ public class Serial6bTests
         {
             System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
                 "Machine_Param:labno,strIndex:0,strLength:6,strDecimal:1\nMachine_Param:WBC,strIndex:6,strLength:4,strDecimal:10\n");
-            run.Send(S6.STX + "LAB0010075 0000" + S6.ETX);
+            run.Send(SerialIToP.STX + "LAB0010075 0000" + SerialIToP.ETX);
             Assert.Equal(new[] { "LAB001|XS800i_serial_WBC|7.5" }, run.Observations(1).ToArray());
         }
     }
@@ -315,15 +316,15 @@ public class Serial6bTests
         {
             System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
                 "Machine_Param:labno,strIndex:0,strLength:6,strDecimal:1\nMachine_Param:WBC,strIndex:6,strLength:4,strDecimal:10\n");
-            run.Send(S6.STX + "LAB0010075**" + S6.ETX);
-            S6.SaveMap(run, null, 1);
+            run.Send(SerialIToP.STX + "LAB0010075**" + SerialIToP.ETX);
+            SerialIToP.SaveMap(run, null, 1);
             Assert.Equal(new[] { "LAB001|KX21_prime_WBC|7.5" }, run.Observations(1).ToArray());
         }
     }
 }
 
 /// <summary>Hosts that answer order queries or send batches, and their results.</summary>
-public class Serial6cTests
+public class LiasionAndMaglumiTests
 {
     [Theory]
     [InlineData("LIASION2")]
@@ -337,7 +338,7 @@ public class Serial6cTests
         {
             for (int n = 1; n <= sessions; n++)
             {
-                S6.Handshake(run, "H|\\^&|||LIAISON", "P|1||", "O|1|LAB" + n + "||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||||20260105101010", "L|1|N");
+                SerialIToP.Handshake(run, "H|\\^&|||LIAISON", "P|1||", "O|1|LAB" + n + "||^^^TSH", "R|1|^^^TSH|2.5|uIU/mL||N||F||||20260105101010", "L|1|N");
                 Assert.Equal(Enumerable.Range(1, n).Select(i => "LAB" + i + "|" + machineClass + "_TSH|2.5").ToArray(), run.Observations(n).ToArray());
             }
         }
@@ -348,12 +349,12 @@ public class Serial6cTests
     [InlineData("LIASION_bi", "P|1||||DUMMY||35|F", "O|1|ORD2||^^^TSH|||||||||||||||||||||")]
     public void Liaison_AnswersOrderQuery(string machineClass, string patient, string order)
     {
-        S6.Book(machineClass, "ORD2", new[] { "TSH" }, machineClass);
+        SerialIToP.Book(machineClass, "ORD2", new[] { "TSH" }, machineClass);
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            S6.Handshake(run, "H|\\^&|||LIAISON", "Q|1|ORD2||^^^ALL", "L|1|N");
-            string sent = S6.TakeOrder(run);
-            Assert.Contains(S6.Frame(2, patient) + S6.Frame(3, string.Format(order, DateTime.Now.ToString("yyyyMMdd"))) + S6.Frame(4, "L|1|N") + S6.EOT, sent);
+            SerialIToP.Handshake(run, "H|\\^&|||LIAISON", "Q|1|ORD2||^^^ALL", "L|1|N");
+            string sent = SerialIToP.TakeOrder(run);
+            Assert.Contains(SerialIToP.Frame(2, patient) + SerialIToP.Frame(3, string.Format(order, DateTime.Now.ToString("yyyyMMdd"))) + SerialIToP.Frame(4, "L|1|N") + SerialIToP.EOT, sent);
         }
     }
 
@@ -369,14 +370,14 @@ public class Serial6cTests
         {
             if (nakFirstFrame)
             {
-                run.WaitReply(S6.ENQ, 30000);
-                run.Send(S6.ACK);
-                run.WaitReply(S6.LF, 15000);
-                run.Send(S6.NAK);
-                run.WaitReply(S6.EOT, 15000);
+                run.WaitReply(SerialIToP.ENQ, 30000);
+                run.Send(SerialIToP.ACK);
+                run.WaitReply(SerialIToP.LF, 15000);
+                run.Send(SerialIToP.NAK);
+                run.WaitReply(SerialIToP.EOT, 15000);
             }
-            string sent = S6.TakeOrder(run, from: nakFirstFrame ? run.Replies.IndexOf(S6.EOT) + 1 : 0);
-            Assert.Contains(S6.Frame(2, "P|1|||||||||||||||||||||||||") + S6.Frame(3, "O|1|B7||^^^TSH|N|" + DateTime.Now.ToString("yyyyMMdd") + "|||||||||S||||||||||O|") + S6.Frame(4, "L|1|N") + S6.EOT, sent);
+            string sent = SerialIToP.TakeOrder(run, from: nakFirstFrame ? run.Replies.IndexOf(SerialIToP.EOT) + 1 : 0);
+            Assert.Contains(SerialIToP.Frame(2, "P|1|||||||||||||||||||||||||") + SerialIToP.Frame(3, "O|1|B7||^^^TSH|N|" + DateTime.Now.ToString("yyyyMMdd") + "|||||||||S||||||||||O|") + SerialIToP.Frame(4, "L|1|N") + SerialIToP.EOT, sent);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where MacNo='B7'").Rows[0][0].ToString() == "1", 15000));
         }
     }
@@ -387,24 +388,24 @@ public class Serial6cTests
     [InlineData("ORD9-2", "2")]
     public void MAGLUMI_AnswersOrderQuery(string sampleNo, string suffix)
     {
-        S6.Book("MAGLUMI", "ORD9", new[] { "TSH" });
+        SerialIToP.Book("MAGLUMI", "ORD9", new[] { "TSH" });
         ProgramRun.Exec("update mac_machineparam set SampleType='S1', Suffix=@p0 where Machine_ParamID='MAGLUMI_TSH'", suffix);
         using (var run = new ProgramRun("MAGLUMI", "MAGLUMI"))
         {
-            run.Send(S6.One("H|\\^&||PSWD|Maglumi 1000", "Q|1|^" + sampleNo + "||ALL", "L|1|N"));
-            string sent = S6.TakeOrder(run);
-            Assert.Contains("P|1\r\r\nO|0|" + sampleNo + "||^^^TSH|R\r\r\nL|1|N\r\r\n" + S6.EOT, sent);
+            run.Send(SerialIToP.One("H|\\^&||PSWD|Maglumi 1000", "Q|1|^" + sampleNo + "||ALL", "L|1|N"));
+            string sent = SerialIToP.TakeOrder(run);
+            Assert.Contains("P|1\r\r\nO|0|" + sampleNo + "||^^^TSH|R\r\r\nL|1|N\r\r\n" + SerialIToP.EOT, sent);
         }
     }
 
     [Fact]
     public void MAGLUMI_StoresResults() => ProgramRun.SerialJob("MAGLUMI",
-        S6.One("H|\\^&||PSWD|Maglumi 1000", "P|1", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.456|uIU/mL", "R|2|^^^FT4|1.1|ng/dL", "L|1|N"),
-        new[] { "LAB1|TSH|2.46|2", "LAB1|FT4|1.1|2" }, S6.ACK);
+        SerialIToP.One("H|\\^&||PSWD|Maglumi 1000", "P|1", "O|1|LAB1-2||^^^TSH", "R|1|^^^TSH|2.456|uIU/mL", "R|2|^^^FT4|1.1|ng/dL", "L|1|N"),
+        new[] { "LAB1|TSH|2.46|2", "LAB1|FT4|1.1|2" }, SerialIToP.ACK);
 }
 
 /// <summary>Printed reports and short strings.</summary>
-public class Serial6dTests
+public class LauraToLabLifeTests
 {
     const string Urine = "{0}/04/2017\r\n14:10:24\r\nLAB1\r\nLAB1R\r\n BLD\tneg.\r\n BIL\tneg.\r\n URO\tnorm.\r\n KET\tneg.\r\n GLU\tpos.\r\n PRO\t30\r\n PH \t6\r\n NIT\tneg.\r\n LEU\tneg.\r\n SG \t1.025\r\n\r\n";
 
@@ -415,7 +416,7 @@ public class Serial6dTests
     public void Laura_StoresStrip(string machineClass, string day, string neg, string norm, string pos)
     {
         string[] rows = { "BLD|" + neg, "BIL|" + neg, "URO|" + norm, "KET|" + neg, "GLU|" + pos, "PRO|30", "PH|6", "NIT|" + neg, "LEU|" + neg, "SG|1.025" };
-        ProgramRun.SerialJob(machineClass, string.Format(Urine, day), rows.Select(r => (machineClass == "LauraUrine" ? "LAB1R" : "LAB1") + "|" + machineClass + "_" + r).ToArray(), S6.ACK);
+        ProgramRun.SerialJob(machineClass, string.Format(Urine, day), rows.Select(r => (machineClass == "LauraUrine" ? "LAB1R" : "LAB1") + "|" + machineClass + "_" + r).ToArray(), SerialIToP.ACK);
     }
 
     [Theory]
@@ -426,10 +427,10 @@ public class Serial6dTests
     [InlineData("MINIVIDAS_VALLAVEX", "2.5 uUI/ml", "2.5")]
     [InlineData("MINIVIDAS_VALLAVEX", "<0.05 uUI/ml", "<0.05")]
     public void Vidas_StoresResult(string machineClass, string qn, string reading) => ProgramRun.SerialJob(machineClass,
-        S6.ENQ + S6.STX + "mtmpr|pi1|ciLAB1|rtTSH|rnTSH|qn" + qn + "|\u001e" + S6.ETX + S6.EOT, new[] { "LAB1|" + machineClass + "_TSH|" + reading }, S6.ACK);
+        SerialIToP.ENQ + SerialIToP.STX + "mtmpr|pi1|ciLAB1|rtTSH|rnTSH|qn" + qn + "|\u001e" + SerialIToP.ETX + SerialIToP.EOT, new[] { "LAB1|" + machineClass + "_TSH|" + reading }, SerialIToP.ACK);
 
     [Fact]
-    public void MISPA_StoresResult() => ProgramRun.SerialJob("MISPA", "Test : CRP\nSample   Result\nLAB1     12.5 mg/L\n", new[] { "LAB1|MISPA_CRP|12.5" }, S6.ACK);
+    public void MISPA_StoresResult() => ProgramRun.SerialJob("MISPA", "Test : CRP\nSample   Result\nLAB1     12.5 mg/L\n", new[] { "LAB1|MISPA_CRP|12.5" }, SerialIToP.ACK);
 
     [Fact]
     public void MISPA_StoresResultSentLineByLine()
@@ -443,7 +444,7 @@ public class Serial6dTests
 
     [Fact]
     public void MINCAP_old_StoresHbA1c() => ProgramRun.SerialJob("MINCAP_old",
-        S6.STX + "R0001LAB1      ".PadRight(365, ' ') + "0005.6" + S6.ETX + S6.EOT, new[] { "LAB1|MINCAP_old_HBA1C|5.6" }, S6.ACK);
+        SerialIToP.STX + "R0001LAB1      ".PadRight(365, ' ') + "0005.6" + SerialIToP.ETX + SerialIToP.EOT, new[] { "LAB1|MINCAP_old_HBA1C|5.6" }, SerialIToP.ACK);
 
     [Fact]
     public void LabuReader_StoresStrip()
@@ -466,15 +467,15 @@ public class Serial6dTests
         {
             System.IO.File.WriteAllText(System.IO.Path.Combine(run.Dir, "param.txt"),
                 "Machine_Param:labno,strIndex:1,strLength:6,strMul:1,strDecimal:1\nMachine_Param:WBC,strIndex:7,strLength:4,strMul:1,strDecimal:10\nMachine_Param:RBC,strIndex:11,strLength:4,strMul:1,strDecimal:10\n");
-            run.Send(S6.STX + labField + "0075" + "0042" + "\u001a");
-            if (machineClass == "LabLifepopup") S6.SaveMap(run, null, 2);
+            run.Send(SerialIToP.STX + labField + "0075" + "0042" + "\u001a");
+            if (machineClass == "LabLifepopup") SerialIToP.SaveMap(run, null, 2);
             Assert.Equal(new[] { labNo + "|" + machineClass + "_WBC|7.5", labNo + "|" + machineClass + "_RBC|4.2" }, run.Observations(2).ToArray());
         }
     }
 }
 
 /// <summary>Immunoassay and protein hosts: results, and the orders they send back for a query.</summary>
-public class Serial6eTests
+public class ImmunoassayHostTests
 {
     [Theory]
     [InlineData("NEPH630", "O|1|LAB1||^^^^IGG", "R|1|^^^^IGG|12.5|g/L||N||F||||20260105101010", "LAB1|NEPH630_IGG|12.5")]
@@ -483,7 +484,7 @@ public class Serial6eTests
     [InlineData("Pentra400", "O|1|LAB1||^^^GLU", "R|1|^^^GLU|5.5/1|mmol/l||N||F", "LAB1|Pentra400_GLU|5.5")]
     [InlineData("Phadia_Healdiance", "O|1|SPL|LAB1|^^^^U1", "R|1|^^^f1^sIgE|0.35^0|kU/l||N||F", "LAB1|Phadia_Healdiance_f1^U1|0.35")]
     public void Astm_StoresResults(string machineClass, string order, string result, string row) =>
-        S6.AstmJob(machineClass, new[] { row }, "H|\\^&|||Analyser", "P|1||", order, result, "L|1|N");
+        SerialIToP.AstmJob(machineClass, new[] { row }, "H|\\^&|||Analyser", "P|1||", order, result, "L|1|N");
 
     [Theory]
     [InlineData("PHDIA", "Q|1|^ORD5||ALL", "f1", "2P|1|ORD5|ORD5\r", "3O|1|ORD5^N^01^5||^^^f1^sIgE^1|||")]
@@ -492,14 +493,14 @@ public class Serial6eTests
     [InlineData("Phadia_Healdiance", "Q|1|^ORD5||ALL", "f1", "P|1|ORD5|ORD5\r", "O|1|ORD5||^^^f1^1|||")]
     public void Astm_AnswersOrderQuery(string machineClass, string query, string assay, string patient, string order)
     {
-        S6.Book(machineClass, "ORD5", new[] { assay });
+        SerialIToP.Book(machineClass, "ORD5", new[] { assay });
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            S6.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
-            string sent = S6.TakeOrder(run);
+            SerialIToP.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
+            string sent = SerialIToP.TakeOrder(run);
             Assert.Contains(patient, sent);
             Assert.Contains(order, sent);
-            Assert.EndsWith(S6.EOT, sent);
+            Assert.EndsWith(SerialIToP.EOT, sent);
         }
     }
 
@@ -511,21 +512,21 @@ public class Serial6eTests
     [InlineData("Pentra400", "Q|1|^ORD6||ALL", "H|\\^&|||GPP_100|||||||P|E1394-97|")]
     public void Astm_OrderAfterNakStartsAtHeader(string machineClass, string query, string header)
     {
-        S6.Book(machineClass, "ORD6", new[] { "TSH" }, machineClass);
+        SerialIToP.Book(machineClass, "ORD6", new[] { "TSH" }, machineClass);
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            S6.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
-            run.WaitReply(S6.ENQ);
-            run.Send(S6.ACK);
+            SerialIToP.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
+            run.WaitReply(SerialIToP.ENQ);
+            run.Send(SerialIToP.ACK);
             run.WaitReply("1H|");
-            run.Send(S6.NAK);
-            run.WaitReply(S6.EOT);
+            run.Send(SerialIToP.NAK);
+            run.WaitReply(SerialIToP.EOT);
             int before = run.Replies.Length;
-            S6.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
-            ProgramRun.Until(() => run.Replies.Substring(before).Contains(S6.ENQ), 10000);
-            run.Send(S6.ACK);
-            ProgramRun.Until(() => run.Replies.Substring(before).Contains(S6.ETX), 5000);
-            Assert.Contains(S6.STX + "1" + header, run.Replies.Substring(before));
+            SerialIToP.Handshake(run, "H|\\^&|||Analyser", query, "L|1|N");
+            ProgramRun.Until(() => run.Replies.Substring(before).Contains(SerialIToP.ENQ), 10000);
+            run.Send(SerialIToP.ACK);
+            ProgramRun.Until(() => run.Replies.Substring(before).Contains(SerialIToP.ETX), 5000);
+            Assert.Contains(SerialIToP.STX + "1" + header, run.Replies.Substring(before));
         }
     }
 
@@ -543,7 +544,7 @@ public class Serial6eTests
 }
 
 /// <summary>Haematology and microbiology reports of the Pentra, Phoenix and PSR kinds.</summary>
-public class Serial6fTests
+public class PentraPhoenixPsrTests
 {
     [Theory]
     [InlineData("Pentar_AbxMicro", false)]
@@ -551,7 +552,7 @@ public class Serial6fTests
     [InlineData("Pentra80NRL", false)]
     [InlineData("PentraXL80", true)]
     [InlineData("PentraXLabx", true)]
-    public void Pentra_StoresResults(string machineClass, bool keepsDashes) => S6.AstmJob(machineClass,
+    public void Pentra_StoresResults(string machineClass, bool keepsDashes) => SerialIToP.AstmJob(machineClass,
         new[] { "LAB1|" + machineClass + "_WBC|7.5", "LAB1|" + machineClass + "_RBC|----" }.Take(keepsDashes ? 2 : 1).ToArray(),
         "H|\\^&|||ABX", "P|1||", "O|1|LAB1||^^^CBC", "R|1|^^^WBC|7.5|10^3/uL||N||F||||20260105101010", "R|2|^^^RBC|----|10^6/uL||N||F", "L|1|N");
 
@@ -567,14 +568,14 @@ public class Serial6fTests
     {
         var lines = Enumerable.Range(0, 53).Select(i => "L      ").ToArray();
         lines[2] = "W 7.52 x"; lines[3] = "R 4.56 x"; lines[51] = "IDLAB1      x";
-        ProgramRun.SerialJob("PentraDx120_arch", S6.STX + string.Join("\r", lines) + S6.ETX,
+        ProgramRun.SerialJob("PentraDx120_arch", SerialIToP.STX + string.Join("\r", lines) + SerialIToP.ETX,
             new[] { "LAB1|PentraDx120_arch_1|7.5", "LAB1|PentraDx120_arch_2|4.6" });
     }
 
     [Fact]
     public void PHOENIX_100_StoresMic() => ProgramRun.SerialJob("PHOENIX_100",
-        S6.Astm("H|\\^&|||BD", "P|1", "O1|LAB1^1^ENTAER||^^^MIC/ID|R", "R|1|^^^MIC^X^AM^|I^>=8^R|||||F", "L|1|N"),
-        new[] { "LAB1|PHOENIX_100_AM|8" }, S6.ACK);
+        SerialIToP.Astm("H|\\^&|||BD", "P|1", "O1|LAB1^1^ENTAER||^^^MIC/ID|R", "R|1|^^^MIC^X^AM^|I^>=8^R|||||F", "L|1|N"),
+        new[] { "LAB1|PHOENIX_100_AM|8" }, SerialIToP.ACK);
 
     [Theory]
     [InlineData("PSR_Daldadex")]
@@ -586,14 +587,14 @@ public class Serial6fTests
         {
             run.Send(E + "PATIENT ID: 014234\n" + E + "ANALYZE SAMPLE\n" + E + "Feb-17-17 10:06\n" + E + "Na = " + B + " 140.1" + E + " \n" + E + "K  = " + B + " 4.25" + E + " \n"
                 + E + "iCa= " + B + " 1.20" + E + " \n" + E + "Cl = " + B + " 101.0" + E + " \n" + E + " \n");
-            S6.SaveMap(run, null, 4);
+            SerialIToP.SaveMap(run, null, 4);
             Assert.Equal(new[] { "Na|140.1", "K|4.25", "iCa|1.20", "Cl|101.0" }.Select(r => "014234|" + machineClass + "_" + r).ToArray(), run.Observations(4).ToArray());
         }
     }
 }
 
 /// <summary>Microbiology and strip readers.</summary>
-public class Serial6gTests
+public class MicrobiologyAndStripTests
 {
     [Fact]
     public void PhoinexBD_StoresOrganismAndMic()
@@ -603,8 +604,8 @@ public class Serial6gTests
         ProgramRun.Exec("insert into antibiotic(code,Name) values('AM','Ampicillin')");
         using (var run = new ProgramRun("PhoinexBD", "PhoinexBD"))
         {
-            run.Send(S6.Astm("H|\\^&|||BD", "P|1", "O|1|LAB1^1^E.COLI", "R|1|^^^AST_MIC^123^AM|^>=32^R|||||F", "L|1|N"));
-            Assert.Equal(new[] { "LAB1|PhoinexBD_ORG|E.COLI|1||", "LAB1|AM|>=32|2|Ampicillin|R" }, S6.Vitek("PhoinexBD", 2));
+            run.Send(SerialIToP.Astm("H|\\^&|||BD", "P|1", "O|1|LAB1^1^E.COLI", "R|1|^^^AST_MIC^123^AM|^>=32^R|||||F", "L|1|N"));
+            Assert.Equal(new[] { "LAB1|PhoinexBD_ORG|E.COLI|1||", "LAB1|AM|>=32|2|Ampicillin|R" }, SerialIToP.Vitek("PhoinexBD", 2));
         }
     }
 
@@ -616,19 +617,19 @@ public class Serial6gTests
         ProgramRun.Exec("delete from mac_observation_vitek where Machine_ID='MicroScan'");
         using (var run = new ProgramRun("MicroScan", "MicroScan"))
         {
-            run.Send(S6.ENQ + S6.STX + "R,1,2,LAB1,4,5,6,7,8,9,10,11,URINE\r\nad\r\na1AM\r\na2Ampicillin\r\na3>=32\r\na4R\r\na5R" + end + S6.ETX + S6.EOT);
-            Assert.Contains("LAB1|AM|>=32|2|+Ampicillin|R", S6.Vitek("MicroScan", 3));
+            run.Send(SerialIToP.ENQ + SerialIToP.STX + "R,1,2,LAB1,4,5,6,7,8,9,10,11,URINE\r\nad\r\na1AM\r\na2Ampicillin\r\na3>=32\r\na4R\r\na5R" + end + SerialIToP.ETX + SerialIToP.EOT);
+            Assert.Contains("LAB1|AM|>=32|2|+Ampicillin|R", SerialIToP.Vitek("MicroScan", 3));
         }
     }
 
     [Fact]
     public void ProDocreader_old_StoresStrip() => ProgramRun.SerialJob("ProDocreader_old",
-        S6.STX + "ProDoc\n\nNo. 12\nPatient: LAB1\n\n\n\n GLU neg        \n PRO 30 umol/L  \n" + string.Concat(Enumerable.Repeat(new string('-', 150) + "\n", 5)),
+        SerialIToP.STX + "ProDoc\n\nNo. 12\nPatient: LAB1\n\n\n\n GLU neg        \n PRO 30 umol/L  \n" + string.Concat(Enumerable.Repeat(new string('-', 150) + "\n", 5)),
         new[] { "LAB1|ProDocreader_old_GLU|Negative", "LAB1|ProDocreader_old_PRO|30" });
 }
 
 /// <summary>Coulter LH 750/780 reports.</summary>
-public class Serial6hTests
+public class Lh750Tests
 {
     [Theory]
     [InlineData("LH750", false)]
@@ -636,14 +637,14 @@ public class Serial6hTests
     [InlineData("LH780", true)]
     public void Lh750_StoresNumberedReadings(string machineClass, bool keepsNrbc)
     {
-        var readings = S6.LhCbc.Concat(S6.LhCounts.Take(keepsNrbc ? 6 : 5)).Concat(S6.LhPercents.Take(5)).Select(l => l.Split(' ')[1]).ToArray();
-        ProgramRun.SerialJob(machineClass, S6.Lh750("LAB751"), readings.Select((r, i) => "LAB751|" + machineClass + "_" + (i + 1) + "|" + r).ToArray());
+        var readings = SerialIToP.LhCbc.Concat(SerialIToP.LhCounts.Take(keepsNrbc ? 6 : 5)).Concat(SerialIToP.LhPercents.Take(5)).Select(l => l.Split(' ')[1]).ToArray();
+        ProgramRun.SerialJob(machineClass, SerialIToP.Lh750("LAB751"), readings.Select((r, i) => "LAB751|" + machineClass + "_" + (i + 1) + "|" + r).ToArray());
     }
 
     [Theory]
     [InlineData(true)]
     // without the PCT line the tenth line from WBC is "G03", which has no space
     [InlineData(false)]
-    public void LH750apollo_StoresNamedReadings(bool withPct) => ProgramRun.SerialJob("LH750apollo", withPct ? S6.Lh750("LAB751") : S6.Lh750("LAB751").Replace("\r\nPCT 0.285 R", ""),
-        S6.LhCbc.Where(l => withPct || !l.StartsWith("PCT")).Concat(S6.LhCounts.Take(5)).Concat(S6.LhPercents).Select(l => "LAB751|LH750apollo_" + l.Split(' ')[0] + "|" + l.Split(' ')[1]).ToArray());
+    public void LH750apollo_StoresNamedReadings(bool withPct) => ProgramRun.SerialJob("LH750apollo", withPct ? SerialIToP.Lh750("LAB751") : SerialIToP.Lh750("LAB751").Replace("\r\nPCT 0.285 R", ""),
+        SerialIToP.LhCbc.Where(l => withPct || !l.StartsWith("PCT")).Concat(SerialIToP.LhCounts.Take(5)).Concat(SerialIToP.LhPercents).Select(l => "LAB751|LH750apollo_" + l.Split(' ')[0] + "|" + l.Split(' ')[1]).ToArray());
 }

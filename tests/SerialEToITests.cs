@@ -3,8 +3,9 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
-/// <summary>Serial interfaces, part 5 (second half): each stores what its analyser sends.</summary>
-public static class Serial5x
+/// <summary>Serial interfaces from Elecsys2010 to Immulite200_bid, with irsis, irsis1test, Vitek2 and
+/// Vitech2C_TELTAVAN: each stores what its analyser sends.</summary>
+public static class SerialEToI
 {
     /// <summary>
     /// An irsis-type packet: ENQ, one frame (STX, frame number, the text as hex digits, ETB,
@@ -21,7 +22,7 @@ public static class Serial5x
         + "<AR N=\"1\" Key=\"PH1\" U=\"\" R=\"\" X=\"\">6.0</AR><AR N=\"2\" Key=\"GLU2\" U=\"\" R=\"\" X=\"\">Neg</AR>\r\n</RESULTS>\r\n";
 }
 
-public class Serial5x1Tests
+public class IrsisToVitech2CTests
 {
     [Theory]
     [InlineData("DataServer.irsis")]
@@ -29,7 +30,7 @@ public class Serial5x1Tests
     public void Irsis_StoresTheResultElements(string machineClass)
     {
         string m = machineClass.Replace('.', '_');
-        ProgramRun.SerialJob(machineClass, Serial5x.IrsisPacket(Serial5x.IrsisText), new[] { "LAB601|" + m + "_PH|6.0", "LAB601|" + m + "_GLU|Neg" }, "\u0006");
+        ProgramRun.SerialJob(machineClass, SerialEToI.IrsisPacket(SerialEToI.IrsisText), new[] { "LAB601|" + m + "_PH|6.0", "LAB601|" + m + "_GLU|Neg" }, "\u0006");
     }
 
     [Theory]
@@ -59,7 +60,7 @@ public class Serial5x1Tests
     }
 }
 
-public class Serial5x2Tests
+public class FujiToGem3000Tests
 {
     [Fact]
     public void FUJIPORT_StoresResults()
@@ -82,7 +83,7 @@ public class Serial5x2Tests
     {
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            Serial5.Astm(run, records);
+            SerialDToH.Astm(run, records);
             Assert.Equal(rows, run.Observations(rows.Length));
         }
     }
@@ -94,9 +95,9 @@ public class Serial5x2Tests
     {
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            Serial5.Astm(run, "H|\\^&", "P|1", string.Format(order, "LAB621"), result, "L|1|N");
+            SerialDToH.Astm(run, "H|\\^&", "P|1", string.Format(order, "LAB621"), result, "L|1|N");
             run.Observations(1);
-            Serial5.Astm(run, "H|\\^&", "P|1", string.Format(order, "LAB622"), result, "L|1|N");
+            SerialDToH.Astm(run, "H|\\^&", "P|1", string.Format(order, "LAB622"), result, "L|1|N");
             Assert.Equal(new[] { "LAB621|" + row, "LAB622|" + row }, run.Observations(2));
         }
     }
@@ -106,13 +107,13 @@ public class Serial5x2Tests
     [InlineData("Gem3000", "Q|1|^ORD87||^^^ALL", "ORD87", "pH", "O|1|ORD87||^^^pH|R|")]
     public void AnswersQuery(string machineClass, string query, string barcode, string assay, string order)
     {
-        string sent = Serial5.QueryJob(machineClass, machineClass, "H|\\^&|||HOST", query, barcode, assay);
+        string sent = SerialDToH.QueryJob(machineClass, machineClass, "H|\\^&|||HOST", query, barcode, assay);
         Assert.Contains(order, sent);
         Assert.EndsWith("\u0004", sent);
     }
 }
 
-public class Serial5x3Tests
+public class H100ToICount3CPTests
 {
     [Theory]
     [InlineData("H100", "\u0002\r\nNo.000001\r\n2026-12-13 10:30\r\nID:LAB612\r\n LEU Neg\r\n*GLU 5.5 mmol/L\r\n\u0003", new[] { "LAB612|H100_LEU|Negative", "LAB612|H100_GLU|5.5" })]
@@ -148,7 +149,7 @@ public class Serial5x3Tests
     }
 }
 
-public class Serial5x4Tests
+public class Iq300ToImmuliteTests
 {
     [Theory]
     [InlineData("IQ300Smart", new[] { "H|\\^&|||IQ", "P|1||LAB617||JOHN", "O|1|LAB617||^^^UA|R||||||||||||", "R|1|^^^RBC|2|/uL||||||||20261213103000", "R|2|^^^WBC|5|/uL||||||||20261213103000", "L|1|N" }, new[] { "LAB617|IQ300Smart_RBC|2", "LAB617|IQ300Smart_WBC|5" })]
@@ -159,7 +160,7 @@ public class Serial5x4Tests
     {
         using (var run = new ProgramRun(machineClass, machineClass))
         {
-            Serial5.Astm(run, records);
+            SerialDToH.Astm(run, records);
             Assert.Equal(rows, run.Observations(rows.Length));
         }
     }
@@ -170,13 +171,13 @@ public class Serial5x4Tests
     [InlineData("Immulite200_bid", "Q|1|^ORD90||^^^ALL", "ORD90", "FT4", "3O|1|ORD90||^^^FT4^|R|")]
     public void AnswersQuery(string machineClass, string query, string barcode, string assay, string order)
     {
-        string sent = Serial5.QueryJob(machineClass, machineClass, "H|\\^&|||HOST", query, barcode, assay);
+        string sent = SerialDToH.QueryJob(machineClass, machineClass, "H|\\^&|||HOST", query, barcode, assay);
         Assert.Contains(order, sent);
         Assert.EndsWith("\u0004", sent);
     }
 }
 
-public class Serial5xWindowTests
+public class Ge200AndElecLorretroWindowTests
 {
     [Fact]
     public void GE200_StoresThroughMapBarcode()

@@ -68,8 +68,8 @@ static class Astm
     }
 }
 
-/// <summary>ASTM serial interfaces of part 7: results stored, order queries answered.</summary>
-public class Serial7aTests
+/// <summary>ASTM serial interfaces of Randox and others: results stored, order queries answered.</summary>
+public class RandoxTests
 {
     [Theory]
     [InlineData("XP_tellevik", "H|\\^&\rP|1\rO|1|LAB1^1||^^^TSH\rR|1|^^^TSH^DOSE|2.5|uIU/mL\rL|1|N", "LAB1|XP_tellevik_TSH|2.5")]
@@ -119,8 +119,8 @@ public class Serial7aTests
     }
 }
 
-/// <summary>Printed reports of part 7: the readings of each report stored.</summary>
-public class Serial7bTests
+/// <summary>Printed reports from RADEANCE to SWELAB: the readings of each report stored.</summary>
+public class St200ToRadeanceReportTests
 {
     const string Radeance = "\0RADEANCE\r\nCalibrated\r\n--\r\n--\r\n1) GLUCOSE\r\nPATIENT ID: LAB1\r\nCONC.: 98.50 mg/dl\r\n\r\n\r\n\r\n";
 
@@ -169,8 +169,8 @@ public class Serial7bTests
     }
 }
 
-/// <summary>ASTM serial interfaces of part 7 (Vitros and others): results stored, order queries answered.</summary>
-public class Serial7cTests
+/// <summary>ASTM serial interfaces of Vitros and others: results stored, order queries answered.</summary>
+public class VitrosAstmTests
 {
     const string VitrosResult = "H|\\^&|||VITROS\rP|1\rO|1|LAB1^1||^^^1.0+GLU+1.0\rR|1|^^^1.0+GLU+1.0|98|mg/dL||N^mg/dL||F||||20240101120000\rL|1|N";
     public const string VitrosQuery = "H|\\^&|||VITROS\rQ|1|^ORD1||^^^ALL\rL|1|N";
@@ -217,8 +217,8 @@ public class Serial7cTests
     }
 }
 
-/// <summary>Printed and line reports of part 7 (S to V): the readings of each stored.</summary>
-public class Serial7dTests
+/// <summary>Printed and line reports from SamsungLABGEOHC10 to Sysaro_Vitros250: the readings of each stored.</summary>
+public class SamsungToSysaroTests
 {
     [Theory]
     [InlineData(29)]
@@ -274,8 +274,8 @@ public class Serial7dTests
     }
 }
 
-/// <summary>ASTM serial interfaces of part 7 (S): results, queries and batch orders.</summary>
-public class Serial7eTests
+/// <summary>ASTM serial interfaces from Selectra_Bach to Spaplus_batchHCG: results, queries and batch orders.</summary>
+public class SelectraAndSpaplusTests
 {
     [Theory]
     [InlineData("Selectra_Bach", "H|\\^&\rP|1\rO|1|LAB1|1^2|^^^GLU\rR|1|^^^GLU|5.4|mg/dl||N||F\rL|1|N", "LAB1|Selectra_Bach_GLU|5.4")]
@@ -317,8 +317,8 @@ public class Serial7eTests
     }
 }
 
-/// <summary>Urine strip and ESR/HbA1c line reports of part 7: the readings of each stored.</summary>
-public class Serial7fTests
+/// <summary>Urine strip and ESR/HbA1c line reports: the readings of each stored.</summary>
+public class UrineStripAndEsrTests
 {
     [Fact]
     public void URIT_StoresStripReport()
@@ -367,8 +367,8 @@ public class Serial7fTests
     }
 }
 
-/// <summary>Haematology reports (Velrara_BS) and Vitros ECI results of part 7.</summary>
-public class Serial7gTests
+/// <summary>Haematology reports (Velrara_BS) and Vitros ECI results.</summary>
+public class CelltexAndVitrosEciTests
 {
     static readonly string Celltex = "\u0002" + string.Concat(Enumerable.Repeat("--\r\n", 17)) + "1001\r\n7.5 L\r\n4.8\r\n14.2H\r\n" + string.Concat(Enumerable.Repeat("\r\n", 26)) + "\u0003";
 
@@ -407,17 +407,17 @@ public class Serial7gTests
     [Theory]
     [InlineData("Randox", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N")]
     [InlineData("RandoxDaldadex", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N")]
-    [InlineData("Vitros5600_RALLEVIO", Serial7cTests.VitrosQuery)]
-    [InlineData("Vitros5600_met", Serial7cTests.VitrosQuery)]
-    [InlineData("VitrosFusion", Serial7cTests.VitrosQuery)]
-    [InlineData("VITROS4600NRL", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros5600_RALLEVIO", VitrosAstmTests.VitrosQuery)]
+    [InlineData("Vitros5600_met", VitrosAstmTests.VitrosQuery)]
+    [InlineData("VitrosFusion", VitrosAstmTests.VitrosQuery)]
+    [InlineData("VITROS4600NRL", VitrosAstmTests.VitrosQuery)]
     [InlineData("VersaCell_New", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
-    [InlineData("Vitros4600", Serial7cTests.VitrosQuery)]
-    [InlineData("Vitros5600", Serial7cTests.VitrosQuery)]
-    [InlineData("Vitros_astm", Serial7cTests.VitrosQuery)]
-    [InlineData("Vitros5600_Hod", Serial7cTests.VitrosQuery)]
-    [InlineData("Vitros5600_sample", Serial7cTests.VitrosQuery)]
-    [InlineData("Vitros3600_Max", Serial7cTests.VitrosQuery)]
+    [InlineData("Vitros4600", VitrosAstmTests.VitrosQuery)]
+    [InlineData("Vitros5600", VitrosAstmTests.VitrosQuery)]
+    [InlineData("Vitros_astm", VitrosAstmTests.VitrosQuery)]
+    [InlineData("Vitros5600_Hod", VitrosAstmTests.VitrosQuery)]
+    [InlineData("Vitros5600_sample", VitrosAstmTests.VitrosQuery)]
+    [InlineData("Vitros3600_Max", VitrosAstmTests.VitrosQuery)]
     [InlineData("imulite2000", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
     [InlineData("Access2_Max", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
     public void RestartsOrderAfterNak(string machineClass, string query)
@@ -454,7 +454,7 @@ public class Serial7gTests
     [InlineData("Vitros250", "LAB5", "7")]
     public void SendsEciBatchOrder(string machineClass, string sampleId, string machineId = null)
     {
-        S8.Batch(machineClass, "LAB5", "M5", "65");
+        SerialVToX.Batch(machineClass, "LAB5", "M5", "65");
         if (machineId != null)
         {
             ProgramRun.Exec("update mac_machinemaster set MACHINEID=@p0 where MACHINEID=@p1", machineId, machineClass);
@@ -486,8 +486,8 @@ public class Serial7gTests
     }
 }
 
-/// <summary>Vitek identification and susceptibility results of part 7, stored in mac_observation_vitek.</summary>
-public class Serial7hTests
+/// <summary>Vitek identification and susceptibility results, stored in mac_observation_vitek.</summary>
+public class VitekTests
 {
     [Fact]
     public void Vitek2c_Bid_SendsPendingOrder()

@@ -2,8 +2,9 @@ using System.Linq;
 using System.Threading;
 using Xunit;
 
-/// <summary>Serial interfaces, part 5: each stores what its analyser sends.</summary>
-public static class Serial5
+/// <summary>Serial interfaces from Dia_Lyte to H31, with the DataServer namespace's from Unicell_DXC_Batch1 on:
+/// each stores what its analyser sends.</summary>
+public static class SerialDToH
 {
     /// <summary>
     /// An ASTM session as the analyser plays it: ENQ, one frame a record (STX, frame number,
@@ -83,14 +84,14 @@ public static class Serial5
     public static string Checksum(string frame) => (frame.Sum(c => (int)c) % 256).ToString("X2");
 }
 
-public class Serial5aTests
+public class UnicellDxcBatch1Tests
 {
     [Fact]
     public void Unicell_DXC_Batch1_StoresResults()
     {
         using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch1", "DataServer_Unicell_DXC_Batch1", "SyncInterval=60000"))
         {
-            Serial5.Astm(run, "H|\\^&|||DxC", "P|1", "O|1|LAB501^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N");
+            SerialDToH.Astm(run, "H|\\^&|||DxC", "P|1", "O|1|LAB501^1||^^^GLU|R", "R|1|^^^GLU/1|95|mg/dL", "R|2|^^^UREA/2|30|mg/dL", "L|1|N");
             Assert.Equal(new[] { "LAB501|DataServer_Unicell_DXC_Batch1_GLU|95", "LAB501|DataServer_Unicell_DXC_Batch1_UREA|30" }, run.Observations(2));
         }
     }
@@ -102,7 +103,7 @@ public class Serial5aTests
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,MacNo,Machine_Param) values('UNICELL1','LAB777','GLU'),('UNICELL1','LAB777','UREA')");
         using (var run = new ProgramRun("DataServer.Unicell_DXC_Batch1", "UNICELL1", "SyncInterval=500"))
         {
-            string sent = Serial5.TakeOrders(run);
+            string sent = SerialDToH.TakeOrders(run);
             Assert.Contains("O|1|LAB777||^^^GLU\\^^^UREA|R|", sent);
             Assert.EndsWith("\u0004", sent);
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select count(*) from mac_batch_list where Machine_ID='UNICELL1' and IsSent=1").Rows[0][0].ToString() == "2", 5000));
@@ -110,7 +111,7 @@ public class Serial5aTests
     }
 }
 
-public class Serial5bTests
+public class VidasToExDxUrinTests
 {
     [Theory]
     [InlineData("DataServer.VIDAS_Rubi", "\u0005\u0002mt|1|2|3|4|5|6|ciLAB502|rnTSH|9|10|11|12|qn2.5 U/ml|\u001e%mt|1|2|3|4|5|6|ciLAB502|rnFT4|9|10|11|12|qn1.1|\u0003\u0004",
@@ -167,7 +168,7 @@ public class Serial5bTests
     }
 }
 
-public class Serial5cTests
+public class Liaison2Tests
 {
     [Theory]
     [InlineData("DataServer.liaison2", "LAB510-2", new[] { "LAB510|AntiHCV|0.25|2", "LAB510|FT4|1.25|2" })]
@@ -176,13 +177,13 @@ public class Serial5cTests
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
-            Serial5.Astm(run, "H|\\^&|||LIAISON", "P|1", "O|1|" + sample + "||^^^AntiHCV", "R|1|^^^AntiHCV|0.25|S/CO|<1|N", "R|2|^^^FT4|1.25|ng/dL|0.8-1.8|N", "L|1|N");
+            SerialDToH.Astm(run, "H|\\^&|||LIAISON", "P|1", "O|1|" + sample + "||^^^AntiHCV", "R|1|^^^AntiHCV|0.25|S/CO|<1|N", "R|2|^^^FT4|1.25|ng/dL|0.8-1.8|N", "L|1|N");
             Assert.Equal(rows, run.Observations(2, suffix: ProgramRun.WithSuffix(rows)));
         }
     }
 }
 
-public class Serial5dTests
+public class Vasmetic20Tests
 {
     [Fact]
     public void Vasmetic_20_StoresEachRecordOnce()
@@ -197,29 +198,29 @@ public class Serial5dTests
     }
 }
 
-public class Serial5eTests
+public class Dimensionexl200Tests
 {
     const string FS = "\u001c";
 
     [Fact]
     public void Dimensionexl200_StoresResultsAndAnswersQuery()
     {
-        Serial5.Order("DIMQ", "ORD78-1", "GLU");
+        SerialDToH.Order("DIMQ", "ORD78-1", "GLU");
         using (var run = new ProgramRun("Dimensionexl200", "DIMQ"))
         {
             run.Send("\u0002" + string.Join(FS, "R", "1", "2", "LAB517", "4", "5", "6", "7", "8", "9", "10", "GLU", "95", "mg/dl", "", "CHOL", "180", "mg/dl", "", "CS") + "\u0003");
             Assert.Equal(new[] { "LAB517|DIMQ_GLU|95", "LAB517|DIMQ_CHOL|180" }, run.Observations(2));
             run.Send("\u0002I" + FS + "ORD78-1" + FS + "\u0003");
             string order = string.Join(FS, "D", "0", "0", "A", "", "ORD78-1", "1", "", "0", "1", "**", "1", "1", "GLU", "");
-            Assert.Contains("\u0002" + order + Serial5.Checksum(order) + "\u0003", run.WaitReply("GLU" + FS));
-            Serial5.Order("DIMQ", "ORD79", "GLU");
+            Assert.Contains("\u0002" + order + SerialDToH.Checksum(order) + "\u0003", run.WaitReply("GLU" + FS));
+            SerialDToH.Order("DIMQ", "ORD79", "GLU");
             run.Send("\u0002I" + FS + "ORD79" + FS + "\u0003");
             Assert.Contains(FS + "ORD79" + FS + "1" + FS, run.WaitReply("ORD79" + FS));
         }
     }
 }
 
-public class Serial5fTests
+public class DxH800ToEvolisTests
 {
     [Theory]
     [InlineData("DxH_800", new[] { "H|\\!~|||DXH", "P|1", "O|1|LAB518", "R|1|!!!WBC|7.5|10^3/uL", "R|2|!!!HGB|13.2|g/dL", "L|1|N" }, new[] { "LAB518|DxH_800_WBC|7.5", "LAB518|DxH_800_HGB|13.2" })]
@@ -236,7 +237,7 @@ public class Serial5fTests
     {
         using (var run = new ProgramRun(machineClass, machineClass.Replace('.', '_')))
         {
-            Serial5.Astm(run, records);
+            SerialDToH.Astm(run, records);
             Assert.Equal(rows, run.Observations(rows.Length));
         }
     }
@@ -246,9 +247,9 @@ public class Serial5fTests
     {
         using (var run = new ProgramRun("ECL105R", "ECL105R"))
         {
-            Serial5.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N");
+            SerialDToH.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB520||^^^GLU|R", "R|1|^^^GLU|95|mg/dL||N", "L|1|N");
             run.Observations(1);
-            Serial5.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB533||^^^GLU|R", "R|1|^^^GLU|101|mg/dL||N", "L|1|N");
+            SerialDToH.Astm(run, "H|\\^&|||ECL", "P|1", "O|1|LAB533||^^^GLU|R", "R|1|^^^GLU|101|mg/dL||N", "L|1|N");
             Assert.Equal(new[] { "LAB520|ECL105R_GLUmg/dL|95", "LAB533|ECL105R_GLUmg/dL|101" }, run.Observations(2));
         }
     }
@@ -260,25 +261,25 @@ public class Serial5fTests
     [InlineData("EM360", "Q|1|^^ORD83^^1^2||^^^ALL", "ORD83", "O|1|                 ORD83|0^1^2^^S1^SC|^^^GLU")]
     public void AnswersQuery(string machineClass, string query, string barcode, string order)
     {
-        Assert.Contains(order, Serial5.QueryJob(machineClass, machineClass.Replace('.', '_'), "H|\\^&|||EM", query, barcode, "GLU"));
+        Assert.Contains(order, SerialDToH.QueryJob(machineClass, machineClass.Replace('.', '_'), "H|\\^&|||EM", query, barcode, "GLU"));
     }
 
     [Fact]
     public void Evolis_Max_AnswersQuery()
     {
-        Assert.Contains("O|1|ORD84||^^^HIV||", Serial5.QueryJob("Evolis_Max", "EVOQ", "H|\\!~|||EVOLIS", "Q|1|!ORD84||||", "ORD84", "HIV"));
+        Assert.Contains("O|1|ORD84||^^^HIV||", SerialDToH.QueryJob("Evolis_Max", "EVOQ", "H|\\!~|||EVOLIS", "Q|1|!ORD84||||", "ORD84", "HIV"));
     }
 
     [Fact]
     public void DxH_800_AnswersQuery()
     {
-        string sent = Serial5.QueryJob("DxH_800", "DXHQ", "H|\\!~|||DXH", "Q|1|!ORD79||||", "ORD79", "WBC");
+        string sent = SerialDToH.QueryJob("DxH_800", "DXHQ", "H|\\!~|||DXH", "Q|1|!ORD79||||", "ORD79", "WBC");
         Assert.Contains("O|1|ORD79||!!!WBC|R|", sent);
         Assert.EndsWith("\u0004", sent);
     }
 }
 
-public class Serial5gTests
+public class H31Tests
 {
     [Fact]
     public void H31_StoresFieldsAtConfiguredPositions()
@@ -292,7 +293,7 @@ public class Serial5gTests
     }
 }
 
-public class Serial5WindowTests
+public class ElectrolytesAndUrisysWindowTests
 {
     [Theory]
     [InlineData("Electroanalyzer_Elvimex", "\u0002ELVIMEX\r\n1\r\n2\r\n3\r\n4\r\n5\r\n6\r\n7\r\n8\r\nLAB527\r\n10\r\nNa=140mmol/L\r\nK=4.1mmol/L\r\nCl=101mmol/L\r\nEND\u0003",
@@ -314,7 +315,7 @@ public class Serial5WindowTests
     {
         using (var run = new ProgramRun("DataServer.Urisys2400Fenvovio", "URISYS"))
         {
-            Serial5.Astm(run, "H|\\^&|||U2400", "P|1", "O|1||LAB509^1|", "R|1|^^^GLU|NEG^|", "R|2|^^^PH|6.0|", "L|1|N");
+            SerialDToH.Astm(run, "H|\\^&|||U2400", "P|1", "O|1||LAB509^1|", "R|1|^^^GLU|NEG^|", "R|2|^^^PH|6.0|", "L|1|N");
             run.SaveMapBarcode(null);
             Assert.Equal(new[] { "LAB509|URISYS_GLU|NEGATIVE", "LAB509|URISYS_PH|6.0" }, run.Observations(2));
         }

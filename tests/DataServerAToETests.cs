@@ -3,8 +3,9 @@ using System.Linq;
 using System.Threading;
 using Xunit;
 
-/// <summary>Serial interfaces, part 3: each class stores what its analyser sends.</summary>
-static class Serial3
+/// <summary>Serial interfaces of the DataServer namespace from AU480 to EM200_New, with Cube_30_M, D10, DIRUI,
+/// DS100, PE6000 and Pentra60: each class stores what its analyser sends.</summary>
+static class DataServerAToE
 {
     public const string ENQ = "\u0005", STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ACK = "\u0006", CR = "\r", LF = "\n";
 
@@ -69,7 +70,7 @@ static class Serial3
     }
 }
 
-public class Serial3aTests
+public class Cube30ToPentra60Tests
 {
     [Theory]
     [InlineData("Cube_30_M", ">0101202401LAB1\u00100503241530  15\r", new[] { "LAB1|Cube_30_M_ESR|15" })]
@@ -80,7 +81,7 @@ public class Serial3aTests
         ProgramRun.SerialJob(machineClass, message, rows);
     }
 
-    static readonly string[] D10Message = Serial3.Astm("H|\\^&|||D-10|||||||P|1", "P|1", "O|1|10A23||^^^A1c|R",
+    static readonly string[] D10Message = DataServerAToE.Astm("H|\\^&|||D-10|||||||P|1", "P|1", "O|1|10A23||^^^A1c|R",
         "R|1|^^^A1c^AREA|5.6|%|||N||F||||20240305101500", "L|1|N");
 
     [Theory]
@@ -90,14 +91,14 @@ public class Serial3aTests
     [InlineData("D10_evmeria", "10A23|D10_evmeria_A1cAREA|5.6")]
     public void D10Family_StoresA1c(string machineClass, string row)
     {
-        Serial3.Job(machineClass, D10Message, new[] { row }, Serial3.ACK);
+        DataServerAToE.Job(machineClass, D10Message, new[] { row }, DataServerAToE.ACK);
     }
 
     [Fact]
     public void DIRUI_CS400_StoresResults()
     {
-        Serial3.Job("DIRUI_CS400", Serial3.Astm("H|\\^&|||CS-400", "P|1", "O|1|S123^1^2||^^^GLU", "R|1|^^^GLU|5.4|mmol/L||N", "L|1|N"),
-            new[] { "S123|DIRUI_CS400_GLU|5.4" }, Serial3.ACK);
+        DataServerAToE.Job("DIRUI_CS400", DataServerAToE.Astm("H|\\^&|||CS-400", "P|1", "O|1|S123^1^2||^^^GLU", "R|1|^^^GLU|5.4|mmol/L||N", "L|1|N"),
+            new[] { "S123|DIRUI_CS400_GLU|5.4" }, DataServerAToE.ACK);
     }
 
     [Theory]
@@ -107,7 +108,7 @@ public class Serial3aTests
         new[] { "LAB7|DS100_No.|LAB7", "LAB7|DS100_GLU|TRACE", "LAB7|DS100_PRO|POSITIVE", "LAB7|DS100_SG|1.020" })]
     public void UrinePrintouts_StoreResults(string machineClass, string message, string[] rows)
     {
-        ProgramRun.SerialJob(machineClass, message, rows, Serial3.ACK);
+        ProgramRun.SerialJob(machineClass, message, rows, DataServerAToE.ACK);
     }
 
     [Fact]
@@ -121,24 +122,24 @@ public class Serial3aTests
             Thread.Sleep(1000);
             run.Send("101500072#315#057#&\0\0\0");
             Assert.Equal(new[] { "LAB000061|PE6000_WBC|7.2", "LAB000061|PE6000_LYM|31.5" }, run.Observations(2));
-            Assert.Contains(Serial3.ACK, run.Replies);
+            Assert.Contains(DataServerAToE.ACK, run.Replies);
         }
     }
 
     [Fact]
     public void Pentra60_StoresResults()
     {
-        Serial3.Job("Pentra60", Serial3.Astm("H|\\!~|||ABX|||||||P|LIS2-A|20240305101500", "P|1||PID1|LAB60|DOE", "O|1|LAB60||!!!DIF|R",
+        DataServerAToE.Job("Pentra60", DataServerAToE.Astm("H|\\!~|||ABX|||||||P|LIS2-A|20240305101500", "P|1||PID1|LAB60|DOE", "O|1|LAB60||!!!DIF|R",
             "R|1|^^^WBC^6690-2|7.2|10*3/uL||N", "R|2|^^^HGB^718-7|13.5|g/dL||N", "L|1|N"),
-            new[] { "LAB60|Pentra60_WBC|7.2", "LAB60|Pentra60_HGB|13.5" }, Serial3.ACK);
+            new[] { "LAB60|Pentra60_WBC|7.2", "LAB60|Pentra60_HGB|13.5" }, DataServerAToE.ACK);
     }
 }
 
-public class Serial3bTests
+public class Au480Tests
 {
     /// <summary>A Beckman AU text: type, rack and cup (chars 2-12), sample id at 13 (20 chars), results from the given column.</summary>
     static string Au(string type, string sampleId, int resultsAt, string results) =>
-        Serial3.STX + (type + " 0101001 001") + sampleId.PadRight(20) + "".PadRight(resultsAt - 33) + results + Serial3.ETX;
+        DataServerAToE.STX + (type + " 0101001 001") + sampleId.PadRight(20) + "".PadRight(resultsAt - 33) + results + DataServerAToE.ETX;
 
     [Theory]
     [InlineData("DataServer.AU480", 70, "001  5.40  002 12.30  ", new[] { "AU1|DataServer_AU480_001|5.40", "AU1|DataServer_AU480_002|12.30" })]
@@ -149,14 +150,14 @@ public class Serial3bTests
     [InlineData("DataServer.Au480_max", 64, "001 5.40r ", new[] { "AU1|DataServer_Au480_max_001|5.40" })]
     public void AuFamily_StoresResultText(string machineClass, int resultsAt, string results, string[] rows)
     {
-        ProgramRun.SerialJob(machineClass, Au("D", "AU1", resultsAt, results), rows, Serial3.ACK);
+        ProgramRun.SerialJob(machineClass, Au("D", "AU1", resultsAt, results), rows, DataServerAToE.ACK);
     }
 
     [Fact]
     public void AU480_New_StoresResultsAfterE()
     {
-        ProgramRun.SerialJob("DataServer.Classes.AU480_New", Serial3.STX + "D 0101001 0001 AU2      E" + "01   5.40 02  12.30 " + Serial3.ETX,
-            new[] { "AU2|DataServer_Classes_AU480_New_01|5.4", "AU2|DataServer_Classes_AU480_New_02|12.3" }, Serial3.ACK);
+        ProgramRun.SerialJob("DataServer.Classes.AU480_New", DataServerAToE.STX + "D 0101001 0001 AU2      E" + "01   5.40 02  12.30 " + DataServerAToE.ETX,
+            new[] { "AU2|DataServer_Classes_AU480_New_01|5.4", "AU2|DataServer_Classes_AU480_New_02|12.3" }, DataServerAToE.ACK);
     }
 
     [Theory]
@@ -167,21 +168,21 @@ public class Serial3bTests
     public void AuFamily_AnswersOrderQuery(string machineClass, string order)
     {
         string machine = machineClass.Replace('.', '_');
-        Serial3.Order(machine, "AQ1", "MAX  JOHN", "PID7", "7");
-        string query = machineClass == "DataServer.AU480" ? Au("R", "AQ1", 39, "") : Serial3.STX + "R 0101001 001AQ1" + Serial3.ETX;
+        DataServerAToE.Order(machine, "AQ1", "MAX  JOHN", "PID7", "7");
+        string query = machineClass == "DataServer.AU480" ? Au("R", "AQ1", 39, "") : DataServerAToE.STX + "R 0101001 001AQ1" + DataServerAToE.ETX;
         using (var run = new ProgramRun(machineClass, machine))
         {
             run.Send(query);
-            Assert.Equal(Serial3.STX + order + Serial3.ETX, run.WaitReply(Serial3.ETX));
+            Assert.Equal(DataServerAToE.STX + order + DataServerAToE.ETX, run.WaitReply(DataServerAToE.ETX));
             run.Send("\u0015");
-            Assert.True(ProgramRun.Until(() => run.Replies == Serial3.STX + order + Serial3.ETX + Serial3.STX + order + Serial3.ETX, 5000), "resent after NAK");
-            run.Send(Serial3.ACK);
-            Assert.Contains(Serial3.STX + "SE" + Serial3.ETX, run.WaitReply("SE"));
+            Assert.True(ProgramRun.Until(() => run.Replies == DataServerAToE.STX + order + DataServerAToE.ETX + DataServerAToE.STX + order + DataServerAToE.ETX, 5000), "resent after NAK");
+            run.Send(DataServerAToE.ACK);
+            Assert.Contains(DataServerAToE.STX + "SE" + DataServerAToE.ETX, run.WaitReply("SE"));
         }
     }
 }
 
-public class Serial3cTests
+public class ClinitekAndCombilineTests
 {
     [Fact]
     public void CLNITEKUrineAnalyzer_StoresLines()
@@ -189,7 +190,7 @@ public class Serial3cTests
         ProgramRun.SerialJob("DataServer.CLNITEKUrineAnalyzer", "39,0001,05/03/24,10:15,LAB39,,x,x,x,YELLOW,CLEAR,GLU,NEG,x,BIL,1+,,"
             + "KET,NEG,,SG,1.015,,BLO,NEG,,PH,6.0,,PRO,NEG,x,URO,0.2E.U./dL\r",
             new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "BIL|1+", "KET|NEG", "SG|1.015", "BLO|NEG", "PH|6.0", "PRO|NEG", "URO|0.2" }
-                .Select(r => "LAB39|DataServer_CLNITEKUrineAnalyzer_" + r).ToArray(), Serial3.ACK);
+                .Select(r => "LAB39|DataServer_CLNITEKUrineAnalyzer_" + r).ToArray(), DataServerAToE.ACK);
     }
 
     [Fact]
@@ -223,7 +224,7 @@ public class Serial3cTests
     }
 }
 
-public class Serial3dTests
+public class Cs400ToEm200NewTests
 {
     [Theory]
     [InlineData("DataServer.CS400", "O|1|LAB400^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "LAB400|DataServer_CS400_GLU|5.4")]
@@ -233,7 +234,7 @@ public class Serial3dTests
     [InlineData("DataServer.CobasC501", "O|1|LAB501^1|0^50001^3^^S1^SC|^^^717^", "R|1|^^^717/|5.4|mmol/L||N", "LAB501|DataServer_CobasC501_717|5.4")]
     public void Cobas_StoresResults(string machineClass, string order, string results, params string[] rows)
     {
-        Serial3.Job(machineClass, Serial3.Astm(new[] { "H|\\^&|||Analyzer", "P|1", order }.Concat(results.Split('\n')).Concat(new[] { "L|1|N" }).ToArray()), rows, Serial3.ACK);
+        DataServerAToE.Job(machineClass, DataServerAToE.Astm(new[] { "H|\\^&|||Analyzer", "P|1", order }.Concat(results.Split('\n')).Concat(new[] { "L|1|N" }).ToArray()), rows, DataServerAToE.ACK);
     }
 
     [Theory]
@@ -246,22 +247,22 @@ public class Serial3dTests
     [InlineData("DataServer.EM200_New", "^", "O|1|LABEM^1", "R|1|^^^ALT/1|35/|U/L", "LABEM|DataServer_EM200_New_ALT|35")]
     public void Astm_StoresResults(string machineClass, string component, string order, string result, string row)
     {
-        Serial3.Job(machineClass, Serial3.Astm("H|\\" + component + "&|||Analyzer", "P|1", order, result, "L|1|N"), new[] { row }, Serial3.ACK);
+        DataServerAToE.Job(machineClass, DataServerAToE.Astm("H|\\" + component + "&|||Analyzer", "P|1", order, result, "L|1|N"), new[] { row }, DataServerAToE.ACK);
     }
 
     /// <summary>DXH800_RS232: the EOT of one message and the ENQ of the next come in one read.</summary>
     [Fact]
     public void DXH800_RS232_StoresMessageEndingWithNextEnq()
     {
-        string[] first = Serial3.Astm("H|\\!&|||Analyzer", "P|1", "O|1|LABDX8||!!!CD", "R|1|!!!WBC!6690-2|7.2!N|10*3/uL", "L|1|N");
-        string[] next = Serial3.Astm("H|\\!&|||Analyzer", "P|1", "O|1|LABDX9||!!!CD", "R|1|!!!WBC!6690-2|7.3!N|10*3/uL", "L|1|N");
-        Serial3.Job("DataServer.DXH800_RS232", first.Take(first.Length - 1).Concat(new[] { Serial3.EOT + Serial3.ENQ }).Concat(next.Skip(1)).ToArray(),
+        string[] first = DataServerAToE.Astm("H|\\!&|||Analyzer", "P|1", "O|1|LABDX8||!!!CD", "R|1|!!!WBC!6690-2|7.2!N|10*3/uL", "L|1|N");
+        string[] next = DataServerAToE.Astm("H|\\!&|||Analyzer", "P|1", "O|1|LABDX9||!!!CD", "R|1|!!!WBC!6690-2|7.3!N|10*3/uL", "L|1|N");
+        DataServerAToE.Job("DataServer.DXH800_RS232", first.Take(first.Length - 1).Concat(new[] { DataServerAToE.EOT + DataServerAToE.ENQ }).Concat(next.Skip(1)).ToArray(),
             new[] { "LABDX8|DataServer_DXH800_RS232_WBC|7.2", "LABDX9|DataServer_DXH800_RS232_WBC|7.3" });
     }
 }
 
 /// <summary>Order queries run under a machine name of their own ("Q" added), apart from the result jobs that run at the same time.</summary>
-public class Serial3eTests
+public class Cs400ToEm200NewQueryTests
 {
     [Theory]
     [InlineData("DataServer.CS400", "Q|1|LABQ4||^^^ALL", 5, 0, "\u00023O|1|LABQ4||^^^7|R|")]
@@ -275,29 +276,29 @@ public class Serial3eTests
     public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, params string[] expected)
     {
         string machine = machineClass.Replace('.', '_') + "Q", labNo = "LABQ" + query.Split(new[] { "LABQ" }, System.StringSplitOptions.None)[1][0];
-        Serial3.Order(machine, labNo, "JOHN", "PID7", "7");
+        DataServerAToE.Order(machine, labNo, "JOHN", "PID7", "7");
         ProgramRun.Exec("update mac_data set Age='52' where LabNo=@p0", labNo);
         using (var run = new ProgramRun(machineClass, machine))
         {
-            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", query, "L|1|N")) Serial3.SendAndWait(run, p);
-            string replies = Serial3.Acks(run, acks);
+            foreach (string p in DataServerAToE.Astm("H|\\^&|||Analyzer", query, "L|1|N")) DataServerAToE.SendAndWait(run, p);
+            string replies = DataServerAToE.Acks(run, acks);
             for (int i = 0; i < expected.Length; i++)
-                Assert.Contains(frameNo > 0 ? Serial3.Frame(frameNo + i, expected[i]) : expected[i], replies);
-            Assert.EndsWith(Serial3.EOT, replies);
+                Assert.Contains(frameNo > 0 ? DataServerAToE.Frame(frameNo + i, expected[i]) : expected[i], replies);
+            Assert.EndsWith(DataServerAToE.EOT, replies);
         }
     }
 
     [Fact]
     public void CS400_NumbersOrderFramesModuloEight()
     {
-        Serial3.Order("DataServer_CS400Q", "LABQC", "JOHN", "PID7", "1", "2", "3", "4", "5", "6");
+        DataServerAToE.Order("DataServer_CS400Q", "LABQC", "JOHN", "PID7", "1", "2", "3", "4", "5", "6");
         using (var run = new ProgramRun("DataServer.CS400", "DataServer_CS400Q"))
         {
-            foreach (string p in Serial3.Astm("H|\\^&|||Analyzer", "Q|1|LABQC||^^^ALL", "L|1|N")) Serial3.SendAndWait(run, p);
-            string replies = Serial3.Acks(run, 10);
-            Assert.Contains(Serial3.STX + "0O|1|LABQC||^^^", replies);
-            Assert.Contains(Serial3.STX + "1L|1\r" + Serial3.ETX, replies);
-            Assert.EndsWith(Serial3.EOT, replies);
+            foreach (string p in DataServerAToE.Astm("H|\\^&|||Analyzer", "Q|1|LABQC||^^^ALL", "L|1|N")) DataServerAToE.SendAndWait(run, p);
+            string replies = DataServerAToE.Acks(run, 10);
+            Assert.Contains(DataServerAToE.STX + "0O|1|LABQC||^^^", replies);
+            Assert.Contains(DataServerAToE.STX + "1L|1\r" + DataServerAToE.ETX, replies);
+            Assert.EndsWith(DataServerAToE.EOT, replies);
         }
     }
 
@@ -307,13 +308,13 @@ public class Serial3eTests
         ProgramRun.Exec("delete from mac_data where LabNo='LABQN'");
         using (var run = new ProgramRun("DataServer.DXH800_RS232", "DataServer_DXH800_RS232Q"))
         {
-            foreach (string p in Serial3.Astm("H|\\!~|||DXH", "Q|1|!LABQN", "L|1|N")) Serial3.SendAndWait(run, p);
-            Assert.Contains(Serial3.Frame(2, "L|1|F\r"), Serial3.Acks(run, 3));
+            foreach (string p in DataServerAToE.Astm("H|\\!~|||DXH", "Q|1|!LABQN", "L|1|N")) DataServerAToE.SendAndWait(run, p);
+            Assert.Contains(DataServerAToE.Frame(2, "L|1|F\r"), DataServerAToE.Acks(run, 3));
         }
     }
 }
 
-public class Serial3fTests
+public class Cobas400Tests
 {
     /// <summary>A block of the host-polled link: SOH, header, STX, lines, ETX, EOT, each followed by LF.</summary>
     static string Block(string header, params string[] lines) =>
@@ -338,7 +339,7 @@ public class Serial3fTests
     public void Cobas400_PollCycle_OrdersAndStores(string machineClass)
     {
         string machine = machineClass.Replace('.', '_');
-        Serial3.Order(machine, "C4001", "JOHN", "PID7", "7");
+        DataServerAToE.Order(machine, "C4001", "JOHN", "PID7", "7");
         using (var run = new ProgramRun(machineClass, machine, "SyncInterval=600000"))
         {
             Assert.Contains(Block("14 COSIM-Host       00"), run.WaitReply("00\n"));
@@ -354,9 +355,9 @@ public class Serial3fTests
     }
 }
 
-public class Serial3gTests
+public class ClinitekAdvantusTests
 {
-    static readonly string[] AdvantusMessage = Serial3.Astm("H|\\^&|||Clinitek", "P|1|||LABCA|", "O|1|LABCA", "R|1||GLU||NEGATIVE^mg/dL|",
+    static readonly string[] AdvantusMessage = DataServerAToE.Astm("H|\\^&|||Clinitek", "P|1|||LABCA|", "O|1|LABCA", "R|1||GLU||NEGATIVE^mg/dL|",
         "R|2||URO||0.2^E.U./dL|", "P|2|||LABCB|", "O|1|LABCB", "R|1||SG||<=1.005|", "L|1|N");
 
     [Theory]
@@ -364,7 +365,7 @@ public class Serial3gTests
     [InlineData("DataServer.ClinitekAdvantusonemg", new[] { "LABCA|GLU|NEGATIVE", "LABCA|URO|0.2", "LABCB|SG|<=1.005" })]
     public void ClinitekAdvantus_StoresEachResultOnce(string machineClass, string[] rows)
     {
-        Serial3.Job(machineClass, AdvantusMessage, Serial3.Rows(machineClass, rows), Serial3.ACK);
+        DataServerAToE.Job(machineClass, AdvantusMessage, DataServerAToE.Rows(machineClass, rows), DataServerAToE.ACK);
     }
 
     [Theory]
@@ -376,6 +377,6 @@ public class Serial3gTests
     [InlineData("DataServer.ClinetakStalus_", "0001,05/03/24,10:15,A,B,LABSX,------------------------------,GLU,NEG,u,PRO,30,u,URE,5.1umol/L,u,\r", new[] { "LABSX|GLU|NEG", "LABSX|PRO|30", "LABSX|URE|5.1" })]
     public void ClinitekLines_StoreResults(string machineClass, string message, string[] rows)
     {
-        ProgramRun.SerialJob(machineClass, message, Serial3.Rows(machineClass, rows), Serial3.ACK);
+        ProgramRun.SerialJob(machineClass, message, DataServerAToE.Rows(machineClass, rows), DataServerAToE.ACK);
     }
 }

@@ -3,7 +3,7 @@ using Xunit;
 
 /// <summary>Order halves of serial interfaces: the analyser's query -> the order frames the class
 /// sends. Each runs under a machine name of its own ("Q" added), apart from the result jobs.</summary>
-static class Gaps
+static class OrderQuery
 {
     public const string STX = "\u0002", ETX = "\u0003", EOT = "\u0004", ENQ = "\u0005", ACK = "\u0006";
 
@@ -26,10 +26,10 @@ static class Gaps
     /// "Q" machine) and checks the PowerLink order it gets, frame per ACK, then EOT.</summary>
     public static void AnswersPowerLinkQuery(string machineClass, string labNo, params string[] records)
     {
-        Network1ListenTests.SeedOrder(machineClass + "Q", labNo, "JANE", "GLU");
+        TcpListenTests.SeedOrder(machineClass + "Q", labNo, "JANE", "GLU");
         using (var run = new ProgramRun(machineClass, machineClass + "Q"))
         {
-            S2.Steps(run, S2.Astm(records));
+            SerialAToC.Steps(run, SerialAToC.Astm(records));
             string r = AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
             Assert.Contains("O|1|" + labNo.PadLeft(22) + "|0^50001^003^^S1^SC|^^^GLU^|R||||||A||||1||||||||||O|||||\rC|1|L|JANE^PID9^^^|G\rL|1|N\r" + ETX, r);
             Assert.EndsWith(EOT, r);
@@ -37,68 +37,68 @@ static class Gaps
     }
 }
 
-public class Gaps1Tests
+public class CobasC311ImmunoTests
 {
-    const string ENQ = Gaps.ENQ, ACK = Gaps.ACK, EOT = Gaps.EOT;
+    const string ENQ = OrderQuery.ENQ, ACK = OrderQuery.ACK, EOT = OrderQuery.EOT;
 
     /// <summary>A Roche query session (TSREQ): the lab number after the first '/' of field 2,
     /// rack and position in its '^' components 4 and 5; answered with ENQ, then the order per ACK.</summary>
     [Fact]
-    public void CobasC311_Immuno_AnswersQuery() => Gaps.AnswersPowerLinkQuery("CobasC311_Immuno", "QC3I",
+    public void CobasC311_Immuno_AnswersQuery() => OrderQuery.AnswersPowerLinkQuery("CobasC311_Immuno", "QC3I",
         "H|\\^&|||H7600^1|||||host|TSREQ^REAL|P|1", "P|1", "Q|1|^^0/QC3I/0^^50001^003||||||||||O", "L|1|N");
 }
 
-public class Gaps2Tests
+public class Cst240Tests
 {
-    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT;
+    const string ENQ = OrderQuery.ENQ, EOT = OrderQuery.EOT;
 
     /// <summary>CST240: a query record (sample, rack, position in '^' components 2, 4, 5) gets the
     /// PowerLink order, one frame per ACK, then EOT.</summary>
     [Fact]
-    public void CST240_AnswersQuery() => Gaps.AnswersPowerLinkQuery("CST240", "QCST",
+    public void CST240_AnswersQuery() => OrderQuery.AnswersPowerLinkQuery("CST240", "QCST",
         "H|\\^&|||host|||||host|TSREQ^REAL|P|1", "Q|1|^^QCST^0^50001^003^^S1^SC||||||||||O", "L|1|N");
 }
 
-public class Gaps3Tests
+public class Dxh500Tests
 {
-    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+    const string ENQ = OrderQuery.ENQ, EOT = OrderQuery.EOT, STX = OrderQuery.STX;
 
     /// <summary>DXH500: a query (lab number in '!' component 1 of field 2) gets the LIS2-A order,
     /// one record a frame per ACK, then EOT; again whole after an order cut short by a NAK.</summary>
     [Fact]
     public void DXH500_AnswersQuery()
     {
-        Network1ListenTests.SeedOrder("DataServer_DXH500Q", "QDX5", "JANE", "CBC");
+        TcpListenTests.SeedOrder("DataServer_DXH500Q", "QDX5", "JANE", "CBC");
         using (var run = new ProgramRun("DataServer.DXH500", "DataServer_DXH500Q"))
         {
-            S2.Steps(run, S2.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
+            SerialAToC.Steps(run, SerialAToC.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
             run.WaitReply(ENQ);
-            S2.Steps(run, Gaps.ACK, "\u0015");
+            SerialAToC.Steps(run, OrderQuery.ACK, "\u0015");
             int n = run.WaitReply(EOT).Length;
-            S2.Steps(run, S2.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
+            SerialAToC.Steps(run, SerialAToC.Astm("H|\\!~|||DXH", "Q|1|!QDX5", "L|1|N"));
             Assert.True(ProgramRun.Until(() => run.Replies.LastIndexOf(ENQ) >= n, 10000));
-            string r = Gaps.AckUntilEot(run, run.Replies.LastIndexOf(ENQ));
+            string r = OrderQuery.AckUntilEot(run, run.Replies.LastIndexOf(ENQ));
             Assert.Contains(STX + "2P|1||PID9||JANE!!||", r);
             Assert.Contains(STX + "3O|1|QDX5||!!!CBC|R|", r);
-            Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);
+            Assert.Contains(STX + "5L|1|N\r" + OrderQuery.ETX, r);
             Assert.EndsWith(EOT, r);
         }
     }
 }
 
-public class Gaps4Tests
+public class DiruiCs400Tests
 {
-    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT;
+    const string ENQ = OrderQuery.ENQ, EOT = OrderQuery.EOT;
 
     /// <summary>DIRUI_CS400 (CST240's code, records split on LF): a query gets the PowerLink order.</summary>
     [Fact]
-    public void DIRUI_CS400_AnswersQuery() => Gaps.AnswersPowerLinkQuery("DIRUI_CS400", "QCS4",
+    public void DIRUI_CS400_AnswersQuery() => OrderQuery.AnswersPowerLinkQuery("DIRUI_CS400", "QCS4",
         "H|\\^&|||CS-400", "Q|1|^^QCS4^0^50001^003^^S1^SC||||||||||O", "L|1|N");
 }
 
-public class Gaps5Tests
+public class Au480NewTests
 {
-    const string STX = Gaps.STX, ETX = Gaps.ETX;
+    const string STX = OrderQuery.STX, ETX = OrderQuery.ETX;
 
     /// <summary>AU480_New: a query frame ('R ') is answered with 'S ' + the query + EM00000 + name +
     /// 3-digit assays, the sample number cut from the query itself, before and after a result frame ('D ').</summary>
@@ -106,7 +106,7 @@ public class Gaps5Tests
     public void AU480_New_AnswersQueryBeforeAndAfterResult()
     {
         string machine = "DataServer_Classes_AU480_NewQ";
-        Network1ListenTests.SeedOrder(machine, "QAU", "JANE", "7");
+        TcpListenTests.SeedOrder(machine, "QAU", "JANE", "7");
         using (var run = new ProgramRun("DataServer.Classes.AU480_New", machine))
         {
             string query = STX + "R 0101002 0002 QAU      E" + ETX, reply = STX + "S 0101002 0002 QAU      E    EM00000" + "JANE".PadLeft(20) + "007" + ETX;
@@ -120,9 +120,9 @@ public class Gaps5Tests
     }
 }
 
-public class Gaps6Tests
+public class CobasC111Tests
 {
-    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+    const string ENQ = OrderQuery.ENQ, EOT = OrderQuery.EOT, STX = OrderQuery.STX;
 
     /// <summary>Cobas_C111: every O record of a session sends that sample's order, as one frame
     /// after the analyser's ACK, then EOT; the session's results are stored as before.</summary>
@@ -130,19 +130,19 @@ public class Gaps6Tests
     public void Cobas_C111_SendsOrderOfSampleInSession()
     {
         string machine = "DataServer_Cobas_C111Q";
-        Network1ListenTests.SeedOrder(machine, "QC11", "JANE", "7");
+        TcpListenTests.SeedOrder(machine, "QC11", "JANE", "7");
         using (var run = new ProgramRun("DataServer.Cobas_C111", machine))
         {
-            S2.Steps(run, S2.Astm("H|\\^&|||c111", "P|1", "O|1|QC11^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "L|1|N"));
-            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
-            Assert.Contains(STX + "1H|\\^&|||Operator|||||c111|TSDWN^BATCH|P|1|20050720003527\r\nP|1\r\nO|1|QC11||^^^7^|R||||||A||||||||||||||Q\r\nL|1|N\r\n" + Gaps.ETX, r);
+            SerialAToC.Steps(run, SerialAToC.Astm("H|\\^&|||c111", "P|1", "O|1|QC11^1||^^^GLU", "R|1|^^^GLU^1|5.4|mmol/L||N", "L|1|N"));
+            string r = OrderQuery.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "1H|\\^&|||Operator|||||c111|TSDWN^BATCH|P|1|20050720003527\r\nP|1\r\nO|1|QC11||^^^7^|R||||||A||||||||||||||Q\r\nL|1|N\r\n" + OrderQuery.ETX, r);
             Assert.EndsWith(EOT, r);
             Assert.Equal(new[] { "QC11|" + machine + "_GLU|5.4" }, run.Observations(1));
         }
     }
 }
 
-public class Gaps7Tests
+public class Kx21Apllo2Tests
 {
     /// <summary>KX21_Apllo2: the field with Z (from field 8 on) is the sample number; the short
     /// fields after it are readings numbered 1, 2, ...</summary>
@@ -150,28 +150,28 @@ public class Gaps7Tests
     public void KX21_Apllo2_StoresNumberedReadings()
     {
         const string m = "DataServer_KX21_Apllo2";
-        ProgramRun.SerialJob("DataServer.KX21_Apllo2", Gaps.STX + "19/ 5/22 9:42        12345Z  9.3 4.93 13.4 " + Gaps.ETX,
-            new[] { "12345|" + m + "_1|9.3", "12345|" + m + "_2|4.93", "12345|" + m + "_3|13.4" }, Gaps.ACK);
+        ProgramRun.SerialJob("DataServer.KX21_Apllo2", OrderQuery.STX + "19/ 5/22 9:42        12345Z  9.3 4.93 13.4 " + OrderQuery.ETX,
+            new[] { "12345|" + m + "_1|9.3", "12345|" + m + "_2|4.93", "12345|" + m + "_3|13.4" }, OrderQuery.ACK);
     }
 }
 
-public class Gaps8Tests
+public class Ecl105rTests
 {
-    const string ENQ = Gaps.ENQ, EOT = Gaps.EOT, STX = Gaps.STX;
+    const string ENQ = OrderQuery.ENQ, EOT = OrderQuery.EOT, STX = OrderQuery.STX;
 
     /// <summary>ECL105R: a query (sample in '^' part 1 of field 2) gets H, P, one O record a test, L,
     /// a frame per ACK, then EOT.</summary>
     [Fact]
     public void ECL105R_AnswersQuery()
     {
-        Network1ListenTests.SeedOrder("ECL105RQ", "QECL", "JANE", "PT", "APTT");
+        TcpListenTests.SeedOrder("ECL105RQ", "QECL", "JANE", "PT", "APTT");
         using (var run = new ProgramRun("ECL105R", "ECL105RQ"))
         {
-            S2.Steps(run, S2.Astm("H|\\^&|||ECL", "Q|1|^QECL||^^^ALL", "L|1|N"));
-            string r = Gaps.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
-            Assert.Contains(STX + "3O|1|QECL||^^^PT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
-            Assert.Contains(STX + "4O|2|QECL||^^^APTT|||||||||||^||||||||||O||||||\r" + Gaps.ETX, r);
-            Assert.Contains(STX + "5L|1|N\r" + Gaps.ETX, r);
+            SerialAToC.Steps(run, SerialAToC.Astm("H|\\^&|||ECL", "Q|1|^QECL||^^^ALL", "L|1|N"));
+            string r = OrderQuery.AckUntilEot(run, run.WaitReply(ENQ).IndexOf(ENQ));
+            Assert.Contains(STX + "3O|1|QECL||^^^PT|||||||||||^||||||||||O||||||\r" + OrderQuery.ETX, r);
+            Assert.Contains(STX + "4O|2|QECL||^^^APTT|||||||||||^||||||||||O||||||\r" + OrderQuery.ETX, r);
+            Assert.Contains(STX + "5L|1|N\r" + OrderQuery.ETX, r);
             Assert.DoesNotContain(STX + "6", r);
             Assert.EndsWith(EOT, r);
         }
