@@ -136,7 +136,7 @@ public class AU480_evmeria_3
                     }
                     else
                     {
-                        string reading = (string)readings.Substring(j, step);
+                        string reading = readings.Substring(j, step);
                         objMac.Param = Machine + "_" + reading.Substring(0, 3);
                         objMac.Reading = System.Text.RegularExpressions.Regex.Replace(reading.Substring(3, 6).Trim(), @"\s", "");
                         objMac.dtentry = DateTime.Now.ToString("yyyyMMddHHmmss");
@@ -181,7 +181,7 @@ public class AU480_evmeria_3
                     }
                     else
                     {
-                        string reading = (string)readings.Substring(j, step);
+                        string reading = readings.Substring(j, step);
                         objMac.Param = Machine + "_" + reading.Substring(0, 3);
                         objMac.Reading = System.Text.RegularExpressions.Regex.Replace(reading.Substring(3, 6).Trim(), @"\s", "");
 

@@ -282,14 +282,14 @@ public class AceElite_Bi
             int ASCI = System.Convert.ToInt32(frame[i]);
             switch (ASCI)
             {
-                case (int)0x02:
+                case 0x02:
                     tc = 0x00;
                     break;
-                case (int)0x03:
+                case 0x03:
                     tc = tc + ASCI;
                     flag = true;
                     break;
-                case (int)0x17:
+                case 0x17:
                     tc = tc + ASCI;
                     flag = true;
                     break;

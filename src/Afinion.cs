@@ -137,7 +137,7 @@ public class Afinion
     
     private void sendAck(NetworkStream clientStream)
     {
-        byte[] sendbuf = encoder.GetBytes(Convert.ToChar((char)6).ToString());
+        byte[] sendbuf = encoder.GetBytes(((char)6).ToString());
         clientStream.Write(sendbuf, 0, sendbuf.Length);
     }
     

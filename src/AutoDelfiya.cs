@@ -117,7 +117,7 @@ public class AutoDelfiya
                     {
                         if (sendData.Length == 0)
                         {
-                            sendMsg(clientStream, Convert.ToChar((char)4).ToString());
+                            sendMsg(clientStream, ((char)4).ToString());
                             isTransfer = false;
                             dtList = new DataTable();
                             LastMsg = "";
@@ -128,8 +128,8 @@ public class AutoDelfiya
                             Prefix++;
                             if (Prefix > 7) Prefix = 0;
                             sendData = sendData.Substring(240);
-                            prefixstr = Convert.ToChar((char)2).ToString() + prefixstr + Convert.ToChar((char)23).ToString() +
-                                Util.computeCheckSum(Convert.ToChar((char)2) + prefixstr + Convert.ToChar((char)23).ToString())
+                            prefixstr = ((char)2).ToString() + prefixstr + ((char)23).ToString() +
+                                Util.computeCheckSum(((char)2) + prefixstr + ((char)23).ToString())
                                 + "\r\n";
                             sendMsg(clientStream, prefixstr);
                         }
@@ -138,8 +138,8 @@ public class AutoDelfiya
                             string prefixstr = Prefix + sendData;
                             Prefix++;
                             if (Prefix > 7) Prefix = 0;
-                            prefixstr = Convert.ToChar((char)2).ToString() + prefixstr + Convert.ToChar((char)3).ToString() +
-                                Util.computeCheckSum(Convert.ToChar((char)2) + prefixstr + Convert.ToChar((char)3).ToString())
+                            prefixstr = ((char)2).ToString() + prefixstr + ((char)3).ToString() +
+                                Util.computeCheckSum(((char)2) + prefixstr + ((char)3).ToString())
                                 + "\r\n";
                             sendMsg(clientStream, prefixstr);
                             sendData = "";
@@ -147,7 +147,7 @@ public class AutoDelfiya
                     }
                     else
                     {
-                        sendMsg(clientStream, Convert.ToChar((char)4).ToString());
+                        sendMsg(clientStream, ((char)4).ToString());
                         GlobalData.DisplayData("Nak");
                         isTransfer = false;
                         sendData = "";
@@ -196,7 +196,7 @@ public class AutoDelfiya
     private void sendAck(NetworkStream clientStream)
     {
         dlll.GeneralLog(System.DateTime.Now + " Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));
-        byte[] sendbuf = encoder.GetBytes(Convert.ToChar((char)6).ToString());
+        byte[] sendbuf = encoder.GetBytes(((char)6).ToString());
         clientStream.Write(sendbuf, 0, sendbuf.Length);
     }
 
@@ -341,7 +341,7 @@ public class AutoDelfiya
         Prefix = 1;
         isTransfer = true;
         GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));
-        sendMsg(clientStream, Convert.ToChar((char)5).ToString());
+        sendMsg(clientStream, ((char)5).ToString());
     }
 
 
