@@ -141,8 +141,7 @@ public class AU5800
                     {
 
                         string sResult = rdata.Substring(k, j);
-                        string result = sResult;
-                        observationT.Param = Validation5800(result,labno);
+                        observationT.Param = Validation5800(sResult,labno);
                         observationT.Reading = Regex.Replace(sResult.Substring(3, 6).Replace("r","").Trim(), @"\s", "");
                         observationT.AddRecord();
 
@@ -161,8 +160,7 @@ public class AU5800
                     if (k + j <= rdata.Length)
                     {
                         string sResult = rdata.Substring(k, j);
-                        string result = sResult;
-                        observationT.Param =  Validation5800(result,labno);
+                        observationT.Param =  Validation5800(sResult,labno);
                         observationT.Reading = Regex.Replace(sResult.Substring(3, 6).Replace("r", "").Trim(), @"\s", "");
                         observationT.AddRecord();
                     }

@@ -220,8 +220,7 @@ public class AdviaCentaurXP_New
                 Data += sRecords[i].Substring(2, sRecords[i].Length - 5);
             }
 
-            string sRecord = Data;
-            sRecords = sRecord.Split('\r');
+            sRecords = Data.Split('\r');
             string order_id = "";
 
             Mac_Observation mac_observation = new Mac_Observation();

@@ -198,9 +198,8 @@ public class AdviaCentaurXP_TORBENIA
                 Data += sRecords[i].Substring(2, sRecords[i].Length - 5);
             }
 
-            string sRecord = Data;
             // Records inside the joined text are separated by CR.
-            sRecords = sRecord.Split('\r');
+            sRecords = Data.Split('\r');
             string order_id = "";
 
             Mac_Observation mac_observation = new Mac_Observation();

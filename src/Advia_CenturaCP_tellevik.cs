@@ -433,9 +433,7 @@ public class Advia_CenturaCP_tellevik
             nulplus10Str = Convert.ToString(checkSum % 256, 16).ToUpper();
         }
 
-        string check = "";
-        check = (nulplus10Str.Length == 1) ? "0" + nulplus10Str : nulplus10Str;
-        return check;
+        return (nulplus10Str.Length == 1) ? "0" + nulplus10Str : nulplus10Str;
     }
 
 }

@@ -111,8 +111,7 @@ public class Auto_SMS
         byte[] postArray = System.Text.Encoding.ASCII.GetBytes(strPost);
         byte[] responseArray = Client.UploadData(getUrl, postArray);
         string myStringWebResource = System.Text.Encoding.ASCII.GetString(responseArray);
-        int ID = Convert.ToInt32(myStringWebResource.Substring(0, 4));
-        return ID;
+        return Convert.ToInt32(myStringWebResource.Substring(0, 4));
     }
     private void time_Elapsed(object sender, System.Timers.ElapsedEventArgs e) {
         if (!bwWork.IsBusy) bwWork.RunWorkerAsync();
