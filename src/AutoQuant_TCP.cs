@@ -271,10 +271,10 @@ using System.Net;
                 int fControl = Convert.ToInt32(frame[i]);
                 switch (fControl)
                 {
-                    case 0x02: iChkSum = 0x00; break;
-                    case 0x03: iChkSum += fControl;
+                    case STX: iChkSum = 0x00; break;
+                    case ETX: iChkSum += fControl;
                         breakLoop = true; break;
-                    case 0x17: iChkSum += fControl;
+                    case ETB: iChkSum += fControl;
                         breakLoop = true; break;
                     default:
                         iChkSum += fControl;
