@@ -155,9 +155,9 @@ public class AU480_MAXGalrerel_1
             Data = Data.Replace("02", "").Replace("03", "").Trim();
             Data = Util.HexString2Ascii(Data);
             msg = "";
-            string asasasd = Data.Substring(0, 25);
-            string asasa = Data.Substring(0, 24);
-            string asasasd2 = Data.Substring(0, 23);
+            string head25 = Data.Substring(0, 25);
+            string head24 = Data.Substring(0, 24);
+            string head23 = Data.Substring(0, 23);
             string sID = Data.Substring(13).Trim();
 
             if (sID.EndsWith("U"))
@@ -199,16 +199,16 @@ public class AU480_MAXGalrerel_1
 
             if (sID.Length == 8)
             {
-                sendMsg = "S" + asasasd.Substring(1, 12).Replace("N", uVal) + asasasd.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+                sendMsg = "S" + head25.Substring(1, 12).Replace("N", uVal) + head25.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
             }
             else if (sID.Length == 10)
             {
 
-                sendMsg = "S" + asasasd2.Substring(1, 12).Replace("N", uVal) + asasasd2.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+                sendMsg = "S" + head23.Substring(1, 12).Replace("N", uVal) + head23.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
             }
             else
             {
-                sendMsg = "S" + asasa.Substring(1, 12).Replace("N", uVal) + asasa.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+                sendMsg = "S" + head24.Substring(1, 12).Replace("N", uVal) + head24.Substring(13) + sID + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
             }
             GlobalData.DisplayDataReading(sendMsg);
             byte[] b = Util.HexStringToByteArray("02 " + Util.ConvertToHex(sendMsg) + " 03");

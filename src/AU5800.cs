@@ -181,7 +181,7 @@ public class AU5800
         string sID = Data.Substring(13).Trim();
 
         string sID2 = Data.Substring(13);
-        string asasasd = Data.Substring(0, 13);
+        string head13 = Data.Substring(0, 13);
         if (sID.EndsWith("U"))
         {
             uVal = "U";
@@ -218,7 +218,7 @@ public class AU5800
             Age = (iCurrent - iAge) / 10000;
         }
         isTransfer = true;
-        sendMsg = "S" + asasasd.Substring(1, 12).Replace("N", uVal) + asasasd.Substring(13) + sID2 + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
+        sendMsg = "S" + head13.Substring(1, 12).Replace("N", uVal) + head13.Substring(13) + sID2 + "    E" + sex + Age.ToString().PadLeft(3, '0') + "00" + Pname.PadRight(20, ' ') + assayNo;
         GlobalData.DisplayDataReading(sendMsg);
         byte[] b = Util.HexStringToByteArray("02 " + Util.ConvertToHex(sendMsg) + " 03");
         port.Write(b, 0, b.Length);

@@ -301,7 +301,7 @@ public class AU700_talvalix
             Data = Data.Replace("02", "").Replace("03", "").Trim();
             Data = Util.HexString2Ascii(Data);
             msg = "";
-            string asasasd2 = Data.Substring(0, 25);
+            string head25 = Data.Substring(0, 25);
             string sID = Data.Substring(13).Trim();
 
             DataTable dt = Sql_Util_local.getDT(("exec eisampledetails @sample='" + sID.Replace("'", "''") + "',@equipid=" + equipID + "") + "");

@@ -59,8 +59,8 @@ public class Advia_CenturaCP_New
             // for the previous frame and moves the transfer on by one step.
             if (isTransfer && ss.Contains("06"))
             {
-                DataLog string1data = new DataLog();
-                string1data.strPrefix = "1234";
+                DataLog sendLog = new DataLog();
+                sendLog.strPrefix = "1234";
                 // The order text ends with "\r\n", so splitting on '\n' leaves a final empty
                 // element; reaching that index means every record has gone out.
                 string[] sendMsg = sendData.Split('\n');
@@ -89,7 +89,7 @@ public class Advia_CenturaCP_New
                         preFix = 0;
                     }
                 }
-                string1data.GeneralLog(ss1);
+                sendLog.GeneralLog(ss1);
                 byte[] sendBytes = Encoding.ASCII.GetBytes(ss1);
                 port.Write(sendBytes, 0, sendBytes.Length);
                 DataLog dl1 = new DataLog();

@@ -412,7 +412,7 @@ public class Advia_CenturaCP_tellevik
     }
     public string mycomputeCheckSum(string frame)
     {
-        string nulplus10Str = "00";
+        string checkSumHex = "00";
         int checkSum = 0;
         bool end = false;
         for (int z = 0; z < frame.Length; z++)
@@ -430,10 +430,10 @@ public class Advia_CenturaCP_tellevik
         checkSum += 3;
         if (checkSum > 0)
         {
-            nulplus10Str = Convert.ToString(checkSum % 256, 16).ToUpper();
+            checkSumHex = Convert.ToString(checkSum % 256, 16).ToUpper();
         }
 
-        return (nulplus10Str.Length == 1) ? "0" + nulplus10Str : nulplus10Str;
+        return (checkSumHex.Length == 1) ? "0" + checkSumHex : checkSumHex;
     }
 
 }
