@@ -215,7 +215,7 @@ using System.Text;
             {
                 RequestCode = OrderArr[i];
                 StringBuilder assay = new StringBuilder();
-                string patientid = "";
+                string patientName = "";
                 DataTable dr = Util_local.getDT("CALL select_MachineOrder('" + MySqlHelper.EscapeString(Machine) + "','" + MySqlHelper.EscapeString(RequestCode) + "','') ");
                 for (int j = 0; j < dr.Rows.Count; j++)
                 {
@@ -230,7 +230,7 @@ using System.Text;
                         assay.Append("^^^" + dr.Rows[j]["AssayNo"].ToString());
                     }
                     // Patient name comes from the last order row, with spaces replaced by hyphens.
-                    patientid = dr.Rows[j]["Pname"].ToString().Replace(" ", "-").Trim();
+                    patientName = dr.Rows[j]["Pname"].ToString().Replace(" ", "-").Trim();
                     string PatID = dr.Rows[j]["PatientID"].ToString();
                     string Age = dr.Rows[j]["Age"].ToString();
                     string Sex = dr.Rows[j]["Gender"].ToString();
@@ -238,7 +238,7 @@ using System.Text;
                 }
                 // One P and one O record are emitted per requested sample number; P sequence
                 // numbers count up from 1.
-                str.Append("P|" + index + "||||^" + patientid + "||||||||\r");
+                str.Append("P|" + index + "||||^" + patientName + "||||||||\r");
                 str.Append("O|1|" + RequestCode + "||" + assay.ToString() + "|||||||||||P||||||||||Q\r");
                 index = index + 1;
             }

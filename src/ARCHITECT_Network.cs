@@ -24,11 +24,11 @@ public class ARCHITECT_Network
 
     /// <summary>
     /// These fields are shared by every client thread, because SaveMessage runs on each
-    /// connection's own thread and writes code and testname.
+    /// connection's own thread and writes code and reading.
     /// </summary>
     int _seq = 0;
     string MachineID = "";
-    string testname = "";
+    string reading = "";
     string code = "";
 
     /// <summary>
@@ -302,8 +302,8 @@ public class ARCHITECT_Network
                         // is "F". Only rows flagged F are stored, and field 5 is saved as the
                         // reading.
                         code = allmessage[i].Split(new char[] { '|' })[3].Split(new char[] { '^' })[0].Split(new char[] { '&' })[0].Trim();
-                        testname = allmessage[i].Split(new char[] { '|' })[5].Trim();
-                        string read = allmessage[i].Split(new char[] { '|' })[3].Split(new char[] { '^' })[0].Split(new char[] { '&' })[2].Trim();
+                        reading = allmessage[i].Split(new char[] { '|' })[5].Trim();
+                        string flag = allmessage[i].Split(new char[] { '|' })[3].Split(new char[] { '^' })[0].Split(new char[] { '&' })[2].Trim();
                         string _date = "";
                         try
                         {
@@ -320,8 +320,8 @@ public class ARCHITECT_Network
                         obs.dtentry = _date;
                         obs.Param = MachineID + "_" + code;
                         obs.Machine = MachineID;
-                        obs.Reading = testname;
-                        if (read == "F")
+                        obs.Reading = reading;
+                        if (flag == "F")
                         {
                             obs.AddRecord();
                         }

@@ -261,7 +261,7 @@ public class AU480_MAXGalrerel
                 // Assay numbers are 3 characters, left-padded, to match the 3-character codes.
                 assayNo = assayNo + (drr["AssayNo"].ToString()).PadLeft(3, ' ');
                 Pname = drr["pname"].ToString();
-                string age = drr["PatientID"].ToString();
+                string patientId = drr["PatientID"].ToString();
                 string gender = drr["Gender"].ToString();
                 string bday = drr["Age"].ToString().Replace("-", ",");
 

@@ -223,13 +223,13 @@ public class AU680_Max
        System.Data.DataTable dt = Util_local.getDT("CALL select_MachineOrder('" + SqlEscape(Machine) + "','" + SqlEscape(labno) + "','') ");
        string sAssay = "";
 
-       String LabNo = "";
+       String PatientID = "";
        String Pname = "";
 
        string gender = "";
        int age = 0;
        string DOB ="";
-       int curDOB = 0;
+       int curDate = 0;
 
        // Assay numbers are concatenated, each padded to 3 characters; patient fields come from the
        // last row.
@@ -238,7 +238,7 @@ public class AU680_Max
 
            sAssay = sAssay + dr["AssayNo"].ToString().PadLeft(3, ' ');
            Pname = dr["pname"].ToString();
-           LabNo = dr["PatientID"].ToString();
+           PatientID = dr["PatientID"].ToString();
            gender = dr["Gender"].ToString();
            if (gender == "Male")
                gender = "M";
@@ -248,11 +248,11 @@ public class AU680_Max
            DOB =dr["Age"].ToString().Replace("-", ",");
            age = Util.GetInt(dr["Age"].ToString().Replace("-", ""));
 
-           curDOB = Util.GetInt(DateTime.Now.ToString("yyyyMMdd"));
+           curDate = Util.GetInt(DateTime.Now.ToString("yyyyMMdd"));
 
            // Age is whole years from yyyyMMdd integers. Example: (20240115 - 19790519) / 10000 =
            // 44.
-           age = (curDOB - age) / 10000;
+           age = (curDate - age) / 10000;
 
        }
         isTransfer = true;

@@ -195,7 +195,7 @@ public class Access2_heal
             DataTable dt = Util_local.getDT("CALL select_MachineOrder('" + Machine + "','" + MySqlHelper.EscapeString(RequestCode ?? "") + "','') ");
             StringBuilder sb = new StringBuilder();
             StringBuilder sb1 = new StringBuilder();
-            string SampleType = "";
+            string Gender = "";
             if (dt.Rows.Count != 0)
             {
                 for (int i = 0; i < dt.Rows.Count; i++)
@@ -211,15 +211,15 @@ public class Access2_heal
                     pname = dt.Rows[i]["Pname"].ToString().Trim();
                     string pid = dt.Rows[i]["PatientID"].ToString();
                     this.Age = dt.Rows[i]["Age"].ToString().Replace("-","");
-                    SampleType = dt.Rows[i]["Gender"].ToString();
-                    if (SampleType == "Male")
-                        SampleType = "M";
+                    Gender = dt.Rows[i]["Gender"].ToString();
+                    if (Gender == "Male")
+                        Gender = "M";
                     else
-                        SampleType = "F";
+                        Gender = "F";
                 }
                 string sb2 = sb1.ToString();
                 sb.Append("H|\\^&|||LIS|||||||P|1|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
-                sb.Append("P|1|"+ RequestCode.Trim() + "|||"+pname+"^^^^||"+ this.Age.ToString() +"|"+SampleType+"|||||"+ "\r\n");
+                sb.Append("P|1|"+ RequestCode.Trim() + "|||"+pname+"^^^^||"+ this.Age.ToString() +"|"+Gender+"|||||"+ "\r\n");
 
                 sb.Append("O|1|" + RequestCode + "||" + sb2 + "|R||||||A||||Serum" + "\r\n");
 

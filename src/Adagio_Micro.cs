@@ -492,7 +492,7 @@ public class Adagio_Micro
             // space-separated pairs, only whole bytes can match.
             Data = Data.Replace("05", "").Replace("04", "").Trim();
 
-            string str_RacNo = "", Param = "", ParamName = "";
+            string str_LabNo = "", Param = "", ParamName = "";
             string Reading = "", Interpretation = "", str_RIS = "";
             Data = Util.HexString2Ascii(Data);
             // Lines end in CR LF, so after splitting on LF each piece still carries a trailing CR.
@@ -512,8 +512,8 @@ public class Adagio_Micro
                 {
                     // Field 2 is the lab number. For example, "P|1|ID|..." splits into [P, 1, ID,
                     // ...], giving "ID".
-                    str_RacNo = arrRslData[i].Split('|')[2].Trim();
-                    objRecord.LabNo = str_RacNo;
+                    str_LabNo = arrRslData[i].Split('|')[2].Trim();
+                    objRecord.LabNo = str_LabNo;
                 }
                 if (arrRslData[i].Contains("O|"))
                 {

@@ -234,7 +234,7 @@ using System.Text.RegularExpressions;
                 int cnt = dr.Rows.Count;
                 StringBuilder str = new StringBuilder();
                 StringBuilder str2 = new StringBuilder();
-                string patientid = ""; string PatID = ""; string Age=""; 
+                string patientName = ""; string PatID = ""; string Age=""; 
                 string Sex = "";
                 // Order record: fixed header with a 3-digit test count, e.g. 5 tests gives "005",
                 // then the sample number padded to 13 columns.
@@ -251,7 +251,7 @@ using System.Text.RegularExpressions;
                         str2.Append(dr.Rows[i]["AssayNo"].ToString().PadLeft(3, '0') + "M");
                     else
                         str2.Append(dr.Rows[i]["AssayNo"].ToString().PadLeft(3, '0') + "M");
-                    patientid = dr.Rows[i]["Pname"].ToString();
+                    patientName = dr.Rows[i]["Pname"].ToString();
                     PatID = dr.Rows[i]["PatientID"].ToString();
                      Sex = dr.Rows[i]["Gender"].ToString();
                 }

@@ -192,33 +192,33 @@ public class Advia1800_bi
                     }
 
                     int RepType = Util.GetInt(Data.Substring(6, 2));
-                    string AssayNo = "";
+                    string LabNo = "";
                     string AssayType = "";
-                    string TestNo = "";
+                    string Results = "";
 
                     // A digit at column 19 selects this column layout. Otherwise the sample id is
                     // at 21 and the results start at 91.
                     if (Util.isNumeric(Data[19].ToString()) == true)
                     {
                         AssayType = Data[19].ToString();
-                        AssayNo = Data.Substring(27, 13).Trim();
+                        LabNo = Data.Substring(27, 13).Trim();
                         if (RepType == 1)
-                            TestNo = Data.Substring(97, Data.Length - 97);
+                            Results = Data.Substring(97, Data.Length - 97);
                         else
-                            TestNo = Data.Substring(47, Data.Length - 47);
+                            Results = Data.Substring(47, Data.Length - 47);
 
                         // Removes the four characters that follow the result block.
-                        TestNo = TestNo.Substring(0, TestNo.Length - 4);                        
+                        Results = Results.Substring(0, Results.Length - 4);                        
                     }
                     else
                     {
                         AssayType = Data[19].ToString();
-                        AssayNo = Data.Substring(21, 13).Trim();
-                        TestNo = Data.Substring(91, Data.Length - 91);
-                        TestNo = TestNo.Substring(0, TestNo.Length - 4);
+                        LabNo = Data.Substring(21, 13).Trim();
+                        Results = Data.Substring(91, Data.Length - 91);
+                        Results = Results.Substring(0, Results.Length - 4);
                     }
 
-                    Mac_Obj.LabNo = AssayNo;
+                    Mac_Obj.LabNo = LabNo;
                     Mac_Obj.Machine = Machine;
 
                     // Each result is a 19-character block: test code in 0-2, reading in 4-14. A
@@ -226,24 +226,24 @@ public class Advia1800_bi
                     // not inserted.
                     do
                     {
-                        string t = Machine + "_" + TestNo.Substring(0, 3).Trim();
+                        string t = Machine + "_" + Results.Substring(0, 3).Trim();
                         // Lower-case l, s, h and d are removed. Upper-case flags, "/" and "C"
                         // become spaces and are trimmed away.
-                        string r = TestNo.Substring(4, 11).Replace("l", "").Replace("s", "").Replace("h", "").Replace("R", " ").Replace("H", " ").Replace("L", " ").Replace("S", " ").Replace("/"," ").Replace("C"," ").Replace("d","").Trim();
+                        string r = Results.Substring(4, 11).Replace("l", "").Replace("s", "").Replace("h", "").Replace("R", " ").Replace("H", " ").Replace("L", " ").Replace("S", " ").Replace("/"," ").Replace("C"," ").Replace("d","").Trim();
 
                         Mac_Obj.Param = t;
                         Mac_Obj.Reading = r;
-                        if (TestNo.Length > 19)
-                            TestNo = TestNo.Substring(19, TestNo.Length - 19);
+                        if (Results.Length > 19)
+                            Results = Results.Substring(19, Results.Length - 19);
                         else
-                            TestNo = "";
+                            Results = "";
 
                         if (Mac_Obj.Reading != "" && Mac_Obj.Reading != "////////C")
                         {
                             Mac_Obj.AddRecord();
                         }
 
-                    } while (TestNo.Length > 0);
+                    } while (Results.Length > 0);
                 }
                 // Rows are inserted and cleared per line, so a later line does not insert them
                 // again.

@@ -66,14 +66,14 @@ public class Advia360
 
         // Each Read is handled as a complete message. Bytes carried over from one read to the next
         // are not joined.
-        Byte[] bytesTobeSend = new byte[4096];
+        Byte[] buffer = new byte[4096];
         while (true)
         {
             int bytesRead = 0;
             try
             {
                 //blocks until a client sends a message
-                bytesRead = clientStream.Read(bytesTobeSend, 0, 4096);
+                bytesRead = clientStream.Read(buffer, 0, 4096);
             }
             catch
             {
@@ -88,21 +88,21 @@ public class Advia360
             }
 
             encoder = new ASCIIEncoding();
-            Debug.WriteLine(encoder.GetString(bytesTobeSend, 0, bytesRead));
+            Debug.WriteLine(encoder.GetString(buffer, 0, bytesRead));
 
             // The whole 4096-byte buffer is converted, not only bytesRead. The unused tail is zero
             // because a new buffer is created after each read.
-            string curdata2 = Util.ByteArrayToHexString(bytesTobeSend);
+            string curdata2 = Util.ByteArrayToHexString(buffer);
             GlobalData.DisplayData(curdata2);
             GlobalData.DisplayDataReading(Util.HexString2Ascii(curdata2));
-            int datalen = bytesTobeSend.Length;
+            int datalen = buffer.Length;
             
             // Skips the first byte and the last four bytes of the buffer for the logged text.
             for (int i = 1; i < (datalen - 4); i++)
             {
-                curdata += Convert.ToChar(bytesTobeSend[i]);
+                curdata += Convert.ToChar(buffer[i]);
             }
-            bytesTobeSend = new System.Byte[4096];
+            buffer = new System.Byte[4096];
 
             DataLog dlLog = new DataLog();
             dlLog.strPrefix = "NEWCODE_Ravia360";
@@ -198,12 +198,12 @@ public class Advia360
     private void sendAck(NetworkStream clientStream)
     {
         
-        string formfeedData = "MSH|^~\\&|ADVIA360||PC||20130816154513||ACK|12345|P|2.5.1||||||WINDOWS-1250|||" + Convert.ToChar(13) + "MSA|AA|12345" + Convert.ToChar(13) ;
-        GlobalData.DisplayDataReading(formfeedData);
+        string ackMsg = "MSH|^~\\&|ADVIA360||PC||20130816154513||ACK|12345|P|2.5.1||||||WINDOWS-1250|||" + Convert.ToChar(13) + "MSA|AA|12345" + Convert.ToChar(13) ;
+        GlobalData.DisplayDataReading(ackMsg);
         // MLLP framing: VT before the message, FS and CR after it. encoder is created in the read
         // loop before this is called.
-        formfeedData = Convert.ToChar(11) + formfeedData + Convert.ToChar(28) + Convert.ToChar(13);
-        Byte[] bytesToSend = encoder.GetBytes(formfeedData);
+        ackMsg = Convert.ToChar(11) + ackMsg + Convert.ToChar(28) + Convert.ToChar(13);
+        Byte[] bytesToSend = encoder.GetBytes(ackMsg);
         clientStream.Write(bytesToSend, 0, bytesToSend.Length);
     }
 }

@@ -209,7 +209,7 @@ public class AdviaCentaurXP
             }
 
             msg1 = Data.Split('\r');
-            string TestData = "";
+            string LabNo = "";
 
 
             Mac_Observation Mac_Obj = new Mac_Observation();
@@ -219,7 +219,7 @@ public class AdviaCentaurXP
                 {
                     // The sample id is taken from field 2, before '^', and used as LabNo for the R
                     // records that follow.
-                    TestData = msg1[j].Split('|')[2].Trim().Split('^')[0];
+                    LabNo = msg1[j].Split('|')[2].Trim().Split('^')[0];
                 }
                 else if (msg1[j].StartsWith("R|"))
                 {
@@ -242,12 +242,12 @@ public class AdviaCentaurXP
                     // 3 and the value is field 3, each before '/'.
                     if (msg1[j].Split('|')[2].EndsWith("DOSE"))
                     {
-                        string read = msg1[j].Split('|')[2].Split('^')[3].Split('/')[0].Trim();
+                        string param = msg1[j].Split('|')[2].Split('^')[3].Split('/')[0].Trim();
                         string value = msg1[j].Split('|')[3].Split('/')[0].Trim();
 
-                        Mac_Obj.LabNo = TestData;
+                        Mac_Obj.LabNo = LabNo;
                         Mac_Obj.Machine = Machine;
-                        Mac_Obj.Param = Machine + "_" + read;
+                        Mac_Obj.Param = Machine + "_" + param;
                         Mac_Obj.Suffix = "";
                         Mac_Obj.Reading = value;
 
@@ -257,14 +257,14 @@ public class AdviaCentaurXP
                 else if (msg1[j].StartsWith("Q|"))
                 {
                     
-                    // An empty field 2 keeps the previous TestData, which may be the id from an O
+                    // An empty field 2 keeps the previous LabNo, which may be the id from an O
                     // record.
                     if (msg1[j].Split('|')[2] != "")
                     {
-                        TestData = msg1[j].Split('|')[2].Split('^')[1].Trim();
+                        LabNo = msg1[j].Split('|')[2].Split('^')[1].Trim();
                     }                
                     
-                    sendMachineParam(TestData);
+                    sendMachineParam(LabNo);
                 }
             }
 

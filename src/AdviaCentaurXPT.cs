@@ -379,17 +379,17 @@ public class AdviaCentaurXPT
                 if (!System.IO.Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "/DataLog"))
                     System.IO.Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "/DataLog");
 
-                string data = AppDomain.CurrentDomain.BaseDirectory + "/DataLog/" + DateTime.Now.ToString("yyyyMMdd") + "_QC.txt";
-                if (System.IO.File.Exists(data))
+                string path = AppDomain.CurrentDomain.BaseDirectory + "/DataLog/" + DateTime.Now.ToString("yyyyMMdd") + "_QC.txt";
+                if (System.IO.File.Exists(path))
                 {
-                    System.IO.StreamWriter sd = System.IO.File.AppendText(data);
+                    System.IO.StreamWriter sd = System.IO.File.AppendText(path);
                     sd.WriteLine(exp);
                     sd.Close();
                     sd.Dispose();
                 }
                 else
                 {
-                    System.IO.FileStream fs = System.IO.File.Create(data);
+                    System.IO.FileStream fs = System.IO.File.Create(path);
                     System.IO.StreamWriter writer = new System.IO.StreamWriter(fs);
                     writer.WriteLine(exp);
                     writer.Close();

@@ -181,15 +181,15 @@ public class Advia_CenturaCP_New
                     // for every R line that follows.
                     if (Lab != "")
                     {
-                        string servcode = "";
+                        string suffix = "";
                         string labNo = Lab;
                         // A lab number such as "123-4" is split into lab "123" and suffix "4";
                         // without a dash the suffix stays empty.
                         if (Lab.Split('-').Length > 1)
                         {
-                            servcode = Lab;
+                            suffix = Lab;
                             labNo = Lab.Split('-')[0];
-                            servcode = servcode.Split('-')[1];
+                            suffix = suffix.Split('-')[1];
                         }
                         string code = "";
                         string Reagent = data[i].Split('|')[2].Split('^')[3].Trim();
@@ -206,7 +206,7 @@ public class Advia_CenturaCP_New
                             MO.Param = Machine + '_' + Reagent;
                             MO.Machine = Machine;
                             MO.Reading = Reading;
-                            MO.Suffix = servcode;
+                            MO.Suffix = suffix;
                             MO.AddRecord();
                         }
                     }

@@ -298,7 +298,7 @@ public class Advia_CenturaCP_tellevik
             DataTable dtbatch = Util_local.getDT(objSQL.ToString());
             if (dtbatch.Rows.Count > 0)
             {
-                StringBuilder Count = new StringBuilder();
+                StringBuilder sbOrder = new StringBuilder();
                 objSQL = new StringBuilder();
 
                 for (int j = 0; j < dtbatch.Rows.Count; j++)
@@ -313,13 +313,13 @@ public class Advia_CenturaCP_tellevik
                     }
                 }
 
-                Count.Append("H|\\^&||||||||||P|1\r\n");
-                Count.Append("P|1|" + _RequestCode + "|" + _RequestCode + "||||18000101||||||||||||||||||\r\n");
-                Count.Append(objSQL.ToString());
+                sbOrder.Append("H|\\^&||||||||||P|1\r\n");
+                sbOrder.Append("P|1|" + _RequestCode + "|" + _RequestCode + "||||18000101||||||||||||||||||\r\n");
+                sbOrder.Append(objSQL.ToString());
                 objSQL = new StringBuilder();
-                Count.Append("L|1|N\r\n");
+                sbOrder.Append("L|1|N\r\n");
 
-                sendData = Count.ToString();
+                sendData = sbOrder.ToString();
 
                 DataLog objlog1 = new DataLog();
                 objlog1.strPrefix = "1234";
@@ -367,7 +367,7 @@ public class Advia_CenturaCP_tellevik
         DataTable dt = Util_local.getDT(msg1.ToString());
 
 
-        StringBuilder Count = new StringBuilder();
+        StringBuilder sbOrder = new StringBuilder();
         msg1 = new StringBuilder();
         for (int j = 0; j < dt.Rows.Count; j++)
         {
@@ -381,13 +381,13 @@ public class Advia_CenturaCP_tellevik
             }
         }
 
-        Count.Append("H|\\^&||||||||||P|1\r\n");
-        Count.Append("P|1|" + RequestCode + "|" + RequestCode + "||||18000101||||||||||||||||||\r\n");
-        Count.Append(msg1.ToString());
+        sbOrder.Append("H|\\^&||||||||||P|1\r\n");
+        sbOrder.Append("P|1|" + RequestCode + "|" + RequestCode + "||||18000101||||||||||||||||||\r\n");
+        sbOrder.Append(msg1.ToString());
         msg1 = new StringBuilder();
-        Count.Append("L|1|N\r\n");
+        sbOrder.Append("L|1|N\r\n");
 
-        sendData = Count.ToString();
+        sendData = sbOrder.ToString();
 
         DataLog objlog1 = new DataLog();
         objlog1.strPrefix = "1234";

@@ -63,13 +63,13 @@ public class Advia_XPandPlus
                 objLog.GeneralLog("02 and 05");
                 SendACK();
 
-                string HexMsg = Util.HexString2Ascii(msg);
+                string AsciiMsg = Util.HexString2Ascii(msg);
                 string Response = "N" + Convert.ToChar(28).ToString();
 
-                if (HexMsg.Substring(1, 1) == "M")
+                if (AsciiMsg.Substring(1, 1) == "M")
                 {
                     string isSent = "1";
-                    if (HexMsg.Substring(2, 1) == "R") isSent = "-1";
+                    if (AsciiMsg.Substring(2, 1) == "R") isSent = "-1";
 
 
 
@@ -78,7 +78,7 @@ public class Advia_XPandPlus
                     objLog.GeneralLog("update mac_batch_list set isSent=" + isSent + ",dtSent=now() where macno='" + RequestCode + "' ");
 
                 }
-                else if (HexMsg.Substring(1, 1) == "I")
+                else if (AsciiMsg.Substring(1, 1) == "I")
                 {
 
                     Response = Convert.ToChar(2).ToString() + Response + Util.computeCheckSum(Response) + Convert.ToChar(3).ToString();
@@ -93,7 +93,7 @@ public class Advia_XPandPlus
 
 
                 }
-                else if (HexMsg.Substring(1, 1) == "P")
+                else if (AsciiMsg.Substring(1, 1) == "P")
                 {
                     StringBuilder Query1 = new StringBuilder();
                     Query1.Append(" SELECT Labno,macNo FROM mac_batch_list WHERE isSent=0 and machine_ID='" + Util.getApp("Machine") + "' LIMIT 1 ");
@@ -134,7 +134,7 @@ public class Advia_XPandPlus
                     GlobalData.DisplayData(Response);
 
                 }
-                else if (HexMsg.Substring(1, 1) == "R")
+                else if (AsciiMsg.Substring(1, 1) == "R")
                 {
 
 

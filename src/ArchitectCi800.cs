@@ -125,8 +125,8 @@ public class ArchitectCi800
                 }
                 else
                 {
-                    byte[] ENQbuffer = Util.HexStringToByteArray("04");
-                    port.Write(ENQbuffer, 0, ENQbuffer.Length);
+                    byte[] EOTbuffer = Util.HexStringToByteArray("04");
+                    port.Write(EOTbuffer, 0, EOTbuffer.Length);
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
@@ -202,12 +202,12 @@ public class ArchitectCi800
 
                     // Parameter and value take the text before '/' in their fields.
                     string Disc = Lines[i].Split('|')[2].Split('^')[3].Split('/')[0].Trim();
-                    string RefNo = Lines[i].Split('|')[3].Split('/')[0].Trim();
+                    string Reading = Lines[i].Split('|')[3].Split('/')[0].Trim();
                     objObs.LabNo = LabNo;
                     objObs.Machine = Machine;
                     objObs.Param = Machine + "_" + Disc;
                     objObs.Suffix = "";
-                    objObs.Reading = RefNo;
+                    objObs.Reading = Reading;
                     objObs.AddRecord();
                 }
 

@@ -166,21 +166,21 @@ public class AutQuant400
             }
             arr = Data.Split('\r');
 
-            string OBX = "";
+            string LabNo = "";
             string param = "";
             Mac_Observation obRecord = new Mac_Observation();
             for (int i = 0; i < arr.Length; i++)
             {
                 if (arr[i].StartsWith("O|"))
                 {
-                    OBX = arr[i].Split('|')[2].Split('^')[0].Trim();
+                    LabNo = arr[i].Split('|')[2].Split('^')[0].Trim();
                 }
                 else if (arr[i].StartsWith("R|"))
                 {
                     param = arr[i].Split('|')[2].Split('^')[3].Trim();
                     string reading = arr[i].Split('|')[3].Trim();
 
-                    obRecord.LabNo = OBX;
+                    obRecord.LabNo = LabNo;
                     obRecord.Machine = Machine;
                     obRecord.Param = Machine + "_" + param;
                     obRecord.Suffix = "";
@@ -198,12 +198,12 @@ public class AutQuant400
                     // A query with an empty field 2 keeps the sample number of the previous order.
                     if (arr[i].Split('|')[2] != "")
                     {
-                        OBX = arr[i].Split('|')[2].Trim();
+                        LabNo = arr[i].Split('|')[2].Trim();
                     }
 
                     dl.strPrefix = "Query";
-                    dl.GeneralLog("Query" + OBX);
-                    if (OBX.Trim() != "")
+                    dl.GeneralLog("Query" + LabNo);
+                    if (LabNo.Trim() != "")
                     {
                         // A query followed directly by the terminator lets the order transfer
                         // start at once; reading arr[i + 1] on the last line throws.
@@ -215,7 +215,7 @@ public class AutQuant400
 
                         // Orders accumulate in sbHash and are cleared only when a transfer ends,
                         // so repeated queries append.
-                        sendMachineParam(OBX);
+                        sendMachineParam(LabNo);
                     }
 
                 }

@@ -239,7 +239,7 @@ public class AutoLumo2000Tcp
 
             Data = Util.HexString2Ascii(Data);
             string[] arr = Data.Split('\r');
-            string OBR = "";
+            string LabNo = "";
 
             Machine = Util.getApp("Machine");
             Mac_Observation obRecord = new Mac_Observation();
@@ -252,7 +252,7 @@ public class AutoLumo2000Tcp
                     {
                         // Order record field 3, component 1 is the sample number used for the
                         // following result records.
-                        OBR = arr[i].Split('|')[3].Split('^')[1].Trim();
+                        LabNo = arr[i].Split('|')[3].Split('^')[1].Trim();
                     }
                     else if (arr[i].StartsWith("R|"))
                     {
@@ -260,13 +260,13 @@ public class AutoLumo2000Tcp
                         string reading = arr[i].Split('|')[3].Split('^')[1].Trim();
 
 
-                        obRecord.LabNo = OBR;
+                        obRecord.LabNo = LabNo;
                         obRecord.Param = Machine + "_" + param;
                         obRecord.Machine = Machine;
                         obRecord.Reading = reading;
                         // Results without a preceding sample number, or with reading "----", are
                         // not stored.
-                        if (OBR != "")
+                        if (LabNo != "")
                         {
                             if (obRecord.Reading != "----")
                             { obRecord.AddRecord(); }
