@@ -3,7 +3,7 @@ using System.IO.Ports;
 
 /// <summary>
 /// Serial driver for a BDBactec analyzer: buffers hex-encoded bytes between a "05" start and a "04"
-/// end, then parses O and R records into BDSync rows.
+/// end, then parses O and R records into BectionDicion_observation rows.
 /// </summary>
 public class BDBactec
 {

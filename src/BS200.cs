@@ -7,8 +7,8 @@ using System.Text;
 using System.Diagnostics;
 using System.Data;
 /// <summary>
-/// Same HL7 role as BS120, but it splits segments on CR, reads LabNo from the OBR line and the
-/// result from OBX-13, and numbers DSP assay lines from 29 up.
+/// Same HL7 role as BS120, but it reads LabNo from the OBR line and the result from OBX-13, and
+/// numbers DSP assay lines from 29 up.
 /// </summary>
 public class BS200
 {

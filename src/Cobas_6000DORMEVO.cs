@@ -8,8 +8,7 @@ using System.Text.RegularExpressions;
 using MySql.Data.MySqlClient;
 
 /// <summary>
-/// Like Cobas_6000, but reads only the bytes waiting and takes rack and position from the query
-/// itself.
+/// Like Cobas_6000, but takes rack and position from the query itself.
 /// </summary>
 public class Cobas_6000DORMEVO
 {

@@ -268,8 +268,7 @@ public class Cobas_6000_sample
 
         }
         _Data1.Append("H|\\^&*|||PowerLink||||||TSDWN^REPLY|||\r" + "P|1|||||||||||||||||||||||||||||||||\r");
-        // The sample type goes into the order record; on the first query with neither U nor C it
-        // is 0.
+        // The sample type goes into the order record; it is 0 when the code has neither U nor C.
         _Data1.Append("O|1|" + RequestCode.PadLeft(22, ' ') + "|0^" + RacNo + "^" + Pos + "^^S1^SC|" + _Data2.ToString() + "|R||||||A||||" + sampleType + "||||||||||O|||||\r");
         _Data1.Append("C|1|L|" + pName.Trim() + "^" + birthday + "^" + Age + "^" + Gender + "^|G\r");
         _Data1.Append("L|1|N\r");
