@@ -515,16 +515,16 @@ public class BA400
 
             switch (ch)
             {
-                case (int)BA400.STX:
+                case BA400.STX:
                     cSum = 0x00;
                     break;
 
-                case (int)BA400.ETX:
+                case BA400.ETX:
                     cSum += ch;
                     isFinalFrame = true;
                     break;
 
-                case (int)BA400.ETB:
+                case BA400.ETB:
                     cSum += ch;
                     isFinalFrame = true;
                     break;

@@ -290,7 +290,7 @@ public class BIOLISNET
 
         if (length > 0)
         {
-            crc = Convert.ToString((int)(length % 256), 16).ToUpper();
+            crc = Convert.ToString(length % 256, 16).ToUpper();
         }
         return (crc.Length == 1) ? '0' + crc : crc;
     }

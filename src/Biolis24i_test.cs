@@ -263,7 +263,7 @@ public class Biolis24i_test
 
         if (length != 0)
         {
-            crc = Convert.ToString((int)(length % 256), 16).ToUpper();
+            crc = Convert.ToString(length % 256, 16).ToUpper();
         }
         // A single hex digit is padded, so 0x0F becomes "0F".
         return (crc.Length == 1) ? '0' + crc : crc;
