@@ -179,7 +179,7 @@ public class BA400_gallarel
                         readBuffer = "";
                         string getData = sb.ToString();
 
-                        getData = (char)(2) + "" + getData + "" + (char)(3) + Util.computeCheckSum((char)(2) + getData + (char)(3)) + "\r\n";
+                        getData = (char)STX + "" + getData + "" + (char)ETX + Util.computeCheckSum((char)STX + getData + (char)ETX) + "\r\n";
                         GlobalData.DisplayData("Sending:" + getData);
 
                         startIndex++;
@@ -508,20 +508,20 @@ public class BA400_gallarel
 
             switch (value)
             {
-                case 2:
+                case STX:
                     {
 
                         sum = 0;
                         break;
                     }
-                case 3:
+                case ETX:
                     {
 
                         sum += value;
                         stop = true;
                         break;
                     }
-                case 23:
+                case ETB:
                     {
                         sum += value;
                         stop = true;

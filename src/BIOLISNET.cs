@@ -259,16 +259,16 @@ public class BIOLISNET
             int _char = Convert.ToInt32(frame[i]);
             switch (_char)
             {
-                case 0x02:
+                case STX:
                     length = 0;
                     break;
-                case 0x03:
+                case ETX:
                     length = length + _char;
                     checksumAppend = true;
                     break;
                 default:
                     {
-                        if (_char != 0x17)
+                        if (_char != ETB)
                         {
                             length = length + _char;
                             break;
