@@ -124,8 +124,7 @@ public class CentreLinkResultTallara
                     // Later reads use a 4096-byte buffer instead of ReceiveBufferSize.
                     message = new byte[4096];
                     GlobalData.DisplayData(tmpRcvStr);
-                    string msgdata = Util.HexString2Ascii(tmpRcvStr);
-                    GlobalData.DisplayDataReading(msgdata);
+                    GlobalData.DisplayDataReading(Util.HexString2Ascii(tmpRcvStr));
                     LastMsg = rec_msg;
 
                     if (LastMsg == "06")
