@@ -273,10 +273,10 @@ public class BA400_gallarel
 
     private void sendEot(NetworkStream clientStream)
     {
-        byte[] ACK = encoder.GetBytes(Convert.ToChar(EOT).ToString());
+        byte[] request = encoder.GetBytes(Convert.ToChar(EOT).ToString());
 
 
-        clientStream.Write(ACK, 0, ACK.Length);
+        clientStream.Write(request, 0, request.Length);
 
         dlc.strPrefix = "acc";
         dlc.GeneralLog("Send : EOT\n-----------------\n");
@@ -286,10 +286,10 @@ public class BA400_gallarel
 
     private void sendENQ(NetworkStream clientStream)
     {
-        byte[] ACK = encoder.GetBytes(Convert.ToChar(ENQ).ToString());
+        byte[] request = encoder.GetBytes(Convert.ToChar(ENQ).ToString());
 
 
-        clientStream.Write(ACK, 0, ACK.Length);
+        clientStream.Write(request, 0, request.Length);
 
 
         dlc.strPrefix = "acc";
@@ -298,10 +298,10 @@ public class BA400_gallarel
 
     private void sendAck(NetworkStream clientStream)
     {
-        byte[] ACK = encoder.GetBytes(Convert.ToChar(BA400_gallarel.ACK).ToString());
+        byte[] request = encoder.GetBytes(Convert.ToChar(ACK).ToString());
 
 
-        clientStream.Write(ACK, 0, ACK.Length);
+        clientStream.Write(request, 0, request.Length);
 
 
         dlc.strPrefix = "acc";
@@ -472,10 +472,10 @@ public class BA400_gallarel
         byte[] b = Util.HexStringToByteArray("05");
 
 
-        byte[] ACK = encoder.GetBytes(Convert.ToChar(ENQ).ToString());
+        byte[] request = encoder.GetBytes(Convert.ToChar(ENQ).ToString());
 
 
-        clientStream.Write(ACK, 0, ACK.Length);
+        clientStream.Write(request, 0, request.Length);
 
 
         dlc.strPrefix = "acc";

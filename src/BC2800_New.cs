@@ -121,21 +121,21 @@ public class BC2800_New
 
                         if (Util.GetString(row["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
-                            string strParam = Data.Substring(Util.GetInt(row["strIndex"]), Util.GetInt(row["strLength"]));
+                            string strReading = Data.Substring(Util.GetInt(row["strIndex"]), Util.GetInt(row["strLength"]));
                             // The raw field is divided by the configured divisor, for example
                             // "0045" divided by 10 gives "4.5".
-                            strParam = Util.GetString(Util.GetFloat(strParam) / Util.GetFloat(row["strDecimal"]));
+                            strReading = Util.GetString(Util.GetFloat(strReading) / Util.GetFloat(row["strDecimal"]));
                             // Short results get ".0" appended, so "12" becomes "12.0". A value
                             // with three or more characters, such as "123", is left as it is.
-                            if (strParam.Length < 3)
+                            if (strReading.Length < 3)
                             {
-                                strParam = strParam + ".0";
+                                strReading = strReading + ".0";
                             }
 
                             objMac.LabNo = strLabNo;
                             objMac.Machine = Machine;
                             objMac.Param = Machine + "_" + Util.GetString(row["Machine_Param"]);
-                            objMac.Reading = strParam;
+                            objMac.Reading = strReading;
                             objMac.AddRecord();
 
                         }

@@ -123,15 +123,15 @@ public class BC3000_22
 
                         if (Util.GetString(row["Machine_Param"]).Replace("\t", "").ToLower() != "labno")
                         {
-                            string strParam = Data.Substring(Util.GetInt(row["strIndex"]), Util.GetInt(row["strLength"]));
+                            string strReading = Data.Substring(Util.GetInt(row["strIndex"]), Util.GetInt(row["strLength"]));
                             // The raw field is divided by the configured divisor, for example
                             // "0250" divided by 100 gives "2.5".
-                            strParam = Util.GetString(Util.GetFloat(strParam) / Util.GetFloat(row["strDecimal"]));
+                            strReading = Util.GetString(Util.GetFloat(strReading) / Util.GetFloat(row["strDecimal"]));
 
                             objMac.LabNo = strLabNo;
                             objMac.Machine = Machine;
                             objMac.Param = Machine + "_" + Util.GetString(row["Machine_Param"]);
-                            objMac.Reading = strParam;
+                            objMac.Reading = strReading;
                             objMac.AddRecord();
 
                         }

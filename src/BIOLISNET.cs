@@ -212,7 +212,7 @@ public class BIOLISNET
         Data = Data.Replace(" ", "");
         string[] lines = Data.Split('\r');
         string lNo = "";
-        string reading = "";
+        string param = "";
         string Result = "";
         try
         {
@@ -225,11 +225,11 @@ public class BIOLISNET
                 }
                 else if (lines[i].Split('|')[0].EndsWith("R"))//R|1|------802|3.2||17/7/2017 12:27:26
                 {
-                    reading = lines[i].Split('|')[2].ToString().Split('^')[3].Trim();
+                    param = lines[i].Split('|')[2].ToString().Split('^')[3].Trim();
                     Result = lines[i].Split('|')[3].Trim();
                     objMac.LabNo = lNo;
                     objMac.Machine = MachineID;
-                    objMac.Param = MachineID + "_" + reading;
+                    objMac.Param = MachineID + "_" + param;
                     objMac.Suffix = "";
                     objMac.Reading = Result;
                     objMac.AddRecord();

@@ -187,7 +187,7 @@ public class Bactec_TORBENIA
             Data = "";
             String OrderNo = "";
             String Value = "";
-            String Unit = "";
+            String Param = "";
             Mac_Observation objObs = new Mac_Observation();
             // The last line after the final CR is skipped.
             for (int i = 0; i < LineData.Length - 1; i++)
@@ -200,7 +200,7 @@ public class Bactec_TORBENIA
                 }
                 else if (LineData[i].StartsWith("R|"))
                 {
-                    Unit = LineData[i].Split('|')[2].Split('^')[4].Trim();
+                    Param = LineData[i].Split('|')[2].Split('^')[4].Trim();
                     Value = LineData[i].Split('|')[3].Trim();
                     if (Value.Contains("POS"))
                     {
@@ -216,7 +216,7 @@ public class Bactec_TORBENIA
                     {
                         objObs.LabNo = OrderNo;
                         objObs.Machine = Machine;
-                        objObs.Param = Machine + "_" + Unit;
+                        objObs.Param = Machine + "_" + Param;
                         objObs.Suffix = "";
                         objObs.Reading = Value;
                         objObs.AddRecord();

@@ -183,13 +183,13 @@ public class BioLis24i_New
                 {
                     // The test code is the fourth ^ component of field 2. For example
                     // "R|1|^^^802/..." gives "802", and the value is taken before any '/'.
-                    string reading = lines[i].Split('|')[2].Split('^')[3].Split('/')[0].Trim();
+                    string param = lines[i].Split('|')[2].Split('^')[3].Split('/')[0].Trim();
                     string Result = lines[i].Split('|')[3].Split('/')[0].Trim();
 
 
                     objMac.LabNo = lNo;
                     objMac.Machine = Machine;
-                    objMac.Param = Machine + "_" + reading;
+                    objMac.Param = Machine + "_" + param;
                     objMac.Suffix = "";
                     objMac.Reading = Result;
                     objMac.AddRecord();

@@ -134,11 +134,11 @@ public class Biolis24i_test
                 {
                     // Unlike the other handler, the full field text is kept here, with no split on
                     // '/'.
-                    string reading = lines[i].Split('|')[2].Split('^')[3].Trim();
+                    string param = lines[i].Split('|')[2].Split('^')[3].Trim();
                     string Result = lines[i].Split('|')[3].Trim();
                     objMac.LabNo = lNo;
                     objMac.Machine = Machine;
-                    objMac.Param = Machine + "_" + reading;
+                    objMac.Param = Machine + "_" + param;
                     objMac.Suffix = "";
                     objMac.Reading = Result;
                     objMac.AddRecord();

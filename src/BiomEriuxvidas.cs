@@ -71,7 +71,7 @@ public class BiomEriuxvidas
             // exception ends parsing and already added rows are not inserted.
             string[] lines = Data.Split('%');
             string leftSet = "";
-            string reading = "";
+            string param = "";
             string result = "";
             Mac_Observation objMac = new Mac_Observation();
             for (int i = 0; i <= lines.Length - 1; i++)
@@ -79,12 +79,12 @@ public class BiomEriuxvidas
                 // The field prefixes "pi"/"pn", "rn" and "qn" are stripped. Known unit strings are
                 // also removed from the result so that only the value is stored.
                 leftSet = lines[i].Split('|')[2].Replace("pi", "").Replace("pn","").Trim();
-                reading = lines[i].Split('|')[9].Replace("rn", "").Trim();
+                param = lines[i].Split('|')[9].Replace("rn", "").Trim();
                 result = lines[i].Split('|')[13].Replace("qn", "").Replace("uUI/ml", "").Replace("3 IS", "").Trim().Replace("ng/ml", "").Trim().Replace("ug/dl", "").Trim().Replace("pmol/l", "").Replace("ug/l", "").Replace("IU/ml", "").Replace("U/ml", "").Replace("IU/ml", "").Replace("3IS", "").Replace("ng/dl","").Replace("pg/ml", "").Trim();
                                 
                 objMac.LabNo = leftSet;
                 objMac.Machine = Machine; ;
-                objMac.Param =Machine +"_"+ reading;
+                objMac.Param =Machine +"_"+ param;
                 objMac.Suffix = "";
                 objMac.Reading = result;
                 objMac.AddRecord();

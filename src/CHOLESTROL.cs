@@ -72,7 +72,7 @@ public class CHOLESTROL
             Data = Util.HexString2Ascii(Data);
             string[] Lines = Data.Split('\n');
             string LabNo = "";
-            string RefNo = "";
+            string Result = "";
             string Disc = "";
             Mac_Observation objObs = new Mac_Observation();
             for (int i = 0; i < Lines.Length - 1; i++)
@@ -83,16 +83,16 @@ public class CHOLESTROL
                     // fewer fields throw into the catch.
                     LabNo = Lines[i].Split(';')[4].Trim();
                     Disc = Lines[i].Split(';')[7].ToString().Trim();
-                    RefNo = Lines[i].Split(';')[9].Trim();
+                    Result = Lines[i].Split(';')[9].Trim();
 
                     // Rows with an empty result are skipped.
-                    if (RefNo != "") 
+                    if (Result != "") 
                     {
                         objObs.LabNo = LabNo;
                         objObs.Machine = Machine;
                         objObs.Param = Machine + "_" + Disc;
                         objObs.Suffix = "";
-                        objObs.Reading = RefNo;
+                        objObs.Reading = Result;
                         objObs.AddRecord();
                     }
                 }

@@ -196,7 +196,7 @@ public class Cobas6000_Elecsis
             // Control bytes are removed from the hex text before conversion; note this replaces
             // the pairs "05" and "04" wherever they appear in the hex string.
             Data = Data.Replace("05", "").Replace("04", "").Trim();
-            String LabNo = "";
+            String flag = "";
             Data = Util.HexString2Ascii(Data);
 
 
@@ -238,12 +238,12 @@ public class Cobas6000_Elecsis
                         mo.Machine = Machine;
                         mo.Param = Machine + "_" + Assay;
                         mo.Suffix = "";
-                        LabNo = Message[i].Split('|')[6].Trim();
+                        flag = Message[i].Split('|')[6].Trim();
                         // The abnormal flag field is turned into a prefix on the reading: H/HH
                         // give ">", L/LL give "<".
-                        if (LabNo == "HH" || LabNo == "H") result = ">" + result;
+                        if (flag == "HH" || flag == "H") result = ">" + result;
                         else
-                            if (LabNo == "LL" || LabNo == "L") result = "<" + result;
+                            if (flag == "LL" || flag == "L") result = "<" + result;
 
                         mo.Reading = result;
                         mo.AddRecord();

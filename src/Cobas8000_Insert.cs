@@ -19,7 +19,7 @@ public class Cobas8000_Insert
     String Machine="";
     DataLog dm = new DataLog();
     FileInfo objFI = null;
-    String testname = "";
+    String reading = "";
     String code = "";    
     String flag = "";
     String MachineID="";
@@ -99,7 +99,7 @@ public class Cobas8000_Insert
                     if (getdata[i].StartsWith("OBX"))
                     {
                         code = getdata[i].Split('|')[3].Trim();
-                        testname = getdata[i].Split('|')[5].Replace("-1^", "").Replace("1^", "").Replace("^", "").Replace("^1", "").Trim();
+                        reading = getdata[i].Split('|')[5].Replace("-1^", "").Replace("1^", "").Replace("^", "").Replace("^1", "").Trim();
                     }
 
                     if (getdata[i].StartsWith("NTE"))
@@ -141,7 +141,7 @@ public class Cobas8000_Insert
 
                         mo.Param = MachineID + "_" + code;
                         mo.Machine = MachineID;
-                        mo.Reading = flag + testname;
+                        mo.Reading = flag + reading;
                         mo.Result = AssayResult;
 
                         if (mo.Reading != " ")

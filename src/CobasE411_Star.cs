@@ -268,20 +268,20 @@ public class CobasE411_Star
 
         string query = ("CALL select_MachineOrder('" + MySqlHelper.EscapeString(Machine ?? "") + "','" + MySqlHelper.EscapeString(RequestCode) + "','') ");
 
-        DataTable AssayNo = Util_local.getDT(query);
+        DataTable dtOrder = Util_local.getDT(query);
         StringBuilder sb = new StringBuilder();
         StringBuilder sb1 = new StringBuilder();
 
-        for (int i = 0; i < AssayNo.Rows.Count; i++)
+        for (int i = 0; i < dtOrder.Rows.Count; i++)
         {
             // Every test except the last ends in "^\" so that the tests form one repeat list.
-            if (!(AssayNo.Rows.Count - 1 == i))
+            if (!(dtOrder.Rows.Count - 1 == i))
             {
-                sb1.Append("^^^" + AssayNo.Rows[i]["AssayNo"].ToString() + "^\\");
+                sb1.Append("^^^" + dtOrder.Rows[i]["AssayNo"].ToString() + "^\\");
             }
             else
             {
-                sb1.Append("^^^" + AssayNo.Rows[i]["AssayNo"].ToString() + "^");
+                sb1.Append("^^^" + dtOrder.Rows[i]["AssayNo"].ToString() + "^");
             }
 
         }

@@ -267,7 +267,7 @@ public class Cobas_6000_Accprobe
         StringBuilder _Data1 = new StringBuilder();
         StringBuilder _Data2 = new StringBuilder();
         string pName = "";
-        string birthday = "";
+        string patientID = "";
         string Age = "";
         string Gender = "";
         // One test entry per row, joined by the repeat delimiter; patient fields come from the
@@ -283,7 +283,7 @@ public class Cobas_6000_Accprobe
                 _Data2.Append("^^^" + DT.Rows[i]["AssayNo"].ToString() + "^");
             }
             pName = DT.Rows[i]["Pname"].ToString();
-            birthday = DT.Rows[i]["PatientID"].ToString();
+            patientID = DT.Rows[i]["PatientID"].ToString();
             Age = DT.Rows[i]["Age"].ToString();
             Gender = DT.Rows[i]["Gender"].ToString();
 
@@ -292,7 +292,7 @@ public class Cobas_6000_Accprobe
         // The lab number is padded to 22 characters on the left; with no rows the test field is
         // empty.
         _Data1.Append("O|1|" + RequestCode.PadLeft(22, ' ') + "|0^" + RacNo + "^" + Pos + "^^S1^SC|" + _Data2.ToString() + "|R||||||A||||1||||||||||O|||||\r");
-        _Data1.Append("C|1|L|" + pName.Trim() + "^" + birthday + "^" + Age + "^" + Gender + "^|G\r");
+        _Data1.Append("C|1|L|" + pName.Trim() + "^" + patientID + "^" + Age + "^" + Gender + "^|G\r");
         _Data1.Append("L|1|N\r");
         sendData = _Data1.ToString();
         DataLog dlOrder = new DataLog();

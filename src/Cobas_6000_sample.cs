@@ -246,7 +246,7 @@ public class Cobas_6000_sample
         StringBuilder _Data1 = new StringBuilder();
         StringBuilder _Data2 = new StringBuilder();
         string pName = "";
-        string birthday = "";
+        string patientID = "";
         string Age = "";
         string Gender = "";
         // Tests are joined with a backslash between entries; patient details come from the last
@@ -262,7 +262,7 @@ public class Cobas_6000_sample
                 _Data2.Append("^^^" + DT.Rows[i]["AssayNo"].ToString() + "^");
             }
             pName = DT.Rows[i]["Pname"].ToString();
-            birthday = DT.Rows[i]["PatientID"].ToString();
+            patientID = DT.Rows[i]["PatientID"].ToString();
             Age = DT.Rows[i]["Age"].ToString();
             Gender = DT.Rows[i]["Gender"].ToString();
 
@@ -270,7 +270,7 @@ public class Cobas_6000_sample
         _Data1.Append("H|\\^&*|||PowerLink||||||TSDWN^REPLY|||\r" + "P|1|||||||||||||||||||||||||||||||||\r");
         // The sample type goes into the order record; it is 0 when the code has neither U nor C.
         _Data1.Append("O|1|" + RequestCode.PadLeft(22, ' ') + "|0^" + RacNo + "^" + Pos + "^^S1^SC|" + _Data2.ToString() + "|R||||||A||||" + sampleType + "||||||||||O|||||\r");
-        _Data1.Append("C|1|L|" + pName.Trim() + "^" + birthday + "^" + Age + "^" + Gender + "^|G\r");
+        _Data1.Append("C|1|L|" + pName.Trim() + "^" + patientID + "^" + Age + "^" + Gender + "^|G\r");
         _Data1.Append("L|1|N\r");
         sendData = _Data1.ToString();
         DataLog dlOrder = new DataLog();

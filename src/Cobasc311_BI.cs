@@ -203,17 +203,17 @@ public class Cobasc311_BI
     /// </summary>
     public void sendMachineParam(string RequestCode)
     {
-        string AssayNo = "S1";
+        string SampleGroup = "S1";
         string no = "1";
         _RequestCode = RequestCode.Trim();
         if (_RequestCode.Contains("U"))
         {
-            AssayNo = "S2";
+            SampleGroup = "S2";
             no = "2";
         }
         else if (_RequestCode.Contains("H"))
         {
-            AssayNo = "S4";
+            SampleGroup = "S4";
             no = "4";
         }
         // Machine goes into the query text unescaped; only the request code is escaped.
@@ -239,7 +239,7 @@ public class Cobasc311_BI
         hl7Msg.Append("P|1|||||||||||||||||||||||||||||||||\r");
         // The same sample-type number goes into both the container field and the later priority
         // field.
-        hl7Msg.Append("O|1|" + RequestCode.PadLeft(22, ' ') + "|0^" + RacNo + "^" + Pos + "^^" + AssayNo + "^SC|" + apendString.ToString() + "|R||||||A||||" + no + "||||||||||O|||||\r");
+        hl7Msg.Append("O|1|" + RequestCode.PadLeft(22, ' ') + "|0^" + RacNo + "^" + Pos + "^^" + SampleGroup + "^SC|" + apendString.ToString() + "|R||||||A||||" + no + "||||||||||O|||||\r");
         hl7Msg.Append("C|1|L|" + Pname.Trim() + "^" + PatID + "^" + Age + "^" + Gender + "^|G\r");
         hl7Msg.Append("L|1|N\r");
 
