@@ -273,7 +273,7 @@ public sealed class Util
         {
             int tmp = c;
             // Convert the decimal value to a hexadecimal value in string form.
-            hex += String.Format("{0:x2}", (uint)System.Convert.ToUInt32(tmp.ToString()));
+            hex += String.Format("{0:x2}", System.Convert.ToUInt32(tmp.ToString()));
         }
         return hex.ToUpper();
     }
@@ -286,7 +286,7 @@ public sealed class Util
         s = s.Replace(" ", "");
         byte[] buffer = new byte[s.Length / 2];
         for (int i = 0; i < s.Length; i += 2)
-            buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+            buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
         return buffer;
     }
 
