@@ -186,7 +186,6 @@ public class D10_New
 
         // Convert byte[] to Image
         ms.Write(imageBytes, 0, imageBytes.Length);
-        Image image = Image.FromStream(ms, true);
-        return image;
+        return Image.FromStream(ms, true);
     }
 }

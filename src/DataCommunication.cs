@@ -88,13 +88,11 @@ public sealed class Util
     public static string getHash()
     {
         // Gives 32 hex digits from a new GUID with the dashes removed.
-        string hash = GetString(Guid.NewGuid()).Replace("-", "");
-        return hash;
+        return GetString(Guid.NewGuid()).Replace("-", "");
     }
     public static MySqlConnection GetMySqlCon()
     {
-        MySqlConnection Con = new MySqlConnection(Util.getConString());
-        return Con;
+        return new MySqlConnection(Util.getConString());
     }
     public static void exeQuery(string qstr)
     {
