@@ -58,11 +58,11 @@ public class DS100
             }
 
         }
-        catch (Exception exdsadasdasda)
+        catch (Exception ex)
         {
             DataLog obj = new DataLog();
             obj.strPrefix = "Exception";
-            obj.GeneralLog(exdsadasdasda.Message);
+            obj.GeneralLog(ex.Message);
         }
     }
     #endregion " Port Data Received "
@@ -137,11 +137,11 @@ public class DS100
                 objMacObservation.Insert();
             }
         }
-        catch (Exception exaasfasf)
+        catch (Exception ex)
         {
             DataLog obj = new DataLog();
             obj.strPrefix = "_Exception";
-            obj.GeneralLog(exaasfasf.Message);
+            obj.GeneralLog(ex.Message);
         }
     }
     #endregion " Insert "
