@@ -74,7 +74,7 @@ namespace DataServer
 
                     Mac_Observation objMac = new Mac_Observation();
                     string LabNo = "";                   
-                    string Param = "";
+                    string Reading = "";
                     string Result = "";
                     for (int i = 0; i < strValues.Length; i++)
                     {
@@ -84,15 +84,15 @@ namespace DataServer
                               // 10, and the reading is 4 characters at position 10 of the second
                               // '|' field. Segments of 7 characters or fewer are skipped.
                               LabNo = strValues[i].Substring(10, 8).Replace("|", "").Trim();
-                            Param = strValues[i].Split('|')[1].Substring(10, 4).Trim();
+                            Reading = strValues[i].Split('|')[1].Substring(10, 4).Trim();
 
                             objMac.LabNo = LabNo;
                             objMac.Machine = Machine;
                             objMac.Param = Machine + "_ESR";
                             objMac.Suffix = "";
-                            objMac.Reading = Param.Trim();
+                            objMac.Reading = Reading.Trim();
                             // A reading of "0" is treated as no result and is not stored.
-                            if (Param != "0")
+                            if (Reading != "0")
                             objMac.AddRecord();
                         }
                     }

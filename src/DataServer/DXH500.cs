@@ -236,7 +236,7 @@ namespace DataServer
             StringBuilder strSb = new StringBuilder();
             StringBuilder strSb1 = new StringBuilder();
             string Name = "";
-            string facility = "";
+            string PatientID = "";
             string Dob = "";
             string Gender = "";
 
@@ -254,7 +254,7 @@ namespace DataServer
                 }
 
                 Name = olddtable.Rows[i]["Pname"].ToString().Replace(" ","") + "!!";
-                facility = olddtable.Rows[i]["PatientID"].ToString();
+                PatientID = olddtable.Rows[i]["PatientID"].ToString();
 
                 Dob = olddtable.Rows[i]["Age"].ToString().Replace("-", "");
                 int k = Util.GetInt(olddtable.Rows[i]["Age"].ToString().Replace("-", ""));
@@ -279,7 +279,7 @@ namespace DataServer
 
             strSb.Append("H|\\!~|||LISHOST|||||||P|LIS2-A|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
 
-            strSb.Append("P|1||" + facility + "||" + Name + "||" + Dob + "!" + Age + "!Y|" + Gender + "|||||\r\n");
+            strSb.Append("P|1||" + PatientID + "||" + Name + "||" + Dob + "!" + Age + "!Y|" + Gender + "|||||\r\n");
 
             strSb.Append("O|1|" + RequestCode + "||" + strSb1.ToString() + "|R|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|||||A||||Whole blood\r\n");
             strSb.Append("C|1|L||G\r\n");

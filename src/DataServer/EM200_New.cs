@@ -242,7 +242,7 @@ namespace DataServer
             StringBuilder strSb = new StringBuilder();
             StringBuilder strSb1 = new StringBuilder();
             string Name = "";
-            string facility = "";
+            string PatientID = "";
             string Age = "";
             string Gender = "";
             
@@ -258,7 +258,7 @@ namespace DataServer
                     strSb1.Append("^^^" + olddtable.Rows[i]["AssayNo"].ToString());
                 }
                 Name = olddtable.Rows[i]["Pname"].ToString();
-                facility = olddtable.Rows[i]["PatientID"].ToString();
+                PatientID = olddtable.Rows[i]["PatientID"].ToString();
                 Age = olddtable.Rows[i]["Age"].ToString();
                 Gender = olddtable.Rows[i]["Gender"].ToString();
             }
@@ -269,7 +269,7 @@ namespace DataServer
             strSb.Append("P|1|0|||"+ RequestCode +"|||U||||||||0|0\r");
 
             strSb.Append("O|1|" + RequestCode + "||" + strSb1.ToString() + "|R||||||A||||1||||||||||O|||||\r");
-            strSb.Append("C|1|L|" + Name.Trim() + "^" + facility + "^" + Age +"^"+Gender+"^|G\r");
+            strSb.Append("C|1|L|" + Name.Trim() + "^" + PatientID + "^" + Age +"^"+Gender+"^|G\r");
             strSb.Append("L|1|N\r");
             
             sendData = strSb.ToString();
