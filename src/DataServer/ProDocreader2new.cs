@@ -8,8 +8,8 @@ using System.Windows.Forms;
 namespace DataServer
 {
     /// <summary>
-    /// This handles the same strip-reader report, but a report counts as complete by length rather
-    /// than by an end byte.
+    /// This handles the same strip-reader report as ProDocreader2, but a report counts as complete
+    /// by length rather than by an end byte.
     /// </summary>
     public class ProDocreader2new
     {

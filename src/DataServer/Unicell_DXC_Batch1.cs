@@ -11,8 +11,8 @@ using MySql.Data.MySqlClient;
 namespace DataServer
 {
     /// <summary>
-    /// Same order and result exchange as the class above, but sends no patient details, and results
-    /// are unpacked frame by frame before parsing.
+    /// Same order and result exchange as Unicell_DXC_Batch, but sends no patient details, and
+    /// results are unpacked frame by frame before parsing.
     /// </summary>
     public class Unicell_DXC_Batch1
     {
