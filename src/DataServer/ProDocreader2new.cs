@@ -80,9 +80,7 @@ namespace DataServer
 
                         dl.strPrefix = "insert";
                         dl.GeneralLog(str + "->");
-                        string msg1 = msg;
-
-                        Insert(msg1);
+                        Insert(msg);
                     }
                 }
 
@@ -157,8 +155,7 @@ namespace DataServer
                             // onward is kept.
                             if (Reading.Contains("l"))
                             {
-                                string read3 = Reading.Substring(8).Trim();
-                                Reading = read3;
+                                Reading = Reading.Substring(8).Trim();
                             }
 
                         }

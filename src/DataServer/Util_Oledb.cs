@@ -31,9 +31,7 @@ namespace DataServer
 
 		public static string getHash()
 		{						
-			String strResult = Util.GetString( System.Guid.NewGuid() ).Replace("-", "");
-
-			return strResult;
+			return Util.GetString( System.Guid.NewGuid() ).Replace("-", "");
 		}
 
 		/// <summary>
@@ -41,8 +39,7 @@ namespace DataServer
 		/// </summary>
 		public static OleDbConnection GetOleDbCon()
 		{
-			OleDbConnection con = new OleDbConnection(getConString());
-			return con;
+			return new OleDbConnection(getConString());
 		}
 
 		public static void exeQuery(string qstr)

@@ -31,9 +31,7 @@ namespace DataServer
 		public static string getHash()
 		{						
 			// Strips the hyphens from a new GUID's text so the token has no separators.
-			String strResult = Util.GetString( System.Guid.NewGuid() ).Replace("-", "");
-
-			return strResult;
+			return Util.GetString( System.Guid.NewGuid() ).Replace("-", "");
 		}
 
 		/// <summary>
@@ -41,8 +39,7 @@ namespace DataServer
 		/// </summary>
 		public static MySqlConnection GetMySqlCon()
 		{
-			MySqlConnection con = new MySqlConnection(getConString());
-			return con;
+			return new MySqlConnection(getConString());
 		}
 
 		public static void exeQuery( string qstr )

@@ -41,9 +41,7 @@ namespace Dataserver.Machine
             try
             {
 
-                string requestMessage = hl7message;
-
-                byte[] ASCIIMessage = Encoding.ASCII.GetBytes(requestMessage);
+                byte[] ASCIIMessage = Encoding.ASCII.GetBytes(hl7message);
 
                 byte[] receiveBuffer = new byte[256];
 
