@@ -76,7 +76,7 @@ namespace DataServer
                 Data = Util.HexString2Ascii(Data.Trim());
                 string hospital_name = "";
                 string param = "";
-                string assayno = "";
+                string reading = "";
                 // Characters 23 to 44 of the decoded record are stored as the lab number; the text
                 // after position 47 holds the results.
                 hospital_name = Data.Substring(23, 22).Trim();
@@ -94,12 +94,12 @@ namespace DataServer
                         // digits are then stripped from the name.
                         string[] d = System.Text.RegularExpressions.Regex.Split(lines[i].Replace(" ", "").Replace("=", "").Replace("mg/dl", ""), "-P");
                         param = d[0].Trim();
-                        assayno = d[1].Trim();
+                        reading = d[1].Trim();
                         param = System.Text.RegularExpressions.Regex.Replace(param, "[0-9]", string.Empty);
                         objMac.Machine = Machine;
                         objMac.Param = Machine + "_" + param;
                         objMac.Suffix = "";
-                        objMac.Reading = assayno.Replace("U/l", "");
+                        objMac.Reading = reading.Replace("U/l", "");
                         objMac.AddRecord();
                     }
                 }

@@ -20,7 +20,7 @@ namespace DataServer
         DataLog dl = new DataLog();
         string msg = "";
         string rec_msg = "";
-        string hexData = "";
+        string toSend = "";
         string Machine = "";
         TcpListener tcpListener;
         Thread listenThread;
@@ -95,7 +95,7 @@ namespace DataServer
             string Name = dr["PName"].ToString().Replace(" ", "").Trim();
             // Only the first letter of gender is sent; an empty gender is sent empty.
             string Gender = dr["Gender"].ToString().Trim().PadRight(1).Substring(0, 1).Trim();
-            string PatientCode = Convert.ToDateTime(dr["DOB"]).ToString("yyyyMMdd").Replace("-", "").Trim();
+            string BirthDate = Convert.ToDateTime(dr["DOB"]).ToString("yyyyMMdd").Replace("-", "").Trim();
             _RequestCode = dr["Macno"].ToString();
             StringBuilder sb = new StringBuilder();
             StringBuilder objQuery = new StringBuilder();
@@ -108,7 +108,7 @@ namespace DataServer
             // The header, patient, order and terminator records each end in CR LF; this makes sb
             // split into four records plus an empty tail.
             sb.Append("H|\\^&|||DMS^2.00|||||||P|1|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
-            sb.Append("P|1||" + _RequestCode + "||^" + Name + "||" + PatientCode + "|" + Gender + "|||||||||||||||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||\r\n");
+            sb.Append("P|1||" + _RequestCode + "||^" + Name + "||" + BirthDate + "|" + Gender + "|||||||||||||||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||\r\n");
             sb.Append("O|1|" + _RequestCode + "||" + objQuery.ToString() + "|R||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||N||||||||||||||O\r\n");
             sb.Append("L|1\r\n");
             sendData = sb.ToString();
@@ -202,7 +202,7 @@ namespace DataServer
                             // 4), EOT is sent, the row is marked sent, and the state is reset.
                             if (startIndex == arr.Length - 1)
                             {
-                                hexData = Convert.ToChar(4).ToString();
+                                toSend = Convert.ToChar(4).ToString();
                                 startIndex = 0;
                                 isTransfer = false;
                                 sb = new StringBuilder();
@@ -212,13 +212,13 @@ namespace DataServer
                             }
                             else
                             {
-                                hexData = (startIndex + 1) + arr[startIndex];
+                                toSend = (startIndex + 1) + arr[startIndex];
                                 // Each frame is STX, a frame number starting at 1, the record,
                                 // ETX, a checksum and CR LF; the number is not wrapped modulo 8.
-                                hexData = Convert.ToChar(2).ToString() + "" + (startIndex + 1) + "" + arr[startIndex] + "" + Convert.ToChar(3).ToString() + "" + Util.computeCheckSum(Convert.ToChar(2).ToString() + (startIndex + 1) + arr[startIndex] + Convert.ToChar(3).ToString()) + "\r\n";
+                                toSend = Convert.ToChar(2).ToString() + "" + (startIndex + 1) + "" + arr[startIndex] + "" + Convert.ToChar(3).ToString() + "" + Util.computeCheckSum(Convert.ToChar(2).ToString() + (startIndex + 1) + arr[startIndex] + Convert.ToChar(3).ToString()) + "\r\n";
                                 startIndex++;
                             }
-                            sendMsg(hexData);
+                            sendMsg(toSend);
                         }
                         else
                         {

@@ -112,8 +112,8 @@ namespace DataServer
         }
         private void SendACK()
         {
-            byte[] received = Util.HexStringToByteArray("06");
-            port.Write(received, 0, received.Length);
+            byte[] ack = Util.HexStringToByteArray("06");
+            port.Write(ack, 0, ack.Length);
         }
     }
 }

@@ -119,7 +119,7 @@ namespace DataServer
             // leaves the row unsent, so the timer retries it.
             if (isTransfer)
             {
-                byte[] received1;
+                byte[] bytesToSend;
                 if (data == "06")
                 {
                     if (sendData.Length == 0)
@@ -149,8 +149,8 @@ namespace DataServer
                         sendData1 = Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(recordEnds ? 3 : 23).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(recordEnds ? 3 : 23).ToString()) + "\r\n";
                         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + sendData1);
                         GlobalData.DisplayDataReading(sendData1);
-                        received1 = Encoding.ASCII.GetBytes(sendData1);
-                        port.Write(received1, 0, received1.Length);
+                        bytesToSend = Encoding.ASCII.GetBytes(sendData1);
+                        port.Write(bytesToSend, 0, bytesToSend.Length);
                     }
                     else
                     {
@@ -160,15 +160,15 @@ namespace DataServer
                         sendData1 = Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(3).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + sendData1 + Convert.ToChar(3).ToString()) + "\r\n";
                         GlobalData.DisplayDataReading(sendData1);
                         dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + sendData1);
-                        received1 = Encoding.ASCII.GetBytes(sendData1);
-                        port.Write(received1, 0, received1.Length);
+                        bytesToSend = Encoding.ASCII.GetBytes(sendData1);
+                        port.Write(bytesToSend, 0, bytesToSend.Length);
                         sendData = "";
                     }
                 }
                 else
                 {
-                    received1 = Util.HexStringToByteArray("04");
-                    port.Write(received1, 0, received1.Length);
+                    bytesToSend = Util.HexStringToByteArray("04");
+                    port.Write(bytesToSend, 0, bytesToSend.Length);
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
@@ -329,8 +329,8 @@ namespace DataServer
         private void SendACK()
         {
             dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("06"));
-            byte[] received = Util.HexStringToByteArray("06");
-            port.Write(received, 0, received.Length);
+            byte[] ack = Util.HexStringToByteArray("06");
+            port.Write(ack, 0, ack.Length);
         }
     }
 }

@@ -134,8 +134,8 @@ namespace DataServer
 
         private void SendACK()
         {
-            byte[] hexstring = Util.HexStringToByteArray("06");
-            port.Write(hexstring, 0, hexstring.Length);
+            byte[] ack = Util.HexStringToByteArray("06");
+            port.Write(ack, 0, ack.Length);
 
         }
 

@@ -130,7 +130,7 @@ namespace Dataserver.Machine
                     // loop adds nothing.
                     for (int i = 1; i < k-4; i++)
                         Rec_Message += Convert.ToChar(b[i]);
-                    saveMessage(Rec_Message);
+                    writeToPort(Rec_Message);
                     soc.Close();
                     Listener.Stop();
                 }
@@ -144,7 +144,7 @@ namespace Dataserver.Machine
             }
         }
 
-        private void saveMessage(String Rec_Message)
+        private void writeToPort(String Rec_Message)
         {
             byte[] buf = Util.HexStringToByteArray(Rec_Message);
             port.Write(buf, 0,buf.Length);
