@@ -19,7 +19,7 @@ public class ECL105R
     string msg = "";
     string Machine = "";
     /// <summary>
-    /// The frame number sent is Prefix; preFix and startIndex are not read in the shown code.
+    /// The frame number sent is Prefix; preFix and startIndex are never read.
     /// </summary>
     int preFix = 1;
     int startIndex = 0;
