@@ -18,10 +18,10 @@ using System.Data;
         public const byte STX = 0x02;
         public const byte NEWLINE = 0x0A;
 
-        public static byte[] ACK_BUFF = new byte[] { 6 };
-        public static byte[] ENQ_BUFF = new byte[] { 5 };
-        public static byte[] NAK_BUFF = new byte[] { 21 };
-        public static byte[] EOT_BUFF = new byte[] { 4 };
+        public static byte[] ACK_BUFF = new byte[] { ACK };
+        public static byte[] ENQ_BUFF = new byte[] { ENQ };
+        public static byte[] NAK_BUFF = new byte[] { NAK };
+        public static byte[] EOT_BUFF = new byte[] { EOT };
 
         private TcpListener tcpListener;
         private Thread listenThread;
@@ -130,7 +130,7 @@ using System.Data;
                     if(startIndex==aa.Length - 1)
                     {
 
-                        hexData = Convert.ToChar(4).ToString();
+                        hexData = Convert.ToChar(EOT).ToString();
                         startIndex = 0;
                         isTransfer = false;
                         sb = new StringBuilder();
@@ -139,7 +139,7 @@ using System.Data;
                     else
                     {
                          hexData = (startIndex + 1).ToString() + aa[startIndex];
-                         hexData = Convert.ToChar(2).ToString() + "" + (startIndex + 1).ToString() + "" + aa[startIndex] + "" + Convert.ToChar(3).ToString() + "" + computeCheckSum((startIndex + 1).ToString() + aa[startIndex]) + "\r\n";
+                         hexData = Convert.ToChar(STX).ToString() + "" + (startIndex + 1).ToString() + "" + aa[startIndex] + "" + Convert.ToChar(ETX).ToString() + "" + computeCheckSum((startIndex + 1).ToString() + aa[startIndex]) + "\r\n";
                         startIndex++;
                     }
                     try
@@ -155,7 +155,7 @@ using System.Data;
 
                 try
                 {
-                    write_To_Port(Convert.ToChar(6).ToString());
+                    write_To_Port(Convert.ToChar(ACK).ToString());
                 }
                 catch
                 {

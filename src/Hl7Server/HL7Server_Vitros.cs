@@ -120,7 +120,7 @@ namespace Hl7Server
                     string[] linelist = sb.ToString().Split('\n');
                     if (startIndex == linelist.Length - 1)
                     {
-                        hexData = Convert.ToChar(4).ToString();
+                        hexData = Convert.ToChar(EOT).ToString();
                         startIndex = 0;
                         isTransfer = false;
                         sb = new StringBuilder();
@@ -128,10 +128,10 @@ namespace Hl7Server
                     else
                     {
                         hexData = (startIndex + 1).ToString() + linelist[startIndex];
-                        hexData = (Convert.ToChar(2) + "") +
+                        hexData = (Convert.ToChar(STX) + "") +
                         (startIndex + 1).ToString() + "" +
                         linelist[startIndex] + "" +
-                        (Convert.ToChar(3) + "") +
+                        (Convert.ToChar(ETX) + "") +
                         "" + computeCheckSum((startIndex + 1).ToString() + linelist[startIndex]) + "\r\n";
                         startIndex++;
                     }
@@ -143,7 +143,7 @@ namespace Hl7Server
                 {
                     if (!str.Contains("04"))
                     {
-                        write_To_Port(Convert.ToChar(6).ToString());
+                        write_To_Port(Convert.ToChar(ACK).ToString());
                     }
                 }
 
@@ -301,7 +301,7 @@ namespace Hl7Server
                 }
 
             isTransfer = true;
-            write_To_Port(Convert.ToChar(5).ToString());
+            write_To_Port(Convert.ToChar(ENQ).ToString());
 
         }
 
