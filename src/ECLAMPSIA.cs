@@ -305,8 +305,7 @@ public class ECLAMPSIA
     {
         // Example: "2023-04-09" becomes "09/04/2023"; invariant culture keeps this independent of
         // the machine's regional settings.
-        string d = DateTime.ParseExact(date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
-        return d;
+        return DateTime.ParseExact(date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
     }
     private string myroundof(string r1)
     {

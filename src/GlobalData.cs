@@ -145,9 +145,7 @@ public static class GlobalData
 
     public static DataTable getOrder(string RequestCode)
     {
-        DataTable dt = Util_local.getDT("CALL select_MachineOrder('" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.getApp("Machine") ?? "") + "','" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(RequestCode ?? "") + "','') ");
-
-        return dt;
+        return Util_local.getDT("CALL select_MachineOrder('" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(Util.getApp("Machine") ?? "") + "','" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(RequestCode ?? "") + "','') ");
     }
 
     [STAThread]

@@ -325,9 +325,7 @@ public class HL7_JalvaNia
 
         string pattern = @"(<.+?>|&nbsp;|&ndash;)";
 
-        string result = System.Text.RegularExpressions.Regex.Replace(text, pattern, "").Trim();
-
-        return result;
+        return System.Text.RegularExpressions.Regex.Replace(text, pattern, "").Trim();
     }
     #endregion
 

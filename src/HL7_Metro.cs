@@ -318,9 +318,7 @@ public class HL7_Metro
 
         string pattern = @"(<.+?>|&nbsp;|&ndash;)";
 
-        string result = System.Text.RegularExpressions.Regex.Replace(text, pattern, "").Trim();
-
-        return result;
+        return System.Text.RegularExpressions.Regex.Replace(text, pattern, "").Trim();
     }
     #endregion
 

@@ -102,8 +102,7 @@ public class Imola
             if (!msg.StartsWith("05")) msg = "";
             if (msg.Contains("05") && msg.Contains("04"))
             {
-                string msgConvert = msg;
-                string txt = Util.HexString2Ascii(msgConvert);
+                string txt = Util.HexString2Ascii(msg);
                 // Each ENQ…EOT run is put on a line of its own, and STX and spaces are taken out.
                 // That leaves pure hex pairs per message.
                 msg = msg.Replace("05", "\r\n05");

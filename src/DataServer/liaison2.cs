@@ -91,8 +91,7 @@ namespace DataServer
                     msg = "";
                 if (msg.Contains("05") && msg.Contains("04"))
                 {
-                    string dr = msg;
-                    string ascii = Util.HexString2Ascii(dr);
+                    string ascii = Util.HexString2Ascii(msg);
                     // Puts a line break before each ENQ and after each EOT so several messages in
                     // one buffer are parsed one at a time.
                     msg = msg.Replace("05", "\r\n05");
