@@ -244,11 +244,11 @@ public class DxH_800
             }
             
         }
-        catch (Exception exdgdfdsfs)
+        catch (Exception ex)
         {
             DataLog obj = new DataLog();
             obj.strPrefix = "Error";
-            obj.GeneralLog(exdgdfdsfs.GetBaseException().ToString());
+            obj.GeneralLog(ex.GetBaseException().ToString());
         }
     }
     #endregion " Insert "
@@ -339,9 +339,9 @@ public class DxH_800
                 dlMsgLog.GeneralLog(DateTime.Now + " Host:".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
             
         }
-        catch (Exception exasasasgdfgdf)
+        catch (Exception ex)
         {
-            GlobalData.DisplayData("OrderException"+ exasasasgdfgdf.ToString());
+            GlobalData.DisplayData("OrderException"+ ex.ToString());
         }
     }
 

@@ -53,11 +53,11 @@ public class ECL105
                 Insert(msg);
             }
         }
-        catch (Exception exass)
+        catch (Exception ex)
         {
             DataLog obj = new DataLog();
             obj.strPrefix = "Exception";
-            obj.GeneralLog(exass.Message);
+            obj.GeneralLog(ex.Message);
         }
     }
     #endregion " Port Data Received "

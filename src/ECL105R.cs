@@ -187,11 +187,11 @@ public class ECL105R
                 objMacObservation.Insert();
             }
         }
-        catch (Exception exsd)
+        catch (Exception ex)
         {
             DataLog obj = new DataLog();
             obj.strPrefix = "Exception";
-            obj.GeneralLog(exsd.GetBaseException().ToString());
+            obj.GeneralLog(ex.GetBaseException().ToString());
         }
     }
 
