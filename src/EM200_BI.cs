@@ -95,8 +95,8 @@ public class EM200_BI
             {
                 GlobalData.DisplayData(Util.HexString2Ascii(MsgData));
                 string session = MsgData;
-                byte[] ack = Util.HexStringToByteArray("04");
-                port.Write(ack, 0, ack.Length);
+                byte[] eot = Util.HexStringToByteArray("04");
+                port.Write(eot, 0, eot.Length);
                 dlMsgLog.GeneralLog("Host:".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                 msg = "";
                 Insert(session);

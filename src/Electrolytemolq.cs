@@ -124,9 +124,9 @@ public class Electrolytemolq
             if (objMac.dtRecord.Rows.Count > 0)
                 objMac.Insert();
         }
-        catch (Exception dr)
+        catch (Exception ex)
         {
-            GlobalData.DisplayDataReading(dr.ToString());
+            GlobalData.DisplayDataReading(ex.ToString());
         }
     }
     private void SendACK()

@@ -242,7 +242,7 @@ public class Evolis_Max
     public void sendMachineParam(string RequestCode)
     {
         string param = "";
-        int id = 0;
+        int ptAge = 0;
         _RequestCode = RequestCode;
         DataTable dtOrder = GlobalData.getOrder(RequestCode);
         StringBuilder strData = new StringBuilder();
@@ -273,7 +273,7 @@ public class Evolis_Max
             int dob = Util.GetInt(dtOrder.Rows[i]["Age"].ToString().Replace("-", ""));
             // "yyyymmdd" uses mm, which is minutes, not month.
             int now = Util.GetInt(DateTime.Now.ToString("yyyymmdd"));
-            id = (now - dob) / 10000;
+            ptAge = (now - dob) / 10000;
             gender = dtOrder.Rows[i]["Gender"].ToString();
             if (gender == "Male")
             {

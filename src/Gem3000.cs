@@ -345,7 +345,7 @@ public class Gem3000
         // 0x31 + 0x41 + 0x03 = 0x75, giving "75".
         string checkSum = "00";
         int sum = 0;
-        bool EOTfound = false;
+        bool isEtx = false;
         for (int iIdx = 0; iIdx < frame.Length; iIdx++)
         {
             int ch = Convert.ToInt32(frame[iIdx]);
@@ -356,17 +356,17 @@ public class Gem3000
                     break;
                 case 0x03:
                     sum += ch;
-                    EOTfound = true;
+                    isEtx = true;
                     break;
                 case 0x17: // = ETB
                     sum += ch;
-                    EOTfound = true;
+                    isEtx = true;
                     break;
                 default:
                     sum += ch;
                     break;
             }
-            if (EOTfound)
+            if (isEtx)
                 break;
 
         }

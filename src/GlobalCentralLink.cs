@@ -230,19 +230,19 @@ public class GlobalCentralLink
                     //Cell Counter DLC Fixer
                     string DLC = Util.getApp("DLC");
                     double Replace_DLC = 100;
-                    double isDlc = 0;
+                    double dlcTotal = 0;
 
                     foreach (DataRow objdr in objMac.dtRecord.Rows)
                     {
                         if (DLC.Contains(objdr["Param"].ToString()) && str == objdr["Labno"].ToString())
                         {
                             objdr["Reading"] = Math.Round(Util.GetDouble(objdr["Reading"]), 0).ToString().PadLeft(2, '0');
-                            isDlc = isDlc + Util.GetDouble(objdr["Reading"]);
+                            dlcTotal = dlcTotal + Util.GetDouble(objdr["Reading"]);
                         }
 
                     }
                     objMac.dtRecord.AcceptChanges();
-                    Replace_DLC = isDlc == 0 ? 0 : 100 - isDlc;
+                    Replace_DLC = dlcTotal == 0 ? 0 : 100 - dlcTotal;
 
                     if (Replace_DLC != 0)
                     {

@@ -128,8 +128,8 @@ public class IFlush1800_ASTM
                         }
                         else
                         {
-                            string barcode = Prefix + sendData.ToString().Split('\n')[strIndex];
-                            if (barcode.Contains(Convert.ToChar(23).ToString()))
+                            string frame = Prefix + sendData.ToString().Split('\n')[strIndex];
+                            if (frame.Contains(Convert.ToChar(23).ToString()))
                             {
                                 Prefix++;
                                 if (Prefix > 7)
@@ -137,8 +137,8 @@ public class IFlush1800_ASTM
                                     Prefix = 0;
                                 }
                                 strIndex++;
-                                barcode = Convert.ToChar(2).ToString() + barcode + Util.computeCheckSum(Convert.ToChar(2).ToString() + barcode) + "\r\n";
-                                SendMsg(clientStream, barcode);
+                                frame = Convert.ToChar(2).ToString() + frame + Util.computeCheckSum(Convert.ToChar(2).ToString() + frame) + "\r\n";
+                                SendMsg(clientStream, frame);
                             }
                             else
                             {
@@ -148,8 +148,8 @@ public class IFlush1800_ASTM
                                     Prefix = 0;
                                 }
                                 strIndex++;
-                                barcode = Convert.ToChar(2).ToString() + barcode + Convert.ToChar(3).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + barcode + Convert.ToChar(3).ToString()) + "\r\n";
-                                SendMsg(clientStream, barcode);
+                                frame = Convert.ToChar(2).ToString() + frame + Convert.ToChar(3).ToString() + Util.computeCheckSum(Convert.ToChar(2).ToString() + frame + Convert.ToChar(3).ToString()) + "\r\n";
+                                SendMsg(clientStream, frame);
                             }
                         }
                     }
