@@ -23,7 +23,7 @@ public class MivotorMacSync3
         GlobalData.DisplayData("MivotorMacSync");
 
         //Mac obs Sync
-        timer1.Interval = (int)Util.GetInt(Util.getApp("SyncInterval"));
+        timer1.Interval = Util.GetInt(Util.getApp("SyncInterval"));
         // Each tick only starts the worker when it is idle, so two sync passes never run at the
         // same time.
         timer1.Elapsed += new ElapsedEventHandler(time_Elapsed);
