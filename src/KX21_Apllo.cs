@@ -76,8 +76,7 @@ public class KX21_Apllo
                         // as "12.3".
                         if (value.Length > 4)
                         {
-                            string _Acutalvalue = value.Substring(0, 4);
-                            objResult.Reading = _Acutalvalue;
+                            objResult.Reading = value.Substring(0, 4);
                         }
                         else
                             objResult.Reading = Util.GetString(Util.GetFloat(value)).Trim();

@@ -304,8 +304,7 @@ public class LH750_New
                                 }
                                 else
                                 {
-                                    string t = Reading.Replace("C002", "").Replace("EDE02", "").Replace("BE0236", "").Trim();
-                                    Reading = t;
+                                    Reading = Reading.Replace("C002", "").Replace("EDE02", "").Replace("BE0236", "").Trim();
                                 }
                             }
                         }

@@ -47,8 +47,7 @@ public class PHDIA
 
     private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
-        bool opened = port.IsOpen;
-        if (opened)
+        if (port.IsOpen)
         {
             int numBytes1 = port.BytesToRead;
             byte[] buff = new byte[numBytes1];
