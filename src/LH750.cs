@@ -83,7 +83,7 @@ public class LH750
             string reading = "";
             int offset = 0;
             int b3cnt = 0;
-            int remainingField = 1;
+            int paramNo = 1;
             Mac_Observation objMac = new Mac_Observation();
             objMac.LabNo = ID;
             if (Data.Contains("DIFF"))
@@ -110,11 +110,11 @@ public class LH750
                     {
                         // Parameters are numbered in sequence. The number advances only for
                         // non-empty readings, so a blank shifts every later parameter.
-                        param = Machine + "_" + remainingField;
+                        param = Machine + "_" + paramNo;
                         reading = st[j].ToString().Split(' ')[1].Trim();
                         if (reading.Length > 4)
                         {
-                            if (remainingField == 5 && Util.isNumeric(reading))
+                            if (paramNo == 5 && Util.isNumeric(reading))
                             {
                                 reading = Util.GetDecimal(reading).ToString();
                             }
@@ -127,7 +127,7 @@ public class LH750
                                 }
                                 else
                                 {
-                                    if (remainingField == 3)
+                                    if (paramNo == 3)
                                     {
                                         // Field 3 drops its last five characters instead.
                                         reading = reading.Replace(reading.Substring(reading.Length - 5).ToString(), "");
@@ -144,7 +144,7 @@ public class LH750
                         objMac.Reading = reading;
                         if (reading != "")
                         {
-                            remainingField++;
+                            paramNo++;
                             objMac.AddRecord();
                         }
                     }
@@ -158,7 +158,7 @@ public class LH750
                     {
                         if (j != i + 5 && j != i + 6)
                         {
-                            param = Machine + "_" + (remainingField);
+                            param = Machine + "_" + (paramNo);
                             if (st[j].Contains(" ")) reading = st[j].ToString().Split(' ')[1]; else reading = "";
                             if (reading.Length > 4)
                             {
@@ -173,7 +173,7 @@ public class LH750
                             objMac.Reading = reading;
                             if (reading != "")
                             {
-                                remainingField++;
+                                paramNo++;
                                 objMac.AddRecord();
                             }
                         }

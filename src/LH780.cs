@@ -95,9 +95,9 @@ public class LH780
                         // The buffer is copied and cleared before Insert runs. Data that arrives
                         // while Insert is working then starts a fresh message instead of being
                         // appended to the one being parsed.
-                        string Do = msg;
+                        string newMsg = msg;
                         msg = "";
-                        Insert(Do);
+                        Insert(newMsg);
                     }
                 }
             }
@@ -731,7 +731,7 @@ public class LH780
                 // added, so empty readings do not leave gaps. It is shared by the WBC block and
                 // the Y# block, so the second block carries on numbering where the first one
                 // stopped.
-                int dies = 1;
+                int paramNo = 1;
                 // A single observation object is reused for every row. Param, Machine and Reading
                 // are overwritten before each AddRecord call, and the rows pile up in dtRecord.
                 Mac_Observation mo = new Mac_Observation();
@@ -752,7 +752,7 @@ public class LH780
                         // and no rows from this message are written.
                         for (int y = i; y < i + 10; y++)
                         {
-                            string Param = Machine + "_" + dies;
+                            string Param = Machine + "_" + paramNo;
                             // The value is the second field when the line is split on single
                             // spaces. A line with no space makes index 1 throw, and that exception
                             // ends up in the catch.
@@ -763,7 +763,7 @@ public class LH780
                             {
                                 // Parameter 5 keeps its whole numeric value, for example "100.5"
                                 // stays 100.5.
-                                if (dies == 5 && Util.isNumeric(Results))
+                                if (paramNo == 5 && Util.isNumeric(Results))
                                 {
                                     Results = Util.GetDecimal(Results).ToString();
                                 }
@@ -774,7 +774,7 @@ public class LH780
                                     // becomes 2345.
                                     Results = Util.GetDecimal(Results.Substring(Results.Length - 4).Trim()).ToString();
                                 }
-                                else if (dies == 3)
+                                else if (paramNo == 3)
                                 {
                                     // For parameter 3, a non-numeric value has its last five
                                     // characters cut off. Replace removes every place that
@@ -790,7 +790,7 @@ public class LH780
                             // so the next line takes the same number.
                             if (Results != "")
                             {
-                                dies++;
+                                paramNo++;
                                 mo.AddRecord();
                             }
 
@@ -807,7 +807,7 @@ public class LH780
                         // nothing is written.
                         for (int y = i; y < i + 13; y++)
                         {
-                            string Param = Machine + "_" + dies;
+                            string Param = Machine + "_" + paramNo;
                             string Results;
                             // Unlike the WBC block, a line with no space is read as an empty value
                             // and skipped, instead of throwing.
@@ -838,7 +838,7 @@ public class LH780
                             mo.Reading = Results;
                             if (Results != "")
                             {
-                                dies++;
+                                paramNo++;
                                 mo.AddRecord();
                             }
                         }

@@ -291,7 +291,7 @@ public class Xt1800iSerialReceiver
             {
 
                 string strList = Util.getApp("DLC");
-                double  nLinT = 100;
+                double  shortfall = 100;
                
                 double dTemp = 0;
 
@@ -311,16 +311,16 @@ public class Xt1800iSerialReceiver
                 obj.dtRecord.AcceptChanges();
                 // The shortfall from 100 is added to NEUT% so the listed percentages total 100.
                 // For example, rounded values summing to 98 add 2 to NEUT%.
-                nLinT = dTemp == 0 ? 0 : 100 - dTemp;
+                shortfall = dTemp == 0 ? 0 : 100 - dTemp;
 
 
-                if (nLinT != 0)
+                if (shortfall != 0)
                 {
                     foreach (DataRow dr in obj.dtRecord.Rows)
                     {
                         if (dr["Param"].ToString().Contains("_NEUT%"))
                         {
-                            dr["Reading"] = System.Math.Round(Util.GetDouble(dr["Reading"]) + nLinT, 0).ToString().PadLeft(2, '0');
+                            dr["Reading"] = System.Math.Round(Util.GetDouble(dr["Reading"]) + shortfall, 0).ToString().PadLeft(2, '0');
 
                         }
 

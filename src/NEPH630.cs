@@ -206,8 +206,8 @@ public class NEPH630
         }
         catch (Exception ec)
         {
-            DataLog log22csEr = new DataLog() { strPrefix = "InsertError" };
-            log22csEr.GeneralLog(ec.GetBaseException().ToString());
+            DataLog errorLog = new DataLog() { strPrefix = "InsertError" };
+            errorLog.GeneralLog(ec.GetBaseException().ToString());
         }
     }
 

@@ -91,8 +91,8 @@ public class OrderWrite_old
         string Gender = dr["Gender"].ToString().Trim();
         // Age such as "45Y" becomes 45, and the birth date is estimated as today minus that many
         // years, for example 45 years before today in yyyyMMdd form.
-        string patientDOB = dr["Age"].ToString().Replace("Y","").Trim();
-        string patientBD = System.DateTime.Now.AddYears(Util.GetInt(patientDOB) * -1).ToString("yyyyMMdd");
+        string patientAge = dr["Age"].ToString().Replace("Y","").Trim();
+        string patientBD = System.DateTime.Now.AddYears(Util.GetInt(patientAge) * -1).ToString("yyyyMMdd");
         _RequestCode = dr["Macno"].ToString();
         StringBuilder _ReplyHeader = new StringBuilder();
         StringBuilder sbBarcode = new StringBuilder();
