@@ -5,8 +5,7 @@ using System.Data.OleDb;
 using Microsoft.Win32;
 
 /// <summary>
-/// Reads framed results from a serial line and stores each reading against its sample; the file
-/// name and class name differ, so the class name is what other code refers to.
+/// Reads framed results from a serial line and stores each reading against its sample.
 /// </summary>
 public class SamsungLABGEOHC10
 {
