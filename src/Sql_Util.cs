@@ -203,7 +203,7 @@ public sealed class Sql_Util
         foreach (char c in asciiString)
         {
             int tmp = c;
-            hex += String.Format("{0:x2}", (uint)System.Convert.ToUInt32(tmp.ToString()));
+            hex += String.Format("{0:x2}", System.Convert.ToUInt32(tmp.ToString()));
         }
         return hex.ToUpper();
     }
