@@ -407,7 +407,6 @@ public class PerkinElmer_Max
     private string mydate(string date)
     {
         DateTime TODATE = DateTime.ParseExact(date, @"yyyyMMdd", CultureInfo.InvariantCulture);
-        var newdate1 = TODATE.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
-        return newdate1;
+        return TODATE.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
     }
 }

@@ -393,8 +393,7 @@ public class PerkinElmernewRA
         /// </summary>
         string mydate(string date)
         {
-            string gh = DateTime.ParseExact(date, "yyyyMMdd",CultureInfo.InvariantCulture).ToString("dd/MM/yyyy",CultureInfo.InvariantCulture);
-            return gh;
+            return DateTime.ParseExact(date, "yyyyMMdd",CultureInfo.InvariantCulture).ToString("dd/MM/yyyy",CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// Returns the first name that does not yet exist, counting up from 1 after the given name.

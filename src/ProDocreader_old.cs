@@ -64,9 +64,7 @@ public class ProDocreader_old
                     {
                         dtHex.strPrefix = "insert";
                         dtHex.GeneralLog(result + "->");
-                        string m = msg;
-
-                        Insert(m);
+                        Insert(msg);
                     }
                 }
             }

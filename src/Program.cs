@@ -681,8 +681,7 @@ public class AdviaCentura
             if (!msg.StartsWith("05")) msg = "";
             if (msg.Contains("05") && msg.Contains("04"))
             {
-                string TempData = msg;
-                string objTempData = Util.HexString2Ascii(TempData);
+                string objTempData = Util.HexString2Ascii(msg);
                 // Line breaks are added around ENQ and EOT so that each ENQ…EOT session becomes
                 // its own line. The STX hex pairs and the spaces are then removed, which leaves
                 // plain hex to walk two characters at a time.

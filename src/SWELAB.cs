@@ -68,8 +68,7 @@ public class SWELAB
         try
         {
             Mac_Observation objMac = new Mac_Observation();
-            string StrData = Data;
-            string[] blkMsg = Regex.Split(StrData, "1C 0D");
+            string[] blkMsg = Regex.Split(Data, "1C 0D");
             foreach (string Dt in blkMsg)
             {
                 if (string.IsNullOrEmpty(Dt))

@@ -225,9 +225,7 @@ public sealed class Sql_Util
     public static string getLabNo_To_Machine(string LabNo) //Lab no to Auto Analyzer Interface
     {
         string labNo = LabNo.Remove(2, 4);
-        string labNo1 = labNo.Remove(4, 1);
-
-        return labNo1;
+        return labNo.Remove(4, 1);
     }
     public static string getMachine_To_LabNo(string MachineCode)
     {

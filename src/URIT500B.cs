@@ -103,8 +103,7 @@ public class URIT500B
                     // byte 0x03 that is not ETX.
                     if (msg.StartsWith("02") && msg.EndsWith("03"))
                     {
-                        string str = msg;
-                        string msg1 = Util.HexString2Ascii(str);
+                        string msg1 = Util.HexString2Ascii(msg);
 
                         msg = msg.Replace("02", "\r\n02");
                         msg = msg.Replace("03", "03\r\n");
