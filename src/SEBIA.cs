@@ -122,7 +122,7 @@ public class SEBIA
 
                 if (startIndex == str.Length - 1)
                 {
-                    hexData = Convert.ToChar(4).ToString();
+                    hexData = Convert.ToChar(EOT).ToString();
                     startIndex = 0;
                     isTransfer = false;
                     sb = new StringBuilder();
@@ -131,9 +131,9 @@ public class SEBIA
                 {
                     hexData = (startIndex + 1).ToString() + str[startIndex];
 
-                    hexData = Convert.ToChar(2).ToString() + "" + (startIndex + 1).ToString() +
+                    hexData = Convert.ToChar(STX).ToString() + "" + (startIndex + 1).ToString() +
                         "" + str[startIndex] +
-                        "" + Convert.ToChar(3).ToString() +
+                        "" + Convert.ToChar(ETX).ToString() +
                         "" + computeCheckSum((startIndex + 1).ToString() + ""
                         + str[startIndex]) + "\r\n";
                     startIndex++;

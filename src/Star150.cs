@@ -30,10 +30,10 @@ public class Star150
     readonly object syncRoot = new object();
 
     string MSG = "";
-    public static byte[] ACK_BUFF = { 0x06 };
-    public static byte[] ENQ_BUFF = { 0x05 };
-    public static byte[] NAK_BUFF = { 0x15 };
-    public static byte[] EOT_BUFF = { 0x04 };
+    public static byte[] ACK_BUFF = { ACK };
+    public static byte[] ENQ_BUFF = { ENQ };
+    public static byte[] NAK_BUFF = { NAK };
+    public static byte[] EOT_BUFF = { EOT };
     string ReqCode = "";
     int startIndex = 0;
     StringBuilder sb = new StringBuilder();
@@ -272,14 +272,14 @@ public class Star150
 
             switch (value)
             {
-                case 0x02:
+                case STX:
                     sum = 0;
                     continue;
-                case 0x03:
+                case ETX:
                     sum += value;
                     isFound = true;
                     break;
-                case 0x17:
+                case ETB:
                     sum += value;
                     isFound = true;
                     break;

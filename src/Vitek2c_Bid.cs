@@ -41,10 +41,10 @@ public class Vitek2c_Bid
     string MsgData = "";
     System.Data.DataTable dtGet = new System.Data.DataTable();
     System.Data.DataTable dtPending = new System.Data.DataTable();
-    public static byte[] ACK_BUFF = new Byte[1] { 0x06 };
-    public static byte[] ENQ_BUFF = new Byte[1] { 0x05 };
-    public static byte[] NAK_BUFF = new Byte[1] { 0x15 };
-    public static byte[] EOT_BUFF = new Byte[1] { 0x04 };
+    public static byte[] ACK_BUFF = new Byte[1] { ACK };
+    public static byte[] ENQ_BUFF = new Byte[1] { ENQ };
+    public static byte[] NAK_BUFF = new Byte[1] { NAK };
+    public static byte[] EOT_BUFF = new Byte[1] { EOT };
     System.ComponentModel.BackgroundWorker bwWork = new System.ComponentModel.BackgroundWorker();
 
 
