@@ -60,13 +60,13 @@ public class PerkinElmer_New
                 try
                 {
                     objFI = new System.IO.FileInfo(filecvs);
-                    string[] xmlString = System.IO.File.ReadAllLines(filecvs);
+                    string[] lines = System.IO.File.ReadAllLines(filecvs);
 
                     // One observation object serves the whole file, so rows from every line pile
                     // up and are inserted together after the last line.
                     Mac_Observation mac = new Mac_Observation();
 
-                    foreach (var line in xmlString)
+                    foreach (var line in lines)
                     {
                         // p is the parameter code for the field at index y; it starts at 3 for
                         // index 2, so the code is always y + 1 (field 5 carries code 6).

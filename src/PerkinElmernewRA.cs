@@ -90,7 +90,7 @@ public class PerkinElmernewRA
                 try
                 {
                     objFI = new System.IO.FileInfo(filecvs);
-                    string[] xmlString = System.IO.File.ReadAllLines(filecvs);
+                    string[] lines = System.IO.File.ReadAllLines(filecvs);
                     // lab is field 0 of the current line and labn is field 0 of the line before. A
                     // match marks a follow-up line for the same sample.
                     string lab = "";
@@ -101,11 +101,11 @@ public class PerkinElmernewRA
                     string o;
                   
                     Mac_Observation mac = new Mac_Observation();
-                    for (int j=0;j < xmlString.Length;j++)
+                    for (int j=0;j < lines.Length;j++)
                     {
-                        lab = xmlString[j].Split(';')[0];
+                        lab = lines[j].Split(';')[0];
                         p = 3;
-                        string[] fields = xmlString[j].Split(';');
+                        string[] fields = lines[j].Split(';');
                         if (fields.Length < 2)
                             continue;
 
@@ -132,9 +132,9 @@ public class PerkinElmernewRA
                                      int totaldays;
                                      if (int.TryParse(s1, out totaldays))
                                      {
-                                         int years = (totaldays / 7);
+                                         int weeks = (totaldays / 7);
                                          int days = (totaldays % 7);
-                                         s1 = years + "/" + days;
+                                         s1 = weeks + "/" + days;
                                      }
                                     rw["Reading"] =s1.Trim();
                                     break;
@@ -298,7 +298,7 @@ public class PerkinElmernewRA
                                 // rows just parsed. Fields 113 to 125 are stored instead, under
                                 // the lab number of the earlier line, with p carrying on from
                                 // where the field loop stopped.
-                                if (xmlString[j].Split(';')[1].StartsWith("BP"))
+                                if (lines[j].Split(';')[1].StartsWith("BP"))
                                 {
                                     dtRecord.Clear();
                                     for (int valm = 113; valm < 126; valm++)
@@ -308,7 +308,7 @@ public class PerkinElmernewRA
                                         // down only after this point, so the lookup still finds
                                         // it.
                                         lab1 = list.ToArray()[0].ToString().Split(';')[1].Trim();
-                                        string[] valfield = xmlString[j].Split(';');
+                                        string[] valfield = lines[j].Split(';');
                                         // Fields 114 and 115 are truncated to two places, field
                                         // 113 is a yyyyMMdd date, and the rest are stored trimmed.
                                         // A line shorter than 126 fields throws.
@@ -337,7 +337,7 @@ public class PerkinElmernewRA
                             list.Clear();
                             // The current line becomes the "previous line" that the next line is
                             // compared with.
-                            list.Add(xmlString[j]);
+                            list.Add(lines[j]);
                             labn = list.ToArray()[0].ToString().Split(';')[0].Trim();
                             // The insert works on a copy, so clearing dtRecord afterwards cannot
                             // touch the rows being saved.

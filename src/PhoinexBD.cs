@@ -122,7 +122,7 @@ public class PhoinexBD
 
                 BDSync BDSync = new BDSync();
 
-                string orgname = "";
+                string labNo = "";
                 string parmname = "";
                 string abtname = "";
                 string abtvalue = "";
@@ -137,7 +137,7 @@ public class PhoinexBD
                     {
                         // In an O record, field 2 holds the lab number in component 0 and the
                         // organism or observation name in component 2.
-                        orgname = newline[i].Split('|')[2].Split('^')[0].Trim();
+                        labNo = newline[i].Split('|')[2].Split('^')[0].Trim();
                         parmname = newline[i].Split('|')[2].Split('^')[2].Trim();
 
 
@@ -146,7 +146,7 @@ public class PhoinexBD
 
                         BDSync.Type = type.ToString();
 
-                        BDSync.LabNo = orgname.Trim();
+                        BDSync.LabNo = labNo.Trim();
 
                         BDSync.ObservationName = parmname.ToString();
 
@@ -190,7 +190,7 @@ public class PhoinexBD
                                 }
                             }
 
-                            BDSync.LabNo = orgname.Trim();
+                            BDSync.LabNo = labNo.Trim();
 
                             BDSync.Machine = Machine.Trim();
                             BDSync.Param = abtname.Trim();

@@ -889,8 +889,8 @@ public class AdviaCentura
         sendData = TestCodes.ToString();
         DataLog dlResultLog = new DataLog() { strPrefix = "1234" };
         dlResultLog.GeneralLog(TestCodes.ToString());
-        byte[] inbuffer = Util.HexStringToByteArray("05");
-        port.Write(inbuffer, 0, inbuffer.Length);
+        byte[] msgBytes = Util.HexStringToByteArray("05");
+        port.Write(msgBytes, 0, msgBytes.Length);
         isTransfer = true;
     }
 

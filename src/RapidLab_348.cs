@@ -59,7 +59,7 @@ public class RapidLab_348
             string[] rec_data = Regex.Split(Data, "\r\n");
 
             string _Labno = "";
-            string _LabNo = "";
+            string _TestCode = "";
             string _result = "";
 
             Mac_Observation objMac = new Mac_Observation();
@@ -98,7 +98,7 @@ public class RapidLab_348
                 if (!string.IsNullOrEmpty(_Labno) && rec_data[i].Length > 15 & _Is10_2)
                 {
                     string temp = "";
-                    _LabNo = rec_data[i].Substring(0, 10).Trim();
+                    _TestCode = rec_data[i].Substring(0, 10).Trim();
 
                     temp = rec_data[i].Trim().Substring(11).Trim();
 
@@ -107,7 +107,7 @@ public class RapidLab_348
                         _result = temp.Split(' ')[0].Replace("^", "").Replace("v", "").Trim();
 
                         objMac.LabNo = _Labno;
-                        objMac.Param = Machine + "_" + _LabNo;
+                        objMac.Param = Machine + "_" + _TestCode;
                         objMac.Machine = Machine;
 
                     }

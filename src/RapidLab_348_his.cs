@@ -59,7 +59,7 @@ public class RapidLab_348_his
             string[] rec_data = Regex.Split(Data, "\r\n");
 
             string _Labno = "";
-            string _LabNo = "";
+            string _TestCode = "";
             string _result = "";
 
             Mac_Observation objMac = new Mac_Observation();
@@ -96,7 +96,7 @@ public class RapidLab_348_his
                 if (!string.IsNullOrEmpty(_Labno) && rec_data[i].Length > 15 & _Is10_2)
                 {
                     string temp = "";
-                    _LabNo = rec_data[i].Substring(0, 10).Trim();
+                    _TestCode = rec_data[i].Substring(0, 10).Trim();
 
                     temp = rec_data[i].Trim().Substring(11).Trim();
 
@@ -104,7 +104,7 @@ public class RapidLab_348_his
                     {
                         _result = temp.Split(' ')[0].Replace("^", "").Replace("v", "").Trim();
                         objMac.LabNo = _Labno;
-                        objMac.Param = Machine + "_" + _LabNo;
+                        objMac.Param = Machine + "_" + _TestCode;
                         objMac.Machine = Machine;
 
                     }

@@ -85,7 +85,7 @@ public class ST200PRO
             Data = Util.HexString2Ascii(Data.Trim().Replace("mmol/L", ""));
             Data = Data.Replace("\0", "");
             Mac_Observation objObs = new Mac_Observation();
-            string dtentry = "";
+            string labNo = "";
             string TestCode = "";
             string TestResult = "";
             string[] strRetResult = Data.Split('\n');
@@ -108,7 +108,7 @@ public class ST200PRO
             {
                 if (strRetResult[iRetRow].Contains("Patient ID :"))
                 {
-                    dtentry = strRetResult[iRetRow].Replace("Patient ID :", "").Replace("\0", "").Trim();
+                    labNo = strRetResult[iRetRow].Replace("Patient ID :", "").Replace("\0", "").Trim();
                 }
                 if (strRetResult[iRetRow].Contains("Date  time: "))
                 {
@@ -136,7 +136,7 @@ public class ST200PRO
                     // relies on the analyzer's fixed column layout, and a line shorter than 12
                     // characters throws.
                     TestResult = strRetResult[iRetRow].Substring(4, 8).Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine+"_"+TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -146,7 +146,7 @@ public class ST200PRO
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("\0", "").Trim();
                     TestResult = strRetResult[iRetRow].Substring(4, 8).Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -158,7 +158,7 @@ public class ST200PRO
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Substring(4, 8).Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace("mg/dL", "").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -168,7 +168,7 @@ public class ST200PRO
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("i", "").Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Substring(4, 8).Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace("mg/dL", "").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -178,7 +178,7 @@ public class ST200PRO
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Substring(4, 8).Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace("mg/dL", "").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -187,7 +187,7 @@ public class ST200PRO
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("i", "").Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Substring(4, 8).Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Trim();
-                    objObs.LabNo = dtentry.Trim();
+                    objObs.LabNo = labNo.Trim();
                     objObs.Param = Machine + "_" + TestCode.Trim();
                     objObs.Machine = Machine.Trim();
                     objObs.Reading = TestResult.Trim();

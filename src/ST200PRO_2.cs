@@ -109,7 +109,7 @@ public class ST200PRO_2
             Data = Util.HexString2Ascii(Data.Trim());
             Data = Data.Replace("\0", "");
             Mac_Observation objObs = new Mac_Observation();
-            string dtentry = "";
+            string labNo = "";
             string TestCode = "";
             string TestResult = "";
             string[] strRetResult = Data.Split('\n');
@@ -155,7 +155,7 @@ public class ST200PRO_2
 
                     // Everything after the "Patient ID :" label becomes the lab number used for
                     // the readings that follow.
-                    dtentry = strSplits[1].Trim();
+                    labNo = strSplits[1].Trim();
                 }
 
                 if (strRetResult[iRetRow].StartsWith("Na") && strRetResult[iRetRow].Contains("mmol/L"))
@@ -164,7 +164,7 @@ public class ST200PRO_2
                     // The reading is what is left once the "=", the unit, the test code and "mm"
                     // are removed from the line.
                     TestResult = strRetResult[iRetRow].Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace(TestCode,"").Replace("mm","").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -174,7 +174,7 @@ public class ST200PRO_2
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("\0", "").Trim();
                     TestResult = strRetResult[iRetRow].Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace(TestCode,"").Replace("mm","").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -184,7 +184,7 @@ public class ST200PRO_2
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace("mg/dL", "").Replace(TestCode,"").Replace("mm","").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -194,7 +194,7 @@ public class ST200PRO_2
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace("mg/dL", "").Replace(TestCode,"").Replace("mm","").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -205,7 +205,7 @@ public class ST200PRO_2
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace("mg/dL", "").Replace(TestCode,"").Replace("mm","").Trim();
-                    objObs.LabNo = dtentry;
+                    objObs.LabNo = labNo;
                     objObs.Param = Machine + "_" + TestCode;
                     objObs.Machine = Machine;
                     objObs.Reading = TestResult;
@@ -215,7 +215,7 @@ public class ST200PRO_2
                 {
                     TestCode = strRetResult[iRetRow].Split(' ')[0].Replace("i", "").Replace("\0", "").Replace("=", "").Trim();
                     TestResult = strRetResult[iRetRow].Replace("\0", "").Replace("=", "").Replace("mmol/L ", "").Replace(TestCode,"").Replace("mm","").Trim();
-                    objObs.LabNo = dtentry.Trim();
+                    objObs.LabNo = labNo.Trim();
                     objObs.Param = Machine + "_" + TestCode.Trim();
                     objObs.Machine = Machine.Trim();
                     objObs.Reading = TestResult.Trim();

@@ -28,7 +28,7 @@ public class Uro720Pune
         port.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
     }
 
-    private void port_DataReceived(object sender, SerialDataReceivedEventArgs backup)
+    private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
     {
         try
         {

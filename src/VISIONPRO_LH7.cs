@@ -18,7 +18,7 @@ public class VISIONPRO_LH7
     private DataLog dl = new DataLog();
     private int _seq = 0;
     string MachineID = "";
-    string testname = "";
+    string reading = "";
     string code="";
 
 
@@ -174,11 +174,11 @@ public class VISIONPRO_LH7
                         // The observation code is the fifth OBX field and the value is the sixth;
                         // an OBX with an empty value is skipped.
                         code = lines[i].Split('|')[4].Trim();
-                        testname = lines[i].Split('|')[5].Trim();
+                        reading = lines[i].Split('|')[5].Trim();
                         dm.Param = MachineID + "_" + code;
                         dm.Machine = MachineID;
-                        dm.Reading = testname;
-                        if (testname != "")
+                        dm.Reading = reading;
+                        if (reading != "")
                         {
                             dm.AddRecord();
                         }

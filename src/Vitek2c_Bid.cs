@@ -349,7 +349,7 @@ public class Vitek2c_Bid
                     string age = "";
                     string dob = "";
                     string gender = "";
-                    string lastname = "";
+                    string entryTime = "";
                     string dtentry = "";
                     string modtime = "";
                     string dateId = "";
@@ -386,11 +386,11 @@ public class Vitek2c_Bid
                          string[] time = e1.Split(':');
                          string hh = time[0];
                          string mm = time[1];
-                         lastname = hh + ":" + mm;
+                         entryTime = hh + ":" + mm;
                          gender = dt.Rows[i]["Gender"].ToString();
                         
                     }
-                    sb1.Append("mtmpr|pi" + LabNo + "|pn" + pname + "|pl4|ppsu|pda|w1475|uaf|si|ssu|slzer|spsor|s1" + modtime + "|s2" + lastname + "|s3" + dateId + "|s411:04|ci77150|ctr|zz|\r\n");                             
+                    sb1.Append("mtmpr|pi" + LabNo + "|pn" + pname + "|pl4|ppsu|pda|w1475|uaf|si|ssu|slzer|spsor|s1" + modtime + "|s2" + entryTime + "|s3" + dateId + "|s411:04|ci77150|ctr|zz|\r\n");                             
                     // msg is checked again because data may have arrived while the queries ran.
                     if (msg == "")
                     {
