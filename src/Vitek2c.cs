@@ -134,13 +134,13 @@ using System.Data;
                     {
                         
                         Type = "2";
-                        string suffix = "";
+                        string namePrefix = "";
                         // The field before "a1" picks a marker for the name: "ad" gives "+" and
                         // "ae" gives "#".
                         if (i > 0 && arrReading[i - 1].StartsWith("ad"))
-                            suffix = "+";
+                            namePrefix = "+";
                         else if(i > 0 && arrReading[i - 1].StartsWith("ae"))
-                            suffix = "#";
+                            namePrefix = "#";
 
                         int index = 1;
                         
@@ -149,8 +149,8 @@ using System.Data;
                         objMac.Machine = Machine;
                         objMac.Param = Result; 
                         objMac.ParamName = Util.FieldValue(arrReading, i + index); 
-                        if(suffix != "")
-                            objMac.ParamName = suffix + objMac.ParamName;
+                        if(namePrefix != "")
+                            objMac.ParamName = namePrefix + objMac.ParamName;
                         objMac.Reading = Util.FieldValue(arrReading, i + index + 1);
                         objMac.Interpretation = Util.FieldValue(arrReading, i + index + 2);
                         // When the second interpretation is present and differs from the first,

@@ -143,13 +143,13 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                         if (TEST_CODE == "a1")
                         {
                             type = "2";
-                            string isPlus = "";
+                            string namePrefix = "";
                             // The field just before a1 marks the drug name: "ad" prefixes "+" and
                             // "ae" prefixes "#".
                             if (i > 0 && ss[i - 1].StartsWith("ad"))
-                            { isPlus = "+"; }
+                            { namePrefix = "+"; }
                             else if (i > 0 && ss[i - 1].StartsWith("ae"))
-                            { isPlus = "#"; }
+                            { namePrefix = "#"; }
 
                             int v = 1;
                             obj.LabNo = Sample_Id;
@@ -157,7 +157,7 @@ System.IO.Ports.SerialPort port = new System.IO.Ports.SerialPort();
                             obj.Machine = Machine;
                             obj.Param = RESULTS;
                             obj.ParamName = Util.FieldValue(ss, i + v); //for ParamName
-                            if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
+                            if (namePrefix != "") obj.ParamName = namePrefix + obj.ParamName;
                             obj.Reading = Util.FieldValue(ss, i + v + 1); // for test result 
                             obj.Interpretation = Util.FieldValue(ss, i + v + 2); // for interpretation
                             // If the fourth field after a1 holds a value that differs from the

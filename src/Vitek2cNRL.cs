@@ -124,13 +124,13 @@ public class Vitek2cNRL
                     if (TEST_CODE == "a1")
                     {
                         type = "2";
-                        string isPlus = "";
+                        string namePrefix = "";
                         // The marker just before a1 decides the prefix: "ad" gives "+" and "ae"
                         // gives "#".
                         if (i > 0 && ss[i - 1].StartsWith("ad"))
-                        { isPlus = "+"; }
+                        { namePrefix = "+"; }
                         else if (i > 0 && ss[i - 1].StartsWith("ae"))
-                        { isPlus = "#"; }
+                        { namePrefix = "#"; }
 
                         int v = 1;
                         obj.LabNo = Sample_Id;
@@ -138,7 +138,7 @@ public class Vitek2cNRL
                         obj.Machine = Machine;
                         obj.Param = RESULTS;
                         obj.ParamName = Util.FieldValue(ss, i + v); //for ParamName
-                        if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
+                        if (namePrefix != "") obj.ParamName = namePrefix + obj.ParamName;
                         obj.Reading = Util.FieldValue(ss, i + v + 1); // for test result 
                         obj.Interpretation = Util.FieldValue(ss, i + v + 2); // for interpretation
                         // When the fourth field after a1 is non-empty and differs from the

@@ -147,16 +147,16 @@ public class Vitek3D{
                     if (TEST_CODE == "a1")
                     {
                         type = "2";
-                        string isPlus = "";
-                        if (i > 0 && ss[i - 1].StartsWith("ad")) { isPlus = "+"; }
-                        else if (i > 0 && ss[i - 1].StartsWith("ae")) { isPlus = "#"; }
+                        string namePrefix = "";
+                        if (i > 0 && ss[i - 1].StartsWith("ad")) { namePrefix = "+"; }
+                        else if (i > 0 && ss[i - 1].StartsWith("ae")) { namePrefix = "#"; }
 
                         int v = 1;
                         obj.LabNo = Sample_Id;                        
                         obj.Machine = Machine;
                         obj.Param = RESULTS;
                         obj.ParamName = Util.FieldValue(ss, i + v);
-                        if (isPlus != "") obj.ParamName = isPlus + obj.ParamName;
+                        if (namePrefix != "") obj.ParamName = namePrefix + obj.ParamName;
                         obj.Reading = Util.FieldValue(ss, i + v + 1);
                         obj.Interpretation = Util.FieldValue(ss, i + v + 2);
                         if (Util.FieldValue(ss, i + v + 3) != "" && obj.Interpretation != Util.FieldValue(ss, i + v + 3)) obj.Interpretation = "*" + obj.Interpretation;

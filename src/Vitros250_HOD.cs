@@ -267,8 +267,8 @@ public class Vitros250_HOD
         {
 
             string LabNo = "";
-            string Result = "";
-            string Testcode = "";
+            string testCode = "";
+            string reading = "";
             // The lab number is the 19 characters starting at 16, and the results start at
             // character 49.
             LabNo = Data.Substring(16, 19).Trim();
@@ -280,24 +280,24 @@ public class Vitros250_HOD
             // Results are separated by "}", and the part after the last "}" is skipped.
             for (int i = 0; i < arrData.Length - 1; i++)
             {
-                Result = arrData[i].Substring(0, 1);
-                Testcode = arrData[i].Substring(2, 7).Trim();
+                testCode = arrData[i].Substring(0, 1);
+                reading = arrData[i].Substring(2, 7).Trim();
                 // The first character of each result is a test code, stored as its number; the
                 // reading is the 7 characters starting at 2.
-                int test = char.Parse(Result);
-                Result = test.ToString();
+                int test = char.Parse(testCode);
+                testCode = test.ToString();
                 // A reading that starts or ends with a bare decimal point gets a zero added. For
                 // example, ".5" becomes "0.5" and "5." becomes "5.0".
-                if (Testcode.StartsWith("."))
-                    Testcode = "0" + Testcode;
-                else if (Testcode.EndsWith("."))
-                    Testcode += "0";
+                if (reading.StartsWith("."))
+                    reading = "0" + reading;
+                else if (reading.EndsWith("."))
+                    reading += "0";
 
                 objMac.LabNo =LabNo;
                     objMac.Machine = Machine;
-                    objMac.Param =Machine+"_"+ Result;
+                    objMac.Param =Machine+"_"+ testCode;
                         objMac.Suffix = "";
-                        objMac.Reading = Testcode;
+                        objMac.Reading = reading;
                         objMac.AddRecord();
 
             }
