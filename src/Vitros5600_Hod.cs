@@ -361,7 +361,7 @@ public class Vitros5600_Hod
 
         for (int index = 0; index < frame.Length; index++)
         {
-            var byascii = (int)Convert.ToInt32(frame[index]);
+            var byascii = Convert.ToInt32(frame[index]);
 
             switch (byascii)
             {

@@ -227,7 +227,7 @@ public class Vitros5600_sample
         {
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                DataRow dr = (DataRow)dt.Rows[i];               
+                DataRow dr = dt.Rows[i];               
                 if (i < dt.Rows.Count)
                 {
                     AssayNo.Append(Util.GetString(dr["AssayNo"]) + "+1.0\\");
