@@ -79,12 +79,7 @@ public class XS800i_Daldadex
 
             // Here the sample number is read from the line at index 6, field 3, part 2 split on
             // '^'. If that line is missing or short, it throws and nothing is saved.
-            string t = lines[6];
-            string[] u = t.Split('|');
-            string v = u[3];
-            string[] w = v.Split('^');
-
-            LabNo = w[2].Trim();
+            LabNo = lines[6].Split('|')[3].Split('^')[2].Trim();
              
 
             Mac_Observation objObs = new Mac_Observation();
@@ -99,29 +94,17 @@ public class XS800i_Daldadex
                     // lines are stored like any other result.
                     if (lines[i].Contains("WBC"))
                     {
-                        string x = lines[i];
-                        string[] y = x.Split('|');
-                        string z = y[2];
-                        string[] aa = z.Split('^');
-                        Param = aa[4];
+                        Param = lines[i].Split('|')[2].Split('^')[4];
 
-                        string cc = lines[i];
-                        string[] dd = cc.Split('|');
-                        Reading = dd[3];
+                        Reading = lines[i].Split('|')[3];
 
 
                     }
                     else
                     {
-                        string x = lines[i];
-                        string[] y = x.Split('|');
-                        string z = y[2];
-                        string[] aa = z.Split('^');
-                        Param = aa[4];
+                        Param = lines[i].Split('|')[2].Split('^')[4];
 
-                        string cc = lines[i];
-                        string[] dd = cc.Split('|');
-                        Reading = dd[3];
+                        Reading = lines[i].Split('|')[3];
                     }
 
                     objObs.LabNo = LabNo;

@@ -481,12 +481,7 @@ public class XS800i_Lordania
             // The sample number is taken from the line at index 3. Field 3 is split on '^' and
             // part 2 is used. For example, "O|1||^^ 123^M" gives "123" after trimming. A shorter
             // line throws and nothing is saved.
-            string t = lines[3];
-            string[] u = t.Split('|');
-            string v = u[3];
-            string[] w = v.Split('^');
-
-            LabNo = w[2].Trim(); 
+            LabNo = lines[3].Split('|')[3].Split('^')[2].Trim(); 
 
 
             // A new object gathers the rows for this message only. The field objObs is never used
@@ -499,19 +494,13 @@ public class XS800i_Lordania
             {
                 if (lines[i].Contains("R|"))
                 {
-                    string x = lines[i];
-                    string[] y = x.Split('|');
-                    string z = y[2];
-                    string[] aa = z.Split('^');
                     // The test name is part 4 of field 2. For example, "R|1|^^^^X^1|7.2|" gives
                     // "X".
-                    Param = aa[4];
+                    Param = lines[i].Split('|')[2].Split('^')[4];
 
-                    string cc = lines[i];
-                    string[] dd = cc.Split('|');
                     // The reading is field 3 of the same line, kept as text. In the example above
                     // it is "7.2".
-                    Reading = dd[3];
+                    Reading = lines[i].Split('|')[3];
 
                     objObs.LabNo = LabNo;
                     objObs.Machine = this.Machine;

@@ -128,8 +128,7 @@ public class backmanblal
                         // "5.2".
                         if(reading.Contains("!"))
                         {
-                            string strTemp = reading.Split('!')[0].Trim();
-                            reading = strTemp;
+                            reading = reading.Split('!')[0].Trim();
                         }
                         // These counts and percentages are truncated to two decimals unless the
                         // reading is ".....". For example, 3.456 becomes 3.45.
