@@ -25,10 +25,10 @@ public class VitrosECI_Max
     public const byte ETB = 0x17;
     public const byte STX = 0x02;
     public const byte NEWLINE = 0x0a;
-    public static byte[] ACK_BUFF = new byte[1] { 0x06 };
-    public static byte[] ENQ_BUFF = new byte[1] { 0x05 };
-    public static byte[] NAK_BUFF = new byte[1] { 0x15 };
-    public static byte[] EOT_BUFF = new byte[1] { 0x04 };
+    public static byte[] ACK_BUFF = new byte[1] { ACK };
+    public static byte[] ENQ_BUFF = new byte[1] { ENQ };
+    public static byte[] NAK_BUFF = new byte[1] { NAK };
+    public static byte[] EOT_BUFF = new byte[1] { EOT };
     private System.Text.StringBuilder sbOrder;
 
     public void load()
@@ -92,7 +92,7 @@ public class VitrosECI_Max
             if (rxData.Contains("15"))
             {
                 msg = "";
-                string s = System.Convert.ToChar(4).ToString();
+                string s = System.Convert.ToChar(EOT).ToString();
                 byte[] @sbyte;
                 isTransfer = false;
                 startIndex = 0;
@@ -111,7 +111,7 @@ public class VitrosECI_Max
                 if (startIndex == sendDataLst.Length - 1)
                 {
                     msg = "";
-                    s = System.Convert.ToChar(4).ToString();
+                    s = System.Convert.ToChar(EOT).ToString();
                     isTransfer = false;
                     startIndex = 0;
                     preFix = 1;
@@ -125,10 +125,10 @@ public class VitrosECI_Max
                     // A frame is STX, frame number, record, ETX, two-digit hex checksum, CR LF.
                     // The checksum covers the frame number and record only, and computeCheckSum
                     // adds 3 for the ETX.
-                    s = System.Convert.ToChar(2).ToString() +
+                    s = System.Convert.ToChar(STX).ToString() +
                         (startIndex + 1).ToString() +
                         sendDataLst[startIndex] +
-                        System.Convert.ToChar(3).ToString() +
+                        System.Convert.ToChar(ETX).ToString() +
                         computeCheckSum((startIndex + 1).ToString() + sendDataLst[startIndex]) +
                         "\r\n";
                     // startIndex picks the next record and preFix counts frames from 1 to 7 and
@@ -372,14 +372,14 @@ public class VitrosECI_Max
             int charAt = Convert.ToInt32(frame[i]);
             switch (charAt)
             {
-                case 0x02:
+                case STX:
                     count = 0;
                     break;
-                case 0x03:
+                case ETX:
                     count = count + charAt;
                     endPass = true;
                     break;
-                case 0x17:
+                case ETB:
                     count = count + charAt;
                     endPass = true;
                     break;

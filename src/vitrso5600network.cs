@@ -110,7 +110,7 @@ public class vitrso5600network
                 {
 
 
-                    hexData = ""+Convert.ToChar(4);
+                    hexData = ""+Convert.ToChar(EOT);
                     this.startIndex = 0;
                     isTransfer = false;
                     sb = new StringBuilder();
@@ -119,13 +119,13 @@ public class vitrso5600network
                 {
 
                     hexData = (this.startIndex + 1) + result[this.startIndex];
-                    hexData = (Convert.ToChar(2)) +
+                    hexData = (Convert.ToChar(STX)) +
                         "" +
                         (this.startIndex + 1) +
                         "" +
                         result[this.startIndex] +
                         "" +
-                        Convert.ToChar(3) +
+                        Convert.ToChar(ETX) +
                         "" +
                         computeCheckSum((this.startIndex + 1) + result[this.startIndex]) +
                         "\r\n";
@@ -137,7 +137,7 @@ public class vitrso5600network
             if (!strRecieved.Contains("06") && !strRecieved.Contains("04"))
             {
 
-                write_To_Port("" + Convert.ToChar(6));
+                write_To_Port("" + Convert.ToChar(ACK));
             }
             GlobalData.DisplayDataReading(strRecieved);
             MSG = MSG + " " + strRecieved;
@@ -302,7 +302,7 @@ public class vitrso5600network
         }
         new DataLog() { strPrefix = "order" }.GeneralLog(sb.ToString());
         this.isTransfer = true;
-        write_To_Port(Convert.ToChar(5).ToString());
+        write_To_Port(Convert.ToChar(ENQ).ToString());
     }
 
     /*Explanation about computeCheckSum: Add the byte value of each character of the string starting from the STX until the ETX (inclusive). 
