@@ -251,8 +251,8 @@ public class XL_640_evmeria
         }
         catch (Exception ec)
         {
-            DataLog log22csEr = new DataLog() { strPrefix = "Error" };
-            log22csEr.GeneralLog(ec.GetBaseException().ToString());
+            DataLog errorLog = new DataLog() { strPrefix = "Error" };
+            errorLog.GeneralLog(ec.GetBaseException().ToString());
         }
     }
 
