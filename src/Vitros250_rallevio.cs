@@ -275,8 +275,8 @@ using System.ComponentModel;
             {
 
                 string LabNo = "";
-                string Result = "";
-                string Testcode = "";
+                string testCode = "";
+                string reading = "";
                 
                 // Here the lab number is the 24 characters starting at 16, which is wider than in
                 // the HOD driver; the results still start at 49.
@@ -288,26 +288,26 @@ using System.ComponentModel;
                 Mac_Observation objMac = new Mac_Observation();
                 for (int i = 0; i < arrData.Length - 1; i++)
                 {
-                    Result = arrData[i].Substring(0, 1);
-                    Testcode = arrData[i].Substring(2, 7).Trim();
+                    testCode = arrData[i].Substring(0, 1);
+                    reading = arrData[i].Substring(2, 7).Trim();
                     // The test code is the first character of each result, stored as its number.
-                    int test = char.Parse(Result);
-                    Result = test.ToString();
+                    int test = char.Parse(testCode);
+                    testCode = test.ToString();
                     // A reading with a leading or trailing point gets a zero added. For example,
                     // ".25" becomes "0.25".
-                    if (Testcode.StartsWith("."))
-                        Testcode = "0" + Testcode;
-                    else if (Testcode.EndsWith("."))
-                        Testcode += "0";
+                    if (reading.StartsWith("."))
+                        reading = "0" + reading;
+                    else if (reading.EndsWith("."))
+                        reading += "0";
                    
                     
                     objMac.LabNo = LabNo;
                     objMac.Machine = Machine;
-                    objMac.Param = Machine + "_" + Result;
+                    objMac.Param = Machine + "_" + testCode;
                    
                         objMac.Suffix = "";
                        
-                        objMac.Reading = Testcode;
+                        objMac.Reading = reading;
                         objMac.AddRecord();
 
                 }

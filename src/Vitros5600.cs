@@ -210,28 +210,28 @@ public class Vitros5600
     {
         string PatientName = "";
         _RequestCode = RequestCode.Trim();
-        string machineType = "5";
+        string sampleType = "5";
         // These checks run in order and the first match wins. A code holding both "U" and "PL"
         // gets "3".
         if (_RequestCode.Contains("U"))
         {
-            machineType = "3";
+            sampleType = "3";
         }
         else if(_RequestCode.Contains("PL"))
         {
-            machineType = "6";
+            sampleType = "6";
         }
         else if(_RequestCode.Contains("WB"))
         {
-            machineType = "4";
+            sampleType = "4";
         }
         else if (_RequestCode.Contains("AF"))
         {
-            machineType = "7";
+            sampleType = "7";
         }
         else if (_RequestCode.Contains("CSF"))
         {
-            machineType = "2";
+            sampleType = "2";
         }
 
 
@@ -274,7 +274,7 @@ public class Vitros5600
             {
                 assaydetails = sampleId.ToString().Remove(sampleId.Length - 1);
             }
-            sb.Append("O|1|" + _RequestCode.Trim() + PatientName + "||^^^1.0+" + assaydetails + "|R||20130415110157||||N||||"+machineType +"||||||||||O\r\n"); 
+            sb.Append("O|1|" + _RequestCode.Trim() + PatientName + "||^^^1.0+" + assaydetails + "|R||20130415110157||||N||||"+sampleType +"||||||||||O\r\n"); 
             sb.Append("L|1|N\r\n");
          
             
@@ -289,7 +289,7 @@ public class Vitros5600
 
             //   Patient Demographics
             sb.Append("P|1\r\n");
-            sb.Append("O|1|" + _RequestCode.Trim() + PatientName + "||^^^1.0+0.0+1.0|R||20130415110157||||N||||" + machineType + "||||||||||O\r\n");
+            sb.Append("O|1|" + _RequestCode.Trim() + PatientName + "||^^^1.0+0.0+1.0|R||20130415110157||||N||||" + sampleType + "||||||||||O\r\n");
             sb.Append("L|1|N\r\n");
             DataLog logOne = new DataLog();
             logOne.GeneralLog(sb.ToString());

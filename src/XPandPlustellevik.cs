@@ -154,7 +154,7 @@ public class XPandPlustellevik
     public void Insert(string Data)
     {
         msg = "";
-        string bun = "";
+        string ibct = "";
         string iron = "";
         string Mac_Suffix = "";
         Mac_Observation Mac_Obj = new Mac_Observation();
@@ -206,7 +206,7 @@ public class XPandPlustellevik
                     Mac_Obj.AddRecord();
 
 
-                    if (analyte == "IBCT") bun = result.Trim();
+                    if (analyte == "IBCT") ibct = result.Trim();
                     if (analyte == "IRON") iron = result.Trim();
                     // A BUN value is stored a second time under the BUNOFUREA1 parameter.
                     if (analyte == "BUN")
@@ -218,9 +218,9 @@ public class XPandPlustellevik
                         Mac_Obj.Reading = result.Trim();
                         Mac_Obj.AddRecord();
                     }
-                    if (bun != "" && iron != "")
+                    if (ibct != "" && iron != "")
                     {
-                        bun = "";
+                        ibct = "";
                         iron = "";
                     }
 

@@ -169,7 +169,7 @@ public class YumizenP8000
                 string sampleId = hl7p.getMessageSegment("OBR", 5);
 
                 Mac_Observation objMac = new Mac_Observation();
-                string separator = "";
+                string controlId = "";
                 String[] rtsarr = Rec_Message.Split('\r');
 
                 for (int r = 0; r < rtsarr.Length-1; r++)
@@ -178,7 +178,7 @@ public class YumizenP8000
                     {
                         // Field index 9 after splitting, i.e. MSH-10, is the message control id,
                         // echoed in the ACK's MSA.
-                        separator = rtsarr[r].Split('|')[9].Trim();
+                        controlId = rtsarr[r].Split('|')[9].Trim();
                     }
                     if (rtsarr[r].StartsWith("PID"))
                     {
@@ -203,8 +203,8 @@ public class YumizenP8000
                     objMac.Insert();
                 }
 
-                Rec_Message = "MSH|^~\\&|^|^|GALVEVIO|^|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK|" + separator + "|P|2.5||||||" +
-                                  Convert.ToChar(13).ToString() + "MSA|AA|" + separator + Convert.ToChar(13).ToString();
+                Rec_Message = "MSH|^~\\&|^|^|GALVEVIO|^|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||ACK|" + controlId + "|P|2.5||||||" +
+                                  Convert.ToChar(13).ToString() + "MSA|AA|" + controlId + Convert.ToChar(13).ToString();
                 // The ACK is framed as VT, message, FS, CR.
                 Rec_Message = Convert.ToChar(11).ToString() + Rec_Message + Convert.ToChar(28).ToString() + Convert.ToChar(13).ToString();
                 Byte[] buff = encoder.GetBytes(Rec_Message);

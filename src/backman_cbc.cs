@@ -65,11 +65,11 @@ public class backman_cbc
                 dl1.strPrefix = "1234";
                 if (startIndex == 0)
                 {
-                    String dl2 = (char)(2) + sendData + (char)(3) + Util.computeCheckSum(sendData) + "\r\n";
-                    dl1.GeneralLog(dl2);
+                    String frame = (char)(2) + sendData + (char)(3) + Util.computeCheckSum(sendData) + "\r\n";
+                    dl1.GeneralLog(frame);
                     startIndex = 1;
 
-                    byte[] buffer = Encoding.ASCII.GetBytes(dl2);
+                    byte[] buffer = Encoding.ASCII.GetBytes(frame);
                     port.Write(buffer, 0, buffer.Length);
                     return;
                 }
