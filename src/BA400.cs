@@ -31,20 +31,25 @@ public class BA400
     #region class-Variable Declaration
 
     DataLog dlc = new DataLog();
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     bool ixHost = false;
     TcpListener tcpListener;
     Thread listenThread;
     ASCIIEncoding encoder;
     int startIndex = 0;
-    StringBuilder sb = new StringBuilder();
+    [ThreadStatic]
+    private static StringBuilder sb;
     #endregion
 
     #region Local-Variable Declaration
     DataLog dl = new DataLog();
-    string msg = "";
+    // The message buffer, stream, pending order and transfer flag are kept per client thread.
+    [ThreadStatic]
+    private static string msg;
     int iNdex = -1;
-    NetworkStream clientStream = null;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     string Machine = "";
     string ReqCode = "";
     #endregion
@@ -93,6 +98,7 @@ public class BA400
     {
         TcpClient tcpClient = (TcpClient)client;
         clientStream = tcpClient.GetStream();
+        sb = new StringBuilder();
 
 
         byte[] message = new byte[2096];

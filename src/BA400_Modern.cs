@@ -22,11 +22,13 @@ public class BA400_Modern
     
     private ASCIIEncoding encoder;
     DataLog dlc = new DataLog();
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
 
     bool ixHost = false;
     int startIndex = 0;
-    StringBuilder sb = new StringBuilder();
+    [ThreadStatic]
+    private static StringBuilder sb;
     DataLog dl = new DataLog();
 
     public const byte ENQ = 0x05;
@@ -36,13 +38,15 @@ public class BA400_Modern
     public const byte ETX = 3;
     public const byte ETB = 0x17;
     public const byte STX = 2;
-    string msg = "";
+    [ThreadStatic]
+    private static string msg;
     int iNdex = -1;
     /// <summary>
-    /// The stream, buffers and flags are shared by all client threads, so the latest connection
-    /// takes over clientStream.
+    /// The stream, buffers and transfer flag are kept per client thread, so each connection gets
+    /// its own replies.
     /// </summary>
-    NetworkStream clientStream =null;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     string Machine = "";
 
     String ReqCode = "";
@@ -88,6 +92,7 @@ public class BA400_Modern
 
         TcpClient tcpClient = (TcpClient)client;
         clientStream = tcpClient.GetStream();
+        sb = new StringBuilder();
 
         byte[] message = new byte[2096];
 

@@ -33,18 +33,21 @@ public class BA400_gallarel
     #region Variable Declaration
 
     DataLog dlc = new DataLog();
-    string msg = "";
+    [ThreadStatic]
+    private static string msg;
     int iNdex = -1;
 
     TcpListener tcpListener;
     Thread listenThread;
-    NetworkStream clientStream = null;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     ASCIIEncoding encoder;
     DataLog dl = new DataLog();
 
     string Machine = "";
     string ReqCode = "";
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     bool ixHost = false;
 
 
@@ -99,9 +102,10 @@ public class BA400_gallarel
     {
         TcpClient tcpClient = (TcpClient)client;
 
-        // clientStream is one shared field that each new client overwrites. ACKs, EOT and order
-        // replies all go to the most recently connected client.
+        // clientStream, msg, sb and isTransfer are kept per client thread, so ACKs, EOT and order
+        // replies go to the client that sent the message.
         clientStream = tcpClient.GetStream();
+        sb = new StringBuilder();
         byte[] message = new byte[2096];
 
         int bytesRead;
@@ -393,7 +397,8 @@ public class BA400_gallarel
 
     }
 
-    StringBuilder sb = new StringBuilder();
+    [ThreadStatic]
+    private static StringBuilder sb;
 
 
     int startIndex = 0;

@@ -390,6 +390,19 @@ public class TcpAstmListenTests
         {
             peer.Astm("H|\\^&|||BA400\rP|1\rO|1|LABB1||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N");
             Assert.Equal(new[] { row }, run.Observations(1).ToArray());
+            // A second analyser connects and sends a whole transfer while the first is between
+            // its ENQ and its frame; each is answered and stored on its own connection.
+            int acks = peer.Replies.Count(c => c == '\u0006');
+            peer.Send(Peer.ENQ);
+            ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks, 20000);
+            using (var other = Peer.Connect(port))
+            {
+                other.Astm("H|\\^&|||BA400\rP|1\rO|1|LABB2||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N");
+                run.Observations(2);
+                peer.Send(Peer.Frame(1, "H|\\^&|||BA400\rP|1\rO|1|LABB3||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N") + Peer.EOT);
+                Assert.Equal(new[] { row, row.Replace("LABB1", "LABB2"), row.Replace("LABB1", "LABB3") }, run.Observations(3).ToArray());
+                Assert.True(ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks + 1, 10000));
+            }
         }
     }
 
