@@ -16,24 +16,30 @@ using MySql.Data.MySqlClient;
 public class ChemistryXPT_Net
 {
 
-    private string msg = "";
+    [ThreadStatic]
+    private static string msg;
     private string Machine = "";
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     string _RequestCode = "";
-    string sendData = "";
-    int Prefix = 1;
+    [ThreadStatic]
+    private static string sendData;
+    [ThreadStatic]
+    private static int Prefix;
     string LastMsg = "";
-    string rec_msg = "";
+    [ThreadStatic]
+    private static string rec_msg;
     DataTable dtList = new DataTable();
     TcpListener tcpListener;
     Thread listenThread;
     ASCIIEncoding encoder;
     /// <summary>
-    /// Shared by all connections; each accepted client overwrites client and clientStream, so
-    /// replies go to the most recently connected instrument.
+    /// client is the last accepted connection; clientStream, like the message buffer and the
+    /// order transfer state, is kept per client thread, so replies go to the instrument that sent.
     /// </summary>
     TcpClient client;
-    NetworkStream clientStream;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     DataLog dlll = new DataLog();
     DataLog dl = new DataLog();
     

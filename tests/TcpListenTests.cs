@@ -465,6 +465,20 @@ public class TcpHostTests
             Assert.Contains(patient, transfer);
             Assert.Contains(order, transfer);
             Assert.EndsWith(Peer.EOT, transfer);
+            // A second analyser connects and sends a whole transfer while the first is between
+            // its ENQ and its frame; each is answered and stored on its own connection.
+            int acks = peer.Replies.Count(c => c == '\u0006');
+            peer.Send(Peer.ENQ);
+            ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks, 20000);
+            using (var other = Peer.Connect(port))
+            {
+                other.Astm("H|\\^&|||XPT\rP|1\rO|1|LABK2^1||^^^GLU\rR|1|^^^GLU|96|mg/dL\rL|1|N");
+                run.Observations(2);
+                peer.Send(Peer.Frame(1, "H|\\^&|||XPT\rP|1\rO|1|LABK3^1||^^^GLU\rR|1|^^^GLU|97|mg/dL\rL|1|N"));
+                Assert.True(ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks + 1, 10000));
+                peer.Send(Peer.EOT);
+                Assert.Equal(new[] { "LABK1|" + machineClass + "_GLU|95", "LABK2|" + machineClass + "_GLU|96", "LABK3|" + machineClass + "_GLU|97" }, run.Observations(3).ToArray());
+            }
         }
     }
 
