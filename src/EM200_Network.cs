@@ -21,19 +21,26 @@ public class EM200_Network
     private Thread listenThread;
     private ASCIIEncoding encoder;
 
-    string msg = "";
+    [ThreadStatic]
+    private static string msg;
     string Machine = "";
     /// <summary>
-    /// Every accepted client overwrites tcpClient and clientStream, so replies go to the most
-    /// recent connection.
+    /// Every accepted client overwrites tcpClient, so closeCon closes the most recent connection.
+    /// clientStream, like the message buffer and the order transfer state, is kept per client
+    /// thread, so replies go to the connection that sent.
     /// </summary>
     private TcpClient tcpClient;
-    private NetworkStream clientStream;
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
+    [ThreadStatic]
+    private static bool isTransfer;
     string _RequestCode = "";
-    string sendData = "";
-    int Prefix = 1;
-    string rec_msg = "";
+    [ThreadStatic]
+    private static string sendData;
+    [ThreadStatic]
+    private static int Prefix;
+    [ThreadStatic]
+    private static string rec_msg;
     DataTable dtList = new DataTable();
 
     public void load()
@@ -75,7 +82,7 @@ public class EM200_Network
     private void HandleClientComm(object client)
     {
         tcpClient = (TcpClient)client;
-        clientStream = tcpClient.GetStream();
+        clientStream = ((TcpClient)client).GetStream();
 
         // The buffer is sized from ReceiveBufferSize, but reads ask for 4096 bytes. A receive
         // buffer smaller than 4096 makes Read throw, and the thread returns.
