@@ -23,13 +23,15 @@ public class ARCHITECT_Network
     DataLog dl = new DataLog();
 
     /// <summary>
-    /// These fields are shared by every client thread, because SaveMessage runs on each
-    /// connection's own thread and writes code and reading.
+    /// reading and code are kept per client thread, because SaveMessage runs on each
+    /// connection's own thread and writes them.
     /// </summary>
     int _seq = 0;
     string MachineID = "";
-    string reading = "";
-    string code = "";
+    [ThreadStatic]
+    private static string reading;
+    [ThreadStatic]
+    private static string code;
 
     /// <summary>
     /// Reads Machine and PortNo from app settings and starts the accept loop; a failure is logged
