@@ -101,13 +101,13 @@ using System.Data;
                 // The last piece after the final CR is skipped.
                 for (int i = 0; i < strArr.Length - 1; i++)
                 {
-                    if (strArr[i].Contains("H|"))
+                    if (strArr[i].Split('|')[0].EndsWith("H"))
                     {
                         // The lab number is taken from the fifth field of the H record, third '^'
                         // component, and applies to every R record that follows it.
                         LabNo = strArr[i].Split('|')[4].Split('^')[2].Trim();
                     }
-                    else if (strArr[i].Contains("R|"))
+                    else if (strArr[i].Split('|')[0].EndsWith("R"))
                     {
                         // The test name is the second '^' component of the R record's third field;
                         // the reading is the fourth field.

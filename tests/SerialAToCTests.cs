@@ -147,9 +147,10 @@ public class ArkrayToBactalertTests
     public void AutoLumo2000() => SerialAToC.Job("AutoLumo2000", new[] { "{1,0,LUMO5,TSH,BC5,1,2.35F,mIU/L,20261213,120000,NORMAL}", "\r\n{1,0,LUMO6,FT4,BC6,1,1.10,ng/dL,20261213,120000,NORMAL}" },
         new[] { "LUMO5|AutoLumo2000_TSH|2.35", "LUMO6|AutoLumo2000_FT4|1.10" }, "{5,0,BC5,LUMO5,[S],TSH}");
 
-    [Fact]
-    public void AutoQuant100() => SerialAToC.Job("AutoQuant100", SerialAToC.Astm("H|\\^&|||^^AQ1", "R|1|^GLU|95|mg/dL", "L|1"),
-        new[] { "AQ1|AutoQuant100_GLU|95" }, ACK);
+    [Theory]
+    [InlineData(new[] { "H|\\^&|||^^AQ1", "R|1|^GLU|95|mg/dL", "L|1" }, new[] { "AQ1|AutoQuant100_GLU|95" })]
+    [InlineData(new[] { "H|\\^&|||^^AQ3", "O|1|AQ3||^^^GLU|R||20261213100000", "R|1|^GLU|250|mg/dL||H||F", "L|1" }, new[] { "AQ3|AutoQuant100_GLU|250" })]
+    public void AutoQuant100(string[] records, string[] rows) => SerialAToC.Job("AutoQuant100", SerialAToC.Astm(records), rows, ACK);
 
     [Fact]
     public void AutoQuant200i() => SerialAToC.Job("AutoQuant200i", SerialAToC.Astm("H|\\^&", "P|1", "O|1|AQ2^1", "R|1|^^^GLU|95|mg/dL", "L|1"),
