@@ -67,7 +67,8 @@ public class Advia_CenturaCP_tellevik
     }
     void time_Elapsed(object sender, ElapsedEventArgs e)
     {
-        if (!bwWork.IsBusy)
+        // No order is started while the frames of another are going out (startIndex counts them).
+        if (!bwWork.IsBusy && startIndex == 0)
             bwWork.RunWorkerAsync();
     }
 

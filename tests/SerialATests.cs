@@ -349,6 +349,11 @@ public class Access2ToAdagioTests
         ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CPBATCH','LAB21-2','TSH'),('CPBATCH','LAB21-2','FT4')");
         using (var run = new ProgramRun("Advia_CenturaCP_tellevik", "CPBATCH", "SyncInterval=1000"))
         {
+            // The analyser takes the first frame, then waits past a tick before its next ACK.
+            Assert.True(ProgramRun.Until(() => run.Replies.Contains(SerialA.ENQ), 30000));
+            SerialA.Handshake(run, SerialA.ACK);
+            Thread.Sleep(2500);
+            Assert.Equal(1, run.Replies.Count(c => c == SerialA.ENQ[0]));
             string sent = SerialA.TakeOrder(run);
             Assert.Contains("O|1|LAB21||^^^TSH^^|||", sent);
             Assert.Contains("O|2|LAB21||^^^FT4^^|||", sent);
