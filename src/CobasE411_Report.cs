@@ -155,8 +155,10 @@ public class CobasE411_Report
                 {
                     string _Param = lines[i].Split('|')[2].Split('^')[3].Trim();
                     ResultMsg = lines[i].Split('|')[3].Split('^')[0].Trim();
-                    // Component 0 of field 3 is kept as ResultMsg and component 1 as the value.
-                    string _Value = lines[i].Split('|')[3].Split('^')[1].Trim();
+                    // Component 0 of field 3 is kept as ResultMsg; the value is component 1, or
+                    // component 0 where component 1 is absent or empty.
+                    string[] valueParts = lines[i].Split('|')[3].Split('^');
+                    string _Value = valueParts.Length > 1 && valueParts[1].Trim() != "" ? valueParts[1].Trim() : ResultMsg;
                     Result = _Value;
                     Dilution = lines[i].Split('|')[4].Trim();
                     flag = lines[i].Split('|')[6].Trim();

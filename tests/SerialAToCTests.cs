@@ -305,15 +305,18 @@ public class CellCounterToCobas6000Tests
     [Fact]
     public void CobasC311_Sampletype() => SerialAToC.Job("CobasC311_Sampletype", Roche("C3S"), new[] { "C3S|CobasC311_Sampletype_GLU|95" }, ACK);
 
-    [Fact]
-    public void CobasE411_Report()
+    [Theory]
+    [InlineData("R|1|^^^110|-1^0.250|COI||N||F", "E4R|CobasE411_Report_110|0.250|-1|1|N")]
+    [InlineData("R|1|^^^SMA_Ca|2.22^^^137|mg/dL||N||F", "E4R|CobasE411_Report_SMA_Ca|2.22|2.22|1|N")]
+    [InlineData("R|1|^^^10|2.35|mIU/L||N||F", "E4R|CobasE411_Report_10|2.35|2.35|1|N")]
+    public void CobasE411_Report(string result, string expected)
     {
         using (var run = new ProgramRun("CobasE411_Report", "CobasE411_Report"))
         {
-            SerialAToC.Steps(run, Roche("E4R", "R|1|^^^110|-1^0.250|COI||N||F"));
+            SerialAToC.Steps(run, Roche("E4R", result));
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select * from mac_observation where Machine_ID='CobasE411_Report'").Rows.Count > 0, 10000));
             var r = ProgramRun.Query("select LabNo, Machine_ParamID, Reading, ResultMsg, SamplePosition, Flag from mac_observation where Machine_ID='CobasE411_Report'").Rows[0];
-            Assert.Equal("E4R|CobasE411_Report_110|0.250|-1|1|N", string.Join("|", r.ItemArray));
+            Assert.Equal(expected, string.Join("|", r.ItemArray));
         }
     }
 
