@@ -187,10 +187,13 @@ public class ClinitekAndCombilineTests
     [Fact]
     public void CLNITEKUrineAnalyzer_StoresLines()
     {
-        ProgramRun.SerialJob("DataServer.CLNITEKUrineAnalyzer", "39,0001,05/03/24,10:15,LAB39,,x,x,x,YELLOW,CLEAR,GLU,NEG,x,BIL,1+,,"
-            + "KET,NEG,,SG,1.015,,BLO,NEG,,PH,6.0,,PRO,NEG,x,URO,0.2E.U./dL\r",
-            new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "BIL|1+", "KET|NEG", "SG|1.015", "BLO|NEG", "PH|6.0", "PRO|NEG", "URO|0.2" }
-                .Select(r => "LAB39|DataServer_CLNITEKUrineAnalyzer_" + r).ToArray(), DataServerAToE.ACK);
+        string record = "39,0001,05/03/24,10:15,LAB39,,x,x,x,YELLOW,CLEAR,GLU,NEG,x,BIL,1+,,"
+            + "KET,NEG,,SG,1.015,,BLO,NEG,,PH,6.0,,PRO,NEG,x,URO,0.2E.U./dL\r";
+        string[] rows = new[] { "Color|YELLOW", "Clarity|CLEAR", "GLU|NEG", "BIL|1+", "KET|NEG", "SG|1.015", "BLO|NEG", "PH|6.0", "PRO|NEG", "URO|0.2" }
+            .Select(r => "LAB39|DataServer_CLNITEKUrineAnalyzer_" + r).ToArray();
+        ProgramRun.SerialJob("DataServer.CLNITEKUrineAnalyzer", record, rows, DataServerAToE.ACK);
+        // The record's first byte read on its own, the rest after its ACK.
+        DataServerAToE.Job("DataServer.CLNITEKUrineAnalyzer", new[] { record.Substring(0, 1), record.Substring(1) }, rows, DataServerAToE.ACK);
     }
 
     [Fact]

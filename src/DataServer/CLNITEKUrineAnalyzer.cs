@@ -40,8 +40,8 @@ namespace DataServer
             msg = msg.Trim() + " " + hexdata.Trim();
             msg = msg.Trim();
             // A buffer that does not open with "33 39" is dropped, so a chunk that arrives
-            // mid-record discards everything collected before it.
-            if (!msg.StartsWith("33 39"))
+            // mid-record discards everything collected before it. A lone first byte 33 is kept.
+            if (!msg.StartsWith("33 39") && msg != "33")
             {
                 msg = "";
             }
