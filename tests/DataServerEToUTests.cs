@@ -335,7 +335,7 @@ public class ToshibaTests
     static string Tosh(string labNo) => "\u0002R " + "0001" + labNo.PadRight(10) + new string(' ', 32) + "01 123.41A02  45.61A03 5.2EXP1\u0017\u0003";
 
     [Theory]
-    [InlineData("DataServer.Toshiba_daldadex_bi", null)]
+    [InlineData("DataServer.Toshiba_daldadex_bi", "\u0006")]
     [InlineData("DataServer.Toshiba_pop", "\u0006")]
     public void Toshiba_StoresResultFrame(string machineClass, string reply)
     {

@@ -86,6 +86,7 @@ namespace DataServer
                         try
                         {
                             Insert(msg);
+                            SendACK();
                         }
                         catch (Exception ex)
                         {
