@@ -259,9 +259,8 @@ public class ECLAMPSIA
                             counter += 1;
                             Reading = "";
                             Param = "";
-                            // Rows are flushed in batches of exactly 27; rows left over below 27
-                            // stay in the table and are carried into the next file's first batch,
-                            // and any remainder after the last file is never inserted.
+                            // Rows are flushed in batches of 27; the rows left over below 27 are
+                            // flushed once the file's last line is read.
                             if (dt.Rows.Count == 27)
                             {
                                 objObservation.dtRecord = dt.Copy();
@@ -276,6 +275,12 @@ public class ECLAMPSIA
                             daa.GeneralLog(LabNo + " =  parameter length = " + str.Length + " and read= " + data.Length);
                         }
                     }
+                }
+                if (dt.Rows.Count > 0)
+                {
+                    objObservation.dtRecord = dt.Copy();
+                    objObservation.Insert();
+                    dt.Clear();
                 }
                 // Processed files go to the backup folder, with a numbered suffix so an earlier
                 // file of the same name is not overwritten.

@@ -73,11 +73,13 @@ public class FolderAToMTests
     public void StoresFileAndMovesIt(string cls, string name, string content, string row) =>
         FolderRun.Job(cls, name, content, new[] { row }, "DataBK/" + name);
 
-    [Fact]
-    public void ECLAMPSIA_StoresEveryColumnOfARow()
+    [Theory]
+    [InlineData(27)]
+    [InlineData(30)]
+    public void ECLAMPSIA_StoresEveryColumnOfARow(int columns)
     {
-        var head = new[] { "SampleId", "Bmi" }.Concat(Enumerable.Range(2, 25).Select(i => "V" + i)).ToArray();
-        var data = new[] { "EC1", "24.567" }.Concat(Enumerable.Range(2, 25).Select(i => i.ToString())).ToArray();
+        var head = new[] { "SampleId", "Bmi" }.Concat(Enumerable.Range(2, columns - 2).Select(i => "V" + i)).ToArray();
+        var data = new[] { "EC1", "24.567" }.Concat(Enumerable.Range(2, columns - 2).Select(i => i.ToString())).ToArray();
         var rows = head.Select((h, i) => "EC1|ECLAMPSIA_" + h + "|" + (i == 1 ? "24.57" : data[i])).ToArray();
         FolderRun.Job("ECLAMPSIA", "r.txt", string.Join(";", head) + "\n\n" + string.Join(";", data) + "\n", rows, "DataBK/r.txt");
     }
