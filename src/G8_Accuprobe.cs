@@ -349,9 +349,9 @@ public class G8_Accuprobe
         {
 
             DataLog dlog = new DataLog();
-            // objreader is null if the failure happens before any file was opened, so Close then
-            // throws out of the catch.
-            objreader.Close();
+            // objreader is null if the failure happens before any file was opened, and then there
+            // is nothing to close.
+            if (objreader != null) objreader.Close();
             dlog.strPrefix = "fileName";
             dlog.GeneralLog(flname);
 
@@ -360,7 +360,8 @@ public class G8_Accuprobe
 
             // Moves the file that failed, so later runs skip it; the other files in the list are
             // not processed in this run.
-            File.Move(flname,
+            if (File.Exists(flname))
+                File.Move(flname,
                     flpath);
             dlog.strPrefix = "ERROR";
             dlog.GeneralLog(ex.ToString());

@@ -376,15 +376,16 @@ public class G8_New
         {
 
             DataLog dlog = new DataLog();
-            // objreader can be null here if nothing was opened yet.
-            objreader.Close();
+            // objreader is null here if nothing was opened yet, and then there is nothing to close.
+            if (objreader != null) objreader.Close();
             dlog.strPrefix = "fileName";
             dlog.GeneralLog(flname);
 
             string flpath = Util.getApp("ERRORFILE");
             flpath = Path.Combine(flpath, Path.GetFileName(flname));
 
-            File.Move(flname,
+            if (File.Exists(flname))
+                File.Move(flname,
                     flpath);
             dlog.strPrefix = "ERROR";
             dlog.GeneralLog(ex.ToString());

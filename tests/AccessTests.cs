@@ -148,13 +148,15 @@ public class AccessG8IndexTests
     [Theory]
     [InlineData("G8_New", "G8NEW")]
     [InlineData("G8_Accuprobe", "G8ACC")]
-    public void MeasureData_RowsAfterIndexDateStoredOnce(string machineClass, string machine)
+    // A missing result-file folder does not keep the timer from reading MeasureData.
+    [InlineData("G8_Accuprobe", "G8ACC", "{dir}/Missing")]
+    public void MeasureData_RowsAfterIndexDateStoredOnce(string machineClass, string machine, string file = "{dir}")
     {
         string db = AnalyserDb.Create(AnalyserDb.MeasureData,
             "insert into MeasureData values('1','OLD1',0.7,5.1,32,'2025-01-01 08:00:00','',0)",
             "insert into MeasureData values('3','OLD3',0.7,5.1,32,'2025-12-31 08:00:00','',0)",
             "insert into MeasureData values('2','G8LAB2',0.8,5.6,38,'2026-01-05 10:00:00','',0)");
-        using (var run = new ProgramRun(machineClass, machine, "Oledb_ConStr=Data Source=" + db, "SyncInterval=2000", "file={dir}"))
+        using (var run = new ProgramRun(machineClass, machine, "Oledb_ConStr=Data Source=" + db, "SyncInterval=2000", "file=" + file))
         {
             File.WriteAllText(Path.Combine(run.Dir, "INDEX.txt"), "01/01/2026 00:00:00");
             var rows = new[] { "G8LAB2|" + machine + "_HbA1c|5.6", "G8LAB2|" + machine + "_IFCC|38" };
