@@ -92,10 +92,11 @@ public class Autoview_Ultra
 
             str = new StringBuilder();
 
-            // The builder is never cleared inside this loop, so with three rows the third log call
-            // receives three full message blocks.
+            // The builder is cleared on each pass, so each log call receives only that row's
+            // message block.
             for (int f = 0; f < dt.Rows.Count; f++)
             {
+                str.Clear();
                 str.Append("H|\\^&|||OCD^AV2G^1.0^|||||||P|1|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
                 str.Append("P|1||" + sid + "||" + sid + "|Doe^Alex||19790519000000|M||||||||||||||||||||||||||\r\n");
                 str.Append("O|1|" + sid + "||GROUPING|N|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|||||||||CENTBLOOD|||||||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "|||F|||||\r\n");

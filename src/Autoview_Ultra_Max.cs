@@ -125,11 +125,10 @@ public class Autoview_Ultra_Max
 
             sb = new StringBuilder();
 
-            // Each pass appends to the same builder, so with several rows later logs repeat the
-            // earlier messages.
+            // The builder is cleared on each pass, so each log holds only that row's message.
             for (int p = 0; p < dt.Rows.Count; p++)
             {
-
+                sb.Clear();
                 sb.Append("H|\\^&|||OCD^AV2G^1.0^|||||||P|1|" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");
                 sb.Append("P|1||" + CupId + "||" + CupId + "|VELTADOR^INFO||19790519000000|M||||||||||||||||||||||||||\r\n");
                 sb.Append("O|1|" + CupId + "||GROUPING|N|" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "|||||||||CENTBLOOD|||||||" + System.DateTime.Now.ToString("yyyyMMddHHmmss") + "|||F|||||\r\n");

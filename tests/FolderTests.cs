@@ -155,19 +155,24 @@ public class FolderOrderAndImageTests
     [Theory]
     [InlineData("Autoview_Ultra", true, "Orders/", "O|1|C11||GROUPING|N|")]
     [InlineData("Autoview_Ultra_Max", true, "Orders/", "O|1|C11||GROUPING|N|")]
+    [InlineData("Autoview_Ultra", true, "Orders/", "O|1|C11||GROUPING|N|", 2)]
+    [InlineData("Autoview_Ultra_Max", true, "Orders/", "O|1|C11||GROUPING|N|", 2)]
     [InlineData("MINICAP_Filemove", true, "Orders/import.txt", "N\tSER\tC11             \tALB             \tT15")]
     [InlineData("HUMASTAR200_Bi", false, "Orders/C11.astm", "O|1|||ALB|false|")]
     [InlineData("HUMASTAR200_Bid", false, "Orders/ORD1.txt", "O|1|||ALB|False|")]
-    public void WritesOrderFile(string cls, bool master, string file, string contains)
+    public void WritesOrderFile(string cls, bool master, string file, string contains, int tests = 1)
     {
         string machine = "O_" + cls;
         Seed(machine, master);
+        if (tests == 2) ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,LabObservation_ID) values(@p0,'ORD1','C11','RH',@p1)", machine, "LO2-" + machine);
         using (var f = new FolderRun(cls, new[] { "OrderPathBAK={f}/Orders", "OrderPathTRA={f}/Orders", "Data_PathA15Import={f}/Orders" }, null, machine))
         {
             Assert.True(f.Ends(file), "no order file " + file + ": " + f.Run.Window);
             Thread.Sleep(500);
             string path = file.EndsWith("/") ? Directory.GetFiles(Path.Combine(f.F, file)).First() : Path.Combine(f.F, file);
             Assert.Contains(contains, File.ReadAllText(path));
+            // One order message (H, P, O, L) is written for each test of the cup, none repeated.
+            if (tests == 2) Assert.Equal(2, Directory.GetFiles(Path.Combine(f.F, "Orders"), "*.txt").Sum(p => File.ReadAllText(p).Split(new[] { "H|\\^&" }, StringSplitOptions.None).Length - 1));
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where Machine_ID=@p0", machine).Rows[0][0].ToString() == "1", 5000));
         }
     }
