@@ -22,17 +22,24 @@ public class Alinity_Astm
     private Thread listenThread;
     private ASCIIEncoding encoder;
     private TcpClient client;
-    private NetworkStream clientStream;
-    string msg = "";
+    [ThreadStatic]
+    private static NetworkStream clientStream;
+    [ThreadStatic]
+    private static string msg;
     string Machine = "";
 
-    private bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     private string _RequestCode = "";
-    private string sendData = "";
-    private int Prefix = 1;
-    private int strIndex = 0;
+    [ThreadStatic]
+    private static string sendData;
+    [ThreadStatic]
+    private static int Prefix;
+    [ThreadStatic]
+    private static int strIndex;
     string LastMsg = "";
-    string rec_msg = "";
+    [ThreadStatic]
+    private static string rec_msg;
     DataTable dtList = new DataTable();
 
     public void load()

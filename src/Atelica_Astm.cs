@@ -10,9 +10,8 @@ using System.Data;
 using MySql.Data.MySqlClient;
 
 /// <summary>
-/// TCP ASTM server for one analyzer. Every accepted client gets its own thread, but clientStream,
-/// msg and the transfer state are shared fields, so the last client to connect takes over the
-/// replies.
+/// TCP ASTM server for one analyzer. Every accepted client gets its own thread, and clientStream,
+/// msg and the transfer state are kept per client thread, so each client gets its own replies.
 /// </summary>
 public class Atelica_Astm
 {
@@ -23,16 +22,22 @@ public class Atelica_Astm
     private Thread listenThread;
     private ASCIIEncoding encoder;
     private TcpClient client;
-    private NetworkStream clientStream;
-    string msg = "";
+    [ThreadStatic]
+    private static NetworkStream clientStream;
+    [ThreadStatic]
+    private static string msg;
     string Machine = "";
 
-    private bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     private string _RequestCode = "";
-    private string sendData = "";
-    private int Prefix = 1;
+    [ThreadStatic]
+    private static string sendData;
+    [ThreadStatic]
+    private static int Prefix;
     string LastMsg = "";
-    string rec_msg = "";
+    [ThreadStatic]
+    private static string rec_msg;
     DataTable dtList = new DataTable();
 
     public void load()

@@ -15,7 +15,8 @@ public class AutoDelfiya
     Thread listenThread;
     ASCIIEncoding encoder;
     TcpClient client;
-    NetworkStream clientStream;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     DataLog dlll = new DataLog();
     DataLog dl = new DataLog();
 
@@ -290,14 +291,19 @@ public class AutoDelfiya
     }
 
    
-    private string msg = "";
+    [ThreadStatic]
+    private static string msg;
     private string Machine = "";
-    private bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     private string _RequestCode = "";
-    private string sendData = "";
-    int Prefix = 1;
+    [ThreadStatic]
+    private static string sendData;
+    [ThreadStatic]
+    private static int Prefix;
     string LastMsg = "";
-    string rec_msg = "";
+    [ThreadStatic]
+    private static string rec_msg;
 
     DataTable dtList = new DataTable();
     public void sendMachineParam(string RequestCode)
@@ -336,8 +342,8 @@ public class AutoDelfiya
             SortedData.Append("O|1|" + RequestCode + "||" + AssayNo.ToString() + "\r"); //Order string
             SortedData.Append("L|1\r"); //Terminator
 
-        this.sendData = SortedData.ToString();
-        new DataLog() { strPrefix = "Order" }.GeneralLog(this.sendData);
+        sendData = SortedData.ToString();
+        new DataLog() { strPrefix = "Order" }.GeneralLog(sendData);
         Prefix = 1;
         isTransfer = true;
         GlobalData.DisplayDataReading(Util.HexString2Ascii("05"));

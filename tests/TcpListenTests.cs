@@ -439,6 +439,21 @@ public class TcpAstmListenTests
             string transfer = peer.TakeAstm(peer.Astm("H|\\^&", query, "L|1|N"));
             Assert.Contains(order, transfer);
             Assert.EndsWith(Peer.EOT, transfer);
+            // A second analyser connects and sends a whole transfer while the first is between
+            // its ENQ and its frame; each is answered and stored on its own connection.
+            string records = "H|\\^&|||UIW_LIS|||||||P|1|20240102030405\rP|1\rO|1|LABQ{0}||^^^TSH\rR|1|^^^TSH^DOSE^^F|2.{0}|mIU/L\rL|1|N";
+            int acks = peer.Replies.Count(c => c == '\u0006');
+            peer.Send(Peer.ENQ);
+            ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks, 20000);
+            using (var other = Peer.Connect(port))
+            {
+                other.Astm(string.Format(records, 2));
+                run.Observations(1);
+                peer.Send(Peer.Frame(1, string.Format(records, 1)));
+                Assert.True(ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks + 1, 10000));
+                peer.Send(Peer.EOT);
+                Assert.Equal(new[] { "LABQ2|" + machineClass + "_TSH|2.2", "LABQ1|" + machineClass + "_TSH|2.1" }, run.Observations(2).ToArray());
+            }
         }
     }
 }
