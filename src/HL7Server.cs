@@ -18,7 +18,8 @@ public class HL7Server
     private ASCIIEncoding encoder = new ASCIIEncoding();
     private DataLog dl = new DataLog();
     private TcpClient tcpClient;
-    private NetworkStream clientStream;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
 
     public HL7Server()
     {

@@ -359,6 +359,15 @@ public class Hl7ServerTests
             peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M19|P|2.5\nPID|1||PT9"));
             Assert.Contains("MSA|AA|", peer.WaitReply("MSA|AA|"));
             Assert.True(ProgramRun.Until(() => run.Traffic.Contains("PID|1||PT9"), 10000), run.Traffic);
+            // A second peer connects and is answered; the first one's next message is still
+            // answered on its own connection.
+            using (var other = TcpPeer.Connect(port))
+            {
+                other.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M20|P|2.5\nPID|1||PT10"));
+                Assert.Contains("MSA|AA|", other.WaitReply("MSA|AA|"));
+                peer.Send(TcpAstmAndHl7.Mllp("MSH|^~\\&|HIS||||20260101||ORM^O01|M21|P|2.5\nPID|1||PT11"));
+                Assert.True(ProgramRun.Until(() => peer.Replies.Split('\u000b').Length > 2, 10000), peer.Replies);
+            }
         }
     }
 }
