@@ -22,23 +22,31 @@ public class Maglumi800TcpBI
     private ASCIIEncoding encoder;
 
     private TcpClient tcpClient;
-    private NetworkStream clientStream;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     private string msg = "";
     private string Machine = "";
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     string _RequestCode = "";
-    string sendData = "";
+    [ThreadStatic]
+    private static string sendData;
     int Prefix = 1;
     string LastMsg = "";
-    string rec_msg = "";
+    [ThreadStatic]
+    private static string rec_msg;
     DataTable dtList = new DataTable();
-    string LabNo2 = "";
-    string NextMsg = "";
+    [ThreadStatic]
+    private static string LabNo2;
+    [ThreadStatic]
+    private static string NextMsg;
 
-    string MsgData = "";
+    [ThreadStatic]
+    private static string MsgData;
 
     DataLog dlMsgLog = new DataLog();
-    int strIndex = 0;
+    [ThreadStatic]
+    private static int strIndex;
 
     public void load()
     {
@@ -83,10 +91,12 @@ public class Maglumi800TcpBI
 
     private void HandleClientComm(object client)
     {
-        // The last client to connect replaces tcpClient and clientStream, so all sending goes to
-        // the most recent connection.
+        // The last client to connect replaces tcpClient, so closeCon closes the most recent
+        // connection; clientStream, the message buffer and the order transfer state are kept per
+        // client thread, so replies go to the connection that sent.
         tcpClient = (TcpClient)client;
-        clientStream = tcpClient.GetStream();
+        clientStream = ((TcpClient)client).GetStream();
+        MsgData = "";
 
 
         byte[] message = new byte[tcpClient.ReceiveBufferSize];

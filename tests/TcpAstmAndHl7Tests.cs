@@ -231,6 +231,22 @@ public class TcpAstmTests
             }
             Assert.Contains("\u0002H|\\^&||PSWD|Maglumi User|||||Lis||P|E1394-97", peer.ReceiveOrder());
             Assert.Contains("O|1|ORD9||^^^TSH|R\r\n", peer.Replies);
+            // A second analyser connects and sends a whole message while the first is between its
+            // ENQ and its data; each is answered and stored on its own connection.
+            peer.SendAcked(TcpAstmAndHl7.ENQ);
+            using (var other = TcpPeer.Connect(port))
+            {
+                foreach (string part in new[] { TcpAstmAndHl7.ENQ, "\u0002", "H|\\^&||PSWD|Maglumi\rP|1\rO|1|LAB14||^^^TSH\rR|1|^^^TSH|2.6|uIU/mL\rL|1|N\r", "\u0003", TcpAstmAndHl7.EOT })
+                {
+                    if (part.Length == 1) other.SendAcked(part); else { other.Send(part); Thread.Sleep(300); }
+                }
+                run.Observations(2);
+                foreach (string part in new[] { "\u0002", "H|\\^&||PSWD|Maglumi\rP|1\rO|1|LAB15||^^^TSH\rR|1|^^^TSH|2.7|uIU/mL\rL|1|N\r", "\u0003", TcpAstmAndHl7.EOT })
+                {
+                    if (part.Length == 1) peer.SendAcked(part); else { peer.Send(part); Thread.Sleep(300); }
+                }
+                Assert.Equal(TcpAstmAndHl7.Rows("Maglumi800TcpBI", "LAB13|TSH|2.5;LAB14|TSH|2.6;LAB15|TSH|2.7"), run.Observations(3).ToArray());
+            }
         }
     }
 
