@@ -16,20 +16,30 @@ public class Xn350BI_TCP
     Thread listenThread;
     ASCIIEncoding encoder;
     DataLog dl = new DataLog();
-    string msg = "";
-    string rec_msg = "";
+    // client is the last accepted connection; clientStream, like the message buffer, the order
+    // being sent and its transfer state, is kept per client thread, so each analyser's ACKs and
+    // order frames go to its own socket.
+    [ThreadStatic]
+    private static string msg;
+    [ThreadStatic]
+    private static string rec_msg;
     string Machine = "";
     DataLog dlMsgLog = new DataLog();
-    NetworkStream clientStream;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     TcpClient client;
     StringBuilder sb = new StringBuilder();
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
     string _RequestCode = "";
     public string RacNo;
     public string sampleno;
-    public string Pos;
-    int Prefix = 1;
-    int strIndex = 0;
+    [ThreadStatic]
+    public static string Pos;
+    [ThreadStatic]
+    private static int Prefix;
+    [ThreadStatic]
+    private static int strIndex;
 
     #endregion
 
@@ -125,7 +135,7 @@ public class Xn350BI_TCP
                         {
                             dlMsgLog.GeneralLog("Host : ".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                             byte[] buff = encoder.GetBytes(Convert.ToChar(4).ToString());
-                            this.client.GetStream().Write(buff, 0, buff.Length);
+                            clientStream.Write(buff, 0, buff.Length);
                             Prefix = 1;
                             strIndex = 0;
                             isTransfer = false;
@@ -168,7 +178,7 @@ public class Xn350BI_TCP
 
                         dlMsgLog.GeneralLog("Host : ".PadLeft(15, ' ') + Util.HexString2Ascii("04"));
                         byte[] buff = encoder.GetBytes(Convert.ToChar(4).ToString());
-                        this.client.GetStream().Write(buff, 0, buff.Length);
+                        clientStream.Write(buff, 0, buff.Length);
 
                         isTransfer = false;
                         rec_msg = "";
@@ -401,7 +411,7 @@ public class Xn350BI_TCP
 
             dlMsgLog.GeneralLog("Host : ".PadLeft(15, ' ') + Util.HexString2Ascii("05"));
             byte[] buffP = encoder.GetBytes(Convert.ToChar(5).ToString());
-            client.GetStream().Write(buffP, 0, buffP.Length);
+            clientStream.Write(buffP, 0, buffP.Length);
         }
         catch (Exception ex)
         {
@@ -416,7 +426,7 @@ public class Xn350BI_TCP
     {
         dlMsgLog.GeneralLog("Host : ".PadLeft(15, ' ') + Util.HexString2Ascii("06"));
         byte[] buff = encoder.GetBytes(Convert.ToChar(6).ToString());
-        client.GetStream().Write(buff, 0, buff.Length);
+        clientStream.Write(buff, 0, buff.Length);
     }
 
     private void SendMsg(string _msg)
@@ -425,7 +435,7 @@ public class Xn350BI_TCP
 
         dlMsgLog.GeneralLog("Host : ".PadLeft(15, ' ') + _msg.ToString());
         byte[] buff = encoder.GetBytes(_msg.ToString());
-        client.GetStream().Write(buff, 0, buff.Length);
+        clientStream.Write(buff, 0, buff.Length);
 
     }
 

@@ -186,6 +186,28 @@ public class TcpAstmTests
         }
     }
 
+    /// <summary>A second analyser connects and sends a whole session while the first is between
+    /// its ENQ and its frames; each is answered and stored on its own connection.</summary>
+    [Theory]
+    [InlineData("Xn350BI_TCP", "H|\\^&|||XN\nP|1\nO|1||^^LAB12^B|^^^^RBC\nR|1|^^^^RBC^1|4.52/x|10*6/uL\nL|1|N", "LAB12|RBC|4.52")]
+    public void StoresSessionsOfTwoAnalysersAtOnce(string machineClass, string records, string row)
+    {
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
+        using (var first = TcpPeer.Connect(port))
+        {
+            first.SendAcked(TcpAstmAndHl7.ENQ);
+            using (var other = TcpPeer.Connect(port))
+            {
+                other.Session(records.Replace("LAB12", "LAB22").Split('\n'));
+                run.Observations(1);
+                string[] frames = records.Split('\n');
+                for (int i = 0; i < frames.Length; i++) first.SendAcked(TcpAstmAndHl7.Astm(i + 1, frames[i]));
+                first.Send(TcpAstmAndHl7.EOT);
+                Assert.Equal(TcpAstmAndHl7.Rows(machineClass, row.Replace("LAB12", "LAB22") + ";" + row), run.Observations(2).ToArray());
+            }
+        }
+    }
+
     [Theory]
     [InlineData("IFlush1800_ASTM", "Q|1|^ORD1||^^^ALL", "\u00021H|\\^&|||\nO|1|1^1|ORD1|TSH^TSH^1.000000^|R|")]
     [InlineData("HL7Server_Vitros", "Q|1|^ORD2||^^^ALL\nL|1|N", "O|1|ORD2||^^^1.0+TSH+1.0|R||")]
