@@ -15,19 +15,29 @@ public class SysmexTcp
 {
     DataLog dl = new DataLog();
     DataLog dlMsgLog = new DataLog();
-    string msg = "";
+    // The message buffer, stream and order transfer state are kept per client thread, so each
+    // connection gets its own replies.
+    [ThreadStatic]
+    private static string msg;
     string Machine = "";
-    string Pos = "";
-    bool isTransfer = false;
-    string sendData = "";
-    int Prefix = 1;
+    [ThreadStatic]
+    private static string Pos;
+    [ThreadStatic]
+    private static bool isTransfer;
+    [ThreadStatic]
+    private static string sendData;
+    [ThreadStatic]
+    private static int Prefix;
     string _RequestCode = "";
-    int strIndex = 0;
-    string rec_msg = "";
+    [ThreadStatic]
+    private static int strIndex;
+    [ThreadStatic]
+    private static string rec_msg;
     TcpListener tcpListener;
     Thread listenThread;
     ASCIIEncoding encoder;
-    NetworkStream clientStream;
+    [ThreadStatic]
+    private static NetworkStream clientStream;
     public void load()
     {
         try

@@ -190,6 +190,7 @@ public class TcpAstmTests
     /// its ENQ and its frames; each is answered and stored on its own connection.</summary>
     [Theory]
     [InlineData("Xn350BI_TCP", "H|\\^&|||XN\nP|1\nO|1||^^LAB12^B|^^^^RBC\nR|1|^^^^RBC^1|4.52/x|10*6/uL\nL|1|N", "LAB12|RBC|4.52")]
+    [InlineData("SysmexTcp", "H|\\^&|||XN\nP|1\nO|1||^^LAB11^B|^^^^WBC\nR|1|^^^^WBC^1|7.5|10*3/uL\nL|1|N", "LAB11|WBC|7.5")]
     public void StoresSessionsOfTwoAnalysersAtOnce(string machineClass, string records, string row)
     {
         using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
@@ -198,12 +199,12 @@ public class TcpAstmTests
             first.SendAcked(TcpAstmAndHl7.ENQ);
             using (var other = TcpPeer.Connect(port))
             {
-                other.Session(records.Replace("LAB12", "LAB22").Split('\n'));
+                other.Session(records.Replace("LAB1", "LAB2").Split('\n'));
                 run.Observations(1);
                 string[] frames = records.Split('\n');
                 for (int i = 0; i < frames.Length; i++) first.SendAcked(TcpAstmAndHl7.Astm(i + 1, frames[i]));
                 first.Send(TcpAstmAndHl7.EOT);
-                Assert.Equal(TcpAstmAndHl7.Rows(machineClass, row.Replace("LAB12", "LAB22") + ";" + row), run.Observations(2).ToArray());
+                Assert.Equal(TcpAstmAndHl7.Rows(machineClass, row.Replace("LAB1", "LAB2") + ";" + row), run.Observations(2).ToArray());
             }
         }
     }
