@@ -81,7 +81,7 @@ public class Xn350BI_TCP
     private void HandleClientComm(object client)
     {
         tcpClient = (TcpClient)client;
-        clientStream = tcpClient.GetStream();
+        clientStream = ((TcpClient)client).GetStream();
         byte[] message = new byte[tcpClient.ReceiveBufferSize];
         while (true)
         {
