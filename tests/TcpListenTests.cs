@@ -90,7 +90,7 @@ public sealed class Peer : IDisposable
     /// the EOT.</summary>
     public int Astm(params string[] records)
     {
-        int acks = Replies.Count(c => c == '\u0006');
+        int acks = Acks;
         Send(ENQ);
         WaitAcks(++acks);
         for (int i = 0; i < records.Length; i++)
@@ -118,7 +118,9 @@ public sealed class Peer : IDisposable
         return Replies.Substring(at);
     }
 
-    void WaitAcks(int n) => ProgramRun.Until(() => Replies.Count(c => c == '\u0006') >= n, 20000);
+    public int Acks => Replies.Count(c => c == '\u0006');
+
+    public bool WaitAcks(int n, int ms = 20000) => ProgramRun.Until(() => Acks >= n, ms);
 
     /// <summary>An HL7 message of CR-ended segments in its MLLP envelope.</summary>
     public static string Mllp(params string[] segments) => VT + string.Join(CR, segments) + CR + FS + CR;
@@ -392,16 +394,16 @@ public class TcpAstmListenTests
             Assert.Equal(new[] { row }, run.Observations(1).ToArray());
             // A second analyser connects and sends a whole transfer while the first is between
             // its ENQ and its frame; each is answered and stored on its own connection.
-            int acks = peer.Replies.Count(c => c == '\u0006');
+            int acks = peer.Acks;
             peer.Send(Peer.ENQ);
-            ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks, 20000);
+            peer.WaitAcks(acks + 1);
             using (var other = Peer.Connect(port))
             {
                 other.Astm("H|\\^&|||BA400\rP|1\rO|1|LABB2||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N");
                 run.Observations(2);
                 peer.Send(Peer.Frame(1, "H|\\^&|||BA400\rP|1\rO|1|LABB3||^^^GLU\rR|1|^^^GLU|95.456|mg/dL||||||||20240102030405\rL|1|N") + Peer.EOT);
                 Assert.Equal(new[] { row, row.Replace("LABB1", "LABB2"), row.Replace("LABB1", "LABB3") }, run.Observations(3).ToArray());
-                Assert.True(ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks + 1, 10000));
+                Assert.True(peer.WaitAcks(acks + 2, 10000));
             }
         }
     }
@@ -442,15 +444,15 @@ public class TcpAstmListenTests
             // A second analyser connects and sends a whole transfer while the first is between
             // its ENQ and its frame; each is answered and stored on its own connection.
             string records = "H|\\^&|||UIW_LIS|||||||P|1|20240102030405\rP|1\rO|1|LABQ{0}||^^^TSH\rR|1|^^^TSH^DOSE^^F|2.{0}|mIU/L\rL|1|N";
-            int acks = peer.Replies.Count(c => c == '\u0006');
+            int acks = peer.Acks;
             peer.Send(Peer.ENQ);
-            ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks, 20000);
+            peer.WaitAcks(acks + 1);
             using (var other = Peer.Connect(port))
             {
                 other.Astm(string.Format(records, 2));
                 run.Observations(1);
                 peer.Send(Peer.Frame(1, string.Format(records, 1)));
-                Assert.True(ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks + 1, 10000));
+                Assert.True(peer.WaitAcks(acks + 2, 10000));
                 peer.Send(Peer.EOT);
                 Assert.Equal(new[] { "LABQ2|" + machineClass + "_TSH|2.2", "LABQ1|" + machineClass + "_TSH|2.1" }, run.Observations(2).ToArray());
             }
@@ -482,15 +484,15 @@ public class TcpHostTests
             Assert.EndsWith(Peer.EOT, transfer);
             // A second analyser connects and sends a whole transfer while the first is between
             // its ENQ and its frame; each is answered and stored on its own connection.
-            int acks = peer.Replies.Count(c => c == '\u0006');
+            int acks = peer.Acks;
             peer.Send(Peer.ENQ);
-            ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks, 20000);
+            peer.WaitAcks(acks + 1);
             using (var other = Peer.Connect(port))
             {
                 other.Astm("H|\\^&|||XPT\rP|1\rO|1|LABK2^1||^^^GLU\rR|1|^^^GLU|96|mg/dL\rL|1|N");
                 run.Observations(2);
                 peer.Send(Peer.Frame(1, "H|\\^&|||XPT\rP|1\rO|1|LABK3^1||^^^GLU\rR|1|^^^GLU|97|mg/dL\rL|1|N"));
-                Assert.True(ProgramRun.Until(() => peer.Replies.Count(c => c == '\u0006') > acks + 1, 10000));
+                Assert.True(peer.WaitAcks(acks + 2, 10000));
                 peer.Send(Peer.EOT);
                 Assert.Equal(new[] { "LABK1|" + machineClass + "_GLU|95", "LABK2|" + machineClass + "_GLU|96", "LABK3|" + machineClass + "_GLU|97" }, run.Observations(3).ToArray());
             }
