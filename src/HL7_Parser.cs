@@ -81,11 +81,11 @@ public class HL7_Parser
     }
     public string getMessageSegment1(string _Segment, int _index)
     {
-        // Drops the first 74 characters for good, because HL7_Message itself is replaced; a second
-        // call cuts again and a shorter message throws.
-        HL7_Message = HL7_Message.Substring(74).Trim();
+        // Looks past the first 74 characters of the message, which itself is left whole; a message
+        // no longer than that has nothing past them.
+        string message = HL7_Message.Length > 74 ? HL7_Message.Substring(74).Trim() : "";
 
-        string[] MsgSeg = HL7_Message.Split('\r');
+        string[] MsgSeg = message.Split('\r');
         for (int i = 0; i < MsgSeg.Length; i++)
         {
             if (MsgSeg[i].StartsWith(_Segment))
