@@ -134,6 +134,11 @@ public class OrderWrite_old
         {
             //blocks until a client has connected to the server
             this.client = this.tcpListener.AcceptTcpClient();
+            // A transfer left running on the previous connection is over; the next tick starts
+            // the order again on this one.
+            isTransfer = false;
+            startIndex = 0;
+            sb = new StringBuilder();
             //create a thread to handle communication with connected client
             Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
             clientThread.Start(this.client);

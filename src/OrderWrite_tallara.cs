@@ -143,9 +143,11 @@ public class OrderWrite_tallara
         }
         catch(Exception ex)
         {
-            // Failures are logged with the sample number only; isTransfer keeps whatever value it
-            // had, so a failure after it was set blocks new transfers.
+            // Failures are logged with the sample number only; the transfer is dropped, so a later
+            // tick starts the order again.
             dl.GeneralLog(System.DateTime.Now + " sendMachineParam : " + dr["Macno"].ToString());
+            isTransfer = false;
+            sb = new StringBuilder();
         }
     }
     private void ListenForClients()
@@ -156,6 +158,11 @@ public class OrderWrite_tallara
         {
             //blocks until a client has connected to the server
             this.client = this.tcpListener.AcceptTcpClient();
+            // A transfer left running on the previous connection is over; the next tick starts
+            // the order again on this one.
+            isTransfer = false;
+            startIndex = 0;
+            sb = new StringBuilder();
             //create a thread to handle communication with connected client
             Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
             clientThread.Start(this.client);

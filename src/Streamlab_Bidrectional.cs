@@ -127,6 +127,10 @@ public class Streamlab_Bidrectional
             // Only the newest connection is kept in client and clientStream, so sendAck and
             // sendMsg always write to the last client accepted.
             client = tcpListener.AcceptTcpClient();
+            // A transfer left running on the previous connection is over; the next tick starts
+            // the order again on this one.
+            isTransfer = false;
+            sendData = "";
             Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
             clientThread.Start(client);
             clientStream = client.GetStream();

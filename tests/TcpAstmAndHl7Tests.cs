@@ -330,6 +330,28 @@ public class TcpAstmTests
         }
     }
 
+    /// <summary>The analyser goes away in the middle of a transfer; once it connects again, a
+    /// later tick sends it the whole order.</summary>
+    [Theory]
+    [InlineData("OrderWrite_old", "OrderWrite_old")]
+    [InlineData("OrderWrite_tallara", "OrderWrite_tallara")]
+    [InlineData("Streamlab_Bidrectional", "Stream_Lab_RXL")]
+    [InlineData("DataServer.OrderWrite1", "DataServer_OrderWrite1")]
+    public void SendsBatchOrderAgainAfterReconnect(string machineClass, string machineId)
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineId);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB','MAC6','GLU',@p1,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
+            machineId, machineId + "_GLU");
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port, "SyncInterval=1000"))
+        {
+            using (var gone = TcpPeer.Connect(port)) Assert.Contains(TcpAstmAndHl7.ENQ, gone.WaitReply(TcpAstmAndHl7.ENQ));
+            using (var peer = TcpPeer.Connect(port))
+            {
+                Assert.Contains("O|1|MAC6|", peer.ReceiveOrder());
+            }
+        }
+    }
+
     [Fact]
     public void GlobalCentralLink_RoundsDifferentialToHundred()
     {

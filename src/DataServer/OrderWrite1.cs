@@ -139,6 +139,11 @@ namespace DataServer
             {
                 //blocks until a client has connected to the server
                 client = tcpListener.AcceptTcpClient();
+                // A transfer left running on the previous connection is over; the next tick
+                // starts the order again on this one.
+                isTransfer = false;
+                startIndex = 0;
+                sb = new StringBuilder();
 
                 //create a thread to handle communication 
                 //with connected client
