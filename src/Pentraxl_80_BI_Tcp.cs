@@ -13,12 +13,17 @@ public class Pentraxl_80_BI_Tcp
     private Thread listenThread;
     private ASCIIEncoding encoder;
 
-    NetworkStream clientStream;
-    string msg = "";
+    // The stream, message buffer and order transfer state are kept per client thread, so each
+    // connection gets its own replies.
+    [ThreadStatic]
+    private static NetworkStream clientStream;
+    [ThreadStatic]
+    private static string msg;
     DataLog dl = new DataLog();
     string Machine = "";
     bool istransfer = false;
-    bool isTransfer = false;
+    [ThreadStatic]
+    private static bool isTransfer;
 
     DataLog dlMsgLog = new DataLog();
     
@@ -56,16 +61,17 @@ public class Pentraxl_80_BI_Tcp
             clientThread.Start(client);
         }
     }
-    int Prefix = 1;
-    string sendData = "";
-    int strIndex = 0;
+    [ThreadStatic]
+    private static int Prefix;
+    [ThreadStatic]
+    private static string sendData;
+    [ThreadStatic]
+    private static int strIndex;
 
     private void HandleClientComm(object client)
     {
         TcpClient tcpClient = (TcpClient)client;
-        // Every client thread writes this one shared stream field, so replies and orders go to the
-        // newest connection.
-        this.clientStream = tcpClient.GetStream();
+        clientStream = tcpClient.GetStream();
 
         Byte[] message = new Byte[4096];
         while (true)
@@ -75,7 +81,7 @@ public class Pentraxl_80_BI_Tcp
             try
             {
 
-                bytesRead = this.clientStream.Read(message, 0, 4096);
+                bytesRead = clientStream.Read(message, 0, 4096);
             }
             catch
             {

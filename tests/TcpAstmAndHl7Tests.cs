@@ -191,6 +191,7 @@ public class TcpAstmTests
     [Theory]
     [InlineData("Xn350BI_TCP", "H|\\^&|||XN\nP|1\nO|1||^^LAB12^B|^^^^RBC\nR|1|^^^^RBC^1|4.52/x|10*6/uL\nL|1|N", "LAB12|RBC|4.52")]
     [InlineData("SysmexTcp", "H|\\^&|||XN\nP|1\nO|1||^^LAB11^B|^^^^WBC\nR|1|^^^^WBC^1|7.5|10*3/uL\nL|1|N", "LAB11|WBC|7.5")]
+    [InlineData("Pentraxl_80_BI_Tcp", "H|\\^&|||ABX\nP|1\nO|1|LAB10^1||^^^CBC\nR|1|^^^WBC^804-5|7.5|10^3/uL||||||||20260101120000\nL|1|N", "LAB10|WBC|7.5")]
     public void StoresSessionsOfTwoAnalysersAtOnce(string machineClass, string records, string row)
     {
         using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
