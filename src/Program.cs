@@ -813,14 +813,16 @@ public class AdviaCentura
             {
                 if (!(dtOrder.Rows.Count - 1 == i)) SQL.Append("^^^" + dtOrder.Rows[i]["AssayNo"].ToString() + "^\\"); else SQL.Append("^^^" + dtOrder.Rows[i]["AssayNo"].ToString() + "^");
             }
-            TestCodes.Append("1H|\\^&|||cobas-e411^1|||||host|TSDWN^BATCH|P|1\r");
-            TestCodes.Append("P|1||" + RequestCodeBatch + "|||||U||||||40^Y\r");
+            // Each record ends in CR LF, so the transfer sends it as a frame of its own and puts
+            // the frame number before it.
+            TestCodes.Append("H|\\^&|||cobas-e411^1|||||host|TSDWN^BATCH|P|1\r\n");
+            TestCodes.Append("P|1||" + RequestCodeBatch + "|||||U||||||40^Y\r\n");
             // The specimen ID is left-padded with spaces to 22 characters. The timestamp uses
             // yyyyMMddHHmmss.
-            TestCodes.Append("O|1|" + RequestCodeBatch.PadLeft(22, ' ') + "|^^^^S1^SC|" + SQL.ToString() + "|R||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||||||1||||||||||O\r");
+            TestCodes.Append("O|1|" + RequestCodeBatch.PadLeft(22, ' ') + "|^^^^S1^SC|" + SQL.ToString() + "|R||" + DateTime.Now.ToString("yyyyMMddHHmmss") + "||||||||1||||||||||O\r\n");
             SQL = new StringBuilder();
-            TestCodes.Append("C|1|L|" + dtOrder.Rows[0]["Pname"] + "^C2^C3^C4^C5|G\r");
-            TestCodes.Append("L|1\r");
+            TestCodes.Append("C|1|L|" + dtOrder.Rows[0]["Pname"] + "^C2^C3^C4^C5|G\r\n");
+            TestCodes.Append("L|1\r\n");
             sendData = TestCodes.ToString();
             DataLog dlResultServiceLog = new DataLog() { strPrefix = "1234" };
             dlResultServiceLog.GeneralLog("[ENQ]");
