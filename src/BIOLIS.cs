@@ -238,9 +238,11 @@ public class BIOLIS
             }
 
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-           
+            DataLog objLog = new DataLog();
+            objLog.strPrefix = "Exception";
+            objLog.GeneralLog(ex.GetBaseException().ToString());
         }
     }
 

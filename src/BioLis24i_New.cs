@@ -208,7 +208,9 @@ public class BioLis24i_New
         }
         catch (Exception ex)
         {
-
+            DataLog objLog = new DataLog();
+            objLog.strPrefix = "Exception";
+            objLog.GeneralLog(ex.GetBaseException().ToString());
         }
     }
 

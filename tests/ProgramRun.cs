@@ -117,6 +117,8 @@ public sealed class ProgramRun : IDisposable
     public string Window => ReadLogs("_out.txt");
     /// <summary>The raw traffic the window showed, in hex (the program's "in" log).</summary>
     public string Traffic => ReadLogs("_in.txt");
+    /// <summary>What the program wrote to the log of the given prefix.</summary>
+    public string Log(string prefix) => ReadLogs("_" + prefix + ".txt");
     public bool Running => !program.HasExited;
 
     string ReadLogs(string suffix)

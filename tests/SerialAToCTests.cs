@@ -221,6 +221,20 @@ public class Bc1800ToBioLis24iNewTests
     [Fact]
     public void BioLis24i_New() => SerialAToC.Job("BioLis24i_New", SerialAToC.Astm("H|\\^&", "P|1|BL24", "O|1|1", "R|1|^^^GLU/1|95/1|mg/dL", "L|1|N"),
         new[] { "BL24|BioLis24i_New_GLU|95" }, ACK);
+
+    /// <summary>A result record without its test components can't be read: the failure is written
+    /// to the exception log.</summary>
+    [Theory]
+    [InlineData("BIOLIS")]
+    [InlineData("BioLis24i_New")]
+    public void LogsSessionItCannotRead(string machineClass)
+    {
+        using (var run = new ProgramRun(machineClass, machineClass))
+        {
+            SerialAToC.Steps(run, SerialAToC.Astm("H|\\^&", "P|1|BL25", "O|1|BL25", "R|1|GLU|95|mg/dL", "L|1|N"));
+            Assert.True(ProgramRun.Until(() => run.Log("Exception").Contains("IndexOutOfRangeException"), 10000));
+        }
+    }
 }
 
 public class Biolis24iBiToClinicAdventosTests
