@@ -100,6 +100,7 @@ public class AU400_Latest
             {
                 if (msg.StartsWith("02 44 20") && msg.EndsWith("03"))// receive result from machine
                 {
+                    SendACK();
                     try
                     {
                         Insert(msg); //Set result to Database with msg (result)
@@ -111,6 +112,7 @@ public class AU400_Latest
                 }
                 else if (msg.StartsWith("02 52 20") && msg.EndsWith("03") ) // machine request order
                 {
+                    SendACK();
                     try
                     {
                         sendOrder(msg); // Send Order 

@@ -69,6 +69,7 @@ public class AU5800
                 GlobalData.DisplayDataReading(Util.HexString2Ascii(msg));
                 if (msg.StartsWith("02 44 20") && msg.EndsWith("03"))
                 {
+                    SendACK();
                     try
                     {
                         Insert(msg);
@@ -80,6 +81,7 @@ public class AU5800
                 }
                 else if (msg.StartsWith("02 44 48") && msg.EndsWith("03"))
                 {
+                    SendACK();
                     try
                     {
                         Insert(msg);
@@ -91,6 +93,7 @@ public class AU5800
                 }
                 else if (msg.StartsWith("02 52 20") && msg.EndsWith("03"))
                 {
+                    SendACK();
                     try
                     {
                         sendOrder(msg);

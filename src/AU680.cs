@@ -83,6 +83,7 @@ public class AU680
 
                 if (msg.StartsWith("02 44 20") && msg.EndsWith("03"))
                 {
+                    SendACK();
                     try
                     {
                         Insert(msg);
@@ -96,6 +97,7 @@ public class AU680
                 }
                 else if (msg.StartsWith("02 52 20") && msg.EndsWith("03"))
                 {
+                    SendACK();
                     try
                     {
                         sendOrder(msg);

@@ -97,6 +97,7 @@ public class AU680_Max
             {
                 if (msg.StartsWith("02 44 20") && msg.EndsWith("03"))
                 {
+                    SendACK();
                     try
                     {
                         Insert(msg);
@@ -108,6 +109,7 @@ public class AU680_Max
                 }
                 else if (msg.StartsWith("02 52 20") && msg.EndsWith("03"))
                 {
+                    SendACK();
                     try
                     {
                         sendOrder(msg);

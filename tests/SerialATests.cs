@@ -160,6 +160,23 @@ public class AuTests
         }
     }
 
+    /// <summary>A result text and an order query are acknowledged, as the texts before and after
+    /// them are, before anything else goes back.</summary>
+    [Theory]
+    [InlineData("AU400_Latest", "R  0101" + "1001                ")]
+    [InlineData("AU5800", RQ)]
+    [InlineData("AU680", RQ)]
+    [InlineData("AU680_Max", RQ)]
+    public void AuAcksResultAndQuery(string cls, string request)
+    {
+        using (var run = new ProgramRun(cls, cls))
+        {
+            SerialA.AuBatch(run, SerialA.Au("D 0101000100", "1001", 13, 64, "001  95.0  002   180  "));
+            run.Send(SerialA.STX + request + SerialA.ETX);
+            Assert.True(ProgramRun.Until(() => run.Replies.StartsWith(SerialA.ACK + SerialA.ACK + SerialA.ACK + SerialA.ACK), 5000), run.Replies);
+        }
+    }
+
     /// <param name="head">{age}: the age of one born 1980-05-20, as booked.</param>
     /// <param name="unbooked">The reply to the unbooked sample 1002 asked next (null: not asked).</param>
     [Theory]
