@@ -139,6 +139,7 @@ public class BectonDicinson
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
 
         }

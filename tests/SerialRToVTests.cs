@@ -405,6 +405,7 @@ public class CelltexAndVitrosEciTests
     }
 
     [Theory]
+    [InlineData("BectonDicinson", "H|\\^&\rQ|1|^ORD1||^^^ALL\rL|1|N")]
     [InlineData("Randox", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N")]
     [InlineData("RandoxDaldadex", "H|\\^&\rQ|1|ORD1||^^^ALL\rL|1|N")]
     [InlineData("Vitros5600_RALLEVIO", VitrosAstmTests.VitrosQuery)]
