@@ -134,6 +134,7 @@ public class BIOLIS50i
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
             #endregion
