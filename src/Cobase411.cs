@@ -129,6 +129,7 @@ public class Cobase411
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
 
