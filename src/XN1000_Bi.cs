@@ -123,6 +123,7 @@ public class XN1000_Bi
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
 
