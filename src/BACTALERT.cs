@@ -106,6 +106,7 @@ public class BACTALERT
                 isTransfer = false;
                 sendData = "";
                 Prefix = 1;
+                strIndex = 0;
             }
         }
         if (!MsgData.StartsWith("05"))

@@ -424,6 +424,7 @@ public class CelltexAndVitrosEciTests
     [InlineData("BIOLIS50i", "H|\\^&\rQ|1|^ORD1||^^^ALL||||||||O\rL|1|N")]
     [InlineData("Cobase411", "H|\\^&\rQ|1|^ORD1^50001^0^2||ALL||||||||O\rL|1|N")]
     [InlineData("XN1000_Bi", "H|\\^&\rQ|1|2^1^ORD1^B||||20170327160040\rL|1|N")]
+    [InlineData("BACTALERT", "H|\\^&\rQ|1|ORD1||^^^ALL||||||||O\rL|1|N")]
     public void RestartsOrderAfterNak(string machineClass, string query)
     {
         Astm.Order(machineClass, "ORD1", "GLU");
