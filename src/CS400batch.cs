@@ -161,12 +161,13 @@ public class CS400batch
                 else
                 {
                     
-                    // On any other reply the send stops, but strIndex is not reset.
+                    // On any other reply the send stops, and strIndex goes back to 0.
                     byte[] orderByte = Util.HexStringToByteArray("04");
                     port.Write(orderByte, 0, orderByte.Length);
                     isTransfer = false;
                     sendData = "";
                     Prefix = 1;
+                    strIndex = 0;
                 }
             }
 

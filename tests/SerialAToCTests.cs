@@ -602,6 +602,28 @@ public class QueryAToCTests
             Assert.True(ProgramRun.Until(() => ProgramRun.Query("select IsSent from mac_batch_list where LabNo='CSB1'").Rows[0][0].ToString() == "1", 5000));
         }
     }
+
+    /// <summary>A NAK ends the batch order with EOT; the next tick sends it again from its H record.</summary>
+    [Fact]
+    public void CS400batch_RestartsBatchOrderAfterNak()
+    {
+        ProgramRun.Exec("delete from mac_machinemaster where MachineName='CS400batchN'");
+        ProgramRun.Exec("insert into mac_machinemaster(MACHINEID,MachineName) values('CS400batchN','CS400batchN')");
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID='CS400batchN'");
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,AssayNo) values('CS400batchN','CSB2','GLU')");
+        using (var run = new ProgramRun("CS400batch", "CS400batchN", "SyncInterval=1000"))
+        {
+            run.WaitReply(ENQ);
+            run.Send(ACK);
+            run.WaitReply("\n");
+            run.Send("\u0015");
+            int at = run.WaitReply(EOT).IndexOf(EOT) + 1;
+            Assert.True(ProgramRun.Until(() => run.Replies.IndexOf(ENQ, at) >= 0, 10000));
+            run.Send(ACK);
+            Assert.True(ProgramRun.Until(() => run.Replies.IndexOf("\n", at) >= 0, 5000));
+            Assert.StartsWith(ENQ + STX + "1H|", run.Replies.Substring(at));
+        }
+    }
 }
 
 /// <summary>Sessions that follow one another: each stores only its own readings.</summary>
