@@ -161,6 +161,7 @@ public class SysmexTcp
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
                 }
                 if ((DataText.StartsWith("05") || DataText.EndsWith("0A")) || DataText.EndsWith("04"))

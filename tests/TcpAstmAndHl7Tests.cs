@@ -353,6 +353,28 @@ public class TcpAstmTests
         }
     }
 
+    /// <summary>A NAK on the first frame ends the order with EOT; when the analyser asks again,
+    /// the new transfer starts with frame 1 and the H record.</summary>
+    [Theory]
+    [InlineData("SysmexTcp", "Q|1|1^2^ORDN^B||^^^ALL")]
+    public void RestartsOrderAfterNak(string machineClass, string query)
+    {
+        string machine = machineClass.Replace('.', '_');
+        TcpAstmAndHl7.Seed("Q" + machine, machine, "ORDN", "TSH");
+        using (var run = TcpAstmAndHl7.Start(machineClass, out int port))
+        using (var peer = TcpPeer.Connect(port))
+        {
+            peer.Session("H|\\^&|||A", query);
+            peer.WaitReply(TcpAstmAndHl7.ENQ);
+            peer.Send(TcpAstmAndHl7.ACK);
+            peer.WaitReply("\n");
+            peer.Send("\u0015");
+            int at = peer.WaitReply(TcpAstmAndHl7.EOT).Length;
+            peer.Session("H|\\^&|||A", query);
+            Assert.StartsWith(TcpAstmAndHl7.ENQ + "\u00021H|", peer.ReceiveOrder(from: at));
+        }
+    }
+
     [Fact]
     public void GlobalCentralLink_RoundsDifferentialToHundred()
     {
