@@ -183,6 +183,7 @@ public class Xn350BI_TCP
                         isTransfer = false;
                         rec_msg = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
                 }
 

@@ -357,6 +357,7 @@ public class TcpAstmTests
     /// the new transfer starts with frame 1 and the H record.</summary>
     [Theory]
     [InlineData("SysmexTcp", "Q|1|1^2^ORDN^B||^^^ALL")]
+    [InlineData("Xn350BI_TCP", "Q|1|1^2^ORDN^B||^^^ALL")]
     public void RestartsOrderAfterNak(string machineClass, string query)
     {
         string machine = machineClass.Replace('.', '_');
