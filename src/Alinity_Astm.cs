@@ -167,6 +167,7 @@ public class Alinity_Astm
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
                 }
 

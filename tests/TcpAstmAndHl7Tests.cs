@@ -358,6 +358,7 @@ public class TcpAstmTests
     [Theory]
     [InlineData("SysmexTcp", "Q|1|1^2^ORDN^B||^^^ALL")]
     [InlineData("Xn350BI_TCP", "Q|1|1^2^ORDN^B||^^^ALL")]
+    [InlineData("Alinity_Astm", "Q|1|^ORDN")]
     public void RestartsOrderAfterNak(string machineClass, string query)
     {
         string machine = machineClass.Replace('.', '_');
