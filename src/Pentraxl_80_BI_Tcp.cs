@@ -184,6 +184,7 @@ public class Pentraxl_80_BI_Tcp
                         isTransfer = false;
                         sendData = "";
                         Prefix = 1;
+                        strIndex = 0;
                     }
                 }
 

@@ -359,6 +359,7 @@ public class TcpAstmTests
     [InlineData("SysmexTcp", "Q|1|1^2^ORDN^B||^^^ALL")]
     [InlineData("Xn350BI_TCP", "Q|1|1^2^ORDN^B||^^^ALL")]
     [InlineData("Alinity_Astm", "Q|1|^ORDN")]
+    [InlineData("Pentraxl_80_BI_Tcp", "Q|1|^ORDN||^^^ALL")]
     public void RestartsOrderAfterNak(string machineClass, string query)
     {
         string machine = machineClass.Replace('.', '_');
