@@ -46,6 +46,14 @@ static class TcpAstmAndHl7
 
     /// <summary>Books the tests (assay numbers) of a lab number on a machine, as
     /// select_MachineOrder reads them.</summary>
+    /// <summary>One unsent sample of the batch list of the machine, its only row.</summary>
+    public static void Batch(string machineId, string macNo, string assay)
+    {
+        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineId);
+        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,@p2,@p3,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
+            machineId, macNo, assay, machineId + "_" + assay);
+    }
+
     public static void Seed(string machineId, string machineName, string labNo, params string[] assays)
     {
         ProgramRun.Exec("insert ignore into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p1)", machineId, machineName);
@@ -295,9 +303,7 @@ public class TcpAstmTests
     [InlineData("Streamlab_Bidrectional", "Stream_Lab_RXL", "12", "MAC3", "O|1|MAC3||^^^0012^0401^Stream_Lab_RXL_12|R||")]
     public void SendsBatchOrder(string machineClass, string machineId, string assay, string macNo, string order)
     {
-        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineId);
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,@p2,@p3,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
-            machineId, macNo, assay, machineId + "_" + assay);
+        TcpAstmAndHl7.Batch(machineId, macNo, assay);
         using (var run = TcpAstmAndHl7.Start(machineClass, out int port, "SyncInterval=1000"))
         using (var peer = TcpPeer.Connect(port))
         {
@@ -313,9 +319,7 @@ public class TcpAstmTests
     [InlineData("OrderWrite_tallara", "MAC5")]
     public void ResendsBatchOrderAfterNak(string machineClass, string macNo)
     {
-        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineClass);
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB',@p1,'GLU',@p2,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
-            machineClass, macNo, machineClass + "_GLU");
+        TcpAstmAndHl7.Batch(machineClass, macNo, "GLU");
         using (var run = TcpAstmAndHl7.Start(machineClass, out int port, "SyncInterval=1000"))
         using (var peer = TcpPeer.Connect(port))
         {
@@ -340,9 +344,7 @@ public class TcpAstmTests
     [InlineData("DataServer.OrderWrite1", "DataServer_OrderWrite1")]
     public void SendsBatchOrderAgainAfterReconnect(string machineClass, string machineId)
     {
-        ProgramRun.Exec("delete from mac_batch_list where Machine_ID=@p0", machineId);
-        ProgramRun.Exec("insert into mac_batch_list(Machine_ID,LabNo,MacNo,AssayNo,Machine_Param,PName,Patient_id,Age,DOB,Gender) values(@p0,'LABB','MAC6','GLU',@p1,'JOHN SMITH','PT1','45Y','1980-05-06','Male')",
-            machineId, machineId + "_GLU");
+        TcpAstmAndHl7.Batch(machineId, "MAC6", "GLU");
         using (var run = TcpAstmAndHl7.Start(machineClass, out int port, "SyncInterval=1000"))
         {
             using (var gone = TcpPeer.Connect(port)) Assert.Contains(TcpAstmAndHl7.ENQ, gone.WaitReply(TcpAstmAndHl7.ENQ));
