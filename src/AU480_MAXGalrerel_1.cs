@@ -185,9 +185,13 @@ public class AU480_MAXGalrerel_1
                 {
                     sex = "M";
                 }
-                else
+                else if (sex == "Female")
                 {
                     sex = "F";
+                }
+                else
+                {
+                    sex = " ";
                 }
                 string age = dr["Age"].ToString().Replace("-", ",");
 

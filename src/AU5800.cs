@@ -210,9 +210,13 @@ public class AU5800
             {
                 sex = "M";
             }
-            else
+            else if (sex == "Female")
             {
                 sex = "F";
+            }
+            else
+            {
+                sex = " ";
             }
             string age = dr["Age"].ToString().Replace("-", ",");
 

@@ -244,8 +244,10 @@ public class AU680_Max
            gender = dr["Gender"].ToString();
            if (gender == "Male")
                gender = "M";
-           else
+           else if (gender == "Female")
                gender = "F";
+           else
+               gender = " ";
 
            DOB =dr["Age"].ToString().Replace("-", ",");
            age = Util.GetInt(dr["Age"].ToString().Replace("-", ""));

@@ -214,8 +214,10 @@ public class Access2_heal
                     Gender = dt.Rows[i]["Gender"].ToString();
                     if (Gender == "Male")
                         Gender = "M";
-                    else
+                    else if (Gender == "Female")
                         Gender = "F";
+                    else
+                        Gender = "U";
                 }
                 string sb2 = sb1.ToString();
                 sb.Append("H|\\^&|||LIS|||||||P|1|" + DateTime.Now.ToString("yyyyMMddHHmmss") + "\r\n");

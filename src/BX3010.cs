@@ -237,9 +237,13 @@ public class BX3010
             {
                 Gender = "M";
             }
-            else
+            else if (Gender == "Female")
             {
                 Gender = "F";
+            }
+            else
+            {
+                Gender = "U";
             }
         }
 

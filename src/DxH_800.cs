@@ -300,14 +300,18 @@ public class DxH_800
                     ptAge = ((intcurdate - intdob) / 10000);
 
                     strP_Gender = dtParam.Rows[r]["Gender"].ToString();
-                    // Any value other than "Male" is sent as "F".
+                    // Any value other than "Male" or "Female" is sent as "U".
                     if (strP_Gender == "Male")
                     {
                         strP_Gender = "M";
                     }
-                    else
+                    else if (strP_Gender == "Female")
                     {
                         strP_Gender = "F";
+                    }
+                    else
+                    {
+                        strP_Gender = "U";
                     }
                 }
                 if (sqlCmd1.ToString() == "")

@@ -279,10 +279,14 @@ public class Evolis_Max
             {
                 gender = "M";
             }
-            else
+            else if (gender == "Female")
             {
                 gender = "F";
 
+            }
+            else
+            {
+                gender = "U";
             }
         }
 

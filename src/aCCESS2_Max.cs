@@ -187,13 +187,15 @@ public class Access2_Max
 				PatientID = dt.Rows[j]["PatientID"].ToString();
 				Age = dt.Rows[j]["Age"].ToString().Replace("-", "");
 				Gender = dt.Rows[j]["Gender"].ToString();
-				// Only the first word of the name is sent, and any gender other than "Male" is
-				// sent as F.
+				// Only the first word of the name is sent, and a gender other than "Male" or "Female" is
+				// sent as U (unknown).
 				pname = dt.Rows[j]["Pname"].ToString().Split(' ')[0];
                 if (Gender == "Male")
                     Gender = "M";
-                else
+                else if (Gender == "Female")
                     Gender = "F";
+                else
+                    Gender = "U";
             }
 		}
 		else

@@ -273,8 +273,8 @@ public class Cs400ToEm200NewQueryTests
     [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQ6^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ6|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
     [InlineData("DataServer.Cobasc311_BI1", "Q|1|^^LABQU^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQU|0^50001^3^^S2^SC|^^^7^|R||||||A||||2||||||||||O|||||\r")]
     [InlineData("DataServer.CobasC501", "Q|1|^^LABQ7^0^50001^3^^S1^SC||ALL", 2, 0, "\rO|1|                 LABQ7|0^50001^3^^S1^SC|^^^7^|R||||||A||||1||||||||||O|||||\r")]
-    [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 2, "P|1||PID7||!JOHN!||52!Y|F|W||||||||||||||||\r", "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
-    [InlineData("DataServer.DXH_800GARVENIX", "Q|1|!LABQ9", 6, 0, "\u00023O|1|LABQ9||!!!7|R|")]
+    [InlineData("DataServer.DXH800_RS232", "Q|1|!LABQ8", 5, 2, "P|1||PID7||!JOHN!||52!Y|U|W||||||||||||||||\r", "O|1|LABQ8||!!!7|R||||||N||||Whole blood\r")]
+    [InlineData("DataServer.DXH_800GARVENIX", "Q|1|!LABQ9", 6, 0, "\u00022P|1||LABQ9|||||U|||||\r", "\u00023O|1|LABQ9||!!!7|R|")]
     [InlineData("DataServer.EM200_New", "Q|1|^LABQA", 2, 0, "\rO|1|LABQA||^^^7|R||||||A||||1||||||||||O|||||\rC|1|L|JOHN^PID7^52^^|G\rL|1|N\r\u0003")]
     public void AnswersOrderQuery(string machineClass, string query, int acks, int frameNo, params string[] expected)
     {

@@ -79,6 +79,7 @@ public class Dxh500Tests
             Assert.True(ProgramRun.Until(() => run.Replies.LastIndexOf(ENQ) >= n, 10000));
             string r = OrderQuery.AckUntilEot(run, run.Replies.LastIndexOf(ENQ));
             Assert.Contains(STX + "2P|1||PID9||JANE!!||", r);
+            Assert.Contains("!Y|U|||||\r", r);
             Assert.Contains(STX + "3O|1|QDX5||!!!CBC|R|", r);
             Assert.Contains(STX + "5L|1|N\r" + OrderQuery.ETX, r);
             Assert.EndsWith(EOT, r);

@@ -179,6 +179,7 @@ public class AuTests
 
     /// <param name="head">{age}: the age of one born 1980-05-20, as booked.</param>
     /// <param name="unbooked">The reply to the unbooked sample 1002 asked next (null: not asked).</param>
+    /// <param name="gender">The patient's sex as booked; none booked goes out as a blank.</param>
     [Theory]
     [InlineData("AU400_LIFE", RQ, SQ + "    EM00000", "          JOHN SMITH0102")]
     [InlineData("AU400_Latest", "R  0101" + "1001                ", "S  0101                1001    EM00000", "          JOHN SMITH                PID9                    001002")]
@@ -186,17 +187,20 @@ public class AuTests
     [InlineData("AU480_DNA", RQ, SQ + "    EM00000", "JOHN SMITH          0102")]
     [InlineData("AU480_MAXGalrerel", RQ, SQ + "    EM00000", "JOHN SMITH            1  2", UQ + "    EM00000" + NoName)]
     [InlineData("AU480_MAXGalrerel_1", RQ, "S 01010001   1001       1001    EM{age}00", "JOHN SMITH            1  2", "S 01010001   1002       1002    E00000" + NoName)]
+    [InlineData("AU480_MAXGalrerel_1", RQ, "S 01010001   1001       1001    E {age}00", "JOHN SMITH            1  2", null, "")]
     [InlineData("AU480_evmeria_3", RQ, SQ + "    EM00000", "JOHN SMITH            1  2", UQ + "    EM00000" + NoName)]
     [InlineData("AU5800", RQ, SQ + "    EM{age}00", "JOHN SMITH            1  2", UQ + "    E00000" + NoName)]
+    [InlineData("AU5800", RQ, SQ + "    E {age}00", "JOHN SMITH            1  2", null, "")]
     [InlineData("AU680", RQ, SQ + "    E      PID9", "0102")]
     [InlineData("AU680_CRL", RQ, SQ + "    EM00000PID9", "0102")]
     [InlineData("AU680_Max", RQ, SQ + "    EM", "JOHN SMITH            1  2", UQ + "    E00000" + NoName)]
+    [InlineData("AU680_Max", RQ, SQ + "    E {age}00", "JOHN SMITH            1  2", null, "")]
     [InlineData("AU700", RQ, SQ + "    EM00000", "JOHN SMITH            1  2", UQ + "    EM00000" + NoName)]
-    public void AuQuery_SendsOrder(string cls, string request, string head, string tail, string unbooked = null)
+    public void AuQuery_SendsOrder(string cls, string request, string head, string tail, string unbooked = null, string gender = "Male")
     {
         bool three = tail.EndsWith("1  2") || tail.EndsWith("001002");
         SerialA.Order(cls + "Q", "1001", "JOHN SMITH", three ? new[] { "1", "2" } : new[] { "01", "02" });
-        ProgramRun.Exec("update mac_data set Age='1980-05-20' where LabObservation_ID like @p0", cls + "Q-%");
+        ProgramRun.Exec("update mac_data set Age='1980-05-20', Gender=@p1 where LabObservation_ID like @p0", cls + "Q-%", gender);
         head = head.Replace("{age}", ((int.Parse(System.DateTime.Now.ToString("yyyyMMdd")) - 19800520) / 10000).ToString("000"));
         using (var run = new ProgramRun(cls, cls + "Q", "SampleType=URINE"))
         {
@@ -333,6 +337,7 @@ public class Access2ToAdagioTests
     [InlineData("Access2", "O|1|LAB8||^^^APTT\\^^^PT|R||||||A||||Serum")]
     [InlineData("Access2_evmeria", "O|1|LAB8||^^^APTT\\^^^PT|R||||||A||||Serum")]
     [InlineData("Access2_heal", "P|1|LAB8|||JOHN SMITH^^^^||40|M|||||")]
+    [InlineData("Access2_heal", "P|1|LAB8|||JOHN SMITH^^^^||40|U|||||", "")]
     [InlineData("AceElite_Bi", "O|2|LAB8||^^^PT|||||||||||^||||||||||O||||||")]
     [InlineData("AdviaCentaurXP", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
     [InlineData("AdviaCentaurXPT", "O|1|LAB8||^^^APTT^\\^^^PT^|R")]
@@ -346,9 +351,10 @@ public class Access2ToAdagioTests
     [InlineData("Architect_i1000SR", "O|1|LAB8||^^^APTT")]
     [InlineData("Architect_i1000Sig", "O|1|LAB8||^^^APTT")]
     [InlineData("AdviaImmulite", "1O|1|LAB8||^^^APTT^\\^^^PT^|R|19931011091233|19931011091233\r\u0003")]
-    public void FramedQuery_SendsOrder(string cls, string order)
+    public void FramedQuery_SendsOrder(string cls, string order, string gender = "Male")
     {
         SerialA.Order(cls + "Q", "LAB8", "JOHN SMITH", "APTT", "PT");
+        ProgramRun.Exec("update mac_data set Gender=@p1 where LabObservation_ID like @p0", cls + "Q-%", gender);
         using (var run = new ProgramRun(cls, cls + "Q"))
         {
             if (cls == "AceElite_Bi") run.Send(SerialA.Astm("H|\\^&", "Q|1|^LAB8||||", "L|1|N"));

@@ -458,12 +458,20 @@ public class BiolisQueryTests
     public void Biolis24i_test_AnswersQuery() => Assert.Contains("O|1|BTQ||^^^^GLU^0|R||||||N||||Serum||||||||||O\r" + ETX,
         SerialAToC.QueryJob("Biolis24i_test", "BTQ", "GLU", Q("Q|1|^BTQ||^^^ALL||||||||O")));
 
-    [Fact]
-    public void BX3010_AnswersQuery()
+    /// <summary>A patient booked with no sex is sent as unknown (U), not as female.</summary>
+    [Theory]
+    [InlineData("Male", "M")]
+    [InlineData("", "U")]
+    public void BX3010_AnswersQuery(string gender, string sex)
     {
-        string sent = SerialAToC.QueryJob("BX3010", "BXQ", "GLU", Q("Q|1|BXQ||^^^ALL||||||||O"));
-        Assert.Contains("P|1|P1||JOHN||30|M|Rac1|", sent);
-        Assert.Contains("O|1|BXQ||^^^GLU||||||||||||01\r" + ETX, sent);
+        SerialAToC.Order("BX3010Q", "BXQ", "GLU", gender: gender);
+        using (var run = new ProgramRun("BX3010", "BX3010Q"))
+        {
+            SerialAToC.Steps(run, Q("Q|1|BXQ||^^^ALL||||||||O"));
+            string sent = SerialAToC.Answer(run);
+            Assert.Contains("P|1|P1||JOHN||30|" + sex + "|Rac1|", sent);
+            Assert.Contains("O|1|BXQ||^^^GLU||||||||||||01\r" + ETX, sent);
+        }
     }
 
     [Fact]

@@ -63,7 +63,7 @@ public static class SerialDToH
         {
             ProgramRun.Exec("insert into mac_machineparam(Machine_ParamID,MACHINEID,AssayNo) values(@p0,@p1,@p2)", machine + "_" + assay, machine, assay);
             ProgramRun.Exec("insert into mac_param_master(LabObservation_ID,Machine_ParamID) values(@p0,@p1)", labNo + assay, machine + "_" + assay);
-            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN','P1','40','M')", labNo, labNo + assay);
+            ProgramRun.Exec("insert into mac_data(LabNo,LabObservation_ID,PName,PatientID,Age,Gender) values(@p0,@p1,'JOHN','P1','40','')", labNo, labNo + assay);
         }
     }
 
@@ -267,13 +267,16 @@ public class DxH800ToEvolisTests
     [Fact]
     public void Evolis_Max_AnswersQuery()
     {
-        Assert.Contains("O|1|ORD84||^^^HIV||", SerialDToH.QueryJob("Evolis_Max", "EVOQ", "H|\\!~|||EVOLIS", "Q|1|!ORD84||||", "ORD84", "HIV"));
+        string sent = SerialDToH.QueryJob("Evolis_Max", "EVOQ", "H|\\!~|||EVOLIS", "Q|1|!ORD84||||", "ORD84", "HIV");
+        Assert.Contains("P|1|P1||42670070||JOHN^||40|U|||||\r", sent);
+        Assert.Contains("O|1|ORD84||^^^HIV||", sent);
     }
 
     [Fact]
     public void DxH_800_AnswersQuery()
     {
         string sent = SerialDToH.QueryJob("DxH_800", "DXHQ", "H|\\!~|||DXH", "Q|1|!ORD79||||", "ORD79", "WBC");
+        Assert.Contains("!Y|U|||||\r", sent);
         Assert.Contains("O|1|ORD79||!!!WBC|R|", sent);
         Assert.EndsWith("\u0004", sent);
     }

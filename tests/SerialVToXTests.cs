@@ -518,6 +518,7 @@ public class AbxToAccess2MaxTests
     public void Access2_Max_AnswersOrderQuery()
     {
         string reply = SerialVToX.AstmQuery("Access2_Max", "LAB881", new[] { "TSH" }, "H|\\^&\r", "Q|1|^LAB881||^^^ALL\r", "L|1|N\r");
+        Assert.Contains("P|1|P1|||JOHN^^^^|||U|||||", reply);
         Assert.Contains("O|1|LAB881||^^^TSH|R||||||A||||Serum", reply);
         Assert.EndsWith("\u0004", reply);
     }

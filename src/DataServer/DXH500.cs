@@ -263,14 +263,18 @@ namespace DataServer
                 // example, (20240519 - 19900520) / 10000 gives 33 whole years.
                 Age = (date - k) / 10000;
                 Gender = olddtable.Rows[i]["Gender"].ToString();
-                // Any value other than "Male", including an empty one, is sent as "F".
+                // Any value other than "Male" or "Female", including an empty one, is sent as "U".
                 if (Gender == "Male")
                 {
                     Gender = "M";
                 }
-                else
+                else if (Gender == "Female")
                 {
                     Gender = "F";
+                }
+                else
+                {
+                    Gender = "U";
                 }
             }
             // With no pending tests, a single "!!!0" test code is sent.

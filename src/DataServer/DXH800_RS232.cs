@@ -249,9 +249,13 @@ namespace DataServer
                     {
                         gender = "M";
                     }
-                    else
+                    else if (gender == "Female")
                     {
                         gender = "F";
+                    }
+                    else
+                    {
+                        gender = "U";
                     }
                 }
         strOrder.Append("H|\\!~|||LISHOST|||||||P|1|\r\n");

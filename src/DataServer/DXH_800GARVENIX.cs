@@ -224,9 +224,13 @@ namespace DataServer
                     {
                         gender = "M";
                     }
-                    else
+                    else if (gender == "Female")
                     {
                         gender = "F";
+                    }
+                    else
+                    {
+                        gender = "U";
                     }
                 }
                 // With no booked tests, a single placeholder assay CD is sent so the order record
