@@ -44,8 +44,6 @@ static class TcpAstmAndHl7
         return p;
     }
 
-    /// <summary>Books the tests (assay numbers) of a lab number on a machine, as
-    /// select_MachineOrder reads them.</summary>
     /// <summary>One unsent sample of the batch list of the machine, its only row.</summary>
     public static void Batch(string machineId, string macNo, string assay)
     {
@@ -54,6 +52,8 @@ static class TcpAstmAndHl7
             machineId, macNo, assay, machineId + "_" + assay);
     }
 
+    /// <summary>Books the tests (assay numbers) of a lab number on a machine, as
+    /// select_MachineOrder reads them.</summary>
     public static void Seed(string machineId, string machineName, string labNo, params string[] assays)
     {
         ProgramRun.Exec("insert ignore into mac_machinemaster(MACHINEID,MachineName) values(@p0,@p1)", machineId, machineName);
@@ -143,6 +143,17 @@ sealed class TcpPeer : IDisposable
         SendAcked(TcpAstmAndHl7.ENQ);
         for (int i = 0; i < records.Length; i++) SendAcked(TcpAstmAndHl7.Astm((i + 1) % 8, records[i]));
         Send(TcpAstmAndHl7.EOT);
+    }
+
+    /// <summary>Takes the order's ENQ and refuses its first frame with a NAK; returns the replies
+    /// up to the EOT that ends the transfer.</summary>
+    public string RefuseFirstFrame()
+    {
+        WaitReply(TcpAstmAndHl7.ENQ);
+        Send(TcpAstmAndHl7.ACK);
+        WaitReply("\n");
+        Send("\u0015");
+        return WaitReply(TcpAstmAndHl7.EOT);
     }
 
     /// <summary>Takes the analyser's side of an order transfer: after the ENQ (the first one sent
@@ -323,11 +334,7 @@ public class TcpAstmTests
         using (var run = TcpAstmAndHl7.Start(machineClass, out int port, "SyncInterval=1000"))
         using (var peer = TcpPeer.Connect(port))
         {
-            peer.WaitReply(TcpAstmAndHl7.ENQ);
-            peer.Send(TcpAstmAndHl7.ACK);
-            peer.WaitReply("\n");
-            peer.Send("\u0015");
-            peer.WaitReply(TcpAstmAndHl7.EOT);
+            peer.RefuseFirstFrame();
             peer.Session("H|\\^&", "L|1|N");
             string transfer = peer.ReceiveOrder(from: peer.Replies.Length);
             Assert.Equal(new[] { "1H", "2P", "3O", "4L" }, transfer.Split('\u0002').Skip(1).Select(f => f.Substring(0, 2)).ToArray());
@@ -370,11 +377,7 @@ public class TcpAstmTests
         using (var peer = TcpPeer.Connect(port))
         {
             peer.Session("H|\\^&|||A", query);
-            peer.WaitReply(TcpAstmAndHl7.ENQ);
-            peer.Send(TcpAstmAndHl7.ACK);
-            peer.WaitReply("\n");
-            peer.Send("\u0015");
-            int at = peer.WaitReply(TcpAstmAndHl7.EOT).Length;
+            int at = peer.RefuseFirstFrame().Length;
             peer.Session("H|\\^&|||A", query);
             Assert.StartsWith(TcpAstmAndHl7.ENQ + "\u00021H|", peer.ReceiveOrder(from: at));
         }
